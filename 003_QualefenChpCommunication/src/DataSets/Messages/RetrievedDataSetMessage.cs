@@ -1,0 +1,94 @@
+using System;
+using System.Globalization;
+
+namespace Qualefen.Chp.Communication.DataSets.Messages
+{
+    public class RetrievedDataSetMessage : DataSetResponseMessage
+    {
+        #region Fields
+        public const string CommandToken = "RETRIEVED";
+        byte[] m_data;       
+        #endregion  // Fields
+        
+
+        #region Construction / Destruction
+
+        public RetrievedDataSetMessage()
+        {
+        }
+
+        internal RetrievedDataSetMessage(DordaVio.ByteStreamReader reader)
+        {
+            if (reader == null)
+            {
+                throw new ArgumentNullException(nameof(reader));
+            }
+            DataSetName = reader.ReadAsciiString(28);
+            var dataLength = reader.Read<int>();
+            if (dataLength < 0)
+            {
+                m_data = new byte[0];
+            }
+            else
+            {
+                m_data = new byte[dataLength];
+                reader.ReadRawBytes(m_data);
+            }
+            ErrorCode = (OSError)reader.Read<uint>();
+        }
+
+
+        #endregion  // Construction / Destruction
+    
+
+        #region Properties
+
+        public string DataSetName { get; set; }
+
+        public byte[] GetData()
+        {
+            return m_data;
+        }
+
+        public void SetData(byte[] data)
+        {
+            m_data = data;
+        }
+
+        public override string Description => string.Format(
+            CultureInfo.CurrentCulture,
+            @"Retrieved dataset ({0})",
+            DataSetName);
+
+        #endregion  // Properties
+
+
+        #region Serialization
+        
+        protected override void SerializeBody(DordaVio.ByteStreamWriter writer)
+        {
+            if (writer == null)
+            {
+                throw new ArgumentNullException(nameof(writer));
+            }
+            writer.WriteAsciiString(DataSetName, 28);
+            if (m_data != null)
+            {
+                writer.Write(m_data.Length);
+                writer.WriteRawBytes(m_data);
+            }
+            else
+            {
+                writer.Write(0);
+            }
+            writer.Write((uint)ErrorCode);
+        }
+
+        protected override string GetCommandToken()
+        {
+            return CommandToken;
+        }
+
+        #endregion  // Serialization
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+
+namespace Qualefen.Chp.Communication
+{
+    /// <summary>
+    /// Base device information
+    /// </summary>
+    public interface IDeviceInfo: IEquatable<IDeviceInfo>
+    {
+        /// <summary>
+        /// Device name
+        /// </summary>
+        string DeviceName { get; }
+    }
+}

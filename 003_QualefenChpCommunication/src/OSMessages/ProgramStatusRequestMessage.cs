@@ -1,0 +1,45 @@
+using DordaVio;
+
+namespace Qualefen.Chp.Communication.OSMessages
+{
+    /// <summary>
+    /// The ProgramStatusRequest utility message (EM->L1)
+    /// </summary>
+    public class ProgramStatusRequestMessage : UtilityMessage
+    {
+        #region Protected Methods
+        /// <summary>
+        /// This message has no body so we don't serialize anything.
+        /// </summary>
+        /// <param name="writer">The writer for serializing data to the underlying stream.</param>
+        protected override void SerializeBody(ByteStreamWriter writer)
+        {
+        }
+        #endregion
+        #region Public Methods
+        /// <summary>
+        /// Gets the 32-bit message ID for ProgramStatusRequest Utility message.
+        /// </summary>
+        /// <returns>Returns the message ID.</returns>
+        public override UtilityMessageId GetMessageIdentifier()
+        {
+            // The request has no body, so the factory builds it without reading further from the
+            // stream.
+            return UtilityMessageId.ProgramStatusRequest;
+        }
+
+        /// <summary>
+        /// This message type is not a valid response to a request of the specified 
+        /// message type.
+        /// </summary>
+        /// <param name="messageId">The message identifier of a message.</param>
+        /// <returns><c>False</c> in all cases since this message is not a response.</returns>
+        public override bool IsResponseFor(UtilityMessageId messageId)
+        {
+            // A request never matches a response, so it is never taken as the answer to another
+            // message.
+            return false;
+        }
+        #endregion
+    }
+}

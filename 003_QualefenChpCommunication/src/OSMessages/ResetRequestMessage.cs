@@ -1,0 +1,55 @@
+using DordaVio;
+
+namespace Qualefen.Chp.Communication.OSMessages
+{
+    /// <summary>
+    /// The ResetRequest utility message (UI->L1)
+    /// </summary>
+    public class ResetRequestMessage : UtilityMessage
+    {
+        #region Protected Methods
+        /// <summary>
+        /// This message has no body so we don't serialize anything.
+        /// </summary>
+        /// <param name="writer">The writer for serializing data to the underlying stream.</param>
+        protected override void SerializeBody(ByteStreamWriter writer)
+        {
+        }
+        #endregion
+
+        #region Public Methods
+        /// <summary>
+        /// Gets the 32-bit message ID for ResetRequest Utility message (0x08).
+        /// </summary>
+        /// <returns>Returns the message ID.</returns>
+        public override UtilityMessageId GetMessageIdentifier()
+        {
+            // The request is empty, so the message id is the whole message on the wire.
+            return UtilityMessageId.ResetRequest;
+        }
+
+        /// <summary>
+        /// This message type is not a valid response to a request of the specified 
+        /// message type.
+        /// </summary>
+        /// <param name="messageId">The message identifier of a message.</param>
+        /// <returns><c>False</c> in all cases since this message is not a response.</returns>
+        public override bool IsResponseFor(UtilityMessageId messageId)
+        {
+            // A reset request is never treated as a reply, so it cannot complete a pending
+            // request.
+            return false;
+        }
+        #endregion
+
+        #region Constructors
+        /// <summary>
+        /// Creates a new <see cref="ResetRequestMessage"/>
+        /// </summary>
+        public ResetRequestMessage()
+        {
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,29 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+
+namespace DordaVio.Toolset.Shell.Setup
+{
+    /// <summary>
+    /// A collection of journal entries.
+    /// </summary>
+    public interface IJournalEntryCollection : ICollection<JournalEntry>, IEnumerable<JournalEntry>,
+        IEnumerable, INotifyCollectionChanged
+    {
+        /// <summary>
+        /// The last added journal entry.
+        /// </summary>
+        JournalEntry CurrentItem { get; }
+
+        /// <summary>
+        /// The index of the last added journal entry.
+        /// </summary>
+        int CurrentPosition { get; }
+
+        /// <summary>
+        /// When the last added journal entry has changed.
+        /// </summary>
+        event EventHandler CurrentChanged;
+    }
+}

@@ -1,0 +1,49 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace DordaVio.DataAccess {
+	/// <summary>
+	/// Represents data access errors related to file versioning.
+	/// </summary>
+	[Serializable]
+	public class FileVersionDataAccessException : DataAccessException {
+		/// <summary>
+		/// Initializes a new instance of the <see cref="FileVersionDataAccessException"/> class.
+		/// </summary>
+		[System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Usage", "CA2236:CallBaseClassMethodsOnISerializableTypes")]
+		protected FileVersionDataAccessException(SerializationInfo info, StreamingContext context) : base(info, context) {
+		}
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="FileVersionDataAccessException"/> class.
+		/// </summary>
+		public FileVersionDataAccessException(string message, Exception innerException) : base(message, innerException) {
+		}
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="FileVersionDataAccessException"/> class.
+		/// </summary>
+		public FileVersionDataAccessException(string message, int hResult) : base(message, hResult)  {
+		}
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="FileVersionDataAccessException"/> class.
+		/// </summary>
+		public FileVersionDataAccessException(string message) : base(message) {
+		}
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="FileVersionDataAccessException"/> class.
+		/// </summary>
+		public FileVersionDataAccessException() : base() {
+		}
+
+		/// <summary>
+		/// Only forwards to the base; this type adds no fields of its own to serialize.
+		/// </summary>
+		[System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Design", "CA1062:Validate arguments of public methods")]
+		public override void GetObjectData(SerializationInfo info, StreamingContext context) {
+			base.GetObjectData(info, context);
+		}
+	}
+}

@@ -1,0 +1,47 @@
+using System.Globalization;
+
+namespace DordaVio.Toolset.Ethernet.DataSets.Messages
+{
+	/// <summary>
+	/// Checks the integrity of a protected dataset's releasable memory.
+	/// </summary>
+	public class CheckProtectedDataSetMessage : CheckDataSetMessage
+	{
+		/// <summary>
+		/// The message's command token.
+		/// </summary>
+		public const string CommandToken = "PROT CHECK";
+
+		/// <summary>
+		/// Default constructor.
+		/// </summary>
+		public CheckProtectedDataSetMessage()
+		{}
+
+		/// <summary>
+		/// Constructs the message from a stream of bytes.
+		/// </summary>
+		public CheckProtectedDataSetMessage( ByteReader reader )
+			: base( reader )
+		{}
+
+        /// <inheritdoc/>
+		protected override string GetCommandToken()
+		{
+			// This token selects the check of releasable memory. Reading and writing the body are
+			// inherited unchanged from CheckDataSetMessage.
+			return CommandToken;
+		}
+
+        /// <inheritdoc/>
+        internal override string Description
+        {
+            get
+            {
+                // Built with the current culture, so this text is for display and never goes on
+                // the wire.
+                return string.Format( CultureInfo.CurrentCulture, "Check protected dataset ({0})", DataSetName );
+            }
+        }
+    }
+}

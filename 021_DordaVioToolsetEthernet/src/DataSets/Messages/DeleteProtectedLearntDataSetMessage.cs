@@ -1,0 +1,47 @@
+using System.Globalization;
+
+namespace DordaVio.Toolset.Ethernet.DataSets.Messages
+{
+    /// <summary>
+    /// Deletes the extractable part of the protected learnt dataset. Only supported if the logger
+    /// there is no active log. 
+    /// </summary>
+    public class DeleteProtectedLearntDataSetMessage : DeleteProtectedDataSetMessage
+    {
+        /// <summary>
+        /// The message's command token.
+        /// </summary>
+        public const string CommandToken = "PROT NV REMOVE";
+
+        /// <summary>
+        /// Default constructor.
+        /// </summary>
+        public DeleteProtectedLearntDataSetMessage()
+        { }
+
+        /// <summary>
+        /// Constructs the message from a stream of bytes.
+        /// </summary>
+        internal DeleteProtectedLearntDataSetMessage( ByteReader reader )
+            : base( reader )
+        { }
+
+        /// <inheritdoc/>
+        protected override string GetCommandToken()
+        {
+            // The body is the same 28-byte name as in DeleteProtectedDataSetMessage. Only this
+            // token asks for removal of the learnt part.
+            return CommandToken;
+        }
+
+        /// <inheritdoc/>
+        internal override string Description
+        {
+            get
+            {
+                // Built with the current culture, so this text is for display only.
+                return string.Format( CultureInfo.CurrentCulture, "Delete protected learnt dataset ({0})", DataSetName );
+            }
+        }
+    }
+}

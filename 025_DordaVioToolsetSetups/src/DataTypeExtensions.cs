@@ -1,0 +1,40 @@
+using System;
+
+namespace DordaVio.Toolset.Setups
+{
+    /// <summary>
+    /// Provides extensions for <see cref="DataType"/> instances.
+    /// </summary>
+    [Obsolete("Moved to DordaVio.Toolset.Metadata.Core", false)]
+    public static class DataTypeExtensions
+    {
+        /// <summary>
+        /// Maps each DataType to its System.TypeCode, with Int8 mapping to SByte and UInt8 to Byte.
+        /// Any value not listed throws UnexpectedEnumValueException.
+        /// </summary>
+        public static TypeCode AsTypeCode(this DataType dataType)
+        {
+            switch (dataType)
+            {
+                case DataType.Single:
+                    return TypeCode.Single;
+                case DataType.Double:
+                    return TypeCode.Double;
+                case DataType.Int16:
+                    return TypeCode.Int16;
+                case DataType.Int32:
+                    return TypeCode.Int32;
+                case DataType.Int8:
+                    return TypeCode.SByte;
+                case DataType.UInt16:
+                    return TypeCode.UInt16;
+                case DataType.UInt32:
+                    return TypeCode.UInt32;
+                case DataType.UInt8:
+                    return TypeCode.Byte;
+                default:
+                    throw new Research.UnexpectedEnumValueException("dataType", (int)dataType, typeof(DataType));
+            }
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using System;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using DordaVio.Diagnostics;
+using DordaVio.Toolset.DataSets;
+using DordaVio.Toolset.Telemetry.Properties;
+using DordaVio.Toolset.Telemetry.Service.ChannelDataBlocks;
+
+namespace DordaVio.Toolset.Telemetry.Service.Data
+{
+    /// <summary>
+    /// Represents a time history of doubles received over a telemetry link in a telemetry packet.
+    /// </summary>
+    internal sealed class DoubleTelemetryChannel : TelemetryChannel<double>
+    {
+        /// <summary>
+        /// Each sample is eight bytes, so the ring buffer holds at most 8192 samples, or 100
+        /// seconds at the given rate if that is fewer.
+        /// </summary>
+        public DoubleTelemetryChannel(TelemetryLogger logger, TelemetrySender sender, TelemetryChannelInformation info, int rate)
+            : base(DataType.Double, logger, sender, info, rate)
+        {
+        }
+
+        protected override ChannelDataBlock OnCreateDataBlock()
+        {
+            // The samples are copied into a new array here, because the caller clears the ring
+            // buffer straight after this block is built.
+            return new DoubleChannelDataBlock(Information.Name, BlockStartTime, Interval, IsContinuous, m_data.ToArray());
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using System.Linq;
+using System.Runtime.CompilerServices;
+using DordaVio.Diagnostics;
+using DordaVio.Toolset.DataSets;
+using DordaVio.Toolset.Telemetry.Properties;
+using DordaVio.Toolset.Telemetry.Service.ChannelDataBlocks;
+
+namespace DordaVio.Toolset.Telemetry.Service.Data
+{
+    /// <summary>
+    /// Represents a time history of integers received over a telemetry link in a telemetry packet.
+    /// </summary>
+    internal sealed class IntegerTelemetryChannel : TelemetryChannel<int>
+    {
+        /// <summary>
+        /// Each sample is four bytes, so with the shared 65536-byte cap the ring buffer holds at
+        /// most 16384 samples, or 100 seconds at the given rate if that is fewer.
+        /// </summary>
+        public IntegerTelemetryChannel(TelemetryLogger logger, TelemetrySender sender, TelemetryChannelInformation info, int rate)
+            : base(DataType.Integer, logger, sender, info, rate)
+        {
+        }
+
+        protected override ChannelDataBlock OnCreateDataBlock()
+        {
+            // The samples are copied into a new array here, because the caller clears the ring
+            // buffer straight after this block is built.
+            return new IntegerChannelDataBlock(Information.Name, BlockStartTime, Interval, IsContinuous, m_data.ToArray());
+        }
+    }
+}
