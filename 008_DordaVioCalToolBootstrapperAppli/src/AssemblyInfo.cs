@@ -1,0 +1,4 @@
+using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
+
+// Tells the installer engine which class to create.
+[assembly: BootstrapperApplication(typeof(DordaVio.CalTool.BootstrapperApplication.CalToolBootstrapper))]
