@@ -16,21 +16,21 @@ namespace DordaVio.Toolset.Setups
         {
             switch (dataType)
             {
-                case DataType.Single:
+                case DataType.F32:
                     return TypeCode.Single;
-                case DataType.Double:
+                case DataType.F64:
                     return TypeCode.Double;
-                case DataType.Int16:
+                case DataType.S16:
                     return TypeCode.Int16;
-                case DataType.Int32:
+                case DataType.S32:
                     return TypeCode.Int32;
-                case DataType.Int8:
+                case DataType.S8:
                     return TypeCode.SByte;
-                case DataType.UInt16:
+                case DataType.U16:
                     return TypeCode.UInt16;
-                case DataType.UInt32:
+                case DataType.U32:
                     return TypeCode.UInt32;
-                case DataType.UInt8:
+                case DataType.U8:
                     return TypeCode.Byte;
                 default:
                     throw new Research.UnexpectedEnumValueException("dataType", (int)dataType, typeof(DataType));

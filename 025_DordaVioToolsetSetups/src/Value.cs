@@ -28,7 +28,7 @@ namespace DordaVio.Toolset.Setups
         /// <param name="dataType">The data type.</param>
         /// <param name="quantity">The quantity.</param>
         public Value(DataType dataType, Quantity quantity) :
-            base(dataType, quantity, UnitsDatabase.DefaultUnit(quantity), Unit.None)
+            base(dataType, quantity, UnitsDatabase.Instance.DefaultUnit(quantity), Unit.None)
         {
         }
 
@@ -40,7 +40,7 @@ namespace DordaVio.Toolset.Setups
         /// <param name="quantity">The quantity.</param>
         /// <param name="storageUnit">The unit to use when serializing the value.</param>
         public Value(DataType dataType, Quantity quantity, Unit storageUnit) :
-            base(dataType, quantity, UnitsDatabase.DefaultUnit(quantity), storageUnit)
+            base(dataType, quantity, UnitsDatabase.Instance.DefaultUnit(quantity), storageUnit)
         {
         }
 

@@ -125,7 +125,7 @@ namespace DordaVio.Toolset.Shell.Channels
                             // Channels sharing a name are ordered by the description of their
                             // quantity, ignoring case.
                             result = 
-                                StringComparer.CurrentCultureIgnoreCase.Compare(Research.UnitsDatabase.Instance.QuantityDesc(x.Quantity), Research.UnitsDatabase.Instance.QuantityDesc(y.Quantity));
+                                StringComparer.CurrentCultureIgnoreCase.Compare(DordaVio.UnitsDatabase.Instance.QuantityDesc(x.Quantity), DordaVio.UnitsDatabase.Instance.QuantityDesc(y.Quantity));
                         }
                         else if ( x.Quantity == Quantity.None )
                         {

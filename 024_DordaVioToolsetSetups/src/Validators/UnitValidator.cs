@@ -8,10 +8,10 @@ namespace DordaVio.Toolset.Setups.Validators
   /// </summary>
   /// <typeparam name="TSetupElement">Type of parent setup element to which values being validated belong.</typeparam>
   public class UnitValidator<TSetupElement>
-    : ValueValidator<Research.Unit, TSetupElement>
+    : ValueValidator<DordaVio.Unit, TSetupElement>
     where TSetupElement : SetupElement
   {
-    public UnitValidator(Func<TSetupElement, Research.Quantity> getQuantity)
+    public UnitValidator(Func<TSetupElement, DordaVio.Quantity> getQuantity)
     {
       if (getQuantity == null) throw new ArgumentNullException("getQuantity");
 
@@ -24,14 +24,14 @@ namespace DordaVio.Toolset.Setups.Validators
     /// <param name="parent">Parent setup element.</param>
     /// <param name="value">Value to be checked.</param>
     /// <returns>Validation result.</returns>
-    public override ValidationResult Validate(TSetupElement parent, Research.Unit value)
+    public override ValidationResult Validate(TSetupElement parent, DordaVio.Unit value)
     {
       ValidationResult result = null;
       var quantity = m_getQuantity(parent);
 
       // Unit.None is rejected before the database lookup, so it counts as invalid for every
       // quantity.
-      if (value == Research.Unit.None || !s_UnitsDatabase.IsValidUnit(quantity, value))
+      if (value == DordaVio.Unit.None || !s_UnitsDatabase.IsValidUnit(quantity, value))
         result = new ValidationResult(parent, string.Format(CultureInfo.CurrentCulture,
           ValidatorsResources.UnitNotValidForQuantity, s_UnitsDatabase.QuantityDesc(quantity)), ValidationSeverity.Error);
 
@@ -41,7 +41,7 @@ namespace DordaVio.Toolset.Setups.Validators
     /// <summary>
     /// One database instance is shared by every validator of each closed generic type.
     /// </summary>
-    static readonly Research.UnitsDatabase s_UnitsDatabase = new Research.UnitsDatabase();
-    private readonly Func<TSetupElement, Research.Quantity> m_getQuantity;
+    static readonly DordaVio.UnitsDatabase s_UnitsDatabase = new DordaVio.UnitsDatabase();
+    private readonly Func<TSetupElement, DordaVio.Quantity> m_getQuantity;
   }
 }

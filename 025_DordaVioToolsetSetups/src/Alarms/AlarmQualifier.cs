@@ -148,7 +148,7 @@ namespace DordaVio.Toolset.Setups.Alarms
                 s_sourceType.SetValue(this, QualifierSourceType.SystemStatus);
                 s_operand.SetValue(this, QualifierOperand.Equal);
             }
-            s_value.SetValue(this, new VariableQuantityValue(DataType.Double));
+            s_value.SetValue(this, new VariableQuantityValue(DataType.F64));
             s_stringValue.SetValue(this, String.Empty);
 
             // Builds requirements for the initial state; with no source yet both are null.

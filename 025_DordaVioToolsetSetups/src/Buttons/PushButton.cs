@@ -403,7 +403,7 @@ namespace DordaVio.Toolset.Setups.Buttons
                         CreateBitField(bfe.BitFieldName, bfe.BitFieldNameAbbreviated, bfe.Bitmask, bfe.InactiveText, bfe.ActiveText, bfe.InactiveColor, bfe.ActiveColor)).ToList();
 
                 string channelName = string.Format(CultureInfo.CurrentCulture, ButtonsResources.ButtonChannelName, name);
-                channel = new ButtonsBitFieldChannel(channelName, PushButtonConfiguration.ChannelRate, PushButtonConfiguration.ChannelRate, fields, DataType.UInt32, this.IsProtected);
+                channel = new ButtonsBitFieldChannel(channelName, PushButtonConfiguration.ChannelRate, PushButtonConfiguration.ChannelRate, fields, DataType.U32, this.IsProtected);
                 channel.Lock();
             }
 

@@ -125,8 +125,8 @@ namespace DordaVio.Toolset.Setups.Buttons
     /// </summary>
     /// <param name="dataType">The type of data (e.g. unsigned integer) used
     /// by the button. Currently (in Toolset Version 5.7) the only type
-    /// supported by the Real-time System is <see cref="DataType.UInt32"/>, so
-    /// a value of <see cref="DataType.UInt32"/> should be specified.</param>
+    /// supported by the Real-time System is <see cref="DataType.U32"/>, so
+    /// a value of <see cref="DataType.U32"/> should be specified.</param>
     public PushButtonGroup(DataType dataType)
       : this(dataType, PushButtonDebounceOption.NeedsDebouncing)
     {}
@@ -136,8 +136,8 @@ namespace DordaVio.Toolset.Setups.Buttons
     /// </summary>
     /// <param name="dataType">The type of data (e.g. unsigned integer) used
     /// by the button. Currently (in Toolset Version 5.7) the only type
-    /// supported by the Real-time System is <see cref="DataType.UInt32"/>, so
-    /// a value of <see cref="DataType.UInt32"/> should be specified.</param>
+    /// supported by the Real-time System is <see cref="DataType.U32"/>, so
+    /// a value of <see cref="DataType.U32"/> should be specified.</param>
     /// <param name="debounceOptions">Whether the button device already performs
     /// software debouncing.</param>
     public PushButtonGroup(DataType dataType,
@@ -170,8 +170,8 @@ namespace DordaVio.Toolset.Setups.Buttons
     /// </summary>
     /// <param name="dataType">The type of data (e.g. unsigned integer) used
     /// by the button. Currently (in Toolset Version 5.7) the only type
-    /// supported by the Real-time System is <see cref="DataType.UInt32"/>, so
-    /// a value of <see cref="DataType.UInt32"/> should be specified.</param>
+    /// supported by the Real-time System is <see cref="DataType.U32"/>, so
+    /// a value of <see cref="DataType.U32"/> should be specified.</param>
     /// <param name="canBeInverted">Indicates whether or not the button can be inverted
     /// in the debouncer.</param>
     [SuppressMessage("Microsoft.Usage", "CA1801:ReviewUnusedParameters", MessageId = "canBeInverted")]
@@ -185,8 +185,8 @@ namespace DordaVio.Toolset.Setups.Buttons
     /// </summary>
     /// <param name="dataType">The type of data (e.g. unsigned integer) used
     /// by the button. Currently (in Toolset Version 5.7) the only type
-    /// supported by the Real-time System is <see cref="DataType.UInt32"/>, so
-    /// a value of <see cref="DataType.UInt32"/> should be specified.</param>
+    /// supported by the Real-time System is <see cref="DataType.U32"/>, so
+    /// a value of <see cref="DataType.U32"/> should be specified.</param>
     /// <param name="canBeInverted">Indicates whether or not the button can be inverted
     /// in the debouncer.</param>
     /// <param name="isAlreadyDebounced">Whether the button device already performs
@@ -209,8 +209,8 @@ namespace DordaVio.Toolset.Setups.Buttons
     /// <param name="buttons">The buttons contained in the group.</param>
     /// <param name="dataType">The type of data (e.g. unsigned integer) used
     /// by the button. Currently (in Toolset Version 5.7) the only type
-    /// supported by the Real-time System is <see cref="DataType.UInt32"/>, so
-    /// a value of <see cref="DataType.UInt32"/> should be specified.</param>
+    /// supported by the Real-time System is <see cref="DataType.U32"/>, so
+    /// a value of <see cref="DataType.U32"/> should be specified.</param>
     /// <param name="canBeInverted">Indicates whether or not the button can be inverted
     /// in the debouncer.</param>
     [Obsolete("Inversion has been moved to the individual PushButton objects", true)]
@@ -225,8 +225,8 @@ namespace DordaVio.Toolset.Setups.Buttons
     /// <param name="buttons">The buttons contained in the group.</param>
     /// <param name="dataType">The type of data (e.g. unsigned integer) used
     /// by the button. Currently (in Toolset Version 5.7) the only type
-    /// supported by the Real-time System is <see cref="DataType.UInt32"/>, so
-    /// a value of <see cref="DataType.UInt32"/> should be specified.</param>
+    /// supported by the Real-time System is <see cref="DataType.U32"/>, so
+    /// a value of <see cref="DataType.U32"/> should be specified.</param>
     /// <param name="canBeInverted">Indicates whether or not the button can be inverted
     /// in the debouncer.</param>
     /// <param name="isAlreadyDebounced">Whether the button device already performs
@@ -255,8 +255,8 @@ namespace DordaVio.Toolset.Setups.Buttons
     /// <param name="buttons">The buttons contained in the group.</param>
     /// <param name="dataType">The type of data (e.g. unsigned integer) used
     /// by the button. Currently (in Toolset Version 5.7) the only type
-    /// supported by the Real-time System is <see cref="DataType.UInt32"/>, so
-    /// a value of <see cref="DataType.UInt32"/> should be specified.</param>
+    /// supported by the Real-time System is <see cref="DataType.U32"/>, so
+    /// a value of <see cref="DataType.U32"/> should be specified.</param>
     /// <param name="debounceOptions">Whether the button device already performs
     /// software debouncing.</param>
     public PushButtonGroup(String name, IEnumerable<PushButton> buttons,
@@ -305,7 +305,7 @@ namespace DordaVio.Toolset.Setups.Buttons
     /// </summary>
     [Obsolete("Use the constructor with the explict data type", true)]
     public PushButtonGroup()
-        : this(DataType.UInt32, false, false)
+        : this(DataType.U32, false, false)
     {
     }
     #endregion

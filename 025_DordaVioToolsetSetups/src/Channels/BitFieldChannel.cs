@@ -46,7 +46,7 @@ namespace DordaVio.Toolset.Setups.Channels
             "Microsoft.Design",
             "CA1002:DoNotExposeGenericLists")]
         public BitFieldChannel( string name, int minRate, int maxRate, List<BitField> bitFields )
-            : this( name, minRate, maxRate, bitFields, DataType.Bitfield, false )
+            : this( name, minRate, maxRate, bitFields, DataType.U32, false )
         {
         }
 
@@ -63,7 +63,7 @@ namespace DordaVio.Toolset.Setups.Channels
             "Microsoft.Design",
             "CA1002:DoNotExposeGenericLists")]
         public BitFieldChannel( string name, int minRate, int maxRate, List<BitField> bitFields, bool isDiagnostic )
-            : this( name, minRate, maxRate, bitFields, DataType.Bitfield, isDiagnostic )
+            : this( name, minRate, maxRate, bitFields, DataType.U32, isDiagnostic )
         {
         }
 
@@ -76,7 +76,7 @@ namespace DordaVio.Toolset.Setups.Channels
         /// <param name="bitFields">Bit fields that constitute this channel.</param>
         /// <param name="dataType">Type of data handled by this channel.</param>
         /// <exception cref="ArgumentNullException"><paramref name="name"/> is null. <paramref name="bitFields"/> is null.</exception>
-        /// <exception cref="InvalidEnumArgumentException"><paramref name="dataType"/> is <see cref="DataType.DoubleFloat"/>. <paramref name="dataType"/> is <see cref="DataType.String"/>. <paramref name="dataType"/> is <see cref="DataType.UnsignedLong"/>. <paramref name="dataType"/> is <see cref="DataType.File"/>. <paramref name="dataType"/> is <see cref="DataType.Opaque"/>.</exception>
+        /// <exception cref="InvalidEnumArgumentException"><paramref name="dataType"/> is <see cref="DataType.F64"/>. <paramref name="dataType"/> is <see cref="DataType.S8"/>. <paramref name="dataType"/> is <see cref="DataType.S16"/>. <paramref name="dataType"/> is <see cref="DataType.S32"/>. <paramref name="dataType"/> is <see cref="DataType.F32"/>.</exception>
         [SuppressMessage(
             "Microsoft.Design",
             "CA1002:DoNotExposeGenericLists")]
@@ -95,7 +95,7 @@ namespace DordaVio.Toolset.Setups.Channels
         /// <param name="dataType">Type of data handled by this channel.</param>
         /// <param name="isDiagnostic">True if this channel is diagnostic. False if this channel containts real data.</param>
         /// <exception cref="ArgumentNullException"><paramref name="name"/> is null. <paramref name="bitFields"/> is null.</exception>
-        /// <exception cref="InvalidEnumArgumentException"><paramref name="dataType"/> is <see cref="DataType.DoubleFloat"/>. <paramref name="dataType"/> is <see cref="DataType.String"/>. <paramref name="dataType"/> is <see cref="DataType.UnsignedLong"/>. <paramref name="dataType"/> is <see cref="DataType.File"/>. <paramref name="dataType"/> is <see cref="DataType.Opaque"/>.</exception>
+        /// <exception cref="InvalidEnumArgumentException"><paramref name="dataType"/> is <see cref="DataType.F64"/>. <paramref name="dataType"/> is <see cref="DataType.S8"/>. <paramref name="dataType"/> is <see cref="DataType.S16"/>. <paramref name="dataType"/> is <see cref="DataType.S32"/>. <paramref name="dataType"/> is <see cref="DataType.F32"/>.</exception>
         [SuppressMessage(
             "Microsoft.Design",
             "CA1002:DoNotExposeGenericLists")]
@@ -112,23 +112,23 @@ namespace DordaVio.Toolset.Setups.Channels
                 throw new ArgumentNullException( "bitFields" );
 
             // Five known types are refused with InvalidEnumArgumentException, and any value not
-            // listed falls to default and gets UnexpectedEnumValueException. Only None, Float and
-            // Bitfield produce a channel. Placing default before those cases has no effect on
+            // listed falls to default and gets UnexpectedEnumValueException. Only U8, U16 and
+            // U32 produce a channel. Placing default before those cases has no effect on
             // which case matches.
             switch ( dataType )
             {
-                case DataType.String:
-                case DataType.UnsignedLong:
-                case DataType.DoubleFloat:
-                case DataType.File:
-                case DataType.Opaque:
+                case DataType.S8:
+                case DataType.S16:
+                case DataType.F64:
+                case DataType.S32:
+                case DataType.F32:
                     throw new InvalidEnumArgumentException( "dataType", (int)dataType, typeof( DataType ) );
                 default:
                     throw new UnexpectedEnumValueException( "dataType", (int)dataType, typeof( DataType ) );
-                // the only allowed data types are none, float, and bit field
-                case DataType.None:
-                case DataType.Float:
-                case DataType.Bitfield:
+                // the only allowed data types are the unsigned integers
+                case DataType.U8:
+                case DataType.U16:
+                case DataType.U32:
                     DataType = dataType;
                     // This path always builds a non-math collection (isMath false). Only the
                     // protected constructor lets a derived type choose.
@@ -155,7 +155,7 @@ namespace DordaVio.Toolset.Setups.Channels
             "Microsoft.Design",
             "CA1002:DoNotExposeGenericLists")]
         public BitFieldChannel( string name, int rate, List<BitField> bitFields )
-            : this( name, rate, rate, bitFields, DataType.Bitfield, false )
+            : this( name, rate, rate, bitFields, DataType.U32, false )
         {
         }
 
@@ -171,7 +171,7 @@ namespace DordaVio.Toolset.Setups.Channels
             "Microsoft.Design",
             "CA1002:DoNotExposeGenericLists")]
         public BitFieldChannel( string name, int rate, List<BitField> bitFields, bool isDiagnostic )
-            : this( name, rate, rate, bitFields, DataType.Bitfield, isDiagnostic )
+            : this( name, rate, rate, bitFields, DataType.U32, isDiagnostic )
         {
         }
 
@@ -183,7 +183,7 @@ namespace DordaVio.Toolset.Setups.Channels
         /// <param name="bitFields">Bit fields that constitute this channel.</param>
         /// <param name="dataType">Type of data handled by this channel.</param>
         /// <exception cref="ArgumentNullException"><paramref name="name"/> is null. <paramref name="bitFields"/> is null.</exception>
-        /// <exception cref="InvalidEnumArgumentException"><paramref name="dataType"/> is <see cref="DataType.DoubleFloat"/>. <paramref name="dataType"/> is <see cref="DataType.String"/>. <paramref name="dataType"/> is <see cref="DataType.UnsignedLong"/>. <paramref name="dataType"/> is <see cref="DataType.File"/>. <paramref name="dataType"/> is <see cref="DataType.Opaque"/>.</exception>
+        /// <exception cref="InvalidEnumArgumentException"><paramref name="dataType"/> is <see cref="DataType.F64"/>. <paramref name="dataType"/> is <see cref="DataType.S8"/>. <paramref name="dataType"/> is <see cref="DataType.S16"/>. <paramref name="dataType"/> is <see cref="DataType.S32"/>. <paramref name="dataType"/> is <see cref="DataType.F32"/>.</exception>
         [SuppressMessage(
             "Microsoft.Design",
             "CA1002:DoNotExposeGenericLists")]
@@ -201,7 +201,7 @@ namespace DordaVio.Toolset.Setups.Channels
         /// <param name="dataType">Type of data handled by this channel.</param>
         /// <param name="isDiagnostic">True if this channel is diagnostic. False if this channel containts real data.</param>
         /// <exception cref="ArgumentNullException"><paramref name="name"/> is null. <paramref name="bitFields"/> is null.</exception>
-        /// <exception cref="InvalidEnumArgumentException"><paramref name="dataType"/> is <see cref="DataType.DoubleFloat"/>. <paramref name="dataType"/> is <see cref="DataType.String"/>. <paramref name="dataType"/> is <see cref="DataType.UnsignedLong"/>. <paramref name="dataType"/> is <see cref="DataType.File"/>. <paramref name="dataType"/> is <see cref="DataType.Opaque"/>.</exception>
+        /// <exception cref="InvalidEnumArgumentException"><paramref name="dataType"/> is <see cref="DataType.F64"/>. <paramref name="dataType"/> is <see cref="DataType.S8"/>. <paramref name="dataType"/> is <see cref="DataType.S16"/>. <paramref name="dataType"/> is <see cref="DataType.S32"/>. <paramref name="dataType"/> is <see cref="DataType.F32"/>.</exception>
         [SuppressMessage(
             "Microsoft.Design",
             "CA1002:DoNotExposeGenericLists")]
@@ -222,7 +222,7 @@ namespace DordaVio.Toolset.Setups.Channels
         /// Initializes a new instance of the BitFieldChannel class.
         /// </summary>
         /// <param name="isMath">True if a math channel is desired. False to use a simple collection.</param>
-        protected BitFieldChannel( bool isMath ) : base( string.Empty, DataType.Bitfield )
+        protected BitFieldChannel( bool isMath ) : base( string.Empty, DataType.U32 )
         {
             // This path leaves m_fixedBitFields false, so the bit fields are written and read
             // along with the rest of the channel.

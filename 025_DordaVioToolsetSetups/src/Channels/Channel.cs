@@ -76,7 +76,7 @@ namespace DordaVio.Toolset.Setups.Channels
         {
             // The parameterless path leaves the channel with no quantity, an empty unit and Single
             // data; Deserialize then overwrites these values.
-            Initialize(Quantity.None, String.Empty, DataType.Single);
+            Initialize(Quantity.None, String.Empty, DataType.F32);
         }
 
         [CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]
@@ -110,7 +110,7 @@ namespace DordaVio.Toolset.Setups.Channels
             else
             {
                 s_userUnit.SetValue(this,
-                    UnitsDatabase.Instance.UnitAbbr(quantity, Unit.Default));
+                    UnitsDatabase.Instance.UnitAbbr(quantity, Unit.None));
             }
         }
 
@@ -148,7 +148,7 @@ namespace DordaVio.Toolset.Setups.Channels
         {
             // The unit is derived from the quantity's default unit so a known-quantity channel
             // never carries a free-form unit.
-            Initialize(quantity, UnitsDatabase.Instance.UnitAbbr(quantity, Unit.Default), dataType);
+            Initialize(quantity, UnitsDatabase.Instance.UnitAbbr(quantity, Unit.None), dataType);
         }
 
         protected Channel(String userUnit, DataType dataType)
@@ -207,7 +207,7 @@ namespace DordaVio.Toolset.Setups.Channels
 		/// greater than 0 that are factors of 1,000. Quantity is strongly reccomended as a named constant unless you have a specialized signal.
 		/// </remarks>
         public Channel(string name, Quantity quantity, Int32 minRate, Int32 maxRate, DataType dataType)
-            : this(name, quantity, UnitsDatabase.Instance.UnitAbbr(quantity, Unit.Default), minRate, maxRate, dataType, false)
+            : this(name, quantity, UnitsDatabase.Instance.UnitAbbr(quantity, Unit.None), minRate, maxRate, dataType, false)
 		{
 			// Rate checks run only after the chained constructor has already built the
 			// requirement, so a bad rate still throws but after that work is done.
@@ -231,7 +231,7 @@ namespace DordaVio.Toolset.Setups.Channels
 		/// of 1,000. Quantity is strongly reccomended as a named constant unless you have a specialized signal.
 		/// </remarks>
         public Channel(string name, Quantity quantity, Int32 rate, DataType dataType)
-            : this(name, quantity, UnitsDatabase.Instance.UnitAbbr(quantity, Unit.Default), 1, rate, dataType, false)
+            : this(name, quantity, UnitsDatabase.Instance.UnitAbbr(quantity, Unit.None), 1, rate, dataType, false)
 		{
 			if (rate <= 0)
 				throw new ArgumentOutOfRangeException("rate");
@@ -272,7 +272,7 @@ namespace DordaVio.Toolset.Setups.Channels
         /// greater than 0 that are factors of 1,000. Quantity is strongly reccomended as a named constant unless you have a specialized signal.
 		/// </remarks>
         public Channel(string name, Quantity quantity, int minRate, Int32 maxRate, DataType dataType, bool isDiagnostic)
-            : this(name, quantity, UnitsDatabase.Instance.UnitAbbr(quantity, Unit.Default), minRate, maxRate, dataType, isDiagnostic)
+            : this(name, quantity, UnitsDatabase.Instance.UnitAbbr(quantity, Unit.None), minRate, maxRate, dataType, isDiagnostic)
 		{
             if (minRate <= 0)
                 throw new ArgumentOutOfRangeException("minRate");
@@ -296,7 +296,7 @@ namespace DordaVio.Toolset.Setups.Channels
         /// greater than 0 that is a factor of 1,000. Quantity is strongly reccomended as a named constant unless you have a specialized signal.
 		/// </remarks>
         public Channel(string name, Quantity quantity, int rate, DataType dataType, bool isDiagnostic)
-            : this(name, quantity, UnitsDatabase.Instance.UnitAbbr(quantity, Unit.Default), 1, rate, dataType, isDiagnostic)
+            : this(name, quantity, UnitsDatabase.Instance.UnitAbbr(quantity, Unit.None), 1, rate, dataType, isDiagnostic)
 		{
             if (rate <= 0)
                 throw new ArgumentOutOfRangeException("rate");
@@ -708,7 +708,7 @@ namespace DordaVio.Toolset.Setups.Channels
                         // clears the unit.
                         s_userUnit.SetValue(this,
                             value != Quantity.None
-                            ? UnitsDatabase.Instance.UnitAbbr(value, Unit.Default)
+                            ? UnitsDatabase.Instance.UnitAbbr(value, Unit.None)
                             : String.Empty);
                     }
                     // Registration runs after the undo scope closes, once the new quantity and

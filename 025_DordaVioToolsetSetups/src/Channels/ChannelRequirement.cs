@@ -56,7 +56,7 @@ namespace DordaVio.Toolset.Setups.Channels
             // A new requirement starts with Double as its data type. DataTypeConstraintApplies
             // stays false until the DataType setter runs, so this default is not checked against a
             // channel on its own.
-            s_dataType.SetValue(this, DataType.Double);
+            s_dataType.SetValue(this, DataType.F64);
         }
 
         #endregion

@@ -24,8 +24,8 @@ namespace DordaVio.Toolset.Setups.Channels
             // New instances use both thresholds, as double values with no quantity yet. The
             // quantity is taken from the channel once a channel resolves.
             s_thresholdsInUse.SetValue(this, ThresholdUsage.Both);
-            s_lowerThreshold.SetValue(this, new Value(DataType.Double));
-            s_upperThreshold.SetValue(this, new Value(DataType.Double));
+            s_lowerThreshold.SetValue(this, new Value(DataType.F64));
+            s_upperThreshold.SetValue(this, new Value(DataType.F64));
             // A hidden requirement whose key follows Channel. Its errors are linked onto the
             // Channel property in the static constructor.
             s_requirement.SetValue(this, new ChannelRequirement(KeyValidation.Optional, FixedRequirements.Channel));

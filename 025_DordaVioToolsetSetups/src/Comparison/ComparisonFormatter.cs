@@ -40,7 +40,7 @@ namespace DordaVio.Toolset.Setups.Comparison
         {
             // A unitless quantity has no database unit, so the free-text user unit is shown in its
             // place.
-            return quantity == Quantity.unitless
+            return quantity == Quantity.None
                     ? userUnit
                     : UnitsDatabase.Instance.UnitAbbr(quantity, unit);
         }
@@ -145,7 +145,7 @@ namespace DordaVio.Toolset.Setups.Comparison
             // A unit is written whenever a real quantity or a user unit exists, even when the name
             // is empty. In that case the None text stands in, giving "\"None\" V" instead of a
             // bare unit.
-            if (quantity != Quantity.unitless || !string.IsNullOrEmpty(userUnit))
+            if (quantity != Quantity.None || !string.IsNullOrEmpty(userUnit))
             {
                 if (string.IsNullOrEmpty(name))
                 {

@@ -23,7 +23,7 @@ namespace DordaVio.Toolset.Setups.Constants
         {
             // The Quantity setter and Value_QuantityChanged both cast Value to
             // VariableQuantityValue, so Value must stay of that type.
-            Value = new VariableQuantityValue(DataType.Double);
+            Value = new VariableQuantityValue(DataType.F64);
             Quantity = Value.Quantity;
 
             ((VariableQuantityValue)Value).QuantityChanged += Value_QuantityChanged;

@@ -64,35 +64,35 @@ namespace DordaVio.Toolset.Setups.Events
             // for 32-bit and float, and eight for double. Any other type throws.
             switch (type)
             {
-                case DataType.UInt8:
+                case DataType.U8:
                     length = 1;
                     dataType = EventInformationDataType.U8;
                     break;
-                case DataType.SInt8:
+                case DataType.S8:
                     length = 1;
                     dataType = EventInformationDataType.S8;
                     break;
-                case DataType.UInt16:
+                case DataType.U16:
                     length = 2;
                     dataType = EventInformationDataType.U16;
                     break;
-                case DataType.SInt16:
+                case DataType.S16:
                     length = 2;
                     dataType = EventInformationDataType.S16;
                     break;
-                case DataType.UInt32:
+                case DataType.U32:
                     length = 4;
                     dataType = EventInformationDataType.U32;
                     break;
-                case DataType.SInt32:
+                case DataType.S32:
                     length = 4;
                     dataType = EventInformationDataType.S32;
                     break;
-                case DataType.Float:
+                case DataType.F32:
                     length = 4;
                     dataType = EventInformationDataType.F32;
                     break;
-                case DataType.Double:
+                case DataType.F64:
                     length = 8;
                     dataType = EventInformationDataType.F64;
                     break;

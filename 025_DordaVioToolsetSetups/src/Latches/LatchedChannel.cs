@@ -83,7 +83,7 @@ namespace DordaVio.Toolset.Setups.Latches
             if (backwardCompatibilityVersion <= 1)
             {
                 // This version had a Surrogate property, but it was never used.
-                Value surrogate = new Value(DataType.String, Quantity.None);
+                Value surrogate = new Value(DataType.F64, Quantity.None);
                 // Version 1 streams hold one more value after the averaging time. It is read and
                 // thrown away only so the reader ends up at the right position.
                 SetupElementData<LatchedChannel, Value>.Read(surrogate, reader);

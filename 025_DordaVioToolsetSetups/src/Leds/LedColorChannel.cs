@@ -20,7 +20,7 @@ namespace DordaVio.Toolset.Setups.Leds
         /// built by CreateColorNode.
         /// </summary>
         internal LedColorChannel(string name, int ledIndex)
-            : base(name, string.Empty, s_maxRate, s_maxRate, Toolset.DataType.Int, true)
+            : base(name, string.Empty, s_maxRate, s_maxRate, Toolset.DataType.S32, true)
         {
             m_ledIndex = ledIndex;
 

@@ -23,7 +23,7 @@ namespace DordaVio.Toolset.Setups.Leds
         #endregion
 
         internal LedConditionChannel(LedConfigurationNode node, String name)
-            : base(name, LedConfigurationNode.MinimumExecutionRate, LedConfigurationNode.MaximumExecutionRate, CreateBitFields(name), DataType.Boolean, true /*shared*/)
+            : base(name, LedConfigurationNode.MinimumExecutionRate, LedConfigurationNode.MaximumExecutionRate, CreateBitFields(name), DataType.U8, true /*shared*/)
         {
             m_node = node;
             // Exposed as a read-only wrapper, so entries added later by SetInput still show

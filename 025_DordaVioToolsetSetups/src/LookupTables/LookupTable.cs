@@ -149,7 +149,7 @@ namespace DordaVio.Toolset.Setups.LookupTables
             bool result = true;
 
             // With an Undefined quantity the unit is always None and UnitChanged is not raised.
-            if (Quantity != Quantity.Undefined)
+            if (Quantity != Quantity.None)
             {
                 string userUnit = UserUnit;
 
@@ -499,7 +499,7 @@ namespace DordaVio.Toolset.Setups.LookupTables
             Unit tableUnit = Unit;
             // With an Undefined quantity or Unit.None, the cell contents are passed through
             // without conversion.
-            if (tableQuantity != Quantity.Undefined && tableUnit != Unit.None)
+            if (tableQuantity != Quantity.None && tableUnit != Unit.None)
             {
                 // Converts from the table unit to base units as value * gain + offset. Example:
                 // with gain 1000 and offset 0, a cell of 2.5 becomes 2500.
@@ -561,7 +561,7 @@ namespace DordaVio.Toolset.Setups.LookupTables
         public LookupTable(string name) : base (name)
         {
             // Deserialize takes care of the rest:
-            Initialize(Quantity.Undefined, string.Empty, 1);
+            Initialize(Quantity.None, string.Empty, 1);
         }
 
         /// <summary>
@@ -810,7 +810,7 @@ namespace DordaVio.Toolset.Setups.LookupTables
                         // abbreviation, or by an empty string when the quantity is Undefined.
                         if (!UpdateUnit())
                             s_userUnit.SetValue(this,
-                                value != Quantity.Undefined
+                                value != Quantity.None
                                     ? s_unitsDatabase.UnitAbbr(value)
                                     : string.Empty);
                     }
@@ -851,7 +851,7 @@ namespace DordaVio.Toolset.Setups.LookupTables
 
                     // With an Undefined quantity, only m_unit changes and UserUnit is left as it
                     // is.
-                    if (this.Quantity != Quantity.Undefined)
+                    if (this.Quantity != Quantity.None)
                         s_userUnit.SetValue(this, s_unitsDatabase.UnitAbbr(this.Quantity, value));
 
                     OnUnitChanged(EventArgs.Empty);

@@ -95,7 +95,7 @@ namespace DordaVio.Toolset.Setups.LookupTables
 		{
 			// New entries take the first entry's quantity so all values on the axis share one
 			// quantity.
-			return new VariableQuantityValue( DataType.Numeric )
+			return new VariableQuantityValue( DataType.F64 )
 			{
 				Quantity = Count > 0 ? this[ 0 ].Quantity : default( Quantity )
 			};

@@ -53,7 +53,7 @@ namespace DordaVio.Toolset.Setups.LookupTables
         /// <param name="row">The row (or x-axis value) for value when used as a second or third axis value.</param>
         /// <param name="column">The column (or y-axis value) for value when used as a second or third axis value.</param>
         /// <param name="value">The value.</param>
-        public LookupTableValue(Int32 row, Int32 column, Double value) : base(DataType.Double, Quantity.Dimensionless)
+        public LookupTableValue(Int32 row, Int32 column, Double value) : base(DataType.F64, Quantity.None)
         {
             s_row.SetValue(this, row);
             s_column.SetValue(this, column);

@@ -65,7 +65,7 @@ namespace DordaVio.Toolset.Setups.Sensors
 			private ThresholdEvaluator m_evaluator;
 
 			public AnalogSensorPushButtonGroup(IEnumerable<PushButton> buttons)
-				: base(buttons, DataType.UInt16, true, PushButtonDebounceOption.NeedsDebouncing)
+				: base(buttons, DataType.U16, true, PushButtonDebounceOption.NeedsDebouncing)
 			{}
 
 			/// <summary>
@@ -123,7 +123,7 @@ namespace DordaVio.Toolset.Setups.Sensors
 			// present on the system at the button sampling rate.
 			s_inputRequirements.SetValue(this, new AnalogInputRequirement(FixedRequirements.Analog) { MinimumRate = PushButtonConfiguration.MinimumPreferredRate, IsExclusive = false, IsRequiredOnSystem = true});
 
-			s_threshold.SetValue(this, new Value(DataType.Float, Quantity.ADURaw));
+			s_threshold.SetValue(this, new Value(DataType.F32, Quantity.None));
 
 			var buttons = new List<PushButton>();
 			// The group always holds exactly one button; the Single() calls in OutputName, Mode
@@ -380,7 +380,7 @@ namespace DordaVio.Toolset.Setups.Sensors
 			var threshold = Threshold;
 			// Example: a threshold set in volts is turned into the raw ADU count that the
 			// evaluator compares with.
-			var contents  = UnitsDatabase.Instance.Convert(threshold.Contents, threshold.Quantity, threshold.Unit, Unit.ADURaw);
+			var contents  = UnitsDatabase.Instance.Convert(threshold.Contents, threshold.Quantity, threshold.Unit, Unit.None);
 			s_outputButtonGroup.GetValue(this).SetThreshold(contents);
 		}
 

@@ -273,10 +273,10 @@ namespace DordaVio.Toolset.Setups.Sensors
                     channel = new SensorChannel( new VariableMathInputData( "frequency", Quantity.Frequency ), ResolveInputVariable )
                     {
                         Name = outputName,
-                        DataType = DataType.Double,
+                        DataType = DataType.F64,
                         FunctionType = FunctionType.GainOffset,
                         Quantity = Quantity.AngularVelocity,
-                        OutputUnit = Unit.Default
+                        OutputUnit = Unit.None
                     };
 
                 if ( channel != null )
@@ -290,7 +290,7 @@ namespace DordaVio.Toolset.Setups.Sensors
                     // OnValidate reports it.
                     gainOffset.Gain = 12.566370614359172 / s_pulsesPerTwoRevolutions.GetValue( this );
 
-                    channel.VariableInputs[ 0 ].Unit = Unit.Default;
+                    channel.VariableInputs[ 0 ].Unit = Unit.None;
 
                     // The channel is locked once gain and units are set, so its settings are fixed
                     // after this point.

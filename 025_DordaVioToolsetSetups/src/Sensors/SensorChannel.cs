@@ -916,7 +916,7 @@ namespace DordaVio.Toolset.Setups.Sensors
                     value,
                     variableMathInputData.Quantity,
                     variableMathInputData.Unit,
-                    Unit.Natural);
+                    Unit.None);
             }
             return result;
         }

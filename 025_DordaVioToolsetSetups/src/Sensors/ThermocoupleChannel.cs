@@ -51,7 +51,7 @@ namespace DordaVio.Toolset.Setups.Sensors {
                     KeyValidation.MustMatch,
                     FixedRequirements.System
                 ) {
-                    Quantity = Quantity.ThermoVoltage,
+                    Quantity = Quantity.Voltage,
                     QuantityConstraintApplies = true
                 }
             );
@@ -224,7 +224,7 @@ namespace DordaVio.Toolset.Setups.Sensors {
             if (!isConstant) {
                 ChannelKey key = m_resolveVoltage();
                 if (key != null && key.Name == name) {
-                    data = new ThermocoupleMathInputData(key, Quantity.ThermoVoltage) { Unit = VoltageUnit };
+                    data = new ThermocoupleMathInputData(key, Quantity.Voltage) { Unit = VoltageUnit };
                 }
                 else {
                     key = m_resolveReferenceTemperature();

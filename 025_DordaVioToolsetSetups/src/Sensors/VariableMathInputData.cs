@@ -94,7 +94,7 @@ namespace DordaVio.Toolset.Setups.Sensors
 			UpdateQuantityRequirement();
 
 			s_name.SetValue(this, name);
-			if (Quantity == Quantity.Unknown)
+			if (Quantity == Quantity.None)
 			{
 				// An unknown quantity has no standard unit, so it gets the placeholder unit
 				// "user". Known quantities leave UserUnit unset.
@@ -110,7 +110,7 @@ namespace DordaVio.Toolset.Setups.Sensors
 		public VariableMathInputData(string name, string unit)
 			: this()
 		{
-			Quantity = Quantity.Unknown;
+			Quantity = Quantity.None;
 			UpdateQuantityRequirement();
 
 			s_name.SetValue(this, name);

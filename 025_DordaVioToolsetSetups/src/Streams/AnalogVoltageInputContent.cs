@@ -177,7 +177,7 @@ namespace DordaVio.Toolset.Setups.Streams
         private static readonly SmartProperty<Unit, AnalogVoltageInputContent> s_unit =
             CreateProperty<Unit, AnalogVoltageInputContent>(
                 content => content.Unit,
-                new EnumData<AnalogVoltageInputContent, Unit>((content, unitValue) => content.OnUnitChanged(EventArgs.Empty), new UnitValidation<AnalogVoltageInputContent>(content => Quantity.ElectricPotential)));
+                new EnumData<AnalogVoltageInputContent, Unit>((content, unitValue) => content.OnUnitChanged(EventArgs.Empty), new UnitValidation<AnalogVoltageInputContent>(content => Quantity.Voltage)));
 
         /// <summary>
         /// Gets or sets the unit of the values after applying the signal scaling.
@@ -314,12 +314,12 @@ namespace DordaVio.Toolset.Setups.Streams
             // Defaults: a raw reading maps unchanged with gain 1 and offset 0, e.g. 3.2 stays 3.2.
             // A Float data type fails OnValidate until a derived class or the user picks an
             // integer type.
-            s_dataType.SetValue(this, DataType.Float);
+            s_dataType.SetValue(this, DataType.F32);
             s_gain.SetValue(this, 1);
             s_offset.SetValue(this, 0);
             // The defaults are stored directly, bypassing the setters, so no undo entries are
             // created and no editability check is made during construction.
-            s_unit.SetValue(this, Unit.Empty);
+            s_unit.SetValue(this, Unit.None);
             s_termination.SetValue(this, AnalogIOTermination.None);
             s_terminationResistance.SetValue(this, 0);
             s_sensorType.SetValue(this, AnalogVoltageSensorType.Standard);

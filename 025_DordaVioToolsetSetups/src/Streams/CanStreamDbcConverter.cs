@@ -270,7 +270,7 @@ namespace DordaVio.Toolset.Setups.Streams
                     if ((content.Gain != 1.0) || (content.Offset != 0.0) || (content.Unit != Unit.None))
                     {
                         // DBC-based signals that are scaled or have a unit are considered floating point channels.
-                        content.ScaledDataType = DataType.Float;
+                        content.ScaledDataType = DataType.F32;
                     }
                     else
                     {
@@ -322,30 +322,30 @@ namespace DordaVio.Toolset.Setups.Streams
                 case Dbc.ValueType.Unsigned:
                     if (signal.LengthBits <= 8)
                     {
-                        channelContent.DataType = Toolset.DataType.Byte;
+                        channelContent.DataType = Toolset.DataType.U8;
                     }
                     else if (signal.LengthBits <= 16)
                     {
-                        channelContent.DataType = Toolset.DataType.UShort;
+                        channelContent.DataType = Toolset.DataType.U16;
                     }
                     else
                     {
-                        channelContent.DataType = Toolset.DataType.UInt;
+                        channelContent.DataType = Toolset.DataType.U32;
                     }
 
                     break;
                 case Dbc.ValueType.Signed:
                     if (signal.LengthBits <= 8)
                     {
-                        channelContent.DataType = Toolset.DataType.SByte;
+                        channelContent.DataType = Toolset.DataType.S8;
                     }
                     else if (signal.LengthBits <= 16)
                     {
-                        channelContent.DataType = Toolset.DataType.Short;
+                        channelContent.DataType = Toolset.DataType.S16;
                     }
                     else
                     {
-                        channelContent.DataType = Toolset.DataType.Int;
+                        channelContent.DataType = Toolset.DataType.S32;
                     }
 
                     break;

@@ -117,7 +117,7 @@ namespace DordaVio.Toolset.Setups.Streams
             }
             else {
                 // Version 1 streams have no stored scaled data type, so they load as Single.
-                s_scaledDataType.SetValue(this, DataType.Single);
+                s_scaledDataType.SetValue(this, DataType.F32);
             }
 
             CreateInput();
@@ -421,8 +421,8 @@ namespace DordaVio.Toolset.Setups.Streams
                 // The user gain and offset are converted into the voltage base unit. For example,
                 // if the unit's gain is 0.001 and its offset is 0, Gain 2 and Offset 5 give a
                 // normalization gain of 0.002 and an offset of 0.005.
-                double gainConversion = UnitsDatabase.Instance.Gain(Research.Quantity.Voltage, Unit);
-                double offsetConversion = UnitsDatabase.Instance.Offset(Research.Quantity.Voltage, Unit);
+                double gainConversion = UnitsDatabase.Instance.Gain(DordaVio.Quantity.Voltage, Unit);
+                double offsetConversion = UnitsDatabase.Instance.Offset(DordaVio.Quantity.Voltage, Unit);
 
                 List<AnalogVoltageSensorType> sensorTypes = new List<AnalogVoltageSensorType> { SensorType };
 

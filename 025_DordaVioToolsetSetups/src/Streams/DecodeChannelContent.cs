@@ -48,7 +48,7 @@ namespace DordaVio.Toolset.Setups.Streams
             // The unit starts empty and the scaled type starts as Real32, so a new channel does
             // not qualify for the pass-through case.
             s_userUnit.SetValue(this, string.Empty);
-            s_scaledDataType.SetValue(this, DataType.Real32);
+            s_scaledDataType.SetValue(this, DataType.F32);
         }
 
         #region Persistence

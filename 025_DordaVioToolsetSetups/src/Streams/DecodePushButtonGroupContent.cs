@@ -354,7 +354,7 @@ namespace DordaVio.Toolset.Setups.Streams
             /// </summary>
             /// <param name="isProtected">Protection state of the group.</param>
             public DecodePushButtonGroup(Boolean isProtected)
-                : base(DataType.PushButtonStates, PushButtonDebounceOption.AlreadyDebounced)
+                : base(DataType.U32, PushButtonDebounceOption.AlreadyDebounced)
             {
                 m_isProtected = isProtected;
             }

@@ -25,7 +25,7 @@ namespace DordaVio.Toolset.Setups.Streams
             // The initial type is stored directly rather than through the DataType setter, so
             // construction needs no editability check, opens no undo step and triggers no
             // OnPreviewDataTypeChanged.
-            s_dataType.SetValue(this, DataType.UInt32);
+            s_dataType.SetValue(this, DataType.U32);
         }
 
         /// <summary>

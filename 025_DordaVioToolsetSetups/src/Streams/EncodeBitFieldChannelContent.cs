@@ -78,7 +78,7 @@ namespace DordaVio.Toolset.Setups.Streams {
 				PreferredRateConstraintApplies=true,
 				GiveErrorIfFailToMeetPreferredRate=false,
 				IsRequiredOnSystem=true,
-				Quantity=Research.Quantity.BitField,
+				Quantity=DordaVio.Quantity.None,
 				QuantityConstraintApplies=true
 			});
 		}

@@ -437,7 +437,7 @@ namespace DordaVio.Toolset.Setups.Streams
             {
                 AddErrorForProperty(s_length, new ValidationResult(this, StreamsResources.PacketContentsMustHaveLengthsGreaterThanZero, ValidationSeverity.Error));
             }
-            else if (Length > (MeasuresAreInBits ? DataType.Matrix64F.SizeInBits() : DataType.Matrix64F.Size()))
+            else if (Length > (MeasuresAreInBits ? DataType.F64.SizeInBits() : DataType.F64.Size()))
             {
                 // We want the MUX regions to possibly be larger than 64 bits
                 if (!(this is MultiplexedRegionContent))

@@ -118,7 +118,7 @@ namespace DordaVio.Toolset.Setups.Streams
                 {
                     // Subtracts the sync, ID and a 32-bit field from the total length. With 2-byte
                     // sync, 1-byte ID and 4 bytes for the UInt32, a length of 20 leaves 13.
-                    result -= stream.SyncDataType.Size() + stream.IdDataType.Size() + DataType.RawUInt32.Size();
+                    result -= stream.SyncDataType.Size() + stream.IdDataType.Size() + DataType.U32.Size();
                 }
                 return result;
             }

@@ -76,7 +76,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Functions {
 
                 // Thermocouple channels have a single fixed voltage input.
                 InputName = "x";
-                InputQuantity = Quantity.ElectricPotential;
+                InputQuantity = Quantity.Voltage;
                 InputUnit = thermocoupleChannel.VoltageUnit;
             }
         }
@@ -133,7 +133,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Functions {
         /// </summary>
         protected string GetUnitText(Quantity quantity, Unit unit) {
             string unitText;
-            if(quantity != Quantity.User) {
+            if(quantity != Quantity.None) {
                 if(UnitsDatabase.Instance.IsValidUnit(quantity, unit)) {
                     unitText = UnitsDatabase.Instance.UnitAbbr(quantity, unit);
                 }

@@ -185,7 +185,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.LookupTables
 			get
 			{
 				return this.LookupTable != null &&
-					this.LookupTable.Quantity == Quantity.UserType;
+					this.LookupTable.Quantity == Quantity.None;
 			}
 		}
 
@@ -208,7 +208,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.LookupTables
 				return
 					this.LookupTable != null &&
 					this.LookupTable.Axis1 != null &&
-					this.LookupTable.Axis1.Quantity == Quantity.UserType;
+					this.LookupTable.Axis1.Quantity == Quantity.None;
 			}
 		}
 
@@ -219,7 +219,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.LookupTables
 				return
 					this.LookupTable != null &&
 					this.LookupTable.Axis2 != null &&
-					this.LookupTable.Axis2.Quantity == Quantity.UserType;
+					this.LookupTable.Axis2.Quantity == Quantity.None;
 			}
 		}
 

@@ -45,7 +45,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
 
 		public bool IsUserType
 		{
-			get { return this.Input.Quantity == Quantity.UserType; }
+			get { return this.Input.Quantity == Quantity.None; }
 		}
 
 		public string UserUnit

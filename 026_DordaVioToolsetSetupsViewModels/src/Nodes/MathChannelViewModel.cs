@@ -286,7 +286,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
         {
             get
             {
-                return Channel.Quantity == Quantity.User;
+                return Channel.Quantity == Quantity.None;
             }
         }
 

@@ -356,7 +356,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
         {
             // The identifier carries the physical quantity when the channel has one, otherwise its
             // user unit.
-            if (channel.Quantity != Units.Quantity.None)
+            if (channel.Quantity != Quantity.None)
             {
                 return new PropertyDatabases.ChannelIdentifier(channel.Name, channel.Quantity);
             }

@@ -1689,14 +1689,14 @@ namespace DordaVio.Toolset.Telemetry.Service
 
 			switch (info.RawDataType)
 			{
-				case DataType.Double:        channel = new DoubleTelemetryChannel(logger,          m_telemetrySender, extendedInfo, rate); break;
-				case DataType.Float:         channel = new FloatTelemetryChannel(logger,           m_telemetrySender, extendedInfo, rate); break;
-				case DataType.SignedInteger: channel = new IntegerTelemetryChannel(logger,         m_telemetrySender, extendedInfo, rate); break;
-				case DataType.SignedShort:   channel = new ShortTelemetryChannel(logger,           m_telemetrySender, extendedInfo, rate); break;
-				case DataType.SignedByte:    channel = new SignedByteTelemetryChannel(logger,      m_telemetrySender, extendedInfo, rate); break;
-				case DataType.UnsignedInteger: channel = new UnsignedIntegerTelemetryChannel(logger,m_telemetrySender, extendedInfo, rate); break;
-				case DataType.UnsignedShort: channel = new UnsignedShortTelemetryChannel(logger,  m_telemetrySender, extendedInfo, rate); break;
-				case DataType.UnsignedByte:  channel = new ByteTelemetryChannel(logger,            m_telemetrySender, extendedInfo, rate); break;
+				case DataType.F64:        channel = new DoubleTelemetryChannel(logger,          m_telemetrySender, extendedInfo, rate); break;
+				case DataType.F32:         channel = new FloatTelemetryChannel(logger,           m_telemetrySender, extendedInfo, rate); break;
+				case DataType.S32: channel = new IntegerTelemetryChannel(logger,         m_telemetrySender, extendedInfo, rate); break;
+				case DataType.S16:   channel = new ShortTelemetryChannel(logger,           m_telemetrySender, extendedInfo, rate); break;
+				case DataType.S8:    channel = new SignedByteTelemetryChannel(logger,      m_telemetrySender, extendedInfo, rate); break;
+				case DataType.U32: channel = new UnsignedIntegerTelemetryChannel(logger,m_telemetrySender, extendedInfo, rate); break;
+				case DataType.U16: channel = new UnsignedShortTelemetryChannel(logger,  m_telemetrySender, extendedInfo, rate); break;
+				case DataType.U8:  channel = new ByteTelemetryChannel(logger,            m_telemetrySender, extendedInfo, rate); break;
 				default: throw new UnexpectedEnumValueException(nameof(ChannelInformation.RawDataType), (int)info.RawDataType, typeof(DataType));
 			}
 

@@ -185,7 +185,7 @@ namespace DordaVio.Toolset.Telemetry.Service
                     {
                         case ChannelType.Normal:
                         case ChannelType.NonLinear:
-                            if (channelInformation.DataType == DataType.Flag)
+                            if (channelInformation.DataType == DataType.U8)
                             {
                                 // Do nothing for flag channels - they are handled separately
                                 continue;

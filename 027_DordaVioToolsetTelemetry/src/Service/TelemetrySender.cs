@@ -273,35 +273,35 @@ namespace DordaVio.Toolset.Telemetry.Service
                         // skipped silently.
                         switch (channel.DataType)
                         {
-                            case DataType.Byte:
+                            case DataType.U8:
                                 m_writer.AddChannelData(id, channelUpdate.Time, channelUpdate.Channel.Interval,
                                     channelUpdate.Continuous, (Byte)channelUpdate.Data);
                                 break;
-                            case DataType.SignedByte:
+                            case DataType.S8:
                                 m_writer.AddChannelData(id, channelUpdate.Time, channelUpdate.Channel.Interval,
                                     channelUpdate.Continuous, (SByte)channelUpdate.Data);
                                 break;
-                            case DataType.UnsignedShort:
+                            case DataType.U16:
                                 m_writer.AddChannelData(id, channelUpdate.Time, channelUpdate.Channel.Interval,
                                     channelUpdate.Continuous, (UInt16)channelUpdate.Data);
                                 break;
-                            case DataType.SignedShort:
+                            case DataType.S16:
                                 m_writer.AddChannelData(id, channelUpdate.Time, channelUpdate.Channel.Interval,
                                     channelUpdate.Continuous, (Int16)channelUpdate.Data);
                                 break;
-                            case DataType.UnsignedInteger:
+                            case DataType.U32:
                                 m_writer.AddChannelData(id, channelUpdate.Time, channelUpdate.Channel.Interval,
                                     channelUpdate.Continuous, (UInt32)channelUpdate.Data);
                                 break;
-                            case DataType.SignedInteger:
+                            case DataType.S32:
                                 m_writer.AddChannelData(id, channelUpdate.Time, channelUpdate.Channel.Interval,
                                     channelUpdate.Continuous, (Int32)channelUpdate.Data);
                                 break;
-                            case DataType.SinglePrecisionFloatingPoint:
+                            case DataType.F32:
                                 m_writer.AddChannelData(id, channelUpdate.Time, channelUpdate.Channel.Interval,
                                     channelUpdate.Continuous, (Single)channelUpdate.Data);
                                 break;
-                            case DataType.DoublePrecisionFloatingPoint:
+                            case DataType.F64:
                                 m_writer.AddChannelData(id, channelUpdate.Time, channelUpdate.Channel.Interval,
                                     channelUpdate.Continuous, (Double)channelUpdate.Data);
                                 break;

@@ -764,7 +764,7 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
 
                     // A channel with an unknown quantity is looked up by its user-defined unit
                     // instead of a quantity value.
-                    if (m_watchChannel.Quantity != Quantity.Unknown)
+                    if (m_watchChannel.Quantity != Quantity.None)
                     {
                         channel = new ChannelIdentifier(ChannelName, m_watchChannel.Quantity.Value);
                     }

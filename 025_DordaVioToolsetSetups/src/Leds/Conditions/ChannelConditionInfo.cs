@@ -104,7 +104,7 @@ namespace DordaVio.Toolset.Setups.Leds.Conditions
         {
             // Defaults are a UInt32 value, an empty unit and Equal. They go through the smart
             // properties so the change callbacks hook the value's events from the start.
-            s_value.SetValue(this, new VariableQuantityValue(DataType.UInt32));
+            s_value.SetValue(this, new VariableQuantityValue(DataType.U32));
             s_userUnit.SetValue(this, string.Empty);
             s_comparison.SetValue(this, ChpComparisonOperand.Equal);
         }
@@ -210,7 +210,7 @@ namespace DordaVio.Toolset.Setups.Leds.Conditions
                     }
                     // The unit is looked up only for a known quantity. An Unknown quantity keeps
                     // its previous unit.
-                    if (Value.Quantity != Quantity.Unknown)
+                    if (Value.Quantity != Quantity.None)
                     {
                         this.Value.Unit =
                             MetadataContext.Current.ChannelDatabase.GetInformation(new ChannelIdentifier(src.Name, src.Quantity)).Unit;

@@ -20,7 +20,7 @@ namespace DordaVio.Toolset.Telemetry.Service.Data
         /// <param name="info"> A reference about the channel.</param>
         /// <param name="rate"> The sampling rate in Hertz.</param>
         public ByteTelemetryChannel(TelemetryLogger logger, TelemetrySender sender, TelemetryChannelInformation info, int rate)
-            : base(DataType.Byte, logger, sender, info, rate)
+            : base(DataType.U8, logger, sender, info, rate)
         {
         }
 

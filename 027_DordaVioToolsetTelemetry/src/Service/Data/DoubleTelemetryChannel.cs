@@ -18,7 +18,7 @@ namespace DordaVio.Toolset.Telemetry.Service.Data
         /// seconds at the given rate if that is fewer.
         /// </summary>
         public DoubleTelemetryChannel(TelemetryLogger logger, TelemetrySender sender, TelemetryChannelInformation info, int rate)
-            : base(DataType.Double, logger, sender, info, rate)
+            : base(DataType.F64, logger, sender, info, rate)
         {
         }
 

@@ -17,7 +17,7 @@ namespace DordaVio.Toolset.Telemetry.Service.Data
         /// most 16384 samples, or 100 seconds at the given rate if that is fewer.
         /// </summary>
         public FloatTelemetryChannel(TelemetryLogger logger, TelemetrySender sender, TelemetryChannelInformation info, int rate)
-            : base(DataType.Float, logger, sender, info, rate)
+            : base(DataType.F32, logger, sender, info, rate)
         {
         }
 

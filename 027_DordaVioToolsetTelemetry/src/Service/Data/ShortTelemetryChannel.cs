@@ -18,7 +18,7 @@ namespace DordaVio.Toolset.Telemetry.Service.Data
         /// </summary>
         public ShortTelemetryChannel(TelemetryLogger logger, TelemetrySender sender,
             TelemetryChannelInformation info, int rate)
-            : base(DataType.SignedShort, logger, sender, info, rate)
+            : base(DataType.S16, logger, sender, info, rate)
         {
         }
 

@@ -17,7 +17,7 @@ namespace DordaVio.Toolset.Telemetry.Service.Data
         /// at the given rate if that is fewer.
         /// </summary>
         public SignedByteTelemetryChannel(TelemetryLogger logger, TelemetrySender sender, TelemetryChannelInformation info, int rate)
-            : base(DataType.SignedByte, logger, sender, info, rate)
+            : base(DataType.S8, logger, sender, info, rate)
         {
         }
 

@@ -95,7 +95,7 @@ namespace DordaVio.Toolset.Telemetry.Service.Data
             : this()
         {
             // Create the information.
-            Information = new StatisticInformation(this, Quantity.Dimensionless, userUnit);
+            Information = new StatisticInformation(this, Quantity.None, userUnit);
         }
 
         /// <summary>
@@ -165,7 +165,7 @@ namespace DordaVio.Toolset.Telemetry.Service.Data
         /// <see cref="ITelemetryChannel.DataType"/>
         public DataType DataType
         {
-            get { return DataType.Double; }
+            get { return DataType.F64; }
         }
 
         protected void AddLoggedValue(double value)

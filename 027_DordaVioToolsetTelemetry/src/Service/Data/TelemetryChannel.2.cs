@@ -134,35 +134,35 @@ namespace DordaVio.Toolset.Telemetry.Service.Data
             // TData. A mismatch throws InvalidCastException.
             switch (DataType)
             {
-                case DataType.UnsignedByte:
+                case DataType.U8:
                     RawValue = (byte)(object)value;
                     break;
 
-                case DataType.SignedByte:
+                case DataType.S8:
                     RawValue = (sbyte)(object)value;
                     break;
 
-                case DataType.UnsignedShort:
+                case DataType.U16:
                     RawValue = (ushort)(object)value;
                     break;
 
-                case DataType.SignedShort:
+                case DataType.S16:
                     RawValue = (short)(object)value;
                     break;
 
-                case DataType.UnsignedInteger:
+                case DataType.U32:
                     RawValue = (uint)(object)value;
                     break;
 
-                case DataType.Integer:
+                case DataType.S32:
                     RawValue = (int)(object)value;
                     break;
 
-                case DataType.Float:
+                case DataType.F32:
                     RawValue = (float)(object)value;
                     break;
 
-                case DataType.Double:
+                case DataType.F64:
                     RawValue = (double)(object)value;
                     break;
             }

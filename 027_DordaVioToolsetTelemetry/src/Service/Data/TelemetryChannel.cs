@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Runtime.Remoting.Lifetime;
 using DordaVio.Toolset.Telemetry.Service.ChannelDataBlocks;
-using DataType = DordaVio.Toolset.DataSets.DataType;
+using DataType = DordaVio.Toolset.DataType;
 
 namespace DordaVio.Toolset.Telemetry.Service.Data
 {

@@ -17,7 +17,7 @@ namespace DordaVio.Toolset.Telemetry.Service.Data
         /// most 16384 samples, or 100 seconds at the given rate if that is fewer.
         /// </summary>
         public UnsignedIntegerTelemetryChannel(TelemetryLogger logger, TelemetrySender sender, TelemetryChannelInformation info, int rate)
-            : base(DataType.UnsignedInteger, logger, sender, info, rate)
+            : base(DataType.U32, logger, sender, info, rate)
         {
         }
 

@@ -18,7 +18,7 @@ namespace DordaVio.Toolset.Telemetry.Service.Data
         /// </summary>
         public UnsignedShortTelemetryChannel(TelemetryLogger logger, TelemetrySender sender,
             TelemetryChannelInformation info, int rate)
-            : base(DataType.UnsignedShort, logger, sender, info, rate)
+            : base(DataType.U16, logger, sender, info, rate)
         {
         }
 

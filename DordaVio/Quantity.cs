@@ -1,0 +1,35 @@
+namespace DordaVio
+{
+    /// <summary>
+    /// The physical quantity a value or channel measures. The numeric values are stored in setup
+    /// and data set files, so members keep their values.
+    /// </summary>
+    public enum Quantity
+    {
+        /// <summary>
+        /// No physical quantity: the value is a plain number, or carries a free-text user unit.
+        /// </summary>
+        None = 0,
+
+        /// <summary>Electric potential; base unit volt.</summary>
+        Voltage = 1,
+
+        /// <summary>Temperature; base unit degree Celsius.</summary>
+        Temperature = 2,
+
+        /// <summary>Time; base unit second.</summary>
+        Time = 3,
+
+        /// <summary>Frequency; base unit hertz.</summary>
+        Frequency = 4,
+
+        /// <summary>Angular velocity; base unit revolution per minute.</summary>
+        AngularVelocity = 5,
+
+        /// <summary>Ratio in percent; base unit percent.</summary>
+        Percentage = 6,
+
+        /// <summary>Electrical resistance; base unit ohm.</summary>
+        Resistance = 7,
+    }
+}

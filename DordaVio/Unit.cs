@@ -1,0 +1,50 @@
+namespace DordaVio
+{
+    /// <summary>
+    /// A unit of a <see cref="Quantity"/>. <see cref="None"/> stands for the base unit of whatever
+    /// quantity it is used with (the unit values are stored in, and converted from and to).
+    /// The numeric values are stored in setup files, so members keep their values.
+    /// </summary>
+    public enum Unit
+    {
+        /// <summary>No unit chosen: the base unit of the quantity.</summary>
+        None = 0,
+
+        /// <summary>Volt (V).</summary>
+        Volt = 1,
+        /// <summary>Millivolt (mV).</summary>
+        Millivolt = 2,
+
+        /// <summary>Degree Celsius (°C).</summary>
+        DegreeCelsius = 3,
+        /// <summary>Kelvin (K).</summary>
+        Kelvin = 4,
+        /// <summary>Degree Fahrenheit (°F).</summary>
+        DegreeFahrenheit = 5,
+
+        /// <summary>Second (s).</summary>
+        Second = 6,
+        /// <summary>Millisecond (ms).</summary>
+        Millisecond = 7,
+        /// <summary>Microsecond (µs).</summary>
+        Microsecond = 8,
+
+        /// <summary>Hertz (Hz).</summary>
+        Hertz = 9,
+        /// <summary>Kilohertz (kHz).</summary>
+        Kilohertz = 10,
+
+        /// <summary>Revolution per minute (rpm).</summary>
+        RevolutionPerMinute = 11,
+        /// <summary>Radian per second (rad/s).</summary>
+        RadianPerSecond = 12,
+
+        /// <summary>Percent (%).</summary>
+        Percent = 13,
+
+        /// <summary>Ohm (Ω).</summary>
+        Ohm = 14,
+        /// <summary>Kiloohm (kΩ).</summary>
+        Kiloohm = 15,
+    }
+}
