@@ -17,23 +17,11 @@ namespace DordaVio
 		public UnexpectedEnumValueException(string parameterName, int value, Type enumType)
 			: base(string.Format(CultureInfo.InvariantCulture, "Unexpected value {0} of {1} for {2}.", value, enumType == null ? "?" : enumType.Name, parameterName))
 		{
-			ParameterName = parameterName;
-			Value = value;
-			EnumType = enumType;
 		}
 
 		protected UnexpectedEnumValueException(SerializationInfo info, StreamingContext context)
 			: base(info, context)
 		{
 		}
-
-		/// <summary>The name of the variable or parameter that held the value.</summary>
-		public string ParameterName { get; private set; }
-
-		/// <summary>The value that was met.</summary>
-		public int Value { get; private set; }
-
-		/// <summary>The enum type of the value.</summary>
-		public Type EnumType { get; private set; }
 	}
 }
