@@ -7,8 +7,10 @@ namespace Qualefen.Chp.CodePackage
     using System.IO.Packaging;
     using System.Linq;
     using System.Windows.Markup;
+    using System.Xaml;
     using System.Xml;
     using DordaVio.Diagnostics;
+    using Qualefen.Chp.CodePackage.Metadata;
 
     /// <summary>
     /// This helper can read and write code packages which contain code and related files used by the Toolset, Rover and SVIP.
@@ -44,7 +46,7 @@ namespace Qualefen.Chp.CodePackage
         /// <summary>
         /// Version of toolset to check for when loading.
         /// </summary>
-        private Version m_currentToolsetVersion = null;
+        private System.Version m_currentToolsetVersion = null;
 
         /// <summary>
         /// Stream for disclaimer file.
@@ -84,7 +86,7 @@ namespace Qualefen.Chp.CodePackage
         /// <summary>
         /// Code loading namespace that will be present in the manifest for the spun out Code Package project.
         /// </summary>
-        protected const string NewCodeLoadingManifestNamespace = "clr-namespace:Qualefen.Chp.CodePackage.CodeLoading;assembly=Qualefen.Chp.CodePackage";
+        protected const string NewCodeLoadingManifestNamespace = "clr-namespace:Qualefen.Chp.CodePackage;assembly=Qualefen.Chp.CodePackage";
 
         /// <summary>
         /// Compressions to the maximum extent possible. 
@@ -99,7 +101,7 @@ namespace Qualefen.Chp.CodePackage
         /// <summary>
         /// Creates a CodePackage from a stream. 
         /// </summary>
-        public static bool TryLoad(Stream packageStream, Version currentToolsetVersion, out CodePackage codePackage, out Version minimumToolsetVersion)
+        public static bool TryLoad(Stream packageStream, System.Version currentToolsetVersion, out CodePackage codePackage, out System.Version minimumToolsetVersion)
         {
             if (packageStream == null)
             {
@@ -113,7 +115,7 @@ namespace Qualefen.Chp.CodePackage
             {
                 using (var zipPackage = Package.Open(packageStream))
                 {
-                    if (Version.TryParse(zipPackage.PackageProperties.Version, out minimumToolsetVersion))
+                    if (System.Version.TryParse(zipPackage.PackageProperties.Version, out minimumToolsetVersion))
                     {
                         // Only pull CodePackageManifest if we meet the minimum toolset version requirement
                         var manifest = GetCodePackageManifest(currentToolsetVersion, minimumToolsetVersion, zipPackage);
@@ -155,14 +157,17 @@ namespace Qualefen.Chp.CodePackage
         /// <summary>
         /// Retrieves the code package manifest.
         /// </summary>
-        protected static ICodePackageManifest GetCodePackageManifest(Version currentVersion, Version minimumToolsetVersion, Package zipPackage)
+        protected static ICodePackageManifest GetCodePackageManifest(System.Version currentVersion, System.Version minimumToolsetVersion, Package zipPackage)
         {
             ICodePackageManifest codePackageManifest = null;
             if (currentVersion >= minimumToolsetVersion)
             {
+                // Manifests written before the code package was spun out of the Toolset name the old namespace.
                 using (var contentStream = zipPackage.GetPart(new Uri("/content.xaml", UriKind.Relative)).GetStream(FileMode.Open))
+                using (var contentReader = new StreamReader(contentStream))
+                using (var xmlReader = XmlReader.Create(new StringReader(contentReader.ReadToEnd().Replace(OldCodeLoadingManifestNamespace, NewCodeLoadingManifestNamespace))))
                 {
-                    object root = XamlReader.Load(contentStream);
+                    object root = XamlServices.Load(new XamlXmlReader(xmlReader, new ManifestSchemaContext()));
                     if (root == null)
                     {
                         throw new CodePackageException("No root found in content.xaml");
@@ -202,7 +207,7 @@ namespace Qualefen.Chp.CodePackage
         /// <summary>
         /// Creates a Code Package from the package stream
         /// </summary>
-        protected CodePackage(ICodePackageManifest codePackageManifest, Package package, Version currentToolsetVersion)
+        protected CodePackage(ICodePackageManifest codePackageManifest, Package package, System.Version currentToolsetVersion)
         {
             m_displayNameToStream = new Dictionary<string, Stream>();
             m_currentToolsetVersion = currentToolsetVersion;
@@ -401,7 +406,7 @@ namespace Qualefen.Chp.CodePackage
                 var xmlSettings = new System.Xml.XmlWriterSettings() { Indent = true };
                 using (XmlWriter writer = XmlWriter.Create(contentPart.GetStream(FileMode.Create, FileAccess.Write), xmlSettings))
                 {
-                    XamlWriter.Save(m_codePackageManifest, writer);
+                    XamlServices.Save(new XamlXmlWriter(writer, new ManifestSchemaContext()), m_codePackageManifest);
                 }
 
                 zipPackage.PackageProperties.Title = this.Properties.Title;
@@ -507,7 +512,7 @@ namespace Qualefen.Chp.CodePackage
             }
         }
 
-        public bool VersionMeetsPrerequisites(Version version)
+        public bool VersionMeetsPrerequisites(System.Version version)
         {
             bool versionMeetsPrerequisites = false;
 
@@ -528,9 +533,9 @@ namespace Qualefen.Chp.CodePackage
         {
             bool versionMeetsPrerequisites = false;
 
-            Version deviceVersion = null;
+            System.Version deviceVersion = null;
 
-            if(Version.TryParse(version, out deviceVersion))
+            if(System.Version.TryParse(version, out deviceVersion))
             {
                 versionMeetsPrerequisites = this.VersionMeetsPrerequisites(deviceVersion);
             }
@@ -608,8 +613,8 @@ namespace Qualefen.Chp.CodePackage
                 using (StreamReader reader = new StreamReader(package.GetPart(s_prerequisitesPathUri).GetStream(FileMode.Open)))
                 {
                     var deviceType = reader.ReadLine();
-                    var min = Version.Parse(reader.ReadLine());
-                    var max = Version.Parse(reader.ReadLine());
+                    var min = System.Version.Parse(reader.ReadLine());
+                    var max = System.Version.Parse(reader.ReadLine());
                     this.Prerequisite = new Prerequisite(deviceType, min, max);
                 } 
             }
@@ -647,7 +652,7 @@ namespace Qualefen.Chp.CodePackage
         /// </summary>
         protected virtual void OnLoadProperties(Package package, List<string> auxiliaryDevices)
         {
-            this.Properties = new CodePackageProperties(package.PackageProperties.Title, package.PackageProperties.Description, new Version(package.PackageProperties.Version), package.PackageProperties.Subject, package.PackageProperties.Revision, new System.Collections.ObjectModel.Collection<string>(auxiliaryDevices));
+            this.Properties = new CodePackageProperties(package.PackageProperties.Title, package.PackageProperties.Description, new System.Version(package.PackageProperties.Version), package.PackageProperties.Subject, package.PackageProperties.Revision, new System.Collections.ObjectModel.Collection<string>(auxiliaryDevices));
         }
 
         private void LoadProperties(Package package)
