@@ -151,7 +151,7 @@ internal partial class AddressTranslator : System.IDisposable {
 }
 
 namespace DordaVio.Sockets {
-public class BaseSocket : System.IDisposable {
+public partial class BaseSocket : System.IDisposable {
 	~BaseSocket () {
 		CleanupUnmanaged();
 	}

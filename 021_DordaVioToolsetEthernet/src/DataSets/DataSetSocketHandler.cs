@@ -394,7 +394,7 @@ namespace DordaVio.Toolset.Ethernet.DataSets
 			{
 				bytesWritten = m_socket.Write(pBuffer,
                                 				m_bytesSent,
-                                				m_bytesSent + bytesToSend);
+                                				bytesToSend);
 			}
 
 			return bytesWritten;
