@@ -16,6 +16,11 @@ namespace DordaVio.DataAccess
 			m_functionPointer = Marshal.GetFunctionPointerForDelegate( del );
 		}
 
+		public IntPtr GetFunctionPointer( )
+		{
+			return m_functionPointer;
+		}
+
 		#region IDisposable Members
 		protected void Dispose( bool disposing )
 		{

@@ -4,6 +4,7 @@ using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Security.Permissions;
 using System.Threading;
+using DordaVio.Toolset;
 
 namespace DordaVio.DataAccess
 {
@@ -82,11 +83,11 @@ namespace DordaVio.DataAccess
 			}
 
 			// Using a free-text unit overwrites the caller's properties object. It sets UserUnit,
-			// resets DisplayUnit to Undefined and uses Quantity.Undefined.
+			// resets DisplayUnit to Undefined and uses Quantity.None.
 			properties.UserUnit = unit;
-			properties.DisplayUnit = Unit.Undefined;
+			properties.DisplayUnit = Unit.None;
 
-			AddBasicChannelInternal(name, dataType, Quantity.Undefined, properties, groups);
+			AddBasicChannelInternal(name, dataType, Quantity.None, properties, groups);
 		}
 		
 		public void AddBasicChannel(string name, DataType dataType, Quantity quantity, ChannelDisplayProperties properties)
@@ -131,9 +132,9 @@ namespace DordaVio.DataAccess
 			// This mutates the caller's properties object in the same way as the unit overload of
 			// AddBasicChannel.
 			properties.UserUnit = unit;
-			properties.DisplayUnit = Unit.Undefined;
+			properties.DisplayUnit = Unit.None;
 
-			this.AddNormalizedChannelInternal(name, rawDataType, returnedDataType, Quantity.Undefined, gain, offset, properties, groups);
+			this.AddNormalizedChannelInternal(name, rawDataType, returnedDataType, Quantity.None, gain, offset, properties, groups);
 		}
 		
 		public void AddNormalizedChannel(string name, DataType rawDataType, DataType returnedDataType, Quantity quantity, double gain,

@@ -8,7 +8,7 @@ namespace DordaVio.DataAccess
 {
 	/// <include file='DataAccessDocumentation.xml' path='DataAccessDocs/TelemetryForwarderTypes/TelemetryForwarder/Docs/*'/>
 	[SecurityPermission(SecurityAction.InheritanceDemand, UnmanagedCode=true), SecurityPermission(SecurityAction.Demand, UnmanagedCode=true)]
-	public sealed unsafe class TelemetryForwarder : IDisposable
+	public sealed unsafe partial class TelemetryForwarder : IDisposable
 	{
 		/// <include file='DataAccessDocumentation.xml' path='DataAccessDocs/TelemetryForwarderTypes/TelemetryForwarder/Constructors/TelemetryForwarder/*'/>
 		public TelemetryForwarder( DirectConnectionRTReaderSettings readerSettings, string inputSourceServer, UInt16 readerPort, string readerSource)
