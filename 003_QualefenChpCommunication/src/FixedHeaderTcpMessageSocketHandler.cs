@@ -530,7 +530,7 @@ namespace Qualefen.Chp.Communication
                         {
                             try
                             {
-                                sent = m_socket.Write(dataPtr, m_bytesSent, m_bytesSent + amount);
+                                sent = m_socket.Write(dataPtr, m_bytesSent, amount);
                             }
                             catch (SocketException ex)
                             {

@@ -14,6 +14,18 @@ namespace Qualefen.Chp.Communication
         /// </summary>
         None,
         /// <summary>
+        /// The operation succeeded: another name for None.
+        /// </summary>
+        Success = None,
+        /// <summary>
+        /// No error: another name for None.
+        /// </summary>
+        NoError = None,
+        /// <summary>
+        /// The operation succeeded: another name for None.
+        /// </summary>
+        OK = None,
+        /// <summary>
         /// Common errors
         /// Taken from IEEE 1003.1-1996 standard.
         /// </summary>
@@ -30,6 +42,14 @@ namespace Qualefen.Chp.Communication
         /// No such file or directory, alias for NOENT.
         /// </summary>
         FileDoesNotExist = 2,
+        /// <summary>
+        /// No such file (a data set the device does not hold), alias for NOENT.
+        /// </summary>
+        FileNotFound = 2,
+        /// <summary>
+        /// The watch list named a channel the device does not have, alias for NOENT.
+        /// </summary>
+        InvalidChannelId = 2,
         /// <summary>
         /// No such process exists.
         /// </summary>
@@ -71,6 +91,10 @@ namespace Qualefen.Chp.Communication
         /// </summary>
         PermissionDenied = 13,
         /// <summary>
+        /// Access to a watched channel is not permitted, alias for PermissionDenied.
+        /// </summary>
+        WatchDataPermissionDenied = 13,
+        /// <summary>
         /// Invalid address for operation.
         /// </summary>
         BadAddress = 14,
@@ -82,6 +106,10 @@ namespace Qualefen.Chp.Communication
         /// Resource busy.
         /// </summary>
         Busy = 16,
+        /// <summary>
+        /// The device is busy, alias for Busy.
+        /// </summary>
+        DeviceBusy = 16,
         /// <summary>
         /// File system object already exists.
         /// </summary>
@@ -203,6 +231,10 @@ namespace Qualefen.Chp.Communication
         /// </summary>
         OperationInProcess = 49,
         /// <summary>
+        /// A download is still in process, so it has not completed: alias for OperationInProcess.
+        /// </summary>
+        DownloadIncomplete = 49,
+        /// <summary>
         /// Endpoint already connected.
         /// </summary>
         EndpointAlreadyConnected = 50,
@@ -238,6 +270,10 @@ namespace Qualefen.Chp.Communication
         /// No message is available on the stream head read.
         /// </summary>
         NoData = 59,
+        /// <summary>
+        /// No data is available, alias for NoData.
+        /// </summary>
+        NoDataAvailable = 59,
         /// <summary>
         /// No locks available.
         /// </summary>

@@ -214,7 +214,7 @@ namespace Qualefen.Chp.Communication
             // The cast gives null when the datagram decodes to any message other than an
             // AcknowledgementMessage. Only an acknowledgement whose ErrorCode is Success yields
             // Success. This default never returns Continue; only an override can.
-            if (ack == null || ack.ErrorCode != UtilityMessageError.Success)
+            if (ack == null || ack.ErrorCode != OSError.Success)
             {
                 result = ResponseResult.Failed;
             }

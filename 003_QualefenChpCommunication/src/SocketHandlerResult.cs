@@ -19,5 +19,23 @@ namespace Qualefen.Chp.Communication
         /// The operation succeeded
         /// </summary>
         Succeeded,
+
+        /// <summary>
+        /// The operation succeeded: another name for Succeeded.
+        /// </summary>
+        Success = Succeeded,
+
+        /// <summary>
+        /// The operation failed: other names for Failed.
+        /// </summary>
+        Failure = Failed,
+        SocketFailure = Failed,
+
+        /// <summary>
+        /// The operation failed and should not be retried: other names for TerminallyFailed.
+        /// </summary>
+        TerminalFailure = TerminallyFailed,
+        Terminated = TerminallyFailed,
+        SocketError = TerminallyFailed,
     }
 }

@@ -351,7 +351,7 @@ namespace Qualefen.Chp.Communication.DataSets
         {
             fixed(byte *pSendBuffer = buffer)
             {
-                return m_socket.Write(pSendBuffer, m_bytesSent, m_bytesSent + bytesToSend);
+                return m_socket.Write(pSendBuffer, m_bytesSent, bytesToSend);
             }
         }
 
