@@ -5,6 +5,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Threading;
 using DordaVio.Sockets;
+using Qualefen.Chp.Communication;
 
 namespace DordaVio.CodeLoading
 {
@@ -378,7 +379,7 @@ namespace DordaVio.CodeLoading
 
                     if (response != null)
                     {
-                        if (response.Error != ChpOsError.Ok)
+                        if (response.Error != OSError.None)
                         {
                             if (Error != null)
                             {
@@ -387,22 +388,22 @@ namespace DordaVio.CodeLoading
                                 // otherwise the enum name.
                                 switch (response.Error)
                                 {
-                                    case ChpOsError.NoEntity:
+                                    case OSError.NoEntity:
                                         Error(this, new ErrorEventArgs("Device Error: The section name is not recognised by this device."));
                                         break;
-                                    case ChpOsError.TooBig:
+                                    case OSError.TooBig:
                                         Error(this, new ErrorEventArgs("Device Error: The file size specified is larger than the maximum permitted."));
                                         break;
-                                    case ChpOsError.PermissionDenied:
+                                    case OSError.PermissionDenied:
                                         Error(this, new ErrorEventArgs("Device Error: The entity is write protected or locked."));
                                         break;
-                                    case ChpOsError.OperationUnsupported:
+                                    case OSError.OperationUnsupported:
                                         Error(this, new ErrorEventArgs("Device Error: The operation is not supported on this device."));
                                         break;
-                                    case ChpOsError.Busy:
+                                    case OSError.Busy:
                                         Error(this, new ErrorEventArgs("Device Error: A programming operation is already in progress."));
                                         break;
-                                    case ChpOsError.ResourceTemporarilyUnavailable:
+                                    case OSError.ResourceTemporarilyUnavailable:
                                         Error(this, new ErrorEventArgs("Device Error: Firmware update failed. Please try again."));
                                         break;
                                     default:

@@ -119,7 +119,7 @@ namespace DordaVio.CodeLoading
     /// <summary>
     /// An interface defining an object that can load code to the device
     /// </summary>
-    public interface ICodeLoader : IDisposable
+    public partial interface ICodeLoader : IDisposable
     {
         /// <summary>
         /// Gets whether the device is little-endian

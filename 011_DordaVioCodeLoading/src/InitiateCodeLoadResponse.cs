@@ -1,3 +1,5 @@
+using Qualefen.Chp.Communication;
+
 namespace DordaVio.CodeLoading
 {
     /// <summary>
@@ -20,7 +22,7 @@ namespace DordaVio.CodeLoading
             // 500 bytes, 512 in total.
             MessageId = (CodeLoaderMessageId)reader.Read<uint>();
             RequestedOp = (CodeLoaderMessageId)reader.Read<uint>();
-            Error = (ChpOsError)reader.Read<uint>();
+            Error = (OSError)reader.Read<uint>();
             if (MessageId == CodeLoaderMessageId.AckWithErrorString)
             {
                 ErrorString = reader.ReadAsciiString(s_maxErrStringSize);
@@ -56,7 +58,7 @@ namespace DordaVio.CodeLoading
         /// <summary>
         /// Gets the operation status
         /// </summary>
-        public ChpOsError Error { get; private set; }
+        public OSError Error { get; private set; }
 
         /// <summary>
         /// Additional error try to description

@@ -1,5 +1,4 @@
 using System;
-using DordaVio.DataAccess.Analysis;
 
 namespace DordaVio.Toolset
 {

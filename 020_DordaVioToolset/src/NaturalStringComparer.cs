@@ -55,7 +55,7 @@ public sealed class NaturalStringComparer<T> : IComparer<T>, IComparer where T :
             sortValue = -1;
         }
         else
-            sortValue = Research.NaturalStringComparer.Instance.Compare(m_extractor(x), m_extractor(y));
+            sortValue = DordaVio.NaturalStringComparer.Instance.Compare(m_extractor(x), m_extractor(y));
 
         // Negating the result reverses the order, which also moves null items to the front when
         // descending.

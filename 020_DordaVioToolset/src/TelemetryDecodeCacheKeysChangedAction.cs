@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DordaVio.DataAccess.Extensions;
 
 namespace DordaVio.Toolset
 {

@@ -1824,12 +1824,12 @@ namespace DordaVio.Toolset.Ethernet
                     }
                     else
                     {
-                        GoToState(sendingToMainDevice ? DeviceStateType.Sending : DeviceStateType.SendingAuxiliary, sendProgress);
+                        GoToState(sendingToMainDevice ? DeviceStateType.Sending : DeviceStateType.SendingToAuxiliaries, sendProgress);
                     }
                 }
                 else if ((m_state.StateType == DeviceStateType.Disconnected) && !sendingToMainDevice && sendProgress.TargetAuxiliaries.Any(ta => !string.IsNullOrEmpty(ta)))
                 {
-                    GoToState(DeviceStateType.SendingAuxiliary, sendProgress);
+                    GoToState(DeviceStateType.SendingToAuxiliaries, sendProgress);
                 }
                 else
                 {
@@ -3363,7 +3363,7 @@ namespace DordaVio.Toolset.Ethernet
             // incompatible package is dropped without notice.
             if ((m_state.StateType == DeviceStateType.Idle) && SupportsFirmwareUpdates && IsFirmwarePackageCompatible(updateFirmwareOperation.CodePackage.Properties))
             {
-                GoToState(DeviceStateType.FirmwareUpdate, updateFirmwareOperation);
+                GoToState(DeviceStateType.UpdatingFirmware, updateFirmwareOperation);
             }
         }
 
@@ -3554,7 +3554,7 @@ namespace DordaVio.Toolset.Ethernet
                 case DeviceStateType.Initializing:
                 case DeviceStateType.Idle:
                 case DeviceStateType.Busy:
-                case DeviceStateType.FirmwareUpdate:
+                case DeviceStateType.UpdatingFirmware:
                 case DeviceStateType.Offloading:
                     if (IsVariantChangePending)
                     {
@@ -3567,7 +3567,7 @@ namespace DordaVio.Toolset.Ethernet
                     m_variantAfterSend = details.Variant;
                     break;
 
-                case DeviceStateType.SendingAuxiliary:
+                case DeviceStateType.SendingToAuxiliaries:
                 case DeviceStateType.SendingUpdates:
                 case DeviceStateType.CheckingDataSets:
                 case DeviceStateType.Error:
@@ -3901,7 +3901,7 @@ namespace DordaVio.Toolset.Ethernet
                     UpdateServices();
                     break;
                 case DeviceStateType.Sending:
-                case DeviceStateType.SendingAuxiliary:
+                case DeviceStateType.SendingToAuxiliaries:
                     // PrepareToSend must run before the sending state exists, so that telemetry is
                     // already detached and metadata rebuilt when the send starts.
                     PrepareToSend();
@@ -3913,7 +3913,7 @@ namespace DordaVio.Toolset.Ethernet
                 case DeviceStateType.CheckingDataSets:
                     m_state = new CheckingDataSetsState(this, (IEnumerable<string>)param);
                     break;
-                case DeviceStateType.FirmwareUpdate:
+                case DeviceStateType.UpdatingFirmware:
                     CleanUpSetupDependentMetadata();
                     m_state = new UpdatingFirmwareState(this, new CodeLoader(m_isLittleEndian), (UpdateEthernetFirmwareOperation)param);
                     break;
@@ -4235,7 +4235,7 @@ namespace DordaVio.Toolset.Ethernet
                         break;
                     case DeviceStateType.Sending:
                         break;
-                    case DeviceStateType.SendingAuxiliary:
+                    case DeviceStateType.SendingToAuxiliaries:
                         break;
                     case DeviceStateType.SendingUpdates:
                         break;
@@ -4247,7 +4247,7 @@ namespace DordaVio.Toolset.Ethernet
                         break;
                     case DeviceStateType.Disposed:
                         break;
-                    case DeviceStateType.FirmwareUpdate:
+                    case DeviceStateType.UpdatingFirmware:
                         break;
                     case DeviceStateType.Unavailable:
                         break;
@@ -4314,13 +4314,13 @@ namespace DordaVio.Toolset.Ethernet
                     break;
                 case DeviceStateType.Initializing:
                 case DeviceStateType.Sending:
-                case DeviceStateType.SendingAuxiliary:
+                case DeviceStateType.SendingToAuxiliaries:
                 case DeviceStateType.CheckingDataSets:
                 case DeviceStateType.Error:
                 case DeviceStateType.NotSupported:
                 case DeviceStateType.Disposed:
                 case DeviceStateType.Offloading:
-                case DeviceStateType.FirmwareUpdate:
+                case DeviceStateType.UpdatingFirmware:
                 case DeviceStateType.SendingUpdates:
                 case DeviceStateType.Unavailable:
                 case DeviceStateType.Disconnected:
@@ -4338,7 +4338,7 @@ namespace DordaVio.Toolset.Ethernet
         {
             if ((m_state != null) && (m_state.StateType != DeviceStateType.Error))
             {
-                if (m_state.StateType != DeviceStateType.SendingAuxiliary)
+                if (m_state.StateType != DeviceStateType.SendingToAuxiliaries)
                 {
                     Log.Add(Severity.Debug, m_source, string.Format("Error reported by current state '{0}', move device to error state.", m_state.StateType));
                     GoToState(DeviceStateType.Error);
@@ -4385,7 +4385,7 @@ namespace DordaVio.Toolset.Ethernet
                         break;
                     case DeviceStateType.Sending:
                         break;
-                    case DeviceStateType.SendingAuxiliary:
+                    case DeviceStateType.SendingToAuxiliaries:
                         break;
                     case DeviceStateType.SendingUpdates:
                         break;
@@ -4397,7 +4397,7 @@ namespace DordaVio.Toolset.Ethernet
                         break;
                     case DeviceStateType.Offloading:
                         break;
-                    case DeviceStateType.FirmwareUpdate:
+                    case DeviceStateType.UpdatingFirmware:
                         break;
                     case DeviceStateType.Disconnected:
                     case DeviceStateType.Error:
@@ -4438,7 +4438,7 @@ namespace DordaVio.Toolset.Ethernet
                     case DeviceStateType.Initializing:
                     case DeviceStateType.Busy:
                     case DeviceStateType.Offloading:
-                    case DeviceStateType.FirmwareUpdate:
+                    case DeviceStateType.UpdatingFirmware:
                         GoToState(DeviceStateType.Idle);
                         break;
                     case DeviceStateType.CheckingDataSets:
@@ -4467,7 +4467,7 @@ namespace DordaVio.Toolset.Ethernet
 
                         GoToState(DeviceStateType.Idle);
                         break;
-                    case DeviceStateType.SendingAuxiliary:
+                    case DeviceStateType.SendingToAuxiliaries:
                     case DeviceStateType.SendingUpdates:
                         // Auxiliary and update sends can run while the main device is
                         // disconnected, so the next state depends on the connection.

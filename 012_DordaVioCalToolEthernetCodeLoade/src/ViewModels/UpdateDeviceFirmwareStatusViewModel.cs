@@ -10,6 +10,7 @@ using Qualefen.UI;
 using DordaVio.CalTool.EthernetCodeLoader.Device;
 using DordaVio.CalTool.EthernetCodeLoader.Extensions;
 using DordaVio.CalTool.EthernetCodeLoader.Properties;
+using DordaVio.Toolset.ViewModels;
 using ErrorEventArgs = DordaVio.CodeLoading.ErrorEventArgs;
 
 namespace DordaVio.CalTool.EthernetCodeLoader.ViewModels

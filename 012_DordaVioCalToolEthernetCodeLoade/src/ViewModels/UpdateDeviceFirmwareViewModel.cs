@@ -15,6 +15,7 @@ using Microsoft.Win32;
 using DordaVio.CalTool.EthernetCodeLoader.CodePackage;
 using DordaVio.CalTool.EthernetCodeLoader.Device;
 using DordaVio.CalTool.EthernetCodeLoader.Properties;
+using DordaVio.Toolset.ViewModels;
 using DordaVio.CalTool.EthernetCodeLoader.Views;
 using Qualefen.Chp.CodePackage;
 using Qualefen.Chp.Communication;

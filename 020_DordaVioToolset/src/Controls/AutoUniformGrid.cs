@@ -4,6 +4,7 @@ namespace DordaVio.Toolset.Controls
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Controls.Primitives;
+    using DordaVio.Toolset.Extensions;
 
     /// <summary>
     /// The same as a uniform grid but will automatically add extra columns
@@ -21,7 +22,7 @@ namespace DordaVio.Toolset.Controls
         /// </returns>
         protected override Size MeasureOverride(Size constraint)
         {
-            // Any() is an extension on UIElementCollection and needs System.Linq in scope.
+            // Any() is an extension on UIElementCollection from DordaVio.Toolset.Extensions.
             if (this.Children.Any())
             {
                 if (this.Children.Count == 1)

@@ -1,4 +1,3 @@
-using DordaVio.Diagnostics.Trace;
 using DordaVio.Toolset.Extensions;
 using System;
 using System.Collections;

@@ -2,6 +2,7 @@ using DordaVio.Diagnostics;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
@@ -743,7 +744,7 @@ namespace DordaVio.Toolset.DataSets {
             // merged cannot be encoded and throws.
             var result = new BitArray(m_groups.Count);
             foreach(var group in groups) {
-                var index = m_groups.IndexOf(group);
+                var index = m_groups.ToList().IndexOf(group);
                 if(index >= 0) {
                     result.Set(index, true);
                 }

@@ -22,7 +22,6 @@ using System.Windows.Threading;
 using DordaVio.DataAccess;
 using DordaVio.Diagnostics;
 using DordaVio.Toolset.PropertyDatabases;
-using DordaVio.Toolset.UserInterface;
 
 namespace DordaVio.Toolset.Metadata
 {
@@ -223,8 +222,7 @@ namespace DordaVio.Toolset.Metadata
 
                 if (hasDuplicates)
                 {
-                    MessageBox.Show(MetadataResources.Error_DuplicateEntriesInMetdataCache, ApplicationDetails.FullApplicationTitle,
-                                   MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    ShowDuplicateEntriesWarning();
                 }
             }
             else //Create the base cache folder
@@ -237,6 +235,16 @@ namespace DordaVio.Toolset.Metadata
                 IncludeSubdirectories = true
             };
             m_fileWatcher.Created += new FileSystemEventHandler(m_fileWatcher_Created);
+        }
+
+        /// <summary>
+        /// Tells the user that the cache holds the same metadata more than once. Kept out of the
+        /// constructor so the constructor does not need the WPF assemblies unless it shows this.
+        /// </summary>
+        private static void ShowDuplicateEntriesWarning()
+        {
+            MessageBox.Show(MetadataResources.Error_DuplicateEntriesInMetdataCache, ApplicationDetails.FullApplicationTitle,
+                           MessageBoxButton.OK, MessageBoxImage.Exclamation);
         }
 
         /// <summary>
@@ -533,7 +541,7 @@ namespace DordaVio.Toolset.Metadata
                     }
 
                     UpdateLastImportTime(DateTime.UtcNow);
-                    m_dispatcher.BeginInvoke(new Action(() => OnMetadataAdded(EventArgs.Empty)));
+                    m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => OnMetadataAdded(EventArgs.Empty)));
                 }
                 else if (isAutoCoding && !m_cachedAutoCodingFolders.ContainsKey(autoCodingKey))
                 {
@@ -541,7 +549,7 @@ namespace DordaVio.Toolset.Metadata
 
                     package.ExtractMetadataFilesToDirectory(packageContentsDirectory, autoCodingDirectory, true);
                     UpdateLastImportTime(DateTime.UtcNow);
-                    m_dispatcher.BeginInvoke(new Action(() => OnMetadataAdded(EventArgs.Empty)));
+                    m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => OnMetadataAdded(EventArgs.Empty)));
                 }
                 else
                 {
@@ -1101,7 +1109,7 @@ namespace DordaVio.Toolset.Metadata
                         if (!m_cachedPackageFolders.ContainsKey(metadataKey))
                         {
                             m_cachedPackageFolders.Add(metadataKey, Path.GetDirectoryName(e.FullPath));
-                            m_dispatcher.BeginInvoke(new Action(() => OnMetadataAdded(EventArgs.Empty)));
+                            m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => OnMetadataAdded(EventArgs.Empty)));
                         }
 
                         if (!m_cachedMetadataInfo.ContainsKey(metadataKey))
@@ -1112,7 +1120,7 @@ namespace DordaVio.Toolset.Metadata
 
                     if (!string.IsNullOrEmpty(metadataInfo.DeviceName))
                     {
-                        m_dispatcher.BeginInvoke(new Action(() => m_deviceNameCache.Add(metadataKey.MetadataName, metadataInfo.DeviceName, Enumerable.Empty<string>())));
+                        m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => m_deviceNameCache.Add(metadataKey.MetadataName, metadataInfo.DeviceName, Enumerable.Empty<string>())));
                     }
                 }
 
@@ -1123,7 +1131,7 @@ namespace DordaVio.Toolset.Metadata
                         if (!m_cachedAutoCodingFolders.ContainsKey(autoCodingKey))
                         {
                             m_cachedAutoCodingFolders.Add(autoCodingKey, Path.GetDirectoryName(e.FullPath));
-                            m_dispatcher.BeginInvoke(new Action(() => OnMetadataAdded(EventArgs.Empty)));
+                            m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => OnMetadataAdded(EventArgs.Empty)));
                         }
                     }
                 }

@@ -7,13 +7,10 @@ using System.Windows.Markup;
 using Qualefen.Chp.CodePackage;
 using Qualefen.Chp.Communication;
 using DordaVio.Diagnostics;
-using DordaVio.DataAccess.Contracts;
-using DordaVio.DataAccess.Database;
-using DordaVio.DataAccess.Database.V4;
 using DordaVio.Toolset.PropertyDatabases;
 using System.ComponentModel;
-using Qualefen.Chp.FirmwareUpdate;
 using System.Net.Sockets;
+using Version = System.Version;
 
 namespace DordaVio.Toolset.Metadata
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Windows;
-using DordaVio.Toolset.Diagnostics;
 
 namespace DordaVio.Toolset.Offload
 {

@@ -1,4 +1,3 @@
-using DordaVio.DataAccess.Analysis;
 
 
 namespace DordaVio.Toolset.Offload

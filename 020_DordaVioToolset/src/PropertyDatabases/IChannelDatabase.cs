@@ -11,6 +11,11 @@ namespace DordaVio.Toolset.PropertyDatabases
     public interface IChannelDatabase : IMarshalByRefObject, IDisposable
     {
         /// <summary>
+        /// Gets a value indicating whether the database is a snapshot (a copy not kept in a file).
+        /// </summary>
+        bool IsSnapshot { get; }
+
+        /// <summary>
         /// Gets the channel display information matching the specified identifier.
         /// </summary>
         /// <seealso cref="DordaVio.Toolset.PropertyDatabases.ChannelIdentifier"/>

@@ -4,23 +4,23 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Lifetime;
 using System.Runtime.Remoting.Proxies;
 
-namespace DordaVio.CalTool.EthernetCodeLoader
+namespace DordaVio.Toolset
 {
   /// <summary>
   /// This class is used to maintain a list of cross app domain event handler invocations.
   /// </summary>
-  public class CrossAppDomainEventInvocationList
+  public class CrossAppDomainEventInvocationList<TEventArgs>
+    where TEventArgs : EventArgs
   {
     /// <summary>
-    /// When null, no method takes a lock, so the caller must keep all calls to one thread or lock
-    /// around them itself.
+    /// Null means unsynchronised use: the caller must then serialise calls to AddHandler,
+    /// RemoveHandler and RaiseEvent.
     /// </summary>
     private readonly object m_syncLock;
-    private event EventHandler m_invocationList;
+    private event EventHandler<TEventArgs> m_invocationList;
     /// <summary>
-    /// Counts handlers added per remote proxy. The sponsor is registered on the first handler for a
-    /// proxy and unregistered only when the count falls back to zero, so adding two handlers for
-    /// one proxy and removing one leaves the lease sponsored.
+    /// Reference count of handlers per RealProxy. The shared ClientSponsor is registered on a
+    /// proxy's lease when its count goes from 0 to 1 and unregistered when it goes from 1 to 0.
     /// </summary>
     private readonly IDictionary<RealProxy, int> m_sponserIds = new Dictionary<RealProxy, int>();
     private readonly ISponsor m_sponsor = new ClientSponsor();
@@ -35,7 +35,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader
     /// <summary>
     /// Instantiate a new EventInvocationList class.
     /// </summary>
-    /// <param name="syncLock">An object that is used to synchronise access to the list</param>
+    /// <param name="syncLock">An object that will be used to synchronise access to the list</param>
     public CrossAppDomainEventInvocationList(object syncLock)
     {
       m_syncLock = syncLock;
@@ -47,7 +47,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader
     /// are added so it can renew the lifetime (with ISponsor) of the client sponsor when the proxy is in use.
     /// </summary>
     /// <param name="handler">The invocation of the event handler being added</param>
-    public void AddHandler(EventHandler handler)
+    public void AddHandler(EventHandler<TEventArgs> handler)
     {
       if (m_syncLock != null)
       {
@@ -62,10 +62,10 @@ namespace DordaVio.CalTool.EthernetCodeLoader
       }
     }
 
-    private void AddHandlerCore(EventHandler handler)
+    private void AddHandlerCore(EventHandler<TEventArgs> handler)
     {
-      // A static handler has a null Target, which is not a transparent proxy, so it gets no lease
-      // sponsorship.
+      // The handler joins the invocation list whether or not its target is remote; only proxy
+      // targets are tracked below.
       m_invocationList += handler;
 
       // If the event invocation target is a proxy, add a sponsor to the event target
@@ -85,8 +85,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader
         else
         {
           m_sponserIds.Add(realProxy, 1);
-          // GetLifetimeService yields no ILease for an object with an unlimited lifetime, so there
-          // is nothing to sponsor.
+          // A remote object that returns no lease has an unlimited lifetime and needs no sponsor.
           var lease = (target as MarshalByRefObject).GetLifetimeService() as ILease;
 
           if (lease != null)
@@ -101,7 +100,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader
     /// Remove an event handler invocation from the list.
     /// </summary>
     /// <param name="handler">The invocation of the event handler being removed</param>
-    public void RemoveHandler(EventHandler handler)
+    public void RemoveHandler(EventHandler<TEventArgs> handler)
     {
       if (m_syncLock != null)
       {
@@ -116,7 +115,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader
       }
     }
 
-    private void RemoveHandlerCore(EventHandler handler)
+    private void RemoveHandlerCore(EventHandler<TEventArgs> handler)
     {
       m_invocationList -= handler;
 
@@ -127,7 +126,8 @@ namespace DordaVio.CalTool.EthernetCodeLoader
         RealProxy realProxy = RemotingServices.GetRealProxy(target);
         int sponserCount;
 
-        // Removing a handler whose proxy was never counted changes only the invocation list.
+        // An untracked proxy, for example one whose handler was removed twice, leaves the count
+        // dictionary untouched.
         if (m_sponserIds.TryGetValue(realProxy, out sponserCount))
         {
           if (sponserCount > 1)
@@ -152,17 +152,16 @@ namespace DordaVio.CalTool.EthernetCodeLoader
     /// Raise the event, invoking all the handlers, but protect the invocation list
     /// with a lock.
     /// </summary>
-    public void RaiseEvent(object sender, EventArgs args)
+    public void RaiseEvent(object sender, TEventArgs args)
     {
       if (m_syncLock != null)
       {
-        EventHandler invocationList;
+        EventHandler<TEventArgs> invocationList;
 
         lock (m_syncLock)
         {
-          // The delegate is copied under the lock and invoked outside it. Delegates are immutable,
-          // so handlers added or removed during the raise don't change this snapshot, and a
-          // handler can call AddHandler or RemoveHandler without waiting on the lock.
+          // Snapshot of the immutable delegate taken under the lock; invoking it outside the lock
+          // keeps slow or remote handlers from blocking Add and Remove calls on other threads.
           invocationList = m_invocationList;
         }
 

@@ -4,9 +4,8 @@ using System.ComponentModel;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Windows.Threading;
-using Qualefen.Chp.FirmwareUpdate;
 
-namespace DordaVio.CalTool.EthernetCodeLoader.ViewModels
+namespace DordaVio.Toolset.ViewModels
 {
 	/// <summary>
 	/// Implements the <see cref="INotifyPropertyChanged"/> interface and provides helper methods
@@ -98,8 +97,17 @@ namespace DordaVio.CalTool.EthernetCodeLoader.ViewModels
 		}
 
 		/// <summary>
-		/// Accepts only lambdas of the form x =&gt; x.Property on an instance property and returns
-		/// the bare property name.
+		/// Makes the event arguments for the property a lambda of the form () =&gt; this.Property
+		/// names, so the name is checked by the compiler.
+		/// </summary>
+		public static PropertyChangedEventArgs CreatePropertyChangedEventArgs<T>(Expression<Func<T>> propertyExpression)
+		{
+			return new PropertyChangedEventArgs(PrivateExtractPropertyName(propertyExpression));
+		}
+
+		/// <summary>
+		/// Accepts only lambdas of the form () =&gt; this.Property on an instance property and
+		/// returns the bare property name.
 		/// </summary>
 		private static string PrivateExtractPropertyName(
 			LambdaExpression propertyExpression)

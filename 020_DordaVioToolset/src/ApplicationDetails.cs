@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+
+namespace DordaVio.Toolset
+{
+    /// <summary>
+    /// Names the application and the folders where it keeps the user's files: the root store
+    /// under the user's local application data, and a hidden store inside it for the files the
+    /// application keeps for itself (caches, options).
+    /// </summary>
+    public static class ApplicationDetails
+    {
+        private const string s_hiddenStoreName = ".Toolset";
+
+        /// <summary>
+        /// Gets the full title of the application, as shown to the user.
+        /// </summary>
+        public static string FullApplicationTitle => "Lorlaria Toolset";
+
+        /// <summary>
+        /// Gets the name of the user's root store folder.
+        /// </summary>
+        public static string RootStoreName => "Lorlaria Toolset";
+
+        /// <summary>
+        /// Gets the path of the user's root store folder, creating it if needed.
+        /// </summary>
+        public static string RootStore
+        {
+            get
+            {
+                string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), RootStoreName);
+                Directory.CreateDirectory(path);
+                return path;
+            }
+        }
+
+        /// <summary>
+        /// Gets the path of the hidden store folder, creating it if needed.
+        /// </summary>
+        public static string HiddenStore
+        {
+            get
+            {
+                var directory = Directory.CreateDirectory(Path.Combine(RootStore, s_hiddenStoreName));
+                directory.Attributes |= FileAttributes.Hidden;
+                return directory.FullName;
+            }
+        }
+
+        /// <summary>
+        /// Gets the path of a folder in the hidden store, creating it if needed.
+        /// </summary>
+        public static string GetHiddenSubStore(string name)
+        {
+            if (string.IsNullOrEmpty(name))
+                throw new ArgumentNullException(nameof(name));
+
+            return Directory.CreateDirectory(Path.Combine(HiddenStore, name)).FullName;
+        }
+
+        /// <summary>
+        /// Gets the path of a file in the hidden store (the file itself is not created).
+        /// </summary>
+        public static string GetHiddenFileLocation(string fileName)
+        {
+            if (string.IsNullOrEmpty(fileName))
+                throw new ArgumentNullException(nameof(fileName));
+
+            return Path.Combine(HiddenStore, fileName);
+        }
+    }
+}

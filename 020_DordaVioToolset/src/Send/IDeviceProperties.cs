@@ -1,0 +1,9 @@
+namespace DordaVio.Toolset.Send
+{
+    /// <summary>
+    /// The properties of the device a send goes to.
+    /// </summary>
+    public interface IDeviceProperties
+    {
+    }
+}
