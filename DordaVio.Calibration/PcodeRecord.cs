@@ -8,7 +8,7 @@ namespace DordaVio.Calibration
     /// in setups, data sets and data files.
     /// </summary>
     [Serializable]
-    public class PcodeRecord
+    public partial class PcodeRecord
     {
         /// <summary>
         /// Initializes a new, empty instance (for the XML serializer).
