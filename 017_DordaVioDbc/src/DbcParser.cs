@@ -103,7 +103,9 @@ namespace DordaVio.Dbc
 
             if (foundVersion)
             {
-                file.Version = content;
+                // The version is a quoted string; the quotes are the format's, not the value's
+                // (DbcWriter puts them back).
+                file.Version = content.Trim('"');
             }
 
             return foundVersion;

@@ -123,9 +123,9 @@ namespace DordaVio.Toolset.NetworkConfiguration
             NetworkChange.NetworkAddressChanged += NetworkChange_NetworkAddressChanged;
             NetworkChange.NetworkAvailabilityChanged += NetworkChange_NetworkAvailabilityChanged;
             m_timer.Elapsed += m_timer_Elapsed;
-            // The Status setter can reach Application.Current.Dispatcher, so the first use of
-            // Instance must happen once the WPF Application exists.
-            Status = NetworkConfigurationStatus.Success;
+            // Set on the field: the status starts as Success, which raises no StatusChanged, and
+            // the setter's Dispatcher code (WPF) is not needed just to list the adapters.
+            m_status = NetworkConfigurationStatus.Success;
             GetAdapters();
         }
 
@@ -681,8 +681,18 @@ namespace DordaVio.Toolset.NetworkConfiguration
                                 }
                                 IPAddressPair ipPair = new IPAddressPair(address, subnet);
 
-                                bool isDhcp = uniCastInfo.PrefixOrigin == PrefixOrigin.Dhcp ||
-                                    uniCastInfo.SuffixOrigin == SuffixOrigin.OriginDhcp;
+                                bool isDhcp;
+                                try
+                                {
+                                    isDhcp = uniCastInfo.PrefixOrigin == PrefixOrigin.Dhcp ||
+                                        uniCastInfo.SuffixOrigin == SuffixOrigin.OriginDhcp;
+                                }
+                                catch (NotImplementedException)
+                                {
+                                    // Mono on Linux does not tell where an address came from:
+                                    // it counts as not obtained by DHCP.
+                                    isDhcp = false;
+                                }
                                 ra.IPAddressPairs.Add(ipPair);
 
                                 // This allows us to determine whether we have a DHCP

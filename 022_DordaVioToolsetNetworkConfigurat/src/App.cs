@@ -17,9 +17,10 @@ namespace DordaVio.Toolset.NetworkConfiguration
     using DordaVio.Toolset.NetworkConfiguration.Properties;
 
     /// <summary>
-    /// The main application entry point for the NetworkConfiguration.exe executable.
+    /// The main application entry point for the NetworkConfiguration.exe executable. It opens no
+    /// window, so it needs nothing of a WPF Application.
     /// </summary>
-    internal class App : System.Windows.Application
+    internal class App
     {
         /// <summary>
         /// The object to synchronise log information when writing.
