@@ -9,76 +9,14 @@ namespace DordaVio.Toolset.Components
     [SecuritySafeCritical]
     public partial class ComponentManager : IDisposable
     {
-        // Fields
-        [SecurityCritical]
-        private unsafe CComponentHelper* m_pHelper;
-        /// <summary>
-        /// The single instance is created when the type is first used, so the native helper is
-        /// allocated once per AppDomain and shared by every caller.
-        /// </summary>
-        private static ComponentManager s_componentManager = new ComponentManager();
-
-        // Properties
-        public static ComponentManager Instance
-        {
-            get
-            {
-                return s_componentManager;
-            }
-        }
-
-        // Constructors
-        private unsafe ComponentManager()
-        {
-            CComponentHelper* memory = (CComponentHelper*)NativeMethods.@new(16u);
-            bool constructed = false;
-            CComponentHelper* helper;
-            try
-            {
-                // If the 16-byte allocation fails, the helper stays null and every later native
-                // call receives a null helper pointer.
-                helper = memory != null ? NativeMethods.CreateHelper(memory) : null;
-                constructed = true;
-            }
-            finally
-            {
-                // Frees the raw block only when CreateHelper threw; on success the block is owned
-                // by m_pHelper and released in DisposeInternal.
-                if (!constructed)
-                {
-                    NativeMethods.delete(memory);
-                }
-            }
-            m_pHelper = helper;
-        }
-
         // Methods
         [return: MarshalAs(UnmanagedType.U1)]
-        public unsafe bool CanChangeVariant(MemoryStream lockData, ICollection<byte> oldProtectionCode, ICollection<byte> newProtectionCode, MemoryStream variant)
+        public unsafe bool CanChangeVariant(ICollection<byte> oldProtectionCode, ICollection<byte> newProtectionCode)
         {
-            if (lockData == null)
-            {
-                throw new ArgumentNullException("lockData");
-            }
-
-            // The stream length is cast to int, so the copy loop relies on the lock data staying
-            // below 2 GB.
-            int lockLength = (int)lockData.Length;
             int oldCodeLength = 0;
             int newCodeLength = 0;
-            int variantLength = 0;
-            byte* lockBuffer = (byte*)NativeMethods.@new((uint)lockLength);
             byte* oldCodeBuffer = null;
             byte* newCodeBuffer = null;
-            byte* variantBuffer = null;
-
-            // ToArray copies the whole stream regardless of Position, so the byte count matches
-            // lockLength.
-            byte[] lockBytes = lockData.ToArray();
-            for (int i = 0; i < lockBytes.Length; i++)
-            {
-                lockBuffer[i] = lockBytes[i];
-            }
 
             // A null code is passed to native code as a null pointer with length zero, which
             // differs from an empty collection, where a zero-byte block is allocated.
@@ -108,33 +46,31 @@ namespace DordaVio.Toolset.Components
                 }
             }
 
-            if (variant != null)
-            {
-                variantLength = (int)variant.Length;
-                variantBuffer = (byte*)NativeMethods.@new((uint)variantLength);
-                byte[] variantBytes = variant.ToArray();
-                for (int i = 0; i < variantBytes.Length; i++)
-                {
-                    variantBuffer[i] = variantBytes[i];
-                }
-            }
-
             // The buffers are freed only after the native call returns, so the native side must
             // not keep these pointers once the call ends.
-            bool result = NativeMethods.CanChangeVariant(m_pHelper, lockBuffer, lockLength, oldCodeBuffer, oldCodeLength, newCodeBuffer, newCodeLength, variantBuffer, variantLength);
+            bool result = NativeMethods.CanChangeVariant(m_pHelper, oldCodeBuffer, oldCodeLength, newCodeBuffer, newCodeLength);
             // Deleting a null pointer is passed straight to the native delete for the optional
             // buffers that were never allocated.
-            NativeMethods.delete(lockBuffer);
             NativeMethods.delete(oldCodeBuffer);
             NativeMethods.delete(newCodeBuffer);
-            NativeMethods.delete(variantBuffer);
             return result;
         }
 
-        public MemoryStream CheckAndRelockVariant(MemoryStream lockData, ICollection<byte> oldProtectionCode, ICollection<byte> newProtectionCode, MemoryStream oldVariant, MemoryStream newVariant)
+        /// <summary>
+        /// Checks that the setup may move from the old protection code to the new one (null: no
+        /// variant) and returns the new lock manager data, or null when that is refused.
+        /// </summary>
+        public unsafe MemoryStream CheckAndRelockVariant(ICollection<byte> oldProtectionCode, ICollection<byte> newProtectionCode, MemoryStream variant)
         {
-            // Forwards null for the last two arguments of the longer overload.
-            return this.CheckAndRelockVariant(lockData, oldProtectionCode, newProtectionCode, oldVariant, newVariant, null, null);
+            int oldCodeLength, newCodeLength, variantLength, resultLength;
+            byte* oldCodeBuffer = CopyToNative(oldProtectionCode, out oldCodeLength);
+            byte* newCodeBuffer = CopyToNative(newProtectionCode, out newCodeLength);
+            byte* variantBuffer = CopyToNative(variant, out variantLength);
+            byte* result = NativeMethods.CheckAndRelockVariant(m_pHelper, oldCodeBuffer, oldCodeLength, newCodeBuffer, newCodeLength, variantBuffer, variantLength, &resultLength);
+            NativeMethods.delete(oldCodeBuffer);
+            NativeMethods.delete(newCodeBuffer);
+            NativeMethods.delete(variantBuffer);
+            return TakeFromNative(result, resultLength);
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -242,8 +178,11 @@ namespace DordaVio.Toolset.Components
             return result;
         }
 
-        private unsafe void DisposeInternal()
+        private unsafe void Destroy()
         {
+            // The manufacturer information belongs to this manager, not to its wrappers.
+            ReleaseManufacturerInformation();
+
             // The pointer is cleared after deletion, so calling Dispose twice does not free the
             // helper twice.
             CComponentHelper* helper = m_pHelper;
@@ -251,26 +190,10 @@ namespace DordaVio.Toolset.Components
             {
                 NativeMethods.DestroyHelper(helper);
                 // DestroyHelper runs before delete because the memory came from @new and was
-                // constructed in place by CreateHelper.
+                // constructed in place by ConstructComponentHelper.
                 NativeMethods.delete(helper);
                 m_pHelper = null;
             }
-        }
-
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
-        {
-            // There is no finalizer, so the native helper is released only through an explicit
-            // Dispose call.
-            if (disposing)
-            {
-                this.DisposeInternal();
-            }
-        }
-
-        public void Dispose()
-        {
-            this.Dispose(true);
-            GC.SuppressFinalize(this);
         }
 
         public unsafe string GetCustomerName()
@@ -298,15 +221,5 @@ namespace DordaVio.Toolset.Components
             // becomes an unnamed DongleState value.
             return (DongleState)NativeMethods.GetState(m_pHelper);
         }
-    }
-
-    public enum DongleState
-    {
-        NotPresent = 0,
-        Valid = 1,
-        Invalid = 2,
-        Expired = 3,
-        Corrupt = 4,
-        Error = 5
     }
 }

@@ -23,6 +23,21 @@ namespace DordaVio.Toolset.Components {
             }
         }
 
+        public virtual DateTime ExpiryDate {
+            get {
+                long ticks = NativeMethods.GetFeatureExpiry(m_pLicensedFeature);
+                GC.KeepAlive(this);
+                return new DateTime(ticks);
+            }
+        }
+
+        private void Destroy() {
+            if (m_pLicensedFeature != null) {
+                NativeMethods.delete(m_pLicensedFeature);
+                m_pLicensedFeature = null;
+            }
+        }
+
         protected virtual void Dispose(bool disposeAll) {
             // Destroy runs only on the explicit Dispose path.
             if (disposeAll) {
