@@ -6,7 +6,8 @@ namespace DordaVio
 
     /// <summary>
     /// Reads and writes the framework types the persisted formats hold: a <see cref="Guid"/> as
-    /// its 16 bytes, a <see cref="Version"/> as four Int32 parts (-1 for a part not given) and a
+    /// its 16 bytes, a <see cref="Version"/> as four Int32 parts (-1 for a part not given), a
+    /// <see cref="DateTime"/> as the Int64 of <see cref="DateTime.ToBinary"/> (kind kept) and a
     /// <see cref="BitArray"/> as its Int32 length followed by its bits packed in bytes.
     /// </summary>
     public static class BinaryReaderExtensions
@@ -52,6 +53,20 @@ namespace DordaVio
             writer.Write(value.Minor);
             writer.Write(value.Build);
             writer.Write(value.Revision);
+        }
+
+        public static DateTime ReadDateTime(this BinaryReader reader)
+        {
+            if (reader == null)
+                throw new ArgumentNullException(nameof(reader));
+            return DateTime.FromBinary(reader.ReadInt64());
+        }
+
+        public static void Write(this BinaryWriter writer, DateTime value)
+        {
+            if (writer == null)
+                throw new ArgumentNullException(nameof(writer));
+            writer.Write(value.ToBinary());
         }
 
         public static BitArray ReadBitArray(this BinaryReader reader)

@@ -21,7 +21,7 @@ namespace DordaVio
 
         public string Abbr { get; set; }
 
-        public ushort Mask { get; set; }
+        public uint Mask { get; set; }
 
         public BitFieldEntry Default { get; set; }
 
@@ -48,6 +48,6 @@ namespace DordaVio
 
         public Color Color { get; set; }
 
-        public ushort Value { get; set; }
+        public uint Value { get; set; }
     }
 }

@@ -84,7 +84,7 @@ namespace DordaVio
                     {
                         Name = element.GetAttribute("name"),
                         Abbr = element.GetAttribute("abbr"),
-                        Mask = ushort.Parse(element.GetAttribute("mask"), CultureInfo.InvariantCulture),
+                        Mask = uint.Parse(element.GetAttribute("mask"), CultureInfo.InvariantCulture),
                     };
                     foreach (XmlElement child in element.ChildNodes)
                     {
@@ -95,7 +95,7 @@ namespace DordaVio
                         }
                         else
                         {
-                            entry.Value = ushort.Parse(child.GetAttribute("value"), CultureInfo.InvariantCulture);
+                            entry.Value = uint.Parse(child.GetAttribute("value"), CultureInfo.InvariantCulture);
                             field.Entries.Add(entry);
                         }
                     }

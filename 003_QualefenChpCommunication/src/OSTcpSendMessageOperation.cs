@@ -268,6 +268,7 @@ namespace Qualefen.Chp.Communication
                 // We are not on the correct thread, so alert it on the correct thread.
                 Dispatcher.BeginInvoke
                     (
+                        DispatcherPriority.Normal,
                         new Action(() =>
                             {
                                 // If not disposed, then notify.
@@ -277,8 +278,7 @@ namespace Qualefen.Chp.Communication
                                     // disposal is checked again here.
                                     OnFailed();
                                 }
-                            }),
-                        DispatcherPriority.Normal
+                            })
                     );
             }
         }
@@ -306,6 +306,7 @@ namespace Qualefen.Chp.Communication
                 // We are not on the correct thread, so alert it on the correct thread.
                 Dispatcher.BeginInvoke
                     (
+                        DispatcherPriority.Normal,
                         new Action(() =>
                             {
                                 // If not disposed, then notify.
@@ -315,7 +316,7 @@ namespace Qualefen.Chp.Communication
                                     // instance may be disposed before the dispatcher runs this.
                                     OnSuccess();
                                 }
-                            }), DispatcherPriority.Normal
+                            })
                     );
             }
         }
@@ -433,7 +434,7 @@ namespace Qualefen.Chp.Communication
             else
             {
                 // Invoke on the correct thread.
-                Dispatcher.BeginInvoke(new Action(OnDisconnect), DispatcherPriority.Normal);
+                Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(OnDisconnect));
             }
         }
 

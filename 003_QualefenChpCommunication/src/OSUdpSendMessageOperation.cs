@@ -258,7 +258,7 @@ namespace Qualefen.Chp.Communication
             else
             {
                 // We are not on the correct thread, so alert it on the correct thread.
-                Dispatcher.BeginInvoke(new Action(OnFailedCallback), DispatcherPriority.Normal);
+                Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(OnFailedCallback));
             }
         }
 
@@ -280,7 +280,7 @@ namespace Qualefen.Chp.Communication
             else
             {
                 // We are not on the correct thread, so alert it on the correct thread.
-                Dispatcher.BeginInvoke(new Action(OnSuccessCallback), DispatcherPriority.Normal);
+                Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(OnSuccessCallback));
             }
         }
         #endregion
@@ -356,7 +356,7 @@ namespace Qualefen.Chp.Communication
             else
             {
                 // Invoke on the correct thread.
-                Dispatcher.BeginInvoke(new Action(OnDisconnect), DispatcherPriority.Normal);
+                Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(OnDisconnect));
             }
         }
 

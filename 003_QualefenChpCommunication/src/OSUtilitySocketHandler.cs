@@ -387,7 +387,7 @@ namespace Qualefen.Chp.Communication
                 if (message != null)
                 {
                     // Callback with the response
-                    Dispatcher.BeginInvoke(new Action(() => OnMessageReceived(new OSUtilityMessageReceivedEventArgs(message, endPoint))));
+                    Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => OnMessageReceived(new OSUtilityMessageReceivedEventArgs(message, endPoint))));
                 }
             }
         }
@@ -500,7 +500,7 @@ namespace Qualefen.Chp.Communication
                 else
                 {
                     // We are not on the correct thread, so alert it on the correct thread.
-                    Dispatcher.BeginInvoke(new Action(OnAborted));
+                    Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(OnAborted));
                 }
             }
         }

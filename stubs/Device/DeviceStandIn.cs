@@ -381,7 +381,8 @@ namespace Stubs.Device
                         Reset();
                         return Acknowledge(id, OSError.None);
                     case ProgramStatusRequestMessage _:
-                        return Serialize(m_programStatus.Serialize);
+                        return m_programStatus != null ? Serialize(m_programStatus.Serialize)
+                            : Serialize(new AcknowledgementMessageWithString { RequestedOperation = id, ErrorCode = OSError.NoDataAvailable, ErrorString = string.Empty }.Serialize);
                     case RenameMessage rename:
                         if (string.IsNullOrWhiteSpace(rename.Name) || rename.Name.Length > 31 || rename.Name.Any(c => c < ' ' || c > '~'))
                         {
@@ -515,13 +516,17 @@ namespace Stubs.Device
         {
             lock (m_lock)
             {
-                if (m_programStatus.State == ProgrammingState.Active)
+                if (m_programStatus != null && m_programStatus.State == ProgrammingState.Active)
                 {
                     return OSError.Busy;
                 }
                 if (request.FileLength == 0 || string.IsNullOrEmpty(request.Filename))
                 {
                     return OSError.InvalidArgument;
+                }
+                if (m_settings.Sections != null && !m_settings.Sections.Split(',').Contains(request.SectionName))
+                {
+                    return OSError.NoEntity;
                 }
                 m_programStatus = Status(request.SectionName, ProgrammingState.Active, 0, "Requesting", OSError.None, string.Empty);
             }
@@ -565,7 +570,10 @@ namespace Stubs.Device
                 if (error == null)
                 {
                     m_receivedCodeFiles[request.Filename] = file;
-                    m_programStatus = Status(request.SectionName, ProgrammingState.Idle, 100, "Received", OSError.None, string.Empty);
+                    // As a device does once programmed: it restarts into the new code, with no
+                    // programming left to report until the next code load.
+                    m_programStatus = null;
+                    Reset();
                 }
                 else
                 {

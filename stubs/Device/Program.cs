@@ -68,6 +68,8 @@ namespace Stubs.Device
         public int OffloadPort { get; set; } = 50011;
         /// <summary>A folder whose tree (var/log/...) is served as the device's files; none: a small built-in outing.</summary>
         public string OutingFolder { get; set; }
+        /// <summary>The flash sections code loads are taken for, comma-separated; none: any. A code load for another section is refused (NoEntity).</summary>
+        public string Sections { get; set; }
 
         public static DeviceSettings Parse(IEnumerable<string> arguments)
         {

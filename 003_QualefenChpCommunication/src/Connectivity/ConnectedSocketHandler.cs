@@ -847,7 +847,7 @@ namespace Qualefen.Chp.Communication.Connectivity
                     // lock was released.
                     if (ancillaryDeviceNameChanged || raiseEvent)
                     {
-                        Dispatcher.BeginInvoke(
+                        Dispatcher.BeginInvoke(DispatcherPriority.Normal,
                             new Action(
                                 () =>
                                 {
@@ -1430,7 +1430,7 @@ namespace Qualefen.Chp.Communication.Connectivity
                     if(m_currentlyConnectedDevice != null)
                     {
                         Log.Add(Severity.Warning, m_logSource, "'{0}' Device no longer reachable", m_currentlyConnectedDevice.Info.ToString());
-                        Dispatcher.BeginInvoke(
+                        Dispatcher.BeginInvoke(DispatcherPriority.Normal,
                             new Action(
                                 () =>
                                     {
@@ -1440,7 +1440,7 @@ namespace Qualefen.Chp.Communication.Connectivity
                     if (m_currentlyConnectedAuxiliaryDevice != null)
                     {
                         Log.Add(Severity.Warning, m_logSource, "'{0}' Auxiliary device no longer reachable", m_currentlyConnectedAuxiliaryDevice.Info.ToString());
-                        Dispatcher.BeginInvoke(
+                        Dispatcher.BeginInvoke(DispatcherPriority.Normal,
                             new Action(
                                 () =>
                                 {
@@ -1504,7 +1504,7 @@ namespace Qualefen.Chp.Communication.Connectivity
                         m_sentTimeoutMessage = true;
                     }
                     // only attempt to disconnect or connect while connected
-                    Dispatcher.BeginInvoke(new Action(CheckDeviceConnection));
+                    Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(CheckDeviceConnection));
                 }
 
                 // Moving m_lastResponse to now restarts the timeout window. After a timeout, the

@@ -148,7 +148,7 @@ namespace Qualefen.Chp.Communication.DataSets
 
         void ISocketNotifications.OnConnect(object sender)
         {
-            m_dispatcher.BeginInvoke(
+            m_dispatcher.BeginInvoke(DispatcherPriority.Normal,
                 (Action)delegate { OnSocketConnected(EventArgs.Empty); });
         }
 
@@ -166,7 +166,7 @@ namespace Qualefen.Chp.Communication.DataSets
                     "Terminal error connecting socket to {0} ({1})",
                     EndPoint, ex.Message);
 
-                m_dispatcher.BeginInvoke((Action) delegate { OnSocketConnectFailed(EventArgs.Empty); } );
+                m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) delegate { OnSocketConnectFailed(EventArgs.Empty); } );
             }
             else
             {
@@ -174,13 +174,13 @@ namespace Qualefen.Chp.Communication.DataSets
                     "Socket error connecting socket to {0} ({1})",
                     EndPoint, ex.Message);
 
-                m_dispatcher.BeginInvoke((Action) delegate { OnSocketDisconnected(EventArgs.Empty); });
+                m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) delegate { OnSocketDisconnected(EventArgs.Empty); });
             }
         }
 
         void ISocketNotifications.OnDisconnect(object sender)
         {
-            m_dispatcher.BeginInvoke((Action) delegate { OnSocketDisconnected(EventArgs.Empty); });
+            m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) delegate { OnSocketDisconnected(EventArgs.Empty); });
         }
 
         void ISocketNotifications.OnTimeout(object sender)
@@ -225,7 +225,7 @@ namespace Qualefen.Chp.Communication.DataSets
                         {
                             // We already have all we need. Handle the message.
                             byte[] receivedBuffer = m_readBuffer;
-                            m_dispatcher.BeginInvoke((Action) delegate { ProcessReceivedMessage(receivedBuffer); });
+                            m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) delegate { ProcessReceivedMessage(receivedBuffer); });
 
                             m_readBuffer = null;
                             m_bytesRead = 0;
@@ -253,7 +253,7 @@ namespace Qualefen.Chp.Communication.DataSets
                     if(m_bytesRead == m_readBuffer.Length)
                     {
                         byte[] receivedBuffer = m_readBuffer;
-                        m_dispatcher.BeginInvoke((Action) delegate { ProcessReceivedMessage(receivedBuffer); });
+                        m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) delegate { ProcessReceivedMessage(receivedBuffer); });
 
                         m_readBuffer = null;
                         m_bytesRead = 0;
@@ -301,7 +301,7 @@ namespace Qualefen.Chp.Communication.DataSets
                         {
                             Log.Add(Severity.Error, s_logSource, 
                                 "Socket error sending dataset to {0} ({1})", EndPoint, ex.Message);
-                            m_dispatcher.BeginInvoke((Action) delegate { OnSocketDisconnected(EventArgs.Empty); });
+                            m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) delegate { OnSocketDisconnected(EventArgs.Empty); });
                             done = true;
                         }
 
@@ -312,7 +312,7 @@ namespace Qualefen.Chp.Communication.DataSets
 
                             DataSetBytesSentEventArgs sentArgs =
                                 new DataSetBytesSentEventArgs(Math.Min(bytesSent, m_dataSetBytesSent));
-                            m_dispatcher.BeginInvoke((Action)delegate
+                            m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)delegate
                             {
                                 OnDataSetBytesSent(sentArgs);
                             });

@@ -317,7 +317,7 @@ namespace Qualefen.Chp.Communication.Discovery
 
                             // This is asynchronous, so the handler can run after Dispose.
                             // OnDiscoveryCycleCompleted guards against that with m_isDisposed.
-                            this.Dispatcher.BeginInvoke(new OnDiscoveryCycleCompletedDelegate(OnDiscoveryCycleCompleted), eventArgs);
+                            this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new OnDiscoveryCycleCompletedDelegate(OnDiscoveryCycleCompleted), eventArgs);
                         }
                         break;
                     default:

@@ -27,7 +27,7 @@ namespace Qualefen.Chp.Communication.OSMessages
                 throw new ArgumentNullException(nameof(writer));
             }
 
-            writer.Write((int)(Time - Communication.Time.UnixEpoch).TotalSeconds);
+            writer.Write((int)(Time - DordaVio.Time.UnixEpoch).TotalSeconds);
         }
         #endregion
 
@@ -73,7 +73,7 @@ namespace Qualefen.Chp.Communication.OSMessages
                 throw new ArgumentNullException(nameof(reader));
             }
 
-            Time = Communication.Time.UnixEpoch.AddSeconds(reader.Read<int>());
+            Time = DordaVio.Time.UnixEpoch.AddSeconds(reader.Read<int>());
         }
         #endregion
     }

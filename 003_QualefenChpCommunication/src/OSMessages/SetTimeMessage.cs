@@ -31,7 +31,7 @@ namespace Qualefen.Chp.Communication.OSMessages
             }
 
             // Written as seconds offset from January 1, 1970.
-            int timestamp = (int)(Time - Communication.Time.UnixEpoch).TotalSeconds;
+            int timestamp = (int)(Time - DordaVio.Time.UnixEpoch).TotalSeconds;
             // The cast truncates fractional seconds, so 1.9 s past the epoch is sent as 1. A
             // DateTime before the epoch becomes negative, and one past 2038 overflows the int
             // unchecked.
@@ -84,8 +84,8 @@ namespace Qualefen.Chp.Communication.OSMessages
             // Written as seconds offset from January 1, 1970.
             int rawTimestamp = reader.Read<int>();
             // Negative raw values give times before the epoch. The Kind of the result follows
-            // Communication.Time.UnixEpoch.
-            Time = Communication.Time.UnixEpoch.AddSeconds(rawTimestamp);
+            // DordaVio.Time.UnixEpoch.
+            Time = DordaVio.Time.UnixEpoch.AddSeconds(rawTimestamp);
         }
 
         #endregion

@@ -367,7 +367,7 @@ namespace Qualefen.Chp.Communication.Offload
                                         backgroundOutingConnection.ReceivedResponse = true;
 
                                         var eventArgs = new BackgroundOutingDataReceivedEventArgs(backgroundOutingConnection.Address, backgroundOutingData);
-                                        Dispatcher.BeginInvoke(new OnDataReceivedDelegate(OnDataReceived), eventArgs);
+                                        Dispatcher.BeginInvoke(DispatcherPriority.Normal, new OnDataReceivedDelegate(OnDataReceived), eventArgs);
                                     }
                                 }
                             }
@@ -399,7 +399,7 @@ namespace Qualefen.Chp.Communication.Offload
                             if (backgroundOutingConnection.OutstandingRequests > s_requestAttempts)
                             {
                                 var eventArgs = new BackgroundOutingDataTimedOutEventArgs(backgroundOutingConnection.Address);
-                                Dispatcher.BeginInvoke(new OnDataTimedOutDelegate(OnDataTimedOut), eventArgs);
+                                Dispatcher.BeginInvoke(DispatcherPriority.Normal, new OnDataTimedOutDelegate(OnDataTimedOut), eventArgs);
                                 // A timed-out logger gets no more requests until
                                 // RequestBackgroundOutingData is called for it again.
                                 m_backgroundOutingConnections.RemoveAt(i);
