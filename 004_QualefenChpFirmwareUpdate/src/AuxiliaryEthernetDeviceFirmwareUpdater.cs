@@ -10,6 +10,7 @@ namespace Qualefen.Chp.FirmwareUpdate
     using DordaVio;
     using DordaVio.CodeLoading;
     using DordaVio.Diagnostics;
+    using JetBrains.Annotations;
     using Qualefen.Chp.Communication;
     using Qualefen.Chp.Communication.Connectivity;
     using Qualefen.Chp.FirmwareUpdate.Properties;

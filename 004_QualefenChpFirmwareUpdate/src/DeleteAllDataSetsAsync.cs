@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using DordaVio.Diagnostics;
 using Qualefen.Chp.Communication;
 using Qualefen.Chp.Communication.DataSets;
-using Qualefen.Chp.Communication.Message;
-using Qualefen.Chp.Communication.Status;
 
 namespace Qualefen.Chp.FirmwareUpdate
 {

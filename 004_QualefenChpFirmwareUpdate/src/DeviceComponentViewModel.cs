@@ -3,8 +3,6 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Windows;
 using Qualefen.Chp.Communication.Connectivity;
-using Qualefen.Chp.Communication.Message;
-using Qualefen.Chp.CodePackage;
 using DordaVio;
 
 namespace Qualefen.Chp.FirmwareUpdate

@@ -1,13 +1,10 @@
 using Qualefen.Chp.CodePackage;
 using Qualefen.Chp.CodePackage.Metadata;
-using Qualefen.Chp.CodePackage.Metadata.DeviceComponents;
-using Qualefen.Chp.CodePackage.Metadata.DeviceComponents.ComponentFileVersion;
 using Qualefen.Chp.Communication;
 using Qualefen.Chp.Communication.Connectivity;
 using Qualefen.Chp.Communication.Discovery;
 using Qualefen.Chp.Communication.OSMessages;
 using Qualefen.Chp.FirmwareUpdate.Properties;
-using Qualefen.UI;
 using DordaVio;
 using DordaVio.CodeLoading;
 using DordaVio.Diagnostics;
@@ -1018,8 +1015,8 @@ namespace Qualefen.Chp.FirmwareUpdate
         {
             if (!m_isDisposed)
             {
-                // Plain System.IO ErrorEventArgs is matched here, not the code-loading
-                // ErrorEventArgs. Code loader errors therefore take the generic branch.
+                // The code-loading ErrorEventArgs (DordaVio.CodeLoading) is matched here, so a code loader
+                // or device error puts its text into the summary; other arguments leave the summary as it is.
                 ErrorEventArgs errorEventArgs = args as ErrorEventArgs;
                 if (errorEventArgs != null)
                 {
@@ -1149,7 +1146,7 @@ namespace Qualefen.Chp.FirmwareUpdate
                         m_operation.UpdateSummary(e.Message);
                         // Raised asynchronously through the dispatcher, because raising Error
                         // inside the loader's own callback can deadlock.
-                        Dispatcher.BeginInvoke((Action)(() => 
+                        Dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => 
                         {
                             OnError(e);
                         })); // needs to be async to fix deadlock
@@ -1165,7 +1162,7 @@ namespace Qualefen.Chp.FirmwareUpdate
         void m_codeLoader_Error(object sender, DordaVio.CodeLoading.ErrorEventArgs e)
         {
             AddLogEntry(Severity.Trace, "Code loader error: " + e.Value);
-            Dispatcher.BeginInvoke((Action)(() => // async to avoid deadlock
+            Dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => // async to avoid deadlock
             {
                 OnError(e);
             }));
@@ -1415,7 +1412,7 @@ namespace Qualefen.Chp.FirmwareUpdate
             {
                 if (!m_isDisposed)
                 {
-                    m_dispatcher.BeginInvoke(new Action(OnRetrieveProgrammingStatusFailed));
+                    m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(OnRetrieveProgrammingStatusFailed));
                 }
             }
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Qualefen.Chp.Communication;
-using Qualefen.Chp.Communication.Modules.Network;
 using Qualefen.Chp.CodePackage;
 
 using DordaVio.Diagnostics;

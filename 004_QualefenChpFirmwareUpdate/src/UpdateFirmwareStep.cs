@@ -1,4 +1,4 @@
-using Qualefen.UI.Converters;
+using DordaVio.Toolset;
 
 namespace Qualefen.Chp.FirmwareUpdate
 {
