@@ -23,6 +23,11 @@ namespace DordaVio.Toolset
         public static string RootStoreName => "Lorlaria Toolset";
 
         /// <summary>
+        /// Gets the version of the Toolset (that of this assembly, which the shell and its tools share).
+        /// </summary>
+        public static Version Version => typeof(ApplicationDetails).Assembly.GetName().Version;
+
+        /// <summary>
         /// Gets the path of the user's root store folder, creating it if needed.
         /// </summary>
         public static string RootStore

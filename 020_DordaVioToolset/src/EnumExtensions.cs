@@ -16,7 +16,7 @@ public static class EnumExtensions
     /// <param name="writer">The writer for the stream that the value will be serialized to.</param>
     /// <param name="value">The value to serialize.</param>
     /// <exception cref="ArgumentNullException"><paramref name="writer"/> is <see langword="null"/>.</exception>
-    public static void Write<TEnum>(this BinaryWriter writer, TEnum value)
+    public static void Write<TEnum>(this BinaryWriter writer, TEnum value) where TEnum : struct, Enum
     {
         if (writer == null)
             throw new ArgumentNullException(nameof(writer));

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using DordaVio.Toolset.Metadata;
+
 namespace DordaVio.Toolset
 {
     /// <summary>
@@ -25,5 +29,116 @@ namespace DordaVio.Toolset
         /// Gets the name of the device.
         /// </summary>
         string DeviceName { get; }
+
+        /// <summary>
+        /// Gets the identifier the user gave the device.
+        /// </summary>
+        string Id { get; }
+
+        /// <summary>
+        /// Occurs when the <see cref="Id"/> property changes.
+        /// </summary>
+        event EventHandler<EventArgs> IdChanged;
+
+        /// <summary>
+        /// Gets the offload properties (name, comments, category) that the device's outings take.
+        /// </summary>
+        DeviceOffloadProperties OffloadProperties { get; }
+
+        /// <summary>
+        /// Gets an identifier of at most 31 characters, made unique among
+        /// <paramref name="existingNames"/> (which may be null).
+        /// </summary>
+        string GetShortId(IEnumerable<string> existingNames);
+
+        /// <summary>
+        /// Gets the device's network address.
+        /// </summary>
+        System.Net.IPAddress NetworkAddress { get; }
+
+        /// <summary>
+        /// Gets a value indicating whether the device is reached through another toolset.
+        /// </summary>
+        bool IsRemote { get; }
+
+        /// <summary>
+        /// Gets a value indicating whether telemetry from the device is being decoded.
+        /// </summary>
+        bool IsReceivingTelemetry { get; }
+
+        /// <summary>
+        /// Gets the device port connected PC telemetry is requested on, 0 when it is not offered.
+        /// </summary>
+        ushort ConnectedPCTelemetryRequestPort { get; }
+
+        /// <summary>
+        /// Gets a value indicating whether the device stores its data little-endian.
+        /// </summary>
+        bool IsLittleEndian { get; }
+
+        /// <summary>
+        /// Gets a value indicating whether the device is connected.
+        /// </summary>
+        bool IsConnected { get; }
+
+        /// <summary>
+        /// Occurs when the <see cref="IsConnected"/> property changes.
+        /// </summary>
+        event EventHandler IsConnectedChanged;
+
+        /// <summary>
+        /// Gets the identifier of the setup the device runs.
+        /// </summary>
+        Guid SetupIdentifier { get; }
+
+        /// <summary>
+        /// Occurs when the <see cref="SetupIdentifier"/> property changes.
+        /// </summary>
+        event EventHandler<EventArgs> SetupIdentifierChanged;
+
+        /// <summary>
+        /// Gets the key of the metadata the device's setup was made with.
+        /// </summary>
+        MetadataKey MetadataKey { get; }
+
+        /// <summary>
+        /// Gets a value indicating whether a change of the device's variant waits to be sent.
+        /// </summary>
+        bool IsVariantChangePending { get; }
+
+        /// <summary>
+        /// Gets the context the device's metadata works with.
+        /// </summary>
+        IMetadataDeviceContext MetadataDeviceContext { get; }
+
+        /// <summary>
+        /// Gets the names of the ancillary devices that are connected.
+        /// </summary>
+        IEnumerable<string> ConnectedAncillaryDevices { get; }
+
+        /// <summary>
+        /// Gets the names of the auxiliary devices that are connected.
+        /// </summary>
+        IEnumerable<string> ConnectedAuxiliaryDevices { get; }
+
+        /// <summary>
+        /// Occurs when the <see cref="ConnectedAuxiliaryDevices"/> property changes.
+        /// </summary>
+        event EventHandler ConnectedAuxiliaryDevicesChanged;
+
+        /// <summary>
+        /// Gets the checksums of the dynamic data sets on the device, by name.
+        /// </summary>
+        IDictionary<string, uint> DynamicDataSetChecksums { get; }
+
+        /// <summary>
+        /// Gets the token that the dynamic data sets being patched on the device carry.
+        /// </summary>
+        Guid DynamicDataSetsPatchingToken { get; }
+
+        /// <summary>
+        /// Records the checksum of a dynamic data set on the device.
+        /// </summary>
+        void SetDynamicDataSetChecksum(string name, uint checksum);
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace DordaVio.Toolset
@@ -16,5 +17,10 @@ namespace DordaVio.Toolset
         /// Gets the device name recorded for a metadata name.
         /// </summary>
         string GetDeviceName(string metadataName);
+
+        /// <summary>
+        /// Occurs when a device name has been recorded.
+        /// </summary>
+        event EventHandler CacheUpdated;
     }
 }

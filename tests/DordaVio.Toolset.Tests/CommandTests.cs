@@ -1,4 +1,5 @@
 using DordaVio.Toolset.ViewModels;
+using Qualefen.UI;
 using Xunit;
 
 namespace DordaVio.Toolset.Tests

@@ -16,6 +16,8 @@ namespace DordaVio.Toolset.Tests
             public void Add(string metadataName, string deviceName, IEnumerable<string> ancillaryDeviceNames) => Names[metadataName] = deviceName;
 
             public string GetDeviceName(string metadataName) => Names[metadataName];
+
+            public event EventHandler CacheUpdated;
         }
 
         [Fact]

@@ -117,6 +117,26 @@ namespace DordaVio.Toolset.Metadata
         }
 
         /// <summary>
+        /// Opens a package held in a stream (e.g. inside a code package) for reading; it has no file path.
+        /// </summary>
+        public static MetadataPackage OpenRead(Stream stream)
+        {
+            if (stream == null)
+                throw new ArgumentNullException(nameof(stream));
+
+            Package package = Package.Open(stream, FileMode.Open, FileAccess.Read);
+            try
+            {
+                return new MetadataPackage(package, null);
+            }
+            catch
+            {
+                package.Close();
+                throw;
+            }
+        }
+
+        /// <summary>
         /// Writes a package of the metadata files in a folder (the folder's package contents
         /// sub-folder when it has one, as a metadata cache folder does) and, for an auto-coded
         /// model, the model's files.

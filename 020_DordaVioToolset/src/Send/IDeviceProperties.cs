@@ -5,5 +5,9 @@ namespace DordaVio.Toolset.Send
     /// </summary>
     public interface IDeviceProperties
     {
+        /// <summary>
+        /// Gets the key that identifies the device.
+        /// </summary>
+        DeviceKey Key { get; }
     }
 }

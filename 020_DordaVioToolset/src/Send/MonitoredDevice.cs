@@ -14,7 +14,16 @@ namespace DordaVio.Toolset.Send
         private bool m_isConnected;
 
         public MonitoredDevice(string deviceName, bool isConnected)
+            : this(deviceName, null, isConnected)
         {
+        }
+
+        /// <summary>
+        /// Initialises a monitored device reached at <paramref name="address"/>.
+        /// </summary>
+        public MonitoredDevice(string deviceName, System.Net.IPEndPoint address, bool isConnected)
+        {
+            Address = address;
             DeviceName = deviceName ?? string.Empty;
             m_isConnected = isConnected;
             m_connected = new ManualResetEvent(isConnected);
@@ -22,6 +31,20 @@ namespace DordaVio.Toolset.Send
         }
 
         public string DeviceName { get; }
+
+        /// <summary>
+        /// Gets the end point the device is reached at, or <c>null</c> when not given.
+        /// </summary>
+        public System.Net.IPEndPoint Address { get; }
+
+        /// <summary>
+        /// Marks the device as about to reset: until it connects again, its connected handle is
+        /// not set, so a wait for it to reconnect waits for the reconnection after the reset.
+        /// </summary>
+        public void ExpectReset()
+        {
+            m_connected.Reset();
+        }
 
         public bool IsConnected
         {

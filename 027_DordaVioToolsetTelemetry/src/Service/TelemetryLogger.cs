@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using DordaVio.DataAccess;
 using DordaVio.Diagnostics;
@@ -11,6 +12,7 @@ using DordaVio.Toolset.PropertyDatabases;
 using DordaVio.Toolset.Telemetry.Properties;
 using DordaVio.Toolset.Telemetry.Service.ChannelDataBlocks;
 using DordaVio.Toolset.Telemetry.Service.Data;
+using EventData = DordaVio.Toolset.Telemetry.Service.Data.EventData;
 
 namespace DordaVio.Toolset.Telemetry.Service
 {

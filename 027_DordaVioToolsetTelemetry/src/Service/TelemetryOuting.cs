@@ -8,8 +8,8 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using Lorlaria.Common;
-using Lorlaria.Common.Collections.Generic;
+using System.Collections.ObjectModel;
+using DordaVio.DataAccess;
 using DordaVio;
 using DordaVio.Diagnostics;
 using DordaVio.Toolset.Components;
@@ -19,6 +19,7 @@ using DordaVio.Toolset.PropertyDatabases;
 using DordaVio.Toolset.Telemetry.Service.Data;
 using DordaVio.Toolset.Telemetry.Service.DecodeEngines;
 using TelltaleInformationItem = DordaVio.Toolset.DataSets.TelltaleInformation;
+using EventData = DordaVio.Toolset.Telemetry.Service.Data.EventData;
 
 namespace DordaVio.Toolset.Telemetry.Service
 {
@@ -814,32 +815,32 @@ namespace DordaVio.Toolset.Telemetry.Service
 		{
 			bool update = false;
 
-			// A None status does not overwrite a busy state such as offloading or copying. From
-			// any other known state it does. An unknown previous state throws.
+			// A Disabled status does not overwrite a busy state such as starting or updating the
+			// file. From any other known state it does. An unknown previous state throws.
 			if ( status != m_loggingStatus )
 			{
 				switch ( status )
 				{
-					case LoggingStatus.None:
+					case LoggingStatus.Disabled:
 						switch ( m_loggingStatus )
 						{
-							case LoggingStatus.Offloading:
-							case LoggingStatus.Copying:
-							case LoggingStatus.Transferring:
-							case LoggingStatus.ClearingOutingFlash:
-							case LoggingStatus.UpdatingToSubstate:
+							case LoggingStatus.Starting:
+							case LoggingStatus.UpdatingFile:
+							case LoggingStatus.Stopping:
 								break;
 
-							case LoggingStatus.Idle:
-							case LoggingStatus.Marking:
-							case LoggingStatus.Idling:
-							case LoggingStatus.Writing:
-							case LoggingStatus.UploadComplete:
-							case LoggingStatus.NoDecodeEngine:
-							case LoggingStatus.NoOffloadEngine:
-							case LoggingStatus.NoTelemetryStore:
-							case LoggingStatus.Corrupt:
-							case LoggingStatus.OutOfMemory:
+							case LoggingStatus.AwaitingData:
+							case LoggingStatus.Logging:
+							case LoggingStatus.Complete:
+							case LoggingStatus.NoSetup:
+							case LoggingStatus.AccessDenied:
+							case LoggingStatus.PathContainsInvalidCharacters:
+							case LoggingStatus.PathTooLong:
+							case LoggingStatus.DestinationDirectoryDoesNotExist:
+							case LoggingStatus.FileAlreadyExists:
+							case LoggingStatus.InvalidPath:
+							case LoggingStatus.FailedToCreateFile:
+							case LoggingStatus.FileLocked:
 								update = true;
 								m_loggingStatus = status;
 								break;
@@ -849,7 +850,7 @@ namespace DordaVio.Toolset.Telemetry.Service
 						}
 						break;
 
-					// Any status other than None always replaces the current one.
+					// Any status other than Disabled always replaces the current one.
 					default:
 						update = true;
 						m_loggingStatus = status;
@@ -1329,9 +1330,9 @@ namespace DordaVio.Toolset.Telemetry.Service
 				if ( telemetryValid && m_telemetryChannelsDataSet.Contains(name) )
 					continue;
 
-				// Only channel types ordered before Aliased become watch channels. Aliased
-				// channels are resolved through their dependencies instead.
-				if ( info.ChannelType < ChannelType.Aliased )
+				// Only channel types ordered before Math become watch channels. Maths channels
+				// are resolved through their dependencies instead.
+				if ( info.ChannelType < ChannelType.Math )
 					m_watchChannels.Add(name, CreateWatchChannel(info));
 			}
 		}
@@ -1378,9 +1379,9 @@ namespace DordaVio.Toolset.Telemetry.Service
 
 					if ( m_channelInformationDataSet.Channels.TryGetValue(name, out info) )
 					{
-						// An aliased channel has no watch of its own. It resolves to the watches
-						// of the channels its expression depends on, recursively.
-						if ( info.ChannelType == ChannelType.Aliased )
+						// A maths channel has no watch of its own. It resolves to the watches of
+						// the channels its expression depends on, recursively.
+						if ( info.ChannelType == ChannelType.Math )
 						{ 
 							StringCollection dependencies = new StringCollection();
 							info.Pcode.GetDependencies(ref dependencies);

@@ -1,12 +1,11 @@
 using DordaVio;
 using DordaVio.Diagnostics;
-using DordaVio.SystemsModel;
-using DordaVio.Telemetry;
 using DordaVio.Toolset.DataSets;
 using DordaVio.Toolset.Telemetry.Service.Data;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace DordaVio.Toolset.Telemetry.Service
 {
@@ -183,8 +182,8 @@ namespace DordaVio.Toolset.Telemetry.Service
 
                     switch (channelInformation.ChannelType)
                     {
-                        case ChannelType.Normal:
-                        case ChannelType.NonLinear:
+                        case ChannelType.Basic:
+                        case ChannelType.Normalized:
                             if (channelInformation.DataType == DataType.U8)
                             {
                                 // Do nothing for flag channels - they are handled separately
@@ -212,7 +211,7 @@ namespace DordaVio.Toolset.Telemetry.Service
                             }
                             break;
 
-                        case ChannelType.Maths:
+                        case ChannelType.Math:
                             // Nothing to do for maths channels
                             break;
                         default:
@@ -329,7 +328,7 @@ namespace DordaVio.Toolset.Telemetry.Service
                             // As this is the first packet, we'll have to start some new blocks
                             startNewBlocks = true;
 
-                            createLogFileRequired = Outing.LoggingMode != TelemetryLoggingMode.None;
+                            createLogFileRequired = Outing.LoggingMode != LoggingMode.None;
 
                             Outing.UpdateStatistics(second, 1.0);
                             m_radioStatistics.UpdateStatistics(second, 1.0);

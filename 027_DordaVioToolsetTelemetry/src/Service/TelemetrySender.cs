@@ -5,13 +5,13 @@ using System.Linq;
 using System.Windows.Threading;
 using DordaVio.Diagnostics;
 using DordaVio.Toolset.DataSets;
-using DordaVio.Toolset.DataSets.OutingMetadata;
 using DordaVio.Toolset.Offload;
 using DordaVio.Toolset.PropertyDatabases;
 using DordaVio.Toolset.Telemetry.Service.Data;
 using DordaVio.DataAccess;
 using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.Telemetry.Service.DecodeEngines;
+using EventData = DordaVio.Toolset.Telemetry.Service.Data.EventData;
 
 namespace DordaVio.Toolset.Telemetry.Service
 {

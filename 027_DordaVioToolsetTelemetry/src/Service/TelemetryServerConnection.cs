@@ -28,7 +28,7 @@ namespace DordaVio.Toolset.Telemetry.Service
 
         internal TelemetryServerConnection(ListeningSocket listeningSocket, PCPrivateDataSetCache pcPrivateDataSetCache,
             TelemetryService telemetryService)
-            : base(pcPrivateDataSetCache, "TelemetryServerConnection", telemetryService, isServerConnection: true)
+            : base(pcPrivateDataSetCache, "TelemetryServerConnection", telemetryService, isFirstConnectionAttempt: true)
         {
             if (telemetryService == null)
                 throw new ArgumentNullException("telemetryService");

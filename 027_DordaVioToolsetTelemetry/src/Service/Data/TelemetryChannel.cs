@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Runtime.Remoting.Lifetime;
 using DordaVio.Toolset.Telemetry.Service.ChannelDataBlocks;
 using DataType = DordaVio.Toolset.DataType;

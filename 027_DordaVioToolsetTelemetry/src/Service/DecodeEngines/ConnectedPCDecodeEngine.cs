@@ -228,7 +228,7 @@ namespace DordaVio.Toolset.Telemetry.Service.DecodeEngines
         {
             // Update the source
             var source = (UdpEthernetRadio)Source;
-            source.Name = m_device.GetShortId();
+            source.Name = m_device.GetShortId(null);
             source.Location = m_device.NetworkAddress.ToString();
             m_logSource = m_device.Id + " Connected PC Telemetry";
             // The port is cast from the device property to an int, which the IPEndPoint

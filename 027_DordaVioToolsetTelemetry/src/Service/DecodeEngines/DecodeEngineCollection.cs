@@ -343,7 +343,7 @@ namespace DordaVio.Toolset.Telemetry.Service.DecodeEngines
             // caller until the listeners have run there.
             if (m_dispatcher != Dispatcher.CurrentDispatcher)
             {
-                m_dispatcher.Invoke(new Action(() => { OnCollectionChanged(e); }));
+                m_dispatcher.Invoke((Delegate)new Action(() => { OnCollectionChanged(e); }));
             }
             else if (!m_isDisposed && CollectionChanged != null)
             {

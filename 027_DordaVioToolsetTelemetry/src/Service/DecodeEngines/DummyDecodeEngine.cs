@@ -109,7 +109,7 @@ namespace DordaVio.Toolset.Telemetry.Service.DecodeEngines
             }
 
             // Update the name
-            Source.Name = m_device.GetShortId();
+            Source.Name = m_device.GetShortId(null);
         }
 
         /// <summary>

@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 
 using DordaVio.Diagnostics;
-using DordaVio.Toolset.Telemetry.Logger;
 
 namespace DordaVio.Toolset.Telemetry.Service.DecodeEngines
 {

@@ -1367,7 +1367,7 @@ namespace DordaVio.Toolset.Telemetry.Service.DecodeEngines
         /// overrides the status message and state. The first non-error after an error restores the
         /// message and state from the decode status.
         /// </summary>
-        protected void SetConnectionStatusValue(ushort connectionStatus, string description, bool isError, bool isFatalError)
+        protected void SetConnectionStatusValue(ushort connectionStatus, string description, bool isError = false, bool isFatalError = false)
         {
             if (!IsDisposed)
             {
@@ -1391,7 +1391,7 @@ namespace DordaVio.Toolset.Telemetry.Service.DecodeEngines
                 {
                     m_haveConnectionError = true;
                     UpdateConnectionStatusMessage(description);
-                    UpdateState(isFatalError ? DecodeEngineStatus.Failed : DecodeEngineStatus.Warning);
+                    UpdateState(isFatalError ? DecodeEngineStatus.FatalError : DecodeEngineStatus.Warning);
                 }
                 else if (m_haveConnectionError)
                 {

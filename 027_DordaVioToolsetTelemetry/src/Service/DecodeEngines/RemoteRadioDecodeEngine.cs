@@ -9,7 +9,7 @@ namespace DordaVio.Toolset.Telemetry.Service.DecodeEngines
     using DordaVio;
     using DordaVio.Diagnostics;
     using DordaVio.Toolset.Offload;
-    using DordaVio.Toolset.Platforms;
+    using System.Collections.ObjectModel;
     using DordaVio.Toolset.PropertyDatabases;
     using DordaVio.Toolset.Telemetry.Properties;
     using DordaVio.Toolset.Telemetry.Service.Messages;

@@ -4,7 +4,6 @@ namespace DordaVio.Toolset.Telemetry.Service.DecodeEngines
     using System.Globalization;
     using System.Net;
     using DordaVio.Sockets;
-    using DordaVio.Toolset.Platforms;
     using DordaVio.Toolset.Telemetry.Service.Messages;
 
     #region TelemetryClientDataConnection

@@ -5,7 +5,6 @@ using DordaVio.Diagnostics;
 using DordaVio.Sockets;
 using DordaVio.Toolset.Offload;
 using DordaVio.Toolset.PropertyDatabases;
-using DordaVio.Toolset.Telemetry.Definition;
 using DordaVio.Toolset.Telemetry.Properties;
 using Color = System.Drawing.Color;
 

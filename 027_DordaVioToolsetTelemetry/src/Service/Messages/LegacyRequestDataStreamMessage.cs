@@ -17,7 +17,7 @@ namespace DordaVio.Toolset.Telemetry.Service.Messages
         /// <summary>
         /// Create a new data stream request message.
         /// </summary>
-        /// <param name="radio">Name of the radio the stream is requested from. Must not exceed <see cref="DordaVio.Toolset.Components.Radio.MaximumNameLengthIncludingNull"/>, including a terminating NULL.
+        /// <param name="radio">Name of the radio the stream is requested from. Must not exceed <see cref="Radio.MaximumNameLengthIncludingNull"/>, including a terminating NULL.
         /// </param>
         internal LegacyRequestDataStreamMessage(string radio)
             : base(TelemetryMessageType.LegacyRequestDataStream)
@@ -52,7 +52,7 @@ namespace DordaVio.Toolset.Telemetry.Service.Messages
                 throw new ArgumentNullException("writer");
             }
 
-            writer.WriteAsciiString(this.RadioName, DordaVio.Toolset.Components.Radio.MaximumNameLengthIncludingNull);
+            writer.WriteAsciiString(this.RadioName, Radio.MaximumNameLengthIncludingNull);
         }
 
         /// <summary>
@@ -68,12 +68,12 @@ namespace DordaVio.Toolset.Telemetry.Service.Messages
                 throw new ArgumentNullException("reader");
             }
 
-            if (length < DordaVio.Toolset.Components.Radio.MaximumNameLengthIncludingNull)
+            if (length < Radio.MaximumNameLengthIncludingNull)
             {
                 throw new ArgumentOutOfRangeException("length");
             }
 
-            this.RadioName = reader.ReadAsciiString(DordaVio.Toolset.Components.Radio.MaximumNameLengthIncludingNull);
+            this.RadioName = reader.ReadAsciiString(Radio.MaximumNameLengthIncludingNull);
             return true;
         }
     }

@@ -60,7 +60,7 @@ namespace DordaVio.Toolset.Telemetry.Service.Messages
 
             foreach (string name in m_radios)
             {
-                writer.WriteUtf16String(name, DordaVio.Toolset.Components.Radio.MaximumNameLengthIncludingNull);
+                writer.WriteUtf16String(name, Radio.MaximumNameLengthIncludingNull);
             }
         }
 
@@ -84,17 +84,17 @@ namespace DordaVio.Toolset.Telemetry.Service.Messages
                 throw new ArgumentOutOfRangeException("length");
             }
 
-            if (length % DordaVio.Toolset.Components.Radio.MaximumNameLengthIncludingNull != 0)
+            if (length % Radio.MaximumNameLengthIncludingNull != 0)
             {
                 throw new ArgumentOutOfRangeException("length");
             }
 
-            int radioCount = length / (2 * DordaVio.Toolset.Components.Radio.MaximumNameLengthIncludingNull);
+            int radioCount = length / (2 * Radio.MaximumNameLengthIncludingNull);
             List<string> data = new List<string>(radioCount);
 
             for (int i = 0; i < radioCount; i++)
             {
-                string keyName = reader.ReadUtf16String(DordaVio.Toolset.Components.Radio.MaximumNameLengthIncludingNull);
+                string keyName = reader.ReadUtf16String(Radio.MaximumNameLengthIncludingNull);
                 data.Add(keyName);
             }
 

@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Input;
 
-namespace DordaVio.Toolset.ViewModels
+namespace Qualefen.UI
 {
     /// <summary>
     /// A command that runs an action when its condition (if it has one) holds. Call
