@@ -55,7 +55,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader
     /// Must be declared before s_hiddenStore: static fields initialise in textual order, and
     /// CreateHiddenStore reads this value.
     /// </summary>
-    private static string s_companyName = "ExampleVendor";
+    private static string s_companyName = "Qualefen";
     
     private static string s_components = "Components.bin";
 
@@ -207,7 +207,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader
                 // Uses a fixed final flag of true instead of the debug timeout setting used for
                 // other connections.
                 var deviceConnection = new ConnectedSocketHandler(
-                  context.Details.ConnectivityEndPoint, ConnectionType.Tcp,
+                  context.Details.ConnectivityEndPoint, ConnectionType.Main,
                   m_firmwareCompatibilityCache, null,
                   discoveryDeviceInfo.IsLittleEndian,
                   false, false, true);
@@ -222,16 +222,25 @@ namespace DordaVio.CalTool.EthernetCodeLoader
                 // cannot start a second session.
                 m_deviceFound = true;
 
-                var manager = new UpdateDeviceManager();
-
-                manager.OnClosed += manager_OnClosed;
-
-                manager.ShowUpdateFirmwareWindow(device, m_codePackageCache);
+                ShowUpdateFirmwareWindow(device);
               }
             }
           }
         }
       }
+    }
+
+    /// <summary>
+    /// The WPF side of a session, apart from the discovery and connection above: returns once the
+    /// update window has closed.
+    /// </summary>
+    private void ShowUpdateFirmwareWindow(EthernetDevice device)
+    {
+      var manager = new UpdateDeviceManager();
+
+      manager.OnClosed += manager_OnClosed;
+
+      manager.ShowUpdateFirmwareWindow(device, m_codePackageCache);
     }
 
     private void manager_OnClosed(object sender, EventArgs e)
@@ -314,7 +323,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader
             if (!remoteIpAddress.Equals(IPAddress.None))
             {
               var deviceConnection = new ConnectedSocketHandler(
-                presenceDetails.ConnectivityEndPoint, ConnectionType.Tcp,
+                presenceDetails.ConnectivityEndPoint, ConnectionType.Main,
                 m_firmwareCompatibilityCache, null,
                 discoveryDevice.IsLittleEndian,
                 false, false, Settings.Default.UseDebugConnectionTimeout);
@@ -371,7 +380,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader
               !ancillaryDevicePresenceDetails.ConnectToDevice;
 
             var deviceConnection = new ConnectedSocketHandler(
-              ancillaryDevicePresenceDetails.ConnectivityEndPoint, ConnectionType.Udp,
+              ancillaryDevicePresenceDetails.ConnectivityEndPoint, ConnectionType.Ancillary,
               m_firmwareCompatibilityCache, ancillaryDevicePresenceDetails.Name,
               ancillaryDevicePresenceDetails.IsLittleEndian,
               useDefaultConnectionTimeout, false, Settings.Default.UseDebugConnectionTimeout);

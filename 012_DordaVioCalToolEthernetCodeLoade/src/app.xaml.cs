@@ -3,6 +3,7 @@ using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.Net;
 using System.Windows;
+using DordaVio.CalTool.EthernetCodeLoader.Properties;
 using DordaVio.Diagnostics;
 using static DordaVio.Diagnostics.Log;
 
@@ -27,6 +28,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader
 
         public App()
         {
+            m_logWriter = XmlLogWriterFactory.Create(Settings.Default.RootStoreName, Settings.Default.ApplicationName, true);
             Start();
 
             Add(Severity.NormalActivity, s_source, "Application starting.");
@@ -36,23 +38,8 @@ namespace DordaVio.CalTool.EthernetCodeLoader
         {
             base.OnStartup(e);
 
-            if (ValidateCommandLine(e.Args, out string pipeName, out string ecuDeviceName, out IPAddress ecuIpAddress, out string chpDeviceName, out IPAddress chpIpAddress))
-            {
-                // Only initialise the ECU Journal accessor if we must to allow the console mode testing.
-                if (!string.IsNullOrEmpty(pipeName))
-                {
-                    JournalAccessor.Instance.Initialise(pipeName);
-
-                    Add(Severity.Informational, s_source, "Ethernet Code Loader started. ECU Device Name: {0}, ECU IP Address {1}, CHP Device Name {2}, CHP IP Address: {3}",
-                        ecuDeviceName, ecuIpAddress, chpDeviceName, chpIpAddress);
-                }
-
-                // Set up the Connection Service, which is the core logic component of the application
-                m_connectionService = new EthernetConnectionService(ecuDeviceName, ecuIpAddress, chpDeviceName, chpIpAddress);
-                m_connectionService.OnDisconnect += this.m_connectionService_OnDisconnect;
-                m_connectionService.Initialise();
-            }
-            else
+            m_connectionService = CommandLine.Start(e.Args, this.m_connectionService_OnDisconnect);
+            if (m_connectionService == null)
             {
                 Shutdown(-1);
             }
@@ -68,7 +55,71 @@ namespace DordaVio.CalTool.EthernetCodeLoader
             Shutdown(0);
         }
 
-        private bool ValidateCommandLine(string[] args, out string pipeName, out string ecuDeviceName, out IPAddress ecuIpAddress, out string chpDeviceName, out IPAddress chpIpAddress)
+        protected override void OnExit(ExitEventArgs e)
+        {
+            Add(Severity.Informational, s_source, "Closing Ethernet Code Loader");
+
+            End();
+
+            if (m_logWriter != null)
+            {
+                m_logWriter.Dispose();
+                m_logWriter = null;
+            }
+
+            JournalAccessor.Instance.Dispose();
+
+            base.OnExit(e);
+        }
+
+        // This is a generated method for bootstrapping the app
+        [STAThread]
+        [GeneratedCode("PresentationBuildTasks", "4.0.0.0"),
+        DebuggerNonUserCode]
+        public static void Main()
+        {
+            App app = new App();
+            app.Run();
+        }
+    }
+
+    /// <summary>
+    /// The start from the command line, apart from the WPF application that runs it: checks the
+    /// arguments, connects the journal pipe and starts the Connection Service.
+    /// </summary>
+    internal static class CommandLine
+    {
+        private const string s_source = "Application";
+
+        /// <summary>
+        /// Returns the started Connection Service, or <c>null</c> when the arguments are not valid (the
+        /// application then shuts down with -1).
+        /// </summary>
+        internal static EthernetConnectionService Start(string[] args, EventHandler onDisconnect)
+        {
+            EthernetConnectionService connectionService = null;
+
+            if (ValidateCommandLine(args, out string pipeName, out string ecuDeviceName, out IPAddress ecuIpAddress, out string chpDeviceName, out IPAddress chpIpAddress))
+            {
+                // Only initialise the ECU Journal accessor if we must to allow the console mode testing.
+                if (!string.IsNullOrEmpty(pipeName))
+                {
+                    JournalAccessor.Instance.Initialise(pipeName);
+
+                    Add(Severity.Informational, s_source, "Ethernet Code Loader started. ECU Device Name: {0}, ECU IP Address {1}, CHP Device Name {2}, CHP IP Address: {3}",
+                        ecuDeviceName, ecuIpAddress, chpDeviceName, chpIpAddress);
+                }
+
+                // Set up the Connection Service, which is the core logic component of the application
+                connectionService = new EthernetConnectionService(ecuDeviceName, ecuIpAddress, chpDeviceName, chpIpAddress);
+                connectionService.OnDisconnect += onDisconnect;
+                connectionService.Initialise();
+            }
+
+            return connectionService;
+        }
+
+        private static bool ValidateCommandLine(string[] args, out string pipeName, out string ecuDeviceName, out IPAddress ecuIpAddress, out string chpDeviceName, out IPAddress chpIpAddress)
         {
             bool isValid = true;
 
@@ -148,32 +199,6 @@ namespace DordaVio.CalTool.EthernetCodeLoader
             }
 
             return isValid;
-        }
-        protected override void OnExit(ExitEventArgs e)
-        {
-            Add(Severity.Informational, s_source, "Closing Ethernet Code Loader");
-
-            End();
-
-            if (m_logWriter != null)
-            {
-                m_logWriter.Dispose();
-                m_logWriter = null;
-            }
-
-            JournalAccessor.Instance.Dispose();
-
-            base.OnExit(e);
-        }
-
-        // This is a generated method for bootstrapping the app
-        [STAThread]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0"),
-        DebuggerNonUserCode]
-        public static void Main()
-        {
-            App app = new App();
-            app.Run();
         }
     }
 }

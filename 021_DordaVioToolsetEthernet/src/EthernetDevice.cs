@@ -2,14 +2,13 @@ using Qualefen.Chp.Communication;
 using Qualefen.Chp.Communication.Connectivity;
 using Qualefen.Chp.Communication.Discovery;
 using Qualefen.Chp.Communication.OSMessages;
-using Qualefen.Chp.Communication.OSOperations;
 using Qualefen.Chp.FirmwareUpdate;
 using DordaVio.CodeLoading;
-using DordaVio.ComponentModel;
 using DordaVio.Diagnostics;
 using DordaVio.Toolset.Metadata;
-using DordaVio.Toolset.Properties;
+using DordaVio.Toolset.Ethernet.Properties;
 using DordaVio.Toolset.Ethernet.States;
+using DordaVio.Toolset.Ethernet.CodeLoading;
 using DordaVio.Toolset.Telemetry.Service.DecodeEngines;
 using System;
 using System.Collections.Generic;
@@ -35,9 +34,9 @@ using System.Collections;
 using DordaVio.Toolset.Components;
 using DordaVio.Toolset.Ethernet.Offload;
 using DordaVio.Toolset.DataSets;
-using DordaVio.Toolset.Metadata.ModelParameters;
 using DordaVio.Toolset.Offload;
 using DordaVio.Toolset.Setups;
+using DordaVio.Toolset.Send;
 
 namespace DordaVio.Toolset.Ethernet
 {
@@ -3741,9 +3740,9 @@ namespace DordaVio.Toolset.Ethernet
             Log.Add(Severity.Debug, m_source, "Connecting auxiliary device \"" + name + "\"");
             IPEndPoints[string.Empty] = new IPEndPoint(DevicePresenceContext.Details.IPAddress, OSPort);
             IPEndPoints[name] = ipEndPoint;
-            if (!m_connectedAuxiliaryDeviceKeys.Contains(auxiliaryKey.ToAuxilaryDeviceKey()))
+            if (!m_connectedAuxiliaryDeviceKeys.Contains(new AuxiliaryDeviceKey(auxiliaryKey)))
             {
-                m_connectedAuxiliaryDeviceKeys.Add(auxiliaryKey.ToAuxilaryDeviceKey());
+                m_connectedAuxiliaryDeviceKeys.Add(new AuxiliaryDeviceKey(auxiliaryKey));
                 OnConnectedAuxiliaryDevicesChanged(EventArgs.Empty);
             }
 
@@ -3782,10 +3781,10 @@ namespace DordaVio.Toolset.Ethernet
         void IConnectableDevice.DisconnectAuxiliary(AuxiliaryDeviceInfo auxiliaryKey)
         {
             var auxiliaryDeviceName = auxiliaryKey.Id;
-            if (m_connectedAuxiliaryDeviceKeys.Contains(auxiliaryKey.ToAuxilaryDeviceKey()))
+            if (m_connectedAuxiliaryDeviceKeys.Contains(new AuxiliaryDeviceKey(auxiliaryKey)))
             {
                 Log.Add(Severity.Debug, m_source, "Disconnected auxiliary device \"" + auxiliaryDeviceName + "\"");
-                m_connectedAuxiliaryDeviceKeys.Remove(auxiliaryKey.ToAuxilaryDeviceKey());
+                m_connectedAuxiliaryDeviceKeys.Remove(new AuxiliaryDeviceKey(auxiliaryKey));
                 OnConnectedAuxiliaryDevicesChanged(EventArgs.Empty);
             }
 
@@ -3985,9 +3984,9 @@ namespace DordaVio.Toolset.Ethernet
                 {
                     // Auto-offload is offered only when this call created a new offload service,
                     // so returning to Idle with the same service does not trigger another offload.
-                    // Automatic mode follows the global offload option, ForceEnabled always
+                    // Automatic mode follows the global offload option, AlwaysEnabled always
                     // enables it, and any other mode disables it.
-                    bool autoOffloadEnabled = (oldOffloadService != OffloadService) && ((OffloadProperties.AutoOffloadMode == AutoOffloadMode.Automatic) ? ParentService.OffloadOptions.IsAutoOffloadEnabled : (OffloadProperties.AutoOffloadMode == AutoOffloadMode.ForceEnabled));
+                    bool autoOffloadEnabled = (oldOffloadService != OffloadService) && ((OffloadProperties.AutoOffloadMode == AutoOffloadMode.Automatic) ? ParentService.OffloadOptions.IsAutoOffloadEnabled : (OffloadProperties.AutoOffloadMode == AutoOffloadMode.AlwaysEnabled));
                     m_state = new IdleState(this, autoOffloadEnabled);
                     // The retry counter is reset only on success.
                     m_attemptsMadeToGetPCPrivate = 0;
@@ -4214,8 +4213,8 @@ namespace DordaVio.Toolset.Ethernet
                         newState = DeviceStateType.Error;
                         break;
                     case OffloadServiceState.Offloading:
-                    case OffloadServiceState.Wiping:
-                    case OffloadServiceState.PreparingToOffload:
+                    case OffloadServiceState.Deleting:
+                    case OffloadServiceState.Refreshing:
                         newState = DeviceStateType.Offloading;
                         break;
                     case OffloadServiceState.Idle:
@@ -4291,8 +4290,8 @@ namespace DordaVio.Toolset.Ethernet
                                     GoToState(DeviceStateType.Error);
                                     break;
                                 case OffloadServiceState.Offloading:
-                                case OffloadServiceState.Wiping:
-                                case OffloadServiceState.PreparingToOffload:
+                                case OffloadServiceState.Deleting:
+                                case OffloadServiceState.Refreshing:
                                     GoToState(DeviceStateType.Offloading);
                                     break;
                                 case OffloadServiceState.Idle:
@@ -4545,7 +4544,7 @@ namespace DordaVio.Toolset.Ethernet
 
         internal void RetrieveVersions(bool retryIfBusy)
         {
-            m_versionRetriever = new VersionRetriever(this, OnRetrievedVersions, retryIfBusy);
+            m_versionRetriever = new VersionRetriever(UtilitySocketHandler, IPEndPoints[string.Empty], Key, OnRetrievedVersions, retryIfBusy);
         }
 
         private void CleanupVersionRetriever()

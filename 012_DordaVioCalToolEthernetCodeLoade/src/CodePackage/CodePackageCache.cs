@@ -329,7 +329,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader.CodePackage
          Log.Add(Severity.Error, s_source, "Failed to add code package to cache: {0}", ex);
          // May be called off the UI thread, so the message box is marshalled to the captured
          // dispatcher.
-         m_dispatcher.BeginInvoke((Action)(() =>
+         m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
          {
             if (m_isDisposed)
             {
@@ -732,7 +732,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader.CodePackage
             if (changed)
             {
                // Posted to the UI thread; the handler checks m_isDisposed again there.
-               m_dispatcher.BeginInvoke((Action)OnCacheUpdated);
+               m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)OnCacheUpdated);
             }
          }
       }

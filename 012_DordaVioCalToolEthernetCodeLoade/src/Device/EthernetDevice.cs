@@ -12,7 +12,6 @@ using System.Text.RegularExpressions;
 using System.Windows.Threading;
 
 using Qualefen.UI;
-using Qualefen.UI.Dialogs;
 
 using Qualefen.Chp.Communication;
 using Qualefen.Chp.Communication.Connectivity;
@@ -20,14 +19,12 @@ using Qualefen.Chp.Communication.Discovery;
 using Qualefen.Chp.Communication.OSMessages;
 using Qualefen.Chp.CodePackage;
 using Qualefen.Chp.FirmwareUpdate;
+using Version = System.Version;
 
 using DordaVio.CalTool.EthernetCodeLoader.Ethernet;
-using DordaVio.CalTool.EthernetCodeLoader.Ethernet.Ancillary;
-using DordaVio.CalTool.EthernetCodeLoader.Ethernet.Response;
 using DordaVio.CalTool.EthernetCodeLoader.Ethernet.States;
 
 using DordaVio.CodeLoading;
-using DordaVio.CodeLoading.Ethernet.Response;
 using DordaVio.Diagnostics;
 
 
@@ -691,7 +688,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader.Device
 		internal void RetrieveVersions(Boolean retryIfBusy)
 		{
 			// The previous retriever, if any, is overwritten without disposal.
-			m_versionRetriever = new VersionRetriever(this, OnRetrievedVersions, retryIfBusy);
+			m_versionRetriever = new VersionRetriever(m_utilityHandler, this.IPEndPoints[String.Empty], this.DeviceInfo, OnRetrievedVersions, retryIfBusy);
 		}
 
 		private void CleanupVersionRetriever()

@@ -41,7 +41,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader.ViewModels
 			LoadingCodePackage	// While code package is loading
 		}
 
-		private CodePackage m_codePackage;
+		private Qualefen.Chp.CodePackage.CodePackage m_codePackage;
 		private readonly Dictionary<CodeLoadingPayload, List<DeviceComponentViewModel>> m_payloads;
 
 		private readonly List<DeviceComponentViewModel> m_components;
@@ -50,7 +50,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader.ViewModels
 		/// <summary>
 		/// Constructor.
 		/// </summary>
-		public UpdateDeviceFirmwareStatusViewModel(EthernetDevice device, CodePackage codePackage, IEnumerable<DeviceComponentViewModel> components, Dictionary<CodeLoadingPayload, List<DeviceComponentViewModel>> payloads)
+		public UpdateDeviceFirmwareStatusViewModel(EthernetDevice device, Qualefen.Chp.CodePackage.CodePackage codePackage, IEnumerable<DeviceComponentViewModel> components, Dictionary<CodeLoadingPayload, List<DeviceComponentViewModel>> payloads)
 		{
 			m_components = components.ToList();
 			Device = device;
@@ -259,7 +259,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader.ViewModels
 					// programming and validating; others get a fixed message.
 					StepSummary = Operation.SupportsProgressUpdates ? Operation.DeviceReportedStage : Resources.UpdateFirmwareStep_TransferringFile;
 					break;
-				case UpdateFirmwareStep.InitiatingPostUpdateProgramming:
+				case UpdateFirmwareStep.WaitingForPostUpdateProgramming:
 					StepSummary = Operation.SupportsProgressUpdates ? Operation.DeviceReportedStage : Resources.UpdateFirmwareStep_WaitingForPostUpdateProgramming;
 					break;
 				case UpdateFirmwareStep.ValidatingFileVersion:

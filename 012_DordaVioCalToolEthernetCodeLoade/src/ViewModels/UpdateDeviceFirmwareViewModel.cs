@@ -23,6 +23,7 @@ using Qualefen.Chp.Communication.Connectivity;
 using Qualefen.Chp.FirmwareUpdate;
 using DordaVio.Diagnostics;
 using Qualefen.UI;
+using Version = System.Version;
 
 namespace DordaVio.CalTool.EthernetCodeLoader.ViewModels
 {
@@ -623,7 +624,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader.ViewModels
                 PopulateComponents();
                 // The selection is cleared on a later dispatcher pass rather than inside this
                 // call, because this call may have been started from the selection setter itself.
-                Dispatcher.CurrentDispatcher.BeginInvoke(new Action(() =>
+                Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                 {
                     SelectedCompatibleCodePackage = null;
                 }));
@@ -680,7 +681,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader.ViewModels
             CheckDeviceMeetsPrerequisiteConditions();
             if (m_codePackage != null && Device != null && Device.CanUpdateFirmware)
             {
-                if (Operation == null || Operation.Step == UpdateFirmwareStep.Ready)
+                if (Operation == null || Operation.Step == UpdateFirmwareStep.BeforeInitialize)
                 {
                     if (m_packageIsCompatible && Components.Any(vm => vm.ShouldUpdate))
                     {

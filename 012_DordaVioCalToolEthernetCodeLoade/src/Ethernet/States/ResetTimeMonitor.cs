@@ -168,7 +168,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader.Ethernet.States
             else if (!m_isDisposed)
             {
                 // BeginInvoke does not wait, so the socket thread is never blocked by the UI.
-                m_dispatcher.BeginInvoke(new Action(OnResetTimeChanged));
+                m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(OnResetTimeChanged));
             }
         }
 
@@ -285,7 +285,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader.Ethernet.States
             }
             else if (!m_isDisposed)
             {
-                m_dispatcher.BeginInvoke(new Action(OnGetTimeSinceLastResetFailed));
+                m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(OnGetTimeSinceLastResetFailed));
             }
         }
     }
