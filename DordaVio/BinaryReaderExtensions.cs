@@ -69,6 +69,24 @@ namespace DordaVio
             writer.Write(value.ToBinary());
         }
 
+        /// <summary>
+        /// Reads a date and time written by <see cref="Write(BinaryWriter, DateTime, bool)"/>: with
+        /// <paramref name="asUniversalTime"/> the value was kept as UTC and is given back as local time.
+        /// </summary>
+        public static DateTime ReadDateTime(this BinaryReader reader, bool asUniversalTime)
+        {
+            DateTime value = ReadDateTime(reader);
+            return asUniversalTime ? value.ToLocalTime() : value;
+        }
+
+        /// <summary>
+        /// Writes a date and time; with <paramref name="asUniversalTime"/> it is kept as UTC.
+        /// </summary>
+        public static void Write(this BinaryWriter writer, DateTime value, bool asUniversalTime)
+        {
+            Write(writer, asUniversalTime ? value.ToUniversalTime() : value);
+        }
+
         public static BitArray ReadBitArray(this BinaryReader reader)
         {
             if (reader == null)

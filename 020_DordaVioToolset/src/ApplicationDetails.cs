@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 
 namespace DordaVio.Toolset
 {
@@ -28,6 +29,29 @@ namespace DordaVio.Toolset
         public static Version Version => typeof(ApplicationDetails).Assembly.GetName().Version;
 
         /// <summary>
+        /// Gets the major and minor parts of <see cref="Version"/>, for example "11.0".
+        /// </summary>
+        public static string ShortVersion => Version.ToString(2);
+
+        /// <summary>
+        /// Gets the name of the application, as message boxes show it.
+        /// </summary>
+        public static string ApplicationName => FullApplicationTitle;
+
+        /// <summary>
+        /// Gets the product description of the data access library (the library that reads and writes the logged
+        /// data files).
+        /// </summary>
+        public static string DataAccessProductDescription => s_dataAccessAssembly.GetCustomAttribute<AssemblyProductAttribute>()?.Product;
+
+        /// <summary>
+        /// Gets the version of the data access library.
+        /// </summary>
+        public static Version DataAccessVersion => s_dataAccessAssembly.GetName().Version;
+
+        private static readonly Assembly s_dataAccessAssembly = typeof(DordaVio.DataAccess.PdsFileCreator).Assembly;
+
+        /// <summary>
         /// Gets the path of the user's root store folder, creating it if needed.
         /// </summary>
         public static string RootStore
@@ -51,6 +75,17 @@ namespace DordaVio.Toolset
                 directory.Attributes |= FileAttributes.Hidden;
                 return directory.FullName;
             }
+        }
+
+        /// <summary>
+        /// Gets the path of a folder in the root store (e.g. "Setups", "Settings"), creating it if needed.
+        /// </summary>
+        public static string GetSubStore(string name)
+        {
+            if (string.IsNullOrEmpty(name))
+                throw new ArgumentNullException(nameof(name));
+
+            return Directory.CreateDirectory(Path.Combine(RootStore, name)).FullName;
         }
 
         /// <summary>

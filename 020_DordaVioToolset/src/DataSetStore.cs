@@ -52,6 +52,16 @@ namespace DordaVio.Toolset
 
         public bool? CanBeUsedAsRemoteDevicePCSpecificStore { get; protected set; }
 
+        public void RequireDirectoryStructureToBeFlattenedOnSend()
+        {
+            FlattenDirectoryStructureOnSend = true;
+        }
+
+        public void RecordTheNameOfTheLastDataSetToSend(string name)
+        {
+            DataSetToSendLast = name ?? string.Empty;
+        }
+
         /// <summary>
         /// Gets the content type of the package parts that hold data sets when a store is read
         /// from a single stream.

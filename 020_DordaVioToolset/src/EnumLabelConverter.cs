@@ -2,15 +2,16 @@ using System;
 using System.Globalization;
 using System.Reflection;
 using System.Windows;
-using System.Windows.Data;
 
 namespace DordaVio.Toolset
 {
     /// <summary>
     /// Converts an enumeration value to its label: the string "&lt;EnumName&gt;_&lt;MemberName&gt;" of the
     /// resource class that the enumeration names with <see cref="EnumResourceManagerForLabelsAttribute"/>.
+    /// Its users call <see cref="Convert"/> and <see cref="Format"/> in code (no binding uses it), so it does not
+    /// implement System.Windows.Data.IValueConverter, whose assembly is not there where the setups run without WPF.
     /// </summary>
-    public class EnumLabelConverter : IValueConverter
+    public class EnumLabelConverter
     {
         /// <summary>
         /// Gets or sets the enumeration type whose values are converted.

@@ -55,6 +55,16 @@ namespace DordaVio.Toolset
         /// store does not say.
         /// </summary>
         bool? CanBeUsedAsRemoteDevicePCSpecificStore { get; }
+
+        /// <summary>
+        /// Makes the store's folders be flattened when it is sent (sets <see cref="FlattenDirectoryStructureOnSend"/>).
+        /// </summary>
+        void RequireDirectoryStructureToBeFlattenedOnSend();
+
+        /// <summary>
+        /// Names the data set that must be sent after all others (sets <see cref="DataSetToSendLast"/>).
+        /// </summary>
+        void RecordTheNameOfTheLastDataSetToSend(string name);
     }
 
     /// <summary>

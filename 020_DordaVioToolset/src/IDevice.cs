@@ -31,6 +31,61 @@ namespace DordaVio.Toolset
         string DeviceName { get; }
 
         /// <summary>
+        /// Occurs when the <see cref="DeviceName"/> property changes.
+        /// </summary>
+        event EventHandler<EventArgs> DeviceNameChanged;
+
+        /// <summary>
+        /// Gets the state of the device.
+        /// </summary>
+        DeviceStateType State { get; }
+
+        /// <summary>
+        /// Occurs when the <see cref="State"/> property changes.
+        /// </summary>
+        event EventHandler<EventArgs> StateChanged;
+
+        /// <summary>
+        /// Gets the version of the metafile the device runs, negative when it is not known.
+        /// </summary>
+        int MetafileVersion { get; }
+
+        /// <summary>
+        /// Occurs when the <see cref="MetafileVersion"/> property changes.
+        /// </summary>
+        event EventHandler<EventArgs> MetafileVersionChanged;
+
+        /// <summary>
+        /// Gets a value indicating whether the device supports variants.
+        /// </summary>
+        bool SupportsVariants { get; }
+
+        /// <summary>
+        /// Occurs when the <see cref="SupportsVariants"/> property changes.
+        /// </summary>
+        event EventHandler<EventArgs> SupportsVariantsChanged;
+
+        /// <summary>
+        /// Gets the name of the variant the device runs.
+        /// </summary>
+        string Variant { get; }
+
+        /// <summary>
+        /// Occurs when the <see cref="Variant"/> property changes.
+        /// </summary>
+        event EventHandler<EventArgs> VariantChanged;
+
+        /// <summary>
+        /// Gets the version of the variant the device runs.
+        /// </summary>
+        Version VariantVersion { get; }
+
+        /// <summary>
+        /// Occurs when the <see cref="VariantVersion"/> property changes.
+        /// </summary>
+        event EventHandler<EventArgs> VariantVersionChanged;
+
+        /// <summary>
         /// Gets the identifier the user gave the device.
         /// </summary>
         string Id { get; }
@@ -107,6 +162,11 @@ namespace DordaVio.Toolset
         bool IsVariantChangePending { get; }
 
         /// <summary>
+        /// Occurs when the <see cref="IsVariantChangePending"/> property changes.
+        /// </summary>
+        event EventHandler<EventArgs> IsVariantChangePendingChanged;
+
+        /// <summary>
         /// Gets the context the device's metadata works with.
         /// </summary>
         IMetadataDeviceContext MetadataDeviceContext { get; }
@@ -115,6 +175,11 @@ namespace DordaVio.Toolset
         /// Gets the names of the ancillary devices that are connected.
         /// </summary>
         IEnumerable<string> ConnectedAncillaryDevices { get; }
+
+        /// <summary>
+        /// Occurs when the <see cref="ConnectedAncillaryDevices"/> property changes.
+        /// </summary>
+        event EventHandler ConnectedAncillaryDevicesChanged;
 
         /// <summary>
         /// Gets the names of the auxiliary devices that are connected.
@@ -130,6 +195,16 @@ namespace DordaVio.Toolset
         /// Gets the checksums of the dynamic data sets on the device, by name.
         /// </summary>
         IDictionary<string, uint> DynamicDataSetChecksums { get; }
+
+        /// <summary>
+        /// Occurs when the <see cref="DynamicDataSetChecksums"/> property changes.
+        /// </summary>
+        event EventHandler<EventArgs> DynamicDataSetChecksumsChanged;
+
+        /// <summary>
+        /// Starts reading the checksums of the named dynamic data sets from the device.
+        /// </summary>
+        void BeginCheckingDynamicDataSets(IEnumerable<string> dataSets);
 
         /// <summary>
         /// Gets the token that the dynamic data sets being patched on the device carry.

@@ -10,5 +10,9 @@ namespace DordaVio.Toolset
         bool ShowDiagnosticResources { get; }
 
         event EventHandler ShowDiagnosticResourcesChanged;
+
+        bool ShowDebugChannels { get; }
+
+        event EventHandler ShowDebugChannelsChanged;
     }
 }

@@ -31,6 +31,48 @@ namespace DordaVio.Toolset
         }
 
         /// <summary>
+        /// Caches the dynamic data sets to send as updates to a device that runs the setup given,
+        /// replacing any cached before for it.
+        /// </summary>
+        /// <param name="store">The data sets to send.</param>
+        /// <param name="setupIdentifier">The identifier of the setup the device runs.</param>
+        public static void CacheStore(IDataSetStore store, Guid setupIdentifier)
+        {
+            if (store == null)
+                throw new ArgumentNullException(nameof(store));
+
+            if (setupIdentifier == Guid.Empty)
+                throw new ArgumentException("The empty GUID is not a suitable value.", nameof(setupIdentifier));
+
+            // The store is written to a working folder first and moved into place afterwards, so
+            // readers never see a half-written folder.
+            string workingDirectory = BaseCache.CreateWorkingDirectory(CacheDirectory);
+            try
+            {
+                BaseCache.SaveDataSetStoreToDirectory(store, workingDirectory);
+                BaseCache.CreateStoreDataSet(store, workingDirectory);
+
+                string storeDirectory = Path.Combine(CacheDirectory, setupIdentifier.ToString());
+                if (Directory.Exists(storeDirectory))
+                {
+                    IOOperation.PerformWithRetries(() => { Directory.Delete(storeDirectory, recursive: true); return true; });
+                }
+
+                if (BaseCache.MoveDirectory(workingDirectory, storeDirectory))
+                {
+                    BaseCache.DeleteLockFile(storeDirectory);
+                }
+            }
+            finally
+            {
+                if (Directory.Exists(workingDirectory))
+                {
+                    IOOperation.PerformWithRetries(() => { Directory.Delete(workingDirectory, recursive: true); return true; });
+                }
+            }
+        }
+
+        /// <summary>
         /// Opens the cached dynamic data sets of a setup.
         /// </summary>
         /// <param name="setupIdentifier">The identifier of the setup.</param>

@@ -9,7 +9,7 @@ namespace DordaVio.Toolset.Setups
   /// <summary>
   ///   Describes a requirement for a <see cref="CoreFunctionality" /> resource.
   /// </summary>
-  public class CoreFunctionalityRequirement : ResourceRequirement<CoreFunctionalityRequirement>
+  public class CoreFunctionalityRequirement : ResourceRequirement<CoreFunctionality>
   {
     /// <summary>
     ///   The current version number of this <see cref="CoreFunctionalityRequirement" />.

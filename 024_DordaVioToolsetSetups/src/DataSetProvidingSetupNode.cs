@@ -1,5 +1,4 @@
 using System;
-using DordaVio.Toolset.Setups.Persistence.Providers;
 
 namespace DordaVio.Toolset.Setups
 {

@@ -6,7 +6,7 @@ namespace DordaVio.Toolset.Setups {
   /// <summary>
   /// Requires the protection code resource given by <see cref="ProtectionCodeRequirement.Key" />.
   /// </summary>
-  public class ProtectionCodeRequirement : ResourceRequirement<ProtectionCodeRequirement> {
+  public class ProtectionCodeRequirement : ResourceRequirement<ProtectionCode> {
     /// <summary>
     /// Cached resolved resource. It stays null until the requirement is initialized and in use, and
     /// is cleared again when usage ends.

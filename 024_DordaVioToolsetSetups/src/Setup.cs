@@ -6,21 +6,16 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using DordaVio.Converters;
-using DordaVio.Customization;
 using DordaVio.Diagnostics;
-using DordaVio.DynamicData;
 using DordaVio.Toolset.Components;
-using DordaVio.Toolset.Core;
 using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.Setups.Comparison;
 using DordaVio.Toolset.Setups.Nodes;
 using DordaVio.Toolset.Setups.Properties;
-using DordaVio.Toolset.Setups.Utilities;
 
 namespace DordaVio.Toolset.Setups
 {
-    public class Setup : Core.ISetup, Interfaces.IHasName, Interfaces.IUnsavedChanges, IDisposable, INotifyPropertyChanged
+    public class Setup : ISetup, Interfaces.IHasName, Interfaces.IUnsavedChanges, IDisposable, INotifyPropertyChanged
     {
         /// <summary>
         /// Create a new setup for the given device type.
@@ -1307,7 +1302,7 @@ namespace DordaVio.Toolset.Setups
 
                 switch (error.Severity)
                 {
-                    case ValidationSeverity.Debug:
+                    case ValidationSeverity.Informational:
                         // Don't do anything - this is only for logging
                         break;
                     case ValidationSeverity.Warning:
@@ -1343,7 +1338,7 @@ namespace DordaVio.Toolset.Setups
 
                 switch (error.Severity)
                 {
-                    case ValidationSeverity.Debug:
+                    case ValidationSeverity.Informational:
                         // Don't do anything - this is only for logging
                         break;
                     case ValidationSeverity.Warning:
@@ -2100,9 +2095,8 @@ namespace DordaVio.Toolset.Setups
         private readonly Dictionary<ResourceRequirement, EventHandler> m_handlerCache =
             new Dictionary<ResourceRequirement, EventHandler>();
 
-        internal void RemoveResourceRequirement(ResourceRequirement requirement)
+        internal void RemoveResourceRequirement(ResourceRequirement requirement, ResourceKey key)
         {
-            ResourceKey key = requirement.ResourceKey;
             string name = key.Name;
             Type type = key.GetType();
 
@@ -2300,7 +2294,7 @@ namespace DordaVio.Toolset.Setups
             var type = key.GetType();
             if (!m_accumulatedResourceChanges.TryGetValue(type, out result))
             {
-                result = new ResourcesChangedEventArgs();
+                result = new ResourcesChangedEventArgs(type);
                 m_accumulatedResourceChanges.Add(type, result);
             }
 

@@ -161,17 +161,17 @@ namespace DordaVio.Toolset.Setups
 		/// </summary>
 		/// <typeparam name="TData">The declared type of the property.</typeparam>
 		/// <typeparam name="TSetupElement">The derived <see cref="SetupElement"/> type the publicly visible property resides on.</typeparam>
-		/// <param name="get">The getter expression for the publicly visible property.</param>
+		/// <param name="expression">The getter expression for the publicly visible property.</param>
 		/// <param name="data">The <see cref="SmartPropertyData{TSetupElement, TData}"/> for the property.</param>
 		/// <returns>The <see cref="SmartProperty{TData, TSetupElement}"/> for the created property.</returns>
-		/// <exception cref="ArgumentNullException"><paramref name="get"/> is <see langword="null"/>.</exception>
+		/// <exception cref="ArgumentNullException"><paramref name="expression"/> is <see langword="null"/>.</exception>
 		/// <exception cref="ArgumentNullException"><paramref name="data"/> is <see langword="null"/>.</exception>
 		protected static SmartProperty<TData, TSetupElement> CreateProperty<TData, TSetupElement>(
-			Expression<Func<TSetupElement, TData>> get, SmartPropertyData<TSetupElement, TData> data)
+			Expression<Func<TSetupElement, TData>> expression, SmartPropertyData<TSetupElement, TData> data)
 			where TSetupElement : SetupElement
 		{
-			if (get == null)
-				throw new ArgumentNullException(nameof(get));
+			if (expression == null)
+				throw new ArgumentNullException(nameof(expression));
 			if (data == null)
 				throw new ArgumentNullException(nameof(data));
 
@@ -179,7 +179,7 @@ namespace DordaVio.Toolset.Setups
 			// indices. Call this during that type's static initialization, before any instance
 			// exists, because the accumulated list is built and cached on first use.
 			var info = GetProperties(typeof(TSetupElement));
-			var result = new SmartProperty<TData, TSetupElement>(get, data);
+			var result = new SmartProperty<TData, TSetupElement>(expression, data);
 			info.Add(result);
 			return result;
 		}
@@ -738,6 +738,15 @@ namespace DordaVio.Toolset.Setups
 		internal string GetInternalUriTypeName()
 		{
 			return this.GetUriTypeName();
+		}
+
+		/// <summary>
+		/// Gets the name of the type of this element used in URIs, where a property can hold elements of several types.
+		/// </summary>
+		/// <returns>The name of the type.</returns>
+		protected virtual string GetUriTypeName()
+		{
+			return this.GetType().Name;
 		}
 
 		internal string GetInternalUriName()
@@ -1396,7 +1405,7 @@ namespace DordaVio.Toolset.Setups
 								var element = m_rawValues[linkedPropertyInfo.Property.Index] as SetupElement;
 								if (element != null)
 								{
-									result = element.GetErrors(linkedPropertyInfo.ChildPropertyName).Any();
+									result = element.GetErrors(linkedPropertyInfo.ChildPropertyName).Cast<object>().Any();
 									if (result)
 										break;
 								}

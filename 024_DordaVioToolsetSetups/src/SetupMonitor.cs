@@ -545,7 +545,7 @@ namespace DordaVio.Toolset.Setups
           m_currentlyObtainingDeviceDynamicDataSetChecksums = false;
           m_deviceDynamicDataSetChecksumsDirty = true;
           break;
-        case DeviceStateType.IdleReady:
+        case DeviceStateType.Idle:
           // Obtain DD sets checksums
           m_currentlyObtainingDeviceDynamicDataSetChecksums = false;
           if (m_deviceDynamicDataSetChecksumsDirty)
@@ -558,13 +558,13 @@ namespace DordaVio.Toolset.Setups
         case DeviceStateType.CheckingDataSets:
           m_currentlyObtainingDeviceDynamicDataSetChecksums = true;
           break;
-        case DeviceStateType.Ready:
-        case DeviceStateType.Buffering:
+        case DeviceStateType.SendingUpdates:
+        case DeviceStateType.SendingToAuxiliaries:
         case DeviceStateType.Error:
         case DeviceStateType.NotSupported:
-        case DeviceStateType.Connected:
+        case DeviceStateType.Disposed:
         case DeviceStateType.Offloading:
-        case DeviceStateType.FirmwareUpdating:
+        case DeviceStateType.UpdatingFirmware:
         case DeviceStateType.Unavailable:
           m_currentlyObtainingDeviceDynamicDataSetChecksums = false;
           break;
@@ -587,7 +587,7 @@ namespace DordaVio.Toolset.Setups
         }
 
         // Access the device's dd set checksums
-        if (activeDevice != null && activeDevice.State == DeviceStateType.IdleReady)
+        if (activeDevice != null && activeDevice.State == DeviceStateType.Idle)
         {
           m_deviceDynamicDataSetChecksumsDirty = false;
           m_currentlyObtainingDeviceDynamicDataSetChecksums = true;
@@ -796,7 +796,7 @@ namespace DordaVio.Toolset.Setups
           {
             // Ready is grouped with Initializing as not yet sendable. Only IdleReady leads to a
             // ready status.
-            case DeviceStateType.Ready:
+            case DeviceStateType.SendingUpdates:
             case DeviceStateType.Initializing:
               ret = SetupSendStatus.DeviceInitializingOrBusy;
               break;
@@ -816,7 +816,7 @@ namespace DordaVio.Toolset.Setups
             case DeviceStateType.Error:
               ret = SetupSendStatus.DeviceError;
               break;
-            case DeviceStateType.IdleReady:
+            case DeviceStateType.Idle:
               // The status passed in is always replaced before DetermineIdleStatus returns.
               ret = DetermineIdleStatus(activeDevice, ret);
 
@@ -834,7 +834,7 @@ namespace DordaVio.Toolset.Setups
               break;
             case DeviceStateType.Busy:
             case DeviceStateType.Sending:
-            case DeviceStateType.Buffering:
+            case DeviceStateType.SendingToAuxiliaries:
               ret = SetupSendStatus.DeviceSending;
               break;
             case DeviceStateType.CheckingDataSets:
@@ -844,10 +844,10 @@ namespace DordaVio.Toolset.Setups
               ret = SetupSendStatus.DeviceOffloading;
               break;
             // Connected is reported as disconnected for sending purposes.
-            case DeviceStateType.Connected:
+            case DeviceStateType.Disposed:
               ret = SetupSendStatus.DeviceDisconnected;
               break;
-            case DeviceStateType.FirmwareUpdating:
+            case DeviceStateType.UpdatingFirmware:
               ret = SetupSendStatus.DeviceFirmwareUpdating;
               break;
             case DeviceStateType.Unavailable:

@@ -319,7 +319,7 @@ namespace DordaVio.Toolset.Setups {
               m_isLockedBySetup = true;
 
               // Advanced visibility is kept as it is, and any other visibility becomes Locked.
-              if (m_visibility != SetupNodeVisibility.Advanced) {
+              if (m_visibility != SetupNodeVisibility.Hidden) {
                 m_visibility = SetupNodeVisibility.Locked;
                 OnVisibilityChanged(System.EventArgs.Empty);
               }

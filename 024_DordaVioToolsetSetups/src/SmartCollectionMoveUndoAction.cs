@@ -1,4 +1,3 @@
-using DordaVio.Toolset.Setups.Collections;
 using System.Collections.Specialized;
 
 namespace DordaVio.Toolset.Setups {

@@ -1,7 +1,5 @@
 using System;
 using System.Reflection;
-using DordaVio.Toolset.Dom;
-using DordaVio.Toolset.Pipes;
 
 #region Setups Assembly Attributes
 [assembly: CLSCompliant(false)]

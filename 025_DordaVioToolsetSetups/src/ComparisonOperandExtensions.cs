@@ -25,11 +25,11 @@ namespace DordaVio.Toolset.Setups
             case ComparisonOperand.GreaterThan:
                return MathOperator.GreaterThan;
             case ComparisonOperand.GreaterThanOrEqual:
-               return MathOperator.GreaterOrEqual;
+               return MathOperator.GreaterThanOrEqual;
             case ComparisonOperand.LessThan:
                return MathOperator.LessThan;
             case ComparisonOperand.LessThanOrEqual:
-               return MathOperator.LessOrEqual;
+               return MathOperator.LessThanOrEqual;
             case ComparisonOperand.NotEqual:
                return MathOperator.NotEqual;
             // A boolean test is expressed as a numeric comparison: IsTrue becomes "not equal",

@@ -33,7 +33,7 @@ namespace DordaVio.Toolset.Setups
                 case DataType.U8:
                     return TypeCode.Byte;
                 default:
-                    throw new Research.UnexpectedEnumValueException("dataType", (int)dataType, typeof(DataType));
+                    throw new DordaVio.UnexpectedEnumValueException("dataType", (int)dataType, typeof(DataType));
             }
         }
     }

@@ -43,6 +43,14 @@ namespace DordaVio.Toolset.Setups
         {
         }
 
+        /// <summary>
+        /// Initializes a new instance with no change notification; values outside the enumeration are invalid.
+        /// </summary>
+        public EnumData()
+            : this(null)
+        {
+        }
+
         /// <inheritdoc/>
         [SuppressMessage("Microsoft.Design", "CA1000:DoNotDeclareStaticMembersOnGenericTypes")]
         public static new TEnum Read(BinaryReader reader)

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using DordaVio.Toolset.Numerical;
 using DordaVio.Toolset.Setups.Comparison;
 
 namespace DordaVio.Toolset.Setups
@@ -22,8 +21,16 @@ namespace DordaVio.Toolset.Setups
         private const Int32 s_currentVersion = 1;
 
         /// <summary>
-        /// Initializes a new instance of the <see cref="Value"/> class.
-        /// Creates a new instance of the <see cref="Value"/> class in the <see cref="Toolset.DataType" /> and <see cref="Quantity" /> provided.
+        /// Initializes a new instance of the <see cref="Value"/> class in the <see cref="Toolset.DataType" /> provided, with no quantity.
+        /// </summary>
+        /// <param name="dataType">The data type.</param>
+        public Value(DataType dataType) :
+            this(dataType, Quantity.None)
+        {
+        }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="Value"/> class in the <see cref="Toolset.DataType" /> and <see cref="Quantity" /> provided.
         /// </summary>
         /// <param name="dataType">The data type.</param>
         /// <param name="quantity">The quantity.</param>

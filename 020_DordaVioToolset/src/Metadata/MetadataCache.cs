@@ -1195,7 +1195,6 @@ namespace DordaVio.Toolset.Metadata
                         DisallowBindingRedirects = false,   //No Toolset metadata should have redirects, but when testing in VS we need this behaviour.
                         LoaderOptimization = LoaderOptimization.MultiDomain, //This will make the Toolset common assemblies more efficient.
                         ShadowCopyFiles = "false",
-                        SandboxInterop = false,
                     };
                     domain = AppDomain.CreateDomain(metadataKey.ToString(), null, appDomainSetup);
 

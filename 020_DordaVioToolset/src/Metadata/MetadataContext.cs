@@ -173,14 +173,22 @@ namespace DordaVio.Toolset.Metadata
 		private void StoreAttributesFromLegacySetupsAssemblies(List<string> namesOfAssembliesThatHaveBeenLoaded, string entryAssemblyDirectory)
 		{
 			string text = Path.Combine(entryAssemblyDirectory, "DordaVio.Toolset.Setups.Core.dll");
+			// The setups build as DordaVio.Toolset.Setups.dll, which the scan of the application folder
+			// already loads: a legacy file that is not there is skipped.
+			if (!File.Exists(text))
+			{
+				return;
+			}
 			string name = AssemblyName.GetAssemblyName(text).Name;
 			bool flag = !namesOfAssembliesThatHaveBeenLoaded.Contains("DordaVio.Toolset.Metadata.Core");
 			if (flag)
 			{
 				string text2 = Path.Combine(entryAssemblyDirectory, "DordaVio.Toolset.Setups.ViewModels.dll");
-				string name2 = AssemblyName.GetAssemblyName(text2).Name;
 				this.LoadAndStoreAttributesForAssembly(text, name, namesOfAssembliesThatHaveBeenLoaded);
-				this.LoadAndStoreAttributesForAssembly(text2, name2, namesOfAssembliesThatHaveBeenLoaded);
+				if (File.Exists(text2))
+				{
+					this.LoadAndStoreAttributesForAssembly(text2, AssemblyName.GetAssemblyName(text2).Name, namesOfAssembliesThatHaveBeenLoaded);
+				}
 			}
 			else
 			{

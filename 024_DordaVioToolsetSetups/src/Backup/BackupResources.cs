@@ -1,4 +1,3 @@
-using DordaVio.Diagnostics.Logging;
 using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.Diagnostics;

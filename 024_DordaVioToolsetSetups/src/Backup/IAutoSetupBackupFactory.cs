@@ -1,4 +1,3 @@
-using DordaVio.Diagnostics.Logging;
 using System.IO;
 
 namespace DordaVio.Toolset.Setups.Backup

@@ -1,4 +1,3 @@
-using DordaVio.Diagnostics.Logging;
 using System;
 
 namespace DordaVio.Toolset.Setups.Backup

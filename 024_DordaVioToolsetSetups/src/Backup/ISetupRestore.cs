@@ -1,4 +1,3 @@
-using DordaVio.Diagnostics.Logging;
 using System.Collections.Generic;
 
 namespace DordaVio.Toolset.Setups.Backup

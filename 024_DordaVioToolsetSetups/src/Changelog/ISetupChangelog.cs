@@ -1,5 +1,4 @@
 using System;
-using DordaVio.Diagnostics.Logging;
 
 namespace DordaVio.Toolset.Setups.Changelog
 {

@@ -9,9 +9,7 @@ using System.Threading;
 using DordaVio.Diagnostics;
 using DordaVio.Toolset.Libraries;
 using DordaVio.Toolset.Setups.Comparison;
-using DordaVio.Toolset.Setups.DeviceMetadata;
 using DordaVio.Toolset.Setups.Properties;
-using DordaVio.Toolset.Setups.Protection;
 using DordaVio.Toolset.Setups.Validators;
 
 #endregion

@@ -29,9 +29,10 @@ namespace DordaVio.Toolset.Setups.Validators
       ValidationResult result = null;
       var quantity = m_getQuantity(parent);
 
-      // Unit.None is rejected before the database lookup, so it counts as invalid for every
-      // quantity.
-      if (value == DordaVio.Unit.None || !s_UnitsDatabase.IsValidUnit(quantity, value))
+      // The units database decides: (Unit)0, Unit.None, is the unit of the user-type quantity
+      // (Quantity)0 only, as channels of that quantity get it (see BaseMathChannel), and invalid for
+      // every other quantity.
+      if (!s_UnitsDatabase.IsValidUnit(quantity, value))
         result = new ValidationResult(parent, string.Format(CultureInfo.CurrentCulture,
           ValidatorsResources.UnitNotValidForQuantity, s_UnitsDatabase.QuantityDesc(quantity)), ValidationSeverity.Error);
 

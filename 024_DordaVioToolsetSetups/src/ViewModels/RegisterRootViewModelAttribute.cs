@@ -1,6 +1,5 @@
 using System;
 using DordaVio.Toolset.Metadata;
-using DordaVio.Toolset.Resources;
 
 namespace DordaVio.Toolset.Setups.ViewModels
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using DordaVio.Toolset.Resources;
 
 namespace DordaVio.Toolset.Setups.ViewModels
 {

@@ -15,6 +15,7 @@ using DordaVio.Toolset.Setups.Validators;
 
 namespace DordaVio.Toolset.Setups.Alarms
 {
+    using BitField = DordaVio.Toolset.Setups.Channels.BitField;
 	[SuppressMessage("Microsoft.Maintainability", "CA1506:AvoidExcessiveClassCoupling")]
 	[Obsolete("Moved to DordaVio.Toolset.Metadata.Core")]
 	public class Alarm : Resource
@@ -47,7 +48,7 @@ namespace DordaVio.Toolset.Setups.Alarms
 			s_guardTime.SetValue(this, TimeSpan.FromMilliseconds(2000d));
 			s_retriggerGuardTime.SetValue(this, TimeSpan.FromMilliseconds(2000d));
 			// Missing the preferred rate of 5 is not reported as an error.
-			ChannelRequirement displayChannelRequirement = new ChannelRequirement(KeyValidation.Required, FixedRequirements.ReadWrite)
+			ChannelRequirement displayChannelRequirement = new ChannelRequirement(KeyValidation.ErrorWhenNoKey, FixedRequirements.None)
 			{
 				PreferredRateConstraintApplies = true,
 				PreferredRate = s_displayChannelRate,
@@ -67,8 +68,8 @@ namespace DordaVio.Toolset.Setups.Alarms
 				Contents = s_defaultAdjustmentPercentage
 			});
 			s_thresholdAdjustmentMode.SetValue(this, ThresholdAdjustmentMode.Percentage);
-			s_statusChannelRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.ReadOnly));
-			s_statusChannelOnSystemRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.WriteOnly));
+			s_statusChannelRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None));
+			s_statusChannelOnSystemRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None));
 			s_alarmFunctionalityRequirement.SetValue(this, new CoreFunctionalityRequirement()
 			{
 				Key = new CoreFunctionalityKey(CoreFunctionality.Alarms)
@@ -510,7 +511,7 @@ namespace DordaVio.Toolset.Setups.Alarms
 					// The unit update runs inside the same undo token, so a single undo restores
 					// both the channel and its unit. The comparer check means setting an equal key
 					// creates no undo entry.
-					using (UndoToken undoToken = GetUndoToken(AlarmsResources.UndoSetDisplayChannel))
+					using (UndoRedoToken undoToken = GetUndoToken(AlarmsResources.UndoSetDisplayChannel))
 					{
 						s_displayChannel.SetValue(this, value);
 						UpdateDisplayChannelUnit();
@@ -664,7 +665,7 @@ namespace DordaVio.Toolset.Setups.Alarms
 
 				if (value != AllowAcknowledgement)
 				{
-					using (UndoToken undoToken = GetUndoToken(AlarmsResources.UndoSetAllowAcknowledgement))
+					using (UndoRedoToken undoToken = GetUndoToken(AlarmsResources.UndoSetAllowAcknowledgement))
 					{
 						s_allowAcknowledgement.SetValue(this, value);
 						// Threshold adjustment only applies with acknowledgement, so turning
@@ -742,7 +743,7 @@ namespace DordaVio.Toolset.Setups.Alarms
 
 				if (value != this.ThresholdAdjustmentMode)
 				{
-					using (UndoToken undoToken = GetUndoToken(AlarmsResources.UndoSetThresholdAdjustmentMode))
+					using (UndoRedoToken undoToken = GetUndoToken(AlarmsResources.UndoSetThresholdAdjustmentMode))
 					{
 						s_thresholdAdjustmentMode.SetValue(this, value);
 						UpdateThreshold();
@@ -796,7 +797,7 @@ namespace DordaVio.Toolset.Setups.Alarms
 
 				if (value != IsPersistTimeEnabled)
 				{
-					using (UndoToken undoToken = GetUndoToken(AlarmsResources.UndoSetIsPersistTimeSupported))
+					using (UndoRedoToken undoToken = GetUndoToken(AlarmsResources.UndoSetIsPersistTimeSupported))
 					{
 						s_isPersistTimeEnabled.SetValue(this, value);
 						UpdateThreshold();
@@ -833,7 +834,7 @@ namespace DordaVio.Toolset.Setups.Alarms
 
 				if (value != PersistTime)
 				{
-					using (UndoToken undoToken = GetUndoToken(AlarmsResources.UndoSetPersistTime))
+					using (UndoRedoToken undoToken = GetUndoToken(AlarmsResources.UndoSetPersistTime))
 					{
 						s_persistTime.SetValue(this, value);
 						UpdateThreshold();
@@ -1036,7 +1037,7 @@ namespace DordaVio.Toolset.Setups.Alarms
 			if (HasBeenInitialized && !Setup.IsPerformingUndoOrRedo)
 			{
 				// If the condition is bound to a channel we may need to update the DPs.
-				if ((Condition.SourceType == SourceType.Channel) && ResourceKeyComparer<ChannelKey>.Default.Equals((ChannelKey)Condition.Source, DisplayChannel))
+				if ((Condition.SourceType == QualifierSourceType.Channel) && ResourceKeyComparer<ChannelKey>.Default.Equals((ChannelKey)Condition.Source, DisplayChannel))
 				{
 					Condition.Value.DecimalPlaces = DisplayChannelDps;
 				}

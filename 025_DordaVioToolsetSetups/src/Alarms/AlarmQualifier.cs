@@ -11,10 +11,7 @@ using DordaVio;
 using DordaVio.Toolset;
 using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.PropertyDatabases;
-using DordaVio.Toolset.Setups.AnalogOutputs;
 using DordaVio.Toolset.Setups.Channels;
-using DordaVio.Toolset.Setups.DigitalOutputs;
-using DordaVio.Toolset.Setups.SwitchedOutputs;
 using DordaVio.Toolset.Setups.SystemStatuses;
 
 namespace DordaVio.Toolset.Setups.Alarms
@@ -778,7 +775,7 @@ namespace DordaVio.Toolset.Setups.Alarms
                     case QualifierSourceType.Channel:
                         // A channel source prefers a rate of 10, but missing that rate does not
                         // raise an error.
-                        formerSourceRequirement = new ChannelRequirement(KeyValidation.ResourceMustBePresent, FixedRequirements.Same)
+                        formerSourceRequirement = new ChannelRequirement(KeyValidation.None, FixedRequirements.None)
                         {
                             PreferredRateConstraintApplies = true,
                             PreferredRate = 10,
@@ -787,10 +784,10 @@ namespace DordaVio.Toolset.Setups.Alarms
                         };
                         break;
                     case QualifierSourceType.BitFieldChannel:
-                        formerSourceRequirement = new BitFieldChannelRequirement(KeyValidation.ResourceMustBePresent, FixedRequirements.Same) { Key = Source as ChannelKey };
+                        formerSourceRequirement = new BitFieldChannelRequirement(KeyValidation.None, FixedRequirements.None) { Key = Source as ChannelKey };
                         // The entry requirement does not require the resource, since presence of
                         // the channel is already checked by the bit field channel requirement.
-                        formerFieldRequirement = new Channels.BitFieldEntryRequirement(KeyValidation.ResourceNotRequired, FixedRequirements.Same)
+                        formerFieldRequirement = new Channels.BitFieldEntryRequirement(KeyValidation.None, FixedRequirements.None)
                                                         {
                                                             Key = Source as ChannelKey,
                                                             BitField = BitField,
@@ -799,7 +796,7 @@ namespace DordaVio.Toolset.Setups.Alarms
                         formerFieldRequirement.ErrorsChanged += bitFieldRequirement_ErrorsChanged;
                         break;
                     case QualifierSourceType.SystemStatus:
-                        formerSourceRequirement = new SystemStatusRequirement(KeyValidation.ResourceMustBePresent, FixedRequirements.Same)
+                        formerSourceRequirement = new SystemStatusRequirement(KeyValidation.None, FixedRequirements.None)
                         {
                             Key = Source as SystemStatusKey,
                             State = StringValue
@@ -1008,7 +1005,7 @@ namespace DordaVio.Toolset.Setups.Alarms
                                 // information is looked up and the unit is kept.
                                 if (quantity != 0)
                                 { 
-                                    ChannelInformation info = MetadataContext.Current.ChannelDatabase.GetInformation(new ChannelIdentifier(theChannel.Name, theChannel.Quantity));
+                                    IChannelDisplayInformation info = MetadataContext.Current.ChannelDatabase.GetInformation(new ChannelIdentifier(theChannel.Name, theChannel.Quantity));
                                     Value.Unit = info.Unit;
                                 }
                                 

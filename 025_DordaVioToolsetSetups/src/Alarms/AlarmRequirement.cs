@@ -20,8 +20,8 @@ namespace DordaVio.Toolset.Setups.Alarms
         /// </summary>
         /// <param name="validation">The key validation requirement.</param>
         /// <param name="fixedRequirements">The fixed requirements.</param>
-        public AlarmRequirement(KeyValidation validation, FixedRequirements fixedRequirements)
-            : base(UsageRestrictions.XY, validation, fixedRequirements)
+        public AlarmRequirement(KeyValidation validation = KeyValidation.None, FixedRequirements fixedRequirements = FixedRequirements.None)
+            : base(UsageRestrictions.None, validation, fixedRequirements)
         {
         }
 

@@ -94,8 +94,8 @@ namespace DordaVio.Toolset.Setups.Alarms
             // since the alarm comes from another setup; it starts with the current source as its
             // key.
             return new AlarmRequirement(
-                KeyValidation.NotNullAndNotResolvedByParent,
-                FixedRequirements.UsageRestrictions) { Key = Source };
+                KeyValidation.ErrorWhenNoKey,
+                FixedRequirements.None) { Key = Source };
         }
 
         /// <summary>

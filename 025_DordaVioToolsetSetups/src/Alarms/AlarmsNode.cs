@@ -41,7 +41,7 @@ namespace DordaVio.Toolset.Setups.Alarms
         internal AlarmsNode()
         {
             // Visibility starts as Available, which is what IsEditable checks.
-            Visibility = SetupNodeVisibility.Available;
+            Visibility = SetupNodeVisibility.Editable;
 
             // Initialize all collections
             s_alarms.SetValue(this, new AlarmCollection());
@@ -197,7 +197,7 @@ namespace DordaVio.Toolset.Setups.Alarms
         public bool IsEditable
         {
             // Only an Available node is editable; any other visibility makes it read-only.
-            get { return Visibility == SetupNodeVisibility.Available; }
+            get { return Visibility == SetupNodeVisibility.Editable; }
         }
 
         /// <summary>

@@ -6,7 +6,6 @@ namespace DordaVio.Toolset.Setups.Alarms
     using System.Linq;
     using DordaVio.Toolset.Setups.Buttons;
     using DordaVio.Toolset.Setups.Comparison;
-    using DordaVio.Toolset.Setups.Device;
 
     /// <summary>
     /// Represents the Alarms Settings.
@@ -151,7 +150,7 @@ namespace DordaVio.Toolset.Setups.Alarms
             s_acknowledgeOperation.SetValue(this, PushButton.AvailableOperations.FirstOrDefault());
             // Null is allowed so no button is needed; the operation is fixed, starting at the
             // first available one, or null when there are none.
-            PushButtonRequirement acknowledgeRequirement = new PushButtonRequirement(KeyValidation.NullAllowed, FixedRequirements.Operation)
+            PushButtonRequirement acknowledgeRequirement = new PushButtonRequirement(KeyValidation.None, FixedRequirements.None)
             {
                 ButtonPressOperation = PushButton.AvailableOperations.FirstOrDefault()
             };

@@ -4,6 +4,8 @@ using DordaVio.Toolset.Setups.Channels;
 
 namespace DordaVio.Toolset.Setups.Buttons
 {
+    using BitField = DordaVio.Toolset.Setups.Channels.BitField;
+
     /// <summary>
     /// Specialized bit field channel class for the Push Button Channels.
     /// </summary>

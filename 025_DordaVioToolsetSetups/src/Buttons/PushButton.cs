@@ -9,6 +9,7 @@ namespace DordaVio.Toolset.Setups.Buttons
     using System.Linq.Expressions;
     using System.Windows.Media;
     using DordaVio.Toolset.Metadata.Core;
+    using DordaVio.Toolset.Setups.Channels;
 
     /// <summary>
     ///  This class represents the ability to monitor an individual button press on a device.
@@ -61,7 +62,7 @@ namespace DordaVio.Toolset.Setups.Buttons
             // The requirement starts with no key. UpdateChannelRequirement fills it in once a
             // channel exists. The preferred rate is read from PushButtonConfiguration.ChannelRate
             // now, so it is 0 if DefineChannel has not run yet.
-            s_channelRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.PreferredRate)
+            s_channelRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None)
             {
                 PreferredRateConstraintApplies = true,
                 PreferredRate = PushButtonConfiguration.ChannelRate

@@ -11,6 +11,7 @@ using DordaVio.Toolset.Setups.Validators;
 
 namespace DordaVio.Toolset.Setups.Buttons
 {
+    using BitField = DordaVio.Toolset.Setups.Channels.BitField;
   /// <summary>
   /// Represents a group of buttons that are connected to the same underlying channel.
   /// </summary>
@@ -668,7 +669,7 @@ namespace DordaVio.Toolset.Setups.Buttons
       // Only the data type is fixed. Quantity must be None, and the preferred rate constraint
       // applies only when MinimumPreferredRate is nonzero.
       s_channelRequirement.SetValue(this, new ChannelRequirement(
-        KeyValidation.None, FixedRequirements.DataType)
+        KeyValidation.None, FixedRequirements.None)
       {
         DataType = dataType,
         DataTypeConstraintApplies = true,

@@ -13,7 +13,7 @@ namespace DordaVio.Toolset.Setups.Buttons
   /// <see cref="Resource"/>.
   /// </summary>
   [Obsolete("Moved to DordaVio.Toolset.Metadata.Core")]
-  public class PushButtonRequirement : ResourceRequirement<PushButtonRequirement>
+  public class PushButtonRequirement : ResourceRequirement<PushButton>
   {
     #region Data Fields
     /// <summary>
@@ -41,7 +41,7 @@ namespace DordaVio.Toolset.Setups.Buttons
     /// </summary>
     public PushButtonRequirement(KeyValidation validation,
       FixedRequirements fixedRequirements)
-      : base(UsageRestrictions.SpecificFunctionality, validation, fixedRequirements)
+      : base(UsageRestrictions.None, validation, fixedRequirements)
     {}
     #endregion // Constructors
 

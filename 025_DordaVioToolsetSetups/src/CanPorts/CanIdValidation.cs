@@ -35,16 +35,16 @@ namespace DordaVio.Toolset.Setups.CanPorts
       }
 
       // Negative identifiers are invalid for both frame types.
-      AddValidator(new Validators.ComparableValidator<Int32, TSetupElement>
-        (0, Validators.ComparisonKind.GreaterThanOrEqualTo,
+      AddValidator(new Setups.Validators.ComparableValidator<Int32, TSetupElement>
+        (0, Setups.Validators.ComparisonKind.GreaterThanOrEqualTo,
         CanPortsResources.CanIdentifierInvalid));
 
       // The limit is chosen per element at validation time, so changing its frame type changes the
       // check. An identifier of 3000 passes for extended frames but fails for standard ones.
-      AddValidator(new Validators.ComparableToValidator<Int32, TSetupElement>(settings =>
+      AddValidator(new Setups.Validators.ComparableToValidator<Int32, TSetupElement>(settings =>
         ((isExtendedIdentifier(settings)) ? s_maxExtendedCanIdentifier :
         s_maxStandardCanIdentifier),
-        Validators.ComparisonKind.LessThanOrEqualTo,
+        Setups.Validators.ComparisonKind.LessThanOrEqualTo,
         CanPortsResources.CanIdentifierNotValidForFrameType));
     }
 
@@ -55,14 +55,14 @@ namespace DordaVio.Toolset.Setups.CanPorts
     /// the canidentifier is an extended identifier.</param>
     public CanIdValidation(Boolean isExtendedIdentifier)
     {
-      AddValidator(new Validators.ComparableValidator<Int32, TSetupElement>
-        (0, Validators.ComparisonKind.GreaterThanOrEqualTo,
+      AddValidator(new Setups.Validators.ComparableValidator<Int32, TSetupElement>
+        (0, Setups.Validators.ComparisonKind.GreaterThanOrEqualTo,
         CanPortsResources.CanIdentifierInvalid));
 
       // Here the frame type is fixed when the validation is constructed.
-      AddValidator(new Validators.ComparableValidator<Int32, TSetupElement>
+      AddValidator(new Setups.Validators.ComparableValidator<Int32, TSetupElement>
         ((isExtendedIdentifier) ? s_maxExtendedCanIdentifier : s_maxStandardCanIdentifier,
-        Validators.ComparisonKind.LessThanOrEqualTo,
+        Setups.Validators.ComparisonKind.LessThanOrEqualTo,
         CanPortsResources.CanIdentifierNotValidForFrameType));
     }
     #endregion // Constructors

@@ -23,14 +23,14 @@ namespace DordaVio.Toolset.Setups.CanPorts
         private static readonly SmartProperty<bool, CanPortRequirement> s_isExculsive = SetupElement.CreateProperty<bool, CanPortRequirement>(requirement => requirement.IsExclusive, new PersistedBooleanData<CanPortRequirement>((requirement, exculsive) => requirement.OnChanged(EventArgs.Empty)));
         private static readonly SmartProperty<IntegerCollection<CanPortRequirement>, CanPortRequirement> s_standardMessageIds = SetupElement.CreateProperty<IntegerCollection<CanPortRequirement>, CanPortRequirement>(requirement => requirement.StandardMessageIds, new PersistedCollectionData<CanPortRequirement, IntegerCollection<CanPortRequirement>, int>());
         private static readonly SmartProperty<IntegerCollection<CanPortRequirement>, CanPortRequirement> s_extendedMessageIds = SetupElement.CreateProperty<IntegerCollection<CanPortRequirement>, CanPortRequirement>(requirement => requirement.ExtendedMessageIds, new PersistedCollectionData<CanPortRequirement, IntegerCollection<CanPortRequirement>, int>());
-        private static readonly CollectionMembershipValidator<int, CanPortRequirement> s_baudRateValidator = new CollectionMembershipValidator<int, CanPortRequirement>(requirement => requirement.AvailableBaudRates, CollectionMembershipKind.Contains, StreamsResources.InvalidBaudRate);
+        private static readonly CollectionMembershipValidator<int, CanPortRequirement> s_baudRateValidator = new CollectionMembershipValidator<int, CanPortRequirement>(requirement => requirement.AvailableBaudRates, CollectionMembershipKind.CollectionContainsValue, StreamsResources.InvalidBaudRate);
 
         #endregion
 
         #region Construction
 
         public CanPortRequirement(KeyValidation validation, FixedRequirements fixedRequirements)
-            : base(UsageRestrictions.InterruptDriven, validation, fixedRequirements)
+            : base(UsageRestrictions.None, validation, fixedRequirements)
         {
             IntegerCollection<CanPortRequirement> extendedMessageIds = new IntegerCollection<CanPortRequirement>();
             extendedMessageIds.CollectionChanged += collection_CollectionChanged;

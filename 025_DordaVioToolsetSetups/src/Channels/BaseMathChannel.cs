@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Linq;
 using DordaVio.Calibration;
@@ -60,7 +61,7 @@ namespace DordaVio.Toolset.Setups.Channels
                 new CoreFunctionalityRequirement { Key = new CoreFunctionalityKey(CoreFunctionality.MathChannels) });
             // The self requirement starts without a key. UpdateSelfRequirement fills it in after
             // initialization.
-            s_selfRequirement.SetValue(this, new ChannelRequirement(KeyValidation.NoValidation, FixedRequirements.None));
+            s_selfRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None));
         }
         #endregion
 

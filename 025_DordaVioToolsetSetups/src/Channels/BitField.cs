@@ -438,12 +438,12 @@ namespace DordaVio.Toolset.Setups.Channels
       public BitFieldEntriesValidation()
       {
         AddValidator(
-          new InternalAllUniqueValidator<BitFieldEntry, String, BitField>(
+          new AllUniqueValidator<BitFieldEntry, String, BitField>(
           entry => entry.Name, 
           ChannelResources.AllBitFieldEntriesMustHaveUniqueNames));
 
         AddValidator(
-          new InternalAllUniqueValidator<BitFieldEntry, UInt32, BitField>(
+          new AllUniqueValidator<BitFieldEntry, UInt32, BitField>(
           entry => entry.Value, 
           ChannelResources.AllBitFieldEntriesMustHaveUniqueValues));
 

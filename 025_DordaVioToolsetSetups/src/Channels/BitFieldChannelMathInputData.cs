@@ -67,7 +67,7 @@ namespace DordaVio.Toolset.Setups.Channels {
     internal BitFieldChannelMathInputData() {
       // A parameterless instance starts with no key; the requirement demands a valid non-null key,
       // so it reports an error until deserialization fills the channel in.
-      s_requirement.SetValue(this, new ChannelRequirement(KeyValidation.ValidAndNotNull, FixedRequirements.All));
+      s_requirement.SetValue(this, new ChannelRequirement(KeyValidation.ErrorWhenNoKey, FixedRequirements.RequiredOnSystem | FixedRequirements.Essential));
       // The on-system requirement applies no key validation and holds a key only while
       // IsRequiredOnSystem is true.
       s_onSystemRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None));
@@ -82,7 +82,7 @@ namespace DordaVio.Toolset.Setups.Channels {
       s_channel.SetValue(this, channel);
       // Both requirements are seeded with the same key so that validation and the on-system flag
       // refer to the channel this input was created for.
-      s_requirement.SetValue(this, new ChannelRequirement(KeyValidation.ValidAndNotNull, FixedRequirements.All) { Key = channel });
+      s_requirement.SetValue(this, new ChannelRequirement(KeyValidation.ErrorWhenNoKey, FixedRequirements.RequiredOnSystem | FixedRequirements.Essential) { Key = channel });
       s_onSystemRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None) { Key = channel });
     }
     #endregion

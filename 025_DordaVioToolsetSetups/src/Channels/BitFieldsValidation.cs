@@ -32,14 +32,14 @@ namespace DordaVio.Toolset.Setups.Channels
         {
             // Each validator names its own message, so duplicate names and duplicate abbreviated
             // names are reported separately.
-            AddValidator(new InternalAllUniqueValidator<BitField, string, TParent>(
+            AddValidator(new AllUniqueValidator<BitField, string, TParent>(
                 delegate(BitField field)
                 {
                     return field.Name;
                 },
                 ChannelResources.AllBitFieldsMustHaveUniqueNames));
 
-            AddValidator(new InternalAllUniqueValidator<BitField, string, TParent>(
+            AddValidator(new AllUniqueValidator<BitField, string, TParent>(
                 delegate(BitField field)
                 {
                     return field.AbbreviatedName;

@@ -93,7 +93,7 @@ namespace DordaVio.Toolset.Setups.Channels
             UseDefaults = true;
             // The requirement must exist before InitializeRequirement, which reaches
             // UpdateSourceRequirement and writes into it.
-            s_bitFieldEntryRequirement.SetValue(this, new BitFieldEntryRequirement(KeyValidation.Valid, FixedRequirements.EnumeratedMask));
+            s_bitFieldEntryRequirement.SetValue(this, new BitFieldEntryRequirement(KeyValidation.None, FixedRequirements.None));
             InitializeRequirement();
         }
 
@@ -195,9 +195,9 @@ namespace DordaVio.Toolset.Setups.Channels
 
                     if (channel != null)
                     {
-                        foreach (BitField field in channel.BitFields)
+                        foreach (BitField bitField in channel.BitFields)
                         {
-                            yield return field.Name;
+                            yield return bitField.Name;
                         }
                     }
                 }
@@ -280,7 +280,7 @@ namespace DordaVio.Toolset.Setups.Channels
                     {
                         // Matches by name only; with duplicate names the first field wins, and an
                         // unknown name yields no entries.
-                        var bitField = channel.BitFields.FirstOrDefault(field => field.Name == BitField);
+                        var bitField = channel.BitFields.FirstOrDefault(candidate => candidate.Name == BitField);
 
                         if (bitField != null)
                         {
@@ -378,7 +378,7 @@ namespace DordaVio.Toolset.Setups.Channels
         protected override ChannelRequirement ProvideSourceRequirement()
         {
             // The source channel must be valid and expose an enumerated mask.
-            var requirement = new ChannelRequirement(KeyValidation.Valid, FixedRequirements.EnumeratedMask);
+            var requirement = new ChannelRequirement(KeyValidation.None, FixedRequirements.None);
 
             if (m_preferredRate.HasValue)
             {

@@ -8,8 +8,6 @@ using System.Runtime;
 using System.Windows;
 using DordaVio;
 using DordaVio.Calibration;
-using DordaVio.Models;
-using DordaVio.MVVM;
 
 namespace DordaVio.Toolset.Setups.Channels
 {

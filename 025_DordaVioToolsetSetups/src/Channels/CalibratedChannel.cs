@@ -77,7 +77,7 @@ namespace DordaVio.Toolset.Setups.Channels
                 throw new ArgumentNullException("resolveVariable");
             }
 
-            s_inputVariableRequirement.SetValue(this, new ChannelRequirement(KeyValidation.RequiresRename, FixedRequirements.None));
+            s_inputVariableRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None));
 
             var mathInputData = new CalibratedMathInputData(inputQuantity);
             s_inputData.SetValue(this, mathInputData);
@@ -98,7 +98,7 @@ namespace DordaVio.Toolset.Setups.Channels
         {
             s_creationRequirement.SetValue(
                 this,
-                new ChannelRequirement(KeyValidation.RequiresRename, FixedRequirements.MustBeAvailable)
+                new ChannelRequirement(KeyValidation.None, FixedRequirements.None)
                 {
                     Minimum = minRate,
                     Maximum = maxRate,

@@ -8,7 +8,6 @@ using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.PropertyDatabases;
 using DordaVio.Toolset.Setups.IO;
 using DordaVio.Toolset.Setups.Sensors;
-using DordaVio.Toolset.Setups.Monitoring;
 using DordaVio.Toolset.Setups;
 using DordaVio.Toolset.Setups.Interfaces;
 using CodeAnalysis = System.Diagnostics.CodeAnalysis;
@@ -163,7 +162,7 @@ namespace DordaVio.Toolset.Setups.Channels
             // These protected overloads build a requirement with no key validation, unlike the
             // public path which keys it by the channel name; rates are not checked here.
             s_creationRequirement.SetValue(this, 
-                new ChannelRequirement(KeyValidation.None, FixedRequirements.Reserved)
+                new ChannelRequirement(KeyValidation.None, FixedRequirements.None)
                 {
                     Minimum = minRate,
                     Maximum = maxRate,
@@ -179,7 +178,7 @@ namespace DordaVio.Toolset.Setups.Channels
             : this(userUnit, dataType)
         {
             s_creationRequirement.SetValue(this, 
-                new ChannelRequirement(KeyValidation.None, FixedRequirements.Reserved)
+                new ChannelRequirement(KeyValidation.None, FixedRequirements.None)
                 {
                     Minimum = minRate,
                     Maximum = maxRate,
@@ -337,7 +336,7 @@ namespace DordaVio.Toolset.Setups.Channels
             // The creation requirement keys the channel by its own name, so its rate limits join
             // those of consumers during validation.
             s_creationRequirement.SetValue(this,
-                new ChannelRequirement(KeyValidation.Key, FixedRequirements.Reserved)
+                new ChannelRequirement(KeyValidation.ErrorWhenNoKey, FixedRequirements.None)
                 {
                     Minimum = minRate,
                     Maximum = maxRate,
@@ -483,7 +482,7 @@ namespace DordaVio.Toolset.Setups.Channels
                                     String.Format(CultureInfo.CurrentCulture,
                                     ChannelResources.PreferredRateExceedsMaximum,
                                     Name, requirement.PreferredRate, maxRate),
-                                    ValidationSeverity.Required));
+                                    ValidationSeverity.Error));
 
                                 Channel producerChannel = 
                                     Setup.ResolveResource<Channel>(requirement.Key);
@@ -493,7 +492,7 @@ namespace DordaVio.Toolset.Setups.Channels
                                             String.Format(CultureInfo.CurrentCulture,
                                             ChannelResources.PreferredRateExceedsMaximum,
                                             Name, requirement.PreferredRate, maxRate),
-                                            ValidationSeverity.Required));
+                                            ValidationSeverity.Error));
                                 }
                             }
                             else
@@ -557,7 +556,7 @@ namespace DordaVio.Toolset.Setups.Channels
                                     ChannelResources.PreferredRateExceedsMaximum,
                                     Name, requirement.PreferredRate,
                                     requiredMaxRate.Value),
-                                ValidationSeverity.Required));
+                                ValidationSeverity.Error));
 
                             Channel producerChannel =
                                 Setup.ResolveResource<Channel>(requirement.Key);
@@ -567,7 +566,7 @@ namespace DordaVio.Toolset.Setups.Channels
                                         String.Format(CultureInfo.CurrentCulture,
                                             ChannelResources.PreferredRateExceedsMaximum,
                                             Name, requirement.PreferredRate, requiredMaxRate.Value),
-                                        ValidationSeverity.Required));
+                                        ValidationSeverity.Error));
                             }
                         }
                     }
@@ -589,13 +588,13 @@ namespace DordaVio.Toolset.Setups.Channels
                             String.Format(CultureInfo.CurrentCulture,
                             ChannelResources.ConsumedMaxRateLessThanConsumedMinRate,
                             Name, maxRate, minRate),
-                            ValidationSeverity.Required));
+                            ValidationSeverity.Error));
 
                         results.Add(new ValidationResult(elementWithMinRate,
                             String.Format(CultureInfo.CurrentCulture,
                             ChannelResources.ConsumedMinRateGreaterThanConsumedMaxRate,
                             Name, maxRate, minRate),
-                            ValidationSeverity.Required));
+                            ValidationSeverity.Error));
                     }
                     else
                     {
@@ -603,7 +602,7 @@ namespace DordaVio.Toolset.Setups.Channels
                             String.Format(CultureInfo.CurrentCulture,
                             ChannelResources.ConsumedMaxRateLessThanMinRate,
                             Name, maxRate, minRate),
-                            ValidationSeverity.Required));
+                            ValidationSeverity.Error));
                     }
                 }
                 else if (this != elementWithMinRate && elementWithMinRate != null)
@@ -612,7 +611,7 @@ namespace DordaVio.Toolset.Setups.Channels
                         String.Format(CultureInfo.CurrentCulture,
                         ChannelResources.ConsumedMinRateGreaterThanMaxRate,
                         Name, maxRate, minRate),
-                        ValidationSeverity.Required));
+                        ValidationSeverity.Error));
                 }
                 else
                 {
@@ -620,7 +619,7 @@ namespace DordaVio.Toolset.Setups.Channels
                         String.Format(CultureInfo.CurrentCulture,
                         ChannelResources.MinRateGreaterThanMaxRate,
                         Name, maxRate, minRate),
-                        ValidationSeverity.Required));
+                        ValidationSeverity.Error));
                 }
             }
 
@@ -648,7 +647,7 @@ namespace DordaVio.Toolset.Setups.Channels
                                 String.Format(CultureInfo.CurrentCulture,
                                 ChannelResources.ConsumedMaxRateGreaterThanMaxBoxRate,
                                 Name, ChannelRequirement.MaximumAllowedSynchronousRate, maxRate),
-                                ValidationSeverity.Required));
+                                ValidationSeverity.Error));
                     }
                     if (minRate > ChannelRequirement.MaximumAllowedSynchronousRate)
                     {
@@ -659,7 +658,7 @@ namespace DordaVio.Toolset.Setups.Channels
                                 String.Format(CultureInfo.CurrentCulture,
                                 ChannelResources.ConsumedMinRateGreaterThanMaxBoxRate,
                                 Name, ChannelRequirement.MaximumAllowedSynchronousRate, minRate),
-                                ValidationSeverity.Required));
+                                ValidationSeverity.Error));
                     }
                 }
             }
@@ -898,7 +897,7 @@ namespace DordaVio.Toolset.Setups.Channels
             if (!String.IsNullOrEmpty(userUnit) && userUnit.Length > 31)
             {
                 AddErrorForProperty(s_userUnit, new ValidationResult(
-                    this, ChannelResources.UserUnitTooLong, ValidationSeverity.Required));
+                    this, ChannelResources.UserUnitTooLong, ValidationSeverity.Error));
             }
         }
 

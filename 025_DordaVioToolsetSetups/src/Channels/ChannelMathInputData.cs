@@ -68,8 +68,8 @@ namespace DordaVio.Toolset.Setups.Channels
     {
       // The parameterless constructor leaves the channel unset; Deserialize supplies it and then
       // fixes up the compatibility requirement key.
-      s_onSystemRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.MustExistOnSystem));
-      s_requirement.SetValue(this, new ChannelRequirement(KeyValidation.CompatibleChannels, FixedRequirements.MayNotExistOnSystem) { QuantityConstraintApplies = true });
+      s_onSystemRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.RequiredOnSystem));
+      s_requirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None) { QuantityConstraintApplies = true });
     }
 
     /// <summary>
@@ -90,8 +90,8 @@ namespace DordaVio.Toolset.Setups.Channels
       // ConfigureRate later adjusts for a key input.
       s_limitRate.SetValue(this, true);
       s_useMaximumRateOfChannel.SetValue(this, true);
-      s_requirement.SetValue(this, new ChannelRequirement(KeyValidation.CompatibleChannels, FixedRequirements.MayNotExistOnSystem) { QuantityConstraintApplies = true, Key = channel });
-      s_onSystemRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.MustExistOnSystem) { Key = channel });
+      s_requirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None) { QuantityConstraintApplies = true, Key = channel });
+      s_onSystemRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.RequiredOnSystem) { Key = channel });
     }
 
     /// <summary>

@@ -43,7 +43,7 @@ namespace DordaVio.Toolset.Setups.Channels
         ///  class via the <see cref="ResourceRequirement{TResource}.Supported"/> property. This item is optional and is
         ///  <see cref="FixedRequirements.None"/> by default.
         /// </param>
-        public ChannelRequirement(KeyValidation validation, FixedRequirements fixedRequirements)
+        public ChannelRequirement(KeyValidation validation = KeyValidation.None, FixedRequirements fixedRequirements = FixedRequirements.None)
             : base(UsageRestrictions.None, validation, fixedRequirements)
         {
             // 

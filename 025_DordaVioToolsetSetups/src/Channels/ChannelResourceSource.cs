@@ -39,7 +39,7 @@ namespace DordaVio.Toolset.Setups.Channels {
     /// Changing the validation mode rebuilds the whole source requirement, because the mode is
     /// passed to the ChannelRequirement constructor and cannot be applied afterwards.
     /// </summary>
-    KeyValidation m_keyValidation = KeyValidation.Default;
+    KeyValidation m_keyValidation = KeyValidation.None;
     public KeyValidation KeyValidation {
       get { return m_keyValidation; }
       set {
@@ -277,7 +277,7 @@ namespace DordaVio.Toolset.Setups.Channels {
     /// A channel requirement representing the details of the source.
     /// </returns>
     protected override ChannelRequirement ProvideSourceRequirement() {
-      var result = new ChannelRequirement(m_keyValidation, FixedRequirements.Key);
+      var result = new ChannelRequirement(m_keyValidation, FixedRequirements.None);
       if (m_unitInformationRequired) {
         result.QuantityConstraintApplies = true;
       }

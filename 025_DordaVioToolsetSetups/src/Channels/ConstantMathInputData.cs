@@ -42,16 +42,16 @@ namespace DordaVio.Toolset.Setups.Channels
         {
             // Without a key, the quantity constraint is left off; it is only enabled when
             // constructed with a specific constant.
-            s_requirement.SetValue(this, new ConstantRequirement(KeyValidation.ExistingKeySelected, 
-                FixedRequirements.UnfixedKeysOnly));
+            s_requirement.SetValue(this, new ConstantRequirement(KeyValidation.None, 
+                FixedRequirements.None));
         }
 
         internal ConstantMathInputData(ConstantKey constant)
         {
             s_constant.SetValue(this, constant);
 
-            s_requirement.SetValue(this, new ConstantRequirement(KeyValidation.ExistingKeySelected,
-                FixedRequirements.UnfixedKeysOnly)
+            s_requirement.SetValue(this, new ConstantRequirement(KeyValidation.None,
+                FixedRequirements.None)
             {
                 QuantityConstraintApplies = true, Key = constant
             });

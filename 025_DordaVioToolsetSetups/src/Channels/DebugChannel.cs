@@ -36,7 +36,7 @@ namespace DordaVio.Toolset.Setups.Channels
         {
             // This constructor leaves the requirement's rate limits and key at their defaults.
             // Only the constructors that take a name pin them.
-            s_creationRequirement.SetValue(this, new ChannelRequirement(KeyValidation.Valid, FixedRequirements.DataTypeAndQuantity) {
+            s_creationRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None) {
                  RateConstraintsApply = true
             });
             // Every DebugChannel is diagnostic, whichever constructor built it.
@@ -62,7 +62,7 @@ namespace DordaVio.Toolset.Setups.Channels
             }
             // Minimum and Maximum are both set to rate, which fixes the channel at a single sample
             // rate: rate 100 allows only 100. The key is built from the channel name.
-            s_creationRequirement.SetValue(this, new ChannelRequirement(KeyValidation.Valid, FixedRequirements.DataTypeAndQuantity) {
+            s_creationRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None) {
                 RateConstraintsApply = true, Maximum = rate, Minimum = rate, Key = new ChannelKey(name)
             });
             base.IsDiagnostic = true;
@@ -82,7 +82,7 @@ namespace DordaVio.Toolset.Setups.Channels
             if (string.IsNullOrEmpty(name)) {
                 throw new ArgumentNullException("name");
             }
-            s_creationRequirement.SetValue(this, new ChannelRequirement(KeyValidation.Valid, FixedRequirements.DataTypeAndQuantity) {
+            s_creationRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None) {
                 RateConstraintsApply = true, Maximum = rate, Minimum = rate, Key = new ChannelKey(name)
             });
             base.IsDiagnostic = true;

@@ -100,8 +100,8 @@ namespace DordaVio.Toolset.Setups.Channels
         {
             // Without a key, the on-system requirement skips key validation and checks the
             // quantity only.
-            s_onSystemRequirement.SetValue(this, new LookupTableRequirement(KeyValidation.Skip, FixedRequirements.QuantityOnly));
-            s_requirement.SetValue(this, new LookupTableRequirement(KeyValidation.Valid, FixedRequirements.DataTypeAndQuantity));
+            s_onSystemRequirement.SetValue(this, new LookupTableRequirement(KeyValidation.None, FixedRequirements.None));
+            s_requirement.SetValue(this, new LookupTableRequirement(KeyValidation.None, FixedRequirements.None));
         }
 
         /// <summary>
@@ -114,7 +114,7 @@ namespace DordaVio.Toolset.Setups.Channels
             s_lookupTable.SetValue(this, lookupTable);
             s_requirement.SetValue(
                 this,
-                new LookupTableRequirement(KeyValidation.Valid, FixedRequirements.DataTypeAndQuantity)
+                new LookupTableRequirement(KeyValidation.None, FixedRequirements.None)
                 {
                     QuantityConstraintApplies = true,
                     Key = lookupTable
@@ -123,7 +123,7 @@ namespace DordaVio.Toolset.Setups.Channels
             // This starts out carrying the key, so IsRequiredOnSystem is true for a non-null key.
             s_onSystemRequirement.SetValue(
                 this,
-                new LookupTableRequirement(KeyValidation.Skip, FixedRequirements.QuantityOnly) { Key = lookupTable });
+                new LookupTableRequirement(KeyValidation.None, FixedRequirements.None) { Key = lookupTable });
 
         }
 

@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
 using System.Windows;
 using DordaVio.Calibration;
-using DordaVio.DataSources;
 using DordaVio.Dbc;
 using DordaVio.Toolset.Setups.Validators;
 
@@ -45,7 +45,7 @@ namespace DordaVio.Toolset.Setups.Channels
             : base(true)
         {
             s_channelInputs.SetValue(this, new BitFieldChannelMathInputDataCollection(OnChannelInputsChanged));
-            s_creationRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.SampleSize));
+            s_creationRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None));
             s_mathChannelFunctionalityRequirement.SetValue(this, new CoreFunctionalityRequirement{ Key = new CoreFunctionalityKey(CoreFunctionality.MathChannels)});
 
             // New channels start in KeyInput mode, so no system rate is needed yet.
@@ -420,7 +420,7 @@ namespace DordaVio.Toolset.Setups.Channels
                         {
                             if (rightShift != 0)
                             {
-                                entryNode = new BinaryNode(entryNode, new ConstNode(rightShift), MathOperator.BitRightShift);
+                                entryNode = new BinaryNode(entryNode, new ConstNode(rightShift), MathOperator.RightShift);
                             }
                         }
                         else
@@ -440,7 +440,7 @@ namespace DordaVio.Toolset.Setups.Channels
                             // The first entry whose node is non-zero wins. A later entry is used
                             // only while the earlier chain still evaluates to 0, so entry order
                             // sets priority.
-                            bitFieldNode = new NaryNode(MathOperator.IfThenElse, 3)
+                            bitFieldNode = new NaryNode(MathOperator.If, 3)
                             {
                                 MathNodeList = { new BinaryNode(bitFieldNode, new ConstNode(0), MathOperator.Equal), entryNode, bitFieldNode }
                             };
@@ -450,7 +450,7 @@ namespace DordaVio.Toolset.Setups.Channels
 
                 // Fields are combined with a bitwise OR, so they are assumed to occupy disjoint
                 // bits.
-                rootNode = rootNode == null ? bitFieldNode : new BinaryNode(rootNode, bitFieldNode, MathOperator.BitOr);
+                rootNode = rootNode == null ? bitFieldNode : new BinaryNode(rootNode, bitFieldNode, MathOperator.BitwiseOr);
             }
 
             return rootNode ?? new ConstNode(0);

@@ -7,7 +7,6 @@ using System.Runtime;
 using System.Windows;
 using DordaVio;
 using DordaVio.Calibration;
-using DordaVio.Models;
 
 namespace DordaVio.Toolset.Setups.Channels
 {

@@ -117,7 +117,7 @@ namespace DordaVio.Toolset.Setups.Channels
 
             // The requirement accepts any key and any known rate at first; ApplyRateMode and
             // UpdateRateRequirements narrow it later.
-            ChannelRequirement creationRequirement = new ChannelRequirement(KeyValidation.AnyKey, FixedRequirements.AllowAnyKnownRate);
+            ChannelRequirement creationRequirement = new ChannelRequirement(KeyValidation.None, FixedRequirements.None);
             s_creationRequirement.SetValue(this, creationRequirement);
 
             // The function starts with no variables. ResolveVariable maps only "x" to KeyInput,

@@ -275,8 +275,8 @@ namespace DordaVio.Toolset.Setups.Channels
 		{
 			// The channel key is not checked here. The bit field requirement needs a key and
 			// validates it, along with the field and entry names.
-			s_requirement.SetValue( this, new ChannelRequirement( KeyValidation.None, FixedRequirements.Optional ) );
-			s_bitFieldRequirement.SetValue( this, new BitFieldEntryRequirement( KeyValidation.Required | KeyValidation.ValidateKey, FixedRequirements.Optional ) );
+			s_requirement.SetValue( this, new ChannelRequirement( KeyValidation.None, FixedRequirements.None ) );
+			s_bitFieldRequirement.SetValue( this, new BitFieldEntryRequirement( KeyValidation.ErrorWhenNoKey | KeyValidation.ErrorWhenNoKey, FixedRequirements.None ) );
 		}
 
 		#endregion
@@ -397,11 +397,11 @@ namespace DordaVio.Toolset.Setups.Channels
 				switch( Test )
 				{
 					case BitwiseTest.Equals:
-						op = MathOperator.NotEquals;
+						op = MathOperator.NotEqual;
 						combine = MathOperator.And;
 						break;
 					case BitwiseTest.NotEquals:
-						op = MathOperator.Equals;
+						op = MathOperator.Equal;
 						combine = MathOperator.Or;
 						break;
 					default:
@@ -423,10 +423,10 @@ namespace DordaVio.Toolset.Setups.Channels
 				switch( Test )
 				{
 					case BitwiseTest.Equals:
-						op = MathOperator.Equals;
+						op = MathOperator.Equal;
 						break;
 					case BitwiseTest.NotEquals:
-						op = MathOperator.NotEquals;
+						op = MathOperator.NotEqual;
 						break;
 					default:
 						throw new UnexpectedEnumValueException( "Test", (int) Test, typeof( BitwiseTest ) );

@@ -74,7 +74,7 @@ namespace DordaVio.Toolset.Setups.Channels
 		{
 			// Each instance gets one requirement object. UpdateChannelRequirements later changes
 			// only its Key and never replaces it.
-			s_requirement.SetValue(this, new ChannelRequirement(KeyValidation.Resolved, FixedRequirements.ArithmeticOperations));
+			s_requirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None));
 			// The default threshold is a Float32 value of raw quantity.
 			s_threshold.SetValue(this, new Value(DordaVio.Toolset.DataType.F32, DordaVio.Quantity.None));
 		}
@@ -293,7 +293,7 @@ namespace DordaVio.Toolset.Setups.Channels
 
 			// Select over three operands: when the comparison holds the result is 1.0, otherwise
 			// 0.0.
-			return new NaryNode(MathOperator.Select, 3)
+			return new NaryNode(MathOperator.If, 3)
 			{
 				MathNodeList =
 				{

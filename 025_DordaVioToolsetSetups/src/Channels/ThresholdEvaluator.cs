@@ -28,7 +28,7 @@ namespace DordaVio.Toolset.Setups.Channels
             s_upperThreshold.SetValue(this, new Value(DataType.F64));
             // A hidden requirement whose key follows Channel. Its errors are linked onto the
             // Channel property in the static constructor.
-            s_requirement.SetValue(this, new ChannelRequirement(KeyValidation.Optional, FixedRequirements.Channel));
+            s_requirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None));
         }
 
         /// <summary>
@@ -422,12 +422,12 @@ namespace DordaVio.Toolset.Setups.Channels
             // Each single-threshold node has three children: the comparison, 1 and 0. It yields 1
             // when the channel value passes that comparison and 0 otherwise. The Both case below
             // nests these nodes in the same three-child form.
-            var lowerTrue = new Calibration.NaryNode(Calibration.MathOperator.Tree, 3);
+            var lowerTrue = new Calibration.NaryNode(Calibration.MathOperator.If, 3);
             lowerTrue.MathNodeList.Add(BuildComparison(channelNode, LowerThreshold, LowerThresholdComparison));
             lowerTrue.MathNodeList.Add(new Calibration.ConstNode(1));
             lowerTrue.MathNodeList.Add(new Calibration.ConstNode(0));
 
-            var upperTrue = new Calibration.NaryNode(Calibration.MathOperator.Tree, 3);
+            var upperTrue = new Calibration.NaryNode(Calibration.MathOperator.If, 3);
             upperTrue.MathNodeList.Add(BuildComparison(channelNode, UpperThreshold, UpperThresholdComparison));
             upperTrue.MathNodeList.Add(new Calibration.ConstNode(1));
             upperTrue.MathNodeList.Add(new Calibration.ConstNode(0));
@@ -441,7 +441,7 @@ namespace DordaVio.Toolset.Setups.Channels
                 case ThresholdUsage.Both:
                     // The condition of this node is always the upper comparison. Only the values
                     // for its true and false branches differ between the mixed-direction cases.
-                    var both = new Calibration.NaryNode(Calibration.MathOperator.Tree, 3);
+                    var both = new Calibration.NaryNode(Calibration.MathOperator.If, 3);
                     both.MathNodeList.Add(BuildComparison(channelNode, UpperThreshold, UpperThresholdComparison));
                     if (IsLessComparison(LowerThresholdComparison))
                     {
@@ -490,16 +490,16 @@ namespace DordaVio.Toolset.Setups.Channels
             switch (comparison)
             {
                 case ThresholdComparisonType.GreaterThan:
-                    compOperator = Calibration.MathOperator.Greater;
+                    compOperator = Calibration.MathOperator.GreaterThan;
                     break;
                 case ThresholdComparisonType.GreaterThanOrEqual:
-                    compOperator = Calibration.MathOperator.GreaterOrEqual;
+                    compOperator = Calibration.MathOperator.GreaterThanOrEqual;
                     break;
                 case ThresholdComparisonType.LessThan:
-                    compOperator = Calibration.MathOperator.Less;
+                    compOperator = Calibration.MathOperator.LessThan;
                     break;
                 case ThresholdComparisonType.LessThanOrEqual:
-                    compOperator = Calibration.MathOperator.LessOrEqual;
+                    compOperator = Calibration.MathOperator.LessThanOrEqual;
                     break;
                 default:
                     throw new UnexpectedEnumValueException(nameof(comparison), (int)comparison, typeof(ThresholdComparisonType));

@@ -5,6 +5,7 @@ using Color = System.Windows.Media.Color;
 
 namespace DordaVio.Toolset.Setups.Comparison
 {
+    using BitFieldEntry = DordaVio.Toolset.Setups.Channels.BitFieldEntry;
    /// <summary>
    /// Obsolete: moved to DordaVio.Toolset.Metadata.Core.
    /// </summary>

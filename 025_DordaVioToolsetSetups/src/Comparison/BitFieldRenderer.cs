@@ -6,6 +6,8 @@ using Color = System.Windows.Media.Color;
 
 namespace DordaVio.Toolset.Setups.Comparison
 {
+    using BitField = DordaVio.Toolset.Setups.Channels.BitField;
+    using BitFieldEntry = DordaVio.Toolset.Setups.Channels.BitFieldEntry;
    /// <summary>
    /// Obsolete: moved to DordaVio.Toolset.Metadata.Core.
    /// </summary>

@@ -22,7 +22,7 @@ namespace DordaVio.Toolset.Setups.Comparison
         /// <returns>
         /// The formatted function.
         /// </returns>
-        public static string Format(this CoefficientsFunction function, string inputName, string outputName)
+        public static string Format(this CoefficientsFunction function, string inputName, string outputName = null)
         {
             if (function == null)
             {

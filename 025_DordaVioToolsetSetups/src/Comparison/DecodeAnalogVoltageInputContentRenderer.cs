@@ -59,7 +59,7 @@ namespace DordaVio.Toolset.Setups.Comparison
                                   : timeoutBehaviorString;
 
             // Output the termination if defined.
-            if (content.Termination != Setups.IO.AnalogIOTermination.Disabled)
+            if (content.Termination != Setups.IO.AnalogIOTermination.None)
             {
                 Termination = string.Format(CultureInfo.InvariantCulture, ComparisonResources.AnalogIOTerminationFormat, content.TerminationResistance, content.Termination.Format());
             }

@@ -42,7 +42,7 @@ namespace DordaVio.Toolset.Setups.Comparison
 
             foreach (var item in content.Buttons)
             {
-                m_buttons.Add(item.Name);
+                m_buttons.Add(item.InternalName);
             }
         }
     }

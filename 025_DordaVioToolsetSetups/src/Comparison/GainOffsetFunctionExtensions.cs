@@ -14,7 +14,7 @@ namespace DordaVio.Toolset.Setups.Comparison
         /// <summary>
         /// Formats the resource using Pontos conventions.
         /// </summary>
-        public static string Format(this GainOffsetFunction function, string inputName, string outputName)
+        public static string Format(this GainOffsetFunction function, string inputName, string outputName = null)
         {
             if (function == null) throw new ArgumentNullException("function");
 

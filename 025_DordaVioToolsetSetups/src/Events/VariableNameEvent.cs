@@ -48,7 +48,7 @@ namespace DordaVio.Toolset.Setups.Events
         /// A sequence of <see cref="InformationDecodeArgument"/> instances describing the decodes to populate,
         /// or <see langword="null"/> for no decodes.
         /// </param>
-        public VariableNameEvent(ushort idBand, String description, IEnumerable<InformationDecodeArgument> decodes)
+        public VariableNameEvent(ushort idBand, String description, IEnumerable<InformationDecodeArgument> decodes = null)
             : base(idBand, description, decodes)
         {
             // Documented.

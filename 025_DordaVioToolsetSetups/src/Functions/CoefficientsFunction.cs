@@ -1,6 +1,5 @@
 using DordaVio.Calibration;
 using DordaVio.Toolset.Setups.Channels;
-using DordaVio.Toolset.Setups.Reporting;
 using DordaVio.Toolset.Setups.Validators;
 using System;
 using System.Collections.Generic;
@@ -60,7 +59,7 @@ namespace DordaVio.Toolset.Setups.Functions
 		{
 			public CoefficientValidation()
 			{
-				AddValidator(new InternalAllUniqueValidator<Coefficient, int, CoefficientsFunction>(coefficient => coefficient.Order, FunctionsResources.PolynomialFunctionCoefficentOrdersNotUnique));
+				AddValidator(new AllUniqueValidator<Coefficient, int, CoefficientsFunction>(coefficient => coefficient.Order, FunctionsResources.PolynomialFunctionCoefficentOrdersNotUnique));
 
 				AddValidator(new MinimumItemCountValidator<Coefficient, CoefficientsFunction>(1, FunctionsResources.TooFewPolynomialCoefficents));
 
@@ -151,7 +150,7 @@ namespace DordaVio.Toolset.Setups.Functions
 
 			// Builds Horner's form from the highest order down; for values [1, 2, 3] the tree is 1
 			// + x*(2 + x*3).
-			foreach(double value in values.Reverse())
+			foreach(double value in Enumerable.Reverse(values))
 			{
 				ConstNode val = new ConstNode(value);
 				if (first)

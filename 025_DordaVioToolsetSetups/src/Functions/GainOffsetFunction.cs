@@ -235,9 +235,9 @@ namespace DordaVio.Toolset.Setups.Functions {
             } else {
                 if(ApplyOffsetBeforeGain) {
                     result = new BinaryNode(result, offset, MathOperator.Plus);
-                    result = new BinaryNode(result, gain, MathOperator.Times);
+                    result = new BinaryNode(result, gain, MathOperator.Multiply);
                 } else {
-                    result = new BinaryNode(result, gain, MathOperator.Times);
+                    result = new BinaryNode(result, gain, MathOperator.Multiply);
                     result = new BinaryNode(result, offset, MathOperator.Plus);
                 }
             }

@@ -3,7 +3,6 @@ namespace DordaVio.Toolset.Setups.Functions {
     using System.Diagnostics;
     using System.IO;
     using Properties;
-    using Resources;
 
     /// <summary>
     /// Represents an entry in a lookup table, with the coordinates along the X axis and a value along the Y axis.

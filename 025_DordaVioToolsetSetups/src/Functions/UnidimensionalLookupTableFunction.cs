@@ -9,7 +9,6 @@ using System.Xml.Serialization;
 using DordaVio.Calibration;
 using DordaVio.Dbc;
 using DordaVio.Toolset.Setups.Channels;
-using DordaVio.Toolset.Setups.Units;
 using DordaVio.Toolset.Setups.Validators;
 
 namespace DordaVio.Toolset.Setups.Functions
@@ -218,15 +217,15 @@ namespace DordaVio.Toolset.Setups.Functions
         switch( InterpolationMode )
         {
           case LookupTableInterpolationMode.Interpolate:
-            internalIndex.InterpolationType = InterpolationType.Linear;
+            internalIndex.InterpolationType = InterpolationType.Interpolate;
             break;
 
           case LookupTableInterpolationMode.Extrapolate:
-            internalIndex.InterpolationType = InterpolationType.Polynomial;
+            internalIndex.InterpolationType = InterpolationType.Extrapolate;
             break;
 
           case LookupTableInterpolationMode.SampleAndHold:
-            internalIndex.InterpolationType = InterpolationType.Constant;
+            internalIndex.InterpolationType = InterpolationType.SampleAndHold;
             break;
 
           default:

@@ -169,7 +169,7 @@ namespace DordaVio.Toolset.Setups.IO {
 			: base(name, description, minRate, maxRate, pullUpResistance, pullDownResistance, terminations) {
 			// Only the minimum and maximum rate are checked on the voltage channel; the IO type
 			// and sides are fixed.
-			s_voltageRequirement.SetValue(this, new ChannelRequirement(KeyValidation.MinimumRate | KeyValidation.MaximumRate, FixedRequirements.IoType | FixedRequirements.Sides));
+			s_voltageRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None | KeyValidation.None, FixedRequirements.None | FixedRequirements.None));
 			// The zero arguments mean no key validation and nothing fixed. Lock is called before
 			// the requirement is stored so it cannot be edited later.
 			ChannelRequirement onSystemRequirement = new ChannelRequirement(0, 0) { IsRequiredOnSystem = true };

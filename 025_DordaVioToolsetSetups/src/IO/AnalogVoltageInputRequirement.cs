@@ -21,7 +21,7 @@ namespace DordaVio.Toolset.Setups.IO {
 		/// <remarks><see cref="SensorType"/> is initialized to <see cref="AnalogVoltageSensorType.Standard"/></remarks>
 		/// <param name="validation">Key-validations to perform when validating an examined voltage input</param>
 		/// <param name="fixedRequirements">Fixed requirements</param>
-		public AnalogVoltageInputRequirement(KeyValidation validation, FixedRequirements fixedRequirements) : base(UsageRestrictions.None, validation, fixedRequirements) {
+		public AnalogVoltageInputRequirement(KeyValidation validation = KeyValidation.None, FixedRequirements fixedRequirements = FixedRequirements.None) : base(UsageRestrictions.None, validation, fixedRequirements) {
 			// Set explicitly so that new requirements start at Standard, matching the default
 			// sensor type list used for inputs.
 			s_sensorType.SetValue(this, AnalogVoltageSensorType.Standard);

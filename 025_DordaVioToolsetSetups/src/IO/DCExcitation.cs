@@ -343,7 +343,7 @@ namespace DordaVio.Toolset.Setups.IO {
 
       private static readonly CollectionMembershipValidator<double, DCExcitation> s_voltageValidator =
          new CollectionMembershipValidator<double, DCExcitation>(excitation => excitation.AvailableNominalVoltages,
-            CollectionMembershipKind.MustBeContained, errorMessageFormat: IOResources.NominalVoltageNotAllowed, formatter: IOResources.VoltageFormatter);
+            CollectionMembershipKind.CollectionContainsValue, IOResources.NominalVoltageNotAllowed, IOResources.VoltageFormatter);
       #endregion
    }
 }

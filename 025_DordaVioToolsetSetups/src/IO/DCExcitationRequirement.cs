@@ -27,7 +27,7 @@ namespace DordaVio.Toolset.Setups.IO {
       /// <param name="fixedRequirements">Specifies whether the requirements for this instance can be changed.</param>
       /// <seealso cref="Key"/>
       public DCExcitationRequirement(KeyValidation validation, FixedRequirements fixedRequirements)
-         : base(UsageRestrictions.Shared, validation, fixedRequirements) {
+         : base(UsageRestrictions.None, validation, fixedRequirements) {
       }
       #endregion
 
@@ -170,7 +170,7 @@ namespace DordaVio.Toolset.Setups.IO {
          if (dcResource != null && dcResource.NominalVoltage != NominalVoltage) {
             AddError(new ValidationResult(this,
                string.Format(CultureInfo.CurrentCulture, IOResources.NominalVoltageMismatch, dcResource.Name, dcResource.NominalVoltage, NominalVoltage),
-               ValidationSeverity.Failed));
+               ValidationSeverity.Error));
          }
          return validationResults;
       }
@@ -202,7 +202,7 @@ namespace DordaVio.Toolset.Setups.IO {
          // checked, so it may keep 0. The upper range is checked against the excitation's
          // available voltages, not here.
          if (IsEnabled && NominalVoltage <= 0) {
-            this.AddErrorForProperty(s_nominalVoltage, new ValidationResult(this, IOResources.NominalExcitationVoltageMustBePositive, ValidationSeverity.Failed));
+            this.AddErrorForProperty(s_nominalVoltage, new ValidationResult(this, IOResources.NominalExcitationVoltageMustBePositive, ValidationSeverity.Error));
          }
       }
 

@@ -130,18 +130,18 @@ namespace DordaVio.Toolset.Setups.IO
 		{
 			// Each visible channel is mandatory. Its Key starts unset and is filled in when the
 			// matching port is created.
-			s_signalLevelRequirement.SetValue( this, new ChannelRequirement( KeyValidation.Mandatory, FixedRequirements.NotAllowed ) );
-			s_trailingEdgeCountRequirement.SetValue( this, new ChannelRequirement( KeyValidation.Mandatory, FixedRequirements.NotAllowed ) );
-			s_leadingEdgeTimeRequirement.SetValue( this, new ChannelRequirement( KeyValidation.Mandatory, FixedRequirements.NotAllowed ) );
-			s_pulseDurationRequirement.SetValue( this, new ChannelRequirement( KeyValidation.Mandatory, FixedRequirements.NotAllowed ) );
+			s_signalLevelRequirement.SetValue( this, new ChannelRequirement( KeyValidation.ErrorWhenNoKey, FixedRequirements.None ) );
+			s_trailingEdgeCountRequirement.SetValue( this, new ChannelRequirement( KeyValidation.ErrorWhenNoKey, FixedRequirements.None ) );
+			s_leadingEdgeTimeRequirement.SetValue( this, new ChannelRequirement( KeyValidation.ErrorWhenNoKey, FixedRequirements.None ) );
+			s_pulseDurationRequirement.SetValue( this, new ChannelRequirement( KeyValidation.ErrorWhenNoKey, FixedRequirements.None ) );
 
 			// The on-system requirements start optional with no key. UpdateOnSystemRequirements
 			// sets or clears their keys whenever the input's required-on-system state or name
 			// changes.
-			s_signalLevelOnSystemRequirement.SetValue( this, new ChannelRequirement( KeyValidation.Optional, FixedRequirements.Denied ) );
-			s_trailingEdgeCountOnSystemRequirement.SetValue( this, new ChannelRequirement( KeyValidation.Optional, FixedRequirements.Denied ) );
-			s_leadingEdgeTimeOnSystemRequirement.SetValue( this, new ChannelRequirement( KeyValidation.Optional, FixedRequirements.Denied ) );
-			s_pulseDurationOnSystemRequirement.SetValue( this, new ChannelRequirement( KeyValidation.Optional, FixedRequirements.Denied ) );
+			s_signalLevelOnSystemRequirement.SetValue( this, new ChannelRequirement( KeyValidation.None, FixedRequirements.None ) );
+			s_trailingEdgeCountOnSystemRequirement.SetValue( this, new ChannelRequirement( KeyValidation.None, FixedRequirements.None ) );
+			s_leadingEdgeTimeOnSystemRequirement.SetValue( this, new ChannelRequirement( KeyValidation.None, FixedRequirements.None ) );
+			s_pulseDurationOnSystemRequirement.SetValue( this, new ChannelRequirement( KeyValidation.None, FixedRequirements.None ) );
 		}
 		#endregion
 

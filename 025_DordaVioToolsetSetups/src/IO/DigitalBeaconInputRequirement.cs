@@ -12,8 +12,8 @@ using System.Xml.Serialization;
 
 using DordaVio.Toolset.Setups.Channels;
 
-using Res = DordaVio.Toolset.Setups.IOResources;
-using SR = DordaVio.Toolset.Setups.SetupResources;
+using Res = DordaVio.Toolset.Setups.IO.IOResources;
+using SR = DordaVio.Toolset.Setups.SetupsResources;
 
 #endregion
 
@@ -41,7 +41,7 @@ namespace DordaVio.Toolset.Setups.IO
         /// Initializes a new instance of the <see cref="DigitalBeaconInputRequirement"/> class.
         /// </summary>
         public DigitalBeaconInputRequirement(KeyValidation validation, FixedRequirements fixedRequirements)
-            : base(UsageRestrictions.ReadOnly, validation, fixedRequirements)
+            : base(UsageRestrictions.None, validation, fixedRequirements)
         {
             // Nothing to do
         }

@@ -176,7 +176,7 @@ namespace DordaVio.Toolset.Setups.IO {
                Resource.EnsureValidationResultsInitialized(ref results, baseResults);
                results.Add(new ValidationResult(inputRequirement.Parent,
                   string.Format(CultureInfo.CurrentCulture, IOResources.MaxRateExceeded, Name, inputRequirement.MinimumRate, AvailableMaximumRate),
-                     ValidationSeverity.Failed));
+                     ValidationSeverity.Error));
             } else if (inputRequirement.MinimumRate > newMinRate) {
                newMinRate = inputRequirement.MinimumRate;
                maxRateElement = inputRequirement.Parent;
@@ -186,7 +186,7 @@ namespace DordaVio.Toolset.Setups.IO {
                Resource.EnsureValidationResultsInitialized(ref results, baseResults);
                results.Add(new ValidationResult(inputRequirement.Parent,
                   string.Format(CultureInfo.CurrentCulture, IOResources.MinRateShortfall, Name, inputRequirement.MaximumRate, AvailableMinimumRate),
-                     ValidationSeverity.Failed));
+                     ValidationSeverity.Error));
             } else if (inputRequirement.MaximumRate < newMaxRate) {
                newMaxRate = inputRequirement.MaximumRate;
                minRateElement = inputRequirement.Parent;
@@ -206,13 +206,13 @@ namespace DordaVio.Toolset.Setups.IO {
                      Resource.EnsureValidationResultsInitialized(ref results, baseResults);
                      results.Add(new ValidationResult(digInputRequirement.Parent,
                         string.Format(CultureInfo.CurrentCulture, IOResources.InconsistentConditioningMode, Name),
-                        ValidationSeverity.Failed));
+                        ValidationSeverity.Error));
                   }
                } else {
                   Resource.EnsureValidationResultsInitialized(ref results, baseResults);
                   results.Add(new ValidationResult(digInputRequirement.Parent,
                         string.Format(CultureInfo.CurrentCulture, IOResources.DigitalConditioningModeNotAllowed, Name),
-                        ValidationSeverity.Failed));
+                        ValidationSeverity.Error));
                }
             }
 
@@ -220,10 +220,10 @@ namespace DordaVio.Toolset.Setups.IO {
                Resource.EnsureValidationResultsInitialized(ref results, baseResults);
                results.Add(new ValidationResult(minRateElement,
                   string.Format(CultureInfo.CurrentCulture, IOResources.ConsumedMaxRateLessThanConsumedMinRate,
-                     Name, MaximumRate, MinimumRate), ValidationSeverity.Failed));
+                     Name, MaximumRate, MinimumRate), ValidationSeverity.Error));
                results.Add(new ValidationResult(maxRateElement,
                   string.Format(CultureInfo.CurrentCulture, IOResources.ConsumedMinRateGreaterThanConsumedMaxRate,
-                     Name, MaximumRate, MinimumRate), ValidationSeverity.Failed));
+                     Name, MaximumRate, MinimumRate), ValidationSeverity.Error));
             }
          }
 
@@ -233,7 +233,7 @@ namespace DordaVio.Toolset.Setups.IO {
                foreach (var requirement in digitalRequirements) {
                   results.Add(new ValidationResult(requirement.Parent,
                      string.Format(CultureInfo.CurrentCulture, IOResources.ExclusiveNotPossibleWithMultipleUsage, Name),
-                     ValidationSeverity.Failed));
+                     ValidationSeverity.Error));
                }
             }
          }

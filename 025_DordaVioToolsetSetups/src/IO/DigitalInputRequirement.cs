@@ -13,8 +13,8 @@ using System.Xml.Serialization;
 
 using DordaVio.Toolset.Setups.Channels;
 
-using Res = DordaVio.Toolset.Setups.IOResources;
-using SR = DordaVio.Toolset.Setups.SetupResources;
+using Res = DordaVio.Toolset.Setups.IO.IOResources;
+using SR = DordaVio.Toolset.Setups.SetupsResources;
 
 #endregion
 

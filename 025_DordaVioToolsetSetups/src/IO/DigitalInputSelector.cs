@@ -9,7 +9,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Xml.Serialization;
 
-using Res = DordaVio.Toolset.Setups.IOResources;
+using Res = DordaVio.Toolset.Setups.IO.IOResources;
 
 #endregion
 

@@ -138,7 +138,7 @@ namespace DordaVio.Toolset.Setups.IO
             // its key in step on renames.
             s_stateRequirement.SetValue(
                 this,
-                new ChannelRequirement(KeyValidation.Mandatory, FixedRequirements.Key)
+                new ChannelRequirement(KeyValidation.ErrorWhenNoKey, FixedRequirements.None)
                     {
                         Key = new ChannelKey(state.Name)
                     });

@@ -1,8 +1,6 @@
 namespace DordaVio.Toolset.Setups.IO
 {
     using DordaVio;
-    using DordaVio.EventRaising;
-    using DordaVio.Expressions;
     using System;
     using System.Diagnostics.CodeAnalysis;
     using System.Globalization;
@@ -34,7 +32,7 @@ namespace DordaVio.Toolset.Setups.IO
         /// <param name="validation">A validation strategy for the keys.</param>
         /// <param name="fixedRequirements">Used to decide if the requirement has any non-changeable bits.</param>
         public DigitalLevelInputRequirement(KeyValidation validation, FixedRequirements fixedRequirements)
-            : base(UsageRestrictions.Single, validation, fixedRequirements)
+            : base(UsageRestrictions.None, validation, fixedRequirements)
         {
         }
 

@@ -118,15 +118,15 @@ namespace DordaVio.Toolset.Setups.IO
 			// The requirement objects must exist before any port is created, because CreatePort
 			// and CreateCalibratedPort write a Key into them. The public constructors chain here
 			// first, so this always runs before their port creation.
-			s_countRequirement.SetValue( this, new ChannelRequirement( KeyValidation.MustNotBeNull, FixedRequirements.DoesNotAllowNull ) );
-			s_lastEdgeTimeRequirement.SetValue( this, new ChannelRequirement( KeyValidation.MustNotBeNull, FixedRequirements.DoesNotAllowNull ) );
-			s_frequencyRequirement.SetValue( this, new ChannelRequirement( KeyValidation.MustNotBeNull, FixedRequirements.DoesNotAllowNull ) );
+			s_countRequirement.SetValue( this, new ChannelRequirement( KeyValidation.ErrorWhenNoKey, FixedRequirements.None ) );
+			s_lastEdgeTimeRequirement.SetValue( this, new ChannelRequirement( KeyValidation.ErrorWhenNoKey, FixedRequirements.None ) );
+			s_frequencyRequirement.SetValue( this, new ChannelRequirement( KeyValidation.ErrorWhenNoKey, FixedRequirements.None ) );
 			// On-system requirements start with no key and are filled in by
 			// UpdateOnSystemRequirements. That is why these allow null, while the port
 			// requirements above must never be null.
-			s_countOnSystemRequirement.SetValue( this, new ChannelRequirement( KeyValidation.MayBeNull, FixedRequirements.AllowsNull ) );
-			s_lastEdgeTimeOnSystemRequirement.SetValue( this, new ChannelRequirement( KeyValidation.MayBeNull, FixedRequirements.AllowsNull ) );
-			s_frequencyOnSystemRequirement.SetValue( this, new ChannelRequirement( KeyValidation.MayBeNull, FixedRequirements.AllowsNull ) );
+			s_countOnSystemRequirement.SetValue( this, new ChannelRequirement( KeyValidation.None, FixedRequirements.None ) );
+			s_lastEdgeTimeOnSystemRequirement.SetValue( this, new ChannelRequirement( KeyValidation.None, FixedRequirements.None ) );
+			s_frequencyOnSystemRequirement.SetValue( this, new ChannelRequirement( KeyValidation.None, FixedRequirements.None ) );
 		}
 
 		#endregion

@@ -2,9 +2,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
-using DordaVio.Toolset.Setups.Categories;
 using DordaVio.Toolset.Setups.Channels;
-using DordaVio.Toolset.Setups.Requirements;
 
 namespace DordaVio.Toolset.Setups.IO
 {
@@ -21,7 +19,7 @@ namespace DordaVio.Toolset.Setups.IO
 		private const int s_currentVersion = 1;
 
 		public DigitalPulseInputRequirement(KeyValidation validation, FixedRequirements fixedRequirements)
-			: base(UsageRestrictions.Exclusive, validation, fixedRequirements)
+			: base(UsageRestrictions.None, validation, fixedRequirements)
 		{
 		}
 

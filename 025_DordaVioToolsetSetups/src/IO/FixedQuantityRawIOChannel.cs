@@ -1,5 +1,4 @@
 using System;
-using DordaVio.Toolset.Setups.Categories;
 using DordaVio.Toolset.Setups.Channels;
 
 namespace DordaVio.Toolset.Setups.IO
@@ -8,7 +7,7 @@ namespace DordaVio.Toolset.Setups.IO
 	internal sealed class FixedQuantityRawIOChannel : FixedQuantityChannel
 	{
 		public FixedQuantityRawIOChannel(string userUnit, int minRate, int maxRate, DataType dataType)
-			: base(userUnit, minRate, maxRate, dataType, isRaw: true)
+			: base(userUnit, minRate, maxRate, dataType)
 		{
 		}
 

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using DordaVio.Dbc;
 using DordaVio.Toolset.Setups.Channels;
-using DordaVio.Toolset.Setups.Units;
 
 namespace DordaVio.Toolset.Setups.IO
 {

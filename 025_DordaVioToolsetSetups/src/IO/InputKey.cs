@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using DordaVio.Toolset.Setups.Categories;
 
 namespace DordaVio.Toolset.Setups.IO
 {

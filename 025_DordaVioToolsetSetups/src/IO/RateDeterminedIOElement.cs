@@ -6,7 +6,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using DordaVio.Dbc;
 using DordaVio.Toolset.Setups.Channels;
-using DordaVio.Toolset.Setups.Tasks;
 
 #endregion
 

@@ -69,7 +69,7 @@ namespace DordaVio.Toolset.Setups.Latches
             // operation. Until ButtonPressOperation is set or loaded, the requirement's operation
             // can differ from the property.
             s_pushButtonRequirement.SetValue(this, new PushButtonRequirement(
-                KeyValidation.IgnoreValidity, FixedRequirements.SetupOwned)
+                KeyValidation.None, FixedRequirements.None)
             {
                 ButtonPressOperation = PushButton.AvailableOperations.First()
             });
@@ -469,7 +469,7 @@ namespace DordaVio.Toolset.Setups.Latches
             // Each instance gets its own requirement. Its Key is filled from Trigger on
             // deserialization and whenever Trigger changes.
             s_triggerRequirement.SetValue(this, 
-                new EventRequirement(KeyValidation.IgnoreValidity, FixedRequirements.SetupOwned));
+                new EventRequirement(KeyValidation.None, FixedRequirements.None));
         }
 
         #endregion Init

@@ -16,7 +16,7 @@ namespace DordaVio.Toolset.Setups.Latches
         private const Int32 currentVersion = 1;
 
         public LatchRequirement(FixedRequirements fixedRequirements)
-            : base(UsageRestrictions.NonEmpty, fixedRequirements)
+            : base(UsageRestrictions.None, fixedRequirements)
         { }
 
         [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]

@@ -42,11 +42,11 @@ namespace DordaVio.Toolset.Setups.Latches
             this.m_getDefaultValue = getDefaultValue;
             // The input must name an existing resource; the requirement's key is filled in later
             // by UpdateInputRequirement.
-            s_inputRequirement.SetValue(this, new ChannelRequirement(KeyValidation.MustExist, FixedRequirements.IsRequired));
+            s_inputRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.RequiredOnSystem));
             // The creation requirement asks for exactly one channel with this object's own name,
             // so name clashes are caught. Its key stays unset until the object has been
             // initialized and has a name.
-            s_creationRequirement.SetValue(this, new ChannelRequirement(KeyValidation.NoValidation, FixedRequirements.IsRequired) { Maximum = 1, Minimum = 1, RateConstraintsApply = true });
+            s_creationRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.RequiredOnSystem) { Maximum = 1, Minimum = 1, RateConstraintsApply = true });
 
             // Latched channels, by default, have a one second averaging time.
             s_averagingTime.SetValue(this, new TimeSpan(0, 0, 1));

@@ -48,8 +48,8 @@ namespace DordaVio.Toolset.Setups.Latches
         {
             // Both requirements start with empty keys; Deserialize or the Input change handler
             // fill them in later.
-            s_inputRequirement.SetValue(this, new Channels.ChannelRequirement(KeyValidation.NonEmpty, FixedRequirements.OneRightChannel));
-            s_latchedInputRequirement.SetValue(this, new LatchedChannelRequirement(KeyValidation.NonEmpty, FixedRequirements.OneRightChannel));
+            s_inputRequirement.SetValue(this, new Channels.ChannelRequirement(KeyValidation.ErrorWhenNoKey, FixedRequirements.None));
+            s_latchedInputRequirement.SetValue(this, new LatchedChannelRequirement(KeyValidation.ErrorWhenNoKey, FixedRequirements.None));
             // New items default to a one-second averaging time.
             s_averagingTime.SetValue(this, new TimeSpan(0, 0, 1));
         }

@@ -18,7 +18,7 @@ namespace DordaVio.Toolset.Setups.Leds
             : base(node, name)
         {
             this.Alarm = alarm;
-            s_inputRequirement.SetValue(this, new AlarmRequirement(KeyValidation.Default, FixedRequirements.Key)
+            s_inputRequirement.SetValue(this, new AlarmRequirement(KeyValidation.None, FixedRequirements.None)
             {
                 Key = alarm,
             });

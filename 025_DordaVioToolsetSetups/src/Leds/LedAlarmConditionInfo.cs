@@ -24,7 +24,7 @@ namespace DordaVio.Toolset.Setups.Leds
         
         internal LedAlarmConditionInfo()
         {
-            s_channelRequirement.SetValue(this, new ChannelRequirement(KeyValidation.Default, FixedRequirements.Key));
+            s_channelRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None));
         }
 
         protected override AlarmRequirement ProvideSourceRequirement()

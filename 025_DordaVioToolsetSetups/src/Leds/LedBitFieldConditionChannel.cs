@@ -36,9 +36,9 @@ namespace DordaVio.Toolset.Setups.Leds {
             BitField = bitField;
             BitFieldEntry = bitFieldEntry;
             SetInput(input);
-            var inputReq = new ChannelRequirement(KeyValidation.None, FixedRequirements.MultipleSignalAllow) { Key = input, PreferredRate = LedConfigurationNode.MaximumExecutionRate, };
+            var inputReq = new ChannelRequirement(KeyValidation.None, FixedRequirements.None) { Key = input, PreferredRate = LedConfigurationNode.MaximumExecutionRate, };
             s_inputRequirement.SetValue(this, inputReq);
-            s_bitFieldChannelRequirement.SetValue(this, new BitFieldChannelRequirement(KeyValidation.None, FixedRequirements.MultipleSignalAllow) { Key = input, });
+            s_bitFieldChannelRequirement.SetValue(this, new BitFieldChannelRequirement(KeyValidation.None, FixedRequirements.None) { Key = input, });
         }
 
         /// <summary>
@@ -104,7 +104,7 @@ namespace DordaVio.Toolset.Setups.Leds {
         }
 
         internal LedBitFieldConditionInfo() {
-            s_channelRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.MultipleSignalAllow));
+            s_channelRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None));
         }
 
         private LedBitFieldConditionChannel m_conditionChannel;

@@ -23,7 +23,7 @@ namespace DordaVio.Toolset.Setups.Leds {
             // The input requirement is fixed at construction and asks for the maximum LED
             // execution rate.
             SetInput(input);
-            var inputReq = new ChannelRequirement(KeyValidation.None, FixedRequirements.MultipleSignalAllow) { Key = input, PreferredRate = LedConfigurationNode.MaximumExecutionRate, };
+            var inputReq = new ChannelRequirement(KeyValidation.None, FixedRequirements.None) { Key = input, PreferredRate = LedConfigurationNode.MaximumExecutionRate, };
             s_inputRequirement.SetValue(this, inputReq);
         }
 
@@ -70,7 +70,7 @@ namespace DordaVio.Toolset.Setups.Leds {
         }
 
         internal LedChannelConditionInfo() {
-            s_channelRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.MultipleSignalAllow));
+            s_channelRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None));
         }
 
         private LedChannelConditionChannel m_conditionChannel;

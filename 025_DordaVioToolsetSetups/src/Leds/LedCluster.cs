@@ -39,7 +39,7 @@ namespace DordaVio.Toolset.Setups.Leds {
             if (supportedColors == null || !supportedColors.Any()) {
                 throw new ArgumentNullException("supportedColors");
             }
-            var creationRequirement = new LedClusterRequirement(KeyValidation.MustMatchExisting, FixedRequirements.None) { Key = new LedClusterKey(name) };
+            var creationRequirement = new LedClusterRequirement(KeyValidation.None, FixedRequirements.None) { Key = new LedClusterKey(name) };
             s_creationRequirement.SetValue(this, creationRequirement);
             s_functionalityRequirement.SetValue(this, new CoreFunctionalityRequirement { Key = new CoreFunctionalityKey(CoreFunctionality.Leds) });
             Category = category;

@@ -144,7 +144,7 @@ namespace DordaVio.Toolset.Setups.Leds {
             s_categoryConstraintApplies = SetupElement.CreateProperty(clusterCategoryConstraintApplies, categoryConstraintApplyData);
 
             // Required colours must be unique within the list.
-            var listValidator = new ListValidation<Color, LedClusterRequirement>(new[] { new InternalAllUniqueValidator<Color, Color, LedClusterRequirement>(color => color, LedsResources.PatternNamesNotUnique), });
+            var listValidator = new ListValidation<Color, LedClusterRequirement>(new[] { new AllUniqueValidator<Color, Color, LedClusterRequirement>(color => color, LedsResources.PatternNamesNotUnique), });
             Expression<Func<LedClusterRequirement, LedClusterRequirementColorCollection>> colorsGetter = requirement => requirement.Colors;
             var colorsData = new PersistedCollectionData<LedClusterRequirement, LedClusterRequirementColorCollection, Color>(listValidator);
             s_colors = SetupElement.CreateProperty(colorsGetter, colorsData);

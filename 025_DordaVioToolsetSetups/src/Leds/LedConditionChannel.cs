@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
@@ -7,6 +8,7 @@ using DordaVio.Toolset.Setups.Channels;
 
 namespace DordaVio.Toolset.Setups.Leds
 {
+    using BitField = DordaVio.Toolset.Setups.Channels.BitField;
     /// <summary>
     ///   Represents the base class for LED condition channels.
     /// </summary>

@@ -205,7 +205,7 @@ namespace DordaVio.Toolset.Setups.Leds
 			Patterns.CollectionChanged += Patterns_CollectionChanged;
 			// This placeholder requirement has no key or category. ResolveCluster replaces it once
 			// the cluster is found.
-			s_ledClusterRequirement.SetValue(this, new LedClusterRequirement(KeyValidation.RequireUnique, FixedRequirements.Any));
+			s_ledClusterRequirement.SetValue(this, new LedClusterRequirement(KeyValidation.None, FixedRequirements.None));
 		}
 
 		/// <summary>
@@ -445,7 +445,7 @@ namespace DordaVio.Toolset.Setups.Leds
 					s_ledCount.SetValue(this, m_cluster.Count);
 					Patterns.SetLedCount(m_cluster.Count);
 					Patterns.SetSupportedColors(m_cluster.SupportedColors);
-					var clusterRequirement = new LedClusterRequirement(KeyValidation.RequireUnique, FixedRequirements.Any)
+					var clusterRequirement = new LedClusterRequirement(KeyValidation.None, FixedRequirements.None)
 					{
 						Key = ClusterKey,
 						Category = m_cluster.Category,
@@ -506,8 +506,8 @@ namespace DordaVio.Toolset.Setups.Leds
 					var channelName = Name + " LED " + (i + 1);
 					channels.Add(new LedColorChannel(channelName, i));
 					var requirement = new ChannelRequirement(
-						KeyValidation.RequireExactMatch,
-						FixedRequirements.HasFixedRate)
+						KeyValidation.None,
+						FixedRequirements.None)
 					{
 						Key = isRequired ? new ChannelKey(channelName) : null,
 						PreferredRate = s_ledEvaluationRate,
@@ -665,7 +665,7 @@ namespace DordaVio.Toolset.Setups.Leds
 				config => config.Patterns,
 				new PersistedCollectionData<LedConfiguration, LedPatternCollection, LedPattern>(
 					new ListValidation<LedPattern, LedConfiguration>(
-						new InternalAllUniqueValidator<LedPattern, string, LedConfiguration>(
+						new AllUniqueValidator<LedPattern, string, LedConfiguration>(
 							pattern => pattern.Name, LedsResources.PatternNamesNotUnique))));
 			// Channels take no part in undo. This is why UpdateChannels leaves names alone during
 			// undo or redo.

@@ -6,10 +6,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using DordaVio.Toolset.Setups.Alarms;
-using DordaVio.Toolset.Setups.Calc;
 using DordaVio.Toolset.Setups.Channels;
 using DordaVio.Toolset.Setups.Comparison;
-using DordaVio.Toolset.Setups.Resources;
 using DordaVio.Toolset.Setups.Leds.Conditions;
 using DordaVio.Toolset.Setups.Validators;
 using DordaVio.Toolset.Setups.SystemStatuses;
@@ -66,7 +64,7 @@ namespace DordaVio.Toolset.Setups.Leds {
     }
 
     internal LedConfigurationNode(bool isFavorite) {
-      Visibility = SetupNodeVisibility.NonModifiable;
+      Visibility = SetupNodeVisibility.ReadOnly;
       IsFavorite = isFavorite;
       s_configurations.SetValue(this, new LedConfigurationCollection());
       s_flashingChannels.SetValue(this, new LedSharedChannelCollection<LedFlashingChannel>());
@@ -80,7 +78,7 @@ namespace DordaVio.Toolset.Setups.Leds {
     private sealed class LedConfigurationValidation : ListValidation<LedConfiguration, LedConfigurationNode> {
       public LedConfigurationValidation() {
         AddValidator(
-          new InternalAllUniqueValidator<LedConfiguration, string, LedConfigurationNode>(
+          new AllUniqueValidator<LedConfiguration, string, LedConfigurationNode>(
             module => module.Name,
             LedsResources.ModuleNamesNotUnique));
         AddChangeHandler =

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
-using DordaVio.Toolset.Setups.Resources;
 using DordaVio.Toolset.Setups.Validators;
 
 namespace DordaVio.Toolset.Setups.Leds {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
@@ -8,6 +9,7 @@ using DordaVio.Toolset.Setups.Channels;
 
 namespace DordaVio.Toolset.Setups.Leds
 {
+    using BitField = DordaVio.Toolset.Setups.Channels.BitField;
     /// <summary>
     /// Implements a channel that contains the flashing state for a single LED, shared by all patterns that specify the
     /// LED as "flash".
@@ -247,7 +249,7 @@ namespace DordaVio.Toolset.Setups.Leds
             // gives Y + 1.
             BinaryNode moduloRightHandSide = new BinaryNode(CreatePushYNode(), new ConstNode(period), MathOperator.Modulo);
             BinaryNode greaterThanRightHandSide = new BinaryNode(CreatePushYNode(), new ConstNode(1), MathOperator.Plus);
-            NaryNode conditionalExpression = new NaryNode(MathOperator.Ternary, 3);
+            NaryNode conditionalExpression = new NaryNode(MathOperator.If, 3);
             conditionalExpression.MathNodeList.Add(moduloRightHandSide);
             conditionalExpression.MathNodeList.Add(greaterThanRightHandSide);
             conditionalExpression.MathNodeList.Add(new ConstNode(0));
@@ -256,7 +258,7 @@ namespace DordaVio.Toolset.Setups.Leds
             // state bit can only be on while Y is within the on ticks.
             NaryNode toNumberExpression = new NaryNode(MathOperator.ToNumber, 1);
             toNumberExpression.MathNodeList.Add(conditionalExpression);
-            BinaryNode lessThanExpression = new BinaryNode(CreatePushYNode(), new ConstNode(onTicks), MathOperator.LessThanOrEquals);
+            BinaryNode lessThanExpression = new BinaryNode(CreatePushYNode(), new ConstNode(onTicks), MathOperator.LessThanOrEqual);
             return new BinaryNode(toNumberExpression, lessThanExpression, MathOperator.And);
         }
 

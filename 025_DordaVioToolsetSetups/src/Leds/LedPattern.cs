@@ -205,7 +205,7 @@ namespace DordaVio.Toolset.Setups.Leds
             // update the flashing channel. It starts optional with no key.
             s_flashingChannelRequirement.SetValue(
                 this,
-                new ChannelRequirement(KeyValidation.None, FixedRequirements.Optional));
+                new ChannelRequirement(KeyValidation.None, FixedRequirements.None));
 
             s_isEnabled.SetValue(this, true);
             s_flash.SetValue(this, true);

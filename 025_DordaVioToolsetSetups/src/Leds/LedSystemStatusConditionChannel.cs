@@ -38,7 +38,7 @@ namespace DordaVio.Toolset.Setups.Leds
 
             // The requirement uses the same key and state as the properties above, which have
             // private setters, so the two always agree.
-            s_inputRequirement.SetValue( this, new SystemStatusRequirement( KeyValidation.IsFixed, FixedRequirements.OptionalOrRequired )
+            s_inputRequirement.SetValue( this, new SystemStatusRequirement( KeyValidation.None, FixedRequirements.None )
                 {
                     Key = systemStatus,
                     State = state

@@ -30,7 +30,7 @@ namespace DordaVio.Toolset.Setups.Leds
         internal LedSystemStatusConditionInfo()
         {
             // Starts with no key; UpdateChannel fills it in once a channel exists.
-            s_channelRequirement.SetValue( this, new ChannelRequirement( KeyValidation.IsFixed, FixedRequirements.OptionalOrRequired ) );
+            s_channelRequirement.SetValue( this, new ChannelRequirement( KeyValidation.None, FixedRequirements.None ) );
         }
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace DordaVio.Toolset.Setups.Leds
         /// <returns>Source requirement</returns>
         protected override SystemStatusRequirement ProvideSourceRequirement()
         {
-            return new SystemStatusRequirement( KeyValidation.IsFixed, FixedRequirements.OptionalOrRequired );
+            return new SystemStatusRequirement( KeyValidation.None, FixedRequirements.None );
         }
 
         #region ILedConditionInfo Members

@@ -39,7 +39,7 @@ namespace DordaVio.Toolset.Setups.Lin
       /// <param name="validation">Key validation.</param>
       /// <param name="fixedRequirements">Fixed requirements.</param>
       public LinPortRequirement(KeyValidation validation, FixedRequirements fixedRequirements)
-         : base(UsageRestrictions.OnlyInConnections, validation, fixedRequirements)
+         : base(UsageRestrictions.None, validation, fixedRequirements)
       {
       }
 

@@ -4,7 +4,6 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using DordaVio.Toolset.Setups.General;
 using DordaVio.Toolset.Setups.Interfaces;
 using DordaVio.Toolset.Setups.Functions;
 using DordaVio.Calibration;
@@ -478,7 +477,7 @@ namespace DordaVio.Toolset.Setups.LookupTables
             {
                 FitType = FitType.Linear,
                 Sites = collection.Count,
-                Values = (collection.Inverted) ? values.Reverse().ToArray() : values,
+                Values = (collection.Inverted) ? Enumerable.Reverse(values).ToArray() : values,
                 InterpolationType = axis.InterpolationMode.ToInterpolationType()
             };
 
@@ -577,7 +576,7 @@ namespace DordaVio.Toolset.Setups.LookupTables
 
             // Lookups need to be keyed from very early on -- we disable auto-assigning for all setups that contain LookupTables:
 
-            s_creationRequirement.SetValue(this, new LookupTableRequirement(KeyValidation.UseKeyPropertyToNameAndRename, FixedRequirements.AssignMissingResource)
+            s_creationRequirement.SetValue(this, new LookupTableRequirement(KeyValidation.None, FixedRequirements.None)
             {
                 Key = new LookupTableKey(name)
             }
@@ -968,7 +967,7 @@ namespace DordaVio.Toolset.Setups.LookupTables
             // empty unit is never flagged.
             if (!string.IsNullOrEmpty(userUnit) && userUnit.Length > 31)
                 AddErrorForProperty(s_userUnit, new ValidationResult(this, LookupTablesResources.Error_UserUnitTooLong,
-                    ValidationSeverity.Severe));
+                    ValidationSeverity.Error));
         }
     }
 }

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using DordaVio.Toolset.Libraries;
-using DordaVio.Toolset.Setups.Eventing;
 using Xceed.Wpf.Toolkit;
 
 namespace DordaVio.Toolset.Setups.LookupTables

@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
 using DordaVio.Toolset.Metadata;
-using DordaVio.Toolset.Setups.Requirements;
 
 namespace DordaVio.Toolset.Setups.LookupTables
 {

@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using DordaVio.Toolset.Metadata;
-using DordaVio.Toolset.Numerical;
-using DordaVio.Toolset.Setups.Live;
 
 namespace DordaVio.Toolset.Setups.LookupTables
 {

@@ -56,11 +56,11 @@ namespace DordaVio.Toolset.Setups.LookupTables
             // Any other enum value throws.
             switch(Visibility)
             {
-                case SetupNodeVisibility.Visible:
+                case SetupNodeVisibility.ReadOnly:
                     Lock();
                     break;
 
-                case SetupNodeVisibility.Disabled:
+                case SetupNodeVisibility.Hidden:
                     IsEnabled = false;
                     break;
 
@@ -100,7 +100,7 @@ namespace DordaVio.Toolset.Setups.LookupTables
 
             // Visibility comes from the base data, so IsEnabled is recalculated from it after the
             // base read.
-            IsEnabled = Visibility != SetupNodeVisibility.Disabled;
+            IsEnabled = Visibility != SetupNodeVisibility.Hidden;
 
             s_lookupTables.Read(this, reader);
             // Version 1 data ends after the table collection, so the flag must not be read from
@@ -178,7 +178,7 @@ namespace DordaVio.Toolset.Setups.LookupTables
             }
 
             // This is recomputed after Visibility may have changed above.
-            IsEnabled = Visibility != SetupNodeVisibility.Disabled;
+            IsEnabled = Visibility != SetupNodeVisibility.Hidden;
         }
 
         protected override void MarkAsNotLockable()

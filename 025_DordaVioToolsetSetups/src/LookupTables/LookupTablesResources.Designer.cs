@@ -222,5 +222,50 @@ namespace DordaVio.Toolset.Setups.LookupTables {
                 return ResourceManager.GetString("Undo_SetQuantityRequirement", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to One-dimensional table of {1} over {0}.
+        /// </summary>
+        public static string Format_1DLookupTableInfoText {
+            get {
+                return ResourceManager.GetString("Format_1DLookupTableInfoText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Two-dimensional table of {2} over {0} and {1}.
+        /// </summary>
+        public static string Format_2DLookupTableInfoText {
+            get {
+                return ResourceManager.GetString("Format_2DLookupTableInfoText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Lookup Table.
+        /// </summary>
+        public static string LookupTableDefaultNamePrefix {
+            get {
+                return ResourceManager.GetString("LookupTableDefaultNamePrefix", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Export Lookup Table.
+        /// </summary>
+        public static string Title_ExportLookupTablesWindow {
+            get {
+                return ResourceManager.GetString("Title_ExportLookupTablesWindow", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Import Lookup Tables.
+        /// </summary>
+        public static string Title_ImportLookupTablesWindow {
+            get {
+                return ResourceManager.GetString("Title_ImportLookupTablesWindow", resourceCulture);
+            }
+        }
     }
 }

@@ -31,7 +31,7 @@ namespace DordaVio.Toolset.Setups.Nodes
 		/// </summary>
 		internal ChannelRatesNode( bool isFavorite )
 		{
-			Visibility = SetupNodeVisibility.ShowInContentsTree;
+			Visibility = SetupNodeVisibility.Editable;
 			IsFavorite = isFavorite;
 		}
 

@@ -107,7 +107,7 @@ namespace DordaVio.Toolset.Setups.Nodes
 			// make sure the node is hidden if we show in the contents tree but don't want to show debug channels
 			if ( HasBeenInitialized && !Setup.IsLocked )
 			{
-				Visibility = MetadataContext.Current.DiagnosticOptions.ShowDebugChannels ? SetupNodeVisibility.ShowInContentsTree : SetupNodeVisibility.Hidden;
+				Visibility = MetadataContext.Current.DiagnosticOptions.ShowDebugChannels ? SetupNodeVisibility.Editable : SetupNodeVisibility.Hidden;
 			}
 		}
 

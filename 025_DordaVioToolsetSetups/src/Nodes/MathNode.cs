@@ -106,16 +106,16 @@ namespace DordaVio.Toolset.Setups.Nodes {
          // Each visibility sets the starting state. Hidden and VisibleLocked lock the node,
          // HideDisable disables it, and VisibleModifiable leaves it editable.
          switch (Visibility) {
-            case SetupNodeVisibility.Hidden:
+            case SetupNodeVisibility.Locked:
                Lock();
                break;
-            case SetupNodeVisibility.HideDisable:
+            case SetupNodeVisibility.Hidden:
                IsEnabled = false;
                break;
-            case SetupNodeVisibility.VisibleLocked:
+            case SetupNodeVisibility.ReadOnly:
                Lock();
                break;
-            case SetupNodeVisibility.VisibleModifiable:
+            case SetupNodeVisibility.Editable:
                break;
             default:
                // A value outside the four known members fails construction, so any new visibility
@@ -145,7 +145,7 @@ namespace DordaVio.Toolset.Setups.Nodes {
          base.Deserialize(reader);
          // This runs after the base data is read, so IsEnabled follows the Visibility value held
          // once loading is done. OnInitialized applies the same rule.
-         IsEnabled = (Visibility != SetupNodeVisibility.HideDisable);
+         IsEnabled = (Visibility != SetupNodeVisibility.Hidden);
          // Channels and constants are loaded into the collections the constructor created, not
          // into new ones.
          s_channels.Read(this, reader);
@@ -207,7 +207,7 @@ namespace DordaVio.Toolset.Setups.Nodes {
       protected override void OnInitialized() {
          base.OnInitialized();
          // HideDisable is the only visibility that leaves the node disabled.
-         IsEnabled = (Visibility != SetupNodeVisibility.HideDisable);
+         IsEnabled = (Visibility != SetupNodeVisibility.Hidden);
       }
 
       /// <summary>

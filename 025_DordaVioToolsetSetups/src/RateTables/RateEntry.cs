@@ -41,7 +41,7 @@ namespace DordaVio.Toolset.Setups.RateTables
         /// </summary>
         private readonly static SmartProperty<Int32, RateEntry> s_rate = CreateProperty(
             expression: entry => entry.Rate,
-            data: new PersistedIntegerData<RateEntry>( onValueChanged: ( entry, newRate ) => entry.OnRateChanged( EventArgs.Empty ) ) );
+            data: new PersistedIntegerData<RateEntry>( ( entry, newRate ) => entry.OnRateChanged( EventArgs.Empty ) ) );
 
         /// <summary>
         /// Shared by all entries; rate checks against the system maximum are done separately in
@@ -70,7 +70,7 @@ namespace DordaVio.Toolset.Setups.RateTables
             // place instead of replacing.
             s_requirement.SetValue(
                 this,
-                new ChannelRequirement( KeyValidation.HardwareKeyOnly, FixedRequirements.None ) {
+                new ChannelRequirement( KeyValidation.None, FixedRequirements.None ) {
                     // Per default we want to make sure that the rate the channel is recorded at is exactly
                     // the same as the target rate for the rate entry
                     PreferredRateConstraintApplies = true,

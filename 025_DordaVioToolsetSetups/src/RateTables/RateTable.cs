@@ -118,7 +118,7 @@ namespace DordaVio.Toolset.Setups.RateTables
 			{
 				// Channels are compared with ResourceKeyComparer, so two entries are duplicates
 				// whenever that comparer treats their channel keys as equal.
-				AddValidator(new InternalAllUniqueValidator<RateEntry, ResourceKey, RateTable>(entry => entry.Channel,
+				AddValidator(new AllUniqueValidator<RateEntry, ResourceKey, RateTable>(entry => entry.Channel,
 					RateTablesResources.DuplicateChannelsInRateTable,
 					(IComparer<ResourceKey>)ResourceKeyComparer<ResourceKey>.Default));
 				AddValidator(new BandwidthValidator());

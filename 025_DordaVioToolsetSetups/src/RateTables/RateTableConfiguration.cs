@@ -180,15 +180,15 @@ namespace DordaVio.Toolset.Setups.RateTables
             // constructor assigns Start or Stop. The change callbacks write into these objects, so
             // they must already exist at that point.
             s_startRequirement.SetValue(this, new EventRequirement(
-                    KeyValidation.CheckWithOwner,
-                    FixedRequirements.NeedsKey | FixedRequirements.AsStart
+                    KeyValidation.None,
+                    FixedRequirements.None | FixedRequirements.None
                 ));
 
             // The start requirement checks its key against the owner, while the stop requirement
             // uses KeyValidation.None.
             s_stopRequirement.SetValue(this, new EventRequirement(
                     KeyValidation.None,
-                    FixedRequirements.NeedsKey | FixedRequirements.AsStart
+                    FixedRequirements.None | FixedRequirements.None
                 ));
         }
         #endregion

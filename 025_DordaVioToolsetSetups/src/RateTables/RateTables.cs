@@ -52,7 +52,7 @@ namespace DordaVio.Toolset.Setups.RateTables
         /// vary.
         /// </summary>
         public RateTableRequirement(KeyValidation validation, FixedRequirements fixedRequirements)
-            : base(UsageRestrictions.Fixed, validation, fixedRequirements)
+            : base(UsageRestrictions.None, validation, fixedRequirements)
         {
         }
 

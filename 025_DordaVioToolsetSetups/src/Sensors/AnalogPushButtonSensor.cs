@@ -5,7 +5,6 @@ using System.Linq;
 using DordaVio.Toolset.Setups.Buttons;
 using DordaVio.Toolset.Setups.Channels;
 using DordaVio.Toolset.Setups.IO;
-using DordaVio.Toolset.Setups.Parameters;
 
 namespace DordaVio.Toolset.Setups.Sensors
 {
@@ -121,7 +120,7 @@ namespace DordaVio.Toolset.Setups.Sensors
 			s_analogInputRequirements.SetValue(this, new AnalogVoltageInputRequirement());
 			// Not exclusive, so the analog input may be shared with other elements, yet it must be
 			// present on the system at the button sampling rate.
-			s_inputRequirements.SetValue(this, new AnalogInputRequirement(FixedRequirements.Analog) { MinimumRate = PushButtonConfiguration.MinimumPreferredRate, IsExclusive = false, IsRequiredOnSystem = true});
+			s_inputRequirements.SetValue(this, new AnalogInputRequirement(FixedRequirements.None) { MinimumRate = PushButtonConfiguration.MinimumPreferredRate, IsExclusive = false, IsRequiredOnSystem = true});
 
 			s_threshold.SetValue(this, new Value(DataType.F32, Quantity.None));
 

@@ -37,25 +37,25 @@ namespace DordaVio.Toolset.Setups.Sensors
 		{
 			s_inputRequirement.SetValue(
 				this,
-				new AnalogInputRequirement( FixedRequirements.Suggested )
+				new AnalogInputRequirement( FixedRequirements.None )
 					{
 						IsExclusive = false
 					} );
 			s_onSystemInputRequirement.SetValue(
 				this,
-				new AnalogInputRequirement( FixedRequirements.Unset )
+				new AnalogInputRequirement( FixedRequirements.None )
 					{
 						IsExclusive = false
 					} );
 			s_voltageInputRequirement.SetValue(
 				this,
-				new AnalogVoltageInputRequirement( KeyValidation.ValidatePunctuation | KeyValidation.ValidateLength, FixedRequirements.Suggested )
+				new AnalogVoltageInputRequirement( KeyValidation.None | KeyValidation.None, FixedRequirements.None )
 					{
 						SensorType = AnalogVoltageSensorType.Standard
 					} );
 			s_outputRequirement.SetValue(
 				this,
-				new ChannelRequirement( KeyValidation.None, FixedRequirements.Suggested ) );
+				new ChannelRequirement( KeyValidation.None, FixedRequirements.None ) );
 			InputRequirement.Changed += InputRequirement_Changed;
 			SensorChannel.NameChanged += SensorChannel_NameChanged;
 		}

@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using DordaVio.Toolset.Libraries;
-using DordaVio.Toolset.Setups.Factories;
 using DordaVio.Toolset.Setups.Properties;
 
 namespace DordaVio.Toolset.Setups.Sensors

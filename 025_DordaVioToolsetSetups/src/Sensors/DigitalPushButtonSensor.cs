@@ -36,10 +36,10 @@ namespace DordaVio.Toolset.Setups.Sensors
                 s_outputName.SetValue(this, string.Empty);
                 // The level requirement starts with no key; UpdateInputRequirements fills both
                 // requirement keys from Input later.
-                s_levelInputRequirements.SetValue(this, new DigitalLevelInputRequirement(KeyValidation.Any, FixedRequirements.None));
+                s_levelInputRequirements.SetValue(this, new DigitalLevelInputRequirement(KeyValidation.None, FixedRequirements.None));
                 s_inputRequirements.SetValue(
                     this,
-                    new DigitalInputRequirement(FixedRequirements.RateAndState)
+                    new DigitalInputRequirement(FixedRequirements.None)
                 {
                     MinimumRate = PushButtonConfiguration.MinimumPreferredRate,
                     IsExclusive = false

@@ -32,7 +32,7 @@ namespace DordaVio.Toolset.Setups.Sensors
 			AllowedConditioningModes = allowedConditioningModes;
 			s_requirement.SetValue(
 				this,
-				new DigitalInputRequirement( FixedRequirements.Suggested )
+				new DigitalInputRequirement( FixedRequirements.None )
 				{
 					IsRequiredOnSystem = true,
 					IsExclusive = false
@@ -154,7 +154,7 @@ namespace DordaVio.Toolset.Setups.Sensors
 			Expression<Func<DigitalSensor, DigitalInputConditioningMode>> getter = sensor => sensor.ConditioningMode;
 			// Values outside AllowedConditioningModes fail validation. The change callback raises
 			// ConditioningModeChanged for every stored change, including undo.
-			s_conditioningMode = CreateProperty( getter, new EnumData<DigitalSensor, DigitalInputConditioningMode>( ( sensor, mode ) => sensor.OnConditioningModeChanged( EventArgs.Empty ), new ValueValidation<DigitalInputConditioningMode, DigitalSensor>( new Validators.CollectionMembershipValidator<DigitalInputConditioningMode,DigitalSensor>( sensor => sensor.AllowedConditioningModes, CollectionMembershipKind.MustBeMemberOfCollection, SensorResources.DigitalInputConditioningModeNotValid ) ) ) );
+			s_conditioningMode = CreateProperty( getter, new EnumData<DigitalSensor, DigitalInputConditioningMode>( ( sensor, mode ) => sensor.OnConditioningModeChanged( EventArgs.Empty ), new ValueValidation<DigitalInputConditioningMode, DigitalSensor>( new Validators.CollectionMembershipValidator<DigitalInputConditioningMode,DigitalSensor>( sensor => sensor.AllowedConditioningModes, CollectionMembershipKind.CollectionContainsValue, SensorResources.DigitalInputConditioningModeNotValid ) ) ) );
 		}
 		#endregion
 	}

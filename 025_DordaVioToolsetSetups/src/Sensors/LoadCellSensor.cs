@@ -29,7 +29,7 @@ namespace DordaVio.Toolset.Setups.Sensors
                 // sensors.
                 s_inputRequirement.SetValue(
                     this,
-                    new LoadCellInputRequirement(FixedRequirements.RateAndState)
+                    new LoadCellInputRequirement(FixedRequirements.None)
                         {
                             IsRequiredOnSystem = true,
                             IsExclusive = false
@@ -51,7 +51,7 @@ namespace DordaVio.Toolset.Setups.Sensors
 
                 s_outputRequirement.SetValue(
                     this,
-                    new ChannelRequirement(KeyValidation.Any, FixedRequirements.RateAndState));
+                    new ChannelRequirement(KeyValidation.None, FixedRequirements.None));
 
                 // Keeps the output requirement key in step with the channel name after
                 // construction.

@@ -186,8 +186,8 @@ namespace DordaVio.Toolset.Setups.Sensors
 			Setup.ResourcesChanged += Setup_ResourcesChanged;
 
 			// Set the requirement
-			s_creationRequirement.SetValue(this, new ChannelRequirement(KeyValidation.RequireKeyByUIName,
-				FixedRequirements.Rate) { RateConstraintsApply = true, Key=new ChannelKey(Name)});
+			s_creationRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None,
+				FixedRequirements.None) { RateConstraintsApply = true, Key=new ChannelKey(Name)});
 
 			// Resolve the channels
 			ResolveSnapshotChannels();

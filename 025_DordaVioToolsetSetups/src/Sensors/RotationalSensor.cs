@@ -37,8 +37,8 @@ namespace DordaVio.Toolset.Setups.Sensors
             : base( allowedConditioningModes )
         {
             s_outputName.SetValue( this, string.Empty );
-            s_inputRequirement.SetValue( this, new DigitalPulseInputRequirement( KeyValidation.Valid, FixedRequirements.Required ) );
-            s_outputRequirement.SetValue( this, new ChannelRequirement( KeyValidation.NotRequired, FixedRequirements.Required ) );
+            s_inputRequirement.SetValue( this, new DigitalPulseInputRequirement( KeyValidation.None, FixedRequirements.RequiredOnSystem ) );
+            s_outputRequirement.SetValue( this, new ChannelRequirement( KeyValidation.None, FixedRequirements.RequiredOnSystem ) );
         }
 
         /// <summary>

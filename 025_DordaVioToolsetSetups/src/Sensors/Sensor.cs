@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using DordaVio.Toolset.Channels;
 using DordaVio.Toolset.Properties;
 using DordaVio.Toolset.Setups.Channels;
 using DordaVio.Toolset.Setups.IO;

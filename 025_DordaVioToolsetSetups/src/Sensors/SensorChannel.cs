@@ -219,8 +219,30 @@ namespace DordaVio.Toolset.Setups.Sensors
             s_offsetRequirement.SetValue(
                 this,
                 new ChannelRequirement(
-                    KeyValidation.Channel,
-                    FixedRequirements.Exact));
+                    KeyValidation.None,
+                    FixedRequirements.None));
+        }
+
+        /// <summary>
+        /// Initializes a new <see cref="SensorChannel"/> with a single variable, the key variable.
+        /// </summary>
+        /// <param name="keyVariable">The key variable, the only input of the function.</param>
+        /// <param name="resolveKeyVariable">Resolves the key variable to a channel key.</param>
+        public SensorChannel(VariableMathInputData keyVariable, Func<ChannelKey> resolveKeyVariable)
+            : this(
+                (keyVariable ?? throw new ArgumentNullException("keyVariable")).Name,
+                new List<VariableMathInputData> { keyVariable },
+                ResolveSingleVariable(keyVariable, resolveKeyVariable))
+        {
+        }
+
+        private static Func<string, ChannelKey> ResolveSingleVariable(VariableMathInputData keyVariable, Func<ChannelKey> resolveKeyVariable)
+        {
+            if (resolveKeyVariable == null)
+            {
+                throw new ArgumentNullException("resolveKeyVariable");
+            }
+            return variable => variable == keyVariable.Name ? resolveKeyVariable() : null;
         }
 
         #endregion Constructors
@@ -686,7 +708,7 @@ namespace DordaVio.Toolset.Setups.Sensors
                     matchVariablesNode,
                     MathOperator.Multiply),
                 new ConstNode(target1),
-                MathOperator.Add);
+                MathOperator.Plus);
         }
 
         /// <summary>
@@ -842,7 +864,7 @@ namespace DordaVio.Toolset.Setups.Sensors
                         // Coefficients are stored with index equal to order, lowest first. The
                         // solver is given them highest order first, so for 2x² + 3x + 1 the array
                         // [1, 3, 2] becomes [2, 3, 1].
-                        coefficientValues = coefficientValues.Reverse().ToArray();
+                        coefficientValues = Enumerable.Reverse(coefficientValues).ToArray();
                         var solver = new PolynomialSolver(coefficientValues);
                         // The root nearest the 2.5 starting point is the one used. A polynomial
                         // with several roots can give a different value if this seed changes.

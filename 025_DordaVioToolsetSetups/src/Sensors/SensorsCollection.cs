@@ -85,7 +85,7 @@ namespace DordaVio.Toolset.Setups.Sensors {
                     // Only the "version too new" IOException is swallowed, matched by its exact
                     // message text; any other IOException propagates. The sensor then stays null
                     // and nothing is added.
-                    if (e.Message == Research.Toolset.Setups.Properties.Resources.PersistenceVersionTooNew) {
+                    if (e.Message == DordaVio.Toolset.Setups.Properties.Resources.PersistenceVersionTooNew) {
                         showNewVersionMessage = true;
                     }
                     else {
@@ -103,7 +103,7 @@ namespace DordaVio.Toolset.Setups.Sensors {
             if (showNewVersionMessage) {
                 MessageBox.Show(MetadataSpecificApp.Current.MainWindowHandle,
                                 String.Format(CultureInfo.CurrentCulture,
-                                              Research.Toolset.Setups.Properties.Resources.ErrorPersistenceVersionTooNew,
+                                              DordaVio.Toolset.Setups.Properties.Resources.ErrorPersistenceVersionTooNew,
                                               SensorResources.SensorTypeName),
                     ApplicationDetails.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
             }
@@ -138,7 +138,7 @@ namespace DordaVio.Toolset.Setups.Sensors {
                         sensor = SetupElementFactory<Sensor>.Import(reader);
                     }
                     catch (IOException e) {
-                        if (e.Message == Research.Toolset.Setups.Properties.Resources.PersistenceVersionTooNew) {
+                        if (e.Message == DordaVio.Toolset.Setups.Properties.Resources.PersistenceVersionTooNew) {
                             showNewVersionMessage = true;
                             // Stops at the first too-new version; copies already read for earlier
                             // keys are still added below.
@@ -163,7 +163,7 @@ namespace DordaVio.Toolset.Setups.Sensors {
             if (showNewVersionMessage) {
                 MessageBox.Show(MetadataSpecificApp.Current.MainWindowHandle,
                                 String.Format(CultureInfo.CurrentCulture,
-                                              Research.Toolset.Setups.Properties.Resources.ErrorPersistenceVersionTooNew,
+                                              DordaVio.Toolset.Setups.Properties.Resources.ErrorPersistenceVersionTooNew,
                                               SensorResources.SensorTypeName),
                     ApplicationDetails.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
             }
@@ -196,7 +196,7 @@ namespace DordaVio.Toolset.Setups.Sensors {
                     sensor = SetupElementFactory<Sensor>.Import(reader);
                 }
                 catch (IOException e) {
-                    if (e.Message == Research.Toolset.Setups.Properties.Resources.PersistenceVersionTooNew) {
+                    if (e.Message == DordaVio.Toolset.Setups.Properties.Resources.PersistenceVersionTooNew) {
                         showVersionError = true;
                         // A too-new sensor is skipped, and the loop continues with the next one.
                         // This only works if the factory left the stream positioned after that
@@ -241,7 +241,7 @@ namespace DordaVio.Toolset.Setups.Sensors {
             if (showVersionError) {
                 MessageBox.Show(MetadataSpecificApp.Current.MainWindowHandle,
                                 String.Format(CultureInfo.CurrentCulture,
-                                              Research.Toolset.Setups.Properties.Resources.ErrorPersistenceVersionTooNewPlural,
+                                              DordaVio.Toolset.Setups.Properties.Resources.ErrorPersistenceVersionTooNewPlural,
                                               SensorResources.SensorTypeNamePlural),
                     ApplicationDetails.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
             }

@@ -5,7 +5,6 @@ namespace DordaVio.Toolset.Setups.Sensors {
     using System.Linq.Expressions;
     using DordaVio.Toolset.Libraries;
     using DordaVio.Toolset.Setups.Comparison;
-    using DordaVio.Toolset.Setups.Internal;
     using System.Linq;
 
     /// <summary>A node for working with sensors.</summary>
@@ -71,14 +70,14 @@ namespace DordaVio.Toolset.Setups.Sensors {
             switch(Visibility) {
                 case SetupNodeVisibility.ReadOnly:
                     Lock();
-                    goto case SetupNodeVisibility.Visible;
+                    goto case SetupNodeVisibility.Editable;
                 case SetupNodeVisibility.Hidden:
                     IsEnabled = false;
-                    goto case SetupNodeVisibility.Visible;
-                case SetupNodeVisibility.Required:
+                    goto case SetupNodeVisibility.Editable;
+                case SetupNodeVisibility.Locked:
                     Lock();
-                    goto case SetupNodeVisibility.Visible;
-                case SetupNodeVisibility.Visible:
+                    goto case SetupNodeVisibility.Editable;
+                case SetupNodeVisibility.Editable:
                     IsFavorite = isFavorite;
                     break;
                 default:

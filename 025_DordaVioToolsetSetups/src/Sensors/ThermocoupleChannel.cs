@@ -48,8 +48,8 @@ namespace DordaVio.Toolset.Setups.Sensors {
             s_referenceTemperatureRequirement.SetValue(
                 this,
                 new ChannelRequirement(
-                    KeyValidation.MustMatch,
-                    FixedRequirements.System
+                    KeyValidation.None,
+                    FixedRequirements.RequiredOnSystem
                 ) {
                     Quantity = Quantity.Voltage,
                     QuantityConstraintApplies = true

@@ -21,7 +21,7 @@ namespace DordaVio.Toolset.Setups.Sensors {
             s_inputRequirement.SetValue(
                 this,
                 new ThermocoupleInputRequirement(
-                    FixedRequirements.SystemInput
+                    FixedRequirements.RequiredOnSystem
                 ) {
                     IsRequiredOnSystem = true,
                     IsExclusive = false
@@ -40,7 +40,7 @@ namespace DordaVio.Toolset.Setups.Sensors {
                 this,
                 new ChannelRequirement(
                     KeyValidation.None,
-                    FixedRequirements.SystemOutput
+                    FixedRequirements.RequiredOnSystem
                 )
             );
             Output.NameChanged += Output_NameChanged;

@@ -6,7 +6,6 @@ namespace DordaVio.Toolset.Setups.Sensors
 
 	using DordaVio.Toolset.Setups.Channels;
 	using DordaVio.Toolset.Setups.Latches;
-	using DordaVio.Toolset.Setups.Resources;
 
 	/// <summary>
 	///		An input to a math channel of type <see cref="MathOperation.VariableMath"/>.
@@ -70,7 +69,7 @@ namespace DordaVio.Toolset.Setups.Sensors
 			// The snapshot must be a parameter channel whose quantity matches this input. Quantity
 			// here is still the base default, so the public constructors overwrite it and resync
 			// through UpdateQuantityRequirement.
-			s_snapshotChannelRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.Parameter)
+			s_snapshotChannelRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None)
 			{
 				Quantity = Quantity,
 				QuantityConstraintApplies = true

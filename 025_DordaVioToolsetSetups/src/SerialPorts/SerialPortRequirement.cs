@@ -68,7 +68,7 @@ namespace DordaVio.Toolset.Setups.SerialPorts
         /// Describes whether this <see cref="Requirement"/> can be enabled and/or deleted by the user.
         /// </param>
         public SerialPortRequirement(KeyValidation validation, FixedRequirements fixedRequirements)
-            : base(UsageRestrictions.Exclusive, validation, fixedRequirements)
+            : base(UsageRestrictions.None, validation, fixedRequirements)
         {
         }
 

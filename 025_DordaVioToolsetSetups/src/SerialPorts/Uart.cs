@@ -147,7 +147,7 @@ namespace DordaVio.Toolset.Setups.SerialPorts
             s_interface.Read(this, reader);
 
             // If we encountered a former termination select, but this port does no longer support termination.
-            if (AvailableTerminations != SerialPortTermination.Unselectable)
+            if (AvailableTerminations != SerialPortTermination.Configurable)
             {
                 // For fixed terminations the stored flag is overwritten by the mode: Terminated
                 // forces true, Unterminated forces false, and the element is marked unsaved so the
@@ -327,7 +327,7 @@ namespace DordaVio.Toolset.Setups.SerialPorts
             {
                 // Only a port whose termination is Unselectable accepts a new value; fixed modes
                 // throw NotEditableException even when unlocked.
-                if (!LockedByParent && AvailableTerminations == SerialPortTermination.Unselectable)
+                if (!LockedByParent && AvailableTerminations == SerialPortTermination.Configurable)
                 {
                     s_isTerminated.SetValue(this, value);
                 }

@@ -9,6 +9,7 @@ using DordaVio.Toolset.Setups.Channels;
 
 namespace DordaVio.Toolset.Setups.ShiftLights
 {
+    using BitField = DordaVio.Toolset.Setups.Channels.BitField;
     /// <summary>
     /// This class represents a shift light that can be displayed on an LED-based device.
     /// </summary>
@@ -59,7 +60,7 @@ namespace DordaVio.Toolset.Setups.ShiftLights
 
             // The requirement starts with no key. CreatePatternChannel and OnNameChanged set it
             // once the element is initialized.
-            s_patternChannelRequirement.SetValue( this, new ChannelRequirement( KeyValidation.FindByIdOnly, FixedRequirements.Types ) );
+            s_patternChannelRequirement.SetValue( this, new ChannelRequirement( KeyValidation.None, FixedRequirements.None ) );
             s_numberOfShiftLightsDefined.SetValue( this, s_defaultNumberOfShiftLights );
         }
 

@@ -40,7 +40,7 @@ namespace DordaVio.Toolset.Setups.ShiftLights
         ///   <para>The parameter values <see cref="KeyValidation.FindByIdOnly"/> and <see cref="KeyValidation.FindByIdAndName"/> (which both require the <see cref="UsageRestrictions.Global"/> flag) cause the initial key to be set to an expected value based upon the key specified when the requirement's value was last set by an end user. That is, when the requirement is first loaded by the designer and when its <see cref="ResourceRequirement{T}.Resource"/> property is explicitly set, the requirement's key will be set as expected after processing the parameter <paramref name="validation"/>. For class-specific resource requirements (that is, if <paramref name="validation"/> does not include the <see cref="UsageRestrictions.Global"/> flag), the initial requirement is not observably set. Similarly, calling <see cref="Setups.SetupElement.InitializeProperty"/> overrides the initial key by the value specified during that call, not by the value specified in <paramref name="validation"/>.</para>
         /// </remarks>
         public ShiftLightRequirement( KeyValidation validation, FixedRequirements fixedRequirements )
-            : base( UsageRestrictions.Global, validation, fixedRequirements )
+            : base( UsageRestrictions.None, validation, fixedRequirements )
         { }
         #endregion
 

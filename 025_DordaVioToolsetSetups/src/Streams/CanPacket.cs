@@ -1,5 +1,3 @@
-using DordaVio.Toolset.Collections;
-using DordaVio.Toolset.Undo;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -126,7 +124,7 @@ namespace DordaVio.Toolset.Setups.Streams
             s_timeout.SetValue(this, TimeSpan.Zero);
             // The requirement object is created once here and only changes through its Key later.
             // UpdateTimeoutProperties and UpdateTimeoutStatusChannel rely on it never being null.
-            s_timeoutStatusChannelRequirement.SetValue(this, new ChannelRequirement(KeyValidation.Unspecified, FixedRequirements.MustNotChange));
+            s_timeoutStatusChannelRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None));
         }
 
         #endregion
@@ -455,7 +453,7 @@ namespace DordaVio.Toolset.Setups.Streams
                 // With no status channel assigned, the key is null.
                 if (channel != null)
                 {
-                    channelKey = channel.Key;
+                    channelKey = (ChannelKey)channel.Key;
                 }
 
                 return channelKey;
@@ -628,7 +626,7 @@ namespace DordaVio.Toolset.Setups.Streams
                             // Request for the current status channel to be updated, 
                             // in case the key change causes a re-order via sorting.
                             s_timeoutStatusChannelRequirement.GetValue(this).Key =
-                                channel.Key;
+                                (ChannelKey)channel.Key;
                         }
                         else
                             streamsNode.UpdateCanTimeoutChannels();
@@ -658,7 +656,7 @@ namespace DordaVio.Toolset.Setups.Streams
             s_timeoutStatusChannel.SetValue(this, channel);
 
             s_timeoutStatusChannelRequirement.GetValue(this).Key =
-                (channel != null) ? channel.Key : null;
+                (channel != null) ? (ChannelKey)channel.Key : null;
         }
 
         #endregion

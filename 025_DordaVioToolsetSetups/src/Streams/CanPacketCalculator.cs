@@ -90,7 +90,7 @@ namespace DordaVio.Toolset.Setups.Streams
                 throw new NotSupportedException();
             }
 
-            if (packet.Endianness != Endianness.BigEndian)
+            if (packet.Endianness != Endianness.Big)
             {
                 throw new NotSupportedException();
             }
@@ -150,7 +150,7 @@ namespace DordaVio.Toolset.Setups.Streams
                 throw new NotSupportedException();
             }
 
-            if (packet.Endianness != Endianness.BigEndian)
+            if (packet.Endianness != Endianness.Big)
             {
                 throw new NotSupportedException();
             }
@@ -191,7 +191,7 @@ namespace DordaVio.Toolset.Setups.Streams
                 throw new NotSupportedException();
             }
 
-            if (packet.Endianness != Endianness.BigEndian)
+            if (packet.Endianness != Endianness.Big)
             {
                 throw new NotSupportedException();
             }
@@ -220,7 +220,7 @@ namespace DordaVio.Toolset.Setups.Streams
                 throw new NotSupportedException();
             }
 
-            if (packet.Endianness != Endianness.BigEndian)
+            if (packet.Endianness != Endianness.Big)
             {
                 throw new NotSupportedException();
             }
@@ -247,7 +247,7 @@ namespace DordaVio.Toolset.Setups.Streams
             var result = false;
             switch (packet.Endianness)
             {
-                case Endianness.BigEndian:
+                case Endianness.Big:
                     switch (packet.BitNumbering)
                     {
                         case CanBitNumbering.FollowsEndianness:
@@ -260,7 +260,7 @@ namespace DordaVio.Toolset.Setups.Streams
                     }
 
                     break;
-                case Endianness.LittleEndian:
+                case Endianness.Little:
                     break;
                 default:
                     throw new DordaVio.UnexpectedEnumValueException("packet.Endianness", (int)packet.Endianness, typeof(Endianness));

@@ -29,7 +29,7 @@ namespace DordaVio.Toolset.Setups.Streams
         private static readonly CollectionMembershipValidator<int, CanStream> s_baudRateValidator =
             new CollectionMembershipValidator<int, CanStream>(
                 stream => stream.AvailableBaudRates,
-                CollectionMembershipKind.ContainsExactlyOneMatchingItem,
+                CollectionMembershipKind.CollectionContainsValue,
                 StreamsResources.InvalidBaudRate );
 
         private static readonly PropertyChangedEventArgs s_availableBaudRatesPropertyChangedEventArgs =
@@ -71,12 +71,12 @@ namespace DordaVio.Toolset.Setups.Streams
             // filled in later by UpdateCanPortRequirement.
             s_canPortRequirement.SetValue(
                 this,
-                new CanPortRequirement( KeyValidation.ValueIsSetAndResourceIsDefined, FixedRequirements.IdentityAndFunctionality )
+                new CanPortRequirement( KeyValidation.All, FixedRequirements.None )
                     {
                         BaudRate = BaudRate,
                         Directions = ( Direction == IOStreamDirection.Decode )
-                                     ? CanPortDataDirections.Read
-                                     : CanPortDataDirections.Write
+                                     ? CanPortDataDirections.Receive
+                                     : CanPortDataDirections.Transmit
                     }
             );
 
@@ -538,10 +538,10 @@ namespace DordaVio.Toolset.Setups.Streams
         {
             public CanPacketValidation()
             {
-                base.AddValidator( new InternalAllUniqueValidator<CanPacket, string, CanStream>( packet => packet.Name, StreamsResources.PacketsMustBeUniquelyNamed ) );
+                base.AddValidator( new AllUniqueValidator<CanPacket, string, CanStream>( packet => packet.Name, StreamsResources.PacketsMustBeUniquelyNamed ) );
                 // Each ID may appear only once, because an ID has to map to a single packet
                 // interpretation. The ID is checked separately from its standard or extended type.
-                base.AddValidator( new InternalAllUniqueValidator<CanPacket, int, CanStream>( packet => packet.Id, StreamsResources.EachPacketIdCanOnlyHaveOneInterpretation ) );
+                base.AddValidator( new AllUniqueValidator<CanPacket, int, CanStream>( packet => packet.Id, StreamsResources.EachPacketIdCanOnlyHaveOneInterpretation ) );
                 base.AddValidator( new MinimumItemCountValidator<CanPacket, CanStream>( 1, StreamsResources.StreamMustContainAtLeastOnePacket ) );
 
                 // A packet's name and ID can change after it is added, so those changes trigger

@@ -84,8 +84,8 @@ namespace DordaVio.Toolset.Setups.Streams
         {
             // IsExclusive is false, so the connector may also be claimed by other requirements.
             s_inputRequirement.SetValue(this, new AnalogInputRequirement(IORequirement.ConnectorRequired) { IsExclusive = false });
-            s_voltageInputRequirement.SetValue(this, new AnalogVoltageInputRequirement(KeyValidation.Alert, IORequirement.ConnectorRequired));
-            s_rawVoltageValueRequirement.SetValue(this, new ChannelRequirement(KeyValidation.Alert, IORequirement.ConnectorRequired));
+            s_voltageInputRequirement.SetValue(this, new AnalogVoltageInputRequirement(KeyValidation.WarnWhenMissingAndNotEssential, IORequirement.ConnectorRequired));
+            s_rawVoltageValueRequirement.SetValue(this, new ChannelRequirement(KeyValidation.WarnWhenMissingAndNotEssential, IORequirement.ConnectorRequired));
             // The setup then requires the device to support decoding virtual analog voltage
             // inputs.
             s_virtualInputFunctionalityRequirement.SetValue(this, new CoreFunctionalityRequirement { Key = new CoreFunctionalityKey(CoreFunctionality.VirtualAnalogVoltageInputDecodeOverCan) });

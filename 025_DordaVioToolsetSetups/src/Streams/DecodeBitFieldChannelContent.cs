@@ -8,6 +8,7 @@ using System.Windows;
 using DordaVio.Toolset.Setups.Channels;
 
 namespace DordaVio.Toolset.Setups.Streams {
+    using BitField = DordaVio.Toolset.Setups.Channels.BitField;
     /// <summary>
     /// <para>Represents content data that should be decoded as a bit field channel.</para>
     /// </summary>
@@ -44,7 +45,7 @@ namespace DordaVio.Toolset.Setups.Streams {
             s_channel.SetValue(this, CreateBitFieldChannel());
             // RateOnly with min and max kept equal to the content's rate (see
             // OnPreviewRateChanged). The key stays null until the channel has a name.
-            s_channelRequirement.SetValue(this, new ChannelRequirement(KeyValidation.MustExist, FixedRequirements.RateOnly) { RateConstraintsApply = true });
+            s_channelRequirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None) { RateConstraintsApply = true });
         }
 
         [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]

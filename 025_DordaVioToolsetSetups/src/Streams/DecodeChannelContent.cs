@@ -34,13 +34,13 @@ namespace DordaVio.Toolset.Setups.Streams
             // UpdateRateRequirements narrows them to the stream rate. Their keys are filled in by
             // CreateChannels.
             s_channelRequirement.SetValue(this,
-                new ChannelRequirement(KeyValidation.Required, FixedRequirements.MaximumAllowedSynchronousRate)
+                new ChannelRequirement(KeyValidation.ErrorWhenNoKey, FixedRequirements.None)
                 {
                     RateConstraintsApply = true
                 });
 
             s_rawChannelRequirement.SetValue(this,
-                new ChannelRequirement(KeyValidation.RequiredNoIncompatibilities, FixedRequirements.MaximumAllowedSynchronousRate)
+                new ChannelRequirement(KeyValidation.None, FixedRequirements.None)
                 {
                     RateConstraintsApply = true
                 });

@@ -7,9 +7,6 @@ namespace DordaVio.Toolset.Setups.Streams
     using System.Linq;
     using System.Windows;
     using System.Windows.Controls.Primitives;
-    using DordaVio.Setups.Values;
-    using DordaVio.Toolset.Dbc;
-    using DordaVio.Toolset.Setups.Dlc;
     using DordaVio.Toolset.Setups.IO;
 
     /// <summary>
@@ -35,10 +32,10 @@ namespace DordaVio.Toolset.Setups.Streams
             // assigns Key on them without a null check.
             s_inputRequirement.SetValue(
                 this,
-                new DigitalInputRequirement(FixedRequirements.ChannelPermanentlyHigh) { IsExclusive = false });
+                new DigitalInputRequirement(FixedRequirements.None) { IsExclusive = false });
             s_levelInputRequirement.SetValue(
                 this,
-                new DigitalLevelInputRequirement(KeyValidation.Enforced, FixedRequirements.ChannelPermanentlyHigh));
+                new DigitalLevelInputRequirement(KeyValidation.None, FixedRequirements.None));
             s_virtualInputFunctionalityRequirement.SetValue(
                 this,
                 new CoreFunctionalityRequirement { Key = new CoreFunctionalityKey(CoreFunctionality.VirtualDigitalLevelInputDecodeOverCan) });

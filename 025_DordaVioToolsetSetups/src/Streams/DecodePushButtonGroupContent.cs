@@ -1,5 +1,6 @@
 using System;
 using System.CodeDom.Compiler;
+using System.Collections.Specialized;
 using System.IO;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
@@ -7,7 +8,6 @@ using System.Linq;
 using DordaVio.Toolset.Setups.Buttons;
 using DordaVio.Toolset.Setups.Channels;
 using DordaVio.Toolset.Setups.Validators;
-using DordaVio.Toolset.Session;
 
 namespace DordaVio.Toolset.Setups.Streams
 {
@@ -42,7 +42,7 @@ namespace DordaVio.Toolset.Setups.Streams
             // to the rate in UpdateRateRequirements.
             s_channelRequirement.SetValue(
                 this,
-                new ChannelRequirement(KeyValidation.Disabled, FixedRequirements.Both)
+                new ChannelRequirement(KeyValidation.None, FixedRequirements.RequiredOnSystem | FixedRequirements.Essential)
                 { RateConstraintsApply = true });
         }
 

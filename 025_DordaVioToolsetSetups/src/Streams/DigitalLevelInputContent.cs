@@ -2,7 +2,6 @@ namespace DordaVio.Toolset.Setups.Streams
 {
     using System;
     using System.IO;
-    using DordaVio.Toolset.Dbc;
 
     /// <summary>
     /// Serves as a base class for content that can record digital level inputs.

@@ -92,12 +92,12 @@ namespace DordaVio.Toolset.Setups.Streams {
 		internal EncodeAnalogVoltageInputContent(bool measuresAreInBits):base(measuresAreInBits) {
 			// The rate is fixed to one specific value; OnPreviewRateChanged keeps minimum and
 			// maximum equal to the stream rate.
-			s_inputRequirement.SetValue(this,new AnalogInputRequirement(FixedRequirements.SpecificRate){
+			s_inputRequirement.SetValue(this,new AnalogInputRequirement(FixedRequirements.None){
 			});
 			// KeyValidation.None leaves key checking to the analog input requirement.
 			s_voltageInputRequirement.SetValue(this,new AnalogVoltageInputRequirement(
 				KeyValidation.None,
-				FixedRequirements.SpecificRate
+				FixedRequirements.None
 			));
 			// Every instance needs the virtual analog voltage encode-over-CAN functionality,
 			// whatever input is chosen.

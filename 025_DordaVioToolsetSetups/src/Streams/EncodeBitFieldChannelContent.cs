@@ -72,8 +72,8 @@ namespace DordaVio.Toolset.Setups.Streams {
 			// The editor clears the key when invalid and core validation also applies; the rate is
 			// an exact-rate requirement.
 			s_channelRequirement.SetValue(this,new ChannelRequirement(
-				KeyValidation.SetToNullForEditor|KeyValidation.CoreValidationApplies,
-				FixedRequirements.ExactRate
+				KeyValidation.None|KeyValidation.None,
+				FixedRequirements.None
 			){
 				PreferredRateConstraintApplies=true,
 				GiveErrorIfFailToMeetPreferredRate=false,

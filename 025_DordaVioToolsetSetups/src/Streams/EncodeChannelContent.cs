@@ -71,8 +71,8 @@ namespace DordaVio.Toolset.Setups.Streams {
 			// Unlike the bit-field stream, the required quantity follows this stream's Quantity
 			// and is refreshed when it changes or is loaded.
 			s_channelRequirement.SetValue(this,new ChannelRequirement(
-				KeyValidation.SetToNullForEditor|KeyValidation.CoreValidationApplies,
-				FixedRequirements.ExactRate
+				KeyValidation.None|KeyValidation.None,
+				FixedRequirements.None
 			){
 				PreferredRateConstraintApplies=true,
 				GiveErrorIfFailToMeetPreferredRate=false,

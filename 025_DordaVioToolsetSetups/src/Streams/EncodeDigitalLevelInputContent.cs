@@ -89,12 +89,12 @@ namespace DordaVio.Toolset.Setups.Streams {
 		internal EncodeDigitalLevelInputContent(bool measuresAreInBits):base(measuresAreInBits) {
 			// The digital input must run at one specific rate, kept by OnPreviewRateChanged.
 			s_inputRequirement.SetValue(this,new DigitalInputRequirement(
-				FixedRequirements.SpecificRate
+				FixedRequirements.None
 			));
 			// KeyValidation.None leaves key checks to the digital input requirement.
 			s_levelInputRequirement.SetValue(this,new DigitalLevelInputRequirement(
 				KeyValidation.None,
-				FixedRequirements.SpecificRate
+				FixedRequirements.None
 			));
 			// Every instance needs the virtual digital level encode-over-CAN functionality.
 			s_virtualInputFunctionalityRequirement.SetValue(this,new CoreFunctionalityRequirement(){

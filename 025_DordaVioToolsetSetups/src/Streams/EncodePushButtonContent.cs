@@ -61,8 +61,8 @@ namespace DordaVio.Toolset.Setups.Streams
             s_pushButtonRequirement.SetValue(
                 this,
                 new PushButtonRequirement(
-                    KeyValidation.AllowNull,
-                    FixedRequirements.MustMeet)
+                    KeyValidation.None,
+                    FixedRequirements.Essential)
                 {
                     ButtonPressOperation = Buttons.PushButton.AvailableOperations.First()
                 });

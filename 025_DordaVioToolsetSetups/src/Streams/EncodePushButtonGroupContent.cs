@@ -67,8 +67,8 @@ namespace DordaVio.Toolset.Setups.Streams
             s_channelRequirement.SetValue(
                 this,
                 new ChannelRequirement(
-                    KeyValidation.AllowNull,
-                    FixedRequirements.MustMeet)
+                    KeyValidation.None,
+                    FixedRequirements.Essential)
                 {
                     PreferredRateConstraintApplies = true,
                     GiveErrorIfFailToMeetPreferredRate = false,

@@ -85,7 +85,7 @@ namespace DordaVio.Toolset.Setups.Streams {
         /// <summary>
         /// Uniqueness is judged by InternalName.
         /// </summary>
-        private static readonly InternalAllUniqueValidator<PacketContent, string, IOStream> s_contentUniquenessValidator = new InternalAllUniqueValidator<PacketContent, string, IOStream>(
+        private static readonly AllUniqueValidator<PacketContent, string, IOStream> s_contentUniquenessValidator = new AllUniqueValidator<PacketContent, string, IOStream>(
             content => content.InternalName,
             StreamsResources.PacketContentsMustBeUniquelyNamedInStream
             );

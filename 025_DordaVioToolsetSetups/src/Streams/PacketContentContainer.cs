@@ -316,7 +316,7 @@ namespace DordaVio.Toolset.Setups.Streams
             public PacketContentValidation()
             {
                 AddValidator(
-                    new InternalAllUniqueValidator<PacketContent, string, PacketContentContainer>(
+                    new AllUniqueValidator<PacketContent, string, PacketContentContainer>(
                         content => content.InternalName,
                         StreamsResources.PacketContentsMustBeUniquelyNamed));
 

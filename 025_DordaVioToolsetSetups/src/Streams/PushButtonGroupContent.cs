@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Collections.Specialized;
 using DordaVio.Toolset.Setups.Buttons;
 using DordaVio.Toolset.Setups.Channels;
-using DordaVio.Toolset.Session;
 using DordaVio.Toolset.Setups.Validators;
 
 namespace DordaVio.Toolset.Setups.Streams

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
 
-using Lorlaria.Composition;
 
 namespace DordaVio.Toolset.Setups.Streams
 {

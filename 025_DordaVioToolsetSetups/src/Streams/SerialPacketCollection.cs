@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Linq.Expressions;
 
-using Lorlaria.Composition;
 using DordaVio.Toolset.Setups.Interfaces;
 
 namespace DordaVio.Toolset.Setups.Streams

@@ -85,11 +85,11 @@ namespace DordaVio.Toolset.Setups.Streams
             // The requirement is seeded from the current property values, so it starts out
             // describing the same port settings as the stream. A Decode stream asks for an input
             // port; every other direction asks for an output port.
-            s_serialPortRequirement.SetValue(this, new SerialPortRequirement(KeyValidation.Strict, FixedRequirements.FixedFunctionality)
+            s_serialPortRequirement.SetValue(this, new SerialPortRequirement(KeyValidation.None, FixedRequirements.None)
                                                    {
                                                        Direction = Direction == IOStreamDirection.Decode
-                                                                   ? SerialPortDataDirection.Input
-                                                                   : SerialPortDataDirection.Output,
+                                                                   ? SerialPortDataDirection.Receive
+                                                                   : SerialPortDataDirection.Transmit,
                                                        BaudRate = BaudRate,
                                                        Interface = Interface,
                                                        Parity = Parity,
@@ -698,8 +698,8 @@ namespace DordaVio.Toolset.Setups.Streams
         {
             public SerialPacketValidation()
             {
-                AddValidator(new InternalAllUniqueValidator<SerialPacket, string, SerialStream>(packet => packet.Name, StreamsResources.PacketsMustBeUniquelyNamed));
-                AddValidator(new InternalAllUniqueValidator<SerialPacket, double, SerialStream>(packet => packet.Id, StreamsResources.EachPacketIdCanOnlyHaveOneInterpretation));
+                AddValidator(new AllUniqueValidator<SerialPacket, string, SerialStream>(packet => packet.Name, StreamsResources.PacketsMustBeUniquelyNamed));
+                AddValidator(new AllUniqueValidator<SerialPacket, double, SerialStream>(packet => packet.Id, StreamsResources.EachPacketIdCanOnlyHaveOneInterpretation));
                 AddValidator(new MinimumItemCountValidator<SerialPacket, SerialStream>(1, StreamsResources.StreamMustContainAtLeastOnePacket));
                 AddValidator(new MaximumItemCountValidator<SerialPacket, SerialStream>(1, StreamsResources.SerialStreamMustContainAtMostOnePacket));
                 // A handler is added at most once per packet. When the packet's Name or Id

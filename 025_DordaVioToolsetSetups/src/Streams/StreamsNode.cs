@@ -60,7 +60,7 @@ namespace DordaVio.Toolset.Setups.Streams
         /// </summary>
         internal StreamsNode(bool isFavorite)
         {
-            Visibility = SetupNodeVisibility.LockedFavorites;
+            Visibility = SetupNodeVisibility.Locked;
             IsFavorite = isFavorite;
 
             IOStreamCollection streams = new IOStreamCollection();

@@ -11,6 +11,7 @@ using DordaVio.Toolset.Setups.Channels;
 using DordaVio.Toolset.Setups.Validators;
 
 namespace DordaVio.Toolset.Setups.SystemStatuses {
+    using BitField = DordaVio.Toolset.Setups.Channels.BitField;
     /// <summary>
     /// A Setup Element object that represents a Status word type.
     /// </summary>
@@ -65,10 +66,10 @@ namespace DordaVio.Toolset.Setups.SystemStatuses {
             s_states.SetValue(this, new SystemStateCollection(OnStatesChanged));
 
             s_statusChannelRequirement.SetValue(this,
-                new ChannelRequirement(KeyValidation.Exact, FixedRequirements.SystemTarget)
+                new ChannelRequirement(KeyValidation.None, FixedRequirements.RequiredOnSystem)
                 );
             s_statusChannelOnSystemRequirement.SetValue(this,
-                new ChannelRequirement(KeyValidation.Exact, FixedRequirements.None)
+                new ChannelRequirement(KeyValidation.None, FixedRequirements.None)
                 );
             s_systemStatusFunctionalityRequirement.SetValue(this, new CoreFunctionalityRequirement() {
                 Key = new CoreFunctionalityKey(CoreFunctionality.SystemStatuses)
@@ -359,7 +360,7 @@ namespace DordaVio.Toolset.Setups.SystemStatuses {
             public SystemStatesValidation() {
                 // Names must be unique and a status needs between 1 and 32 states. The remaining
                 // rules are in SystemStatesValidator.
-                AddValidator(new InternalAllUniqueValidator<SystemState, string, SystemStatus>(
+                AddValidator(new AllUniqueValidator<SystemState, string, SystemStatus>(
                         state => state.Name,
                         SystemStatusesResources.AllSystemStatesMustHaveUniqueNames
                     ));

@@ -5,9 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq.Expressions;
 using System.ComponentModel;
-using Lorlaria.Design;
 using DordaVio.Toolset.Setups.Channels;
-using DordaVio.Toolset.Setups.Pages;
 using System.Diagnostics.Contracts;
 
 namespace DordaVio.Toolset.Setups.Leds.Conditions

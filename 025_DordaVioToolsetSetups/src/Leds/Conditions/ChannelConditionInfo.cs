@@ -239,7 +239,7 @@ namespace DordaVio.Toolset.Setups.Leds.Conditions
             {
                 // The set and the channel update are grouped under one undo token, so a single
                 // undo reverts both.
-                using (UndoToken undo = GetUndoToken(ConditionsResources.SetValueUndoToken))
+                using (UndoRedoToken undo = GetUndoToken(ConditionsResources.SetValueUndoToken))
                 {
                     s_value.SetValue(this, value);
                     UpdateChannel();
@@ -280,7 +280,7 @@ namespace DordaVio.Toolset.Setups.Leds.Conditions
                 // If the unit is unchanged, no undo entry is recorded and no change callback runs.
                 if (s_userUnit.GetValue(this) != value)
                 {
-                    using (UndoToken undo = GetUndoToken(ConditionsResources.SetUserUnitUndoToken))
+                    using (UndoRedoToken undo = GetUndoToken(ConditionsResources.SetUserUnitUndoToken))
                     {
                         s_userUnit.SetValue(this, value);
                         UpdateChannel();

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
-namespace DordaVio.Toolset
+namespace DordaVio
 {
     /// <summary>
     /// Makes names for new items: a prefix followed by the lowest number from 1 that gives a name

@@ -1,0 +1,222 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Resources;
+using DordaVio.Calibration;
+using DordaVio.Dbc;
+using DordaVio.Toolset.Setups.Channels;
+using DordaVio.Toolset.Setups.Sensors;
+using DordaVio.Toolset.Setups.Streams;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using MathNode = DordaVio.Toolset.Setups.Nodes.MathNode;
+
+namespace DordaVio.Toolset.Setups.Tests
+{
+    public class SetupTests : IDisposable
+    {
+        // The kind of sensor on an analog voltage input (its type identifier is stored in setup files).
+        private static readonly Guid s_analogVoltageSensor = new Guid("{C7CE95E1-FBAA-474c-AAEF-175D122CBCCB}");
+
+        private static readonly ResourceManager s_resources =
+            new ResourceManager("DordaVio.Toolset.Setups.Properties.Resources", typeof(Setup).Assembly);
+
+        private readonly List<string> m_files = new List<string>();
+
+        private string NewFileName(string extension = ".toolset")
+        {
+            var fileName = Path.Combine(Path.GetTempPath(), "Setup-" + Guid.NewGuid().ToString("N") + extension);
+            m_files.Add(fileName);
+            return fileName;
+        }
+
+        public void Dispose()
+        {
+            foreach (var file in m_files.Where(File.Exists))
+                File.Delete(file);
+        }
+
+        private static MathNode Math(Setup setup) => setup.SetupNodes.OfType<MathNode>().Single();
+
+        private static SensorGroupNode Sensors(Setup setup) => setup.SetupNodes.OfType<SensorGroupNode>().Single();
+
+        // Two channels and a math channel on them; equations name channels in brackets.
+        private static void AddChannels(Setup setup, string bEquation)
+        {
+            var math = Math(setup);
+            math.Channels.Add("a", MathNode.MathChannelType).Function.Equation = "1.5";
+            math.Channels.Add("b", MathNode.MathChannelType).Function.Equation = bEquation;
+            math.Channels.Add("c", MathNode.MathChannelType).Function.Equation = "[a] + 2 * [b]";
+        }
+
+        private static IEnumerable<string> Errors(Setup setup, SetupElement element) =>
+            setup.ValidationResults.Where(result => result.Source == element).Select(result => result.Description);
+
+        [Fact]
+        public void NewSetupIsSavedAndLoadedBackWithItsElements()
+        {
+            var fileName = NewFileName();
+            using (var package = new SetupPackage(fileName, TestDevice.Create()))
+            {
+                AddChannels(package.Setup, "4");
+                Sensors(package.Setup).Sensors.Add("Pressure", s_analogVoltageSensor);
+                package.SaveToCurrentPackage();
+                Assert.False(package.Setup.HasUnsavedChanges);
+            }
+
+            using (var package = new SetupPackage(fileName, TestDevice.Create()))
+            {
+                var channels = Math(package.Setup).Channels;
+                Assert.Equal(new[] { "a", "b", "c" }, channels.Select(channel => channel.Name));
+                Assert.Equal(new[] { "1.5", "4", "[a] + 2 * [b]" }, channels.Select(channel => channel.Function.Equation));
+                var sensor = Sensors(package.Setup).Sensors.Single();
+                Assert.Equal("Pressure", sensor.Name);
+                Assert.IsType<AnalogVoltageSensor>(sensor);
+                Assert.Equal("TestLogger", package.DeviceName);
+            }
+        }
+
+        [Fact]
+        public void EmptyAndDuplicateChannelNamesGiveTheirValidationResults()
+        {
+            using (var package = new SetupPackage(NewFileName(), TestDevice.Create()))
+            {
+                var setup = package.Setup;
+                AddChannels(setup, "4");
+                var channels = Math(setup).Channels;
+                Assert.Empty(setup.ValidationResults.Select(result => result.Description));
+
+                channels[1].Name = "a";
+                var duplicate = string.Format(CultureInfo.CurrentCulture, s_resources.GetString("DuplicateResourceError"),
+                    ResourceKey.GetTypeDisplayName(typeof(ChannelKey)));
+                Assert.Contains(duplicate, Errors(setup, channels[0]));
+                Assert.Contains(duplicate, Errors(setup, channels[1]));
+
+                channels[1].Name = string.Empty;
+                Assert.Contains(s_resources.GetString("ResourceNameEmpty"), Errors(setup, channels[1]));
+                Assert.Empty(Errors(setup, channels[0]));
+
+                channels[1].Name = "b";
+                Assert.Empty(setup.ValidationResults.Select(result => result.Description));
+            }
+        }
+
+        [Fact]
+        public void AnEditIsUndoneAndRedone()
+        {
+            using (var package = new SetupPackage(NewFileName(), TestDevice.Create()))
+            {
+                var setup = package.Setup;
+                AddChannels(setup, "4");
+                var function = Math(setup).Channels[2].Function;
+
+                function.Equation = "[a] - [b]";
+                Assert.True(setup.CanUndo);
+
+                setup.Undo();
+                Assert.Equal("[a] + 2 * [b]", function.Equation);
+                Assert.True(setup.CanRedo);
+
+                setup.Redo();
+                Assert.Equal("[a] - [b]", function.Equation);
+                Assert.False(setup.CanRedo);
+            }
+        }
+
+        [Fact]
+        public void DbcFileIsConvertedIntoCanStream()
+        {
+            var dbcFile = NewFileName(".dbc");
+            File.WriteAllText(dbcFile,
+@"VERSION """"
+
+NS_ :
+
+BS_:
+
+BU_: Engine Dash
+
+BO_ 256 EngineData: 8 Engine
+ SG_ EngineSpeed : 0|16@1+ (0.25,0) [0|16383.75] ""rpm"" Dash
+ SG_ CoolantTemp : 16|8@1- (1,-40) [-40|150] ""degC"" Dash
+");
+            var dbc = DbcParser.Parse(dbcFile, null);
+
+            var stream = CanStreamDbcConverter.FromDbc(dbc, "Engine", "From the engine", new CanStreamDbcConverterSettings(IOStreamDirection.Decode, false));
+
+            Assert.Equal(IOStreamDirection.Decode, stream.Direction);
+            var packet = stream.Packets.Cast<CanPacket>().Single();
+            Assert.Equal("EngineData", packet.Name);
+            Assert.Equal(256, packet.Id);
+            Assert.Equal(64, packet.Length);
+            var channels = packet.Contents.OfType<DecodeChannelContent>().ToDictionary(content => content.Name);
+            Assert.Equal(new[] { "CoolantTemp", "EngineSpeed" }, channels.Keys.OrderBy(name => name));
+            Assert.Equal(0, channels["EngineSpeed"].Start);
+            Assert.Equal(16, channels["EngineSpeed"].Length);
+            Assert.Equal(0.25, channels["EngineSpeed"].Gain);
+            Assert.Equal(16, channels["CoolantTemp"].Start);
+            Assert.Equal(-40, channels["CoolantTemp"].Offset);
+        }
+
+        [Fact]
+        public void SetupIsCompiledIntoDataSets()
+        {
+            using (var package = new SetupPackage(NewFileName(), TestDevice.Create()))
+            using (var store = new MemoryBackedDataSetStore())
+            {
+                AddChannels(package.Setup, "4");
+                package.SaveToCurrentPackage();
+
+                var success = false;
+                SetupCompiler.CompileSetup(package.Setup, store, null, ref success);
+
+                Assert.True(success);
+                Assert.Equal(new[] { "a.pcode", "b.pcode", "c.pcode" }, store.DataSets.OrderBy(name => name));
+                var code = store.DataSets["c.pcode"];
+                var bytes = new byte[code.Length];
+                code.Read(bytes, 0, bytes.Length);
+                var dependencies = new StringCollection();
+                new PcodeRecord("c", bytes).GetDependencies(ref dependencies);
+                Assert.Equal(new[] { "a", "b" }, dependencies.Cast<string>().OrderBy(name => name));
+            }
+        }
+
+        [Fact]
+        public void RenderedSetupsThatDifferInOneValueShowOneDifference()
+        {
+            JToken Render(string bEquation)
+            {
+                using (var package = new SetupPackage(NewFileName(), TestDevice.Create()))
+                {
+                    AddChannels(package.Setup, bEquation);
+                    return JToken.FromObject(package.Setup.GenerateSetupRenderer().Nodes);
+                }
+            }
+
+            var left = Render("4").SelectTokens("$..*").Where(token => !token.HasValues).ToList();
+            var right = Render("5").SelectTokens("$..*").Where(token => !token.HasValues).ToList();
+
+            Assert.Equal(left.Select(token => token.Path), right.Select(token => token.Path));
+            var differences = left.Zip(right, (l, r) => new { l.Path, Left = l.ToString(), Right = r.ToString() })
+                .Where(pair => pair.Left != pair.Right).ToList();
+            var difference = Assert.Single(differences);
+            Assert.Equal("4", difference.Left);
+            Assert.Equal("5", difference.Right);
+        }
+
+        [Fact]
+        public void SetupFileOfANewerToolsetIsRefused()
+        {
+            var fileName = NewFileName();
+            using (var package = new SetupPackage(fileName, TestDevice.Create()))
+                package.SaveToCurrentPackage();
+            using (var package = System.IO.Packaging.Package.Open(fileName, FileMode.Open, FileAccess.ReadWrite))
+                package.PackageProperties.Version = "999.0";
+
+            Assert.Throws<PersistenceVersionTooNewException>(() => new SetupPackage(fileName, TestDevice.Create()));
+        }
+    }
+}
