@@ -6,14 +6,22 @@ namespace DordaVio
 
     /// <summary>
     /// Compares strings as a person reads them: runs of digits by their number ("Ch2" before
-    /// "Ch10"), the rest by the current culture, ignoring case.
+    /// "Ch10"), the rest by the current culture, ignoring case (<see cref="Instance"/>).
     /// </summary>
     public sealed class NaturalStringComparer : IComparer<string>
     {
-        public static readonly NaturalStringComparer Instance = new NaturalStringComparer();
+        public static readonly NaturalStringComparer Instance = new NaturalStringComparer(CompareOptions.IgnoreCase);
 
-        private NaturalStringComparer()
+        /// <summary>
+        /// The same order, but letters compare with their case (see <see cref="CaseSensitiveNaturalStringComparer"/>).
+        /// </summary>
+        public static readonly NaturalStringComparer CaseSensitiveInstance = new NaturalStringComparer(CompareOptions.None);
+
+        private readonly CompareOptions m_compareOptions;
+
+        private NaturalStringComparer(CompareOptions compareOptions)
         {
+            m_compareOptions = compareOptions;
         }
 
         public int Compare(string x, string y)
@@ -49,7 +57,7 @@ namespace DordaVio
                     while (j < y.Length && !char.IsDigit(y[j])) j++;
 
                     int result = string.Compare(x.Substring(startX, i - startX), y.Substring(startY, j - startY),
-                        CultureInfo.CurrentCulture, CompareOptions.IgnoreCase);
+                        CultureInfo.CurrentCulture, m_compareOptions);
                     if (result != 0)
                         return result;
                 }
@@ -57,5 +65,13 @@ namespace DordaVio
 
             return (x.Length - i).CompareTo(y.Length - j);
         }
+    }
+
+    /// <summary>
+    /// Compares strings in natural order (runs of digits by their number) with case taken into account.
+    /// </summary>
+    public static class CaseSensitiveNaturalStringComparer
+    {
+        public static readonly IComparer<string> Instance = NaturalStringComparer.CaseSensitiveInstance;
     }
 }

@@ -137,9 +137,9 @@ namespace DordaVio.Toolset.RemovableStorage.Formatter
 		{
 			get
 			{
-				// Visible only during Formatting with a positive byte total, the case where byte
+				// Visible only while writing the configuration with a positive byte total, the case where byte
 				// progress is reported.
-				return ((Operation != null) && (Operation.Step == RluConfigurationStep.Formatting) && (Operation.TotalBytesToWrite > 0)) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+				return ((Operation != null) && (Operation.Step == RluConfigurationStep.WritingConfiguration) && (Operation.TotalBytesToWrite > 0)) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
 			}
 		}
 

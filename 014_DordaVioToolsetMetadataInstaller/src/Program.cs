@@ -4,7 +4,7 @@ using DordaVio.Toolset.Ethernet.CodeLoading;
 using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.PropertyDatabases;
 using DordaVio.Toolset.Setups;
-using Pi.Workspaces;
+using Research = DordaVio;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
@@ -233,17 +233,13 @@ namespace DordaVio.Toolset.MetadataInstaller
                             }
                             else
                             {
-                                MessageBoxResult result = MessageBox.Show(
-                                    string.Format(CultureInfo.CurrentCulture, MetadataInstallerResources.FileAlreadyExistsMessage, outputFilePath),
-                                    MetadataInstallerResources.FileAlreadyExistsMessageBoxTitle,
-                                    MessageBoxButton.YesNo,
-                                    MessageBoxImage.Warning);
+                                bool? replace = AskToReplaceExistingFile(outputFilePath);
 
-                                if (result == MessageBoxResult.Yes)
+                                if (replace == true)
                                 {
                                     File.Copy(filePath, outputFilePath, true);
                                 }
-                                else if (result == MessageBoxResult.No)
+                                else if (replace == false)
                                 {
                                     outputFilePath = GenerateUniqueOutputFilePath(setupFileDirectory, filePath);
 
@@ -711,17 +707,13 @@ namespace DordaVio.Toolset.MetadataInstaller
             }
             else if (File.Exists(outputFilePath))
             {
-                MessageBoxResult result = MessageBox.Show(
-                string.Format(CultureInfo.CurrentCulture, MetadataInstallerResources.FileAlreadyExistsMessage, outputFilePath),
-                MetadataInstallerResources.FileAlreadyExistsMessageBoxTitle,
-                MessageBoxButton.YesNo,
-                MessageBoxImage.Warning);
+                bool? replace = AskToReplaceExistingFile(outputFilePath);
 
-                if (result == MessageBoxResult.Yes)
+                if (replace == true)
                 {
                     File.Copy(filePath, outputFilePath, true);
                 }
-                else if (result == MessageBoxResult.No)
+                else if (replace == false)
                 {
                     outputFilePath = GenerateUniqueOutputFilePath(directory, filePath);
 
@@ -733,6 +725,23 @@ namespace DordaVio.Toolset.MetadataInstaller
                 File.Copy(filePath, Path.Combine(directory, outputFilePath));
             }
             return outputFilePath;
+        }
+
+        /// <summary>
+        /// Asks the user whether an existing file is replaced. The message box stands in a method of its own, so the
+        /// silent paths never load the WPF assemblies (which Mono does not have).
+        /// </summary>
+        /// <param name="outputFilePath">The path of the existing file.</param>
+        /// <returns><c>true</c> for Yes, <c>false</c> for No, <c>null</c> for any other answer.</returns>
+        private static bool? AskToReplaceExistingFile(string outputFilePath)
+        {
+            MessageBoxResult result = MessageBox.Show(
+                string.Format(CultureInfo.CurrentCulture, MetadataInstallerResources.FileAlreadyExistsMessage, outputFilePath),
+                MetadataInstallerResources.FileAlreadyExistsMessageBoxTitle,
+                MessageBoxButton.YesNo,
+                MessageBoxImage.Warning);
+
+            return result == MessageBoxResult.Yes ? true : result == MessageBoxResult.No ? (bool?)false : null;
         }
 
         #region Debug logging

@@ -110,6 +110,22 @@ namespace DordaVio.Toolset
         }
 
         /// <summary>
+        /// Gets the ancillary device names recorded under a metadata name, or else under the entry whose device
+        /// name it is; null when none is.
+        /// </summary>
+        public IEnumerable<string> GetAncillaryDeviceNames(string name)
+        {
+            if (string.IsNullOrEmpty(name))
+                return null;
+
+            lock (m_lock)
+            {
+                string key = m_deviceNames.ContainsKey(name) ? name : m_deviceNames.FirstOrDefault(entry => entry.Value == name).Key;
+                return key != null && m_ancillaryDeviceNames.TryGetValue(key, out List<string> names) ? names.ToList() : null;
+            }
+        }
+
+        /// <summary>
         /// The cache lives as long as the application: it is never disconnected by a lease.
         /// </summary>
         public override object InitializeLifetimeService()

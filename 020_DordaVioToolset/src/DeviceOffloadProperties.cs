@@ -134,6 +134,31 @@ namespace DordaVio.Toolset
                 PropertiesChanged?.Invoke(this, EventArgs.Empty);
         }
 
+        /// <summary>
+        /// Replaces the name only (the Toolset's device list edits one property at a time).
+        /// </summary>
+        public void UpdateName(string name, DateTime timestamp) => UpdateProperties(name, m_deviceCategory, m_shortComment, m_longComment, m_userComment, timestamp);
+
+        /// <summary>
+        /// Replaces the device category only.
+        /// </summary>
+        public void UpdateDeviceCategory(string deviceCategory, DateTime timestamp) => UpdateProperties(m_name, deviceCategory, m_shortComment, m_longComment, m_userComment, timestamp);
+
+        /// <summary>
+        /// Replaces the short comment only.
+        /// </summary>
+        public void UpdateShortComment(string shortComment, DateTime timestamp) => UpdateProperties(m_name, m_deviceCategory, shortComment, m_longComment, m_userComment, timestamp);
+
+        /// <summary>
+        /// Replaces the long comment only.
+        /// </summary>
+        public void UpdateLongComment(string longComment, DateTime timestamp) => UpdateProperties(m_name, m_deviceCategory, m_shortComment, longComment, m_userComment, timestamp);
+
+        /// <summary>
+        /// Replaces the user comment only.
+        /// </summary>
+        public void UpdateUserComment(string userComment, DateTime timestamp) => UpdateProperties(m_name, m_deviceCategory, m_shortComment, m_longComment, userComment, timestamp);
+
         [field: NonSerialized]
         public event EventHandler NameChanged;
 

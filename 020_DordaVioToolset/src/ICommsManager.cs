@@ -1,4 +1,5 @@
 using System;
+using System.Collections.ObjectModel;
 
 namespace DordaVio.Toolset
 {
@@ -22,5 +23,11 @@ namespace DordaVio.Toolset
         /// Occurs after the <see cref="ActiveDevice"/> property has changed.
         /// </summary>
         event EventHandler ActiveDeviceChanged;
+
+        /// <summary>
+        /// Gets the devices of the services the Toolset works with (those the offload section lists); it reports
+        /// each device that joins or leaves.
+        /// </summary>
+        ObservableCollection<IDevice> ConnectedDevices { get; }
     }
 }

@@ -7,7 +7,7 @@ namespace DordaVio.Toolset
     /// <summary>
     /// A device known to the Toolset.
     /// </summary>
-    public interface IDevice
+    public interface IDevice : IDisposable
     {
         /// <summary>
         /// Gets a value indicating whether the device was found by discovery (and is identified by
@@ -215,5 +215,117 @@ namespace DordaVio.Toolset
         /// Records the checksum of a dynamic data set on the device.
         /// </summary>
         void SetDynamicDataSetChecksum(string name, uint checksum);
+
+        // Members the Toolset shell (015) reads through IDevice; EthernetDevice (021) declares them.
+
+        /// <summary>
+        /// Gets a value indicating whether the user has hidden the device.
+        /// </summary>
+        bool IsHidden { get; }
+
+        /// <summary>
+        /// Occurs when <see cref="IsHidden"/> changes.
+        /// </summary>
+        event EventHandler IsHiddenChanged;
+
+        /// <summary>
+        /// Occurs when <see cref="IsReceivingTelemetry"/> changes.
+        /// </summary>
+        event EventHandler IsReceivingTelemetryChanged;
+
+        /// <summary>
+        /// Gets the application version the device reports.
+        /// </summary>
+        string ApplicationVersion { get; }
+
+        /// <summary>
+        /// Gets the name of the machine the device is connected to.
+        /// </summary>
+        string ConnectedMachineName { get; }
+
+        /// <summary>
+        /// Occurs when <see cref="ConnectedMachineName"/> changes.
+        /// </summary>
+        event EventHandler<EventArgs> ConnectedMachineNameChanged;
+
+        /// <summary>
+        /// Gets a value indicating whether the device is connected through a port other than the expected one.
+        /// </summary>
+        bool IsConnectedToADifferentPort { get; }
+
+        /// <summary>
+        /// Sets the device's identifier, as given at the timestamp.
+        /// </summary>
+        void UpdateId(string id, DateTime timestamp);
+
+        /// <summary>
+        /// Begins sending the setup that the send progress carries.
+        /// </summary>
+        void BeginSend(SendProgress sendProgress);
+
+        /// <summary>
+        /// Gets a value indicating whether the setup can be read from the device.
+        /// </summary>
+        bool CanRead { get; }
+
+        /// <summary>
+        /// Occurs when <see cref="CanRead"/> changes.
+        /// </summary>
+        event EventHandler<EventArgs> CanReadChanged;
+
+        /// <summary>
+        /// Reads the setup from the device into a file.
+        /// </summary>
+        void Read(out string fileName, out string setupName);
+
+        /// <summary>
+        /// Gets the device's offload service.
+        /// </summary>
+        Offload.IOffloadService OffloadService { get; }
+
+        /// <summary>
+        /// Occurs before <see cref="OffloadService"/> changes.
+        /// </summary>
+        event EventHandler<EventArgs> OffloadServiceChanging;
+
+        /// <summary>
+        /// Occurs when <see cref="OffloadService"/> has changed.
+        /// </summary>
+        event EventHandler<EventArgs> OffloadServiceChanged;
+
+        /// <summary>
+        /// Gets the device's watch service.
+        /// </summary>
+        IWatchService WatchService { get; }
+
+        /// <summary>
+        /// Occurs before <see cref="WatchService"/> changes.
+        /// </summary>
+        event EventHandler<EventArgs> WatchServiceChanging;
+
+        /// <summary>
+        /// Occurs when <see cref="WatchService"/> has changed.
+        /// </summary>
+        event EventHandler<EventArgs> WatchServiceChanged;
+
+        /// <summary>
+        /// Gets the device's telltale service.
+        /// </summary>
+        ITelltaleService TelltaleService { get; }
+
+        /// <summary>
+        /// Occurs when <see cref="TelltaleService"/> has changed.
+        /// </summary>
+        event EventHandler<EventArgs> TelltaleServiceChanged;
+
+        /// <summary>
+        /// Occurs before <see cref="MetadataDeviceContext"/> changes.
+        /// </summary>
+        event EventHandler<EventArgs> MetadataDeviceContextChanging;
+
+        /// <summary>
+        /// Occurs when <see cref="MetadataDeviceContext"/> has changed.
+        /// </summary>
+        event EventHandler<EventArgs> MetadataDeviceContextChanged;
     }
 }

@@ -19,6 +19,12 @@ namespace DordaVio.Toolset
         string GetDeviceName(string metadataName);
 
         /// <summary>
+        /// Gets the names of the ancillary devices recorded for a device (by its metadata name or its device name);
+        /// null when none are recorded.
+        /// </summary>
+        IEnumerable<string> GetAncillaryDeviceNames(string name);
+
+        /// <summary>
         /// Occurs when a device name has been recorded.
         /// </summary>
         event EventHandler CacheUpdated;

@@ -5,7 +5,7 @@ namespace DordaVio.Toolset {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "15.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal class MetadataResources {
+    public class MetadataResources {
 
         private static global::System.Resources.ResourceManager resourceMan;
 
@@ -54,7 +54,7 @@ namespace DordaVio.Toolset {
         /// <summary>
         ///   Looks up a localized string similar to (none).
         /// </summary>
-        internal static string CreateSetup_NullAutoCodingKeyProjectName {
+        public static string CreateSetup_NullAutoCodingKeyProjectName {
             get {
                 return ResourceManager.GetString("CreateSetup_NullAutoCodingKeyProjectName", resourceCulture);
             }

@@ -17,6 +17,15 @@ namespace DordaVio.Toolset
         {
             return string.Format(CultureInfo.InvariantCulture, "{0}.{1}.{2}.{3}", major, minor, build, revision);
         }
+
+        /// <summary>
+        /// Formats the four parts of a version followed by a suffix when there is one, e.g. "2.3.0.14 Beta".
+        /// </summary>
+        public static string FormatFullVersionNumber(int major, int minor, int build, int revision, string suffix)
+        {
+            string version = FormatFullVersionNumber(major, minor, build, revision);
+            return string.IsNullOrEmpty(suffix) ? version : version + " " + suffix;
+        }
     
 
         /// <summary>
@@ -25,6 +34,16 @@ namespace DordaVio.Toolset
         public static void GetAppVersionInfo(out string version, out string versionType, out string versionDate, out string changeSet)
         {
             GetVersionInfo(Assembly.GetEntryAssembly() ?? typeof(VersionInfoHelper).Assembly, out version, out versionType, out versionDate, out changeSet);
+        }
+
+        /// <summary>
+        /// Gets the version of the program and whether it is a beta build (its build configuration names a beta).
+        /// </summary>
+        public static void GetAppVersion(out Version version, out bool isBeta)
+        {
+            GetAppVersionInfo(out string versionText, out string versionType, out _, out _);
+            version = new Version(versionText);
+            isBeta = versionType.IndexOf("Beta", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         /// <summary>

@@ -19,7 +19,6 @@ using Qualefen.Chp.FirmwareUpdate;
 
 using DordaVio.Diagnostics;
 using DordaVio.Toolset.Components;
-using DordaVio.Toolset.Ethernet.Ancillary;
 using DordaVio.Toolset.Ethernet.Properties;
 using DordaVio.Toolset.Ethernet.States;
 using DordaVio.Toolset.Metadata;
@@ -105,7 +104,8 @@ namespace DordaVio.Toolset.Ethernet
 
     private string m_id = null;
     private ReadOnlyCollection<IDeviceComponent> m_components = null;
-    private ImageSource m_image = null;
+    // Held as object so that the device's type loads where WPF's imaging (PresentationCore) is absent.
+    private object m_image = null;
     private string m_associatedDeviceName = null;
     private int m_associatedDeviceSerialNumber = 0;
     private IPAddress m_remoteIPAddress = null;
@@ -167,7 +167,7 @@ namespace DordaVio.Toolset.Ethernet
       m_deviceCategoryCache = deserializationContext.Service.DeviceCategoryCache;
       if (info.GetInt32(s_versionSerializationKey) > s_persistenceVersion)
       {
-        throw new SerializationException(DordaVio.Toolset.Properties.Resources.Exception_DeviceDiscoveryPersistenceTooNew);
+        throw new SerializationException(Properties.Resources.Exception_DeviceDiscoveryPersistenceTooNew);
       }
 
       Key = (AuxiliaryDeviceKey)info.GetValue(s_keySerializationKey, typeof(AuxiliaryDeviceKey));
@@ -307,7 +307,7 @@ namespace DordaVio.Toolset.Ethernet
       }
     }
 
-    AuxiliaryDeviceInfo IAuxiliaryConnectableDevice.Info => m_key.ToAuxilaryDeviceInfo();
+    AuxiliaryDeviceInfo IAuxiliaryConnectableDevice.Info => m_key.ToDeviceInfo();
 
     private void OnKeyChanged() => OnDeviceNameChanged(EventArgs.Empty);
 
@@ -485,10 +485,10 @@ namespace DordaVio.Toolset.Ethernet
     /// </value>
     public ImageSource Image
     {
-      get { return m_image; }
+      get { return (ImageSource)m_image; }
       private set
       {
-        if (value != m_image)
+        if ((object)value != m_image)
         {
           m_image = value;
           OnImageChanged(EventArgs.Empty);
@@ -1409,16 +1409,16 @@ namespace DordaVio.Toolset.Ethernet
       {
         if (m_codeLoader != null)
         {
-          State = DeviceStateType.CodeLoading;
+          State = DeviceStateType.UpdatingFirmware;
         }
         else
         {
-          State = DeviceStateType.Connected;
+          State = DeviceStateType.Idle;
         }
       }
       else if (IsConnectedToADifferentPort || !string.IsNullOrEmpty(ConnectedMachineName))
       {
-        State = DeviceStateType.ConnectedToADifferentPort;
+        State = DeviceStateType.Unavailable;
       }
       else
       {
@@ -1432,7 +1432,7 @@ namespace DordaVio.Toolset.Ethernet
     /// <summary>
     /// Updates the device can update firmware state
     /// </summary>
-    private void UpdateCanUpdateFirmware() { CanUpdateFirmware = State == DeviceStateType.Connected && SupportsFirmwareUpdates; }
+    private void UpdateCanUpdateFirmware() { CanUpdateFirmware = State == DeviceStateType.Idle && SupportsFirmwareUpdates; }
 
     #endregion
 

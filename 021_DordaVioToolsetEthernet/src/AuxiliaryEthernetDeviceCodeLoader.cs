@@ -19,7 +19,7 @@ namespace DordaVio.Toolset.Ethernet
 			m_device = device;
 			// The updater polls connection state through this delegate, so it reads the live
 			// device rather than a snapshot.
-			m_firmwareUpdater = new AuxiliaryEthernetDeviceFirmwareUpdater(operation, endPoint, localIpAddress, onComplete, isLittleEndian, m_device.Key.ToAuxilaryDeviceInfo(), () => m_device.IsConnected);
+			m_firmwareUpdater = new AuxiliaryEthernetDeviceFirmwareUpdater(operation, endPoint, localIpAddress, onComplete, isLittleEndian, m_device.Key.ToDeviceInfo(), () => m_device.IsConnected);
 			
 			m_device.ComponentsChanged += m_device_ComponentsChanged;
 			m_device.IsConnectedChanged += m_device_IsConnectedChanged;
@@ -58,18 +58,18 @@ namespace DordaVio.Toolset.Ethernet
 				AddLogEntry(Severity.Info, "Device connected");
 				// The current component list is passed on each change, so the updater always
 				// receives the full set, not a delta.
-				m_firmwareUpdater.HandleDeviceConnected(m_device.Key.ToAuxilaryDeviceInfo(), m_device.Components.Cast<IFirmwareUpdateDeviceComponent>());
+				m_firmwareUpdater.HandleDeviceConnected(m_device.Key.ToDeviceInfo(), m_device.Components.Cast<IFirmwareUpdateDeviceComponent>());
 			}
 			else
 			{
 				AddLogEntry(Severity.Info, "Device disconnected");
-				m_firmwareUpdater.HandleDeviceDisconnected(m_device.Key.ToAuxilaryDeviceInfo(), m_device.Components.Cast<IFirmwareUpdateDeviceComponent>());
+				m_firmwareUpdater.HandleDeviceDisconnected(m_device.Key.ToDeviceInfo(), m_device.Components.Cast<IFirmwareUpdateDeviceComponent>());
 			}
 		}
 
 		private void m_device_ComponentsChanged(object sender, EventArgs e)
 		{
-			m_firmwareUpdater.UpdateComponents(m_device.Key.ToAuxilaryDeviceInfo(), m_device.Components.Cast<IFirmwareUpdateDeviceComponent>());
+			m_firmwareUpdater.UpdateComponents(m_device.Key.ToDeviceInfo(), m_device.Components.Cast<IFirmwareUpdateDeviceComponent>());
 		}
 
 		private void AddLogEntry(Severity severity, string description, params object[] parameterValues)

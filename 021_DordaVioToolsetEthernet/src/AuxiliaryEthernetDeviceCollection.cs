@@ -7,9 +7,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using Qualefen.Chp.Communication;
 using Qualefen.Chp.Communication.Discovery;
-using DordaVio.Collections;
 using DordaVio.Diagnostics;
-using DordaVio.Toolset.Diagnostics;
 using DordaVio.Toolset.Metadata;
 
 namespace DordaVio.Toolset.Ethernet
@@ -168,7 +166,7 @@ namespace DordaVio.Toolset.Ethernet
             {
                 // The discovery must already hold a presence context for this key, because
                 // context.Details is used next with no null check.
-                IAuxiliaryDevicePresenceContext context = m_ethernetDiscovery.GetContext(key.ToAuxilaryDeviceInfo());
+                IAuxiliaryDevicePresenceContext context = m_ethernetDiscovery.GetContext(key.ToDeviceInfo());
 
                 AuxiliaryEthernetDevice device = new AuxiliaryEthernetDevice(key, context.Details, m_deviceCategoryCache);
 
@@ -226,7 +224,7 @@ namespace DordaVio.Toolset.Ethernet
                     removed = true;
                     // The device is removed from discovery before it leaves the dictionary, while
                     // its network address can still be read from the device.
-                    m_ethernetDiscovery.Remove(key.ToAuxilaryDeviceInfo(), device.NetworkAddress);
+                    m_ethernetDiscovery.Remove(key.ToDeviceInfo(), device.NetworkAddress);
 
                     m_devices.Remove(key);
                     OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, device));

@@ -119,7 +119,7 @@ namespace DordaVio.Toolset.Ethernet
 
 					if (Math.Abs(timeDiff.TotalSeconds) > s_clockSyncronizationThresholdSeconds)
 					{
-						Diagnostics.Log.Add(Diagnostics.Severity.Debug, s_logSource,
+						DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Debug, s_logSource,
 							"Synchronizing clock ({0}s difference)", (int)timeDiff.TotalSeconds);
 
 						// OK, it's different from the usual 'pings'... but at the end of the day,
@@ -128,7 +128,7 @@ namespace DordaVio.Toolset.Ethernet
 					}
 					else
 					{
-						Diagnostics.Log.Add(Diagnostics.Severity.Debug, s_logSource,
+						DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Debug, s_logSource,
 							"Clocks are in sync");
 					}
 
@@ -156,7 +156,7 @@ namespace DordaVio.Toolset.Ethernet
 				{
 					// The failure callback may come from another thread; it is re-posted to the
 					// creating dispatcher so Complete is raised there.
-					m_dispatcher.BeginInvoke((Action)OnRetrieveBoxTimeFailed);
+					m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)OnRetrieveBoxTimeFailed);
 				}
 				else
 				{
@@ -164,7 +164,7 @@ namespace DordaVio.Toolset.Ethernet
 					// not raised twice.
 					if (m_isActive)
 					{
-						Diagnostics.Log.Add(Diagnostics.Severity.Error, s_logSource,
+						DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Error, s_logSource,
 							"Timeout waiting for device time response");
 						OnComplete();
 					}

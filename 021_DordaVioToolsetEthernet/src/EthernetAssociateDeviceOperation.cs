@@ -117,7 +117,7 @@ namespace DordaVio.Toolset.Ethernet
             Research.Log.Add(Research.Severity.Information, s_logSource, "Associating '{0}' with '{1}' #{2} - {3}", m_deviceName, DeviceName, DeviceSerialNumber, endPoint);
 
             // Update the Step
-            Step = AssociateDeviceStep.Associating;
+            Step = AssociateDeviceStep.AssociatingDevice;
         }
 
         /// <summary>
@@ -129,7 +129,7 @@ namespace DordaVio.Toolset.Ethernet
         private void m_utilitySocketHandler_MessageReceived(object sender, OSUtilityMessageReceivedEventArgs e)
         {
             // Check whether this is an acknowledge message
-            if (Step == AssociateDeviceStep.Associating && !m_isDisposed)
+            if (Step == AssociateDeviceStep.AssociatingDevice && !m_isDisposed)
             {
                 // Whatever the message, while the step is Associating the step ends: a
                 // non-acknowledgement counts as a failure instead of being ignored.
@@ -142,16 +142,16 @@ namespace DordaVio.Toolset.Ethernet
                     {
                         // The Information severity is what makes FinishStep report success to the
                         // caller.
-                        FinishStep(Research.Severity.Information, AssociateDeviceStep.Associated, "Associating '{0}' with '{1}' #{2}", m_deviceName, DeviceName, DeviceSerialNumber);
+                        FinishStep(Research.Severity.Information, AssociateDeviceStep.Completed, "Associating '{0}' with '{1}' #{2}", m_deviceName, DeviceName, DeviceSerialNumber);
                     }
                     else
                     {
-                        FinishStep(Research.Severity.Error, AssociateDeviceStep.FailedToAssociate, "Failed to associate '{0}' with '{1}' #{2} - {3}", m_deviceName, DeviceName, DeviceSerialNumber, message.ErrorCode);
+                        FinishStep(Research.Severity.Error, AssociateDeviceStep.Error, "Failed to associate '{0}' with '{1}' #{2} - {3}", m_deviceName, DeviceName, DeviceSerialNumber, message.ErrorCode);
                     }
                 }
                 else
                 {
-                    FinishStep(Research.Severity.Error, AssociateDeviceStep.FailedToAssociate, "Failed to associate '{0}' with '{1}' #{2} - Unknown message response", m_deviceName, DeviceName, DeviceSerialNumber);
+                    FinishStep(Research.Severity.Error, AssociateDeviceStep.Error, "Failed to associate '{0}' with '{1}' #{2} - Unknown message response", m_deviceName, DeviceName, DeviceSerialNumber);
                 }
             }
         }
@@ -168,7 +168,7 @@ namespace DordaVio.Toolset.Ethernet
                 if (m_dispatcher.CheckAccess())
                 {
                     // Ensure that we're still in the same step
-                    if (Step == AssociateDeviceStep.Associating)
+                    if (Step == AssociateDeviceStep.AssociatingDevice)
                     {
                         // This runs only if no reply has already moved the step on, so success and
                         // timeout cannot both be reported.
@@ -179,7 +179,7 @@ namespace DordaVio.Toolset.Ethernet
                 {
                     // The posted call checks m_isDisposed again when it runs, so a dispose in
                     // between ends it quietly.
-                    m_dispatcher.BeginInvoke(new Action(OnAssociateTimedOut));
+                    m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(OnAssociateTimedOut));
                 }
             }
         }
@@ -226,7 +226,7 @@ namespace DordaVio.Toolset.Ethernet
             Research.Log.Add(Research.Severity.Error, s_logSource, "Cancelled association of '{0}'", m_deviceName);
 
             // Update the Step
-            Step = AssociateDeviceStep.FailedToAssociate;
+            Step = AssociateDeviceStep.Error;
         }
 
         #endregion

@@ -2351,7 +2351,7 @@ namespace DordaVio.Toolset.Ethernet
         {
             // Engine callbacks may come from other threads, so the work is queued on the device's
             // dispatcher.
-            m_dispatcher.BeginInvoke(new Action(UpdateServices));
+            m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(UpdateServices));
         }
         void IRadioDecodeEngineCallback.OnStatisticsChannelNamesChanged(RadioDecodeEngine engine)
         {
@@ -2361,7 +2361,7 @@ namespace DordaVio.Toolset.Ethernet
         {
             // The queued call may run after disposal. OnIsReceivingTelemetryChanged checks for
             // that.
-            m_dispatcher.BeginInvoke(new Action(() => OnIsReceivingTelemetryChanged(EventArgs.Empty)));
+            m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => OnIsReceivingTelemetryChanged(EventArgs.Empty)));
         }
         void IRadioDecodeEngineCallback.OnConnectedDeviceChanged(RadioDecodeEngine engine)
         {
@@ -3613,7 +3613,7 @@ namespace DordaVio.Toolset.Ethernet
                 if (sendingState != null)
                 {
                     sendingState.Abort(Properties.Resources.SendResult_SocketConnectionFailure);
-                    m_dispatcher.BeginInvoke(new Action(() =>
+                    m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                         {
                             if (!m_isDisposed)
                             {

@@ -107,7 +107,7 @@ namespace DordaVio.Toolset.Ethernet
             if (oldItemIndex >= 0)
             {
                 var diagKey = device.Key;
-                Diagnostics.Log.Add(Diagnostics.Severity.Debug, s_logSource, "Replacing telemetry device (Device Name: '{0}', Metadata Name: '{1}', Metafile Name: '{2}', Project Name: '{3}', #{4})", diagKey.DeviceName, diagKey.MetadataName, diagKey.MetafileName, diagKey.ProjectName, diagKey.SerialNumber);
+                DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Debug, s_logSource, "Replacing telemetry device (Device Name: '{0}', Metadata Name: '{1}', Metafile Name: '{2}', Project Name: '{3}', #{4})", diagKey.DeviceName, diagKey.MetadataName, diagKey.MetafileName, diagKey.ProjectName, diagKey.SerialNumber);
 
                 // The old item is read before SetItem. SetItem raises Replace, which unhooks the
                 // old item from telemetry and hooks up the new one, and only then is the old item
@@ -123,12 +123,12 @@ namespace DordaVio.Toolset.Ethernet
 
         public void Add(DeviceKey key)
         {
-            EthernetDevice found = this.FirstOrDefault(d => DeviceKeyEqualityComparer.Instance.Equals(key, d.Key));
+            EthernetDevice found = this.FirstOrDefault<EthernetDevice>(d => DeviceKeyEqualityComparer.Instance.Equals(key, d.Key));
             // A hidden device with the same key is made visible again instead of being added a
             // second time. If a visible device already has the key, a new device is still
             // constructed and passed to Add.
             if ((found != null) && found.IsHidden) {
-                Diagnostics.Log.Add(Diagnostics.Severity.Debug, s_logSource, "Unhiding device (Device Name: '{0}', Metadata Name: '{1}', Metafile Name: '{2}', Project Name: '{3}', #{4})", key.DeviceName, key.MetadataName, key.MetafileName, key.ProjectName, key.SerialNumber);
+                DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Debug, s_logSource, "Unhiding device (Device Name: '{0}', Metadata Name: '{1}', Metafile Name: '{2}', Project Name: '{3}', #{4})", key.DeviceName, key.MetadataName, key.MetafileName, key.ProjectName, key.SerialNumber);
 
                 found.IsHidden = false;
             }
@@ -195,7 +195,7 @@ namespace DordaVio.Toolset.Ethernet
 
         internal EthernetDevice GetSecondaryLogger(string fixedDeviceName, IPAddress address, int serialNumber)
         {
-            EthernetDevice device = this.FirstOrDefault(d => {
+            EthernetDevice device = this.FirstOrDefault<EthernetDevice>(d => {
                 if (d.Key != null) {
                     // A device matches if its name equals either the fixed name or the compatible
                     // metafile name. It must also match the serial number and the network address.
@@ -209,7 +209,7 @@ namespace DordaVio.Toolset.Ethernet
             });
 
             if (device == null) {
-                Diagnostics.Log.Add(Diagnostics.Severity.Debug, s_logSource, "Secondary device not currently in collection, adding ('{0}' #{1} ({2}))", fixedDeviceName, serialNumber, address);
+                DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Debug, s_logSource, "Secondary device not currently in collection, adding ('{0}' #{1} ({2}))", fixedDeviceName, serialNumber, address);
 
                 // When no device matches, discovery is queried at the address. A device is created
                 // only if both its name and serial number agree. The new device starts hidden, so
@@ -226,15 +226,15 @@ namespace DordaVio.Toolset.Ethernet
                             Add(device);
                         }
                         else {
-                            Diagnostics.Log.Add(Diagnostics.Severity.Error, s_logSource, "Device found at correct address, but wrong serial number");
+                            DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Error, s_logSource, "Device found at correct address, but wrong serial number");
                         }
                     }
                     else {
-                        Diagnostics.Log.Add(Diagnostics.Severity.Error, s_logSource, "Device found at correct address, but wrong device name");
+                        DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Error, s_logSource, "Device found at correct address, but wrong device name");
                     }
                 }
                 else {
-                    Diagnostics.Log.Add(Diagnostics.Severity.Debug, s_logSource, "Secondary device not found");
+                    DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Debug, s_logSource, "Secondary device not found");
                 }
             }
             else {
@@ -301,7 +301,7 @@ namespace DordaVio.Toolset.Ethernet
 
         internal void DumpDevices()
         {
-            Diagnostics.Log.Add(Diagnostics.Severity.Debug, s_logSource, "Existing Devices:");
+            DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Debug, s_logSource, "Existing Devices:");
             DumpDevices(this);
         }
 
@@ -310,13 +310,13 @@ namespace DordaVio.Toolset.Ethernet
             foreach (var d in devices)
             {
                 var diagKey = d.Key;
-                Diagnostics.Log.Add(Diagnostics.Severity.Debug, s_logSource, "Existing device (Device Name: '{0}', Metadata Name: '{1}', Metafile Name: '{2}', Project Name: '{3}', #{4}, {5} {6} {7}, {8})", diagKey.DeviceName, diagKey.MetadataName, diagKey.MetafileName, diagKey.ProjectName, diagKey.SerialNumber, d.IsConnected ? "Connected" : "Disconnected", d.IsHidden ? "Hidden" : "Visible", d.IsDiscoveryDevice ? "Discovery" : "Telemetry", d.State);
+                DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Debug, s_logSource, "Existing device (Device Name: '{0}', Metadata Name: '{1}', Metafile Name: '{2}', Project Name: '{3}', #{4}, {5} {6} {7}, {8})", diagKey.DeviceName, diagKey.MetadataName, diagKey.MetafileName, diagKey.ProjectName, diagKey.SerialNumber, d.IsConnected ? "Connected" : "Disconnected", d.IsHidden ? "Hidden" : "Visible", d.IsDiscoveryDevice ? "Discovery" : "Telemetry", d.State);
             }
         }
 
         internal void CheckForDuplicates(string fixedDeviceName, int serialNumber)
         {
-            var found = this.Where(d => {
+            var found = this.Where<EthernetDevice>(d => {
                 if (d.Key != null) {
                     if ((d.Key.DeviceName == fixedDeviceName) || (d.Key.DeviceName == m_ethernetService.CompatibilityCache.ObtainCompatibleMetafileName(fixedDeviceName))) {
                         return d.SerialNumber == serialNumber;
@@ -328,7 +328,7 @@ namespace DordaVio.Toolset.Ethernet
             int count = found.Count();
             // Any count other than 1 is logged, including 0, which means no match was found.
             if (count != 1) {
-                Diagnostics.Log.Add(Diagnostics.Severity.Debug, s_logSource, "Found {0} duplicate devices", count);
+                DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Debug, s_logSource, "Found {0} duplicate devices", count);
                 DumpDevices(found);
             }
         }
@@ -338,10 +338,10 @@ namespace DordaVio.Toolset.Ethernet
             if (this.Items.Contains(device)) {
                 // Uses the base list's reference-equality Contains, so a device that was replaced
                 // through SetItem reports as swapped even when its key is still present.
-                Diagnostics.Log.Add(Diagnostics.Severity.Debug, s_logSource, "Validated device instance still exists: {0}, #{1}", device.DeviceName, device.SerialNumber);
+                DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Debug, s_logSource, "Validated device instance still exists: {0}, #{1}", device.DeviceName, device.SerialNumber);
             }
             else {
-                Diagnostics.Log.Add(Diagnostics.Severity.Debug, s_logSource, "Device instance has been swapped for: {0}, #{1}", device.DeviceName, device.SerialNumber);
+                DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Debug, s_logSource, "Device instance has been swapped for: {0}, #{1}", device.DeviceName, device.SerialNumber);
             }
         }
 
@@ -399,7 +399,7 @@ namespace DordaVio.Toolset.Ethernet
         {
             // The items are copied to a list first because disposing a device may change the
             // collection while it is being enumerated. Clear then raises a single Reset.
-            var devices = this.ToList();
+            var devices = this.ToList<EthernetDevice>();
             foreach (var device in devices) {
                 device.Dispose();
             }

@@ -1,4 +1,3 @@
-using DordaVio.Toolset.SerializationHelpers;
 using System;
 using System.Runtime.Remoting.Lifetime;
 using System.Runtime.Serialization;
@@ -49,7 +48,7 @@ namespace DordaVio.Toolset.Ethernet
 
             // Check version
             if (info.GetInt32(s_versionSerializationKey) > s_currentVersion)
-                throw new System.IO.IOException(DordaVio.Toolset.Properties.Resources.Exception_DeviceComponentDiscoveryPersistenceTooNew);
+                throw new System.IO.IOException(Properties.Resources.Exception_DeviceComponentDiscoveryPersistenceTooNew);
 
             // SerializationInfo throws SerializationException when a key is missing, so every key
             // written by GetObjectData must be present.

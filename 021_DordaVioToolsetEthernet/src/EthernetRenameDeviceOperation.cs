@@ -58,27 +58,27 @@ namespace DordaVio.Toolset.Ethernet{
 
 			Log.Add( Severity.Info, s_logSource, "Requesting device rename '{0}' to '{1}' - {2}", m_existingDeviceName, name, endPoint );
 
-			// Step becomes Sending only after the send, so a reply delivered synchronously during
+			// Step becomes RenamingDevice only after the send, so a reply delivered synchronously during
 			// SendMessage would be ignored by the handler.
-			Step=RenameDeviceStep.Sending;
+			Step=RenameDeviceStep.RenamingDevice;
 		}
 
 		private void m_utilitySocketHandler_MessageReceived( object sender, OSUtilityMessageReceivedEventArgs e ){
-			// Only the first reply while Sending counts; later replies, or replies after a
+			// Only the first reply while RenamingDevice counts; later replies, or replies after a
 			// timeout, cancel or disposal, are ignored.
-			if( ( Step==RenameDeviceStep.Sending )
+			if( ( Step==RenameDeviceStep.RenamingDevice )
 			&&( !m_isDisposed ) ){
 				if( e.Message is AcknowledgementMessage ){
 					var ackMessage=(AcknowledgementMessage)e.Message;
 
 					if( ( ackMessage.ErrorCode==OSError.Success ) ){
-						FinishStep( Severity.Info, RenameDeviceStep.Successful, "Renamed device '{0}' to '{1}'", m_existingDeviceName, Name );
+						FinishStep( Severity.Info, RenameDeviceStep.Completed, "Renamed device '{0}' to '{1}'", m_existingDeviceName, Name );
 					}else{
-						FinishStep( Severity.Error, RenameDeviceStep.Failed, "Failed to rename device '{0}' - {1}", m_existingDeviceName, ackMessage.ErrorCode );
+						FinishStep( Severity.Error, RenameDeviceStep.Error, "Failed to rename device '{0}' - {1}", m_existingDeviceName, ackMessage.ErrorCode );
 					}
 				}else{
 					// Any reply that is not an acknowledgement ends the rename as failed.
-					FinishStep( Severity.Error, RenameDeviceStep.Failed, "Failed to rename device '{0}' - Unknown message response", m_existingDeviceName );
+					FinishStep( Severity.Error, RenameDeviceStep.Error, "Failed to rename device '{0}' - Unknown message response", m_existingDeviceName );
 				}
 			}
 		}
@@ -88,9 +88,9 @@ namespace DordaVio.Toolset.Ethernet{
 				// The timeout callback may arrive off the thread that created the operation, so it
 				// re-posts itself to that dispatcher before reading or changing Step.
 				if( ( !m_dispatcher.CheckAccess() ) ){
-					m_dispatcher.BeginInvoke( (Action)OnRenameTimedOut );
+					m_dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)OnRenameTimedOut );
 				}else{
-					if( ( Step==RenameDeviceStep.Sending ) ){
+					if( ( Step==RenameDeviceStep.RenamingDevice ) ){
 						FinishStep( Severity.Warning, RenameDeviceStep.TimedOut, "Timed out waiting for device rename response: {0}", m_existingDeviceName );
 					}
 				}
@@ -118,20 +118,20 @@ namespace DordaVio.Toolset.Ethernet{
 				default: throw new UnexpectedEnumValueException( "severity", (int)severity, typeof( Severity ) );
 			}
 
-			// The callback runs before Step changes, so a handler reading Step still sees Sending.
+			// The callback runs before Step changes, so a handler reading Step still sees RenamingDevice.
 			m_onCompleted( successful );
 
 			Step=step;
 		}
 
 		/// <summary>
-		/// Cancel sets Failed without calling the completion callback, so the caller is not
+		/// Cancel sets Error without calling the completion callback, so the caller is not
 		/// notified through it.
 		/// </summary>
 		void IEthernetDeviceOperation.Cancel(){
 			Log.Add( Severity.Error, s_logSource, "Cancelled rename of device '{0}'", m_existingDeviceName );
 
-			Step=RenameDeviceStep.Failed;
+			Step=RenameDeviceStep.Error;
 		}
 
 	}

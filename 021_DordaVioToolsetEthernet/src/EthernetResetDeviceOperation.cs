@@ -236,7 +236,7 @@ namespace DordaVio.Toolset.Ethernet
 
             // The step is set before the request is sent, so that a quick acknowledgement passes
             // the Resetting check in the handler.
-            Step = ResetDeviceStep.Resetting;
+            Step = ResetDeviceStep.ResettingDevice;
 
             // Make the request
             m_utilitySocketHandler.SendMessage(new ResetRequestMessage(), endPoint, OnResetResponseTimedOut);
@@ -250,7 +250,7 @@ namespace DordaVio.Toolset.Ethernet
         private void m_utilitySocketHandler_MessageReceived(object sender, OSUtilityMessageReceivedEventArgs e)
         {
             // Check whether this is an acknowledge message
-            if (Step == ResetDeviceStep.Resetting && !m_isDisposed)
+            if (Step == ResetDeviceStep.ResettingDevice && !m_isDisposed)
             {
                 AcknowledgementMessage message = e.Message as AcknowledgementMessage;
 
@@ -273,7 +273,7 @@ namespace DordaVio.Toolset.Ethernet
                     }
                     else
                     {
-                        FinishStep(Research.Severity.Error, ResetDeviceStep.FailedToReset, "Failed to reset: {0} - {1}", m_deviceId, message.ErrorCode);
+                        FinishStep(Research.Severity.Error, ResetDeviceStep.Error, "Failed to reset: {0} - {1}", m_deviceId, message.ErrorCode);
                     }
                 }
             }
@@ -290,9 +290,9 @@ namespace DordaVio.Toolset.Ethernet
             // address. If only one matches, the operation waits until the timer runs out.
             if (m_device.Id == m_idAfterReset && m_device.NetworkAddress.Equals(m_networkAddressAfterReset))
             {
-                if (Step == ResetDeviceStep.Resetting)
+                if (Step == ResetDeviceStep.ResettingDevice)
                 {
-                    FinishStep(Research.Severity.Information, ResetDeviceStep.ResetCompleted, "Device reset: {0}", m_idAfterReset);
+                    FinishStep(Research.Severity.Information, ResetDeviceStep.Completed, "Device reset: {0}", m_idAfterReset);
                 }
             }
         }
@@ -308,9 +308,9 @@ namespace DordaVio.Toolset.Ethernet
             {
                 if (m_device.Id == m_idAfterReset && m_device.NetworkAddress.Equals(m_networkAddressAfterReset))
                 {
-                    if (Step == ResetDeviceStep.Resetting)
+                    if (Step == ResetDeviceStep.ResettingDevice)
                     {
-                        FinishStep(Research.Severity.Information, ResetDeviceStep.ResetCompleted, "Device reset: {0}", m_idAfterReset);
+                        FinishStep(Research.Severity.Information, ResetDeviceStep.Completed, "Device reset: {0}", m_idAfterReset);
                     }
                 }
             }
@@ -318,7 +318,7 @@ namespace DordaVio.Toolset.Ethernet
             {
                 switch (Step)
                 {
-                    case ResetDeviceStep.Resetting:
+                    case ResetDeviceStep.ResettingDevice:
                     {
                         // Losing the connection while the reset runs is expected, so it is only
                         // logged.
@@ -340,11 +340,11 @@ namespace DordaVio.Toolset.Ethernet
             // Contains finding the replacement key by the key's own equality.
             if (e.NewItems != null && e.NewItems.Contains(m_replacementAuxiliaryKeyAfterReset))
             {
-                if (Step == ResetDeviceStep.Resetting)
+                if (Step == ResetDeviceStep.ResettingDevice)
                 {
                     // Completion is reported first; only then is the old key removed and the
                     // replacement key added to the service collection.
-                    FinishStep(Research.Severity.Information, ResetDeviceStep.ResetCompleted, "Device reset: {0}", m_idAfterReset);
+                    FinishStep(Research.Severity.Information, ResetDeviceStep.Completed, "Device reset: {0}", m_idAfterReset);
 
                     bool canDispose;
                     // canDispose is not used here. The old device may be kept if it is expecting a
@@ -367,7 +367,7 @@ namespace DordaVio.Toolset.Ethernet
                 if (m_dispatcher.CheckAccess())
                 {
                     // Ensure that we're still in the same step
-                    if (Step == ResetDeviceStep.Resetting)
+                    if (Step == ResetDeviceStep.ResettingDevice)
                     {
                         // This runs only if the step is still Resetting. After a successful
                         // acknowledgement the step stays Resetting, so this callback can end the
@@ -377,7 +377,7 @@ namespace DordaVio.Toolset.Ethernet
                 }
                 else
                 {
-                    m_dispatcher.BeginInvoke(new Action(OnResetResponseTimedOut));
+                    m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(OnResetResponseTimedOut));
                 }
             }
         }
@@ -392,7 +392,7 @@ namespace DordaVio.Toolset.Ethernet
             // The timer is stopped before the step check, so it fires at most once.
             KillTimer();
 
-            if (Step == ResetDeviceStep.NotStarted || Step == ResetDeviceStep.Resetting)
+            if (Step == ResetDeviceStep.Initializing || Step == ResetDeviceStep.ResettingDevice)
             {
                 FinishStep(Research.Severity.Warning, ResetDeviceStep.TimedOut, "Timed out waiting for device to reset: {0}", m_deviceId);
             }
@@ -442,13 +442,13 @@ namespace DordaVio.Toolset.Ethernet
         {
             // Cancelling a finished operation changes nothing. Cancel never calls the completion
             // callback.
-            if (Step != ResetDeviceStep.FailedToReset && Step != ResetDeviceStep.ResetCompleted)
+            if (Step != ResetDeviceStep.Error && Step != ResetDeviceStep.Completed)
             {
                 // Log
                 Research.Log.Add(Research.Severity.Error, s_logSource, "Cancelled reset of device '{0}'", m_deviceId);
 
                 // Update the Step
-                Step = ResetDeviceStep.FailedToReset;
+                Step = ResetDeviceStep.Error;
             }
         }
 

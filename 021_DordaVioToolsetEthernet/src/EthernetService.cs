@@ -9,11 +9,9 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Threading;
-using Pi.Common;
 using DordaVio;
 using DordaVio.Diagnostics;
 using DordaVio.Sockets;
-using DordaVio.Toolset.Ethernet.Discovery;
 using DordaVio.Toolset.Ethernet.Offload;
 using DordaVio.Toolset.Ethernet.Properties;
 using DordaVio.Toolset.Metadata;
@@ -320,7 +318,7 @@ namespace DordaVio.Toolset.Ethernet
             
             if (!DiscoveryOptions.UseSubnetDiscovery)
             {
-                this.Discovery.DevicesOnNetwork.CollectionChanged += new System.Collections.Specialized.NotifyCollectionChangedEventHandler(Discovery_DevicesOnNetwork_CollectionChanged);
+                ((System.Collections.Specialized.INotifyCollectionChanged)this.Discovery.DevicesOnNetwork).CollectionChanged += new System.Collections.Specialized.NotifyCollectionChangedEventHandler(Discovery_DevicesOnNetwork_CollectionChanged);
             }
         }
 
@@ -414,7 +412,7 @@ namespace DordaVio.Toolset.Ethernet
                 {
                     if (!DiscoveryOptions.UseSubnetDiscovery)
                     {
-                        this.Discovery.DevicesOnNetwork.CollectionChanged -= new System.Collections.Specialized.NotifyCollectionChangedEventHandler(Discovery_DevicesOnNetwork_CollectionChanged);
+                        ((System.Collections.Specialized.INotifyCollectionChanged)this.Discovery.DevicesOnNetwork).CollectionChanged -= new System.Collections.Specialized.NotifyCollectionChangedEventHandler(Discovery_DevicesOnNetwork_CollectionChanged);
                     }
                     this.Discovery.Dispose();
                     this.Discovery = null;
@@ -589,7 +587,7 @@ namespace DordaVio.Toolset.Ethernet
                 if (!devices.Any(dev => key.Equals(dev.Key)) && !auxDevices.Any(aux => key.Equals(aux.Key)))
                 {
                     // check the IP address matches
-                    IPAddress deviceAddress = Discovery.GetIPAddress(key.ToDeviceInfo());
+                    IPAddress deviceAddress = Discovery.GetIPAddress(key);
                     if (address.Equals(deviceAddress))
                     {
                         found = true;
@@ -650,7 +648,7 @@ namespace DordaVio.Toolset.Ethernet
             // to query.
             foreach (var key in e.NewItems.Cast<IDeviceInfo>().Select(info => info.ToDeviceKey()))
             {
-                IPAddress address = Discovery.GetIPAddress(key.ToDeviceInfo());
+                IPAddress address = Discovery.GetIPAddress(key);
                 if (Discovery.AdditionalRemoteAddresses.Contains(address))
                 {
                     DeviceKey deviceKey = key as DeviceKey;
@@ -720,7 +718,7 @@ namespace DordaVio.Toolset.Ethernet
                         if (!localIPAddress.Equals(IPAddress.None))
                         {
                             ConnectedSocketHandler connection =
-                                new ConnectedSocketHandler(deviceDetails.ConnectivityEndPoint, ConnectionType.DeviceConnection, this.CompatibilityCache, null, device.IsLittleEndian, false, false, Settings.Default.UseDebugConnectionTimeout);
+                                new ConnectedSocketHandler(deviceDetails.ConnectivityEndPoint, ConnectionType.Main, this.CompatibilityCache, null, device.IsLittleEndian, false, false, Settings.Default.UseDebugConnectionTimeout);
                             m_deviceConnections.Add(connection);
 
                             connection.Add(device);
@@ -766,7 +764,7 @@ namespace DordaVio.Toolset.Ethernet
                     {
                         bool isSoftwareUpdateDevice = !ancillary.ConnectToDevice;
                         ConnectedSocketHandler connection =
-                            new ConnectedSocketHandler(ancillary.ConnectivityEndPoint, ConnectionType.AncillaryDeviceConnection, this.CompatibilityCache, ancillary.Name, ancillary.IsLittleEndian, isSoftwareUpdateDevice, ancillary.IsEcu, Settings.Default.UseDebugConnectionTimeout);
+                            new ConnectedSocketHandler(ancillary.ConnectivityEndPoint, ConnectionType.Ancillary, this.CompatibilityCache, ancillary.Name, ancillary.IsLittleEndian, isSoftwareUpdateDevice, ancillary.IsEcu, Settings.Default.UseDebugConnectionTimeout);
                         m_deviceConnections.Add(connection);
 
                         connection.Add(device);
@@ -859,8 +857,7 @@ namespace DordaVio.Toolset.Ethernet
             }
 
             // Check if TXSniffer Telemetry Device should be added
-            Dispatcher.CurrentDispatcher.BeginInvoke(
-                new Action(() =>
+            Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                 {
                     // if the toolset has been disposed since we started this action, do nothing
                     if (m_isDisposed)
@@ -881,7 +878,7 @@ namespace DordaVio.Toolset.Ethernet
         {
             foreach (var device in devices)
             {
-                var context = Discovery.GetContext(device.Key.ToAuxilaryDeviceInfo());
+                var context = Discovery.GetContext(device.Key.ToDeviceInfo());
                 AncillaryDevicePresenceDetails deviceDetails = context.Details;
 
                 // map the context to the device in case either changes
@@ -908,7 +905,7 @@ namespace DordaVio.Toolset.Ethernet
                     if (!localIPAddress.Equals(IPAddress.None))
                     {
                         ConnectedSocketHandler connection =
-                            new ConnectedSocketHandler(deviceDetails.ConnectivityEndPoint, ConnectionType.AuxilaryDeviceConnection, this.CompatibilityCache, null, device.IsLittleEndian, false, false, Settings.Default.UseDebugConnectionTimeout);
+                            new ConnectedSocketHandler(deviceDetails.ConnectivityEndPoint, ConnectionType.Auxiliary, this.CompatibilityCache, null, device.IsLittleEndian, false, false, Settings.Default.UseDebugConnectionTimeout);
                         m_deviceConnections.Add(connection);
 
                         connection.Add(device);
@@ -1168,8 +1165,7 @@ namespace DordaVio.Toolset.Ethernet
 
         void IRadioDecodeEngineCallback.OnServicesChanged(RadioDecodeEngine engine)
         {
-            m_dispatcher.BeginInvoke(
-                new Action(() =>
+            m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                 {
                     UpdateDevices(engine);
                 })
@@ -1183,8 +1179,7 @@ namespace DordaVio.Toolset.Ethernet
         void IRadioDecodeEngineCallback.OnIsDecodingDataChanged(RadioDecodeEngine engine)
         {
       
-            m_dispatcher.BeginInvoke(
-                new Action(() =>
+            m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                 { 
                     UpdateDevices(engine);
                 })
@@ -1194,8 +1189,7 @@ namespace DordaVio.Toolset.Ethernet
         void IRadioDecodeEngineCallback.OnConnectedDeviceChanged(RadioDecodeEngine engine)
         {
      
-            m_dispatcher.BeginInvoke(
-                new Action(() =>
+            m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                 {
                    UpdateDevices(engine);
                 })

@@ -3,6 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using System.Windows.Threading;
 using Qualefen.Chp.Communication;
+using Qualefen.Chp.Communication.Discovery;
 using Qualefen.Chp.Communication.OSMessages;
 using Research = DordaVio.Diagnostics;
 
@@ -122,7 +123,7 @@ namespace DordaVio.Toolset.Ethernet
             Research.Log.Add(Research.Severity.Information, s_logSource, "Requesting change of IP address for device '{0}' to '{1}' - {2}", m_deviceName, NetworkAddress, endPoint);
 
             // Update the Step
-            Step = UpdateNetworkAddressStep.Updating;
+            Step = UpdateNetworkAddressStep.UpdatingNetworkAddress;
         }
 
         /// <summary>
@@ -134,7 +135,7 @@ namespace DordaVio.Toolset.Ethernet
         private void m_utilitySocketHandler_MessageReceived(object sender, OSUtilityMessageReceivedEventArgs e)
         {
             // Check whether this is an acknowledge message
-            if (Step == UpdateNetworkAddressStep.Updating && !m_isDisposed)
+            if (Step == UpdateNetworkAddressStep.UpdatingNetworkAddress && !m_isDisposed)
             {
                 // Any message received while the step is Updating ends the operation, including a
                 // message that is not an acknowledgement.
@@ -146,16 +147,16 @@ namespace DordaVio.Toolset.Ethernet
                     if (message.ErrorCode == OSError.Success)
                     {
                         // The remote address added in Start is not removed here on success.
-                        FinishStep(Research.Severity.Information, UpdateNetworkAddressStep.Updated, "Changed IP address for device '{0}' to '{1}'", m_deviceName, NetworkAddress);
+                        FinishStep(Research.Severity.Information, UpdateNetworkAddressStep.Completed, "Changed IP address for device '{0}' to '{1}'", m_deviceName, NetworkAddress);
                     }
                     else
                     {
-                        FinishStep(Research.Severity.Error, UpdateNetworkAddressStep.FailedToUpdate, "Failed to change IP address for device '{0}' - {1}", m_deviceName, message.ErrorCode);
+                        FinishStep(Research.Severity.Error, UpdateNetworkAddressStep.Error, "Failed to change IP address for device '{0}' - {1}", m_deviceName, message.ErrorCode);
                     }
                 }
                 else
                 {
-                    FinishStep(Research.Severity.Error, UpdateNetworkAddressStep.FailedToUpdate, "Failed to change IP address for device '{0}' - Unknown message response", m_deviceName);
+                    FinishStep(Research.Severity.Error, UpdateNetworkAddressStep.Error, "Failed to change IP address for device '{0}' - Unknown message response", m_deviceName);
                 }
             }
         }
@@ -172,7 +173,7 @@ namespace DordaVio.Toolset.Ethernet
                 if (m_dispatcher.CheckAccess())
                 {
                     // Ensure that we're still in the same step
-                    if (Step == UpdateNetworkAddressStep.Updating)
+                    if (Step == UpdateNetworkAddressStep.UpdatingNetworkAddress)
                     {
                         // A timeout after a reply has already arrived does nothing, because the
                         // step has moved on from Updating.
@@ -181,7 +182,7 @@ namespace DordaVio.Toolset.Ethernet
                 }
                 else
                 {
-                    m_dispatcher.BeginInvoke(new Action(OnUpdateNetworkAddressTimedOut));
+                    m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(OnUpdateNetworkAddressTimedOut));
                 }
             }
         }
@@ -228,7 +229,7 @@ namespace DordaVio.Toolset.Ethernet
             Research.Log.Add(Research.Severity.Error, s_logSource, "Cancelled IP address change for device '{0}'", m_deviceName);
 
             // Update the Step
-            Step = UpdateNetworkAddressStep.FailedToUpdate;
+            Step = UpdateNetworkAddressStep.Error;
         }
 
         #endregion

@@ -468,7 +468,7 @@ namespace DordaVio.Toolset.Ethernet
                // The sequence is copied first so the queued call does not enumerate the caller's
                // collection later, after it may have changed.
                List<IWatchClient> clientsCopy = clients.ToList();
-               m_dispatcher.Dispatcher.BeginInvoke((Action)(() => ((IWatchService)this).Subscribe(clientsCopy)));
+               m_dispatcher.Dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => ((IWatchService)this).Subscribe(clientsCopy)));
                return;
             }
 
@@ -496,7 +496,7 @@ namespace DordaVio.Toolset.Ethernet
             if (!m_dispatcher.CheckAccess())
             {
                List<IWatchClient> clientsCopy = clients.ToList();
-               m_dispatcher.Dispatcher.BeginInvoke((Action)(() => ((IWatchService)this).Unsubscribe(clientsCopy)));
+               m_dispatcher.Dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => ((IWatchService)this).Unsubscribe(clientsCopy)));
                return;
             }
 
@@ -527,7 +527,7 @@ namespace DordaVio.Toolset.Ethernet
                }
             }
 
-            return new DordaVio.ReadOnlyDictionary<string, IChannelInformation>(channels);
+            return new System.Collections.ObjectModel.ReadOnlyDictionary<string, IChannelInformation>(channels);
          }
       }
 
@@ -606,7 +606,7 @@ namespace DordaVio.Toolset.Ethernet
             }
             else
             {
-               m_dispatcher.Dispatcher.BeginInvoke((Action)(() => UpdateWatchList()));
+               m_dispatcher.Dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => UpdateWatchList()));
             }
          }
       }
@@ -665,8 +665,7 @@ namespace DordaVio.Toolset.Ethernet
 
                switch (id)
                {
-                  case UtilityMessageId.SetupWatchListAcknowledgement:
-                  case UtilityMessageId.AddToWatchListAcknowledgement:
+                  case UtilityMessageId.Acknowledgment:
                      #region Watch Setup Reply
                      {
                         AcknowledgementMessage response = (AcknowledgementMessage)message;
@@ -733,7 +732,7 @@ namespace DordaVio.Toolset.Ethernet
                      }
                      break;
                   #endregion Watch Setup Reply
-                  case UtilityMessageId.WatchDataResponse:
+                  case UtilityMessageId.WatchDataResponseMessage:
                      #region Data Response
 
                      if (m_setupComplete)
@@ -755,7 +754,7 @@ namespace DordaVio.Toolset.Ethernet
                               // Decoding and client updates run on the dispatcher thread at Render
                               // priority, where m_clientMapping is maintained. Only the queued
                               // message object crosses threads.
-                              m_dispatcher.Dispatcher.BeginInvoke((Action)(() => ProcessWatchData(dataResponseMessage)), DispatcherPriority.Render);
+                              m_dispatcher.Dispatcher.BeginInvoke(DispatcherPriority.Render, (Action)(() => ProcessWatchData(dataResponseMessage)));
 
                               // m_isReceivingData only tracks transitions, so that start and stop
                               // are logged once each.
@@ -834,7 +833,7 @@ namespace DordaVio.Toolset.Ethernet
          try
          {
             ChannelInformationDataSet channelInformationDataSet = new ChannelInformationDataSet(pcPrivateStore);
-            LoggedChannelsDataSet loggedChannelsDataSet = new LoggedChannelsDataSet(pcPrivateStore, convertLegacyChannels: false);
+            LoggedChannelsDataSet loggedChannelsDataSet = new LoggedChannelsDataSet(pcPrivateStore, isScrutineering: false);
             // Protected channels are offered only when the setup protection code unlocks them.
             bool isProtectionUnlocked = ComponentManager.Instance.CheckDataProtection(channelInformationDataSet.SetupProtectionCode);
             m_bitFields = channelInformationDataSet.BitFields;
@@ -850,8 +849,8 @@ namespace DordaVio.Toolset.Ethernet
 
                   switch (channelInformation.ChannelType)
                   {
-                     case ChannelType.Scalar:
-                     case ChannelType.BitField:
+                     case ChannelType.Normalized:
+                     case ChannelType.Basic:
                         // F64 channels are left out, matching MapClient and ProcessChannel, which
                         // reject F64.
                         if (channelInformation.IsAvailableForWatch && channelInformation.DataType != DataType.F64)
@@ -859,8 +858,8 @@ namespace DordaVio.Toolset.Ethernet
                            m_availableChannels.Add(pair.Key, new ChannelInformationProxy(channelInformation, isExplicityLoggedDiagnostic));
                         }
                         break;
-                     case ChannelType.Array:
-                        // No support for arrays.
+                     case ChannelType.Math:
+                        // No support for math channels (they are not on the device).
                         break;
                      default:
                         // Unknown channel types are not IOExceptions, so this throw escapes the
@@ -1025,8 +1024,8 @@ namespace DordaVio.Toolset.Ethernet
          ChannelInformation info = mapping.ChannelInformation;
          switch (info.ChannelType)
          {
-            case ChannelType.Scalar:
-            case ChannelType.BitField:
+            case ChannelType.Normalized:
+            case ChannelType.Basic:
 
                switch (info.RawDataType)
                {
@@ -1097,16 +1096,16 @@ namespace DordaVio.Toolset.Ethernet
                }
 
                // Update the channel value, normalizing if the data hasn't been normalized before
-               if (info.ChannelType == ChannelType.Scalar)
+               if (info.ChannelType == ChannelType.Normalized)
                {
-                  // Only scalar channels are scaled. Bit field channels keep their raw value so
+                  // Only normalized channels are scaled. Basic (e.g. bit field) channels keep their raw value so
                   // individual bits stay intact. For example, raw 100 with gain 0.1 and offset -40
                   // gives -30.
                   value = (value * info.NormalizationGain) + info.NormalizationOffset;
                }
 
                break;
-            case ChannelType.Array:
+            case ChannelType.Math:
                throw new NotSupportedException();
             default:
                throw new UnexpectedEnumValueException("channelType", (int)info.ChannelType, typeof(ChannelType));
@@ -1269,7 +1268,7 @@ namespace DordaVio.Toolset.Ethernet
                {
                   // these will never be sent to the user
                   channelInformation = new ChannelInformation(s_systemTimeHigh, 0, DataType.U32, Quantity.Time, String.Empty,
-                     isWatchable: true, isLoggable: false, description: String.Empty, bitFields: Enumerable.Empty<string>());
+                     isDiagnostic: false, isProtected: false, description: String.Empty, groups: Enumerable.Empty<string>());
                }
 
                high = new Mapping(s_systemTimeHigh, channelInformation);
@@ -1295,8 +1294,8 @@ namespace DordaVio.Toolset.Ethernet
                else
                {
                   // these will never be sent to the user
-                  channelInformation = new ChannelInformation(s_systemTimeLow, sortIndex: 0, rawDataType: DataType.U32, quantity: Quantity.None, userUnit: String.Empty,
-                     isWatchable:true, isLoggable: false, description: String.Empty, bitFields: Enumerable.Empty<string>());
+                  channelInformation = new ChannelInformation(s_systemTimeLow, id: 0, dataType: DataType.U32, quantity: Quantity.None, userUnit: String.Empty,
+                     isDiagnostic: false, isProtected: false, description: String.Empty, groups: Enumerable.Empty<string>());
                }
 
                low = new Mapping(s_systemTimeLow, channelInformation);
@@ -1341,8 +1340,8 @@ namespace DordaVio.Toolset.Ethernet
 
             switch (channelInformation.ChannelType)
             {
-               case ChannelType.Scalar:
-               case ChannelType.BitField:
+               case ChannelType.Normalized:
+               case ChannelType.Basic:
                   switch (channelInformation.RawDataType)
                   {
                      case DataType.U8:
@@ -1369,8 +1368,8 @@ namespace DordaVio.Toolset.Ethernet
                   }
 
                   break;
-               case ChannelType.Array:
-                  // No support for watching arrays.
+               case ChannelType.Math:
+                  // No support for watching math channels.
                   throw new NotSupportedException();
                default:
                   throw new UnexpectedEnumValueException("ChannelType", (int)channelInformation.ChannelType, typeof(ChannelType));
@@ -1402,8 +1401,8 @@ namespace DordaVio.Toolset.Ethernet
          {
             switch (mapping.ChannelInformation.ChannelType)
             {
-               case ChannelType.Scalar:
-               case ChannelType.BitField:
+               case ChannelType.Normalized:
+               case ChannelType.Basic:
                   // Names are unique because mappings are keyed by name. The check keeps the setup
                   // free of duplicates regardless.
                   if (!requestMessage.Channels.Contains(mapping.ChannelName))
@@ -1411,7 +1410,7 @@ namespace DordaVio.Toolset.Ethernet
                      requestMessage.Channels.Add(mapping.ChannelName);
                   }
                   break;
-               case ChannelType.Array:
+               case ChannelType.Math:
                   break;
                default:
                   throw new UnexpectedEnumValueException("ChannelType", (int)mapping.ChannelInformation.ChannelType, typeof(ChannelType));

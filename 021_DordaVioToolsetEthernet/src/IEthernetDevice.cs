@@ -1,6 +1,4 @@
 using Qualefen.Chp.Communication;
-using DordaVio.Collections;
-using DordaVio.Rx;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Net;

@@ -6,6 +6,7 @@ namespace DordaVio.Toolset.Ethernet
 
     using DordaVio;
     using DordaVio.Toolset.Ethernet.States;
+    using Qualefen.Chp.Communication;
 
     /// <summary>
     /// Sends a single command token and waits for one response carrying the expected response token
@@ -113,7 +114,7 @@ namespace DordaVio.Toolset.Ethernet
 
             // State is set before the handle is signalled, so a waiter that wakes up sees the
             // final state.
-            this.State = requestSuccess == ResponseResult.Success ? OsMessageState.Success : OsMessageState.Failed;
+            this.State = requestSuccess == ResponseResult.Success ? OsMessageState.Succeeded : OsMessageState.Failed;
             this.m_responseWaitHandle.Set();
 
             return requestSuccess;

@@ -9,9 +9,6 @@ using System.Runtime.Remoting.Lifetime;
 using System.Threading;
 using Qualefen.Chp.Communication.DataSets;
 using Qualefen.Chp.Communication.OSMessages;
-using Qualefen.Chp.Firmware;
-using Qualefen.Chp.Firmware.Devices;
-using Qualefen.Chp.Firmware.Devices.Ancillaries;
 using DordaVio.Diagnostics;
 using DordaVio.Toolset.Ethernet.Properties;
 using DordaVio.CodeLoading;
@@ -19,10 +16,7 @@ using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.Send;
 using DordaVio.DataAccess;
 using DordaVio.Toolset.Ethernet.DataSets;
-using Qualefen.Chp.Firmware.DataSets;
-using Qualefen.Chp.Firmware.DataSets.Preparation;
-using Qualefen.Chp.Firmware.DataSets.Payloads;
-using Qualefen.Chp.Firmware.DataSets.Directory;
+using DordaVio.Toolset.Ethernet.Send;
 
 
 namespace DordaVio.Toolset.Ethernet
@@ -103,7 +97,7 @@ namespace DordaVio.Toolset.Ethernet
             // Dispose unregisters it from both.
             m_callback.GetLifetimeServiceAsILease().Register(m_sponsor);
             // Reports the 5% compilation share straight away, so task progress begins at 0.05.
-            m_callback.OnProgressChanged(SendPhase.Compile, s_compilationProportion, null, null);
+            m_callback.OnProgressChanged(SendPhase.PreSend, s_compilationProportion, null, null);
 
             m_device = device;
             ((IMarshalByRefObject) m_device).GetLifetimeServiceAsILease().Register(m_sponsor);
@@ -195,7 +189,7 @@ namespace DordaVio.Toolset.Ethernet
                 }
             }
             // Success is reported only when ExecuteTasks has returned without throwing.
-            m_callback.OnProgressChanged(SendPhase.Complete, null, DordaVio.Toolset.Properties.Resources.SendSummary_UpdateSucceeded, null);
+            m_callback.OnProgressChanged(SendPhase.PostSend, null, Properties.Resources.SendSummary_UpdateSucceeded, null);
             m_callback.OnCompleted();
         }
 
@@ -208,7 +202,7 @@ namespace DordaVio.Toolset.Ethernet
             // Aborts the thread that created this object, which is the thread running Send, so a
             // ThreadAbortException unwinds it through the finally block.
             m_sendThread.Abort();
-            m_callback.OnProgressChanged(SendPhase.Complete, null, DordaVio.Toolset.Properties.Resources.SendSummary_SendFailed, errorMessage);
+            m_callback.OnProgressChanged(SendPhase.PostSend, null, Properties.Resources.SendSummary_SendFailed, errorMessage);
             m_callback.OnError(errorMessage);
         }
 
@@ -257,7 +251,7 @@ namespace DordaVio.Toolset.Ethernet
                     new AsyncDataSetDuplicator(m_endPoint.Address, m_dataSetsToSend, device.IsLittleEndian, patchingToken),
                     0));
 
-            m_sendTasks.Add(new SendTask(NotifyPreSendCompleted, SendPhase.Compile, Resources.SendTaskDescription_PreSendComplete));
+            m_sendTasks.Add(new SendTask(NotifyPreSendCompleted, SendPhase.PreSend, Resources.SendTaskDescription_PreSendComplete));
 
             m_sendTasks.Add(
                 new PatchDataSetsSendTask(SendPhase.Send, Resources.SendTaskDescription_PatchingDataSets, 

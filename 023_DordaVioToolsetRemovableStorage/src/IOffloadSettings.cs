@@ -1,9 +1,5 @@
 using System;
 using System.IO;
-using Lorlaria.Common;
-using Lorlaria.Common.Data;
-using Lorlaria.Communication;
-using DordaVio.Metadata;
 using DordaVio.Toolset.Offload;
 using DordaVio.Toolset.PropertyDatabases;
 using DordaVio.Toolset.Metadata;

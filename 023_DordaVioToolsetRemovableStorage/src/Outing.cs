@@ -64,7 +64,7 @@ namespace DordaVio.Toolset.RemovableStorage
         private readonly bool m_isScrutineering;
 
         private CancellationTokenSource m_cancellationSource;
-        private OutingStatusInformation m_status = new OutingStatusInformation(OutingOffloadState.NeverOffloaded);
+        private OutingStatusInformation m_status = new OutingStatusInformation(OutingOffloadState.Available);
         private string m_filePath = String.Empty;
         private int m_offloadProgress;
         private IDevice m_device;
@@ -268,7 +268,7 @@ namespace DordaVio.Toolset.RemovableStorage
                 }
                 else
                 {
-                    m_dispatcher.BeginInvoke((Action)(() =>
+                    m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
                     {
                         // Updates queued before Dispose ran are dropped once the outing is
                         // disposed.
@@ -320,7 +320,7 @@ namespace DordaVio.Toolset.RemovableStorage
                 }
                 else
                 {
-                    m_dispatcher.BeginInvoke((Action) (() =>
+                    m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) (() =>
                     {
                         if (!m_isDisposed)
                         {
@@ -354,7 +354,7 @@ namespace DordaVio.Toolset.RemovableStorage
                 }
                 else
                 {
-                    m_dispatcher.BeginInvoke((Action) (() =>
+                    m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) (() =>
                     {
                         if (!m_isDisposed)
                         {
@@ -555,7 +555,7 @@ namespace DordaVio.Toolset.RemovableStorage
                 }
                 else
                 {
-                    m_dispatcher.BeginInvoke((Action)(() =>
+                    m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
                     {
                         if (!m_isDisposed)
                         {
@@ -619,14 +619,14 @@ namespace DordaVio.Toolset.RemovableStorage
                 {
                     switch (Status.State)
                     {
-                        case OutingOffloadState.NeverOffloaded:
+                        case OutingOffloadState.Available:
+                        case OutingOffloadState.OffloadedWithWarning:
+                        case OutingOffloadState.OffloadedNoLongerAvailable:
+                        case OutingOffloadState.Error:
                         case OutingOffloadState.Offloaded:
-                        case OutingOffloadState.OffloadCancelled:
-                        case OutingOffloadState.OffloadFailed:
-                        case OutingOffloadState.OffloadSucceeded:
                             break;
-                        case OutingOffloadState.OffloadInProgress:
-                        case OutingOffloadState.OffloadPending:
+                        case OutingOffloadState.Processing:
+                        case OutingOffloadState.Pending:
                             result = false;
                             break;
                         default:
@@ -666,16 +666,16 @@ namespace DordaVio.Toolset.RemovableStorage
 
         public void BeginOffload(string filePath)
         {
-            // Only NeverOffloaded and OffloadFailed start an offload. Every other state ignores
+            // Only Available and Error start an offload. Every other state ignores
             // the call without a message.
             switch (Status.State)
             {
-                case OutingOffloadState.NeverOffloaded:
-                case OutingOffloadState.OffloadFailed:
+                case OutingOffloadState.Available:
+                case OutingOffloadState.Error:
                     OffloadProgress = 0;
                     // Pending makes properties read-only and makes a second BeginOffload do
                     // nothing until the task sets a final state.
-                    Status = new OutingStatusInformation(OutingOffloadState.OffloadPending);
+                    Status = new OutingStatusInformation(OutingOffloadState.Pending);
 
                     // Previous task should already be complete:
                     m_offloadTask?.Dispose();
@@ -688,11 +688,11 @@ namespace DordaVio.Toolset.RemovableStorage
                     m_offloadTask.Start(s_staTaskScheduler);
                     break;
 
-                case OutingOffloadState.OffloadInProgress:
-                case OutingOffloadState.OffloadPending:
+                case OutingOffloadState.Processing:
+                case OutingOffloadState.Pending:
+                case OutingOffloadState.OffloadedWithWarning:
+                case OutingOffloadState.OffloadedNoLongerAvailable:
                 case OutingOffloadState.Offloaded:
-                case OutingOffloadState.OffloadCancelled:
-                case OutingOffloadState.OffloadSucceeded:
                     break;
                 default:
                     throw new UnexpectedEnumValueException("State", (int) Status.State, typeof(OutingOffloadState));
@@ -706,7 +706,7 @@ namespace DordaVio.Toolset.RemovableStorage
             try
             {
                 // A missing store, an invalid setup dataset and a null setup stream all end as
-                // CorruptMetafile.
+                // InvalidDataError.
                 IDataSetStore pcPrivateStore = m_settings.GetPCPrivateStore(setupId);
                 if (pcPrivateStore != null)
                 {
@@ -728,9 +728,9 @@ namespace DordaVio.Toolset.RemovableStorage
                                 pcPrivateStore,
                                 Device?.OffloadProperties.DeviceCategory,
                                 setupInformationDataSet.MetadataName);
-                        // The full detail form is used for the new file. Later edits write the
-                        // form without details.
-                        PdsOutingInformation pdsOutingInformation = outingInfo.ToPdsOutingInformation(withDetails: true);
+                        // The new file takes the creation time as UTC. Later edits pass
+                        // it as local time.
+                        PdsOutingInformation pdsOutingInformation = outingInfo.ToPdsOutingInformation(true);
 
                         using (var setup = SetupPackage.CreateStreamFromPCPrivate(
                             metafileName,
@@ -755,7 +755,7 @@ namespace DordaVio.Toolset.RemovableStorage
                                         pdsOutingInformation);
 
                                     // Non-fatal results still produce a moved file. They end in
-                                    // Offloaded carrying the error instead of OffloadSucceeded.
+                                    // OffloadedWithWarning carrying the error instead of Offloaded.
                                     if (decodeResult.IsFatal() == false)
                                     {
                                         // generate the final filepath and move from temporary location
@@ -798,14 +798,14 @@ namespace DordaVio.Toolset.RemovableStorage
                                             }
 
                                             // Only show success if file fully decoded:
-                                            if (decodeResult == OutingError.NoError)
+                                            if (decodeResult == OutingError.None)
                                             {
-                                                Status = new OutingStatusInformation(OutingOffloadState.OffloadSucceeded);
+                                                Status = new OutingStatusInformation(OutingOffloadState.Offloaded);
                                             }
                                             else
                                             {
                                                 Status = new OutingStatusInformation(
-                                                    OutingOffloadState.Offloaded, decodeResult);
+                                                    OutingOffloadState.OffloadedWithWarning, decodeResult);
                                             }
                                         }
                                     }
@@ -818,32 +818,32 @@ namespace DordaVio.Toolset.RemovableStorage
                                 {
                                     Log.Add(Severity.Warning, s_source,
                                         "Offload cancelled by user");
-                                    Status = new OutingStatusInformation(OutingError.Cancelled);
+                                    Status = new OutingStatusInformation(OutingError.UserCanceled);
                                 }
                             }
                             else
                             {
                                 Status = new OutingStatusInformation(
-                                    OutingOffloadState.OffloadFailed, OutingError.CorruptMetafile);
+                                    OutingOffloadState.Error, OutingError.InvalidDataError);
                             }
                         }
                     }
                     else
                     {
                         Status = new OutingStatusInformation(
-                            OutingOffloadState.OffloadFailed, OutingError.CorruptMetafile);
+                            OutingOffloadState.Error, OutingError.InvalidDataError);
                     }
                 }
                 else
                 {
                     Status = new OutingStatusInformation(
-                        OutingOffloadState.OffloadFailed, OutingError.CorruptMetafile);
+                        OutingOffloadState.Error, OutingError.InvalidDataError);
                 }
             }
             catch (IOException)
             {
                 // Failure to read or write the device:
-                Status = new OutingStatusInformation(OutingOffloadState.OffloadFailed, OutingError.FileIoError);
+                Status = new OutingStatusInformation(OutingOffloadState.Error, OutingError.DeviceFileReadError);
             }
 
             // These lines run after every handled outcome, including failure and cancellation.
@@ -862,10 +862,10 @@ namespace DordaVio.Toolset.RemovableStorage
             SetupInformationDataSet setupInfo,
             PdsOutingInformation outingInfo)
         {
-            var result = OutingError.NoError;
+            var result = OutingError.None;
 
-            // Entering InProgress keeps properties read-only until Offload sets a final state.
-            Status = new OutingStatusInformation(OutingOffloadState.OffloadInProgress);
+            // Entering Processing keeps properties read-only until Offload sets a final state.
+            Status = new OutingStatusInformation(OutingOffloadState.Processing);
 
             using (var pdsFileCreator = new PdsFileCreator())
             {
@@ -905,7 +905,7 @@ namespace DordaVio.Toolset.RemovableStorage
                                         {
                                             // After a channel error the loop carries on reading.
                                             // The result holds the latest error code seen, and
-                                            // nothing resets it to NoError.
+                                            // nothing resets it to None.
                                             decoder.AddChannelData(this, dataBlock.LoggerNumber, dataBlock.GetData());
                                         }
                                         catch (CorruptChannelOffloadDataAccessException cocdae)
@@ -928,7 +928,7 @@ namespace DordaVio.Toolset.RemovableStorage
                                                 sb.ToString());
 
                                             // Stop decoding the outing
-                                            result = OutingError.CorruptChannelData;
+                                            result = OutingError.InvalidChannelData;
                                         }
                                         catch (DataAccessException ex)
                                         {
@@ -936,7 +936,7 @@ namespace DordaVio.Toolset.RemovableStorage
                                                 "DataAccessException decoding channel data block: {0}", ex.Message);
 
                                             // Stop decoding the outing
-                                            result = OutingError.UnknownError;
+                                            result = OutingError.OffloadError;
                                         }
                                         break;
                                     case DataBlockType.Events:
@@ -950,7 +950,7 @@ namespace DordaVio.Toolset.RemovableStorage
                                         {
                                             if (eventsPartiallyDecoded)
                                             {
-                                                result = OutingError.CorruptEventData;
+                                                result = OutingError.NotAllEventMessagesDecoded;
                                                 Log.Add(Severity.Error, s_source,
                                                         "Some events failed to decode correctly.");
                                             }
@@ -959,7 +959,7 @@ namespace DordaVio.Toolset.RemovableStorage
                                         {
                                             // decode failure
                                             Log.Add(Severity.Fatal, s_source, "Failed to decode event data block");
-                                            result = OutingError.DecodeEventFailed;
+                                            result = OutingError.MissingOrCorruptEventFile;
                                         }
 
                                         break;
@@ -973,7 +973,7 @@ namespace DordaVio.Toolset.RemovableStorage
                         } while (dataBlock != null && m_cancellationSource.IsCancellationRequested == false);
                     }
 
-                    // FinishedAddingData is skipped on cancellation, and Cancelled replaces any
+                    // FinishedAddingData is skipped on cancellation, and UserCanceled replaces any
                     // earlier decode error.
                     if (!m_cancellationSource.IsCancellationRequested)
                     {
@@ -982,7 +982,7 @@ namespace DordaVio.Toolset.RemovableStorage
                     else
                     {
                         Log.Add(Severity.Warning, s_source, "Offload cancelled by user");
-                        result = OutingError.Cancelled;
+                        result = OutingError.UserCanceled;
                     }
                 }
             }
@@ -1041,7 +1041,7 @@ namespace DordaVio.Toolset.RemovableStorage
                     try
                     {
                         // File.Move does not overwrite. An existing file at the target raises
-                        // IOException and becomes FileIoError.
+                        // IOException and becomes DeviceFileReadError.
                         File.Move(tempFilePath, filePath);
                         result = true;
                     }
@@ -1049,19 +1049,19 @@ namespace DordaVio.Toolset.RemovableStorage
                     {
                         Log.Add(Severity.Exception, s_source,
                             "IOException moving file: {0}", ex.GetDetailedDescription());
-                        Status = new OutingStatusInformation(OutingError.FileIoError);
+                        Status = new OutingStatusInformation(OutingError.DeviceFileReadError);
                     }
                     catch (ArgumentException ex)
                     {
                         Log.Add(Severity.Exception, s_source,
                             "ArgumentException moving file: {0}", ex.GetDetailedDescription());
-                        Status = new OutingStatusInformation(OutingError.InvalidPath);
+                        Status = new OutingStatusInformation(OutingError.PdsValidFileNameFailed);
                     }
                     catch (NotSupportedException ex)
                     {
                         Log.Add(Severity.Exception, s_source,
                             "NotSupportedException moving file: {0}", ex.GetDetailedDescription());
-                        Status = new OutingStatusInformation(OutingError.InvalidPath);
+                        Status = new OutingStatusInformation(OutingError.PdsValidFileNameFailed);
                     }
                     catch (UnauthorizedAccessException ex)
                     {
@@ -1155,11 +1155,11 @@ namespace DordaVio.Toolset.RemovableStorage
 
                     if (isPresent)
                     {
-                        Status = new OutingStatusInformation(OutingError.AccessDenied);
+                        Status = new OutingStatusInformation(OutingError.OffloadDirectoryCreationFailed);
                     }
                     else
                     {
-                        Status = new OutingStatusInformation(OutingError.LocationNotPresent);
+                        Status = new OutingStatusInformation(OutingError.DriveNotFound);
                     }
                 }
             }
@@ -1235,9 +1235,9 @@ namespace DordaVio.Toolset.RemovableStorage
         {
             switch (Status.State)
             {
-                case OutingOffloadState.OffloadSucceeded:
-                case OutingOffloadState.OffloadCancelled:
                 case OutingOffloadState.Offloaded:
+                case OutingOffloadState.OffloadedNoLongerAvailable:
+                case OutingOffloadState.OffloadedWithWarning:
                     // Only states that leave a file are rewritten, and only once a file path has
                     // been set.
                     if (!String.IsNullOrEmpty(FilePath))
@@ -1276,8 +1276,8 @@ namespace DordaVio.Toolset.RemovableStorage
                                         }
                                     }
 
-                                    // The form without details is used here, unlike the full form
-                                    // written at offload.
+                                    // The creation time is passed as local time here, unlike the UTC
+                                    // time written at offload.
                                     PdsOutingInformation pdsInfo =
                                         m_settings.GenerateOutingInfo(
                                             this,
@@ -1285,7 +1285,7 @@ namespace DordaVio.Toolset.RemovableStorage
                                             store,
                                             Device?.OffloadProperties.DeviceCategory,
                                             metadataName)
-                                            .ToPdsOutingInformation(withDetails: false);
+                                            .ToPdsOutingInformation(false);
 
                                     file.SetOutingInformation(pdsInfo);
                                 }
@@ -1295,7 +1295,7 @@ namespace DordaVio.Toolset.RemovableStorage
                         {
                             // A file that cannot be opened or updated moves the outing to an error
                             // status.
-                            Status = new OutingStatusInformation(OutingError.CorruptedPdsFile);
+                            Status = new OutingStatusInformation(OutingError.DataAccessException);
                             Log.Add(Severity.Fatal, s_source,
                                 String.Format(CultureInfo.CurrentCulture,
                                     "DataAccessException updating properties on '{0}': {1}",
@@ -1305,15 +1305,15 @@ namespace DordaVio.Toolset.RemovableStorage
 
                     break;
 
-                case OutingOffloadState.OffloadInProgress:
-                case OutingOffloadState.OffloadPending:
+                case OutingOffloadState.Processing:
+                case OutingOffloadState.Pending:
                     // The property setters already refuse these states, so this is reached only
                     // when called directly.
                     throw new InvalidOperationException(
                         "Properties may not be edited while an outing is being offloaded or an offload is pending.");
 
-                case OutingOffloadState.NeverOffloaded:
-                case OutingOffloadState.OffloadFailed:
+                case OutingOffloadState.Available:
+                case OutingOffloadState.Error:
                     break;
                 default:
                     throw new UnexpectedEnumValueException("State", (int) Status.State, typeof(OutingOffloadState));
@@ -1333,15 +1333,15 @@ namespace DordaVio.Toolset.RemovableStorage
 
                 switch (state)
                 {
-                    case OutingOffloadState.OffloadInProgress:
-                    case OutingOffloadState.OffloadPending:
-                    case OutingOffloadState.OffloadCancelled:
+                    case OutingOffloadState.Processing:
+                    case OutingOffloadState.Pending:
+                    case OutingOffloadState.OffloadedNoLongerAvailable:
                         break;
 
-                    case OutingOffloadState.NeverOffloaded:
+                    case OutingOffloadState.Available:
+                    case OutingOffloadState.OffloadedWithWarning:
+                    case OutingOffloadState.Error:
                     case OutingOffloadState.Offloaded:
-                    case OutingOffloadState.OffloadFailed:
-                    case OutingOffloadState.OffloadSucceeded:
                         canDelete = true;
                         break;
                     default:

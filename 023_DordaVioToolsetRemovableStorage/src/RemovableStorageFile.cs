@@ -356,7 +356,7 @@ namespace DordaVio.Toolset.RemovableStorage
             {
                 throw new ObjectDisposedException(nameof(RemovableStorageFile));
             }
-            m_dispatcher.Invoke(
+            InvokeOnDispatcher(
                 () =>
                 {
                     foreach (IDisposable outing in m_outings.OfType<IDisposable>())
@@ -434,7 +434,22 @@ namespace DordaVio.Toolset.RemovableStorage
             }
             if (!cancellationToken.IsCancellationRequested && outings != null && outings.Any())
             {
-                m_dispatcher.Invoke(() => m_outings.AddRange(outings));
+                InvokeOnDispatcher(() => m_outings.AddRange(outings));
+            }
+        }
+
+        /// <summary>
+        /// Runs the action on the dispatcher's thread: at once when called there, as Invoke itself does.
+        /// </summary>
+        private void InvokeOnDispatcher(Action action)
+        {
+            if (m_dispatcher.CheckAccess())
+            {
+                action();
+            }
+            else
+            {
+                m_dispatcher.Invoke(DispatcherPriority.Send, action);
             }
         }
 

@@ -1,6 +1,3 @@
-using Lorlaria.Common;
-using Lorlaria.Localization;
-
 namespace DordaVio.Toolset.RemovableStorage
 {
     /// <summary>

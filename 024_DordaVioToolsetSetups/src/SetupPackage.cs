@@ -19,7 +19,7 @@ namespace DordaVio.Toolset.Setups
 	/// under "/Setup/" the setup content written by <see cref="Setups.Setup"/>, its blobs, its extended properties
 	/// (tags and version numbers), its changelog, the capabilities token of its variant and its locking information.
 	/// </summary>
-	public sealed class SetupPackage : IDisposable
+	public sealed partial class SetupPackage : IDisposable
 	{
 		private const string s_logSource = "SetupPackage";
 		private const string s_binaryContentType = "application/octet-stream";

@@ -163,6 +163,23 @@ namespace DordaVio.Toolset.Offload
         }
 
         /// <summary>
+        /// The TCP port a device offloads its files from when its setup gives none.
+        /// </summary>
+        private const int s_defaultOffloadPort = 50011;
+
+        /// <summary>
+        /// Gives the TCP port a device offloads its files from: the one its setup's logged
+        /// channels give, else the devices' standard one.
+        /// </summary>
+        public static int GetOffloadPort(DataSets.LoggedChannelsDataSet loggedChannels)
+        {
+            if (loggedChannels == null)
+                throw new ArgumentNullException(nameof(loggedChannels));
+
+            return loggedChannels.OffloadPort != 0 ? loggedChannels.OffloadPort : s_defaultOffloadPort;
+        }
+
+        /// <summary>
         /// Gives the folder the raw data sets offloaded from a device are kept in.
         /// </summary>
         public static string GetRawDataSetsStoragePath(IDevice device)

@@ -5,7 +5,7 @@ namespace DordaVio.Toolset.Properties {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "15.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal class Resources {
+    public class Resources {
 
         private static global::System.Resources.ResourceManager resourceMan;
 
@@ -273,6 +273,33 @@ namespace DordaVio.Toolset.Properties {
         internal static string UpdateNetworkAddressStep_UpdatingNetworkAddress {
             get {
                 return ResourceManager.GetString("UpdateNetworkAddressStep_UpdatingNetworkAddress", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to A file with that name already exists..
+        /// </summary>
+        public static string FileAlreadyExists {
+            get {
+                return ResourceManager.GetString("FileAlreadyExists", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to This package needs Toolset version {0} or later..
+        /// </summary>
+        public static string ImportFile_IncompatibleToolsetVersion {
+            get {
+                return ResourceManager.GetString("ImportFile_IncompatibleToolsetVersion", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Rename Setup.
+        /// </summary>
+        public static string RenameSetupWindow_Title {
+            get {
+                return ResourceManager.GetString("RenameSetupWindow_Title", resourceCulture);
             }
         }
     }

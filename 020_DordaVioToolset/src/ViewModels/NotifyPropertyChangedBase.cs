@@ -58,6 +58,22 @@ namespace DordaVio.Toolset.ViewModels
 		}
 
 		/// <summary>
+		/// Call when a property value changes, naming the property with a lambda of the form () =&gt; this.Property.
+		/// </summary>
+		protected void OnPropertyChanged<T>(Expression<Func<T>> propertyExpression)
+		{
+			OnPropertyChanged(new PropertyChangedEventArgs(PrivateExtractPropertyName(propertyExpression)));
+		}
+
+		/// <summary>
+		/// Gets the name of the property a lambda of the form () =&gt; this.Property names.
+		/// </summary>
+		protected static string ExtractPropertyName<T>(Expression<Func<T>> propertyExpression)
+		{
+			return PrivateExtractPropertyName(propertyExpression);
+		}
+
+		/// <summary>
 		/// Call when all properties on the object may have changed
 		/// </summary>
 		protected void OnAllPropertiesChanged()

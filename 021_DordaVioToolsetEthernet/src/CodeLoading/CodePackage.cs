@@ -1,8 +1,8 @@
 using Qualefen.Chp.CodePackage;
-using DordaVio.Collections;
 using DordaVio.Diagnostics;
 using DordaVio.Toolset.Metadata;
 using System;
+using Version = System.Version;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;

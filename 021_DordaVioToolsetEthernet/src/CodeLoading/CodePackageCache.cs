@@ -14,7 +14,6 @@ using Qualefen.Chp.CodePackage;
 using DordaVio.Diagnostics;
 using DordaVio.Toolset.Ethernet.Properties;
 using DordaVio.Toolset.Metadata;
-using Xceed.Wpf.Toolkit;
 using Version = System.Version;
 
 namespace DordaVio.Toolset.Ethernet.CodeLoading
@@ -33,8 +32,8 @@ namespace DordaVio.Toolset.Ethernet.CodeLoading
         /// package file is parsed for update checks only once. An entry is evicted whenever its
         /// cache entry leaves the list.
         /// </summary>
-        private static readonly Dictionary<ICodePackageData, CodePackage> s_codePackagesLoadedForUpdateChecks =
-            new Dictionary<ICodePackageData, CodePackage>();
+        private static readonly Dictionary<ICodePackageData, Qualefen.Chp.CodePackage.CodePackage> s_codePackagesLoadedForUpdateChecks =
+            new Dictionary<ICodePackageData, Qualefen.Chp.CodePackage.CodePackage>();
         /// <summary>
         /// Static, so every instance watches and scans the same store folder. Only the persistence
         /// file differs per instance.
@@ -257,7 +256,7 @@ namespace DordaVio.Toolset.Ethernet.CodeLoading
         /// <param name="codePackage">If successful, returns the loaded code package.</param>
         /// <param name="errorMessage">If not successful, returns an error message.</param>
         /// <returns>True if the code package was added successfully.</returns>
-        public bool TryAdd(string inputFilePath, out CodePackage codePackage, out string errorMessage)
+        public bool TryAdd(string inputFilePath, out Qualefen.Chp.CodePackage.CodePackage codePackage, out string errorMessage)
         {
             if (string.IsNullOrEmpty(inputFilePath))
             {
@@ -286,7 +285,7 @@ namespace DordaVio.Toolset.Ethernet.CodeLoading
                         errorMessage = string.Format(CultureInfo.CurrentCulture, Resources.CodePackageNotSupported,
                             Path.GetFileName(inputFilePath));
 
-                        Diagnostics.Log.Add(Severity.Error, s_source, errorMessage);
+                        DordaVio.Diagnostics.Log.Add(Severity.Error, s_source, errorMessage);
                     }
                 }
             }
@@ -295,35 +294,35 @@ namespace DordaVio.Toolset.Ethernet.CodeLoading
                 errorMessage = string.Format(CultureInfo.CurrentCulture, Resources.FailedToOpenCodePackage,
                     Path.GetFileName(inputFilePath), ex);
 
-                Diagnostics.Log.Add(Severity.Error, s_source, errorMessage);
+                DordaVio.Diagnostics.Log.Add(Severity.Error, s_source, errorMessage);
             }
             catch (UnauthorizedAccessException ex)
             {
                 errorMessage = string.Format(CultureInfo.CurrentCulture, Resources.FailedToOpenCodePackage,
                     Path.GetFileName(inputFilePath), ex);
 
-                Diagnostics.Log.Add(Severity.Error, s_source, errorMessage);
+                DordaVio.Diagnostics.Log.Add(Severity.Error, s_source, errorMessage);
             }
             catch (CodePackageException ex)
             {
                 errorMessage = string.Format(CultureInfo.CurrentCulture, Resources.InvalidCodePackage,
                     Path.GetFileName(inputFilePath), Path.GetFileName(inputFilePath), ex);
 
-                Diagnostics.Log.Add(Severity.Error, s_source, errorMessage);
+                DordaVio.Diagnostics.Log.Add(Severity.Error, s_source, errorMessage);
             }
             catch (FileFormatException ex)
             {
                 errorMessage = string.Format(CultureInfo.CurrentCulture, Resources.InvalidCodePackage,
                     Path.GetFileName(inputFilePath), Path.GetFileName(inputFilePath), ex);
 
-                Diagnostics.Log.Add(Severity.Error, s_source, errorMessage);
+                DordaVio.Diagnostics.Log.Add(Severity.Error, s_source, errorMessage);
             }
             catch (AggregateException ex)
             {
                 errorMessage = string.Format(CultureInfo.CurrentCulture, Resources.InvalidCodePackage,
                     Path.GetFileName(inputFilePath), Path.GetFileName(inputFilePath), ex);
 
-                Diagnostics.Log.Add(Severity.Error, s_source, errorMessage);
+                DordaVio.Diagnostics.Log.Add(Severity.Error, s_source, errorMessage);
             }
 
             return result;
@@ -412,7 +411,7 @@ namespace DordaVio.Toolset.Ethernet.CodeLoading
             Log.Add(Severity.Error, s_source, "Failed to add code package to cache: {0}", ex);
             // Queued asynchronously so it can be called from any thread. It skips the box if the
             // cache has been disposed by the time it runs.
-            m_dispatcher.BeginInvoke(new Action(() =>
+            m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
                 if (!m_isDisposed)
                 {
@@ -574,7 +573,7 @@ namespace DordaVio.Toolset.Ethernet.CodeLoading
         /// <returns>True if the code package has an update, otherwise false.</returns>
         private static bool CodePackageHasUpdate(ICodePackageData codePackageData, IFirmwareUpdateableDevice device)
         {
-            CodePackage codePackage = null;
+            Qualefen.Chp.CodePackage.CodePackage codePackage = null;
 
             // An exception leaves nothing stored, so the load is retried on the next check.
             // Whatever TryLoad returns is stored, even on failure.
@@ -994,7 +993,7 @@ namespace DordaVio.Toolset.Ethernet.CodeLoading
                         {
                             using (Stream stream = fileInfo.OpenRead())
                             {
-                                CodePackage codePackage;
+                                Qualefen.Chp.CodePackage.CodePackage codePackage;
                                 Version formatVersion;
                                 if (CodePackage.TryLoad(stream, out codePackage, out formatVersion))
                                 {
@@ -1059,7 +1058,7 @@ namespace DordaVio.Toolset.Ethernet.CodeLoading
                 {
                     // Raised on the dispatcher thread, and only when the list or the folder
                     // actually changed.
-                    m_dispatcher.BeginInvoke(new Action(OnCacheUpdated));
+                    m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(OnCacheUpdated));
                 }
             }
         }

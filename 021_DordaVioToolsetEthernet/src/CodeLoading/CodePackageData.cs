@@ -1,11 +1,10 @@
 using Qualefen.Chp.CodePackage;
 using Qualefen.Chp.FirmwareUpdate.Properties;
-using DordaVio.CodeLoading.Extensions;
-using DordaVio.Collections;
 using DordaVio.Diagnostics;
 using DordaVio.Toolset.Ethernet.Properties;
 using DordaVio.Toolset.Metadata;
 using System;
+using Version = System.Version;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;

@@ -1,6 +1,7 @@
 using Qualefen.Chp.CodePackage;
 using DordaVio.Toolset.Metadata;
 using System;
+using Version = System.Version;
 using System.Collections.ObjectModel;
 
 namespace DordaVio.Toolset.Ethernet.CodeLoading

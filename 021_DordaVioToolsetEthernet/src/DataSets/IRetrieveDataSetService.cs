@@ -1,6 +1,7 @@
 using DordaVio.Toolset.Ethernet.States;
 using System;
 using System.IO;
+using Qualefen.Chp.Communication;
 
 namespace DordaVio.Toolset.Ethernet.DataSets
 {

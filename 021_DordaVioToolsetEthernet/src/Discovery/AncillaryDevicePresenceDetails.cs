@@ -98,7 +98,7 @@ namespace DordaVio.Toolset.Ethernet.Discovery
 			// SerializationException.
 			if (info.GetInt32(s_versionSerializationKey) > s_persistenceVersion)
 			{
-				throw new System.Runtime.Serialization.SerializationException(DordaVio.Toolset.Properties.Resources.Exception_DeviceDiscoveryPersistenceTooNew);
+				throw new System.Runtime.Serialization.SerializationException(Properties.Resources.Exception_DeviceDiscoveryPersistenceTooNew);
 			}
 
 			Name = info.GetString(s_nameSerializationKey);

@@ -94,11 +94,11 @@ namespace DordaVio.Toolset.Ethernet.Offload
             {
                // With no data yet, or support never seen, the device is marked Unsupported,
                // refreshed as offline and no longer tracked, so later events for it are ignored.
-               case BackgroundOutingDataState.Waiting:
+               case BackgroundOutingDataState.Unknown:
                case BackgroundOutingDataState.Unsupported:
                   offloadService.BackgroundOutingDataState = BackgroundOutingDataState.Unsupported;
 
-                  offloadService.Refresh(isOnline: false);
+                  offloadService.Refresh(false);
 
                   m_offloadServices.Remove(offloadService);
 

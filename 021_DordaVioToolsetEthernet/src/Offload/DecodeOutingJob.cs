@@ -107,7 +107,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
 
             ProgressMessage = OffloadResources.Progress_PreparingToOffload;
             Progress = 1;
-            Status = new OutingStatusInformation(OutingOffloadState.OffloadInProgress);
+            Status = new OutingStatusInformation(OutingOffloadState.Processing);
 
             // Are there any secondary outings?
             if (secondaryOutings.Any())
@@ -123,13 +123,13 @@ namespace DordaVio.Toolset.Ethernet.Offload
                 // Queue all secondary offloads in one batch to avoid a queue contention hang with
                 // multiple dispatcher threads.
                 // See: https://stackoverflow.com/questions/10477345/deadlock-when-invoking-multiple-calls-asynchronously-on-dispatchers-outside-of-u
-                foreach (IGrouping<Dispatcher, KeyValuePair<Outing, Research.Toolset.Offload.TimeSyncEntryCollection>> secondaryOutingsByDispatcher in secondaryOutings.GroupBy((kvp) => kvp.Key.Dispatcher))
+                foreach (IGrouping<Dispatcher, KeyValuePair<Outing, DordaVio.Toolset.Offload.TimeSyncEntryCollection>> secondaryOutingsByDispatcher in secondaryOutings.GroupBy((kvp) => kvp.Key.Dispatcher))
                 {
                     // Secondary offloads must be queued to run from Main Window Dispatcher thread to ensure that an
                     // application initiated pause will have paused the devices so the secondary offloads
                     // will definitely not run after the primary has stopped. This is achieved by the call from
                     // DecodeOutingJob.ExecuteWorkBlock being on the main window Dispatcher thread.
-                    secondaryOutingsByDispatcher.Key.Invoke(() =>
+                    secondaryOutingsByDispatcher.Key.Invoke(DispatcherPriority.Normal, new Action(() =>
                     {
                         var secondaryOffloadJobs = new List<OffloadOutingJob>();
 
@@ -150,7 +150,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
 
                         // Queue the group in one operation on the common dispatcher to avoid a contention deadlock.
                         secondaryOffloadJobs.First().Outing.QueueSecondaryOffloads(secondaryOffloadJobs);
-                    });
+                    }));
                 }
             }
 
@@ -217,27 +217,27 @@ namespace DordaVio.Toolset.Ethernet.Offload
             }
             catch (UnauthorizedAccessException accessEx)
             {
-                Status = new OutingStatusInformation(OutingError.DecodeFailed);
+                Status = new OutingStatusInformation(OutingError.CorruptOffload);
                 Log.Add(Severity.Error, m_source, "UnauthorizedAccessException decoding: " + accessEx.Message);
             }
             catch (IOException ioEx)
             {
-                Status = new OutingStatusInformation(OutingError.DecodeFailed);
+                Status = new OutingStatusInformation(OutingError.CorruptOffload);
                 Log.Add(Severity.Error, m_source, "IOException decoding: " + ioEx.Message);
             }
             catch (InvalidDataException invalidDataEx)
             {
-                Status = new OutingStatusInformation(OutingError.DecodingCorrupt);
+                Status = new OutingStatusInformation(OutingError.CorruptOffload);
                 Log.Add(Severity.Error, m_source, "InvalidDataException decoding: " + invalidDataEx.Message);
             }
             catch (DataAccessException dataAccessEx)
             {
-                Status = new OutingStatusInformation(OutingError.DataAccess);
+                Status = new OutingStatusInformation(OutingError.DataAccessException);
                 Log.Add(Severity.Error, m_source, "DataAccessException decoding: " + dataAccessEx.Message);
             }
             catch (InvalidOperationException invalidOpEx)
             {
-                Status = new OutingStatusInformation(OutingError.MetaDecode);
+                Status = new OutingStatusInformation(OutingError.InvalidDataError);
                 Log.Add(Severity.Error, m_source, "InvalidDataException decoding: " + invalidOpEx.Message);
             }
 
@@ -255,12 +255,12 @@ namespace DordaVio.Toolset.Ethernet.Offload
             }
 
             // Check for error
-            if (Status.Error == OutingError.NoError
-                || Status.State == OutingOffloadState.RepairRequired)
+            if (Status.Error == OutingError.None
+                || Status.State == OutingOffloadState.OffloadedWithWarning)
             {
-                if (Status.Error == OutingError.NoError)
+                if (Status.Error == OutingError.None)
                 {
-                    Status = new OutingStatusInformation(OutingOffloadState.Complete);
+                    Status = new OutingStatusInformation(OutingOffloadState.Offloaded);
                 }
 
                 // We want to allow clients to process the decoded file, so must set the result before setting the Complete event
@@ -406,28 +406,28 @@ namespace DordaVio.Toolset.Ethernet.Offload
                     {
                         Log.Add(Severity.Critical, m_source, "IOException moving file: {0}", ioEx.GetDetailedDescription());
 
-                        Status = new OutingStatusInformation(OutingError.DecodeFailed);
+                        Status = new OutingStatusInformation(OutingError.CorruptOffload);
                         Cancel();
                     }
                     catch (ArgumentException argumentEx)
                     {
                         Log.Add(Severity.Critical, m_source, "ArgumentException moving file: {0}", argumentEx.GetDetailedDescription());
 
-                        Status = new OutingStatusInformation(OutingError.BadFilename);
+                        Status = new OutingStatusInformation(OutingError.PdsValidFileNameFailed);
                         Cancel();
                     }
                     catch (NotSupportedException notSupportedEx)
                     {
                         Log.Add(Severity.Critical, m_source, "NotSupportedException moving file: {0}", notSupportedEx.GetDetailedDescription());
 
-                        Status = new OutingStatusInformation(OutingError.BadFilename);
+                        Status = new OutingStatusInformation(OutingError.PdsValidFileNameFailed);
                         Cancel();
                     }
                     catch (UnauthorizedAccessException unauthorizedAccessEx)
                     {
                         Log.Add(Severity.Critical, m_source, "UnauthorizedAccessException moving file: {0}", unauthorizedAccessEx.GetDetailedDescription());
 
-                        Status = new OutingStatusInformation(OutingError.NoPermission);
+                        Status = new OutingStatusInformation(OutingError.UnauthorizedAccess);
                         Cancel();
                     }
                 }
@@ -438,7 +438,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
             }
             catch (PathTooLongException)
             {
-                Status = new OutingStatusInformation(OutingError.MaxPathExceeded);
+                Status = new OutingStatusInformation(OutingError.PathTooLong);
                 Cancel();
             }
 
@@ -515,7 +515,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                                 {
                                     ProgressMessage = OffloadResources.Progress_CreatingFile;
 
-                                    var newOutinginfo = m_outingInformation.ToPdsOutingInformation(discardLoggerSerialNumbers: false);
+                                    var newOutinginfo = m_outingInformation.ToPdsOutingInformation(false);
 
                                     decoder.CreateFile(pdsFilePath, newOutinginfo);
                                 }
@@ -528,7 +528,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                                         // The flag is recomputed for every job, so a secondary
                                         // that is aborted or cancelled makes the loop cancel
                                         // everything and stop.
-                                        outingDecoded = (job.Status.State != OutingOffloadState.Aborted)
+                                        outingDecoded = (job.Status.State != OutingOffloadState.Error)
                                             && (!job.CanceledHandle.WaitOne(0));
                                     }
                                 }
@@ -669,7 +669,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                             // The stream is cached on the device together with the setup
                             // identifier, so later jobs with the same identifier reuse it without
                             // rebuilding it.
-                            device.SetCachedOffloadSetupStream(job.SetupIdentifier, Research.Toolset.Setups.SetupPackage.CreateStreamFromPCPrivate(device.Key.MetafileName, setupStore, m_ethernetService.MetadataCache));
+                            device.SetCachedOffloadSetupStream(job.SetupIdentifier, DordaVio.Toolset.Setups.SetupPackage.CreateStreamFromPCPrivate(device.Key.MetafileName, setupStore, m_ethernetService.MetadataCache));
                         }
 
                         // Check that there is a setup stream
@@ -694,7 +694,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                             // statement accepts a null resource.
                             decoder.Dispose();
                             decoder = null;
-                            Status = new OutingStatusInformation(OutingError.MetaDecode);
+                            Status = new OutingStatusInformation(OutingError.InvalidDataError);
                             Cancel();
                             break;
                         }
@@ -766,7 +766,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                 Log.Add(Severity.Error, m_source, "Mismatched setup identifiers for {0}. Device: {1}, PC Private: {2}.", source, offloadJob.SetupIdentifier, outingSetupIdentifier);
                 decoder.Dispose();
                 decoder = null;
-                Status = new OutingStatusInformation(OutingError.DecodingCorrupt);
+                Status = new OutingStatusInformation(OutingError.CorruptOffload);
                 Cancel();
             }
 
@@ -859,21 +859,21 @@ namespace DordaVio.Toolset.Ethernet.Offload
 
                         if (corrupt)
                         {
-                            Status = new OutingStatusInformation(OutingOffloadState.RepairRequired, OutingError.EventDataFailedEventFileMerge);
+                            Status = new OutingStatusInformation(OutingOffloadState.OffloadedWithWarning, OutingError.NotAllEventMessagesDecoded);
                             Log.Add(Severity.Warning, m_source, "Some events failed to decode correctly.");
                         }
                     }
                     else
                     {
                         Log.Add(Severity.Warning, m_source, "Decoded event file '{0}' - some data was missing / corrupt.", offloadJob.EventFilename);
-                        Status = new OutingStatusInformation(OutingOffloadState.RepairRequired, OutingError.EventDataCorrupt);
+                        Status = new OutingStatusInformation(OutingOffloadState.OffloadedWithWarning, OutingError.MissingOrCorruptEventFile);
                     }
                 }
                 // No events - nothing to do.
             }
             else
             {
-                Status = new OutingStatusInformation(OutingOffloadState.RepairRequired, OutingError.EventDataUnavailable);
+                Status = new OutingStatusInformation(OutingOffloadState.OffloadedWithWarning, OutingError.MissingOrCorruptEventFile);
             }
         }
 
@@ -1078,7 +1078,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                         }
                         else
                         {
-                            status = new OutingStatusInformation(OutingOffloadState.RepairRequired, OutingError.EventDataCorrupt);
+                            status = new OutingStatusInformation(OutingOffloadState.OffloadedWithWarning, OutingError.MissingOrCorruptEventFile);
                             builder.Append(FormattableString.Invariant($"Decoded '{logFile.Filename}' with some data corruption. "));
                         }
 
@@ -1089,18 +1089,18 @@ namespace DordaVio.Toolset.Ethernet.Offload
                     catch (DataAccessException dataAccessException)
                     {
                         Log.Add(Severity.Error, m_source, "DataAccessException decoding '{0}': {1}", logFile.Filename, dataAccessException.Message);
-                        status = new OutingStatusInformation(OutingError.InvalidLogFile);
+                        status = new OutingStatusInformation(OutingError.MissingLogDataFile);
                     }
                 }
                 else
                 {
                     Log.Add(Severity.Warning, m_source, "Rates file missing for logger {0}", logFile.LoggerNumber);
-                    status = new OutingStatusInformation(OutingOffloadState.RepairRequired, OutingError.MissingFileRateInfo);
+                    status = new OutingStatusInformation(OutingOffloadState.OffloadedWithWarning, OutingError.MissingRatesFile);
                 }
             }
             else
             {
-                status = new OutingStatusInformation(OutingOffloadState.RepairRequired, OutingError.MissingFileChannelInfo);
+                status = new OutingStatusInformation(OutingOffloadState.OffloadedWithWarning, OutingError.InvalidChannelData);
             }
         }
 
@@ -1149,8 +1149,8 @@ namespace DordaVio.Toolset.Ethernet.Offload
                     Log.Add(Severity.Error, m_source, "{0} creating Offload Directory: {1}", createException.GetType().Name, createException.Message);
 
                     Status = checkForAccess
-                        ? new OutingStatusInformation(OutingError.AccessDeniedOffloadDirectory)
-                        : new OutingStatusInformation(OutingError.InvalidOffloadDirectory);
+                        ? new OutingStatusInformation(OutingError.OffloadDirectoryCreationFailed)
+                        : new OutingStatusInformation(OutingError.OffloadDirectoryCreationFailed);
                 }
             }
 

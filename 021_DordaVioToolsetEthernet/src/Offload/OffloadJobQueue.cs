@@ -3,11 +3,8 @@ using System.Net;
 using System.Linq;
 using System.Threading;
 using DordaVio;
-using DordaVio.Diagnostics.Data.Logging.Assertion;
-using DordaVio.Diagnostics.Data.Logging;
 using Qualefen.Chp.Communication.Offload;
 using DordaVio.Toolset.Ethernet.Offload.Messages;
-using DordaVio.Toolset.Setups.Ecu;
 using Qualefen.Chp.Communication.Offload.Messages;
 
 namespace DordaVio.Toolset.Ethernet.Offload
@@ -188,7 +185,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                 case 2:            // the socket cannot connect, report and disconnect, all pending jobs are cancelled
                     CancelAllJobs();
                     TcpDisconnect();
-                    throw new Research.NotConnectedException();
+                    throw new DordaVio.NotConnectedException();
                 case 4:            // job is cancelled
                     TcpDisconnect();
                     throw new JobCanceledException();
@@ -251,6 +248,40 @@ namespace DordaVio.Toolset.Ethernet.Offload
         {
             // This runs once the queue is empty; the next job reconnects in OnPreRunJob.
             TcpDisconnect();
+        }
+
+        /// <summary>
+        ///     Sends a command to the device and waits for its response
+        /// </summary>
+        /// <typeparam name="T">The type of the response the command expects</typeparam>
+        /// <param name="request">The command to send</param>
+        /// <param name="currentJob">The job running the command; cancelling it ends the wait</param>
+        /// <returns>The response of the device</returns>
+        /// <exception cref="InvalidOperationException">The device answered with another kind of response (e.g. a rejection)</exception>
+        internal T RunCommand<T>(OffloadMessage request, TcpOffloadJob currentJob) where T : OffloadMessage
+        {
+            lock (m_messageReceivedLock)
+            {
+                m_messageReceived = null;
+                m_messageReceivedEvent.Reset();
+            }
+
+            m_offloadSocketHandler.SendMessage(request);
+            Wait(m_messageReceivedEvent, currentJob);
+
+            OffloadMessage response;
+            lock (m_messageReceivedLock)
+            {
+                response = m_messageReceived;
+            }
+
+            T result = response as T;
+            if (response != null && result == null)
+            {
+                throw new InvalidOperationException(string.Format(System.Globalization.CultureInfo.InvariantCulture, "Unexpected response '{0}' to '{1}'", response.GetType().Name, request.GetType().Name));
+            }
+
+            return result;
         }
 
         #region TCP Operations

@@ -4,13 +4,7 @@ using DordaVio.DataAccess;
 using DordaVio.Diagnostics;
 using DordaVio.Sockets;
 using DordaVio.Toolset.DataSets;
-using DordaVio.Toolset.DataSets.Telemetry.Persistence;
-using DordaVio.Toolset.Ethernet.Devices;
-using DordaVio.Toolset.Ethernet.Offload.OffloadBlobOperations;
 using DordaVio.Toolset.Offload;
-using DordaVio.Toolset.Telemetry.Device;
-using DordaVio.Toolset.Telemetry.Devices;
-using DordaVio.Toolset.Telemetry.Outings;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
@@ -143,7 +137,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
 
             // Progress starts at 1, and only a successful completion sets it to 100.
             Progress = 1;
-            Status = new OutingStatusInformation(OutingOffloadState.Idle);
+            Status = new OutingStatusInformation(OutingOffloadState.Available);
         }
 
         /// <summary>
@@ -251,29 +245,29 @@ namespace DordaVio.Toolset.Ethernet.Offload
             }
             catch (UnauthorizedAccessException exception)
             {
-                Status = new OutingStatusInformation(OutingError.AccessDenied);
+                Status = new OutingStatusInformation(OutingError.UnauthorizedAccess);
                 Log.Add(Severity.Error, m_source, "UnauthorizedAccessException offloading: " + exception.Message);
             }
             catch (IOException exception)
             {
                 // IO failures are reported as AccessDenied, the same as
                 // UnauthorizedAccessException. Exception types not listed here leave Run.
-                Status = new OutingStatusInformation(OutingError.AccessDenied);
+                Status = new OutingStatusInformation(OutingError.UnauthorizedAccess);
                 Log.Add(Severity.Error, m_source, "IOException offloading: " + exception.Message);
             }
             catch (InvalidDataException exception)
             {
-                Status = new OutingStatusInformation(OutingError.CorruptMetadata);
+                Status = new OutingStatusInformation(OutingError.InvalidDataError);
                 Log.Add(Severity.Error, m_source, "InvalidDataException offloading: " + exception.Message);
             }
             catch (DataAccessException exception)
             {
-                Status = new OutingStatusInformation(OutingError.DecodeError);
+                Status = new OutingStatusInformation(OutingError.CorruptOffload);
                 Log.Add(Severity.Error, m_source, "DataAccessException offloading: " + exception.Message);
             }
             catch (InvalidOperationException exception)
             {
-                Status = new OutingStatusInformation(OutingError.CommandFailure);
+                Status = new OutingStatusInformation(OutingError.DeviceFileReadError);
                 Log.Add(Severity.Error, m_source, "InvalidOperationException offloading: " + exception.Message);
             }            
             #endregion
@@ -552,7 +546,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                             deleted = true;
                             if (!DeleteFromDevice())
                             {
-                                Status = new OutingStatusInformation(OutingOffloadState.Warned, OutingError.FailedToDeleteOutingOnDevice);
+                                Status = new OutingStatusInformation(OutingOffloadState.OffloadedWithWarning, OutingError.FailedToDeleteOuting);
                             }
                         }
                     }
@@ -562,25 +556,25 @@ namespace DordaVio.Toolset.Ethernet.Offload
                         // first, then a logger that can't provide outings, then a missing outing.
                         if (m_oneOrMoreSecondaryLoggersUnavailable)
                         {
-                            Status = new OutingStatusInformation(OutingOffloadState.Warned, OutingError.OneOrMoreSecondaryLoggersUnavailable);
+                            Status = new OutingStatusInformation(OutingOffloadState.OffloadedWithWarning, OutingError.MissingSecondaryLogger);
                         }
                         else if (m_oneOrMoreSecondaryLoggersCantProvideOutings)
                         {
-                            Status = new OutingStatusInformation(OutingOffloadState.Warned, OutingError.OneOrMoreSecondaryLoggersCantProvideOutings);
+                            Status = new OutingStatusInformation(OutingOffloadState.OffloadedWithWarning, OutingError.SecondaryLoggerCantProvideOutings);
                         }
                         else
                         {
-                            Status = new OutingStatusInformation(OutingOffloadState.Warned, OutingError.OneOrMoreSecondaryOutingsUnavailable);
+                            Status = new OutingStatusInformation(OutingOffloadState.OffloadedWithWarning, OutingError.MissingSecondaryOuting);
                         }
                     }
 
                     // A Warned status still produces a Result and 100% progress. Only a clean
                     // status is promoted to Done.
-                    if (Status.Error == OutingError.None || Status.State == OutingOffloadState.Warned)
+                    if (Status.Error == OutingError.None || Status.State == OutingOffloadState.OffloadedWithWarning)
                     {
                         if (Status.Error == OutingError.None)
                         {
-                            Status = new OutingStatusInformation(OutingOffloadState.Done);
+                            Status = new OutingStatusInformation(OutingOffloadState.Offloaded);
                         }
                         Result = new OffloadOutingJobResult(decodeJobResult.FilePath, m_outingInformation, deleted);
                         Progress = 100;
@@ -593,7 +587,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                     // NotConnectedException fall through to the decode job's own status.
                     if (m_decodeJob.Exception.GetType() == typeof(NotConnectedException))
                     {
-                        Status = new OutingStatusInformation(OutingError.SocketDisconnected);
+                        Status = new OutingStatusInformation(OutingError.NotConnected);
                     }
                     else
                     {
@@ -709,7 +703,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
             if (!pcPrivateDataSetDecoded)
             {
                 // PC Private DataSet could have been corrupt in some way.
-                Status = new OutingStatusInformation(OutingError.CommandFailure);
+                Status = new OutingStatusInformation(OutingError.DeviceFileReadError);
                 Cancel();
             }
 
@@ -842,7 +836,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                                     // First file in one or more of the loggers that generated data for this outing was after the last file
                                     // number.  In the past this was a due to box logic, but it could also be because of a cache resulting
                                     // in inconsistent data in our outing summary.
-                                    Status = new OutingStatusInformation(OutingError.OffloadCorrupt);
+                                    Status = new OutingStatusInformation(OutingError.CorruptOffload);
                                     Cancel();
                                     break;
                                 }
@@ -850,7 +844,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                         }
                         else
                         {
-                            Status = new OutingStatusInformation(OutingError.OutingNumberMissing);
+                            Status = new OutingStatusInformation(OutingError.SummaryFileIncorrect);
                             Log.Add(Severity.Error, m_source, "Outing #{0} not present in outing summary file", m_outingInformation.OutingNumber);
                             // Both the fresh summary and the one held from construction are
                             // written for comparison, but only when raw dataset writing is
@@ -1230,14 +1224,13 @@ namespace DordaVio.Toolset.Ethernet.Offload
             return matchedSecondaryLogger;
         }
         /// <summary>
-        /// Both Detected and DetectedFailedToListDataFiles count as ready. Any other state defers
+        /// Only Idle (the outings have been listed) counts as ready. Any other state defers
         /// the Set to offloadService_StateChanged.
         /// </summary>
         private void WaitForSecondaryOutingsToBeDetected(IOffloadService offloadService)
         {
             // Check that outings are available on secondary logger.
-            if (offloadService.State == OffloadServiceState.Detected ||
-                offloadService.State == OffloadServiceState.DetectedFailedToListDataFiles)
+            if (offloadService.State == OffloadServiceState.Idle)
             {
                 // A refresh happens only when no outings are listed, so an existing list is reused
                 // even if it is stale.
@@ -1250,8 +1243,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
 
             // NB. The refresh(True) operation above is synchronous, which
             // means we are potentially already updated.
-            if (offloadService.State == OffloadServiceState.Detected ||
-                offloadService.State == OffloadServiceState.DetectedFailedToListDataFiles)
+            if (offloadService.State == OffloadServiceState.Idle)
             {
                 Log.Add(Severity.Debug, m_source, "Secondary logger ready");
                 m_secondaryLoggerReady.Set();
@@ -1277,8 +1269,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
         private void offloadService_StateChanged(object sender, EventArgs e)
         {
             OffloadService offloadService = (OffloadService)sender;
-            if (offloadService.State == OffloadServiceState.Detected ||
-                offloadService.State == OffloadServiceState.DetectedFailedToListDataFiles)
+            if (offloadService.State == OffloadServiceState.Idle)
             {
                 // The handler removes itself on the first ready state, so it sets the event at
                 // most once for each subscription.
@@ -1539,7 +1530,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                         if (isEssential)
                         {
                             Log.Add(Severity.Error, m_source, string.Format(CultureInfo.InvariantCulture, "Error response received reading dataset: {0}", response.Status));
-                            error = OutingError.ResponseErrorReceived;
+                            error = OutingError.DeviceFileReadError;
                         }
                         else
                         {
@@ -1552,7 +1543,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                     if (isEssential)
                     {
                         Log.Add(Severity.Error, m_source, "Failed to read dataset (socket is disconnected)");
-                        error = OutingError.SocketDisconnected;
+                        error = OutingError.NotConnected;
                     }
                     else
                     {

@@ -9,6 +9,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
     using System.Linq;
     using System.Windows;
     using System.Windows.Threading;
+    using Qualefen.Chp.Communication;
     using Qualefen.Chp.Communication.Offload;
     using Qualefen.Chp.Communication.Offload.Messages;
     using DordaVio.Diagnostics;
@@ -25,7 +26,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
         private readonly List<Outing> m_pendingBackgroundOutingOffloads = new List<Outing>();
         private readonly string m_source;
         private readonly EthernetDevice m_device;
-        private readonly Dispatcher m_dispatcher = Application.Current.Dispatcher;
+        private readonly Dispatcher m_dispatcher = Dispatcher.CurrentDispatcher; // the application's: the device makes its offload service there
         private OffloadJobQueue m_offloadQueue = null;
         private OffloadOptions m_offloadOptions;
         private OffloadServiceState m_state;
@@ -231,7 +232,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                 }
                 else
                 {
-                    this.m_dispatcher.BeginInvoke(new Action(() =>
+                    this.m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                     {
                         if (m_isDisposed == false)
                         {
@@ -249,14 +250,14 @@ namespace DordaVio.Toolset.Ethernet.Offload
             this.CanRefresh = this.State == OffloadServiceState.Idle && this.BackgroundOutingDataState != BackgroundOutingDataState.Supported;
             this.UpdateCanOffloadAll();
             this.CanDeleteAll = this.State == OffloadServiceState.Idle && this.m_outings.Any(o => o.CanDelete);
-            this.CanCancelOffloads = this.m_outings.Any(o => o.Status.State == OutingOffloadState.QueuedForOffload || o.Status.State == OutingOffloadState.Offloading);
+            this.CanCancelOffloads = this.m_outings.Any(o => o.Status.State == OutingOffloadState.Pending || o.Status.State == OutingOffloadState.Processing);
         }
 
         internal void UpdateCanOffloadAll()
         {
             // Offload All stays available while busy offloading, so more outings can be queued
             // behind running jobs.
-            this.CanOffloadAll = (this.State == OffloadServiceState.Idle || this.State == OffloadServiceState.BusyWithOffload) &&
+            this.CanOffloadAll = (this.State == OffloadServiceState.Idle || this.State == OffloadServiceState.Offloading) &&
                 this.m_outings.Any(OutingQualifiesForOffloadAll);
         }
 
@@ -321,14 +322,14 @@ namespace DordaVio.Toolset.Ethernet.Offload
             // refreshes and offloads until the job completes or aborts.
             if (this.State == OffloadServiceState.Idle)
             {
-                this.State = OffloadServiceState.BusyWithDelete;
+                this.State = OffloadServiceState.Deleting;
                 var job = new DeleteOutingsJob(outingsToDelete, this.IsScrutineering);
 
                 // The same sequence is captured for the handler. DeleteAll passes a list copied
                 // with ToList, so later changes to m_outings do not change which outings are
                 // marked.
-                job.Completed += (s, e) => this.m_dispatcher.BeginInvoke(new Action(() => this.deleteJob_Completed(outingsToDelete)));
-                job.Aborted += (s, e) => this.m_dispatcher.BeginInvoke(new Action(this.deleteJob_Aborted));
+                job.Completed += (s, e) => this.m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => this.deleteJob_Completed(outingsToDelete)));
+                job.Aborted += (s, e) => this.m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(this.deleteJob_Aborted));
                 this.m_offloadQueue.AddJob(job);
                 result = true;
             }
@@ -378,7 +379,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
         {
             if (Dispatcher.CurrentDispatcher != this.m_dispatcher)
             {
-                this.m_dispatcher.Invoke(new Action(() => this.Refresh(forceFullInformation)));
+                this.m_dispatcher.Invoke(DispatcherPriority.Normal, new Action(() => this.Refresh(forceFullInformation)));
                 return;
             }
 
@@ -433,7 +434,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
             // otherwise the state goes back to Idle without querying the logger.
             if (this.IsScrutineering || dataSet.SetupIdentifier != Guid.Empty)
             {
-                this.State = OffloadServiceState.BusyWithRefresh;
+                this.State = OffloadServiceState.Refreshing;
                 Log.Add(Severity.Debug, this.m_source, "Requesting outings list");
                 var job = new ReadOutingsListJob(this.Device.DeviceName, this.IsScrutineering);
 
@@ -449,8 +450,8 @@ namespace DordaVio.Toolset.Ethernet.Offload
 
                 // Job callbacks can arrive on a queue thread, so they are posted to the dispatcher
                 // before they touch state or the collection.
-                job.Completed += (s, e) => this.m_dispatcher.BeginInvoke(new Action(() => this.readOutingsJob_Completed(job)));
-                job.Aborted += (s, e) => this.m_dispatcher.BeginInvoke(new Action(this.readOutingsJob_Aborted));
+                job.Completed += (s, e) => this.m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => this.readOutingsJob_Completed(job)));
+                job.Aborted += (s, e) => this.m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(this.readOutingsJob_Aborted));
                 this.m_offloadQueue.AddJob(job);
             }
             else
@@ -471,12 +472,12 @@ namespace DordaVio.Toolset.Ethernet.Offload
                     var dataSet = new LoggedChannelsDataSet(this.PCPrivateStore, this.IsScrutineering);
                     if (this.IsScrutineering || dataSet.SetupIdentifier != Guid.Empty)
                     {
-                        this.State = OffloadServiceState.BusyWithRefresh;
+                        this.State = OffloadServiceState.Refreshing;
                         Log.Add(Severity.Debug, this.m_source, "Refreshing sync data");
                         var job = new ReadSyncDataJob(this.Device.DeviceName, this.IsScrutineering);
 
-                        job.Completed += (s, e) => this.m_dispatcher.BeginInvoke(new Action(() => this.readSyncDataJob_Completed(job)));
-                        job.Aborted += (s, e) => this.m_dispatcher.BeginInvoke(new Action(this.readSyncDataJob_Aborted));
+                        job.Completed += (s, e) => this.m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => this.readSyncDataJob_Completed(job)));
+                        job.Aborted += (s, e) => this.m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(this.readSyncDataJob_Aborted));
                         this.m_offloadQueue.AddJob(job);
                     }
                     else
@@ -632,9 +633,9 @@ namespace DordaVio.Toolset.Ethernet.Offload
             // A job can be queued only from Idle or BusyWithOffload. In any other state it is
             // cancelled at once instead of waiting, so it never sits in the queue during a refresh
             // or delete.
-            if (this.State == OffloadServiceState.Idle || this.State == OffloadServiceState.BusyWithOffload)
+            if (this.State == OffloadServiceState.Idle || this.State == OffloadServiceState.Offloading)
             {
-                this.State = OffloadServiceState.BusyWithOffload;
+                this.State = OffloadServiceState.Offloading;
                 this.m_offloadQueue.AddJob(job);
             }
             else
@@ -645,9 +646,9 @@ namespace DordaVio.Toolset.Ethernet.Offload
 
         internal void QueueOffloadJobs(IEnumerable<OffloadOutingJob> jobs)
         {
-            if (this.State == OffloadServiceState.Idle || this.State == OffloadServiceState.BusyWithOffload)
+            if (this.State == OffloadServiceState.Idle || this.State == OffloadServiceState.Offloading)
             {
-                this.State = OffloadServiceState.BusyWithOffload;
+                this.State = OffloadServiceState.Offloading;
                 this.m_offloadQueue.AddJobs(jobs);
             }
             else
@@ -695,7 +696,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
         {
             // Completion can be signalled from a queue thread; the handling runs on the
             // dispatcher.
-            this.m_dispatcher.BeginInvoke(new Action(() => this.ProcessOutingOffloadCompleted(aborted)));
+            this.m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => this.ProcessOutingOffloadCompleted(aborted)));
         }
 
         internal EthernetDevice Device => this.m_device;
@@ -718,7 +719,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                     Outing existingOuting = null;
                     if (this.m_outingsByOutingNumber.TryGetValue(outingDetail.OutingNumber, out existingOuting))
                     {
-                        if (existingOuting.Status.State == OutingOffloadState.NotStarted)
+                        if (existingOuting.Status.State == OutingOffloadState.Available)
                         {
                             // Since combined status doesn't change (and won't arrive before offload has begun), we can put it in this if clause.
                             existingOuting.IsCombined = outingDetail.IsCombined;
@@ -786,7 +787,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                 for (int iOuting = this.m_outings.Count - 1; iOuting >= 0; iOuting--)
                 {
                     IOuting outing = this.m_outings[iOuting];
-                    if (outing.Status.State == OutingOffloadState.NotStarted &&
+                    if (outing.Status.State == OutingOffloadState.Available &&
                         this.SummaryMessage.Outings.Any(o => o.OutingNumber == outing.OutingNumber) == false)
                     {
                         Log.Add(Severity.Debug, this.m_source, $"Removing outing #{outing.OutingNumber} (no longer present in background outing info)");
@@ -832,7 +833,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                         // Background outings are left out of this count. Once no regular outing is
                         // queued or offloading, pending background outings trigger another list
                         // read, and that read starts their offload.
-                        bool moreOutingsOffloading = m_outings.Cast<Outing>().Any(o => o.IsBackgroundOuting == false && (o.Status.State == OutingOffloadState.QueuedForOffload || o.Status.State == OutingOffloadState.Offloading));
+                        bool moreOutingsOffloading = m_outings.Cast<Outing>().Any(o => o.IsBackgroundOuting == false && (o.Status.State == OutingOffloadState.Pending || o.Status.State == OutingOffloadState.Processing));
                         if (!moreOutingsOffloading)
                         {
                             if (this.m_pendingBackgroundOutingOffloads.Any())
@@ -1062,16 +1063,16 @@ namespace DordaVio.Toolset.Ethernet.Offload
             // Of those outings we have, but have not seen, notify them (only when they are of interest) and schedule to delete them from the collection.
             foreach (var outing in oldOutings)
             {
-                if (outing.Status.State == OutingOffloadState.Idle ||
-                    outing.Status.State == OutingOffloadState.CompleteUploaded ||
-                    outing.Status.State == OutingOffloadState.UploadChanged)
+                if (outing.Status.State == OutingOffloadState.Available ||
+                    outing.Status.State == OutingOffloadState.Offloaded ||
+                    outing.Status.State == OutingOffloadState.OffloadedWithWarning)
                 {
                     outing.SetNoLongerPresentOnDevice();
                     newCollection.Add(outing);
                     this.AddOutingLogEntry($"Have previously offloaded outing: ", outing);
                 }
-                else if (outing.Status.State == OutingOffloadState.QueuedForOffload ||
-                        outing.Status.State == OutingOffloadState.Offloading)
+                else if (outing.Status.State == OutingOffloadState.Pending ||
+                        outing.Status.State == OutingOffloadState.Processing)
                 {
                     this.m_pendingBackgroundOutingOffloads.Remove(outing);
                     outing.SetNoLongerPresentOnDevice();
@@ -1133,7 +1134,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                         Log.Add(Severity.Debug, this.m_source, "Ensuring secondary logger {0} #{1} is present in the device collection", sync.Name, sync.SerialNumber);
                         // Marshalled to the dispatcher because it can change the device
                         // collection, which raises CollectionChanged for bound views.
-                        EthernetDevice secondaryLogger = this.m_dispatcher.Invoke(() => devices.GetSecondaryLogger(sync.Name, sync.Address, sync.SerialNumber));
+                        EthernetDevice secondaryLogger = (EthernetDevice)this.m_dispatcher.Invoke(DispatcherPriority.Normal, new Func<EthernetDevice>(() => devices.GetSecondaryLogger(sync.Name, sync.Address, sync.SerialNumber)));
                         if (secondaryLogger != null)
                         {
                             this.m_secondaryLoggers.Add(secondaryLogger);
@@ -1274,6 +1275,6 @@ namespace DordaVio.Toolset.Ethernet.Offload
         /// offloaded, or whose earlier upload completed, qualify.
         /// </summary>
         private static bool OutingQualifiesForOffloadAll(IOuting outing) => outing.IsShort == false && outing.IsMarkedForDeletion == false &&
-                   (outing.Status.State == OutingOffloadState.NotStarted || outing.Status.State == OutingOffloadState.PreviousUploadComplete);
+                   (outing.Status.State == OutingOffloadState.Available || outing.Status.State == OutingOffloadState.Offloaded);
     }
 }

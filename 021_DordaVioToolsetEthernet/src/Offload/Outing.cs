@@ -73,7 +73,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
 			m_longComment = m_device.OffloadProperties.LongComment;
 			m_userComment = m_device.OffloadProperties.UserComment;
 
-			Status = new OutingStatusInformation(OutingOffloadState.Idle);
+			Status = new OutingStatusInformation(OutingOffloadState.Available);
 
 			UpdateDetails(summary, syncData, backgroundSyncData);
 			UpdateCanDelete();
@@ -270,7 +270,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
 			}
 			else
 			{
-				m_dispatcher.BeginInvoke(new Action(OnStatusChanged));
+				m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(OnStatusChanged));
 			}
 		}
 
@@ -646,7 +646,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
 			}
 			else
 			{
-				m_dispatcher.BeginInvoke(new Action(OnIsActiveChanged));
+				m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(OnIsActiveChanged));
 			}
 		}
 
@@ -687,7 +687,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
 			}
 			else
 			{
-				m_dispatcher.BeginInvoke(new Action(OnCanDeleteChanged));
+				m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(OnCanDeleteChanged));
 			}
 		}
 
@@ -717,12 +717,12 @@ namespace DordaVio.Toolset.Ethernet.Offload
 		{
 			get
 			{
-				return Status.State == OutingOffloadState.RemovedFromDevice;
+				return Status.State == OutingOffloadState.OffloadedNoLongerAvailable;
 			}
 		}
 
 		/// <summary>
-		/// Sets the state of this outing to <see cref="OutingOffloadState.RemovedFromDevice"/>.
+		/// Sets the state of this outing to <see cref="OutingOffloadState.OffloadedNoLongerAvailable"/>.
 		/// </summary>
 		internal void SetNoLongerPresentOnDevice()
 		{
@@ -731,22 +731,22 @@ namespace DordaVio.Toolset.Ethernet.Offload
 			// count as a user cancel.
 			switch (Status.State)
 			{
-				case OutingOffloadState.OffloadInProgress:
-				case OutingOffloadState.OffloadPending:
-					CancelOffload(OutingError.RemovedDuringOffload);
+				case OutingOffloadState.Processing:
+				case OutingOffloadState.Pending:
+					CancelOffload(OutingError.OutingNoLongerPresent);
 					break;
 
-				case OutingOffloadState.CompleteUnmodified:
-				case OutingOffloadState.CompleteModified:
+				case OutingOffloadState.Offloaded:
+				case OutingOffloadState.OffloadedWithWarning:
 					// The existing error is carried over into the removed state.
-					Status = new OutingStatusInformation(OutingOffloadState.RemovedFromDevice, Status.Error);
+					Status = new OutingStatusInformation(OutingOffloadState.OffloadedNoLongerAvailable, Status.Error);
 					break;
 
-				case OutingOffloadState.Idle:
+				case OutingOffloadState.Available:
 					throw new NotSupportedException();
 
-				case OutingOffloadState.RemovedFromDevice:
-				case OutingOffloadState.Failed:
+				case OutingOffloadState.OffloadedNoLongerAvailable:
+				case OutingOffloadState.Error:
 					break;
 
 				default:
@@ -764,7 +764,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
 				// Device and option changes flow into this outing only before a successful
 				// offload. Once complete, the file keeps its values; during an offload, Update
 				// would throw.
-				return Status.State == OutingOffloadState.Idle || Status.State == OutingOffloadState.Failed;
+				return Status.State == OutingOffloadState.Available || Status.State == OutingOffloadState.Error;
 			}
 		}
 
@@ -846,7 +846,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
 
 			// A refreshed summary resets the outing to Idle through the setter, which also logs
 			// the change and recomputes CanDelete.
-			Status = new OutingStatusInformation(OutingOffloadState.Idle);
+			Status = new OutingStatusInformation(OutingOffloadState.Available);
 		}
 
 		public IEnumerable<ISynchronizedLogger> CheckForMissingSecondaryLoggers()
@@ -877,19 +877,19 @@ namespace DordaVio.Toolset.Ethernet.Offload
 			{
 				switch (Status.State)
 				{
-					case OutingOffloadState.Idle:
-					case OutingOffloadState.Failed:
+					case OutingOffloadState.Available:
+					case OutingOffloadState.Error:
 						shouldOffload = true;
 						break;
 
-					case OutingOffloadState.OffloadPending:
-					case OutingOffloadState.CompleteUnmodified:
-					case OutingOffloadState.RemovedFromDevice:
-					case OutingOffloadState.CompleteModified:
+					case OutingOffloadState.Pending:
+					case OutingOffloadState.Offloaded:
+					case OutingOffloadState.OffloadedNoLongerAvailable:
+					case OutingOffloadState.OffloadedWithWarning:
 						shouldOffload = false;
 						break;
 
-					case OutingOffloadState.OffloadInProgress:
+					case OutingOffloadState.Processing:
 						shouldOffload = m_offloadJob == null;
 						break;
 
@@ -900,7 +900,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
 
 			if (shouldOffload)
 			{
-				Status = new OutingStatusInformation(OutingOffloadState.OffloadInProgress);
+				Status = new OutingStatusInformation(OutingOffloadState.Processing);
 				OffloadProgress = 0;
 
 				// Background outings get no job here; the service queues them, so m_offloadJob
@@ -966,7 +966,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
 
 			// Marshalled because cleanup can run on the job's thread, and OnPropertyChanged
 			// requires the dispatcher thread.
-			m_dispatcher.BeginInvoke(new Action(() =>
+			m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
 				{
 					if (!m_isDisposed)
 					{
@@ -1073,9 +1073,9 @@ namespace DordaVio.Toolset.Ethernet.Offload
 		{
 			switch (Status.State)
 			{
-				case OutingOffloadState.CompleteUnmodified:
-				case OutingOffloadState.RemovedFromDevice:
-				case OutingOffloadState.CompleteModified:
+				case OutingOffloadState.Offloaded:
+				case OutingOffloadState.OffloadedNoLongerAvailable:
+				case OutingOffloadState.OffloadedWithWarning:
 					if (!string.IsNullOrEmpty(FilePath))
 					{
 						try
@@ -1104,18 +1104,18 @@ namespace DordaVio.Toolset.Ethernet.Offload
 						}
 						catch (DataAccessException ex)
 						{
-							Status = new OutingStatusInformation(OutingError.DataAccess);
+							Status = new OutingStatusInformation(OutingError.DataAccessException);
 							AddLogEntry(Severity.WarningError, string.Format(CultureInfo.CurrentCulture, "DataAccessException updating properties on '{0}': {1}", FilePath, ex.Message));
 						}
 					}
 					break;
-				case OutingOffloadState.OffloadInProgress:
-				case OutingOffloadState.OffloadPending:
+				case OutingOffloadState.Processing:
+				case OutingOffloadState.Pending:
 					// Editing is refused while a job may still write the file.
 					throw new InvalidOperationException("Properties may not be edited while an outing is being offloaded or an offload is pending.");
 
-				case OutingOffloadState.Idle:
-				case OutingOffloadState.Failed:
+				case OutingOffloadState.Available:
+				case OutingOffloadState.Error:
 					break;
 
 				default:
@@ -1146,7 +1146,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
 				// Detect a lost connection
 				if (m_offloadJob.Exception.GetType() == typeof(NotConnectedException))
 				{
-					Status = new OutingStatusInformation(OutingError.DeviceNotConnected);
+					Status = new OutingStatusInformation(OutingError.NotConnected);
 				}
 			}
 			else
@@ -1159,7 +1159,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
 			if (Status.Error == OutingError.None)
 			{
 				// Aborted for other reasons
-				Status = new OutingStatusInformation(OutingError.Aborted);
+				Status = new OutingStatusInformation(OutingError.UserCanceled);
 			}
 
 			// Passes true for every abort except a user cancel.
@@ -1173,7 +1173,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
 				// Read now rather than inside the callback; by the time the dispatcher runs it,
 				// CleanUpOffloadJob may have set m_offloadJob to null.
 				int progress = m_offloadJob.Progress;
-				m_dispatcher.BeginInvoke(new Action(() =>
+				m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
 					{
 						if (!m_isDisposed)
 						{
@@ -1188,7 +1188,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
 			if (m_offloadJob != null)
 			{
 				string progressMessage = m_offloadJob.ProgressMessage;
-				m_dispatcher.BeginInvoke(new Action(() =>
+				m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
 					{
 						if (!m_isDisposed)
 						{
@@ -1215,7 +1215,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
 				// cleared before the callback runs.
 				var offloadJobResult = (OffloadOutingJobResult)m_offloadJob.Result;
 
-				m_dispatcher.BeginInvoke(new Action(() =>
+				m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
 					{
 						if (!m_isDisposed)
 						{
@@ -1245,14 +1245,14 @@ namespace DordaVio.Toolset.Ethernet.Offload
 
 		public void CancelOffload()
 		{
-			CancelOffload(OutingError.CancelledByUser);
+			CancelOffload(OutingError.UserCanceled);
 		}
 
 		private void CancelOffload(OutingError reason)
 		{
 			// Only pending or running offloads can be cancelled; in any other state this does
 			// nothing.
-			if (Status.State == OutingOffloadState.OffloadPending || Status.State == OutingOffloadState.OffloadInProgress)
+			if (Status.State == OutingOffloadState.Pending || Status.State == OutingOffloadState.Processing)
 			{
 				// The Status setter takes the same lock again; Monitor locks are reentrant, so
 				// this does not deadlock.
@@ -1260,7 +1260,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
 				{
 					// Recorded before Cancel so the Aborted handler, which may fire from Cancel,
 					// already sees whether the user asked for it.
-					m_userCanceled = reason == OutingError.CancelledByUser;
+					m_userCanceled = reason == OutingError.UserCanceled;
 					Status = new OutingStatusInformation(reason);
 
 					if (m_offloadJob != null)
@@ -1287,19 +1287,19 @@ namespace DordaVio.Toolset.Ethernet.Offload
 
 			// Deletion requires the service to be ReadyIdle, the outing to be unmarked and
 			// inactive, and the outing still present on the device.
-			if (m_offloadService.State == OffloadServiceState.ReadyIdle && !IsMarkedForDeletion && !IsActive)
+			if (m_offloadService.State == OffloadServiceState.Idle && !IsMarkedForDeletion && !IsActive)
 			{
 				switch (Status.State)
 				{
-					case OutingOffloadState.Idle:
-					case OutingOffloadState.CompleteUnmodified:
-					case OutingOffloadState.Failed:
-					case OutingOffloadState.CompleteModified:
+					case OutingOffloadState.Available:
+					case OutingOffloadState.Offloaded:
+					case OutingOffloadState.Error:
+					case OutingOffloadState.OffloadedWithWarning:
 						canDelete = true;
 						break;
-					case OutingOffloadState.OffloadInProgress:
-					case OutingOffloadState.OffloadPending:
-					case OutingOffloadState.RemovedFromDevice:
+					case OutingOffloadState.Processing:
+					case OutingOffloadState.Pending:
+					case OutingOffloadState.OffloadedNoLongerAvailable:
 						break;
 					default:
 						throw new UnexpectedEnumValueException("state", (int)Status.State, typeof(OutingOffloadState));
@@ -1546,16 +1546,16 @@ namespace DordaVio.Toolset.Ethernet.Offload
 
 		private readonly string m_source;
 		/// <summary>
-		/// Taken from the application at construction, so an Application must exist before any
-		/// outing is created.
+		/// The dispatcher of the thread the outing is made on: the application's, where the
+		/// offload service lists the outings.
 		/// </summary>
-		private readonly Dispatcher m_dispatcher = Application.Current.Dispatcher;
+		private readonly Dispatcher m_dispatcher = Dispatcher.CurrentDispatcher;
 		/// <summary>
 		/// Guards m_status and the check-then-set sequences in BeginOffload and CancelOffload.
 		/// </summary>
 		private readonly object m_syncLockStatus = new object();
 		private OutingSummary m_summary;
-		private OutingStatusInformation m_status = new OutingStatusInformation(OutingOffloadState.Idle);
+		private OutingStatusInformation m_status = new OutingStatusInformation(OutingOffloadState.Available);
 		private DateTime m_startTime;
 		private TimeSpan m_duration;
 		private int m_sessionNumber;

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Text;
+using Qualefen.Chp.Communication;
 
 namespace DordaVio.Toolset.Ethernet.Offload
 {

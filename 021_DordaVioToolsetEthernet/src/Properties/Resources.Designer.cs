@@ -670,5 +670,77 @@ namespace DordaVio.Toolset.Ethernet.Properties {
                 return ResourceManager.GetString("XOverYEqualsZPercentLoss", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The saved device component details were written by a newer version of this software.
+        /// </summary>
+        internal static string Exception_DeviceComponentDiscoveryPersistenceTooNew {
+            get {
+                return ResourceManager.GetString("Exception_DeviceComponentDiscoveryPersistenceTooNew", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The saved device discovery details were written by a newer version of this software.
+        /// </summary>
+        internal static string Exception_DeviceDiscoveryPersistenceTooNew {
+            get {
+                return ResourceManager.GetString("Exception_DeviceDiscoveryPersistenceTooNew", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The setup on the device does not match the setup that was sent.
+        /// </summary>
+        internal static string SendResult_FailedToVerifySetupIdentifier {
+            get {
+                return ResourceManager.GetString("SendResult_FailedToVerifySetupIdentifier", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The send was canceled.
+        /// </summary>
+        internal static string SendResult_SendCanceled {
+            get {
+                return ResourceManager.GetString("SendResult_SendCanceled", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The device must be idle before a send can start.
+        /// </summary>
+        internal static string SendSummary_DeviceMustBeIdle {
+            get {
+                return ResourceManager.GetString("SendSummary_DeviceMustBeIdle", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Send failed.
+        /// </summary>
+        internal static string SendSummary_SendFailed {
+            get {
+                return ResourceManager.GetString("SendSummary_SendFailed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Send succeeded.
+        /// </summary>
+        internal static string SendSummary_SendSucceeded {
+            get {
+                return ResourceManager.GetString("SendSummary_SendSucceeded", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Update succeeded.
+        /// </summary>
+        internal static string SendSummary_UpdateSucceeded {
+            get {
+                return ResourceManager.GetString("SendSummary_UpdateSucceeded", resourceCulture);
+            }
+        }
     }
 }

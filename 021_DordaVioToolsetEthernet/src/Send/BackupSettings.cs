@@ -142,8 +142,8 @@ namespace DordaVio.Toolset.Ethernet.Send
 					{
 						// Intermediate states leave the event unsignalled so that Backup keeps
 						// waiting.
-						case CloningState.PausingApplication:
-						case CloningState.Verifying:
+						case CloningState.Queued:
+						case CloningState.Processing:
 							break;
 
 						// Both terminal states signal the event, so Backup wakes on failure as
@@ -172,8 +172,8 @@ namespace DordaVio.Toolset.Ethernet.Send
 				// Mirrors the switch in State: a new enum member must be added to both.
 				switch (State)
 				{
-					case CloningState.PausingApplication:
-					case CloningState.Verifying:
+					case CloningState.Queued:
+					case CloningState.Processing:
 						return false;
 
 					case CloningState.Succeeded:

@@ -44,7 +44,7 @@ namespace DordaVio.Toolset.Ethernet.Send
 		{
 			get
 			{
-				return SendPhase.BeforeSend;
+				return SendPhase.PreSend;
 			}
 		}
 

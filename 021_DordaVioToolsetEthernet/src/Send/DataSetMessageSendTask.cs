@@ -9,7 +9,6 @@ using DordaVio;
 using DordaVio.Diagnostics;
 using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.Send;
-using DordaVio.Toolset.Send.ViewModels;
 
 namespace DordaVio.Toolset.Ethernet.Send
 {

@@ -32,7 +32,7 @@ namespace DordaVio.Toolset.Ethernet.Send
         /// <summary>
         /// The store.
         /// </summary>
-        private readonly IDataSetStore m_store;
+        private readonly ModifiableDataSetStore m_store;
 
         /// <summary>
         /// End points for stream of data sets being sent.
@@ -98,7 +98,7 @@ namespace DordaVio.Toolset.Ethernet.Send
         /// <param name="deviceProperties">The target device's properties.</param>
         /// <param name="store">The store to send.</param>
         /// <param name="endPoints">The list of information about devices to connect to.</param>
-        public DataSetStoreSendTask(SendPhase sendPhase, string description, IDeviceProperties deviceProperties, IDataSetStore store, Dictionary<string, DeviceConnectionInfo> endPoints)
+        public DataSetStoreSendTask(SendPhase sendPhase, string description, IDeviceProperties deviceProperties, ModifiableDataSetStore store, Dictionary<string, DeviceConnectionInfo> endPoints)
             : this(sendPhase, description, deviceProperties, store, endPoints, false)
         {            
         }
@@ -118,7 +118,7 @@ namespace DordaVio.Toolset.Ethernet.Send
         /// Flag indicating to the receiving device if the sent data sets are to be added to or replace the current set in its storage.
         /// True to add, false to replace.
         /// </param>
-        public DataSetStoreSendTask(SendPhase sendPhase, string description, IDeviceProperties deviceProperties, IDataSetStore store, Dictionary<string, DeviceConnectionInfo> endPoints, bool dynamic)
+        public DataSetStoreSendTask(SendPhase sendPhase, string description, IDeviceProperties deviceProperties, ModifiableDataSetStore store, Dictionary<string, DeviceConnectionInfo> endPoints, bool dynamic)
         {
             // An empty description is rejected here too, though the exception type names it as
             // null.

@@ -40,7 +40,7 @@ namespace DordaVio.Toolset.Ethernet.Send
         /// </summary>
         /// <param name="connectionsInfo">A function returning the list of loclahost UDP socket connections to create given a port and the device supports little Endianness </param>
         public DeleteAllDataSetsSendTask(IEnumerable<DeviceConnectionInfo> connectionsInfo, bool dynamic)
-            : base(SendPhase.Compile, Resources.SendTaskDesciption_DeletingExistingSetup, connectionsInfo, dynamic ? Resources.DisplayName_DeleteAllDynamicDatasetsMessage : Resources.DisplayName_DeleteAllDatasetsMessage, dynamic ? "Delete All Dynamic DataSets" : "Delete All DataSets")
+            : base(SendPhase.PreSend, Resources.SendTaskDesciption_DeletingExistingSetup, connectionsInfo, dynamic ? Resources.DisplayName_DeleteAllDynamicDatasetsMessage : Resources.DisplayName_DeleteAllDatasetsMessage, dynamic ? "Delete All Dynamic DataSets" : "Delete All DataSets")
         {
             m_dynamic = dynamic;
         }

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Threading;
 using Qualefen.Chp.Communication.DataSets;
 using Qualefen.Chp.Communication.OSMessages;
-using Qualefen.Chp.Firmware;
-using Qualefen.Chp.Firmware.Devices;
 using DordaVio.Diagnostics;
 using DordaVio.Toolset.Send;
 using DordaVio.Toolset.Ethernet.DataSets;

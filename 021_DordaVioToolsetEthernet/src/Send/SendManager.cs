@@ -79,7 +79,7 @@ namespace DordaVio.Toolset.Ethernet.Send
             m_callback.GetLifetimeServiceAsILease().Register(m_sponsor);
             // The 0.05 given here is the same base that CalculateProgress adds to every task's
             // progress.
-            m_callback.OnProgressChanged(SendPhase.Preparation, s_compilationProportion, null, null);
+            m_callback.OnProgressChanged(SendPhase.PreSend, s_compilationProportion, null, null);
 
             m_device = device;
             ((IMarshalByRefObject)m_device).GetLifetimeServiceAsILease().Register(m_sponsor);
@@ -225,7 +225,7 @@ namespace DordaVio.Toolset.Ethernet.Send
 
             // Reached only when every task has completed or the user chose to continue past its
             // warnings.
-            m_callback.OnProgressChanged(SendPhase.Completion, null, Toolset.Properties.Resources.SendSummary_SendSucceeded, null);
+            m_callback.OnProgressChanged(SendPhase.PostSend, null, Properties.Resources.SendSummary_SendSucceeded, null);
             m_callback.OnCompleted();
         }
 
@@ -235,7 +235,7 @@ namespace DordaVio.Toolset.Ethernet.Send
             // The finally block in Send still disposes the tasks, with succeeded left false. The
             // callback hears of the failure here, from the calling thread.
             m_sendThread.Abort();
-            m_callback.OnProgressChanged(SendPhase.Completion, null, Toolset.Properties.Resources.SendSummary_SendFailed, errorMessage);
+            m_callback.OnProgressChanged(SendPhase.PostSend, null, Properties.Resources.SendSummary_SendFailed, errorMessage);
             m_callback.OnError(errorMessage);
         }
 
@@ -290,7 +290,7 @@ namespace DordaVio.Toolset.Ethernet.Send
             if (m_targetSetupIdentifier != m_currentSetupIdentifier)
             {
                 throw new SendException(
-                  Toolset.Properties.Resources.SendResult_FailedToVerifySetupIdentifier,
+                  Properties.Resources.SendResult_FailedToVerifySetupIdentifier,
                   string.Format(CultureInfo.InvariantCulture, "The setup on the device (Id: {0}) does not match the setup sent (Id: {1})",
                           m_currentSetupIdentifier.ToString("B"), m_targetSetupIdentifier.ToString("B")));
             }
@@ -309,7 +309,7 @@ namespace DordaVio.Toolset.Ethernet.Send
             var metadataDeviceContext = m_device.MetadataDeviceContext as MetadataDeviceContext;
             var metadataDeviceContextParameters = metadataDeviceContext != null ? metadataDeviceContext.Parameters : m_defaultMetadataDeviceContextParameters;
             var currentPcPrivateDataSetStore = currentPcPrivateStream == null ? null : DataSetStoreOperations.GetPCPrivateDataSetStore(currentPcPrivateStream);
-            var parameters = new SendTaskGenerationParameters(m_device, metadataDeviceContext, metadataDeviceContextParameters, m_store, m_dynamicStore, currentPcPrivateDataSetStore, DataSetStoreOperations.GetPCPrivateDataSetStore(targetPcPrivateStream), m_endPoints.Keys.ToArray());
+            var parameters = new SendTaskGenerationParameters((IDeviceProperties)m_device, metadataDeviceContext, metadataDeviceContextParameters, m_store, m_dynamicStore, currentPcPrivateDataSetStore, DataSetStoreOperations.GetPCPrivateDataSetStore(targetPcPrivateStream), m_endPoints.Keys.ToArray());
             IList<ISendTask> sendTasksGeneratedSeparatly;
 
             if (m_legacyMetadataSendContext != null)
@@ -334,7 +334,7 @@ namespace DordaVio.Toolset.Ethernet.Send
             // back up the device's application settings prior to sending
             m_sendTasks.Add(new BackupSettingsSendTask(m_callback));
 
-            AddSendTasksForPhase(SendPhase.Preparation, sendTasksGeneratedSeparatly);
+            AddSendTasksForPhase(SendPhase.PreSend, sendTasksGeneratedSeparatly);
 
             // If we are about to send dynamic data sets to the main device then we should
             // remove all the data sets already present.
@@ -349,7 +349,7 @@ namespace DordaVio.Toolset.Ethernet.Send
             m_sendTasks.Add(new DeleteAllDataSetsSendTask(m_endPoints.Values, false));
 
             // Inform the device we are about to send - this needs to be before the Stopping the main device application (as the send response relies on the target setup id)
-            m_sendTasks.Add(new SendTask(NotifyPreSendCompleted, SendPhase.Preparation, Properties.Resources.SendTaskDescription_PreSendComplete));
+            m_sendTasks.Add(new SendTask(NotifyPreSendCompleted, SendPhase.PreSend, Properties.Resources.SendTaskDescription_PreSendComplete));
 
             // Stop the application on the main device before making changes - except if we
             // know we don't need to for the all the data to be updated.
@@ -358,7 +358,7 @@ namespace DordaVio.Toolset.Ethernet.Send
                 // The stop message goes to the port of the main device's end point. This throws
                 // KeyNotFoundException if the empty name has no end point.
                 m_sendTasks.Add(new OSUdpMessageSendTask(
-                    SendPhase.Modification,
+                    SendPhase.Send,
                     Properties.Resources.SendTaskDesciption_StoppingApplication,
                     s_mainDeviceName,
                     (ushort)m_endPoints[s_mainDeviceName].Address.Port,
@@ -366,10 +366,10 @@ namespace DordaVio.Toolset.Ethernet.Send
                     m_device.IsLittleEndian));
             }
 
-            AddSendTasksForPhase(SendPhase.Modification, sendTasksGeneratedSeparatly);
+            AddSendTasksForPhase(SendPhase.Send, sendTasksGeneratedSeparatly);
 
             // Lock the setup to ensure no-one else may modify it while we're sending
-            m_sendTasks.Add(new SendTask(LockSetup, SendPhase.Modification, Properties.Resources.SendTaskDesciption_LockSetupPriorToSend));
+            m_sendTasks.Add(new SendTask(LockSetup, SendPhase.Send, Properties.Resources.SendTaskDesciption_LockSetupPriorToSend));
 
             // If we're sending dynamic data sets they always need queuing prior to sending normal data sets
             // as dynamic data sets are non-critical, and we don't prompt if they fail.
@@ -379,7 +379,7 @@ namespace DordaVio.Toolset.Ethernet.Send
             if (m_dynamicStore != null && m_dynamicStore.DataSets.Any())
             {
                 m_sendTasks.Add(new DataSetStoreSendTask(
-                    SendPhase.Modification,
+                    SendPhase.Send,
                     Properties.Resources.SendTaskDescription_SendingDynamicDataSets,
                     deviceProperties,
                     m_dynamicStore,
@@ -388,7 +388,7 @@ namespace DordaVio.Toolset.Ethernet.Send
             }
 
             m_sendTasks.Add(new DataSetStoreSendTask(
-                SendPhase.Modification,
+                SendPhase.Send,
                 Properties.Resources.SendTaskDescription_SendingDataSets,
                 deviceProperties,
                 m_store,
@@ -413,19 +413,19 @@ namespace DordaVio.Toolset.Ethernet.Send
                 }
 
                 // We also need to confirm the device is running the setup we sent.
-                m_sendTasks.Add(new SendTask(VerifySetupIdentifier, SendPhase.Modification, Properties.Resources.SendTaskDesciption_VerifyingSend));
+                m_sendTasks.Add(new SendTask(VerifySetupIdentifier, SendPhase.Send, Properties.Resources.SendTaskDesciption_VerifyingSend));
             }
 
             // The resets above drop connections, so the Completion phase first waits for every
             // monitored device to reconnect.
-            m_sendTasks.Add(new SendTask(WaitForAllReconnects, SendPhase.Completion, Properties.Resources.SendTaskDescription_WaitingForReconnects));
+            m_sendTasks.Add(new SendTask(WaitForAllReconnects, SendPhase.PostSend, Properties.Resources.SendTaskDescription_WaitingForReconnects));
 
             if (m_dynamicStore != null && m_dynamicStore.DataSets.Any())
             {
                 m_sendTasks.Add(new CacheSentDynamicDataSetValuesSendTask(m_callback));
             }
 
-            AddSendTasksForPhase(SendPhase.Completion, sendTasksGeneratedSeparatly);
+            AddSendTasksForPhase(SendPhase.PostSend, sendTasksGeneratedSeparatly);
         }
 
         private void AddSendTasksForPhase(SendPhase sendPhase, IEnumerable<ISendTask> sendTasks)

@@ -1,7 +1,6 @@
 using Qualefen.Chp.Communication;
-using Qualefen.Chp.Communication.Ethernet;
 using DordaVio.Diagnostics;
-using DordaVio.Toolset.Properties;
+using DordaVio.Toolset.Ethernet.Properties;
 using DordaVio.Toolset.Send;
 using System;
 using System.Collections.Generic;
@@ -17,7 +16,7 @@ namespace DordaVio.Toolset.Ethernet.Send
    /// <summary>
    /// This class is the wrapper to <see cref="ISendManager"/>, which works across the isolated process boundary.
    /// </summary>
-   internal class SendManagerWrapper : MarshalByRefObject, ISendManager
+   internal class SendManagerWrapper : MarshalByRefObject, ISendManager, IMarshalByRefObject
    {
       private const string s_logSource = "SendManagerWrapper";
 
@@ -139,13 +138,13 @@ namespace DordaVio.Toolset.Ethernet.Send
                }
 
                // Completed is reported before OnError, both for failure and for cancel.
-               m_callback.OnProgressChanged(SendPhase.Completed, null, Resources.SendSummary_SendFailed, null);
+               m_callback.OnProgressChanged(SendPhase.PostSend, null, Resources.SendSummary_SendFailed, null);
                m_callback.OnError(errorMessage);
             }
             else if (task.IsCanceled)
             {
                Log.Add(Severity.Error, s_logSource, Resources.SendResult_SendCanceled);
-               m_callback.OnProgressChanged(SendPhase.Completed, null, Resources.SendResult_SendCanceled, null);
+               m_callback.OnProgressChanged(SendPhase.PostSend, null, Resources.SendResult_SendCanceled, null);
                m_callback.OnError(Resources.SendResult_SendCanceled);
             }
          });

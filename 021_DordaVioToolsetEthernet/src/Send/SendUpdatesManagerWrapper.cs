@@ -4,7 +4,7 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using DordaVio.Diagnostics;
-using DordaVio.Toolset.Properties;
+using DordaVio.Toolset.Ethernet.Properties;
 using DordaVio.Toolset.Send;
 
 namespace DordaVio.Toolset.Ethernet.Send
@@ -12,7 +12,7 @@ namespace DordaVio.Toolset.Ethernet.Send
     /// <summary>
     /// A wrapper around the SendUpdatesManager, This allows us to run all the operations inside AppDomains which we can abort.
     /// </summary>
-    internal class SendUpdatesManagerWrapper : MarshalByRefObject, ISendManager
+    internal class SendUpdatesManagerWrapper : MarshalByRefObject, ISendManager, IMarshalByRefObject
 
     {
         /// <summary>
@@ -165,13 +165,13 @@ namespace DordaVio.Toolset.Ethernet.Send
 
                     // Done is reported before OnError. If no message was found, errorMessage stays
                     // null and OnError gets null.
-                    m_callback.OnProgressChanged(SendPhase.Done, null, Resources.SendSummary_SendFailed);
+                    m_callback.OnProgressChanged(SendPhase.PostSend, null, Resources.SendSummary_SendFailed, null);
                     m_callback.OnError(errorMessage);
                 }
                 else if (task.IsCanceled)
                 {
                     Log.Add(Severity.Error, s_logSource, Resources.SendResult_SendCanceled);
-                    m_callback.OnProgressChanged(SendPhase.Done, (double?)null, Resources.SendResult_SendCanceled);
+                    m_callback.OnProgressChanged(SendPhase.PostSend, (double?)null, Resources.SendResult_SendCanceled, null);
                     m_callback.OnError(Resources.SendResult_SendCanceled);
                 }
             });

@@ -3,12 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Qualefen.Chp.Communication.OSMessages;
-using Qualefen.Chp.Firmware.Devices;
-using Qualefen.Chp.Firmware.DataSets;
-using Qualefen.Chp.Firmware;
 using Qualefen.Chp.Communication.DataSets;
 using DordaVio.Toolset.Ethernet.DataSets;
-using Qualefen.Chp.Hashing;
 using DordaVio.Toolset.Ethernet.Properties;
 using DordaVio.Toolset.Send;
 using DordaVio.Toolset.Metadata;
@@ -51,7 +47,7 @@ namespace DordaVio.Toolset.Ethernet.Send
         /// <summary>
         /// Gets the phase in which this task will execute.
         /// </summary>
-        public SendPhase SendPhase { get { return SendPhase.Compile; } }
+        public SendPhase SendPhase { get { return SendPhase.PreSend; } }
         /// <summary>
         /// Gets a description of this task.
         /// </summary>

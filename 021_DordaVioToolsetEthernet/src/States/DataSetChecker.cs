@@ -54,7 +54,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 throw new ArgumentNullException("patchingToken");
             }
 
-            Diagnostics.Log.Add(Diagnostics.Severity.Info, m_logSource, "Creating dataset socket handler");
+            DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Info, m_logSource, "Creating dataset socket handler");
 
             m_device = device;
             m_patchingToken = patchingToken;
@@ -81,7 +81,7 @@ namespace DordaVio.Toolset.Ethernet.States
 
             if (this.m_dataSetSocketHandler != null)
             {
-                Diagnostics.Log.Add(Diagnostics.Severity.Info, m_logSource, "Cleaning up dataset socket handler");
+                DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Info, m_logSource, "Cleaning up dataset socket handler");
                 this.m_dataSetSocketHandler.SocketConnected -= this.m_dataSetSocketHandler_SocketConnected;
                 this.m_dataSetSocketHandler.SocketConnectFailed -= this.m_dataSetSocketHandler_SocketConnectFailed;
                 this.m_dataSetSocketHandler.SocketDisconnected -= this.m_dataSetSocketHandler_SocketDisconnected;
@@ -108,11 +108,11 @@ namespace DordaVio.Toolset.Ethernet.States
                 throw new ArgumentNullException("dataSetName");
             }
 
-            Diagnostics.Log.Add(Diagnostics.Severity.Debug, m_logSource, "Retrieving checksum for " + dataSetName);
+            DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Debug, m_logSource, "Retrieving checksum for " + dataSetName);
 
             if (!String.IsNullOrEmpty(m_pendingDataSet))
             {
-                Diagnostics.Log.Add(Diagnostics.Severity.Error, m_logSource, "\"" + m_pendingDataSet + "\" checksum retrieval was already pending!");
+                DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Error, m_logSource, "\"" + m_pendingDataSet + "\" checksum retrieval was already pending!");
             }
 
             m_pendingDataSet = dataSetName;
@@ -122,7 +122,7 @@ namespace DordaVio.Toolset.Ethernet.States
             // sends it.
             if (m_connectPending)
             {
-                Diagnostics.Log.Add(Diagnostics.Severity.Info, m_logSource, "Pending: " + dataSetName);
+                DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Info, m_logSource, "Pending: " + dataSetName);
             }
             else
             {
@@ -138,7 +138,7 @@ namespace DordaVio.Toolset.Ethernet.States
         {
             if (!String.IsNullOrEmpty(this.m_pendingDataSet))
             {
-                Diagnostics.Log.Add(Diagnostics.Severity.Info, m_logSource, "Checking: " + this.m_pendingDataSet);
+                DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Info, m_logSource, "Checking: " + this.m_pendingDataSet);
 
                 DataSetMessage message = null;
                 // Dynamic sets start by asking for the set's token. Static sets are checked by the
@@ -164,7 +164,7 @@ namespace DordaVio.Toolset.Ethernet.States
 
         private void m_dataSetSocketHandler_SocketConnected(object sender, EventArgs e)
         {
-            Diagnostics.Log.Add(Diagnostics.Severity.Info, m_logSource, "Dataset socket connected");
+            DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Info, m_logSource, "Dataset socket connected");
 
             // Only the first connection sends the stored request. After a reconnect nothing is
             // resent.
@@ -177,7 +177,7 @@ namespace DordaVio.Toolset.Ethernet.States
 
         private void m_dataSetSocketHandler_SocketConnectFailed(object sender, EventArgs e)
         {
-            Diagnostics.Log.Add(Diagnostics.Severity.Info, m_logSource, "Failed to connect dataset socket");
+            DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Info, m_logSource, "Failed to connect dataset socket");
 
             if (this.m_connectPending)
             {
@@ -188,7 +188,7 @@ namespace DordaVio.Toolset.Ethernet.States
 
         private void m_dataSetSocketHandler_SocketDisconnected(object sender, EventArgs e)
         {
-            Diagnostics.Log.Add(Diagnostics.Severity.Info, m_logSource, "Dataset socket disconnected");
+            DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Info, m_logSource, "Dataset socket disconnected");
 
             OnDisconnected();
         }
@@ -208,7 +208,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 DataSetResponseMessage response = e.Message as DataSetResponseMessage;
                 if (response != null)
                 {
-                    Diagnostics.Log.Add(Diagnostics.Severity.Info, m_logSource, "Response received: " + e.Message.GetType().Name);
+                    DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Info, m_logSource, "Response received: " + e.Message.GetType().Name);
 
                     Boolean handled = false;
                     switch (this.m_state)
@@ -264,7 +264,7 @@ namespace DordaVio.Toolset.Ethernet.States
                     // resets to Idle.
                     if (!handled)
                     {
-                        Diagnostics.Log.Add(Diagnostics.Severity.Error, m_logSource, "Unexpected response received: " + e.Message.GetType().Name);
+                        DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Error, m_logSource, "Unexpected response received: " + e.Message.GetType().Name);
                         OnError();
                     }
                 }
@@ -272,7 +272,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 {
                     // Messages that are not responses are logged but leave the state unchanged, so
                     // the expected reply can still arrive.
-                    Diagnostics.Log.Add(Diagnostics.Severity.Error, m_logSource, "Non dataset response received: " + e.Message.GetType().Name);
+                    DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Error, m_logSource, "Non dataset response received: " + e.Message.GetType().Name);
                 }
             }
         }
@@ -352,7 +352,7 @@ namespace DordaVio.Toolset.Ethernet.States
             }
             else
             {
-                Diagnostics.Log.Add(Diagnostics.Severity.Error, m_logSource, "Failed to determine patching token: " + response.ErrorCode);
+                DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Error, m_logSource, "Failed to determine patching token: " + response.ErrorCode);
                 OnError();
             }
         }
@@ -369,7 +369,7 @@ namespace DordaVio.Toolset.Ethernet.States
             }
             else
             {
-                Diagnostics.Log.Add(Diagnostics.Severity.Error, m_logSource, "Failed to set patching token: " + response.ErrorCode);
+                DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Error, m_logSource, "Failed to set patching token: " + response.ErrorCode);
                 OnError();
             }
         }
@@ -384,7 +384,7 @@ namespace DordaVio.Toolset.Ethernet.States
             }
             else
             {
-                Diagnostics.Log.Add(Diagnostics.Severity.Error, m_logSource, "Failed to duplicate dataset: " + response.ErrorCode);
+                DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Error, m_logSource, "Failed to duplicate dataset: " + response.ErrorCode);
                 OnError();
             }
         }
@@ -402,7 +402,7 @@ namespace DordaVio.Toolset.Ethernet.States
             }
             else
             {
-                Diagnostics.Log.Add(Diagnostics.Severity.Error, m_logSource, "Failed to read dataset: " + response.ErrorCode);
+                DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Error, m_logSource, "Failed to read dataset: " + response.ErrorCode);
                 OnError();
             }
         }
@@ -424,7 +424,7 @@ namespace DordaVio.Toolset.Ethernet.States
             }
             else
             {
-                Diagnostics.Log.Add(Diagnostics.Severity.Error, m_logSource, "Failed to check dataset: " + response.ErrorCode);
+                DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Error, m_logSource, "Failed to check dataset: " + response.ErrorCode);
                 OnError();
             }
         }

@@ -28,7 +28,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 m_logSource = m_logSource + " (" + deviceName + ")";
             }
 
-            Diagnostics.Log.Add(Diagnostics.Severity.Info, m_logSource, "Creating dataset socket handler");
+            DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Info, m_logSource, "Creating dataset socket handler");
 
             m_dataSetSocketHandler = new DataSetSocketHandler(isLittleEndian);
             m_dataSetSocketHandler.SocketConnected += m_dataSetSocketHandler_SocketConnected;
@@ -49,7 +49,7 @@ namespace DordaVio.Toolset.Ethernet.States
 
             if (this.m_dataSetSocketHandler != null)
             {
-                Diagnostics.Log.Add(Diagnostics.Severity.Info, m_logSource, "Cleaning up dataset socket handler");
+                DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Info, m_logSource, "Cleaning up dataset socket handler");
                 this.m_dataSetSocketHandler.SocketConnected -= this.m_dataSetSocketHandler_SocketConnected;
                 this.m_dataSetSocketHandler.SocketConnectFailed -= this.m_dataSetSocketHandler_SocketConnectFailed;
                 this.m_dataSetSocketHandler.SocketDisconnected -= this.m_dataSetSocketHandler_SocketDisconnected;
@@ -75,18 +75,18 @@ namespace DordaVio.Toolset.Ethernet.States
                 throw new ArgumentNullException("dataSetName");
             }
 
-            Diagnostics.Log.Add(Diagnostics.Severity.Debug, m_logSource, "Attempting to retrieve " + dataSetName);
+            DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Debug, m_logSource, "Attempting to retrieve " + dataSetName);
 
             if (!String.IsNullOrEmpty(m_pendingDataSet))
             {
-                Diagnostics.Log.Add(Diagnostics.Severity.Error, m_logSource, "\"" + m_pendingDataSet + "\" was already pending!");
+                DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Error, m_logSource, "\"" + m_pendingDataSet + "\" was already pending!");
             }
 
             m_pendingDataSet = dataSetName;
 
             if (m_connectPending)
             {
-                Diagnostics.Log.Add(Diagnostics.Severity.Info, m_logSource, "Pending: " + dataSetName);
+                DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Info, m_logSource, "Pending: " + dataSetName);
             }
             else
             {
@@ -102,7 +102,7 @@ namespace DordaVio.Toolset.Ethernet.States
         {
             if (!String.IsNullOrEmpty(this.m_pendingDataSet))
             {
-                Diagnostics.Log.Add(Diagnostics.Severity.Info, m_logSource, "Retrieving: " + this.m_pendingDataSet);
+                DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Info, m_logSource, "Retrieving: " + this.m_pendingDataSet);
 
                 // Only the first message after this send is taken as the reply. Later ones are
                 // ignored until the next send.
@@ -119,7 +119,7 @@ namespace DordaVio.Toolset.Ethernet.States
 
         private void m_dataSetSocketHandler_SocketConnected(object sender, EventArgs e)
         {
-            Diagnostics.Log.Add(Diagnostics.Severity.Info, m_logSource, "Dataset socket connected");
+            DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Info, m_logSource, "Dataset socket connected");
 
             // Only the first connection sends the stored request.
             if (this.m_connectPending)
@@ -131,7 +131,7 @@ namespace DordaVio.Toolset.Ethernet.States
 
         private void m_dataSetSocketHandler_SocketConnectFailed(object sender, EventArgs e)
         {
-            Diagnostics.Log.Add(Diagnostics.Severity.Info, m_logSource, "Failed to connect dataset socket");
+            DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Info, m_logSource, "Failed to connect dataset socket");
 
             if (this.m_connectPending)
             {
@@ -142,14 +142,14 @@ namespace DordaVio.Toolset.Ethernet.States
 
         private void m_dataSetSocketHandler_SocketDisconnected(object sender, EventArgs e)
         {
-            Diagnostics.Log.Add(Diagnostics.Severity.Info, m_logSource, "Dataset socket disconnected");
+            DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Info, m_logSource, "Dataset socket disconnected");
 
             OnDisconnected();
         }
 
         private void m_dataSetSocketHandler_MessageReceived(object sender, DataSetMessageReceivedEventArgs e)
         {
-            Diagnostics.Log.Add(Diagnostics.Severity.Info, m_logSource, "Response received");
+            DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Info, m_logSource, "Response received");
 
             if (this.m_responsePending)
             {
@@ -163,7 +163,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 {
                     if (response.ErrorCode != Qualefen.Chp.Communication.OSError.None)
                     {
-                        Diagnostics.Log.Add(Diagnostics.Severity.Error, m_logSource, "Error response received: " + response.ErrorCode);
+                        DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Error, m_logSource, "Error response received: " + response.ErrorCode);
                     }
 
                     // Error replies are still raised through RetrievedDataSet, so listeners must
@@ -174,7 +174,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 {
                     // Covers both null and wrong-type messages. The pending flag is already
                     // cleared, so a proper reply arriving later is ignored.
-                    Diagnostics.Log.Add(Diagnostics.Severity.Error, m_logSource, "Unexpected response received: " + (e.Message != null ? e.Message.GetType().Name : "null"));
+                    DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Error, m_logSource, "Unexpected response received: " + (e.Message != null ? e.Message.GetType().Name : "null"));
                     OnError();
                 }
             }

@@ -150,7 +150,7 @@ namespace DordaVio.Toolset.Ethernet.States
             {
                 // Check the device hasn't been disposed of since the routine executed
                 if (!m_isDisposed)
-                    m_dispatcher.BeginInvoke(new Action(OnResetTimeChanged));
+                    m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(OnResetTimeChanged));
             }
         }
 
@@ -250,7 +250,7 @@ namespace DordaVio.Toolset.Ethernet.States
             {
                 // Check the device hasn't been disposed of since the routine executed
                 if (!m_isDisposed)
-                    m_dispatcher.BeginInvoke(new Action(OnGetTimeSinceLastResetFailed));
+                    m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(OnGetTimeSinceLastResetFailed));
             }
         }
     }

@@ -123,7 +123,7 @@ namespace DordaVio.Toolset.Ethernet.States
             if (sendProgress == null) throw new ArgumentNullException("sendProgress");
             // Only the two sending state types are accepted because StateType simply returns this
             // stored value.
-            if (stateType != DeviceStateType.SendSettings && stateType != DeviceStateType.SendBootloader)
+            if (stateType != DeviceStateType.Sending && stateType != DeviceStateType.SendingToAuxiliaries)
                 throw new ArgumentException("The state type must be one of the sending states", "stateType");
 
             // Store the type
@@ -515,7 +515,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 bool continueSending = false;
                 // A synchronous Invoke is used because the caller waits for the user's choice;
                 // ShowDialog blocks until the dialog closes.
-                m_parentDispatcher.Invoke(new Action(() =>
+                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
                     {
                         if (!m_isDisposed)
                         {
@@ -541,7 +541,7 @@ namespace DordaVio.Toolset.Ethernet.States
             {
                 // BeginInvoke is used, so the error is handled asynchronously; by the time it runs
                 // the proxy may be disposed, which is why it checks again.
-                m_parentDispatcher.BeginInvoke(new Action(() =>
+                m_parentDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                     {
                         if (!m_isDisposed)
                         {
@@ -565,7 +565,7 @@ namespace DordaVio.Toolset.Ethernet.States
             {
                 // This is asynchronous like OnError; the disposed check stops a completion that
                 // arrives after teardown from reaching the parent.
-                m_parentDispatcher.BeginInvoke(new Action(() =>
+                m_parentDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                     {
                         if (!m_isDisposed)
                         {
@@ -587,7 +587,7 @@ namespace DordaVio.Toolset.Ethernet.States
             {
                 // This runs even after Dispose, because there is no disposed check and the device
                 // reference is kept.
-                m_parentDispatcher.Invoke(new Action(() =>
+                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
                     {
                         m_device.OnPreSendComplete(setupIdentifier);
                     }));
@@ -604,7 +604,7 @@ namespace DordaVio.Toolset.Ethernet.States
             {
                 // A null progress means the proxy was disposed; in that case updates are dropped
                 // silently.
-                m_parentDispatcher.Invoke(new Action(() =>
+                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
                     {
                         // Check the send progress hasn't been terminated
                         if (m_sendProgress != null)
@@ -637,7 +637,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 // cannot be assigned from inside the lambda.
                 bool success = false;
                 string localWarningMessage = null;
-                m_parentDispatcher.Invoke(new Action(() =>
+                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
                     {
                         success = m_parent.BackupSettings(cancel, out localWarningMessage);
                     }));
@@ -651,7 +651,7 @@ namespace DordaVio.Toolset.Ethernet.States
             void ISendManagerCallback.OnDeleteSettingsBackup()
             {
                 // Deleting the backup also releases it; if no backup exists this does nothing.
-                m_parentDispatcher.Invoke(new Action(() =>
+                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
                     {
                         m_parent.DeleteSettingsBackup();
                     }));
@@ -664,7 +664,7 @@ namespace DordaVio.Toolset.Ethernet.States
             {
                 // The event is raised on the dispatcher thread, and only while the progress is
                 // still attached.
-                m_parentDispatcher.Invoke(new Action(() =>
+                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
                     {
                         // Check the send progress hasn't been terminated
                         if (m_sendProgress != null)
@@ -677,7 +677,7 @@ namespace DordaVio.Toolset.Ethernet.States
             /// </summary>
             void IAllowCancelCallback.OnAllowCancel(bool allowCancel)
             {
-                m_parentDispatcher.Invoke(new Action(() =>
+                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
                     {
                         // Check the send progress hasn't been terminated
                         if (m_sendProgress != null)
@@ -691,7 +691,7 @@ namespace DordaVio.Toolset.Ethernet.States
             /// <param name="longRunning"><value>true</value> when the process is expected to take a long time; otherwise <value>false</value> for a quick process.</param>
             void IAllowCancelCallback.OnLongRunning(bool longRunning)
             {
-                m_parentDispatcher.Invoke(new Action(() =>
+                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
                     {
                         // Check the send progress hasn't been terminated
                         if (m_sendProgress != null)

@@ -6,7 +6,6 @@ using Qualefen.Chp.Communication;
 using DordaVio.CodeLoading;
 using DordaVio.Diagnostics;
 using Qualefen.Chp.Communication.Connectivity;
-using Qualefen.Chp.FirmwareUpdate.Payloads;
 
 namespace DordaVio.Toolset.Ethernet.States
 {

@@ -64,7 +64,9 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
         /// </summary>
         public string Name
         {
-            get { return m_driveInfo.Name; }
+            // The root of the drive letter: "D:" gives "D:\", as DriveInfo names it on Windows. Where
+            // there are no drive letters, the device's root folder stands in its place.
+            get { return DriveLetter.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; }
         }
 
         /// <summary>
@@ -143,6 +145,12 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
             // Cleared first so a message from an earlier call does not survive a successful one.
             LastError = null;
             Dictionary<string, DeviceInfo> devices = new Dictionary<string, DeviceInfo>();
+            // Disks, partitions and volumes are listed through WMI, which only Windows has.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                Log.Add(Severity.Warning, s_logSource, "Removable storage devices are listed through WMI, which this platform does not have");
+                return devices;
+            }
             IEnumerable<DriveInfo> drives = GetLogicalDrives();
             // With no logical drives there is nothing to match WMI disks against, so WMI is not
             // queried and an empty dictionary is returned, never null.

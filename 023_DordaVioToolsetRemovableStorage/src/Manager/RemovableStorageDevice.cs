@@ -637,8 +637,8 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
             // true.
             IsConfigurable = !m_files.Where(file => file.RemovableStorageFile != null)
                 .Any(file => file.RemovableStorageFile.Outings.Any(outing =>
-                    outing.Status.State == OutingOffloadState.Offloading ||
-                    outing.Status.State == OutingOffloadState.PendingOffload));
+                    outing.Status.State == OutingOffloadState.Processing ||
+                    outing.Status.State == OutingOffloadState.Pending));
         }
 
         #region INotifyPropertyChanged support

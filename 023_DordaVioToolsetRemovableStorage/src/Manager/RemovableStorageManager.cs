@@ -41,6 +41,12 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
             // steps can appear only after the next event or refresh.
             InitializeDevices();
 
+            // Volume change events come from WMI, which only Windows has.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                return;
+            }
+
             try
             {
                 // EventType 1, 2 and 3 match ConfigurationChanged, DeviceArrival and DeviceRemoval
@@ -125,7 +131,7 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
                     // Setter calls from WMI threads are marshalled to the dispatcher so
                     // LastErrorChanged always fires on the thread that created the manager; the
                     // queued call is dropped once the manager is disposed.
-                    m_dispatcher.BeginInvoke(new Action(() =>
+                    m_dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                         {
                             if (!m_isDisposed)
                             {
@@ -302,7 +308,7 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
             }
             else
             {
-                m_dispatcher.BeginInvoke((Action)(() =>
+                m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
                     {
                         if (!m_isDisposed)
                         {
@@ -325,7 +331,7 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
             }
             else
             {
-                m_dispatcher.BeginInvoke((Action)(() =>
+                m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
                     {
                         if (!m_isDisposed)
                         {
@@ -349,7 +355,7 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
             }
             else
             {
-                m_dispatcher.BeginInvoke((Action)(() =>
+                m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
                     {
                         if (!m_isDisposed)
                         {
@@ -373,7 +379,7 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
             }
             else
             {
-                m_dispatcher.BeginInvoke((Action)(() =>
+                m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
                     {
                         if (!m_isDisposed)
                         {

@@ -118,7 +118,7 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
 				}
 				else
 				{
-					m_dispatcher.BeginInvoke( new Action( ()=> OnPropertyChanged( s_summaryChanged ) ) );
+					m_dispatcher.BeginInvoke( System.Windows.Threading.DispatcherPriority.Normal, new Action( ()=> OnPropertyChanged( s_summaryChanged ) ) );
 				}
 			}
 		}
@@ -146,7 +146,7 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
 				}
 				else
 				{
-					m_dispatcher.BeginInvoke( new Action( OnStepChanged ) );
+					m_dispatcher.BeginInvoke( System.Windows.Threading.DispatcherPriority.Normal, new Action( OnStepChanged ) );
 				}
 			}
 		}
@@ -208,7 +208,7 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
 				// Once disposed, updates from the worker thread are dropped instead of queued.
 				if( !m_isDisposed )
 				{
-					m_dispatcher.BeginInvoke( new Action( () => UpdateBytesWritten( bytesWritten ) ) );
+					m_dispatcher.BeginInvoke( System.Windows.Threading.DispatcherPriority.Normal, new Action( () => UpdateBytesWritten( bytesWritten ) ) );
 				}
 			}
 		}
@@ -224,7 +224,7 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
 			{
 				if( !m_isDisposed )
 				{
-					m_dispatcher.BeginInvoke( new Action( ResetBytesWritten ) );
+					m_dispatcher.BeginInvoke( System.Windows.Threading.DispatcherPriority.Normal, new Action( ResetBytesWritten ) );
 				}
 			}
 		}
@@ -266,7 +266,7 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
 			{
 				if( !m_isDisposed )
 				{
-					m_dispatcher.BeginInvoke( new Action( () => UpdateTotalBytesToWrite( totalBytesToWrite ) ) );
+					m_dispatcher.BeginInvoke( System.Windows.Threading.DispatcherPriority.Normal, new Action( () => UpdateTotalBytesToWrite( totalBytesToWrite ) ) );
 				}
 			}
 		}

@@ -491,23 +491,23 @@ namespace DordaVio.Toolset.Ethernet.Offload.Messages
 							OffloadMessage message = null;
 							switch (header.Command)
 							{
-								case StoreDataSetMessage.Command:
+								case StoreDataSetMessage.CommandToken:
 									message = new StoreDataSetMessage();
 									break;
 
-								case StoreDataSetResponseMessage.Command:
+								case StoreDataSetResponseMessage.CommandToken:
 									message = new StoreDataSetResponseMessage();
 									break;
 
-								case ReadDataSetMessage.Command:
+								case ReadDataSetMessage.CommandToken:
 									message = new ReadDataSetMessage();
 									break;
 
-								case ReadDataSetResponseMessage.Command:
+								case ReadDataSetResponseMessage.CommandToken:
 									message = new ReadDataSetResponseMessage();
 									break;
 
-								case RejectedResponseMessage.Command:
+								case RejectedResponseMessage.CommandToken:
 									message = new RejectedResponseMessage();
 									break;
 

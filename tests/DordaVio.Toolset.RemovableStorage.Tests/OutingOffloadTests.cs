@@ -1,0 +1,184 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using DordaVio.DataAccess;
+using DordaVio.Toolset.DataSets;
+using DordaVio.Toolset.Metadata;
+using DordaVio.Toolset.Offload;
+using DordaVio.Toolset.PropertyDatabases;
+using Xunit;
+
+namespace DordaVio.Toolset.RemovableStorage.Tests
+{
+	public sealed class OutingOffloadTests
+	{
+		private const uint s_chunkSize = 4096;
+		private static readonly Guid s_setupId = new Guid("6f1d3c4e-0a52-4b8e-9c51-1d2e3f405162");
+		private static readonly DateTime s_start = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+
+		[Fact]
+		public void OutingLoggedOnACardIsReadBackAndOffloadedIntoADataFile()
+		{
+			using (var folder = new TempFolder())
+			{
+				string rluPath = Path.Combine(folder.Path, "0.rlu");
+				string configFile = folder.Write("layout.rls",
+					"<RemovableStorage><Device Name='ECU' StorageAllocation='Fixed' FixedSizeInGiB='0.0009765625' SetupRecordChunks='2' SetupDataChunks='32' StandardOutingRecords='4'>" +
+					"<SetupFile Path='PC' /></Device></RemovableStorage>");
+				using (var file = new RemovableStorageFile(rluPath, new DeviceConfigurationCollection(configFile, s_chunkSize).DeviceConfigurations[0]))
+				{
+					file.Save(total => { }, written => { }, CancellationToken.None);
+				}
+				LogOuting(rluPath);
+
+				var settings = new OffloadSettings();
+				string pdsPath = Path.Combine(folder.Path, "Run 3.pds");
+				using (var options = new OffloadOptions(Path.Combine(folder.Path, "options.bin"), null, false))
+				using (var card = new RemovableStorageFile(rluPath))
+				{
+					card.RefreshOutings(LoggerType.Standard, options, settings, CancellationToken.None);
+
+					IOuting outing = Assert.Single(card.Outings);
+					Assert.Equal(3, outing.OutingNumber);
+					Assert.Equal(s_start, outing.StartTime);
+					Assert.Equal(TimeSpan.FromSeconds(2), outing.Duration);
+
+					var completed = new ManualResetEventSlim();
+					outing.OffloadCompleted += (sender, e) => completed.Set();
+					outing.BeginOffload(pdsPath);
+					Assert.True(completed.Wait(TimeSpan.FromSeconds(60)));
+				}
+
+				Sta.Run(() =>
+				{
+					using (var data = new PdsFileReader())
+					{
+						data.Open(pdsPath);
+						Assert.Equal(3, data.Reader.GetOutingInformation().OutingNumber);
+						long[] times;
+						Assert.Equal(new double[] { 1, 2, 3, 4 }, data.Reader.GetChannelData("Speed", out times));
+						long start = s_start.ToPdsTicks();
+						Assert.Equal(new[] { start, start + 5000000, start + 10000000, start + 15000000 }, times);
+					}
+				});
+			}
+		}
+
+		/// <summary>
+		/// Writes what a logger writes for an outing: its record and two data chunks, the second channel block
+		/// running on from the first chunk into the second.
+		/// </summary>
+		private static void LogOuting(string rluPath)
+		{
+			using (var card = new RemovableStorageFile(rluPath))
+			{
+				HeaderChunk header = card.HeaderChunk;
+				LoggerInfo logger = header.Loggers.Single();
+				var outingInfo = new OutingRecordInformation { OutingNumber = 3, CreationTime = (uint)(s_start - Time.UnixEpoch).TotalSeconds, SetupGuid = s_setupId };
+				card.WriteChunk(new OutingRecordChunk(s_chunkSize, logger.FirstOutingChunkIndex, header.InitCode, 0, 0, "ECU", 42, outingInfo));
+
+				byte[] first = ChannelBlock(s_start.ToPdsTicks(), 1, 2);
+				byte[] second = ChannelBlock(s_start.ToPdsTicks() + 10000000, 3, 4);
+				card.WriteChunk(new OutingDataChunk(s_chunkSize, logger.FirstDataChunkIndex, header.InitCode, 0, outingInfo.CreationTime, new[]
+				{
+					new DataBlockPart(DataBlockType.Channels, 0, (uint)first.Length, 0, first),
+					new DataBlockPart(DataBlockType.Channels, 0, (uint)second.Length, 0, second.Take(20).ToArray()),
+				}));
+				card.WriteChunk(new OutingDataChunk(s_chunkSize, logger.FirstDataChunkIndex + 1, header.InitCode, 1, outingInfo.CreationTime + 1, new[]
+				{
+					new DataBlockPart(DataBlockType.Channels, 0, (uint)second.Length, 20, second.Skip(20).ToArray()),
+				}));
+			}
+		}
+
+		/// <summary>
+		/// A second of the channel "Speed" (id 1): two samples half a second apart.
+		/// </summary>
+		private static byte[] ChannelBlock(long startTime, float first, float second)
+		{
+			var block = new MemoryStream();
+			var writer = new BinaryWriter(block);
+			writer.Write(1);
+			writer.Write(startTime);
+			writer.Write(5000000L);
+			writer.Write(2u);
+			writer.Write(first);
+			writer.Write(second);
+			return block.ToArray();
+		}
+
+		private static IDataSetStore CreatePCPrivateStore()
+		{
+			var store = new MemoryBackedDataSetStore();
+			new SetupInformationDataSet(s_setupId, "Setup", s_start, string.Empty, 0, "ECU", true, "ECU", new Version(1, 0), "ECU", false).CreateDataSet(store);
+			var channels = new ChannelInformationDataSet(s_setupId, null);
+			channels.AddChannel(new ChannelInformation("Speed", 1, DataType.F32, Quantity.None, "km/h", false, false, string.Empty, new string[0]));
+			channels.CreateDataSet(store);
+			store.DataSets.Add(DataSetStoreOperations.SetupDataSetName, new MemoryStream(new byte[] { 1, 2, 3 }));
+			return store;
+		}
+
+		/// <summary>
+		/// The settings the shell gives an offload, holding the setup's PC private data as the shell caches it.
+		/// </summary>
+		private sealed class OffloadSettings : IOffloadSettings
+		{
+			private readonly IDataSetStore m_pcPrivateStore = CreatePCPrivateStore();
+
+			public IChannelDatabase ChannelDatabase => null;
+
+			public bool IncludeDeletedOutings => false;
+
+			public MetadataCache MetadataCache => null;
+
+			public event EventHandler ShortOutingDurationChanged;
+
+			public string GetDisplayName(string deviceName) => deviceName;
+
+			public string GetOffloadFilePath(OutingInformation outingInfo, bool isScrutineering) => throw new NotSupportedException();
+
+			public IDataSetStore GetPCPrivateStore(Guid setupIdentifier) => setupIdentifier == s_setupId ? m_pcPrivateStore : null;
+
+			public void CachePCPrivateData(Guid setupId, Stream stream) => throw new NotSupportedException();
+
+			public bool IsPCPrivateDataSetCached(Guid setupId) => setupId == s_setupId;
+
+			public OutingInformation GenerateOutingInfo(IOuting outing, OutingRecordChunk outingRecordChunk, IDataSetStore pcPrivateStore, string deviceCategory, string metadataName)
+			{
+				return new OutingInformation { Id = outing.Id, Name = "Run", OutingNumber = outing.OutingNumber, OutingCreationTime = outing.StartTime };
+			}
+
+			public bool IsShortOuting(TimeSpan duration) => duration < TimeSpan.FromSeconds(1);
+		}
+	}
+
+	/// <summary>
+	/// The data access objects must be made on a thread with apartment state STA.
+	/// </summary>
+	internal static class Sta
+	{
+		public static void Run(Action action)
+		{
+			Exception failure = null;
+			var thread = new Thread(() =>
+			{
+				try
+				{
+					action();
+				}
+				catch (Exception e)
+				{
+					failure = e;
+				}
+			});
+			thread.SetApartmentState(ApartmentState.STA);
+			thread.Start();
+			Assert.True(thread.Join(TimeSpan.FromSeconds(30)), "The test did not finish in time.");
+			if (failure != null)
+			{
+				throw new Exception(failure.Message, failure);
+			}
+		}
+	}
+}
