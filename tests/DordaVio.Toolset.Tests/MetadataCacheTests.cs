@@ -17,6 +17,8 @@ namespace DordaVio.Toolset.Tests
 
             public string GetDeviceName(string metadataName) => Names[metadataName];
 
+            public IEnumerable<string> GetAncillaryDeviceNames(string name) => null;
+
             public event EventHandler CacheUpdated;
         }
 
