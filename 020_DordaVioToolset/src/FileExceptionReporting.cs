@@ -29,13 +29,24 @@ namespace DordaVio.Toolset
         /// <param name="whatFailed">What the user was doing, e.g. "Failed to export the DBC file".</param>
         public static void LogExceptionAndShowMessage(string source, Exception exception, string whatFailed)
         {
+            LogExceptionAndShowMessage(source, exception, whatFailed, null);
+        }
+
+        /// <summary>
+        /// Logs the exception and shows the user what failed, with the exception's message and, when given, a
+        /// further hint (e.g. what the user can do instead).
+        /// </summary>
+        public static void LogExceptionAndShowMessage(string source, Exception exception, string whatFailed, string additionalInformation)
+        {
             Log.Add(source, exception);
 
             IMessegeBoxUIHandler handler = s_messageBoxUIHandler;
             if (handler != null)
             {
-                handler.ShowMessage(whatFailed + Environment.NewLine + Environment.NewLine + exception.Message,
-                    ApplicationDetails.FullApplicationTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+                string message = whatFailed + Environment.NewLine + Environment.NewLine + exception.Message;
+                if (!string.IsNullOrEmpty(additionalInformation))
+                    message += Environment.NewLine + Environment.NewLine + additionalInformation;
+                handler.ShowMessage(message, ApplicationDetails.FullApplicationTitle, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }

@@ -14,5 +14,15 @@ namespace DordaVio.Toolset
         bool ShowDebugChannels { get; }
 
         event EventHandler ShowDebugChannelsChanged;
+
+        /// <summary>
+        /// Gets a value indicating whether setups show the button that compiles them as a test.
+        /// </summary>
+        bool ShowTestCompilationButton { get; }
+
+        /// <summary>
+        /// Occurs when <see cref="ShowTestCompilationButton"/> changes.
+        /// </summary>
+        event EventHandler ShowTestCompilationButtonChanged;
     }
 }

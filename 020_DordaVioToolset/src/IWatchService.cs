@@ -33,6 +33,11 @@ namespace DordaVio.Toolset
         /// Opens a change scope: subscription changes made inside it take effect together when the
         /// last open scope is disposed.
         /// </summary>
+        /// <summary>
+        /// Gets the bit fields of the channels that carry them (the complex channels), keyed on channel name.
+        /// </summary>
+        IDictionary<string, BitField[]> BitFields { get; }
+
         IDisposable GetChangeScope();
     }
 }

@@ -23,7 +23,7 @@ namespace DordaVio.Toolset.RemovableStorage
         /// </summary>
         public static bool CreateFile(string filePath, long length)
         {
-            if (Environment.OSVersion.Platform != PlatformID.Win32NT || !ProcessTokens.IsCurrentProcessElevated || !EnableManageVolumePrivilege())
+            if (!ProcessTokens.IsCurrentProcessElevated || !EnableManageVolumePrivilege())
             {
                 return false;
             }

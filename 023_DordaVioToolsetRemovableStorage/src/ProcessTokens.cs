@@ -13,8 +13,8 @@ namespace DordaVio.Toolset.RemovableStorage
         private const int s_tokenElevation = 20;
 
         /// <summary>
-        /// Gets a value indicating whether the process runs elevated: with an elevated token on Windows, as root
-        /// elsewhere.
+        /// Gets a value indicating whether the process runs with an elevated Windows token (never elsewhere, where
+        /// there is no such token).
         /// </summary>
         public static bool IsCurrentProcessElevated
         {
@@ -22,7 +22,7 @@ namespace DordaVio.Toolset.RemovableStorage
             {
                 if (Environment.OSVersion.Platform != PlatformID.Win32NT)
                 {
-                    return geteuid() == 0;
+                    return false;
                 }
 
                 using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
@@ -40,8 +40,5 @@ namespace DordaVio.Toolset.RemovableStorage
 
         [DllImport("advapi32.dll", SetLastError = true)]
         private static extern bool GetTokenInformation(IntPtr tokenHandle, int tokenInformationClass, out int tokenInformation, int tokenInformationLength, out int returnLength);
-
-        [DllImport("libc")]
-        private static extern uint geteuid();
     }
 }

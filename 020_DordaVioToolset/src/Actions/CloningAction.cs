@@ -47,11 +47,31 @@ namespace DordaVio.Toolset.Actions
         public virtual bool CanSend => false;
 
         /// <summary>
+        /// Occurs when <see cref="CanSend"/> changes (a derived action raises it with <see cref="OnCanSendChanged"/>).
+        /// </summary>
+        public event EventHandler CanSendChanged;
+
+        protected void OnCanSendChanged()
+        {
+            CanSendChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>
         /// Reads the device's settings into <paramref name="destination"/>, reporting each change
         /// of the operation's state to <paramref name="onStateChanged"/> (it may end later, on
         /// another thread).
         /// </summary>
         public virtual void SaveSettings(Stream destination, Action<CloningState> onStateChanged, bool isInteractive)
+        {
+            throw new NotSupportedException("The device's metadata supplies no cloning.");
+        }
+
+        /// <summary>
+        /// Writes the settings read from <paramref name="source"/> (as <see cref="SaveSettings"/> produced them) to the
+        /// device, reporting each change of the operation's state to <paramref name="onStateChanged"/> (it may end
+        /// later, on another thread).
+        /// </summary>
+        public virtual void LoadSettings(Stream source, Action<CloningState> onStateChanged)
         {
             throw new NotSupportedException("The device's metadata supplies no cloning.");
         }

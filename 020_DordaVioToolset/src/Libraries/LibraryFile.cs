@@ -13,6 +13,11 @@ namespace DordaVio.Toolset.Libraries
         private const int s_currentVersion = 1;
 
         /// <summary>
+        /// The extension of library files.
+        /// </summary>
+        public const string FileExtensionWithPeriod = ".tlf";
+
+        /// <summary>
         /// Writes the header of a library file of <paramref name="category"/> to <paramref name="stream"/>
         /// and returns a writer for the content (disposing it closes the stream).
         /// </summary>
@@ -25,6 +30,54 @@ namespace DordaVio.Toolset.Libraries
             writer.Write(s_currentVersion);
             writer.Write(category.ToByteArray());
             return writer;
+        }
+
+        /// <summary>
+        /// Reads the header of a library file from <paramref name="stream"/> and returns a reader for the content
+        /// (disposing it closes the stream).
+        /// </summary>
+        /// <exception cref="InvalidDataException">The stream holds no library file this version reads.</exception>
+        public static BinaryReader OpenReader(Stream stream, out Guid category)
+        {
+            if (stream == null)
+                throw new ArgumentNullException(nameof(stream));
+
+            var reader = new BinaryReader(stream, Encoding.UTF8);
+            try
+            {
+                if (reader.ReadInt32() != s_currentVersion)
+                    throw new InvalidDataException("Not a library file of a version this Toolset reads.");
+                category = new Guid(reader.ReadBytes(16));
+            }
+            catch (EndOfStreamException ex)
+            {
+                reader.Dispose();
+                throw new InvalidDataException("The library file is too short.", ex);
+            }
+            catch (InvalidDataException)
+            {
+                reader.Dispose();
+                throw;
+            }
+
+            return reader;
+        }
+
+        /// <summary>
+        /// Gets the category of the library file at <paramref name="path"/>; false when it is none or cannot be read.
+        /// </summary>
+        public static bool TryReadCategory(string path, out Guid category)
+        {
+            category = Guid.Empty;
+            try
+            {
+                using (BinaryReader reader = OpenReader(File.OpenRead(path), out category))
+                    return true;
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is InvalidDataException)
+            {
+                return false;
+            }
         }
     }
 }

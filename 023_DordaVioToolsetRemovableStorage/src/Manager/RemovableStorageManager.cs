@@ -193,7 +193,7 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
                 result = true;
                 // Invoke rather than BeginInvoke so the device details and files are updated
                 // before UpdateLastError reads each device's LastError below.
-                m_dispatcher.Invoke((Action)(() =>
+                m_dispatcher.Invoke(DispatcherPriority.Send, (Action)(() =>
                     {
                         if (!m_isDisposed)
                         {
