@@ -64,6 +64,11 @@ namespace DordaVio.Toolset.Ethernet
         }
 
         /// <summary>
+        /// Gets the bit fields of the device's own watch, or else of its telemetry's (none when it has neither).
+        /// </summary>
+        public IDictionary<string, BitField[]> BitFields => m_deviceWatchService?.BitFields ?? m_telemetryWatchService?.BitFields ?? new Dictionary<string, BitField[]>();
+
+        /// <summary>
         /// Sets whether connected PC telemetry carries the telemetry channels.
         /// </summary>
         public bool IsConnectedPCTelemetrySupported

@@ -414,9 +414,9 @@ namespace DordaVio.Toolset.Setups
 		}
 
 		/// <summary>Reads a changelog written by <see cref="WriteChangelog"/>.</summary>
-		public static IChangelog ReadChangelog(BinaryReader reader)
+		public static ISetupChangelog ReadChangelog(BinaryReader reader)
 		{
-			return ChangelogPackage.Read(reader);
+			return new SetupChangelog(ChangelogPackage.Read(reader));
 		}
 
 		/// <summary>Writes a changelog.</summary>

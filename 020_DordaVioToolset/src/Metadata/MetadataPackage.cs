@@ -23,6 +23,11 @@ namespace DordaVio.Toolset.Metadata
         /// </summary>
         public const string FileExtensionWithPeriod = ".toolset";
 
+        /// <summary>
+        /// The longest full path a setup file may have (Windows' MAX_PATH less its terminating null).
+        /// </summary>
+        public const int MaxSetupFilePathLength = 259;
+
         private const string s_metadataFolder = "Metadata";
         private const string s_modelFolder = "Model";
         private const string s_littleEndian = "LittleEndian";
@@ -45,7 +50,19 @@ namespace DordaVio.Toolset.Metadata
             DeviceName = properties.Title;
             IsLittleEndian = string.Equals(properties.Category, s_littleEndian, StringComparison.OrdinalIgnoreCase);
             UniqueIdentifier = Guid.TryParse(properties.Identifier, out Guid identifier) ? identifier : Guid.Empty;
+            ChangeHistory = properties.Description ?? string.Empty;
         }
+
+        /// <summary>
+        /// Gets the history of the package's metadata changes (one line per change, see <see cref="Change"/>).
+        /// </summary>
+        public string ChangeHistory { get; }
+
+        /// <summary>
+        /// Gets the history of the package's metadata upgrades and downgrades: the same lines as
+        /// <see cref="ChangeHistory"/>.
+        /// </summary>
+        public string UpgradeHistory => ChangeHistory;
 
         /// <summary>
         /// Gets the path of the package file.
@@ -172,6 +189,45 @@ namespace DordaVio.Toolset.Metadata
         }
 
         /// <summary>
+        /// Replaces the metadata (and model) files of an existing package by those of another metadata version and
+        /// records the change in the package's history.
+        /// </summary>
+        public static void Change(string filePath, string metadataFolder, string autoCodingFolder, MetadataKey key)
+        {
+            if (string.IsNullOrEmpty(filePath))
+                throw new ArgumentNullException(nameof(filePath));
+            if (string.IsNullOrEmpty(metadataFolder))
+                throw new ArgumentNullException(nameof(metadataFolder));
+            if (key == null)
+                throw new ArgumentNullException(nameof(key));
+
+            string contentsFolder = Path.Combine(metadataFolder, MetadataContext.PackageContentsSubdirectoryName);
+            if (!Directory.Exists(contentsFolder))
+                contentsFolder = metadataFolder;
+
+            using (Package package = Package.Open(filePath, FileMode.Open, FileAccess.ReadWrite))
+            {
+                foreach (PackagePart part in package.GetParts().Where(part => IsIn(part, s_metadataFolder) || IsIn(part, s_modelFolder)).ToList())
+                {
+                    package.DeletePart(part.Uri);
+                }
+
+                AddFolder(package, contentsFolder, s_metadataFolder);
+                if (!string.IsNullOrEmpty(autoCodingFolder))
+                {
+                    AddFolder(package, autoCodingFolder, s_modelFolder);
+                }
+
+                PackageProperties properties = package.PackageProperties;
+                string change = string.Format(CultureInfo.InvariantCulture, "{0:u}: {1} {2} -> {3} {4}",
+                    DateTime.UtcNow, properties.Subject, properties.Revision, key.MetafileName, key.AssemblyVersion);
+                properties.Description = string.IsNullOrEmpty(properties.Description) ? change : properties.Description + Environment.NewLine + change;
+                properties.Subject = key.MetafileName;
+                properties.Revision = key.AssemblyVersion.ToString();
+            }
+        }
+
+        /// <summary>
         /// Writes the metadata files into one folder and the model's files into another.
         /// </summary>
         /// <param name="metadataDirectory">Where the metadata files go.</param>
@@ -214,6 +270,11 @@ namespace DordaVio.Toolset.Metadata
         public void Dispose()
         {
             m_package.Close();
+        }
+
+        private static bool IsIn(PackagePart part, string packageFolder)
+        {
+            return part.Uri.OriginalString.StartsWith("/" + packageFolder + "/", StringComparison.OrdinalIgnoreCase);
         }
 
         private static void AddFolder(Package package, string folder, string packageFolder)

@@ -29,7 +29,14 @@ namespace DordaVio.Toolset.Offload
         private readonly HashSet<string> m_addedChannels = new HashSet<string>();
         private readonly Dictionary<IOuting, Dictionary<int, byte[]>> m_rateInformation = new Dictionary<IOuting, Dictionary<int, byte[]>>();
         private PdsFileWriter m_writer;
+        private readonly List<Blob> m_setupBlobs = new List<Blob>();
         private TimeRegion[] m_trimRegions;
+
+        /// <summary>
+        /// The category of the blobs that hold the setups the outings were logged with (the Toolset reads a setup
+        /// back out of a data file with <see cref="GetSetupBlob"/>).
+        /// </summary>
+        public static readonly Guid SetupBlobCategory = new Guid("7E4B2C91-0D3F-4A58-B6E2-19C4F7A0D5B3");
         private int[] m_trimLoggers;
 
         public PdsFileDecoder(PdsFileCreator creator, IChannelDatabase channelDatabase, bool isScrutineering, bool isLittleEndian)
@@ -70,6 +77,17 @@ namespace DordaVio.Toolset.Offload
             }
             m_channels[outing] = channels;
             m_sources[outing] = source;
+            if (setup != null)
+            {
+                using (var bytes = new MemoryStream())
+                {
+                    if (setup.CanSeek)
+                        setup.Position = 0;
+                    setup.CopyTo(bytes);
+                    string name = string.Concat((source ?? "Setup").Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+                    m_setupBlobs.Add(new Blob(name + Metadata.MetadataPackage.FileExtensionWithPeriod, SetupBlobCategory, bytes.ToArray()));
+                }
+            }
             return channelInformation.SetupIdentifier;
         }
 
@@ -80,6 +98,10 @@ namespace DordaVio.Toolset.Offload
         {
             m_writer = m_creator.CreatePdsFile(filePath, m_isLittleEndian);
             m_writer.SetOutingInformation(outingInformation);
+            foreach (Blob blob in m_setupBlobs)
+            {
+                m_writer.AddBlob(blob.Name, blob.Type, blob.Data);
+            }
         }
 
         /// <summary>
@@ -211,6 +233,19 @@ namespace DordaVio.Toolset.Offload
         {
             m_writer?.Dispose();
             m_writer = null;
+        }
+
+        /// <summary>
+        /// Gets the (first) setup stored in a data file, and its name; null when the file holds none.
+        /// </summary>
+        public static Blob GetSetupBlob(IPdsReader reader, out string setupName)
+        {
+            if (reader == null)
+                throw new ArgumentNullException(nameof(reader));
+
+            BlobInfo info = reader.GetAllBlobDescriptions().FirstOrDefault(blob => blob.Type == SetupBlobCategory);
+            setupName = info?.Name;
+            return info == null ? null : new Blob(info.Name, info.Type, reader.GetBlobData(info.Name));
         }
 
         public void Dispose()

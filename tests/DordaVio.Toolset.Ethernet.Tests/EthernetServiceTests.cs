@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using Qualefen.Chp.Communication;
+using Qualefen.Chp.Communication.OSMessages;
+using Stubs.Device;
+using Xunit;
+
+namespace DordaVio.Toolset.Ethernet.Tests
+{
+    /// <summary>
+    /// The service against the device stand-in. The stand-in's ports are fixed per address, so the
+    /// tests share one address (used by no other test project) and run one after another (one class).
+    /// </summary>
+    public class EthernetServiceTests
+    {
+        private static readonly IPAddress s_address = IPAddress.Parse("127.0.0.21");
+
+        /// <summary>The stand-in's OS (utility message) port, where the PC reads and sets its clock.</summary>
+        private static readonly IPEndPoint s_osEndPoint = new IPEndPoint(s_address, new DeviceSettings().OSPort);
+
+        // The discovery handlers send every 5 s, so a device added by address is found within about 15 s.
+        private const int s_timeoutSeconds = 40;
+
+        [Fact]
+        public void DeviceAddedByAddressIsFoundAndBroughtToIdle()
+        {
+            using (DeviceStandIn.Start(s_address, new DeviceSettings { Name = "Car 2", SerialNumber = 42 }, null))
+            using (var shell = new Shell())
+            {
+                EthernetDevice device = AddAndWaitForIdle(shell);
+
+                Assert.Equal(42, device.SerialNumber);
+                Assert.True(device.IsConnected);
+            }
+        }
+
+        [Fact]
+        public void RenamedDeviceReportsTheNewNameOnTheNextDiscovery()
+        {
+            using (DeviceStandIn.Start(s_address, new DeviceSettings { Name = "Car 2" }, null))
+            using (var shell = new Shell())
+            {
+                EthernetDevice device = AddAndWaitForIdle(shell);
+                var rename = new EthernetRenameDeviceOperation("Pit car");
+                bool? succeeded = null;
+
+                ((IEthernetDeviceOperation)rename).Start(device.UtilitySocketHandler, "Car 2", device.IPEndPoints[string.Empty], ok => succeeded = ok);
+
+                Assert.True(Shell.PumpUntil(() => rename.Step == RenameDeviceStep.Completed, s_timeoutSeconds));
+                Assert.True(succeeded);
+                Assert.True(Shell.PumpUntil(() => device.DevicePresenceContext.Details.DeviceName == "Pit car", s_timeoutSeconds));
+            }
+        }
+
+        [Fact]
+        public void DeviceClockIsSetToThePCClockWhileInitializing()
+        {
+            using (DeviceStandIn.Start(s_address))
+            using (var utility = new OSUtilitySocketHandler("Clock", false))
+            {
+                var replies = new List<UtilityMessage>();
+                utility.MessageReceived += (s, e) => replies.Add(e.Message);
+                utility.Start(new IPEndPoint(IPAddress.Any, 0), false);
+                utility.SendMessage(new SetTimeMessage { Time = DateTime.Now.AddHours(-3) }, s_osEndPoint);
+                Assert.True(Shell.PumpUntil(() => replies.Any(), s_timeoutSeconds));
+
+                using (var shell = new Shell())
+                {
+                    AddAndWaitForIdle(shell);
+                }
+
+                replies.Clear();
+                utility.SendMessage(new GetTimeMessage(), s_osEndPoint);
+                Assert.True(Shell.PumpUntil(() => replies.OfType<GetTimeResponseMessage>().Any(), s_timeoutSeconds));
+                Assert.InRange((DateTime.Now - replies.OfType<GetTimeResponseMessage>().First().Time).TotalSeconds, -10, 10);
+            }
+        }
+
+        [Fact]
+        public void VersionsReadFromTheDeviceBecomeItsComponents()
+        {
+            using (DeviceStandIn.Start(s_address, new DeviceSettings { ProductVersions = "7:0x10020300" }, null))
+            using (var shell = new Shell())
+            {
+                shell.ComponentCache.Add("7", "Engine controller");
+
+                EthernetDevice device = AddAndWaitForIdle(shell);
+
+                Assert.True(Shell.PumpUntil(() => device.Components.Any(c => c.Name == "Engine controller"), s_timeoutSeconds));
+                Assert.Equal(new Version(2, 3, 0, 0), device.Components.Cast<EthernetDeviceComponent>().Single(c => c.Name == "Engine controller").Version);
+            }
+        }
+
+        [Fact]
+        public void DeviceThatStopsAnsweringGoesToDisconnected()
+        {
+            using (var shell = new Shell())
+            {
+                EthernetDevice device;
+                using (DeviceStandIn.Start(s_address))
+                {
+                    device = AddAndWaitForIdle(shell);
+                }
+
+                Assert.True(Shell.PumpUntil(() => device.State == DeviceStateType.Disconnected, s_timeoutSeconds));
+                Assert.False(device.IsConnected);
+            }
+        }
+
+        private static EthernetDevice AddAndWaitForIdle(Shell shell)
+        {
+            shell.Service.AddDevice(s_address);
+            Assert.True(Shell.PumpUntil(() => shell.Service.Devices.Any<EthernetDevice>(d => d.State == DeviceStateType.Idle), s_timeoutSeconds));
+            return shell.Service.Devices.Single<EthernetDevice>();
+        }
+    }
+}

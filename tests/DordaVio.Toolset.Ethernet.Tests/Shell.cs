@@ -1,0 +1,112 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Windows.Threading;
+using DordaVio.Toolset.Metadata;
+using DordaVio.Toolset.Offload;
+using DordaVio.Toolset.PropertyDatabases;
+using DordaVio.Toolset.Telemetry;
+using DordaVio.Toolset.Telemetry.Service;
+using Qualefen.Chp.Communication;
+using Qualefen.Chp.FirmwareUpdate;
+
+namespace DordaVio.Toolset.Ethernet.Tests
+{
+    /// <summary>
+    /// Starts the Ethernet service as the shell starts it (its caches and options in a folder of
+    /// their own), with discovery asking only the addresses given to AddDevice.
+    /// </summary>
+    internal sealed class Shell : IDisposable
+    {
+        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "EthernetTests" + Guid.NewGuid().ToString("N"));
+        private readonly ChannelDatabase m_channelDatabase;
+        private readonly TelemetryService m_telemetryService;
+
+        public Shell()
+        {
+            // The code's setting: discovery asks only the addresses given (the device stand-in on loopback).
+            Properties.Settings.Default["UseSubnetDiscovery"] = false;
+
+            Directory.CreateDirectory(m_folder);
+            m_channelDatabase = new ChannelDatabase(InFolder("Channels.db"));
+            var deviceNameCache = new DeviceNameCache(InFolder("DeviceNames.bin"));
+            var metadataCache = new MetadataCache(Path.Combine(m_folder, "Metadata"), false, m_channelDatabase, deviceNameCache, new DiagnosticOptions(InFolder("Diagnostics.xml")), false);
+            // The shell passes the outing properties of its resources (a WPF resource); none here.
+            var offloadOptions = new OffloadOptions(InFolder("Offload.xml"), null, false);
+            var pcPrivateDataSetCache = new PCPrivateDataSetCache(Path.Combine(m_folder, "PCPrivate"));
+            var deviceCategoryCache = new NoDeviceCategories();
+            m_telemetryService = new TelemetryService(pcPrivateDataSetCache, m_channelDatabase, new TelemetryOptions(InFolder("Telemetry.xml"), false), offloadOptions, deviceCategoryCache);
+
+            ComponentCache = new FirmwareComponentCache(InFolder("Components.bin"));
+            Service = new EthernetService(InFolder("EthernetService.bin"), deviceNameCache, pcPrivateDataSetCache, metadataCache, m_channelDatabase, offloadOptions,
+                new SynchronizedClocks(), m_telemetryService, new FirmwareCompatibilityCache(InFolder("Compatibility.bin")), ComponentCache,
+                deviceCategoryCache, false);
+            Service.Start();
+        }
+
+        public EthernetService Service { get; }
+
+        /// <summary>
+        /// Gets the cache of firmware component names by product number (the shell fills it from the metadata).
+        /// </summary>
+        public FirmwareComponentCache ComponentCache { get; }
+
+        public void Dispose()
+        {
+            Service.Dispose();
+            m_telemetryService.Dispose();
+            m_channelDatabase.Dispose();
+            try
+            {
+                Directory.Delete(m_folder, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Runs the dispatcher of the calling thread (where the service lives) until the condition
+        /// holds, or the time is up.
+        /// </summary>
+        public static bool PumpUntil(Func<bool> condition, int seconds)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (clock.Elapsed.TotalSeconds > seconds)
+                {
+                    return false;
+                }
+                var frame = new DispatcherFrame();
+                Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => frame.Continue = false));
+                Dispatcher.PushFrame(frame);
+                Thread.Sleep(10);
+            }
+            return true;
+        }
+
+        private string InFolder(string name) => Path.Combine(m_folder, name);
+
+        /// <summary>
+        /// The shell's connection options, with the PC's clock given to the devices.
+        /// </summary>
+        private sealed class SynchronizedClocks : IConnectionOptions
+        {
+            public bool SynchronizePCAndDeviceClocks => true;
+        }
+
+        /// <summary>
+        /// The shell's device category cache, with no categories known.
+        /// </summary>
+        private sealed class NoDeviceCategories : IDeviceCategoryCache
+        {
+            public string ObtainDefaultDeviceCategory(string metafileName) => string.Empty;
+
+            public event EventHandler CacheUpdated { add { } remove { } }
+
+            public void Add(string metafileName, string deviceCategory) { }
+        }
+    }
+}

@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Packaging;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using DordaVio.Toolset.DataSets;
+using Qualefen.Chp.Communication;
+using Qualefen.Chp.Communication.DataSets;
+using Qualefen.Chp.Communication.DataSets.Messages;
+using Stubs.Device;
+using Xunit;
+
+namespace DordaVio.Toolset.Ethernet.Tests
+{
+    /// <summary>
+    /// Watching a device whose setup the device holds (its PC private data set, which the service
+    /// offloads while initializing).
+    /// </summary>
+    public class WatchTests
+    {
+        private static readonly IPAddress s_address = IPAddress.Parse("127.0.0.22");
+        private static readonly Guid s_setupIdentifier = new Guid("0F4C2C55-9E3B-4B8B-A1A2-6D4C8E1B7A10");
+        private const int s_timeoutSeconds = 40;
+
+        [Fact]
+        public void TwoWatchedChannelsReceiveChangingValues()
+        {
+            using (DeviceStandIn.Start(s_address, new DeviceSettings { SetupIdentifier = s_setupIdentifier }, null))
+            using (var shell = new Shell())
+            {
+                StorePCPrivate(protectionCode: null, "Engine speed", "Oil pressure");
+                EthernetDevice device = AddAndWaitForWatch(shell);
+                var speed = new Client("Engine speed");
+                var pressure = new Client("Oil pressure");
+
+                using (device.WatchService.GetChangeScope())
+                {
+                    device.WatchService.Subscribe(new[] { speed, pressure });
+                }
+
+                Assert.True(Shell.PumpUntil(() => speed.Values.Distinct().Count() > 1 && pressure.Values.Distinct().Count() > 1, s_timeoutSeconds));
+            }
+        }
+
+        [Fact]
+        public void ChannelOfAProtectedSetupIsRefusedWithoutALicence()
+        {
+            using (DeviceStandIn.Start(s_address, new DeviceSettings { SetupIdentifier = s_setupIdentifier }, null))
+            using (var shell = new Shell())
+            {
+                StorePCPrivate(new byte[] { 0x51, 0x2A, 0x07, 0x93 }, "Engine speed", "Oil pressure");
+                EthernetDevice device = AddAndWaitForWatch(shell);
+
+                // Oil pressure is protected: the setup's protection code needs a licence, and no dongle holds one.
+                Assert.Contains("Engine speed", device.WatchService.AvailableChannels.Keys);
+                Assert.DoesNotContain("Oil pressure", device.WatchService.AvailableChannels.Keys);
+            }
+        }
+
+        private static EthernetDevice AddAndWaitForWatch(Shell shell)
+        {
+            shell.Service.AddDevice(s_address);
+            Assert.True(Shell.PumpUntil(() => shell.Service.Devices.Any<EthernetDevice>(d => d.State == DeviceStateType.Idle && d.WatchService != null), s_timeoutSeconds));
+            return shell.Service.Devices.Single<EthernetDevice>();
+        }
+
+        /// <summary>
+        /// Stores on the device the PC private data set of a setup that logs the channels given (the
+        /// second of them protected when there is a protection code), packed as the Toolset packs a store.
+        /// </summary>
+        private static void StorePCPrivate(byte[] protectionCode, string firstChannel, string secondChannel)
+        {
+            var store = new MemoryBackedDataSetStore();
+            var channels = new ChannelInformationDataSet(s_setupIdentifier, protectionCode == null ? null : new MemoryStream(protectionCode));
+            channels.AddChannel(new ChannelInformation(firstChannel, 1, DordaVio.Toolset.DataType.U16, Quantity.None, string.Empty, false, false, string.Empty, Enumerable.Empty<string>()) { IsAvailableForWatch = true });
+            channels.AddChannel(new ChannelInformation(secondChannel, 2, DordaVio.Toolset.DataType.U16, Quantity.None, string.Empty, false, protectionCode != null, string.Empty, Enumerable.Empty<string>()) { IsAvailableForWatch = true });
+            channels.CreateDataSet(store);
+
+            var packed = new MemoryStream();
+            using (Package package = Package.Open(packed, FileMode.Create, FileAccess.ReadWrite))
+            {
+                foreach (string name in store.DataSets)
+                {
+                    PackagePart part = package.CreatePart(PackUriHelper.CreatePartUri(new Uri(Uri.EscapeDataString(name), UriKind.Relative)), DataSetStore.PackedDataSetContentType);
+                    using (Stream partStream = part.GetStream(FileMode.Create, FileAccess.Write))
+                    {
+                        store.DataSets[name].Position = 0;
+                        store.DataSets[name].CopyTo(partStream);
+                    }
+                }
+            }
+
+            var message = new StoreDataSetMessage { DataSetName = DataSetStoreOperations.PCPrivateDataSetName };
+            message.SetData(packed.ToArray());
+            using (var connected = new ManualResetEvent(true))
+            using (var handler = new AsyncDataSetSocketHandler(new IPEndPoint(s_address, new DeviceSettings().OSPort), TimeSpan.FromSeconds(10), false))
+            {
+                Assert.Equal(SocketHandlerResult.Succeeded, handler.Connect(CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
+                Assert.Equal(SocketHandlerResult.Succeeded, handler.SendMessage(message, null, CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
+            }
+        }
+
+        /// <summary>
+        /// A watch client that keeps the values it is given.
+        /// </summary>
+        private sealed class Client : IWatchClient
+        {
+            public Client(string channelName)
+            {
+                ChannelName = channelName;
+            }
+
+            public string ChannelName { get; }
+
+            public List<double> Values { get; } = new List<double>();
+
+            public void UpdateValue(double value) => Values.Add(value);
+        }
+    }
+}
