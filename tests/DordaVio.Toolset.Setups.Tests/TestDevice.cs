@@ -194,6 +194,14 @@ namespace DordaVio.Toolset.Setups.Tests
 
             public bool ShowDebugChannels => false;
 
+            public bool ShowTestCompilationButton => false;
+
+            public event EventHandler ShowTestCompilationButtonChanged
+            {
+                add { }
+                remove { }
+            }
+
             public event EventHandler ShowDiagnosticResourcesChanged
             {
                 add { }

@@ -197,7 +197,7 @@ namespace DordaVio.Toolset.Telemetry.Service
         /// <summary>
         /// Gets the bit fields of the outing's bit field channels, keyed by channel name.
         /// </summary>
-        internal IDictionary<string, BitField[]> BitFields
+        public IDictionary<string, BitField[]> BitFields
         {
             get
             {
