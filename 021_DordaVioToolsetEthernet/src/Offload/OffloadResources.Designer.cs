@@ -65,7 +65,7 @@ namespace DordaVio.Toolset.Ethernet.Offload {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to {0}: {1} v{2}..
+        ///   Looks up a localized string similar to {0}: {1}..
         /// </summary>
         internal static string ComponentVersionFormat {
             get {
