@@ -19,12 +19,9 @@ namespace DordaVio.Toolset.Shell
     using Qualefen.Chp.Communication;
     using Qualefen.Chp.FirmwareUpdate;
     using Qualefen.UI.Exceptions;
-    using Pi.Absireece;
-    using DordaVio.Absireece;
     using DordaVio.Diagnostics;
     using DordaVio.Toolset.Branding;
     using DordaVio.Toolset.Components;
-    using DordaVio.Toolset.Components.Config;
     using DordaVio.Toolset.Ethernet;
     using DordaVio.Toolset.Ethernet.CodeLoading;
     using DordaVio.Toolset.Metadata;
@@ -41,6 +38,8 @@ namespace DordaVio.Toolset.Shell
     using DordaVio.Toolset.Telemetry.Service;
     using DordaVio.Toolset.ViewModels;
     using Xceed.Wpf.Toolkit;
+    // The persisted name cache of the devices, not the upgrade page's cache of device versions.
+    using DeviceNameCache = DordaVio.Toolset.DeviceNameCache;
 
     /// <summary>
     /// Interaction logic for App.xaml
@@ -165,7 +164,7 @@ namespace DordaVio.Toolset.Shell
 
             Log.Add(Severity.Info, s_source, "Starting {0} {1} ({2})", m_appTitle, executingAssemblyName.Version, RuntimeInformation.ProcessArchitecture);
 
-            if (RenderModeManager.WindowRenderModeForThisSession == DordaVio.Toolset.Components.Config.RenderMode.Default)
+            if (RenderModeManager.WindowRenderModeForThisSession == RenderMode.Default)
             {
                 Log.Add(Severity.Info, s_source, "Using hardware accelerated rendering");
             }
@@ -337,12 +336,12 @@ namespace DordaVio.Toolset.Shell
             MigratableSettingsOptions migratedOption = ShowMigrateWindow();
             switch (migratedOption)
             {
-                case MigratableSettingsOptions.Close:
+                case MigratableSettingsOptions.MigrateLater:
                     // No further action necessary
                     break;
 
                 case MigratableSettingsOptions.Migrate:
-                case MigratableSettingsOptions.MigrateNone:
+                case MigratableSettingsOptions.Ignore:
                     // Refresh the shell view model with the new settings.
                     CreateShellViewModel();
                     m_shellViewModel.GlobalSettings.CreateSettingsViewModels(true);
@@ -779,7 +778,7 @@ namespace DordaVio.Toolset.Shell
                 var windowInteropHelper = new WindowInteropHelper(MainWindow);
                 IntPtr mainWindowHandle = windowInteropHelper.Handle;
 
-                var created = m_metadataCache.CreateInstance<MetadataSpecificApp>(e.Key, mainWindowHandle, m_commsManager, m_deviceNameCache);
+                var created = m_metadataCache.CreateInstance<MetadataSpecificApp>(e.Key, new object[] { mainWindowHandle, m_commsManager, m_deviceNameCache });
                 if (created != null)
                 {
                     //// Cross domain callback happens synchronously

@@ -6,7 +6,6 @@ namespace DordaVio.Toolset.Shell
     using System.Windows.Input;
 
     using Diagnostics;
-    using Toolset.UI;
 
     using Xceed.Wpf.AvalonDock.Layout;
 

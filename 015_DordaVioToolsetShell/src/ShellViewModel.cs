@@ -4,9 +4,6 @@ namespace DordaVio.Toolset.Shell
     using System.ComponentModel;
     using System.Windows;
     using System.Windows.Threading;
-    using Childs;
-    using Comms;
-    using Configuration.Vehicles;
     using Devices;
     using Diagnostics;
     using Ethernet;
@@ -16,7 +13,7 @@ namespace DordaVio.Toolset.Shell
     using GlobalSettings.Upgrade;
     using Metadata;
     using Offload;
-    using Offload.DataFlow;
+    using DordaVio.Toolset.Offload;
     using PropertyDatabases;
     using RemovableStorage;
     using Setup;
@@ -24,12 +21,10 @@ namespace DordaVio.Toolset.Shell
     using Setups;
     using Setups.Backup;
     using Setups.Favorite;
-    using Specification;
     using Telemetry;
     using Telemetry.Service;
     using ViewModels;
     using Watch.ViewModel;
-    using Watch.ViewModel.Technical;
 
     /// <summary>
     /// Primary Shell view model.
@@ -282,7 +277,7 @@ namespace DordaVio.Toolset.Shell
                 deviceUpdatesService,
                 connectionOptions,
                 setupOptions,
-                metadataCache.MetadataOptions,
+                (MetadataOptions)metadataCache.MetadataOptions,
                 showMigrateSettingsWindow);
 
             Log.Add(Severity.Debug, s_source, "Created Settings Page");

@@ -51,6 +51,25 @@ namespace DordaVio.Toolset.RemovableStorage
         public event EventHandler DeviceNameChanged;
 
         /// <summary>
+        /// Gets the name of the variant (capabilities token) the device logs with; null for none.
+        /// </summary>
+        public string VariantName { get; private set; }
+
+        /// <summary>
+        /// Gets the version of the variant; null for none.
+        /// </summary>
+        public Version VariantVersion { get; private set; }
+
+        /// <summary>
+        /// Sets the variant the device logs with (a null name for none).
+        /// </summary>
+        public void SetVariant(string variantName, Version variantVersion)
+        {
+            VariantName = string.IsNullOrEmpty(variantName) ? null : variantName;
+            VariantVersion = VariantName == null ? null : variantVersion;
+        }
+
+        /// <summary>
         /// Gets or sets how the file's size is chosen.
         /// </summary>
         public StorageAllocationType StorageAllocationType

@@ -213,6 +213,8 @@ namespace DordaVio.Toolset.RemovableStorage
                 configuration.MaximumScrutineeringLoggerOutingRecordCount = ReadUInt(element, "ScrutineeringOutingRecords", configuration.MaximumScrutineeringLoggerOutingRecordCount);
                 configuration.SetupRecordChunkCount = ReadUInt(element, "SetupRecordChunks", configuration.SetupRecordChunkCount);
                 configuration.SetupDataChunkCount = ReadUInt(element, "SetupDataChunks", configuration.SetupDataChunkCount);
+                configuration.SetVariant(element.Attribute("Variant")?.Value,
+                    Version.TryParse(element.Attribute("VariantVersion")?.Value, out Version variantVersion) ? variantVersion : null);
                 if (element.Elements(s_setupFileElement).Any())
                 {
                     configuration.SetupFiles = element.Elements(s_setupFileElement).Select(e => new SetupFile(e.Attribute("Path").Value)).ToList().AsReadOnly();
@@ -239,6 +241,8 @@ namespace DordaVio.Toolset.RemovableStorage
                     new XAttribute("ScrutineeringOutingRecords", c.MaximumScrutineeringLoggerOutingRecordCount),
                     new XAttribute("SetupRecordChunks", c.SetupRecordChunkCount),
                     new XAttribute("SetupDataChunks", c.SetupDataChunkCount),
+                    c.VariantName == null ? null : new XAttribute("Variant", c.VariantName),
+                    c.VariantVersion == null ? null : new XAttribute("VariantVersion", c.VariantVersion),
                     c.SetupFiles.Select(f => new XElement(s_setupFileElement, new XAttribute("Path", f.FilePath))))));
             new XDocument(root).Save(filePath);
         }

@@ -96,7 +96,7 @@ namespace DordaVio.Toolset.Shell.Actions
             get
             {
                 // Any action visibility other than Collapsed maps to Visible.
-                return Action.Visibility == ActionVisibility.Collapsed ? Visibility.Collapsed : Visibility.Visible;
+                return Action.Visibility == ActionVisibility.Hidden ? Visibility.Collapsed : Visibility.Visible;
             }
         }
         private void Action_VisibilityChanged(object sender, EventArgs e)

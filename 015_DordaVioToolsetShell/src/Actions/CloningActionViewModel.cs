@@ -23,7 +23,7 @@ namespace DordaVio.Toolset.Shell.Actions
     public sealed class CloningActionViewModel : DisposableNotifyPropertyChangedBase
     {
         /// <summary>
-        /// Starts as NotInProgress, the default enum value; moves to Reading, then Succeeded or
+        /// Starts as Queued, the default enum value; moves to Processing, then Succeeded or
         /// Failed through callbacks from the action.
         /// </summary>
         private CloningState m_state;
@@ -111,7 +111,7 @@ namespace DordaVio.Toolset.Shell.Actions
                 SaveSettingsCommand.IsExecuteDisabled = true;
                 // Resets the state so that a result from a previous run does not count as this
                 // run's completion.
-                State = CloningState.NotInProgress;
+                State = CloningState.Queued;
                 // Create a memory stream to read from the device, so that if the file
                 // save is successful it will be quicker to copy the stream the the file.
                 Stream memoryStream = new MemoryStream();
@@ -176,7 +176,7 @@ namespace DordaVio.Toolset.Shell.Actions
             if (!LoadSettingsCommand.IsExecuteDisabled)
             {
                 LoadSettingsCommand.IsExecuteDisabled = true;
-                State = CloningState.NotInProgress;
+                State = CloningState.Queued;
                 LibraryImportWindow loadWindow = new LibraryImportWindow(CloningAction.LibraryCategory);
                 loadWindow.SetOwner(MetadataSpecificApp.Current.MainWindowHandle);
                 loadWindow.Title = Resources.LoadSettingsWindowTitle;
@@ -217,8 +217,8 @@ namespace DordaVio.Toolset.Shell.Actions
                     // When the operation completes, dispose any open streams and files
                     switch (value)
                     {
-                        case CloningState.NotInProgress:
-                        case CloningState.Reading:
+                        case CloningState.Queued:
+                        case CloningState.Processing:
                             // Nothing to dispose
                             break;
                         case CloningState.Succeeded:
@@ -291,8 +291,8 @@ namespace DordaVio.Toolset.Shell.Actions
                 bool retVal;
                 switch (State)
                 {
-                    case CloningState.NotInProgress:
-                    case CloningState.Reading:
+                    case CloningState.Queued:
+                    case CloningState.Processing:
                         retVal = false;
                         break;
                     case CloningState.Failed:
@@ -323,8 +323,8 @@ namespace DordaVio.Toolset.Shell.Actions
                 ImageSource retVal;
                 switch (State)
                 {
-                    case CloningState.NotInProgress:
-                    case CloningState.Reading:
+                    case CloningState.Queued:
+                    case CloningState.Processing:
                         // No result image is shown until the operation ends.
                         retVal = null;
                         break;

@@ -112,7 +112,7 @@ namespace DordaVio.Toolset.Shell.Channels
             }
             else
             {
-                result = Research.NaturalStringComparer.Instance.Compare(x.Name, y.Name);
+                result = DordaVio.NaturalStringComparer.Instance.Compare(x.Name, y.Name);
                 if ( result == 0 )
                 {
                     // Names that compare equal naturally, for example differing only in how digits

@@ -189,7 +189,7 @@ namespace DordaVio.Toolset.Shell.Devices
                 // opened, so the two can differ if Discovery is replaced.
                 foreach (var deviceKey in m_service.Discovery.DevicesOnNetwork.Select<IDeviceInfo, IBaseDeviceKey>(deviceInfo => deviceInfo.ToDeviceKey()))
                 {
-                    var activeDevice = activeDevices.FirstOrDefault(d => deviceKey.Equals(d.Key));
+                    var activeDevice = activeDevices.FirstOrDefault<EthernetDevice>(d => deviceKey.Equals(d.Key));
                     var auxiliaryDevice = auxiliaryDevices.Any(d => deviceKey.Equals(d.Key));
 
                     // A device already added as auxiliary is never offered again, whatever its
@@ -301,7 +301,7 @@ namespace DordaVio.Toolset.Shell.Devices
 
                 default:
                     {
-                        throw new Research.UnexpectedEnumValueException("Action", (int)e.Action, typeof(System.Collections.Specialized.NotifyCollectionChangedAction));
+                        throw new DordaVio.UnexpectedEnumValueException("Action", (int)e.Action, typeof(System.Collections.Specialized.NotifyCollectionChangedAction));
                     }
             }
 

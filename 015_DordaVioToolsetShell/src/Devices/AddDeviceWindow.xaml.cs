@@ -88,8 +88,8 @@ namespace DordaVio.Toolset.Shell.Devices
             // The discovery can be null when the offline version is being used.
             if (m_service.Discovery != null)
             {
-                IEnumerable<DeviceKey> linkedDevices = m_service.Devices.Select(x => x.Key);
-                IEnumerable<DeviceKey> noCommsDevices = m_service.Discovery.DevicesOnNetwork;
+                IEnumerable<DeviceKey> linkedDevices = m_service.Devices.Select<EthernetDevice, DeviceKey>(x => x.Key);
+                IEnumerable<DeviceKey> noCommsDevices = m_service.Discovery.DevicesOnNetwork.Select(x => x.ToDeviceKey()).OfType<DeviceKey>();
 
                 m_unusedDevices.Clear();
 
@@ -97,8 +97,7 @@ namespace DordaVio.Toolset.Shell.Devices
                 // distinct objects but equal under that comparer still count as in use.
                 foreach (DeviceKey key in noCommsDevices.Where(x => !linkedDevices.Contains(x, DeviceKeyEqualityComparer.Instance)))
                 {
-                    string name = m_deviceNameCache.GetDeviceName(key.MetafileName);
-                    UnusedDeviceViewModel unusedVM = new UnusedDeviceViewModel(key, name);
+                    UnusedDeviceViewModel unusedVM = new UnusedDeviceViewModel(key, m_deviceNameCache);
                     m_unusedDevices.Add(unusedVM);
                 }
 
@@ -123,7 +122,7 @@ namespace DordaVio.Toolset.Shell.Devices
             UnusedDeviceViewModel unusedVM = UnusedDevices.CurrentItem as UnusedDeviceViewModel;
             if (unusedVM != null)
             {
-                m_service.Devices.Add(new EthernetDevice(m_service, unusedVM.Key));
+                m_service.Devices.Add(new EthernetDevice(m_service, (DeviceKey)unusedVM.Key));
                 Close();
             }
         }

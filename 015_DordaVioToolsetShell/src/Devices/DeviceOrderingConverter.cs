@@ -99,7 +99,7 @@ namespace DordaVio.Toolset.Shell.Devices
                     {
                         // A new enum value without a case here fails at runtime, also from the
                         // constructor.
-                        throw new Research.UnexpectedEnumValueException("deviceOrdering", (int)deviceOrdering, typeof(DeviceOrdering));
+                        throw new DordaVio.UnexpectedEnumValueException("deviceOrdering", (int)deviceOrdering, typeof(DeviceOrdering));
                     }
             }
 

@@ -507,7 +507,7 @@ namespace DordaVio.Toolset.Shell.Devices
         {
             get
             {
-                return m_device.State == DeviceStateType.UnableToContactDevice;
+                return m_device.State == DeviceStateType.Unavailable;
             }
         }
 
@@ -694,7 +694,7 @@ namespace DordaVio.Toolset.Shell.Devices
             get
             {
                 return m_device.SupportsVariants 
-                    && m_device.State == DeviceStateType.Discovered
+                    && m_device.State == DeviceStateType.Idle
                     && m_device.DeviceName != Ethernet.EthernetDevice.UnknownDeviceName;     // if device name not set assume fw does not know its own name
             }
         }
@@ -703,9 +703,9 @@ namespace DordaVio.Toolset.Shell.Devices
         {
             get
             {
-                // Settings can only be edited while the device is in the Discovered state, and
+                // Settings can only be edited while the device is in the Idle state, and
                 // only for Ethernet devices that support association, address change or rename.
-                if (m_device.State != DeviceStateType.Discovered)
+                if (m_device.State != DeviceStateType.Idle)
                 {
                     return false;
                 }
@@ -788,7 +788,7 @@ namespace DordaVio.Toolset.Shell.Devices
             {
                 // For now we can see if the device is currently connected and allow a connection test.
                 // There are other things under this as well but for now I am allowing it.
-                return m_device.State == DeviceStateType.Discovered;
+                return m_device.State == DeviceStateType.Idle;
             }
         }
 

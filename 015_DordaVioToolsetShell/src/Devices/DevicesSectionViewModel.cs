@@ -653,6 +653,22 @@ namespace DordaVio.Toolset.Shell.Devices
         }
 
         /// <summary>
+        /// Makes <see cref="SelectedGroups"/> hold exactly the groups whose devices are all selected.
+        /// </summary>
+        private void UpdateSelectedGroups()
+        {
+            var selectedGroups = Devices.GroupBy(GetDeviceGroupingValue)
+                .Where(group => group.All(SelectedDevices.Contains))
+                .Select(group => group.Key)
+                .ToList();
+
+            foreach (var group in SelectedGroups.Except(selectedGroups).ToList())
+                SelectedGroups.Remove(group);
+            foreach (var group in selectedGroups.Except(SelectedGroups).ToList())
+                SelectedGroups.Add(group);
+        }
+
+        /// <summary>
         /// Updates <see cref="CommandBase.IsExecuteDisabled"/> properties of the commands when the collection of selected devices is changed.
         /// </summary>
         private void SelectedDevices_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -995,7 +1011,7 @@ namespace DordaVio.Toolset.Shell.Devices
         private void ChangeDeviceVariant(DeviceViewModel deviceVM)
         {
             var changeVariantVM = new ChangeVariantViewModel(deviceVM.Device as EthernetDevice);
-            var dialog = new ChangeVariantWindow(changeVariantVM)
+            var dialog = new Setup.ChangeVariantWindow(changeVariantVM)
             {
                 Owner = Application.Current.MainWindow
             };
@@ -1021,7 +1037,7 @@ namespace DordaVio.Toolset.Shell.Devices
             {
                 if (deviceVM is DeviceViewModel deviceViewModel)
                 {
-                    var updateVM = new UpdateDeviceFirmwareViewModel(deviceViewModel.Device, deviceViewModel.Device.Key.ToString(), m_codePackageCache,
+                    var updateVM = new UpdateDeviceFirmwareViewModel((IFirmwareUpdateableDevice)deviceViewModel.Device, deviceViewModel.Device.Key.ToString(), m_codePackageCache,
                         m_deviceNameCache);
                     // Subscribed only for the dialog's lifetime. ShowDialog blocks until it
                     // closes, then the handler is removed before disposal.

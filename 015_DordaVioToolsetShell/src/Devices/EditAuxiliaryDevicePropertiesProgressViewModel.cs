@@ -74,7 +74,7 @@ namespace DordaVio.Toolset.Shell.Devices
 
             if (newIPAddress != null)
             {
-                this.UpdateNetworkAddressOperation = new EthernetUpdateNetworkAddressOperation(newIPAddress);
+                this.UpdateNetworkAddressOperation = new EthernetUpdateNetworkAddressOperation(newIPAddress, null, null);
             }
 
             if (deviceToAssociateWith != null)
@@ -146,9 +146,9 @@ namespace DordaVio.Toolset.Shell.Devices
         /// </value>
         public bool IsRenaming
         {
-            // Only the contacting steps count as in progress; any other step, including one the
+            // Only the renaming step counts as in progress; any other step, including one the
             // operation ends on, reads as not renaming.
-            get { return this.RenameDeviceOperation != null && (this.RenameDeviceOperation.Step == RenameDeviceStep.ContactingDevice || this.RenameDeviceOperation.Step == RenameDeviceStep.ContactingDeviceRetry); }
+            get { return this.RenameDeviceOperation != null && this.RenameDeviceOperation.Step == RenameDeviceStep.RenamingDevice; }
         }
 
         /// <summary>
@@ -170,7 +170,7 @@ namespace DordaVio.Toolset.Shell.Devices
         /// </value>
         public bool IsUpdatingNetworkAddress
         {
-            get { return this.UpdateNetworkAddressOperation != null && (this.UpdateNetworkAddressOperation.Step == UpdateNetworkAddressStep.ContactingDevice || this.UpdateNetworkAddressOperation.Step == UpdateNetworkAddressStep.ContactingDeviceRetry); }
+            get { return this.UpdateNetworkAddressOperation != null && this.UpdateNetworkAddressOperation.Step == UpdateNetworkAddressStep.UpdatingNetworkAddress; }
         }
 
         /// <summary>
@@ -191,7 +191,7 @@ namespace DordaVio.Toolset.Shell.Devices
         /// </value>
         public bool IsAssociatingDevice
         {
-            get { return this.AssociateDeviceOperation != null && (this.AssociateDeviceOperation.Step == AssociateDeviceStep.ContactingDevice || this.AssociateDeviceOperation.Step == AssociateDeviceStep.ContactingDeviceRetry); }
+            get { return this.AssociateDeviceOperation != null && this.AssociateDeviceOperation.Step == AssociateDeviceStep.AssociatingDevice; }
         }
 
         /// <summary>
@@ -212,7 +212,7 @@ namespace DordaVio.Toolset.Shell.Devices
         /// </value>
         public bool IsResettingDevice
         {
-            get { return this.ResetDeviceOperation != null && (this.ResetDeviceOperation.Step == ResetDeviceStep.ContactingDevice || this.ResetDeviceOperation.Step == ResetDeviceStep.ContactingDeviceRetry); }
+            get { return this.ResetDeviceOperation != null && this.ResetDeviceOperation.Step == ResetDeviceStep.ResettingDevice; }
         }
 
         /// <summary>

@@ -155,7 +155,7 @@ namespace DordaVio.Toolset.Shell.Devices
         /// <summary>
         /// Gets whether the device renaming is pending.
         /// </summary>
-        private bool IsRenamePending => null != RenameDeviceOperation && RenameDeviceStep.Idle == RenameDeviceOperation.Step;
+        private bool IsRenamePending => null != RenameDeviceOperation && RenameDeviceStep.Initializing == RenameDeviceOperation.Step;
 
         /// <summary>
         /// Gets the object defining the update network address operation. This property value can be <see langword="null" />.
@@ -170,7 +170,7 @@ namespace DordaVio.Toolset.Shell.Devices
         /// <summary>
         /// Gets whether the updating network address is pending.
         /// </summary>
-        private bool IsUpdateNetworkAddressPending => null != UpdateNetworkAddressOperation && UpdateNetworkAddressStep.Idle == UpdateNetworkAddressOperation.Step;
+        private bool IsUpdateNetworkAddressPending => null != UpdateNetworkAddressOperation && UpdateNetworkAddressStep.Initializing == UpdateNetworkAddressOperation.Step;
 
         /// <summary>
         /// Gets the object defining the device account association operation.  This property value can be <see langword="null" />.
@@ -185,7 +185,7 @@ namespace DordaVio.Toolset.Shell.Devices
         /// <summary>
         /// Gets whether the associate device operation is pending.
         /// </summary>
-        private bool IsAssociateDevicePending => null != AssociateDeviceOperation && AssociateDeviceStep.Idle == AssociateDeviceOperation.Step;
+        private bool IsAssociateDevicePending => null != AssociateDeviceOperation && AssociateDeviceStep.Initializing == AssociateDeviceOperation.Step;
 
         /// <summary>
         /// Gets the object defining the reset device operation. This property can be <see langword="null" />.
@@ -195,12 +195,12 @@ namespace DordaVio.Toolset.Shell.Devices
         /// <summary>
         /// Gets whether the device is currently being reset to commit the operation. 
         /// </summary>
-        public bool IsResettingDevice => null != ResetDeviceOperation && ResetDeviceStep.Resetting == ResetDeviceOperation.Step;
+        public bool IsResettingDevice => null != ResetDeviceOperation && ResetDeviceStep.ResettingDevice == ResetDeviceOperation.Step;
 
         /// <summary>
         /// Gets whether the reset operation is pending.
         /// </summary>
-        private bool IsResetDevicePending => null != ResetDeviceOperation && ResetDeviceStep.Idle == ResetDeviceOperation.Step;
+        private bool IsResetDevicePending => null != ResetDeviceOperation && ResetDeviceStep.Initializing == ResetDeviceOperation.Step;
 
         /// <summary>
         /// Gets whether the device is currently disconnected.

@@ -11,6 +11,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using CodePackage = Qualefen.Chp.CodePackage.CodePackage;
+using Version = System.Version;
 
 namespace DordaVio.Toolset.Shell.Devices
 {

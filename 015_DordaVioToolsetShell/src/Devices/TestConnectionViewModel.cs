@@ -216,7 +216,7 @@ namespace DordaVio.Toolset.Shell.Devices
 
         private void UpdateCanExecuteCommands()
         {
-            bool isExecuteDisabled = TestInProgress || ((Device != null) ? Device.State != DeviceStateType.Ready : AuxiliaryDevice == null);
+            bool isExecuteDisabled = TestInProgress || ((Device != null) ? Device.State != DeviceStateType.Idle : AuxiliaryDevice == null);
 
             TestPacketLossCommand.IsExecuteDisabled = isExecuteDisabled;
             TestBandwidthCommand.IsExecuteDisabled = isExecuteDisabled;

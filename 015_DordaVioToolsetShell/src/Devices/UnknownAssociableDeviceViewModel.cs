@@ -1,5 +1,4 @@
 using System;
-using DordaVio.Toolset.ControlData;
 using System.Globalization;
 using System.Windows.Media;
 

@@ -355,7 +355,7 @@ namespace DordaVio.Toolset.Shell.Devices
                     // Operation becomes null.
                     CleanupOperation();
                     break;
-                case UpdateFirmwareStep.TimeoutExceeded:
+                case UpdateFirmwareStep.TimedOut:
                     // A timeout message from the package manifest takes precedence over the
                     // built-in text.
                     if (!string.IsNullOrEmpty(m_codePackage.Manifest.SendTimeoutMessage))
@@ -370,7 +370,7 @@ namespace DordaVio.Toolset.Shell.Devices
                     UpdateDialog(UserInterfaceState.Timeout);
                     CleanupOperation();
                     break;
-                case UpdateFirmwareStep.Cleanup:
+                case UpdateFirmwareStep.Finalizing:
                     StepSummary = Properties.Resources.UpdateFirmwareStep_Finalizing;
                     CleanupOperation();
                     break;

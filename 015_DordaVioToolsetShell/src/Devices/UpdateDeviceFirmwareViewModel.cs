@@ -3,7 +3,6 @@ using Qualefen.Chp.Communication.Connectivity;
 using DordaVio.Toolset.Metadata;
 using Qualefen.Chp.FirmwareUpdate;
 using Microsoft.Win32;
-using DordaVio.Collections;
 using DordaVio.Diagnostics;
 using DordaVio.Toolset.Ethernet.CodeLoading;
 using DordaVio.Toolset.Shell.Properties;
@@ -22,6 +21,7 @@ using System.Windows;
 using System.Windows.Data;
 using System.Windows.Threading;
 using MessageBox = Xceed.Wpf.Toolkit.MessageBox;
+using Version = System.Version;
 
 namespace DordaVio.Toolset.Shell.Devices
 {
@@ -258,6 +258,16 @@ namespace DordaVio.Toolset.Shell.Devices
         #endregion
 
         #region Methods
+
+        /// <summary>
+        /// Rebuilds the rows from the device's current components.
+        /// </summary>
+        private void PopulateComponents()
+        {
+            Components.Clear();
+            foreach (IFirmwareUpdateDeviceComponent component in Device.Components)
+                Components.Add(new DeviceComponentViewModel(this, component));
+        }
 
         private void CheckVersions()
         {
@@ -667,7 +677,7 @@ namespace DordaVio.Toolset.Shell.Devices
             CheckDeviceMeetsPrerequisiteConditions();
             var updateCommand = UpdateCommand;
             updateCommand.IsExecuteDisabled = (m_codePackage == null
-                || Device == null || !Device.CanUpdateFirmware || (Operation != null && Operation.Step != UpdateFirmwareStep.Aborted)
+                || Device == null || !Device.CanUpdateFirmware || (Operation != null && Operation.Step != UpdateFirmwareStep.Error)
                 || !m_packageIsCompatible || !Components.Any(vm => vm.ShouldUpdate)
                 || (m_codePackage.Prerequisite != null && PrerequisiteConditionsNotMet)
                 || (!string.IsNullOrEmpty(BreakingChangeMessage) && !IsBreakingChangeAccepted));

@@ -23,22 +23,22 @@ namespace DordaVio.Toolset.Shell.Offload
             // already holds device configurations.
             if (loadingDeviceConfigurations)
             {
-                this.Title = string.Format(CultureInfo.CurrentCulture, RLUConfigurationResources.Title_ReadDeviceConfigurations, this.Device.DriveLetter);
-                this.WarningMessage = string.Format(CultureInfo.CurrentCulture, RLUConfigurationResources.Warning_ConfigurationsReplaced, this.Device.DriveLetter);
+                this.Title = string.Format(CultureInfo.CurrentCulture, RLUConfigurationResources.Title_ReadDeviceConfigurations, this.Device.DeviceInfo.DriveLetter);
+                this.WarningMessage = string.Format(CultureInfo.CurrentCulture, RLUConfigurationResources.Warning_ConfigurationsReplaced, this.Device.DeviceInfo.DriveLetter);
             }
             else
             {
-                this.Title = string.Format(CultureInfo.CurrentCulture, RLUConfigurationResources.Title_EraseFiles, this.Device.DriveLetter);
+                this.Title = string.Format(CultureInfo.CurrentCulture, RLUConfigurationResources.Title_EraseFiles, this.Device.DeviceInfo.DriveLetter);
 
                 // When configurations already exist, the warning tells the user to save
                 // workspaces, setups and highlights before the files are deleted.
                 if (parent.HasExistingDeviceConfigurations)
                 {
-                    this.WarningMessage = string.Format(CultureInfo.CurrentCulture, RLUConfigurationResources.Warning_ConfigurationFilesErasedOutings, this.Device.DriveLetter);   
+                    this.WarningMessage = string.Format(CultureInfo.CurrentCulture, RLUConfigurationResources.Warning_ConfigurationFilesErasedOutings, this.Device.DeviceInfo.DriveLetter);   
                 }
                 else
                 {
-                    this.WarningMessage = string.Format(CultureInfo.CurrentCulture, RLUConfigurationResources.Warning_ConfigurationFilesErasedNoOutings, this.Device.DriveLetter);
+                    this.WarningMessage = string.Format(CultureInfo.CurrentCulture, RLUConfigurationResources.Warning_ConfigurationFilesErasedNoOutings, this.Device.DeviceInfo.DriveLetter);
                 }
             }
             

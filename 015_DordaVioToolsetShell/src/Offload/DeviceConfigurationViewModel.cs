@@ -76,7 +76,7 @@ namespace DordaVio.Toolset.Shell.Offload {
 
         /// <summary>
         /// The visibility for the <see cref="E:StorageAllocationType.Fixed"/> and
-        /// <see cref="E:StorageAllocationType.Automatic"/>.
+        /// <see cref="E:StorageAllocationType.Auto"/>.
         /// </summary>
         public Visibility FixedStorageVisibility {
             get { return m_fixedStorageVisibility; }
@@ -102,7 +102,7 @@ namespace DordaVio.Toolset.Shell.Offload {
         }
 
         /// <summary>
-        /// The visibility for the <see cref="E:StorageAllocationType.Automatic"/> and
+        /// The visibility for the <see cref="E:StorageAllocationType.Auto"/> and
         /// <see cref="E:StorageAllocationType.Percentage"/>.
         /// </summary>
         public Visibility AllocatedStorageVisibility {
@@ -131,7 +131,7 @@ namespace DordaVio.Toolset.Shell.Offload {
         /// closes.
         /// </summary>
         private void OnSelectVariantCommand() {
-            Window window = new ChangeVariantWindow( new ChangeVariantViewModel( Configuration ) )
+            Window window = new Setup.ChangeVariantWindow( new ChangeVariantViewModel( Configuration ) )
             {
                 Owner = Application.Current.MainWindow,
                 Title = OffloadResources.Title_ChooseVariant,
@@ -140,13 +140,13 @@ namespace DordaVio.Toolset.Shell.Offload {
         }
 
         /// <summary>
-        /// Automatic shows only the allocated field, Fixed shows only the fixed field, and
+        /// Auto shows only the allocated field, Fixed shows only the fixed field, and
         /// Percentage shows the percentage and allocated fields. Each setter raises a change only
         /// when the value differs.
         /// </summary>
         private void UpdateAllocationVisibilities() {
             switch ( Configuration.StorageAllocationType ) {
-                case StorageAllocationType.Automatic: {
+                case StorageAllocationType.Auto: {
                     FixedStorageVisibility = Visibility.Collapsed;
                     PercentageStorageVisibility = Visibility.Collapsed;
                     AllocatedStorageVisibility = Visibility.Visible;

@@ -346,25 +346,24 @@ namespace DordaVio.Toolset.Shell.Offload
             {
                 switch (Device.State)
                 {
-                    case DeviceStateType.AllocatingMemory:
-                    case DeviceStateType.Configuring:
-                    case DeviceStateType.DeallocatingMemory:
-                    case DeviceStateType.ResettingTime:
-                        // While the device is allocating memory, configuring, deallocating or
-                        // resetting time, the outing list is hidden, but the command states are
-                        // still read below.
+                    case DeviceStateType.Busy:
+                    case DeviceStateType.Sending:
+                    case DeviceStateType.SendingToAuxiliaries:
+                    case DeviceStateType.SendingUpdates:
+                    case DeviceStateType.UpdatingFirmware:
+                        // While the device is busy changing its setup, memory or firmware, the
+                        // outing list is hidden, but the command states are still read below.
                         DisplayOffloads = false;
                         break;
-                    case DeviceStateType.Armed:
-                    case DeviceStateType.AwaitingGpsFix:
-                    case DeviceStateType.AwaitingLoggerSynchronization:
-                    case DeviceStateType.Communicating:
+                    case DeviceStateType.Disconnected:
+                    case DeviceStateType.Initializing:
                     case DeviceStateType.Idle:
-                    case DeviceStateType.Initialising:
-                    case DeviceStateType.Logging:
-                    case DeviceStateType.OutingReset:
-                    case DeviceStateType.RetrievingLastOutingInformation:
-                    case DeviceStateType.Synchronizing:
+                    case DeviceStateType.CheckingDataSets:
+                    case DeviceStateType.Offloading:
+                    case DeviceStateType.Error:
+                    case DeviceStateType.NotSupported:
+                    case DeviceStateType.Unavailable:
+                    case DeviceStateType.Disposed:
                         DisplayOffloads = true;
                         break;
                     default:

@@ -253,7 +253,7 @@ namespace DordaVio.Toolset.Shell.Offload
             }
         }
 
-        protected ObservableCollection<Research.Toolset.Offload.IOuting> SourceOutings
+        protected ObservableCollection<DordaVio.Toolset.Offload.IOuting> SourceOutings
         {
             get
             {

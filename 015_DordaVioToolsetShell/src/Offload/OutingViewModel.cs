@@ -125,7 +125,7 @@ namespace DordaVio.Toolset.Shell.Offload
             // Offloaded or active outings are always shown; other outings are hidden when they are
             // marked for deletion or short, unless the matching show option is on.
             bool shouldShow = (Outing.Status.State == OutingOffloadState.Offloaded ||
-                               Outing.Status.State == OutingOffloadState.OffloadedNotAvailableOnDevice ||
+                               Outing.Status.State == OutingOffloadState.OffloadedNoLongerAvailable ||
                                Outing.IsActive)
                 || ((m_parent.Parent.ShowDeletedOutings || !Outing.IsMarkedForDeletion)
                 && (m_parent.Parent.ShowShortOutings || !Outing.IsShort));

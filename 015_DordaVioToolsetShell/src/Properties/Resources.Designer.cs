@@ -450,5 +450,167 @@ namespace DordaVio.Toolset.Shell.Properties {
                 return ResourceManager.GetString("WritingSettingsToDevice", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Initializing.
+        /// </summary>
+        internal static string UpdateFirmwareStep_BeforeInitialize {
+            get {
+                return ResourceManager.GetString("UpdateFirmwareStep_BeforeInitialize", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Waiting for device to restart.
+        /// </summary>
+        internal static string UpdateFirmwareStep_CheckingDeviceCapabilities {
+            get {
+                return ResourceManager.GetString("UpdateFirmwareStep_CheckingDeviceCapabilities", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Removing setup.
+        /// </summary>
+        internal static string UpdateFirmwareStep_DeletingSetup {
+            get {
+                return ResourceManager.GetString("UpdateFirmwareStep_DeletingSetup", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Preparing file.
+        /// </summary>
+        internal static string UpdateFirmwareStep_PreparingFileForSend {
+            get {
+                return ResourceManager.GetString("UpdateFirmwareStep_PreparingFileForSend", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Awaiting file request.
+        /// </summary>
+        internal static string UpdateFirmwareStep_WaitingForFileRequest {
+            get {
+                return ResourceManager.GetString("UpdateFirmwareStep_WaitingForFileRequest", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Transferring file.
+        /// </summary>
+        internal static string UpdateFirmwareStep_TransferringFile {
+            get {
+                return ResourceManager.GetString("UpdateFirmwareStep_TransferringFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Validating file.
+        /// </summary>
+        internal static string UpdateFirmwareStep_ValidatingFileVersion {
+            get {
+                return ResourceManager.GetString("UpdateFirmwareStep_ValidatingFileVersion", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Awaiting post-update programming.
+        /// </summary>
+        internal static string UpdateFirmwareStep_WaitingForPostUpdateProgramming {
+            get {
+                return ResourceManager.GetString("UpdateFirmwareStep_WaitingForPostUpdateProgramming", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Awaiting file restart.
+        /// </summary>
+        internal static string UpdateFirmwareStep_Completed {
+            get {
+                return ResourceManager.GetString("UpdateFirmwareStep_Completed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Error.
+        /// </summary>
+        internal static string UpdateFirmwareStep_Error {
+            get {
+                return ResourceManager.GetString("UpdateFirmwareStep_Error", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Timed out.
+        /// </summary>
+        internal static string UpdateFirmwareStep_TimedOut {
+            get {
+                return ResourceManager.GetString("UpdateFirmwareStep_TimedOut", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Finalising.
+        /// </summary>
+        internal static string UpdateFirmwareStep_Finalizing {
+            get {
+                return ResourceManager.GetString("UpdateFirmwareStep_Finalizing", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Compiling the setup....
+        /// </summary>
+        internal static string SendSummary_Compiling {
+            get {
+                return ResourceManager.GetString("SendSummary_Compiling", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Compiling the setup updates....
+        /// </summary>
+        internal static string SendSummary_CompilingUpdates {
+            get {
+                return ResourceManager.GetString("SendSummary_CompilingUpdates", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to The setup failed to compile..
+        /// </summary>
+        internal static string SendSummary_SetupFailedToCompile {
+            get {
+                return ResourceManager.GetString("SendSummary_SetupFailedToCompile", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to The setup updates failed to compile..
+        /// </summary>
+        internal static string SendSummary_SetupUpdatesFailedToCompile {
+            get {
+                return ResourceManager.GetString("SendSummary_SetupUpdatesFailedToCompile", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to A fatal error occurred while compiling the setup..
+        /// </summary>
+        internal static string SendSummary_FatalErrorCompilingSetup {
+            get {
+                return ResourceManager.GetString("SendSummary_FatalErrorCompilingSetup", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to A fatal error occurred while compiling the setup updates..
+        /// </summary>
+        internal static string SendSummary_FatalErrorCompilingSetupUpdates {
+            get {
+                return ResourceManager.GetString("SendSummary_FatalErrorCompilingSetupUpdates", resourceCulture);
+            }
+        }
     }
 }

@@ -16,6 +16,9 @@ namespace DordaVio.Toolset.Shell.Setup
     using System.Runtime.CompilerServices;
     using System.Windows;
     using System.Windows.Input;
+    // The framework's error interface, which WPF bindings read (not the setups' own copy of it).
+    using INotifyDataErrorInfo = System.ComponentModel.INotifyDataErrorInfo;
+    using DataErrorsChangedEventArgs = System.ComponentModel.DataErrorsChangedEventArgs;
 
     /// <summary>
     /// Provides a view model for applying a <see cref="MergeFile"/> to a setup.

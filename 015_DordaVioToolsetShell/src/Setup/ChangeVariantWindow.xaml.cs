@@ -9,7 +9,7 @@ namespace DordaVio.Toolset.Shell.Setup
     [SuppressMessage("Microsoft.Usage", "CA2214:DoNotCallOverridableMethodsInConstructors", Justification = "USed to implement base 'UpdateCanExecute'.")]
     public partial class ChangeVariantWindow : Window
     {
-        public ChangeVariantWindow(ChangeVariantViewModel viewModel)
+        public ChangeVariantWindow(BaseChangeVariantViewModel viewModel)
         {
             if (viewModel == null)
             {
@@ -27,14 +27,14 @@ namespace DordaVio.Toolset.Shell.Setup
             // A cancelled close reports false to ShowDialog, any other close reports true.
             this.DialogResult = !e.Cancel;
 
-            ((ChangeVariantViewModel)sender).Close -= this.viewModel_Close;
+            ((BaseChangeVariantViewModel)sender).Close -= this.viewModel_Close;
 
             this.Close();
         }
 
         private void ListViewItem_DoubleClick(object sender, MouseButtonEventArgs e)
         {
-            ChangeVariantViewModel vm = this.DataContext as ChangeVariantViewModel;
+            BaseChangeVariantViewModel vm = this.DataContext as BaseChangeVariantViewModel;
 
             if (vm != null)
             {

@@ -216,7 +216,7 @@ namespace DordaVio.Toolset.Shell.Setup
             // again by each Any, Count and Select below.
             var errors = m_setup.ValidationResults.Where(v => v.Severity == ValidationSeverity.Critical || v.Severity == ValidationSeverity.Error);
             var warnings = m_setup.ValidationResults.Where(v => v.Severity == ValidationSeverity.Warning);
-            var infos = m_setup.ValidationResults.Where(v => v.Severity == ValidationSeverity.Info);
+            var infos = m_setup.ValidationResults.Where(v => v.Severity == ValidationSeverity.Informational);
 
             // A group header is added only when it has members, so an empty severity shows no
             // header and adds no text.
@@ -264,7 +264,7 @@ namespace DordaVio.Toolset.Shell.Setup
         private readonly ObservableCollection<object> m_validationResults = new ObservableCollection<object>();
         private readonly ValidationResultGroupViewModel m_errorGroup = new ValidationResultGroupViewModel(ValidationSeverity.Error);
         private readonly ValidationResultGroupViewModel m_warningGroup = new ValidationResultGroupViewModel(ValidationSeverity.Warning);
-        private readonly ValidationResultGroupViewModel m_infoGroup = new ValidationResultGroupViewModel(ValidationSeverity.Info);
+        private readonly ValidationResultGroupViewModel m_infoGroup = new ValidationResultGroupViewModel(ValidationSeverity.Informational);
         private readonly ICollectionView m_validationResultsView;
 
         private bool m_hasValidationResults;

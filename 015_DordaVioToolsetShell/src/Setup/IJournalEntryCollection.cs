@@ -22,6 +22,11 @@ namespace DordaVio.Toolset.Shell.Setup
         int CurrentPosition { get; }
 
         /// <summary>
+        /// Gets the position of an entry in the journal, or -1 when it holds none.
+        /// </summary>
+        int IndexOf(JournalEntry item);
+
+        /// <summary>
         /// When the last added journal entry has changed.
         /// </summary>
         event EventHandler CurrentChanged;

@@ -20,7 +20,6 @@ using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.Setups;
 using DordaVio.Toolset.Setups.ViewModels;
 using DordaVio.Toolset.Shell.Setup.Comparison;
-using Xceed.Wpf.AvalonDock.Layout.Serialization;
 using Xceed.Wpf.Toolkit;
 using MessageBox = Xceed.Wpf.Toolkit.MessageBox;
 
@@ -436,7 +435,7 @@ namespace DordaVio.Toolset.Shell.Setup
                 ISetup setup = m_setupPackage.Setup;
                 if (setup != null)
                 {
-                    result = !setup.HasUnsavedChanges && !setup.ValidationResults.Any(result2 => result2.Severity == ValidationSeverity.Error || result2.Severity == ValidationSeverity.Fatal);
+                    result = !setup.HasUnsavedChanges && !setup.ValidationResults.Any(result2 => result2.Severity == ValidationSeverity.Error || result2.Severity == ValidationSeverity.Critical);
                 }
 
                 return result;
@@ -497,7 +496,7 @@ namespace DordaVio.Toolset.Shell.Setup
                         SetupSendStatus sendStatus;
                         if (SendStatus.TryGetValue(string.Empty, out sendStatus))
                         {
-                            if (sendStatus == SetupSendStatus.Complete || sendStatus == SetupSendStatus.CompleteAutoTuned)
+                            if (sendStatus == SetupSendStatus.ReadySetupsEqual)
                             {
                                 result = m_setupPackage.Setup.LastSentIdentifier == m_setupMonitor.ActiveDevice.SetupIdentifier;
                             }
@@ -615,7 +614,7 @@ namespace DordaVio.Toolset.Shell.Setup
                 bool error = false;
                 try
                 {
-                    using (SetupLockingInformation lockInformation = SetupPackage.GetLockingInformation(m_setupPackage.FileName, LockType.Send))
+                    using (SetupLockingInformation lockInformation = SetupPackage.GetLockingInformation(m_setupPackage.FileName, LockType.Setup))
                     {
                         // If the lock data does not allow the send, the send can still go ahead
                         // when the device's variant and protection code match the setup. See
@@ -687,7 +686,7 @@ namespace DordaVio.Toolset.Shell.Setup
                 bool error = false;
                 try
                 {
-                    using (SetupLockingInformation lockInformation = SetupPackage.GetLockingInformation(m_setupPackage.FileName, LockType.Send))
+                    using (SetupLockingInformation lockInformation = SetupPackage.GetLockingInformation(m_setupPackage.FileName, LockType.Setup))
                     {
                         // Unlike DoSend, there is no variant-version fallback here, so updates are
                         // compiled only when the lock check itself allows the send.

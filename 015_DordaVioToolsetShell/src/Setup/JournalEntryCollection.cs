@@ -281,6 +281,14 @@ namespace DordaVio.Toolset.Shell.Setup
         }
 
         /// <summary>
+        /// Gets the position of an entry in the journal, or -1 when it holds none.
+        /// </summary>
+        public int IndexOf(JournalEntry item)
+        {
+            return m_journalEntries.IndexOf(item);
+        }
+
+        /// <summary>
         /// Copies the entire <see cref="JournalEntryCollection"/> to a compatible one-dimensional <see cref="JournalEntry" />
         /// array, starting at the specified index of the target array.
         /// </summary>

@@ -98,10 +98,10 @@ namespace DordaVio.Toolset.Shell.Setup
         {
             List<MergeReportItem> mergeReportItems = new List<MergeReportItem>();
 
-            // Pairs with state None are left out of the report entirely.
+            // Pairs with no differences are left out of the report entirely.
             foreach (
                 IObjectPairViewModel pair in
-                    mergeComparison.NodePairs.Where(n => n.State != SetupComparisonState.None))
+                    mergeComparison.NodePairs.Where(n => n.State != SetupComparisonState.NoDifferences))
             {
                 MergeReportItem mergeReportItem = new MergeReportItem(pair.DisplayName, pair.State);
 
@@ -120,7 +120,7 @@ namespace DordaVio.Toolset.Shell.Setup
 
         private void AddChildren(MergeReportItem parentNode, IObjectPairViewModel parent)
         {
-            foreach (IObjectPairViewModel pair in parent.Children.Where(c => c.State != SetupComparisonState.None))
+            foreach (IObjectPairViewModel pair in parent.Children.Where(c => c.State != SetupComparisonState.NoDifferences))
             {
                 MergeReportItem childNode = new MergeReportItem(pair.DisplayName, pair.State);
 

@@ -26,14 +26,14 @@ namespace DordaVio.Toolset.Shell.Setup
         private object m_currentViewModel;
         private SetupElement m_currentElement;
         private SetupElement m_rootElement;
-        private Setup m_setup;
+        private DordaVio.Toolset.Setups.Setup m_setup;
         private readonly Dictionary<Type, RegisterRootViewModelAttribute> m_rootViewModelAttributes = new Dictionary<Type, RegisterRootViewModelAttribute>();
 
         private readonly JournalEntryCollection m_journal = new JournalEntryCollection();
 
         private const string s_source = "NavigationService";
 
-        internal NavigationService(Setup setup, Func<Type, IEnumerable<AssemblyCustomAttributeInfo>> assemblyAttributesGetter)
+        internal NavigationService(DordaVio.Toolset.Setups.Setup setup, Func<Type, IEnumerable<AssemblyCustomAttributeInfo>> assemblyAttributesGetter)
         {
             if (setup == null)
             {
@@ -144,7 +144,7 @@ namespace DordaVio.Toolset.Shell.Setup
                     {
                         var protectionCodeSetupFile =
                             this.m_setup.ResolveResource<ProtectionCode>(ProtectionCode.ChannelProtectionKey);
-                        Stream stream = protectionCodeSetupFile?.Code;
+                        MemoryStream stream = protectionCodeSetupFile?.Code;
                         if (stream != null)
                         {
                             // The resource is locked when root view models are being iterated over if the
@@ -264,8 +264,8 @@ namespace DordaVio.Toolset.Shell.Setup
                         // Protection takes priority, then a missing root element; otherwise the
                         // node is reported as not visible.
                         var error =    protectedElementFound
-                                            ? NavigationError.ProtectedElementNotUnlocked
-                                            : this.RootElement == null ? NavigationError.UXCompatibilityProblem : NavigationError.NodeNotVisible;
+                                            ? NavigationError.Protected
+                                            : this.RootElement == null ? NavigationError.NoViewModelsRegistered : NavigationError.AncestorNodeIsHidden;
                         this.CurrentRootViewModel = CreateNavigationError(error, this.m_currentElement);
                     }
                 }
@@ -288,13 +288,13 @@ namespace DordaVio.Toolset.Shell.Setup
             {
                 switch (node.Visibility)
                 {
-                    // Automatic counts as not visible and Locked as visible, and a null node is
-                    // not visible. Any other value throws rather than defaulting.
+                    // Only Hidden counts as not visible; ReadOnly and Locked are visible, and a
+                    // null node is not visible. Any other value throws rather than defaulting.
                     case SetupNodeVisibility.Hidden:
-                    case SetupNodeVisibility.Automatic:
                         correspondingNodeVisible = false;
                         break;
-                    case SetupNodeVisibility.Shown:
+                    case SetupNodeVisibility.Editable:
+                    case SetupNodeVisibility.ReadOnly:
                     case SetupNodeVisibility.Locked:
                         correspondingNodeVisible = true;
                         break;

@@ -418,14 +418,14 @@ namespace DordaVio.Toolset.Shell.Setup
         /// <returns>True if the node's visibility setting indicates it is visible</returns>
         private static bool IsNodeVisible(SetupNodeSummaryViewModel vm)
         {
-            // Only the two manual visibility settings count as visible, and Dynamic alone does
-            // not. Any value outside the enum throws rather than hiding the node silently.
+            // Every setting but Hidden counts as visible. Any value outside the enum throws
+            // rather than hiding the node silently.
             switch (vm.Node.Visibility)
             {
-                case SetupNodeVisibility.ManualOnly:
-                case SetupNodeVisibility.ManualOrDynamic:
+                case SetupNodeVisibility.Editable:
+                case SetupNodeVisibility.ReadOnly:
+                case SetupNodeVisibility.Locked:
                     return true;
-                case SetupNodeVisibility.Dynamic:
                 case SetupNodeVisibility.Hidden:
                     return false;
                 default:

@@ -117,7 +117,7 @@ namespace DordaVio.Toolset.Shell.Setup
             {
                 // The empty key is the device-level status. The dictionary indexer throws
                 // KeyNotFoundException if the inner view model reports no entry for it.
-                return SendStatus[string.Empty] == SetupSendStatus.OnDevice;
+                return SendStatus[string.Empty] == SetupSendStatus.ReadySetupsEqual;
             }
         }
 
@@ -207,9 +207,9 @@ namespace DordaVio.Toolset.Shell.Setup
         private void UpdateCanSend()
         {
             var canSendAny = false;
-            // When the device-level status is NotOnDevice and setup updates are not allowed, no
+            // When the device-level status is ReadySetupsNotEqual and setup updates are not allowed, no
             // auxiliary is evaluated, and CanSend and CanSendUpdates both end up false.
-            if(Settings.Default.AllowSetupUpdates || SendStatus[string.Empty] != SetupSendStatus.NotOnDevice)
+            if(Settings.Default.AllowSetupUpdates || SendStatus[string.Empty] != SetupSendStatus.ReadySetupsNotEqual)
             {
                 foreach(var auxiliary in m_auxiliaries)
                 {
@@ -237,33 +237,33 @@ namespace DordaVio.Toolset.Shell.Setup
                 switch(sendStatus)
                 {
                     // These statuses block sending to this auxiliary.
-                    case SetupSendStatus.AuxiliaryUnknown:
-                    case SetupSendStatus.AuxiliaryError:
-                    case SetupSendStatus.AuxiliaryDoesNotSupportChecksum:
-                    case SetupSendStatus.AuxiliaryDoesNotSupportDynamicDataSet:
-                    case SetupSendStatus.AuxiliaryDoesNotSupportProtocolVersion:
-                    case SetupSendStatus.AuxiliaryDoesNotSupportSendChecksum:
-                    case SetupSendStatus.AuxiliaryDoesNotSupportSendDynamicDataSet:
-                    case SetupSendStatus.MetadataDoesNotMatchDevice:
-                    case SetupSendStatus.ManufacturerVersionMismatch:
+                    case SetupSendStatus.NoActiveDevice:
+                    case SetupSendStatus.ActiveDeviceIsTelemetryDevice:
+                    case SetupSendStatus.MetafileNameMismatch:
+                    case SetupSendStatus.DeviceMetafileVersionTooLow:
+                    case SetupSendStatus.SetupMetafileVersionTooLow:
+                    case SetupSendStatus.ValidationErrors:
+                    case SetupSendStatus.DeviceDisconnected:
+                    case SetupSendStatus.DeviceInitializingOrBusy:
+                    case SetupSendStatus.DeviceSending:
+                    case SetupSendStatus.DeviceCheckingDataSets:
+                    case SetupSendStatus.DeviceError:
+                    case SetupSendStatus.DeviceNotSupported:
                     case SetupSendStatus.VariantMismatch:
-                    case SetupSendStatus.VariantVersionMismatch:
-                    case SetupSendStatus.NoSize:
-                    case SetupSendStatus.NoCrc:
-                    case SetupSendStatus.NoFile:
-                    case SetupSendStatus.NoSck:
-                    case SetupSendStatus.SetupCorrupt:
-                    case SetupSendStatus.SetupNotInCache:
+                    case SetupSendStatus.VariantMismatchCanOnlyChangeSetupToMatchDevice:
+                    case SetupSendStatus.VariantMismatchDeviceNotLicensedForVariant:
+                    case SetupSendStatus.VariantMismatchDeviceDoesNotSupportVariants:
+                    case SetupSendStatus.LicenseRequiredToSendUnlockedSetup:
+                    case SetupSendStatus.DeviceOffloading:
+                    case SetupSendStatus.DeviceFirmwareUpdating:
+                    case SetupSendStatus.DeviceUnavailable:
                         auxiliary.CanSend = false;
                         break;
 
-                    // These statuses allow sending, including the warning states of being out of
-                    // date, a tamper warning or a manufacturer version mismatch.
-                    case SetupSendStatus.NotOnDevice:
-                    case SetupSendStatus.OnDevice:
-                    case SetupSendStatus.NotOnDevice_OutOfDate:
-                    case SetupSendStatus.OnDevice_TamperWarning:
-                    case SetupSendStatus.OnDevice_ManufacturerVersionMismatch:
+                    // These statuses allow sending, whether or not the setup on the device
+                    // already equals this one.
+                    case SetupSendStatus.ReadySetupsEqual:
+                    case SetupSendStatus.ReadySetupsNotEqual:
                         auxiliary.CanSend = true;
                         canSendAny = true;
                         break;
@@ -665,7 +665,7 @@ namespace DordaVio.Toolset.Shell.Setup
             // This object goes in as the owner so the inner view model can call back across the
             // remoting boundary. The cast throws InvalidCastException if the unwrapped object is
             // not an InnerSetupViewModel.
-            m_innerViewModel = (InnerSetupViewModel)cache.CreateInstance<InnerSetupViewModel>(key, fileName, RenderModeManager.WindowRenderModeForThisSession, this, openingDuringSend, openingDuringSetupComparison).Unwrap();
+            m_innerViewModel = (InnerSetupViewModel)cache.CreateInstance<InnerSetupViewModel>(key, new object[] { fileName, RenderModeManager.WindowRenderModeForThisSession, this, openingDuringSend, openingDuringSetupComparison }).Unwrap();
             Log.Add(Severity.Debug, s_logSource, "Inner setup VM created");
             // Registering the sponsor with the inner view model's lease stops remoting lease
             // expiry from disconnecting it while this object still uses it. Dispose unregisters

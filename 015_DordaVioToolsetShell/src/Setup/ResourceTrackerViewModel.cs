@@ -11,14 +11,12 @@ using System.Windows.Data;
 using DordaVio;
 using DordaVio.Toolset.Metadata;
 using Setups = DordaVio.Toolset.Setups;
-using DordaVio.Utilities;
 using DordaVio.Toolset.ViewModels;
 using DordaVio.Toolset.Setups;
 #endregion  //  Version 11 using statements
 
 #region Version 12
 //Toolset project
-using AccessControl = DordaVio.Toolset.AccessControl;  
 #endregion  //  Version 12
 
 namespace DordaVio.Toolset.Shell.Setup
@@ -917,7 +915,7 @@ namespace DordaVio.Toolset.Shell.Setup
                 ((IMarshalByRefObject)MetadataContext.Current
                     .DiagnosticOptions).GetLifetimeServiceAsILease().Register(m_sponsor);
                 MetadataContext.Current.DiagnosticOptions.ShowDiagnosticResourcesChanged +=
-                    new EventHandler<EventArgs>(DiagnosticOptions_ShowDiagnosticResourcesChanged);
+                    new EventHandler(DiagnosticOptions_ShowDiagnosticResourcesChanged);
             }
 
             /// <summary>
@@ -943,7 +941,7 @@ namespace DordaVio.Toolset.Shell.Setup
                 if (disposing && !m_disposed)
                 {
                     MetadataContext.Current.DiagnosticOptions.ShowDiagnosticResourcesChanged -=
-                        new EventHandler<EventArgs>(DiagnosticOptions_ShowDiagnosticResourcesChanged);
+                        new EventHandler(DiagnosticOptions_ShowDiagnosticResourcesChanged);
                     ((IMarshalByRefObject)MetadataContext.Current
                         .DiagnosticOptions).GetLifetimeServiceAsILease().Unregister(m_sponsor);
 

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using DordaVio.Toolset.Send;
 using DordaVio.Toolset.ViewModels;
 
 namespace DordaVio.Toolset.Shell.Setup
@@ -189,8 +190,8 @@ namespace DordaVio.Toolset.Shell.Setup
         /// </summary>
         public bool ShowCancelWarning
         {
-            // The warning is hidden during the Sending phase even when cancel is allowed.
-            get { return m_sendProgress.AllowCancel && m_sendProgress.SendPhase != SendPhase.Sending; }
+            // The warning is hidden during the Send phase even when cancel is allowed.
+            get { return m_sendProgress.AllowCancel && m_sendProgress.SendPhase != SendPhase.Send; }
         }
 
         /// <summary>

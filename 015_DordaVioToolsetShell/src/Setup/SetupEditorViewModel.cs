@@ -1,4 +1,5 @@
 using System.Windows.Input;
+using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.Setups;
 using DordaVio.Toolset.ViewModels;
 
@@ -27,14 +28,14 @@ namespace DordaVio.Toolset.Shell.Setup
 
             // The navigation service is created first because the navigation view model and the
             // error tracker both take it.
-            m_navigationService = new NavigationService(m_setup);
+            m_navigationService = new NavigationService(m_setup, MetadataContext.Current.GetAssemblyAttributes);
             m_navigationServiceViewModel = new NavigationServiceViewModel(m_navigationService, m_setup);
 
             NavigateToElementBinding = new CommandBinding(NavigateToElement, OnNavigateToElement);
 
             m_errorsTrackerViewModel = new ErrorTrackerViewModel(m_setup, m_navigationService);
             m_resourceTrackerViewModel = new ResourceTrackerViewModel(m_setup);
-            m_versionControlViewModel = new VersionControlViewModel(m_setup, setupVersion, versionControl, messageBoxHelper, applicationWrapper, changelogDialogDisplayer, isReadOnly);
+            m_versionControlViewModel = new VersionControlViewModel(m_setup.Name, m_setup.ProtectionCodeMatchesLicense, m_setup.IsLocked, m_setup, setupVersion, versionControl, messageBoxHelper, applicationWrapper, changelogDialogDisplayer, isReadOnly);
 
             m_changelogHistoryItem = new ChangelogHistoryMenuItem();
             m_changelogHistoryItem.SetChangelog(m_versionControlViewModel.Changelog);

@@ -1,4 +1,3 @@
-using DordaVio.Toolset.Messages.Setups;
 
 namespace DordaVio.Toolset.Shell.Setup
 {

@@ -14,7 +14,6 @@ using DordaVio.Toolset.Setups;
 using DordaVio.Toolset.Setups.Changelog;
 using DordaVio.Toolset.Setups.Favorite;
 using DordaVio.Toolset.Shell.Setup.Tags;
-using DordaVio.Toolset.Tags;
 using DordaVio.Toolset.ViewModels;
 using ISetupChangelog=DordaVio.Toolset.Setups.Changelog.ISetupChangelog;
 
@@ -681,7 +680,7 @@ namespace DordaVio.Toolset.Shell.Setup
                     // With no matching manufacturer at all, Any returns false and the licence is
                     // reported invalid.
                     licenseIsValid = ComponentManager.Instance.GetManufacturers()
-                                                               .Where(m => ProtectionCode.ToArray().SequenceEqual(m.ProtectionCode))
+                                                               .Where(m => ProtectionCode.ToArray().SequenceEqual(m.ProtectionCode.ToArray()))
                                                                .Any(i => i.IsValid);
                 }
 
@@ -703,7 +702,7 @@ namespace DordaVio.Toolset.Shell.Setup
                 // no valid entry has been seen yet. With no matching entries the default "not
                 // licensed" text is returned.
                 foreach (var info in ComponentManager.Instance.GetManufacturers().
-                                                               Where(m => ProtectionCode.ToArray().SequenceEqual(m.ProtectionCode)))
+                                                               Where(m => ProtectionCode.ToArray().SequenceEqual(m.ProtectionCode.ToArray())))
                 {
                     if (info.IsValid)
                     {
@@ -1119,7 +1118,7 @@ namespace DordaVio.Toolset.Shell.Setup
             if (m_isLocked == null && !InError)
             {
                 bool empty;
-                m_isLocked = CheckLockingInformation(LockType.Data, out empty);
+                m_isLocked = CheckLockingInformation(LockType.Setup, out empty);
                 m_isEmpty  = empty;
             }
         }
@@ -1157,10 +1156,10 @@ namespace DordaVio.Toolset.Shell.Setup
                         // lock data, then the setup is corrupt.
                         if (info.LockData != null && info.LockData.Length > 0)
                         {
-                            // Only the Data lock type is actually evaluated. For LockType.Setup
-                            // this call just checks that lock data is present and marks the setup
-                            // corrupt when it is not.
-                            if (SupportsLocking && lockType == LockType.Data)
+                            // Only the setup's own lock is evaluated; other lock types only
+                            // check that lock data is present (marking the setup corrupt when it
+                            // is not).
+                            if (SupportsLocking && lockType == LockType.Setup)
                             {
                                 try
                                 {

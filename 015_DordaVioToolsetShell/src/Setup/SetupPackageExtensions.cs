@@ -22,7 +22,7 @@ namespace DordaVio.Toolset.Shell.Setup
         /// <returns>
         ///   <c>true</c> if this instance can change variant; otherwise, <c>false</c>.
         /// </returns>
-        public static bool CanChangeVariant(string setupFilePath,
+        public static bool CanChangeVariant(this string setupFilePath,
             ICollection<byte> protectionCode)
         {
             // The file's current code is read first, so the check compares that code with the one
@@ -41,7 +41,7 @@ namespace DordaVio.Toolset.Shell.Setup
         /// <returns>
         ///   <c>true</c> if this instance can change variant; otherwise, <c>false</c>.
         /// </returns>
-        public static bool CanChangeVariant(string setupFilePath,
+        public static bool CanChangeVariant(this string setupFilePath,
             ICollection<byte> protectionCode,
             string metadataName,
             string currentVariantName,
@@ -106,7 +106,7 @@ namespace DordaVio.Toolset.Shell.Setup
 
             if (token != null)
             {
-                securityInfo = SetupPackage.GetLockingInformation(setupFilePath, LockType.LockManager);
+                securityInfo = SetupPackage.GetLockingInformation(setupFilePath, LockType.Variant);
                 oldProtectionCode = SetupPackage.GetProtectionCode(setupFilePath);
             }
 
@@ -149,7 +149,7 @@ namespace DordaVio.Toolset.Shell.Setup
         /// <returns>
         ///   <c>true</c> if the change is successfull; otherwise, <c>false</c>.
         /// </returns>
-        public static bool ChangeVariant(string setupFilePath, CapabilitiesTokenPackage token)
+        public static bool ChangeVariant(this string setupFilePath, CapabilitiesTokenPackage token)
         {
             bool r = false;
 
@@ -171,7 +171,7 @@ namespace DordaVio.Toolset.Shell.Setup
 
                             // A file without Lock data keeps lockValid true, so only the variant
                             // and LockManager data change.
-                            using (SetupLockingInformation lockInfo = SetupPackage.GetLockingInformation(setupFilePath, LockType.Lock))
+                            using (SetupLockingInformation lockInfo = SetupPackage.GetLockingInformation(setupFilePath, LockType.Setup))
                             {
                                 if (lockInfo != null && lockInfo.LockData != null)
                                 {
@@ -184,7 +184,7 @@ namespace DordaVio.Toolset.Shell.Setup
                                     {
                                         if (newLockData != null)
                                         {
-                                            SetupPackage.SetLockingInformation(setupFilePath, LockType.Lock, newLockData);
+                                            SetupPackage.SetLockingInformation(setupFilePath, LockType.Setup, newLockData);
                                             lockValid = true;
                                         }
                                     }
@@ -196,7 +196,7 @@ namespace DordaVio.Toolset.Shell.Setup
                             if (lockValid)
                             {
                                 SetupPackage.SetVariant(setupFilePath, token);
-                                SetupPackage.SetLockingInformation(setupFilePath, LockType.LockManager, lockData);
+                                SetupPackage.SetLockingInformation(setupFilePath, LockType.Variant, lockData);
                                 r = true;
                             }
                         }
@@ -215,7 +215,7 @@ namespace DordaVio.Toolset.Shell.Setup
         /// <returns>
         ///   <c>true</c> if the change is successfull; otherwise, <c>false</c>.
         /// </returns>
-        internal static bool ChangeVariantWithoutLicense(string setupFilePath, CapabilitiesTokenPackage token)
+        internal static bool ChangeVariantWithoutLicense(this string setupFilePath, CapabilitiesTokenPackage token)
         {
             bool r = false;
 
@@ -248,7 +248,7 @@ namespace DordaVio.Toolset.Shell.Setup
                             if (lockData != null)
                             {
                                 SetupPackage.SetVariant(setupFilePath, token);
-                                SetupPackage.SetLockingInformation(setupFilePath, LockType.LockManager, lockData);
+                                SetupPackage.SetLockingInformation(setupFilePath, LockType.Variant, lockData);
                                 r = true;
                             }
                         }
@@ -263,7 +263,7 @@ namespace DordaVio.Toolset.Shell.Setup
         /// Removes the variant from the specified setup file.
         /// </summary>
         /// <param name="setupFilePath">The setup file path.</param>
-        public static void RemoveVariant(string setupFilePath)
+        public static void RemoveVariant(this string setupFilePath)
         {
             ICollection<byte> oldProtectionCode
                 = SetupPackage.GetProtectionCode(setupFilePath);
@@ -275,7 +275,7 @@ namespace DordaVio.Toolset.Shell.Setup
                 if (lockData != null)
                 {
                     SetupPackage.RemoveVariant(setupFilePath);
-                    SetupPackage.SetLockingInformation(setupFilePath, LockType.LockManager, lockData);
+                    SetupPackage.SetLockingInformation(setupFilePath, LockType.Variant, lockData);
                 }
             }
         }
@@ -292,7 +292,7 @@ namespace DordaVio.Toolset.Shell.Setup
             bool r = false;
 
             using (SetupLockingInformation lockInfo
-                = SetupPackage.GetLockingInformation(setupFilePath, LockType.Lock))
+                = SetupPackage.GetLockingInformation(setupFilePath, LockType.Setup))
             {
                 // Files without Lock information are reported as not locked, and the method
                 // returns false.
@@ -307,7 +307,7 @@ namespace DordaVio.Toolset.Shell.Setup
                     {
                         if (lockData != null)
                         {
-                            SetupPackage.SetLockingInformation(setupFilePath, LockType.Lock, lockData);
+                            SetupPackage.SetLockingInformation(setupFilePath, LockType.Setup, lockData);
                             r = true;
                         }
                     }
@@ -329,7 +329,7 @@ namespace DordaVio.Toolset.Shell.Setup
             bool r = false;
 
             using (SetupLockingInformation lockInfo
-                = SetupPackage.GetLockingInformation(setupFilePath, LockType.Lock))
+                = SetupPackage.GetLockingInformation(setupFilePath, LockType.Setup))
             {
                 if (lockInfo != null && lockInfo.LockData != null)
                 {
@@ -341,7 +341,7 @@ namespace DordaVio.Toolset.Shell.Setup
                     {
                         if (lockData != null)
                         {
-                            SetupPackage.SetLockingInformation(setupFilePath, LockType.Lock, lockData);
+                            SetupPackage.SetLockingInformation(setupFilePath, LockType.Setup, lockData);
                             r = true;
                         }
                     }

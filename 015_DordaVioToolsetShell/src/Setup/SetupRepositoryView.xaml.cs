@@ -110,7 +110,7 @@ namespace DordaVio.Toolset.Shell.Setup
         private void SetupRepositoryView_Loaded(object sender, RoutedEventArgs e)
         {
             // The grid is looked up once on Loaded; until then key presses are not forwarded.
-            m_dataGridView = (SetupDataGridView)PiVisualTreeHelper.FindObjectWithType(this, System.Windows.DependencyObjectType.FromSystemType(typeof(SetupDataGridView)), maxTry: 5);
+            m_dataGridView = (SetupDataGridView)PiVisualTreeHelper.FindObjectWithType(this, System.Windows.DependencyObjectType.FromSystemType(typeof(SetupDataGridView)), searchLevel: 5);
         }
 
         private void SetupRepositoryView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)

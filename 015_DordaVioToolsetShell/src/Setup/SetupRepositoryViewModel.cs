@@ -818,7 +818,7 @@ namespace DordaVio.Toolset.Shell.Setup
                 m_setupsInRepositoryView.Refresh();
             }
 
-            if (!SelectedSetups.Any() && m_setupsInRepositoryView.Any())
+            if (!SelectedSetups.Any() && m_setupsInRepositoryView.Cast<object>().Any())
             {
                 // Select first item
                 var firstSetupInView = m_setupsInRepositoryView.GetItemAt(0) as SetupInRepositoryViewModel;
@@ -2742,7 +2742,7 @@ namespace DordaVio.Toolset.Shell.Setup
             {
                 try
                 {
-                    MetadataPackage.Create(filePath, true, directory, metadataKey, deviceName, isLittleEndian.Value);
+                    MetadataPackage.Create(filePath, directory, metadataKey, deviceName, isLittleEndian.Value, null);
                 }
                 catch (ArgumentException ex)
                 {

@@ -167,6 +167,24 @@ namespace DordaVio.Toolset.Shell.Setup {
             }
         }
         
+        public static string CreateMergeFile_NameInUse {
+            get {
+                return ResourceManager.GetString("CreateMergeFile_NameInUse", resourceCulture);
+            }
+        }
+        
+        public static string CreateMergeFile_NameInvalid {
+            get {
+                return ResourceManager.GetString("CreateMergeFile_NameInvalid", resourceCulture);
+            }
+        }
+        
+        public static string CreateMergeFile_NameRequired {
+            get {
+                return ResourceManager.GetString("CreateMergeFile_NameRequired", resourceCulture);
+            }
+        }
+        
         public static string CreateMergedSetupVersionViewModel_Description {
             get {
                 return ResourceManager.GetString("CreateMergedSetupVersionViewModel_Description", resourceCulture);
@@ -218,6 +236,12 @@ namespace DordaVio.Toolset.Shell.Setup {
         public static string Error_DirectMergeFailure {
             get {
                 return ResourceManager.GetString("Error_DirectMergeFailure", resourceCulture);
+            }
+        }
+        
+        public static string Error_FailedToCreateSetup {
+            get {
+                return ResourceManager.GetString("Error_FailedToCreateSetup", resourceCulture);
             }
         }
         
@@ -968,6 +992,42 @@ namespace DordaVio.Toolset.Shell.Setup {
         public static string ToolTip_SetupAndLicenseProtectionCodeMismatch {
             get {
                 return ResourceManager.GetString("ToolTip_SetupAndLicenseProtectionCodeMismatch", resourceCulture);
+            }
+        }
+        
+        public static string UpgradeMetadataKeyViewModel_AbleToUpgrade {
+            get {
+                return ResourceManager.GetString("UpgradeMetadataKeyViewModel_AbleToUpgrade", resourceCulture);
+            }
+        }
+        
+        public static string UpgradeMetadataKeyViewModel_CannotDowngrade {
+            get {
+                return ResourceManager.GetString("UpgradeMetadataKeyViewModel_CannotDowngrade", resourceCulture);
+            }
+        }
+        
+        public static string UpgradeMetadataKeyViewModel_DowngradeUnadvised {
+            get {
+                return ResourceManager.GetString("UpgradeMetadataKeyViewModel_DowngradeUnadvised", resourceCulture);
+            }
+        }
+        
+        public static string UpgradeMetadataKeyViewModel_SameVersion {
+            get {
+                return ResourceManager.GetString("UpgradeMetadataKeyViewModel_SameVersion", resourceCulture);
+            }
+        }
+        
+        public static string UpgradeSetupWindow_ConfirmDowngrade {
+            get {
+                return ResourceManager.GetString("UpgradeSetupWindow_ConfirmDowngrade", resourceCulture);
+            }
+        }
+        
+        public static string UpgradeSetupWindow_ConfirmUpgrade {
+            get {
+                return ResourceManager.GetString("UpgradeSetupWindow_ConfirmUpgrade", resourceCulture);
             }
         }
         

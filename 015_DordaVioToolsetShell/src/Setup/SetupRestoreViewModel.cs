@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using DordaVio.Toolset.Setups.Application;
 using DordaVio.Toolset.Setups.Backup;
 using DordaVio.Toolset.ViewModels;
 

@@ -5,14 +5,11 @@ using DordaVio.Toolset.FileHandling;
 using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.Setups;
 using DordaVio.Toolset.Setups.Backup;
-using DordaVio.Toolset.Setups.CapabilitiesToken;
 using DordaVio.Toolset.Setups.Favorite;
 using DordaVio.Toolset.Shell.Properties;
-using DordaVio.Toolset.Shell.Setup.AssemblyCheck;
 using DordaVio.Toolset.Shell.Setup.Comparison;
 using DordaVio.Toolset.Shell.Setup.Comparison.ViewModels;
 using DordaVio.Toolset.Shell.Setup.Tags;
-using DordaVio.Toolset.Telemetry.Shell.Diagnostics;
 using DordaVio.Toolset.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -1476,7 +1473,7 @@ namespace DordaVio.Toolset.Shell.Setup
                 // Version and variant mismatches are judged on the main device's status alone.
                 switch (setupVM.SendStatus[string.Empty])
                 {
-                    case SetupSendStatus.DeviceBelowSetupVersion:
+                    case SetupSendStatus.SetupMetafileVersionTooLow:
                         // A mismatch can be resolved only when the main device is among the
                         // targets. Sending to other auxiliaries alone is refused with an error.
                         if (targetAuxiliaries.Contains(string.Empty))
@@ -1494,7 +1491,7 @@ namespace DordaVio.Toolset.Shell.Setup
                             setupVM = null;
                         }
                         break;
-                    case SetupSendStatus.DifferentVariant:
+                    case SetupSendStatus.VariantMismatch:
                         if (targetAuxiliaries.Contains(string.Empty))
                         {
                             PromptAutoChangeVariant(ref setupVM, allowDeviceChange: true);
@@ -1508,7 +1505,7 @@ namespace DordaVio.Toolset.Shell.Setup
                             setupVM = null;
                         }
                         break;
-                    case SetupSendStatus.DifferentVariantVersion:
+                    case SetupSendStatus.VariantMismatchCanOnlyChangeSetupToMatchDevice:
                         if (targetAuxiliaries.Contains(string.Empty))
                         {
                             // Same as above, but called with allowDeviceChange false because only
@@ -1749,7 +1746,7 @@ namespace DordaVio.Toolset.Shell.Setup
                 {
                     // The change failed. For a version-only mismatch, the exact-version token is
                     // applied without a new licence.
-                    if (originalSendStatus == SetupSendStatus.DifferentVariantVersion)
+                    if (originalSendStatus == SetupSendStatus.VariantMismatchCanOnlyChangeSetupToMatchDevice)
                     {
                         // We found the need to change the setup variant, so now force the change without a new license.
                         token = CapabilitiesTokenCache.Instance.GetToken(

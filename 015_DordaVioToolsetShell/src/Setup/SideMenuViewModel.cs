@@ -120,7 +120,7 @@ namespace DordaVio.Toolset.Shell.Setup
 					// AutoHideChanged is raised before PropertyChanged, so its handlers see the
 					// new value before bindings update.
 					AutoHideChanged?.Invoke(this, EventArgs.Empty);
-					OnPropertyChanged();
+					OnPropertyChanged(nameof(AutoHide));
 				}
 			}
 		}
@@ -137,7 +137,7 @@ namespace DordaVio.Toolset.Shell.Setup
 				if (m_displaySideMenu != value)
 				{
 					m_displaySideMenu = value;
-					OnPropertyChanged();
+					OnPropertyChanged(nameof(DisplaySideMenu));
 				}
 			}
 		}
@@ -150,7 +150,7 @@ namespace DordaVio.Toolset.Shell.Setup
 				if(m_selectedItem != value)
 				{
 					m_selectedItem = value;
-					OnPropertyChanged();
+					OnPropertyChanged(nameof(SelectedItem));
 				}
 			}
 		}

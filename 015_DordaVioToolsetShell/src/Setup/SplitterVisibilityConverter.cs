@@ -5,7 +5,6 @@ namespace DordaVio.Toolset.Shell.Setup
     using System.Globalization;
     using System.Windows;
     using System.Windows.Data;
-    using DordaVio.Toolset.Side;
 
     /// <summary>
     /// A converter used to control the visibility of the splitter between the setup tabs

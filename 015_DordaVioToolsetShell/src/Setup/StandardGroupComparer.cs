@@ -7,7 +7,7 @@ using DordaVio.Toolset.Setups;
 namespace DordaVio.Toolset.Shell.Setup
 {
     /// <summary>
-    /// Orders setup groups: nulls last, PreAMIR always first, other standard groups by their own
+    /// Orders setup groups: nulls last, Favorites always first, other standard groups by their own
     /// order ascending or descending, non-standard names after standard ones when ascending and
     /// before them when descending.
     /// </summary>
@@ -71,15 +71,15 @@ namespace DordaVio.Toolset.Shell.Setup
         private Int32 Compare(StandardSetupGroup x, StandardSetupGroup y)
         {
             Int32 result = x.CompareTo(y);
-            // Equal groups return 0 before the PreAMIR check, so PreAMIR compared with itself is
+            // Equal groups return 0 before the Favorites check, so Favorites compared with itself is
             // 0.
             if (result != 0)
             {
-                if (x == StandardSetupGroup.PreAMIR)
+                if (x == StandardSetupGroup.Favorites)
                 {
                     result = -1;
                 }
-                else if (y == StandardSetupGroup.PreAMIR)
+                else if (y == StandardSetupGroup.Favorites)
                 {
                     result = 1;
                 }
@@ -92,12 +92,12 @@ namespace DordaVio.Toolset.Shell.Setup
         }
 
         /// <summary>
-        /// PreAMIR goes first even before non-standard names.
+        /// Favorites goes first even before non-standard names.
         /// </summary>
         private Int32 Compare(StandardSetupGroup x, Object y)
         {
             Int32 result;
-            if (x == StandardSetupGroup.PreAMIR)
+            if (x == StandardSetupGroup.Favorites)
             {
                 result = -1;
             }
@@ -111,7 +111,7 @@ namespace DordaVio.Toolset.Shell.Setup
         private Int32 Compare(Object x, StandardSetupGroup y)
         {
             Int32 result;
-            if (y == StandardSetupGroup.PreAMIR)
+            if (y == StandardSetupGroup.Favorites)
             {
                 result = 1;
             }

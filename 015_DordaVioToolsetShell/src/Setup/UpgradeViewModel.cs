@@ -51,7 +51,7 @@ namespace DordaVio.Toolset.Shell.Setup
             }
             // Only keys with the same metafile name as the current setup are candidates; they are
             // grouped by major.minor version, for example 2.3.1 and 2.3.4 fall into one group.
-            var availableMetadataKeys = metadataCache.GetCachedMetadataKeys()
+            var availableMetadataKeys = ((IEnumerateCachedMetadataKeys)metadataCache).GetCachedMetadataKeys()
                 .Where(key => key.MetafileName == currentKey.MetafileName)
                 .GroupBy(key => new { key.AssemblyVersion.Major, key.AssemblyVersion.Minor }); // Only to the major.minor level for version based ordering of available upgrade/downgrade targets.
 
@@ -61,7 +61,7 @@ namespace DordaVio.Toolset.Shell.Setup
                 // Each group offers only its newest build, so in that example only 2.3.4 would be
                 // listed.
                 var latestMetadataKey = group.OrderBy(x => x.AssemblyVersion).Last();
-                var minimumToolsetVersion = metadataCache.GetMinimumToolsetVersion(latestMetadataKey);
+                var minimumToolsetVersion = ((IMetadataCompatibility)metadataCache).GetMinimumToolsetVersion(latestMetadataKey);
                 metadataChoices.Add(new UpgradeMetadataKeyViewModel(currentKey, latestMetadataKey, minimumToolsetVersion, OnQualefenDomain));
             }
             this.MetadataChoices = CollectionViewSource.GetDefaultView(metadataChoices);

@@ -51,7 +51,7 @@ namespace DordaVio.Toolset.Shell.Setup
                     case ValidationSeverity.Warning: 
                         m_isExpanded = Settings.Default.WarningsGroupExpanded;
                         break; 
-                    case ValidationSeverity.Info: 
+                    case ValidationSeverity.Informational: 
                         m_isExpanded = Settings.Default.InfosGroupExpanded;
                         break;
                     default:
@@ -74,7 +74,7 @@ namespace DordaVio.Toolset.Shell.Setup
                         case ValidationSeverity.Warning: 
                             Settings.Default.WarningsGroupExpanded = value;
                             break; 
-                        case ValidationSeverity.Info: 
+                        case ValidationSeverity.Informational: 
                             Settings.Default.InfosGroupExpanded = value;
                             break;
                         default:

@@ -8,7 +8,7 @@ namespace DordaVio.Toolset.Shell.Watch
     /// <summary>
     ///     Represents a collection of watch channels.
     /// </summary>
-    internal interface IWatchChannelCollection : IObservableCollection<WatchChannel>, ICollection<WatchChannel>,
+    internal interface IWatchChannelCollection : IObservableCollection<WatchChannel>, IList<WatchChannel>, ICollection<WatchChannel>,
         IEnumerable<WatchChannel>, IEnumerable, INotifyCollectionChanged
     {
 

@@ -1,4 +1,3 @@
-using DordaVio.Toolset.Messages.Watch;
 
 namespace DordaVio.Toolset.Shell.Watch
 {

@@ -57,7 +57,7 @@ namespace DordaVio.Toolset.Setups.Streams
 		}
 
 		/// <summary>Moves an existing content into this collection.</summary>
-		internal void Add(PacketContent content)
+		public void Add(PacketContent content)
 		{
 			AddItem(content);
 			content.SetRate(m_rate);

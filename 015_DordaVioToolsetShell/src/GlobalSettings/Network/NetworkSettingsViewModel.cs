@@ -326,7 +326,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Network
 
         private void UpdateProcessing()
         {
-            Processing = AdapterList.Status == NetworkConfigurationStatus.InProcess ? true : false;
+            Processing = AdapterList.Status == NetworkConfigurationStatus.Pending ? true : false;
         }
         #endregion
 
@@ -388,7 +388,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Network
 
                     break;
 
-                case NetworkConfigurationStatus.FailedMustBeAdmin:
+                case NetworkConfigurationStatus.ErrorRequiresAdministrator:
                     if(Platform.IsVistaOrLater)
                     {
                         messageTitle = NetworkSettingsResources.MessageTitle_NotAdminVistaOrLater;
@@ -401,21 +401,21 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Network
                     }
                     break;
 
-                case NetworkConfigurationStatus.FailedBecauseRegistryKeyMissing:
-                case NetworkConfigurationStatus.FailedBecauseBindingMissing:
-                case NetworkConfigurationStatus.FailedBecauseBindingNotEnabled:
-                case NetworkConfigurationStatus.FailedBecauseBindingHasUnknownRank:
-                case NetworkConfigurationStatus.FailedBecauseBindingToTcpFailed:
+                case NetworkConfigurationStatus.ErrorGeneral:
+                case NetworkConfigurationStatus.InvalidCommandLine:
+                case NetworkConfigurationStatus.PipeError:
+                case NetworkConfigurationStatus.ErrorCrash:
+                case NetworkConfigurationStatus.FailedToStart:
                     messageTitle = NetworkSettingsResources.MessageTitle_ProcessingError;
                     message      = NetworkSettingsResources.Message_ProcessingError;
                     break;
 
-                case NetworkConfigurationStatus.FailedBecauseDisabledAdaptersDidNotMatch:
+                case NetworkConfigurationStatus.DidNotMatch:
                     messageTitle = NetworkSettingsResources.MessageTitle_DidNotMatch;
                     message      = NetworkSettingsResources.Message_DidNotMatch;
                     break;
 
-                case NetworkConfigurationStatus.InProcess:
+                case NetworkConfigurationStatus.Pending:
                     messageVisible = false;
                     break;
 

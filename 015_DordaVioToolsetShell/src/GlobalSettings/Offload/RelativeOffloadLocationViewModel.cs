@@ -12,7 +12,7 @@ using DordaVio.Toolset.Offload;
 
 namespace DordaVio.Toolset.Shell.GlobalSettings.Offload
 {
-    public class OffloadLocationPreferencesViewModel : IDataErrorInfo, INotifyPropertyChanged
+    public class RelativeOffloadLocationViewModel : IDataErrorInfo, INotifyPropertyChanged
     {
         private const string s_relativeOffloadPathPropertyName = "RelativeOffloadPath";
         private const string s_rootOffloadPathPropertyName = "RootOffloadPath";
@@ -24,7 +24,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Offload
         /// OnCanApplyChanged.
         /// </summary>
         [SuppressMessage("Microsoft.Usage", "CA2214:DoNotCallOverridableMethodsInConstructors")]
-        public OffloadLocationPreferencesViewModel(OffloadSettingsViewModel offloadSettingsViewModel, OutingProperties outingProperties)
+        public RelativeOffloadLocationViewModel(OffloadSettingsViewModel offloadSettingsViewModel, OutingProperties outingProperties)
         {
             if (offloadSettingsViewModel == null)
             {

@@ -154,18 +154,18 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 
 				switch (source.SourceType)
 				{
-					case SourceType.P192SSerialRadio:
+					case SourceType.P192SRadio:
 						// SourceType has to be assigned before the other fields in every case,
 						// because its setter overwrites baud rate, serial framing, redial settings
 						// and network port with type defaults. Assigned afterwards, it would
 						// replace the loaded values.
-						SourceType = SourceType.P192SSerialRadio; 
+						SourceType = SourceType.P192SRadio; 
 						SerialPort = serialRadio.SerialPort;
 						// BaudRate is not specified since the P192S has a fixed baud rate.
 						break;
 
-					case SourceType.P900SerialRadio:
-						SourceType = SourceType.P900SerialRadio;
+					case SourceType.P900Radio:
+						SourceType = SourceType.P900Radio;
 						SerialPort = serialRadio.SerialPort;
 						BaudRate = serialRadio.BaudRate;
 						break;
@@ -193,9 +193,9 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 						NetworkPort = udp.Port;
 						break;
 
-					case SourceType.ToolsetServerSource:
+					case SourceType.ToolsetServer:
 						ToolsetServerSource source2 = ((ToolsetServerSource)source);
-						SourceType = SourceType.ToolsetServerSource;
+						SourceType = SourceType.ToolsetServer;
 						NetworkLocation = source2.Location;
 						// The SourceType setter just put the default clients port here; this
 						// replaces it with the stored port.
@@ -227,6 +227,70 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 
 				Validate();
 			}
+		}
+
+		/// <summary>
+		/// Writes the edited settings into a source of this view model's <see cref="SourceType"/> (the reverse of
+		/// the loading constructor).
+		/// </summary>
+		internal void SaveChanges(Source source)
+		{
+			if (source == null)
+				throw new ArgumentNullException(nameof(source));
+
+			switch (source.SourceType)
+			{
+				case SourceType.P192SRadio:
+					// The P192S has a fixed baud rate.
+					((SerialRadio)source).SerialPort = SerialPort;
+					break;
+
+				case SourceType.P900Radio:
+					var p900 = (P900SerialRadio)source;
+					p900.SerialPort = SerialPort;
+					p900.BaudRate = BaudRate;
+					break;
+
+				case SourceType.CustomSerialRadio:
+				case SourceType.GsmSerialRadio:
+					var serial = (CustomSerialRadio)source;
+					serial.SerialPort = SerialPort;
+					serial.BaudRate = BaudRate;
+					serial.DataBitCount = DataBitCount;
+					serial.Parity = Parity;
+					serial.StopPeriodDuration = StopPeriodDuration;
+					if (source is GsmSerialRadio gsm)
+					{
+						gsm.PhoneNumber = PhoneNumber;
+						gsm.RedialIsEnabled = RedialIsEnabled;
+						gsm.RedialTimeout = RedialTimeout;
+					}
+					break;
+
+				case SourceType.CustomEthernetRadio:
+					var ethernet = (CustomEthernetRadio)source;
+					ethernet.Location = NetworkLocation;
+					ethernet.Port = NetworkPort;
+					break;
+
+				case SourceType.UdpEthernetRadio:
+					var udp = (UdpEthernetRadio)source;
+					udp.Location = NetworkLocation;
+					udp.Port = NetworkPort;
+					break;
+
+				case SourceType.ToolsetServer:
+					var server = (ToolsetServerSource)source;
+					server.Location = NetworkLocation;
+					server.Port = NetworkPort;
+					break;
+
+				default:
+					throw new UnexpectedEnumValueException("SourceType", (int)source.SourceType, typeof(SourceType));
+			}
+
+			source.Name = Name;
+			HasUnsavedChanges = false;
 		}
 
 		internal SourceViewModel()
@@ -273,7 +337,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 					// location and port.
 					switch (value)
 					{
-						case SourceType.ToolsetServerSource:
+						case SourceType.ToolsetServer:
 							NetworkPort = TelemetryOptions.DefaultToolsetClientsPort;
 							break;
 
@@ -284,11 +348,11 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 							StopPeriodDuration = CustomSerialRadio.DefaultStopPeriodDuration;
 							break;
 
-						case SourceType.P192SSerialRadio:
+						case SourceType.P192SRadio:
 							BaudRate = P192SSerialRadio.StandardBaudRate;
 							break;
 
-						case SourceType.P900SerialRadio:
+						case SourceType.P900Radio:
 							BaudRate = P900SerialRadio.StandardBaudRate;
 							break;
 
@@ -342,8 +406,8 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 				// runs.
 				switch (SourceType)
 				{
-					case SourceType.P192SSerialRadio:
-					case SourceType.P900SerialRadio:
+					case SourceType.P192SRadio:
+					case SourceType.P900Radio:
 					case SourceType.GsmSerialRadio:
 					case SourceType.CustomSerialRadio:
 						result = Visibility.Visible;
@@ -351,7 +415,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 
 					case SourceType.CustomEthernetRadio:
 					case SourceType.UdpEthernetRadio:
-					case SourceType.ToolsetServerSource:
+					case SourceType.ToolsetServer:
 						result = Visibility.Collapsed;
 						break;
 
@@ -374,15 +438,15 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 				Visibility visibility;
 				switch (this.SourceType)
 				{
-					case SourceType.P192SSerialRadio:
+					case SourceType.P192SRadio:
 						visibility = Visibility.Visible;
 						break;
 					case SourceType.GsmSerialRadio:
-					case SourceType.P900SerialRadio:
+					case SourceType.P900Radio:
 					case SourceType.CustomSerialRadio:
 					case SourceType.CustomEthernetRadio:
 					case SourceType.UdpEthernetRadio:
-					case SourceType.ToolsetServerSource:
+					case SourceType.ToolsetServer:
 						visibility = Visibility.Collapsed;
 						break;
 					default:
@@ -403,15 +467,15 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 				Visibility visibility;
 				switch (this.SourceType)
 				{
-					case SourceType.P900SerialRadio:
+					case SourceType.P900Radio:
 					case SourceType.CustomSerialRadio:
 					case SourceType.GsmSerialRadio:
 						visibility = Visibility.Visible;
 						break;
-					case SourceType.P192SSerialRadio:
+					case SourceType.P192SRadio:
 					case SourceType.CustomEthernetRadio:
 					case SourceType.UdpEthernetRadio:
-					case SourceType.ToolsetServerSource:
+					case SourceType.ToolsetServer:
 						visibility = Visibility.Collapsed;
 						break;
 					default:
@@ -436,11 +500,11 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 						visibility = Visibility.Visible;
 						break;
 
-					case SourceType.P192SSerialRadio:
-					case SourceType.P900SerialRadio:
+					case SourceType.P192SRadio:
+					case SourceType.P900Radio:
 					case SourceType.CustomEthernetRadio:
 					case SourceType.UdpEthernetRadio:
-					case SourceType.ToolsetServerSource:
+					case SourceType.ToolsetServer:
 						visibility = Visibility.Collapsed;
 						break;
 
@@ -464,12 +528,12 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 				{
 					case SourceType.CustomEthernetRadio:
 					case SourceType.UdpEthernetRadio:
-					case SourceType.ToolsetServerSource:
+					case SourceType.ToolsetServer:
 						result = Visibility.Visible;
 						break;
 
-					case SourceType.P192SSerialRadio:
-					case SourceType.P900SerialRadio:
+					case SourceType.P192SRadio:
+					case SourceType.P900Radio:
 					case SourceType.CustomSerialRadio:
 					case SourceType.GsmSerialRadio:
 						result = Visibility.Collapsed;
@@ -501,11 +565,11 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 						label = TelemetryResources.Label_LocalPort;
 						break;
 					case SourceType.CustomEthernetRadio:
-					case SourceType.ToolsetServerSource:
+					case SourceType.ToolsetServer:
 						label = TelemetryResources.Label_RemotePort;
 						break;
-					case SourceType.P192SSerialRadio:
-					case SourceType.P900SerialRadio:
+					case SourceType.P192SRadio:
+					case SourceType.P900Radio:
 					case SourceType.CustomSerialRadio:
 					case SourceType.GsmSerialRadio:
 						label = String.Empty;
@@ -528,11 +592,11 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 				switch (this.SourceType)
 				{
 					case SourceType.CustomEthernetRadio:
-					case SourceType.ToolsetServerSource:
+					case SourceType.ToolsetServer:
 						visibility = Visibility.Visible;
 						break;
-					case SourceType.P192SSerialRadio:
-					case SourceType.P900SerialRadio:
+					case SourceType.P192SRadio:
+					case SourceType.P900Radio:
 					case SourceType.CustomSerialRadio:
 					case SourceType.UdpEthernetRadio:
 					case SourceType.GsmSerialRadio:
@@ -558,12 +622,12 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 					case SourceType.GsmSerialRadio:
 						visibility = Visibility.Visible;
 						break;
-					case SourceType.P192SSerialRadio:
-					case SourceType.P900SerialRadio:
+					case SourceType.P192SRadio:
+					case SourceType.P900Radio:
 					case SourceType.CustomSerialRadio:
 					case SourceType.UdpEthernetRadio:
 					case SourceType.CustomEthernetRadio:
-					case SourceType.ToolsetServerSource:
+					case SourceType.ToolsetServer:
 						visibility = Visibility.Collapsed;
 						break;
 					default:
@@ -643,8 +707,8 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 			// the next Validate call. Network sources are unaffected by port changes.
 			switch (SourceType)
 			{
-				case SourceType.P192SSerialRadio:
-				case SourceType.P900SerialRadio:
+				case SourceType.P192SRadio:
+				case SourceType.P900Radio:
 				case SourceType.CustomSerialRadio:
 				case SourceType.GsmSerialRadio:
 					// If the currently selected serial port is not available, then the Validate() method will show a warning icon.
@@ -653,7 +717,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 
 				case SourceType.CustomEthernetRadio:
 				case SourceType.UdpEthernetRadio:
-				case SourceType.ToolsetServerSource:
+				case SourceType.ToolsetServer:
 					// Nothing to concern ourselves with. Nothing changed.
 					break;
 
@@ -1157,12 +1221,12 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 				{
 					case SourceType.CustomEthernetRadio:
 					case SourceType.UdpEthernetRadio:
-					case SourceType.ToolsetServerSource:
+					case SourceType.ToolsetServer:
 						ValidateNetworkSettings();
 						break;
 
-					case SourceType.P192SSerialRadio:
-					case SourceType.P900SerialRadio:
+					case SourceType.P192SRadio:
+					case SourceType.P900Radio:
 					case SourceType.CustomSerialRadio:
 						ValidateSerialSettings();
 						break;
@@ -1216,7 +1280,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 
 			// For the Toolset Server source, we additionally check to make sure that we are connecting to another computer
 			// (e.g. that the source destination is the "other" computer, not this computer)
-			if ((SourceType == SourceType.ToolsetServerSource) && (!String.IsNullOrEmpty(NetworkLocation)))
+			if ((SourceType == SourceType.ToolsetServer) && (!String.IsNullOrEmpty(NetworkLocation)))
 			{
 				// This check runs only for Toolset server sources that have a location. An error
 				// set here replaces a duplicate error on the location.

@@ -87,9 +87,9 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
             {
                 if (IsLoggingEnabled)
                 {
-                    // Standard is always set when logging is on. FixedInterval is added as a flag,
+                    // OnEvent is always set when logging is on. FixedInterval is added as a flag,
                     // and Reset reads the two back with != None and a mask test.
-                    LoggingMode loggingMode = LoggingMode.Standard;
+                    LoggingMode loggingMode = LoggingMode.OnEvent;
                     if (UpdateLoggedDataAtFixedIntervals)
                     {
                         loggingMode |= LoggingMode.FixedInterval;
@@ -613,8 +613,18 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
             }
 
             /// <summary>
-            /// Orders sources for duplicate detection. Null sorts before any source. Network,
-            /// Bluetooth and Bluetooth Low Energy sources all sort after serial sources and are
+            /// Gets whether a source is reached by a network location and port.
+            /// </summary>
+            private static bool IsNetworkSource(SourceType sourceType)
+            {
+                return sourceType == SourceType.CustomEthernetRadio
+                       || sourceType == SourceType.UdpEthernetRadio
+                       || sourceType == SourceType.ToolsetServer;
+            }
+
+            /// <summary>
+            /// Orders sources for duplicate detection. Null sorts before any source. Network sources
+            /// (the Ethernet radios and the Toolset server) all sort after serial sources and are
             /// compared with each other by location, ignoring case, then by port. Serial sources
             /// are compared by port name, with case significant.
             /// </summary>
@@ -629,13 +639,9 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
                 {
                     result = 1;
                 }
-                else if (x.SourceType == SourceType.Network || 
-                         x.SourceType == SourceType.Bluetooth ||
-                         x.SourceType == SourceType.BluetoothLowEnergy)
+                else if (IsNetworkSource(x.SourceType))
                 {
-                    if (y.SourceType == SourceType.Network || 
-                        y.SourceType == SourceType.Bluetooth ||
-                        y.SourceType == SourceType.BluetoothLowEnergy)
+                    if (IsNetworkSource(y.SourceType))
                     {
                         result = string.Compare(x.NetworkLocation, y.NetworkLocation, StringComparison.OrdinalIgnoreCase);
                         if (result == 0)
@@ -650,9 +656,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
                 }
                 else
                 {
-                    if (y.SourceType == SourceType.Network || 
-                        y.SourceType == SourceType.Bluetooth ||
-                        y.SourceType == SourceType.BluetoothLowEnergy)
+                    if (IsNetworkSource(y.SourceType))
                     {
                         result = -1;
                     }

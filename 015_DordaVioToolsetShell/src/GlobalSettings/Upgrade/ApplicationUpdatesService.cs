@@ -377,7 +377,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade
                     string extractedInstallerDirectory = mode == DownloadMode.DownloadOnly
                                                              ? Path.Combine(DownloadDirectory, Path.GetFileNameWithoutExtension(application.Release.Location))
                                                              : Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-                    if (ExtractFile(tempDownloadFile, extractedInstallerDirectory, extract: true, manifestExtension: s_exeFileExtension, includeReleaseNote: true, out string installerFilePath, out string releaseNoteFilePath, out errorMessage) && m_cancel.WaitOne(0) == false)
+                    if (ExtractFile(tempDownloadFile, extractedInstallerDirectory, overwrite: true, requiredExtension: s_exeFileExtension, findReleaseNote: true, out string installerFilePath, out string releaseNoteFilePath, out errorMessage) && m_cancel.WaitOne(0) == false)
                     {
                         application.InstallerFilePath = installerFilePath;
                         application.ReleaseNotePath = releaseNoteFilePath;
@@ -547,27 +547,23 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade
         {
             switch (device.State)
             {
-                case DeviceStateType.Unknown:
-                case DeviceStateType.Connecting:
-                case DeviceStateType.ConnectFailed:
-
-                case DeviceStateType.Normal:
-                case DeviceStateType.Timeout:
-                case DeviceStateType.Unreachable:
-
-                case DeviceStateType.ReadFault:
+                case DeviceStateType.Disconnected:
+                case DeviceStateType.Initializing:
+                case DeviceStateType.Idle:
+                case DeviceStateType.CheckingDataSets:
+                case DeviceStateType.Error:
+                case DeviceStateType.NotSupported:
+                case DeviceStateType.Unavailable:
+                case DeviceStateType.Disposed:
                     return false;
 
-                case DeviceStateType.Connected:
-                case DeviceStateType.FirmwareUpdate:
-                case DeviceStateType.FactoryReset:
-                case DeviceStateType.AwaitingFirmware:
-                case DeviceStateType.Faulted:
-
-                case DeviceStateType.AwaitingFirmwareAbandoned:
-                case DeviceStateType.PreparingForInstall:
+                case DeviceStateType.Busy:
+                case DeviceStateType.Sending:
+                case DeviceStateType.SendingToAuxiliaries:
+                case DeviceStateType.SendingUpdates:
+                case DeviceStateType.Offloading:
+                case DeviceStateType.UpdatingFirmware:
                     return true;
-
 
                 default:
                     throw new UnexpectedEnumValueException($"{nameof(device)}.{nameof(device.State)}", (int) device.State, typeof(DeviceStateType));

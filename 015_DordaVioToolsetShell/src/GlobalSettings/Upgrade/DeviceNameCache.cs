@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Qualefen.Infrastructure.Plugin;
 using DordaVio.Toolset.Ethernet;
-using Qualefen.Infrastructure.MetaFile;
 using System.Collections.Concurrent;
 
 namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade

@@ -12,6 +12,9 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade
         Checking,
         Checked,
         StartingDownload,
-        Downloading
+        Downloading,
+        PreparingForInstall,
+        InstallingDevice,
+        Installed
     }
 }

@@ -19,6 +19,8 @@ using DordaVio.Toolset.Shell.GlobalSettings.Upgrade.DeviceUpdates;
 using DordaVio.Toolset.Shell.Properties;
 using DordaVio.Toolset.Shell.Setup;
 using DordaVio.Toolset.Shell.Setup.Comparison;
+using CodePackage = Qualefen.Chp.CodePackage.CodePackage;
+using Version = System.Version;
 
 namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade
 {

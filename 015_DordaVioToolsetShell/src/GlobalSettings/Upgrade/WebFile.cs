@@ -37,7 +37,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade
             var completed = false;
             errorMessage = null;
 
-            Log.Add(Diagnostics.Severity.Information, s_source, "Downloading {0} to {1}...", sourceUri, destinationFilePath);
+            Log.Add(Severity.Information, s_source, "Downloading {0} to {1}...", sourceUri, destinationFilePath);
 
             try
             {
@@ -62,7 +62,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade
                                 if (e.Error == null)
                                 {
                                     // Download succeeded
-                                    Log.Add(Diagnostics.Severity.Debug, s_source, "Downloaded {0}", sourceUri);
+                                    Log.Add(Severity.Debug, s_source, "Downloaded {0}", sourceUri);
                                     complete.Set();
                                 }
                                 else
@@ -75,7 +75,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade
                                         e.Error);
 
                                     Log.Add(
-                                        Diagnostics.Severity.Error,
+                                        Severity.Error,
                                         s_source,
                                         localErrorMessage);
 
@@ -85,7 +85,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade
                             else
                             {
                                 // Cancel - stop here
-                                Log.Add(Diagnostics.Severity.Information, s_source, "Download of {0} canceled", sourceUri);
+                                Log.Add(Severity.Information, s_source, "Download of {0} canceled", sourceUri);
                                 cancel.Set();
                             }
                         };
@@ -115,7 +115,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade
                         Path.GetFileName(sourceUri),
                         destinationFilePath);
 
-                    Log.Add(Diagnostics.Severity.Error, s_source, errorMessage);
+                    Log.Add(Severity.Error, s_source, errorMessage);
                 }
             }
             catch (IOException ex)
@@ -126,7 +126,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade
                     Path.GetFileName(sourceUri),
                     ex.Message);
 
-                Log.Add(Diagnostics.Severity.Error, s_source, errorMessage);
+                Log.Add(Severity.Error, s_source, errorMessage);
             }
             catch (UnauthorizedAccessException ex)
             {
@@ -136,7 +136,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade
                     Path.GetFileName(sourceUri),
                     ex.Message);
 
-                Log.Add(Diagnostics.Severity.Error, s_source, errorMessage);
+                Log.Add(Severity.Error, s_source, errorMessage);
             }
             catch (WebException ex)
             {
@@ -146,7 +146,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade
                     Path.GetFileName(sourceUri),
                     ex.Message);
 
-                Log.Add(Diagnostics.Severity.Error, s_source, errorMessage);
+                Log.Add(Severity.Error, s_source, errorMessage);
             }
             catch (InvalidOperationException ex)
             {
@@ -156,7 +156,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade
                     Path.GetFileName(sourceUri),
                     ex.Message);
 
-                Log.Add(Diagnostics.Severity.Error, s_source, errorMessage);
+                Log.Add(Severity.Error, s_source, errorMessage);
             }
 
             return completed;
@@ -194,29 +194,29 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade
                 if (((ex.Response as HttpWebResponse)?.StatusCode ?? HttpStatusCode.OK) == HttpStatusCode.NotFound)
                 {
                     successful = true;
-                    Log.Add(Diagnostics.Severity.Warning, s_source, "Failed to download {0} ({1})", sourceUri, ex.Message);
+                    Log.Add(Severity.Warning, s_source, "Failed to download {0} ({1})", sourceUri, ex.Message);
                 }
                 else
                 {
-                    Log.Add(Diagnostics.Severity.Error, s_source, "Failed to download {0} ({1})", sourceUri, ex.Message);
+                    Log.Add(Severity.Error, s_source, "Failed to download {0} ({1})", sourceUri, ex.Message);
                 }
             }
             catch (System.Security.SecurityException ex)
             {
-                Log.Add(Diagnostics.Severity.Error, s_source, "Failed to download {0} ({1})", sourceUri, ex.Message);
+                Log.Add(Severity.Error, s_source, "Failed to download {0} ({1})", sourceUri, ex.Message);
             }
             catch (System.Xml.XmlException ex)
             {
-                Log.Add(Diagnostics.Severity.Error, s_source, "Failed to decode content from {0} ({1})", sourceUri, ex.Message);
+                Log.Add(Severity.Error, s_source, "Failed to decode content from {0} ({1})", sourceUri, ex.Message);
             }
             catch (XamlParseException ex)
             {
-                Log.Add(Diagnostics.Severity.Error, s_source, "Failed to decode content from {0} ({1})", sourceUri, ex.Message);
+                Log.Add(Severity.Error, s_source, "Failed to decode content from {0} ({1})", sourceUri, ex.Message);
             }
             catch (InvalidCastException ex)
             {
                 Log.Add(
-                    Diagnostics.Severity.Error,
+                    Severity.Error,
                     s_source,
                     "Downloaded content from {0} was not of the expected type ({1})",
                     sourceUri,

@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Xml.Serialization;
 using System.Windows.Controls;
 
-using DordaVio.Toolset.Shell.Telemetry.Service;
 using DordaVio.Toolset.Shell.Watch.Service;
 using DordaVio.Toolset.Shell.Watch.ViewModel;
 

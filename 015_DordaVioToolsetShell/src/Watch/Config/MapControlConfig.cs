@@ -1,6 +1,5 @@
 using System;
 
-using DordaVio.Toolset.Shell.Telemetry.Service;
 using DordaVio.Toolset.Shell.Watch.Service;
 using DordaVio.Toolset.Shell.Watch.ViewModel;
 

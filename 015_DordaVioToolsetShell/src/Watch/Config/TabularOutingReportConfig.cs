@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 
-using DordaVio.Toolset.Shell.Telemetry.Service;
 using DordaVio.Toolset.Shell.Watch.Service;
 using DordaVio.Toolset.Shell.Watch.ViewModel;
 

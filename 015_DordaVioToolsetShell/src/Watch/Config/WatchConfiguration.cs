@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Xml.Serialization;
 
 using DordaVio.Toolset.Shell.Watch.ViewModel;
+using DordaVio.Toolset.Shell.Watch.Service;
 
 namespace DordaVio.Toolset.Shell.Watch.Config
 {

@@ -5,7 +5,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Xml.Serialization;
 
-using DordaVio.Toolset.Shell.Telemetry.Service;
 using DordaVio.Toolset.Shell.Watch.ViewModel;
 using DordaVio.Toolset.Shell.Watch.Service;
 

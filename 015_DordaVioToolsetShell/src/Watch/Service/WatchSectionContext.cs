@@ -253,13 +253,13 @@ namespace DordaVio.Toolset.Shell.Watch.Service
                         reader.MoveToContent();
 
                         // check for current version
-                        if (reader.NamespaceURI == "http://schemas.toolset.example/toolset/watching/v4")
+                        if (reader.NamespaceURI == Config.WatchConfiguration.Namespace)
                         {
                             // create the configuration
                             XmlSerializer serializer = new XmlSerializer(typeof(Config.WatchConfiguration));
                             configuration = (Config.WatchConfiguration)serializer.Deserialize(reader);
                         } // if
-                        else if (reader.NamespaceURI == "http://schemas.toolset.example/toolset/watching/v3")
+                        else if (reader.NamespaceURI == Config.LegacyWatchConfiguration.Namespace)
                         {
                             // create the configuration
                             XmlSerializer serializer = new XmlSerializer(typeof(Config.LegacyWatchConfiguration));

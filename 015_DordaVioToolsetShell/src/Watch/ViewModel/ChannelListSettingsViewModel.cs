@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Input;
-using DordaVio.Toolset.Component.Watch;
 using DordaVio.Toolset.ViewModels;
 
 namespace DordaVio.Toolset.Shell.Watch.ViewModel

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Media;
 using DordaVio;
 using DordaVio.Toolset.PropertyDatabases;
-using DordaVio.Toolset.Watch;
 
 namespace DordaVio.Toolset.Shell.Watch.ViewModel
 {

@@ -5,9 +5,7 @@ using System.Windows.Controls;
 using Qualefen.UI;
 using DordaVio.Toolset.Shell.Watch.Service;
 using Xceed.Wpf.AvalonDock;
-using Xceed.Wpf.AvalonDock.Controls;
 using Xceed.Wpf.AvalonDock.Layout;
-using Xceed.Wpf.AvalonDock.Layout.Serialization;
 using DordaVio.Toolset.Shell.Watch.Config;
 
 

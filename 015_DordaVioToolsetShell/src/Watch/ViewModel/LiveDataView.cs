@@ -1,4 +1,3 @@
-using Qualefen.UI.Resources;
 
 namespace DordaVio.Toolset.Shell.Watch.ViewModel
 {

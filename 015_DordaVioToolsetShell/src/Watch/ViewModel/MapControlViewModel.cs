@@ -8,7 +8,6 @@ using DordaVio.Toolset.Shell.Watch.View;
 using DordaVio.Toolset.DataSets;
 using System.Windows;
 using System.Windows.Controls;
-using WatchControls;
 using System.Windows.Data;
 
 namespace DordaVio.Toolset.Shell.Watch.ViewModel
@@ -205,7 +204,7 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
 
 			if ( m_context != null )
 			{
-				m_lapDistanceChannel = m_context.GetWatchChannel( CommonChannel.TrackLap );
+				m_lapDistanceChannel = m_context.GetWatchChannel( CommonChannel.LapDistance );
 				if ( m_lapDistanceChannel != null )
 				{
 					m_lapDistanceChannel.ChannelValueChanged += m_lapDistanceChannel_ChannelValueChanged;

@@ -387,35 +387,35 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
             // value needs its own case in this switch.
             switch (loggingStatus)
             {
-                case LoggingStatus.Off:
+                case LoggingStatus.Disabled:
                     CopyFileNameCommand.IsExecuteDisabled = true;
                     UpdateNowCommand.IsExecuteDisabled = true;
                     break;
-                case LoggingStatus.Initialising:
+                case LoggingStatus.Starting:
                     CopyFileNameCommand.IsExecuteDisabled = true;
                     UpdateNowCommand.IsExecuteDisabled = true;
                     break;
-                case LoggingStatus.WaitingForWarmUpPeriod:
+                case LoggingStatus.AwaitingData:
                     {
-                        // During warm-up, copying and updating are only possible once a log file
-                        // name has been assigned.
+                        // While awaiting data, copying and updating are only possible once a log
+                        // file name has been assigned.
                         bool notLogging = string.IsNullOrEmpty(Decoder.LoggingFileName);
                         CopyFileNameCommand.IsExecuteDisabled = notLogging;
                         UpdateNowCommand.IsExecuteDisabled = notLogging;
                     }
                     break;
-                case LoggingStatus.WaitForBeginTime:
-                case LoggingStatus.Idle:
-                case LoggingStatus.WaitingForTimeOnGround:
-                case LoggingStatus.OnGround:
+                case LoggingStatus.UpdatingFile:
                 case LoggingStatus.Stopping:
-                case LoggingStatus.Finished:
-                case LoggingStatus.Finalising:
-                case LoggingStatus.ExitDetected:
-                case LoggingStatus.Skipped:
-                case LoggingStatus.WaitingForLoggingEvent:
-                case LoggingStatus.Cancelling:
-                case LoggingStatus.Cancelled:
+                case LoggingStatus.Complete:
+                case LoggingStatus.NoSetup:
+                case LoggingStatus.AccessDenied:
+                case LoggingStatus.PathContainsInvalidCharacters:
+                case LoggingStatus.PathTooLong:
+                case LoggingStatus.DestinationDirectoryDoesNotExist:
+                case LoggingStatus.FileAlreadyExists:
+                case LoggingStatus.InvalidPath:
+                case LoggingStatus.FailedToCreateFile:
+                case LoggingStatus.FileLocked:
                     // In these states a file name may be copied, but an immediate update is only
                     // allowed while the decoder is actually logging.
                     CopyFileNameCommand.IsExecuteDisabled = false;
@@ -449,7 +449,7 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
                     {
                         // Find the device with this information in the parent viewmodel ethernet service devices.
                         IDevice connectedDevice = m_ethernetService.Devices
-                            .FirstOrDefault(device => device.SerialNumber == serialNumber && device.DeviceName == deviceName);
+                            .FirstOrDefault<EthernetDevice>(device => device.SerialNumber == serialNumber && device.DeviceName == deviceName);
 
                         // Unsubscribe from the existing device id changed event.
                         if (m_connectedDevice != null)

@@ -10,7 +10,6 @@ using DordaVio.Toolset.Shell.Watch.View;
 using DordaVio.Toolset.DataSets;
 using DordaVio.Toolset.ViewModels;
 using System.Windows.Threading;
-using WatchControls;
 using System.Windows.Controls;
 
 namespace DordaVio.Toolset.Shell.Watch.ViewModel

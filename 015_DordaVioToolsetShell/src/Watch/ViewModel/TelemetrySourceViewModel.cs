@@ -193,16 +193,16 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
             switch( this.Decoder.State )
             {
                 case DecodeEngineStatus.Disabled:
-                case DecodeEngineStatus.NotReady:
-                // Connecting counts as healthy, so only a lost or failed connection marks the
-                // source as having errors.
-                case DecodeEngineStatus.Connecting:
-                case DecodeEngineStatus.Connected:
+                case DecodeEngineStatus.Inactive:
+                // A warning counts as healthy, so only an error marks the source as having
+                // errors.
+                case DecodeEngineStatus.Active:
+                case DecodeEngineStatus.Warning:
                     this.HasErrors = false;
                     break;
 
-                case DecodeEngineStatus.Disconnected:
                 case DecodeEngineStatus.Error:
+                case DecodeEngineStatus.FatalError:
                     this.HasErrors = true;
                     break;
 

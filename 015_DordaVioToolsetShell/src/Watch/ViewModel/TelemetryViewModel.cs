@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using DordaVio.Toolset.Framework;
 using DordaVio.Toolset.ViewModels;
 using DordaVio.Toolset.Shell.Watch.Interfaces;
 

@@ -1,5 +1,6 @@
 using DordaVio.Toolset.PropertyDatabases;
 using DordaVio.Toolset.Shell.Watch.Service;
+using DordaVio.Toolset.Extensions;
 using DordaVio.Toolset.ViewModels;
 using System;
 using System.Collections;

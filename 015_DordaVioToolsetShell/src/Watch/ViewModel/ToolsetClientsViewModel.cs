@@ -175,7 +175,7 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
             UpdateServerStatus();
             // StatusChanged is handled on the raising thread without the dispatcher, so this
             // assumes the service raises it on the UI thread.
-            HasErrors = m_telemetryService.Status == TelemetryServiceStatus.Error;
+            HasErrors = m_telemetryService.Status == TelemetryServiceStatus.FailedToStart;
         }
 
         /// <summary>

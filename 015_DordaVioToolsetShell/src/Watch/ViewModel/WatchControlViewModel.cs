@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 
-using DordaVio.Toolset.Services;
 using DordaVio.Toolset.Shell.Watch.ViewModel;
 using DordaVio.Toolset.Shell.Watch.Config;
 using DordaVio.Toolset.Shell.Watch.Service;

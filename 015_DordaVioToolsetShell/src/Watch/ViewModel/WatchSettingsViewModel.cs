@@ -8,7 +8,6 @@ using DordaVio.Toolset.TrackMaps;
 using DordaVio.Toolset.Shell.Properties;
 using Xceed.Wpf.Toolkit;
 using System.Windows;
-using DordaVio.Toolset.Component.Watch;
 using MessageBox = Xceed.Wpf.Toolkit.MessageBox;
 
 namespace DordaVio.Toolset.Shell.Watch.ViewModel

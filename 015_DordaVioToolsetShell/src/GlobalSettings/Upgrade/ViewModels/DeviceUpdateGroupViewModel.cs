@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using DordaVio.Toolset.Shell.GlobalSettings.Upgrade.DeviceUpdates;
+using DordaVio.Toolset.Extensions;
 using DordaVio.Toolset.ViewModels;
 
 namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade.ViewModels;

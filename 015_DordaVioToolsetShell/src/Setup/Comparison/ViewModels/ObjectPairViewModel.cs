@@ -460,15 +460,15 @@ namespace DordaVio.Toolset.Shell.Setup.Comparison.ViewModels
         }
 
         /// <summary>
-        /// A side is inaccessible only when it is locked and also under SubcomponentProtection, so
-        /// a locked Unprotected node stays accessible. A lock value that is not a bool counts as
+        /// A side is inaccessible only when it is locked and also Hidden, so
+        /// a locked node of another status stays accessible. A lock value that is not a bool counts as
         /// unlocked.
         /// </summary>
         public bool IsSourceAccessible =>
-            !(IsLocked != null && IsLocked.SourceValue as bool? == true) || SourceManufacturerStatus != DordaVio.Toolset.Setups.ManufacturerStatus.SubcomponentProtection;
+            !(IsLocked != null && IsLocked.SourceValue as bool? == true) || SourceManufacturerStatus != DordaVio.Toolset.Setups.ManufacturerStatus.Hidden;
 
         public bool IsTargetAccessible =>
-            !(IsLocked != null && IsLocked.TargetValue as bool? == true) || TargetManufacturerStatus != DordaVio.Toolset.Setups.ManufacturerStatus.SubcomponentProtection;
+            !(IsLocked != null && IsLocked.TargetValue as bool? == true) || TargetManufacturerStatus != DordaVio.Toolset.Setups.ManufacturerStatus.Hidden;
 
         public IEnumerable<IPropertyPairViewModel> Properties => m_properties;
 
@@ -683,9 +683,9 @@ namespace DordaVio.Toolset.Shell.Setup.Comparison.ViewModels
 
         private ManufacturerStatus GetManufacturerStatus(bool isSource)
         {
-            // A missing property or value counts as Unprotected. Enum.Parse throws if the text is
+            // A missing property or value counts as None. Enum.Parse throws if the text is
             // neither a member name nor a number.
-            var manufacturerStatus = DordaVio.Toolset.Setups.ManufacturerStatus.Unprotected;
+            var manufacturerStatus = DordaVio.Toolset.Setups.ManufacturerStatus.None;
 
             if (ManufacturerStatus != null)
             {

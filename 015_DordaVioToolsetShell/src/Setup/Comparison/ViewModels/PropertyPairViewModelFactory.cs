@@ -116,7 +116,7 @@ namespace DordaVio.Toolset.Shell.Setup.Comparison.ViewModels
           var targetValue = JTokenValueHelper.ConvertToValue(targetEnumerator.Current.Value);
           // State is decided from the raw tokens rather than the converted values, so formatting
           // differences in the converted form do not affect it.
-          var state = JToken.DeepEquals(sourceEnurmerator.Current.Value, targetEnumerator.Current.Value) ? SetupComparisonState.Unmodified : SetupComparisonState.Modified;
+          var state = JToken.DeepEquals(sourceEnurmerator.Current.Value, targetEnumerator.Current.Value) ? SetupComparisonState.NoDifferences : SetupComparisonState.Differences;
 
           // This is a special case, we need to enumerate this object into
           // the view model.
@@ -260,7 +260,7 @@ namespace DordaVio.Toolset.Shell.Setup.Comparison.ViewModels
         if (outcome == 0)
         {
           // We have matching entries in source and target
-          var state = JToken.DeepEquals(sourceEnumerator.Current.Value, targetEnumerator.Current.Value) ? SetupComparisonState.Unmodified : SetupComparisonState.Modified;
+          var state = JToken.DeepEquals(sourceEnumerator.Current.Value, targetEnumerator.Current.Value) ? SetupComparisonState.NoDifferences : SetupComparisonState.Differences;
           pairModel = new PropertyPairViewModel(sourceKey, sourceEnumerator.Current.Value, targetEnumerator.Current.Value, state);
 
           // Advance our pointers

@@ -1,0 +1,13 @@
+namespace DordaVio.Toolset.Shell.Watch.Controls
+{
+    /// <summary>
+    /// Interaction logic for ChannelListControl.xaml
+    /// </summary>
+    public partial class ChannelListControl : System.Windows.Controls.UserControl
+    {
+        public ChannelListControl()
+        {
+            InitializeComponent();
+        }
+    }
+}
