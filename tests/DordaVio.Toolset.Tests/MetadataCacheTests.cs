@@ -22,6 +22,25 @@ namespace DordaVio.Toolset.Tests
             public event EventHandler CacheUpdated;
         }
 
+        /// <summary>
+        /// Mono checks a file's sharing only after open() has made it, so the cache's watcher, opening each new
+        /// info file, can come in between and fail the CreateNew of Update (a Mono-only race: on .NET the create
+        /// and its share check are one step, and .NET ignores this variable). Update is under test, not the watcher.
+        /// </summary>
+        private static MetadataCache OpenWithoutMonoWatcher(string cacheFolder, IDeviceNameCache names)
+        {
+            string watcher = Environment.GetEnvironmentVariable("MONO_MANAGED_WATCHER");
+            Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
+            try
+            {
+                return new MetadataCache(cacheFolder, false, new ChannelDatabase(), names, null);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", watcher);
+            }
+        }
+
         [Fact]
         public void AnInstalledMetadataPackageIsFoundAgainByItsKey()
         {
@@ -34,7 +53,7 @@ namespace DordaVio.Toolset.Tests
                 MetadataPackage.Create(packagePath, metadataFiles, key, "Logger X", true, null);
 
                 var names = new DeviceNames();
-                using (var cache = new MetadataCache(folder.Combine("cache"), false, new ChannelDatabase(), names, null))
+                using (var cache = OpenWithoutMonoWatcher(folder.Combine("cache"), names))
                 {
                     Assert.False(cache.ContainsSpecificMetadata(key));
 
