@@ -81,6 +81,25 @@ namespace DordaVio.Toolset.Setups.ViewModels
 			}
 		}
 
+		/// <summary>
+		/// A group counts as selected when every item in it is selected.
+		/// </summary>
+		private void UpdateSelectedGroups()
+		{
+			// Null while the base constructor builds the items.
+			if (SelectedGroups == null)
+				return;
+
+			var selectedGroups = Items.GroupBy(m_getItemGroupFromViewModel)
+				.Where(group => group.All(SelectedItems.Contains))
+				.Select(group => group.Key)
+				.ToList();
+			foreach (var group in SelectedGroups.Except(selectedGroups).ToList())
+				SelectedGroups.Remove(group);
+			foreach (var group in selectedGroups.Except(SelectedGroups).ToList())
+				SelectedGroups.Add(group);
+		}
+
 		public ObservableCollection<string> SelectedGroups
 		{
 			get

@@ -81,7 +81,7 @@ namespace DordaVio.Toolset.Setups.ViewModels
             // both give "1" plus the kHz suffix, so the Text does not always round-trip to Rate.
             return new RateViewModel
                 {
-                    Text = rate < 1000 ? rate + Research.Toolset.Setups.ViewModels.Properties.Resources.Hz : (rate / 1000) + Research.Toolset.Setups.ViewModels.Properties.Resources.KHz,
+                    Text = rate < 1000 ? rate + Properties.Resources.Hz : (rate / 1000) + Properties.Resources.KHz,
                     Rate = rate
                 };
         }

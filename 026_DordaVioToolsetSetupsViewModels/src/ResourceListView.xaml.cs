@@ -10,13 +10,10 @@ using DordaVio;
 using DordaVio.Toolset.Controls;
 using DordaVio.Toolset.Setups;
 using DordaVio.Toolset.Setups.Channels;
-using DordaVio.Toolset.Setups.DbcSignals;
-using DordaVio.Toolset.Localization;
 using DordaVio.Toolset.ViewModels;
 using System.Windows.Data;
 using DordaVio.Toolset.Metadata;
 using System.Windows.Input;
-using DordaVio.Toolset.Setups.Core;
 
 namespace DordaVio.Toolset.Setups.ViewModels
 {

@@ -180,9 +180,8 @@ namespace DordaVio.Toolset.Setups.ViewModels
 
         private void browseButton_Click( object sender, RoutedEventArgs e )
         {
-            // Assumes the running application is a MetadataSpecificApp. Any other Application type
-            // makes this cast throw.
-            var app = (MetadataSpecificApp)Application.Current;
+            // The dialog is owned by the main window of the running metadata-specific application.
+            var app = MetadataSpecificApp.Current;
             var formHandle = app.MainWindowHandle;
             var cwnd = new ChooseResourceWindow(
                 ResourceType, ResourceKey.GetTypeDisplayName(ResourceType), Setup );

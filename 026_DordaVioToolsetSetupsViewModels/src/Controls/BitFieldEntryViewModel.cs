@@ -4,6 +4,7 @@ using DordaVio.Toolset.ViewModels;
 
 namespace DordaVio.Toolset.Setups.ViewModels.Controls
 {
+	using BitFieldEntry = DordaVio.Toolset.Setups.Channels.BitFieldEntry;
 	/// <summary>
 	/// Provides a view model for bit field entries.
 	/// </summary>

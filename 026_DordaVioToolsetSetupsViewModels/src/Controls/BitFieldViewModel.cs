@@ -6,6 +6,8 @@ using DordaVio.Toolset.ViewModels;
 
 namespace DordaVio.Toolset.Setups.ViewModels.Controls
 {
+	using BitField = DordaVio.Toolset.Setups.Channels.BitField;
+	using BitFieldEntry = DordaVio.Toolset.Setups.Channels.BitFieldEntry;
 	/// <summary>
 	/// Provides a view model for bit fields.
 	/// </summary>
@@ -72,7 +74,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Controls
 					// GetBytes returns little-endian bytes on the platforms .NET Framework runs
 					// on; reversing puts the most significant byte first. A 16-bit mask of 0x0105
 					// gives "00000001  00000101".
-					foreach (var value in BitConverter.GetBytes(BitField.Bitmask).Reverse())
+					foreach (var value in Enumerable.Reverse(BitConverter.GetBytes(BitField.Bitmask)))
 						list.Add(Convert.ToString(value, 2).PadLeft(8, '0'));
 					
 					// Bytes are separated by two spaces.

@@ -7,6 +7,7 @@ using DordaVio.Toolset.ViewModels;
 
 namespace DordaVio.Toolset.Setups.ViewModels.Controls
 {
+	using BitField = DordaVio.Toolset.Setups.Channels.BitField;
 	/// <summary>
 	/// Provides a view model for bit fields.
 	/// </summary>

@@ -95,10 +95,10 @@ namespace DordaVio.Toolset.Setups.ViewModels.Home
             switch (vm.Node.Visibility)
             {
                 case SetupNodeVisibility.Editable:
-                case SetupNodeVisibility.ViewOnly:
+                case SetupNodeVisibility.ReadOnly:
                     return true;
                 case SetupNodeVisibility.Hidden:
-                case SetupNodeVisibility.Inaccessible:
+                case SetupNodeVisibility.Locked:
                     return false;
                 default:
                     throw new UnexpectedEnumValueException(nameof(vm.Node.Visibility), (Int32)vm.Node.Visibility, typeof(SetupNodeVisibility));

@@ -20,15 +20,11 @@ using System.Collections.Specialized;
 
 using QWhale.Editor.Wpf;
 using QWhale.Syntax.Lexer;
-using DordaVio.Toolset.Annotations;
 using DordaVio.Toolset.Setups.LookupTables;
 using DordaVio.Toolset.Setups.ViewModels.IntelliSense.CodeCompletion;
 using DordaVio.Toolset.Setups.ViewModels.IntelliSense.Definitions;
 using DordaVio.Toolset.Setups.ViewModels.Nodes;
-using DordaVio.Toolset.Setups.ViewModels.StatusMessages;
-using DordaVio.Toolset.TraceSources;
 using DordaVio.Toolset.ViewModels;
-using DordaVio.Properties;
 
 using Key=System.Windows.Input.Key;
 using Point=System.Drawing.Point;

@@ -246,13 +246,13 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
             EquationToken eqToken = (EquationToken)token;
 
             // These range checks depend on the declared order of EquationToken: every operator
-            // must lie between OperatorsBegin and OperatorBitExclusiveOr, and punctuation between
-            // PunctuationBegin and PunctuationCloseBracket.
-            if (EquationToken.OperatorsBegin <= eqToken && eqToken <= EquationToken.OperatorBitExclusiveOr)
+            // lies between OperatorsBegin and OperatorsEnd, and punctuation between
+            // PunctuationBegin and PuntuationEnd.
+            if (EquationToken.OperatorsBegin <= eqToken && eqToken <= EquationToken.OperatorsEnd)
             {
                 result = m_operatorsStyle.Index;
             }
-            else if (EquationToken.PunctuationBegin <= eqToken && eqToken <= EquationToken.PunctuationCloseBracket)
+            else if (EquationToken.PunctuationBegin <= eqToken && eqToken <= EquationToken.PuntuationEnd)
             {
                 result = m_punctuationStyle.Index;
             }
@@ -578,10 +578,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
         {
             EquationToken token = EquationToken.UnknownFunction;
 
-            // The lexer has already consumed one character before calling this state procedure;
-            // stepping back lets LexSpace skip any blanks between the function name and its
-            // opening bracket.
-            currentPos--;
+            // LexSpace skips any blanks between the function name and its opening bracket.
             LexSpace();
             if (CurChar() == '(')
             {
@@ -749,7 +746,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
             ISyntaxNode root = SyntaxTree.Root;
 
             root.Position = CurrentPosition;
-            root.NodeType = (int)NodeType.Root;
+            root.NodeType = (int)NodeType.Equation;
 
             // The first token must be read before Eof can be tested.
             MoveNext();
@@ -1022,7 +1019,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
             if (result && (EquationToken == EquationToken.OperatorEqual || EquationToken == EquationToken.OperatorNotEqual))
             {
                 CheckLeftOperand();
-                ISyntaxNode node = new SyntaxNode(TokenPosition, TokenString, (int)NodeType.EqualExpression);
+                ISyntaxNode node = new SyntaxNode(TokenPosition, TokenString, (int)NodeType.EqualEexpression);
                 AddNode(node);
                 SyntaxTree.Push(node);
 
@@ -1361,7 +1358,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
         {
             string functionName = TokenString.ToLowerInvariant();
 
-            ISyntaxNode node = new SyntaxNode(TokenPosition, functionName, (int)NodeType.MathFunction);
+            ISyntaxNode node = new SyntaxNode(TokenPosition, functionName, (int)NodeType.Function);
             SetParameterIndex(node, -1);
 
             AddNode(node);
@@ -1399,7 +1396,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
 
                 // All arguments go under one right-expression node so completion can find them by
                 // parameter index.
-                ISyntaxNode parametersNode = new SyntaxNode(TokenPosition, string.Empty, (int)NodeType.RightExpression);
+                ISyntaxNode parametersNode = new SyntaxNode(TokenPosition, string.Empty, (int)NodeType.FunctionParameterList);
 
                 AddNode(parametersNode);
 
@@ -1434,7 +1431,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
         {
             string constanFunctionName = TokenString.ToLowerInvariant();
 
-            ISyntaxNode node = new SyntaxNode(TokenPosition, constanFunctionName, (int)NodeType.ConstantFunction);
+            ISyntaxNode node = new SyntaxNode(TokenPosition, constanFunctionName, (int)NodeType.SpecialFunction);
             SetParameterIndex(node, -1);
             AddNode(node);
             SyntaxTree.Push(node);
@@ -1447,7 +1444,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
                 {
                     // The right-expression node is searched for on the function node because
                     // ParseSpecialFunction adds it without leaving it current.
-                    ISyntaxNode rightExpression = SyntaxTree.Current.FindNode((int)NodeType.RightExpression);
+                    ISyntaxNode rightExpression = SyntaxTree.Current.FindNode((int)NodeType.FunctionParameterList);
                     if (rightExpression != null)
                     {
                         rightExpression.Range.EndPoint = m_previousTokenPosition;
@@ -1469,7 +1466,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
         {
             string constanFunctionName = TokenString.ToLowerInvariant();
 
-            ISyntaxNode node = new SyntaxNode(TokenPosition, constanFunctionName, (int)NodeType.ConstantFunction);
+            ISyntaxNode node = new SyntaxNode(TokenPosition, constanFunctionName, (int)NodeType.SpecialFunction);
             SetParameterIndex(node, -1);
             AddNode(node);
             SyntaxTree.Push(node);
@@ -1480,7 +1477,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
 
                 if (ParseSpecialFunction())
                 {
-                    ISyntaxNode rightExpression = SyntaxTree.Current.FindNode((int)NodeType.RightExpression);
+                    ISyntaxNode rightExpression = SyntaxTree.Current.FindNode((int)NodeType.FunctionParameterList);
                     if (rightExpression != null)
                     {
                         // A lut needs a comma after its reference, followed by one or more table
@@ -1533,7 +1530,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
             string registerName = TokenString.ToLowerInvariant();
             if (EquationDefinitions.Registers.Contains(registerName))
             {
-                ISyntaxNode node = new SyntaxNode(pos, registerName, (int)NodeType.RegisterCallFunction);
+                ISyntaxNode node = new SyntaxNode(pos, registerName, (int)NodeType.Register);
                 SetParameterIndex(node, -1);
 
                 AddNode(node);
@@ -1561,7 +1558,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
         {
             string functionName = TokenString.ToLowerInvariant();
 
-            ISyntaxNode node = new SyntaxNode(TokenPosition, functionName, (int)NodeType.FunctionChooseFunction);
+            ISyntaxNode node = new SyntaxNode(TokenPosition, functionName, (int)NodeType.ChooseFunction);
             SetParameterIndex(node, -1);
             AddNode(node);
             SyntaxTree.Push(node);
@@ -1614,7 +1611,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
                 ISyntaxNode bracketNode = AppendNode(NodeType.FunctionStart);
                 SetParameterIndex(bracketNode, 0);
                 
-                ISyntaxNode parametersNode = new SyntaxNode(TokenPosition, string.Empty, (int)NodeType.RightExpression);
+                ISyntaxNode parametersNode = new SyntaxNode(TokenPosition, string.Empty, (int)NodeType.FunctionParameterList);
                 SetParameterIndex(parametersNode, 0);
 
                 AddNode(parametersNode);
@@ -1623,7 +1620,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
 
                 try
                 {
-                    ISyntaxNode callFunctionNode = new SyntaxNode(TokenPosition, string.Empty, (int)NodeType.ReferenceExpression);
+                    ISyntaxNode callFunctionNode = new SyntaxNode(TokenPosition, string.Empty, (int)NodeType.FunctionParameter);
                     SetParameterIndex(callFunctionNode, 0);
                     AddNode(callFunctionNode);
 
@@ -1690,7 +1687,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
             // error, and extra arguments surface later as a missing ')'.
             while (count > 0)
             {
-                ISyntaxNode node = new SyntaxNode(TokenPosition, string.Empty, (int)NodeType.ReferenceExpression);
+                ISyntaxNode node = new SyntaxNode(TokenPosition, string.Empty, (int)NodeType.FunctionParameter);
                 SetParameterIndex(node, index);
                 AddNode(node);
 
@@ -1761,7 +1758,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
 
             while (true)
             {
-                node = new SyntaxNode(TokenPosition, string.Empty, (int)NodeType.ReferenceExpression);
+                node = new SyntaxNode(TokenPosition, string.Empty, (int)NodeType.FunctionParameter);
                 // Every table value shares parameter index 1, since a lut takes any number of
                 // them.
                 SetParameterIndex(node, 1);
@@ -1821,11 +1818,11 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
 
             if (EquationToken == EquationToken.UnknownFunction)
             {
-                node = new SyntaxNode(TokenPosition, TokenString, (int)NodeType.Unknown);
+                node = new SyntaxNode(TokenPosition, TokenString, (int)NodeType.UnknownIdentifier);
             }
             else
             {
-                node = new SyntaxNode(TokenPosition, TokenString, (int)NodeType.UnkwnownSymbol);
+                node = new SyntaxNode(TokenPosition, TokenString, (int)NodeType.UnknownSymbol);
             }
 
             AddNode(node);

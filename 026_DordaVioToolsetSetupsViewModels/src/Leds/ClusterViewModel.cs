@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Input;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using DordaVio.Toolset.Setups.Leds;

@@ -1,6 +1,7 @@
 namespace DordaVio.Toolset.Setups.ViewModels.Leds {
 
     using System;
+    using System.Windows.Input;
     using System.Collections.Specialized;
     using System.ComponentModel;
     using System.Diagnostics.CodeAnalysis;

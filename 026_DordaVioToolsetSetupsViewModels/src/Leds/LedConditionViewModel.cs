@@ -191,7 +191,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Leds
                         // details are kept.
                         if (Condition.Condition == null || Condition.Condition.GetType() != typeof(LedSystemStatusConditionInfo))
                         {
-                            Condition.ConditionType = ConditionType.SystemState;
+                            Condition.ConditionType = ConditionType.SystemStatus;
                             RefreshBindings();
                         }
                     }
@@ -213,7 +213,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Leds
                         // share the ChannelKey resource type with plain channels.
                         if (Condition.Condition == null || Condition.Condition.GetType() != typeof(LedBitFieldConditionInfo))
                         {
-                            Condition.ConditionType = ConditionType.BitFieldChannel;
+                            Condition.ConditionType = ConditionType.BitField;
                             RefreshBindings();
                         }
                     }
@@ -276,7 +276,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Leds
 
         private void RefreshSystemStates()
         {
-            if (Condition.ConditionType == ConditionType.SystemState)
+            if (Condition.ConditionType == ConditionType.SystemStatus)
             {
                 LedSystemStatusConditionInfo loConditionInfo = Condition.Condition as LedSystemStatusConditionInfo;
                 if (loConditionInfo.Source != null)
@@ -309,11 +309,11 @@ namespace DordaVio.Toolset.Setups.ViewModels.Leds
             }
         }
 
-        /// <summary>Gets a value indicating whether the comparison operator for the <see cref="ChannelInfo"/> is equal to <see cref="ChpComparisonOperand.CmpTrue"/>.</summary>
-        public bool SelectedChannelComparisonIsTrue { get { return (SelectedSourceTypeIsChannel && ChannelInfo != null && ChannelInfo.Comparison == ChpComparisonOperand.CmpTrue); } }
+        /// <summary>Gets a value indicating whether the comparison operator for the <see cref="ChannelInfo"/> is equal to <see cref="ChpComparisonOperand.IsTrue"/>.</summary>
+        public bool SelectedChannelComparisonIsTrue { get { return (SelectedSourceTypeIsChannel && ChannelInfo != null && ChannelInfo.Comparison == ChpComparisonOperand.IsTrue); } }
 
-        /// <summary>Gets a value indicating whether the comparison operator for the <see cref="ChannelInfo"/> is equal to <see cref="ChpComparisonOperand.CmpFalse"/>.</summary>
-        public bool SelectedChannelComparisonIsFalse { get { return (SelectedSourceTypeIsChannel && ChannelInfo != null && ChannelInfo.Comparison == ChpComparisonOperand.CmpFalse); } }
+        /// <summary>Gets a value indicating whether the comparison operator for the <see cref="ChannelInfo"/> is equal to <see cref="ChpComparisonOperand.IsFalse"/>.</summary>
+        public bool SelectedChannelComparisonIsFalse { get { return (SelectedSourceTypeIsChannel && ChannelInfo != null && ChannelInfo.Comparison == ChpComparisonOperand.IsFalse); } }
 
         /// <summary>Gets a value indicating whether the comparison operator for the <see cref="ChannelInfo"/> requires a value.</summary>
         public bool SelectedChannelComparisonRequiresValue { get { return (SelectedSourceTypeIsChannel && !SelectedChannelComparisonIsTrue && !SelectedChannelComparisonIsFalse); } }
@@ -325,7 +325,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Leds
             OnPropertyChanged(() => SelectedChannelComparisonRequiresValue);
         }
 
-        /// <summary>Gets a value indicating whether the <see cref="SelectedSourceType"/> is <see cref="ConditionType.BitFieldChannel"/>.</summary>
+        /// <summary>Gets a value indicating whether the <see cref="SelectedSourceType"/> is <see cref="ConditionType.BitField"/>.</summary>
         public bool SelectedSourceTypeIsBitField
         {
             get { return m_selectedSourceTypeIsBitField; }
@@ -339,7 +339,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Leds
             }
         }
 
-        /// <summary>Gets a value indicating whether the <see cref="SelectedSourceType"/> is <see cref="ConditionType.SystemState"/>.</summary>
+        /// <summary>Gets a value indicating whether the <see cref="SelectedSourceType"/> is <see cref="ConditionType.SystemStatus"/>.</summary>
         public bool SelectedSourceTypeIsSystemState
         {
             get { return m_selectedSourceTypeIsSystemState; }
@@ -378,7 +378,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Leds
             // when the stored info's exact type differs from the one this case expects.
             switch (Condition.ConditionType)
             {
-                case ConditionType.BitFieldChannel:
+                case ConditionType.BitField:
                     SelectedSourceType = LedsResources.ConditionSourceType_BitFieldChannel;
                     BitFieldInfo = Condition.Condition as LedBitFieldConditionInfo;
                     ResourceType = s_bitFieldChannelType;
@@ -390,7 +390,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Leds
                     ResourceType = s_channelType;
                     ResourceFilter = s_channelFilter;
                     break;
-                case ConditionType.SystemState:
+                case ConditionType.SystemStatus:
                     SelectedSourceType = LedsResources.ConditionSourceType_SystemStatus;
                     SystemStatusInfo = Condition.Condition as LedSystemStatusConditionInfo;
                     // This assumes the condition info is a LedSystemStatusConditionInfo. If the
@@ -452,9 +452,9 @@ namespace DordaVio.Toolset.Setups.ViewModels.Leds
             switch (Condition.ConditionType)
             {
                 case ConditionType.Alarm: UpdateSelectedSourceType(LedsResources.ConditionSourceType_Alarm); break;
-                case ConditionType.BitFieldChannel: UpdateSelectedSourceType(LedsResources.ConditionSourceType_BitFieldChannel); break;
+                case ConditionType.BitField: UpdateSelectedSourceType(LedsResources.ConditionSourceType_BitFieldChannel); break;
                 case ConditionType.Channel: UpdateSelectedSourceType(LedsResources.ConditionSourceType_Channel); break;
-                case ConditionType.SystemState: UpdateSelectedSourceType(LedsResources.ConditionSourceType_SystemStatus); break;
+                case ConditionType.SystemStatus: UpdateSelectedSourceType(LedsResources.ConditionSourceType_SystemStatus); break;
             }
 
             RefreshBindings();

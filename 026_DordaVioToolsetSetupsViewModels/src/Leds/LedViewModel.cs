@@ -27,19 +27,19 @@ namespace DordaVio.Toolset.Setups.ViewModels.Leds {
         }
 
         /// <summary>
-        /// Cycle is Off, Pattern, then Custom only when the pattern flashes, otherwise straight
-        /// back to Off; any other enum value throws.
+        /// Cycle is Unused, PrimarySecondary, then SecondaryPrimary only when the pattern flashes,
+        /// otherwise straight back to Unused; any other enum value throws.
         /// </summary>
         private void ToggleMode() {
             switch (Led.ColorMode) {
-                case LedColorMode.Off:
-                    Led.ColorMode = LedColorMode.Pattern;
+                case LedColorMode.Unused:
+                    Led.ColorMode = LedColorMode.PrimarySecondary;
                     break;
-                case LedColorMode.Pattern:
-                    Led.ColorMode = Led.Pattern.Flash ? LedColorMode.Custom : LedColorMode.Off;
+                case LedColorMode.PrimarySecondary:
+                    Led.ColorMode = Led.Pattern.Flash ? LedColorMode.SecondaryPrimary : LedColorMode.Unused;
                     break;
-                case LedColorMode.Custom:
-                    Led.ColorMode = LedColorMode.Off;
+                case LedColorMode.SecondaryPrimary:
+                    Led.ColorMode = LedColorMode.Unused;
                     break;
                 default:
                     throw new UnexpectedEnumValueException("led", (Int32)Led.ColorMode, typeof(LedColorMode));

@@ -1,6 +1,7 @@
 namespace DordaVio.Toolset.Setups.ViewModels.Leds {
 
     using System;
+    using System.Windows.Input;
     using System.Collections.ObjectModel;
     using System.Collections.Specialized;
     using System.Diagnostics.CodeAnalysis;

@@ -3,7 +3,6 @@ namespace DordaVio.Toolset.Setups.ViewModels.LookupTables
     using System;
     using System.Windows.Controls;
     using System.Windows.Input;
-    using DordaVio.Toolset.Module.Converters;
     using DordaVio.Toolset.Setups.LookupTables;
     using System.Collections.Specialized;
     using System.Windows;

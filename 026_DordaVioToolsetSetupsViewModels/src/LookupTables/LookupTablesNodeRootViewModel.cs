@@ -7,10 +7,8 @@ namespace DordaVio.Toolset.Setups.ViewModels.LookupTables
     using System.Diagnostics.CodeAnalysis;
     using System.Windows.Data;
     using DordaVio.Toolset.Libraries.View;
-    using DordaVio.Toolset.Module;
     using DordaVio.Toolset.Setups.LookupTables;
     using DordaVio.Toolset.ViewModels;
-    using DordaVio.Toolset.Setups.ViewModels.Core;
     using System.IO;
     
     /// <summary>
@@ -138,7 +136,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.LookupTables
         /// </summary>
         public bool IsEditable
         {
-            get { return this.Node.Visibility == SetupNodeVisibility.Setup; }
+            get { return this.Node.Visibility == SetupNodeVisibility.Editable; }
         }
 
         /// <summary>

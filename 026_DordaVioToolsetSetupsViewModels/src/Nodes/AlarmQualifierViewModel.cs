@@ -56,7 +56,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
 
 		public bool IsBitFieldCondition
 		{
-			get { return this.Qualifier.SourceType == QualifierSourceType.BitField; }
+			get { return this.Qualifier.SourceType == QualifierSourceType.BitFieldChannel; }
 		}
 
 		private readonly PropertyChangedEventArgs m_isChannelConditionChangedArgs;
@@ -82,7 +82,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
 					this.Filter = AlarmQualifierViewModel.s_standardChannelFilter;
 					break;
 
-				case QualifierSourceType.BitField:
+				case QualifierSourceType.BitFieldChannel:
 					this.ResourceType = typeof(ChannelKey);
 					this.Filter = AlarmQualifierViewModel.s_bitFieldChannelFilter;
 					break;

@@ -5,7 +5,6 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
-using Lorlaria.Diagnostics;
 using DordaVio.Toolset.Setups.Alarms;
 using DordaVio.Toolset.Setups.Channels;
 using DordaVio.Toolset.Setups.Properties;
@@ -164,10 +163,10 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
 
                 switch (alarmCondition.SourceType)
                 {
-                    case QualifierSourceType.Constant:
-                    case QualifierSourceType.PulseSource:
+                    case QualifierSourceType.Channel:
+                    case QualifierSourceType.SystemStatus:
                         return source;
-                    case QualifierSourceType.DigitalPort:
+                    case QualifierSourceType.BitFieldChannel:
                         // A port with one bit field shows just the source name; with more it adds
                         // the field, for example "Port: Bit3".
                         int bitFieldCount = alarmCondition.BitFields.Count();
@@ -198,12 +197,12 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
 
                 switch (alarmCondition.SourceType)
                 {
-                    case QualifierSourceType.Constant:
-                        // Constant sources show the numeric value in the current culture; the
+                    case QualifierSourceType.Channel:
+                        // Channel sources show the numeric value in the current culture; the
                         // other source types show the stored string value.
                         return alarmCondition.Value.Contents.ToString(CultureInfo.CurrentCulture);
-                    case QualifierSourceType.PulseSource:
-                    case QualifierSourceType.DigitalPort:
+                    case QualifierSourceType.SystemStatus:
+                    case QualifierSourceType.BitFieldChannel:
                         return alarmCondition.StringValue;
                     default:
                         throw new UnexpectedEnumValueException("SourceType", (int)alarmCondition.SourceType, typeof(QualifierSourceType));
@@ -235,13 +234,8 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
         {
             get
             {
-#pragma warning disable 612,618
-                // Adjustment is only offered for constant thresholds and never for connection
-                // operands; the older operand values used here need the warning switched off.
-                return Alarm.Condition.SourceType == QualifierSourceType.Constant &&
-                       Alarm.Condition.Operand != QualifierOperand.IsConnected &&
-                       Alarm.Condition.Operand != QualifierOperand.IsConnectedTo;
-#pragma warning restore 612,618
+                // Adjustment is only offered for thresholds on a channel's value.
+                return Alarm.Condition.SourceType == QualifierSourceType.Channel;
             }
         }
 

@@ -6,11 +6,9 @@ using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Data;
-using Lorlaria.Diagnostics;
 using DordaVio.Toolset.Libraries.View;
 using DordaVio.Toolset.Setups.Alarms;
 using DordaVio.Toolset.Setups.ViewModels.Properties;
-using DordaVio.Toolset.Setups.Views.Editor;
 using DordaVio.Toolset.ViewModels;
 
 using Resources = DordaVio.Toolset.Setups.ViewModels.Properties.Resources;

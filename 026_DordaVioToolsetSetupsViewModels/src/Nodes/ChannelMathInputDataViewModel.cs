@@ -69,12 +69,12 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes {
         }
 
         /// <summary>
-        /// True only in Propagate mode and only when this input's channel key matches the channel's
+        /// True only in KeyInput mode and only when this input's channel key matches the channel's
         /// key input.
         /// </summary>
         public bool IsKeyInput {
             get {
-                return m_channel.RateMode == MathChannelRateMode.Propagate
+                return m_channel.RateMode == MathChannelRateMode.KeyInput
                     && ResourceKeyComparer<ChannelKey>.Default.Equals(m_channel.KeyInput, this.Input.Channel);
             }
         }
@@ -148,7 +148,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes {
                 DeviceParameters parameters = Input.Setup.DeviceParameters;
                 // The choices include the channel maximum and none strings, matching the special
                 // values the setter accepts.
-                return RatesText.ConvertRatesToText(parameters.SystemRates, includeDependent: true, includeChannelMaximum: true, includeNone: true);
+                return RatesText.ConvertRatesToText(parameters.SystemRates, includeRateOff: true, useNoneRatherThanOff: true, includeChannelMaximum: true);
             }
         }
     }

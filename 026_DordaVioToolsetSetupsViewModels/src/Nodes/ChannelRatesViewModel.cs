@@ -425,7 +425,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
                 // If the setup IS the same, update RateTableToCompare
                 if(Node.RateTables.Contains(m_rateTableToCompare))
                 {
-                    m_rowComparer.RateTableToCompare = Node.RateTables.IndexOf(m_rateTableToCompare);
+                    m_rowComparer.RateTableToCompare = Node.RateTables.ToList().IndexOf(m_rateTableToCompare);
                 }
                 else
                 {

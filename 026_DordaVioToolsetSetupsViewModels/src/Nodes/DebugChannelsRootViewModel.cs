@@ -56,7 +56,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
             m_debugNodesView = CollectionViewSource.GetDefaultView(DebugNodes);
 
             // Preselect channel or setup node in the left and right panel views
-            if (element.GetAncestors(skipSelf: false).OfType<Setups.Nodes.DebugChannelsNode>().Any())
+            if (element.GetAncestors(includeSelf: true).OfType<Setups.Nodes.DebugChannelsNode>().Any())
             {
                 // Preselects the channel only when the element is itself one of this node's
                 // channels; otherwise nothing is selected.
@@ -71,9 +71,9 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
             }
             else
             {
-                // With skipSelf false, the element itself counts when it is a setup node;
+                // With includeSelf true, the element itself counts when it is a setup node;
                 // otherwise its nearest setup node ancestor is used.
-                var node = element.GetAncestors(skipSelf: false).OfType<SetupNode>().FirstOrDefault();
+                var node = element.GetAncestors(includeSelf: true).OfType<SetupNode>().FirstOrDefault();
                 if (node != null)
                 {
                     DebugSetupNodeViewModel vm = DebugNodes.FirstOrDefault(item => item.Node == node);
@@ -198,13 +198,13 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
         {
             // Adding is blocked while the add panel is already open and whenever the node is not
             // configurable.
-            AddNewChannel.IsExecuteDisabled = IsAddNewPanelVisible || (Node.Visibility != SetupNodeVisibility.Configurable);
+            AddNewChannel.IsExecuteDisabled = IsAddNewPanelVisible || (Node.Visibility != SetupNodeVisibility.Editable);
             // Accepting needs the open panel, a configurable node and a non-empty name; the
             // quantity, unit, data type and rate are not checked here.
-            AcceptNewChannel.IsExecuteDisabled = !IsAddNewPanelVisible || (Node.Visibility != SetupNodeVisibility.Configurable) || (string.IsNullOrEmpty(NewChannelName));
+            AcceptNewChannel.IsExecuteDisabled = !IsAddNewPanelVisible || (Node.Visibility != SetupNodeVisibility.Editable) || (string.IsNullOrEmpty(NewChannelName));
             // Removing needs a configurable node and at least one selected channel;
             // SelectedDebugChannels_CollectionChanged keeps this current as the selection changes.
-            RemoveChannels.IsExecuteDisabled = (Node.Visibility != SetupNodeVisibility.Configurable) || !DebugChannels.SelectedItems.Any();
+            RemoveChannels.IsExecuteDisabled = (Node.Visibility != SetupNodeVisibility.Editable) || !DebugChannels.SelectedItems.Any();
         }
 
         /// <summary>
@@ -412,7 +412,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
         /// <value>
         /// A value indicating whether this instance is editable.
         /// </value>
-        public bool IsEditable { get { return Node.Visibility == SetupNodeVisibility.Configurable; } }
+        public bool IsEditable { get { return Node.Visibility == SetupNodeVisibility.Editable; } }
 
         /// <summary>
         /// Gets a value indicating whether the user unit input for new channel is enabled.

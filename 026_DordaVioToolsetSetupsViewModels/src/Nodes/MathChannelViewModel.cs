@@ -9,7 +9,6 @@ using System.Threading;
 using System.Windows.Data;
 using System.Windows.Threading;
 using DordaVio.Toolset.Setups.Channels;
-using DordaVio.Toolset.Setups.ViewModels.Channels;
 
 namespace DordaVio.Toolset.Setups.ViewModels.Nodes
 {
@@ -254,7 +253,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
             {
                 // The key only applies in fixed-rate mode; in any other mode it reads as null even
                 // if the model still holds one.
-                if (Channel.KeyInput == null || Channel.RateMode != MathChannelRateMode.Fixed)
+                if (Channel.KeyInput == null || Channel.RateMode != MathChannelRateMode.FixedRate)
                 {
                     return null;
                 }

@@ -1,6 +1,4 @@
 namespace DordaVio.Toolset.Setups.ViewModels.Nodes {
-    using DordaVio.Toolset.Setups.Core;
-    using DordaVio.Toolset.Setups.ViewModels.Devices;
     using DordaVio.Toolset.ViewModels;
     using System;
     using System.Windows;

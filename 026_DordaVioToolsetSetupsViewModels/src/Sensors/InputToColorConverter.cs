@@ -108,12 +108,12 @@ namespace DordaVio.Toolset.Setups.ViewModels.Sensors
 				{
 					switch (analogInput.SensorType)
 					{
-						case AnalogVoltageSensorType.StandardSensor:
+						case AnalogVoltageSensorType.Standard:
 							result = AnalogVoltageInputBrush;
 							break;
 						// An analog voltage input set up for a thermocouple shares the brush used
 						// for dedicated thermocouple inputs.
-						case AnalogVoltageSensorType.Thermocouple:
+						case AnalogVoltageSensorType.KTypeThermocouple:
 							result = ThermocoupleInputBrush;
 							break;
 						default:

@@ -242,9 +242,9 @@ namespace DordaVio.Toolset.Setups.ViewModels.Sensors
         {
             bool canImport = true;
 
-            // When the node visibility is not Normal, the flag stays true. The same pattern is
+            // When the node visibility is not Editable, the flag stays true. The same pattern is
             // used in UpdateCanExport and UpdateCanRemove.
-            if (this.m_node.Visibility == SetupNodeVisibility.Normal)
+            if (this.m_node.Visibility == SetupNodeVisibility.Editable)
             {
                 canImport = this.InputSensorPairs.SelectedItems
                     .Any(p => p.Sensor != null && !(p.Sensor is NullSensor));
@@ -368,7 +368,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Sensors
         {
             bool canExport = true;
 
-            if (this.m_node.Visibility == SetupNodeVisibility.Normal)
+            if (this.m_node.Visibility == SetupNodeVisibility.Editable)
             {
                 // The value is true when no selected pair holds a real sensor. The same flag
                 // drives both the single-sensor and the group export command.
@@ -434,7 +434,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Sensors
         {
             bool canRemove = true;
 
-            if (this.m_node.Visibility == SetupNodeVisibility.Normal)
+            if (this.m_node.Visibility == SetupNodeVisibility.Editable)
             {
                 canRemove = !this.InputSensorPairs.SelectedItems
                     .Any(p => p.Sensor != null && !(p.Sensor is NullSensor));

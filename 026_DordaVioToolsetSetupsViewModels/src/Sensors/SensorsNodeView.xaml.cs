@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Input;
 using DordaVio.Toolset.Setups.IO;
-using DordaVio.Toolset.Setups.SensorGroups;
 using DordaVio.Toolset.ViewModels;
 
 namespace DordaVio.Toolset.Setups.ViewModels.Sensors

@@ -204,7 +204,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
                 );
             // Adding to Packet.Contents only marks the rows dirty, so the row for the new channel
             // does not exist until the queued rebuild runs.
-            var newChannel = Packet.Contents.Add(name, PacketContentType.Generic);
+            var newChannel = Packet.Contents.Add(name, PacketContentType.Channel);
             // After we leave this handler, we want to make the new channel visible in the data grid.
             Dispatcher.CurrentDispatcher.InvokeAsync(() => m_contentsView.MoveCurrentTo(Contents.Single(c => c.Content == newChannel)));
         }
@@ -294,7 +294,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
                 {
                     // The bit-field editor is opened only when the element is, or lies inside, a
                     // bit-field channel; otherwise it is closed.
-                    BitFieldEditorVisible = element.GetAncestors(includeThis: true).OfType<BitFieldChannel>().Any();
+                    BitFieldEditorVisible = element.GetAncestors(includeSelf: true).OfType<BitFieldChannel>().Any();
                 }
             }
         }
@@ -623,6 +623,14 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
         public abstract bool SupportsSubStreamSpecificTimeouts
         {
             get;
+        }
+
+        /// <summary>
+        /// Opens the packet (and the content and element in it) for editing; a stream without a
+        /// packet editor shows nothing more.
+        /// </summary>
+        public virtual void Show(Packet packet, PacketContent packetContent, SetupElement element)
+        {
         }
 
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1065:DoNotRaiseExceptionsInUnexpectedLocations")]

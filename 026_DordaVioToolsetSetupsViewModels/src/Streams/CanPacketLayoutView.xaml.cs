@@ -277,7 +277,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
             // the last byte, so a new length moves every signal. In the other layouts only the
             // valid and "-" marks on the cells change.
             bool noLengthLayoutAffect = ((Packet)this.m_packet.Packet).Endianness == Endianness.Little
-                                        && this.m_packet.Packet.BitNumbering == CanBitNumbering.Normal;
+                                        && this.m_packet.Packet.BitNumbering == CanBitNumbering.FollowsEndianness;
 
             if (noLengthLayoutAffect)
             {
@@ -360,7 +360,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
             int brushIndex = 0;
 
             bool isLittleEndian = ((Packet)this.m_packet.Packet).Endianness == Endianness.Little;
-            bool noLengthLayoutAffect = isLittleEndian && this.m_packet.Packet.BitNumbering == CanBitNumbering.Normal;
+            bool noLengthLayoutAffect = isLittleEndian && this.m_packet.Packet.BitNumbering == CanBitNumbering.FollowsEndianness;
             int numberOfBytes = this.m_packet.RoundedUpNumberOfBytes;
 
             // Contents are walked in start order, so the first one that falls outside the grid
@@ -370,7 +370,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
                 Visibility contentVisibility = Visibility.Visible;
                 int? muxIndex = null;
 
-                if (this.m_packet.Stream.Stream.Direction == IOStreamDirection.In)
+                if (this.m_packet.Stream.Stream.Direction == IOStreamDirection.Decode)
                 {
                     // On an inbound stream every content is expected to be a
                     // DecodeCanPacketContentViewModel, and the cast throws otherwise.
@@ -508,7 +508,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
 
             int numberOfBytes = this.m_packet.RoundedUpNumberOfBytes;
             bool noLengthLayoutAffect = ((Packet)this.m_packet.Packet).Endianness == Endianness.Little
-                                        && this.m_packet.Packet.BitNumbering == CanBitNumbering.Normal;
+                                        && this.m_packet.Packet.BitNumbering == CanBitNumbering.FollowsEndianness;
 
             for (int row = 0; row < CanPacketLayoutView.s_numberOfBitsInAByte; row++)
             {

@@ -86,7 +86,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
             m_unitManager = unitManager;
             // Multiplexed or multiplexor signals can only be imported for input streams; for any
             // other direction they are forced off below so they never reach the setup.
-            CanImport = signal.MuxType == Dbc.MuxType.Normal || direction == IOStreamDirection.Input;
+            CanImport = signal.MuxType == Dbc.MuxType.Normal || direction == IOStreamDirection.Decode;
             if (!CanImport)
             {
                 // Deselect this signal
@@ -290,7 +290,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
                             else if (m_quantity == Quantity.None)
                             {
                                 // No quantity selected: the unit string is deliberately unmapped
-                                type = m_hasUnitMappingApplied ? UnitMappingType.CustomNoSegmentation : UnitMappingType.CustomNoReplication;
+                                type = m_hasUnitMappingApplied ? UnitMappingType.Custom : UnitMappingType.None;
                             }
                             else
                             {
@@ -352,7 +352,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
                 string muxIndex = null;
                 switch (Signal.MuxType)
                 {
-                    case Dbc.MuxType.Multiplexor:
+                    case Dbc.MuxType.MultiplexerSwitch:
                         muxIndex = "*";
                         break;
                     case Dbc.MuxType.Multiplexed:

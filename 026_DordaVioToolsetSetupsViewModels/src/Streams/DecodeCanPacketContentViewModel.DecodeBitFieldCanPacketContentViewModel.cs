@@ -1,5 +1,4 @@
 using System;
-using Lorlaria.ComponentModel;
 using System.Linq.Expressions;
 using DordaVio.Toolset.Setups.Streams;
 using DordaVio.Toolset.Setups.Channels;

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Lorlaria.ComponentModel;
 using System.Linq.Expressions;
 using DordaVio.Toolset.Setups.Streams;
 using DordaVio.Toolset.Setups.Channels;
@@ -149,7 +148,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
                         var name = NumberedNameGenerator.Generate (StreamsResources.Prefix_CanChannel, Content.Setup.GetResourceKeys<ChannelKey> ().Select (k => k.Name));
                         // The generated name is numbered so it avoids every channel key name
                         // already in the setup.
-                        var newContent = (DecodeChannelContent)(Packet.Packet.Contents.Add (name, PacketContentType.Decode));
+                        var newContent = (DecodeChannelContent)(Packet.Packet.Contents.Add (name, PacketContentType.Channel));
                         newContent.Start = Content.Start;
                         newContent.Length = Content.Length;
                     }
@@ -164,7 +163,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
                     // Indexor names are drawn from the same pool of channel key names, so they
                     // never clash with channels either.
                     var indexorName = NumberedNameGenerator.Generate (StreamsResources.Prefix_CanIndexor, Content.Setup.GetResourceKeys<ChannelKey> ().Select (k => k.Name));
-                    var newIndexor = (MultiplexIdentifierContent)(Packet.Packet.Contents.Add (indexorName, PacketContentType.MultiplexIndexor));
+                    var newIndexor = (MultiplexIdentifierContent)(Packet.Packet.Contents.Add (indexorName, PacketContentType.MultiplexIdentifier));
                     newIndexor.Start = Content.Start;
                     newIndexor.Length = Content.Length;
                     break;
@@ -174,7 +173,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
                     if (oldMuxType == CanPacketContentMuxType.Indexor)
                     {
                         var name = NumberedNameGenerator.Generate (StreamsResources.Prefix_CanChannel, Content.Setup.GetResourceKeys<ChannelKey> ().Select (k => k.Name));
-                        var newContent = (DecodeChannelContent)(Packet.Packet.Contents.Add (name, PacketContentType.Decode));
+                        var newContent = (DecodeChannelContent)(Packet.Packet.Contents.Add (name, PacketContentType.Channel));
                         newContent.Start = Content.Start;
                         newContent.Length = Content.Length;
                         // The new channel is moved, not the removed indexor.
@@ -250,7 +249,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
                             var content = (DecodeChannelContent)Content;
                             // The replacement is added before Remove runs, so the container is
                             // never left without a field at this bit range.
-                            var newContent = (DecodeBitFieldChannelContent)parent.Contents.Add (content.Name, PacketContentType.DecodeBitField);
+                            var newContent = (DecodeBitFieldChannelContent)parent.Contents.Add (content.Name, PacketContentType.BitFieldChannel);
                             newContent.Start = Content.Start;
                             newContent.Length = Content.Length;
                             // Casting to uint drops the fraction of the double default.
@@ -259,7 +258,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
                         else
                         {
                             var content = (DecodeBitFieldChannelContent)Content;
-                            var newContent = (DecodeChannelContent)parent.Contents.Add (content.Name, PacketContentType.Decode);
+                            var newContent = (DecodeChannelContent)parent.Contents.Add (content.Name, PacketContentType.Channel);
                             newContent.Start = Content.Start;
                             newContent.Length = Content.Length;
                             newContent.Default = ((double)content.Default);

@@ -42,9 +42,9 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
             // receive-only ports; the filter is fixed here and never re-evaluated if the direction
             // changes later.
             if (m_serialStream.Direction == IOStreamDirection.Decode)
-                PortFilter = new ResourceFilter<SerialPort>(serialPort => serialPort.Direction == SerialPortDataDirection.TransmitOnly);
+                PortFilter = new ResourceFilter<SerialPort>(serialPort => serialPort.Direction == SerialPortDataDirection.Transmit);
             else
-                PortFilter = new ResourceFilter<SerialPort>(serialPort => serialPort.Direction == SerialPortDataDirection.ReceiveOnly);
+                PortFilter = new ResourceFilter<SerialPort>(serialPort => serialPort.Direction == SerialPortDataDirection.Receive);
 
             // Validation errors raised on the wrapped stream's SerialPort are surfaced on this
             // view model's Port property, so bindings to Port show them.

@@ -9,7 +9,6 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
     using DordaVio.Toolset.Setups.Streams;
     using DordaVio.Toolset.ViewModels;
     using System.Windows.Media;
-    using DordaVio.Toolset.Setups.Streams.CAN;
 
     #endregion Using Directives
 

@@ -96,9 +96,9 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
         /// <value><c>true</c> if editable; otherwise, <c>false</c>.</value>
         public bool IsEditable
         {
-            // Only a Visible node can be edited; every other visibility counts as read-only,
+            // Only an Editable node can be edited; every other visibility counts as read-only,
             // matching UpdateCommands.
-            get { return Node.Visibility == SetupNodeVisibility.Visible; }
+            get { return Node.Visibility == SetupNodeVisibility.Editable; }
         }
 
         #endregion // IsEditable
@@ -437,7 +437,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
         /// </summary>
         private void UpdateCommands()
         {
-            bool isReadOnly = Node.Visibility != SetupNodeVisibility.Visible;
+            bool isReadOnly = Node.Visibility != SetupNodeVisibility.Editable;
             bool noSelection = !Streams.SelectedItems.Any();
             bool noEditAllowed = Streams.SelectedItems.Any(s => !s.Stream.IsEditable);
             // A protected stream may only be removed or edited when its protection code matches

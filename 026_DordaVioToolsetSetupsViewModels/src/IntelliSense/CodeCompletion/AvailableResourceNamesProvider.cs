@@ -6,7 +6,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense.CodeCompletion
     using Constants;
     using Channels;
     using Metadata;
-    using LookupTables;
+    using DordaVio.Toolset.Setups.LookupTables;
     
     /// <summary>
     /// This class provides names of available resources.

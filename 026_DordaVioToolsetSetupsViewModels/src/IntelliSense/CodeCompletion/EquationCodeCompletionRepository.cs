@@ -97,11 +97,11 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense.CodeCompletion
         static Member CreateChannelMember(ISyntaxNode node, ref string name, ref Point startPoint, ref Point endPoint)
         {
             ISyntaxNode channelNode;
-            if (node.NodeType != (int)NodeType.Channel)
+            if (node.NodeType != (int)NodeType.ChannelName)
             {
                 // When the cursor is on a bracket or the name token, the replace range comes from
                 // the whole Channel node if the parent has one.
-                channelNode = node.Parent.FindNode((int)NodeType.Channel);
+                channelNode = node.Parent.FindNode((int)NodeType.ChannelName);
                 if (channelNode != null)
                 {
                     node = channelNode;
@@ -112,7 +112,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense.CodeCompletion
             // is not doubled.
             var addEndSymbol = (channelEnd == null);
             name = string.Empty;
-            if (node.NodeType == (int)NodeType.Channel)
+            if (node.NodeType == (int)NodeType.ChannelName)
             {
                 startPoint = node.Range.StartPoint;
                 endPoint = node.Range.EndPoint;
@@ -153,7 +153,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense.CodeCompletion
                 if (funcName == EquationDefinitions.ConstantFunctionName)
                 {
                     memberType = MemberType.Constant;
-                    var endParamSep = funcNode.FindNode((int)NodeType.EndFunction);
+                    var endParamSep = funcNode.FindNode((int)NodeType.FunctionEnd);
                     if (endParamSep != null)
                     {
                         // Once the closing bracket exists, ')' is not appended again.
@@ -164,7 +164,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense.CodeCompletion
                 {
                     memberType = MemberType.Lut;
                     // <LUT('abc',5{node}
-                    var parameterSeparator = funcNode.FindNode((int)NodeType.FunctionParameter);
+                    var parameterSeparator = funcNode.FindNode((int)NodeType.FunctionParameterList);
                     // A LUT call at this point must already have a parameter node; without one its
                     // children cannot be found.
                     if (parameterSeparator == null)
@@ -198,7 +198,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense.CodeCompletion
                     // separator follows it. For 'lut('abc'' it is added, and for 'lut('abc',' it
                     // is not.
                     if (node.Index != 0 ||
-                        (childNodes.Length > 1 && childNodes[1].NodeType == (int)NodeType.LutParameterSeparator))
+                        (childNodes.Length > 1 && childNodes[1].NodeType == (int)NodeType.FunctionParameterSeparator))
                     {
                         addEndSymbol = false;
                     }
@@ -222,7 +222,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense.CodeCompletion
         static Member CreateUnknowIdentifier(ISyntaxNode node, ref string name, ref Point point)
         {
             name = node.Name;
-            if (node.NodeType != (int)NodeType.FunctionReference)
+            if (node.NodeType != (int)NodeType.SpecialFunctionReference)
             {
                 point = node.Range.StartPoint;
             }
@@ -394,7 +394,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense.CodeCompletion
                 {
                     // A closed call covers the whole function. An unclosed one starts the tip at
                     // the opening bracket and leaves endPoint as the caller passed it.
-                    if (funcNode.ChildList[funcNode.ChildCount - 1].NodeType == (int)NodeType.EndFunction)
+                    if (funcNode.ChildList[funcNode.ChildCount - 1].NodeType == (int)NodeType.FunctionEnd)
                     {
                         startPoint = funcNode.Position;
                         endPoint = funcNode.Range.EndPoint;

@@ -15,6 +15,11 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense.CodeCompletion
         Lut,
 
         Expression,
+
+        /// <summary>
+        /// Not yet known (a special function's member before its name is read).
+        /// </summary>
+        Unknown,
     }
 
     /// <summary>

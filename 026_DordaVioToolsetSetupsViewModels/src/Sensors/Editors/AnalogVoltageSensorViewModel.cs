@@ -90,7 +90,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Sensors.Editors
                     FunctionViewModel = new CoefficientsFunctionViewModel( Sensor.SensorChannel.Function as CoefficientsFunction );
                     break;
 
-                case FunctionType.LookupTable:
+                case FunctionType.UnidimensionalLookupTable:
                     FunctionViewModel = new UnidimensionalLookupTableFunctionEditorViewModel( Sensor.SensorChannel.Function as UnidimensionalLookupTableFunction );
                     break;
 

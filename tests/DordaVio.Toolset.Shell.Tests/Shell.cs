@@ -1,0 +1,127 @@
+using System;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Threading;
+using DordaVio.Toolset.Ethernet;
+using DordaVio.Toolset.Metadata;
+using DordaVio.Toolset.Offload;
+using DordaVio.Toolset.PropertyDatabases;
+using DordaVio.Toolset.Telemetry;
+using DordaVio.Toolset.Telemetry.Service;
+using Qualefen.Chp.Communication;
+using Qualefen.Chp.FirmwareUpdate;
+
+namespace DordaVio.Toolset.Shell.Tests
+{
+    /// <summary>
+    /// The services the shell creates at start (App.CreateShellViewModel): the Ethernet service with its caches and
+    /// options, and the comms manager over its devices, all kept in a folder of their own. WPF does not run here, so
+    /// the application and its windows are left out.
+    /// </summary>
+    internal sealed class Shell : IDisposable
+    {
+        private readonly string m_folder;
+        private readonly bool m_ownsFolder;
+        private readonly ChannelDatabase m_channelDatabase;
+        private readonly TelemetryService m_telemetryService;
+        private readonly MetadataCache m_metadataCache;
+        private readonly DeviceCategoryCache m_deviceCategoryCache;
+
+        public Shell()
+            : this(Path.Combine(Path.GetTempPath(), "ShellTests" + Guid.NewGuid().ToString("N")), true)
+        {
+        }
+
+        /// <summary>
+        /// Starts the shell's services over the hidden store of an earlier run (the folder is left in place).
+        /// </summary>
+        public Shell(string folder)
+            : this(folder, false)
+        {
+        }
+
+        private Shell(string folder, bool ownsFolder)
+        {
+            // The Ethernet part's setting: discovery asks only the addresses given (the device stand-in on loopback),
+            // never the machine's subnets. (Mono reads no application settings from the test's configuration file.)
+            var ethernetSettings = (ApplicationSettingsBase)typeof(EthernetService).Assembly
+                .GetType("DordaVio.Toolset.Ethernet.Properties.Settings", true).GetProperty("Default").GetValue(null);
+            ethernetSettings["UseSubnetDiscovery"] = false;
+
+            m_folder = folder;
+            m_ownsFolder = ownsFolder;
+            Directory.CreateDirectory(m_folder);
+
+            m_channelDatabase = new ChannelDatabase(InFolder("Channels.db"));
+            var diagnosticOptions = new DiagnosticOptions(InFolder("Diagnostics.bin"));
+            var deviceNameCache = new DeviceNameCache(InFolder(DeviceNameCache.HiddenFileName));
+            m_metadataCache = new MetadataCache(Path.Combine(m_folder, "Metadata"), false, m_channelDatabase, deviceNameCache, diagnosticOptions, false);
+            // The shell passes the outing properties of its resources (a WPF resource); none here.
+            var offloadOptions = new OffloadOptions(InFolder("Offload.bin"), null, false);
+            var telemetryOptions = new TelemetryOptions(InFolder("Telemetry.bin"), false);
+            var connectionOptions = new ConnectionOptions(InFolder("Connection.bin"));
+            m_deviceCategoryCache = new DeviceCategoryCache(InFolder("DeviceCategories.bin"), m_metadataCache);
+            var pcPrivateDataSetCache = new PCPrivateDataSetCache(Path.Combine(m_folder, "PCPrivate"));
+            m_telemetryService = new TelemetryService(pcPrivateDataSetCache, m_channelDatabase, telemetryOptions, offloadOptions, m_deviceCategoryCache);
+
+            EthernetService = new EthernetService(InFolder("EthernetService.bin"), deviceNameCache, pcPrivateDataSetCache, m_metadataCache, m_channelDatabase,
+                offloadOptions, connectionOptions, m_telemetryService, new FirmwareCompatibilityCache(InFolder("Compatibility.bin")),
+                new FirmwareComponentCache(InFolder("Components.bin")), m_deviceCategoryCache, false);
+            EthernetService.Start();
+
+            CommsManager = new CommsManager(new[] { EthernetService.Devices.Cast<IDevice>() }, InFolder("CommsManager.bin"));
+            m_telemetryService.CommsManager = CommsManager;
+        }
+
+        public string Folder => m_folder;
+
+        public EthernetService EthernetService { get; }
+
+        public CommsManager CommsManager { get; }
+
+        public void Dispose()
+        {
+            CommsManager.Dispose();
+            EthernetService.Dispose();
+            m_telemetryService.Dispose();
+            m_deviceCategoryCache.Dispose();
+            m_channelDatabase.Dispose();
+            if (m_ownsFolder)
+            {
+                try
+                {
+                    Directory.Delete(m_folder, true);
+                }
+                catch (IOException)
+                {
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs the dispatcher of the calling thread (where the services live) until the condition holds, or the
+        /// time is up.
+        /// </summary>
+        public static bool PumpUntil(Func<bool> condition, int seconds)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (clock.Elapsed.TotalSeconds > seconds)
+                {
+                    return false;
+                }
+                var frame = new DispatcherFrame();
+                Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => frame.Continue = false));
+                Dispatcher.PushFrame(frame);
+                Thread.Sleep(10);
+            }
+            return true;
+        }
+
+        private string InFolder(string name) => Path.Combine(m_folder, name);
+    }
+}
