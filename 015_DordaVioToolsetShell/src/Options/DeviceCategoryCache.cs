@@ -120,30 +120,38 @@ namespace DordaVio.Toolset.Shell
 
                 using (partStream)
                 {
-                    try
-                    {
-                        if (System.Windows.Markup.XamlReader.Load(partStream) is DeviceCategory category)
-                        {
-                            if (!string.IsNullOrEmpty(category.Default))
-                            {
-                                m_categories[key.MetadataName] = category.Default;
-                            }
-
-                            foreach (AuxiliaryDeviceCategory auxiliary in category.AuxiliaryDevices.Where(a => !string.IsNullOrEmpty(a.DeviceName)))
-                            {
-                                m_categories[auxiliary.DeviceName] = auxiliary.Default ?? string.Empty;
-                            }
-                        }
-                    }
-                    catch (XamlParseException ex)
-                    {
-                        Log.Add(s_source, ex);
-                    }
+                    ReadCategories(key, partStream);
                 }
             }
 
             m_isCacheDirty = false;
             Save();
+        }
+
+        /// <summary>
+        /// Takes the categories a metadata's DeviceCategory part (XAML) names.
+        /// </summary>
+        private void ReadCategories(MetadataKey key, Stream partStream)
+        {
+            try
+            {
+                if (System.Windows.Markup.XamlReader.Load(partStream) is DeviceCategory category)
+                {
+                    if (!string.IsNullOrEmpty(category.Default))
+                    {
+                        m_categories[key.MetadataName] = category.Default;
+                    }
+
+                    foreach (AuxiliaryDeviceCategory auxiliary in category.AuxiliaryDevices.Where(a => !string.IsNullOrEmpty(a.DeviceName)))
+                    {
+                        m_categories[auxiliary.DeviceName] = auxiliary.Default ?? string.Empty;
+                    }
+                }
+            }
+            catch (XamlParseException ex)
+            {
+                Log.Add(s_source, ex);
+            }
         }
 
         private void Save()

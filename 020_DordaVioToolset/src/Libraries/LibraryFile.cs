@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Collections.Generic;
+using System.Linq;
+using DordaVio.Toolset.PropertyDatabases;
 
 namespace DordaVio.Toolset.Libraries
 {
@@ -23,12 +26,29 @@ namespace DordaVio.Toolset.Libraries
         /// </summary>
         public static BinaryWriter OpenWriter(Stream stream, Guid category)
         {
+            return OpenWriter(stream, category, null);
+        }
+
+        /// <summary>
+        /// Writes the header of a library file of <paramref name="category"/>, tagged with the channels its content
+        /// brings (e.g. an exported math channel or a sensor's outputs), and returns a writer for the content.
+        /// </summary>
+        public static BinaryWriter OpenWriter(Stream stream, Guid category, IEnumerable<ChannelIdentifier> channels)
+        {
             if (stream == null)
                 throw new ArgumentNullException(nameof(stream));
 
+            List<ChannelIdentifier> tags = channels?.Where(channel => channel != null).ToList() ?? new List<ChannelIdentifier>();
             var writer = new BinaryWriter(stream, Encoding.UTF8);
             writer.Write(s_currentVersion);
             writer.Write(category.ToByteArray());
+            writer.Write(tags.Count);
+            foreach (ChannelIdentifier channel in tags)
+            {
+                writer.Write(channel.Name ?? string.Empty);
+                writer.Write((int)channel.Quantity);
+                writer.Write(channel.UserUnit ?? string.Empty);
+            }
             return writer;
         }
 
@@ -48,6 +68,13 @@ namespace DordaVio.Toolset.Libraries
                 if (reader.ReadInt32() != s_currentVersion)
                     throw new InvalidDataException("Not a library file of a version this Toolset reads.");
                 category = new Guid(reader.ReadBytes(16));
+                int channelCount = reader.ReadInt32();
+                for (int i = 0; i < channelCount; i++)
+                {
+                    reader.ReadString();
+                    reader.ReadInt32();
+                    reader.ReadString();
+                }
             }
             catch (EndOfStreamException ex)
             {

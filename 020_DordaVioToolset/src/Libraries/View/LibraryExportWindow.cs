@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using DordaVio.Toolset.PropertyDatabases;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -36,10 +38,19 @@ namespace DordaVio.Toolset.Libraries.View
         /// </summary>
         public BinaryWriter OpenFile()
         {
+            return OpenFile(null);
+        }
+
+        /// <summary>
+        /// Creates the named file (replacing one of that name), tagged with the channels its content brings, and
+        /// returns a writer for its content.
+        /// </summary>
+        public BinaryWriter OpenFile(IEnumerable<ChannelIdentifier> channels)
+        {
             string folder = LibraryRootDirectory.UserLibrary.Path;
             Directory.CreateDirectory(folder);
             string path = Path.Combine(folder, FileName + LibraryFile.FileExtensionWithPeriod);
-            return LibraryFile.OpenWriter(File.Create(path), m_category);
+            return LibraryFile.OpenWriter(File.Create(path), m_category, channels);
         }
 
         private void Accept()
