@@ -162,6 +162,9 @@ namespace DordaVio.Toolset.MetadataInstaller.Tests
             startInfo.EnvironmentVariables["HOME"] = Path.Combine(m_root, "home");
             startInfo.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(m_root, "data");
             startInfo.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(m_root, "config");
+            // Mono checks a file's sharing only after open() has made it, so the metadata cache's watcher can open a
+            // new info file in between and fail its CreateNew, leaving it empty (a Mono-only race; .NET ignores this).
+            startInfo.EnvironmentVariables["MONO_MANAGED_WATCHER"] = "disabled";
             using (Process process = Process.Start(startInfo))
             {
                 string errors = process.StandardError.ReadToEnd();
