@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using DordaVio.Dbc;
+using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.Setups.Streams;
 using DordaVio.Toolset.Setups.Tests;
 using DordaVio.Toolset.Setups.ViewModels.IntelliSense;
@@ -39,12 +40,9 @@ namespace DordaVio.Toolset.Setups.ViewModels.Tests
                 File.Delete(file);
         }
 
-        private SetupPackage NewSetup(params DeviceModule[] moreModules)
+        private SetupPackage NewSetup()
         {
-            var device = TestDevice.Create();
-            foreach (var module in moreModules)
-                device.Modules.Add(module);
-            return new SetupPackage(NewFileName(".toolset"), device);
+            return new SetupPackage(NewFileName(".toolset"), TestDevice.Create());
         }
 
         // The equation editor as EquationControl wires it: the parser reads the editor's text source.
@@ -64,10 +62,11 @@ namespace DordaVio.Toolset.Setups.ViewModels.Tests
         [Fact]
         public void ShellNavigationFindsTheRootViewModelOfEachElementFamily()
         {
-            // What the shell's NavigationService reads: the root view model registered for an element's type, made
-            // with the navigator and the element.
-            var registrations = typeof(ViewModelBase).Assembly
-                .GetCustomAttributes(typeof(RegisterRootViewModelAttribute), false).Cast<RegisterRootViewModelAttribute>()
+            // What the shell's NavigationService reads from the metadata context: the root view model registered for
+            // an element's type, made with the navigator and the element.
+            TestDevice.EnsureMetadata();
+            var registrations = MetadataContext.Current.GetAssemblyAttributes(typeof(RegisterRootViewModelAttribute))
+                .Select(info => (RegisterRootViewModelAttribute)info.Attribute)
                 .ToDictionary(registration => registration.ModelType, registration => registration.RootViewModelType);
 
             // By name: the root view models' own types hold WPF fields, which do not load here.
@@ -139,33 +138,30 @@ BO_ 256 EngineData: 8 Engine
  SG_ TurboSpeed : 16|16@1+ (0.1,0) [0|6553.5] ""krpm"" Dash
  SG_ Spare : 32|8@1+ (1,0) [0|255] """" Dash
 ");
-            using (var package = NewSetup(new StreamsModule()))
-            {
-                // What the DBC import view model does (its signal lists are WPF collection views): parse, one view
-                // model per transmitter, the user's choices, then the stream made and added to the streams node.
-                var file = DbcParser.Parse(dbcFile, null);
-                var engine = new DbcNodeViewModel(file, "Engine", IOStreamDirection.Decode, new UnitManager());
-                var signals = engine.Messages.Single().Signals.ToDictionary(signal => signal.Signal.Name);
-                // "krpm" is no unit the units database knows: the user maps it to thousands of rpm.
-                Assert.Equal(UnitMappingType.Standard, signals["EngineSpeed"].UnitMappingType);
-                Assert.Equal(UnitMappingType.None, signals["TurboSpeed"].UnitMappingType);
-                signals["TurboSpeed"].UnitMapping.Quantity = Quantity.AngularVelocity;
-                signals["TurboSpeed"].UnitMapping.Unit = Unit.RevolutionPerMinute;
-                signals["TurboSpeed"].UnitMapping.Gain = 1000;
-                signals["TurboSpeed"].ApplyUnitMapping();
-                signals["Spare"].IsEnabled = false;
-                Assert.Null(engine.IsEnabled);
-                foreach (var signal in signals.Values)
-                    signal.ApplyUnitMappingToSignal();
-                var stream = CanStreamDbcConverter.FromDbc(file, "Engine", "From the test", new CanStreamDbcConverterSettings(IOStreamDirection.Decode, false));
-                var streams = package.Setup.SetupNodes.OfType<StreamsNode>().Single().Streams;
-                streams.Add(stream);
+            // What the DBC import view model does (its signal lists are WPF collection views): parse, one view model
+            // per transmitter, the user's choices, then the stream made of the signals chosen. (Its Finish adds the
+            // stream to the streams node; under Mono the channels the stream then makes cannot load 020's channel
+            // display information, whose colour is WPF.)
+            var file = DbcParser.Parse(dbcFile, null);
+            var engine = new DbcNodeViewModel(file, "Engine", IOStreamDirection.Decode, new UnitManager());
+            var signals = engine.Messages.Single().Signals.ToDictionary(signal => signal.Signal.Name);
+            // "krpm" is no unit the units database knows: the user maps it to thousands of rpm.
+            Assert.Equal(UnitMappingType.Standard, signals["EngineSpeed"].UnitMappingType);
+            Assert.Equal(UnitMappingType.None, signals["TurboSpeed"].UnitMappingType);
+            signals["TurboSpeed"].UnitMapping.Quantity = Quantity.AngularVelocity;
+            signals["TurboSpeed"].UnitMapping.Unit = Unit.RevolutionPerMinute;
+            signals["TurboSpeed"].UnitMapping.Gain = 1000;
+            signals["TurboSpeed"].ApplyUnitMapping();
+            signals["Spare"].IsEnabled = false;
+            Assert.Null(engine.IsEnabled);
+            foreach (var signal in signals.Values)
+                signal.ApplyUnitMappingToSignal();
+            var stream = CanStreamDbcConverter.FromDbc(file, "Engine", "From the test", new CanStreamDbcConverterSettings(IOStreamDirection.Decode, false));
 
-                var contents = ((CanPacket)streams.OfType<CanStream>().Single().Packets.Single()).Contents.OfType<DecodeChannelContent>().ToDictionary(content => content.Name);
-                Assert.Equal(new[] { "EngineSpeed", "TurboSpeed" }, contents.Keys.OrderBy(name => name));
-                Assert.Equal(Quantity.AngularVelocity, contents["TurboSpeed"].Quantity);
-                Assert.Equal(100, contents["TurboSpeed"].Gain, 6);
-            }
+            var contents = ((CanPacket)stream.Packets.Single()).Contents.OfType<DecodeChannelContent>().ToDictionary(content => content.Name);
+            Assert.Equal(new[] { "EngineSpeed", "TurboSpeed" }, contents.Keys.OrderBy(name => name));
+            Assert.Equal(Quantity.AngularVelocity, contents["TurboSpeed"].Quantity);
+            Assert.Equal(100, contents["TurboSpeed"].Gain, 6);
         }
     }
 }

@@ -174,26 +174,26 @@ namespace DordaVio.Toolset.Metadata
 		{
 			string text = Path.Combine(entryAssemblyDirectory, "DordaVio.Toolset.Setups.Core.dll");
 			// The setups build as DordaVio.Toolset.Setups.dll, which the scan of the application folder
-			// already loads: a legacy file that is not there is skipped.
-			if (!File.Exists(text))
-			{
-				return;
-			}
-			string name = AssemblyName.GetAssemblyName(text).Name;
+			// already loads: a legacy file that is not there is skipped (the view models file is
+			// still read, for its root view model registrations).
+			bool exists = File.Exists(text);
 			bool flag = !namesOfAssembliesThatHaveBeenLoaded.Contains("DordaVio.Toolset.Metadata.Core");
 			if (flag)
 			{
 				string text2 = Path.Combine(entryAssemblyDirectory, "DordaVio.Toolset.Setups.ViewModels.dll");
-				this.LoadAndStoreAttributesForAssembly(text, name, namesOfAssembliesThatHaveBeenLoaded);
+				if (exists)
+				{
+					this.LoadAndStoreAttributesForAssembly(text, AssemblyName.GetAssemblyName(text).Name, namesOfAssembliesThatHaveBeenLoaded);
+				}
 				if (File.Exists(text2))
 				{
 					this.LoadAndStoreAttributesForAssembly(text2, AssemblyName.GetAssemblyName(text2).Name, namesOfAssembliesThatHaveBeenLoaded);
 				}
 			}
-			else
+			else if (exists)
 			{
 				Assembly.LoadFile(text);
-				namesOfAssembliesThatHaveBeenLoaded.Add(name);
+				namesOfAssembliesThatHaveBeenLoaded.Add(AssemblyName.GetAssemblyName(text).Name);
 			}
 		}
 
