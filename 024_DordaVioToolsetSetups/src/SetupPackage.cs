@@ -315,7 +315,18 @@ namespace DordaVio.Toolset.Setups
 			{
 				if (stream == null)
 					throw new InvalidOperationException(string.Format(CultureInfo.InvariantCulture, "The device description '{0}' is missing from '{1}'.", location.ResourceName, information.Assembly.FullName));
-				return (Device)System.Xaml.XamlServices.Load(stream);
+				var schemaContext = new System.Xaml.XamlSchemaContext();
+				try
+				{
+					schemaContext.GetAllXamlNamespaces();
+				}
+				catch (ArgumentException)
+				{
+					// Mono's XAML reader keeps one XAML namespace for each CLR namespace and stops at its own
+					// WindowsBase, which maps one to several: the namespaces read until then serve a description.
+				}
+				using (var reader = new System.Xaml.XamlXmlReader(stream, schemaContext))
+					return (Device)System.Xaml.XamlServices.Load(reader);
 			}
 		}
 

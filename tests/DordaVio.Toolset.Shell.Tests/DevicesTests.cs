@@ -7,6 +7,9 @@ using Xunit;
 
 namespace DordaVio.Toolset.Shell.Tests
 {
+    // The shell's own internal Assert (seen through InternalsVisibleTo) would hide xunit's.
+    using Assert = Xunit.Assert;
+
     /// <summary>
     /// The devices section against the device stand-in, on an address no other test project uses.
     /// </summary>

@@ -1,0 +1,13 @@
+// A stand-in for WPF's PresentationCore under Mono (see the project file): no rendering.
+
+namespace System.Windows.Input
+{
+	public sealed class CanExecuteRoutedEventArgs : RoutedEventArgs
+	{
+		public ICommand Command { get; }
+
+		public object Parameter { get; }
+
+		public bool CanExecute { get; set; }
+	}
+}

@@ -1,0 +1,6 @@
+// A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): no windows are shown.
+
+namespace System.Windows
+{
+	public delegate void SessionEndingCancelEventHandler(object sender, SessionEndingCancelEventArgs e);
+}

@@ -1,0 +1,193 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows;
+using System.Windows.Controls;
+using DordaVio.Toolset.FileHandling;
+using DordaVio.Toolset.Metadata;
+using DordaVio.Toolset.PropertyDatabases;
+using DordaVio.Toolset.Setups;
+using DordaVio.Toolset.Setups.Backup;
+using DordaVio.Toolset.Shell;
+using DordaVio.Toolset.Shell.Setup;
+using DordaVio.Toolset.Shell.Setup.Comparison.ViewModels;
+using DordaVio.Toolset.Shell.Setup.Tags;
+using Xunit;
+using MathNode = DordaVio.Toolset.Setups.Nodes.MathNode;
+
+// The stand-in device's description, read by the setups from the metadata (see StandInDevice.xml).
+[assembly: DeviceDescriptionLocation("DordaVio.Toolset.Shell.Tests.StandInDevice.xml")]
+
+namespace DordaVio.Toolset.Shell.Tests
+{
+    // The shell's own internal Assert (seen through InternalsVisibleTo) would hide xunit's.
+    using Assert = Xunit.Assert;
+
+    /// <summary>A module of the stand-in device: a node of math channels.</summary>
+    public sealed class MathModule : DeviceModule
+    {
+        private static readonly Guid s_nodeType = new Guid("{3E1B7C40-9A2D-4F5E-8B61-2C7D9E0F1A35}");
+
+        public override SetupNode Create() => new MathNode("Math", s_nodeType, 32, 32, SetupNodeVisibility.Editable, false);
+    }
+
+    /// <summary>
+    /// The setups section as the shell makes it (ShellViewModel), over the shell's services (<see cref="Shell"/>) and
+    /// the metadata of the stand-in device, with the user's store (and so the setup repository) in a folder of the
+    /// test run. Dialogs are never shown: message boxes are answered by <see cref="Answer"/>.
+    /// </summary>
+    internal sealed class SetupSection : IDisposable, ICurrentApplicationWrapper, IStyledMessageBoxHelper
+    {
+        public static readonly MetadataKey Key = new MetadataKey("StandIn", new Version(1, 0, 0, 0));
+        private static readonly string s_store = Path.Combine(Path.GetTempPath(), "ShellSetupTests" + Guid.NewGuid().ToString("N"));
+
+        private static readonly string s_metadataFolder = Path.Combine(s_store, "Metadata");
+
+        private readonly List<IDisposable> m_disposables = new List<IDisposable>();
+
+        static SetupSection()
+        {
+            // The user's store (ApplicationDetails.RootStore) lies under the local application data folder.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", s_store);
+            // The repository saves the shell's settings (its collapsed groups) as it closes; Mono's WindowsBase reads
+            // no default window place or size from them (its converters give null), and writes only given ones.
+            Properties.Settings.Default.WindowLocation = new Point(0, 0);
+            Properties.Settings.Default.WindowSize = new Size(800, 600);
+        }
+
+        public SetupSection()
+        {
+            Shell = Own(new Shell());
+            string folder = Shell.Folder;
+            var deviceNameCache = Own(new DeviceNameCache(Path.Combine(folder, "SetupDeviceNames.bin")));
+            var diagnosticOptions = new DiagnosticOptions(Path.Combine(folder, "SetupDiagnostics.bin"));
+            MetadataCache = Own(new MetadataCache(s_metadataFolder, false, new ChannelDatabase(), deviceNameCache, diagnosticOptions, false));
+            InstallMetadata();
+            Own(new MetadataSpecificApp(IntPtr.Zero, Shell.CommsManager, deviceNameCache));
+
+            string hidden = ApplicationDetails.HiddenStore;
+            var backups = ApplicationDetails.GetHiddenSubStore("Backed Up Setups");
+            Section = Own(new SetupSectionViewModel(MetadataCache, deviceNameCache, Shell.CommsManager, this, this,
+                new AutoSetupBackupFactory(backups, FileManipulator.Instance),
+                new SetupRestore(SetupSectionViewModel.SetupsDirectory, backups, FileManipulator.Instance),
+                diagnosticOptions,
+                new DismissedSetupUpdatesCache(Path.Combine(hidden, "Dismissed" + Guid.NewGuid().ToString("N")), MetadataCache),
+                Own(new SetupOptions(Path.Combine(hidden, "SetupOptions" + Guid.NewGuid().ToString("N")), false)),
+                new TagsDialogDisplayer(this),
+                Own(new FavoriteSetups(Path.Combine(hidden, "Favorites" + Guid.NewGuid().ToString("N")))),
+                new SetupsColumnOptionsDisplayer(this),
+                new ManageSetupVersionsDisplayer(this),
+                SetupVersionControl.Instance,
+                FileDialogDisplayer.Instance,
+                new SetupComparisonDialogDisplayer(this, this),
+                new ChangelogDialogDisplayer(this),
+                Own(new TagColorCache(Path.Combine(hidden, "Tags" + Guid.NewGuid().ToString("N"))))));
+            Section.Initialize();
+        }
+
+        public Shell Shell { get; }
+
+        public MetadataCache MetadataCache { get; }
+
+        public SetupSectionViewModel Section { get; }
+
+        public SetupRepositoryViewModel Repository => (SetupRepositoryViewModel)Section.SetupRepository;
+
+        /// <summary>The answer of every message box; the texts shown are kept in <see cref="Messages"/>.</summary>
+        public MessageBoxResult Answer { get; set; } = MessageBoxResult.OK;
+
+        public List<string> Messages { get; } = new List<string>();
+
+        public Window MainWindow { get; set; } = new Window();
+
+        public event SessionEndingCancelEventHandler SessionEnding
+        {
+            add { }
+            remove { }
+        }
+
+        public object FindResource(object resourceKey) => null;
+
+        public MessageBoxResult Show(Window owner, string messageText, string caption, MessageBoxButton button, MessageBoxImage icon, Style messageBoxStyle) => Show(messageText);
+
+        public MessageBoxResult Show(Window owner, string messageText, string caption, MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult) => Show(messageText);
+
+        public MessageBoxResult Show(Window owner, string messageText, string caption, MessageBoxButton button, MessageBoxImage icon) => Show(messageText);
+
+        private MessageBoxResult Show(string messageText)
+        {
+            Messages.Add(messageText);
+            return Answer;
+        }
+
+        /// <summary>Makes a setup through the shell's create view model; gives its file in the repository.</summary>
+        public string CreateSetup(string name)
+        {
+            var create = new CreateSetupViewModel(MetadataCache, new DismissedSetupUpdatesCache(Path.Combine(Shell.Folder, "Dismissed"), MetadataCache),
+                new DeviceNameCache(Path.Combine(Shell.Folder, "CreateNames.bin")), Repository) { Name = name };
+            create.CreateCommand.Execute(null);
+            Assert.True(create.IsComplete);
+            return Path.Combine(SetupSectionViewModel.SetupsDirectory, name + MetadataPackage.FileExtensionWithPeriod);
+        }
+
+        /// <summary>
+        /// Installs the stand-in's metadata package into the cache, as the metadata installer does (once: the metadata
+        /// context is one per process and keeps the package folder of the cache that made it).
+        /// </summary>
+        private void InstallMetadata()
+        {
+            // The context reads the device description from the assemblies of the program folder (the entry
+            // assembly's); under the test host that is the tests' folder.
+            typeof(MetadataCache).GetField("m_entryAssembly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(MetadataCache, typeof(SetupSection).Assembly);
+            if (MetadataCache.ContainsSpecificMetadata(Key))
+                return;
+
+            string files = Directory.CreateDirectory(Path.Combine(Shell.Folder, "StandInFiles")).FullName;
+            File.WriteAllText(Path.Combine(files, "StandIn.txt"), "The device stand-in (stubs/Device).");
+            string package = Path.Combine(Shell.Folder, "StandIn" + MetadataPackage.FileExtensionWithPeriod);
+            MetadataPackage.Create(package, files, Key, "Stand-in logger", true, null);
+            using (var metadata = MetadataPackage.OpenRead(package))
+                MetadataCache.Update(metadata);
+        }
+
+        private T Own<T>(T disposable) where T : IDisposable
+        {
+            m_disposables.Insert(0, disposable);
+            return disposable;
+        }
+
+        public void Dispose()
+        {
+            foreach (var disposable in m_disposables)
+                disposable.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The setups section of the shell (the setup repository, the setup editor's outer and inner view models, the
+    /// comparison and the versions) over the setups part, with the repository in a folder of the test run.
+    /// </summary>
+    public sealed class SetupTests
+    {
+        private static string NewName() => "Setup" + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        [Fact]
+        public void ANewSetupIsMadeForTheChosenDeviceAndListedInTheRepository()
+        {
+            using (var section = new SetupSection())
+            {
+                string name = NewName();
+                string file = section.CreateSetup(name);
+
+                Assert.True(File.Exists(file));
+                var listed = section.Repository.SetupsInRepository.Single(setup => setup.Name == name);
+                Assert.Equal(file, listed.FilePath);
+                Assert.Contains(listed, section.Repository.SelectedSetups);
+                using (var package = MetadataPackage.OpenRead(file))
+                    Assert.Equal("StandIn", package.MetadataKey.MetadataName);
+            }
+        }
+    }
+}
