@@ -124,14 +124,6 @@ namespace DordaVio.Toolset
             return (ILease)GetLifetimeService();
         }
 
-        /// <summary>
-        /// The options live as long as the application: they are never disconnected by a lease.
-        /// </summary>
-        public override object InitializeLifetimeService()
-        {
-            return null;
-        }
-
         public void Dispose()
         {
         }

@@ -91,7 +91,8 @@ namespace DordaVio.Toolset
             var uri = new Uri(string.Format("pack://application:,,,/{0};component/{1}",
                 assembly.GetName().Name, path.Replace('\\', '/').TrimStart('/')), UriKind.Absolute);
             var image = new BitmapImage(uri);
-            image.Freeze();
+            if (image.CanFreeze)
+                image.Freeze();
             return image;
         }
     }

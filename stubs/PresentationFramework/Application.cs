@@ -1,5 +1,6 @@
 // A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): no windows are shown.
 
+using System.Reflection;
 using System.Windows.Threading;
 
 namespace System.Windows
@@ -21,9 +22,22 @@ namespace System.Windows
 
 		public event SessionEndingCancelEventHandler SessionEnding;
 
+		/// <summary>
+		/// The compiled XAML of a view is not read (nothing is drawn here): the view gets its named elements (the internal
+		/// fields the XAML compiler made), each a new element of the type its field declares, as the code behind the view reaches them.
+		/// </summary>
 		public static void LoadComponent(object component, Uri resourceLocator)
 		{
-			// The compiled XAML of views is not read: nothing is drawn here.
+			if (component == null)
+				throw new ArgumentNullException(nameof(component));
+
+			foreach (var field in component.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+			{
+				// The compiler makes an internal field of the view for each named element.
+				bool isNamedElement = field.IsAssembly && typeof(DependencyObject).IsAssignableFrom(field.FieldType);
+				if (isNamedElement && field.GetValue(component) == null && !field.FieldType.IsAbstract && field.FieldType.GetConstructor(Type.EmptyTypes) != null)
+					field.SetValue(component, Activator.CreateInstance(field.FieldType));
+			}
 		}
 	}
 }

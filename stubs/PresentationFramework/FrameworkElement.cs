@@ -4,7 +4,19 @@ namespace System.Windows
 {
 	public class FrameworkElement : UIElement
 	{
-		public object DataContext { get; set; }
+		private object m_dataContext;
+
+		public object DataContext
+		{
+			get { return m_dataContext; }
+			set
+			{
+				object old = m_dataContext;
+				m_dataContext = value;
+				if (!Equals(old, value))
+					DataContextChanged?.Invoke(this, new DependencyPropertyChangedEventArgs());
+			}
+		}
 
 		public double Width { get; set; } = double.NaN;
 
@@ -13,6 +25,8 @@ namespace System.Windows
 		public object Tag { get; set; }
 
 		public string Name { get; set; }
+
+		public event DependencyPropertyChangedEventHandler DataContextChanged;
 
 		public event RoutedEventHandler Loaded;
 

@@ -10,6 +10,8 @@ using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.PropertyDatabases;
 using DordaVio.Toolset.Setups;
 using DordaVio.Toolset.Setups.Backup;
+using DordaVio.Toolset.Setups.Channels;
+using DordaVio.Toolset.Setups.ViewModels.Nodes;
 using DordaVio.Toolset.Shell;
 using DordaVio.Toolset.Shell.Setup;
 using DordaVio.Toolset.Shell.Setup.Comparison.ViewModels;
@@ -19,6 +21,8 @@ using MathNode = DordaVio.Toolset.Setups.Nodes.MathNode;
 
 // The stand-in device's description, read by the setups from the metadata (see StandInDevice.xml).
 [assembly: DeviceDescriptionLocation("DordaVio.Toolset.Shell.Tests.StandInDevice.xml")]
+// The metadata context runs this when it is made.
+[assembly: RunMethodOnStartup(typeof(DordaVio.Toolset.Shell.Tests.SetupSection), nameof(DordaVio.Toolset.Shell.Tests.SetupSection.OnMetadataStartup))]
 
 namespace DordaVio.Toolset.Shell.Tests
 {
@@ -63,7 +67,21 @@ namespace DordaVio.Toolset.Shell.Tests
             string folder = Shell.Folder;
             var deviceNameCache = Own(new DeviceNameCache(Path.Combine(folder, "SetupDeviceNames.bin")));
             var diagnosticOptions = new DiagnosticOptions(Path.Combine(folder, "SetupDiagnostics.bin"));
-            MetadataCache = Own(new MetadataCache(s_metadataFolder, false, new ChannelDatabase(), deviceNameCache, diagnosticOptions, false));
+            // The shell hands its options to each metadata domain, whose code sponsors their lease: the metadata
+            // runs in this domain here, so the options are marshalled as if handed over.
+            System.Runtime.Remoting.RemotingServices.Marshal(diagnosticOptions);
+            // Mono checks a file's sharing only after open() made it, so the cache's own watcher, opening each new info
+            // file, can fail the install (a Mono-only race, see MetadataCacheTests): the cache runs without it.
+            string watcher = Environment.GetEnvironmentVariable("MONO_MANAGED_WATCHER");
+            Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
+            try
+            {
+                MetadataCache = Own(new MetadataCache(s_metadataFolder, false, new ChannelDatabase(), deviceNameCache, diagnosticOptions, false));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", watcher);
+            }
             InstallMetadata();
             Own(new MetadataSpecificApp(IntPtr.Zero, Shell.CommsManager, deviceNameCache));
 
@@ -133,6 +151,17 @@ namespace DordaVio.Toolset.Shell.Tests
         }
 
         /// <summary>
+        /// What the stand-in's metadata sets up for its setups when its context is made: its channel rules.
+        /// </summary>
+        public static void OnMetadataStartup()
+        {
+            ChannelRequirement.MaximumAllowedRate = 100;
+            ChannelRequirement.MaximumAllowedSynchronousRate = 100;
+            Channel.NameValidationPattern = @"^[A-Za-z][A-Za-z0-9_ ]*$";
+            Channel.NameValidationFailureMessage = "A channel name starts with a letter and holds letters, digits, spaces and underscores.";
+        }
+
+        /// <summary>
         /// Installs the stand-in's metadata package into the cache, as the metadata installer does (once: the metadata
         /// context is one per process and keeps the package folder of the cache that made it).
         /// </summary>
@@ -150,6 +179,20 @@ namespace DordaVio.Toolset.Shell.Tests
             MetadataPackage.Create(package, files, Key, "Stand-in logger", true, null);
             using (var metadata = MetadataPackage.OpenRead(package))
                 MetadataCache.Update(metadata);
+        }
+
+        /// <summary>Gets the editor of an open setup (its inner view model's; the metadata runs in this domain here).</summary>
+        public static SetupEditorViewModel Editor(OuterSetupViewModel setup)
+        {
+            object inner = typeof(OuterSetupViewModel).GetField("m_innerViewModel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(setup);
+            return (SetupEditorViewModel)inner.GetType().GetField("m_setupEditorViewModel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(inner);
+        }
+
+        /// <summary>Reads a setup file as the setups part opens it, for the device of the metadata.</summary>
+        public static T Read<T>(string file, Func<Setups.Setup, T> read)
+        {
+            using (var package = new SetupPackage(file, SetupPackage.GetDeviceFromConfiguration()))
+                return read(package.Setup);
         }
 
         private T Own<T>(T disposable) where T : IDisposable
@@ -188,6 +231,31 @@ namespace DordaVio.Toolset.Shell.Tests
                 using (var package = MetadataPackage.OpenRead(file))
                     Assert.Equal("StandIn", package.MetadataKey.MetadataName);
             }
+        }
+
+        [Fact]
+        public void AChannelAddedAndNamedInTheEditorIsSavedToTheSetupFile()
+        {
+            string file;
+            using (var section = new SetupSection())
+            {
+                file = section.CreateSetup(NewName());
+                var setup = (OuterSetupViewModel)section.Section.OpenSetup(file, true, false);
+                var navigation = SetupSection.Editor(setup).NavigationServiceViewModel;
+
+                // The math node's page, from the editor's list of nodes, and a channel added and named on it.
+                navigation.NavigationService.NavigateTo(navigation.Nodes.Single(node => node.Node is MathNode).Node);
+                var math = Assert.IsType<MathNodeRootViewModel>(navigation.NavigationService.CurrentRootViewModel);
+                math.AddMathChannelCommand.Execute(null);
+                math.MathChannels.Items.Single().Channel.Name = "Speed";
+                Assert.True(setup.HasUnsavedChanges);
+                Assert.EndsWith("*", setup.Title);
+
+                Assert.True(section.Section.SaveSetup(setup));
+                Assert.False(setup.HasUnsavedChanges);
+            }
+
+            Assert.Equal(new[] { "Speed" }, SetupSection.Read(file, setup => setup.SetupNodes.OfType<MathNode>().Single().Channels.Select(channel => channel.Name).ToList()));
         }
     }
 }

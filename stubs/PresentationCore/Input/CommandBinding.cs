@@ -4,6 +4,17 @@ namespace System.Windows.Input
 {
 	public class CommandBinding
 	{
+		public CommandBinding(ICommand command)
+		{
+			Command = command;
+		}
+
+		public CommandBinding(ICommand command, ExecutedRoutedEventHandler executed)
+			: this(command)
+		{
+			Executed += executed;
+		}
+
 		public CommandBinding(ICommand command, ExecutedRoutedEventHandler executed, CanExecuteRoutedEventHandler canExecute)
 		{
 			Command = command;

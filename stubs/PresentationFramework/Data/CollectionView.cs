@@ -75,6 +75,12 @@ namespace System.Windows.Data
 		/// <summary>Gets the items of the view, in order.</summary>
 		protected virtual IEnumerable<object> Items => m_source.Cast<object>().Where(PassesFilter);
 
+		public static object NewItemPlaceholder { get; } = new object();
+
+		public object GetItemAt(int index) => Items.ElementAt(index);
+
+		public int IndexOf(object item) => Items.ToList().IndexOf(item);
+
 		public bool PassesFilter(object item) => m_filter == null || m_filter(item);
 
 		public bool Contains(object item) => Items.Contains(item);

@@ -23,6 +23,13 @@ namespace System.Windows.Data
 
 		public bool? IsLiveFiltering { get; set; }
 
+		/// <summary>Gets whether an item is being edited: items are edited in place here.</summary>
+		public bool IsEditingItem => false;
+
+		public void CommitEdit()
+		{
+		}
+
 		public ObservableCollection<string> LiveSortingProperties { get; } = new ObservableCollection<string>();
 
 		public ObservableCollection<string> LiveGroupingProperties { get; } = new ObservableCollection<string>();

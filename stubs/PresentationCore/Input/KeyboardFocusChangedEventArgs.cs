@@ -1,0 +1,11 @@
+// A stand-in for WPF's PresentationCore under Mono (see the project file): no rendering.
+
+namespace System.Windows.Input
+{
+	public class KeyboardFocusChangedEventArgs : KeyboardEventArgs
+	{
+		public IInputElement OldFocus { get; }
+
+		public IInputElement NewFocus { get; }
+	}
+}

@@ -1,0 +1,10 @@
+// A stand-in for WPF's PresentationCore under Mono (see the project file): no rendering.
+
+namespace System.Windows.Interop
+{
+	public enum RenderMode
+	{
+		Default,
+		SoftwareOnly
+	}
+}

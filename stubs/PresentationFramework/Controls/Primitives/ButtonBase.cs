@@ -1,0 +1,9 @@
+// A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): no windows are shown.
+
+namespace System.Windows.Controls.Primitives
+{
+	public abstract class ButtonBase : ContentControl
+	{
+		public event RoutedEventHandler Click;
+	}
+}
