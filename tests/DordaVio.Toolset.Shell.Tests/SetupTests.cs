@@ -188,6 +188,16 @@ namespace DordaVio.Toolset.Shell.Tests
             return (SetupEditorViewModel)inner.GetType().GetField("m_setupEditorViewModel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(inner);
         }
 
+        /// <summary>Changes a setup file as the setups part opens and saves it.</summary>
+        public static void Write(string file, Action<Setups.Setup> change)
+        {
+            using (var package = new SetupPackage(file, SetupPackage.GetDeviceFromConfiguration()))
+            {
+                change(package.Setup);
+                package.SaveToCurrentPackage();
+            }
+        }
+
         /// <summary>Reads a setup file as the setups part opens it, for the device of the metadata.</summary>
         public static T Read<T>(string file, Func<Setups.Setup, T> read)
         {
@@ -256,6 +266,30 @@ namespace DordaVio.Toolset.Shell.Tests
             }
 
             Assert.Equal(new[] { "Speed" }, SetupSection.Read(file, setup => setup.SetupNodes.OfType<MathNode>().Single().Channels.Select(channel => channel.Name).ToList()));
+        }
+
+        [Fact]
+        public void TwoSetupsThatDifferInOneEquationCompareWithThatOneDifference()
+        {
+            using (var section = new SetupSection())
+            {
+                string first = section.CreateSetup(NewName());
+                string second = section.CreateSetup(NewName());
+                SetupSection.Write(first, setup => setup.SetupNodes.OfType<MathNode>().Single().Channels.Add("Speed", MathNode.MathChannelType).Function.Equation = "1");
+                SetupSection.Write(second, setup => setup.SetupNodes.OfType<MathNode>().Single().Channels.Add("Speed", MathNode.MathChannelType).Function.Equation = "2");
+
+                section.Repository.SelectedSetups.Clear();
+                foreach (string file in new[] { first, second })
+                    section.Repository.SelectedSetups.Add(section.Repository.SetupsInRepository.Single(setup => setup.FilePath == file));
+                section.Repository.CompareSetupsCommand.Execute(null);
+
+                var comparison = Assert.IsType<SetupComparisonViewModel>(Assert.Single(section.Section.OpenSetupComparisons));
+                Assert.True(comparison.HasDifferences);
+                var differences = comparison.NodePairs.SelectMany(pair => pair.RecursiveChildrenIncludingSelf).SelectMany(pair => pair.Properties)
+                    .Where(property => property.State != SetupComparisonState.NoDifferences).ToList();
+                var difference = Assert.Single(differences);
+                Assert.Equal(new object[] { "1", "2" }, new[] { difference.SourceValue, difference.TargetValue });
+            }
         }
     }
 }

@@ -8,7 +8,8 @@ namespace DordaVio.Toolset.Shell.Setup
 {
     /// <summary>
     /// Carries a setup's comparison report from the metadata application domain that renders it to the shell that
-    /// compares it: the renderer written as JSON into a stream, read back as a JSON object.
+    /// compares it: the renderer written as JSON into a stream, read back as a JSON object. A value the renderer
+    /// leaves unset is not written: the comparison pairs only values that one side or the other holds.
     /// </summary>
     internal static class JsonConverter
     {
@@ -17,7 +18,7 @@ namespace DordaVio.Toolset.Shell.Setup
             var stream = new MemoryStream();
             using (var writer = new StreamWriter(stream, new UTF8Encoding(false), 4096, true))
             {
-                JsonSerializer.CreateDefault().Serialize(writer, renderer);
+                JsonSerializer.CreateDefault(new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }).Serialize(writer, renderer);
             }
 
             stream.Position = 0;
