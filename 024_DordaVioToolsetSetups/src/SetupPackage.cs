@@ -261,6 +261,9 @@ namespace DordaVio.Toolset.Setups
 				if (m_variantToken != null)
 					WritePart(package, s_variantPartUri, m_variantToken);
 
+				// Every saved setup carries its data for the lock checks (the shell reads a setup without it as empty,
+				// and checks it before a send); its lock data is renewed below for a protected setup.
+				WriteLockingInformation(package, LockType.Setup, null, new MemoryStream(content));
 				if (m_relock != null && Setup.HasProtectionCode)
 				{
 					using (var lockInformation = ReadLockingInformation(package, LockType.Setup))
@@ -292,6 +295,8 @@ namespace DordaVio.Toolset.Setups
 				WritePart(package, s_changelogPartUri, ToBytes(new ChangelogPackage(version.Changelog).Write));
 			}
 			m_version?.MarkAsSaved();
+			// A raised version is kept in the setup's version history, where the versions window lists it.
+			SetupPackageVersionExtensions.SaveVersion(FileName, version.ManufacturerVersion, version.Version);
 		}
 
 		#endregion
@@ -444,7 +449,11 @@ namespace DordaVio.Toolset.Setups
 			IChangelog changelog;
 			using (var package = OpenRead(fileName))
 				changelog = ReadChangelogPart(package);
-			return new SetupVersion(unsavedChanges, changelog, version => SaveVersionToFile(fileName, version), isLocked, protectionCodeMatchesLicense);
+			return new SetupVersion(unsavedChanges, changelog, version =>
+			{
+				SaveVersionToFile(fileName, version);
+				SetupPackageVersionExtensions.SaveVersion(fileName, version.ManufacturerVersion, version.Version);
+			}, isLocked, protectionCodeMatchesLicense);
 		}
 
 		/// <summary>Resets the versions of a setup file (the manufacturer version too, unless the setup is locked).</summary>
@@ -481,7 +490,18 @@ namespace DordaVio.Toolset.Setups
 
 		#region Helpers
 
-		private static Version CurrentToolsetVersion => typeof(SetupPackage).Assembly.GetName().Version;
+		// The Toolset's version as the metadata packages tell it (MetadataPackage.CurrentToolsetVersion): a setup
+		// written here is compatible with the Toolset that wrote it.
+		private static Version CurrentToolsetVersion
+		{
+			get
+			{
+				var attribute = typeof(SetupPackage).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>();
+				return attribute != null && System.Version.TryParse(attribute.InformationalVersion, out System.Version version)
+					? version
+					: typeof(SetupPackage).Assembly.GetName().Version;
+			}
+		}
 
 		private static Package OpenRead(string fileName)
 		{

@@ -40,9 +40,9 @@ namespace DordaVio.Toolset.Shell.Tests
     /// <summary>
     /// The setups section as the shell makes it (ShellViewModel), over the shell's services (<see cref="Shell"/>) and
     /// the metadata of the stand-in device, with the user's store (and so the setup repository) in a folder of the
-    /// test run. Dialogs are never shown: message boxes are answered by <see cref="Answer"/>.
+    /// test run. Dialogs are never shown: message boxes are answered by <see cref="Answer"/>, the versions window is read.
     /// </summary>
-    internal sealed class SetupSection : IDisposable, ICurrentApplicationWrapper, IStyledMessageBoxHelper
+    internal sealed class SetupSection : IDisposable, ICurrentApplicationWrapper, IStyledMessageBoxHelper, IManageSetupVersionsDisplayer
     {
         public static readonly MetadataKey Key = new MetadataKey("StandIn", new Version(1, 0, 0, 0));
         private static readonly string s_store = Path.Combine(Path.GetTempPath(), "ShellSetupTests" + Guid.NewGuid().ToString("N"));
@@ -55,6 +55,16 @@ namespace DordaVio.Toolset.Shell.Tests
         {
             // The user's store (ApplicationDetails.RootStore) lies under the local application data folder.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", s_store);
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
+            {
+                try
+                {
+                    Directory.Delete(s_store, true);
+                }
+                catch (IOException)
+                {
+                }
+            };
             // The repository saves the shell's settings (its collapsed groups) as it closes; Mono's WindowsBase reads
             // no default window place or size from them (its converters give null), and writes only given ones.
             Properties.Settings.Default.WindowLocation = new Point(0, 0);
@@ -96,7 +106,7 @@ namespace DordaVio.Toolset.Shell.Tests
                 new TagsDialogDisplayer(this),
                 Own(new FavoriteSetups(Path.Combine(hidden, "Favorites" + Guid.NewGuid().ToString("N")))),
                 new SetupsColumnOptionsDisplayer(this),
-                new ManageSetupVersionsDisplayer(this),
+                this,
                 SetupVersionControl.Instance,
                 FileDialogDisplayer.Instance,
                 new SetupComparisonDialogDisplayer(this, this),
@@ -117,6 +127,15 @@ namespace DordaVio.Toolset.Shell.Tests
         public MessageBoxResult Answer { get; set; } = MessageBoxResult.OK;
 
         public List<string> Messages { get; } = new List<string>();
+
+        /// <summary>The versions (version, manufacturer version) the last version window listed.</summary>
+        public List<Tuple<int, int>> ListedVersions { get; } = new List<Tuple<int, int>>();
+
+        public void ShowManageSetupVersions(IManageSetupVersionsViewModel viewModel)
+        {
+            ListedVersions.Clear();
+            ListedVersions.AddRange(viewModel.Versions.Select(version => Tuple.Create(version.Version, version.ManufacturerVersion)));
+        }
 
         public Window MainWindow { get; set; } = new Window();
 
@@ -289,6 +308,29 @@ namespace DordaVio.Toolset.Shell.Tests
                     .Where(property => property.State != SetupComparisonState.NoDifferences).ToList();
                 var difference = Assert.Single(differences);
                 Assert.Equal(new object[] { "1", "2" }, new[] { difference.SourceValue, difference.TargetValue });
+            }
+        }
+
+        [Fact]
+        public void AVersionMadeInTheEditorIsListedAmongTheSetupsVersions()
+        {
+            using (var section = new SetupSection())
+            {
+                string file = section.CreateSetup(NewName());
+                var setup = (OuterSetupViewModel)section.Section.OpenSetup(file, true, false);
+                var versionControl = SetupSection.Editor(setup).VersionControlViewModel;
+                Assert.Equal(1, versionControl.Version);
+
+                versionControl.IncrementVersionCommand.Execute(null);
+                Assert.Equal(1, setup.Version);
+                Assert.Equal(2, versionControl.Version);
+                // The versions of a setup are managed while it is closed.
+                Assert.True(section.Section.CloseSetup(setup));
+
+                section.Repository.SelectedSetups.Clear();
+                section.Repository.SelectedSetups.Add(section.Repository.SetupsInRepository.Single(listed => listed.FilePath == file));
+                section.Repository.ManageSetupVersionsCommand.Execute(null);
+                Assert.Contains(Tuple.Create(1, 0), section.ListedVersions);
             }
         }
     }
