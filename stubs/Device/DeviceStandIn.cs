@@ -116,7 +116,26 @@ namespace Stubs.Device
             Close();
         }
 
+        /// <summary>
+        /// Binds every port of the device on its address. The binds are exclusive: where another
+        /// program (or another stand-in) holds one of these ports on the same address, Open fails
+        /// (address in use) and closes what it bound, rather than share the port and have the other
+        /// one answer in its place.
+        /// </summary>
         private void Open()
+        {
+            try
+            {
+                OpenPorts();
+            }
+            catch (SocketException)
+            {
+                Close();
+                throw;
+            }
+        }
+
+        private void OpenPorts()
         {
             ListenUdp(DiscoveryPort, OnDiscoveryRequest);
             if (!m_settings.IsLittleEndian)
@@ -158,7 +177,18 @@ namespace Stubs.Device
 
         private void ListenUdp(int port, Func<byte[], IPEndPoint, byte[]> handle)
         {
-            var client = new UdpClient(new IPEndPoint(Address, port));
+            // Mono binds UDP sockets with SO_REUSEADDR by default, which lets a second socket bind
+            // the same address and port and take its datagrams.
+            var client = new UdpClient(AddressFamily.InterNetwork) { ExclusiveAddressUse = true };
+            try
+            {
+                client.Client.Bind(new IPEndPoint(Address, port));
+            }
+            catch (SocketException)
+            {
+                client.Close();
+                throw;
+            }
             var isClosed = false;
             lock (m_lock)
             {
@@ -196,9 +226,11 @@ namespace Stubs.Device
 
         private void ListenTcp(int port, Action<Stream> serve)
         {
+            // No ReuseAddress: under Mono it also sets SO_REUSEPORT, which lets a second listener
+            // take the same address and port (and half of its connections). Mono's default
+            // (SO_REUSEADDR alone) already lets a stand-in started again at once listen while
+            // closed connections wait out TIME_WAIT.
             var listener = new TcpListener(Address, port);
-            // Lets a stand-in started again at once take the port over from closed connections.
-            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
             lock (m_lock)
             {

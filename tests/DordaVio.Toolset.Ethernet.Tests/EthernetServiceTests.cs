@@ -10,26 +10,23 @@ using Xunit;
 namespace DordaVio.Toolset.Ethernet.Tests
 {
     /// <summary>
-    /// The service against the device stand-in. The stand-in's ports are fixed per address, so the
-    /// tests share one address (used by no other test project) and run one after another (one class).
+    /// The service against the device stand-in. The stand-in's ports are fixed, so each test has
+    /// its own loopback address (127.0.0.21-29 belong to this project): no stand-in of another test,
+    /// nor one left over from a test before, answers in its place.
     /// </summary>
     public class EthernetServiceTests
     {
-        private static readonly IPAddress s_address = IPAddress.Parse("127.0.0.21");
-
-        /// <summary>The stand-in's OS (utility message) port, where the PC reads and sets its clock.</summary>
-        private static readonly IPEndPoint s_osEndPoint = new IPEndPoint(s_address, new DeviceSettings().OSPort);
-
-        // The discovery handlers send every 5 s, so a device added by address is found within about 15 s.
-        private const int s_timeoutSeconds = 40;
+        // The discovery handlers send every 5 s: a device added by address is Idle after about 10 s.
+        private const int s_timeoutSeconds = 20;
 
         [Fact]
         public void DeviceAddedByAddressIsFoundAndBroughtToIdle()
         {
-            using (DeviceStandIn.Start(s_address, new DeviceSettings { Name = "Car 2", SerialNumber = 42 }, null))
+            IPAddress address = IPAddress.Parse("127.0.0.21");
+            using (DeviceStandIn.Start(address, new DeviceSettings { Name = "Car 2", SerialNumber = 42 }, null))
             using (var shell = new Shell())
             {
-                EthernetDevice device = AddAndWaitForIdle(shell);
+                EthernetDevice device = AddAndWaitForIdle(shell, address);
 
                 Assert.Equal(42, device.SerialNumber);
                 Assert.True(device.IsConnected);
@@ -39,10 +36,11 @@ namespace DordaVio.Toolset.Ethernet.Tests
         [Fact]
         public void RenamedDeviceReportsTheNewNameOnTheNextDiscovery()
         {
-            using (DeviceStandIn.Start(s_address, new DeviceSettings { Name = "Car 2" }, null))
+            IPAddress address = IPAddress.Parse("127.0.0.22");
+            using (DeviceStandIn.Start(address, new DeviceSettings { Name = "Car 2" }, null))
             using (var shell = new Shell())
             {
-                EthernetDevice device = AddAndWaitForIdle(shell);
+                EthernetDevice device = AddAndWaitForIdle(shell, address);
                 var rename = new EthernetRenameDeviceOperation("Pit car");
                 bool? succeeded = null;
 
@@ -57,22 +55,25 @@ namespace DordaVio.Toolset.Ethernet.Tests
         [Fact]
         public void DeviceClockIsSetToThePCClockWhileInitializing()
         {
-            using (DeviceStandIn.Start(s_address))
+            IPAddress address = IPAddress.Parse("127.0.0.23");
+            // The stand-in's OS (utility message) port, where the PC reads and sets its clock.
+            var osEndPoint = new IPEndPoint(address, new DeviceSettings().OSPort);
+            using (DeviceStandIn.Start(address))
             using (var utility = new OSUtilitySocketHandler("Clock", false))
             {
                 var replies = new List<UtilityMessage>();
                 utility.MessageReceived += (s, e) => replies.Add(e.Message);
                 utility.Start(new IPEndPoint(IPAddress.Any, 0), false);
-                utility.SendMessage(new SetTimeMessage { Time = DateTime.Now.AddHours(-3) }, s_osEndPoint);
+                utility.SendMessage(new SetTimeMessage { Time = DateTime.Now.AddHours(-3) }, osEndPoint);
                 Assert.True(Shell.PumpUntil(() => replies.Any(), s_timeoutSeconds));
 
                 using (var shell = new Shell())
                 {
-                    AddAndWaitForIdle(shell);
+                    AddAndWaitForIdle(shell, address);
                 }
 
                 replies.Clear();
-                utility.SendMessage(new GetTimeMessage(), s_osEndPoint);
+                utility.SendMessage(new GetTimeMessage(), osEndPoint);
                 Assert.True(Shell.PumpUntil(() => replies.OfType<GetTimeResponseMessage>().Any(), s_timeoutSeconds));
                 Assert.InRange((DateTime.Now - replies.OfType<GetTimeResponseMessage>().First().Time).TotalSeconds, -10, 10);
             }
@@ -81,12 +82,13 @@ namespace DordaVio.Toolset.Ethernet.Tests
         [Fact]
         public void VersionsReadFromTheDeviceBecomeItsComponents()
         {
-            using (DeviceStandIn.Start(s_address, new DeviceSettings { ProductVersions = "7:0x10020300" }, null))
+            IPAddress address = IPAddress.Parse("127.0.0.24");
+            using (DeviceStandIn.Start(address, new DeviceSettings { ProductVersions = "7:0x10020300" }, null))
             using (var shell = new Shell())
             {
                 shell.ComponentCache.Add("7", "Engine controller");
 
-                EthernetDevice device = AddAndWaitForIdle(shell);
+                EthernetDevice device = AddAndWaitForIdle(shell, address);
 
                 Assert.True(Shell.PumpUntil(() => device.Components.Any(c => c.Name == "Engine controller"), s_timeoutSeconds));
                 Assert.Equal(new Version(2, 3, 0, 0), device.Components.Cast<EthernetDeviceComponent>().Single(c => c.Name == "Engine controller").Version);
@@ -96,12 +98,13 @@ namespace DordaVio.Toolset.Ethernet.Tests
         [Fact]
         public void DeviceThatStopsAnsweringGoesToDisconnected()
         {
+            IPAddress address = IPAddress.Parse("127.0.0.25");
             using (var shell = new Shell())
             {
                 EthernetDevice device;
-                using (DeviceStandIn.Start(s_address))
+                using (DeviceStandIn.Start(address))
                 {
-                    device = AddAndWaitForIdle(shell);
+                    device = AddAndWaitForIdle(shell, address);
                 }
 
                 Assert.True(Shell.PumpUntil(() => device.State == DeviceStateType.Disconnected, s_timeoutSeconds));
@@ -109,9 +112,9 @@ namespace DordaVio.Toolset.Ethernet.Tests
             }
         }
 
-        private static EthernetDevice AddAndWaitForIdle(Shell shell)
+        private static EthernetDevice AddAndWaitForIdle(Shell shell, IPAddress address)
         {
-            shell.Service.AddDevice(s_address);
+            shell.Service.AddDevice(address);
             Assert.True(Shell.PumpUntil(() => shell.Service.Devices.Any<EthernetDevice>(d => d.State == DeviceStateType.Idle), s_timeoutSeconds));
             return shell.Service.Devices.Single<EthernetDevice>();
         }

@@ -20,18 +20,18 @@ namespace DordaVio.Toolset.Ethernet.Tests
     /// </summary>
     public class WatchTests
     {
-        private static readonly IPAddress s_address = IPAddress.Parse("127.0.0.22");
         private static readonly Guid s_setupIdentifier = new Guid("0F4C2C55-9E3B-4B8B-A1A2-6D4C8E1B7A10");
-        private const int s_timeoutSeconds = 40;
+        private const int s_timeoutSeconds = 20;
 
         [Fact]
         public void TwoWatchedChannelsReceiveChangingValues()
         {
-            using (DeviceStandIn.Start(s_address, new DeviceSettings { SetupIdentifier = s_setupIdentifier }, null))
+            IPAddress address = IPAddress.Parse("127.0.0.26");
+            using (DeviceStandIn.Start(address, new DeviceSettings { SetupIdentifier = s_setupIdentifier }, null))
             using (var shell = new Shell())
             {
-                StorePCPrivate(protectionCode: null, "Engine speed", "Oil pressure");
-                EthernetDevice device = AddAndWaitForWatch(shell);
+                StorePCPrivate(address, protectionCode: null, "Engine speed", "Oil pressure");
+                EthernetDevice device = AddAndWaitForWatch(shell, address);
                 var speed = new Client("Engine speed");
                 var pressure = new Client("Oil pressure");
 
@@ -47,11 +47,12 @@ namespace DordaVio.Toolset.Ethernet.Tests
         [Fact]
         public void ChannelOfAProtectedSetupIsRefusedWithoutALicence()
         {
-            using (DeviceStandIn.Start(s_address, new DeviceSettings { SetupIdentifier = s_setupIdentifier }, null))
+            IPAddress address = IPAddress.Parse("127.0.0.27");
+            using (DeviceStandIn.Start(address, new DeviceSettings { SetupIdentifier = s_setupIdentifier }, null))
             using (var shell = new Shell())
             {
-                StorePCPrivate(new byte[] { 0x51, 0x2A, 0x07, 0x93 }, "Engine speed", "Oil pressure");
-                EthernetDevice device = AddAndWaitForWatch(shell);
+                StorePCPrivate(address, new byte[] { 0x51, 0x2A, 0x07, 0x93 }, "Engine speed", "Oil pressure");
+                EthernetDevice device = AddAndWaitForWatch(shell, address);
 
                 // Oil pressure is protected: the setup's protection code needs a licence, and no dongle holds one.
                 Assert.Contains("Engine speed", device.WatchService.AvailableChannels.Keys);
@@ -59,9 +60,9 @@ namespace DordaVio.Toolset.Ethernet.Tests
             }
         }
 
-        private static EthernetDevice AddAndWaitForWatch(Shell shell)
+        private static EthernetDevice AddAndWaitForWatch(Shell shell, IPAddress address)
         {
-            shell.Service.AddDevice(s_address);
+            shell.Service.AddDevice(address);
             Assert.True(Shell.PumpUntil(() => shell.Service.Devices.Any<EthernetDevice>(d => d.State == DeviceStateType.Idle && d.WatchService != null), s_timeoutSeconds));
             return shell.Service.Devices.Single<EthernetDevice>();
         }
@@ -70,7 +71,7 @@ namespace DordaVio.Toolset.Ethernet.Tests
         /// Stores on the device the PC private data set of a setup that logs the channels given (the
         /// second of them protected when there is a protection code), packed as the Toolset packs a store.
         /// </summary>
-        private static void StorePCPrivate(byte[] protectionCode, string firstChannel, string secondChannel)
+        private static void StorePCPrivate(IPAddress address, byte[] protectionCode, string firstChannel, string secondChannel)
         {
             var store = new MemoryBackedDataSetStore();
             var channels = new ChannelInformationDataSet(s_setupIdentifier, protectionCode == null ? null : new MemoryStream(protectionCode));
@@ -95,7 +96,7 @@ namespace DordaVio.Toolset.Ethernet.Tests
             var message = new StoreDataSetMessage { DataSetName = DataSetStoreOperations.PCPrivateDataSetName };
             message.SetData(packed.ToArray());
             using (var connected = new ManualResetEvent(true))
-            using (var handler = new AsyncDataSetSocketHandler(new IPEndPoint(s_address, new DeviceSettings().OSPort), TimeSpan.FromSeconds(10), false))
+            using (var handler = new AsyncDataSetSocketHandler(new IPEndPoint(address, new DeviceSettings().OSPort), TimeSpan.FromSeconds(10), false))
             {
                 Assert.Equal(SocketHandlerResult.Succeeded, handler.Connect(CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
                 Assert.Equal(SocketHandlerResult.Succeeded, handler.SendMessage(message, null, CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
