@@ -2819,14 +2819,14 @@ namespace DordaVio.Toolset.Ethernet
                         // The metadata device context is a remoting object. Registering m_sponsor
                         // with its lease keeps it alive while this device holds it. The sponsor is
                         // unregistered before the context is disposed.
-                        m_metadataDeviceContext.GetLifetimeServiceAsILease().Unregister(m_sponsor);
+                        m_metadataDeviceContext.GetLifetimeServiceAsILease()?.Unregister(m_sponsor);
                         m_metadataDeviceContext.Dispose();
                     }
 
                     m_metadataDeviceContext = value;
                     if (m_metadataDeviceContext != null)
                     {
-                        m_metadataDeviceContext.GetLifetimeServiceAsILease().Register(m_sponsor);
+                        m_metadataDeviceContext.GetLifetimeServiceAsILease()?.Register(m_sponsor);
                         m_metadataDeviceContext.IsBusyChanged += (m_metadataDeviceContext_IsBusyChanged);
                     }
 

@@ -95,12 +95,12 @@ namespace DordaVio.Toolset.Ethernet
             m_callback = callback;
             // The sponsor keeps the remoted callback and device leases alive for a long send;
             // Dispose unregisters it from both.
-            m_callback.GetLifetimeServiceAsILease().Register(m_sponsor);
+            m_callback.GetLifetimeServiceAsILease()?.Register(m_sponsor);
             // Reports the 5% compilation share straight away, so task progress begins at 0.05.
             m_callback.OnProgressChanged(SendPhase.PreSend, s_compilationProportion, null, null);
 
             m_device = device;
-            ((IMarshalByRefObject) m_device).GetLifetimeServiceAsILease().Register(m_sponsor);
+            ((IMarshalByRefObject) m_device).GetLifetimeServiceAsILease()?.Register(m_sponsor);
             m_deviceKey = device.Key;
             m_setupIdentifier = device.SetupIdentifier;
             m_endPoint = new DeviceConnectionInfo(s_mainDeviceName, endPoint, m_device.IsLittleEndian);
@@ -133,11 +133,11 @@ namespace DordaVio.Toolset.Ethernet
                 {
                     if (m_callback != null)
                     {
-                        m_callback.GetLifetimeServiceAsILease().Unregister(m_sponsor);
+                        m_callback.GetLifetimeServiceAsILease()?.Unregister(m_sponsor);
                     }
                     if (m_device != null)
                     {
-                        ((IMarshalByRefObject) m_device).GetLifetimeServiceAsILease().Unregister(m_sponsor);
+                        ((IMarshalByRefObject) m_device).GetLifetimeServiceAsILease()?.Unregister(m_sponsor);
                     }
                     m_sponsor = null;
                 }

@@ -144,6 +144,15 @@ namespace Stubs.Device
             }
         }
 
+        /// <summary>
+        /// Returns the plain data set of that name, or null.
+        /// </summary>
+        public byte[] Find(string name)
+        {
+            byte[] data;
+            return name != null && m_dataSets.TryGetValue(Key(s_plain, name), out data) ? data : null;
+        }
+
         private bool IsDynamic(string name)
         {
             return m_dataSets.ContainsKey(Key(s_dynamic, name));

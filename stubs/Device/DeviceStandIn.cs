@@ -50,6 +50,7 @@ namespace Stubs.Device
         private readonly Dictionary<string, byte[]> m_receivedCodeFiles = new Dictionary<string, byte[]>();
         private bool m_isDisposed;
         private string m_name;
+        private Guid m_setupIdentifier;
         private TimeSpan m_clockOffset;
         private DateTime m_resetTime = DateTime.UtcNow;
         private IPEndPoint m_connection;
@@ -64,6 +65,7 @@ namespace Stubs.Device
             m_settings = settings;
             m_log = log ?? TextWriter.Null;
             m_name = settings.Name;
+            m_setupIdentifier = settings.SetupIdentifier;
             m_outings = new OutingStore(settings.OutingFolder, settings.SetupIdentifier);
             Address = address;
         }
@@ -356,7 +358,7 @@ namespace Stubs.Device
                 ConnectedPort = m_connection != null ? m_connection.Port : 0,
                 OSPort = m_settings.OSPort,
                 KeepAlivePort = DiscoveryPort,
-                SetupGuid = m_settings.SetupIdentifier,
+                SetupGuid = m_setupIdentifier,
                 MetafileVersion = m_settings.MetafileVersion,
                 MetafileName = m_settings.MetafileName,
             };
@@ -458,6 +460,13 @@ namespace Stubs.Device
         private void Reset()
         {
             Write("Reset");
+            // The device restarts into the setup it holds: that of the last setup stored, if any.
+            var setupGuid = m_dataSets.Find(m_settings.SetupGuidDataSet);
+            if (setupGuid != null && setupGuid.Length == 16)
+            {
+                m_setupIdentifier = new Guid(setupGuid);
+                Write("Setup {0}", m_setupIdentifier);
+            }
             m_resetTime = DateTime.UtcNow;
             m_connection = null;
             m_watchChannels = m_alternateWatchChannels = null;

@@ -59,7 +59,10 @@ namespace Stubs.Device
         public string ApplicationVersion { get; set; } = "1.0.0";
         /// <summary>Answer to GetVersionRequest: product:version pairs, e.g. "1:0x10010000,2:0x10020300".</summary>
         public string ProductVersions { get; set; } = "1:0x10010000";
+        /// <summary>The setup the device holds when started; a setup sent to it (see SetupGuidDataSet) replaces it at the next reset.</summary>
         public Guid SetupIdentifier { get; set; }
+        /// <summary>The data set whose 16 bytes (Guid.ToByteArray) name the setup stored; read at each reset, as a device starts the setup it holds.</summary>
+        public string SetupGuidDataSet { get; set; } = "Setup.guid";
         /// <summary>Byte order of every message; it picks the discovery port (50001 little, 50000 and 13000 big).</summary>
         public bool IsLittleEndian { get; set; }
         /// <summary>UDP port of the OS utility messages and TCP port of the data sets.</summary>

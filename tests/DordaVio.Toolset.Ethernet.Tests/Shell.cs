@@ -23,7 +23,9 @@ namespace DordaVio.Toolset.Ethernet.Tests
         private readonly ChannelDatabase m_channelDatabase;
         private readonly TelemetryService m_telemetryService;
 
-        public Shell()
+        /// <param name="standInMetadata">Whether the metadata cache holds the device stand-in's metadata
+        /// (<see cref="StandInMetadata"/>), as after installing it: the cache is then that of the test run.</param>
+        public Shell(bool standInMetadata = false)
         {
             // The code's setting: discovery asks only the addresses given (the device stand-in on loopback).
             Properties.Settings.Default["UseSubnetDiscovery"] = false;
@@ -31,7 +33,12 @@ namespace DordaVio.Toolset.Ethernet.Tests
             Directory.CreateDirectory(m_folder);
             m_channelDatabase = new ChannelDatabase(InFolder("Channels.db"));
             var deviceNameCache = new DeviceNameCache(InFolder("DeviceNames.bin"));
-            var metadataCache = new MetadataCache(Path.Combine(m_folder, "Metadata"), false, m_channelDatabase, deviceNameCache, new DiagnosticOptions(InFolder("Diagnostics.xml")), false);
+            MetadataCache = OpenWithoutMonoWatcher(() => new MetadataCache(standInMetadata ? StandInMetadata.CacheFolder : Path.Combine(m_folder, "Metadata"), false,
+                m_channelDatabase, deviceNameCache, new DiagnosticOptions(InFolder("Diagnostics.xml")), false));
+            if (standInMetadata)
+            {
+                StandInMetadata.Install(MetadataCache);
+            }
             // The shell passes the outing properties of its resources (a WPF resource); none here.
             var offloadOptions = new OffloadOptions(InFolder("Offload.xml"), null, false);
             var pcPrivateDataSetCache = new PCPrivateDataSetCache(Path.Combine(m_folder, "PCPrivate"));
@@ -39,13 +46,15 @@ namespace DordaVio.Toolset.Ethernet.Tests
             m_telemetryService = new TelemetryService(pcPrivateDataSetCache, m_channelDatabase, new TelemetryOptions(InFolder("Telemetry.xml"), false), offloadOptions, deviceCategoryCache);
 
             ComponentCache = new FirmwareComponentCache(InFolder("Components.bin"));
-            Service = new EthernetService(InFolder("EthernetService.bin"), deviceNameCache, pcPrivateDataSetCache, metadataCache, m_channelDatabase, offloadOptions,
+            Service = new EthernetService(InFolder("EthernetService.bin"), deviceNameCache, pcPrivateDataSetCache, MetadataCache, m_channelDatabase, offloadOptions,
                 new SynchronizedClocks(), m_telemetryService, new FirmwareCompatibilityCache(InFolder("Compatibility.bin")), ComponentCache,
                 deviceCategoryCache, false);
             Service.Start();
         }
 
         public EthernetService Service { get; }
+
+        public MetadataCache MetadataCache { get; }
 
         /// <summary>
         /// Gets the cache of firmware component names by product number (the shell fills it from the metadata).
@@ -55,6 +64,7 @@ namespace DordaVio.Toolset.Ethernet.Tests
         public void Dispose()
         {
             Service.Dispose();
+            MetadataCache.Dispose();
             m_telemetryService.Dispose();
             m_channelDatabase.Dispose();
             try
@@ -88,6 +98,25 @@ namespace DordaVio.Toolset.Ethernet.Tests
         }
 
         private string InFolder(string name) => Path.Combine(m_folder, name);
+
+        /// <summary>
+        /// Mono checks a file's sharing only after open() has made it, so the metadata cache's watcher,
+        /// opening each new info file, can come in between and fail the CreateNew of an install (a
+        /// Mono-only race; .NET ignores this variable). The watcher is not under test here.
+        /// </summary>
+        private static MetadataCache OpenWithoutMonoWatcher(Func<MetadataCache> open)
+        {
+            string watcher = Environment.GetEnvironmentVariable("MONO_MANAGED_WATCHER");
+            Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
+            try
+            {
+                return open();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", watcher);
+            }
+        }
 
         /// <summary>
         /// The shell's connection options, with the PC's clock given to the devices.

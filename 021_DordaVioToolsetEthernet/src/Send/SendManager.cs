@@ -76,13 +76,13 @@ namespace DordaVio.Toolset.Ethernet.Send
             m_callback = callback;
             // The sponsor keeps the remoted callback and device leases alive during a long send.
             // Dispose unregisters it from both.
-            m_callback.GetLifetimeServiceAsILease().Register(m_sponsor);
+            m_callback.GetLifetimeServiceAsILease()?.Register(m_sponsor);
             // The 0.05 given here is the same base that CalculateProgress adds to every task's
             // progress.
             m_callback.OnProgressChanged(SendPhase.PreSend, s_compilationProportion, null, null);
 
             m_device = device;
-            ((IMarshalByRefObject)m_device).GetLifetimeServiceAsILease().Register(m_sponsor);
+            ((IMarshalByRefObject)m_device).GetLifetimeServiceAsILease()?.Register(m_sponsor);
             m_cancellationToken = cancellationToken;
 
             m_deviceKey = device.Key;
@@ -165,11 +165,11 @@ namespace DordaVio.Toolset.Ethernet.Send
                 {
                     if (m_callback != null)
                     {
-                        m_callback.GetLifetimeServiceAsILease().Unregister(m_sponsor);
+                        m_callback.GetLifetimeServiceAsILease()?.Unregister(m_sponsor);
                     }
                     if (m_device != null)
                     {
-                        ((IMarshalByRefObject)m_device).GetLifetimeServiceAsILease().Unregister(m_sponsor);
+                        ((IMarshalByRefObject)m_device).GetLifetimeServiceAsILease()?.Unregister(m_sponsor);
                     }
                     m_sponsor = null;
                 }

@@ -224,7 +224,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 // Dispose of the wrapper which will dispose of the send manager
                 if (m_wrapper != null)
                 {
-                    ((IMarshalByRefObject)m_wrapper).GetLifetimeServiceAsILease().Unregister(m_sponsor);
+                    ((IMarshalByRefObject)m_wrapper).GetLifetimeServiceAsILease()?.Unregister(m_sponsor);
 
                     m_wrapper.Dispose();
                     m_wrapper = null;
@@ -326,9 +326,10 @@ namespace DordaVio.Toolset.Ethernet.States
             // is returned as a remoting handle.
             System.Runtime.Remoting.ObjectHandle wrapperHandle = m_metadataCache.CreateInstance<SendManagerWrapper>(m_metadataKey, parameters);
             // Registering the sponsor keeps the remote lease alive for as long as the state
-            // exists; Dispose unregisters it.
+            // exists; Dispose unregisters it. A local object (the metadata cache run without
+            // separate AppDomains) has no lease, so there is none to keep.
             m_wrapper = (SendManagerWrapper)wrapperHandle.Unwrap();
-            ((IMarshalByRefObject)m_wrapper).GetLifetimeServiceAsILease().Register(m_sponsor);
+            ((IMarshalByRefObject)m_wrapper).GetLifetimeServiceAsILease()?.Register(m_sponsor);
         }
 
         /// <summary>
@@ -466,7 +467,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 // The progress object is sponsored so its remote lease does not expire while the
                 // send manager reports to it; Dispose unregisters the sponsor.
                 m_sendProgress = sendProgress;
-                ((ILease)m_sendProgress.GetLifetimeService()).Register(m_sponsor);
+                ((ILease)m_sendProgress.GetLifetimeService())?.Register(m_sponsor);
  
                 m_device = device;
                 m_parentDispatcher = parentDispatcher;
@@ -495,7 +496,7 @@ namespace DordaVio.Toolset.Ethernet.States
                     // Ditch the send progress
                     if (m_sendProgress != null)
                     {
-                        (m_sendProgress.GetLifetimeService() as ILease).Unregister(m_sponsor);
+                        (m_sendProgress.GetLifetimeService() as ILease)?.Unregister(m_sponsor);
                         m_sendProgress = null;
                     }
 

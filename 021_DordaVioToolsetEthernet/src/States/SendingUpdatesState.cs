@@ -66,7 +66,7 @@ namespace DordaVio.Toolset.Ethernet.States
             System.Runtime.Remoting.ObjectHandle wrapperHandle = device.ParentService.MetadataCache.CreateInstance<SendUpdatesManagerWrapper>(device.MetadataKey, parameters);
             // The sponsor keeps the remote wrapper's lease alive until Dispose unregisters it.
             m_wrapper = (SendUpdatesManagerWrapper)wrapperHandle.Unwrap();
-            ((IMarshalByRefObject)m_wrapper).GetLifetimeServiceAsILease().Register(m_sponsor);
+            ((IMarshalByRefObject)m_wrapper).GetLifetimeServiceAsILease()?.Register(m_sponsor);
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 // Dispose of the wrapper which will dispose of the send manager
                 if (m_wrapper != null)
                 {
-                    ((IMarshalByRefObject)m_wrapper).GetLifetimeServiceAsILease().Unregister(m_sponsor);
+                    ((IMarshalByRefObject)m_wrapper).GetLifetimeServiceAsILease()?.Unregister(m_sponsor);
 
                     m_wrapper.Dispose();
                     m_wrapper = null;
@@ -179,7 +179,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 // The progress is sponsored so its lease outlives the remote calls; Dispose
                 // releases it.
                 m_sendProgress = sendProgress;
-                ((ILease)m_sendProgress.GetLifetimeService()).Register(m_sponsor);
+                ((ILease)m_sendProgress.GetLifetimeService())?.Register(m_sponsor);
  
                 m_device = device;
                 m_parentDispatcher = parentDispatcher;
@@ -208,7 +208,7 @@ namespace DordaVio.Toolset.Ethernet.States
                     // Ditch the send progress
                     if (m_sendProgress != null)
                     {
-                        (m_sendProgress.GetLifetimeService() as ILease).Unregister(m_sponsor);
+                        (m_sendProgress.GetLifetimeService() as ILease)?.Unregister(m_sponsor);
                         m_sendProgress = null;
                     }
                     m_isDisposed = true;
