@@ -90,9 +90,7 @@ namespace DordaVio.Toolset
 
             var uri = new Uri(string.Format("pack://application:,,,/{0};component/{1}",
                 assembly.GetName().Name, path.Replace('\\', '/').TrimStart('/')), UriKind.Absolute);
-            var image = new BitmapImage(uri);
-            image.Freeze();
-            return image;
+            return new BitmapImage(uri);
         }
     }
 }

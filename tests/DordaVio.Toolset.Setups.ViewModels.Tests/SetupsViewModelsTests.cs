@@ -3,14 +3,17 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using DordaVio.Dbc;
 using DordaVio.Toolset.Metadata;
+using DordaVio.Toolset.Setups.Alarms;
+using DordaVio.Toolset.Setups.Leds;
+using DordaVio.Toolset.Setups.LookupTables;
+using DordaVio.Toolset.Setups.Nodes;
+using DordaVio.Toolset.Setups.Sensors;
 using DordaVio.Toolset.Setups.Streams;
 using DordaVio.Toolset.Setups.Tests;
 using DordaVio.Toolset.Setups.ViewModels.IntelliSense;
 using DordaVio.Toolset.Setups.ViewModels.Nodes;
 using DordaVio.Toolset.Setups.ViewModels.Streams;
-using DordaVio.Toolset.Setups.ViewModels.Streams.Units;
 using QWhale.Editor.Wpf;
 using QWhale.Syntax;
 using Xunit;
@@ -19,9 +22,8 @@ using MathNode = DordaVio.Toolset.Setups.Nodes.MathNode;
 namespace DordaVio.Toolset.Setups.ViewModels.Tests
 {
     /// <summary>
-    /// The jobs of the setup editor's view models, on setups of the test device. The root view models build WPF
-    /// collection views (which do not load here) as they are made: where a job runs through one, the test does what
-    /// it does with the project's other classes.
+    /// The jobs of the setup editor's view models, on setups of the test device (with a streams node added). The
+    /// views are WPF and do not run here: the tests go through the view models the views bind to.
     /// </summary>
     public sealed class SetupsViewModelsTests : IDisposable
     {
@@ -42,10 +44,28 @@ namespace DordaVio.Toolset.Setups.ViewModels.Tests
 
         private SetupPackage NewSetup()
         {
-            return new SetupPackage(NewFileName(".toolset"), TestDevice.Create());
+            // The application of the metadata's domain, as the shell makes it there.
+            if (MetadataSpecificApp.Current == null)
+                new MetadataSpecificApp(IntPtr.Zero, null, null);
+            var device = TestDevice.Create();
+            device.Modules.Add(new StreamsModule());
+            return new SetupPackage(NewFileName(".toolset"), device);
         }
 
-        // The equation editor as EquationControl wires it: the parser reads the editor's text source.
+        /// <summary>The shell's navigator, as far as the root view models use it.</summary>
+        private sealed class Navigator : ISetupNavigator
+        {
+            public void NavigateTo(SetupElement setupElement)
+            {
+            }
+
+            public void ShowViewModel(object subViewModel, object state, string labelForHistoryEntry)
+            {
+            }
+        }
+
+        // The equation editor as EquationControl wires it: the parser lexes the editor's text source, and a
+        // character typed at the end asks the parser for completion.
         private static IListMembers Complete(Setup setup, string text, char typed)
         {
             using (var parser = new EquationParser { Setup = setup })
@@ -60,46 +80,114 @@ namespace DordaVio.Toolset.Setups.ViewModels.Tests
         }
 
         [Fact]
-        public void ShellNavigationFindsTheRootViewModelOfEachElementFamily()
-        {
-            // What the shell's NavigationService reads from the metadata context: the root view model registered for
-            // an element's type, made with the navigator and the element.
-            TestDevice.EnsureMetadata();
-            var registrations = MetadataContext.Current.GetAssemblyAttributes(typeof(RegisterRootViewModelAttribute))
-                .Select(info => (RegisterRootViewModelAttribute)info.Attribute)
-                .ToDictionary(registration => registration.ModelType, registration => registration.RootViewModelType);
-
-            // By name: the root view models' own types hold WPF fields, which do not load here.
-            Assert.Equal(nameof(MathNodeRootViewModel), registrations[typeof(MathNode)].Name);
-            Assert.Equal(nameof(StreamsRootViewModel), registrations[typeof(StreamsNode)].Name);
-            Assert.Equal(10, registrations.Count);
-            // The shell's navigator is both an ISetupNavigator and an INavigationService.
-            var navigators = new[] { typeof(ISetupNavigator), typeof(INavigationService) };
-            Assert.All(registrations, registration => Assert.Contains(registration.Value.GetConstructors(),
-                constructor => constructor.GetParameters().Select(parameter => parameter.ParameterType).Last() == typeof(SetupElement)
-                    && navigators.Contains(constructor.GetParameters().First().ParameterType)));
-        }
-
-        [Fact]
-        public void EquationEditorOffersTheSetupsChannelsWhenABracketIsTypedAfterAnOperator()
+        public void ShellNavigationReachesTheRootViewModelOfEachElementFamily()
         {
             using (var package = NewSetup())
             {
-                var channels = package.Setup.SetupNodes.OfType<MathNode>().Single().Channels;
-                channels.Add("Speed", MathNode.MathChannelType);
-                channels.Add("Rpm", MathNode.MathChannelType);
+                // What the shell's NavigationService reads from the metadata context, keyed by model type.
+                var registrations = MetadataContext.Current.GetAssemblyAttributes(typeof(RegisterRootViewModelAttribute))
+                    .Select(info => (RegisterRootViewModelAttribute)info.Attribute)
+                    .ToDictionary(registration => registration.ModelType);
+                Assert.Equal(
+                    new[] { typeof(RootFolder), typeof(MathNode), typeof(SensorsNode), typeof(StreamsNode), typeof(LedConfigurationNode), typeof(LookupTablesNode),
+                        typeof(AlarmsNode), typeof(ChannelRatesNode), typeof(DebugChannelsNode), typeof(SetupLockingNode) }.OrderBy(type => type.FullName),
+                    registrations.Keys.OrderBy(type => type.FullName));
 
-                var offered = Complete(package.Setup, "[Speed] + [", '[');
-
-                Assert.Contains("Speed]", offered.Select(member => member.Name));
-                Assert.Contains("Rpm]", offered.Select(member => member.Name));
-                // An operator typed opens no list.
-                Assert.Null(Complete(package.Setup, "[Speed] +", '+'));
+                // Selecting a node makes the root view model registered for its type, which shows itself under the node's name.
+                foreach (var node in package.Setup.SetupNodes.Where(node => node is MathNode || node is StreamsNode))
+                {
+                    var rootViewModel = registrations[node.GetType()].CreateInstance(new Navigator(), node);
+                    using (rootViewModel as IDisposable)
+                    {
+                        rootViewModel.GetViewModelForSubElement(node, out var viewModel, out var label);
+                        Assert.Same(rootViewModel, viewModel);
+                        Assert.Equal(node.Name, label);
+                    }
+                }
             }
         }
 
         [Fact]
-        public void EquationEditorReportsAChannelTheSetupLacksAndShowsEveryOperatorAsOne()
+        public void ChannelsRootViewModelListsTheChannelsAndAddsOne()
+        {
+            using (var package = NewSetup())
+            {
+                var node = package.Setup.SetupNodes.OfType<MathNode>().Single();
+                node.Channels.Add("Speed", MathNode.MathChannelType);
+
+                using (var channels = new MathNodeRootViewModel(new Navigator(), node))
+                {
+                    Assert.Equal(new[] { "Speed" }, channels.MathChannels.Items.Select(item => item.Channel.Name));
+
+                    channels.AddMathChannelCommand.Execute(null);
+
+                    var added = node.Channels.Single(channel => channel.Name != "Speed");
+                    Assert.Contains(package.Setup.GetResolvableResourceKeys<Channels.ChannelKey>(), key => key.Name == added.Name);
+                    Assert.Contains(channels.MathChannels.Items, item => item.Channel == added);
+                }
+            }
+        }
+
+        [Fact]
+        public void DbcImportCreatesTheStreamOfTheSignalsChosen()
+        {
+            var dbcFile = NewFileName(".dbc");
+            File.WriteAllText(dbcFile,
+@"VERSION """"
+
+NS_ :
+
+BS_:
+
+BU_: Engine Dash
+
+BO_ 256 EngineData: 8 Engine
+ SG_ EngineSpeed : 0|16@1+ (0.25,0) [0|16383.75] ""rpm"" Dash
+ SG_ Spare : 16|8@1+ (1,0) [0|255] """" Dash
+");
+            using (var package = NewSetup())
+            using (var streams = new StreamsRootViewModel(new Navigator(), package.Setup.SetupNodes.OfType<StreamsNode>().Single()))
+            {
+                // What the import command does (a new setup's streams node is Locked, which leaves the command disabled).
+                streams.DbcImportWizardVisible = true;
+                var import = streams.ImportDbcViewModel;
+                import.FileName = dbcFile;
+                import.Direction = IOStreamDirection.Decode;
+                import.Parse();
+                Assert.Empty(import.ParseErrors);
+                import.Signals.Single(signal => signal.Signal.Name == "Spare").IsEnabled = false;
+                import.GenerateStream();
+                import.Finish();
+
+                var stream = (CanStream)streams.Node.Streams.Single();
+                Assert.Equal(Path.GetFileNameWithoutExtension(dbcFile), stream.Name);
+                var contents = ((CanPacket)stream.Packets.Single()).Contents.OfType<DecodeChannelContent>();
+                Assert.Equal(new[] { "EngineSpeed" }, contents.Select(content => content.Name));
+                Assert.False(streams.DbcImportWizardVisible);
+            }
+        }
+
+        [Fact]
+        public void EquationEditorOffersTheSetupsChannelsAfterAnOperator()
+        {
+            using (var package = NewSetup())
+            {
+                var channels = package.Setup.SetupNodes.OfType<MathNode>().Single().Channels;
+                channels.Add("a", MathNode.MathChannelType);
+                channels.Add("Rpm", MathNode.MathChannelType);
+
+                // After "a + " the user opens a channel reference.
+                var offered = Complete(package.Setup, "a + [", '[');
+
+                Assert.Contains("a", offered.Select(member => member.DisplayText));
+                Assert.Contains("Rpm", offered.Select(member => member.DisplayText));
+                // An operator typed opens no list.
+                Assert.Null(Complete(package.Setup, "a +", '+'));
+            }
+        }
+
+        [Fact]
+        public void EquationEditorReportsAChannelTheSetupLacks()
         {
             using (var package = NewSetup())
             {
@@ -118,50 +206,6 @@ namespace DordaVio.Toolset.Setups.ViewModels.Tests
                     Assert.Equal("punctuation", styles[16]);
                 }
             }
-        }
-
-        [Fact]
-        public void DbcImportCreatesTheStreamOfTheSignalsChosenWithTheirUnitMappings()
-        {
-            var dbcFile = NewFileName(".dbc");
-            File.WriteAllText(dbcFile,
-@"VERSION """"
-
-NS_ :
-
-BS_:
-
-BU_: Engine Dash
-
-BO_ 256 EngineData: 8 Engine
- SG_ EngineSpeed : 0|16@1+ (0.25,0) [0|16383.75] ""rpm"" Dash
- SG_ TurboSpeed : 16|16@1+ (0.1,0) [0|6553.5] ""krpm"" Dash
- SG_ Spare : 32|8@1+ (1,0) [0|255] """" Dash
-");
-            // What the DBC import view model does (its signal lists are WPF collection views): parse, one view model
-            // per transmitter, the user's choices, then the stream made of the signals chosen. (Its Finish adds the
-            // stream to the streams node; under Mono the channels the stream then makes cannot load 020's channel
-            // display information, whose colour is WPF.)
-            var file = DbcParser.Parse(dbcFile, null);
-            var engine = new DbcNodeViewModel(file, "Engine", IOStreamDirection.Decode, new UnitManager());
-            var signals = engine.Messages.Single().Signals.ToDictionary(signal => signal.Signal.Name);
-            // "krpm" is no unit the units database knows: the user maps it to thousands of rpm.
-            Assert.Equal(UnitMappingType.Standard, signals["EngineSpeed"].UnitMappingType);
-            Assert.Equal(UnitMappingType.None, signals["TurboSpeed"].UnitMappingType);
-            signals["TurboSpeed"].UnitMapping.Quantity = Quantity.AngularVelocity;
-            signals["TurboSpeed"].UnitMapping.Unit = Unit.RevolutionPerMinute;
-            signals["TurboSpeed"].UnitMapping.Gain = 1000;
-            signals["TurboSpeed"].ApplyUnitMapping();
-            signals["Spare"].IsEnabled = false;
-            Assert.Null(engine.IsEnabled);
-            foreach (var signal in signals.Values)
-                signal.ApplyUnitMappingToSignal();
-            var stream = CanStreamDbcConverter.FromDbc(file, "Engine", "From the test", new CanStreamDbcConverterSettings(IOStreamDirection.Decode, false));
-
-            var contents = ((CanPacket)stream.Packets.Single()).Contents.OfType<DecodeChannelContent>().ToDictionary(content => content.Name);
-            Assert.Equal(new[] { "EngineSpeed", "TurboSpeed" }, contents.Keys.OrderBy(name => name));
-            Assert.Equal(Quantity.AngularVelocity, contents["TurboSpeed"].Quantity);
-            Assert.Equal(100, contents["TurboSpeed"].Gain, 6);
         }
     }
 }

@@ -96,7 +96,8 @@ namespace DordaVio.Toolset.PropertyDatabases
 
             lock (m_lock)
             {
-                return m_entries.TryGetValue(identifier, out Entry entry) ? new ChannelDisplayInformation(entry) : null;
+                // A channel the database does not hold yet (one being made) is shown with the defaults.
+                return new ChannelDisplayInformation(m_entries.TryGetValue(identifier, out Entry entry) ? entry : new Entry());
             }
         }
 

@@ -24,7 +24,7 @@ namespace DordaVio.Toolset.PropertyDatabases
         /// </param>
         /// <returns>
         /// An <see cref="IChannelDisplayInformation"/> instance representing the channel,
-        /// or null if the identifier is not found in the system.
+        /// or the default display information if the identifier is not found in the system.
         /// </returns>
         IChannelDisplayInformation GetInformation(ChannelIdentifier identifier);
 

@@ -336,7 +336,8 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
             if (!m_contentsDirty)
             {
                 m_contentsDirty = true;
-                Dispatcher.CurrentDispatcher.InvokeAsync(() => UpdateContents());
+                // Queued at Normal priority, as InvokeAsync does (which Mono's dispatcher lacks).
+                Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)UpdateContents);
             }
         }
 

@@ -1,0 +1,20 @@
+// A stand-in for WPF's PresentationCore under Mono (see the project file): a mouse cursor, never shown.
+
+namespace System.Windows.Input
+{
+	public sealed class Cursor : IDisposable
+	{
+		private readonly string m_name;
+
+		internal Cursor(string name)
+		{
+			m_name = name;
+		}
+
+		public void Dispose()
+		{
+		}
+
+		public override string ToString() => m_name;
+	}
+}
