@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Windows;
 
@@ -6,6 +7,7 @@ using System.Windows;
 [assembly: AssemblyFileVersion("11.0.5217.6")]
 
 [assembly: ComVisible(false)]
+[assembly: InternalsVisibleTo("DordaVio.Toolset.Shell.Tests")]
 
 [assembly: ThemeInfo(
     ResourceDictionaryLocation.None, //where theme specific resource dictionaries are located

@@ -7,6 +7,9 @@ using Xunit;
 
 namespace DordaVio.Toolset.Shell.Tests
 {
+    // The shell has an Assert class of its own.
+    using Assert = Xunit.Assert;
+
     /// <summary>
     /// The devices section against the device stand-in, on an address no other test project uses.
     /// </summary>
@@ -18,19 +21,27 @@ namespace DordaVio.Toolset.Shell.Tests
         private const int s_timeoutSeconds = 40;
 
         [Fact]
-        public void DeviceAddedByAddressIsListedAndTheDialogCloses()
+        public void TheSectionListsTheDeviceAddedByAddressAndRenamesIt()
         {
             using (DeviceStandIn.Start(s_address, new DeviceSettings { Name = "Car 2", SerialNumber = 42 }, null))
             using (var shell = new Shell())
-            using (var addByAddress = new AddDeviceByIpAddressViewModel(shell.EthernetService) { IsVisible = true, AddressToAdd = s_address })
+            using (var section = shell.CreateDevicesSection())
             {
+                // Without subnet discovery the section adds devices by address; its add panel shows while the list is empty.
+                var addByAddress = Assert.IsType<AddDeviceByIpAddressViewModel>(section.AddDeviceViewModel);
+                Assert.True(addByAddress.IsVisible);
+                addByAddress.AddressToAdd = s_address;
                 addByAddress.AddCommand.Execute(null);
 
-                Assert.True(Shell.PumpUntil(() => shell.EthernetService.Devices.Any<EthernetDevice>(d => d.State == DeviceStateType.Idle), s_timeoutSeconds));
-                Assert.Equal(42, shell.EthernetService.Devices.Single<EthernetDevice>().SerialNumber);
-                // Once the device is listed the dialog closes itself; the offload section lists it too.
+                Assert.True(Shell.PumpUntil(() => section.Devices.OfType<DeviceViewModel>().Any(d => d.Device.State == DeviceStateType.Idle), s_timeoutSeconds));
+                var device = section.Devices.OfType<DeviceViewModel>().Single();
+                Assert.Equal(42, device.SerialNumber);
                 Assert.False(addByAddress.IsVisible);
-                Assert.Contains(shell.CommsManager.ConnectedDevices, device => device.SerialNumber == 42);
+                Assert.Contains(shell.CommsManager.ConnectedDevices, d => d.SerialNumber == 42);
+
+                device.Id = "Pit car";
+
+                Assert.Equal("Pit car", shell.EthernetService.Devices.Single<EthernetDevice>().Id);
             }
         }
 

@@ -10,7 +10,10 @@ using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.Offload;
 using DordaVio.Toolset.PropertyDatabases;
 using DordaVio.Toolset.Telemetry;
+using DordaVio.Toolset.Shell;
+using DordaVio.Toolset.Shell.Devices;
 using DordaVio.Toolset.Telemetry.Service;
+using DordaVio.Toolset.Ethernet.CodeLoading;
 using Qualefen.Chp.Communication;
 using Qualefen.Chp.FirmwareUpdate;
 
@@ -29,6 +32,8 @@ namespace DordaVio.Toolset.Shell.Tests
         private readonly TelemetryService m_telemetryService;
         private readonly MetadataCache m_metadataCache;
         private readonly DeviceCategoryCache m_deviceCategoryCache;
+        private readonly DeviceImageCache m_deviceImageCache;
+        private readonly OffloadOptions m_offloadOptions;
 
         public Shell()
             : this(Path.Combine(Path.GetTempPath(), "ShellTests" + Guid.NewGuid().ToString("N")), true)
@@ -60,7 +65,7 @@ namespace DordaVio.Toolset.Shell.Tests
             var deviceNameCache = new DeviceNameCache(InFolder(DeviceNameCache.HiddenFileName));
             m_metadataCache = new MetadataCache(Path.Combine(m_folder, "Metadata"), false, m_channelDatabase, deviceNameCache, diagnosticOptions, false);
             // The shell passes the outing properties of its resources (a WPF resource); none here.
-            var offloadOptions = new OffloadOptions(InFolder("Offload.bin"), null, false);
+            var offloadOptions = m_offloadOptions = new OffloadOptions(InFolder("Offload.bin"), null, false);
             var telemetryOptions = new TelemetryOptions(InFolder("Telemetry.bin"), false);
             var connectionOptions = new ConnectionOptions(InFolder("Connection.bin"));
             m_deviceCategoryCache = new DeviceCategoryCache(InFolder("DeviceCategories.bin"), m_metadataCache);
@@ -74,6 +79,9 @@ namespace DordaVio.Toolset.Shell.Tests
 
             CommsManager = new CommsManager(new[] { EthernetService.Devices.Cast<IDevice>() }, InFolder("CommsManager.bin"));
             m_telemetryService.CommsManager = CommsManager;
+            DeviceNameCache = deviceNameCache;
+            CodePackageCache = new CodePackageCache(InFolder("CodePackages.bin"));
+            m_deviceImageCache = new DeviceImageCache(m_metadataCache);
         }
 
         public string Folder => m_folder;
@@ -82,8 +90,23 @@ namespace DordaVio.Toolset.Shell.Tests
 
         public CommsManager CommsManager { get; }
 
+        public DeviceNameCache DeviceNameCache { get; }
+
+        public CodePackageCache CodePackageCache { get; }
+
+        /// <summary>
+        /// The devices section as the shell view model creates it.
+        /// </summary>
+        public DevicesSectionViewModel CreateDevicesSection()
+        {
+            return new DevicesSectionViewModel(EthernetService, CommsManager, DeviceNameCache, m_deviceImageCache, m_offloadOptions, CodePackageCache,
+                m_deviceCategoryCache, StyledMessageBoxHelper.Instance);
+        }
+
         public void Dispose()
         {
+            m_deviceImageCache.Dispose();
+            CodePackageCache.Dispose();
             CommsManager.Dispose();
             EthernetService.Dispose();
             m_telemetryService.Dispose();
