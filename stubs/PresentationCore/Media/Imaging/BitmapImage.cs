@@ -1,9 +1,16 @@
-// A stand-in for WPF's PresentationCore under Mono (see the project file): an image named by its URI, never decoded.
+// A stand-in for WPF's PresentationCore under Mono (see the project file): an image named by its URI or given as a
+// stream, never decoded.
+
+using System.IO;
 
 namespace System.Windows.Media.Imaging
 {
 	public sealed class BitmapImage : ImageSource
 	{
+		public BitmapImage()
+		{
+		}
+
 		public BitmapImage(Uri uriSource)
 		{
 			UriSource = uriSource ?? throw new ArgumentNullException(nameof(uriSource));
@@ -11,6 +18,18 @@ namespace System.Windows.Media.Imaging
 
 		public Uri UriSource { get; }
 
-		protected override Freezable CreateInstanceCore() => new BitmapImage(UriSource);
+		public BitmapCacheOption CacheOption { get; set; }
+
+		public Stream StreamSource { get; set; }
+
+		public void BeginInit()
+		{
+		}
+
+		public void EndInit()
+		{
+		}
+
+		protected override Freezable CreateInstanceCore() => UriSource == null ? new BitmapImage() : new BitmapImage(UriSource);
 	}
 }
