@@ -1,0 +1,9 @@
+// A stand-in for WPF's PresentationCore under Mono (see the project file): no rendering.
+
+namespace System.Windows
+{
+	public static class FontWeights
+	{
+		public static FontWeight Normal => new FontWeight("Normal");
+	}
+}
