@@ -22,5 +22,16 @@ namespace System.Windows
 		public static Application Current { get; private set; }
 
 		public ShutdownMode ShutdownMode { get; set; }
+
+		public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
+
+		public object FindResource(object resourceKey)
+		{
+			if (!Resources.Contains(resourceKey))
+			{
+				throw new ResourceReferenceKeyNotFoundException("'" + resourceKey + "' resource not found.", resourceKey);
+			}
+			return Resources[resourceKey];
+		}
 	}
 }
