@@ -109,10 +109,16 @@ namespace DordaVio.Toolset.Ethernet.Tests
 
         /// <summary>
         /// Writes the PC private data sets of a stand-in setup: its information, its channel (logged,
-        /// watchable) and what it logs.
+        /// watchable), what it logs and, when given, the setup file (which an offload puts into the
+        /// data file, and needs).
         /// </summary>
-        public static void WritePCPrivate(IDataSetStore pcPrivate, Guid setupIdentifier)
+        public static void WritePCPrivate(IDataSetStore pcPrivate, Guid setupIdentifier, byte[] setupFile)
         {
+            if (setupFile != null)
+            {
+                pcPrivate.DataSets.Add(DataSetStoreOperations.SetupDataSetName, new MemoryStream(setupFile));
+            }
+
             new SetupInformationDataSet(setupIdentifier, "Stand-in setup", DateTime.UtcNow, string.Empty, 0, Key.MetafileName, new DeviceSettings().IsLittleEndian,
                 Key.MetafileName, Key.AssemblyVersion, Key.MetafileName, false).CreateDataSet(pcPrivate);
 
@@ -197,7 +203,7 @@ namespace DordaVio.Toolset.Ethernet.Tests
 
             protected override bool PopulateDataSets(IDataSetStore rootStore)
             {
-                WritePCPrivate(rootStore.Stores[DataSetStoreOperations.PCPrivateStoreName], Setup.UniqueIdentifier);
+                WritePCPrivate(rootStore.Stores[DataSetStoreOperations.PCPrivateStoreName], Setup.UniqueIdentifier, null);
                 rootStore.DataSets.Add(new DeviceSettings().SetupGuidDataSet, new MemoryStream(Setup.UniqueIdentifier.ToByteArray()));
                 return true;
             }

@@ -96,6 +96,8 @@ namespace DordaVio.Toolset.Ethernet.Offload
         protected void Start()
         {
             m_thread = new Thread(Run) { IsBackground = true, Name = m_name };
+            // The jobs make data access objects (the decode's PdsFileCreator), which need an STA thread.
+            m_thread.SetApartmentState(ApartmentState.STA);
             m_thread.Start();
         }
 
