@@ -1,5 +1,5 @@
 using Xunit;
 
-// Each test runs an Ethernet service, whose sockets use some fixed local ports (e.g. the background
-// outing port): the tests run one after another.
+// The tests run one after another: each runs an Ethernet service on the dispatcher of its own thread, and they share the
+// process's metadata context (one per process, see StandInMetadata) and the service's settings.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

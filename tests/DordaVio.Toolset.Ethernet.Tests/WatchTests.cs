@@ -1,14 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Packaging;
 using System.Linq;
 using System.Net;
-using System.Threading;
 using DordaVio.Toolset.DataSets;
-using Qualefen.Chp.Communication;
-using Qualefen.Chp.Communication.DataSets;
-using Qualefen.Chp.Communication.DataSets.Messages;
 using Stubs.Device;
 using Xunit;
 
@@ -69,7 +64,7 @@ namespace DordaVio.Toolset.Ethernet.Tests
 
         /// <summary>
         /// Stores on the device the PC private data set of a setup that logs the channels given (the
-        /// second of them protected when there is a protection code), packed as the Toolset packs a store.
+        /// second of them protected when there is a protection code).
         /// </summary>
         private static void StorePCPrivate(IPAddress address, byte[] protectionCode, string firstChannel, string secondChannel)
         {
@@ -78,29 +73,7 @@ namespace DordaVio.Toolset.Ethernet.Tests
             channels.AddChannel(new ChannelInformation(firstChannel, 1, DordaVio.Toolset.DataType.U16, Quantity.None, string.Empty, false, false, string.Empty, Enumerable.Empty<string>()) { IsAvailableForWatch = true });
             channels.AddChannel(new ChannelInformation(secondChannel, 2, DordaVio.Toolset.DataType.U16, Quantity.None, string.Empty, false, protectionCode != null, string.Empty, Enumerable.Empty<string>()) { IsAvailableForWatch = true });
             channels.CreateDataSet(store);
-
-            var packed = new MemoryStream();
-            using (Package package = Package.Open(packed, FileMode.Create, FileAccess.ReadWrite))
-            {
-                foreach (string name in store.DataSets)
-                {
-                    PackagePart part = package.CreatePart(PackUriHelper.CreatePartUri(new Uri(Uri.EscapeDataString(name), UriKind.Relative)), DataSetStore.PackedDataSetContentType);
-                    using (Stream partStream = part.GetStream(FileMode.Create, FileAccess.Write))
-                    {
-                        store.DataSets[name].Position = 0;
-                        store.DataSets[name].CopyTo(partStream);
-                    }
-                }
-            }
-
-            var message = new StoreDataSetMessage { DataSetName = DataSetStoreOperations.PCPrivateDataSetName };
-            message.SetData(packed.ToArray());
-            using (var connected = new ManualResetEvent(true))
-            using (var handler = new AsyncDataSetSocketHandler(new IPEndPoint(address, new DeviceSettings().OSPort), TimeSpan.FromSeconds(10), false))
-            {
-                Assert.Equal(SocketHandlerResult.Succeeded, handler.Connect(CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
-                Assert.Equal(SocketHandlerResult.Succeeded, handler.SendMessage(message, null, CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
-            }
+            StandInMetadata.StorePCPrivate(address, store);
         }
 
         /// <summary>
