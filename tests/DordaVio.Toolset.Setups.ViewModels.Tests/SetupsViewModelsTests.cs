@@ -163,6 +163,7 @@ BO_ 256 EngineData: 8 Engine
                 Assert.Equal(Path.GetFileNameWithoutExtension(dbcFile), stream.Name);
                 var contents = ((CanPacket)stream.Packets.Single()).Contents.OfType<DecodeChannelContent>();
                 Assert.Equal(new[] { "EngineSpeed" }, contents.Select(content => content.Name));
+                Assert.Contains(package.Setup.GetResolvableResourceKeys<Channels.ChannelKey>(), key => key.Name == "EngineSpeed");
                 Assert.False(streams.DbcImportWizardVisible);
             }
         }
