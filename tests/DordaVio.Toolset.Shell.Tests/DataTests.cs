@@ -20,6 +20,9 @@ using Xunit;
 
 namespace DordaVio.Toolset.Shell.Tests
 {
+    // The shell has an Assert class of its own.
+    using Assert = Xunit.Assert;
+
     /// <summary>
     /// The Data, Live Data, Actions and Channels tabs through their view models, against the device stand-in.
     /// </summary>
