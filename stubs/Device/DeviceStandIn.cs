@@ -50,6 +50,7 @@ namespace Stubs.Device
         private readonly Dictionary<string, byte[]> m_receivedCodeFiles = new Dictionary<string, byte[]>();
         private bool m_isDisposed;
         private string m_name;
+        private Guid m_setupIdentifier;
         private TimeSpan m_clockOffset;
         private DateTime m_resetTime = DateTime.UtcNow;
         private IPEndPoint m_connection;
@@ -64,6 +65,7 @@ namespace Stubs.Device
             m_settings = settings;
             m_log = log ?? TextWriter.Null;
             m_name = settings.Name;
+            m_setupIdentifier = settings.SetupIdentifier;
             m_outings = new OutingStore(settings.OutingFolder, settings.SetupIdentifier);
             Address = address;
         }
@@ -116,7 +118,26 @@ namespace Stubs.Device
             Close();
         }
 
+        /// <summary>
+        /// Binds every port of the device on its address. The binds are exclusive: where another
+        /// program (or another stand-in) holds one of these ports on the same address, Open fails
+        /// (address in use) and closes what it bound, rather than share the port and have the other
+        /// one answer in its place.
+        /// </summary>
         private void Open()
+        {
+            try
+            {
+                OpenPorts();
+            }
+            catch (SocketException)
+            {
+                Close();
+                throw;
+            }
+        }
+
+        private void OpenPorts()
         {
             ListenUdp(DiscoveryPort, OnDiscoveryRequest);
             if (!m_settings.IsLittleEndian)
@@ -158,7 +179,18 @@ namespace Stubs.Device
 
         private void ListenUdp(int port, Func<byte[], IPEndPoint, byte[]> handle)
         {
-            var client = new UdpClient(new IPEndPoint(Address, port));
+            // Mono binds UDP sockets with SO_REUSEADDR by default, which lets a second socket bind
+            // the same address and port and take its datagrams.
+            var client = new UdpClient(AddressFamily.InterNetwork) { ExclusiveAddressUse = true };
+            try
+            {
+                client.Client.Bind(new IPEndPoint(Address, port));
+            }
+            catch (SocketException)
+            {
+                client.Close();
+                throw;
+            }
             var isClosed = false;
             lock (m_lock)
             {
@@ -196,9 +228,11 @@ namespace Stubs.Device
 
         private void ListenTcp(int port, Action<Stream> serve)
         {
+            // No ReuseAddress: under Mono it also sets SO_REUSEPORT, which lets a second listener
+            // take the same address and port (and half of its connections). Mono's default
+            // (SO_REUSEADDR alone) already lets a stand-in started again at once listen while
+            // closed connections wait out TIME_WAIT.
             var listener = new TcpListener(Address, port);
-            // Lets a stand-in started again at once take the port over from closed connections.
-            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
             lock (m_lock)
             {
@@ -324,7 +358,7 @@ namespace Stubs.Device
                 ConnectedPort = m_connection != null ? m_connection.Port : 0,
                 OSPort = m_settings.OSPort,
                 KeepAlivePort = DiscoveryPort,
-                SetupGuid = m_settings.SetupIdentifier,
+                SetupGuid = m_setupIdentifier,
                 MetafileVersion = m_settings.MetafileVersion,
                 MetafileName = m_settings.MetafileName,
             };
@@ -426,6 +460,13 @@ namespace Stubs.Device
         private void Reset()
         {
             Write("Reset");
+            // The device restarts into the setup it holds: that of the last setup stored, if any.
+            var setupGuid = m_dataSets.Find(m_settings.SetupGuidDataSet);
+            if (setupGuid != null && setupGuid.Length == 16)
+            {
+                m_setupIdentifier = new Guid(setupGuid);
+                Write("Setup {0}", m_setupIdentifier);
+            }
             m_resetTime = DateTime.UtcNow;
             m_connection = null;
             m_watchChannels = m_alternateWatchChannels = null;

@@ -1,17 +1,23 @@
 // A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): no windows are shown.
 
+using System.IO.Packaging;
 using System.Reflection;
 using System.Windows.Threading;
 
 namespace System.Windows
 {
-	/// <summary>The application of the domain: the first one made is <see cref="Current"/>.</summary>
+	/// <summary>The application of the domain: the last one made is <see cref="Current"/>.</summary>
 	public class Application : DispatcherObject
 	{
+		static Application()
+		{
+			// PackUriHelper registers the "pack" scheme as it is first used.
+			GC.KeepAlive(PackUriHelper.UriSchemePack);
+		}
+
 		public Application()
 		{
-			if (Current == null)
-				Current = this;
+			Current = this;
 		}
 
 		public static Application Current { get; private set; }
@@ -20,11 +26,23 @@ namespace System.Windows
 
 		public ShutdownMode ShutdownMode { get; set; }
 
+		public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
+
 		public event SessionEndingCancelEventHandler SessionEnding;
+
+		public object FindResource(object resourceKey)
+		{
+			if (!Resources.Contains(resourceKey))
+			{
+				throw new ResourceReferenceKeyNotFoundException("'" + resourceKey + "' resource not found.", resourceKey);
+			}
+			return Resources[resourceKey];
+		}
 
 		/// <summary>
 		/// The compiled XAML of a view is not read (nothing is drawn here): the view gets its named elements (the internal
-		/// fields the XAML compiler made), each a new element of the type its field declares, as the code behind the view reaches them.
+		/// fields the XAML compiler made), each a new element of the type its field declares, as the code behind the view
+		/// reaches them.
 		/// </summary>
 		public static void LoadComponent(object component, Uri resourceLocator)
 		{

@@ -24,7 +24,7 @@ namespace System.Windows
 
 		public object Tag { get; set; }
 
-		public string Name { get; set; }
+		public string Name { get; set; } = string.Empty;
 
 		public event DependencyPropertyChangedEventHandler DataContextChanged;
 

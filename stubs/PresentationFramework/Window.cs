@@ -20,6 +20,8 @@ namespace System.Windows
 
 		public bool? DialogResult { get; set; }
 
+		public WindowState WindowState { get; set; }
+
 		public bool IsVisible { get; private set; }
 
 		public event CancelEventHandler Closing;

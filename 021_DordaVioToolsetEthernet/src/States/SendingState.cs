@@ -224,7 +224,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 // Dispose of the wrapper which will dispose of the send manager
                 if (m_wrapper != null)
                 {
-                    ((IMarshalByRefObject)m_wrapper).GetLifetimeServiceAsILease().Unregister(m_sponsor);
+                    ((IMarshalByRefObject)m_wrapper).GetLifetimeServiceAsILease()?.Unregister(m_sponsor);
 
                     m_wrapper.Dispose();
                     m_wrapper = null;
@@ -326,9 +326,10 @@ namespace DordaVio.Toolset.Ethernet.States
             // is returned as a remoting handle.
             System.Runtime.Remoting.ObjectHandle wrapperHandle = m_metadataCache.CreateInstance<SendManagerWrapper>(m_metadataKey, parameters);
             // Registering the sponsor keeps the remote lease alive for as long as the state
-            // exists; Dispose unregisters it.
+            // exists; Dispose unregisters it. A local object (the metadata cache run without
+            // separate AppDomains) has no lease, so there is none to keep.
             m_wrapper = (SendManagerWrapper)wrapperHandle.Unwrap();
-            ((IMarshalByRefObject)m_wrapper).GetLifetimeServiceAsILease().Register(m_sponsor);
+            ((IMarshalByRefObject)m_wrapper).GetLifetimeServiceAsILease()?.Register(m_sponsor);
         }
 
         /// <summary>
@@ -466,7 +467,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 // The progress object is sponsored so its remote lease does not expire while the
                 // send manager reports to it; Dispose unregisters the sponsor.
                 m_sendProgress = sendProgress;
-                ((ILease)m_sendProgress.GetLifetimeService()).Register(m_sponsor);
+                ((ILease)m_sendProgress.GetLifetimeService())?.Register(m_sponsor);
  
                 m_device = device;
                 m_parentDispatcher = parentDispatcher;
@@ -495,7 +496,7 @@ namespace DordaVio.Toolset.Ethernet.States
                     // Ditch the send progress
                     if (m_sendProgress != null)
                     {
-                        (m_sendProgress.GetLifetimeService() as ILease).Unregister(m_sponsor);
+                        (m_sendProgress.GetLifetimeService() as ILease)?.Unregister(m_sponsor);
                         m_sendProgress = null;
                     }
 
@@ -515,7 +516,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 bool continueSending = false;
                 // A synchronous Invoke is used because the caller waits for the user's choice;
                 // ShowDialog blocks until the dialog closes.
-                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
                     {
                         if (!m_isDisposed)
                         {
@@ -587,7 +588,7 @@ namespace DordaVio.Toolset.Ethernet.States
             {
                 // This runs even after Dispose, because there is no disposed check and the device
                 // reference is kept.
-                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
                     {
                         m_device.OnPreSendComplete(setupIdentifier);
                     }));
@@ -604,7 +605,7 @@ namespace DordaVio.Toolset.Ethernet.States
             {
                 // A null progress means the proxy was disposed; in that case updates are dropped
                 // silently.
-                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
                     {
                         // Check the send progress hasn't been terminated
                         if (m_sendProgress != null)
@@ -637,7 +638,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 // cannot be assigned from inside the lambda.
                 bool success = false;
                 string localWarningMessage = null;
-                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
                     {
                         success = m_parent.BackupSettings(cancel, out localWarningMessage);
                     }));
@@ -651,7 +652,7 @@ namespace DordaVio.Toolset.Ethernet.States
             void ISendManagerCallback.OnDeleteSettingsBackup()
             {
                 // Deleting the backup also releases it; if no backup exists this does nothing.
-                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
                     {
                         m_parent.DeleteSettingsBackup();
                     }));
@@ -664,7 +665,7 @@ namespace DordaVio.Toolset.Ethernet.States
             {
                 // The event is raised on the dispatcher thread, and only while the progress is
                 // still attached.
-                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
                     {
                         // Check the send progress hasn't been terminated
                         if (m_sendProgress != null)
@@ -677,7 +678,7 @@ namespace DordaVio.Toolset.Ethernet.States
             /// </summary>
             void IAllowCancelCallback.OnAllowCancel(bool allowCancel)
             {
-                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
                     {
                         // Check the send progress hasn't been terminated
                         if (m_sendProgress != null)
@@ -691,7 +692,7 @@ namespace DordaVio.Toolset.Ethernet.States
             /// <param name="longRunning"><value>true</value> when the process is expected to take a long time; otherwise <value>false</value> for a quick process.</param>
             void IAllowCancelCallback.OnLongRunning(bool longRunning)
             {
-                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
                     {
                         // Check the send progress hasn't been terminated
                         if (m_sendProgress != null)

@@ -2,15 +2,19 @@
 
 namespace System.Windows.Input
 {
-	public sealed class Cursor
+	public sealed class Cursor : IDisposable
 	{
+		private readonly string m_name;
+
 		internal Cursor(string name)
 		{
-			Name = name;
+			m_name = name;
 		}
 
-		internal string Name { get; }
+		public void Dispose()
+		{
+		}
 
-		public override string ToString() => Name;
+		public override string ToString() => m_name;
 	}
 }

@@ -4,6 +4,10 @@ namespace System.Windows.Media
 {
 	public static class Colors
 	{
-		public static Color Gray => Color.FromRgb(0x80, 0x80, 0x80);
+		public static Color Black => Color.FromArgb(0xff, 0x00, 0x00, 0x00);
+
+		public static Color Gray => Color.FromArgb(0xff, 0x80, 0x80, 0x80);
+
+		public static Color Red => Color.FromArgb(0xff, 0xff, 0x00, 0x00);
 	}
 }

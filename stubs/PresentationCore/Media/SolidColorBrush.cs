@@ -4,5 +4,16 @@ namespace System.Windows.Media
 {
 	public sealed class SolidColorBrush : Brush
 	{
+		public SolidColorBrush(Color color)
+		{
+			Color = color;
+		}
+
+		public Color Color { get; set; }
+
+		public override string ToString()
+		{
+			return Color.ToString();
+		}
 	}
 }

@@ -1,4 +1,5 @@
-// A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): no windows are shown.
+// A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): a view of a collection that
+// filters and sorts it and tracks a current item, following the collection's changes. Groups are not formed.
 
 using System.Collections;
 using System.Collections.Generic;
@@ -10,33 +11,36 @@ using System.Linq;
 
 namespace System.Windows.Data
 {
-	/// <summary>A view of a collection: its items that pass the filter, in the order of the custom sort, and a current item.</summary>
-	public class CollectionView : ICollectionView, INotifyPropertyChanged
+	public class CollectionView : ICollectionView
 	{
-		private readonly IEnumerable m_source;
+		private readonly ObservableCollection<GroupDescription> m_groupDescriptions = new ObservableCollection<GroupDescription>();
+		private readonly SortDescriptionCollection m_sortDescriptions = new SortDescriptionCollection();
+		private List<object> m_items = new List<object>();
 		private Predicate<object> m_filter;
 		private int m_currentPosition = -1;
 
 		public CollectionView(IEnumerable collection)
 		{
-			m_source = collection ?? throw new ArgumentNullException(nameof(collection));
-			if (collection is INotifyCollectionChanged changing)
-				changing.CollectionChanged += (sender, e) => OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
-			if (Items.Any())
-				m_currentPosition = 0;
+			SourceCollection = collection ?? throw new ArgumentNullException(nameof(collection));
+			if (collection is INotifyCollectionChanged notifying)
+				notifying.CollectionChanged += (sender, e) => Refresh();
+			m_items = BuildView();
+			m_currentPosition = m_items.Count > 0 ? 0 : -1;
 		}
-
-		public event NotifyCollectionChangedEventHandler CollectionChanged;
-
-		public event PropertyChangedEventHandler PropertyChanged;
-
-		public event CurrentChangingEventHandler CurrentChanging;
 
 		public event EventHandler CurrentChanged;
 
-		public CultureInfo Culture { get; set; }
+		public event CurrentChangingEventHandler CurrentChanging;
 
-		public IEnumerable SourceCollection => m_source;
+		protected event NotifyCollectionChangedEventHandler CollectionChanged;
+
+		event NotifyCollectionChangedEventHandler INotifyCollectionChanged.CollectionChanged
+		{
+			add { CollectionChanged += value; }
+			remove { CollectionChanged -= value; }
+		}
+
+		public virtual IEnumerable SourceCollection { get; }
 
 		public virtual Predicate<object> Filter
 		{
@@ -50,86 +54,117 @@ namespace System.Windows.Data
 
 		public virtual bool CanFilter => true;
 
-		public SortDescriptionCollection SortDescriptions { get; } = new SortDescriptionCollection();
-
 		public virtual bool CanSort => true;
 
 		public virtual bool CanGroup => true;
 
-		public ObservableCollection<GroupDescription> GroupDescriptions { get; } = new ObservableCollection<GroupDescription>();
+		public virtual CultureInfo Culture { get; set; }
 
-		public ReadOnlyObservableCollection<object> Groups => null;
+		public virtual SortDescriptionCollection SortDescriptions => m_sortDescriptions;
 
-		public bool IsEmpty => !Items.Any();
+		public virtual ObservableCollection<GroupDescription> GroupDescriptions => m_groupDescriptions;
 
-		public int Count => Items.Count();
+		public virtual ReadOnlyObservableCollection<object> Groups => null;
 
-		public object CurrentItem => m_currentPosition >= 0 && m_currentPosition < Count ? Items.ElementAt(m_currentPosition) : null;
+		public virtual int Count => m_items.Count;
 
-		public int CurrentPosition => m_currentPosition;
+		public virtual bool IsEmpty => m_items.Count == 0;
 
-		public bool IsCurrentAfterLast => m_currentPosition >= Count;
+		public virtual object CurrentItem => m_currentPosition >= 0 && m_currentPosition < m_items.Count ? m_items[m_currentPosition] : null;
 
-		public bool IsCurrentBeforeFirst => m_currentPosition < 0;
+		public virtual int CurrentPosition => m_currentPosition;
 
-		/// <summary>Gets the items of the view, in order.</summary>
-		protected virtual IEnumerable<object> Items => m_source.Cast<object>().Where(PassesFilter);
+		public virtual bool IsCurrentAfterLast => m_currentPosition >= m_items.Count;
+
+		public virtual bool IsCurrentBeforeFirst => m_currentPosition < 0;
 
 		public static object NewItemPlaceholder { get; } = new object();
 
-		public object GetItemAt(int index) => Items.ElementAt(index);
+		public virtual object GetItemAt(int index) => m_items[index];
 
-		public int IndexOf(object item) => Items.ToList().IndexOf(item);
+		public virtual int IndexOf(object item) => m_items.IndexOf(item);
 
-		public bool PassesFilter(object item) => m_filter == null || m_filter(item);
+		public virtual bool Contains(object item) => m_items.Contains(item);
 
-		public bool Contains(object item) => Items.Contains(item);
+		public virtual IDisposable DeferRefresh() => new RefreshOnDispose(this);
 
+		/// <summary>Filters and sorts the collection again; the current item stays current while it is in the view.</summary>
 		public virtual void Refresh()
 		{
-			OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+			var current = CurrentItem;
+			m_items = BuildView();
+			m_currentPosition = current != null && m_items.Contains(current) ? m_items.IndexOf(current) : Math.Min(m_currentPosition, m_items.Count - 1);
+			CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
 		}
 
-		public IDisposable DeferRefresh() => new Deferral(this);
+		public virtual bool MoveCurrentTo(object item) => MoveCurrentToPosition(m_items.IndexOf(item));
 
-		public bool MoveCurrentToFirst() => MoveCurrentToPosition(0);
+		public virtual bool MoveCurrentToFirst() => MoveCurrentToPosition(0);
 
-		public bool MoveCurrentToLast() => MoveCurrentToPosition(Count - 1);
+		public virtual bool MoveCurrentToLast() => MoveCurrentToPosition(m_items.Count - 1);
 
-		public bool MoveCurrentToNext() => MoveCurrentToPosition(m_currentPosition + 1);
+		public virtual bool MoveCurrentToNext() => MoveCurrentToPosition(m_currentPosition + 1);
 
-		public bool MoveCurrentToPrevious() => MoveCurrentToPosition(m_currentPosition - 1);
+		public virtual bool MoveCurrentToPrevious() => MoveCurrentToPosition(m_currentPosition - 1);
 
-		public bool MoveCurrentTo(object item) => MoveCurrentToPosition(Items.ToList().IndexOf(item));
-
-		public bool MoveCurrentToPosition(int position)
+		public virtual bool MoveCurrentToPosition(int position)
 		{
+			position = position >= m_items.Count ? m_items.Count : Math.Max(-1, position);
 			if (position != m_currentPosition)
 			{
 				var changing = new CurrentChangingEventArgs();
 				CurrentChanging?.Invoke(this, changing);
 				if (changing.Cancel)
-					return false;
+					return CurrentItem != null;
 				m_currentPosition = position;
 				CurrentChanged?.Invoke(this, EventArgs.Empty);
-				PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CurrentItem)));
 			}
+
 			return CurrentItem != null;
 		}
 
-		public IEnumerator GetEnumerator() => Items.GetEnumerator();
+		public IEnumerator GetEnumerator() => m_items.GetEnumerator();
 
-		protected virtual void OnCollectionChanged(NotifyCollectionChangedEventArgs args)
+		/// <summary>The order of the view: the sort descriptions' properties, in turn.</summary>
+		internal virtual IComparer Comparer => m_sortDescriptions.Count == 0 ? null : new SortDescriptionsComparer(m_sortDescriptions);
+
+		private List<object> BuildView()
 		{
-			// The current item stays current while it is in the view.
-			CollectionChanged?.Invoke(this, args);
+			var items = SourceCollection.Cast<object>().Where(item => m_filter == null || m_filter(item)).ToList();
+			var comparer = Comparer;
+			// OrderBy keeps equal items in the collection's order.
+			return comparer == null ? items : items.OrderBy(item => item, Comparer<object>.Create(comparer.Compare)).ToList();
 		}
 
-		private sealed class Deferral : IDisposable
+		private sealed class SortDescriptionsComparer : IComparer
+		{
+			private readonly SortDescription[] m_descriptions;
+
+			public SortDescriptionsComparer(IEnumerable<SortDescription> descriptions)
+			{
+				m_descriptions = descriptions.ToArray();
+			}
+
+			public int Compare(object x, object y)
+			{
+				foreach (var description in m_descriptions)
+				{
+					var result = Comparer<object>.Default.Compare(Value(x, description.PropertyName), Value(y, description.PropertyName));
+					if (result != 0)
+						return description.Direction == ListSortDirection.Ascending ? result : -result;
+				}
+
+				return 0;
+			}
+
+			private static object Value(object item, string propertyName) => item?.GetType().GetProperty(propertyName)?.GetValue(item);
+		}
+
+		private sealed class RefreshOnDispose : IDisposable
 		{
 			private readonly CollectionView m_view;
 
-			public Deferral(CollectionView view)
+			public RefreshOnDispose(CollectionView view)
 			{
 				m_view = view;
 			}

@@ -1,27 +1,41 @@
-// A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): no windows are shown.
+// A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): the view of a list, which may
+// be ordered by a comparer of its own.
 
 using System.Collections;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Linq;
 
 namespace System.Windows.Data
 {
-	/// <summary>A view of a list; a custom sort orders its items.</summary>
 	public class ListCollectionView : CollectionView
 	{
+		private IComparer m_customSort;
+
 		public ListCollectionView(IList list)
 			: base(list)
 		{
 		}
 
-		public IComparer CustomSort { get; set; }
+		public IComparer CustomSort
+		{
+			get { return m_customSort; }
+			set
+			{
+				m_customSort = value;
+				Refresh();
+			}
+		}
 
 		public bool? IsLiveSorting { get; set; }
 
 		public bool? IsLiveGrouping { get; set; }
 
 		public bool? IsLiveFiltering { get; set; }
+
+		public ObservableCollection<string> LiveSortingProperties { get; } = new ObservableCollection<string>();
+
+		public ObservableCollection<string> LiveGroupingProperties { get; } = new ObservableCollection<string>();
+
+		public ObservableCollection<string> LiveFilteringProperties { get; } = new ObservableCollection<string>();
 
 		/// <summary>Gets whether an item is being edited: items are edited in place here.</summary>
 		public bool IsEditingItem => false;
@@ -30,19 +44,6 @@ namespace System.Windows.Data
 		{
 		}
 
-		public ObservableCollection<string> LiveSortingProperties { get; } = new ObservableCollection<string>();
-
-		public ObservableCollection<string> LiveGroupingProperties { get; } = new ObservableCollection<string>();
-
-		public ObservableCollection<string> LiveFilteringProperties { get; } = new ObservableCollection<string>();
-
-		protected override IEnumerable<object> Items
-		{
-			get
-			{
-				var items = base.Items;
-				return CustomSort == null ? items : items.OrderBy(item => item, Comparer<object>.Create(CustomSort.Compare));
-			}
-		}
+		internal override IComparer Comparer => m_customSort ?? base.Comparer;
 	}
 }

@@ -1,9 +1,11 @@
-// A stand-in for WPF's PresentationCore under Mono (see the project file): no rendering.
+// A stand-in for WPF's PresentationCore under Mono (see the project file): an image named by its URI or given as a
+// stream, never decoded.
+
+using System.IO;
 
 namespace System.Windows.Media.Imaging
 {
-	/// <summary>An image by its address; it is never decoded here.</summary>
-	public sealed class BitmapImage : BitmapSource
+	public sealed class BitmapImage : ImageSource
 	{
 		public BitmapImage()
 		{
@@ -14,11 +16,20 @@ namespace System.Windows.Media.Imaging
 			UriSource = uriSource ?? throw new ArgumentNullException(nameof(uriSource));
 		}
 
-		public Uri UriSource { get; set; }
+		public Uri UriSource { get; }
 
-		protected override Freezable CreateInstanceCore() => new BitmapImage();
+		public BitmapCacheOption CacheOption { get; set; }
 
-		// Never decoded, it cannot be frozen (Mono's WindowsBase freezes nothing).
-		protected override bool FreezeCore(bool isChecking) => false;
+		public Stream StreamSource { get; set; }
+
+		public void BeginInit()
+		{
+		}
+
+		public void EndInit()
+		{
+		}
+
+		protected override Freezable CreateInstanceCore() => UriSource == null ? new BitmapImage() : new BitmapImage(UriSource);
 	}
 }

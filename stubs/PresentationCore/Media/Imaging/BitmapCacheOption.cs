@@ -2,7 +2,11 @@
 
 namespace System.Windows.Media.Imaging
 {
-	public abstract class BitmapSource : ImageSource
+	public enum BitmapCacheOption
 	{
+		Default = 0,
+		OnDemand = 0,
+		OnLoad = 1,
+		None = 2
 	}
 }
