@@ -37,6 +37,12 @@ namespace DordaVio.Toolset.Shell.Tests
         public override SetupNode Create() => new MathNode("Math", s_nodeType, 32, 32, SetupNodeVisibility.Editable, false);
     }
 
+    /// <summary>A module of the stand-in device: the node that writes the data sets naming the setup (see <see cref="StandInMetadata"/>).</summary>
+    public sealed class SetupDataSetsModule : DeviceModule
+    {
+        public override SetupNode Create() => new StandInMetadata.SetupDataSetsNode();
+    }
+
     /// <summary>
     /// The setups section as the shell makes it (ShellViewModel), over the shell's services (<see cref="Shell"/>) and
     /// the metadata of the stand-in device, with the user's store (and so the setup repository) in a folder of the
@@ -44,10 +50,7 @@ namespace DordaVio.Toolset.Shell.Tests
     /// </summary>
     internal sealed class SetupSection : IDisposable, ICurrentApplicationWrapper, IStyledMessageBoxHelper, IManageSetupVersionsDisplayer
     {
-        public static readonly MetadataKey Key = new MetadataKey("StandIn", new Version(1, 0, 0, 0));
         private static readonly string s_store = Path.Combine(Path.GetTempPath(), "ShellSetupTests" + Guid.NewGuid().ToString("N"));
-
-        private static readonly string s_metadataFolder = Path.Combine(s_store, "Metadata");
 
         private readonly List<IDisposable> m_disposables = new List<IDisposable>();
 
@@ -86,13 +89,14 @@ namespace DordaVio.Toolset.Shell.Tests
             Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
             try
             {
-                MetadataCache = Own(new MetadataCache(s_metadataFolder, false, new ChannelDatabase(), deviceNameCache, diagnosticOptions, false));
+                MetadataCache = Own(new MetadataCache(StandInMetadata.CacheFolder, false, new ChannelDatabase(), deviceNameCache, diagnosticOptions, false));
             }
             finally
             {
                 Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", watcher);
             }
-            InstallMetadata();
+            // The stand-in's metadata package, installed as the metadata installer does.
+            StandInMetadata.Install(MetadataCache);
             Own(new MetadataSpecificApp(IntPtr.Zero, Shell.CommsManager, deviceNameCache));
 
             string hidden = ApplicationDetails.HiddenStore;
@@ -178,26 +182,6 @@ namespace DordaVio.Toolset.Shell.Tests
             ChannelRequirement.MaximumAllowedSynchronousRate = 100;
             Channel.NameValidationPattern = @"^[A-Za-z][A-Za-z0-9_ ]*$";
             Channel.NameValidationFailureMessage = "A channel name starts with a letter and holds letters, digits, spaces and underscores.";
-        }
-
-        /// <summary>
-        /// Installs the stand-in's metadata package into the cache, as the metadata installer does (once: the metadata
-        /// context is one per process and keeps the package folder of the cache that made it).
-        /// </summary>
-        private void InstallMetadata()
-        {
-            // The context reads the device description from the assemblies of the program folder (the entry
-            // assembly's); under the test host that is the tests' folder.
-            typeof(MetadataCache).GetField("m_entryAssembly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(MetadataCache, typeof(SetupSection).Assembly);
-            if (MetadataCache.ContainsSpecificMetadata(Key))
-                return;
-
-            string files = Directory.CreateDirectory(Path.Combine(Shell.Folder, "StandInFiles")).FullName;
-            File.WriteAllText(Path.Combine(files, "StandIn.txt"), "The device stand-in (stubs/Device).");
-            string package = Path.Combine(Shell.Folder, "StandIn" + MetadataPackage.FileExtensionWithPeriod);
-            MetadataPackage.Create(package, files, Key, "Stand-in logger", true, null);
-            using (var metadata = MetadataPackage.OpenRead(package))
-                MetadataCache.Update(metadata);
         }
 
         /// <summary>Gets the editor of an open setup (its inner view model's; the metadata runs in this domain here).</summary>
