@@ -262,8 +262,9 @@ namespace DordaVio.Toolset.Setups
 					WritePart(package, s_variantPartUri, m_variantToken);
 
 				// Every saved setup carries its data for the lock checks (the shell reads a setup without it as empty,
-				// and checks it before a send); its lock data is renewed below for a protected setup.
-				WriteLockingInformation(package, LockType.Setup, null, new MemoryStream(content));
+				// and checks it before a send): an unprotected setup has empty lock data, a protected one keeps its
+				// lock data, renewed below where the licence allows.
+				WriteLockingInformation(package, LockType.Setup, Setup.HasProtectionCode ? null : new MemoryStream(), new MemoryStream(content));
 				if (m_relock != null && Setup.HasProtectionCode)
 				{
 					using (var lockInformation = ReadLockingInformation(package, LockType.Setup))

@@ -26,6 +26,8 @@ namespace System.Windows
 
 		public ShutdownMode ShutdownMode { get; set; }
 
+		public WindowCollection Windows { get; } = new WindowCollection();
+
 		public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
 
 		public event SessionEndingCancelEventHandler SessionEnding;

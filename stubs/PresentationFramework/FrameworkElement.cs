@@ -4,6 +4,9 @@ namespace System.Windows
 {
 	public class FrameworkElement : UIElement
 	{
+		public static readonly DependencyProperty DefaultStyleKeyProperty =
+			DependencyProperty.Register("DefaultStyleKey", typeof(object), typeof(FrameworkElement), new FrameworkPropertyMetadata(null));
+
 		private object m_dataContext;
 
 		public object DataContext

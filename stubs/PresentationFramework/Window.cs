@@ -30,12 +30,12 @@ namespace System.Windows
 
 		public void Show()
 		{
-			IsVisible = true;
+			Open();
 		}
 
 		public bool? ShowDialog()
 		{
-			IsVisible = true;
+			Open();
 			m_dialogFrame = new DispatcherFrame();
 			Dispatcher.PushFrame(m_dialogFrame);
 			return DialogResult;
@@ -49,12 +49,19 @@ namespace System.Windows
 				return;
 
 			IsVisible = false;
+			Application.Current?.Windows.Remove(this);
 			Closed?.Invoke(this, EventArgs.Empty);
 			if (m_dialogFrame != null)
 			{
 				m_dialogFrame.Continue = false;
 				m_dialogFrame = null;
 			}
+		}
+
+		private void Open()
+		{
+			IsVisible = true;
+			Application.Current?.Windows.Add(this);
 		}
 
 		protected virtual void OnClosing(CancelEventArgs e)

@@ -1,10 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
+using DordaVio.Toolset.Ethernet;
 using DordaVio.Toolset.FileHandling;
 using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.PropertyDatabases;
@@ -16,6 +21,7 @@ using DordaVio.Toolset.Shell;
 using DordaVio.Toolset.Shell.Setup;
 using DordaVio.Toolset.Shell.Setup.Comparison.ViewModels;
 using DordaVio.Toolset.Shell.Setup.Tags;
+using Stubs.Device;
 using Xunit;
 using MathNode = DordaVio.Toolset.Setups.Nodes.MathNode;
 
@@ -227,6 +233,9 @@ namespace DordaVio.Toolset.Shell.Tests
     /// </summary>
     public sealed class SetupTests
     {
+        // The discovery handlers send every 5 s, so a device added by address is found within about 15 s.
+        private const int s_timeoutSeconds = 40;
+
         private static string NewName() => "Setup" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
         [Fact]
@@ -315,6 +324,58 @@ namespace DordaVio.Toolset.Shell.Tests
                 section.Repository.SelectedSetups.Add(section.Repository.SetupsInRepository.Single(listed => listed.FilePath == file));
                 section.Repository.ManageSetupVersionsCommand.Execute(null);
                 Assert.Contains(Tuple.Create(1, 0), section.ListedVersions);
+            }
+        }
+
+        [Fact]
+        public void ASetupSentThroughTheEditorIsReportedByTheDevice()
+        {
+            IPAddress address = IPAddress.Parse("127.0.0.71");
+            using (DeviceStandIn.Start(address))
+            using (var section = new SetupSection())
+            {
+                section.Shell.EthernetService.AddDevice(address);
+                Assert.True(Shell.PumpUntil(() => section.Shell.EthernetService.Devices.Any<EthernetDevice>(device => device.State == DeviceStateType.Idle), s_timeoutSeconds));
+                var standIn = section.Shell.EthernetService.Devices.Single<EthernetDevice>();
+                section.Shell.CommsManager.ActiveDevice = standIn;
+
+                string file = section.CreateSetup(NewName());
+                var setup = (OuterSetupViewModel)section.Section.OpenSetup(file, true, false);
+                Assert.True(Shell.PumpUntil(() => setup.CanSend, s_timeoutSeconds), setup.SendStatusMessage);
+                Assert.False(setup.IsOnDevice);
+                Guid before = standIn.SetupIdentifier;
+
+                // The user closes the progress window once the send has ended (the send runs while the window's
+                // dialog loop runs the dispatcher).
+                SendProgressViewModel progress = null;
+                bool? sendSucceeded = null;
+                string summary = null;
+                var clock = Stopwatch.StartNew();
+                Action closeWhenSent = null;
+                closeWhenSent = () =>
+                {
+                    var window = Application.Current.Windows.OfType<SendProgressWindow>().SingleOrDefault();
+                    progress = (SendProgressViewModel)window?.DataContext ?? progress;
+                    if (window != null && progress.SendCompleted)
+                    {
+                        sendSucceeded = progress.Success;
+                        summary = progress.Summary;
+                        window.Close();
+                        return;
+                    }
+                    // A send that does not end in time is cancelled.
+                    if (window != null && clock.Elapsed.TotalSeconds > s_timeoutSeconds)
+                        window.Close();
+                    Thread.Sleep(10);
+                    Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, closeWhenSent);
+                };
+                Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, closeWhenSent);
+                setup.Send(new[] { string.Empty });
+
+                Assert.True(sendSucceeded == true, summary);
+                // The stand-in restarts into the setup sent and reports its identifier: the editor's setup is then the
+                // one on the device.
+                Assert.True(Shell.PumpUntil(() => standIn.SetupIdentifier != before && setup.IsOnDevice, s_timeoutSeconds), setup.SendStatusMessage);
             }
         }
     }

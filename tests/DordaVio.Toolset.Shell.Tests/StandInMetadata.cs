@@ -21,6 +21,8 @@ using Xunit;
 
 namespace DordaVio.Toolset.Shell.Tests
 {
+    using Assert = Xunit.Assert;
+
     /// <summary>
     /// The metadata of the device stand-in (stubs/Device, metafile "StandIn", version 1), as a
     /// device maker ships it: a metadata package installed into the Toolset's metadata cache, the

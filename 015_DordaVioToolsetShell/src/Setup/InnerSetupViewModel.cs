@@ -587,7 +587,7 @@ namespace DordaVio.Toolset.Shell.Setup
                     // runs inside the progress window's message loop, once the window is up and
                     // able to show progress. DoSend must report through progress.Result, because
                     // nothing else returns control to this method until the window closes.
-                    m_dispatcher.BeginInvoke(() => DoSend(progress), DispatcherPriority.Background);
+                    m_dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => DoSend(progress)));
 
                     using (var window = new SendProgressWindow(progress))
                     {
@@ -664,7 +664,7 @@ namespace DordaVio.Toolset.Shell.Setup
                     Summary = Properties.Resources.SendSummary_CompilingUpdates,
                 };
 
-                m_dispatcher.BeginInvoke(() => DoSendUpdates(progress), DispatcherPriority.Background);
+                m_dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => DoSendUpdates(progress)));
 
                 using (var window = new SendProgressWindow(progress, SetupResources.SendTitle_Update, SetupResources.CancelWarning_Update))
                 {

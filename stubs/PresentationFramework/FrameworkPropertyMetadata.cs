@@ -1,0 +1,31 @@
+// A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): no windows are shown.
+
+namespace System.Windows
+{
+	public class FrameworkPropertyMetadata : UIPropertyMetadata
+	{
+		public FrameworkPropertyMetadata()
+		{
+		}
+
+		public FrameworkPropertyMetadata(object defaultValue)
+			: base(defaultValue)
+		{
+		}
+
+		public FrameworkPropertyMetadata(PropertyChangedCallback propertyChangedCallback)
+			: base(propertyChangedCallback)
+		{
+		}
+
+		public FrameworkPropertyMetadata(object defaultValue, PropertyChangedCallback propertyChangedCallback)
+			: base(defaultValue, propertyChangedCallback)
+		{
+		}
+
+		public FrameworkPropertyMetadata(object defaultValue, PropertyChangedCallback propertyChangedCallback, CoerceValueCallback coerceValueCallback)
+			: base(defaultValue, propertyChangedCallback, coerceValueCallback)
+		{
+		}
+	}
+}
