@@ -256,6 +256,29 @@ namespace DordaVio.Toolset.Shell.Tests
         }
 
         [Fact]
+        public void ANewSetupNeedsANameThatIsAValidFileNameNotYetInTheRepository()
+        {
+            using (var section = new SetupSection())
+            {
+                string taken = NewName();
+                section.CreateSetup(taken);
+                var create = new CreateSetupViewModel(section.MetadataCache, new DismissedSetupUpdatesCache(Path.Combine(section.Shell.Folder, "Dismissed"), section.MetadataCache),
+                    section.Shell.DeviceNameCache, section.Repository);
+
+                foreach (string name in new[] { "", "  ", "a" + Path.GetInvalidFileNameChars()[0], taken })
+                {
+                    create.Name = name;
+                    Assert.NotEmpty(create.Error);
+                    Assert.True(create.CreateCommand.IsExecuteDisabled);
+                }
+
+                create.Name = NewName();
+                Assert.Empty(create.Error);
+                Assert.False(create.CreateCommand.IsExecuteDisabled);
+            }
+        }
+
+        [Fact]
         public void AChannelAddedAndNamedInTheEditorIsSavedToTheSetupFile()
         {
             string file;
