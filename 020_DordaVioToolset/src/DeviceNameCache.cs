@@ -96,7 +96,8 @@ namespace DordaVio.Toolset
         }
 
         /// <summary>
-        /// Gets the device name recorded for a metadata name; null when none is.
+        /// Gets the device name recorded for a metadata name; the metadata name itself when none is (callers name
+        /// devices and metadata keys by it).
         /// </summary>
         public string GetDeviceName(string metadataName)
         {
@@ -105,7 +106,7 @@ namespace DordaVio.Toolset
 
             lock (m_lock)
             {
-                return m_deviceNames.TryGetValue(metadataName, out string deviceName) && deviceName.Length > 0 ? deviceName : null;
+                return m_deviceNames.TryGetValue(metadataName, out string deviceName) && deviceName.Length > 0 ? deviceName : metadataName;
             }
         }
 

@@ -2,7 +2,7 @@
 
 namespace System.Windows
 {
-	public class FrameworkElement
+	public class FrameworkElement : DependencyObject
 	{
 		public object DataContext { get; set; }
 

@@ -1,7 +1,14 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Packaging;
 using System.Linq;
 using System.Net;
+using System.Windows.Threading;
 using DordaVio.Toolset.Ethernet;
 using DordaVio.Toolset.Shell.Devices;
+using DordaVio.Toolset.ViewModels;
+using Qualefen.Chp.CodePackage;
 using Stubs.Device;
 using Xunit;
 
@@ -67,6 +74,111 @@ namespace DordaVio.Toolset.Shell.Tests
             }
 
             System.IO.Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void TheFirmwareUpdateViewModelUpdatesTheDeviceFromAnImportedCodePackage()
+        {
+            var address = IPAddress.Parse("127.0.0.52");
+            var code = new byte[20000];
+            new Random(1).NextBytes(code);
+            // A device that has variants takes firmware. It reports product 7 (Main) at 1.2.0, the version the package
+            // holds: the user forces the update.
+            using (var standIn = DeviceStandIn.Start(address, new DeviceSettings { Sections = "CODE", ProductVersions = "7:0x10010200", Variant = "Standard" }, null))
+            using (var shell = new Shell())
+            {
+                shell.FirmwareComponentCache.Add("7", "Main");
+                shell.EthernetService.AddDevice(address);
+                Assert.True(Shell.PumpUntil(() => shell.EthernetService.Devices.Any<EthernetDevice>(d => d.State == DeviceStateType.Idle && d.Components.Any()), s_timeoutSeconds));
+                var device = shell.EthernetService.Devices.Single<EthernetDevice>();
+                // What the import dialog does with the file picked.
+                Assert.True(shell.CodePackageCache.TryAdd(SavePackage(shell.Folder, code), out var imported, out var error), error);
+                imported.Dispose();
+                Assert.True(Shell.PumpUntil(() => shell.CodePackageCache.GetCompatibleCodePackages(device).Any(), s_timeoutSeconds));
+
+                // As the section opens the dialog for the device.
+                using (var update = new UpdateDeviceFirmwareViewModel(device, device.Key.ToString(), shell.CodePackageCache, shell.DeviceNameCache))
+                {
+                    // The program's application lists the dialog; the dialog's name comes from its XAML, not loaded here.
+                    if (System.Windows.Application.Current == null)
+                    {
+                        new System.Windows.Application();
+                    }
+                    var dialog = new UpdateDeviceFirmwareDialog { Name = "UpdateFirmware", DataContext = update };
+                    update.SelectedCompatibleCodePackage = Assert.Single(update.CompatibleCodePackages);
+                    Assert.True(Shell.PumpUntil(() => !update.IsLoadingCodePackage, s_timeoutSeconds));
+                    update.ForceUpdate = true;
+                    try
+                    {
+                        Assert.False(update.UpdateCommand.IsExecuteDisabled);
+                        var status = ExecuteAndCloseTheStatusWindowWhenDone(update.UpdateCommand);
+
+                        Assert.Equal(Properties.Resources.UpdateFirmwareStep_Completed, status);
+                        Assert.Equal(code, standIn.ReceivedCodeFiles["Main.bin"]);
+                        // The update dialog closes itself.
+                        Assert.DoesNotContain(System.Windows.Application.Current.Windows.Cast<System.Windows.Window>(), w => ReferenceEquals(w, dialog));
+                    }
+                    finally
+                    {
+                        update.ForceUpdate = false;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs the command, which shows the update's status window until it is closed, and closes that window as the
+        /// user does once the update has ended (or the time is up). Returns the step the window showed last.
+        /// </summary>
+        private static string ExecuteAndCloseTheStatusWindowWhenDone(ParameterlessCommand command)
+        {
+            string step = null;
+            var clock = Stopwatch.StartNew();
+            var user = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(100) };
+            user.Tick += (sender, e) =>
+            {
+                var window = System.Windows.Application.Current.Windows.OfType<UpdateDeviceFirmwareStatusView>().SingleOrDefault();
+                if (window?.DataContext is UpdateDeviceFirmwareStatusViewModel status && ((status.UpdateInProgress && status.AllowClose) || clock.Elapsed.TotalSeconds > s_timeoutSeconds))
+                {
+                    user.Stop();
+                    step = status.StepSummary;
+                    window.Close();
+                }
+            };
+            user.Start();
+            command.Execute(null);
+            user.Stop();
+            return step;
+        }
+
+        /// <summary>
+        /// A code package of one code file, Main 1.2.0.0 for the CODE section, with the metadata of the stand-in
+        /// (StandIn 1.0), as the packaging tool makes it.
+        /// </summary>
+        private static string SavePackage(string folder, byte[] code)
+        {
+            File.WriteAllBytes(Path.Combine(folder, "Main.bin"), code);
+            using (var metadata = Package.Open(Path.Combine(folder, "StandIn.toolset"), FileMode.Create))
+            {
+                metadata.PackageProperties.Subject = "StandIn";
+                metadata.PackageProperties.Revision = "1.0";
+                metadata.PackageProperties.Version = "8.0";
+            }
+            var codeFile = new CodeFile { DisplayName = "Main", Path = "Main.bin", Section = "CODE" };
+            codeFile.Content.Add(new Qualefen.Chp.CodePackage.Version { Number = "1.2.0.0" });
+            var codeFiles = new CodeFiles();
+            codeFiles.Content.Add(codeFile);
+            var pcFiles = new PCFiles();
+            pcFiles.Content.Add(new PCFile { DisplayName = "Metadata", Path = "StandIn.toolset", Verb = "open" });
+            var manifest = new CodePackageManifest { Title = "Firmware", MinimumToolsetVersion = "8.0" };
+            manifest.Content.Add(codeFiles);
+            manifest.Content.Add(pcFiles);
+            var packagePath = Path.Combine(folder, "Firmware" + Qualefen.Chp.CodePackage.CodePackage.FileExtensionWithPeriod);
+            using (var package = Qualefen.Chp.CodePackage.CodePackage.Create(manifest, folder))
+            {
+                package.Save(packagePath);
+            }
+            return packagePath;
         }
     }
 }

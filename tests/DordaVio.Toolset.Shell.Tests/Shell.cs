@@ -35,6 +35,12 @@ namespace DordaVio.Toolset.Shell.Tests
         private readonly DeviceImageCache m_deviceImageCache;
         private readonly OffloadOptions m_offloadOptions;
 
+        static Shell()
+        {
+            // The code package store is a folder of the user's application data: here one of the tests' own.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "ShellTests.ApplicationData"));
+        }
+
         public Shell()
             : this(Path.Combine(Path.GetTempPath(), "ShellTests" + Guid.NewGuid().ToString("N")), true)
         {
@@ -56,6 +62,9 @@ namespace DordaVio.Toolset.Shell.Tests
                 .GetType("DordaVio.Toolset.Ethernet.Properties.Settings", true).GetProperty("Default").GetValue(null);
             ethernetSettings["UseSubnetDiscovery"] = false;
 
+            // As in the program, the awaits of the view models come back to the dispatcher of this thread.
+            SynchronizationContext.SetSynchronizationContext(new DispatcherContext());
+
             m_folder = folder;
             m_ownsFolder = ownsFolder;
             Directory.CreateDirectory(m_folder);
@@ -74,7 +83,7 @@ namespace DordaVio.Toolset.Shell.Tests
 
             EthernetService = new EthernetService(InFolder("EthernetService.bin"), deviceNameCache, pcPrivateDataSetCache, m_metadataCache, m_channelDatabase,
                 offloadOptions, connectionOptions, m_telemetryService, new FirmwareCompatibilityCache(InFolder("Compatibility.bin")),
-                new FirmwareComponentCache(InFolder("Components.bin")), m_deviceCategoryCache, false);
+                FirmwareComponentCache = new FirmwareComponentCache(InFolder("Components.bin")), m_deviceCategoryCache, false);
             EthernetService.Start();
 
             CommsManager = new CommsManager(new[] { EthernetService.Devices.Cast<IDevice>() }, InFolder("CommsManager.bin"));
@@ -91,6 +100,11 @@ namespace DordaVio.Toolset.Shell.Tests
         public CommsManager CommsManager { get; }
 
         public DeviceNameCache DeviceNameCache { get; }
+
+        /// <summary>
+        /// The names of the device components by product number (a device reports numbers).
+        /// </summary>
+        public FirmwareComponentCache FirmwareComponentCache { get; }
 
         public CodePackageCache CodePackageCache { get; }
 
@@ -146,5 +160,20 @@ namespace DordaVio.Toolset.Shell.Tests
         }
 
         private string InFolder(string name) => Path.Combine(m_folder, name);
+
+        /// <summary>
+        /// What WPF's DispatcherSynchronizationContext does (Mono's is not implemented): it runs the posted work on the
+        /// dispatcher it was made on.
+        /// </summary>
+        private sealed class DispatcherContext : SynchronizationContext
+        {
+            private readonly Dispatcher m_dispatcher = Dispatcher.CurrentDispatcher;
+
+            public override void Post(SendOrPostCallback d, object state) => m_dispatcher.BeginInvoke(DispatcherPriority.Normal, d, state);
+
+            public override void Send(SendOrPostCallback d, object state) => m_dispatcher.Invoke(DispatcherPriority.Normal, d, state);
+
+            public override SynchronizationContext CreateCopy() => this;
+        }
     }
 }

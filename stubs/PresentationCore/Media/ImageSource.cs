@@ -1,4 +1,4 @@
-// A stand-in for WPF's PresentationCore under Mono (see the project file): no rendering.
+// A stand-in for WPF's PresentationCore under Mono (see the project file): an image, never drawn.
 
 namespace System.Windows.Media
 {

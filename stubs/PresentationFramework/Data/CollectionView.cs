@@ -1,137 +1,173 @@
-// A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): no windows are shown.
+// A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): a view of a collection that
+// filters and sorts it and tracks a current item, following the collection's changes. Groups are not formed.
 
 using System.Collections;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Globalization;
+using System.Linq;
 
 namespace System.Windows.Data
 {
-	/// <summary>
-	/// A view over a collection: it keeps the current item and the grouping the view models set; it neither sorts nor
-	/// groups (nothing is displayed).
-	/// </summary>
 	public class CollectionView : ICollectionView
 	{
-		private readonly IEnumerable m_collection;
-		private object m_currentItem;
+		private readonly ObservableCollection<GroupDescription> m_groupDescriptions = new ObservableCollection<GroupDescription>();
+		private readonly SortDescriptionCollection m_sortDescriptions = new SortDescriptionCollection();
+		private List<object> m_items = new List<object>();
+		private Predicate<object> m_filter;
+		private int m_currentPosition = -1;
 
 		public CollectionView(IEnumerable collection)
 		{
-			m_collection = collection;
-			m_currentItem = null;
+			SourceCollection = collection ?? throw new ArgumentNullException(nameof(collection));
+			if (collection is INotifyCollectionChanged notifying)
+				notifying.CollectionChanged += (sender, e) => Refresh();
+			m_items = BuildView();
+			m_currentPosition = m_items.Count > 0 ? 0 : -1;
 		}
 
-		public virtual event EventHandler CurrentChanged;
+		public event EventHandler CurrentChanged;
 
 		public event CurrentChangingEventHandler CurrentChanging;
 
+		protected event NotifyCollectionChangedEventHandler CollectionChanged;
+
 		event NotifyCollectionChangedEventHandler INotifyCollectionChanged.CollectionChanged
 		{
-			add { }
-			remove { }
+			add { CollectionChanged += value; }
+			remove { CollectionChanged -= value; }
 		}
 
-		public virtual object CurrentItem => m_currentItem;
+		public virtual IEnumerable SourceCollection { get; }
 
-		public virtual int CurrentPosition => IndexOf(m_currentItem);
+		public virtual Predicate<object> Filter
+		{
+			get { return m_filter; }
+			set
+			{
+				m_filter = value;
+				Refresh();
+			}
+		}
 
-		public virtual ObservableCollection<GroupDescription> GroupDescriptions { get; } = new ObservableCollection<GroupDescription>();
+		public virtual bool CanFilter => true;
 
-		public virtual IEnumerable SourceCollection => m_collection;
-
-		public virtual bool CanFilter => false;
+		public virtual bool CanSort => true;
 
 		public virtual bool CanGroup => true;
 
-		public virtual bool CanSort => false;
-
 		public virtual CultureInfo Culture { get; set; }
 
-		public virtual Predicate<object> Filter { get; set; }
+		public virtual SortDescriptionCollection SortDescriptions => m_sortDescriptions;
+
+		public virtual ObservableCollection<GroupDescription> GroupDescriptions => m_groupDescriptions;
 
 		public virtual ReadOnlyObservableCollection<object> Groups => null;
 
-		public virtual bool IsCurrentAfterLast => false;
+		public virtual int Count => m_items.Count;
 
-		public virtual bool IsCurrentBeforeFirst => m_currentItem == null;
+		public virtual bool IsEmpty => m_items.Count == 0;
 
-		public virtual bool IsEmpty => !m_collection.GetEnumerator().MoveNext();
+		public virtual object CurrentItem => m_currentPosition >= 0 && m_currentPosition < m_items.Count ? m_items[m_currentPosition] : null;
 
-		public virtual SortDescriptionCollection SortDescriptions { get; } = new SortDescriptionCollection();
+		public virtual int CurrentPosition => m_currentPosition;
 
-		public virtual bool Contains(object item) => IndexOf(item) >= 0;
+		public virtual bool IsCurrentAfterLast => m_currentPosition >= m_items.Count;
 
-		public virtual IDisposable DeferRefresh() => new Deferral();
+		public virtual bool IsCurrentBeforeFirst => m_currentPosition < 0;
 
+		public virtual object GetItemAt(int index) => m_items[index];
+
+		public virtual int IndexOf(object item) => m_items.IndexOf(item);
+
+		public virtual bool Contains(object item) => m_items.Contains(item);
+
+		public virtual IDisposable DeferRefresh() => new RefreshOnDispose(this);
+
+		/// <summary>Filters and sorts the collection again; the current item stays current while it is in the view.</summary>
 		public virtual void Refresh()
 		{
+			var current = CurrentItem;
+			m_items = BuildView();
+			m_currentPosition = current != null && m_items.Contains(current) ? m_items.IndexOf(current) : Math.Min(m_currentPosition, m_items.Count - 1);
+			CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
 		}
 
-		public virtual bool MoveCurrentTo(object item)
-		{
-			if (!Equals(item, m_currentItem))
-			{
-				CurrentChanging?.Invoke(this, new CurrentChangingEventArgs(false));
-				m_currentItem = Contains(item) ? item : null;
-				CurrentChanged?.Invoke(this, EventArgs.Empty);
-			}
-			return m_currentItem != null;
-		}
+		public virtual bool MoveCurrentTo(object item) => MoveCurrentToPosition(m_items.IndexOf(item));
 
 		public virtual bool MoveCurrentToFirst() => MoveCurrentToPosition(0);
 
-		public virtual bool MoveCurrentToLast() => MoveCurrentToPosition(Count() - 1);
+		public virtual bool MoveCurrentToLast() => MoveCurrentToPosition(m_items.Count - 1);
 
-		public virtual bool MoveCurrentToNext() => MoveCurrentToPosition(CurrentPosition + 1);
+		public virtual bool MoveCurrentToNext() => MoveCurrentToPosition(m_currentPosition + 1);
 
-		public virtual bool MoveCurrentToPrevious() => MoveCurrentToPosition(CurrentPosition - 1);
+		public virtual bool MoveCurrentToPrevious() => MoveCurrentToPosition(m_currentPosition - 1);
 
 		public virtual bool MoveCurrentToPosition(int position)
 		{
-			var index = 0;
-			foreach (var item in m_collection)
+			position = position >= m_items.Count ? m_items.Count : Math.Max(-1, position);
+			if (position != m_currentPosition)
 			{
-				if (index++ == position)
+				var changing = new CurrentChangingEventArgs();
+				CurrentChanging?.Invoke(this, changing);
+				if (changing.Cancel)
+					return CurrentItem != null;
+				m_currentPosition = position;
+				CurrentChanged?.Invoke(this, EventArgs.Empty);
+			}
+
+			return CurrentItem != null;
+		}
+
+		public IEnumerator GetEnumerator() => m_items.GetEnumerator();
+
+		/// <summary>The order of the view: the sort descriptions' properties, in turn.</summary>
+		internal virtual IComparer Comparer => m_sortDescriptions.Count == 0 ? null : new SortDescriptionsComparer(m_sortDescriptions);
+
+		private List<object> BuildView()
+		{
+			var items = SourceCollection.Cast<object>().Where(item => m_filter == null || m_filter(item)).ToList();
+			var comparer = Comparer;
+			// OrderBy keeps equal items in the collection's order.
+			return comparer == null ? items : items.OrderBy(item => item, Comparer<object>.Create(comparer.Compare)).ToList();
+		}
+
+		private sealed class SortDescriptionsComparer : IComparer
+		{
+			private readonly SortDescription[] m_descriptions;
+
+			public SortDescriptionsComparer(IEnumerable<SortDescription> descriptions)
+			{
+				m_descriptions = descriptions.ToArray();
+			}
+
+			public int Compare(object x, object y)
+			{
+				foreach (var description in m_descriptions)
 				{
-					return MoveCurrentTo(item);
+					var result = Comparer<object>.Default.Compare(Value(x, description.PropertyName), Value(y, description.PropertyName));
+					if (result != 0)
+						return description.Direction == ListSortDirection.Ascending ? result : -result;
 				}
+
+				return 0;
 			}
-			return MoveCurrentTo(null);
+
+			private static object Value(object item, string propertyName) => item?.GetType().GetProperty(propertyName)?.GetValue(item);
 		}
 
-		public IEnumerator GetEnumerator() => m_collection.GetEnumerator();
-
-		private int IndexOf(object item)
+		private sealed class RefreshOnDispose : IDisposable
 		{
-			var index = 0;
-			foreach (var candidate in m_collection)
-			{
-				if (item != null && Equals(candidate, item))
-				{
-					return index;
-				}
-				index++;
-			}
-			return -1;
-		}
+			private readonly CollectionView m_view;
 
-		private int Count()
-		{
-			var count = 0;
-			foreach (var item in m_collection)
+			public RefreshOnDispose(CollectionView view)
 			{
-				count++;
+				m_view = view;
 			}
-			return count;
-		}
 
-		private sealed class Deferral : IDisposable
-		{
-			public void Dispose()
-			{
-			}
+			public void Dispose() => m_view.Refresh();
 		}
 	}
 }

@@ -1,4 +1,5 @@
-// A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): no windows are shown.
+// A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): the default view of each
+// collection, shared by everyone who asks for it.
 
 using System.Collections;
 using System.ComponentModel;
@@ -10,19 +11,13 @@ namespace System.Windows.Data
 	{
 		private static readonly ConditionalWeakTable<object, ICollectionView> s_defaultViews = new ConditionalWeakTable<object, ICollectionView>();
 
-		/// <summary>
-		/// The one view of a collection, as in WPF: a list gets a <see cref="ListCollectionView"/>.
-		/// </summary>
 		public static ICollectionView GetDefaultView(object source)
 		{
 			if (source == null)
-			{
 				return null;
-			}
-			lock (s_defaultViews)
-			{
-				return s_defaultViews.GetValue(source, s => s is IList list ? new ListCollectionView(list) : new CollectionView((IEnumerable)s));
-			}
+			if (source is ICollectionView view)
+				return view;
+			return s_defaultViews.GetValue(source, collection => collection is IList list ? new ListCollectionView(list) : new CollectionView((IEnumerable)collection));
 		}
 	}
 }

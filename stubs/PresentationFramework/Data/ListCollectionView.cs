@@ -1,4 +1,5 @@
-// A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): no windows are shown.
+// A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): the view of a list, which may
+// be ordered by a comparer of its own.
 
 using System.Collections;
 
@@ -6,11 +7,23 @@ namespace System.Windows.Data
 {
 	public class ListCollectionView : CollectionView
 	{
+		private IComparer m_customSort;
+
 		public ListCollectionView(IList list)
 			: base(list)
 		{
 		}
 
-		public IComparer CustomSort { get; set; }
+		public IComparer CustomSort
+		{
+			get { return m_customSort; }
+			set
+			{
+				m_customSort = value;
+				Refresh();
+			}
+		}
+
+		internal override IComparer Comparer => m_customSort ?? base.Comparer;
 	}
 }

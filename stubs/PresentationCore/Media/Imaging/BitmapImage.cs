@@ -1,4 +1,5 @@
-// A stand-in for WPF's PresentationCore under Mono (see the project file): no rendering.
+// A stand-in for WPF's PresentationCore under Mono (see the project file): an image named by its URI or given by a
+// stream, never decoded.
 
 using System.IO;
 
@@ -6,6 +7,17 @@ namespace System.Windows.Media.Imaging
 {
 	public sealed class BitmapImage : ImageSource
 	{
+		public BitmapImage()
+		{
+		}
+
+		public BitmapImage(Uri uriSource)
+		{
+			UriSource = uriSource ?? throw new ArgumentNullException(nameof(uriSource));
+		}
+
+		public Uri UriSource { get; }
+
 		public BitmapCacheOption CacheOption { get; set; }
 
 		public Stream StreamSource { get; set; }
@@ -18,9 +30,6 @@ namespace System.Windows.Media.Imaging
 		{
 		}
 
-		protected override Freezable CreateInstanceCore()
-		{
-			return new BitmapImage();
-		}
+		protected override Freezable CreateInstanceCore() => UriSource == null ? new BitmapImage() : new BitmapImage(UriSource);
 	}
 }
