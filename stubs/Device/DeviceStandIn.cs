@@ -53,6 +53,7 @@ namespace Stubs.Device
         private TimeSpan m_clockOffset;
         private DateTime m_resetTime = DateTime.UtcNow;
         private IPEndPoint m_connection;
+        private IPAddress m_pendingAddress;
         private DateTime m_connectionExpiry;
         private uint m_watchCookie, m_alternateWatchCookie, m_sample;
         private IList<string> m_watchChannels, m_alternateWatchChannels;
@@ -378,7 +379,18 @@ namespace Stubs.Device
                     case GetResetTimeMessage _:
                         return Serialize(new GetResetTimeResponseMessage { Time = m_resetTime + m_clockOffset }.Serialize);
                     case ResetRequestMessage _:
-                        Reset();
+                        // A new address is taken at the reset, as the device keeps its settings until then: it comes
+                        // back there.
+                        var pendingAddress = m_pendingAddress;
+                        m_pendingAddress = null;
+                        if (pendingAddress != null)
+                        {
+                            Task.Delay(200).ContinueWith(t => MoveTo(pendingAddress));
+                        }
+                        else
+                        {
+                            Reset();
+                        }
                         return Acknowledge(id, OSError.None);
                     case ProgramStatusRequestMessage _:
                         return m_programStatus != null ? Serialize(m_programStatus.Serialize)
@@ -397,8 +409,7 @@ namespace Stubs.Device
                         {
                             return Acknowledge(id, OSError.AddressNotAvailable);
                         }
-                        var newAddress = changeIP.Address;
-                        Task.Delay(200).ContinueWith(t => MoveTo(newAddress));
+                        m_pendingAddress = changeIP.Address;
                         return Acknowledge(id, OSError.None);
                     case AssociateMessage associate:
                         Write("Associated with '{0}' #{1}", associate.ChpDeviceName, associate.ChpSerialNumber);
@@ -445,7 +456,7 @@ namespace Stubs.Device
             lock (m_lock)
             {
                 Address = address;
-                m_connection = null;
+                Reset();
             }
             Open();
         }

@@ -53,6 +53,36 @@ namespace DordaVio.Toolset.Shell.Tests
         }
 
         [Fact]
+        public void TheEditPropertiesViewModelMovesTheDeviceToANewAddress()
+        {
+            var address = IPAddress.Parse("127.0.0.53");
+            using (DeviceStandIn.Start(address, new DeviceSettings { SerialNumber = 53 }, null))
+            using (var shell = new Shell())
+            using (var section = shell.CreateDevicesSection())
+            {
+                shell.EthernetService.AddDevice(address);
+                Assert.True(Shell.PumpUntil(() => section.Devices.OfType<DeviceViewModel>().Any(d => d.Device.State == DeviceStateType.Idle), s_timeoutSeconds));
+                var device = (EthernetDevice)section.Devices.OfType<DeviceViewModel>().Single().Device;
+
+                // As the section opens the dialog for the device; the user confirms that the address is off the LAN.
+                var user = new MessageBoxAnswers(System.Windows.MessageBoxResult.Yes);
+                using (var edit = new EditPropertiesOnDeviceViewModel(device, shell.EthernetService, shell.DeviceNameCache, section.Devices.OfType<DeviceViewModel>(),
+                    section.GroupBy, section.SortBy, section.SortDirection, user))
+                {
+                    edit.FourthIPAddressOctet = 54;
+                    Assert.False(edit.UpdateDevicePropertiesCommand.IsExecuteDisabled);
+                    edit.UpdateDevicePropertiesCommand.Execute(null);
+
+                    // The dialog may close once the device has been reset; it is back on its new address.
+                    Assert.True(Shell.PumpUntil(() => edit.AllowClose, s_timeoutSeconds));
+                    Assert.Equal(ResetDeviceStep.Completed, edit.ProgressViewModel.ResetDeviceOperation.Step);
+                }
+                Assert.Equal(IPAddress.Parse("127.0.0.54"), device.NetworkAddress);
+                Assert.Single(user.Questions);
+            }
+        }
+
+        [Fact]
         public void TheActiveDeviceIsActiveAgainAtTheNextStartOnceItIsFound()
         {
             string folder;
@@ -179,6 +209,33 @@ namespace DordaVio.Toolset.Shell.Tests
                 package.Save(packagePath);
             }
             return packagePath;
+        }
+
+        /// <summary>
+        /// The user before the message boxes: gives one answer to every question.
+        /// </summary>
+        private sealed class MessageBoxAnswers : IStyledMessageBoxHelper
+        {
+            private readonly System.Windows.MessageBoxResult m_answer;
+
+            public MessageBoxAnswers(System.Windows.MessageBoxResult answer)
+            {
+                m_answer = answer;
+            }
+
+            public System.Collections.Generic.List<string> Questions { get; } = new System.Collections.Generic.List<string>();
+
+            public System.Windows.MessageBoxResult Show(System.Windows.Window owner, string messageText, string caption, System.Windows.MessageBoxButton button, System.Windows.MessageBoxImage icon, System.Windows.Style messageBoxStyle) => Answer(messageText);
+
+            public System.Windows.MessageBoxResult Show(System.Windows.Window owner, string messageText, string caption, System.Windows.MessageBoxButton button, System.Windows.MessageBoxImage icon, System.Windows.MessageBoxResult defaultResult) => Answer(messageText);
+
+            public System.Windows.MessageBoxResult Show(System.Windows.Window owner, string messageText, string caption, System.Windows.MessageBoxButton button, System.Windows.MessageBoxImage icon) => Answer(messageText);
+
+            private System.Windows.MessageBoxResult Answer(string messageText)
+            {
+                Questions.Add(messageText);
+                return m_answer;
+            }
         }
     }
 }
