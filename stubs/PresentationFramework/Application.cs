@@ -1,5 +1,5 @@
 // A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): an application that never runs.
-// As WPF's does, it makes the "pack" URIs of resources known.
+// As WPF's does, it makes the "pack" URIs of resources known, and it keeps the list of its windows.
 
 using System.IO.Packaging;
 using System.Windows.Threading;
@@ -23,6 +23,10 @@ namespace System.Windows
 
 		public ShutdownMode ShutdownMode { get; set; }
 
+		public Window MainWindow { get; set; }
+
+		public WindowCollection Windows { get; } = new WindowCollection();
+
 		public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
 
 		public object FindResource(object resourceKey)
@@ -32,6 +36,13 @@ namespace System.Windows
 				throw new ResourceReferenceKeyNotFoundException("'" + resourceKey + "' resource not found.", resourceKey);
 			}
 			return Resources[resourceKey];
+		}
+
+		/// <summary>
+		/// Loads the XAML of a component: nothing is drawn here, so the component keeps what its code sets.
+		/// </summary>
+		public static void LoadComponent(object component, Uri resourceLocator)
+		{
 		}
 	}
 }

@@ -2,7 +2,7 @@
 
 namespace System.Windows.Controls
 {
-	public class Control
+	public class Control : FrameworkElement
 	{
 	}
 }
