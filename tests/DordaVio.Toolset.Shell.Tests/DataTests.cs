@@ -4,14 +4,21 @@ using System.IO;
 using System.IO.Packaging;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media;
 using DordaVio.Toolset.DataSets;
 using DordaVio.Toolset.Ethernet;
+using DordaVio.Toolset.Metadata;
+using DordaVio.Toolset.Offload;
 using DordaVio.Toolset.PropertyDatabases;
 using DordaVio.Toolset.Shell.Watch;
+using DordaVio.Toolset.Shell.Watch.Interfaces;
+using DordaVio.Toolset.Telemetry;
+using DordaVio.Toolset.Telemetry.Service;
+using DordaVio.Toolset.Telemetry.Service.DecodeEngines;
 using Qualefen.Chp.Communication;
 using Qualefen.Chp.Communication.DataSets;
 using Qualefen.Chp.Communication.DataSets.Messages;
@@ -27,6 +34,8 @@ namespace DordaVio.Toolset.Shell.Tests
     {
         private static readonly IPAddress s_address = IPAddress.Parse("127.0.0.81");
         private static readonly Guid s_setupIdentifier = new Guid("6B1E0D3A-52C4-4F0E-9C7B-2E8A41D5F381");
+        private static readonly IPAddress s_radioAddress = IPAddress.Parse("127.0.0.82");
+        private const ushort s_telemetryKey = 0x5181;
         private const int s_timeoutSeconds = 40;
 
         [Fact]
@@ -55,6 +64,42 @@ namespace DordaVio.Toolset.Shell.Tests
                     }
 
                     Assert.True(Shell.PumpUntil(() => values.Values.All(v => v.Count > 1), s_timeoutSeconds));
+                }
+            }
+        }
+
+        [Fact]
+        public void ARadioSourceFedWithFramesShowsWhatItDecoded()
+        {
+            using (var shell = new Shell())
+            using (new UserStore(shell.Folder))
+            {
+                UseShellResources();
+                var options = new TelemetryOptions(Path.Combine(shell.Folder, "Radio.bin"), false) { DataAnalysisClientsPort = 0 };
+                var cache = new PCPrivateDataSetCache(Path.Combine(shell.Folder, "RadioPCPrivate"));
+                var channelDatabase = (ChannelDatabase)Field(shell, "m_channelDatabase");
+                using (var telemetry = new TelemetryService(cache, channelDatabase, options, new OffloadOptions(Path.Combine(shell.Folder, "Radio.offload"), null, false),
+                    (IDeviceCategoryCache)Field(shell, "m_deviceCategoryCache")))
+                using (var watch = (IDisposable)New("Watch.ViewModel.WatchSectionViewModel", shell.CommsManager, channelDatabase, telemetry, shell.EthernetService,
+                    new DiagnosticOptions(Path.Combine(shell.Folder, "Watch.bin"))))
+                {
+                    var radio = (UdpEthernetRadio)options.Sources.Create(SourceType.UdpEthernetRadio);
+                    radio.Location = s_radioAddress.ToString();
+                    radio.Port = FreeUdpPort();
+                    options.Sources.Add(radio);
+                    var source = ((IEnumerable<ITelemetryViewModel>)Get(watch, "TelemetrySources")).OfType<IRadioViewModel>().Single();
+                    InstallTelemetrySetup(cache, (RadioDecodeEngine)source.DecodeEngine);
+                    Assert.True(Shell.PumpUntil(() => ((UdpEthernetDecodeEngine)source.DecodeEngine).LocalEndPoint != null, s_timeoutSeconds));
+
+                    using (var client = new UdpClient(new IPEndPoint(s_radioAddress, 0)))
+                    {
+                        byte[] frames = Frame(ChannelPacket(1700000000, 3000)).Concat(Frame(ChannelPacket(1700000001, 9999), 0x5a5a)).Concat(Frame(ChannelPacket(1700000002, 4500))).ToArray();
+                        client.Send(frames, frames.Length, new IPEndPoint(s_radioAddress, radio.Port));
+                    }
+
+                    // The packets counted (one with a bad checksum) and the setup and device the telemetry key stands for.
+                    Assert.True(Shell.PumpUntil(() => source.NumberOfTelemetryPackets == 3 && source.NumberOfBadTelemetryPackets == 1 && source.SetupName == "Race"
+                        && source.DeviceName.StartsWith("Car", StringComparison.Ordinal), s_timeoutSeconds));
                 }
             }
         }
@@ -104,6 +149,82 @@ namespace DordaVio.Toolset.Shell.Tests
         private static object Call(object target, string method, params object[] arguments)
         {
             return target.GetType().GetMethod(method, s_members).Invoke(target, arguments);
+        }
+
+        /// <summary>
+        /// Puts in the telemetry cache the PC private of a setup "Race" of the device "Car" (1234) whose telemetry
+        /// table 0 holds one channel, EngineSpeed (S16, 1 Hz), and its telemetry key in the decode cache.
+        /// </summary>
+        private static void InstallTelemetrySetup(PCPrivateDataSetCache cache, RadioDecodeEngine radio)
+        {
+            Guid setupIdentifier = Guid.NewGuid();
+            using (IDataSetStore root = new MemoryBackedDataSetStore())
+            {
+                IDataSetStore pcPrivate = root.Stores[DataSetStoreOperations.PCPrivateStoreName];
+                new SetupInformationDataSet(setupIdentifier, "Race", DateTime.Now, string.Empty, 0, "Car", true, "Car", new Version(1, 0), "Car", false).CreateDataSet(pcPrivate);
+                var channels = new ChannelInformationDataSet(setupIdentifier, new MemoryStream());
+                channels.AddChannel(new ChannelInformation("EngineSpeed", 1, DataType.S16, Quantity.None, "rpm", false, false, string.Empty, Enumerable.Empty<string>()));
+                channels.CreateDataSet(pcPrivate);
+                var telemetry = new TelemetryChannelsDataSet(setupIdentifier);
+                telemetry.AddChannel(0, "EngineSpeed", 1, false);
+                telemetry.SetStatisticsChannelNames(radio.CoverageName, radio.NumberOfTelemetryPacketsName, radio.NumberOfBadTelemetryPacketsName,
+                    radio.TelemetryReceptionThroughputName, radio.AmountOfBadDataReceivedName, radio.ReceptionStatusName);
+                telemetry.CreateDataSet(pcPrivate);
+                new EventDecodeDataSet(setupIdentifier, 64).CreateDataSet(pcPrivate);
+
+                string packed = Path.Combine(Path.GetTempPath(), "ShellTestsSetup" + Guid.NewGuid().ToString("N"));
+                SendCache.SaveDataSetStoreToDirectory(root, packed);
+                using (Stream stream = File.OpenRead(Path.Combine(packed, DataSetStoreOperations.PCPrivateDataSetName)))
+                {
+                    cache.CopyDataSetIn(setupIdentifier, stream);
+                }
+
+                Directory.Delete(packed, true);
+            }
+
+            TelemetryDecodeCache.Persist(new TelemetryDecodeInformation(s_telemetryKey, setupIdentifier, "Car", 1234, DateTime.Now));
+        }
+
+        /// <summary>
+        /// A radio frame: the sync bytes FF EF, the payload length, the payload and its CRC-16 (CCITT, seed FFFF, high
+        /// byte first), spoilt by the mask given.
+        /// </summary>
+        private static byte[] Frame(byte[] payload, ushort spoil = 0)
+        {
+            ushort crc = 0xffff;
+            foreach (byte b in payload)
+            {
+                crc ^= (ushort)(b << 8);
+                for (int bit = 0; bit < 8; bit++)
+                {
+                    crc = (crc & 0x8000) != 0 ? (ushort)((crc << 1) ^ 0x1021) : (ushort)(crc << 1);
+                }
+            }
+
+            crc ^= spoil;
+            return new byte[] { 0xff, 0xef, (byte)payload.Length }.Concat(payload).Concat(new[] { (byte)(crc >> 8), (byte)crc }).ToArray();
+        }
+
+        /// <summary>
+        /// A channel packet of table 0: type and table, the telemetry key (big-endian), outing 7, then the second
+        /// (UNIX time), the offset 0 and the sample of that second.
+        /// </summary>
+        private static byte[] ChannelPacket(int unixSecond, short engineSpeed)
+        {
+            var payload = new List<byte> { 0x00, (byte)(s_telemetryKey >> 8), unchecked((byte)s_telemetryKey), 7, 0 };
+            payload.AddRange(BitConverter.GetBytes(unixSecond));
+            payload.AddRange(new byte[] { 0, 0, 0 });
+            payload.AddRange(BitConverter.GetBytes(engineSpeed));
+            return payload.ToArray();
+        }
+
+        private static int FreeUdpPort()
+        {
+            using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                socket.Bind(new IPEndPoint(s_radioAddress, 0));
+                return ((IPEndPoint)socket.LocalEndPoint).Port;
+            }
         }
 
         /// <summary>

@@ -617,7 +617,7 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
             // Engine callbacks are marshalled onto the dispatcher thread. Because the queued
             // action can run after Dispose, it checks m_isDisposed before touching the watch
             // service.
-            Dispatcher.BeginInvoke(() =>
+            Dispatcher.BeginInvoke(DispatcherPriority.Normal, () =>
             {
                 if (!m_isDisposed)
                 {
@@ -676,7 +676,7 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
 
         void IRadioDecodeEngineCallback.OnStatisticsChannelNamesChanged(RadioDecodeEngine engine)
         {
-            Dispatcher.BeginInvoke(() =>
+            Dispatcher.BeginInvoke(DispatcherPriority.Normal, () =>
             {
                 if (!m_isDisposed)
                 {
@@ -710,12 +710,12 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
         {
             // UpdateDeviceName reads decoder state and sets a bound property, so it runs on the
             // dispatcher thread. It also checks for disposal itself.
-            Dispatcher.BeginInvoke(UpdateDeviceName);
+            Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(UpdateDeviceName));
         }
 
         void IRadioDecodeEngineCallback.OnSetupInformationChanged(RadioDecodeEngine engine)
         {
-            Dispatcher.BeginInvoke(() =>
+            Dispatcher.BeginInvoke(DispatcherPriority.Normal, () =>
             {
                 if (!m_isDisposed)
                 {
@@ -729,7 +729,7 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
 
         void IRadioDecodeEngineCallback.OnLoggingInformationChanged(RadioDecodeEngine engine)
         {
-            Dispatcher.BeginInvoke(() =>
+            Dispatcher.BeginInvoke(DispatcherPriority.Normal, () =>
             {
                 // Command states are updated before the logging properties are announced, so bound
                 // controls see states that match the new status.

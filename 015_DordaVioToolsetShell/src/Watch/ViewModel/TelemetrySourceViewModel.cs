@@ -278,32 +278,32 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
         {
             // Engine callbacks may arrive on any thread, so each one only queues the matching
             // update on the UI dispatcher.
-            this.Dispatcher.BeginInvoke( new Action( this.UpdateConnectionStatus ) );
+            this.Dispatcher.BeginInvoke( DispatcherPriority.Normal, new Action( this.UpdateConnectionStatus ) );
         }
 
         void IDecodeEngineCallback.OnDisconnected( DecodeEngine engine )
         {
-            this.Dispatcher.BeginInvoke( new Action( this.UpdateConnectionStatus ) );
+            this.Dispatcher.BeginInvoke( DispatcherPriority.Normal, new Action( this.UpdateConnectionStatus ) );
         }
 
         void IDecodeEngineCallback.OnStateChanged( DecodeEngine engine )
         {
-            this.Dispatcher.BeginInvoke( new Action( this.UpdateStateAndNotify ) );
+            this.Dispatcher.BeginInvoke( DispatcherPriority.Normal, new Action( this.UpdateStateAndNotify ) );
         }
 
         void IDecodeEngineCallback.OnSourceNameChanged( DecodeEngine engine )
         {
-            this.Dispatcher.BeginInvoke( new Action( this.UpdateSourceName ) );
+            this.Dispatcher.BeginInvoke( DispatcherPriority.Normal, new Action( this.UpdateSourceName ) );
         }
 
         void IDecodeEngineCallback.OnConnectionMessageChanged( DecodeEngine engine )
         {
-            this.Dispatcher.BeginInvoke( new Action( this.UpdateConnectionInformation ) );
+            this.Dispatcher.BeginInvoke( DispatcherPriority.Normal, new Action( this.UpdateConnectionInformation ) );
         }
 
         void IDecodeEngineCallback.OnConnectionStatusMessageChanged( DecodeEngine engine )
         {
-            this.Dispatcher.BeginInvoke( new Action( this.UpdateConnectionStatusMessage ) );
+            this.Dispatcher.BeginInvoke( DispatcherPriority.Normal, new Action( this.UpdateConnectionStatusMessage ) );
         }
 
         #endregion

@@ -1,24 +1,32 @@
 namespace DordaVio.Toolset.Shell.Watch.ViewModel
 {
     using System;
+    using System.Collections.ObjectModel;
+    using System.Collections.Specialized;
     using System.Globalization;
     using System.Linq;
     using DordaVio.Toolset.Ethernet;
     using DordaVio.Toolset.PropertyDatabases;
     using DordaVio.Toolset.Shell.Watch.Config;
+    using DordaVio.Toolset.Shell.Watch.Interfaces;
     using DordaVio.Toolset.Shell.Watch.Service;
     using DordaVio.Toolset.Telemetry.Service;
+    using DordaVio.Toolset.Telemetry.Service.DecodeEngines;
     using DordaVio.Toolset.ViewModels;
 
     /// <summary>
     /// The live data page: the watch pages (each with its docked channel lists, maps, reports and chart recorders)
     /// of the active device, loaded from and saved to the watch configuration of the settings store. Only the
-    /// selected page subscribes its channels.
+    /// selected page subscribes its channels. Its sources view lists the telemetry sources of the telemetry service
+    /// (a view model for each decode engine, and the server's clients).
     /// </summary>
     internal sealed class WatchSectionViewModel : DisposableNotifyPropertyChangedBase
     {
         private readonly WatchSectionContext m_context;
+        private readonly TelemetryService m_telemetryService;
+        private readonly EthernetService m_ethernetService;
         private IWatchPageViewModel m_selectedPage;
+        private LiveDataView m_view;
 
         public WatchSectionViewModel(ICommsManager commsManager, ChannelDatabase channelDatabase, TelemetryService telemetryService, EthernetService ethernetService,
             DiagnosticOptions diagnosticOptions)
@@ -35,6 +43,12 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
 
             m_context = new WatchSectionContext(commsManager, channelDatabase, diagnosticOptions) { ViewModel = this };
             Pages = new WatchPageCollection();
+
+            m_telemetryService = telemetryService;
+            m_ethernetService = ethernetService;
+            TelemetrySources = new ObservableCollection<ITelemetryViewModel> { new ToolsetClientsViewModel(telemetryService) };
+            AddSources(telemetryService.DecodeEngines);
+            telemetryService.DecodeEngines.CollectionChanged += DecodeEngines_CollectionChanged;
 
             AddPageCommand = new ParameterlessCommand(AddPage);
             RemovePageCommand = new ParameterCommand<IWatchPageViewModel>(RemovePage);
@@ -70,6 +84,20 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
                 }
             }
         }
+
+        /// <summary>
+        /// Gets or sets what the page shows: the live data or the telemetry sources.
+        /// </summary>
+        public LiveDataView View
+        {
+            get { return m_view; }
+            set { Set(new System.ComponentModel.PropertyChangedEventArgs(nameof(View)), ref m_view, value); }
+        }
+
+        /// <summary>
+        /// Gets the telemetry sources: the server's clients, then a view model for each decode engine.
+        /// </summary>
+        public ObservableCollection<ITelemetryViewModel> TelemetrySources { get; }
 
         public ParameterlessCommand AddPageCommand { get; }
 
@@ -120,6 +148,70 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
                 }
 
                 Pages.Clear();
+
+                m_telemetryService.DecodeEngines.CollectionChanged -= DecodeEngines_CollectionChanged;
+                foreach (ITelemetryViewModel source in TelemetrySources)
+                {
+                    source.Dispose();
+                }
+
+                TelemetrySources.Clear();
+            }
+        }
+
+        private void DecodeEngines_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            // A renamed engine comes as a replacement of itself: its view model follows the name already.
+            if (e.Action == NotifyCollectionChangedAction.Replace && e.OldItems.Cast<object>().SequenceEqual(e.NewItems.Cast<object>()))
+            {
+                return;
+            }
+
+            var removed = e.Action == NotifyCollectionChangedAction.Reset
+                ? TelemetrySources.OfType<ITelemetrySourceViewModel>().ToList()
+                : TelemetrySources.OfType<ITelemetrySourceViewModel>().Where(source => e.OldItems?.Contains(source.DecodeEngine) == true).ToList();
+            foreach (ITelemetrySourceViewModel source in removed)
+            {
+                TelemetrySources.Remove(source);
+                source.Dispose();
+            }
+
+            AddSources(e.Action == NotifyCollectionChangedAction.Reset ? m_telemetryService.DecodeEngines : e.NewItems?.Cast<DecodeEngine>());
+        }
+
+        private void AddSources(System.Collections.Generic.IEnumerable<DecodeEngine> engines)
+        {
+            foreach (DecodeEngine engine in engines ?? Enumerable.Empty<DecodeEngine>())
+            {
+                ITelemetryViewModel source = CreateSource(engine);
+                if (source != null)
+                {
+                    TelemetrySources.Add(source);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The view model of a decode engine (derived engines before their bases), as the sources view shows them.
+        /// </summary>
+        private ITelemetryViewModel CreateSource(DecodeEngine engine)
+        {
+            switch (engine)
+            {
+                case RemoteRadioDecodeEngine remote:
+                    return new RemoteRadioViewModel(remote, m_ethernetService);
+                case GsmSerialRadioDecodeEngine gsm:
+                    return new GsmRadioViewModel(gsm, m_ethernetService);
+                case ConnectedPCDecodeEngine connectedPC:
+                    return new ConnectedPCRadioViewModel(connectedPC, m_ethernetService);
+                case DummyDecodeEngine dummy:
+                    return new DummyRadioViewModel(dummy, m_ethernetService);
+                case RadioDecodeEngine radio:
+                    return new RadioViewModel(radio, m_ethernetService);
+                case ToolsetServerDecodeEngine server:
+                    return new ToolsetServerViewModel(server);
+                default:
+                    return null;
             }
         }
 
