@@ -1,6 +1,4 @@
-// A stand-in for WPF's PresentationCore under Mono (see the project file): no rendering.
-
-using System.Globalization;
+// A stand-in for WPF's PresentationCore under Mono (see the project file): a colour as its four channels.
 
 namespace System.Windows.Media
 {
@@ -14,14 +12,8 @@ namespace System.Windows.Media
 
 		public byte B { get; set; }
 
-		public static Color FromArgb(byte a, byte r, byte g, byte b)
-		{
-			return new Color { A = a, R = r, G = g, B = b };
-		}
+		public static Color FromArgb(byte a, byte r, byte g, byte b) => new Color { A = a, R = r, G = g, B = b };
 
-		public override string ToString()
-		{
-			return string.Format(CultureInfo.InvariantCulture, "#{0:X2}{1:X2}{2:X2}{3:X2}", A, R, G, B);
-		}
+		public override string ToString() => string.Format("#{0:X2}{1:X2}{2:X2}{3:X2}", A, R, G, B);
 	}
 }
