@@ -87,7 +87,7 @@ namespace DordaVio.Toolset.Shell.Offload
                     error = ex.Message;
                 }
 
-                m_dispatcher.BeginInvoke((Action)(() =>
+                m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
                 {
                     if (ReferenceEquals(cancellation, m_refreshCancellation))
                     {

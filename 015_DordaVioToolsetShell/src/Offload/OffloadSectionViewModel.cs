@@ -192,7 +192,7 @@ namespace DordaVio.Toolset.Shell.Offload
 			// Device view models are added later on the dispatcher, so right after this returns
 			// the new devices are not yet in m_offloadableItems; the IsDisposed check drops work
 			// queued before Dispose ran.
-			m_dispatcher.BeginInvoke((Action)delegate
+			m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)delegate
 			{
 				if (IsDisposed) return;
 
@@ -207,7 +207,7 @@ namespace DordaVio.Toolset.Shell.Offload
 
 		private void RemoveConnectedDevices(IEnumerable<IDevice> devices)
 		{
-			m_dispatcher.BeginInvoke((Action)delegate
+			m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)delegate
 			{
 				if (IsDisposed) return;
 
@@ -296,7 +296,7 @@ namespace DordaVio.Toolset.Shell.Offload
 			else
 			{
 				// Fantastic tooling is teaching an old dog like me new tricks every day!
-				if (!IsDisposed) m_dispatcher.BeginInvoke((Action)(() => HookupRemovableStorageDevices(removableDevices)));
+				if (!IsDisposed) m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => HookupRemovableStorageDevices(removableDevices)));
 			}
 		}
 
@@ -322,7 +322,7 @@ namespace DordaVio.Toolset.Shell.Offload
 			else
 			{
 				// Fantastic tooling is teaching an old dog like me new tricks every day!
-				if (!IsDisposed) m_dispatcher.BeginInvoke((Action)(() => UnhookRemovableStorageDevices(removableDevices)));
+				if (!IsDisposed) m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => UnhookRemovableStorageDevices(removableDevices)));
 			}
 		}
 
@@ -371,7 +371,7 @@ namespace DordaVio.Toolset.Shell.Offload
 			else
 			{
 				// Fantastic tooling is teaching an old dog like me new tricks every day!
-				if (!IsDisposed) m_dispatcher.BeginInvoke((Action)(() => removableDevice_Files_CollectionChanged(sender, e)));
+				if (!IsDisposed) m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => removableDevice_Files_CollectionChanged(sender, e)));
 			}
 		}
 
@@ -409,7 +409,7 @@ namespace DordaVio.Toolset.Shell.Offload
 		private void ResetOffloadableItems()
 		{
 			// Never expect connected and removable devices to be being updated from different threads but decided to future proof the event code just in case...
-			m_dispatcher.BeginInvoke((Action)delegate
+			m_dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)delegate
 			{
 				if (IsDisposed) return;
 
