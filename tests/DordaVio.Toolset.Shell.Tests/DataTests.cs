@@ -14,6 +14,7 @@ using DordaVio.Toolset.Ethernet;
 using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.Offload;
 using DordaVio.Toolset.PropertyDatabases;
+using DordaVio.Toolset.Shell.Offload;
 using DordaVio.Toolset.Shell.Watch;
 using DordaVio.Toolset.Shell.Watch.Interfaces;
 using DordaVio.Toolset.Telemetry;
@@ -37,6 +38,7 @@ namespace DordaVio.Toolset.Shell.Tests
     {
         private static readonly IPAddress s_address = IPAddress.Parse("127.0.0.81");
         private static readonly Guid s_setupIdentifier = new Guid("6B1E0D3A-52C4-4F0E-9C7B-2E8A41D5F381");
+        private static readonly IPAddress s_offloadAddress = IPAddress.Parse("127.0.0.83");
         private static readonly IPAddress s_radioAddress = IPAddress.Parse("127.0.0.82");
         private const ushort s_telemetryKey = 0x5181;
         private const int s_timeoutSeconds = 40;
@@ -67,6 +69,16 @@ namespace DordaVio.Toolset.Shell.Tests
                     }
 
                     Assert.True(Shell.PumpUntil(() => values.Values.All(v => v.Count > 1), s_timeoutSeconds));
+                    Call(watch, "Save");
+                }
+
+                // The next start shows the page saved (in the settings store's Watch.xml) with its channels.
+                using (var watch = (IDisposable)New("Watch.ViewModel.WatchSectionViewModel", shell.CommsManager, Field(shell, "m_channelDatabase"),
+                    Field(shell, "m_telemetryService"), shell.EthernetService, new DiagnosticOptions(Path.Combine(shell.Folder, "Watch.bin"))))
+                {
+                    Call(watch, "Initialize");
+                    var list = (IList<WatchChannel>)Get(((IEnumerable<object>)Get(Get(watch, "SelectedPage"), "WatchControls")).Single(), "WatchChannels");
+                    Assert.Equal(new[] { "Engine speed", "Oil pressure" }, list.Select(c => c.ChannelName));
                 }
             }
         }
