@@ -23,6 +23,8 @@ namespace System.Windows
 
 		public ShutdownMode ShutdownMode { get; set; }
 
+		public Window MainWindow { get; set; }
+
 		public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
 
 		public object FindResource(object resourceKey)

@@ -9,11 +9,14 @@ using System.Reflection;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media;
+using DordaVio.DataAccess;
 using DordaVio.Toolset.DataSets;
 using DordaVio.Toolset.Ethernet;
 using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.Offload;
 using DordaVio.Toolset.PropertyDatabases;
+using DordaVio.Toolset.Setups;
+using DordaVio.Toolset.Shell.Offload;
 using DordaVio.Toolset.Shell.Offload;
 using DordaVio.Toolset.Shell.Watch;
 using DordaVio.Toolset.Shell.Watch.Interfaces;
@@ -119,6 +122,75 @@ namespace DordaVio.Toolset.Shell.Tests
             }
         }
 
+        [Fact]
+        public void TheDataPageOffloadsTheDevicesOutingIntoTheOffloadFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "ShellOffload" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                LogOuting(Path.Combine(folder, "Device"));
+                // On an STA thread, as the shell's: the data access objects (016) need one.
+                Sta.Run(() => OffloadAndReadBack(folder));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        private static void OffloadAndReadBack(string folder)
+        {
+            string setupFile = Path.Combine(folder, "Setup" + MetadataPackage.FileExtensionWithPeriod);
+            string offloadFolder = Path.Combine(folder, "Offloaded");
+            using (var shell = WithoutMonoWatcher(() => new Shell()))
+            using (new UserStore(shell.Folder))
+            {
+                UseShellResources();
+                UseShellOutingProperties();
+                var metadataCache = (MetadataCache)Field(shell, "m_metadataCache");
+                StandInMetadata.Install(metadataCache);
+                Guid setupIdentifier;
+                using (var setup = new SetupPackage(setupFile, StandInMetadata.CreateDevice()))
+                {
+                    setup.SaveToCurrentPackage();
+                    setupIdentifier = setup.Setup.UniqueIdentifier;
+                }
+
+                using (DeviceStandIn.Start(s_offloadAddress, new DeviceSettings { SetupIdentifier = setupIdentifier, OutingFolder = Path.Combine(folder, "Device") }, null))
+                {
+                    // The device holds the setup's PC private data set.
+                    var pcPrivate = new MemoryBackedDataSetStore();
+                    StandInMetadata.WritePCPrivate(pcPrivate, setupIdentifier, File.ReadAllBytes(setupFile));
+                    StandInMetadata.StorePCPrivate(s_offloadAddress, pcPrivate);
+
+                    var offloadOptions = (OffloadOptions)Field(shell, "m_offloadOptions");
+                    offloadOptions.RootOffloadPath = offloadFolder;
+                    var settings = new RluOffloadSettings(offloadOptions, new PCPrivateDataSetCache(Path.Combine(shell.Folder, "PCPrivate")), (ChannelDatabase)Field(shell, "m_channelDatabase"),
+                        metadataCache, shell.DeviceNameCache, (IDeviceCategoryCache)Field(shell, "m_deviceCategoryCache"));
+                    using (var section = new OffloadSectionViewModel(shell.CommsManager, shell.EthernetService, offloadOptions, settings) { IsSelected = true })
+                    {
+                        shell.EthernetService.AddDevice(s_offloadAddress);
+                        Assert.True(Shell.PumpUntil(() => section.OffloadableItems.Count == 1, s_timeoutSeconds));
+                        OffloadViewModelBase device = section.OffloadableItems.Single();
+                        device.IsExpanded = true;
+                        Assert.True(Shell.PumpUntil(() => device.Outings.Any(), s_timeoutSeconds));
+
+                        section.OffloadAllCommand.Execute(null);
+
+                        Assert.True(Shell.PumpUntil(() => device.Outings.Single().Outing.Status.State == OutingOffloadState.Offloaded, s_timeoutSeconds), device.LastError);
+                    }
+                }
+            }
+
+            // The data file, where the offload options put it, reads back through the data access part.
+            using (var data = new PdsFileReader())
+            {
+                data.Open(Directory.EnumerateFiles(offloadFolder, "*", SearchOption.AllDirectories).Single());
+                Assert.Equal(1, data.Reader.GetOutingInformation().OutingNumber);
+                Assert.Equal(new double[] { 1000, 2000, 3000, 4000 }, data.Reader.GetChannelData(StandInMetadata.LoggedChannel, out _));
+            }
+        }
+
         private static EthernetDevice AddAndWait(Shell shell, Func<EthernetDevice, bool> ready)
         {
             shell.EthernetService.AddDevice(s_address);
@@ -135,6 +207,19 @@ namespace DordaVio.Toolset.Shell.Tests
             resources["DefaultFontFamily"] = new FontFamily("Segoe UI");
             resources["DefaultFontSize"] = 12.0;
             resources["ForegroundBrush"] = new SolidColorBrush(Colors.Black);
+        }
+
+        /// <summary>
+        /// The outing properties of the application's resources (App.xaml) that the offload path's tokens name.
+        /// </summary>
+        private static void UseShellOutingProperties()
+        {
+            if (OutingProperties.Instance == null)
+            {
+                var properties = new OutingProperties();
+                properties.Properties.Add(new OutingProperty { Token = "Id", Property = "Id", Name = "Device Id" });
+                properties.Properties.Add(new OutingProperty { Token = "Location", Property = "Location", Name = "Location" });
+            }
         }
 
         /// <summary>
@@ -239,6 +324,77 @@ namespace DordaVio.Toolset.Shell.Tests
             {
                 socket.Bind(new IPEndPoint(s_radioAddress, 0));
                 return ((IPEndPoint)socket.LocalEndPoint).Port;
+            }
+        }
+
+        /// <summary>
+        /// Writes the files a stand-in logger holds for outing 1: one log file with four samples of the setup's channel
+        /// (id 1, U16) 0.1 s apart, in the device's byte order, and the outing's rate, event and fast lap files.
+        /// </summary>
+        private static void LogOuting(string deviceFolder)
+        {
+            string logFolder = Directory.CreateDirectory(Path.Combine(deviceFolder, "var", "log")).FullName;
+            var block = new MemoryStream();
+            var writer = new ByteStreamWriter(block, new DeviceSettings().IsLittleEndian, true);
+            writer.Write(1);
+            writer.Write(new DateTime(2026, 5, 6, 7, 8, 9, DateTimeKind.Utc).ToPdsTicks());
+            writer.Write(1000000L);
+            writer.Write(4u);
+            foreach (ushort value in new ushort[] { 1000, 2000, 3000, 4000 })
+            {
+                writer.Write(value);
+            }
+
+            File.WriteAllBytes(Path.Combine(logFolder, "01_001_00001.log"), block.ToArray());
+            File.WriteAllText(Path.Combine(logFolder, "01_001.rate"), "Logger 01 Outing 001 Rate 10 Hz\r\n", System.Text.Encoding.ASCII);
+            File.WriteAllBytes(Path.Combine(logFolder, "001.event"), new byte[0]);
+            File.WriteAllBytes(Path.Combine(logFolder, "001.fast"), new byte[0]);
+        }
+
+        /// <summary>
+        /// Opens the shell's caches with Mono's managed file watcher off: it races the metadata cache's own creation of
+        /// its files.
+        /// </summary>
+        private static T WithoutMonoWatcher<T>(Func<T> open)
+        {
+            string watcher = Environment.GetEnvironmentVariable("MONO_MANAGED_WATCHER");
+            Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
+            try
+            {
+                return open();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", watcher);
+            }
+        }
+
+        /// <summary>
+        /// Runs a test on a thread with apartment state STA, as the shell's.
+        /// </summary>
+        private static class Sta
+        {
+            public static void Run(Action action)
+            {
+                Exception failure = null;
+                var thread = new Thread(() =>
+                {
+                    try
+                    {
+                        action();
+                    }
+                    catch (Exception e)
+                    {
+                        failure = e;
+                    }
+                });
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
+                Assert.True(thread.Join(TimeSpan.FromSeconds(4 * s_timeoutSeconds)), "The test did not finish in time.");
+                if (failure != null)
+                {
+                    throw new Exception(failure.Message, failure);
+                }
             }
         }
 
