@@ -2,6 +2,7 @@
 // As WPF's does, it makes the "pack" URIs of resources known, and it keeps the list of its windows.
 
 using System.IO.Packaging;
+using System.Reflection;
 using System.Windows.Threading;
 
 namespace System.Windows
@@ -29,6 +30,8 @@ namespace System.Windows
 
 		public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
 
+		public event SessionEndingCancelEventHandler SessionEnding;
+
 		public object FindResource(object resourceKey)
 		{
 			if (!Resources.Contains(resourceKey))
@@ -39,10 +42,22 @@ namespace System.Windows
 		}
 
 		/// <summary>
-		/// Loads the XAML of a component: nothing is drawn here, so the component keeps what its code sets.
+		/// The compiled XAML of a view is not read (nothing is drawn here): the view gets its named elements (the internal
+		/// fields the XAML compiler made), each a new element of the type its field declares, as the code behind the view
+		/// reaches them.
 		/// </summary>
 		public static void LoadComponent(object component, Uri resourceLocator)
 		{
+			if (component == null)
+				throw new ArgumentNullException(nameof(component));
+
+			foreach (var field in component.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+			{
+				// The compiler makes an internal field of the view for each named element.
+				bool isNamedElement = field.IsAssembly && typeof(DependencyObject).IsAssignableFrom(field.FieldType);
+				if (isNamedElement && field.GetValue(component) == null && !field.FieldType.IsAbstract && field.FieldType.GetConstructor(Type.EmptyTypes) != null)
+					field.SetValue(component, Activator.CreateInstance(field.FieldType));
+			}
 		}
 	}
 }

@@ -2,14 +2,34 @@
 
 namespace System.Windows
 {
-	public class FrameworkElement : DependencyObject
+	public class FrameworkElement : UIElement
 	{
-		public object DataContext { get; set; }
+		private object m_dataContext;
+
+		public object DataContext
+		{
+			get { return m_dataContext; }
+			set
+			{
+				object old = m_dataContext;
+				m_dataContext = value;
+				if (!Equals(old, value))
+					DataContextChanged?.Invoke(this, new DependencyPropertyChangedEventArgs());
+			}
+		}
+
+		public double Width { get; set; } = double.NaN;
+
+		public double Height { get; set; } = double.NaN;
+
+		public object Tag { get; set; }
 
 		public string Name { get; set; } = string.Empty;
 
-		public double Width { get; set; }
+		public event DependencyPropertyChangedEventHandler DataContextChanged;
 
-		public double Height { get; set; }
+		public event RoutedEventHandler Loaded;
+
+		public event RoutedEventHandler Unloaded;
 	}
 }

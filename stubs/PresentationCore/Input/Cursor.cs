@@ -1,4 +1,4 @@
-// A stand-in for WPF's PresentationCore under Mono (see the project file): a mouse cursor, never shown.
+// A stand-in for WPF's PresentationCore under Mono (see the project file): no rendering.
 
 namespace System.Windows.Input
 {

@@ -2,7 +2,7 @@
 
 namespace System.Windows.Media
 {
-	public abstract class Brush
+	public abstract class Brush : DependencyObject
 	{
 	}
 }

@@ -78,6 +78,8 @@ namespace System.Windows.Data
 
 		public virtual bool IsCurrentBeforeFirst => m_currentPosition < 0;
 
+		public static object NewItemPlaceholder { get; } = new object();
+
 		public virtual object GetItemAt(int index) => m_items[index];
 
 		public virtual int IndexOf(object item) => m_items.IndexOf(item);

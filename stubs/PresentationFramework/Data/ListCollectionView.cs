@@ -2,6 +2,7 @@
 // be ordered by a comparer of its own, and whose item edited is filtered and sorted again once committed.
 
 using System.Collections;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 
 namespace System.Windows.Data
@@ -24,6 +25,18 @@ namespace System.Windows.Data
 				Refresh();
 			}
 		}
+
+		public bool? IsLiveSorting { get; set; }
+
+		public bool? IsLiveGrouping { get; set; }
+
+		public bool? IsLiveFiltering { get; set; }
+
+		public ObservableCollection<string> LiveSortingProperties { get; } = new ObservableCollection<string>();
+
+		public ObservableCollection<string> LiveGroupingProperties { get; } = new ObservableCollection<string>();
+
+		public ObservableCollection<string> LiveFilteringProperties { get; } = new ObservableCollection<string>();
 
 		// IEditableCollectionView (WindowsBase): an item is edited in place; adding and removing go through the list.
 		public object CurrentEditItem { get; private set; }

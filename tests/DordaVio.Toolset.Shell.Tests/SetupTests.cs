@@ -1,0 +1,321 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows;
+using System.Windows.Controls;
+using DordaVio.Toolset.FileHandling;
+using DordaVio.Toolset.Metadata;
+using DordaVio.Toolset.PropertyDatabases;
+using DordaVio.Toolset.Setups;
+using DordaVio.Toolset.Setups.Backup;
+using DordaVio.Toolset.Setups.Channels;
+using DordaVio.Toolset.Setups.ViewModels.Nodes;
+using DordaVio.Toolset.Shell;
+using DordaVio.Toolset.Shell.Setup;
+using DordaVio.Toolset.Shell.Setup.Comparison.ViewModels;
+using DordaVio.Toolset.Shell.Setup.Tags;
+using Xunit;
+using MathNode = DordaVio.Toolset.Setups.Nodes.MathNode;
+
+// The stand-in device's description, read by the setups from the metadata (see StandInDevice.xml).
+[assembly: DeviceDescriptionLocation("DordaVio.Toolset.Shell.Tests.StandInDevice.xml")]
+// The metadata context runs this when it is made.
+[assembly: RunMethodOnStartup(typeof(DordaVio.Toolset.Shell.Tests.SetupSection), nameof(DordaVio.Toolset.Shell.Tests.SetupSection.OnMetadataStartup))]
+
+namespace DordaVio.Toolset.Shell.Tests
+{
+    // The shell's own internal Assert (seen through InternalsVisibleTo) would hide xunit's.
+    using Assert = Xunit.Assert;
+
+    /// <summary>A module of the stand-in device: a node of math channels.</summary>
+    public sealed class MathModule : DeviceModule
+    {
+        private static readonly Guid s_nodeType = new Guid("{3E1B7C40-9A2D-4F5E-8B61-2C7D9E0F1A35}");
+
+        public override SetupNode Create() => new MathNode("Math", s_nodeType, 32, 32, SetupNodeVisibility.Editable, false);
+    }
+
+    /// <summary>A module of the stand-in device: the node that writes the data sets naming the setup (see <see cref="StandInMetadata"/>).</summary>
+    public sealed class SetupDataSetsModule : DeviceModule
+    {
+        public override SetupNode Create() => new StandInMetadata.SetupDataSetsNode();
+    }
+
+    /// <summary>
+    /// The setups section as the shell makes it (ShellViewModel), over the shell's services (<see cref="Shell"/>) and
+    /// the metadata of the stand-in device, with the user's store (and so the setup repository) in a folder of the
+    /// test run. Dialogs are never shown: message boxes are answered by <see cref="Answer"/>, the versions window is read.
+    /// </summary>
+    internal sealed class SetupSection : IDisposable, ICurrentApplicationWrapper, IStyledMessageBoxHelper, IManageSetupVersionsDisplayer
+    {
+        private static readonly string s_store = Path.Combine(Path.GetTempPath(), "ShellSetupTests" + Guid.NewGuid().ToString("N"));
+
+        private readonly List<IDisposable> m_disposables = new List<IDisposable>();
+
+        static SetupSection()
+        {
+            // The user's store (ApplicationDetails.RootStore) lies under the local application data folder.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", s_store);
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
+            {
+                try
+                {
+                    Directory.Delete(s_store, true);
+                }
+                catch (IOException)
+                {
+                }
+            };
+            // The repository saves the shell's settings (its collapsed groups) as it closes; Mono's WindowsBase reads
+            // no default window place or size from them (its converters give null), and writes only given ones.
+            Properties.Settings.Default.WindowLocation = new Point(0, 0);
+            Properties.Settings.Default.WindowSize = new Size(800, 600);
+        }
+
+        public SetupSection()
+        {
+            Shell = Own(new Shell());
+            string folder = Shell.Folder;
+            var deviceNameCache = Own(new DeviceNameCache(Path.Combine(folder, "SetupDeviceNames.bin")));
+            var diagnosticOptions = new DiagnosticOptions(Path.Combine(folder, "SetupDiagnostics.bin"));
+            // The shell hands its options to each metadata domain, whose code sponsors their lease: the metadata
+            // runs in this domain here, so the options are marshalled as if handed over.
+            System.Runtime.Remoting.RemotingServices.Marshal(diagnosticOptions);
+            // Mono checks a file's sharing only after open() made it, so the cache's own watcher, opening each new info
+            // file, can fail the install (a Mono-only race, see MetadataCacheTests): the cache runs without it.
+            string watcher = Environment.GetEnvironmentVariable("MONO_MANAGED_WATCHER");
+            Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
+            try
+            {
+                MetadataCache = Own(new MetadataCache(StandInMetadata.CacheFolder, false, new ChannelDatabase(), deviceNameCache, diagnosticOptions, false));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", watcher);
+            }
+            // The stand-in's metadata package, installed as the metadata installer does.
+            StandInMetadata.Install(MetadataCache);
+            Own(new MetadataSpecificApp(IntPtr.Zero, Shell.CommsManager, deviceNameCache));
+
+            string hidden = ApplicationDetails.HiddenStore;
+            var backups = ApplicationDetails.GetHiddenSubStore("Backed Up Setups");
+            Section = Own(new SetupSectionViewModel(MetadataCache, deviceNameCache, Shell.CommsManager, this, this,
+                new AutoSetupBackupFactory(backups, FileManipulator.Instance),
+                new SetupRestore(SetupSectionViewModel.SetupsDirectory, backups, FileManipulator.Instance),
+                diagnosticOptions,
+                new DismissedSetupUpdatesCache(Path.Combine(hidden, "Dismissed" + Guid.NewGuid().ToString("N")), MetadataCache),
+                Own(new SetupOptions(Path.Combine(hidden, "SetupOptions" + Guid.NewGuid().ToString("N")), false)),
+                new TagsDialogDisplayer(this),
+                Own(new FavoriteSetups(Path.Combine(hidden, "Favorites" + Guid.NewGuid().ToString("N")))),
+                new SetupsColumnOptionsDisplayer(this),
+                this,
+                SetupVersionControl.Instance,
+                FileDialogDisplayer.Instance,
+                new SetupComparisonDialogDisplayer(this, this),
+                new ChangelogDialogDisplayer(this),
+                Own(new TagColorCache(Path.Combine(hidden, "Tags" + Guid.NewGuid().ToString("N"))))));
+            Section.Initialize();
+        }
+
+        public Shell Shell { get; }
+
+        public MetadataCache MetadataCache { get; }
+
+        public SetupSectionViewModel Section { get; }
+
+        public SetupRepositoryViewModel Repository => (SetupRepositoryViewModel)Section.SetupRepository;
+
+        /// <summary>The answer of every message box; the texts shown are kept in <see cref="Messages"/>.</summary>
+        public MessageBoxResult Answer { get; set; } = MessageBoxResult.OK;
+
+        public List<string> Messages { get; } = new List<string>();
+
+        /// <summary>The versions (version, manufacturer version) the last version window listed.</summary>
+        public List<Tuple<int, int>> ListedVersions { get; } = new List<Tuple<int, int>>();
+
+        public void ShowManageSetupVersions(IManageSetupVersionsViewModel viewModel)
+        {
+            ListedVersions.Clear();
+            ListedVersions.AddRange(viewModel.Versions.Select(version => Tuple.Create(version.Version, version.ManufacturerVersion)));
+        }
+
+        public Window MainWindow { get; set; } = new Window();
+
+        public event SessionEndingCancelEventHandler SessionEnding
+        {
+            add { }
+            remove { }
+        }
+
+        public object FindResource(object resourceKey) => null;
+
+        public MessageBoxResult Show(Window owner, string messageText, string caption, MessageBoxButton button, MessageBoxImage icon, Style messageBoxStyle) => Show(messageText);
+
+        public MessageBoxResult Show(Window owner, string messageText, string caption, MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult) => Show(messageText);
+
+        public MessageBoxResult Show(Window owner, string messageText, string caption, MessageBoxButton button, MessageBoxImage icon) => Show(messageText);
+
+        private MessageBoxResult Show(string messageText)
+        {
+            Messages.Add(messageText);
+            return Answer;
+        }
+
+        /// <summary>Makes a setup through the shell's create view model; gives its file in the repository.</summary>
+        public string CreateSetup(string name)
+        {
+            var create = new CreateSetupViewModel(MetadataCache, new DismissedSetupUpdatesCache(Path.Combine(Shell.Folder, "Dismissed"), MetadataCache),
+                new DeviceNameCache(Path.Combine(Shell.Folder, "CreateNames.bin")), Repository) { Name = name };
+            create.CreateCommand.Execute(null);
+            Assert.True(create.IsComplete);
+            return Path.Combine(SetupSectionViewModel.SetupsDirectory, name + MetadataPackage.FileExtensionWithPeriod);
+        }
+
+        /// <summary>
+        /// What the stand-in's metadata sets up for its setups when its context is made: its channel rules.
+        /// </summary>
+        public static void OnMetadataStartup()
+        {
+            ChannelRequirement.MaximumAllowedRate = 100;
+            ChannelRequirement.MaximumAllowedSynchronousRate = 100;
+            Channel.NameValidationPattern = @"^[A-Za-z][A-Za-z0-9_ ]*$";
+            Channel.NameValidationFailureMessage = "A channel name starts with a letter and holds letters, digits, spaces and underscores.";
+        }
+
+        /// <summary>Gets the editor of an open setup (its inner view model's; the metadata runs in this domain here).</summary>
+        public static SetupEditorViewModel Editor(OuterSetupViewModel setup)
+        {
+            object inner = typeof(OuterSetupViewModel).GetField("m_innerViewModel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(setup);
+            return (SetupEditorViewModel)inner.GetType().GetField("m_setupEditorViewModel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(inner);
+        }
+
+        /// <summary>Changes a setup file as the setups part opens and saves it.</summary>
+        public static void Write(string file, Action<Setups.Setup> change)
+        {
+            using (var package = new SetupPackage(file, SetupPackage.GetDeviceFromConfiguration()))
+            {
+                change(package.Setup);
+                package.SaveToCurrentPackage();
+            }
+        }
+
+        /// <summary>Reads a setup file as the setups part opens it, for the device of the metadata.</summary>
+        public static T Read<T>(string file, Func<Setups.Setup, T> read)
+        {
+            using (var package = new SetupPackage(file, SetupPackage.GetDeviceFromConfiguration()))
+                return read(package.Setup);
+        }
+
+        private T Own<T>(T disposable) where T : IDisposable
+        {
+            m_disposables.Insert(0, disposable);
+            return disposable;
+        }
+
+        public void Dispose()
+        {
+            foreach (var disposable in m_disposables)
+                disposable.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The setups section of the shell (the setup repository, the setup editor's outer and inner view models, the
+    /// comparison and the versions) over the setups part, with the repository in a folder of the test run.
+    /// </summary>
+    public sealed class SetupTests
+    {
+        private static string NewName() => "Setup" + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        [Fact]
+        public void ANewSetupIsMadeForTheChosenDeviceAndListedInTheRepository()
+        {
+            using (var section = new SetupSection())
+            {
+                string name = NewName();
+                string file = section.CreateSetup(name);
+
+                Assert.True(File.Exists(file));
+                var listed = section.Repository.SetupsInRepository.Single(setup => setup.Name == name);
+                Assert.Equal(file, listed.FilePath);
+                Assert.Contains(listed, section.Repository.SelectedSetups);
+                using (var package = MetadataPackage.OpenRead(file))
+                    Assert.Equal("StandIn", package.MetadataKey.MetadataName);
+            }
+        }
+
+        [Fact]
+        public void AChannelAddedAndNamedInTheEditorIsSavedToTheSetupFile()
+        {
+            string file;
+            using (var section = new SetupSection())
+            {
+                file = section.CreateSetup(NewName());
+                var setup = (OuterSetupViewModel)section.Section.OpenSetup(file, true, false);
+                var navigation = SetupSection.Editor(setup).NavigationServiceViewModel;
+
+                // The math node's page, from the editor's list of nodes, and a channel added and named on it.
+                navigation.NavigationService.NavigateTo(navigation.Nodes.Single(node => node.Node is MathNode).Node);
+                var math = Assert.IsType<MathNodeRootViewModel>(navigation.NavigationService.CurrentRootViewModel);
+                math.AddMathChannelCommand.Execute(null);
+                math.MathChannels.Items.Single().Channel.Name = "Speed";
+                Assert.True(setup.HasUnsavedChanges);
+                Assert.EndsWith("*", setup.Title);
+
+                Assert.True(section.Section.SaveSetup(setup));
+                Assert.False(setup.HasUnsavedChanges);
+            }
+
+            Assert.Equal(new[] { "Speed" }, SetupSection.Read(file, setup => setup.SetupNodes.OfType<MathNode>().Single().Channels.Select(channel => channel.Name).ToList()));
+        }
+
+        [Fact]
+        public void TwoSetupsThatDifferInOneEquationCompareWithThatOneDifference()
+        {
+            using (var section = new SetupSection())
+            {
+                string first = section.CreateSetup(NewName());
+                string second = section.CreateSetup(NewName());
+                SetupSection.Write(first, setup => setup.SetupNodes.OfType<MathNode>().Single().Channels.Add("Speed", MathNode.MathChannelType).Function.Equation = "1");
+                SetupSection.Write(second, setup => setup.SetupNodes.OfType<MathNode>().Single().Channels.Add("Speed", MathNode.MathChannelType).Function.Equation = "2");
+
+                section.Repository.SelectedSetups.Clear();
+                foreach (string file in new[] { first, second })
+                    section.Repository.SelectedSetups.Add(section.Repository.SetupsInRepository.Single(setup => setup.FilePath == file));
+                section.Repository.CompareSetupsCommand.Execute(null);
+
+                var comparison = Assert.IsType<SetupComparisonViewModel>(Assert.Single(section.Section.OpenSetupComparisons));
+                Assert.True(comparison.HasDifferences);
+                var differences = comparison.NodePairs.SelectMany(pair => pair.RecursiveChildrenIncludingSelf).SelectMany(pair => pair.Properties)
+                    .Where(property => property.State != SetupComparisonState.NoDifferences).ToList();
+                var difference = Assert.Single(differences);
+                Assert.Equal(new object[] { "1", "2" }, new[] { difference.SourceValue, difference.TargetValue });
+            }
+        }
+
+        [Fact]
+        public void AVersionMadeInTheEditorIsListedAmongTheSetupsVersions()
+        {
+            using (var section = new SetupSection())
+            {
+                string file = section.CreateSetup(NewName());
+                var setup = (OuterSetupViewModel)section.Section.OpenSetup(file, true, false);
+                var versionControl = SetupSection.Editor(setup).VersionControlViewModel;
+                Assert.Equal(1, versionControl.Version);
+
+                versionControl.IncrementVersionCommand.Execute(null);
+                Assert.Equal(1, setup.Version);
+                Assert.Equal(2, versionControl.Version);
+                // The versions of a setup are managed while it is closed.
+                Assert.True(section.Section.CloseSetup(setup));
+
+                section.Repository.SelectedSetups.Clear();
+                section.Repository.SelectedSetups.Add(section.Repository.SetupsInRepository.Single(listed => listed.FilePath == file));
+                section.Repository.ManageSetupVersionsCommand.Execute(null);
+                Assert.Contains(Tuple.Create(1, 0), section.ListedVersions);
+            }
+        }
+    }
+}
