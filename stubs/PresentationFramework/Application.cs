@@ -55,7 +55,12 @@ namespace System.Windows
 			{
 				// The compiler makes an internal field of the view for each named element.
 				bool isNamedElement = field.IsAssembly && typeof(DependencyObject).IsAssignableFrom(field.FieldType);
-				if (isNamedElement && field.GetValue(component) == null && !field.FieldType.IsAbstract && field.FieldType.GetConstructor(Type.EmptyTypes) != null)
+				if (!isNamedElement || field.GetValue(component) != null)
+					continue;
+				// A name on the view's root element names the view itself.
+				if (field.FieldType == component.GetType())
+					field.SetValue(component, component);
+				else if (!field.FieldType.IsAbstract && field.FieldType.GetConstructor(Type.EmptyTypes) != null)
 					field.SetValue(component, Activator.CreateInstance(field.FieldType));
 			}
 		}
