@@ -1,4 +1,5 @@
-// A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): no windows are shown.
+// A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): an application that never runs.
+// As WPF's does, it makes the "pack" URIs of resources known, and it keeps the list of its windows.
 
 using System.IO.Packaging;
 using System.Reflection;
@@ -6,7 +7,6 @@ using System.Windows.Threading;
 
 namespace System.Windows
 {
-	/// <summary>The application of the domain: the last one made is <see cref="Current"/>.</summary>
 	public class Application : DispatcherObject
 	{
 		static Application()
@@ -22,9 +22,9 @@ namespace System.Windows
 
 		public static Application Current { get; private set; }
 
-		public Window MainWindow { get; set; }
-
 		public ShutdownMode ShutdownMode { get; set; }
+
+		public Window MainWindow { get; set; }
 
 		public WindowCollection Windows { get; } = new WindowCollection();
 
@@ -55,7 +55,12 @@ namespace System.Windows
 			{
 				// The compiler makes an internal field of the view for each named element.
 				bool isNamedElement = field.IsAssembly && typeof(DependencyObject).IsAssignableFrom(field.FieldType);
-				if (isNamedElement && field.GetValue(component) == null && !field.FieldType.IsAbstract && field.FieldType.GetConstructor(Type.EmptyTypes) != null)
+				if (!isNamedElement || field.GetValue(component) != null)
+					continue;
+				// A name on the view's root element names the view itself.
+				if (field.FieldType == component.GetType())
+					field.SetValue(component, component);
+				else if (!field.FieldType.IsAbstract && field.FieldType.GetConstructor(Type.EmptyTypes) != null)
 					field.SetValue(component, Activator.CreateInstance(field.FieldType));
 			}
 		}

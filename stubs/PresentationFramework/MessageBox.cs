@@ -2,17 +2,29 @@
 
 namespace System.Windows
 {
-	/// <summary>No message box can be shown here: a test that reaches one fails with the message it would show.</summary>
-	public static class MessageBox
+	/// <summary>
+	/// No one can answer a message box here: showing one fails with its text.
+	/// </summary>
+	public sealed class MessageBox
 	{
 		public static MessageBoxResult Show(Window owner, string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon)
 		{
-			throw new InvalidOperationException("A message box would be shown: " + messageBoxText);
+			return Show(messageBoxText, caption, button, icon, MessageBoxResult.None);
+		}
+
+		public static MessageBoxResult Show(Window owner, string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult)
+		{
+			return Show(messageBoxText, caption, button, icon, defaultResult);
 		}
 
 		public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon)
 		{
-			throw new InvalidOperationException("A message box would be shown: " + messageBoxText);
+			return Show(messageBoxText, caption, button, icon, MessageBoxResult.None);
+		}
+
+		public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult)
+		{
+			throw new InvalidOperationException("A message box would be shown: " + caption + ": " + messageBoxText);
 		}
 	}
 }

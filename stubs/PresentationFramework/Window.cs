@@ -8,11 +8,16 @@ namespace System.Windows
 {
 	/// <summary>
 	/// A window that is never drawn. ShowDialog runs the dispatcher, as the real modal loop does, until the window is
-	/// closed (by its own code, e.g. when the work it shows ends).
+	/// closed (by its own code, e.g. when the work it shows ends). It is listed by the application while open.
 	/// </summary>
 	public class Window : ContentControl
 	{
 		private DispatcherFrame m_dialogFrame;
+
+		public Window()
+		{
+			Application.Current?.Windows.Add(this);
+		}
 
 		public string Title { get; set; }
 
@@ -61,7 +66,6 @@ namespace System.Windows
 		private void Open()
 		{
 			IsVisible = true;
-			Application.Current?.Windows.Add(this);
 		}
 
 		protected virtual void OnClosing(CancelEventArgs e)

@@ -5,26 +5,30 @@ using System.Collections.Generic;
 
 namespace System.Windows
 {
-	/// <summary>The windows of the application that are shown.</summary>
+	/// <summary>
+	/// The application's open windows, in the order they were created.
+	/// </summary>
 	public sealed class WindowCollection : ICollection
 	{
 		private readonly List<Window> m_windows = new List<Window>();
 
 		public int Count => m_windows.Count;
 
-		public bool IsSynchronized => false;
-
-		public object SyncRoot => m_windows;
-
 		public Window this[int index] => m_windows[index];
 
-		public void CopyTo(Array array, int index) => ((ICollection)m_windows).CopyTo(array, index);
+		bool ICollection.IsSynchronized => false;
+
+		object ICollection.SyncRoot => m_windows;
+
+		public void CopyTo(Window[] array, int index) => m_windows.CopyTo(array, index);
+
+		void ICollection.CopyTo(Array array, int index) => ((ICollection)m_windows).CopyTo(array, index);
 
 		public IEnumerator GetEnumerator() => m_windows.ToArray().GetEnumerator();
 
 		internal void Add(Window window) => m_windows.Add(window);
 
-		// By reference: Mono's DependencyObject.Equals is not implemented.
-		internal void Remove(Window window) => m_windows.RemoveAll(shown => ReferenceEquals(shown, window));
+		// By reference: Mono's DependencyObject has no equality.
+		internal void Remove(Window window) => m_windows.RemoveAll(w => ReferenceEquals(w, window));
 	}
 }

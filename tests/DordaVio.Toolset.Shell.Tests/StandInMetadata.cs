@@ -166,8 +166,8 @@ namespace DordaVio.Toolset.Shell.Tests
             message.SetData(packed.ToArray());
             using (var handler = new AsyncDataSetSocketHandler(new IPEndPoint(device, new DeviceSettings().OSPort), TimeSpan.FromSeconds(10), false))
             {
-                Assert.Equal(SocketHandlerResult.Succeeded, handler.Connect(CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
-                Assert.Equal(SocketHandlerResult.Succeeded, handler.SendMessage(message, null, CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
+                Xunit.Assert.Equal(SocketHandlerResult.Succeeded, handler.Connect(CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
+                Xunit.Assert.Equal(SocketHandlerResult.Succeeded, handler.SendMessage(message, null, CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
             }
         }
 
