@@ -7,7 +7,6 @@ using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Threading;
 using DordaVio.Toolset.Ethernet;
 using DordaVio.Toolset.FileHandling;
@@ -52,7 +51,7 @@ namespace DordaVio.Toolset.Shell.Tests
     /// <summary>
     /// The setups section as the shell makes it (ShellViewModel), over the shell's services (<see cref="Shell"/>) and
     /// the metadata of the stand-in device, with the user's store (and so the setup repository) in a folder of the
-    /// test run. Dialogs are never shown: message boxes are answered by <see cref="Answer"/>, the versions window is read.
+    /// test run. Dialogs are never shown: message boxes are answered OK, the versions window is read.
     /// </summary>
     internal sealed class SetupSection : IDisposable, ICurrentApplicationWrapper, IStyledMessageBoxHelper, IManageSetupVersionsDisplayer
     {
@@ -133,11 +132,6 @@ namespace DordaVio.Toolset.Shell.Tests
 
         public SetupRepositoryViewModel Repository => (SetupRepositoryViewModel)Section.SetupRepository;
 
-        /// <summary>The answer of every message box; the texts shown are kept in <see cref="Messages"/>.</summary>
-        public MessageBoxResult Answer { get; set; } = MessageBoxResult.OK;
-
-        public List<string> Messages { get; } = new List<string>();
-
         /// <summary>The versions (version, manufacturer version) the last version window listed.</summary>
         public List<Tuple<int, int>> ListedVersions { get; } = new List<Tuple<int, int>>();
 
@@ -157,17 +151,11 @@ namespace DordaVio.Toolset.Shell.Tests
 
         public object FindResource(object resourceKey) => null;
 
-        public MessageBoxResult Show(Window owner, string messageText, string caption, MessageBoxButton button, MessageBoxImage icon, Style messageBoxStyle) => Show(messageText);
+        public MessageBoxResult Show(Window owner, string messageText, string caption, MessageBoxButton button, MessageBoxImage icon, Style messageBoxStyle) => MessageBoxResult.OK;
 
-        public MessageBoxResult Show(Window owner, string messageText, string caption, MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult) => Show(messageText);
+        public MessageBoxResult Show(Window owner, string messageText, string caption, MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult) => MessageBoxResult.OK;
 
-        public MessageBoxResult Show(Window owner, string messageText, string caption, MessageBoxButton button, MessageBoxImage icon) => Show(messageText);
-
-        private MessageBoxResult Show(string messageText)
-        {
-            Messages.Add(messageText);
-            return Answer;
-        }
+        public MessageBoxResult Show(Window owner, string messageText, string caption, MessageBoxButton button, MessageBoxImage icon) => MessageBoxResult.OK;
 
         /// <summary>Makes a setup through the shell's create view model; gives its file in the repository.</summary>
         public string CreateSetup(string name)
