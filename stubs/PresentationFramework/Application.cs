@@ -23,9 +23,20 @@ namespace System.Windows
 
 		public ShutdownMode ShutdownMode { get; set; }
 
+		public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
+
 		public Window MainWindow { get; set; }
 
 		public WindowCollection Windows { get; } = new WindowCollection();
+
+		public object FindResource(object resourceKey)
+		{
+			if (!Resources.Contains(resourceKey))
+			{
+				throw new ResourceReferenceKeyNotFoundException("'" + resourceKey + "' resource not found.", resourceKey);
+			}
+			return Resources[resourceKey];
+		}
 
 		/// <summary>
 		/// Loads the XAML of a component: nothing is drawn here, so the component keeps what its code sets.

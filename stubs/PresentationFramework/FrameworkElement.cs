@@ -2,7 +2,7 @@
 
 namespace System.Windows
 {
-	public class FrameworkElement : DependencyObject
+	public class FrameworkElement
 	{
 		public object DataContext { get; set; }
 

@@ -28,7 +28,6 @@ namespace System.Windows
 
 		internal void Add(Window window) => m_windows.Add(window);
 
-		// By reference: Mono's DependencyObject has no equality.
 		internal void Remove(Window window) => m_windows.RemoveAll(w => ReferenceEquals(w, window));
 	}
 }

@@ -66,7 +66,7 @@ namespace DordaVio.Toolset.Ethernet.States
             System.Runtime.Remoting.ObjectHandle wrapperHandle = device.ParentService.MetadataCache.CreateInstance<SendUpdatesManagerWrapper>(device.MetadataKey, parameters);
             // The sponsor keeps the remote wrapper's lease alive until Dispose unregisters it.
             m_wrapper = (SendUpdatesManagerWrapper)wrapperHandle.Unwrap();
-            ((IMarshalByRefObject)m_wrapper).GetLifetimeServiceAsILease().Register(m_sponsor);
+            ((IMarshalByRefObject)m_wrapper).GetLifetimeServiceAsILease()?.Register(m_sponsor);
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 // Dispose of the wrapper which will dispose of the send manager
                 if (m_wrapper != null)
                 {
-                    ((IMarshalByRefObject)m_wrapper).GetLifetimeServiceAsILease().Unregister(m_sponsor);
+                    ((IMarshalByRefObject)m_wrapper).GetLifetimeServiceAsILease()?.Unregister(m_sponsor);
 
                     m_wrapper.Dispose();
                     m_wrapper = null;
@@ -179,7 +179,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 // The progress is sponsored so its lease outlives the remote calls; Dispose
                 // releases it.
                 m_sendProgress = sendProgress;
-                ((ILease)m_sendProgress.GetLifetimeService()).Register(m_sponsor);
+                ((ILease)m_sendProgress.GetLifetimeService())?.Register(m_sponsor);
  
                 m_device = device;
                 m_parentDispatcher = parentDispatcher;
@@ -208,7 +208,7 @@ namespace DordaVio.Toolset.Ethernet.States
                     // Ditch the send progress
                     if (m_sendProgress != null)
                     {
-                        (m_sendProgress.GetLifetimeService() as ILease).Unregister(m_sponsor);
+                        (m_sendProgress.GetLifetimeService() as ILease)?.Unregister(m_sponsor);
                         m_sendProgress = null;
                     }
                     m_isDisposed = true;
@@ -226,7 +226,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 // Unlike in SendingState there is no disposed check, so the dialog can still be
                 // shown after teardown.
                 bool continueSending = false;
-                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
                     {
                         // Pop up a dialog  for the user to confirm they're okay with the warnings
                         SendWarningsDialogViewModel viewModel = new SendWarningsDialogViewModel(warningMessages, continueRequiresOverride);
@@ -293,7 +293,7 @@ namespace DordaVio.Toolset.Ethernet.States
             void ISendManagerCallback.OnPreSendCompleted(Guid setupIdentifier)
             {
                 // This is forwarded to the device even after Dispose.
-                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
                     {
                         m_device.OnPreSendComplete(setupIdentifier);
                     }));
@@ -309,7 +309,7 @@ namespace DordaVio.Toolset.Ethernet.States
             void ISendManagerCallback.OnProgressChanged(SendPhase sendPhase, Nullable<double> proportion, string summary, string details)
             {
                 // Null arguments leave the earlier values in place; the phase is always written.
-                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
                     {
                         // Check the send progress hasn't been terminated
                         if (m_sendProgress != null)
@@ -367,7 +367,7 @@ namespace DordaVio.Toolset.Ethernet.States
             void IAllowCancelCallback.OnAllowCancel(bool allowCancel)
             {
                 // This is ignored once the progress has been detached.
-                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
                     {
                         // Check the send progress hasn't been terminated
                         if (m_sendProgress != null)
@@ -382,7 +382,7 @@ namespace DordaVio.Toolset.Ethernet.States
             void IAllowCancelCallback.OnLongRunning(bool longRunning)
             {
                 // This is ignored once the progress has been detached.
-                m_parentDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
                     {
                         // Check the send progress hasn't been terminated
                         if (m_sendProgress != null)
