@@ -17,6 +17,11 @@ namespace System.Windows
 			return Show(messageBoxText, caption, button, icon, defaultResult);
 		}
 
+		public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon)
+		{
+			return Show(messageBoxText, caption, button, icon, MessageBoxResult.None);
+		}
+
 		public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult)
 		{
 			throw new InvalidOperationException("A message box would be shown: " + caption + ": " + messageBoxText);

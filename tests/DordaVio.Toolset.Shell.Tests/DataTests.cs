@@ -4,14 +4,25 @@ using System.IO;
 using System.IO.Packaging;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media;
+using DordaVio.DataAccess;
 using DordaVio.Toolset.DataSets;
 using DordaVio.Toolset.Ethernet;
+using DordaVio.Toolset.Metadata;
+using DordaVio.Toolset.Offload;
 using DordaVio.Toolset.PropertyDatabases;
+using DordaVio.Toolset.Setups;
+using DordaVio.Toolset.Shell.Offload;
+using DordaVio.Toolset.Shell.Offload;
 using DordaVio.Toolset.Shell.Watch;
+using DordaVio.Toolset.Shell.Watch.Interfaces;
+using DordaVio.Toolset.Telemetry;
+using DordaVio.Toolset.Telemetry.Service;
+using DordaVio.Toolset.Telemetry.Service.DecodeEngines;
 using Qualefen.Chp.Communication;
 using Qualefen.Chp.Communication.DataSets;
 using Qualefen.Chp.Communication.DataSets.Messages;
@@ -30,6 +41,9 @@ namespace DordaVio.Toolset.Shell.Tests
     {
         private static readonly IPAddress s_address = IPAddress.Parse("127.0.0.81");
         private static readonly Guid s_setupIdentifier = new Guid("6B1E0D3A-52C4-4F0E-9C7B-2E8A41D5F381");
+        private static readonly IPAddress s_offloadAddress = IPAddress.Parse("127.0.0.83");
+        private static readonly IPAddress s_radioAddress = IPAddress.Parse("127.0.0.82");
+        private const ushort s_telemetryKey = 0x5181;
         private const int s_timeoutSeconds = 40;
 
         [Fact]
@@ -58,7 +72,122 @@ namespace DordaVio.Toolset.Shell.Tests
                     }
 
                     Assert.True(Shell.PumpUntil(() => values.Values.All(v => v.Count > 1), s_timeoutSeconds));
+                    Call(watch, "Save");
                 }
+
+                // The next start shows the page saved (in the settings store's Watch.xml) with its channels.
+                using (var watch = (IDisposable)New("Watch.ViewModel.WatchSectionViewModel", shell.CommsManager, Field(shell, "m_channelDatabase"),
+                    Field(shell, "m_telemetryService"), shell.EthernetService, new DiagnosticOptions(Path.Combine(shell.Folder, "Watch.bin"))))
+                {
+                    Call(watch, "Initialize");
+                    var list = (IList<WatchChannel>)Get(((IEnumerable<object>)Get(Get(watch, "SelectedPage"), "WatchControls")).Single(), "WatchChannels");
+                    Assert.Equal(new[] { "Engine speed", "Oil pressure" }, list.Select(c => c.ChannelName));
+                }
+            }
+        }
+
+        [Fact]
+        public void ARadioSourceFedWithFramesShowsWhatItDecoded()
+        {
+            using (var shell = new Shell())
+            using (new UserStore(shell.Folder))
+            {
+                UseShellResources();
+                var options = new TelemetryOptions(Path.Combine(shell.Folder, "Radio.bin"), false) { DataAnalysisClientsPort = 0 };
+                var cache = new PCPrivateDataSetCache(Path.Combine(shell.Folder, "RadioPCPrivate"));
+                var channelDatabase = (ChannelDatabase)Field(shell, "m_channelDatabase");
+                using (var telemetry = new TelemetryService(cache, channelDatabase, options, new OffloadOptions(Path.Combine(shell.Folder, "Radio.offload"), null, false),
+                    (IDeviceCategoryCache)Field(shell, "m_deviceCategoryCache")))
+                using (var watch = (IDisposable)New("Watch.ViewModel.WatchSectionViewModel", shell.CommsManager, channelDatabase, telemetry, shell.EthernetService,
+                    new DiagnosticOptions(Path.Combine(shell.Folder, "Watch.bin"))))
+                {
+                    var radio = (UdpEthernetRadio)options.Sources.Create(SourceType.UdpEthernetRadio);
+                    radio.Location = s_radioAddress.ToString();
+                    radio.Port = FreeUdpPort();
+                    options.Sources.Add(radio);
+                    var source = ((IEnumerable<ITelemetryViewModel>)Get(watch, "TelemetrySources")).OfType<IRadioViewModel>().Single();
+                    InstallTelemetrySetup(cache, (RadioDecodeEngine)source.DecodeEngine);
+                    Assert.True(Shell.PumpUntil(() => ((UdpEthernetDecodeEngine)source.DecodeEngine).LocalEndPoint != null, s_timeoutSeconds));
+
+                    using (var client = new UdpClient(new IPEndPoint(s_radioAddress, 0)))
+                    {
+                        byte[] frames = Frame(ChannelPacket(1700000000, 3000)).Concat(Frame(ChannelPacket(1700000001, 9999), 0x5a5a)).Concat(Frame(ChannelPacket(1700000002, 4500))).ToArray();
+                        client.Send(frames, frames.Length, new IPEndPoint(s_radioAddress, radio.Port));
+                    }
+
+                    // The packets counted (one with a bad checksum) and the setup and device the telemetry key stands for.
+                    Assert.True(Shell.PumpUntil(() => source.NumberOfTelemetryPackets == 3 && source.NumberOfBadTelemetryPackets == 1 && source.SetupName == "Race"
+                        && source.DeviceName.StartsWith("Car", StringComparison.Ordinal), s_timeoutSeconds));
+                }
+            }
+        }
+
+        [Fact]
+        public void TheDataPageOffloadsTheDevicesOutingIntoTheOffloadFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "ShellOffload" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                LogOuting(Path.Combine(folder, "Device"));
+                // On an STA thread, as the shell's: the data access objects (016) need one.
+                Sta.Run(() => OffloadAndReadBack(folder));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        private static void OffloadAndReadBack(string folder)
+        {
+            string setupFile = Path.Combine(folder, "Setup" + MetadataPackage.FileExtensionWithPeriod);
+            string offloadFolder = Path.Combine(folder, "Offloaded");
+            using (var shell = WithoutMonoWatcher(() => new Shell()))
+            using (new UserStore(shell.Folder))
+            {
+                UseShellResources();
+                UseShellOutingProperties();
+                var metadataCache = (MetadataCache)Field(shell, "m_metadataCache");
+                StandInMetadata.Install(metadataCache);
+                Guid setupIdentifier;
+                using (var setup = new SetupPackage(setupFile, StandInMetadata.CreateDevice()))
+                {
+                    setup.SaveToCurrentPackage();
+                    setupIdentifier = setup.Setup.UniqueIdentifier;
+                }
+
+                using (DeviceStandIn.Start(s_offloadAddress, new DeviceSettings { SetupIdentifier = setupIdentifier, OutingFolder = Path.Combine(folder, "Device") }, null))
+                {
+                    // The device holds the setup's PC private data set.
+                    var pcPrivate = new MemoryBackedDataSetStore();
+                    StandInMetadata.WritePCPrivate(pcPrivate, setupIdentifier, File.ReadAllBytes(setupFile));
+                    StandInMetadata.StorePCPrivate(s_offloadAddress, pcPrivate);
+
+                    var offloadOptions = (OffloadOptions)Field(shell, "m_offloadOptions");
+                    offloadOptions.RootOffloadPath = offloadFolder;
+                    var settings = new RluOffloadSettings(offloadOptions, new PCPrivateDataSetCache(Path.Combine(shell.Folder, "PCPrivate")), (ChannelDatabase)Field(shell, "m_channelDatabase"),
+                        metadataCache, shell.DeviceNameCache, (IDeviceCategoryCache)Field(shell, "m_deviceCategoryCache"));
+                    using (var section = new OffloadSectionViewModel(shell.CommsManager, shell.EthernetService, offloadOptions, settings) { IsSelected = true })
+                    {
+                        shell.EthernetService.AddDevice(s_offloadAddress);
+                        Assert.True(Shell.PumpUntil(() => section.OffloadableItems.Count == 1, s_timeoutSeconds));
+                        OffloadViewModelBase device = section.OffloadableItems.Single();
+                        device.IsExpanded = true;
+                        Assert.True(Shell.PumpUntil(() => device.Outings.Any(), s_timeoutSeconds));
+
+                        section.OffloadAllCommand.Execute(null);
+
+                        Assert.True(Shell.PumpUntil(() => device.Outings.Single().Outing.Status.State == OutingOffloadState.Offloaded, s_timeoutSeconds), device.LastError);
+                    }
+                }
+            }
+
+            // The data file, where the offload options put it, reads back through the data access part.
+            using (var data = new PdsFileReader())
+            {
+                data.Open(Directory.EnumerateFiles(offloadFolder, "*", SearchOption.AllDirectories).Single());
+                Assert.Equal(1, data.Reader.GetOutingInformation().OutingNumber);
+                Assert.Equal(new double[] { 1000, 2000, 3000, 4000 }, data.Reader.GetChannelData(StandInMetadata.LoggedChannel, out _));
             }
         }
 
@@ -78,6 +207,19 @@ namespace DordaVio.Toolset.Shell.Tests
             resources["DefaultFontFamily"] = new FontFamily("Segoe UI");
             resources["DefaultFontSize"] = 12.0;
             resources["ForegroundBrush"] = new SolidColorBrush(Colors.Black);
+        }
+
+        /// <summary>
+        /// The outing properties of the application's resources (App.xaml) that the offload path's tokens name.
+        /// </summary>
+        private static void UseShellOutingProperties()
+        {
+            if (OutingProperties.Instance == null)
+            {
+                var properties = new OutingProperties();
+                properties.Properties.Add(new OutingProperty { Token = "Id", Property = "Id", Name = "Device Id" });
+                properties.Properties.Add(new OutingProperty { Token = "Location", Property = "Location", Name = "Location" });
+            }
         }
 
         /// <summary>
@@ -107,6 +249,153 @@ namespace DordaVio.Toolset.Shell.Tests
         private static object Call(object target, string method, params object[] arguments)
         {
             return target.GetType().GetMethod(method, s_members).Invoke(target, arguments);
+        }
+
+        /// <summary>
+        /// Puts in the telemetry cache the PC private of a setup "Race" of the device "Car" (1234) whose telemetry
+        /// table 0 holds one channel, EngineSpeed (S16, 1 Hz), and its telemetry key in the decode cache.
+        /// </summary>
+        private static void InstallTelemetrySetup(PCPrivateDataSetCache cache, RadioDecodeEngine radio)
+        {
+            Guid setupIdentifier = Guid.NewGuid();
+            using (IDataSetStore root = new MemoryBackedDataSetStore())
+            {
+                IDataSetStore pcPrivate = root.Stores[DataSetStoreOperations.PCPrivateStoreName];
+                new SetupInformationDataSet(setupIdentifier, "Race", DateTime.Now, string.Empty, 0, "Car", true, "Car", new Version(1, 0), "Car", false).CreateDataSet(pcPrivate);
+                var channels = new ChannelInformationDataSet(setupIdentifier, new MemoryStream());
+                channels.AddChannel(new ChannelInformation("EngineSpeed", 1, DataType.S16, Quantity.None, "rpm", false, false, string.Empty, Enumerable.Empty<string>()));
+                channels.CreateDataSet(pcPrivate);
+                var telemetry = new TelemetryChannelsDataSet(setupIdentifier);
+                telemetry.AddChannel(0, "EngineSpeed", 1, false);
+                telemetry.SetStatisticsChannelNames(radio.CoverageName, radio.NumberOfTelemetryPacketsName, radio.NumberOfBadTelemetryPacketsName,
+                    radio.TelemetryReceptionThroughputName, radio.AmountOfBadDataReceivedName, radio.ReceptionStatusName);
+                telemetry.CreateDataSet(pcPrivate);
+                new EventDecodeDataSet(setupIdentifier, 64).CreateDataSet(pcPrivate);
+
+                string packed = Path.Combine(Path.GetTempPath(), "ShellTestsSetup" + Guid.NewGuid().ToString("N"));
+                SendCache.SaveDataSetStoreToDirectory(root, packed);
+                using (Stream stream = File.OpenRead(Path.Combine(packed, DataSetStoreOperations.PCPrivateDataSetName)))
+                {
+                    cache.CopyDataSetIn(setupIdentifier, stream);
+                }
+
+                Directory.Delete(packed, true);
+            }
+
+            TelemetryDecodeCache.Persist(new TelemetryDecodeInformation(s_telemetryKey, setupIdentifier, "Car", 1234, DateTime.Now));
+        }
+
+        /// <summary>
+        /// A radio frame: the sync bytes FF EF, the payload length, the payload and its CRC-16 (CCITT, seed FFFF, high
+        /// byte first), spoilt by the mask given.
+        /// </summary>
+        private static byte[] Frame(byte[] payload, ushort spoil = 0)
+        {
+            ushort crc = 0xffff;
+            foreach (byte b in payload)
+            {
+                crc ^= (ushort)(b << 8);
+                for (int bit = 0; bit < 8; bit++)
+                {
+                    crc = (crc & 0x8000) != 0 ? (ushort)((crc << 1) ^ 0x1021) : (ushort)(crc << 1);
+                }
+            }
+
+            crc ^= spoil;
+            return new byte[] { 0xff, 0xef, (byte)payload.Length }.Concat(payload).Concat(new[] { (byte)(crc >> 8), (byte)crc }).ToArray();
+        }
+
+        /// <summary>
+        /// A channel packet of table 0: type and table, the telemetry key (big-endian), outing 7, then the second
+        /// (UNIX time), the offset 0 and the sample of that second.
+        /// </summary>
+        private static byte[] ChannelPacket(int unixSecond, short engineSpeed)
+        {
+            var payload = new List<byte> { 0x00, (byte)(s_telemetryKey >> 8), unchecked((byte)s_telemetryKey), 7, 0 };
+            payload.AddRange(BitConverter.GetBytes(unixSecond));
+            payload.AddRange(new byte[] { 0, 0, 0 });
+            payload.AddRange(BitConverter.GetBytes(engineSpeed));
+            return payload.ToArray();
+        }
+
+        private static int FreeUdpPort()
+        {
+            using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                socket.Bind(new IPEndPoint(s_radioAddress, 0));
+                return ((IPEndPoint)socket.LocalEndPoint).Port;
+            }
+        }
+
+        /// <summary>
+        /// Writes the files a stand-in logger holds for outing 1: one log file with four samples of the setup's channel
+        /// (id 1, U16) 0.1 s apart, in the device's byte order, and the outing's rate, event and fast lap files.
+        /// </summary>
+        private static void LogOuting(string deviceFolder)
+        {
+            string logFolder = Directory.CreateDirectory(Path.Combine(deviceFolder, "var", "log")).FullName;
+            var block = new MemoryStream();
+            var writer = new ByteStreamWriter(block, new DeviceSettings().IsLittleEndian, true);
+            writer.Write(1);
+            writer.Write(new DateTime(2026, 5, 6, 7, 8, 9, DateTimeKind.Utc).ToPdsTicks());
+            writer.Write(1000000L);
+            writer.Write(4u);
+            foreach (ushort value in new ushort[] { 1000, 2000, 3000, 4000 })
+            {
+                writer.Write(value);
+            }
+
+            File.WriteAllBytes(Path.Combine(logFolder, "01_001_00001.log"), block.ToArray());
+            File.WriteAllText(Path.Combine(logFolder, "01_001.rate"), "Logger 01 Outing 001 Rate 10 Hz\r\n", System.Text.Encoding.ASCII);
+            File.WriteAllBytes(Path.Combine(logFolder, "001.event"), new byte[0]);
+            File.WriteAllBytes(Path.Combine(logFolder, "001.fast"), new byte[0]);
+        }
+
+        /// <summary>
+        /// Opens the shell's caches with Mono's managed file watcher off: it races the metadata cache's own creation of
+        /// its files.
+        /// </summary>
+        private static T WithoutMonoWatcher<T>(Func<T> open)
+        {
+            string watcher = Environment.GetEnvironmentVariable("MONO_MANAGED_WATCHER");
+            Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
+            try
+            {
+                return open();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", watcher);
+            }
+        }
+
+        /// <summary>
+        /// Runs a test on a thread with apartment state STA, as the shell's.
+        /// </summary>
+        private static class Sta
+        {
+            public static void Run(Action action)
+            {
+                Exception failure = null;
+                var thread = new Thread(() =>
+                {
+                    try
+                    {
+                        action();
+                    }
+                    catch (Exception e)
+                    {
+                        failure = e;
+                    }
+                });
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
+                Assert.True(thread.Join(TimeSpan.FromSeconds(4 * s_timeoutSeconds)), "The test did not finish in time.");
+                if (failure != null)
+                {
+                    throw new Exception(failure.Message, failure);
+                }
+            }
         }
 
         /// <summary>

@@ -1,4 +1,4 @@
-// A stand-in for WPF's PresentationCore under Mono (see the project file): an image named by its URI or given as a
+// A stand-in for WPF's PresentationCore under Mono (see the project file): an image named by its URI or given by a
 // stream, never decoded.
 
 using System.IO;
