@@ -35,12 +35,12 @@ namespace System.Windows
 
 		public void Show()
 		{
-			IsVisible = true;
+			Open();
 		}
 
 		public bool? ShowDialog()
 		{
-			IsVisible = true;
+			Open();
 			m_dialogFrame = new DispatcherFrame();
 			Dispatcher.PushFrame(m_dialogFrame);
 			return DialogResult;
@@ -61,6 +61,11 @@ namespace System.Windows
 				m_dialogFrame.Continue = false;
 				m_dialogFrame = null;
 			}
+		}
+
+		private void Open()
+		{
+			IsVisible = true;
 		}
 
 		protected virtual void OnClosing(CancelEventArgs e)
