@@ -6,8 +6,9 @@ namespace DordaVio.Toolset
 {
     /// <summary>
     /// Names the application and the folders where it keeps the user's files: the root store
-    /// under the user's local application data, and a hidden store inside it for the files the
-    /// application keeps for itself (caches, options).
+    /// under the user's local application data, and a hidden store beside it for the files the
+    /// application keeps for itself (caches, options). Each Toolset version (major.minor) has a
+    /// folder of its own in both, which the settings migration looks for.
     /// </summary>
     public static class ApplicationDetails
     {
@@ -58,7 +59,7 @@ namespace DordaVio.Toolset
         {
             get
             {
-                string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), RootStoreName);
+                string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), RootStoreName, ShortVersion);
                 Directory.CreateDirectory(path);
                 return path;
             }
@@ -71,9 +72,9 @@ namespace DordaVio.Toolset
         {
             get
             {
-                var directory = Directory.CreateDirectory(Path.Combine(RootStore, s_hiddenStoreName));
+                var directory = Directory.CreateDirectory(Path.Combine(Directory.GetParent(RootStore).FullName, s_hiddenStoreName));
                 directory.Attributes |= FileAttributes.Hidden;
-                return directory.FullName;
+                return directory.CreateSubdirectory(ShortVersion).FullName;
             }
         }
 

@@ -28,7 +28,7 @@ namespace DordaVio.Toolset.MetadataInstaller.Tests
             File.WriteAllText(Path.Combine(m_root, "files", "Device.xml"), "<Device />");
         }
 
-        private string RootStore => Path.Combine(m_root, "data", ApplicationDetails.RootStoreName);
+        private string RootStore => Path.Combine(m_root, "data", ApplicationDetails.RootStoreName, ApplicationDetails.ShortVersion);
 
         private string SetupsStore => Path.Combine(RootStore, "Setups");
 
@@ -143,7 +143,7 @@ namespace DordaVio.Toolset.MetadataInstaller.Tests
 
         private bool IsCached(MetadataKey key)
         {
-            string folder = Path.Combine(RootStore, ".Toolset", MetadataCache.StoreName);
+            string folder = Path.Combine(RootStore, "..", ".Toolset", ApplicationDetails.ShortVersion, MetadataCache.StoreName);
             using (var names = new DeviceNameCache(Path.Combine(m_root, "names.bin")))
             using (var cache = new MetadataCache(folder, false, new ChannelDatabase(), names, null))
             {
