@@ -26,8 +26,8 @@ namespace DordaVio.Toolset.Ethernet.Tests
     /// device maker ships it: a metadata package installed into the Toolset's metadata cache, the
     /// device description a setup is made from (one module, whose node compiles the setup's PC
     /// private data sets and the data set naming the setup, see <see cref="DeviceSettings.SetupGuidDataSet"/>),
-    /// and the device context the metadata registers for a connected device. Reuse: copy this file
-    /// (and its RunMethodOnStartup line) into a test project; see /work/tools/NOTES-stand-in-metadata.md.
+    /// and the device context the metadata registers for a connected device. The shell's tests compile
+    /// this file too.
     /// </summary>
     public static class StandInMetadata
     {

@@ -12,6 +12,7 @@ using System.Windows.Media;
 using DordaVio.DataAccess;
 using DordaVio.Toolset.DataSets;
 using DordaVio.Toolset.Ethernet;
+using DordaVio.Toolset.Ethernet.Tests;
 using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.Offload;
 using DordaVio.Toolset.PropertyDatabases;

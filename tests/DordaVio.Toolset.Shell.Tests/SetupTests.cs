@@ -9,6 +9,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 using DordaVio.Toolset.Ethernet;
+using DordaVio.Toolset.Ethernet.Tests;
 using DordaVio.Toolset.FileHandling;
 using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.PropertyDatabases;
