@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using DordaVio.DataAccess;
@@ -19,6 +20,7 @@ using DordaVio.Toolset.Setups;
 using DordaVio.Toolset.Shell.Offload;
 using DordaVio.Toolset.Shell.Offload;
 using DordaVio.Toolset.Shell.Watch;
+using DordaVio.Toolset.Shell.Watch.ViewModel;
 using DordaVio.Toolset.Shell.Watch.Interfaces;
 using DordaVio.Toolset.Telemetry;
 using DordaVio.Toolset.Telemetry.Service;
@@ -56,12 +58,10 @@ namespace DordaVio.Toolset.Shell.Tests
                 UseShellResources();
                 StorePCPrivate("Engine speed", "Oil pressure");
                 shell.CommsManager.ActiveDevice = AddAndWait(shell, d => d.WatchService != null);
-                // The live data page, as the shell makes it (its view models are the shell's own, not public).
-                using (var watch = (IDisposable)New("Watch.ViewModel.WatchSectionViewModel", shell.CommsManager, Field(shell, "m_channelDatabase"),
-                    Field(shell, "m_telemetryService"), shell.EthernetService, new DiagnosticOptions(Path.Combine(shell.Folder, "Watch.bin"))))
+                using (WatchSectionViewModel watch = CreateWatchSection(shell, (TelemetryService)Field(shell, "m_telemetryService")))
                 {
-                    Call(watch, "Initialize");
-                    var list = (IList<WatchChannel>)Get(((IEnumerable<object>)Get(Get(watch, "SelectedPage"), "WatchControls")).Single(), "WatchChannels");
+                    watch.Initialize();
+                    IWatchChannelCollection list = ((ChannelListViewModel)watch.SelectedPage.WatchControls.Single()).WatchChannels;
                     var values = new Dictionary<string, HashSet<double>>();
                     foreach (string name in new[] { "Engine speed", "Oil pressure" })
                     {
@@ -72,15 +72,14 @@ namespace DordaVio.Toolset.Shell.Tests
                     }
 
                     Assert.True(Shell.PumpUntil(() => values.Values.All(v => v.Count > 1), s_timeoutSeconds));
-                    Call(watch, "Save");
+                    watch.Save();
                 }
 
                 // The next start shows the page saved (in the settings store's Watch.xml) with its channels.
-                using (var watch = (IDisposable)New("Watch.ViewModel.WatchSectionViewModel", shell.CommsManager, Field(shell, "m_channelDatabase"),
-                    Field(shell, "m_telemetryService"), shell.EthernetService, new DiagnosticOptions(Path.Combine(shell.Folder, "Watch.bin"))))
+                using (WatchSectionViewModel watch = CreateWatchSection(shell, (TelemetryService)Field(shell, "m_telemetryService")))
                 {
-                    Call(watch, "Initialize");
-                    var list = (IList<WatchChannel>)Get(((IEnumerable<object>)Get(Get(watch, "SelectedPage"), "WatchControls")).Single(), "WatchChannels");
+                    watch.Initialize();
+                    IWatchChannelCollection list = ((ChannelListViewModel)watch.SelectedPage.WatchControls.Single()).WatchChannels;
                     Assert.Equal(new[] { "Engine speed", "Oil pressure" }, list.Select(c => c.ChannelName));
                 }
             }
@@ -98,14 +97,13 @@ namespace DordaVio.Toolset.Shell.Tests
                 var channelDatabase = (ChannelDatabase)Field(shell, "m_channelDatabase");
                 using (var telemetry = new TelemetryService(cache, channelDatabase, options, new OffloadOptions(Path.Combine(shell.Folder, "Radio.offload"), null, false),
                     (IDeviceCategoryCache)Field(shell, "m_deviceCategoryCache")))
-                using (var watch = (IDisposable)New("Watch.ViewModel.WatchSectionViewModel", shell.CommsManager, channelDatabase, telemetry, shell.EthernetService,
-                    new DiagnosticOptions(Path.Combine(shell.Folder, "Watch.bin"))))
+                using (WatchSectionViewModel watch = CreateWatchSection(shell, telemetry))
                 {
                     var radio = (UdpEthernetRadio)options.Sources.Create(SourceType.UdpEthernetRadio);
                     radio.Location = s_radioAddress.ToString();
                     radio.Port = FreeUdpPort();
                     options.Sources.Add(radio);
-                    var source = ((IEnumerable<ITelemetryViewModel>)Get(watch, "TelemetrySources")).OfType<IRadioViewModel>().Single();
+                    var source = watch.TelemetrySources.OfType<IRadioViewModel>().Single();
                     InstallTelemetrySetup(cache, (RadioDecodeEngine)source.DecodeEngine);
                     Assert.True(Shell.PumpUntil(() => ((UdpEthernetDecodeEngine)source.DecodeEngine).LocalEndPoint != null, s_timeoutSeconds));
 
@@ -161,7 +159,7 @@ namespace DordaVio.Toolset.Shell.Tests
                     // The device holds the setup's PC private data set.
                     var pcPrivate = new MemoryBackedDataSetStore();
                     StandInMetadata.WritePCPrivate(pcPrivate, setupIdentifier, File.ReadAllBytes(setupFile));
-                    StandInMetadata.StorePCPrivate(s_offloadAddress, pcPrivate);
+                    Task.Run(() => StandInMetadata.StorePCPrivate(s_offloadAddress, pcPrivate)).Wait();
 
                     var offloadOptions = (OffloadOptions)Field(shell, "m_offloadOptions");
                     offloadOptions.RootOffloadPath = offloadFolder;
@@ -170,10 +168,10 @@ namespace DordaVio.Toolset.Shell.Tests
                     using (var section = new OffloadSectionViewModel(shell.CommsManager, shell.EthernetService, offloadOptions, settings) { IsSelected = true })
                     {
                         shell.EthernetService.AddDevice(s_offloadAddress);
-                        Assert.True(Shell.PumpUntil(() => section.OffloadableItems.Count == 1, s_timeoutSeconds));
+                        Assert.True(Shell.PumpUntil(() => section.OffloadableItems.Count == 1, s_timeoutSeconds), "The device is listed.");
                         OffloadViewModelBase device = section.OffloadableItems.Single();
                         device.IsExpanded = true;
-                        Assert.True(Shell.PumpUntil(() => device.Outings.Any(), s_timeoutSeconds));
+                        Assert.True(Shell.PumpUntil(() => device.Outings.Any(), s_timeoutSeconds), "Its outing is listed.");
 
                         section.OffloadAllCommand.Execute(null);
 
@@ -230,25 +228,13 @@ namespace DordaVio.Toolset.Shell.Tests
             return typeof(Shell).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(shell);
         }
 
-        private const BindingFlags s_members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-
         /// <summary>
-        /// Makes one of the shell's internal view models (type named under DordaVio.Toolset.Shell).
+        /// The live data page, as the shell makes it.
         /// </summary>
-        private static object New(string typeName, params object[] arguments)
+        private static WatchSectionViewModel CreateWatchSection(Shell shell, TelemetryService telemetry)
         {
-            Type type = typeof(WatchChannel).Assembly.GetType("DordaVio.Toolset.Shell." + typeName, true);
-            return Activator.CreateInstance(type, s_members, null, arguments, null);
-        }
-
-        private static object Get(object target, string property)
-        {
-            return target.GetType().GetProperty(property, s_members).GetValue(target);
-        }
-
-        private static object Call(object target, string method, params object[] arguments)
-        {
-            return target.GetType().GetMethod(method, s_members).Invoke(target, arguments);
+            return new WatchSectionViewModel(shell.CommsManager, (ChannelDatabase)Field(shell, "m_channelDatabase"), telemetry, shell.EthernetService,
+                new DiagnosticOptions(Path.Combine(shell.Folder, "Watch.bin")));
         }
 
         /// <summary>
@@ -426,11 +412,15 @@ namespace DordaVio.Toolset.Shell.Tests
 
             var message = new StoreDataSetMessage { DataSetName = DataSetStoreOperations.PCPrivateDataSetName };
             message.SetData(packed.ToArray());
-            using (var handler = new AsyncDataSetSocketHandler(new IPEndPoint(s_address, new DeviceSettings().OSPort), TimeSpan.FromSeconds(10), false))
+            // Off the test thread, whose synchronization context (the shell's dispatcher) waits here.
+            Task.Run(() =>
             {
-                Assert.Equal(SocketHandlerResult.Succeeded, handler.Connect(CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
-                Assert.Equal(SocketHandlerResult.Succeeded, handler.SendMessage(message, null, CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
-            }
+                using (var handler = new AsyncDataSetSocketHandler(new IPEndPoint(s_address, new DeviceSettings().OSPort), TimeSpan.FromSeconds(10), false))
+                {
+                    Assert.Equal(SocketHandlerResult.Succeeded, handler.Connect(CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
+                    Assert.Equal(SocketHandlerResult.Succeeded, handler.SendMessage(message, null, CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
+                }
+            }).Wait();
         }
 
         /// <summary>
