@@ -397,31 +397,13 @@ namespace DordaVio.Toolset.Shell.Tests
             channels.AddChannel(new ChannelInformation(secondChannel, 2, DataType.U16, Quantity.None, string.Empty, false, false, string.Empty, Enumerable.Empty<string>()) { IsAvailableForWatch = true });
             channels.CreateDataSet(store);
 
-            var packed = new MemoryStream();
-            using (Package package = Package.Open(packed, FileMode.Create, FileAccess.ReadWrite))
+            // Off the test thread, whose synchronization context (the shell's dispatcher) waits here. Under Mono the
+            // store's connect now and then never ends (its handler waits for the socket's notification with no time
+            // limit): it is then tried again.
+            for (int attempt = 1; !Task.Run(() => StandInMetadata.StorePCPrivate(s_address, store)).Wait(TimeSpan.FromSeconds(15)); attempt++)
             {
-                foreach (string name in store.DataSets)
-                {
-                    PackagePart part = package.CreatePart(PackUriHelper.CreatePartUri(new Uri(Uri.EscapeDataString(name), UriKind.Relative)), DataSetStore.PackedDataSetContentType);
-                    using (Stream partStream = part.GetStream(FileMode.Create, FileAccess.Write))
-                    {
-                        store.DataSets[name].Position = 0;
-                        store.DataSets[name].CopyTo(partStream);
-                    }
-                }
+                Assert.True(attempt < 3, "The PC private data set was not stored");
             }
-
-            var message = new StoreDataSetMessage { DataSetName = DataSetStoreOperations.PCPrivateDataSetName };
-            message.SetData(packed.ToArray());
-            // Off the test thread, whose synchronization context (the shell's dispatcher) waits here.
-            Task.Run(() =>
-            {
-                using (var handler = new AsyncDataSetSocketHandler(new IPEndPoint(s_address, new DeviceSettings().OSPort), TimeSpan.FromSeconds(10), false))
-                {
-                    Assert.Equal(SocketHandlerResult.Succeeded, handler.Connect(CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
-                    Assert.Equal(SocketHandlerResult.Succeeded, handler.SendMessage(message, null, CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
-                }
-            }).Wait();
         }
 
         /// <summary>
