@@ -141,7 +141,7 @@ namespace DordaVio.Toolset.Shell.Tests
         {
             string setupFile = Path.Combine(folder, "Setup" + MetadataPackage.FileExtensionWithPeriod);
             string offloadFolder = Path.Combine(folder, "Offloaded");
-            using (var shell = WithoutMonoWatcher(() => new Shell()))
+            using (var shell = WithoutMonoWatcher(() => new Shell(standInMetadata: true)))
             using (new UserStore(shell.Folder))
             {
                 UseShellResources();

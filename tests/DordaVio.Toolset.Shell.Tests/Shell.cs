@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Threading;
 using DordaVio.Toolset.Ethernet;
+using DordaVio.Toolset.Ethernet.Tests;
 using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.Offload;
 using DordaVio.Toolset.PropertyDatabases;
@@ -54,7 +55,16 @@ namespace DordaVio.Toolset.Shell.Tests
         {
         }
 
-        private Shell(string folder, bool ownsFolder)
+        /// <summary>
+        /// Starts the shell's services with the metadata cache in the one folder of this process that holds the
+        /// device stand-in's metadata (see <see cref="StandInMetadata"/>; the metadata context is one per process).
+        /// </summary>
+        public Shell(bool standInMetadata)
+            : this(Path.Combine(Path.GetTempPath(), "ShellTests" + Guid.NewGuid().ToString("N")), true, standInMetadata)
+        {
+        }
+
+        private Shell(string folder, bool ownsFolder, bool standInMetadata = false)
         {
             // The Ethernet part's setting: discovery asks only the addresses given (the device stand-in on loopback),
             // never the machine's subnets. (Mono reads no application settings from the test's configuration file.)
@@ -72,7 +82,7 @@ namespace DordaVio.Toolset.Shell.Tests
             m_channelDatabase = new ChannelDatabase(InFolder("Channels.db"));
             var diagnosticOptions = new DiagnosticOptions(InFolder("Diagnostics.bin"));
             var deviceNameCache = new DeviceNameCache(InFolder(DeviceNameCache.HiddenFileName));
-            m_metadataCache = new MetadataCache(Path.Combine(m_folder, "Metadata"), false, m_channelDatabase, deviceNameCache, diagnosticOptions, false);
+            m_metadataCache = new MetadataCache(standInMetadata ? StandInMetadata.CacheFolder : Path.Combine(m_folder, "Metadata"), false, m_channelDatabase, deviceNameCache, diagnosticOptions, false);
             // The shell passes the outing properties of its resources (a WPF resource); none here.
             var offloadOptions = m_offloadOptions = new OffloadOptions(InFolder("Offload.bin"), null, false);
             var telemetryOptions = new TelemetryOptions(InFolder("Telemetry.bin"), false);
