@@ -1,8 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Threading;
-using System.Windows.Threading;
 using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.Offload;
 using DordaVio.Toolset.PropertyDatabases;
@@ -17,7 +14,7 @@ namespace DordaVio.Toolset.Ethernet.Tests
     /// Starts the Ethernet service as the shell starts it (its caches and options in a folder of
     /// their own), with discovery asking only the addresses given to AddDevice.
     /// </summary>
-    internal sealed class Shell : IDisposable
+    internal sealed partial class Shell : IDisposable
     {
         private readonly string m_folder = Path.Combine(Path.GetTempPath(), "EthernetTests" + Guid.NewGuid().ToString("N"));
         private readonly ChannelDatabase m_channelDatabase;
@@ -74,27 +71,6 @@ namespace DordaVio.Toolset.Ethernet.Tests
             catch (IOException)
             {
             }
-        }
-
-        /// <summary>
-        /// Runs the dispatcher of the calling thread (where the service lives) until the condition
-        /// holds, or the time is up.
-        /// </summary>
-        public static bool PumpUntil(Func<bool> condition, int seconds)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (clock.Elapsed.TotalSeconds > seconds)
-                {
-                    return false;
-                }
-                var frame = new DispatcherFrame();
-                Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => frame.Continue = false));
-                Dispatcher.PushFrame(frame);
-                Thread.Sleep(10);
-            }
-            return true;
         }
 
         private string InFolder(string name) => Path.Combine(m_folder, name);

@@ -1,8 +1,8 @@
 using System;
 using System.Configuration;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.Remoting;
 using System.Threading;
 using System.Windows.Threading;
 using DordaVio.Toolset.Ethernet;
@@ -81,6 +81,10 @@ namespace DordaVio.Toolset.Shell.Tests
 
             m_channelDatabase = new ChannelDatabase(InFolder("Channels.db"));
             var diagnosticOptions = new DiagnosticOptions(InFolder("Diagnostics.bin"));
+            // The shell hands its options to each metadata domain, whose code sponsors their lease (the setup editor's
+            // resource tracker does): the metadata runs in this domain here, so the options are marshalled as if handed
+            // over. The first cache to make the process's one metadata context hands it these.
+            RemotingServices.Marshal(diagnosticOptions);
             var deviceNameCache = new DeviceNameCache(InFolder(DeviceNameCache.HiddenFileName));
             m_metadataCache = new MetadataCache(standInMetadata ? StandInMetadata.CacheFolder : Path.Combine(m_folder, "Metadata"), false, m_channelDatabase, deviceNameCache, diagnosticOptions, false);
             // The shell passes the outing properties of its resources (a WPF resource); none here.
@@ -150,24 +154,9 @@ namespace DordaVio.Toolset.Shell.Tests
 
         /// <summary>
         /// Runs the dispatcher of the calling thread (where the services live) until the condition holds, or the
-        /// time is up.
+        /// time is up: the Ethernet tests' fixture's, whose file these tests compile too.
         /// </summary>
-        public static bool PumpUntil(Func<bool> condition, int seconds)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (clock.Elapsed.TotalSeconds > seconds)
-                {
-                    return false;
-                }
-                var frame = new DispatcherFrame();
-                Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => frame.Continue = false));
-                Dispatcher.PushFrame(frame);
-                Thread.Sleep(10);
-            }
-            return true;
-        }
+        public static bool PumpUntil(Func<bool> condition, int seconds) => Ethernet.Tests.Shell.PumpUntil(condition, seconds);
 
         private string InFolder(string name) => Path.Combine(m_folder, name);
 
