@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Windows.Input;
+using System.Windows.Threading;
 using DordaVio.Toolset.PropertyDatabases;
 using DordaVio.Toolset.ViewModels;
 
@@ -11,13 +12,15 @@ namespace DordaVio.Toolset.Shell.Channels
 {
     /// <summary>
     /// The channels page: the channels of the channel database (diagnostic channels only while the diagnostic options
-    /// show them, hidden channels never), the details of the channels the user selects, and commands to save those
-    /// details, revert the selected channels to their defaults and remove them.
+    /// show them, hidden channels only then and on the Qualefen domain, as on the live data page), the details of the
+    /// channels the user selects, and commands to save those details, revert the selected channels to their defaults
+    /// and remove them.
     /// </summary>
     public sealed class ChannelsViewModel : DisposableNotifyPropertyChangedBase
     {
         private readonly ChannelDatabase m_channelDatabase;
         private readonly DiagnosticOptions m_diagnosticOptions;
+        private readonly Dispatcher m_dispatcher = Dispatcher.CurrentDispatcher;
         private IList m_selectedItems;
         private DetailsViewModel m_details;
 
@@ -97,7 +100,7 @@ namespace DordaVio.Toolset.Shell.Channels
         public void FilterCollection()
         {
             Channels.Clear();
-            foreach (ChannelIdentifier identifier in m_channelDatabase.GetFilteredIdentifiers(m_diagnosticOptions.ShowDiagnosticResources, false))
+            foreach (ChannelIdentifier identifier in m_channelDatabase.GetFilteredIdentifiers(m_diagnosticOptions.ShowDiagnosticResources, ShowHiddenChannels))
             {
                 Channels.EnsureExists(identifier);
             }
@@ -139,13 +142,34 @@ namespace DordaVio.Toolset.Shell.Channels
             Details = selected.Count > 0 ? new DetailsViewModel(selected, m_channelDatabase) : null;
         }
 
+        private bool ShowHiddenChannels => m_diagnosticOptions.ShowDiagnosticResources && QualefenDomain.IsOnQualefenDomain;
+
         private bool IsListed(ChannelIdentifier identifier)
         {
-            return (m_diagnosticOptions.ShowDiagnosticResources || !m_channelDatabase.IsDiagnostic(identifier)) && !m_channelDatabase.IsHidden(identifier);
+            return (m_diagnosticOptions.ShowDiagnosticResources || !m_channelDatabase.IsDiagnostic(identifier)) && (ShowHiddenChannels || !m_channelDatabase.IsHidden(identifier));
+        }
+
+        /// <summary>
+        /// The database reports on the thread that records the channels (the telemetry's, for one): the list changes
+        /// on the page's.
+        /// </summary>
+        private bool OnPageThread(Action handle)
+        {
+            if (!m_dispatcher.CheckAccess())
+            {
+                m_dispatcher.BeginInvoke(handle);
+                return false;
+            }
+            return true;
         }
 
         private void ChannelDatabase_Keys_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
+            if (!OnPageThread(() => ChannelDatabase_Keys_CollectionChanged(sender, e)))
+            {
+                return;
+            }
+
             if (e.Action == NotifyCollectionChangedAction.Reset)
             {
                 FilterCollection();
@@ -168,7 +192,29 @@ namespace DordaVio.Toolset.Shell.Channels
 
         private void ChannelDatabase_ChannelsEdited(object sender, ChannelsEditedEventArgs e)
         {
-            UpdateDetails();
+            if (!OnPageThread(() => ChannelDatabase_ChannelsEdited(sender, e)))
+            {
+                return;
+            }
+
+            // An edit may make a channel diagnostic or hidden (one marked so is first added with the defaults).
+            foreach (ChannelIdentifier identifier in e.Identifiers)
+            {
+                if (IsListed(identifier))
+                {
+                    Channels.EnsureExists(identifier);
+                }
+                else
+                {
+                    Channels.Remove(identifier);
+                }
+            }
+
+            // Unsaved edits of the details stay unless their channels changed.
+            if (SelectedIdentifiers.Intersect(e.Identifiers).Any())
+            {
+                UpdateDetails();
+            }
         }
 
         private void DiagnosticOptions_ShowDiagnosticResourcesChanged(object sender, EventArgs e)

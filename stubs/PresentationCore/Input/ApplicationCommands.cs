@@ -9,5 +9,9 @@ namespace System.Windows.Input
 		public static RoutedUICommand Save { get; } = new RoutedUICommand("Save", "Save", typeof(ApplicationCommands));
 
 		public static RoutedUICommand SaveAs { get; } = new RoutedUICommand("Save As", "SaveAs", typeof(ApplicationCommands));
+
+		public static RoutedUICommand Undo { get; } = new RoutedUICommand("Undo", "Undo", typeof(ApplicationCommands));
+
+		public static RoutedUICommand Delete { get; } = new RoutedUICommand("Delete", "Delete", typeof(ApplicationCommands));
 	}
 }

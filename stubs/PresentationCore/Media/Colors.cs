@@ -9,5 +9,7 @@ namespace System.Windows.Media
 		public static Color Gray => Color.FromArgb(0xff, 0x80, 0x80, 0x80);
 
 		public static Color Red => Color.FromArgb(0xff, 0xff, 0x00, 0x00);
+
+		public static Color White => Color.FromArgb(0xff, 0xff, 0xff, 0xff);
 	}
 }

@@ -4,5 +4,6 @@ namespace System.Windows.Media
 {
 	public sealed class DrawingBrush : TileBrush
 	{
+		public Drawing Drawing { get; set; }
 	}
 }

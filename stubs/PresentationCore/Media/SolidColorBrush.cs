@@ -4,6 +4,10 @@ namespace System.Windows.Media
 {
 	public sealed class SolidColorBrush : Brush
 	{
+		public SolidColorBrush()
+		{
+		}
+
 		public SolidColorBrush(Color color)
 		{
 			Color = color;

@@ -1,0 +1,10 @@
+// A stand-in for WPF's PresentationCore under Mono (see the project file): no rendering.
+
+namespace System.Windows.Media
+{
+	public enum BrushMappingMode
+	{
+		Absolute = 0,
+		RelativeToBoundingBox = 1,
+	}
+}

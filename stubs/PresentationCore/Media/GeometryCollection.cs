@@ -1,0 +1,8 @@
+// A stand-in for WPF's PresentationCore under Mono (see the project file): no rendering.
+
+namespace System.Windows.Media
+{
+	public sealed class GeometryCollection : System.Collections.ObjectModel.Collection<Geometry>
+	{
+	}
+}
