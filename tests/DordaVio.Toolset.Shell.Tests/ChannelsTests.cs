@@ -2,7 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
+using System.Threading;
 using DordaVio.Toolset.PropertyDatabases;
 using DordaVio.Toolset.Shell.Channels;
 using Xunit;
@@ -42,10 +42,13 @@ namespace DordaVio.Toolset.Shell.Tests
                 page.FilterCollection();
                 // The telemetry records the channels it receives on a thread of its own; the list the view binds
                 // changes on the page's thread only.
-                int pageThread = Environment.CurrentManagedThreadId;
-                page.Channels.CollectionChanged += (s, e) => Assert.Equal(pageThread, Environment.CurrentManagedThreadId);
-                Task.Run(() => m_channelDatabase.EnsureContains(new ChannelIdentifier("Engine speed", "rpm"))).Wait();
+                int changedOnThread = 0;
+                page.Channels.CollectionChanged += (s, e) => changedOnThread = Environment.CurrentManagedThreadId;
+                var telemetry = new Thread(() => m_channelDatabase.EnsureContains(new ChannelIdentifier("Engine speed", "rpm")));
+                telemetry.Start();
+                telemetry.Join();
                 Assert.True(Shell.PumpUntil(() => page.Channels.Count == 2, 10));
+                Assert.Equal(Environment.CurrentManagedThreadId, changedOnThread);
                 Assert.Equal(new[] { "Engine speed", "Oil temp" }, page.Channels.Select(c => c.Label));
 
                 var selection = new ObservableCollection<object>();

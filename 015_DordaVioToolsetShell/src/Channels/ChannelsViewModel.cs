@@ -157,7 +157,7 @@ namespace DordaVio.Toolset.Shell.Channels
         {
             if (!m_dispatcher.CheckAccess())
             {
-                m_dispatcher.BeginInvoke(handle);
+                m_dispatcher.BeginInvoke(DispatcherPriority.Normal, handle);
                 return false;
             }
             return true;
