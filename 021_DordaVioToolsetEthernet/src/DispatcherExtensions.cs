@@ -13,11 +13,13 @@ namespace DordaVio.Toolset.Ethernet
     {
         /// <summary>
         /// Runs the method on the dispatcher's thread and returns its result once it has run, as
-        /// <see cref="Dispatcher.Invoke(DispatcherPriority, Delegate)"/> does. From another thread
-        /// the call is posted and its completion awaited: Mono's WindowsBase never returns from a
-        /// cross-thread Invoke (and has neither DispatcherOperation.Wait nor the timed Invoke).
+        /// <see cref="Dispatcher.Invoke(Action)"/> and <c>Invoke&lt;TResult&gt;(Func&lt;TResult&gt;)</c> do: at
+        /// <see cref="DispatcherPriority.Send"/>, at once when called on that thread, and an exception
+        /// of the method is thrown to the caller. From another thread the call is posted and its
+        /// completion awaited: Mono's WindowsBase has neither of those overloads and never returns
+        /// from a cross-thread Invoke (nor has it DispatcherOperation.Wait or the timed Invoke).
         /// </summary>
-        public static object InvokeAndWait(this Dispatcher dispatcher, DispatcherPriority priority, Delegate method)
+        public static object InvokeAndWait(this Dispatcher dispatcher, Delegate method)
         {
             if (dispatcher.CheckAccess())
             {
@@ -28,7 +30,7 @@ namespace DordaVio.Toolset.Ethernet
             Exception failure = null;
             using (var completed = new ManualResetEventSlim())
             {
-                dispatcher.BeginInvoke(priority, new Action(() =>
+                dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() =>
                 {
                     try
                     {

@@ -129,7 +129,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                     // application initiated pause will have paused the devices so the secondary offloads
                     // will definitely not run after the primary has stopped. This is achieved by the call from
                     // DecodeOutingJob.ExecuteWorkBlock being on the main window Dispatcher thread.
-                    secondaryOutingsByDispatcher.Key.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
+                    secondaryOutingsByDispatcher.Key.InvokeAndWait(new Action(() =>
                     {
                         var secondaryOffloadJobs = new List<OffloadOutingJob>();
 

@@ -379,7 +379,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
         {
             if (Dispatcher.CurrentDispatcher != this.m_dispatcher)
             {
-                this.m_dispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() => this.Refresh(forceFullInformation)));
+                this.m_dispatcher.InvokeAndWait(new Action(() => this.Refresh(forceFullInformation)));
                 return;
             }
 
@@ -1134,7 +1134,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                         Log.Add(Severity.Debug, this.m_source, "Ensuring secondary logger {0} #{1} is present in the device collection", sync.Name, sync.SerialNumber);
                         // Marshalled to the dispatcher because it can change the device
                         // collection, which raises CollectionChanged for bound views.
-                        EthernetDevice secondaryLogger = (EthernetDevice)this.m_dispatcher.InvokeAndWait(DispatcherPriority.Normal, new Func<EthernetDevice>(() => devices.GetSecondaryLogger(sync.Name, sync.Address, sync.SerialNumber)));
+                        EthernetDevice secondaryLogger = (EthernetDevice)this.m_dispatcher.InvokeAndWait(new Func<EthernetDevice>(() => devices.GetSecondaryLogger(sync.Name, sync.Address, sync.SerialNumber)));
                         if (secondaryLogger != null)
                         {
                             this.m_secondaryLoggers.Add(secondaryLogger);

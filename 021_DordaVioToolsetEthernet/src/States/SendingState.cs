@@ -516,7 +516,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 bool continueSending = false;
                 // A synchronous Invoke is used because the caller waits for the user's choice;
                 // ShowDialog blocks until the dialog closes.
-                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(new Action(() =>
                     {
                         if (!m_isDisposed)
                         {
@@ -588,7 +588,7 @@ namespace DordaVio.Toolset.Ethernet.States
             {
                 // This runs even after Dispose, because there is no disposed check and the device
                 // reference is kept.
-                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(new Action(() =>
                     {
                         m_device.OnPreSendComplete(setupIdentifier);
                     }));
@@ -605,7 +605,7 @@ namespace DordaVio.Toolset.Ethernet.States
             {
                 // A null progress means the proxy was disposed; in that case updates are dropped
                 // silently.
-                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(new Action(() =>
                     {
                         // Check the send progress hasn't been terminated
                         if (m_sendProgress != null)
@@ -638,7 +638,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 // cannot be assigned from inside the lambda.
                 bool success = false;
                 string localWarningMessage = null;
-                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(new Action(() =>
                     {
                         success = m_parent.BackupSettings(cancel, out localWarningMessage);
                     }));
@@ -652,7 +652,7 @@ namespace DordaVio.Toolset.Ethernet.States
             void ISendManagerCallback.OnDeleteSettingsBackup()
             {
                 // Deleting the backup also releases it; if no backup exists this does nothing.
-                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(new Action(() =>
                     {
                         m_parent.DeleteSettingsBackup();
                     }));
@@ -665,7 +665,7 @@ namespace DordaVio.Toolset.Ethernet.States
             {
                 // The event is raised on the dispatcher thread, and only while the progress is
                 // still attached.
-                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(new Action(() =>
                     {
                         // Check the send progress hasn't been terminated
                         if (m_sendProgress != null)
@@ -678,7 +678,7 @@ namespace DordaVio.Toolset.Ethernet.States
             /// </summary>
             void IAllowCancelCallback.OnAllowCancel(bool allowCancel)
             {
-                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(new Action(() =>
                     {
                         // Check the send progress hasn't been terminated
                         if (m_sendProgress != null)
@@ -692,7 +692,7 @@ namespace DordaVio.Toolset.Ethernet.States
             /// <param name="longRunning"><value>true</value> when the process is expected to take a long time; otherwise <value>false</value> for a quick process.</param>
             void IAllowCancelCallback.OnLongRunning(bool longRunning)
             {
-                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(new Action(() =>
                     {
                         // Check the send progress hasn't been terminated
                         if (m_sendProgress != null)

@@ -226,7 +226,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 // Unlike in SendingState there is no disposed check, so the dialog can still be
                 // shown after teardown.
                 bool continueSending = false;
-                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(new Action(() =>
                     {
                         // Pop up a dialog  for the user to confirm they're okay with the warnings
                         SendWarningsDialogViewModel viewModel = new SendWarningsDialogViewModel(warningMessages, continueRequiresOverride);
@@ -293,7 +293,7 @@ namespace DordaVio.Toolset.Ethernet.States
             void ISendManagerCallback.OnPreSendCompleted(Guid setupIdentifier)
             {
                 // This is forwarded to the device even after Dispose.
-                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(new Action(() =>
                     {
                         m_device.OnPreSendComplete(setupIdentifier);
                     }));
@@ -309,7 +309,7 @@ namespace DordaVio.Toolset.Ethernet.States
             void ISendManagerCallback.OnProgressChanged(SendPhase sendPhase, Nullable<double> proportion, string summary, string details)
             {
                 // Null arguments leave the earlier values in place; the phase is always written.
-                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(new Action(() =>
                     {
                         // Check the send progress hasn't been terminated
                         if (m_sendProgress != null)
@@ -367,7 +367,7 @@ namespace DordaVio.Toolset.Ethernet.States
             void IAllowCancelCallback.OnAllowCancel(bool allowCancel)
             {
                 // This is ignored once the progress has been detached.
-                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(new Action(() =>
                     {
                         // Check the send progress hasn't been terminated
                         if (m_sendProgress != null)
@@ -382,7 +382,7 @@ namespace DordaVio.Toolset.Ethernet.States
             void IAllowCancelCallback.OnLongRunning(bool longRunning)
             {
                 // This is ignored once the progress has been detached.
-                m_parentDispatcher.InvokeAndWait(DispatcherPriority.Normal, new Action(() =>
+                m_parentDispatcher.InvokeAndWait(new Action(() =>
                     {
                         // Check the send progress hasn't been terminated
                         if (m_sendProgress != null)
