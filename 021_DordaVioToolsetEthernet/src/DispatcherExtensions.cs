@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Threading;
 
 namespace DordaVio.Toolset.Ethernet
@@ -15,7 +16,8 @@ namespace DordaVio.Toolset.Ethernet
         /// Runs the method on the dispatcher's thread and returns its result once it has run, as
         /// <see cref="Dispatcher.Invoke(Action)"/> and <c>Invoke&lt;TResult&gt;(Func&lt;TResult&gt;)</c> do: at
         /// <see cref="DispatcherPriority.Send"/>, at once when called on that thread, and an exception
-        /// of the method is thrown to the caller. From another thread the call is posted and its
+        /// of the method, or a <see cref="TaskCanceledException"/> for a call the dispatcher aborts, is
+        /// thrown to the caller. From another thread the call is posted and its
         /// completion awaited: Mono's WindowsBase has neither of those overloads and never returns
         /// from a cross-thread Invoke (nor has it DispatcherOperation.Wait or the timed Invoke).
         /// </summary>
@@ -30,7 +32,7 @@ namespace DordaVio.Toolset.Ethernet
             Exception failure = null;
             using (var completed = new ManualResetEventSlim())
             {
-                dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() =>
+                DispatcherOperation operation = dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() =>
                 {
                     try
                     {
@@ -45,7 +47,16 @@ namespace DordaVio.Toolset.Ethernet
                         completed.Set();
                     }
                 }));
-                completed.Wait();
+                // A call the dispatcher aborts (it has shut down) never runs: Invoke throws then.
+                operation.Aborted += (sender, e) => completed.Set();
+                if (operation.Status != DispatcherOperationStatus.Aborted)
+                {
+                    completed.Wait();
+                }
+                if (operation.Status == DispatcherOperationStatus.Aborted)
+                {
+                    throw new TaskCanceledException();
+                }
             }
 
             if (failure != null)
