@@ -108,6 +108,13 @@ namespace DordaVio.Toolset.Ethernet.Offload
                 // Quit any extraction thread gracefully
                 this.Stop();
 
+                // This covers a connection still open when the queue is disposed before OnFinished
+                // ran. It goes before the events are closed, as its disconnect signals one of them.
+                if (m_offloadSocketHandler != null)
+                {
+                    m_offloadSocketHandler.Dispose();
+                }
+
                 // The events are closed only after Stop, so the worker no longer waits on handles
                 // that are being closed.
                 if (m_socketConnected != null)
@@ -128,13 +135,6 @@ namespace DordaVio.Toolset.Ethernet.Offload
                 if (m_messageReceivedEvent != null)
                 {
                     m_messageReceivedEvent.Close();
-                }
-
-                // This covers a connection still open when the queue is disposed before OnFinished
-                // ran.
-                if (m_offloadSocketHandler != null)
-                {
-                    m_offloadSocketHandler.Dispose();
                 }
             }
 
