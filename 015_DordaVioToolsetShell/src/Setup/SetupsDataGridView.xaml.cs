@@ -129,6 +129,11 @@ namespace DordaVio.Toolset.Shell.Setup
 	    private void Setups_Loaded(object sender, RoutedEventArgs e)
 		{
 			m_setupsLoaded = true;
+			// The grid's selection and the view model's SelectedSetups are kept the same both ways from the first load on.
+			if (m_viewModel != null && DordaVio.Toolset.Controls.ItemsControlWithDetails.GetSynchronizedSelectedItems(Setups) == null)
+			{
+				DordaVio.Toolset.Controls.ItemsControlWithDetails.SetSynchronizedSelectedItems(Setups, m_viewModel.SelectedSetups);
+			}
 			FocusSelectedRow();
 		}
 
