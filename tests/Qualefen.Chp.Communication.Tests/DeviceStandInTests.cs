@@ -168,22 +168,7 @@ namespace Qualefen.Chp.Communication.Tests
         /// <summary>
         /// Runs this thread's dispatcher until the condition holds or the time has passed.
         /// </summary>
-        private static bool PumpUntil(Func<bool> condition, int seconds = 10)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (clock.Elapsed.TotalSeconds > seconds)
-                {
-                    return false;
-                }
-                var frame = new DispatcherFrame();
-                Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => frame.Continue = false));
-                Dispatcher.PushFrame(frame);
-                Thread.Sleep(10);
-            }
-            return true;
-        }
+        private static bool PumpUntil(Func<bool> condition, int seconds = 10) => DordaVio.Toolset.Ethernet.Tests.Shell.PumpUntil(condition, seconds);
 
         private sealed class SameNameCache : IFirmwareCompatibilityCache
         {
