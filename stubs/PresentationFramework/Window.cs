@@ -8,11 +8,13 @@ namespace System.Windows
 {
 	/// <summary>
 	/// A window that is never drawn. ShowDialog runs the dispatcher, as the real modal loop does, until the window is
-	/// closed (by its own code, e.g. when the work it shows ends). It is listed by the application while open.
+	/// closed (by its own code, e.g. when the work it shows ends, or by setting its DialogResult). Once shown, it is
+	/// loaded as the dispatcher gets to it. It is listed by the application while open.
 	/// </summary>
 	public class Window : ContentControl
 	{
 		private DispatcherFrame m_dialogFrame;
+		private bool? m_dialogResult;
 
 		public Window()
 		{
@@ -23,9 +25,26 @@ namespace System.Windows
 
 		public Window Owner { get; set; }
 
-		public bool? DialogResult { get; set; }
+		public bool? DialogResult
+		{
+			get { return m_dialogResult; }
+			set
+			{
+				m_dialogResult = value;
+				if (m_dialogFrame != null)
+					Close();
+			}
+		}
 
 		public WindowState WindowState { get; set; }
+
+		public SizeToContent SizeToContent { get; set; }
+
+		public WindowStartupLocation WindowStartupLocation { get; set; }
+
+		public ResizeMode ResizeMode { get; set; } = ResizeMode.CanResize;
+
+		public bool ShowInTaskbar { get; set; } = true;
 
 		public bool IsVisible { get; private set; }
 
@@ -66,6 +85,11 @@ namespace System.Windows
 		private void Open()
 		{
 			IsVisible = true;
+			Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() =>
+			{
+				if (IsVisible)
+					OnLoaded();
+			}));
 		}
 
 		protected virtual void OnClosing(CancelEventArgs e)

@@ -7,6 +7,8 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
+using DordaVio.Toolset.Actions;
 using DordaVio.Toolset.DataSets;
 using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.Setups;
@@ -26,8 +28,8 @@ namespace DordaVio.Toolset.Ethernet.Tests
     /// device maker ships it: a metadata package installed into the Toolset's metadata cache, the
     /// device description a setup is made from (one module, whose node compiles the setup's PC
     /// private data sets and the data set naming the setup, see <see cref="DeviceSettings.SetupGuidDataSet"/>),
-    /// and the device context the metadata registers for a connected device. The shell's tests compile
-    /// this file too.
+    /// the device context the metadata registers for a connected device, and its cloning of the device's
+    /// settings (<see cref="Cloning"/>). The shell's tests compile this file too.
     /// </summary>
     public static class StandInMetadata
     {
@@ -206,6 +208,121 @@ namespace DordaVio.Toolset.Ethernet.Tests
                 WritePCPrivate(rootStore.Stores[DataSetStoreOperations.PCPrivateStoreName], Setup.UniqueIdentifier, null);
                 rootStore.DataSets.Add(new DeviceSettings().SetupGuidDataSet, new MemoryStream(Setup.UniqueIdentifier.ToByteArray()));
                 return true;
+            }
+        }
+
+        /// <summary>
+        /// The cloning of the stand-in's settings: its persisted settings are its protected learnt data sets of the
+        /// names the metadata knows, read from the device and written back over the data set messages. A settings
+        /// stream holds their number, then each one's name, length and content.
+        /// </summary>
+        public sealed class Cloning : CloningAction
+        {
+            /// <summary>The names of the stand-in's persisted (protected learnt) data sets.</summary>
+            public static readonly string[] PersistedDataSets = { "Calibration" };
+
+            private Cloning(IDevice device)
+                : base(device)
+            {
+                device.IsConnectedChanged += Device_IsConnectedChanged;
+            }
+
+            public override bool CanBeUsedWithDevice => Device.IsConnected;
+
+            public override bool CanSend => Device.IsConnected;
+
+            public override void SaveSettings(Stream destination, Action<CloningState> onStateChanged, bool isInteractive)
+            {
+                Run(onStateChanged, handler =>
+                {
+                    var writer = new BinaryWriter(destination);
+                    writer.Write(PersistedDataSets.Length);
+                    foreach (string name in PersistedDataSets)
+                    {
+                        var retrieved = (RetrievedDataSetMessage)Exchange(handler, new RetrieveProtectedLearntDataSetMessage { DataSetName = name });
+                        writer.Write(name);
+                        writer.Write(retrieved.GetData().Length);
+                        writer.Write(retrieved.GetData());
+                    }
+
+                    writer.Flush();
+                });
+            }
+
+            public override void LoadSettings(Stream source, Action<CloningState> onStateChanged)
+            {
+                Run(onStateChanged, handler =>
+                {
+                    var reader = new BinaryReader(source);
+                    for (int count = reader.ReadInt32(); count > 0; count--)
+                    {
+                        var store = new StoreProtectedLearntDataSetMessage { DataSetName = reader.ReadString() };
+                        store.SetData(reader.ReadBytes(reader.ReadInt32()));
+                        Exchange(handler, store);
+                    }
+                });
+            }
+
+            protected override void Dispose(bool disposing)
+            {
+                if (disposing)
+                {
+                    Device.IsConnectedChanged -= Device_IsConnectedChanged;
+                }
+
+                base.Dispose(disposing);
+            }
+
+            /// <summary>
+            /// Runs the operation on a worker thread, connected to the device's data set port, and reports its states.
+            /// </summary>
+            private void Run(Action<CloningState> onStateChanged, Action<AsyncDataSetSocketHandler> operation)
+            {
+                IPAddress address = Device.NetworkAddress;
+                Task.Run(() =>
+                {
+                    onStateChanged(CloningState.Processing);
+                    try
+                    {
+                        using (var handler = new AsyncDataSetSocketHandler(new IPEndPoint(address, new DeviceSettings().OSPort), TimeSpan.FromSeconds(10), new DeviceSettings().IsLittleEndian))
+                        using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
+                        {
+                            if (handler.Connect(timeout.Token, new ManualResetEvent(false), () => { }).Result != SocketHandlerResult.Succeeded)
+                            {
+                                throw new IOException("The device could not be reached.");
+                            }
+
+                            operation(handler);
+                        }
+
+                        onStateChanged(CloningState.Succeeded);
+                    }
+                    catch (Exception ex) when (ex is IOException || ex is AggregateException)
+                    {
+                        onStateChanged(CloningState.Failed);
+                    }
+                });
+            }
+
+            /// <summary>
+            /// Sends a request and returns the device's answer; an answer with an error (or none) fails the operation.
+            /// </summary>
+            private static DataSetResponseMessage Exchange(AsyncDataSetSocketHandler handler, DataSetMessage request)
+            {
+                using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
+                {
+                    if (handler.SendMessage(request, null, timeout.Token, new ManualResetEvent(false), () => { }).Result != SocketHandlerResult.Succeeded)
+                    {
+                        throw new IOException(request.Description + " failed.");
+                    }
+                }
+
+                return handler.Response;
+            }
+
+            private void Device_IsConnectedChanged(object sender, EventArgs e)
+            {
+                OnCanSendChanged();
             }
         }
 

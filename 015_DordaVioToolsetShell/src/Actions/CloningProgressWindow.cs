@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Threading;
 
 namespace DordaVio.Toolset.Shell.Actions
 {
@@ -41,7 +42,7 @@ namespace DordaVio.Toolset.Shell.Actions
 
         private void ViewModel_IsCompletedChanged(object sender, EventArgs e)
         {
-            Dispatcher.BeginInvoke((Action)(() =>
+            Dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
             {
                 if (m_viewModel.IsCompleted && IsLoaded)
                 {

@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using DordaVio.Toolset.Metadata;
 
 namespace DordaVio.Toolset.Actions
 {
@@ -26,12 +29,19 @@ namespace DordaVio.Toolset.Actions
         public IDevice Device { get; }
 
         /// <summary>
-        /// Creates the cloning action for a device.
+        /// Creates the cloning action for a device: the one its metadata registers (a <see cref="RegisterMetadataActionViewModelAttribute"/>
+        /// of a model type derived from this class, made with the device), else this base, which clones nothing.
         /// </summary>
         public static CloningAction Create(IDevice device)
         {
             if (device == null)
                 throw new ArgumentNullException(nameof(device));
+
+            Type cloningType = MetadataContext.Current?.GetAssemblyAttributes(typeof(RegisterMetadataActionViewModelAttribute))
+                .Select(registration => ((RegisterMetadataActionViewModelAttribute)registration.Attribute).ModelType)
+                .FirstOrDefault(modelType => modelType.IsSubclassOf(typeof(CloningAction)));
+            if (cloningType != null)
+                return (CloningAction)Activator.CreateInstance(cloningType, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { device }, null);
 
             return new CloningAction(device);
         }

@@ -4,5 +4,8 @@ namespace System.Windows.Controls
 {
 	public class Button : Primitives.ButtonBase
 	{
+		public bool IsDefault { get; set; }
+
+		public bool IsCancel { get; set; }
 	}
 }

@@ -4,5 +4,6 @@ namespace System.Windows.Controls
 {
 	public class Control : FrameworkElement
 	{
+		public event Input.MouseButtonEventHandler MouseDoubleClick;
 	}
 }

@@ -4,5 +4,8 @@ namespace System.Windows.Controls
 {
 	public class ItemsControl : Control
 	{
+		public Collections.IEnumerable ItemsSource { get; set; }
+
+		public string DisplayMemberPath { get; set; } = string.Empty;
 	}
 }

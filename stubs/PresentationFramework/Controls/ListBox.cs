@@ -4,5 +4,9 @@ namespace System.Windows.Controls
 {
 	public class ListBox : Primitives.Selector
 	{
+		public SelectionMode SelectionMode { get; set; }
+
+		/// <summary>The item selected, as the one selection is kept.</summary>
+		public Collections.IList SelectedItems => SelectedItem == null ? new object[0] : new[] { SelectedItem };
 	}
 }

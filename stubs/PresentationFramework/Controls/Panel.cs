@@ -4,5 +4,6 @@ namespace System.Windows.Controls
 {
 	public abstract class Panel : FrameworkElement
 	{
+		public UIElementCollection Children { get; } = new UIElementCollection();
 	}
 }

@@ -4,5 +4,7 @@ namespace System.Windows.Controls
 {
 	public class TextBlock : FrameworkElement
 	{
+		public static readonly DependencyProperty TextProperty =
+			DependencyProperty.Register("Text", typeof(string), typeof(TextBlock), new FrameworkPropertyMetadata(string.Empty));
 	}
 }

@@ -4,5 +4,6 @@ namespace System.Windows.Controls
 {
 	public class TextBox : Primitives.TextBoxBase
 	{
+		public string Text { get; set; } = string.Empty;
 	}
 }

@@ -4,5 +4,6 @@ namespace System.Windows.Controls.Primitives
 {
 	public abstract class Selector : ItemsControl
 	{
+		public object SelectedItem { get; set; }
 	}
 }

@@ -1,0 +1,12 @@
+// A stand-in for WPF's PresentationCore under Mono (see the project file): no rendering.
+
+namespace System.Windows
+{
+	public enum SizeToContent
+	{
+		Manual,
+		Width,
+		Height,
+		WidthAndHeight
+	}
+}

@@ -1,0 +1,12 @@
+// A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): no windows are shown.
+
+namespace System.Windows.Controls
+{
+	public enum Dock
+	{
+		Left,
+		Top,
+		Right,
+		Bottom
+	}
+}

@@ -1,0 +1,11 @@
+// A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): no windows are shown.
+
+namespace System.Windows
+{
+	public enum WindowStartupLocation
+	{
+		Manual,
+		CenterScreen,
+		CenterOwner
+	}
+}
