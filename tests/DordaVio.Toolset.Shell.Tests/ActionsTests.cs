@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -61,7 +60,7 @@ namespace DordaVio.Toolset.Shell.Tests
                     // The device holds a setup of the stand-in's metadata, and its persisted settings.
                     var pcPrivate = new MemoryBackedDataSetStore();
                     StandInMetadata.WritePCPrivate(pcPrivate, s_setupIdentifier, null);
-                    Run(() => StandInMetadata.StorePCPrivate(s_address, pcPrivate));
+                    Shell.RunOffThread(() => StandInMetadata.StorePCPrivate(s_address, pcPrivate), s_timeoutSeconds);
                     var stored = new StoreProtectedLearntDataSetMessage { DataSetName = dataSet };
                     stored.SetData(new byte[] { 1, 2, 3, 4 });
                     Exchange(stored);
@@ -132,7 +131,7 @@ namespace DordaVio.Toolset.Shell.Tests
         /// </summary>
         private static DataSetResponseMessage Exchange(DataSetMessage message)
         {
-            return Run(() =>
+            return Shell.RunOffThread(() =>
             {
                 using (var handler = new AsyncDataSetSocketHandler(new IPEndPoint(s_address, new DeviceSettings().OSPort), TimeSpan.FromSeconds(10), new DeviceSettings().IsLittleEndian))
                 {
@@ -140,27 +139,7 @@ namespace DordaVio.Toolset.Shell.Tests
                     Assert.Equal(SocketHandlerResult.Succeeded, handler.SendMessage(message, null, CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
                     return handler.Response;
                 }
-            });
-        }
-
-        /// <summary>
-        /// Runs work with the device off the test thread, pumping its dispatcher meanwhile: waiting on the task could run
-        /// it here, where the socket handler's awaits would come back to the dispatcher that waits.
-        /// </summary>
-        private static T Run<T>(Func<T> work)
-        {
-            Task<T> task = Task.Run(work);
-            Assert.True(Shell.PumpUntil(() => task.IsCompleted, s_timeoutSeconds));
-            return task.Result;
-        }
-
-        private static void Run(Action work)
-        {
-            Run(() =>
-            {
-                work();
-                return true;
-            });
+            }, s_timeoutSeconds);
         }
     }
 }

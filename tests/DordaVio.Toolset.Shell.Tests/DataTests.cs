@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using DordaVio.DataAccess;
@@ -160,7 +159,7 @@ namespace DordaVio.Toolset.Shell.Tests
                     // The device holds the setup's PC private data set.
                     var pcPrivate = new MemoryBackedDataSetStore();
                     StandInMetadata.WritePCPrivate(pcPrivate, setupIdentifier, File.ReadAllBytes(setupFile));
-                    Task.Run(() => StandInMetadata.StorePCPrivate(s_offloadAddress, pcPrivate)).Wait();
+                    Shell.RunOffThread(() => StandInMetadata.StorePCPrivate(s_offloadAddress, pcPrivate), s_timeoutSeconds);
 
                     var offloadOptions = (OffloadOptions)Field(shell, "m_offloadOptions");
                     offloadOptions.RootOffloadPath = offloadFolder;
@@ -397,13 +396,7 @@ namespace DordaVio.Toolset.Shell.Tests
             channels.AddChannel(new ChannelInformation(secondChannel, 2, DataType.U16, Quantity.None, string.Empty, false, false, string.Empty, Enumerable.Empty<string>()) { IsAvailableForWatch = true });
             channels.CreateDataSet(store);
 
-            // Off the test thread, whose synchronization context (the shell's dispatcher) waits here. Under Mono the
-            // store's connect now and then never ends (its handler waits for the socket's notification with no time
-            // limit): it is then tried again.
-            for (int attempt = 1; !Task.Run(() => StandInMetadata.StorePCPrivate(s_address, store)).Wait(TimeSpan.FromSeconds(15)); attempt++)
-            {
-                Assert.True(attempt < 3, "The PC private data set was not stored");
-            }
+            Shell.RunOffThread(() => StandInMetadata.StorePCPrivate(s_address, store), s_timeoutSeconds);
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Remoting;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Threading;
 using DordaVio.Toolset.Ethernet;
 using DordaVio.Toolset.Ethernet.Tests;
@@ -157,6 +158,26 @@ namespace DordaVio.Toolset.Shell.Tests
         /// time is up: the Ethernet tests' fixture's, whose file these tests compile too.
         /// </summary>
         public static bool PumpUntil(Func<bool> condition, int seconds) => Ethernet.Tests.Shell.PumpUntil(condition, seconds);
+
+        /// <summary>
+        /// Runs work with a device off the test thread, pumping its dispatcher meanwhile: waiting on the task could run
+        /// it here, where the socket handler's awaits would come back to the dispatcher that waits.
+        /// </summary>
+        public static T RunOffThread<T>(Func<T> work, int seconds)
+        {
+            Task<T> task = Task.Run(work);
+            Xunit.Assert.True(PumpUntil(() => task.IsCompleted, seconds));
+            return task.Result;
+        }
+
+        public static void RunOffThread(Action work, int seconds)
+        {
+            RunOffThread(() =>
+            {
+                work();
+                return true;
+            }, seconds);
+        }
 
         private string InFolder(string name) => Path.Combine(m_folder, name);
 
