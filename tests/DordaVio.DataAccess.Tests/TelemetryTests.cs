@@ -57,11 +57,14 @@ namespace DordaVio.DataAccess.Tests
 				{
 					TelemetryProvider provider = server.AddProvider("Car 1", null);
 					provider.Configure(setup);
+					// The requested channels change on the engine's thread: the test waits for its report.
+					bool requested = false;
+					provider.RequestedChannelsChanged += (sender, e) => requested = true;
 					using (RTReader forwarded = forwarder.GetReader())
 					{
 						forwarder.StartServer(downstreamPort);
 						// The forwarder asks for every channel it is told of.
-						WaitUntil(() => provider.RequestedChannels.Any());
+						WaitUntil(() => requested);
 
 						using (RTReader reader = DirectConnectionRTReader.Connect(DirectConnectionRTReaderSettings.Default, "127.0.0.1", (ushort)downstreamPort))
 						{
