@@ -549,7 +549,12 @@ internal static unsafe class NativeMethods {
 			if( !entry.Listening ) {
 				available = entry.Socket.Available;
 				if( available == 0 ) {
-					error = (int)entry.Socket.GetSocketOption( System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.Error );
+					// The owner's recv may have taken the data since Select: only the end of the stream or an error is a close.
+					System.Net.Sockets.SocketError peekError;
+					if( entry.Socket.Receive( new byte[1], 0, 1, System.Net.Sockets.SocketFlags.Peek, out peekError ) > 0 || peekError == System.Net.Sockets.SocketError.WouldBlock ) {
+						return;
+					}
+					error = (int)peekError;
 				}
 			}
 		} catch( Exception exception ) when( exception is NetSocketException || exception is ObjectDisposedException ) {
