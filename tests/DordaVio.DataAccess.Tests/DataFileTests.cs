@@ -160,33 +160,4 @@ namespace DordaVio.DataAccess.Tests
 			}
 		}
 	}
-
-	/// <summary>
-	/// The data access objects must be made on a thread with apartment state STA.
-	/// </summary>
-	internal static class Sta
-	{
-		public static void Run(Action action)
-		{
-			Exception failure = null;
-			Thread thread = new Thread(() =>
-			{
-				try
-				{
-					action();
-				}
-				catch (Exception e)
-				{
-					failure = e;
-				}
-			});
-			thread.SetApartmentState(ApartmentState.STA);
-			thread.Start();
-			Assert.True(thread.Join(TimeSpan.FromSeconds(30)), "The test did not finish in time.");
-			if (failure != null)
-			{
-				throw new Exception(failure.Message, failure);
-			}
-		}
-	}
 }

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 using DordaVio.DataAccess;
 using DordaVio.Toolset.DataSets;
 using DordaVio.Toolset.Metadata;
@@ -11,6 +10,7 @@ using DordaVio.Toolset.Offload;
 using DordaVio.Toolset.Setups;
 using Stubs.Device;
 using Xunit;
+using DordaVio.DataAccess.Tests;
 
 namespace DordaVio.Toolset.Ethernet.Tests
 {
@@ -31,7 +31,7 @@ namespace DordaVio.Toolset.Ethernet.Tests
             {
                 LogOuting(Path.Combine(folder, "Device"));
                 // On an STA thread, as the shell's: the data access objects (16) need one.
-                Sta.Run(() => OffloadAndReadBack(folder));
+                Sta.Run(() => OffloadAndReadBack(folder), 4 * s_timeoutSeconds);
             }
             finally
             {
@@ -106,35 +106,6 @@ namespace DordaVio.Toolset.Ethernet.Tests
             File.WriteAllText(Path.Combine(logFolder, "01_001.rate"), "Logger 01 Outing 001 Rate 10 Hz\r\n", Encoding.ASCII);
             File.WriteAllBytes(Path.Combine(logFolder, "001.event"), new byte[0]);
             File.WriteAllBytes(Path.Combine(logFolder, "001.fast"), new byte[0]);
-        }
-
-        /// <summary>
-        /// The data access objects must be made on a thread with apartment state STA.
-        /// </summary>
-        private static class Sta
-        {
-            public static void Run(Action action)
-            {
-                Exception failure = null;
-                var thread = new Thread(() =>
-                {
-                    try
-                    {
-                        action();
-                    }
-                    catch (Exception e)
-                    {
-                        failure = e;
-                    }
-                });
-                thread.SetApartmentState(ApartmentState.STA);
-                thread.Start();
-                Assert.True(thread.Join(TimeSpan.FromSeconds(4 * s_timeoutSeconds)), "The test did not finish in time.");
-                if (failure != null)
-                {
-                    throw new Exception(failure.Message, failure);
-                }
-            }
         }
     }
 }

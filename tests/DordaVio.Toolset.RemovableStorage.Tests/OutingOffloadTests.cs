@@ -8,6 +8,7 @@ using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.Offload;
 using DordaVio.Toolset.PropertyDatabases;
 using Xunit;
+using DordaVio.DataAccess.Tests;
 
 namespace DordaVio.Toolset.RemovableStorage.Tests
 {
@@ -150,35 +151,6 @@ namespace DordaVio.Toolset.RemovableStorage.Tests
 			}
 
 			public bool IsShortOuting(TimeSpan duration) => duration < TimeSpan.FromSeconds(1);
-		}
-	}
-
-	/// <summary>
-	/// The data access objects must be made on a thread with apartment state STA.
-	/// </summary>
-	internal static class Sta
-	{
-		public static void Run(Action action)
-		{
-			Exception failure = null;
-			var thread = new Thread(() =>
-			{
-				try
-				{
-					action();
-				}
-				catch (Exception e)
-				{
-					failure = e;
-				}
-			});
-			thread.SetApartmentState(ApartmentState.STA);
-			thread.Start();
-			Assert.True(thread.Join(TimeSpan.FromSeconds(30)), "The test did not finish in time.");
-			if (failure != null)
-			{
-				throw new Exception(failure.Message, failure);
-			}
 		}
 	}
 }

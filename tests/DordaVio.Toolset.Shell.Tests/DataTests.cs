@@ -30,6 +30,7 @@ using Qualefen.Chp.Communication.DataSets;
 using Qualefen.Chp.Communication.DataSets.Messages;
 using Stubs.Device;
 using Xunit;
+using DordaVio.DataAccess.Tests;
 
 namespace DordaVio.Toolset.Shell.Tests
 {
@@ -128,7 +129,7 @@ namespace DordaVio.Toolset.Shell.Tests
             {
                 LogOuting(Path.Combine(folder, "Device"));
                 // On an STA thread, as the shell's: the data access objects (016) need one.
-                Sta.Run(() => OffloadAndReadBack(folder));
+                Sta.Run(() => OffloadAndReadBack(folder), 4 * s_timeoutSeconds);
             }
             finally
             {
@@ -352,35 +353,6 @@ namespace DordaVio.Toolset.Shell.Tests
             finally
             {
                 Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", watcher);
-            }
-        }
-
-        /// <summary>
-        /// Runs a test on a thread with apartment state STA, as the shell's.
-        /// </summary>
-        private static class Sta
-        {
-            public static void Run(Action action)
-            {
-                Exception failure = null;
-                var thread = new Thread(() =>
-                {
-                    try
-                    {
-                        action();
-                    }
-                    catch (Exception e)
-                    {
-                        failure = e;
-                    }
-                });
-                thread.SetApartmentState(ApartmentState.STA);
-                thread.Start();
-                Assert.True(thread.Join(TimeSpan.FromSeconds(4 * s_timeoutSeconds)), "The test did not finish in time.");
-                if (failure != null)
-                {
-                    throw new Exception(failure.Message, failure);
-                }
             }
         }
 
