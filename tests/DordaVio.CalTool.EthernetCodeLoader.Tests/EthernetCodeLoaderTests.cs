@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Packaging;
 using System.IO.Pipes;
 using System.Linq;
 using System.Net;
@@ -169,28 +168,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader.Tests
         {
             var folder = Path.Combine(s_applicationData, "Package");
             Directory.CreateDirectory(folder);
-            File.WriteAllBytes(Path.Combine(folder, "Main.bin"), code);
-            using (var metadata = Package.Open(Path.Combine(folder, "StandIn.toolset"), FileMode.Create))
-            {
-                metadata.PackageProperties.Subject = "StandIn";
-                metadata.PackageProperties.Revision = "1.0";
-                metadata.PackageProperties.Version = "8.0";
-            }
-            var codeFile = new CodeFile { DisplayName = "Main", Path = "Main.bin", Section = "CODE" };
-            codeFile.Content.Add(new Qualefen.Chp.CodePackage.Version { Number = "1.2.0.0" });
-            var codeFiles = new CodeFiles();
-            codeFiles.Content.Add(codeFile);
-            var pcFiles = new PCFiles();
-            pcFiles.Content.Add(new PCFile { DisplayName = "Metadata", Path = "StandIn.toolset", Verb = "open" });
-            var manifest = new CodePackageManifest { Title = "Firmware", MinimumToolsetVersion = "8.0" };
-            manifest.Content.Add(codeFiles);
-            manifest.Content.Add(pcFiles);
-            var packagePath = Path.Combine(folder, "Firmware" + ChpCodePackage.FileExtensionWithPeriod);
-            using (var package = ChpCodePackage.Create(manifest, folder))
-            {
-                package.Save(packagePath);
-            }
-            return packagePath;
+            return FirmwarePackage.Save(folder, code);
         }
 
         /// <summary>

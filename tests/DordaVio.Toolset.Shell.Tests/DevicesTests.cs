@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Packaging;
 using System.Linq;
 using System.Net;
 using System.Windows.Threading;
@@ -122,7 +121,7 @@ namespace DordaVio.Toolset.Shell.Tests
                 Assert.True(Shell.PumpUntil(() => shell.EthernetService.Devices.Any<EthernetDevice>(d => d.State == DeviceStateType.Idle && d.Components.Any()), s_timeoutSeconds));
                 var device = shell.EthernetService.Devices.Single<EthernetDevice>();
                 // What the import dialog does with the file picked.
-                Assert.True(shell.CodePackageCache.TryAdd(SavePackage(shell.Folder, code), out var imported, out var error), error);
+                Assert.True(shell.CodePackageCache.TryAdd(CalTool.EthernetCodeLoader.Tests.FirmwarePackage.Save(shell.Folder, code), out var imported, out var error), error);
                 imported.Dispose();
                 Assert.True(Shell.PumpUntil(() => shell.CodePackageCache.GetCompatibleCodePackages(device).Any(), s_timeoutSeconds));
 
@@ -179,36 +178,6 @@ namespace DordaVio.Toolset.Shell.Tests
             command.Execute(null);
             user.Stop();
             return step;
-        }
-
-        /// <summary>
-        /// A code package of one code file, Main 1.2.0.0 for the CODE section, with the metadata of the stand-in
-        /// (StandIn 1.0), as the packaging tool makes it.
-        /// </summary>
-        private static string SavePackage(string folder, byte[] code)
-        {
-            File.WriteAllBytes(Path.Combine(folder, "Main.bin"), code);
-            using (var metadata = Package.Open(Path.Combine(folder, "StandIn.toolset"), FileMode.Create))
-            {
-                metadata.PackageProperties.Subject = "StandIn";
-                metadata.PackageProperties.Revision = "1.0";
-                metadata.PackageProperties.Version = "8.0";
-            }
-            var codeFile = new CodeFile { DisplayName = "Main", Path = "Main.bin", Section = "CODE" };
-            codeFile.Content.Add(new Qualefen.Chp.CodePackage.Version { Number = "1.2.0.0" });
-            var codeFiles = new CodeFiles();
-            codeFiles.Content.Add(codeFile);
-            var pcFiles = new PCFiles();
-            pcFiles.Content.Add(new PCFile { DisplayName = "Metadata", Path = "StandIn.toolset", Verb = "open" });
-            var manifest = new CodePackageManifest { Title = "Firmware", MinimumToolsetVersion = "8.0" };
-            manifest.Content.Add(codeFiles);
-            manifest.Content.Add(pcFiles);
-            var packagePath = Path.Combine(folder, "Firmware" + Qualefen.Chp.CodePackage.CodePackage.FileExtensionWithPeriod);
-            using (var package = Qualefen.Chp.CodePackage.CodePackage.Create(manifest, folder))
-            {
-                package.Save(packagePath);
-            }
-            return packagePath;
         }
 
         /// <summary>
