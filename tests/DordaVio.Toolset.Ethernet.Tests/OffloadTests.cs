@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using DordaVio.DataAccess;
 using DordaVio.Toolset.DataSets;
 using DordaVio.Toolset.Metadata;
@@ -21,7 +20,6 @@ namespace DordaVio.Toolset.Ethernet.Tests
     public class OffloadTests
     {
         private const int s_timeoutSeconds = 20;
-        private static readonly DateTime s_start = new DateTime(2026, 5, 6, 7, 8, 9, DateTimeKind.Utc);
 
         [Fact]
         public void OutingIsOffloadedIntoADataFileThatDataAccessReadsBack()
@@ -29,7 +27,7 @@ namespace DordaVio.Toolset.Ethernet.Tests
             string folder = Path.Combine(Path.GetTempPath(), "StandInOuting" + Guid.NewGuid().ToString("N"));
             try
             {
-                LogOuting(Path.Combine(folder, "Device"));
+                StandInMetadata.LogOuting(Path.Combine(folder, "Device"));
                 // On an STA thread, as the shell's: the data access objects (16) need one.
                 Sta.Run(() => OffloadAndReadBack(folder), 4 * s_timeoutSeconds);
             }
@@ -80,32 +78,8 @@ namespace DordaVio.Toolset.Ethernet.Tests
                 Assert.Equal(1, data.Reader.GetOutingInformation().OutingNumber);
                 long[] times;
                 Assert.Equal(new double[] { 1000, 2000, 3000, 4000 }, data.Reader.GetChannelData(StandInMetadata.LoggedChannel, out times));
-                Assert.Equal(s_start.ToPdsTicks() + 3 * 1000000, times.Last());
+                Assert.Equal(StandInMetadata.OutingStart.ToPdsTicks() + 3 * 1000000, times.Last());
             }
-        }
-
-        /// <summary>
-        /// Writes the files a stand-in logger holds for outing 1: one log file with four samples of
-        /// the setup's channel (id 1, U16) 0.1 s apart, in the device's byte order, and the outing's
-        /// rate, event and fast lap files.
-        /// </summary>
-        private static void LogOuting(string deviceFolder)
-        {
-            string logFolder = Directory.CreateDirectory(Path.Combine(deviceFolder, "var", "log")).FullName;
-            var block = new MemoryStream();
-            var writer = new ByteStreamWriter(block, new DeviceSettings().IsLittleEndian, true);
-            writer.Write(1);
-            writer.Write(s_start.ToPdsTicks());
-            writer.Write(1000000L);
-            writer.Write(4u);
-            foreach (ushort value in new ushort[] { 1000, 2000, 3000, 4000 })
-            {
-                writer.Write(value);
-            }
-            File.WriteAllBytes(Path.Combine(logFolder, "01_001_00001.log"), block.ToArray());
-            File.WriteAllText(Path.Combine(logFolder, "01_001.rate"), "Logger 01 Outing 001 Rate 10 Hz\r\n", Encoding.ASCII);
-            File.WriteAllBytes(Path.Combine(logFolder, "001.event"), new byte[0]);
-            File.WriteAllBytes(Path.Combine(logFolder, "001.fast"), new byte[0]);
         }
     }
 }

@@ -44,6 +44,9 @@ namespace DordaVio.Toolset.Ethernet.Tests
         /// <summary>The channel the stand-in's setups log.</summary>
         public const string LoggedChannel = "Engine speed";
 
+        /// <summary>The start of the outing <see cref="LogOuting"/> writes.</summary>
+        public static readonly DateTime OutingStart = new DateTime(2026, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+
         private static readonly object s_lock = new object();
 
         static StandInMetadata()
@@ -141,6 +144,31 @@ namespace DordaVio.Toolset.Ethernet.Tests
             writer.Write(true);
             logged.Position = 0;
             pcPrivate.DataSets.Add("LoggedChannels", logged);
+        }
+
+        /// <summary>
+        /// Writes the files a stand-in logger holds for outing 1: one log file with four samples of the setup's channel
+        /// (id 1, U16) 0.1 s apart from <see cref="OutingStart"/>, in the device's byte order, and the outing's rate,
+        /// event and fast lap files.
+        /// </summary>
+        public static void LogOuting(string deviceFolder)
+        {
+            string logFolder = Directory.CreateDirectory(Path.Combine(deviceFolder, "var", "log")).FullName;
+            var block = new MemoryStream();
+            var writer = new ByteStreamWriter(block, new DeviceSettings().IsLittleEndian, true);
+            writer.Write(1);
+            writer.Write(OutingStart.ToPdsTicks());
+            writer.Write(1000000L);
+            writer.Write(4u);
+            foreach (ushort value in new ushort[] { 1000, 2000, 3000, 4000 })
+            {
+                writer.Write(value);
+            }
+
+            File.WriteAllBytes(Path.Combine(logFolder, "01_001_00001.log"), block.ToArray());
+            File.WriteAllText(Path.Combine(logFolder, "01_001.rate"), "Logger 01 Outing 001 Rate 10 Hz\r\n", System.Text.Encoding.ASCII);
+            File.WriteAllBytes(Path.Combine(logFolder, "001.event"), new byte[0]);
+            File.WriteAllBytes(Path.Combine(logFolder, "001.fast"), new byte[0]);
         }
 
         /// <summary>

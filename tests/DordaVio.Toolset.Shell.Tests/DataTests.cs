@@ -127,7 +127,7 @@ namespace DordaVio.Toolset.Shell.Tests
             string folder = Path.Combine(Path.GetTempPath(), "ShellOffload" + Guid.NewGuid().ToString("N"));
             try
             {
-                LogOuting(Path.Combine(folder, "Device"));
+                StandInMetadata.LogOuting(Path.Combine(folder, "Device"));
                 // On an STA thread, as the shell's: the data access objects (016) need one.
                 Sta.Run(() => OffloadAndReadBack(folder), 4 * s_timeoutSeconds);
             }
@@ -312,30 +312,6 @@ namespace DordaVio.Toolset.Shell.Tests
                 socket.Bind(new IPEndPoint(s_radioAddress, 0));
                 return ((IPEndPoint)socket.LocalEndPoint).Port;
             }
-        }
-
-        /// <summary>
-        /// Writes the files a stand-in logger holds for outing 1: one log file with four samples of the setup's channel
-        /// (id 1, U16) 0.1 s apart, in the device's byte order, and the outing's rate, event and fast lap files.
-        /// </summary>
-        private static void LogOuting(string deviceFolder)
-        {
-            string logFolder = Directory.CreateDirectory(Path.Combine(deviceFolder, "var", "log")).FullName;
-            var block = new MemoryStream();
-            var writer = new ByteStreamWriter(block, new DeviceSettings().IsLittleEndian, true);
-            writer.Write(1);
-            writer.Write(new DateTime(2026, 5, 6, 7, 8, 9, DateTimeKind.Utc).ToPdsTicks());
-            writer.Write(1000000L);
-            writer.Write(4u);
-            foreach (ushort value in new ushort[] { 1000, 2000, 3000, 4000 })
-            {
-                writer.Write(value);
-            }
-
-            File.WriteAllBytes(Path.Combine(logFolder, "01_001_00001.log"), block.ToArray());
-            File.WriteAllText(Path.Combine(logFolder, "01_001.rate"), "Logger 01 Outing 001 Rate 10 Hz\r\n", System.Text.Encoding.ASCII);
-            File.WriteAllBytes(Path.Combine(logFolder, "001.event"), new byte[0]);
-            File.WriteAllBytes(Path.Combine(logFolder, "001.fast"), new byte[0]);
         }
 
         /// <summary>
