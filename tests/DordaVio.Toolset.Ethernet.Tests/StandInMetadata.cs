@@ -192,10 +192,19 @@ namespace DordaVio.Toolset.Ethernet.Tests
 
             var message = new StoreDataSetMessage { DataSetName = DataSetStoreOperations.PCPrivateDataSetName };
             message.SetData(packed.ToArray());
-            using (var handler = new AsyncDataSetSocketHandler(new IPEndPoint(device, new DeviceSettings().OSPort), TimeSpan.FromSeconds(10), false))
+            Exchange(device, message);
+        }
+
+        /// <summary>
+        /// Sends a data set message to a device and returns its answer.
+        /// </summary>
+        public static DataSetResponseMessage Exchange(IPAddress device, DataSetMessage message)
+        {
+            using (var handler = new AsyncDataSetSocketHandler(new IPEndPoint(device, new DeviceSettings().OSPort), TimeSpan.FromSeconds(10), new DeviceSettings().IsLittleEndian))
             {
                 Assert.Equal(SocketHandlerResult.Succeeded, handler.Connect(CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
                 Assert.Equal(SocketHandlerResult.Succeeded, handler.SendMessage(message, null, CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
+                return handler.Response;
             }
         }
 

@@ -16,7 +16,6 @@ using DordaVio.Toolset.Libraries.View;
 using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.Setups.ViewModels;
 using DordaVio.Toolset.Shell.Actions;
-using Qualefen.Chp.Communication;
 using Qualefen.Chp.Communication.DataSets;
 using Qualefen.Chp.Communication.DataSets.Messages;
 using Stubs.Device;
@@ -131,15 +130,7 @@ namespace DordaVio.Toolset.Shell.Tests
         /// </summary>
         private static DataSetResponseMessage Exchange(DataSetMessage message)
         {
-            return Shell.RunOffThread(() =>
-            {
-                using (var handler = new AsyncDataSetSocketHandler(new IPEndPoint(s_address, new DeviceSettings().OSPort), TimeSpan.FromSeconds(10), new DeviceSettings().IsLittleEndian))
-                {
-                    Assert.Equal(SocketHandlerResult.Succeeded, handler.Connect(CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
-                    Assert.Equal(SocketHandlerResult.Succeeded, handler.SendMessage(message, null, CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
-                    return handler.Response;
-                }
-            }, s_timeoutSeconds);
+            return Shell.RunOffThread(() => StandInMetadata.Exchange(s_address, message), s_timeoutSeconds);
         }
     }
 }
