@@ -1,3 +1,5 @@
+using System.Windows;
+
 namespace DordaVio.Toolset.Shell.Offload
 {
     /// <summary>
@@ -8,6 +10,14 @@ namespace DordaVio.Toolset.Shell.Offload
         public OffloadSection()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// Opens the outing of the row with the application its file type is opened with.
+        /// </summary>
+        private void OpenButton_Click(object sender, RoutedEventArgs e)
+        {
+            ((OutingViewModel)((FrameworkElement)sender).DataContext).Open();
         }
     }
 }
