@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows;
+using System.Windows.Data;
 using System.Windows.Media;
 using DordaVio.DataAccess;
 using DordaVio.Toolset.DataSets;
@@ -20,6 +21,7 @@ using DordaVio.Toolset.Setups;
 using DordaVio.Toolset.Shell.Offload;
 using DordaVio.Toolset.Shell.Offload;
 using DordaVio.Toolset.Shell.Watch;
+using DordaVio.Toolset.Shell.Watch.View;
 using DordaVio.Toolset.Shell.Watch.ViewModel;
 using DordaVio.Toolset.Shell.Watch.Interfaces;
 using DordaVio.Toolset.Telemetry;
@@ -62,14 +64,30 @@ namespace DordaVio.Toolset.Shell.Tests
                 using (WatchSectionViewModel watch = CreateWatchSection(shell, (TelemetryService)Field(shell, "m_telemetryService")))
                 {
                     watch.Initialize();
-                    IWatchChannelCollection list = ((ChannelListViewModel)watch.SelectedPage.WatchControls.Single()).WatchChannels;
-                    var values = new Dictionary<string, HashSet<double>>();
-                    foreach (string name in new[] { "Engine speed", "Oil pressure" })
+                    var channelList = (ChannelListViewModel)watch.SelectedPage.WatchControls.Single();
+                    // The device's setup, made in the Toolset, put its channels (and one more) in the channel database.
+                    foreach (string name in new[] { "Engine speed", "Oil pressure", "Other" })
                     {
-                        var channel = new WatchChannel { ChannelName = name };
-                        values[name] = new HashSet<double>();
-                        channel.ChannelValueChanged += (sender, e) => values[name].Add(channel.ChannelValue);
-                        list.Add(channel);
+                        ((ChannelDatabase)Field(shell, "m_channelDatabase")).EnsureContains(new ChannelIdentifier(name, string.Empty));
+                    }
+
+                    // The list's settings offer the device's channels; the user adds both.
+                    channelList.ShowSettingsCommand.Execute(null);
+                    var settingsView = (ChannelListSettingsView)watch.SelectedPage.SettingsControl;
+                    var available = (AvailableWatchChannels)settingsView.availableChannelsPanel.DataContext;
+                    Func<string[]> offered = () => CollectionViewSource.GetDefaultView(available.Names).Cast<string>().ToArray();
+                    Assert.True(Shell.PumpUntil(() => offered().SequenceEqual(new[] { "Engine speed", "Oil pressure" }), s_timeoutSeconds));
+                    var settings = (ChannelListSettingsViewModel)settingsView.DataContext;
+                    settings.SetSelectedAvailableChannels(offered());
+                    settings.AddChannelsCommand.Execute(null);
+                    Assert.Empty(offered());
+                    watch.SelectedPage.SettingsPanelIsVisible = false;
+
+                    IWatchChannelCollection list = channelList.WatchChannels;
+                    var values = list.ToDictionary(channel => channel.ChannelName, channel => new HashSet<double>());
+                    foreach (WatchChannel channel in list)
+                    {
+                        channel.ChannelValueChanged += (sender, e) => values[channel.ChannelName].Add(channel.ChannelValue);
                     }
 
                     Assert.True(Shell.PumpUntil(() => values.Values.All(v => v.Count > 1), s_timeoutSeconds));

@@ -1,13 +1,30 @@
 namespace DordaVio.Toolset.Shell.Watch.View
 {
+    using System;
+    using System.Windows.Controls;
+    using DordaVio.Toolset.Shell.Watch.ViewModel;
+
     /// <summary>
-    /// Interaction logic for ChannelListSettingsView.xaml
+    /// Interaction logic for ChannelListSettingsView.xaml: the channels of a channel list beside the section's available
+    /// channels that it does not show yet; the selections of both lists go to the view model.
     /// </summary>
-    public partial class ChannelListSettingsView : System.Windows.Controls.UserControl
+    public partial class ChannelListSettingsView : UserControl, IDisposable
     {
+        private readonly UnshownWatchChannels m_unshownChannels;
+
         public ChannelListSettingsView()
         {
             InitializeComponent();
+            m_unshownChannels = new UnshownWatchChannels(availableChannelsPanel);
+            DataContextChanged += (sender, e) => m_unshownChannels.Show(Settings?.WatchChannels, Settings?.ChannelListViewModel.Context);
         }
+
+        private ChannelListSettingsViewModel Settings => DataContext as ChannelListSettingsViewModel;
+
+        public void Dispose() => m_unshownChannels.Dispose();
+
+        private void AvailableChannelsList_SelectionChanged(object sender, SelectionChangedEventArgs e) => Settings?.SetSelectedAvailableChannels(availableChannelsList.SelectedItems);
+
+        private void DisplayedChannelsList_SelectionChanged(object sender, SelectionChangedEventArgs e) => Settings?.SetSelectedDisplayedChannels(displayedChannelsList.SelectedItems);
     }
 }
