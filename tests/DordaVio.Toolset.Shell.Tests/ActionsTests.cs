@@ -71,8 +71,10 @@ namespace DordaVio.Toolset.Shell.Tests
                         shell.CommsManager.ActiveDevice = shell.EthernetService.Devices.Single<EthernetDevice>();
                         Assert.True(actions.HasActions);
                         var context = (InnerDeviceActionsContext)Field(actions, "m_innerContext");
-                        var cloning = (CloningActionViewModel)((ActionsViewerViewModel)Field(context, "m_viewer")).Actions
-                            .Single(action => action.Action is StandInMetadata.Cloning).View.DataContext;
+                        // The viewer shows the action by its name and opens it.
+                        ActionContext action = ((ActionsViewerViewModel)Field(context, "m_viewer")).SelectedAction;
+                        Assert.Equal(nameof(StandInMetadata.Cloning), action.Name);
+                        var cloning = (CloningActionViewModel)action.View.DataContext;
 
                         // The user names the file once the settings are read.
                         Answer<LibraryExportWindow>(window =>

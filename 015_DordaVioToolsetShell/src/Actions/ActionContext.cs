@@ -80,6 +80,10 @@ namespace DordaVio.Toolset.Shell.Actions
             }
         }
         public MetadataAction Action { get; private set; }
+        /// <summary>
+        /// Gets the name of the action: that of its type, which actions are known and navigated to by.
+        /// </summary>
+        public string Name => Action.GetType().Name;
         public Visibility TitleVisibility
         {
             get
