@@ -3,8 +3,9 @@
 // - its scheme (XmlScheme) names the styles and states; once loaded, the notifiers are told (the derived parser then
 //   looks its styles and states up and registers its lexer procedures, InitLexer);
 // - a lexer procedure is registered per state, for one character, a set or a range of characters, or for every other
-//   character of the state; it starts at the token's first character (currentPos, in the line held by source),
-//   moves currentPos past the token and returns the token; it may change State. A procedure that reads nothing and
+//   character of the state (the state procedure); it moves currentPos (in the line held by source) past the token and
+//   returns the token; it may change State. A procedure registered for characters starts at the token's first
+//   character; the state procedure starts with that character already consumed. A procedure that reads nothing and
 //   leaves the state as it was has the character taken as its token, so lexing always moves on;
 // - NextToken lexes the text line by line (Strings) and gives -1 at the end (Eof);
 // - a derived parser builds SyntaxTree from the tokens in ReparseText and then calls the base, which tells TextReparsed;
@@ -336,7 +337,14 @@ namespace QWhale.Syntax
             }
 
             int state = State;
-            var proc = FindProc(state, source[currentPos]);
+            StateProcs procs;
+            LexerProc proc = null;
+            if (m_procs.TryGetValue(state, out procs) && !procs.ByChar.TryGetValue(source[currentPos], out proc) && procs.Default != null)
+            {
+                proc = procs.Default;
+                currentPos++;
+            }
+
             int token = proc != null ? proc() : -1;
             if (currentPos == m_tokenStart && State == state)
             {
@@ -456,15 +464,6 @@ namespace QWhale.Syntax
         {
             while (currentPos < source.Length && char.IsDigit(source[currentPos]))
                 currentPos++;
-        }
-
-        private LexerProc FindProc(int state, char ch)
-        {
-            StateProcs procs;
-            if (!m_procs.TryGetValue(state, out procs))
-                return null;
-            LexerProc proc;
-            return procs.ByChar.TryGetValue(ch, out proc) ? proc : procs.Default;
         }
 
         private StateProcs GetProcs(int state)

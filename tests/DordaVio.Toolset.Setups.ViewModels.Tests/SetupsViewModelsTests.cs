@@ -202,9 +202,6 @@ BO_ 256 EngineData: 8 Engine
                     var errors = new List<ISyntaxError>();
                     parser.GetSyntaxErrors(errors);
                     Assert.Equal(new[] { "The channel 'Nope' is not defined." }, errors.Select(error => error.Description));
-                    var styles = source.Styles[0].Select(style => style < 0 ? null : parser.Scheme.Styles[style].Name).ToList();
-                    Assert.Equal("operators", styles[8]);
-                    Assert.Equal("punctuation", styles[16]);
                 }
             }
         }

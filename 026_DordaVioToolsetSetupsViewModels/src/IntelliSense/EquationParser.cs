@@ -246,13 +246,13 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
             EquationToken eqToken = (EquationToken)token;
 
             // These range checks depend on the declared order of EquationToken: every operator
-            // lies between OperatorsBegin and OperatorsEnd, and punctuation between
-            // PunctuationBegin and PuntuationEnd.
-            if (EquationToken.OperatorsBegin <= eqToken && eqToken <= EquationToken.OperatorsEnd)
+            // must lie between OperatorsBegin and OperatorBitExclusiveOr, and punctuation between
+            // PunctuationBegin and PunctuationCloseBracket.
+            if (EquationToken.OperatorsBegin <= eqToken && eqToken <= EquationToken.OperatorBitExclusiveOr)
             {
                 result = m_operatorsStyle.Index;
             }
-            else if (EquationToken.PunctuationBegin <= eqToken && eqToken <= EquationToken.PuntuationEnd)
+            else if (EquationToken.PunctuationBegin <= eqToken && eqToken <= EquationToken.PunctuationCloseBracket)
             {
                 result = m_punctuationStyle.Index;
             }
@@ -578,7 +578,10 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
         {
             EquationToken token = EquationToken.UnknownFunction;
 
-            // LexSpace skips any blanks between the function name and its opening bracket.
+            // The lexer has already consumed one character before calling this state procedure;
+            // stepping back lets LexSpace skip any blanks between the function name and its
+            // opening bracket.
+            currentPos--;
             LexSpace();
             if (CurChar() == '(')
             {
