@@ -61,15 +61,61 @@ namespace DordaVio.Toolset.RemovableStorage.Formatter
 
 			Log.Add(Severity.Debug, s_source, "Starting {0} {1}", name, assemblyName.Version);
 
-			// Startup.Main has checked the arguments before the application was made: the drive
-			// letter, the configuration path and an optional subfolder.
-			var driveLetter = e.Args[0];
-			var configPath = e.Args[1];
-			var subfolder = (e.Args.Length == 3) ? e.Args[2] : String.Empty;
-			using (RootViewModel viewModel = new RootViewModel(driveLetter, configPath, subfolder))
+			// Expected arguments are the drive letter, the configuration path and an optional
+			// subfolder. Exit codes for the failing checks are -1 for a wrong count, -2 for an
+			// empty drive, -3 for an empty path, -10 for an empty third argument and -11 for a
+			// missing file.
+			if ((e.Args.Length == 2) || (e.Args.Length == 3))
 			{
-				this.MainWindow = new MainWindow() { DataContext = viewModel };
-				this.MainWindow.Show();
+				var driveLetter = e.Args[0];
+				if (!String.IsNullOrEmpty(driveLetter))
+				{
+					var configPath = e.Args[1];
+					if (!String.IsNullOrEmpty(configPath))
+					{
+						var subfolder = (e.Args.Length == 3) ? e.Args[2] : String.Empty;
+						// Three arguments with an empty third are rejected. To omit the subfolder,
+						// pass only two.
+						if ((e.Args.Length == 2) || (!String.IsNullOrEmpty(subfolder)))
+						{
+							Log.Add(Severity.Debug, s_source, String.IsNullOrEmpty(subfolder) ? "Formatting '{0}' with '{1}'" : "Formatting '{0}\\{2}' with '{1}'",
+							        driveLetter, configPath, subfolder);
+							if (System.IO.File.Exists(configPath))
+							{
+								using (RootViewModel viewModel = new RootViewModel(driveLetter, configPath, subfolder))
+								{
+									this.MainWindow = new MainWindow() { DataContext = viewModel };
+									this.MainWindow.Show();
+								}
+							}
+							else
+							{
+								Log.Add(Severity.Error, s_source, "Configuration file does not exist");
+								Shutdown(-11);
+							}
+						}
+						else
+						{
+							Log.Add(Severity.Error, s_source, "Null sub folder supplied");
+							Shutdown(-10);
+						}
+					}
+					else
+					{
+						Log.Add(Severity.Error, s_source, "No configuration file supplied");
+						Shutdown(-3);
+					}
+				}
+				else
+				{
+					Log.Add(Severity.Error, s_source, "No drive letter supplied");
+					Shutdown(-2);
+				}
+			}
+			else
+			{
+				Log.Add(Severity.Error, s_source, "Incorrect number of arguments: {0}", e.Args.Length);
+				Shutdown(-1);
 			}
 		}
 
