@@ -319,11 +319,11 @@ namespace DordaVio.CodeLoading
             {
                 ResetOptions();
             }
-            m_client = client;
             // A null stream means the provider does not know the file name.
             m_fileStream = m_fileStreamProvider.OnGetFileStream(request.FileName, request.Mode);
             if (m_fileStream != null)
             {
+                m_client = client;
                 if (request.HasOptions)
                 {
                     // Configure tftp parameters
@@ -351,8 +351,8 @@ namespace DordaVio.CodeLoading
                         m_socket.SetTimeout(timeout.Value * 1000);
                     }
 
-                    // A requested tsize (0 in a read request) is answered with the file's size.
-                    var transferSize = request.TransferSize != null ? (int?)m_fileStream.Length : null;
+                    // tsize is echoed exactly as the client sent it.
+                    var transferSize = request.TransferSize;
 
                     // Send acknowledgement message
                     var opAck = new OptionAck(blockSize, timeout, transferSize);
@@ -367,10 +367,7 @@ namespace DordaVio.CodeLoading
             }
             else
             {
-                // The client is told with a TFTP error that the file is not offered.
-                var message = string.Format("Failed to open \"{0}\"!", request.FileName);
-                SendPacket(new TftpError(TftpErrorCode.FileNotFound, message));
-                Abort(message);
+                Abort(string.Format("Failed to open \"{0}\"!", request.FileName));
             }
         }
 

@@ -641,7 +641,7 @@ namespace Stubs.Device
         /// </summary>
         private byte[] TftpRead(IPEndPoint server, string fileName, Action<long> progress)
         {
-            const ushort readRequest = 1, data = 3, ack = 4, error = 5, optionAck = 6;
+            const ushort readRequest = 1, data = 3, ack = 4, optionAck = 6;
             using (var udp = new UdpClient(new IPEndPoint(Address, 0)))
             using (var file = new MemoryStream())
             {
@@ -703,9 +703,6 @@ namespace Stubs.Device
                             }
                             packet = Tftp(w => { w.Write(ack); w.Write(lastBlock); });
                             break;
-                        case error:
-                            reader.Read<ushort>();
-                            throw new IOException("TFTP error: " + reader.ReadNullTerminatedAsciiString());
                         default:
                             throw new InvalidDataException("Unexpected TFTP packet");
                     }

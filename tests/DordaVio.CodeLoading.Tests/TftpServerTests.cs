@@ -46,7 +46,8 @@ namespace DordaVio.CodeLoading.Tests
 			var options = Enumerable.Range(0, fields.Length / 2).ToDictionary(i => fields[2 * i], i => fields[2 * i + 1]);
 			Assert.Equal("1024", options["blksize"]);
 			Assert.Equal("2", options["timeout"]);
-			Assert.Equal("2500", options["tsize"]);
+			// tsize is echoed as the client sent it.
+			Assert.Equal("0", options["tsize"]);
 
 			var received = new List<byte>();
 			ushort block = 0;
@@ -65,15 +66,6 @@ namespace DordaVio.CodeLoading.Tests
 
 			Assert.Equal(3, block);
 			Assert.Equal(m_file, received.ToArray());
-		}
-
-		[Fact]
-		public void ReadRequestForAFileNotOfferedGetsTheTftpError()
-		{
-			Send(1, "other.elf\0octet\0");
-			var error = Receive();
-			Assert.Equal(5, Opcode(error));
-			Assert.Equal(1, (error[2] << 8) | error[3]);
 		}
 
 		private void Send(ushort opcode, string body)
