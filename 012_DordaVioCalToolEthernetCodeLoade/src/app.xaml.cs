@@ -3,7 +3,6 @@ using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.Net;
 using System.Windows;
-using DordaVio.CalTool.EthernetCodeLoader.Properties;
 using DordaVio.Diagnostics;
 using static DordaVio.Diagnostics.Log;
 
@@ -28,7 +27,6 @@ namespace DordaVio.CalTool.EthernetCodeLoader
 
         public App()
         {
-            m_logWriter = XmlLogWriterFactory.Create(Settings.Default.RootStoreName, Settings.Default.ApplicationName, true);
             Start();
 
             Add(Severity.NormalActivity, s_source, "Application starting.");

@@ -13,7 +13,6 @@ namespace DordaVio.CalTool.EthernetCodeLoader
     {
         private NamedPipeClientStream m_pipe;
         private byte[] messageBuffer;
-        private readonly object m_lock = new object();
         private static readonly Lazy<JournalAccessor> s_instance = new Lazy<JournalAccessor>(() => new JournalAccessor());
         private enum LogSeverity : int
         {
@@ -83,12 +82,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader
 
         private void Log_Added(object sender, LogEventArgs e)
         {
-            // Entries are added on whichever thread logs them: one at a time through the shared
-            // buffer and the pipe.
-            lock (m_lock)
-            {
-                this.WriteJournalEntry(GetCalToolLogSeverity(e.Severity), e.Description, e.Source);
-            }
+            this.WriteJournalEntry(GetCalToolLogSeverity(e.Severity), e.Description, e.Source);
         }
 
         private void WriteJournalEntry(LogSeverity severity, string caption, string description)
