@@ -3,6 +3,7 @@
 // in managed code: an ICMP echo request from the given source address to the destination over a raw socket,
 // then a wait of up to the timeout for the matching reply. Raw sockets need root or CAP_NET_RAW; without
 // them it asks the system's ping through System.Net.NetworkInformation.Ping, which cannot choose the source.
+// Compiled into DordaVio.Sockets (019) by a link in its project.
 using System;
 using System.Diagnostics;
 using System.Net;

@@ -5,7 +5,7 @@
 // objects. WSAEventSelect's network events are found by one background thread that polls the registered
 // sockets (Socket.Select) and signals each socket's event object, following Winsock's re-enabling rules:
 // FD_READ again after recv/recvfrom, FD_ACCEPT after accept, FD_WRITE after a send that would block,
-// FD_CONNECT and FD_CLOSE once.
+// FD_CONNECT and FD_CLOSE once. Compiled into DordaVio.Sockets (019) by a link in its project.
 using System;
 using System.Collections.Generic;
 using System.Net;
