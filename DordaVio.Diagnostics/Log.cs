@@ -17,11 +17,8 @@ namespace DordaVio.Diagnostics
 
         private const string s_source = "Log";
 
-        private static readonly object s_lock = new object();
-
         /// <summary>
-        /// Raised, on the thread that adds it, for every entry added to the log: one entry at a time, so a
-        /// handler (the CalTool journal writes each entry through one buffer) sees no other entry meanwhile.
+        /// Raised, on the thread that adds it, for every entry added to the log.
         /// </summary>
         public static event EventHandler<LogEventArgs> Added;
 
@@ -36,10 +33,7 @@ namespace DordaVio.Diagnostics
                 description = string.Format(CultureInfo.InvariantCulture, description, parameterValues);
             }
 
-            lock (s_lock)
-            {
-                Added?.Invoke(null, new LogEventArgs(DateTime.Now, severity, source, description));
-            }
+            Added?.Invoke(null, new LogEventArgs(DateTime.Now, severity, source, description));
         }
 
         /// <summary>
