@@ -11,5 +11,13 @@ namespace DordaVio.Toolset.Shell.Setup
         {
             InitializeComponent();
         }
+
+        /// <summary>
+        /// A tree's selection cannot be bound: the project or model version chosen is handed to the view model.
+        /// </summary>
+        private void AutoCodingTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            ((ChangeMetadataViewModel)DataContext).SelectedAutoCodingMetadataViewModel = e.NewValue;
+        }
     }
 }

@@ -21,6 +21,15 @@ namespace DordaVio.Toolset.Shell.Setup
 			InitializeComponent();
 		}
 
+		private void VersionsList_Loaded(object sender, RoutedEventArgs e)
+		{
+			// The list's selection and the view model's SelectedVersions are kept the same both ways from the first load on.
+			if (DordaVio.Toolset.Controls.ItemsControlWithDetails.GetSynchronizedSelectedItems(VersionsList) == null)
+			{
+				DordaVio.Toolset.Controls.ItemsControlWithDetails.SetSynchronizedSelectedItems(VersionsList, ((ManageSetupVersionsViewModel)DataContext).SelectedVersions);
+			}
+		}
+
 		/// <summary>
 		/// Shows the specified window for the given setup.
 		/// </summary>
