@@ -19,7 +19,9 @@ using DordaVio.Toolset.Setups.Channels;
 using DordaVio.Toolset.Setups.ViewModels.Nodes;
 using DordaVio.Toolset.Shell;
 using DordaVio.Toolset.Shell.Setup;
+using DordaVio.Toolset.Shell.Setup.Comparison;
 using DordaVio.Toolset.Shell.Setup.Comparison.ViewModels;
+using DordaVio.Toolset.Shell.Setup.Comparison.Views;
 using DordaVio.Toolset.Shell.Setup.Tags;
 using Stubs.Device;
 using Xunit;
@@ -169,6 +171,24 @@ namespace DordaVio.Toolset.Shell.Tests
         }
 
         /// <summary>
+        /// Makes two setups whose math node holds one channel, of equation 1 in the first and 2 in the second, and compares
+        /// them from the setup list; gives the second's file.
+        /// </summary>
+        public SetupComparisonViewModel CompareTwoSetupsDifferingInOneEquation(out string second)
+        {
+            string first = CreateSetup(SetupTests.NewName());
+            second = CreateSetup(SetupTests.NewName());
+            Write(first, setup => setup.SetupNodes.OfType<MathNode>().Single().Channels.Add("Speed", MathNode.MathChannelType).Function.Equation = "1");
+            Write(second, setup => setup.SetupNodes.OfType<MathNode>().Single().Channels.Add("Speed", MathNode.MathChannelType).Function.Equation = "2");
+
+            Repository.SelectedSetups.Clear();
+            foreach (string file in new[] { first, second })
+                Repository.SelectedSetups.Add(Repository.SetupsInRepository.Single(setup => setup.FilePath == file));
+            Repository.CompareSetupsCommand.Execute(null);
+            return Assert.IsType<SetupComparisonViewModel>(Assert.Single(Section.OpenSetupComparisons));
+        }
+
+        /// <summary>
         /// What the stand-in's metadata sets up for its setups when its context is made: its channel rules.
         /// </summary>
         public static void OnMetadataStartup()
@@ -225,7 +245,7 @@ namespace DordaVio.Toolset.Shell.Tests
         // The discovery handlers send every 5 s, so a device added by address is found within about 15 s.
         private const int s_timeoutSeconds = 40;
 
-        private static string NewName() => "Setup" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        internal static string NewName() => "Setup" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
         [Fact]
         public void ANewSetupIsMadeForTheChosenDeviceAndListedInTheRepository()
@@ -297,22 +317,53 @@ namespace DordaVio.Toolset.Shell.Tests
         {
             using (var section = new SetupSection())
             {
-                string first = section.CreateSetup(NewName());
-                string second = section.CreateSetup(NewName());
-                SetupSection.Write(first, setup => setup.SetupNodes.OfType<MathNode>().Single().Channels.Add("Speed", MathNode.MathChannelType).Function.Equation = "1");
-                SetupSection.Write(second, setup => setup.SetupNodes.OfType<MathNode>().Single().Channels.Add("Speed", MathNode.MathChannelType).Function.Equation = "2");
-
-                section.Repository.SelectedSetups.Clear();
-                foreach (string file in new[] { first, second })
-                    section.Repository.SelectedSetups.Add(section.Repository.SetupsInRepository.Single(setup => setup.FilePath == file));
-                section.Repository.CompareSetupsCommand.Execute(null);
-
-                var comparison = Assert.IsType<SetupComparisonViewModel>(Assert.Single(section.Section.OpenSetupComparisons));
+                var comparison = section.CompareTwoSetupsDifferingInOneEquation(out _);
                 Assert.True(comparison.HasDifferences);
                 var differences = comparison.NodePairs.SelectMany(pair => pair.RecursiveChildrenIncludingSelf).SelectMany(pair => pair.Properties)
                     .Where(property => property.State != SetupComparisonState.NoDifferences).ToList();
                 var difference = Assert.Single(differences);
                 Assert.Equal(new object[] { "1", "2" }, new[] { difference.SourceValue, difference.TargetValue });
+            }
+        }
+
+        [Fact]
+        public void ANodeChosenInAComparisonMakesAMergeFileThatCarriesItIntoAnotherSetup()
+        {
+            using (var section = new SetupSection())
+            {
+                var comparison = section.CompareTwoSetupsDifferingInOneEquation(out string second);
+
+                // The math node differs, and both setups' reports let it merge; chosen in merge mode, it makes a merge file.
+                var math = comparison.NodePairs.Single(pair => pair.State == SetupComparisonState.Differences);
+                Assert.True(math.PairCanBeMerged);
+                comparison.IsInMergeMode = true;
+                Assert.True(comparison.CreateMergeFile.IsExecuteDisabled);
+                math.IsSelectedForMerge = true;
+                Assert.False(comparison.CreateMergeFile.IsExecuteDisabled);
+
+                // The user names the merge file in the dialog the command shows, and creates it.
+                string name = NewName();
+                Action nameAndCreate = null;
+                nameAndCreate = () =>
+                {
+                    var window = Application.Current.Windows.OfType<CreateMergeFileWindow>().SingleOrDefault();
+                    if (window == null)
+                    {
+                        Thread.Sleep(10);
+                        Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, nameAndCreate);
+                        return;
+                    }
+                    var create = (CreateMergeFileViewModel)window.DataContext;
+                    create.Name = name;
+                    create.CreateCommand.Execute(null);
+                };
+                Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, nameAndCreate);
+                comparison.CreateMergeFile.Execute(null);
+
+                // Applied as the setups part applies merge files, it gives the second setup the first one's equation.
+                using (var mergeFile = new MergeFile(Path.Combine(MergeFile.MergeFilesDirectory, name + MergeFile.FileExtensionWithPeriod)))
+                    SetupSection.Write(second, setup => Assert.Equal(MergeResult.Succeeded, MergeInstructions.Apply(setup, mergeFile.MergeInstructions)));
+                Assert.Equal("1", SetupSection.Read(second, setup => setup.SetupNodes.OfType<MathNode>().Single().Channels.Single().Function.Equation));
             }
         }
 

@@ -15,6 +15,14 @@ namespace DordaVio.Toolset.Setups.Comparison
 			Uri = node.Uri;
 			IsLocked = node.LockedByParent;
 			Hash = hash;
+			CanMerge = node is IPersistableSetupNode && !IsLocked;
 		}
+
+		/// <summary>
+		/// Gets a value indicating whether the node can be merged from one setup into another: a merge exports the
+		/// node's content and imports it over the node of the same URI, which a persistable node that is not locked
+		/// allows. The comparison offers to merge a pair of nodes that both sides (or the one holding it) allow.
+		/// </summary>
+		public bool CanMerge { get; }
 	}
 }

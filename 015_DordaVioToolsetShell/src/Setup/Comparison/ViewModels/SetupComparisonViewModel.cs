@@ -17,6 +17,7 @@ namespace DordaVio.Toolset.Shell.Setup.Comparison.ViewModels
         private const string s_nodes = "Nodes";
 
         private readonly ISetupSectionViewModel m_parent;
+        private readonly ISetupComparisonDialogDisplayer m_dialogDisplayer;
         private readonly ISetupComparer m_setupComparer;
         private readonly IObjectPairViewModelFactory m_objectPairFactory;
         private List<IObjectPairViewModel> m_nodePairs = new List<IObjectPairViewModel>();
@@ -38,6 +39,7 @@ namespace DordaVio.Toolset.Shell.Setup.Comparison.ViewModels
             ICurrentApplicationWrapper currentApplicationWrapper, bool isSingleSetup)
         {
             m_parent = parent ?? throw new ArgumentNullException(nameof(parent));
+            m_dialogDisplayer = dialogDisplayer ?? throw new ArgumentNullException(nameof(dialogDisplayer));
             m_setupComparer = setupComparer ?? throw new ArgumentNullException(nameof(setupComparer));
             m_objectPairFactory = objectPairFactory ?? throw new ArgumentNullException(nameof(objectPairFactory));
             SourceProperties = sourceProperties ?? throw new ArgumentNullException(nameof(sourceProperties));
@@ -45,6 +47,7 @@ namespace DordaVio.Toolset.Shell.Setup.Comparison.ViewModels
             IsSingleSetup = isSingleSetup;
 
             Refresh = new ParameterlessCommand(OnRefresh) { IsExecuteDisabled = true };
+            CreateMergeFile = new ParameterlessCommand(OnCreateMergeFile) { IsExecuteDisabled = true };
             NavigateToSource = new RequiredParameterCommand<string>(uri => m_parent.NavigateTo(uri, SourceProperties.FilePath));
             NavigateToTarget = new RequiredParameterCommand<string>(uri => m_parent.NavigateTo(uri, TargetProperties.FilePath));
 
@@ -73,6 +76,7 @@ namespace DordaVio.Toolset.Shell.Setup.Comparison.ViewModels
                 if (m_isInMergeMode != value)
                 {
                     m_isInMergeMode = value;
+                    UpdateCreateMergeFile(this, EventArgs.Empty);
                     IsInMergeModeChanged?.Invoke(this, EventArgs.Empty);
                     OnPropertyChanged(nameof(IsInMergeMode));
                 }
@@ -119,6 +123,11 @@ namespace DordaVio.Toolset.Shell.Setup.Comparison.ViewModels
 
         IParameterlessCommand ISetupComparisonViewModel.Refresh => Refresh;
 
+        /// <summary>
+        /// Makes a merge file of the source setup's nodes selected for merge (in merge mode), named in a dialog.
+        /// </summary>
+        public ParameterlessCommand CreateMergeFile { get; }
+
         public IParameterCommand<string> NavigateToSource { get; }
 
         public IParameterCommand<string> NavigateToTarget { get; }
@@ -150,9 +159,23 @@ namespace DordaVio.Toolset.Shell.Setup.Comparison.ViewModels
             }
         }
 
+        private IEnumerable<IObjectPairViewModel> SelectedForMerge =>
+            m_nodePairs.SelectMany(pair => pair.RecursiveChildrenIncludingSelf).Where(pair => pair.IsSelectedForMerge);
+
+        private void UpdateCreateMergeFile(object sender, EventArgs e)
+        {
+            CreateMergeFile.IsExecuteDisabled = !IsInMergeMode || !SelectedForMerge.Any();
+        }
+
         private void CreateNodePairs()
         {
             m_nodePairs = m_objectPairFactory.Create(this, s_nodes, SourceProperties.ReportContent, TargetProperties.ReportContent).ToList();
+            foreach (IObjectPairViewModel pair in m_nodePairs.SelectMany(pair => pair.RecursiveChildrenIncludingSelf))
+            {
+                pair.IsSelectedForMergeChanged += UpdateCreateMergeFile;
+            }
+
+            UpdateCreateMergeFile(this, EventArgs.Empty);
             ChildrenChanged?.Invoke(this, EventArgs.Empty);
             OnPropertyChanged(nameof(NodePairs));
             OnPropertyChanged(nameof(HasDifferences));
@@ -160,12 +183,47 @@ namespace DordaVio.Toolset.Shell.Setup.Comparison.ViewModels
 
         private void DisposeNodePairs()
         {
+            foreach (IObjectPairViewModel pair in m_nodePairs.SelectMany(pair => pair.RecursiveChildrenIncludingSelf))
+            {
+                pair.IsSelectedForMergeChanged -= UpdateCreateMergeFile;
+            }
+
             foreach (IDisposable pair in m_nodePairs.OfType<IDisposable>())
             {
                 pair.Dispose();
             }
 
             m_nodePairs = new List<IObjectPairViewModel>();
+        }
+
+        /// <summary>
+        /// Shows the dialog that names the merge file and makes it from the source setup: the nodes selected are
+        /// filed by their URI, to be replaced, added or removed as the target holds them.
+        /// </summary>
+        private void OnCreateMergeFile()
+        {
+            var instructions = new MergeInstructions(true);
+            foreach (IObjectPairViewModel pair in SelectedForMerge)
+            {
+                string uri = (string)(pair.Uri.SourceValue ?? pair.Uri.TargetValue);
+                Dictionary<string, List<MergeItem>> nodes = pair.State == SetupComparisonState.OnlyExistsInSource ? instructions.NodesToAdd
+                    : pair.State == SetupComparisonState.OnlyExistsInTarget ? instructions.NodesToRemove
+                    : instructions.NodesToReplace;
+                nodes[uri] = new List<MergeItem> { new MergeItem(pair.DisplayName, uri) };
+            }
+
+            IOuterSetupViewModel source = m_parent.OpenSetup(SourceProperties.FilePath, false, true, true);
+            if (source == null)
+                return;
+            try
+            {
+                m_dialogDisplayer.ShowCreateMergeFileWindow(new CreateMergeFileViewModel(source.Key, instructions, source, SetupPackage.GetChangelog(SourceProperties.FilePath)));
+            }
+            finally
+            {
+                if (!m_parent.Tabs.Contains(source))
+                    source.Dispose();
+            }
         }
 
         /// <summary>
