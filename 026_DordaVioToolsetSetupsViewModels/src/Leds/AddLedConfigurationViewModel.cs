@@ -64,7 +64,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Leds
                 return m_selectedCluster;
             }
 
-            private set
+            set
             {
                 // Commands update only on an actual change, so setting the same cluster again does
                 // nothing.
