@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -88,6 +89,9 @@ namespace DordaVio.Toolset
             if (string.IsNullOrEmpty(path))
                 throw new ArgumentNullException(nameof(path));
 
+            // The pack scheme and the application's resources are made known by Application's type initializer,
+            // which must have run before the first pack URI, even where no application object exists yet (the start).
+            RuntimeHelpers.RunClassConstructor(typeof(Application).TypeHandle);
             var uri = new Uri(string.Format("pack://application:,,,/{0};component/{1}",
                 assembly.GetName().Name, path.Replace('\\', '/').TrimStart('/')), UriKind.Absolute);
             return new BitmapImage(uri);
