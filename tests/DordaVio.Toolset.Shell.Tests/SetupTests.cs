@@ -313,6 +313,9 @@ namespace DordaVio.Toolset.Shell.Tests
                     .Where(property => property.State != SetupComparisonState.NoDifferences).ToList();
                 var difference = Assert.Single(differences);
                 Assert.Equal(new object[] { "1", "2" }, new[] { difference.SourceValue, difference.TargetValue });
+                // The pair that holds the difference offers to replace it in the target (a text of SetupComparisonResources).
+                var pair = comparison.NodePairs.SelectMany(node => node.RecursiveChildrenIncludingSelf).Single(child => child.Properties.Contains(difference));
+                Assert.Equal("Replace {0} and {1}", Assert.IsAssignableFrom<ObjectPairViewModel>(pair).MergeSelectorText);
             }
         }
 
