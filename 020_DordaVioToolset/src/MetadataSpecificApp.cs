@@ -33,6 +33,11 @@ namespace DordaVio.Toolset
             if (Application.Current == null)
             {
                 m_application = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+                // The controls' default styles, which the shell's App.xaml merges in its own domain.
+                m_application.Resources.MergedDictionaries.Add(new ResourceDictionary
+                {
+                    Source = new Uri("/DordaVio.Toolset;component/Controls/ControlStyles.xaml", UriKind.Relative)
+                });
             }
 
             Current = this;

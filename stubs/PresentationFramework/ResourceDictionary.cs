@@ -1,6 +1,7 @@
 // A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): no windows are shown.
 
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 
 namespace System.Windows
 {
@@ -13,6 +14,13 @@ namespace System.Windows
 			get { return m_resources.TryGetValue(key, out object value) ? value : null; }
 			set { m_resources[key] = value; }
 		}
+
+		/// <summary>
+		/// The compiled XAML that a source names is not read (nothing is drawn here), as with Application.LoadComponent.
+		/// </summary>
+		public Uri Source { get; set; }
+
+		public Collection<ResourceDictionary> MergedDictionaries { get; } = new Collection<ResourceDictionary>();
 
 		public void Add(object key, object value)
 		{
