@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -32,6 +33,11 @@ namespace DordaVio.Toolset
             if (Application.Current == null)
             {
                 m_application = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+                // The controls' default styles, which the shell's App.xaml merges in its own domain.
+                m_application.Resources.MergedDictionaries.Add(new ResourceDictionary
+                {
+                    Source = new Uri("/DordaVio.Toolset;component/Controls/ControlStyles.xaml", UriKind.Relative)
+                });
             }
 
             Current = this;
@@ -88,6 +94,9 @@ namespace DordaVio.Toolset
             if (string.IsNullOrEmpty(path))
                 throw new ArgumentNullException(nameof(path));
 
+            // The pack scheme and the application's resources are made known by Application's type initializer,
+            // which must have run before the first pack URI, even where no application object exists yet (the start).
+            RuntimeHelpers.RunClassConstructor(typeof(Application).TypeHandle);
             var uri = new Uri(string.Format("pack://application:,,,/{0};component/{1}",
                 assembly.GetName().Name, path.Replace('\\', '/').TrimStart('/')), UriKind.Absolute);
             return new BitmapImage(uri);
