@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Xaml;
 using DordaVio.Diagnostics;
@@ -60,9 +61,20 @@ namespace DordaVio.Toolset.Ethernet
 
             using (stream)
             {
+                var schemaContext = new XamlSchemaContext();
                 try
                 {
-                    return XamlServices.Load(stream);
+                    schemaContext.GetAllXamlNamespaces();
+                }
+                catch (ArgumentException)
+                {
+                    // Mono's XAML reader keeps one XAML namespace for each CLR namespace and stops at its own
+                    // WindowsBase, which maps one to several: the namespaces read until then serve these files.
+                }
+
+                try
+                {
+                    return XamlServices.Load(new XamlXmlReader(stream, schemaContext));
                 }
                 catch (XamlException ex)
                 {

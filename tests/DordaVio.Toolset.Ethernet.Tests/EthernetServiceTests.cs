@@ -83,15 +83,14 @@ namespace DordaVio.Toolset.Ethernet.Tests
         public void VersionsReadFromTheDeviceBecomeItsComponents()
         {
             IPAddress address = IPAddress.Parse("127.0.0.24");
+            // The stand-in's metadata names product 7 "Main".
             using (DeviceStandIn.Start(address, new DeviceSettings { ProductVersions = "7:0x10020300" }, null))
-            using (var shell = new Shell())
+            using (var shell = new Shell(standInMetadata: true))
             {
-                shell.ComponentCache.Add("7", "Engine controller");
-
                 EthernetDevice device = AddAndWaitForIdle(shell, address);
 
-                Assert.True(Shell.PumpUntil(() => device.Components.Any(c => c.Name == "Engine controller"), s_timeoutSeconds));
-                Assert.Equal(new Version(2, 3, 0, 0), device.Components.Cast<EthernetDeviceComponent>().Single(c => c.Name == "Engine controller").Version);
+                Assert.True(Shell.PumpUntil(() => device.Components.Any(c => c.Name == "Main"), s_timeoutSeconds));
+                Assert.Equal(new Version(2, 3, 0, 0), device.Components.Cast<EthernetDeviceComponent>().Single(c => c.Name == "Main").Version);
             }
         }
 

@@ -46,7 +46,7 @@ namespace DordaVio.Toolset.Ethernet.Tests
             {
                 // The device holds a setup made with the setups part for it, and its PC private data set.
                 Guid setupIdentifier;
-                using (var setup = new SetupPackage(setupFile, StandInMetadata.CreateDevice()))
+                using (var setup = new SetupPackage(setupFile, SetupPackage.GetDeviceFromConfiguration()))
                 {
                     setup.SaveToCurrentPackage();
                     setupIdentifier = setup.Setup.UniqueIdentifier;

@@ -25,7 +25,7 @@ namespace DordaVio.Toolset.Ethernet.Tests
             {
                 using (DeviceStandIn.Start(address))
                 using (var shell = new Shell(standInMetadata: true))
-                using (var setup = new SetupPackage(setupFile, StandInMetadata.CreateDevice()))
+                using (var setup = new SetupPackage(setupFile, SetupPackage.GetDeviceFromConfiguration()))
                 {
                     setup.SaveToCurrentPackage();
                     shell.Service.AddDevice(address);

@@ -30,11 +30,12 @@ namespace DordaVio.Toolset.Ethernet.Tests
             Directory.CreateDirectory(m_folder);
             m_channelDatabase = new ChannelDatabase(InFolder("Channels.db"));
             var deviceNameCache = new DeviceNameCache(InFolder("DeviceNames.bin"));
+            var diagnosticOptions = new DiagnosticOptions(InFolder("Diagnostics.xml"));
             MetadataCache = OpenWithoutMonoWatcher(() => new MetadataCache(standInMetadata ? StandInMetadata.CacheFolder : Path.Combine(m_folder, "Metadata"), false,
-                m_channelDatabase, deviceNameCache, new DiagnosticOptions(InFolder("Diagnostics.xml")), false));
+                m_channelDatabase, deviceNameCache, diagnosticOptions, false));
             if (standInMetadata)
             {
-                StandInMetadata.Install(MetadataCache);
+                StandInMetadata.Install(MetadataCache, m_channelDatabase, diagnosticOptions);
             }
             // The shell passes the outing properties of its resources (a WPF resource); none here.
             var offloadOptions = new OffloadOptions(InFolder("Offload.xml"), null, false);
@@ -42,9 +43,8 @@ namespace DordaVio.Toolset.Ethernet.Tests
             var deviceCategoryCache = new NoDeviceCategories();
             m_telemetryService = new TelemetryService(pcPrivateDataSetCache, m_channelDatabase, new TelemetryOptions(InFolder("Telemetry.xml"), false), offloadOptions, deviceCategoryCache);
 
-            ComponentCache = new FirmwareComponentCache(InFolder("Components.bin"));
             Service = new EthernetService(InFolder("EthernetService.bin"), deviceNameCache, pcPrivateDataSetCache, MetadataCache, m_channelDatabase, offloadOptions,
-                new SynchronizedClocks(), m_telemetryService, new FirmwareCompatibilityCache(InFolder("Compatibility.bin")), ComponentCache,
+                new SynchronizedClocks(), m_telemetryService, new FirmwareCompatibilityCache(InFolder("Compatibility.bin")), new FirmwareComponentCache(InFolder("Components.bin")),
                 deviceCategoryCache, false);
             Service.Start();
         }
@@ -52,11 +52,6 @@ namespace DordaVio.Toolset.Ethernet.Tests
         public EthernetService Service { get; }
 
         public MetadataCache MetadataCache { get; }
-
-        /// <summary>
-        /// Gets the cache of firmware component names by product number (the shell fills it from the metadata).
-        /// </summary>
-        public FirmwareComponentCache ComponentCache { get; }
 
         public void Dispose()
         {

@@ -7,10 +7,9 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading;
-using System.Threading.Tasks;
-using DordaVio.Toolset.Actions;
 using DordaVio.Toolset.DataSets;
 using DordaVio.Toolset.Metadata;
+using DordaVio.Toolset.PropertyDatabases;
 using DordaVio.Toolset.Setups;
 using Qualefen.Chp.Communication;
 using Qualefen.Chp.Communication.DataSets;
@@ -18,18 +17,13 @@ using Qualefen.Chp.Communication.DataSets.Messages;
 using Stubs.Device;
 using Xunit;
 
-// The metadata context runs this when it is made (the cache's context scans the program folder, here the tests').
-[assembly: RunMethodOnStartup(typeof(DordaVio.Toolset.Ethernet.Tests.StandInMetadata), nameof(DordaVio.Toolset.Ethernet.Tests.StandInMetadata.OnMetadataStartup))]
-
 namespace DordaVio.Toolset.Ethernet.Tests
 {
     /// <summary>
-    /// The metadata of the device stand-in (stubs/Device, metafile "StandIn", version 1), as a
-    /// device maker ships it: a metadata package installed into the Toolset's metadata cache, the
-    /// device description a setup is made from (one module, whose node compiles the setup's PC
-    /// private data sets and the data set naming the setup, see <see cref="DeviceSettings.SetupGuidDataSet"/>),
-    /// the device context the metadata registers for a connected device, and its cloning of the device's
-    /// settings (<see cref="Cloning"/>). The shell's tests compile this file too.
+    /// The metadata of the device stand-in (stubs/StandInMetadata, metafile "StandIn", version 1) as the tests use it:
+    /// its package (StandIn.toolset, made by stubs/StandInMetadata.Package and copied beside the tests) installed into
+    /// the Toolset's metadata cache as the metadata installer (014) installs it, and what the tests do with a stand-in
+    /// themselves: log an outing on it, and store data sets on it. The shell's tests compile this file too.
     /// </summary>
     public static class StandInMetadata
     {
@@ -41,8 +35,14 @@ namespace DordaVio.Toolset.Ethernet.Tests
         /// </summary>
         public static readonly string CacheFolder = Path.Combine(Path.GetTempPath(), "StandInMetadata-" + Process.GetCurrentProcess().Id);
 
+        /// <summary>The stand-in's metadata package.</summary>
+        public static readonly string PackageFile = Path.Combine(Path.GetDirectoryName(typeof(StandInMetadata).Assembly.Location), "StandIn" + MetadataPackage.FileExtensionWithPeriod);
+
         /// <summary>The channel the stand-in's setups log.</summary>
         public const string LoggedChannel = "Engine speed";
+
+        /// <summary>The stand-in's persisted (protected learnt) data set, which its metadata's cloning copies.</summary>
+        public const string PersistedDataSet = "Calibration";
 
         /// <summary>The start of the outing <see cref="LogOuting"/> writes.</summary>
         public static readonly DateTime OutingStart = new DateTime(2026, 5, 6, 7, 8, 9, DateTimeKind.Utc);
@@ -64,28 +64,25 @@ namespace DordaVio.Toolset.Ethernet.Tests
         }
 
         /// <summary>
-        /// Installs the package into the cache (at <see cref="CacheFolder"/>), as the metadata installer
-        /// does, and makes the metadata context (the setups' element types, this metadata's device context).
+        /// Installs the package into the cache (at <see cref="CacheFolder"/>), as the metadata installer does, and makes
+        /// the metadata context (the setups' element types, the stand-in's device description and device context). The
+        /// first install makes the process's one context, with the channel database and the diagnostic options given.
         /// </summary>
-        public static void Install(MetadataCache cache)
+        public static void Install(MetadataCache cache, IChannelDatabase channelDatabase = null, IDiagnosticOptions diagnosticOptions = null)
         {
             lock (s_lock)
             {
-                // The shell's entry assembly lies in the program folder, where the context looks for
-                // the assemblies it registers; under the test host there is none.
-                typeof(MetadataCache).GetField("m_entryAssembly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(cache, typeof(StandInMetadata).Assembly);
-
                 if (!cache.ContainsSpecificMetadata(Key))
                 {
-                    string files = Directory.CreateDirectory(Path.Combine(CacheFolder + "-Package", "Files")).FullName;
-                    File.WriteAllText(Path.Combine(files, "StandIn.txt"), "The device stand-in (stubs/Device).");
-                    string packagePath = Path.Combine(CacheFolder + "-Package", "StandIn" + MetadataPackage.FileExtensionWithPeriod);
-                    MetadataPackage.Create(packagePath, files, Key, Key.MetafileName, new DeviceSettings().IsLittleEndian, null);
-                    using (MetadataPackage package = MetadataPackage.OpenRead(packagePath))
+                    using (MetadataPackage package = MetadataPackage.OpenRead(PackageFile))
                     {
                         cache.Update(package);
                     }
-                    Directory.Delete(CacheFolder + "-Package", true);
+                }
+
+                if (MetadataContext.Current == null)
+                {
+                    MakeContext(cache, channelDatabase, diagnosticOptions);
                 }
 
                 cache.DoCallback(Key, () => { });
@@ -93,57 +90,43 @@ namespace DordaVio.Toolset.Ethernet.Tests
         }
 
         /// <summary>
-        /// Registers the metadata's device context (run once, when the metadata context is made).
+        /// Makes the context as the cache makes it in the program, whose entry assembly lies in the program folder, where
+        /// the context looks for the Toolset's assemblies before the package's: under the test host the entry assembly
+        /// is the host's own, so the tests' assembly stands for it.
         /// </summary>
-        public static void OnMetadataStartup()
+        private static void MakeContext(MetadataCache cache, IChannelDatabase channelDatabase, IDiagnosticOptions diagnosticOptions)
         {
-            MetadataDeviceContextFactory.Register((parameters, device) => new DeviceContext());
+            Type parametersType = typeof(MetadataContext).Assembly.GetType("DordaVio.Toolset.Metadata.MetadataContextParameters", true);
+            object parameters = Activator.CreateInstance(parametersType, true);
+            var values = new Dictionary<string, object>
+            {
+                ["Key"] = Key,
+                ["PackageFolderRoot"] = Path.GetDirectoryName(cache.GetMetadataFilesDirectory(Key)),
+                ["ChannelDatabase"] = channelDatabase,
+                ["DiagnosticOptions"] = diagnosticOptions,
+                ["EntryAssembly"] = typeof(StandInMetadata).Assembly,
+            };
+            foreach (KeyValuePair<string, object> value in values)
+            {
+                parametersType.GetProperty(value.Key).SetValue(parameters, value.Value);
+            }
+
+            Activator.CreateInstance(typeof(MetadataContext), BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { parameters }, null);
         }
 
         /// <summary>
-        /// The description of the stand-in that a setup is made for.
-        /// </summary>
-        public static Device CreateDevice()
-        {
-            var device = new Device { Name = Key.MetafileName, MetadataName = Key.MetafileName, MetadataVersion = Key.AssemblyVersion.Major };
-            device.Parameters = new DeviceParameters { DataSetContainingSetupGuid = new DeviceSettings().SetupGuidDataSet };
-            device.Parameters.SystemRates.Add(100);
-            device.Modules.Add(new SetupModule());
-            return device;
-        }
-
-        /// <summary>
-        /// Writes the PC private data sets of a stand-in setup: its information, its channel (logged,
-        /// watchable), what it logs and, when given, the setup file (which an offload puts into the
-        /// data file, and needs).
+        /// Writes the PC private data sets of a stand-in setup, as its metadata's node compiles them (reached through the
+        /// metadata context, as the Toolset reaches the metadata), and, when given, the setup file (which an offload puts
+        /// into the data file, and needs).
         /// </summary>
         public static void WritePCPrivate(IDataSetStore pcPrivate, Guid setupIdentifier, byte[] setupFile)
         {
+            Assembly metadata = MetadataContext.Current.GetAssemblyAttributes(typeof(DeviceDescriptionLocationAttribute)).Single().Assembly;
+            metadata.GetType("Stubs.StandInMetadata.Metadata", true).GetMethod(nameof(WritePCPrivate)).Invoke(null, new object[] { pcPrivate, setupIdentifier });
             if (setupFile != null)
             {
                 pcPrivate.DataSets.Add(DataSetStoreOperations.SetupDataSetName, new MemoryStream(setupFile));
             }
-
-            new SetupInformationDataSet(setupIdentifier, "Stand-in setup", DateTime.UtcNow, string.Empty, 0, Key.MetafileName, new DeviceSettings().IsLittleEndian,
-                Key.MetafileName, Key.AssemblyVersion, Key.MetafileName, false).CreateDataSet(pcPrivate);
-
-            var channels = new ChannelInformationDataSet(setupIdentifier, null);
-            channels.AddChannel(new ChannelInformation(LoggedChannel, 1, DataType.U16, Quantity.None, string.Empty, false, false, string.Empty, Enumerable.Empty<string>()) { IsAvailableForWatch = true });
-            channels.CreateDataSet(pcPrivate);
-
-            // LoggedChannelsDataSet, as the logging node of a device's metadata writes it.
-            var logged = new MemoryStream();
-            var writer = new BinaryWriter(logged);
-            writer.Write(1);
-            writer.Write(setupIdentifier.ToByteArray());
-            writer.Write(1);
-            writer.Write((ushort)new DeviceSettings().OffloadPort);
-            writer.Write(string.Empty);
-            writer.Write(1);
-            writer.Write(LoggedChannel);
-            writer.Write(true);
-            logged.Position = 0;
-            pcPrivate.DataSets.Add("LoggedChannels", logged);
         }
 
         /// <summary>
@@ -206,170 +189,6 @@ namespace DordaVio.Toolset.Ethernet.Tests
                 Assert.Equal(SocketHandlerResult.Succeeded, handler.SendMessage(message, null, CancellationToken.None, new ManualResetEvent(false), () => { }).Result);
                 return handler.Response;
             }
-        }
-
-        /// <summary>
-        /// The stand-in's only module: the node that compiles a setup for it.
-        /// </summary>
-        public sealed class SetupModule : DeviceModule
-        {
-            public override SetupNode Create() => new SetupDataSetsNode();
-        }
-
-        /// <summary>
-        /// Compiles the setup's PC private data sets and, last sent, the data set naming the setup.
-        /// </summary>
-        public sealed class SetupDataSetsNode : DataSetProvidingSetupNode
-        {
-            private static readonly Guid s_nodeType = new Guid("{3E5B7A12-9C64-4D2F-8B1E-0A7C5D3F2E41}");
-
-            protected override string GetLocalizedName() => "Stand-in";
-
-            protected override Guid NodeType => s_nodeType;
-
-            // Holds no settings of its own: only its version is saved.
-            protected override void Deserialize(BinaryReader reader)
-            {
-                reader.ReadInt32();
-                base.Deserialize(reader);
-            }
-
-            protected override void Serialize(BinaryWriter writer)
-            {
-                writer.Write(1);
-                base.Serialize(writer);
-            }
-
-            protected override bool PopulateDataSets(IDataSetStore rootStore)
-            {
-                WritePCPrivate(rootStore.Stores[DataSetStoreOperations.PCPrivateStoreName], Setup.UniqueIdentifier, null);
-                rootStore.DataSets.Add(new DeviceSettings().SetupGuidDataSet, new MemoryStream(Setup.UniqueIdentifier.ToByteArray()));
-                return true;
-            }
-        }
-
-        /// <summary>
-        /// The cloning of the stand-in's settings: its persisted settings are its protected learnt data sets of the
-        /// names the metadata knows, read from the device and written back over the data set messages. A settings
-        /// stream holds their number, then each one's name, length and content.
-        /// </summary>
-        public sealed class Cloning : CloningAction
-        {
-            /// <summary>The names of the stand-in's persisted (protected learnt) data sets.</summary>
-            public static readonly string[] PersistedDataSets = { "Calibration" };
-
-            private Cloning(IDevice device)
-                : base(device)
-            {
-                device.IsConnectedChanged += Device_IsConnectedChanged;
-            }
-
-            public override bool CanBeUsedWithDevice => Device.IsConnected;
-
-            public override bool CanSend => Device.IsConnected;
-
-            public override void SaveSettings(Stream destination, Action<CloningState> onStateChanged, bool isInteractive)
-            {
-                Run(onStateChanged, handler =>
-                {
-                    var writer = new BinaryWriter(destination);
-                    writer.Write(PersistedDataSets.Length);
-                    foreach (string name in PersistedDataSets)
-                    {
-                        var retrieved = (RetrievedDataSetMessage)Exchange(handler, new RetrieveProtectedLearntDataSetMessage { DataSetName = name });
-                        writer.Write(name);
-                        writer.Write(retrieved.GetData().Length);
-                        writer.Write(retrieved.GetData());
-                    }
-
-                    writer.Flush();
-                });
-            }
-
-            public override void LoadSettings(Stream source, Action<CloningState> onStateChanged)
-            {
-                Run(onStateChanged, handler =>
-                {
-                    var reader = new BinaryReader(source);
-                    for (int count = reader.ReadInt32(); count > 0; count--)
-                    {
-                        var store = new StoreProtectedLearntDataSetMessage { DataSetName = reader.ReadString() };
-                        store.SetData(reader.ReadBytes(reader.ReadInt32()));
-                        Exchange(handler, store);
-                    }
-                });
-            }
-
-            protected override void Dispose(bool disposing)
-            {
-                if (disposing)
-                {
-                    Device.IsConnectedChanged -= Device_IsConnectedChanged;
-                }
-
-                base.Dispose(disposing);
-            }
-
-            /// <summary>
-            /// Runs the operation on a worker thread, connected to the device's data set port, and reports its states.
-            /// </summary>
-            private void Run(Action<CloningState> onStateChanged, Action<AsyncDataSetSocketHandler> operation)
-            {
-                IPAddress address = Device.NetworkAddress;
-                Task.Run(() =>
-                {
-                    onStateChanged(CloningState.Processing);
-                    try
-                    {
-                        using (var handler = new AsyncDataSetSocketHandler(new IPEndPoint(address, new DeviceSettings().OSPort), TimeSpan.FromSeconds(10), new DeviceSettings().IsLittleEndian))
-                        using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
-                        {
-                            if (handler.Connect(timeout.Token, new ManualResetEvent(false), () => { }).Result != SocketHandlerResult.Succeeded)
-                            {
-                                throw new IOException("The device could not be reached.");
-                            }
-
-                            operation(handler);
-                        }
-
-                        onStateChanged(CloningState.Succeeded);
-                    }
-                    catch (Exception ex) when (ex is IOException || ex is AggregateException)
-                    {
-                        onStateChanged(CloningState.Failed);
-                    }
-                });
-            }
-
-            /// <summary>
-            /// Sends a request and returns the device's answer; an answer with an error (or none) fails the operation.
-            /// </summary>
-            private static DataSetResponseMessage Exchange(AsyncDataSetSocketHandler handler, DataSetMessage request)
-            {
-                using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
-                {
-                    if (handler.SendMessage(request, null, timeout.Token, new ManualResetEvent(false), () => { }).Result != SocketHandlerResult.Succeeded)
-                    {
-                        throw new IOException(request.Description + " failed.");
-                    }
-                }
-
-                return handler.Response;
-            }
-
-            private void Device_IsConnectedChanged(object sender, EventArgs e)
-            {
-                OnCanSendChanged();
-            }
-        }
-
-        /// <summary>
-        /// The metadata's context for a connected stand-in: it needs nothing of the PC private data
-        /// set, and offloads no blobs besides the logged data.
-        /// </summary>
-        private sealed class DeviceContext : MetadataDeviceContext
-        {
-            public override bool ConfigurePCPrivateStore(Stream pcPrivateStream) => true;
         }
     }
 }

@@ -3,12 +3,15 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.IO.Packaging;
 using System.Reflection;
 using System.Resources;
 using DordaVio.Toolset.Ethernet.CodeLoading;
 using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.PropertyDatabases;
+using DordaVio.Toolset.Setups;
+using DordaVio.Toolset.Setups.Nodes;
 using Qualefen.Chp.CodePackage;
 using Xunit;
 using Version = System.Version;
@@ -112,6 +115,40 @@ namespace DordaVio.Toolset.MetadataInstaller.Tests
 
             Assert.True(IsCached(key));
             Assert.Empty(Directory.GetFiles(SetupsStore));
+        }
+
+        [Fact]
+        public void TheStandInsMetadataIsInstalledAndASetupWithAMathChannelCompilesForIt()
+        {
+            var key = new MetadataKey("StandIn", new Version(1, 0, 0, 0));
+            string program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DordaVio.Toolset.MetadataInstaller.exe");
+
+            // The package that stubs/StandInMetadata.Package made, beside the tests.
+            Run(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StandIn" + MetadataPackage.FileExtensionWithPeriod));
+
+            // The metadata context looks for the Toolset's assemblies in the folder of the program that uses the metadata
+            // (its entry assembly): here the installer, run in this application domain with nothing to install.
+            AppDomain.CurrentDomain.ExecuteAssembly(program);
+            string folder = Path.Combine(RootStore, "..", ".Toolset", ApplicationDetails.ShortVersion, MetadataCache.StoreName);
+            using (var names = new DeviceNameCache(Path.Combine(m_root, "names.bin")))
+            using (var channels = new ChannelDatabase())
+            using (var options = new DiagnosticOptions(Path.Combine(m_root, "diagnostics.bin")))
+            using (var cache = new MetadataCache(folder, false, channels, names, options))
+            {
+                cache.DoCallback(key, () => { });
+                using (var setup = new SetupPackage(Path.Combine(m_root, "Math" + MetadataPackage.FileExtensionWithPeriod), SetupPackage.GetDeviceFromConfiguration()))
+                using (var store = new MemoryBackedDataSetStore())
+                {
+                    setup.Setup.SetupNodes.OfType<MathNode>().Single().Channels.Add("Speed", MathNode.MathChannelType).Function.Equation = "1";
+                    setup.SaveToCurrentPackage();
+
+                    // An error (e.g. a core functionality that the device does not enable) would stop the compile.
+                    Assert.Empty(setup.Setup.ValidationResults.Where(result => result.Severity >= Setups.ValidationSeverity.Error).Select(result => result.Description));
+                    bool success = false;
+                    SetupCompiler.CompileSetup(setup.Setup, store, null, ref success);
+                    Assert.True(success);
+                }
+            }
         }
 
         [Fact]

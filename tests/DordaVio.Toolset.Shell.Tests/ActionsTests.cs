@@ -21,11 +21,6 @@ using Qualefen.Chp.Communication.DataSets.Messages;
 using Stubs.Device;
 using Xunit;
 
-// The stand-in's metadata registers its cloning with the shell's view model, and an app bar icon for it (loaded only
-// when drawn; it is never drawn here).
-[assembly: RegisterMetadataActionViewModel(typeof(StandInMetadata.Cloning), typeof(CloningActionViewModel))]
-[assembly: RegisterAppBarIconLocation(typeof(StandInMetadata.Cloning), "Actions/StandInCloning.xaml")]
-
 namespace DordaVio.Toolset.Shell.Tests
 {
     // The shell has an Assert class of its own.
@@ -43,7 +38,7 @@ namespace DordaVio.Toolset.Shell.Tests
         [Fact]
         public void TheCloningActionCopiesTheDevicesSettingsIntoALibraryFileAndBack()
         {
-            string dataSet = StandInMetadata.Cloning.PersistedDataSets.Single();
+            string dataSet = StandInMetadata.PersistedDataSet;
             string fileName = "Car settings";
             string userData = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             using (DeviceStandIn.Start(s_address, new DeviceSettings { SetupIdentifier = s_setupIdentifier }, null))
@@ -72,7 +67,7 @@ namespace DordaVio.Toolset.Shell.Tests
                         Assert.True(actions.HasActions);
                         var context = (InnerDeviceActionsContext)Field(actions, "m_innerContext");
                         var cloning = (CloningActionViewModel)((ActionsViewerViewModel)Field(context, "m_viewer")).Actions
-                            .Single(action => action.Action is StandInMetadata.Cloning).View.DataContext;
+                            .Single(action => action.Action is CloningAction).View.DataContext;
 
                         // The user names the file once the settings are read.
                         Answer<LibraryExportWindow>(window =>

@@ -147,9 +147,8 @@ namespace DordaVio.Toolset.Shell.Tests
                 UseShellResources();
                 UseShellOutingProperties();
                 var metadataCache = (MetadataCache)Field(shell, "m_metadataCache");
-                StandInMetadata.Install(metadataCache);
                 Guid setupIdentifier;
-                using (var setup = new SetupPackage(setupFile, StandInMetadata.CreateDevice()))
+                using (var setup = new SetupPackage(setupFile, SetupPackage.GetDeviceFromConfiguration()))
                 {
                     setup.SaveToCurrentPackage();
                     setupIdentifier = setup.Setup.UniqueIdentifier;

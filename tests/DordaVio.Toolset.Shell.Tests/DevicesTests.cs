@@ -111,12 +111,11 @@ namespace DordaVio.Toolset.Shell.Tests
             var address = IPAddress.Parse("127.0.0.52");
             var code = new byte[20000];
             new Random(1).NextBytes(code);
-            // A device that has variants takes firmware. It reports product 7 (Main) at 1.2.0, the version the package
-            // holds: the user forces the update.
+            // A device that has variants takes firmware. It reports product 7 (Main, as its metadata names it) at 1.2.0,
+            // the version the package holds: the user forces the update.
             using (var standIn = DeviceStandIn.Start(address, new DeviceSettings { Sections = "CODE", ProductVersions = "7:0x10010200", Variant = "Standard" }, null))
-            using (var shell = new Shell())
+            using (var shell = new Shell(standInMetadata: true))
             {
-                shell.FirmwareComponentCache.Add("7", "Main");
                 shell.EthernetService.AddDevice(address);
                 Assert.True(Shell.PumpUntil(() => shell.EthernetService.Devices.Any<EthernetDevice>(d => d.State == DeviceStateType.Idle && d.Components.Any()), s_timeoutSeconds));
                 var device = shell.EthernetService.Devices.Single<EthernetDevice>();

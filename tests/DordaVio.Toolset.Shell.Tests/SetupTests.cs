@@ -25,29 +25,10 @@ using Stubs.Device;
 using Xunit;
 using MathNode = DordaVio.Toolset.Setups.Nodes.MathNode;
 
-// The stand-in device's description, read by the setups from the metadata (see StandInDevice.xml).
-[assembly: DeviceDescriptionLocation("DordaVio.Toolset.Shell.Tests.StandInDevice.xml")]
-// The metadata context runs this when it is made.
-[assembly: RunMethodOnStartup(typeof(DordaVio.Toolset.Shell.Tests.SetupSection), nameof(DordaVio.Toolset.Shell.Tests.SetupSection.OnMetadataStartup))]
-
 namespace DordaVio.Toolset.Shell.Tests
 {
     // The shell's own internal Assert (seen through InternalsVisibleTo) would hide xunit's.
     using Assert = Xunit.Assert;
-
-    /// <summary>A module of the stand-in device: a node of math channels.</summary>
-    public sealed class MathModule : DeviceModule
-    {
-        private static readonly Guid s_nodeType = new Guid("{3E1B7C40-9A2D-4F5E-8B61-2C7D9E0F1A35}");
-
-        public override SetupNode Create() => new MathNode("Math", s_nodeType, 32, 32, SetupNodeVisibility.Editable, false);
-    }
-
-    /// <summary>A module of the stand-in device: the node that writes the data sets naming the setup (see <see cref="StandInMetadata"/>).</summary>
-    public sealed class SetupDataSetsModule : DeviceModule
-    {
-        public override SetupNode Create() => new StandInMetadata.SetupDataSetsNode();
-    }
 
     /// <summary>
     /// The setups section as the shell makes it (ShellViewModel), over the shell's services (<see cref="Shell"/>) and
@@ -86,6 +67,7 @@ namespace DordaVio.Toolset.Shell.Tests
             string folder = Shell.Folder;
             var deviceNameCache = Own(new DeviceNameCache(Path.Combine(folder, "SetupDeviceNames.bin")));
             var diagnosticOptions = new DiagnosticOptions(Path.Combine(folder, "SetupDiagnostics.bin"));
+            var channelDatabase = new ChannelDatabase();
             // The shell hands its options to each metadata domain, whose code sponsors their lease: the metadata
             // runs in this domain here, so the options are marshalled as if handed over.
             System.Runtime.Remoting.RemotingServices.Marshal(diagnosticOptions);
@@ -95,14 +77,14 @@ namespace DordaVio.Toolset.Shell.Tests
             Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
             try
             {
-                MetadataCache = Own(new MetadataCache(StandInMetadata.CacheFolder, false, new ChannelDatabase(), deviceNameCache, diagnosticOptions, false));
+                MetadataCache = Own(new MetadataCache(StandInMetadata.CacheFolder, false, channelDatabase, deviceNameCache, diagnosticOptions, false));
             }
             finally
             {
                 Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", watcher);
             }
             // The stand-in's metadata package, installed as the metadata installer does.
-            StandInMetadata.Install(MetadataCache);
+            StandInMetadata.Install(MetadataCache, channelDatabase, diagnosticOptions);
             Own(new MetadataSpecificApp(IntPtr.Zero, Shell.CommsManager, deviceNameCache));
 
             string hidden = ApplicationDetails.HiddenStore;
@@ -166,17 +148,6 @@ namespace DordaVio.Toolset.Shell.Tests
             create.CreateCommand.Execute(null);
             Assert.True(create.IsComplete);
             return Path.Combine(SetupSectionViewModel.SetupsDirectory, name + MetadataPackage.FileExtensionWithPeriod);
-        }
-
-        /// <summary>
-        /// What the stand-in's metadata sets up for its setups when its context is made: its channel rules.
-        /// </summary>
-        public static void OnMetadataStartup()
-        {
-            ChannelRequirement.MaximumAllowedRate = 100;
-            ChannelRequirement.MaximumAllowedSynchronousRate = 100;
-            Channel.NameValidationPattern = @"^[A-Za-z][A-Za-z0-9_ ]*$";
-            Channel.NameValidationFailureMessage = "A channel name starts with a letter and holds letters, digits, spaces and underscores.";
         }
 
         /// <summary>Gets the editor of an open setup (its inner view model's; the metadata runs in this domain here).</summary>

@@ -57,8 +57,8 @@ namespace DordaVio.Toolset.Shell.Tests
         }
 
         /// <summary>
-        /// Starts the shell's services with the metadata cache in the one folder of this process that holds the
-        /// device stand-in's metadata (see <see cref="StandInMetadata"/>; the metadata context is one per process).
+        /// Starts the shell's services with the device stand-in's metadata installed, its metadata cache in the one folder
+        /// of this process that holds it (see <see cref="StandInMetadata"/>; the metadata context is one per process).
         /// </summary>
         public Shell(bool standInMetadata)
             : this(Path.Combine(Path.GetTempPath(), "ShellTests" + Guid.NewGuid().ToString("N")), true, standInMetadata)
@@ -88,6 +88,10 @@ namespace DordaVio.Toolset.Shell.Tests
             RemotingServices.Marshal(diagnosticOptions);
             var deviceNameCache = new DeviceNameCache(InFolder(DeviceNameCache.HiddenFileName));
             m_metadataCache = new MetadataCache(standInMetadata ? StandInMetadata.CacheFolder : Path.Combine(m_folder, "Metadata"), false, m_channelDatabase, deviceNameCache, diagnosticOptions, false);
+            if (standInMetadata)
+            {
+                StandInMetadata.Install(m_metadataCache, m_channelDatabase, diagnosticOptions);
+            }
             // The shell passes the outing properties of its resources (a WPF resource); none here.
             var offloadOptions = m_offloadOptions = new OffloadOptions(InFolder("Offload.bin"), null, false);
             var telemetryOptions = new TelemetryOptions(InFolder("Telemetry.bin"), false);
@@ -98,7 +102,7 @@ namespace DordaVio.Toolset.Shell.Tests
 
             EthernetService = new EthernetService(InFolder("EthernetService.bin"), deviceNameCache, pcPrivateDataSetCache, m_metadataCache, m_channelDatabase,
                 offloadOptions, connectionOptions, m_telemetryService, new FirmwareCompatibilityCache(InFolder("Compatibility.bin")),
-                FirmwareComponentCache = new FirmwareComponentCache(InFolder("Components.bin")), m_deviceCategoryCache, false);
+                new FirmwareComponentCache(InFolder("Components.bin")), m_deviceCategoryCache, false);
             EthernetService.Start();
 
             CommsManager = new CommsManager(new[] { EthernetService.Devices.Cast<IDevice>() }, InFolder("CommsManager.bin"));
@@ -115,11 +119,6 @@ namespace DordaVio.Toolset.Shell.Tests
         public CommsManager CommsManager { get; }
 
         public DeviceNameCache DeviceNameCache { get; }
-
-        /// <summary>
-        /// The names of the device components by product number (a device reports numbers).
-        /// </summary>
-        public FirmwareComponentCache FirmwareComponentCache { get; }
 
         public CodePackageCache CodePackageCache { get; }
 
