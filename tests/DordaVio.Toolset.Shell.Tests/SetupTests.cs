@@ -15,7 +15,6 @@ using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.PropertyDatabases;
 using DordaVio.Toolset.Setups;
 using DordaVio.Toolset.Setups.Backup;
-using DordaVio.Toolset.Setups.Channels;
 using DordaVio.Toolset.Setups.ViewModels.Nodes;
 using DordaVio.Toolset.Shell;
 using DordaVio.Toolset.Shell.Setup;
