@@ -21,11 +21,6 @@ using Qualefen.Chp.Communication.DataSets.Messages;
 using Stubs.Device;
 using Xunit;
 
-// The stand-in's metadata registers its cloning with the shell's view model, and an app bar icon for it (loaded only
-// when drawn; it is never drawn here).
-[assembly: RegisterMetadataActionViewModel(typeof(StandInMetadata.Cloning), typeof(CloningActionViewModel))]
-[assembly: RegisterAppBarIconLocation(typeof(StandInMetadata.Cloning), "Actions/StandInCloning.xaml")]
-
 namespace DordaVio.Toolset.Shell.Tests
 {
     // The shell has an Assert class of its own.
@@ -43,7 +38,7 @@ namespace DordaVio.Toolset.Shell.Tests
         [Fact]
         public void TheCloningActionCopiesTheDevicesSettingsIntoALibraryFileAndBack()
         {
-            string dataSet = StandInMetadata.Cloning.PersistedDataSets.Single();
+            string dataSet = StandInMetadata.PersistedDataSet;
             string fileName = "Car settings";
             string userData = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             using (DeviceStandIn.Start(s_address, new DeviceSettings { SetupIdentifier = s_setupIdentifier }, null))
@@ -73,7 +68,8 @@ namespace DordaVio.Toolset.Shell.Tests
                         var context = (InnerDeviceActionsContext)Field(actions, "m_innerContext");
                         // The viewer shows the action by its name and opens it.
                         ActionContext action = ((ActionsViewerViewModel)Field(context, "m_viewer")).SelectedAction;
-                        Assert.Equal(nameof(StandInMetadata.Cloning), action.Name);
+                        Assert.IsAssignableFrom<CloningAction>(action.Action);
+                        Assert.Equal("Cloning", action.Name);
                         var cloning = (CloningActionViewModel)action.View.DataContext;
 
                         // The user names the file once the settings are read.
