@@ -410,8 +410,8 @@ namespace DordaVio.Toolset.Setups
 
                         // Only Major and Minor of the stored capabilities version are compared.
                         // For example, a saved 2.3.7 matches a current variant version 2.3.
-                        bool setIdentifier = capabilitiesName == m_capabilitiesToken?.VariantName &&
-                            new Version(capabilitiesVersion.Major, capabilitiesVersion.Minor) == m_capabilitiesToken?.VariantVersion &&
+                        bool setIdentifier = capabilitiesName == (m_capabilitiesToken?.VariantName ?? string.Empty) &&
+                            new Version(capabilitiesVersion.Major, capabilitiesVersion.Minor) == (m_capabilitiesToken?.VariantVersion ?? new Version()) &&
                             metadataVersion == currentKey.MetadataVersion;
 
                         if (version > 4)
