@@ -27,7 +27,8 @@ namespace DordaVio.Toolset.Setups
             0x00
         };
 
-        private static DSACryptoServiceProvider s_dsaProvider =
+        // Made when a token's properties are verified (the placeholder key can't be imported, so none is).
+        private static DSACryptoServiceProvider s_dsaProvider =>
             CreateDSAProvider();
 
         private readonly string          m_fileName;
