@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.IO.Packaging;
 using System.Linq;
-using System.Reflection;
 using DordaVio.Diagnostics;
 using DordaVio.Toolset.Licensing;
 using DordaVio.Toolset.Metadata;
@@ -37,8 +36,8 @@ namespace DordaVio.Toolset.Setups
 		private SetupVersion m_version;
 
 		/// <summary>
-		/// Opens a setup file, or starts a new setup for it when the file does not exist, for the device described by
-		/// the current metadata.
+		/// Opens a setup file, or starts a new setup for it when the file does not exist or holds no setup yet, for the
+		/// device described by the current metadata.
 		/// </summary>
 		/// <param name="fileName">The setup file.</param>
 		/// <param name="manufacturers">The licences of this computer; their protection codes unlock setups.</param>
@@ -52,7 +51,8 @@ namespace DordaVio.Toolset.Setups
 		}
 
 		/// <summary>
-		/// Opens a setup file, or starts a new setup for it when the file does not exist, for the given device.
+		/// Opens a setup file, or starts a new setup for it when the file does not exist or holds no setup yet, for the
+		/// given device.
 		/// </summary>
 		/// <param name="fileName">The setup file.</param>
 		/// <param name="device">The description of the device the setup is for.</param>
@@ -196,18 +196,24 @@ namespace DordaVio.Toolset.Setups
 				var changelog = ReadChangelogPart(package);
 				var blobBytes = ReadPart(package, s_blobsPartUri);
 				var content = ReadPart(package, s_contentPartUri);
-				if (content == null)
-					throw new FileFormatException(new Uri(FileName), string.Format(CultureInfo.CurrentCulture, "'{0}' holds no setup.", FileName));
-
 				var licenseCode = IsNullProtectionCode(protectionCode) ? null :
 					m_manufacturers.Values.Where(code => code.SequenceEqual(protectionCode)).Select(code => new MemoryStream(code)).FirstOrDefault();
+				var userLevel = locked ? UserGroup.LeastPrivilegedLevel : UserGroup.MostPrivilegedLevel;
 
-				using (var blobs = blobBytes != null ? BlobStore.FromStream(new MemoryStream(blobBytes)) : null)
-				using (var reader = new BinaryReader(new MemoryStream(content)))
+				// A metadata package that holds no setup yet (the shell makes one for the empty side of a
+				// comparison) starts a new setup.
+				if (content == null)
 				{
-					Log.Add(Severity.Debug, s_logSource, "Opening setup '{0}'", FileName);
-					Setup = new Setup(m_device, m_variant, blobs, reader, FileName, DeviceName, licenseCode, m_manufacturers,
-						locked ? UserGroup.LeastPrivilegedLevel : UserGroup.MostPrivilegedLevel, IsLittleEndian, locked, extendedProperties.Tags.ToList());
+					Setup = new Setup(m_device, m_variant, FileName, DeviceName, licenseCode, m_manufacturers, userLevel, IsLittleEndian, locked, extendedProperties.Tags.ToList());
+				}
+				else
+				{
+					using (var blobs = blobBytes != null ? BlobStore.FromStream(new MemoryStream(blobBytes)) : null)
+					using (var reader = new BinaryReader(new MemoryStream(content)))
+					{
+						Log.Add(Severity.Debug, s_logSource, "Opening setup '{0}'", FileName);
+						Setup = new Setup(m_device, m_variant, blobs, reader, FileName, DeviceName, licenseCode, m_manufacturers, userLevel, IsLittleEndian, locked, extendedProperties.Tags.ToList());
+					}
 				}
 
 				m_version = new SetupVersion(Setup, changelog, SaveVersion);
@@ -262,10 +268,11 @@ namespace DordaVio.Toolset.Setups
 					WritePart(package, s_variantPartUri, m_variantToken);
 
 				// Every saved setup carries its data for the lock checks (the shell reads a setup without it as empty,
-				// and checks it before a send): an unprotected setup has empty lock data, a protected one keeps its
-				// lock data, renewed below where the licence allows.
+				// and one with data but no lock data as corrupt, and checks both before a send): an unprotected setup
+				// starts from empty lock data, a protected one keeps its lock data; the licence manager renews them
+				// over the new content (for a protected setup only where the licence allows).
 				WriteLockingInformation(package, LockType.Setup, Setup.HasProtectionCode ? null : new MemoryStream(), new MemoryStream(content));
-				if (m_relock != null && Setup.HasProtectionCode)
+				if (m_relock != null)
 				{
 					using (var lockInformation = ReadLockingInformation(package, LockType.Setup))
 					{
@@ -491,18 +498,9 @@ namespace DordaVio.Toolset.Setups
 
 		#region Helpers
 
-		// The Toolset's version as the metadata packages tell it (MetadataPackage.CurrentToolsetVersion): a setup
-		// written here is compatible with the Toolset that wrote it.
-		private static Version CurrentToolsetVersion
-		{
-			get
-			{
-				var attribute = typeof(SetupPackage).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>();
-				return attribute != null && System.Version.TryParse(attribute.InformationalVersion, out System.Version version)
-					? version
-					: typeof(SetupPackage).Assembly.GetName().Version;
-			}
-		}
+		// The Toolset's version as the metadata packages tell it: a setup written here is compatible with the Toolset
+		// that wrote it, and with the metadata package it was made from.
+		private static Version CurrentToolsetVersion => MetadataPackage.CurrentToolsetVersion;
 
 		private static Package OpenRead(string fileName)
 		{

@@ -4,6 +4,7 @@
 // every protected check. Memory is real native memory (@new/delete), as the managed wrappers expect.
 using System;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 
 namespace DordaVio.Toolset.Components {
     /// <summary>The helper object; ComponentManager allocates 24 bytes and constructs it in place.</summary>
@@ -137,8 +138,8 @@ namespace DordaVio.Toolset.Components {
         }
 
         /// <summary>
-        /// New lock data is signed with the key of a licence; with no licence there is no key, so every lock,
-        /// unlock and relock is refused (null, length zero).
+        /// New lock data under a protection code is signed with the key of a licence; with no licence there is no
+        /// key, so every lock, unlock and relock under one is refused (null, length zero).
         /// </summary>
         private static byte* RefuseLockData(int* resultLength) {
             *resultLength = 0;
@@ -158,7 +159,24 @@ namespace DordaVio.Toolset.Components {
         }
 
         public static byte* CheckAndRelockSetup(CComponentHelper* helper, byte* lockData, int lockDataLength, byte* protectionCode, int protectionCodeLength, byte* setup, int setupLength, int* resultLength) {
-            return RefuseLockData(resultLength);
+            // A setup without a protection code is locked by no licence: its lock data, a digest of the setup, binds
+            // only its content.
+            return protectionCodeLength == 0 ? Digest(setup, setupLength, resultLength) : RefuseLockData(resultLength);
+        }
+
+        private static byte* Digest(byte* data, int dataLength, int* resultLength) {
+            byte[] bytes = new byte[dataLength];
+            if (dataLength > 0) {
+                Marshal.Copy((IntPtr)data, bytes, 0, dataLength);
+            }
+            byte[] digest;
+            using (SHA256 algorithm = SHA256.Create()) {
+                digest = algorithm.ComputeHash(bytes);
+            }
+            byte* result = (byte*)@new((uint)digest.Length);
+            Marshal.Copy(digest, 0, (IntPtr)result, digest.Length);
+            *resultLength = digest.Length;
+            return result;
         }
 
         /// <summary>The manufacturer licences installed: none, so an empty array.</summary>

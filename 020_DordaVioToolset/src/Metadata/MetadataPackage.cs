@@ -102,7 +102,7 @@ namespace DordaVio.Toolset.Metadata
         /// <summary>
         /// Gets the version of this Toolset (its informational version).
         /// </summary>
-        internal static Version CurrentToolsetVersion
+        public static Version CurrentToolsetVersion
         {
             get
             {
