@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
+using DordaVio.Toolset.Components;
 using DordaVio.Toolset.Ethernet;
 using DordaVio.Toolset.Ethernet.Tests;
 using DordaVio.Toolset.FileHandling;
@@ -186,10 +187,10 @@ namespace DordaVio.Toolset.Shell.Tests
             return (SetupEditorViewModel)inner.GetType().GetField("m_setupEditorViewModel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(inner);
         }
 
-        /// <summary>Changes a setup file as the setups part opens and saves it.</summary>
+        /// <summary>Changes a setup file as the setups part opens and saves it (its lock data renewed as the shell's are).</summary>
         public static void Write(string file, Action<Setups.Setup> change)
         {
-            using (var package = new SetupPackage(file, SetupPackage.GetDeviceFromConfiguration()))
+            using (var package = new SetupPackage(file, SetupPackage.GetDeviceFromConfiguration(), relock: ComponentManager.Instance.CheckAndRelockSetup))
             {
                 change(package.Setup);
                 package.SaveToCurrentPackage();
@@ -313,6 +314,82 @@ namespace DordaVio.Toolset.Shell.Tests
                     .Where(property => property.State != SetupComparisonState.NoDifferences).ToList();
                 var difference = Assert.Single(differences);
                 Assert.Equal(new object[] { "1", "2" }, new[] { difference.SourceValue, difference.TargetValue });
+            }
+        }
+
+        [Fact]
+        public void ASavedSetupIsListedAsItIsAndOpeningItFromTheRepositoryAsksForAVariant()
+        {
+            using (var section = new SetupSection())
+            {
+                string name = NewName();
+                string file = section.CreateSetup(name);
+                var listed = section.Repository.SetupsInRepository.Single(setup => setup.FilePath == file);
+
+                // Neither corrupt nor empty (its state is told by no text), and not locked.
+                Assert.Equal(string.Empty, listed.StateText);
+                Assert.Equal(SetupInRepositoryState.Normal, listed.State);
+                Assert.False(listed.IsLocked);
+
+                // A setup without a variant takes one before it opens from the repository: the user is offered the
+                // variants of its device (the stand-in's has none) and closes the window.
+                ChangeVariantWindow asked = null;
+                Action closeWhenAsked = null;
+                closeWhenAsked = () =>
+                {
+                    asked = Application.Current.Windows.OfType<ChangeVariantWindow>().SingleOrDefault();
+                    if (asked != null)
+                        ((BaseChangeVariantViewModel)asked.DataContext).CancelCommand.Execute(null);
+                    else
+                        Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, closeWhenAsked);
+                };
+                Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, closeWhenAsked);
+                section.Repository.OpenSetupsCommand.Execute(null);
+
+                Assert.Contains(name, asked.Title);
+                var offered = Assert.Single(((BaseChangeVariantViewModel)asked.DataContext).Variants.Cast<VariantViewModel>());
+                Assert.True(offered.IsNullVariant && offered.IsCurrent);
+                Assert.Equal(SetupInRepositoryState.Normal, listed.State);
+            }
+        }
+
+        [Fact]
+        public void AReopenedSetupIsUnchangedAndKeepsItsIdentifier()
+        {
+            using (var section = new SetupSection())
+            {
+                string file = section.CreateSetup(NewName());
+                SetupSection.Write(file, setup => setup.SetupNodes.OfType<MathNode>().Single().Channels.Add("Speed", MathNode.MathChannelType));
+                Guid saved;
+                using (var package = MetadataPackage.OpenRead(file))
+                    saved = package.UniqueIdentifier;
+
+                var reopened = (OuterSetupViewModel)section.Section.OpenSetup(file, true, false);
+                Assert.False(reopened.HasUnsavedChanges);
+                Assert.False(reopened.Title.EndsWith("*", StringComparison.Ordinal), reopened.Title);
+                // What is saved (and sent) is the setup it was.
+                Assert.True(section.Section.SaveSetup(reopened));
+                using (var package = MetadataPackage.OpenRead(file))
+                    Assert.Equal(saved, package.UniqueIdentifier);
+            }
+        }
+
+        [Fact]
+        public void OneSetupComparesAloneWithAnEmptySetup()
+        {
+            using (var section = new SetupSection())
+            {
+                string file = section.CreateSetup(NewName());
+                SetupSection.Write(file, setup => setup.SetupNodes.OfType<MathNode>().Single().Channels.Add("Speed", MathNode.MathChannelType));
+
+                section.Repository.SelectedSetups.Clear();
+                section.Repository.SelectedSetups.Add(section.Repository.SetupsInRepository.Single(setup => setup.FilePath == file));
+                section.Repository.CompareSetupsCommand.Execute(null);
+
+                var comparison = Assert.IsType<SetupComparisonViewModel>(Assert.Single(section.Section.OpenSetupComparisons));
+                Assert.True(comparison.IsSingleSetup);
+                // The setup's channel is what the empty setup lacks.
+                Assert.True(comparison.HasDifferences);
             }
         }
 
