@@ -36,8 +36,23 @@ namespace DordaVio.CalTool.EthernetCodeLoader
         {
             base.OnStartup(e);
 
-            m_connectionService = CommandLine.Start(e.Args, this.m_connectionService_OnDisconnect);
-            if (m_connectionService == null)
+            if (ValidateCommandLine(e.Args, out string pipeName, out string ecuDeviceName, out IPAddress ecuIpAddress, out string chpDeviceName, out IPAddress chpIpAddress))
+            {
+                // Only initialise the ECU Journal accessor if we must to allow the console mode testing.
+                if (!string.IsNullOrEmpty(pipeName))
+                {
+                    JournalAccessor.Instance.Initialise(pipeName);
+
+                    Add(Severity.Informational, s_source, "Ethernet Code Loader started. ECU Device Name: {0}, ECU IP Address {1}, CHP Device Name {2}, CHP IP Address: {3}",
+                        ecuDeviceName, ecuIpAddress, chpDeviceName, chpIpAddress);
+                }
+
+                // Set up the Connection Service, which is the core logic component of the application
+                m_connectionService = new EthernetConnectionService(ecuDeviceName, ecuIpAddress, chpDeviceName, chpIpAddress);
+                m_connectionService.OnDisconnect += this.m_connectionService_OnDisconnect;
+                m_connectionService.Initialise();
+            }
+            else
             {
                 Shutdown(-1);
             }
@@ -53,71 +68,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader
             Shutdown(0);
         }
 
-        protected override void OnExit(ExitEventArgs e)
-        {
-            Add(Severity.Informational, s_source, "Closing Ethernet Code Loader");
-
-            End();
-
-            if (m_logWriter != null)
-            {
-                m_logWriter.Dispose();
-                m_logWriter = null;
-            }
-
-            JournalAccessor.Instance.Dispose();
-
-            base.OnExit(e);
-        }
-
-        // This is a generated method for bootstrapping the app
-        [STAThread]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0"),
-        DebuggerNonUserCode]
-        public static void Main()
-        {
-            App app = new App();
-            app.Run();
-        }
-    }
-
-    /// <summary>
-    /// The start from the command line, apart from the WPF application that runs it: checks the
-    /// arguments, connects the journal pipe and starts the Connection Service.
-    /// </summary>
-    internal static class CommandLine
-    {
-        private const string s_source = "Application";
-
-        /// <summary>
-        /// Returns the started Connection Service, or <c>null</c> when the arguments are not valid (the
-        /// application then shuts down with -1).
-        /// </summary>
-        internal static EthernetConnectionService Start(string[] args, EventHandler onDisconnect)
-        {
-            EthernetConnectionService connectionService = null;
-
-            if (ValidateCommandLine(args, out string pipeName, out string ecuDeviceName, out IPAddress ecuIpAddress, out string chpDeviceName, out IPAddress chpIpAddress))
-            {
-                // Only initialise the ECU Journal accessor if we must to allow the console mode testing.
-                if (!string.IsNullOrEmpty(pipeName))
-                {
-                    JournalAccessor.Instance.Initialise(pipeName);
-
-                    Add(Severity.Informational, s_source, "Ethernet Code Loader started. ECU Device Name: {0}, ECU IP Address {1}, CHP Device Name {2}, CHP IP Address: {3}",
-                        ecuDeviceName, ecuIpAddress, chpDeviceName, chpIpAddress);
-                }
-
-                // Set up the Connection Service, which is the core logic component of the application
-                connectionService = new EthernetConnectionService(ecuDeviceName, ecuIpAddress, chpDeviceName, chpIpAddress);
-                connectionService.OnDisconnect += onDisconnect;
-                connectionService.Initialise();
-            }
-
-            return connectionService;
-        }
-
-        private static bool ValidateCommandLine(string[] args, out string pipeName, out string ecuDeviceName, out IPAddress ecuIpAddress, out string chpDeviceName, out IPAddress chpIpAddress)
+        private bool ValidateCommandLine(string[] args, out string pipeName, out string ecuDeviceName, out IPAddress ecuIpAddress, out string chpDeviceName, out IPAddress chpIpAddress)
         {
             bool isValid = true;
 
@@ -197,6 +148,32 @@ namespace DordaVio.CalTool.EthernetCodeLoader
             }
 
             return isValid;
+        }
+        protected override void OnExit(ExitEventArgs e)
+        {
+            Add(Severity.Informational, s_source, "Closing Ethernet Code Loader");
+
+            End();
+
+            if (m_logWriter != null)
+            {
+                m_logWriter.Dispose();
+                m_logWriter = null;
+            }
+
+            JournalAccessor.Instance.Dispose();
+
+            base.OnExit(e);
+        }
+
+        // This is a generated method for bootstrapping the app
+        [STAThread]
+        [GeneratedCode("PresentationBuildTasks", "4.0.0.0"),
+        DebuggerNonUserCode]
+        public static void Main()
+        {
+            App app = new App();
+            app.Run();
         }
     }
 }

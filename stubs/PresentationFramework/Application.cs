@@ -1,5 +1,5 @@
 // A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): an application that never runs.
-// As WPF's does, it makes the "pack" URIs of resources known, and it keeps the list of its windows.
+// As WPF's does, it makes the "pack" URIs of resources known, keeps the list of its windows, and exits on Shutdown.
 
 using System.IO.Packaging;
 using System.Reflection;
@@ -31,6 +31,22 @@ namespace System.Windows
 		public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
 
 		public event SessionEndingCancelEventHandler SessionEnding;
+
+		/// <summary>
+		/// As WPF's, once the dispatcher gets to it (the application exits after the work in hand): OnExit with the code.
+		/// </summary>
+		public void Shutdown(int exitCode)
+		{
+			Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => OnExit(new ExitEventArgs(exitCode))));
+		}
+
+		protected virtual void OnStartup(StartupEventArgs e)
+		{
+		}
+
+		protected virtual void OnExit(ExitEventArgs e)
+		{
+		}
 
 		public object FindResource(object resourceKey)
 		{

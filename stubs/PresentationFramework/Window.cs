@@ -9,7 +9,8 @@ namespace System.Windows
 	/// <summary>
 	/// A window that is never drawn. ShowDialog runs the dispatcher, as the real modal loop does, until the window is
 	/// closed (by its own code, e.g. when the work it shows ends, or by setting its DialogResult). Once shown, it is
-	/// loaded as the dispatcher gets to it. It is listed by the application while open.
+	/// loaded as the dispatcher gets to it. It is listed by the application while open; the first one made is the
+	/// application's main window.
 	/// </summary>
 	public class Window : ContentControl
 	{
@@ -19,6 +20,8 @@ namespace System.Windows
 		public Window()
 		{
 			Application.Current?.Windows.Add(this);
+			if (Application.Current != null && Application.Current.MainWindow == null)
+				Application.Current.MainWindow = this;
 		}
 
 		public string Title { get; set; }

@@ -7,25 +7,29 @@ using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Windows;
 using System.Windows.Threading;
-using DordaVio.CalTool.EthernetCodeLoader.Device;
+using DordaVio.CalTool.EthernetCodeLoader.Properties;
+using DordaVio.CalTool.EthernetCodeLoader.ViewModels;
+using DordaVio.CalTool.EthernetCodeLoader.Views;
+using DordaVio.DataAccess.Tests;
 using DordaVio.Diagnostics;
-using Qualefen.Chp.CodePackage;
+using DordaVio.Toolset.Ethernet.Tests;
 using Qualefen.Chp.FirmwareUpdate;
 using Stubs.Device;
 using Xunit;
-using ChpCodePackage = Qualefen.Chp.CodePackage.CodePackage;
 
 namespace DordaVio.CalTool.EthernetCodeLoader.Tests
 {
     /// <summary>
-    /// The code loader as the calibration host starts it, against the device stand-in. The run goes
-    /// up to the update window: that is WPF, which does not load here, so the start reaches it as a
-    /// type load failure (caught by <see cref="Pump"/>) and the dispatcher goes on, as the window's own
-    /// loop would.
+    /// The code loader as the calibration host starts it, against the device stand-in: its application (App) started
+    /// with the host's arguments on a thread of its own, whose dispatcher runs the update window (the WPF stand-ins
+    /// draw nothing), where the test plays the user until the application has exited.
     /// </summary>
     public sealed class EthernetCodeLoaderTests
     {
+        private const int s_timeoutSeconds = 40;
+
         private static readonly string s_applicationData = Path.Combine(Path.GetTempPath(), "EthernetCodeLoaderTests");
 
         static EthernetCodeLoaderTests()
@@ -43,28 +47,29 @@ namespace DordaVio.CalTool.EthernetCodeLoader.Tests
         {
             var pipeName = "EthernetCodeLoaderTests_" + Guid.NewGuid().ToString("N");
             var journal = new List<string>();
-            Exception window = null;
             using (var host = new NamedPipeServerStream(pipeName, PipeDirection.In))
             {
                 var reader = new Thread(() => ReadJournal(host, journal)) { IsBackground = true };
                 reader.Start();
-                RunOnDispatcher(() =>
+                // The journal is the process's, and an application's exit disposes it: as a process of its own would,
+                // this run starts with a new one.
+                typeof(JournalAccessor).GetField("s_instance", BindingFlags.NonPublic | BindingFlags.Static)
+                    .SetValue(null, new Lazy<JournalAccessor>(() => (JournalAccessor)Activator.CreateInstance(typeof(JournalAccessor), true)));
+                using (DeviceStandIn.Start(IPAddress.Parse("127.0.0.2")))
                 {
-                    using (DeviceStandIn.Start(IPAddress.Parse("127.0.0.2")))
+                    // Once connected, the user closes the window; the application then exits, closing the pipe.
+                    Run(new[] { pipeName, "ECU", "127.0.0.42", "StandIn", "127.0.0.2" }, (window, update) =>
                     {
-                        var service = CommandLine.Start(new[] { pipeName, "ECU", "127.0.0.42", "StandIn", "127.0.0.2" }, null);
-                        window = Pump(() => { lock (journal) return journal.Contains("3 EthernetDevice StandIn #1001: Connecting main device"); });
-                        service.Dispose();
-                        // As the application's exit does: the pipe closes.
-                        JournalAccessor.Instance.Dispose();
-                    }
-                });
+                        Assert.True(Shell.PumpUntil(() => update.IsConnected, s_timeoutSeconds));
+                        update.CloseDialogCommand.Execute(window);
+                    });
+                }
                 Assert.True(reader.Join(TimeSpan.FromSeconds(10)));
             }
 
             Assert.Contains("3 Application: Ethernet Code Loader started. ECU Device Name: ECU, ECU IP Address 127.0.0.42, CHP Device Name StandIn, CHP IP Address: 127.0.0.2", journal);
             Assert.Contains("3 EthernetDevice StandIn #1001: Connecting main device", journal);
-            Assert.Contains("PresentationFramework", window.Message);
+            Assert.Contains("3 Application: Closing Ethernet Code Loader", journal);
         }
 
         [Fact]
@@ -78,63 +83,108 @@ namespace DordaVio.CalTool.EthernetCodeLoader.Tests
             }
             var code = new byte[20000];
             new Random(1).NextBytes(code);
-            var packagePath = SavePackage(code);
-            var steps = new List<UpdateFirmwareStep>();
-            UpdateFirmwareStep[] stepsToTheEnd = null;
-            IDictionary<string, byte[]> received = null;
+            // The package as an import of an earlier run left it, in the code loader's package store.
+            var folder = Directory.CreateDirectory(Path.Combine(s_applicationData, "Package")).FullName;
+            var packages = Directory.CreateDirectory(Path.Combine(s_applicationData, "Code Packages")).FullName;
+            File.Copy(FirmwarePackage.Save(folder, code), Path.Combine(packages, "Firmware.code"));
+            string step = null;
+            IDictionary<string, byte[]> received;
 
-            RunOnDispatcher(() =>
+            // The device reports product 7 at 1.2.0, what the package holds: the user forces the update.
+            using (var standIn = DeviceStandIn.Start(IPAddress.Parse("127.0.0.4"), new DeviceSettings { ProductVersions = "7:0x10010200" }, null))
             {
-                // The device reports product 7 at 1.2.0 (what the package holds) once asked for its versions.
-                using (var standIn = DeviceStandIn.Start(IPAddress.Parse("127.0.0.4"), new DeviceSettings { ProductVersions = "7:0x10010200" }, null))
+                // With no pipe name the code loader runs without the host's journal.
+                Run(new[] { string.Empty, "ECU", "127.0.0.44", "StandIn", "127.0.0.4" }, (window, update) =>
                 {
-                    // With no pipe name the code loader runs without the host's journal.
-                    var service = CommandLine.Start(new[] { string.Empty, "ECU", "127.0.0.44", "StandIn", "127.0.0.4" }, null);
-                    var devices = (List<EthernetDevice>)typeof(EthernetConnectionService).GetField("m_devices", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
-                    Pump(() => devices.Count == 1 && devices[0].IsConnected && devices[0].Components.Any(c => c.Name == "Main"));
-                    var device = devices.Single();
-
-                    // What the update view models do with the package picked (they hold WPF types, so the test does it).
-                    ChpCodePackage package;
-                    using (var stream = File.OpenRead(packagePath))
+                    Assert.True(Shell.PumpUntil(() => update.IsConnected && update.Components.Any(c => c.Name == "Main"), s_timeoutSeconds));
+                    update.SelectedCompatibleCodePackage = Assert.Single(update.CompatibleCodePackages);
+                    Assert.True(Shell.PumpUntil(() => !update.IsLoadingCodePackage, s_timeoutSeconds));
+                    update.ForceUpdate = true;
+                    try
                     {
-                        Assert.True(ChpCodePackage.TryLoad(stream, new System.Version(11, 0), out package, out _));
+                        // The update's status window shows until the user closes it, once the update has ended.
+                        var user = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+                        user.Tick += (sender, e) =>
+                        {
+                            var statusWindow = Application.Current.Windows.OfType<UpdateDeviceFirmwareStatusView>().SingleOrDefault();
+                            if (statusWindow?.DataContext is UpdateDeviceFirmwareStatusViewModel status && status.AllowClose)
+                            {
+                                user.Stop();
+                                step = status.StepSummary;
+                                status.CloseDialogCommand.Execute(statusWindow);
+                            }
+                        };
+                        user.Start();
+                        Assert.True(update.UpdateCommand.CanExecute(null));
+                        update.UpdateCommand.Execute(null);
                     }
-                    Assert.True(device.IsFirmwarePackageCompatible(package.Properties));
-                    var codeFile = package.Manifest.CodeFiles.Single();
-                    var payload = new CodeLoadingPayload(codeFile, package.GetCodeStream(codeFile), new[] { new ComponentVersion("Main", new System.Version(1, 2, 0, 0), "1.2.0.0", null) }) { IsLastPayload = true };
-                    var operation = new UpdateEthernetFirmwareOperation(new[] { payload }, package, TimeSpan.FromSeconds(package.Manifest.SendTimeoutSeconds));
-                    operation.StepChanged += (sender, e) => steps.Add(operation.Step);
-                    device.BeginFirmwareUpdate(operation);
-                    Pump(() => steps.Intersect(new[] { UpdateFirmwareStep.Completed, UpdateFirmwareStep.Error, UpdateFirmwareStep.TimedOut }).Any());
-                    stepsToTheEnd = steps.ToArray();
-                    received = standIn.ReceivedCodeFiles;
-                    service.Dispose();
-                    package.Dispose();
-                }
-            });
+                    finally
+                    {
+                        update.ForceUpdate = false;
+                    }
+                });
+                received = standIn.ReceivedCodeFiles;
+            }
 
             // The device restarts once programmed; the update then finds the package's version on it.
-            Assert.Equal(new[] { UpdateFirmwareStep.ValidatingFileVersion, UpdateFirmwareStep.Completed }, stepsToTheEnd.Skip(stepsToTheEnd.Length - 2).ToArray());
+            Assert.Equal(Resources.UpdateFirmwareStep_Completed, step);
             Assert.Equal(code, received["Main.bin"]);
         }
 
         [Fact]
-        public void StartWithAWrongArgumentCountStartsNothing()
+        public void StartWithAWrongArgumentCountLogsItAndExits()
         {
-            var entries = new List<string>();
-            EventHandler<LogEventArgs> added = (sender, e) => entries.Add(e.Description);
+            var log = Run(new[] { "Journal", "ECU", "127.0.0.42", "StandIn" }, null);
+
+            Assert.Contains("Application: Incorrect number of arguments: 4", log);
+            Assert.DoesNotContain(log, entry => entry.StartsWith("Application: Ethernet Code Loader started", StringComparison.Ordinal));
+            Assert.Contains("Application: Closing Ethernet Code Loader", log);
+        }
+
+        /// <summary>
+        /// Runs the code loader on a thread of its own: the application made and started with the arguments (as WPF's
+        /// Run hands the command line to OnStartup), and its dispatcher run until the application has exited.
+        /// <paramref name="user"/> plays the user on the update window once it shows. Returns the log, each entry as
+        /// "source: text".
+        /// </summary>
+        private static List<string> Run(string[] args, Action<MainWindow, UpdateDeviceFirmwareViewModel> user)
+        {
+            var log = new List<string>();
+            EventHandler<LogEventArgs> added = (sender, e) =>
+            {
+                lock (log)
+                {
+                    log.Add(e.Source + ": " + e.Description);
+                }
+            };
             Log.Added += added;
             try
             {
-                // The application then shuts down with -1.
-                Assert.Null(CommandLine.Start(new[] { "Journal", "ECU", "127.0.0.42", "StandIn" }, null));
+                Sta.Run(() =>
+                {
+                    var app = new App();
+                    var shown = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+                    shown.Tick += (sender, e) =>
+                    {
+                        var window = Application.Current.Windows.OfType<MainWindow>().SingleOrDefault();
+                        if (window?.DataContext is UpdateDeviceFirmwareViewModel update)
+                        {
+                            shown.Stop();
+                            user(window, update);
+                        }
+                    };
+                    shown.Start();
+                    var startup = Activator.CreateInstance(typeof(StartupEventArgs), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { args }, null);
+                    typeof(App).GetMethod("OnStartup", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app, new[] { startup });
+                    Assert.True(Shell.PumpUntil(() => { lock (log) return log.Contains("Log: Log ended"); }, s_timeoutSeconds * 2));
+                    shown.Stop();
+                }, s_timeoutSeconds * 3);
             }
             finally
             {
                 Log.Added -= added;
             }
-            Assert.Contains("Incorrect number of arguments: 4", entries);
+            return log;
         }
 
         /// <summary>
@@ -159,66 +209,6 @@ namespace DordaVio.CalTool.EthernetCodeLoader.Tests
                     journal.Add(BitConverter.ToInt32(entry, 4) + " " + description + ": " + caption);
                 }
             }
-        }
-
-        /// <summary>
-        /// A code package made with 002: one code file, Main 1.2.0.0, and the metadata package naming the device type.
-        /// </summary>
-        private static string SavePackage(byte[] code)
-        {
-            var folder = Path.Combine(s_applicationData, "Package");
-            Directory.CreateDirectory(folder);
-            return FirmwarePackage.Save(folder, code);
-        }
-
-        /// <summary>
-        /// Runs on a thread of its own, whose dispatcher the code loader's objects use.
-        /// </summary>
-        private static void RunOnDispatcher(Action action)
-        {
-            Exception failure = null;
-            var thread = new Thread(() =>
-            {
-                try
-                {
-                    action();
-                }
-                catch (Exception ex)
-                {
-                    failure = ex;
-                }
-            }) { IsBackground = true };
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromSeconds(90)));
-            Assert.Null(failure);
-        }
-
-        /// <summary>
-        /// Runs the dispatcher until <paramref name="done"/> (at most 40 seconds); returns the failure to
-        /// load the update window, if the run got there.
-        /// </summary>
-        private static Exception Pump(Func<bool> done)
-        {
-            var dispatcher = Dispatcher.CurrentDispatcher;
-            var end = DateTime.UtcNow.AddSeconds(40);
-            Exception window = null;
-            while (!done() && DateTime.UtcNow < end)
-            {
-                var frame = new DispatcherFrame();
-                using (new Timer(unused => dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => frame.Continue = false)), null, 100, Timeout.Infinite))
-                {
-                    try
-                    {
-                        Dispatcher.PushFrame(frame);
-                    }
-                    catch (TargetInvocationException ex) when (ex.InnerException is TypeLoadException)
-                    {
-                        window = ex.InnerException;
-                    }
-                }
-            }
-            Assert.True(done());
-            return window;
         }
     }
 }

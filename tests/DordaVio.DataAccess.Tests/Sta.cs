@@ -5,8 +5,8 @@ using Xunit;
 namespace DordaVio.DataAccess.Tests
 {
 	/// <summary>
-	/// The data access objects must be made on a thread with apartment state STA. The removable storage, Ethernet and
-	/// shell tests compile this file too.
+	/// The data access objects must be made on a thread with apartment state STA. The removable storage, Ethernet,
+	/// code loader and shell tests compile this file too.
 	/// </summary>
 	internal static class Sta
 	{

@@ -5,7 +5,7 @@ using System.Windows.Threading;
 
 namespace DordaVio.Toolset.Ethernet.Tests
 {
-    // The shell's and the communication tests compile this file too (their PumpUntil is this one).
+    // The shell's, the communication and the code loader tests compile this file too (their PumpUntil is this one).
     internal sealed partial class Shell
     {
         /// <summary>
