@@ -222,25 +222,16 @@ namespace DordaVio.CalTool.EthernetCodeLoader
                 // cannot start a second session.
                 m_deviceFound = true;
 
-                ShowUpdateFirmwareWindow(device);
+                var manager = new UpdateDeviceManager();
+
+                manager.OnClosed += manager_OnClosed;
+
+                manager.ShowUpdateFirmwareWindow(device, m_codePackageCache);
               }
             }
           }
         }
       }
-    }
-
-    /// <summary>
-    /// The WPF side of a session, apart from the discovery and connection above: returns once the
-    /// update window has closed.
-    /// </summary>
-    private void ShowUpdateFirmwareWindow(EthernetDevice device)
-    {
-      var manager = new UpdateDeviceManager();
-
-      manager.OnClosed += manager_OnClosed;
-
-      manager.ShowUpdateFirmwareWindow(device, m_codePackageCache);
     }
 
     private void manager_OnClosed(object sender, EventArgs e)
