@@ -104,8 +104,7 @@ namespace DordaVio.Toolset.Ethernet
 
     private string m_id = null;
     private ReadOnlyCollection<IDeviceComponent> m_components = null;
-    // Held as object so that the device's type loads where WPF's imaging (PresentationCore) is absent.
-    private object m_image = null;
+    private ImageSource m_image = null;
     private string m_associatedDeviceName = null;
     private int m_associatedDeviceSerialNumber = 0;
     private IPAddress m_remoteIPAddress = null;
@@ -485,10 +484,10 @@ namespace DordaVio.Toolset.Ethernet
     /// </value>
     public ImageSource Image
     {
-      get { return (ImageSource)m_image; }
+      get { return m_image; }
       private set
       {
-        if ((object)value != m_image)
+        if (value != m_image)
         {
           m_image = value;
           OnImageChanged(EventArgs.Empty);

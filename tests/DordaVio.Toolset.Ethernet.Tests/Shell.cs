@@ -24,6 +24,9 @@ namespace DordaVio.Toolset.Ethernet.Tests
         /// (<see cref="StandInMetadata"/>), as after installing it: the cache is then that of the test run.</param>
         public Shell(bool standInMetadata = false)
         {
+            // The program's application comes first (the offload service and its outings take its dispatcher).
+            new System.Windows.Application();
+
             // The code's setting: discovery asks only the addresses given (the device stand-in on loopback).
             Properties.Settings.Default["UseSubnetDiscovery"] = false;
 

@@ -23,8 +23,8 @@ namespace DordaVio.Toolset.Shell.Tests
 {
     /// <summary>
     /// The services the shell creates at start (App.CreateShellViewModel): the Ethernet service with its caches and
-    /// options, and the comms manager over its devices, all kept in a folder of their own. WPF does not run here, so
-    /// the application and its windows are left out.
+    /// options, and the comms manager over its devices, all kept in a folder of their own, after the application (App,
+    /// here a plain one: the offload service and its outings take its dispatcher).
     /// </summary>
     internal sealed class Shell : IDisposable
     {
@@ -67,6 +67,7 @@ namespace DordaVio.Toolset.Shell.Tests
 
         private Shell(string folder, bool ownsFolder, bool standInMetadata = false)
         {
+            new System.Windows.Application();
             // The Ethernet part's setting: discovery asks only the addresses given (the device stand-in on loopback),
             // never the machine's subnets. (Mono reads no application settings from the test's configuration file.)
             var ethernetSettings = (ApplicationSettingsBase)typeof(EthernetService).Assembly

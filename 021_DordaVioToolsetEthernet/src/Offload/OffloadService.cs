@@ -26,7 +26,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
         private readonly List<Outing> m_pendingBackgroundOutingOffloads = new List<Outing>();
         private readonly string m_source;
         private readonly EthernetDevice m_device;
-        private readonly Dispatcher m_dispatcher = Dispatcher.CurrentDispatcher; // the application's: the device makes its offload service there
+        private readonly Dispatcher m_dispatcher = Application.Current.Dispatcher;
         private OffloadJobQueue m_offloadQueue = null;
         private OffloadOptions m_offloadOptions;
         private OffloadServiceState m_state;

@@ -1546,10 +1546,10 @@ namespace DordaVio.Toolset.Ethernet.Offload
 
 		private readonly string m_source;
 		/// <summary>
-		/// The dispatcher of the thread the outing is made on: the application's, where the
-		/// offload service lists the outings.
+		/// Taken from the application at construction, so an Application must exist before any
+		/// outing is created.
 		/// </summary>
-		private readonly Dispatcher m_dispatcher = Dispatcher.CurrentDispatcher;
+		private readonly Dispatcher m_dispatcher = Application.Current.Dispatcher;
 		/// <summary>
 		/// Guards m_status and the check-then-set sequences in BeginOffload and CancelOffload.
 		/// </summary>
