@@ -233,13 +233,17 @@ namespace DordaVio.Toolset.MetadataInstaller
                             }
                             else
                             {
-                                bool? replace = AskToReplaceExistingFile(outputFilePath);
+                                MessageBoxResult result = MessageBox.Show(
+                                    string.Format(CultureInfo.CurrentCulture, MetadataInstallerResources.FileAlreadyExistsMessage, outputFilePath),
+                                    MetadataInstallerResources.FileAlreadyExistsMessageBoxTitle,
+                                    MessageBoxButton.YesNo,
+                                    MessageBoxImage.Warning);
 
-                                if (replace == true)
+                                if (result == MessageBoxResult.Yes)
                                 {
                                     File.Copy(filePath, outputFilePath, true);
                                 }
-                                else if (replace == false)
+                                else if (result == MessageBoxResult.No)
                                 {
                                     outputFilePath = GenerateUniqueOutputFilePath(setupFileDirectory, filePath);
 
@@ -707,13 +711,17 @@ namespace DordaVio.Toolset.MetadataInstaller
             }
             else if (File.Exists(outputFilePath))
             {
-                bool? replace = AskToReplaceExistingFile(outputFilePath);
+                MessageBoxResult result = MessageBox.Show(
+                string.Format(CultureInfo.CurrentCulture, MetadataInstallerResources.FileAlreadyExistsMessage, outputFilePath),
+                MetadataInstallerResources.FileAlreadyExistsMessageBoxTitle,
+                MessageBoxButton.YesNo,
+                MessageBoxImage.Warning);
 
-                if (replace == true)
+                if (result == MessageBoxResult.Yes)
                 {
                     File.Copy(filePath, outputFilePath, true);
                 }
-                else if (replace == false)
+                else if (result == MessageBoxResult.No)
                 {
                     outputFilePath = GenerateUniqueOutputFilePath(directory, filePath);
 
@@ -725,23 +733,6 @@ namespace DordaVio.Toolset.MetadataInstaller
                 File.Copy(filePath, Path.Combine(directory, outputFilePath));
             }
             return outputFilePath;
-        }
-
-        /// <summary>
-        /// Asks the user whether an existing file is replaced. The message box stands in a method of its own, so the
-        /// silent paths never load the WPF assemblies (which Mono does not have).
-        /// </summary>
-        /// <param name="outputFilePath">The path of the existing file.</param>
-        /// <returns><c>true</c> for Yes, <c>false</c> for No, <c>null</c> for any other answer.</returns>
-        private static bool? AskToReplaceExistingFile(string outputFilePath)
-        {
-            MessageBoxResult result = MessageBox.Show(
-                string.Format(CultureInfo.CurrentCulture, MetadataInstallerResources.FileAlreadyExistsMessage, outputFilePath),
-                MetadataInstallerResources.FileAlreadyExistsMessageBoxTitle,
-                MessageBoxButton.YesNo,
-                MessageBoxImage.Warning);
-
-            return result == MessageBoxResult.Yes ? true : result == MessageBoxResult.No ? (bool?)false : null;
         }
 
         #region Debug logging

@@ -222,7 +222,8 @@ namespace DordaVio.Toolset.Metadata
 
                 if (hasDuplicates)
                 {
-                    ShowDuplicateEntriesWarning();
+                    MessageBox.Show(MetadataResources.Error_DuplicateEntriesInMetdataCache, ApplicationDetails.FullApplicationTitle,
+                                   MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 }
             }
             else //Create the base cache folder
@@ -235,16 +236,6 @@ namespace DordaVio.Toolset.Metadata
                 IncludeSubdirectories = true
             };
             m_fileWatcher.Created += new FileSystemEventHandler(m_fileWatcher_Created);
-        }
-
-        /// <summary>
-        /// Tells the user that the cache holds the same metadata more than once. Kept out of the
-        /// constructor so the constructor does not need the WPF assemblies unless it shows this.
-        /// </summary>
-        private static void ShowDuplicateEntriesWarning()
-        {
-            MessageBox.Show(MetadataResources.Error_DuplicateEntriesInMetdataCache, ApplicationDetails.FullApplicationTitle,
-                           MessageBoxButton.OK, MessageBoxImage.Exclamation);
         }
 
         /// <summary>
