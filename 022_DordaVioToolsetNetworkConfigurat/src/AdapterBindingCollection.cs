@@ -123,9 +123,9 @@ namespace DordaVio.Toolset.NetworkConfiguration
             NetworkChange.NetworkAddressChanged += NetworkChange_NetworkAddressChanged;
             NetworkChange.NetworkAvailabilityChanged += NetworkChange_NetworkAvailabilityChanged;
             m_timer.Elapsed += m_timer_Elapsed;
-            // Set on the field: the status starts as Success, which raises no StatusChanged, and
-            // the setter's Dispatcher code (WPF) is not needed just to list the adapters.
-            m_status = NetworkConfigurationStatus.Success;
+            // The Status setter can reach Application.Current.Dispatcher, so the first use of
+            // Instance must happen once the WPF Application exists.
+            Status = NetworkConfigurationStatus.Success;
             GetAdapters();
         }
 

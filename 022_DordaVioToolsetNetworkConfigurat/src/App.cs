@@ -17,10 +17,9 @@ namespace DordaVio.Toolset.NetworkConfiguration
     using DordaVio.Toolset.NetworkConfiguration.Properties;
 
     /// <summary>
-    /// The main application entry point for the NetworkConfiguration.exe executable. It opens no
-    /// window, so it needs nothing of a WPF Application.
+    /// The main application entry point for the NetworkConfiguration.exe executable.
     /// </summary>
-    internal class App
+    internal class App : System.Windows.Application
     {
         /// <summary>
         /// The object to synchronise log information when writing.
