@@ -209,8 +209,47 @@ namespace DordaVio.Toolset.Setups.Streams
             // stays a numeric channel even when its values have names.
             if (signal.ValueDescriptions.Any() && signal.Gain == 1.0 && signal.Offset == 0.0)
             {
-                // Kept apart so that the bit field types (which hold colours) load only for such signals.
-                AddBitFieldChannel(settings, signal, contents);
+                if (settings.Direction == IOStreamDirection.Decode)
+                {
+                    var content = (DecodeBitFieldChannelContent)contents.Add(GetSignalName(signal, settings), PacketContentType.BitFieldChannel);
+                    CopyPacketContentProperties(signal, content);
+                    var bitField = content.BitFields.Add(GetSignalName(signal, settings));
+                    // When the length is 32 bits or more the mask is left at its default, because
+                    // shifting a uint by 32 wraps to a shift of 0 and would give a mask of 0 after
+                    // the decrement.
+                    if (signal.LengthBits < 32)
+                    {
+                        // For an 8-bit signal, 1 << 8 = 256, and the decrement turns it into the
+                        // 0xFF mask.
+                        var bitmask = 1U << (int)signal.LengthBits;
+                        --bitmask;
+                        bitField.Bitmask = bitmask;
+                    }
+
+                    var index = 0;
+                    foreach (var descEntry in signal.ValueDescriptions)
+                    {
+                        // Keys are cast to uint, so a negative key wraps to a large value; for
+                        // example, -1 becomes 0xFFFFFFFF.
+                        var value = (uint)descEntry.Key;
+                        bitField.Entries.Add(descEntry.Value, value, ColorExtensions.StandardColors[index]);
+                        ++index;
+                        // Colors cycle, so when there are more entries than standard colors the
+                        // same color is used again.
+                        index %= ColorExtensions.StandardColors.Count;
+                    }
+
+                    if (signal.StartValue.HasValue)
+                    {
+                        // The start value is truncated to an unsigned integer, with no rounding.
+                        content.Default = (uint)signal.StartValue.Value;
+                    }
+                }
+                else
+                {
+                    var content = (EncodeBitFieldChannelContent)contents.Add(GetSignalName(signal, settings), PacketContentType.BitFieldChannel);
+                    CopyPacketContentProperties(signal, content);
+                }
             }
             else
             {
@@ -252,57 +291,6 @@ namespace DordaVio.Toolset.Setups.Streams
                     CopyPacketContentProperties(signal, content);
                     CopyChannelContentProperties(signal, content);
                 }
-            }
-        }
-
-        /// <summary>
-        /// Add a single bit field channel (a signal with value descriptions) to the given packet content collection.
-        /// </summary>
-        /// <param name="settings">The conversion settings.</param>
-        /// <param name="signal">The DBC signal.</param>
-        /// <param name="contents">The packet contents collection.</param>
-        private static void AddBitFieldChannel(CanStreamDbcConverterSettings settings, Signal signal, PacketContentCollection contents)
-        {
-            if (settings.Direction == IOStreamDirection.Decode)
-            {
-                var content = (DecodeBitFieldChannelContent)contents.Add(GetSignalName(signal, settings), PacketContentType.BitFieldChannel);
-                CopyPacketContentProperties(signal, content);
-                var bitField = content.BitFields.Add(GetSignalName(signal, settings));
-                // When the length is 32 bits or more the mask is left at its default, because
-                // shifting a uint by 32 wraps to a shift of 0 and would give a mask of 0 after
-                // the decrement.
-                if (signal.LengthBits < 32)
-                {
-                    // For an 8-bit signal, 1 << 8 = 256, and the decrement turns it into the
-                    // 0xFF mask.
-                    var bitmask = 1U << (int)signal.LengthBits;
-                    --bitmask;
-                    bitField.Bitmask = bitmask;
-                }
-
-                var index = 0;
-                foreach (var descEntry in signal.ValueDescriptions)
-                {
-                    // Keys are cast to uint, so a negative key wraps to a large value; for
-                    // example, -1 becomes 0xFFFFFFFF.
-                    var value = (uint)descEntry.Key;
-                    bitField.Entries.Add(descEntry.Value, value, ColorExtensions.StandardColors[index]);
-                    ++index;
-                    // Colors cycle, so when there are more entries than standard colors the
-                    // same color is used again.
-                    index %= ColorExtensions.StandardColors.Count;
-                }
-
-                if (signal.StartValue.HasValue)
-                {
-                    // The start value is truncated to an unsigned integer, with no rounding.
-                    content.Default = (uint)signal.StartValue.Value;
-                }
-            }
-            else
-            {
-                var content = (EncodeBitFieldChannelContent)contents.Add(GetSignalName(signal, settings), PacketContentType.BitFieldChannel);
-                CopyPacketContentProperties(signal, content);
             }
         }
 
