@@ -7,7 +7,6 @@ namespace Qualefen.Chp.CodePackage
     using System.IO.Packaging;
     using System.Linq;
     using System.Windows.Markup;
-    using System.Xaml;
     using System.Xml;
     using DordaVio.Diagnostics;
     using Qualefen.Chp.CodePackage.Metadata;
@@ -86,7 +85,7 @@ namespace Qualefen.Chp.CodePackage
         /// <summary>
         /// Code loading namespace that will be present in the manifest for the spun out Code Package project.
         /// </summary>
-        protected const string NewCodeLoadingManifestNamespace = "clr-namespace:Qualefen.Chp.CodePackage;assembly=Qualefen.Chp.CodePackage";
+        protected const string NewCodeLoadingManifestNamespace = "clr-namespace:Qualefen.Chp.CodePackage.CodeLoading;assembly=Qualefen.Chp.CodePackage";
 
         /// <summary>
         /// Compressions to the maximum extent possible. 
@@ -162,12 +161,9 @@ namespace Qualefen.Chp.CodePackage
             ICodePackageManifest codePackageManifest = null;
             if (currentVersion >= minimumToolsetVersion)
             {
-                // Manifests written before the code package was spun out of the Toolset name the old namespace.
                 using (var contentStream = zipPackage.GetPart(new Uri("/content.xaml", UriKind.Relative)).GetStream(FileMode.Open))
-                using (var contentReader = new StreamReader(contentStream))
-                using (var xmlReader = XmlReader.Create(new StringReader(contentReader.ReadToEnd().Replace(OldCodeLoadingManifestNamespace, NewCodeLoadingManifestNamespace))))
                 {
-                    object root = XamlServices.Load(new XamlXmlReader(xmlReader, new ManifestSchemaContext()));
+                    object root = XamlReader.Load(contentStream);
                     if (root == null)
                     {
                         throw new CodePackageException("No root found in content.xaml");
@@ -406,7 +402,7 @@ namespace Qualefen.Chp.CodePackage
                 var xmlSettings = new System.Xml.XmlWriterSettings() { Indent = true };
                 using (XmlWriter writer = XmlWriter.Create(contentPart.GetStream(FileMode.Create, FileAccess.Write), xmlSettings))
                 {
-                    XamlServices.Save(new XamlXmlWriter(writer, new ManifestSchemaContext()), m_codePackageManifest);
+                    XamlWriter.Save(m_codePackageManifest, writer);
                 }
 
                 zipPackage.PackageProperties.Title = this.Properties.Title;

@@ -74,35 +74,6 @@ namespace Qualefen.Chp.CodePackage.Tests
             }
         }
 
-        [Fact]
-        public void ManifestWrittenUnderTheToolsetsOldNamespaceLoads()
-        {
-            MemoryStream packageStream = new MemoryStream();
-            using (Package package = Package.Open(packageStream, FileMode.Create))
-            {
-                package.PackageProperties.Version = "2.0";
-                WritePart(package, "/content.xaml", "<CodePackageManifest Title=\"Old\" xmlns=\"clr-namespace:DordaVio.Toolset.Ethernet.CodeLoading;assembly=DordaVio.Toolset.Ethernet\">"
-                    + "<CodeFiles><CodeFile DisplayName=\"Main\" Path=\"/MainDevice/CODE/Main.bin\" Section=\"CODE\"><Version Number=\"1.0\" /></CodeFile></CodeFiles></CodePackageManifest>");
-                WritePart(package, "/MainDevice/CODE/Main.bin", "code");
-            }
-
-            packageStream.Position = 0;
-            Assert.True(CodePackage.TryLoad(packageStream, new System.Version(9, 0), out CodePackage loaded, out _));
-            using (loaded)
-            {
-                Assert.Equal("Old", loaded.Manifest.Title);
-                Assert.Equal("1.0", ((CodeFile)loaded.Manifest.CodeFiles.Single()).Version.Number);
-            }
-        }
-
-        private static void WritePart(Package package, string name, string text)
-        {
-            using (StreamWriter writer = new StreamWriter(package.CreatePart(new Uri(name, UriKind.Relative), "application/octet-stream").GetStream()))
-            {
-                writer.Write(text);
-            }
-        }
-
         private CodeFile WriteCodeFile(string displayName, string fileName, byte[] contents, string version)
         {
             File.WriteAllBytes(Path.Combine(m_folder, fileName), contents);

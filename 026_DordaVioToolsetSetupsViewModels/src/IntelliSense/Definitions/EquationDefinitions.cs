@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Markup;
 using System.Reflection;
-using System.Xml.Linq;
 using DordaVio.Toolset.Setups.ViewModels.IntelliSense.CodeCompletion;
 
 namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense.Definitions
@@ -81,10 +80,12 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense.Definitions
                     s_functions = new Dictionary<string, EquationFunction>();
                     Assembly assembly = Assembly.GetExecutingAssembly();
                     // The resource name must match the file's default namespace plus folder path.
-                    // If it does not, the stream is null and LoadDefinitions throws.
+                    // If it does not, the stream is null and XamlReader.Load throws.
                     using (Stream functionStream = assembly.GetManifestResourceStream("DordaVio.Toolset.Setups.ViewModels.IntelliSense.Definitions.Functions.xaml"))
                     {
-                        var functions = LoadDefinitions(functionStream);
+                        // The root element of the XAML must be an EquationFunctionCollection, or
+                        // the cast throws.
+                        var functions = (EquationFunctionCollection)XamlReader.Load(functionStream);
                         foreach (EquationFunction function in functions)
                         {
                             // Add throws on a repeated Name, so each function name may appear only
@@ -115,7 +116,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense.Definitions
                     s_operators = new Dictionary<string, EquationFunction>();
                     using (Stream operatorStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("DordaVio.Toolset.Setups.ViewModels.IntelliSense.Definitions.Operators.xaml"))
                     {
-                        var operators = LoadDefinitions(operatorStream);
+                        var operators = (EquationFunctionCollection)XamlReader.Load(operatorStream);
                         foreach (EquationFunction function in operators)
                         {
                             // A repeated operator name in the resource makes Add throw.
@@ -169,7 +170,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense.Definitions
                     s_registerOperators = new Dictionary<string, EquationFunction>();
                     using (Stream functionStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("DordaVio.Toolset.Setups.ViewModels.IntelliSense.Definitions.RegisterOperators.xaml"))
                     {
-                        var functions = LoadDefinitions(functionStream);
+                        var functions = (EquationFunctionCollection)XamlReader.Load(functionStream);
                         foreach (EquationFunction function in functions)
                         {
                             s_registerOperators.Add(function.Name, function);
@@ -183,38 +184,6 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense.Definitions
         #endregion
 
         #region Public methods
-
-        /// <summary>
-        /// Reads a definition file: a XAML EquationFunctionCollection of EquationFunction elements,
-        /// their properties as attributes and their parameters as EquationParameter elements. Read
-        /// as plain XML, so that no WPF (which some hosts lack) is needed to read them.
-        /// </summary>
-        static EquationFunctionCollection LoadDefinitions(Stream stream)
-        {
-            var functions = new EquationFunctionCollection();
-            foreach (var element in XDocument.Load(stream).Root.Elements())
-            {
-                var function = new EquationFunction
-                {
-                    Name = (string)element.Attribute("Name"),
-                    Syntax = (string)element.Attribute("Syntax"),
-                    Description = (string)element.Attribute("Description"),
-                };
-                // Brackets keep their defaults unless the file gives them.
-                function.OpenBracket = (string)element.Attribute("OpenBracket") ?? function.OpenBracket;
-                function.CloseBracket = (string)element.Attribute("CloseBracket") ?? function.CloseBracket;
-                foreach (var parameter in element.Elements())
-                {
-                    function.Parameters.Add(new EquationParameter
-                    {
-                        Name = (string)parameter.Attribute("Name"),
-                        Description = (string)parameter.Attribute("Description"),
-                    });
-                }
-                functions.Add(function);
-            }
-            return functions;
-        }
 
         /// <summary>
         /// Tries to find the method by its name and its type. 

@@ -1,0 +1,23 @@
+// A stand-in for WPF's PresentationFramework under Mono (see stubs/PresentationCore): XAML read with System.Xaml.
+
+using System.IO;
+using System.Xaml;
+using System.Xml;
+
+namespace System.Windows.Markup
+{
+	/// <summary>
+	/// Reads an object tree from XAML, as WPF's does, through System.Xaml with the stand-in's schema
+	/// (<see cref="ClrNamespaceSchemaContext"/>).
+	/// </summary>
+	public class XamlReader
+	{
+		public static object Load(Stream stream)
+		{
+			using (var reader = XmlReader.Create(stream))
+			{
+				return XamlServices.Load(new XamlXmlReader(reader, new ClrNamespaceSchemaContext()));
+			}
+		}
+	}
+}
