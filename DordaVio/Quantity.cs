@@ -7,9 +7,22 @@ namespace DordaVio
     public enum Quantity
     {
         /// <summary>
-        /// No physical quantity: the value is a plain number, or carries a free-text user unit.
+        /// No physical quantity, the user type: the value is a plain number, or carries a free-text
+        /// user unit. Its only unit is <see cref="Unit.Base"/>.
         /// </summary>
         None = 0,
+
+        /// <summary>The user type, as the callers that test for an unknown quantity name it.</summary>
+        Unknown = None,
+
+        /// <summary>The user type, as the look-up tables and the data engine name it.</summary>
+        Undefined = None,
+
+        /// <summary>The user type, as the channel information and the view models name it.</summary>
+        User = None,
+
+        /// <summary>The user type, as a new stream channel content starts.</summary>
+        NotSet = None,
 
         /// <summary>Electric potential; base unit volt.</summary>
         Voltage = 1,

@@ -1,14 +1,30 @@
 namespace DordaVio
 {
     /// <summary>
-    /// A unit of a <see cref="Quantity"/>. <see cref="None"/> stands for the base unit of whatever
-    /// quantity it is used with (the unit values are stored in, and converted from and to).
-    /// The numeric values are stored in setup files, so members keep their values.
+    /// A unit of a <see cref="Quantity"/>. <see cref="Base"/> stands for the base unit of whatever
+    /// quantity it is used with (the unit values are stored in, and converted from and to), and is
+    /// the only unit of the user type. The numeric values are stored in setup and data set files,
+    /// so members keep their values.
     /// </summary>
     public enum Unit
     {
-        /// <summary>No unit chosen: the base unit of the quantity.</summary>
-        None = 0,
+        /// <summary>
+        /// No unit chosen. The units database reads it as the base unit, but it is a unit of no
+        /// quantity: the unit validator rejects it.
+        /// </summary>
+        None = -1,
+
+        /// <summary>The base unit of the quantity; the unit of the user type.</summary>
+        Base = 0,
+
+        /// <summary>The unit of the user type, as a DBC signal starts.</summary>
+        Unknown = Base,
+
+        /// <summary>The unit of the user type, as the data engine names it.</summary>
+        Undefined = Base,
+
+        /// <summary>The unit of the user type, as a new stream channel content starts.</summary>
+        NotSet = Base,
 
         /// <summary>Volt (V).</summary>
         Volt = 1,

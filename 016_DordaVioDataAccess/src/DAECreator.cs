@@ -122,11 +122,11 @@ namespace DordaVio.DataAccess {
             
             // With a text unit the quantity is unknown, so display falls back to the base unit and
             // the text is shown instead.
-            properties.DisplayUnit = Unit.None;
+            properties.DisplayUnit = Unit.Base;
             
-            // Quantity.None goes with the Base unit set above; the quantity comes only from the
+            // Quantity.Unknown goes with the Base unit set above; the quantity comes only from the
             // unit text.
-            AddBasicChannelCore(name, dataType, Quantity.None, properties, false, groups);
+            AddBasicChannelCore(name, dataType, Quantity.Unknown, properties, false, groups);
         }
         
         /// <summary>
@@ -227,11 +227,11 @@ namespace DordaVio.DataAccess {
             // The caller's properties object is changed in place, the same as for basic channels.
             properties.UserUnit = unit;
         
-            properties.DisplayUnit = Unit.None;
+            properties.DisplayUnit = Unit.Base;
             
             // Gain and offset pass through unchanged; the quantity is unknown because only unit
             // text was given.
-            AddNormalizedChannelCore(name, rawDataType, returnedDataType, Quantity.None, gain, offset, properties, false, groups);
+            AddNormalizedChannelCore(name, rawDataType, returnedDataType, Quantity.Unknown, gain, offset, properties, false, groups);
         }
         
         /// <summary>
@@ -333,11 +333,11 @@ namespace DordaVio.DataAccess {
             // The caller's properties object is changed in place, the same as for basic channels.
             properties.UserUnit = unit;
            
-            properties.DisplayUnit = Unit.None;
+            properties.DisplayUnit = Unit.Base;
 
             // Goes through the quantity overload, so the null check on properties runs a second
             // time.
-            AddMathChannel(name, dataType, Quantity.None, pcode, properties, groups);
+            AddMathChannel(name, dataType, Quantity.Unknown, pcode, properties, groups);
         }
         
 
@@ -383,14 +383,14 @@ namespace DordaVio.DataAccess {
 		private static void LookupUnit(ref string unitText, ref Quantity quantity, ref Unit unit) {
 			// If the quantity lookup fails, both outputs are reset, so callers never see a unit
 			// left over from an earlier call.
-			if (m_unitsDatabase.QuantityFromUnitAbbr(unitText, out quantity))
-				m_unitsDatabase.UnitFromUnitAbbr(unitText, out unit);
+			if (m_unitsDatabase.QuantityFromUnitAbbr(unitText, ref quantity))
+				m_unitsDatabase.UnitFromUnitAbbr(unitText, ref unit);
 			else
 			{
 				// Unknown quantity with Base unit is the same fallback the text-unit add methods
 				// use.
-				quantity = Quantity.None;
-				unit = Unit.None;
+				quantity = Quantity.Unknown;
+				unit = Unit.Base;
 			}
 		}
 

@@ -83,11 +83,11 @@ namespace DordaVio.DataAccess
 			}
 
 			// Using a free-text unit overwrites the caller's properties object. It sets UserUnit,
-			// resets DisplayUnit to Undefined and uses Quantity.None.
+			// resets DisplayUnit to Undefined and uses Quantity.Undefined.
 			properties.UserUnit = unit;
-			properties.DisplayUnit = Unit.None;
+			properties.DisplayUnit = Unit.Undefined;
 
-			AddBasicChannelInternal(name, dataType, Quantity.None, properties, groups);
+			AddBasicChannelInternal(name, dataType, Quantity.Undefined, properties, groups);
 		}
 		
 		public void AddBasicChannel(string name, DataType dataType, Quantity quantity, ChannelDisplayProperties properties)
@@ -132,9 +132,9 @@ namespace DordaVio.DataAccess
 			// This mutates the caller's properties object in the same way as the unit overload of
 			// AddBasicChannel.
 			properties.UserUnit = unit;
-			properties.DisplayUnit = Unit.None;
+			properties.DisplayUnit = Unit.Undefined;
 
-			this.AddNormalizedChannelInternal(name, rawDataType, returnedDataType, Quantity.None, gain, offset, properties, groups);
+			this.AddNormalizedChannelInternal(name, rawDataType, returnedDataType, Quantity.Undefined, gain, offset, properties, groups);
 		}
 		
 		public void AddNormalizedChannel(string name, DataType rawDataType, DataType returnedDataType, Quantity quantity, double gain,

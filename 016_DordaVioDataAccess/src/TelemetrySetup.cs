@@ -36,7 +36,7 @@ namespace DordaVio.DataAccess
 		{
 			if (properties == null) throw new ArgumentException("Invalid properties", "properties");
 			properties.UserUnit = unit;
-			properties.DisplayUnit = Unit.None;
+			properties.DisplayUnit = Unit.Base;
 			AddBasicChannelCore(name, dataType, Quantity.None, properties, isWatch, groups);
 		}
 
@@ -52,7 +52,7 @@ namespace DordaVio.DataAccess
 		{
 			if (properties == null) throw new ArgumentException("Invalid properties", "properties");
 			properties.UserUnit = unit;
-			properties.DisplayUnit = Unit.None;
+			properties.DisplayUnit = Unit.Base;
 			AddNormalizedChannelCore(name, rawDataType, returnedDataType, Quantity.None, gain, offset, properties, isWatch, groups);
 		}
 
@@ -66,7 +66,7 @@ namespace DordaVio.DataAccess
 		{
 			if (properties == null) throw new ArgumentException("Invalid properties", "properties");
 			properties.UserUnit = unit;
-			properties.DisplayUnit = Unit.None;
+			properties.DisplayUnit = Unit.Base;
 			AddMathChannelCore(name, dataType, Quantity.None, pcode, properties, isWatch, groups);
 		}
 

@@ -28,9 +28,9 @@ namespace DordaVio.Dbc
             Message = message;
             ReceiverNodes = new List<string>();
             ValueDescriptions = new Dictionary<double, string>();
-            // Quantity and Unit start as None: no quantity, and the base unit.
-            Quantity = Quantity.None;
-            Unit = Unit.None;
+            // Quantity and Unit start as Unknown rather than the enums' first members.
+            Quantity = Quantity.Unknown;
+            Unit = Unit.Unknown;
         }
 
         /// <summary>

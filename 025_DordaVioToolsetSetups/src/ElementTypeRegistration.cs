@@ -10,6 +10,7 @@ using DordaVio.Toolset.Metadata;
 [assembly: RunMethodOnStartup(typeof(DordaVio.Toolset.Setups.Constants.MathConstantFactory), "Register")]
 [assembly: RunMethodOnStartup(typeof(DordaVio.Toolset.Setups.Alarms.AlarmFactory), "Register")]
 [assembly: RunMethodOnStartup(typeof(DordaVio.Toolset.Setups.LookupTables.LookupTableFactory), "Register")]
+[assembly: RunMethodOnStartup(typeof(DordaVio.Toolset.Setups.Leds.LedPatternFactory), "Register")]
 [assembly: RunMethodOnStartup(typeof(DordaVio.Toolset.Setups.Streams.CanDecodeStreamFactory), "Register")]
 [assembly: RunMethodOnStartup(typeof(DordaVio.Toolset.Setups.Streams.CanEncodeStreamFactory), "Register")]
 [assembly: RunMethodOnStartup(typeof(DordaVio.Toolset.Setups.Streams.SerialDecodeStreamFactory), "Register")]

@@ -105,6 +105,26 @@ namespace DordaVio.Toolset.Setups.Tests
         }
 
         [Fact]
+        public void AUserTypeMathChannelValidatesWithItsBaseUnitAndUnitNoneIsRefused()
+        {
+            using (var package = new SetupPackage(NewFileName(), TestDevice.Create()))
+            {
+                var setup = package.Setup;
+                AddChannels(setup, "4");
+                var channel = Math(setup).Channels[2];
+                Assert.Equal(Quantity.User, channel.Quantity);
+                Assert.Equal(Unit.Base, channel.OutputUnit);
+                Assert.Empty(setup.ValidationResults.Select(result => result.Description));
+
+                channel.OutputUnit = Unit.None;
+                Assert.Contains(Validators.ValidatorsResources.UnitNotValidForQuantity, Errors(setup, channel));
+
+                setup.Undo();
+                Assert.Empty(setup.ValidationResults.Select(result => result.Description));
+            }
+        }
+
+        [Fact]
         public void AnEditIsUndoneAndRedone()
         {
             using (var package = new SetupPackage(NewFileName(), TestDevice.Create()))

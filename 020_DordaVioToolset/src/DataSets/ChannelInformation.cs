@@ -319,9 +319,9 @@ namespace DordaVio.Toolset.DataSets
                 throw new ArgumentNullException("name");
             }
 
-            // A user unit is allowed only with Quantity.None. For any other quantity the unit text
+            // A user unit is allowed only with Quantity.User. For any other quantity the unit text
             // comes from the units database instead.
-            if (quantity != Quantity.None && String.IsNullOrEmpty(userUnit) == false)
+            if (quantity != Quantity.User && String.IsNullOrEmpty(userUnit) == false)
             {
                 throw new ArgumentException("userUnit can only be specified if quantity is User Type", "userUnit");
             }
@@ -333,7 +333,7 @@ namespace DordaVio.Toolset.DataSets
                 throw new ArgumentException("groups");
             }
 
-            if (quantity == Quantity.None)
+            if (quantity == Quantity.User)
             {
                 if (userUnit == null)
                 {
@@ -636,7 +636,7 @@ namespace DordaVio.Toolset.DataSets
 
         /// <summary>
         /// The user defined unit of this channel.  This is for future use to support
-        /// user defined units, only valid when <see cref="Quantity"/> is <see cref="Quantity.None"/>.
+        /// user defined units, only valid when <see cref="Quantity"/> is <see cref="Quantity.User"/>.
         /// </summary>
         public String UserUnit { get; private set; }
 

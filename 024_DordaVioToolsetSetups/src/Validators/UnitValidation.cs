@@ -1,4 +1,5 @@
 using System;
+using Research = DordaVio;
 
 namespace DordaVio.Toolset.Setups.Validators
 {
@@ -7,13 +8,13 @@ namespace DordaVio.Toolset.Setups.Validators
   /// </summary>
   /// <typeparam name="TSetupElement">Element type to be validated.</typeparam>
   public class UnitValidation<TSetupElement>
-    : ValueValidation<DordaVio.Unit, TSetupElement> where TSetupElement : SetupElement
+    : ValueValidation<Research.Unit, TSetupElement> where TSetupElement : SetupElement
   {
     /// <summary>
     /// The quantity is read from the parent for each validation, so the permitted units can follow
     /// other settings of the element.
     /// </summary>
-    public UnitValidation(Func<TSetupElement, DordaVio.Quantity> getQuantity)
+    public UnitValidation(Func<TSetupElement, Research.Quantity> getQuantity)
     {
       if (getQuantity == null) throw new ArgumentNullException("getQuantity");
 

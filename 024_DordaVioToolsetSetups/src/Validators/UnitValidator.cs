@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using Research = DordaVio;
 
 namespace DordaVio.Toolset.Setups.Validators
 {
@@ -8,10 +9,10 @@ namespace DordaVio.Toolset.Setups.Validators
   /// </summary>
   /// <typeparam name="TSetupElement">Type of parent setup element to which values being validated belong.</typeparam>
   public class UnitValidator<TSetupElement>
-    : ValueValidator<DordaVio.Unit, TSetupElement>
+    : ValueValidator<Research.Unit, TSetupElement>
     where TSetupElement : SetupElement
   {
-    public UnitValidator(Func<TSetupElement, DordaVio.Quantity> getQuantity)
+    public UnitValidator(Func<TSetupElement, Research.Quantity> getQuantity)
     {
       if (getQuantity == null) throw new ArgumentNullException("getQuantity");
 
@@ -24,15 +25,14 @@ namespace DordaVio.Toolset.Setups.Validators
     /// <param name="parent">Parent setup element.</param>
     /// <param name="value">Value to be checked.</param>
     /// <returns>Validation result.</returns>
-    public override ValidationResult Validate(TSetupElement parent, DordaVio.Unit value)
+    public override ValidationResult Validate(TSetupElement parent, Research.Unit value)
     {
       ValidationResult result = null;
       var quantity = m_getQuantity(parent);
 
-      // The units database decides: (Unit)0, Unit.None, is the unit of the user-type quantity
-      // (Quantity)0 only, as channels of that quantity get it (see BaseMathChannel), and invalid for
-      // every other quantity.
-      if (!s_UnitsDatabase.IsValidUnit(quantity, value))
+      // Unit.None is rejected before the database lookup, so it counts as invalid for every
+      // quantity.
+      if (value == Research.Unit.None || !s_UnitsDatabase.IsValidUnit(quantity, value))
         result = new ValidationResult(parent, string.Format(CultureInfo.CurrentCulture,
           ValidatorsResources.UnitNotValidForQuantity, s_UnitsDatabase.QuantityDesc(quantity)), ValidationSeverity.Error);
 
@@ -42,7 +42,7 @@ namespace DordaVio.Toolset.Setups.Validators
     /// <summary>
     /// One database instance is shared by every validator of each closed generic type.
     /// </summary>
-    static readonly DordaVio.UnitsDatabase s_UnitsDatabase = new DordaVio.UnitsDatabase();
-    private readonly Func<TSetupElement, DordaVio.Quantity> m_getQuantity;
+    static readonly Research.UnitsDatabase s_UnitsDatabase = new Research.UnitsDatabase();
+    private readonly Func<TSetupElement, Research.Quantity> m_getQuantity;
   }
 }

@@ -9,15 +9,6 @@ namespace DordaVio.Toolset.Setups.Leds
 	public class LedConfigurationModule : DeviceModule
 	{
 		/// <summary>
-		/// The LED pattern kind registers with the first device description that has LEDs (and not at start-up
-		/// with the other element types): LED patterns hold WPF colours, which a device without LEDs never loads.
-		/// </summary>
-		static LedConfigurationModule()
-		{
-			LedPatternFactory.Register();
-		}
-
-		/// <summary>
 		/// Creates a node for managing <see cref="LedConfiguration"/> instances.
 		/// </summary>
 		/// <returns>A setup node.</returns>

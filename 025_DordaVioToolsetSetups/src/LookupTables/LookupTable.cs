@@ -148,7 +148,7 @@ namespace DordaVio.Toolset.Setups.LookupTables
             bool result = true;
 
             // With an Undefined quantity the unit is always None and UnitChanged is not raised.
-            if (Quantity != Quantity.None)
+            if (Quantity != Quantity.Undefined)
             {
                 string userUnit = UserUnit;
 
@@ -498,7 +498,7 @@ namespace DordaVio.Toolset.Setups.LookupTables
             Unit tableUnit = Unit;
             // With an Undefined quantity or Unit.None, the cell contents are passed through
             // without conversion.
-            if (tableQuantity != Quantity.None && tableUnit != Unit.None)
+            if (tableQuantity != Quantity.Undefined && tableUnit != Unit.None)
             {
                 // Converts from the table unit to base units as value * gain + offset. Example:
                 // with gain 1000 and offset 0, a cell of 2.5 becomes 2500.
@@ -560,7 +560,7 @@ namespace DordaVio.Toolset.Setups.LookupTables
         public LookupTable(string name) : base (name)
         {
             // Deserialize takes care of the rest:
-            Initialize(Quantity.None, string.Empty, 1);
+            Initialize(Quantity.Undefined, string.Empty, 1);
         }
 
         /// <summary>
@@ -809,7 +809,7 @@ namespace DordaVio.Toolset.Setups.LookupTables
                         // abbreviation, or by an empty string when the quantity is Undefined.
                         if (!UpdateUnit())
                             s_userUnit.SetValue(this,
-                                value != Quantity.None
+                                value != Quantity.Undefined
                                     ? s_unitsDatabase.UnitAbbr(value)
                                     : string.Empty);
                     }
@@ -850,7 +850,7 @@ namespace DordaVio.Toolset.Setups.LookupTables
 
                     // With an Undefined quantity, only m_unit changes and UserUnit is left as it
                     // is.
-                    if (this.Quantity != Quantity.None)
+                    if (this.Quantity != Quantity.Undefined)
                         s_userUnit.SetValue(this, s_unitsDatabase.UnitAbbr(this.Quantity, value));
 
                     OnUnitChanged(EventArgs.Empty);

@@ -93,7 +93,7 @@ namespace DordaVio.Toolset.Setups.Sensors
 			UpdateQuantityRequirement();
 
 			s_name.SetValue(this, name);
-			if (Quantity == Quantity.None)
+			if (Quantity == Quantity.Unknown)
 			{
 				// An unknown quantity has no standard unit, so it gets the placeholder unit
 				// "user". Known quantities leave UserUnit unset.
@@ -109,7 +109,7 @@ namespace DordaVio.Toolset.Setups.Sensors
 		public VariableMathInputData(string name, string unit)
 			: this()
 		{
-			Quantity = Quantity.None;
+			Quantity = Quantity.Unknown;
 			UpdateQuantityRequirement();
 
 			s_name.SetValue(this, name);

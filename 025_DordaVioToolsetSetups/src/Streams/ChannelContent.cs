@@ -92,9 +92,9 @@ namespace DordaVio.Toolset.Setups.Streams
       // Defaults for a new channel: no quantity or unit, an unsigned byte data type and a gain of
       // 1, so that gain leaves the stored value unchanged. The offset is not set here and keeps
       // whatever default the property holds.
-      s_quantity.SetValue(this, Quantity.None);
+      s_quantity.SetValue(this, Quantity.NotSet);
       s_dataType.SetValue(this, Toolset.DataType.U8);
-      s_unit.SetValue(this, Unit.None);
+      s_unit.SetValue(this, Unit.NotSet);
       s_gain.SetValue(this, 1);
     }
 
@@ -179,7 +179,7 @@ namespace DordaVio.Toolset.Setups.Streams
     /// match the quantity as expected.
     /// </para>
     /// <para>
-    /// If, however, you set <see cref="Quantity"/> to <see cref="DordaVio.Quantity.None"/>, the value will be converted straight from data type to unit and
+    /// If, however, you set <see cref="Quantity"/> to <see cref="DordaVio.Quantity.NotSet"/>, the value will be converted straight from data type to unit and
     /// then to value using <see cref="Gain"/> and <see cref="Offset"/> as linear transformations.
     /// </para>
     /// </remarks>
@@ -324,7 +324,7 @@ namespace DordaVio.Toolset.Setups.Streams
     /// match the quantity as expected.
     /// </para>
     /// <para>
-    /// If, however, you set <see cref="Quantity"/> to <see cref="DordaVio.Quantity.None"/>, the value will be converted straight from data type to unit and
+    /// If, however, you set <see cref="Quantity"/> to <see cref="DordaVio.Quantity.NotSet"/>, the value will be converted straight from data type to unit and
     /// then to value using <see cref="Gain"/> and <see cref="Offset"/> as linear transformations.
     /// </para>
     /// </remarks>

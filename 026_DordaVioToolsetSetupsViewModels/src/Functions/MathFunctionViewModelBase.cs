@@ -133,7 +133,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Functions {
         /// </summary>
         protected string GetUnitText(Quantity quantity, Unit unit) {
             string unitText;
-            if(quantity != Quantity.None) {
+            if(quantity != Quantity.User) {
                 if(UnitsDatabase.Instance.IsValidUnit(quantity, unit)) {
                     unitText = UnitsDatabase.Instance.UnitAbbr(quantity, unit);
                 }

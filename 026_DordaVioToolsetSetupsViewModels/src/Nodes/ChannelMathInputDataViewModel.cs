@@ -84,7 +84,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes {
             this.OnPropertyChanged(s_maximumPropagationRateChangedEventArgs);
         }
         public bool IsUserType {
-            get { return Input.Quantity == Quantity.None; }
+            get { return Input.Quantity == Quantity.User; }
         }
         /// <summary>
         /// Never null: returns an empty string when the input's channel cannot be resolved or has

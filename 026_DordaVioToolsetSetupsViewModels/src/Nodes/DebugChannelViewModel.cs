@@ -25,7 +25,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes {
         /// </summary>
         public string QuantityOrUnit {
             get {
-                string quantityOrUnit = Channel.Quantity != Quantity.None ?
+                string quantityOrUnit = Channel.Quantity != Quantity.User ?
                     UnitsDatabase.Instance.QuantityDesc(Channel.Quantity) :
                     Channel.UserUnit;
 

@@ -138,7 +138,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
         {
             // With no known quantity, the channel is defined by the free-text user unit; otherwise
             // the quantity is used and any user unit text is ignored.
-            if (m_newChannelQuantity == Quantity.None)
+            if (m_newChannelQuantity == Quantity.Unknown)
             {
                 Node.Channels.Add(NewChannelName, NewChannelUserUnit, NewChannelDataType, m_newChannelRate);
             }
@@ -159,8 +159,8 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
         private void ResetInputs()
         {
             NewChannelName = string.Empty;
-            // Quantity.None also turns the user unit input back on.
-            NewChannelQuantity = Quantity.None;
+            // Quantity.Unknown also turns the user unit input back on.
+            NewChannelQuantity = Quantity.Unknown;
             NewChannelUserUnit = string.Empty;
             NewChannelDataType = DataType.U8;
             // The default rate is 1, matching the initial value of m_newChannelRate.
@@ -321,7 +321,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
                 if (m_newChannelQuantity != value)
                 {
                     // Capture the old IsUserUnitEnabled first so that its change notification is
-                    // raised only when switching to or from Quantity.None actually flips it.
+                    // raised only when switching to or from Quantity.Unknown actually flips it.
                     var forPreviousValue = IsUserUnitEnabled;
 
                     m_newChannelQuantity = value;
@@ -420,7 +420,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
         /// <value>
         /// A value indicating whether this instance is user unit enabled.
         /// </value>
-        public bool IsUserUnitEnabled { get { return IsEditable && NewChannelQuantity == Quantity.None; } }
+        public bool IsUserUnitEnabled { get { return IsEditable && NewChannelQuantity == Quantity.Unknown; } }
 
         /// <summary>
         /// Gets or sets the debug channels view.

@@ -285,7 +285,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
         {
             get
             {
-                return Channel.Quantity == Quantity.None;
+                return Channel.Quantity == Quantity.User;
             }
         }
 

@@ -84,7 +84,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
 
     public bool DisplayUserUnitProperties { get { return DisplayStandardProperties && QuantityIsUserType; } }
 
-    public bool QuantityIsUserType { get { return m_channel != null && m_channel.Quantity == Quantity.None; } }
+    public bool QuantityIsUserType { get { return m_channel != null && m_channel.Quantity == Quantity.User; } }
 
     public virtual bool CanEditMuxIndex { get { return false; } }
 

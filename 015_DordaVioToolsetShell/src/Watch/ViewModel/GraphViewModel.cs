@@ -763,7 +763,7 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
 
                     // A channel with an unknown quantity is looked up by its user-defined unit
                     // instead of a quantity value.
-                    if (m_watchChannel.Quantity != Quantity.None)
+                    if (m_watchChannel.Quantity != Quantity.Unknown)
                     {
                         channel = new ChannelIdentifier(ChannelName, m_watchChannel.Quantity.Value);
                     }

@@ -210,7 +210,7 @@ namespace DordaVio.Toolset.Setups.Leds.Conditions
                     }
                     // The unit is looked up only for a known quantity. An Unknown quantity keeps
                     // its previous unit.
-                    if (Value.Quantity != Quantity.None)
+                    if (Value.Quantity != Quantity.Unknown)
                     {
                         this.Value.Unit =
                             MetadataContext.Current.ChannelDatabase.GetInformation(new ChannelIdentifier(src.Name, src.Quantity)).Unit;

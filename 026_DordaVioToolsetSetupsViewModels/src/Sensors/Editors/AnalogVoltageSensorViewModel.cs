@@ -68,7 +68,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Sensors.Editors
             {
                 // Computed each time it is read, so it has no backing field and relies on the
                 // quantity handler below to notify bindings.
-                return Sensor.SensorChannel.Quantity == Quantity.None;
+                return Sensor.SensorChannel.Quantity == Quantity.User;
             }
         }
 
