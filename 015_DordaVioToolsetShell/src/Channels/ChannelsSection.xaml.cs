@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using DordaVio.Toolset.PropertyDatabases;
+using Research = DordaVio;
 
 namespace DordaVio.Toolset.Shell.Channels
 {
@@ -112,7 +113,7 @@ namespace DordaVio.Toolset.Shell.Channels
             }
             else
             {
-                result = DordaVio.NaturalStringComparer.Instance.Compare(x.Name, y.Name);
+                result = Research.NaturalStringComparer.Instance.Compare(x.Name, y.Name);
                 if ( result == 0 )
                 {
                     // Names that compare equal naturally, for example differing only in how digits
@@ -125,7 +126,7 @@ namespace DordaVio.Toolset.Shell.Channels
                             // Channels sharing a name are ordered by the description of their
                             // quantity, ignoring case.
                             result = 
-                                StringComparer.CurrentCultureIgnoreCase.Compare(DordaVio.UnitsDatabase.Instance.QuantityDesc(x.Quantity), DordaVio.UnitsDatabase.Instance.QuantityDesc(y.Quantity));
+                                StringComparer.CurrentCultureIgnoreCase.Compare(Research.UnitsDatabase.Instance.QuantityDesc(x.Quantity), Research.UnitsDatabase.Instance.QuantityDesc(y.Quantity));
                         }
                         else if ( x.Quantity == Quantity.None )
                         {

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using DordaVio.Toolset.Setups.Channels;
 using DordaVio.Toolset.Setups.IO;
+using Research = DordaVio;
 
 namespace DordaVio.Toolset.Setups.Streams
 {
@@ -421,8 +422,8 @@ namespace DordaVio.Toolset.Setups.Streams
                 // The user gain and offset are converted into the voltage base unit. For example,
                 // if the unit's gain is 0.001 and its offset is 0, Gain 2 and Offset 5 give a
                 // normalization gain of 0.002 and an offset of 0.005.
-                double gainConversion = UnitsDatabase.Instance.Gain(DordaVio.Quantity.Voltage, Unit);
-                double offsetConversion = UnitsDatabase.Instance.Offset(DordaVio.Quantity.Voltage, Unit);
+                double gainConversion = UnitsDatabase.Instance.Gain(Research.Quantity.Voltage, Unit);
+                double offsetConversion = UnitsDatabase.Instance.Offset(Research.Quantity.Voltage, Unit);
 
                 List<AnalogVoltageSensorType> sensorTypes = new List<AnalogVoltageSensorType> { SensorType };
 
