@@ -105,7 +105,7 @@ namespace DordaVio.Toolset.Setups.Tests
         }
 
         [Fact]
-        public void AUserTypeMathChannelValidatesWithItsBaseUnitAndUnitNoneIsRefused()
+        public void AMathChannelValidatesWithTheDefaultUnitOfItsQuantityAndUnitNoneIsRefused()
         {
             using (var package = new SetupPackage(NewFileName(), TestDevice.Create()))
             {
@@ -120,6 +120,10 @@ namespace DordaVio.Toolset.Setups.Tests
                 Assert.Contains(Validators.ValidatorsResources.UnitNotValidForQuantity, Errors(setup, channel));
 
                 setup.Undo();
+                Assert.Empty(setup.ValidationResults.Select(result => result.Description));
+
+                channel.Quantity = Quantity.Voltage;
+                Assert.Equal(Unit.Volt, channel.OutputUnit);
                 Assert.Empty(setup.ValidationResults.Select(result => result.Description));
             }
         }

@@ -97,7 +97,7 @@ namespace DordaVio.Toolset.PropertyDatabases
             lock (m_lock)
             {
                 // A channel the database does not hold yet (one being made) is shown with the defaults.
-                return new ChannelDisplayInformation(m_entries.TryGetValue(identifier, out Entry entry) ? entry : new Entry());
+                return new ChannelDisplayInformation(m_entries.TryGetValue(identifier, out Entry entry) ? entry : Entry.For(identifier));
             }
         }
 
@@ -154,7 +154,7 @@ namespace DordaVio.Toolset.PropertyDatabases
             {
                 if (!m_entries.ContainsKey(identifier))
                 {
-                    m_entries.Add(identifier, suggestedInfo == null ? new Entry() : Entry.From(suggestedInfo));
+                    m_entries.Add(identifier, suggestedInfo == null ? Entry.For(identifier) : Entry.From(suggestedInfo));
                     m_keys.Add(identifier);
                     added = true;
                 }
@@ -227,7 +227,7 @@ namespace DordaVio.Toolset.PropertyDatabases
                 {
                     if (m_entries.TryGetValue(identifier, out Entry entry))
                     {
-                        m_entries[identifier] = new Entry { IsDiagnostic = entry.IsDiagnostic, IsHidden = entry.IsHidden };
+                        m_entries[identifier] = Entry.For(identifier, entry.IsDiagnostic, entry.IsHidden);
                         reverted.Add(identifier);
                     }
                 }
@@ -334,7 +334,7 @@ namespace DordaVio.Toolset.PropertyDatabases
 
             if (!m_entries.TryGetValue(identifier, out Entry entry))
             {
-                entry = new Entry();
+                entry = Entry.For(identifier);
                 m_entries.Add(identifier, entry);
                 m_keys.Add(identifier);
             }
@@ -461,6 +461,15 @@ namespace DordaVio.Toolset.PropertyDatabases
             public double AlarmMaximum;
             public bool IsDiagnostic;
             public bool IsHidden;
+
+            /// <summary>
+            /// The defaults of a channel: its quantity's default unit (the user type's is
+            /// <see cref="Unit.Base"/>), as a math channel of the quantity takes it for its output.
+            /// </summary>
+            public static Entry For(ChannelIdentifier identifier, bool isDiagnostic = false, bool isHidden = false)
+            {
+                return new Entry { Unit = UnitsDatabase.Instance.DefaultUnit(identifier.Quantity), IsDiagnostic = isDiagnostic, IsHidden = isHidden };
+            }
 
             public static Entry From(IChannelDisplayInformation info)
             {
