@@ -24,8 +24,41 @@ namespace DordaVio
         /// <summary>The user type, as a new stream channel content starts.</summary>
         NotSet = None,
 
+        /// <summary>The user type, as the telltales name it: the channel is known by its user unit.</summary>
+        Custom = None,
+
+        /// <summary>The user type, as the calibrated inputs and offset channels name it.</summary>
+        NoQuantity = None,
+
+        /// <summary>The user type, as look-up table values, alarms and statistics name it.</summary>
+        Dimensionless = None,
+
+        /// <summary>The user type, as the look-up table view models name it.</summary>
+        UserType = None,
+
+        /// <summary>The user type of a plain, unscaled threshold.</summary>
+        Raw = None,
+
+        /// <summary>The user type of a raw analog reading, as a push button's threshold holds it.</summary>
+        ADURaw = None,
+
+        /// <summary>
+        /// The user type, as a bit field channel has it (it carries no quantity), so the content
+        /// that encodes one can require it.
+        /// </summary>
+        BitField = None,
+
         /// <summary>Electric potential; base unit volt.</summary>
         Voltage = 1,
+
+        /// <summary>Voltage, as the analog voltage inputs and sensors name it.</summary>
+        ElectricPotential = Voltage,
+
+        /// <summary>Voltage, as a thermocouple's input is named.</summary>
+        ThermoVoltage = Voltage,
+
+        /// <summary>Voltage, as the comparison of an analog voltage input content names it.</summary>
+        AnalogSignal = Voltage,
 
         /// <summary>Temperature; base unit degree Celsius.</summary>
         Temperature = 2,
@@ -36,7 +69,7 @@ namespace DordaVio
         /// <summary>Frequency; base unit hertz.</summary>
         Frequency = 4,
 
-        /// <summary>Angular velocity; base unit revolution per minute.</summary>
+        /// <summary>Angular velocity; base unit radian per second.</summary>
         AngularVelocity = 5,
 
         /// <summary>Ratio in percent; base unit percent.</summary>

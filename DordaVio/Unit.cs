@@ -14,6 +14,12 @@ namespace DordaVio
         /// </summary>
         None = -1,
 
+        /// <summary>No unit chosen, as the telltales name it: their values come in the base unit.</summary>
+        NULL = None,
+
+        /// <summary>No unit chosen, as a new analog voltage input content starts.</summary>
+        Empty = None,
+
         /// <summary>The base unit of the quantity; the unit of the user type.</summary>
         Base = 0,
 
@@ -25,6 +31,15 @@ namespace DordaVio
 
         /// <summary>The unit of the user type, as a new stream channel content starts.</summary>
         NotSet = Base,
+
+        /// <summary>The default unit of the quantity, which is its base unit.</summary>
+        Default = Base,
+
+        /// <summary>The base unit of the quantity, as a sensor's offset is solved in it.</summary>
+        Natural = Base,
+
+        /// <summary>The unit of a raw analog reading, a plain number of the user type.</summary>
+        ADURaw = Base,
 
         /// <summary>Volt (V).</summary>
         Volt = 1,

@@ -10,10 +10,12 @@ namespace DordaVio
     /// </summary>
     /// <remarks>
     /// Every unit is defined against the base unit of its quantity: a value in the unit converts to
-    /// the base unit as <c>value * gain + offset</c>. <see cref="Unit.Base"/> stands for the base
-    /// unit, and so does <see cref="Unit.None"/> in look-ups and conversions (it is a valid unit of
-    /// no quantity). The user type <see cref="Quantity.None"/> has no units of its own: its values
-    /// carry <see cref="Unit.Base"/> and are never converted.
+    /// the base unit as <c>value * gain + offset</c>. The base unit is the quantity's default unit
+    /// (a rotational sensor's output in <see cref="Unit.Default"/> is in radians per second).
+    /// <see cref="Unit.Base"/> stands for the base unit, and so does <see cref="Unit.None"/> in
+    /// look-ups and conversions (it is a valid unit of no quantity). The user type
+    /// <see cref="Quantity.None"/> has no units of its own: its values carry <see cref="Unit.Base"/>
+    /// and are never converted.
     /// </remarks>
     public class UnitsDatabase
     {
@@ -70,8 +72,8 @@ namespace DordaVio
                 new UnitInfo(Unit.Hertz, "Hz", "Hertz", 1.0, 0.0),
                 new UnitInfo(Unit.Kilohertz, "kHz", "Kilohertz", 1000.0, 0.0)),
             new QuantityInfo(Quantity.AngularVelocity, "Angular Velocity",
-                new UnitInfo(Unit.RevolutionPerMinute, "rpm", "Revolutions per Minute", 1.0, 0.0),
-                new UnitInfo(Unit.RadianPerSecond, "rad/s", "Radians per Second", 60.0 / (2.0 * Math.PI), 0.0)),
+                new UnitInfo(Unit.RadianPerSecond, "rad/s", "Radians per Second", 1.0, 0.0),
+                new UnitInfo(Unit.RevolutionPerMinute, "rpm", "Revolutions per Minute", 2.0 * Math.PI / 60.0, 0.0)),
             new QuantityInfo(Quantity.Percentage, "Percentage",
                 new UnitInfo(Unit.Percent, "%", "Percent", 1.0, 0.0)),
             new QuantityInfo(Quantity.Resistance, "Resistance",

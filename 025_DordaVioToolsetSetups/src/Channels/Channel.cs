@@ -109,7 +109,7 @@ namespace DordaVio.Toolset.Setups.Channels
             else
             {
                 s_userUnit.SetValue(this,
-                    UnitsDatabase.Instance.UnitAbbr(quantity, Unit.None));
+                    UnitsDatabase.Instance.UnitAbbr(quantity, Unit.Default));
             }
         }
 
@@ -147,7 +147,7 @@ namespace DordaVio.Toolset.Setups.Channels
         {
             // The unit is derived from the quantity's default unit so a known-quantity channel
             // never carries a free-form unit.
-            Initialize(quantity, UnitsDatabase.Instance.UnitAbbr(quantity, Unit.None), dataType);
+            Initialize(quantity, UnitsDatabase.Instance.UnitAbbr(quantity, Unit.Default), dataType);
         }
 
         protected Channel(String userUnit, DataType dataType)
@@ -206,7 +206,7 @@ namespace DordaVio.Toolset.Setups.Channels
 		/// greater than 0 that are factors of 1,000. Quantity is strongly reccomended as a named constant unless you have a specialized signal.
 		/// </remarks>
         public Channel(string name, Quantity quantity, Int32 minRate, Int32 maxRate, DataType dataType)
-            : this(name, quantity, UnitsDatabase.Instance.UnitAbbr(quantity, Unit.None), minRate, maxRate, dataType, false)
+            : this(name, quantity, UnitsDatabase.Instance.UnitAbbr(quantity, Unit.Default), minRate, maxRate, dataType, false)
 		{
 			// Rate checks run only after the chained constructor has already built the
 			// requirement, so a bad rate still throws but after that work is done.
@@ -230,7 +230,7 @@ namespace DordaVio.Toolset.Setups.Channels
 		/// of 1,000. Quantity is strongly reccomended as a named constant unless you have a specialized signal.
 		/// </remarks>
         public Channel(string name, Quantity quantity, Int32 rate, DataType dataType)
-            : this(name, quantity, UnitsDatabase.Instance.UnitAbbr(quantity, Unit.None), 1, rate, dataType, false)
+            : this(name, quantity, UnitsDatabase.Instance.UnitAbbr(quantity, Unit.Default), 1, rate, dataType, false)
 		{
 			if (rate <= 0)
 				throw new ArgumentOutOfRangeException("rate");
@@ -271,7 +271,7 @@ namespace DordaVio.Toolset.Setups.Channels
         /// greater than 0 that are factors of 1,000. Quantity is strongly reccomended as a named constant unless you have a specialized signal.
 		/// </remarks>
         public Channel(string name, Quantity quantity, int minRate, Int32 maxRate, DataType dataType, bool isDiagnostic)
-            : this(name, quantity, UnitsDatabase.Instance.UnitAbbr(quantity, Unit.None), minRate, maxRate, dataType, isDiagnostic)
+            : this(name, quantity, UnitsDatabase.Instance.UnitAbbr(quantity, Unit.Default), minRate, maxRate, dataType, isDiagnostic)
 		{
             if (minRate <= 0)
                 throw new ArgumentOutOfRangeException("minRate");
@@ -295,7 +295,7 @@ namespace DordaVio.Toolset.Setups.Channels
         /// greater than 0 that is a factor of 1,000. Quantity is strongly reccomended as a named constant unless you have a specialized signal.
 		/// </remarks>
         public Channel(string name, Quantity quantity, int rate, DataType dataType, bool isDiagnostic)
-            : this(name, quantity, UnitsDatabase.Instance.UnitAbbr(quantity, Unit.None), 1, rate, dataType, isDiagnostic)
+            : this(name, quantity, UnitsDatabase.Instance.UnitAbbr(quantity, Unit.Default), 1, rate, dataType, isDiagnostic)
 		{
             if (rate <= 0)
                 throw new ArgumentOutOfRangeException("rate");
@@ -707,7 +707,7 @@ namespace DordaVio.Toolset.Setups.Channels
                         // clears the unit.
                         s_userUnit.SetValue(this,
                             value != Quantity.None
-                            ? UnitsDatabase.Instance.UnitAbbr(value, Unit.None)
+                            ? UnitsDatabase.Instance.UnitAbbr(value, Unit.Default)
                             : String.Empty);
                     }
                     // Registration runs after the undo scope closes, once the new quantity and

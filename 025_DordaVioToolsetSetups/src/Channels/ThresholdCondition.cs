@@ -76,7 +76,7 @@ namespace DordaVio.Toolset.Setups.Channels
 			// only its Key and never replaces it.
 			s_requirement.SetValue(this, new ChannelRequirement(KeyValidation.None, FixedRequirements.None));
 			// The default threshold is a Float32 value of raw quantity.
-			s_threshold.SetValue(this, new Value(DordaVio.Toolset.DataType.F32, DordaVio.Quantity.None));
+			s_threshold.SetValue(this, new Value(DordaVio.Toolset.DataType.F32, DordaVio.Quantity.Raw));
 		}
 
 		[SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]

@@ -36,7 +36,7 @@ namespace DordaVio.Toolset.Setups.Comparison
         /// </summary>
         private void Populate(DecodeAnalogVoltageInputContent content)
         {
-            string unit = UnitsDatabase.Instance.UnitAbbr(Quantity.Voltage, content.Unit);
+            string unit = UnitsDatabase.Instance.UnitAbbr(Quantity.AnalogSignal, content.Unit);
             
             string name = string.Format(CultureInfo.CurrentCulture, "{0} {1}", content.Name, unit);
             // The visible name gains the protected marker, but Identifier keeps the bare name.

@@ -185,7 +185,7 @@ namespace DordaVio.Toolset.Setups.IO
 
             // The calibrated channel receives the key getter rather than a key value, so it
             // follows later changes to the raw key field.
-            var channel = new CalibratedChannel(Quantity.None, AvailableMinimumRate, AvailableMaximumRate, getRawKey)
+            var channel = new CalibratedChannel(Quantity.NoQuantity, AvailableMinimumRate, AvailableMaximumRate, getRawKey)
 			{
 				DataType		= dataType,
 				FunctionType	= FunctionType.GainOffset,

@@ -95,7 +95,7 @@ namespace DordaVio.Toolset.Setups.Leds {
                         // The entered value is converted from its quantity's unit to the default
                         // unit, so the channel compares in default units. For example, 5 in a
                         // non-default unit becomes its default-unit equivalent.
-                        double realValue = UnitsDatabase.Instance.Convert(Value.Contents, Value.Quantity, Value.Unit, Unit.None);
+                        double realValue = UnitsDatabase.Instance.Convert(Value.Contents, Value.Quantity, Value.Unit, Unit.Default);
                         var node = Configuration.Node;
                         // During undo or redo the last argument is false.
                         channel = node.GetChannelConditionChannel(source, Comparison, realValue, !Setup.IsPerformingUndoOrRedo);

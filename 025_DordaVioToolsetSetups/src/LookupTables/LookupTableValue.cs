@@ -51,7 +51,7 @@ namespace DordaVio.Toolset.Setups.LookupTables
         /// <param name="row">The row (or x-axis value) for value when used as a second or third axis value.</param>
         /// <param name="column">The column (or y-axis value) for value when used as a second or third axis value.</param>
         /// <param name="value">The value.</param>
-        public LookupTableValue(Int32 row, Int32 column, Double value) : base(DataType.F64, Quantity.None)
+        public LookupTableValue(Int32 row, Int32 column, Double value) : base(DataType.F64, Quantity.Dimensionless)
         {
             s_row.SetValue(this, row);
             s_column.SetValue(this, column);

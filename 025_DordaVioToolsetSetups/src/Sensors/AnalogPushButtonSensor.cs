@@ -122,7 +122,7 @@ namespace DordaVio.Toolset.Setups.Sensors
 			// present on the system at the button sampling rate.
 			s_inputRequirements.SetValue(this, new AnalogInputRequirement(FixedRequirements.None) { MinimumRate = PushButtonConfiguration.MinimumPreferredRate, IsExclusive = false, IsRequiredOnSystem = true});
 
-			s_threshold.SetValue(this, new Value(DataType.F32, Quantity.None));
+			s_threshold.SetValue(this, new Value(DataType.F32, Quantity.ADURaw));
 
 			var buttons = new List<PushButton>();
 			// The group always holds exactly one button; the Single() calls in OutputName, Mode
@@ -379,7 +379,7 @@ namespace DordaVio.Toolset.Setups.Sensors
 			var threshold = Threshold;
 			// Example: a threshold set in volts is turned into the raw ADU count that the
 			// evaluator compares with.
-			var contents  = UnitsDatabase.Instance.Convert(threshold.Contents, threshold.Quantity, threshold.Unit, Unit.None);
+			var contents  = UnitsDatabase.Instance.Convert(threshold.Contents, threshold.Quantity, threshold.Unit, Unit.ADURaw);
 			s_outputButtonGroup.GetValue(this).SetThreshold(contents);
 		}
 

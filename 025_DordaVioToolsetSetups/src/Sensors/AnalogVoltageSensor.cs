@@ -307,7 +307,7 @@ namespace DordaVio.Toolset.Setups.Sensors
 		/// </summary>
 		private static VariableMathInputData CreateVariable( )
 		{
-			return new VariableMathInputData( "x", Quantity.Voltage );
+			return new VariableMathInputData( "x", Quantity.ElectricPotential );
 		}
 
 		/// <summary>

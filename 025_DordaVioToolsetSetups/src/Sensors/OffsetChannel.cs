@@ -37,7 +37,7 @@ namespace DordaVio.Toolset.Setups.Sensors
 			IsEnabled = m_sensorChannel.IsEnabled;
 
 			OutputUnit = m_sensorChannel.OutputUnit;
-			if (m_sensorChannel.Quantity == Quantity.None)
+			if (m_sensorChannel.Quantity == Quantity.NoQuantity)
 				UserUnit = m_sensorChannel.UserUnit;
 		}
 

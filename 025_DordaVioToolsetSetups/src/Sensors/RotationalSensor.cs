@@ -276,7 +276,7 @@ namespace DordaVio.Toolset.Setups.Sensors
                         DataType = DataType.F64,
                         FunctionType = FunctionType.GainOffset,
                         Quantity = Quantity.AngularVelocity,
-                        OutputUnit = Unit.None
+                        OutputUnit = Unit.Default
                     };
 
                 if ( channel != null )
@@ -290,7 +290,7 @@ namespace DordaVio.Toolset.Setups.Sensors
                     // OnValidate reports it.
                     gainOffset.Gain = 12.566370614359172 / s_pulsesPerTwoRevolutions.GetValue( this );
 
-                    channel.VariableInputs[ 0 ].Unit = Unit.None;
+                    channel.VariableInputs[ 0 ].Unit = Unit.Default;
 
                     // The channel is locked once gain and units are set, so its settings are fixed
                     // after this point.

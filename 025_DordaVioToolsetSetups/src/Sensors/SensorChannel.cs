@@ -938,7 +938,7 @@ namespace DordaVio.Toolset.Setups.Sensors
                     value,
                     variableMathInputData.Quantity,
                     variableMathInputData.Unit,
-                    Unit.None);
+                    Unit.Natural);
             }
             return result;
         }

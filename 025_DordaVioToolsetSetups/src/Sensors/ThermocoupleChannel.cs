@@ -51,7 +51,7 @@ namespace DordaVio.Toolset.Setups.Sensors {
                     KeyValidation.None,
                     FixedRequirements.RequiredOnSystem
                 ) {
-                    Quantity = Quantity.Voltage,
+                    Quantity = Quantity.ThermoVoltage,
                     QuantityConstraintApplies = true
                 }
             );
@@ -224,7 +224,7 @@ namespace DordaVio.Toolset.Setups.Sensors {
             if (!isConstant) {
                 ChannelKey key = m_resolveVoltage();
                 if (key != null && key.Name == name) {
-                    data = new ThermocoupleMathInputData(key, Quantity.Voltage) { Unit = VoltageUnit };
+                    data = new ThermocoupleMathInputData(key, Quantity.ThermoVoltage) { Unit = VoltageUnit };
                 }
                 else {
                     key = m_resolveReferenceTemperature();

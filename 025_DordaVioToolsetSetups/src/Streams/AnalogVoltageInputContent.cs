@@ -177,7 +177,7 @@ namespace DordaVio.Toolset.Setups.Streams
         private static readonly SmartProperty<Unit, AnalogVoltageInputContent> s_unit =
             CreateProperty<Unit, AnalogVoltageInputContent>(
                 content => content.Unit,
-                new EnumData<AnalogVoltageInputContent, Unit>((content, unitValue) => content.OnUnitChanged(EventArgs.Empty), new UnitValidation<AnalogVoltageInputContent>(content => Quantity.Voltage)));
+                new EnumData<AnalogVoltageInputContent, Unit>((content, unitValue) => content.OnUnitChanged(EventArgs.Empty), new UnitValidation<AnalogVoltageInputContent>(content => Quantity.ElectricPotential)));
 
         /// <summary>
         /// Gets or sets the unit of the values after applying the signal scaling.
@@ -319,7 +319,7 @@ namespace DordaVio.Toolset.Setups.Streams
             s_offset.SetValue(this, 0);
             // The defaults are stored directly, bypassing the setters, so no undo entries are
             // created and no editability check is made during construction.
-            s_unit.SetValue(this, Unit.None);
+            s_unit.SetValue(this, Unit.Empty);
             s_termination.SetValue(this, AnalogIOTermination.None);
             s_terminationResistance.SetValue(this, 0);
             s_sensorType.SetValue(this, AnalogVoltageSensorType.Standard);

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using DordaVio.Dbc;
 using DordaVio.Toolset.Setups.Channels;
+using Research = DordaVio;
 namespace DordaVio.Toolset.Setups.Streams {
 	/// <summary>
 	/// Represents a specification for a stream to encode a bit field channel
@@ -78,7 +79,7 @@ namespace DordaVio.Toolset.Setups.Streams {
 				PreferredRateConstraintApplies=true,
 				GiveErrorIfFailToMeetPreferredRate=false,
 				IsRequiredOnSystem=true,
-				Quantity=DordaVio.Quantity.None,
+				Quantity=Research.Quantity.BitField,
 				QuantityConstraintApplies=true
 			});
 		}

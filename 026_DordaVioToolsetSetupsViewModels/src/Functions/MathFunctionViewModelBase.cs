@@ -76,7 +76,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Functions {
 
                 // Thermocouple channels have a single fixed voltage input.
                 InputName = "x";
-                InputQuantity = Quantity.Voltage;
+                InputQuantity = Quantity.ElectricPotential;
                 InputUnit = thermocoupleChannel.VoltageUnit;
             }
         }

@@ -185,7 +185,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.LookupTables
 			get
 			{
 				return this.LookupTable != null &&
-					this.LookupTable.Quantity == Quantity.None;
+					this.LookupTable.Quantity == Quantity.UserType;
 			}
 		}
 
@@ -208,7 +208,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.LookupTables
 				return
 					this.LookupTable != null &&
 					this.LookupTable.Axis1 != null &&
-					this.LookupTable.Axis1.Quantity == Quantity.None;
+					this.LookupTable.Axis1.Quantity == Quantity.UserType;
 			}
 		}
 
@@ -219,7 +219,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.LookupTables
 				return
 					this.LookupTable != null &&
 					this.LookupTable.Axis2 != null &&
-					this.LookupTable.Axis2.Quantity == Quantity.None;
+					this.LookupTable.Axis2.Quantity == Quantity.UserType;
 			}
 		}
 

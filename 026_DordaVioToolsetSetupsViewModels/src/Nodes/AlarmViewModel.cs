@@ -254,7 +254,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
             get
             {
                 // A dimensionless display quantity has no unit to edit.
-                return Alarm.DisplayChannelQuantity != Quantity.None;
+                return Alarm.DisplayChannelQuantity != Quantity.Dimensionless;
             }
         }
 

@@ -45,7 +45,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
 
 		public bool IsUserType
 		{
-			get { return this.Input.Quantity == Quantity.None; }
+			get { return this.Input.Quantity == Quantity.UserType; }
 		}
 
 		public string UserUnit

@@ -366,7 +366,7 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
             {
                 // A Custom quantity identifies its channel by user unit, and any other quantity by
                 // quantity.
-                var channelInfo = m_telltaleInfo.Quantity == Quantity.None
+                var channelInfo = m_telltaleInfo.Quantity == Quantity.Custom
                     ? m_watchContext.ChannelDatabase.GetInformation(
                     new ChannelIdentifier(
                         m_telltaleInfo.ChannelName,
@@ -377,7 +377,7 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
                         m_telltaleInfo.Quantity));
 
                 // A user unit only sets the unit text. Gain stays 1 and offset stays 0.
-                if (m_telltaleInfo.Quantity == Quantity.None)
+                if (m_telltaleInfo.Quantity == Quantity.Custom)
                 {
                     // We're dealing with a user unit.
                     m_unitString = m_telltaleInfo.UserUnit;
@@ -390,16 +390,16 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
                         m_telltaleInfo.Quantity,
                         channelInfo.Unit);
 
-                    // Gain and offset convert from Unit.None to the channel's unit. They are
+                    // Gain and offset convert from Unit.NULL to the channel's unit. They are
                     // applied only when values are read through the indexer.
                     m_displayGain = UnitsDatabase.Instance.Gain(
                         m_telltaleInfo.Quantity,
-                        Unit.None,
+                        Unit.NULL,
                         channelInfo.Unit);
 
                     m_displayOffset = UnitsDatabase.Instance.Offset(
                         m_telltaleInfo.Quantity,
-                        Unit.None,
+                        Unit.NULL,
                         channelInfo.Unit);
                 }
 

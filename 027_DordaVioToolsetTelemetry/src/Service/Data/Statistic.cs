@@ -95,7 +95,7 @@ namespace DordaVio.Toolset.Telemetry.Service.Data
             : this()
         {
             // Create the information.
-            Information = new StatisticInformation(this, Quantity.None, userUnit);
+            Information = new StatisticInformation(this, Quantity.Dimensionless, userUnit);
         }
 
         /// <summary>
