@@ -9,7 +9,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
     /// <summary>
     /// The view model of a CAN stream: its port and its packets, one of which may be open for editing.
     /// </summary>
-    [Obsolete("Moved to DordaVio.Toolset.Metadata.Core")]
+    [Obsolete("Moved to DordaVio.Toolset.Metadata.Core"), DefaultView(typeof(CanPacketsView))]
     public class CanStreamViewModel : IOStreamViewModel
     {
         private static readonly PropertyChangedEventArgs s_canDescriptionsVisibleChangedArgs = new PropertyChangedEventArgs(nameof(CanDescriptionsVisible));
