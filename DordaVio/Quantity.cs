@@ -8,7 +8,7 @@ namespace DordaVio
     {
         /// <summary>
         /// No physical quantity, the user type: the value is a plain number, or carries a free-text
-        /// user unit. Its only unit is <see cref="Unit.Base"/>.
+        /// user unit. Its only unit is <see cref="Unit.None"/>.
         /// </summary>
         None = 0,
 

@@ -1,45 +1,43 @@
 namespace DordaVio
 {
     /// <summary>
-    /// A unit of a <see cref="Quantity"/>. <see cref="Base"/> stands for the base unit of whatever
-    /// quantity it is used with (the unit values are stored in, and converted from and to), and is
-    /// the only unit of the user type. The numeric values are stored in setup and data set files,
-    /// so members keep their values.
+    /// A unit of a <see cref="Quantity"/>. <see cref="None"/> (0) is no unit chosen: it stands for the
+    /// base unit of whatever quantity it is used with (the unit values are stored in, and converted
+    /// from and to), and is the only unit of the user type, so a channel of no quantity and no unit is
+    /// a plain number. The numeric values are stored in setup and data set files, so members keep
+    /// their values.
     /// </summary>
     public enum Unit
     {
-        /// <summary>
-        /// No unit chosen. The units database reads it as the base unit, but it is a unit of no
-        /// quantity: the unit validator rejects it.
-        /// </summary>
-        None = -1,
+        /// <summary>No unit chosen: the base unit of the quantity; the unit of the user type.</summary>
+        None = 0,
 
-        /// <summary>No unit chosen, as the telltales name it: their values come in the base unit.</summary>
+        /// <summary>No unit chosen, as the telltales name it.</summary>
         NULL = None,
 
         /// <summary>No unit chosen, as a new analog voltage input content starts.</summary>
         Empty = None,
 
-        /// <summary>The base unit of the quantity; the unit of the user type.</summary>
-        Base = 0,
+        /// <summary>The base unit of the quantity, as the data engine's channels of a text unit take it.</summary>
+        Base = None,
 
-        /// <summary>The unit of the user type, as a DBC signal starts.</summary>
-        Unknown = Base,
+        /// <summary>No unit, as a DBC signal starts until its unit text is mapped.</summary>
+        Unknown = None,
 
-        /// <summary>The unit of the user type, as the data engine names it.</summary>
-        Undefined = Base,
+        /// <summary>No unit, as the data engine names it.</summary>
+        Undefined = None,
 
-        /// <summary>The unit of the user type, as a new stream channel content starts.</summary>
-        NotSet = Base,
+        /// <summary>No unit, as a new stream channel content starts.</summary>
+        NotSet = None,
 
         /// <summary>The default unit of the quantity, which is its base unit.</summary>
-        Default = Base,
+        Default = None,
 
         /// <summary>The base unit of the quantity, as a sensor's offset is solved in it.</summary>
-        Natural = Base,
+        Natural = None,
 
         /// <summary>The unit of a raw analog reading, a plain number of the user type.</summary>
-        ADURaw = Base,
+        ADURaw = None,
 
         /// <summary>Volt (V).</summary>
         Volt = 1,

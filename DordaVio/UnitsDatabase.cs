@@ -12,10 +12,9 @@ namespace DordaVio
     /// Every unit is defined against the base unit of its quantity: a value in the unit converts to
     /// the base unit as <c>value * gain + offset</c>. The base unit is the quantity's default unit
     /// (a rotational sensor's output in <see cref="Unit.Default"/> is in radians per second).
-    /// <see cref="Unit.Base"/> stands for the base unit, and so does <see cref="Unit.None"/> in
-    /// look-ups and conversions (it is a valid unit of no quantity). The user type
-    /// <see cref="Quantity.None"/> has no units of its own: its values carry <see cref="Unit.Base"/>
-    /// and are never converted.
+    /// <see cref="Unit.None"/> (no unit chosen) stands for the base unit in look-ups and conversions;
+    /// it is a valid unit only of the user type <see cref="Quantity.None"/>, which has no units of its
+    /// own: its values carry <see cref="Unit.None"/> and are never converted.
     /// </remarks>
     public class UnitsDatabase
     {
@@ -149,23 +148,23 @@ namespace DordaVio
         }
 
         /// <summary>
-        /// Gets the default unit of a quantity: its base unit, or <see cref="Unit.Base"/> for
+        /// Gets the default unit of a quantity: its base unit, or <see cref="Unit.None"/> for
         /// <see cref="Quantity.None"/>.
         /// </summary>
         public Unit DefaultUnit(Quantity quantity)
         {
             UnitInfo[] units = GetQuantity(quantity).Units;
-            return units.Length > 0 ? units[0].Unit : Unit.Base;
+            return units.Length > 0 ? units[0].Unit : Unit.None;
         }
 
         /// <summary>
-        /// Tells whether a unit is one of the units of a quantity. <see cref="Unit.Base"/> is valid
-        /// only for <see cref="Quantity.None"/>, and <see cref="Unit.None"/> for none.
+        /// Tells whether a unit is one of the units of a quantity. <see cref="Unit.None"/> is valid
+        /// only for <see cref="Quantity.None"/>: a physical quantity needs one of its units.
         /// </summary>
         public bool IsValidUnit(Quantity quantity, Unit unit)
         {
             QuantityInfo info = GetQuantity(quantity);
-            return info.Units.Length == 0 ? unit == Unit.Base : info.Units.Any(u => u.Unit == unit);
+            return info.Units.Length == 0 ? unit == Unit.None : info.Units.Any(u => u.Unit == unit);
         }
 
         /// <summary>
@@ -215,8 +214,7 @@ namespace DordaVio
         }
 
         /// <summary>
-        /// Gets the abbreviation of a unit of a quantity (<see cref="Unit.Base"/> or
-        /// <see cref="Unit.None"/>: the base unit).
+        /// Gets the abbreviation of a unit of a quantity (<see cref="Unit.None"/>: the base unit).
         /// Empty for <see cref="Quantity.None"/> and for a unit that is not of the quantity.
         /// </summary>
         public string UnitAbbr(Quantity quantity, Unit unit)
@@ -226,8 +224,7 @@ namespace DordaVio
         }
 
         /// <summary>
-        /// Gets the description of a unit of a quantity (<see cref="Unit.Base"/> or
-        /// <see cref="Unit.None"/>: the base unit).
+        /// Gets the description of a unit of a quantity (<see cref="Unit.None"/>: the base unit).
         /// Empty for <see cref="Quantity.None"/> and for a unit that is not of the quantity.
         /// </summary>
         public string UnitDesc(Quantity quantity, Unit unit)
@@ -315,8 +312,7 @@ namespace DordaVio
         }
 
         /// <summary>
-        /// The unit of a quantity, with <see cref="Unit.Base"/> and <see cref="Unit.None"/> read as
-        /// the base unit; null when the quantity has no units or the unit is not one of them.
+        /// The unit of a quantity, with <see cref="Unit.None"/> read as the base unit; null when the quantity has no units or the unit is not one of them.
         /// </summary>
         private static UnitInfo FindUnit(Quantity quantity, Unit unit)
         {
@@ -325,7 +321,7 @@ namespace DordaVio
             {
                 return null;
             }
-            return unit == Unit.Base || unit == Unit.None ? units[0] : units.FirstOrDefault(u => u.Unit == unit);
+            return unit == Unit.None ? units[0] : units.FirstOrDefault(u => u.Unit == unit);
         }
 
         /// <summary>

@@ -105,7 +105,7 @@ namespace DordaVio.Toolset.Setups.Tests
         }
 
         [Fact]
-        public void AMathChannelValidatesWithTheDefaultUnitOfItsQuantityAndUnitNoneIsRefused()
+        public void AMathChannelValidatesWithTheDefaultUnitOfItsQuantityAndUnitNoneOnlyWithoutAQuantity()
         {
             using (var package = new SetupPackage(NewFileName(), TestDevice.Create()))
             {
@@ -113,10 +113,10 @@ namespace DordaVio.Toolset.Setups.Tests
                 AddChannels(setup, "4");
                 var channel = Math(setup).Channels[2];
                 Assert.Equal(Quantity.User, channel.Quantity);
-                Assert.Equal(Unit.Base, channel.OutputUnit);
+                Assert.Equal(Unit.None, channel.OutputUnit);
                 Assert.Empty(setup.ValidationResults.Select(result => result.Description));
 
-                channel.OutputUnit = Unit.None;
+                channel.OutputUnit = Unit.Volt;
                 Assert.Contains(Validators.ValidatorsResources.UnitNotValidForQuantity, Errors(setup, channel));
 
                 setup.Undo();
@@ -125,6 +125,9 @@ namespace DordaVio.Toolset.Setups.Tests
                 channel.Quantity = Quantity.Voltage;
                 Assert.Equal(Unit.Volt, channel.OutputUnit);
                 Assert.Empty(setup.ValidationResults.Select(result => result.Description));
+
+                channel.OutputUnit = Unit.None;
+                Assert.Contains(Validators.ValidatorsResources.UnitNotValidForQuantity, Errors(setup, channel));
             }
         }
 
@@ -151,7 +154,7 @@ namespace DordaVio.Toolset.Setups.Tests
         }
 
         [Fact]
-        public void DbcFileIsConvertedIntoCanStream()
+        public void DbcFileIsConvertedIntoCanStreamThatValidatesAndCompiles()
         {
             var dbcFile = NewFileName(".dbc");
             File.WriteAllText(dbcFile,
@@ -165,7 +168,7 @@ BU_: Engine Dash
 
 BO_ 256 EngineData: 8 Engine
  SG_ EngineSpeed : 0|16@1+ (0.25,0) [0|16383.75] ""rpm"" Dash
- SG_ CoolantTemp : 16|8@1- (1,-40) [-40|150] ""degC"" Dash
+ SG_ Gear : 16|8@1+ (1,0) [0|8] """" Dash
 ");
             var dbc = DbcParser.Parse(dbcFile, null);
 
@@ -177,12 +180,32 @@ BO_ 256 EngineData: 8 Engine
             Assert.Equal(256, packet.Id);
             Assert.Equal(64, packet.Length);
             var channels = packet.Contents.OfType<DecodeChannelContent>().ToDictionary(content => content.Name);
-            Assert.Equal(new[] { "CoolantTemp", "EngineSpeed" }, channels.Keys.OrderBy(name => name));
+            Assert.Equal(new[] { "EngineSpeed", "Gear" }, channels.Keys.OrderBy(name => name));
             Assert.Equal(0, channels["EngineSpeed"].Start);
             Assert.Equal(16, channels["EngineSpeed"].Length);
             Assert.Equal(0.25, channels["EngineSpeed"].Gain);
-            Assert.Equal(16, channels["CoolantTemp"].Start);
-            Assert.Equal(-40, channels["CoolantTemp"].Offset);
+            Assert.Equal(16, channels["Gear"].Start);
+            // A scaled signal is a floating point channel; an unscaled one with no unit stays an integer channel.
+            Assert.Equal(DataType.F32, channels["EngineSpeed"].ScaledDataType);
+            Assert.Equal(DataType.U8, channels["Gear"].ScaledDataType);
+
+            var device = TestDevice.Create();
+            device.Parameters.SystemRates.Add(1000);
+            device.Modules.Add(new CanModule());
+            device.Modules.Add(new StreamsModule());
+            using (var package = new SetupPackage(NewFileName(), device))
+            using (var store = new MemoryBackedDataSetStore())
+            {
+                stream.CanPort = new CanPorts.CanPortKey(CanModule.PortName);
+                stream.BaudRate = 500000;
+                package.Setup.SetupNodes.OfType<StreamsNode>().Single().Streams.Add(stream);
+                Assert.Empty(package.Setup.ValidationResults.Select(result => result.Description));
+                package.SaveToCurrentPackage();
+
+                var success = false;
+                SetupCompiler.CompileSetup(package.Setup, store, null, ref success);
+                Assert.True(success);
+            }
         }
 
         [Fact]

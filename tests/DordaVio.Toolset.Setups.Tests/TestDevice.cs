@@ -131,6 +131,40 @@ namespace DordaVio.Toolset.Setups.Tests
         }
     }
 
+    /// <summary>A device module of a test device with a CAN bus: its CAN port, which receives, and CAN stream decoding.</summary>
+    public sealed class CanModule : DeviceModule
+    {
+        public const string PortName = "CAN1";
+
+        public override SetupNode Create() => new CanNode();
+
+        private sealed class CanNode : PersistableSetupNode
+        {
+            private static readonly SmartProperty<CanPorts.CanPort, CanNode> s_port =
+                CreateHiddenProperty<CanPorts.CanPort, CanNode>(new SmartPropertyData<CanNode, CanPorts.CanPort>());
+            private static readonly SmartProperty<CoreFunctionality, CanNode> s_decoding =
+                CreateHiddenProperty<CoreFunctionality, CanNode>(new SmartPropertyData<CanNode, CoreFunctionality>());
+
+            public CanNode()
+            {
+                s_port.SetValue(this, new Port());
+                s_decoding.SetValue(this, new CoreFunctionality(CoreFunctionality.CanStreamDecode));
+            }
+
+            protected override string GetLocalizedName() => "CAN";
+
+            protected override Guid NodeType => new Guid("{5D2A8C71-3E4B-4F9A-9C1D-7B6E5F4A3D22}");
+        }
+
+        private sealed class Port : CanPorts.CanPort
+        {
+            public Port()
+                : base(PortName, new[] { 500000, 1000000 }, CanPorts.CanPortDataDirections.Receive, 16, CanPorts.CanPortTermination.Configurable, "CAN bus 1")
+            {
+            }
+        }
+    }
+
     /// <summary>
     /// The metadata of the test device, set up once for the test run as the Toolset does for a device's metadata
     /// (the context runs the startup methods of the setups assembly, which register its element types), and the

@@ -464,7 +464,7 @@ namespace DordaVio.Toolset.PropertyDatabases
 
             /// <summary>
             /// The defaults of a channel: its quantity's default unit (the user type's is
-            /// <see cref="Unit.Base"/>), as a math channel of the quantity takes it for its output.
+            /// <see cref="Unit.None"/>), as a math channel of the quantity takes it for its output.
             /// </summary>
             public static Entry For(ChannelIdentifier identifier, bool isDiagnostic = false, bool isHidden = false)
             {

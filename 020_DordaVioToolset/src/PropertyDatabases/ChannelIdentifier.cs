@@ -48,11 +48,14 @@ namespace DordaVio.Toolset.PropertyDatabases
 
         public override int GetHashCode() => Name.GetHashCode() ^ Quantity.GetHashCode() ^ UserUnit.GetHashCode();
 
+        /// <summary>
+        /// The channel's label: its name with its user unit, or with its quantity's description.
+        /// </summary>
         public override string ToString()
         {
             return Quantity == Quantity.None
                 ? string.Format(CultureInfo.InvariantCulture, "{0} [{1}]", Name, UserUnit)
-                : string.Format(CultureInfo.InvariantCulture, "{0} ({1})", Name, Quantity);
+                : string.Format(CultureInfo.InvariantCulture, "{0} ({1})", Name, UnitsDatabase.Instance.QuantityDesc(Quantity));
         }
     }
 }

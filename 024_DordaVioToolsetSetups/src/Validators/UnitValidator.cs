@@ -30,9 +30,10 @@ namespace DordaVio.Toolset.Setups.Validators
       ValidationResult result = null;
       var quantity = m_getQuantity(parent);
 
-      // Unit.None is rejected before the database lookup, so it counts as invalid for every
-      // quantity.
-      if (value == Research.Unit.None || !s_UnitsDatabase.IsValidUnit(quantity, value))
+      // The units database decides: Unit.None (no unit, the base unit) is the one unit of the user
+      // type, as a unitless channel content or a math channel of no quantity has it, and invalid for
+      // every physical quantity.
+      if (!s_UnitsDatabase.IsValidUnit(quantity, value))
         result = new ValidationResult(parent, string.Format(CultureInfo.CurrentCulture,
           ValidatorsResources.UnitNotValidForQuantity, s_UnitsDatabase.QuantityDesc(quantity)), ValidationSeverity.Error);
 

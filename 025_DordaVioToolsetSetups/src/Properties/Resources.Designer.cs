@@ -680,7 +680,7 @@ namespace DordaVio.Toolset.Setups.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Variant names cannot be empty or null.
+        ///   Looks up a localized string similar to (Base).
         /// </summary>
         public static string NullVariantName {
             get {

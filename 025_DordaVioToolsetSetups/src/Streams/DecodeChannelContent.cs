@@ -595,9 +595,11 @@ namespace DordaVio.Toolset.Setups.Streams
                 s_channel.SetValue(this, scaledChannel);
                 s_rawChannel.SetValue(this, rawChannel);
                 // The requirement keys are set to the keys just built, or cleared to null when no
-                // channel exists.
+                // channel exists. The channel requirement (which errs without a key) names the
+                // channel the content gives: the scaled one, or in the pass-through case the decode
+                // channel itself.
                 s_rawChannelRequirement.GetValue(this).Key = rawChannelKey;
-                s_channelRequirement.GetValue(this).Key = scaledChannelKey;
+                s_channelRequirement.GetValue(this).Key = scaledChannelKey ?? rawChannelKey;
 
                 // In the pass-through case the raw key carries Name itself; otherwise it carries
                 // the derived raw name.
