@@ -95,7 +95,7 @@ namespace DordaVio.Toolset.Shell.Tests
             using (var page = new ChannelsViewModel(m_channelDatabase, m_diagnosticOptions))
             {
                 page.FilterCollection();
-                Assert.Equal(new[] { "Speed (AngularVelocity)", "Speed [km/h]" }, page.Channels.Select(c => c.Label));
+                Assert.Equal(new[] { "Speed (Angular Velocity)", "Speed [km/h]" }, page.Channels.Select(c => c.Label));
 
                 m_channelDatabase.TryRemove(rpm, out bool removed);
 
