@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using DordaVio;
@@ -40,6 +41,7 @@ namespace Stubs.Device
         private const uint s_backgroundOutingSummaryId = 0x9_0003;
         private const string s_systemTimeHigh = "System Time High";
         private const string s_systemTimeLow = "System Time Low";
+        private const string s_codeFileMark = "SIFW";
 
         private readonly DeviceSettings m_settings;
         private readonly TextWriter m_log;
@@ -48,6 +50,7 @@ namespace Stubs.Device
         private readonly DataSetStore m_dataSets = new DataSetStore();
         private readonly OutingStore m_outings;
         private readonly Dictionary<string, byte[]> m_receivedCodeFiles = new Dictionary<string, byte[]>();
+        private readonly List<ProductVersionInfo> m_productVersions;
         private bool m_isDisposed;
         private string m_name;
         private Guid m_setupIdentifier;
@@ -68,6 +71,7 @@ namespace Stubs.Device
             m_name = settings.Name;
             m_setupIdentifier = settings.SetupIdentifier;
             m_outings = new OutingStore(settings.OutingFolder, settings.SetupIdentifier);
+            m_productVersions = ProductVersions();
             Address = address;
         }
 
@@ -459,7 +463,7 @@ namespace Stubs.Device
                         return m_watchChannels == null ? Acknowledge(id, OSError.NoDataAvailable)
                             : Serialize(new WatchDataResponseMessage { Cookie = m_watchCookie, Data = WatchData(m_watchChannels) }.Serialize);
                     case GetVersionRequestMessage _:
-                        return Serialize(new GetVersionResponseMessage { Data = ProductVersions() }.Serialize);
+                        return Serialize(new GetVersionResponseMessage { Data = m_productVersions.ToArray() }.Serialize);
                     case null when id == UtilityMessageId.StopRateTasksRequest || id == UtilityMessageId.SetupSendRequest:
                         return Acknowledge(id, OSError.None);
                     default:
@@ -544,12 +548,13 @@ namespace Stubs.Device
             });
         }
 
-        private ProductVersionInfo[] ProductVersions()
+        /// <summary>The versions the device starts with; a code load then sets its product's version from the code.</summary>
+        private List<ProductVersionInfo> ProductVersions()
         {
             return m_settings.ProductVersions.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(pair => pair.Split(':'))
                 .Select(pair => new ProductVersionInfo { ProductNumber = ParseNumber(pair[0]), VersionNumber = ParseNumber(pair[1]) })
-                .ToArray();
+                .ToList();
         }
 
         private static uint ParseNumber(string text)
@@ -619,20 +624,47 @@ namespace Stubs.Device
             }
             lock (m_lock)
             {
+                var result = OSError.IO;
                 if (error == null)
                 {
                     m_receivedCodeFiles[request.Filename] = file;
-                    // As a device does once programmed: it restarts into the new code, with no
-                    // programming left to report until the next code load.
-                    m_programStatus = null;
-                    Reset();
+                    var programmed = CodeFileVersion(file);
+                    if (programmed != null)
+                    {
+                        // As a device does once programmed: it restarts into the new code, which
+                        // gives the version it reports, with no programming left to report until
+                        // the next code load.
+                        m_productVersions.RemoveAll(version => version.ProductNumber == programmed.ProductNumber);
+                        m_productVersions.Add(programmed);
+                        m_programStatus = null;
+                        Reset();
+                    }
+                    else
+                    {
+                        error = "The file is not code for this device";
+                        result = OSError.NoExecute;
+                    }
                 }
-                else
+                if (error != null)
                 {
-                    m_programStatus = Status(request.SectionName, ProgrammingState.Idle, m_programStatus.PercentCompleted, "Failed", OSError.IO, error);
+                    m_programStatus = Status(request.SectionName, ProgrammingState.Idle, m_programStatus.PercentCompleted, "Failed", result, error);
                 }
             }
             Write(error == null ? "Received '{0}' ({1} bytes) for section '{2}'" : "Code load of '{0}' failed: {3}", request.Filename, file != null ? file.Length : 0, request.SectionName, error);
+        }
+
+        /// <summary>
+        /// The product and version that a code file in the stand-in's layout (see Program.cs)
+        /// programs; null for any other file.
+        /// </summary>
+        private static ProductVersionInfo CodeFileVersion(byte[] file)
+        {
+            if (file.Length < 12 || Encoding.ASCII.GetString(file, 0, 4) != s_codeFileMark)
+            {
+                return null;
+            }
+            var reader = new ByteStreamReader(new MemoryStream(file, 4, 8, false), false);
+            return new ProductVersionInfo { ProductNumber = reader.Read<uint>(), VersionNumber = reader.Read<uint>() };
         }
 
         /// <summary>

@@ -9,6 +9,18 @@
 //   mono Device.exe 127.0.0.2 [Setting=value ...]     e.g. Name=Car2 SerialNumber=42 IsLittleEndian=true
 //
 // From tests: using (DeviceStandIn.Start(IPAddress.Parse("127.0.0.2"))) { ... }
+//
+// Code files. The stand-in programs only a code file in a layout of its own, whatever its name
+// or section, and then reports the version that the code holds (GetVersionRequest), as a device
+// reports the version of the code it was loaded with:
+//   bytes 0-3   the ASCII mark "SIFW"
+//   bytes 4-7   the product number that the code programs, 32-bit big-endian (e.g. 7)
+//   bytes 8-11  its version, 32-bit big-endian, as GetVersionResponse carries it: 0xP0MMmmpp,
+//               a prefix digit P, then major, minor and patch bytes (0x10010300 is "1 1.3.0")
+//   bytes 12-   the code itself, any bytes
+// e.g. printf 'SIFW\x00\x00\x00\x07\x10\x01\x03\x00' > Main.bin; cat code.bin >> Main.bin
+// Any other file is received but not programmed: the code load fails (NoExecute) and the device
+// keeps the versions it had. Until a code load, it reports the versions of its ProductVersions setting.
 
 using System;
 using System.Collections.Generic;
@@ -57,7 +69,7 @@ namespace Stubs.Device
         public string OSVersion { get; set; } = "1.0.0";
         public string BootVersion { get; set; } = "1.0.0";
         public string ApplicationVersion { get; set; } = "1.0.0";
-        /// <summary>Answer to GetVersionRequest: product:version pairs, e.g. "1:0x10010000,2:0x10020300".</summary>
+        /// <summary>Answer to GetVersionRequest until a code load sets its product's version from the code: product:version pairs, e.g. "1:0x10010000,2:0x10020300".</summary>
         public string ProductVersions { get; set; } = "1:0x10010000";
         /// <summary>The setup the device holds when started; a setup sent to it (see SetupGuidDataSet) replaces it at the next reset.</summary>
         public Guid SetupIdentifier { get; set; }

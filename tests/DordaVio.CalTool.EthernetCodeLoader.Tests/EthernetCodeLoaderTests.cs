@@ -81,8 +81,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader.Tests
             {
                 componentCache.Add("7", "Main");
             }
-            var code = new byte[20000];
-            new Random(1).NextBytes(code);
+            var code = FirmwarePackage.Code(new Version(1, 2, 0));
             // The package as an import of an earlier run left it, in the code loader's package store.
             var folder = Directory.CreateDirectory(Path.Combine(s_applicationData, "Package")).FullName;
             var packages = Directory.CreateDirectory(Path.Combine(s_applicationData, "Code Packages")).FullName;

@@ -4,7 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Windows.Threading;
+using DordaVio.CalTool.EthernetCodeLoader.Tests;
 using DordaVio.Toolset.Ethernet;
+using DordaVio.Toolset.Ethernet.CodeLoading;
+using DordaVio.Toolset.Ethernet.Tests;
+using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.Shell.Devices;
 using DordaVio.Toolset.ViewModels;
 using Qualefen.Chp.CodePackage;
@@ -25,6 +29,8 @@ namespace DordaVio.Toolset.Shell.Tests
 
         // The discovery handlers send every 5 s, so a device added by address is found within about 15 s.
         private const int s_timeoutSeconds = 40;
+
+        private static readonly string s_codePackageStore = Path.Combine(Shell.ApplicationData, CodePackageCache.StoreName);
 
         [Fact]
         public void TheSectionListsTheDeviceAddedByAddressAndRenamesIt()
@@ -106,13 +112,12 @@ namespace DordaVio.Toolset.Shell.Tests
         }
 
         [Fact]
-        public void TheFirmwareUpdateViewModelUpdatesTheDeviceFromAnImportedCodePackage()
+        public void TheFirmwareUpdateViewModelUpgradesTheDeviceFromAnImportedCodePackage()
         {
             var address = IPAddress.Parse("127.0.0.52");
-            var code = new byte[20000];
-            new Random(1).NextBytes(code);
-            // A device that has variants takes firmware. It reports product 7 (Main, as its metadata names it) at 1.2.0,
-            // the version the package holds: the user forces the update.
+            // A device that has variants takes firmware. It reports product 7 (Main, as its metadata names it) at 1.2.0, and
+            // then the version of the code it is loaded with: the package's Main 1.3.0.
+            var code = FirmwarePackage.Code(new System.Version(1, 3, 0));
             using (var standIn = DeviceStandIn.Start(address, new DeviceSettings { Sections = "CODE", ProductVersions = "7:0x10010200", Variant = "Standard" }, null))
             using (var shell = new Shell(standInMetadata: true))
             {
@@ -120,9 +125,11 @@ namespace DordaVio.Toolset.Shell.Tests
                 Assert.True(Shell.PumpUntil(() => shell.EthernetService.Devices.Any<EthernetDevice>(d => d.State == DeviceStateType.Idle && d.Components.Any()), s_timeoutSeconds));
                 var device = shell.EthernetService.Devices.Single<EthernetDevice>();
                 // What the import dialog does with the file picked.
-                Assert.True(shell.CodePackageCache.TryAdd(CalTool.EthernetCodeLoader.Tests.FirmwarePackage.Save(shell.Folder, code), out var imported, out var error), error);
+                var package = FirmwarePackage.Save(shell.Folder, code, "1.3.0.0");
+                Assert.True(shell.CodePackageCache.TryAdd(package, out var imported, out var error), error);
                 imported.Dispose();
-                Assert.True(Shell.PumpUntil(() => shell.CodePackageCache.GetCompatibleCodePackages(device).Any(), s_timeoutSeconds));
+                var fileName = StoredFileName(package);
+                Assert.True(Shell.PumpUntil(() => shell.CodePackageCache.ContainsFile(fileName), s_timeoutSeconds));
 
                 // As the section opens the dialog for the device.
                 using (var update = new UpdateDeviceFirmwareViewModel(device, device.Key.ToString(), shell.CodePackageCache, shell.DeviceNameCache))
@@ -133,25 +140,88 @@ namespace DordaVio.Toolset.Shell.Tests
                         new System.Windows.Application();
                     }
                     var dialog = new UpdateDeviceFirmwareDialog { Name = "UpdateFirmware", DataContext = update };
-                    update.SelectedCompatibleCodePackage = Assert.Single(update.CompatibleCodePackages);
+                    update.SelectedCompatibleCodePackage = update.CompatibleCodePackages.Single(p => p.FileName == fileName);
                     Assert.True(Shell.PumpUntil(() => !update.IsLoadingCodePackage, s_timeoutSeconds));
-                    update.ForceUpdate = true;
-                    try
-                    {
-                        Assert.False(update.UpdateCommand.IsExecuteDisabled);
-                        var status = ExecuteAndCloseTheStatusWindowWhenDone(update.UpdateCommand);
+                    Assert.False(update.UpdateCommand.IsExecuteDisabled);
+                    var status = ExecuteAndCloseTheStatusWindowWhenDone(update.UpdateCommand);
 
-                        Assert.Equal(Properties.Resources.UpdateFirmwareStep_Completed, status);
-                        Assert.Equal(code, standIn.ReceivedCodeFiles["Main.bin"]);
-                        // The update dialog closes itself.
-                        Assert.DoesNotContain(System.Windows.Application.Current.Windows.Cast<System.Windows.Window>(), w => ReferenceEquals(w, dialog));
-                    }
-                    finally
-                    {
-                        update.ForceUpdate = false;
-                    }
+                    Assert.Equal(Properties.Resources.UpdateFirmwareStep_Completed, status);
+                    Assert.Equal(code, standIn.ReceivedCodeFiles["Main.bin"]);
+                    // The update dialog closes itself.
+                    Assert.DoesNotContain(System.Windows.Application.Current.Windows.Cast<System.Windows.Window>(), w => ReferenceEquals(w, dialog));
+                }
+                Assert.Equal(new System.Version(1, 3, 0, 0), device.Components.Single(c => c.Name == "Main").Version);
+            }
+        }
+
+        [Fact]
+        public void ACodePackageInstalledBy014IsOfferedAsAnUpdateForTheDeviceItFitsAlone()
+        {
+            var address = IPAddress.Parse("127.0.0.55");
+            var root = Path.Combine(Path.GetTempPath(), "ShellTests014" + Guid.NewGuid().ToString("N"));
+            var code = FirmwarePackage.Code(new System.Version(1, 3, 0));
+            // Each with its device's metadata: the stand-in's, and that of another device.
+            var standInPackage = FirmwarePackage.Save(Directory.CreateDirectory(Path.Combine(root, "StandIn")).FullName, code, "1.3.0.0", StandInMetadata.PackageFile);
+            var otherFolder = Directory.CreateDirectory(Path.Combine(root, "Other")).FullName;
+            File.WriteAllText(Path.Combine(otherFolder, "Device.xml"), "<Device />");
+            MetadataPackage.Create(Path.Combine(root, "Other" + MetadataPackage.FileExtensionWithPeriod), otherFolder, new MetadataKey("Other", new System.Version(1, 0, 0, 0)), "Other", false, null);
+            var otherPackage = FirmwarePackage.Save(otherFolder, code, "1.3.0.0", Path.Combine(root, "Other" + MetadataPackage.FileExtensionWithPeriod));
+
+            // Mono's zip reader can fail on a package while another thread reads one, as 014's code package cache does with
+            // the packages in its store as it starts: the store holds none, and the installer installs one package a run.
+            Array.ForEach(Directory.GetFiles(Directory.CreateDirectory(s_codePackageStore).FullName), File.Delete);
+            foreach (var package in new[] { standInPackage, otherPackage })
+            {
+                // The installer, silent, keeps CodePackages.bin in its hidden store (under the local application data given
+                // it) and the packages in the store of the tests' application data.
+                var startInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(Path.GetDirectoryName(typeof(DevicesTests).Assembly.Location), "DordaVio.Toolset.MetadataInstaller.exe") + "\" \"" + package + "\" /s")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardError = true,
+                };
+                startInfo.EnvironmentVariables["HOME"] = root;
+                startInfo.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(root, "data");
+                startInfo.EnvironmentVariables["XDG_CONFIG_HOME"] = Shell.ApplicationData;
+                // As the installer's tests run it: Mono's watcher can make the metadata cache, which installs each package's
+                // metadata, fail on a new file of its own (a Mono-only race).
+                startInfo.EnvironmentVariables["MONO_MANAGED_WATCHER"] = "disabled";
+                using (var process = Process.Start(startInfo))
+                {
+                    var errors = process.StandardError.ReadToEnd();
+                    Assert.True(process.WaitForExit(60000));
+                    Assert.True(process.ExitCode == 0, errors);
                 }
             }
+            var standInFileName = StoredFileName(standInPackage);
+            var otherFileName = StoredFileName(otherPackage);
+
+            using (DeviceStandIn.Start(address, new DeviceSettings { ProductVersions = "7:0x10010200", Variant = "Standard" }, null))
+            using (var shell = new Shell(Path.Combine(root, "data", ApplicationDetails.RootStoreName, ".Toolset", ApplicationDetails.ShortVersion), standInMetadata: true))
+            using (var section = shell.CreateDevicesSection())
+            {
+                // The code package cache, opened at the start over the installer's CodePackages.bin, lists both packages.
+                Assert.True(Shell.PumpUntil(() => shell.CodePackageCache.ContainsFile(standInFileName) && shell.CodePackageCache.ContainsFile(otherFileName), s_timeoutSeconds));
+                shell.EthernetService.AddDevice(address);
+
+                // The device at Main 1.2.0 is offered the package for it, Main 1.3.0; the dialog lists that one, not the other.
+                Assert.True(Shell.PumpUntil(() => section.Devices.OfType<DeviceViewModel>().Any(d => d.IsFirmwareUpdateAvailable), s_timeoutSeconds));
+                var device = shell.EthernetService.Devices.Single<EthernetDevice>();
+                using (var update = new UpdateDeviceFirmwareViewModel(device, device.Key.ToString(), shell.CodePackageCache, shell.DeviceNameCache))
+                {
+                    Assert.Contains(update.CompatibleCodePackages, p => p.FileName == standInFileName);
+                    Assert.DoesNotContain(update.CompatibleCodePackages, p => p.FileName == otherFileName);
+                }
+            }
+
+            Directory.Delete(root, true);
+        }
+
+        /// <summary>
+        /// The name of the file in the code package store that holds the package, as it was copied there.
+        /// </summary>
+        private static string StoredFileName(string package)
+        {
+            return Path.GetFileName(Directory.GetFiles(s_codePackageStore).Single(f => File.ReadAllBytes(f).SequenceEqual(File.ReadAllBytes(package))));
         }
 
         /// <summary>

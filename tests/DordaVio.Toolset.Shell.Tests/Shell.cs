@@ -37,10 +37,14 @@ namespace DordaVio.Toolset.Shell.Tests
         private readonly DeviceImageCache m_deviceImageCache;
         private readonly OffloadOptions m_offloadOptions;
 
+        /// <summary>
+        /// The code package store is a folder of the user's application data: here one of the tests' own.
+        /// </summary>
+        public static readonly string ApplicationData = Path.Combine(Path.GetTempPath(), "ShellTests.ApplicationData");
+
         static Shell()
         {
-            // The code package store is a folder of the user's application data: here one of the tests' own.
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "ShellTests.ApplicationData"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ApplicationData);
         }
 
         public Shell()
@@ -51,8 +55,8 @@ namespace DordaVio.Toolset.Shell.Tests
         /// <summary>
         /// Starts the shell's services over the hidden store of an earlier run (the folder is left in place).
         /// </summary>
-        public Shell(string folder)
-            : this(folder, false)
+        public Shell(string folder, bool standInMetadata = false)
+            : this(folder, false, standInMetadata)
         {
         }
 

@@ -40,6 +40,8 @@ namespace Qualefen.Chp.FirmwareUpdate.Tests
         {
             var code = new byte[20000];
             new Random(1).NextBytes(code);
+            // Code for product 7 at 1.2.0 in the device stand-in's layout (see stubs/Device/Program.cs), which it programs.
+            new byte[] { (byte)'S', (byte)'I', (byte)'F', (byte)'W', 0, 0, 0, 7, 0x10, 1, 2, 0 }.CopyTo(code, 0);
 
             var result = Update(IPAddress.Parse("127.0.0.61"), "CODE", code);
 

@@ -862,6 +862,10 @@ namespace DordaVio.Toolset.Ethernet.CodeLoading
                 // finds nothing to change.
                 LoadCacheFromFolder();
             }
+
+            // A change that the stop beat (a package that Add copied just before Dispose) is in
+            // the list that Dispose saves too, as the next start trusts that file over the folder.
+            LoadCacheFromFolder();
         }
         #endregion
 
