@@ -179,6 +179,7 @@ namespace DordaVio.Toolset.Setups
             // Only the file name without folder or extension is kept. A null or empty path gives
             // an empty name.
             m_name = string.IsNullOrEmpty(fileName) ? string.Empty : Path.GetFileNameWithoutExtension(fileName);
+            FileName = fileName ?? string.Empty;
             m_deviceDisplayName = deviceDisplayName;
             m_manufacturerNameToProtectionCode = manufacturerNameToProtectionCode;
             IsLittleEndian = isLittleEndian;
@@ -364,6 +365,11 @@ namespace DordaVio.Toolset.Setups
                 }
             }
         }
+
+        /// <summary>
+        /// Gets the file the setup was opened from or last saved as (its setup package); empty for a setup without one.
+        /// </summary>
+        public string FileName { get; internal set; }
 
         public event EventHandler NameChanged;
 

@@ -154,6 +154,7 @@ namespace DordaVio.Toolset.Setups
 			Save(fileName);
 			FileName = fileName;
 			Setup.Name = Path.GetFileNameWithoutExtension(fileName);
+			Setup.FileName = fileName;
 		}
 
 		public void Dispose()

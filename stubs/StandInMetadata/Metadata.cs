@@ -7,6 +7,7 @@
 // connected stand-in, the channel rules of its setups, and the cloning of its settings (Cloning.cs).
 
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DordaVio;
@@ -24,8 +25,8 @@ using DordaVio.Toolset.Setups.Nodes;
 namespace Stubs.StandInMetadata
 {
     /// <summary>
-    /// What the maker knows of its device: its metadata key and name, its byte order and ports, and the channel that its
-    /// setups log.
+    /// What the maker knows of its device: its metadata key and name, its byte order and ports, and how its setups are
+    /// compiled for the PC.
     /// </summary>
     public static class Metadata
     {
@@ -41,9 +42,6 @@ namespace Stubs.StandInMetadata
         /// <summary>The port the stand-in offloads outings on.</summary>
         public const int OffloadPort = 50011;
 
-        /// <summary>The channel the stand-in's setups log.</summary>
-        public const string LoggedChannel = "Engine speed";
-
         /// <summary>
         /// Registers the device context of a connected stand-in, and sets the channel rules of its setups.
         /// </summary>
@@ -57,32 +55,49 @@ namespace Stubs.StandInMetadata
         }
 
         /// <summary>
-        /// Writes the PC private data sets of a stand-in setup: its information, its channel (logged, watchable) and
-        /// what it logs.
+        /// Writes the PC private data sets of a stand-in setup from the setup: its information (identifier, name), its
+        /// channels (each with an identifier the device logs it by, its data type, quantity and unit, watchable), what
+        /// it logs (every channel: the stand-in logs all the channels of its setup, with one logger) and the setup
+        /// itself, as its saved package, which an offload puts into the data file.
         /// </summary>
-        public static void WritePCPrivate(IDataSetStore pcPrivate, Guid setupIdentifier)
+        public static void WritePCPrivate(IDataSetStore pcPrivate, Setup setup)
         {
-            new SetupInformationDataSet(setupIdentifier, "Stand-in setup", DateTime.UtcNow, string.Empty, 0, Key.MetafileName, IsLittleEndian,
+            Guid setupIdentifier = setup.UniqueIdentifier;
+            new SetupInformationDataSet(setupIdentifier, setup.Name, DateTime.UtcNow, string.Empty, 0, Key.MetafileName, setup.IsLittleEndian,
                 Key.MetafileName, Key.AssemblyVersion, Key.MetafileName, false).CreateDataSet(pcPrivate);
 
-            var channels = new ChannelInformationDataSet(setupIdentifier, null);
-            channels.AddChannel(new ChannelInformation(LoggedChannel, 1, DataType.U16, Quantity.None, string.Empty, false, false, string.Empty, Enumerable.Empty<string>()) { IsAvailableForWatch = true });
+            var channels = new ChannelInformationDataSet(setupIdentifier, ProtectionCode(setup.ProtectionCode), ProtectionCode(setup.SeriesProtectionCode));
+            var logged = setup.GetResolvedResources<Channel>().OfType<Channel>().ToList();
+            int id = 0;
+            foreach (Channel channel in logged)
+            {
+                channels.AddChannel(new ChannelInformation(channel.Name, ++id, channel.DataType, channel.Quantity,
+                    channel.Quantity == Quantity.User ? channel.UserUnit : string.Empty, channel.IsDiagnostic, channel.IsProtected, string.Empty, Enumerable.Empty<string>())
+                { IsAvailableForWatch = true });
+            }
             channels.CreateDataSet(pcPrivate);
 
             // LoggedChannelsDataSet, as the logging node of a device's metadata writes it.
-            var logged = new MemoryStream();
-            var writer = new BinaryWriter(logged);
+            var loggedChannels = new MemoryStream();
+            var writer = new BinaryWriter(loggedChannels);
             writer.Write(1);
             writer.Write(setupIdentifier.ToByteArray());
             writer.Write(1);
             writer.Write((ushort)OffloadPort);
             writer.Write(string.Empty);
-            writer.Write(1);
-            writer.Write(LoggedChannel);
-            writer.Write(true);
-            logged.Position = 0;
-            pcPrivate.DataSets.Add("LoggedChannels", logged);
+            writer.Write(logged.Count);
+            foreach (Channel channel in logged)
+            {
+                writer.Write(channel.Name);
+                writer.Write(true);
+            }
+            loggedChannels.Position = 0;
+            pcPrivate.DataSets.Add("LoggedChannels", loggedChannels);
+
+            pcPrivate.DataSets.Add(DataSetStoreOperations.SetupDataSetName, new MemoryStream(File.ReadAllBytes(setup.FileName)));
         }
+
+        private static MemoryStream ProtectionCode(ICollection<byte> code) => SetupPackage.IsNullProtectionCode(code) ? null : new MemoryStream(code.ToArray());
     }
 
     /// <summary>
@@ -140,7 +155,7 @@ namespace Stubs.StandInMetadata
 
         protected override bool PopulateDataSets(IDataSetStore rootStore)
         {
-            Metadata.WritePCPrivate(rootStore.Stores[DataSetStoreOperations.PCPrivateStoreName], Setup.UniqueIdentifier);
+            Metadata.WritePCPrivate(rootStore.Stores[DataSetStoreOperations.PCPrivateStoreName], Setup);
             rootStore.DataSets.Add(Setup.DeviceParameters.DataSetContainingSetupGuid, new MemoryStream(Setup.UniqueIdentifier.ToByteArray()));
             return true;
         }

@@ -14,22 +14,53 @@ using DordaVio.DataAccess.Tests;
 namespace DordaVio.Toolset.Ethernet.Tests
 {
     /// <summary>
-    /// Offloading an outing of the device stand-in, whose setup (with the stand-in's metadata) the
-    /// device holds, into a data file.
+    /// Offloading an outing of the device stand-in into a data file: recorded with a setup made with the setups part
+    /// and sent to the device (the compile of the stand-in's metadata writes its PC private data set), or with a setup
+    /// never sent.
     /// </summary>
     public class OffloadTests
     {
         private const int s_timeoutSeconds = 20;
 
         [Fact]
-        public void OutingIsOffloadedIntoADataFileThatDataAccessReadsBack()
+        public void AnOutingOfTheSentSetupsChannelsIsOffloadedIntoADataFileThatDataAccessReadsBack()
         {
             string folder = Path.Combine(Path.GetTempPath(), "StandInOuting" + Guid.NewGuid().ToString("N"));
             try
             {
-                StandInMetadata.LogOuting(Path.Combine(folder, "Device"));
                 // On an STA thread, as the shell's: the data access objects (16) need one.
                 Sta.Run(() => OffloadAndReadBack(folder), 4 * s_timeoutSeconds);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void AnOutingRecordedWithASetupNeverSentEndsInAnError()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "StandInOuting" + Guid.NewGuid().ToString("N"));
+            string dataFile = Path.Combine(folder, "Outing.pds");
+            Directory.CreateDirectory(folder);
+            try
+            {
+                Sta.Run(() =>
+                {
+                    // The stand-in's own outing, recorded with a setup that was never sent from the Toolset; the device
+                    // runs the one sent since.
+                    using (var shell = new Shell(standInMetadata: true))
+                    using (SetupPackage setup = StandInMetadata.CreateSetup(Path.Combine(folder, "Setup" + MetadataPackage.FileExtensionWithPeriod), "Rpm=1000"))
+                    using (DeviceStandIn.Start(IPAddress.Parse("127.0.0.30"), new DeviceSettings { SetupIdentifier = Guid.NewGuid() }, null))
+                    {
+                        StandInMetadata.Compile(setup);
+                        IOuting outing = Offload(shell, IPAddress.Parse("127.0.0.30"), setup, dataFile);
+                        // The Toolset holds no PC private data set for the outing's setup, nor does the device.
+                        Assert.Equal(OutingOffloadState.Error, outing.Status.State);
+                        Assert.Equal(OutingError.DeviceFileReadError, outing.Status.Error);
+                        Assert.False(File.Exists(dataFile));
+                    }
+                }, 4 * s_timeoutSeconds);
             }
             finally
             {
@@ -41,33 +72,15 @@ namespace DordaVio.Toolset.Ethernet.Tests
         {
             IPAddress address = IPAddress.Parse("127.0.0.29");
             string dataFile = Path.Combine(folder, "Outing.pds");
-            string setupFile = Path.Combine(folder, "Setup" + MetadataPackage.FileExtensionWithPeriod);
+            Directory.CreateDirectory(folder);
             using (var shell = new Shell(standInMetadata: true))
+            using (SetupPackage setup = StandInMetadata.CreateSetup(Path.Combine(folder, "Setup" + MetadataPackage.FileExtensionWithPeriod), "Rpm=1000", "Half=[Rpm] / 2"))
             {
-                // The device holds a setup made with the setups part for it, and its PC private data set.
-                Guid setupIdentifier;
-                using (var setup = new SetupPackage(setupFile, SetupPackage.GetDeviceFromConfiguration()))
+                // The device logs the setup's channels by the identifiers its compile gave them.
+                StandInMetadata.LogOuting(Path.Combine(folder, "Device"), StandInMetadata.Compile(setup));
+                using (DeviceStandIn.Start(address, new DeviceSettings { OutingFolder = Path.Combine(folder, "Device") }, null))
                 {
-                    setup.SaveToCurrentPackage();
-                    setupIdentifier = setup.Setup.UniqueIdentifier;
-                }
-                using (DeviceStandIn.Start(address, new DeviceSettings { SetupIdentifier = setupIdentifier, OutingFolder = Path.Combine(folder, "Device") }, null))
-                {
-                    var pcPrivate = new MemoryBackedDataSetStore();
-                    StandInMetadata.WritePCPrivate(pcPrivate, setupIdentifier, File.ReadAllBytes(setupFile));
-                    StandInMetadata.StorePCPrivate(address, pcPrivate);
-                    shell.Service.AddDevice(address);
-                    Assert.True(Shell.PumpUntil(() => shell.Service.Devices.Any<EthernetDevice>(d => d.State == DeviceStateType.Idle && d.OffloadService != null && d.MetadataDeviceContext != null), s_timeoutSeconds));
-                    EthernetDevice device = shell.Service.Devices.Single<EthernetDevice>();
-
-                    device.OffloadService.Refresh(true);
-                    Assert.True(Shell.PumpUntil(() => device.OffloadService.Outings.Any(), s_timeoutSeconds));
-                    IOuting outing = device.OffloadService.Outings.Single();
-                    bool completed = false;
-                    outing.OffloadCompleted += (sender, e) => completed = true;
-                    outing.BeginOffload(dataFile);
-
-                    Assert.True(Shell.PumpUntil(() => completed, s_timeoutSeconds));
+                    IOuting outing = Offload(shell, address, setup, dataFile);
                     Assert.Equal(OutingOffloadState.Offloaded, outing.Status.State);
                 }
             }
@@ -77,9 +90,34 @@ namespace DordaVio.Toolset.Ethernet.Tests
                 data.Open(dataFile);
                 Assert.Equal(1, data.Reader.GetOutingInformation().OutingNumber);
                 long[] times;
-                Assert.Equal(new double[] { 1000, 2000, 3000, 4000 }, data.Reader.GetChannelData(StandInMetadata.LoggedChannel, out times));
+                Assert.Equal(new double[] { 1000, 2000, 3000, 4000 }, data.Reader.GetChannelData("Rpm", out times));
                 Assert.Equal(StandInMetadata.OutingStart.ToPdsTicks() + 3 * 1000000, times.Last());
+                Assert.Equal(new double[] { 2000, 4000, 6000, 8000 }, data.Reader.GetChannelData("Half", out times));
+                // The file carries the setup the outing was logged with, as it was saved.
+                Assert.Equal(File.ReadAllBytes(Path.Combine(folder, "Setup" + MetadataPackage.FileExtensionWithPeriod)), PdsFileDecoder.GetSetupBlob(data.Reader, out _).Data);
             }
+        }
+
+        /// <summary>
+        /// Adds the device, sends it the setup (compiled), and offloads its outing into the file.
+        /// </summary>
+        private static IOuting Offload(Shell shell, IPAddress address, SetupPackage setup, string dataFile)
+        {
+            shell.Service.AddDevice(address);
+            Assert.True(Shell.PumpUntil(() => shell.Service.Devices.Any<EthernetDevice>(d => d.State == DeviceStateType.Idle), s_timeoutSeconds));
+            EthernetDevice device = shell.Service.Devices.Single<EthernetDevice>();
+            StandInMetadata.Send(device, setup, s_timeoutSeconds);
+            Assert.True(Shell.PumpUntil(() => device.OffloadService != null, s_timeoutSeconds));
+
+            device.OffloadService.Refresh(true);
+            Assert.True(Shell.PumpUntil(() => device.OffloadService.Outings.Any(), s_timeoutSeconds));
+            IOuting outing = device.OffloadService.Outings.Single();
+            bool completed = false;
+            outing.OffloadCompleted += (sender, e) => completed = true;
+            outing.BeginOffload(dataFile);
+
+            Assert.True(Shell.PumpUntil(() => completed, s_timeoutSeconds));
+            return outing;
         }
     }
 }

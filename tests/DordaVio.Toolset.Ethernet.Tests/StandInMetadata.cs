@@ -11,6 +11,7 @@ using DordaVio.Toolset.DataSets;
 using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.PropertyDatabases;
 using DordaVio.Toolset.Setups;
+using DordaVio.Toolset.Setups.Nodes;
 using Qualefen.Chp.Communication;
 using Qualefen.Chp.Communication.DataSets;
 using Qualefen.Chp.Communication.DataSets.Messages;
@@ -22,8 +23,9 @@ namespace DordaVio.Toolset.Ethernet.Tests
     /// <summary>
     /// The metadata of the device stand-in (stubs/StandInMetadata, metafile "StandIn", version 1) as the tests use it:
     /// its package (StandIn.toolset, made by stubs/StandInMetadata.Package and copied beside the tests) installed into
-    /// the Toolset's metadata cache as the metadata installer (014) installs it, and what the tests do with a stand-in
-    /// themselves: log an outing on it, and store data sets on it. The shell's tests compile this file too.
+    /// the Toolset's metadata cache as the metadata installer (014) installs it, a setup made, compiled and sent for it
+    /// as the setup editor does, and what the tests do with a stand-in themselves: log an outing on it, and store data
+    /// sets on it. The shell's tests compile this file too.
     /// </summary>
     public static class StandInMetadata
     {
@@ -37,9 +39,6 @@ namespace DordaVio.Toolset.Ethernet.Tests
 
         /// <summary>The stand-in's metadata package.</summary>
         public static readonly string PackageFile = Path.Combine(Path.GetDirectoryName(typeof(StandInMetadata).Assembly.Location), "StandIn" + MetadataPackage.FileExtensionWithPeriod);
-
-        /// <summary>The channel the stand-in's setups log.</summary>
-        public const string LoggedChannel = "Engine speed";
 
         /// <summary>The stand-in's persisted (protected learnt) data set, which its metadata's cloning copies.</summary>
         public const string PersistedDataSet = "Calibration";
@@ -115,37 +114,71 @@ namespace DordaVio.Toolset.Ethernet.Tests
         }
 
         /// <summary>
-        /// Writes the PC private data sets of a stand-in setup, as its metadata's node compiles them (reached through the
-        /// metadata context, as the Toolset reaches the metadata), and, when given, the setup file (which an offload puts
-        /// into the data file, and needs).
+        /// Makes a setup of the stand-in in the file given, with math channels ("name=equation"), saved as the setup
+        /// editor saves it.
         /// </summary>
-        public static void WritePCPrivate(IDataSetStore pcPrivate, Guid setupIdentifier, byte[] setupFile)
+        public static SetupPackage CreateSetup(string file, params string[] mathChannels)
         {
-            Assembly metadata = MetadataContext.Current.GetAssemblyAttributes(typeof(DeviceDescriptionLocationAttribute)).Single().Assembly;
-            metadata.GetType("Stubs.StandInMetadata.Metadata", true).GetMethod(nameof(WritePCPrivate)).Invoke(null, new object[] { pcPrivate, setupIdentifier });
-            if (setupFile != null)
+            var setup = new SetupPackage(file, SetupPackage.GetDeviceFromConfiguration());
+            var math = setup.Setup.SetupNodes.OfType<MathNode>().Single();
+            foreach (string[] channel in mathChannels.Select(channel => channel.Split('=')))
             {
-                pcPrivate.DataSets.Add(DataSetStoreOperations.SetupDataSetName, new MemoryStream(setupFile));
+                math.Channels.Add(channel[0], MathNode.MathChannelType).Function.Equation = channel[1];
+            }
+            setup.SaveToCurrentPackage();
+            return setup;
+        }
+
+        /// <summary>
+        /// Compiles a setup as the setup editor's send does (into the send cache, where the send takes it from), and
+        /// returns the channels of the PC private data set that the compile made.
+        /// </summary>
+        public static ChannelInformationDataSet Compile(SetupPackage setup)
+        {
+            Assert.True(SetupCompiler.CompileSetup(setup));
+            Assert.True(SendCache.TryRetrieve(setup.Setup.UniqueIdentifier, out IDataSetStore store));
+            using (store)
+            using (IDataSetStore pcPrivate = DataSetStoreOperations.GetPCPrivateDataSetStore(store.DataSets[DataSetStoreOperations.PCPrivateDataSetName]))
+            {
+                return new ChannelInformationDataSet(pcPrivate);
             }
         }
 
         /// <summary>
-        /// Writes the files a stand-in logger holds for outing 1: one log file with four samples of the setup's channel
-        /// (id 1, U16) 0.1 s apart from <see cref="OutingStart"/>, in the device's byte order, and the outing's rate,
-        /// event and fast lap files.
+        /// Sends a compiled setup to a device as the setup editor's send does, and waits until the device runs it.
         /// </summary>
-        public static void LogOuting(string deviceFolder)
+        public static void Send(EthernetDevice device, SetupPackage setup, int timeoutSeconds)
+        {
+            var progress = new SendProgress(setup.Setup.UniqueIdentifier, MetadataContext.Current.Key.AssemblyVersion, new[] { string.Empty });
+            device.BeginSend(progress);
+            Assert.True(Shell.PumpUntil(() => progress.Result != null, timeoutSeconds));
+            Assert.True(progress.Result, progress.Summary);
+            Assert.True(Shell.PumpUntil(() => device.SetupIdentifier == setup.Setup.UniqueIdentifier && device.State == DeviceStateType.Idle, timeoutSeconds));
+        }
+
+        /// <summary>
+        /// Writes the files a stand-in logger holds for outing 1: one log file with four samples of each channel given
+        /// (by its identifier, as F32; the n-th sample of the k-th channel n * 1000 * k) 0.1 s apart from
+        /// <see cref="OutingStart"/>, in the device's byte order, and the outing's rate, event and fast lap files.
+        /// </summary>
+        public static void LogOuting(string deviceFolder, ChannelInformationDataSet channels)
         {
             string logFolder = Directory.CreateDirectory(Path.Combine(deviceFolder, "var", "log")).FullName;
             var block = new MemoryStream();
             var writer = new ByteStreamWriter(block, new DeviceSettings().IsLittleEndian, true);
-            writer.Write(1);
-            writer.Write(OutingStart.ToPdsTicks());
-            writer.Write(1000000L);
-            writer.Write(4u);
-            foreach (ushort value in new ushort[] { 1000, 2000, 3000, 4000 })
+            int k = 0;
+            foreach (ChannelInformation channel in channels.Channels.Values.OrderBy(channel => channel.Id))
             {
-                writer.Write(value);
+                Assert.Equal(DataType.F32, channel.DataType);
+                ++k;
+                writer.Write(channel.Id);
+                writer.Write(OutingStart.ToPdsTicks());
+                writer.Write(1000000L);
+                writer.Write(4u);
+                foreach (int n in Enumerable.Range(1, 4))
+                {
+                    writer.Write((float)(n * 1000 * k));
+                }
             }
 
             File.WriteAllBytes(Path.Combine(logFolder, "01_001_00001.log"), block.ToArray());

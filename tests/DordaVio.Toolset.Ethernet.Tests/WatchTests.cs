@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using DordaVio.Toolset.DataSets;
+using DordaVio.Toolset.Metadata;
+using DordaVio.Toolset.Setups;
 using Stubs.Device;
 using Xunit;
 
@@ -11,7 +13,7 @@ namespace DordaVio.Toolset.Ethernet.Tests
 {
     /// <summary>
     /// Watching a device whose setup the device holds (its PC private data set, which the service
-    /// offloads while initializing).
+    /// offloads while initializing): one sent to it, or one whose data set is stored on it.
     /// </summary>
     public class WatchTests
     {
@@ -19,23 +21,37 @@ namespace DordaVio.Toolset.Ethernet.Tests
         private const int s_timeoutSeconds = 20;
 
         [Fact]
-        public void TwoWatchedChannelsReceiveChangingValues()
+        public void TheSentSetupsChannelsAreOfferedAndTwoWatchedReceiveChangingValues()
         {
             IPAddress address = IPAddress.Parse("127.0.0.26");
-            using (DeviceStandIn.Start(address, new DeviceSettings { SetupIdentifier = s_setupIdentifier }, null))
-            using (var shell = new Shell())
+            string file = Path.Combine(Path.GetTempPath(), "StandInSetup" + Guid.NewGuid().ToString("N") + MetadataPackage.FileExtensionWithPeriod);
+            try
             {
-                StorePCPrivate(address, protectionCode: null, "Engine speed", "Oil pressure");
-                EthernetDevice device = AddAndWaitForWatch(shell, address);
-                var speed = new Client("Engine speed");
-                var pressure = new Client("Oil pressure");
-
-                using (device.WatchService.GetChangeScope())
+                using (DeviceStandIn.Start(address))
+                using (var shell = new Shell(standInMetadata: true))
+                using (SetupPackage setup = StandInMetadata.CreateSetup(file, "Rpm=1000", "Half=[Rpm] / 2"))
                 {
-                    device.WatchService.Subscribe(new[] { speed, pressure });
-                }
+                    StandInMetadata.Compile(setup);
+                    shell.Service.AddDevice(address);
+                    Assert.True(Shell.PumpUntil(() => shell.Service.Devices.Any<EthernetDevice>(d => d.State == DeviceStateType.Idle), s_timeoutSeconds));
+                    EthernetDevice device = shell.Service.Devices.Single<EthernetDevice>();
+                    StandInMetadata.Send(device, setup, s_timeoutSeconds);
+                    Assert.True(Shell.PumpUntil(() => device.WatchService != null, s_timeoutSeconds));
+                    Assert.Equal(new[] { "Half", "Rpm" }, device.WatchService.AvailableChannels.Keys.OrderBy(name => name, StringComparer.Ordinal));
 
-                Assert.True(Shell.PumpUntil(() => speed.Values.Distinct().Count() > 1 && pressure.Values.Distinct().Count() > 1, s_timeoutSeconds));
+                    var rpm = new Client("Rpm");
+                    var half = new Client("Half");
+                    using (device.WatchService.GetChangeScope())
+                    {
+                        device.WatchService.Subscribe(new[] { rpm, half });
+                    }
+
+                    Assert.True(Shell.PumpUntil(() => rpm.Values.Distinct().Count() > 1 && half.Values.Distinct().Count() > 1, s_timeoutSeconds));
+                }
+            }
+            finally
+            {
+                File.Delete(file);
             }
         }
 
