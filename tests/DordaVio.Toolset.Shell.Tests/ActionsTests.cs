@@ -14,6 +14,7 @@ using DordaVio.Toolset.Ethernet.Tests;
 using DordaVio.Toolset.Libraries;
 using DordaVio.Toolset.Libraries.View;
 using DordaVio.Toolset.Metadata;
+using DordaVio.Toolset.Setups;
 using DordaVio.Toolset.Setups.ViewModels;
 using DordaVio.Toolset.Shell.Actions;
 using Qualefen.Chp.Communication.DataSets;
@@ -32,7 +33,6 @@ namespace DordaVio.Toolset.Shell.Tests
     public class ActionsTests
     {
         private static readonly IPAddress s_address = IPAddress.Parse("127.0.0.91");
-        private static readonly Guid s_setupIdentifier = new Guid("0C4F2B7E-91D3-4A6B-8E25-7D1A3C9F5B62");
         private const int s_timeoutSeconds = 40;
 
         [Fact]
@@ -41,7 +41,7 @@ namespace DordaVio.Toolset.Shell.Tests
             string dataSet = StandInMetadata.PersistedDataSet;
             string fileName = "Car settings";
             string userData = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            using (DeviceStandIn.Start(s_address, new DeviceSettings { SetupIdentifier = s_setupIdentifier }, null))
+            using (DeviceStandIn.Start(s_address))
             using (var shell = new Shell(standInMetadata: true))
             using (new MetadataSpecificApp(IntPtr.Zero, shell.CommsManager, shell.DeviceNameCache))
             {
@@ -51,10 +51,7 @@ namespace DordaVio.Toolset.Shell.Tests
                 {
                     var metadataCache = (MetadataCache)typeof(Shell).GetField("m_metadataCache", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(shell);
                     StandInMetadata.Install(metadataCache);
-                    // The device holds a setup of the stand-in's metadata, and its persisted settings.
-                    var pcPrivate = new MemoryBackedDataSetStore();
-                    StandInMetadata.WritePCPrivate(pcPrivate, s_setupIdentifier, null);
-                    Shell.RunOffThread(() => StandInMetadata.StorePCPrivate(s_address, pcPrivate), s_timeoutSeconds);
+                    // The device holds its persisted settings, and runs a setup of the stand-in's metadata sent to it.
                     var stored = new StoreProtectedLearntDataSetMessage { DataSetName = dataSet };
                     stored.SetData(new byte[] { 1, 2, 3, 4 });
                     Exchange(stored);
@@ -62,6 +59,12 @@ namespace DordaVio.Toolset.Shell.Tests
                     using (var actions = new ActionsViewModel(shell.CommsManager, metadataCache))
                     {
                         shell.EthernetService.AddDevice(s_address);
+                        Assert.True(Shell.PumpUntil(() => shell.EthernetService.Devices.Any<EthernetDevice>(d => d.State == DeviceStateType.Idle), s_timeoutSeconds));
+                        using (SetupPackage setup = StandInMetadata.CreateSetup(Path.Combine(shell.Folder, "Setup" + MetadataPackage.FileExtensionWithPeriod)))
+                        {
+                            StandInMetadata.Compile(setup);
+                            StandInMetadata.Send(shell.EthernetService.Devices.Single<EthernetDevice>(), setup, s_timeoutSeconds);
+                        }
                         Assert.True(Shell.PumpUntil(() => shell.EthernetService.Devices.Any<EthernetDevice>(d => d.State == DeviceStateType.Idle && d.IsConnected && d.MetadataKey != null), s_timeoutSeconds));
                         shell.CommsManager.ActiveDevice = shell.EthernetService.Devices.Single<EthernetDevice>();
                         Assert.True(actions.HasActions);

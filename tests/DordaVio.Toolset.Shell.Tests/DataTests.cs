@@ -45,7 +45,6 @@ namespace DordaVio.Toolset.Shell.Tests
     public class DataTests
     {
         private static readonly IPAddress s_address = IPAddress.Parse("127.0.0.81");
-        private static readonly Guid s_setupIdentifier = new Guid("6B1E0D3A-52C4-4F0E-9C7B-2E8A41D5F381");
         private static readonly IPAddress s_offloadAddress = IPAddress.Parse("127.0.0.83");
         private static readonly IPAddress s_radioAddress = IPAddress.Parse("127.0.0.82");
         private const ushort s_telemetryKey = 0x5181;
@@ -54,19 +53,24 @@ namespace DordaVio.Toolset.Shell.Tests
         [Fact]
         public void TheLiveDataPageReceivesChangingValuesOfTwoChannels()
         {
-            using (DeviceStandIn.Start(s_address, new DeviceSettings { SetupIdentifier = s_setupIdentifier }, null))
-            using (var shell = new Shell())
+            using (DeviceStandIn.Start(s_address))
+            using (var shell = WithoutMonoWatcher(() => new Shell(standInMetadata: true)))
             using (new UserStore(shell.Folder))
+            using (SetupPackage setup = StandInMetadata.CreateSetup(Path.Combine(shell.Folder, "Setup" + MetadataPackage.FileExtensionWithPeriod), "Rpm=1000", "Half=[Rpm] / 2"))
             {
                 UseShellResources();
-                StorePCPrivate("Engine speed", "Oil pressure");
-                shell.CommsManager.ActiveDevice = AddAndWait(shell, d => d.WatchService != null);
+                // The device runs a setup with two math channels, sent to it.
+                StandInMetadata.Compile(setup);
+                EthernetDevice device = AddAndWait(shell, d => true);
+                StandInMetadata.Send(device, setup, s_timeoutSeconds);
+                Assert.True(Shell.PumpUntil(() => device.WatchService != null, s_timeoutSeconds));
+                shell.CommsManager.ActiveDevice = device;
                 using (WatchSectionViewModel watch = CreateWatchSection(shell, (TelemetryService)Field(shell, "m_telemetryService")))
                 {
                     watch.Initialize();
                     var channelList = (ChannelListViewModel)watch.SelectedPage.WatchControls.Single();
-                    // The device's setup, made in the Toolset, put its channels (and one more) in the channel database.
-                    foreach (string name in new[] { "Engine speed", "Oil pressure", "Other" })
+                    // The setup, made in the Toolset, put its channels (and another setup one more) in the channel database.
+                    foreach (string name in new[] { "Rpm", "Half", "Other" })
                     {
                         ((ChannelDatabase)Field(shell, "m_channelDatabase")).EnsureContains(new ChannelIdentifier(name, string.Empty));
                     }
@@ -76,7 +80,7 @@ namespace DordaVio.Toolset.Shell.Tests
                     var settingsView = (ChannelListSettingsView)watch.SelectedPage.SettingsControl;
                     var available = (AvailableWatchChannels)settingsView.availableChannelsPanel.DataContext;
                     Func<string[]> offered = () => CollectionViewSource.GetDefaultView(available.Names).Cast<string>().ToArray();
-                    Assert.True(Shell.PumpUntil(() => offered().SequenceEqual(new[] { "Engine speed", "Oil pressure" }), s_timeoutSeconds));
+                    Assert.True(Shell.PumpUntil(() => offered().SequenceEqual(new[] { "Half", "Rpm" }), s_timeoutSeconds));
                     var settings = (ChannelListSettingsViewModel)settingsView.DataContext;
                     settings.SetSelectedAvailableChannels(offered());
                     settings.AddChannelsCommand.Execute(null);
@@ -99,7 +103,7 @@ namespace DordaVio.Toolset.Shell.Tests
                 {
                     watch.Initialize();
                     IWatchChannelCollection list = ((ChannelListViewModel)watch.SelectedPage.WatchControls.Single()).WatchChannels;
-                    Assert.Equal(new[] { "Engine speed", "Oil pressure" }, list.Select(c => c.ChannelName));
+                    Assert.Equal(new[] { "Half", "Rpm" }, list.Select(c => c.ChannelName));
                 }
             }
         }
@@ -145,7 +149,7 @@ namespace DordaVio.Toolset.Shell.Tests
             string folder = Path.Combine(Path.GetTempPath(), "ShellOffload" + Guid.NewGuid().ToString("N"));
             try
             {
-                StandInMetadata.LogOuting(Path.Combine(folder, "Device"));
+                Directory.CreateDirectory(folder);
                 // On an STA thread, as the shell's: the data access objects (016) need one.
                 Sta.Run(() => OffloadAndReadBack(folder), 4 * s_timeoutSeconds);
             }
@@ -165,35 +169,30 @@ namespace DordaVio.Toolset.Shell.Tests
                 UseShellResources();
                 UseShellOutingProperties();
                 var metadataCache = (MetadataCache)Field(shell, "m_metadataCache");
-                Guid setupIdentifier;
-                using (var setup = new SetupPackage(setupFile, SetupPackage.GetDeviceFromConfiguration()))
+                using (SetupPackage setup = StandInMetadata.CreateSetup(setupFile, "Rpm=1000", "Half=[Rpm] / 2"))
                 {
-                    setup.SaveToCurrentPackage();
-                    setupIdentifier = setup.Setup.UniqueIdentifier;
-                }
-
-                using (DeviceStandIn.Start(s_offloadAddress, new DeviceSettings { SetupIdentifier = setupIdentifier, OutingFolder = Path.Combine(folder, "Device") }, null))
-                {
-                    // The device holds the setup's PC private data set.
-                    var pcPrivate = new MemoryBackedDataSetStore();
-                    StandInMetadata.WritePCPrivate(pcPrivate, setupIdentifier, File.ReadAllBytes(setupFile));
-                    Shell.RunOffThread(() => StandInMetadata.StorePCPrivate(s_offloadAddress, pcPrivate), s_timeoutSeconds);
-
-                    var offloadOptions = (OffloadOptions)Field(shell, "m_offloadOptions");
-                    offloadOptions.RootOffloadPath = offloadFolder;
-                    var settings = new RluOffloadSettings(offloadOptions, new PCPrivateDataSetCache(Path.Combine(shell.Folder, "PCPrivate")), (ChannelDatabase)Field(shell, "m_channelDatabase"),
-                        metadataCache, shell.DeviceNameCache, (IDeviceCategoryCache)Field(shell, "m_deviceCategoryCache"));
-                    using (var section = new OffloadSectionViewModel(shell.CommsManager, shell.EthernetService, offloadOptions, settings) { IsSelected = true })
+                    // The device logs the setup's channels by the identifiers its compile gave them.
+                    StandInMetadata.LogOuting(Path.Combine(folder, "Device"), StandInMetadata.Compile(setup));
+                    using (DeviceStandIn.Start(s_offloadAddress, new DeviceSettings { OutingFolder = Path.Combine(folder, "Device") }, null))
                     {
-                        shell.EthernetService.AddDevice(s_offloadAddress);
-                        Assert.True(Shell.PumpUntil(() => section.OffloadableItems.Count == 1, s_timeoutSeconds), "The device is listed.");
-                        OffloadViewModelBase device = section.OffloadableItems.Single();
-                        device.IsExpanded = true;
-                        Assert.True(Shell.PumpUntil(() => device.Outings.Any(), s_timeoutSeconds), "Its outing is listed.");
+                        var offloadOptions = (OffloadOptions)Field(shell, "m_offloadOptions");
+                        offloadOptions.RootOffloadPath = offloadFolder;
+                        var settings = new RluOffloadSettings(offloadOptions, new PCPrivateDataSetCache(Path.Combine(shell.Folder, "PCPrivate")), (ChannelDatabase)Field(shell, "m_channelDatabase"),
+                            metadataCache, shell.DeviceNameCache, (IDeviceCategoryCache)Field(shell, "m_deviceCategoryCache"));
+                        using (var section = new OffloadSectionViewModel(shell.CommsManager, shell.EthernetService, offloadOptions, settings) { IsSelected = true })
+                        {
+                            shell.EthernetService.AddDevice(s_offloadAddress);
+                            Assert.True(Shell.PumpUntil(() => shell.EthernetService.Devices.Any<EthernetDevice>(d => d.State == DeviceStateType.Idle), s_timeoutSeconds));
+                            StandInMetadata.Send(shell.EthernetService.Devices.Single<EthernetDevice>(), setup, s_timeoutSeconds);
+                            Assert.True(Shell.PumpUntil(() => section.OffloadableItems.Count == 1, s_timeoutSeconds), "The device is listed.");
+                            OffloadViewModelBase device = section.OffloadableItems.Single();
+                            device.IsExpanded = true;
+                            Assert.True(Shell.PumpUntil(() => device.Outings.Any(), s_timeoutSeconds), "Its outing is listed.");
 
-                        section.OffloadAllCommand.Execute(null);
+                            section.OffloadAllCommand.Execute(null);
 
-                        Assert.True(Shell.PumpUntil(() => device.Outings.Single().Outing.Status.State == OutingOffloadState.Offloaded, s_timeoutSeconds), device.LastError);
+                            Assert.True(Shell.PumpUntil(() => device.Outings.Single().Outing.Status.State == OutingOffloadState.Offloaded, s_timeoutSeconds), device.LastError);
+                        }
                     }
                 }
             }
@@ -203,7 +202,8 @@ namespace DordaVio.Toolset.Shell.Tests
             {
                 data.Open(Directory.EnumerateFiles(offloadFolder, "*", SearchOption.AllDirectories).Single());
                 Assert.Equal(1, data.Reader.GetOutingInformation().OutingNumber);
-                Assert.Equal(new double[] { 1000, 2000, 3000, 4000 }, data.Reader.GetChannelData(StandInMetadata.LoggedChannel, out _));
+                Assert.Equal(new double[] { 1000, 2000, 3000, 4000 }, data.Reader.GetChannelData("Rpm", out _));
+                Assert.Equal(new double[] { 2000, 4000, 6000, 8000 }, data.Reader.GetChannelData("Half", out _));
             }
         }
 
@@ -347,21 +347,6 @@ namespace DordaVio.Toolset.Shell.Tests
             {
                 Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", watcher);
             }
-        }
-
-        /// <summary>
-        /// Stores on the device the PC private data set of a setup that logs the two channels given, packed as the
-        /// Toolset packs a store.
-        /// </summary>
-        private static void StorePCPrivate(string firstChannel, string secondChannel)
-        {
-            var store = new MemoryBackedDataSetStore();
-            var channels = new ChannelInformationDataSet(s_setupIdentifier, null);
-            channels.AddChannel(new ChannelInformation(firstChannel, 1, DataType.U16, Quantity.None, string.Empty, false, false, string.Empty, Enumerable.Empty<string>()) { IsAvailableForWatch = true });
-            channels.AddChannel(new ChannelInformation(secondChannel, 2, DataType.U16, Quantity.None, string.Empty, false, false, string.Empty, Enumerable.Empty<string>()) { IsAvailableForWatch = true });
-            channels.CreateDataSet(store);
-
-            Shell.RunOffThread(() => StandInMetadata.StorePCPrivate(s_address, store), s_timeoutSeconds);
         }
 
         /// <summary>
