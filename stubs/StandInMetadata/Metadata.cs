@@ -67,9 +67,9 @@ namespace Stubs.StandInMetadata
                 Key.MetafileName, Key.AssemblyVersion, Key.MetafileName, false).CreateDataSet(pcPrivate);
 
             var channels = new ChannelInformationDataSet(setupIdentifier, ProtectionCode(setup.ProtectionCode), ProtectionCode(setup.SeriesProtectionCode));
-            var logged = setup.GetResolvedResources<Channel>().OfType<Channel>().ToList();
+            var setupChannels = setup.GetResolvedResources<Channel>().OfType<Channel>().ToList();
             int id = 0;
-            foreach (Channel channel in logged)
+            foreach (Channel channel in setupChannels)
             {
                 channels.AddChannel(new ChannelInformation(channel.Name, ++id, channel.DataType, channel.Quantity,
                     channel.Quantity == Quantity.User ? channel.UserUnit : string.Empty, channel.IsDiagnostic, channel.IsProtected, string.Empty, Enumerable.Empty<string>())
@@ -78,21 +78,21 @@ namespace Stubs.StandInMetadata
             channels.CreateDataSet(pcPrivate);
 
             // LoggedChannelsDataSet, as the logging node of a device's metadata writes it.
-            var loggedChannels = new MemoryStream();
-            var writer = new BinaryWriter(loggedChannels);
+            var logged = new MemoryStream();
+            var writer = new BinaryWriter(logged);
             writer.Write(1);
             writer.Write(setupIdentifier.ToByteArray());
             writer.Write(1);
             writer.Write((ushort)OffloadPort);
             writer.Write(string.Empty);
-            writer.Write(logged.Count);
-            foreach (Channel channel in logged)
+            writer.Write(setupChannels.Count);
+            foreach (Channel channel in setupChannels)
             {
                 writer.Write(channel.Name);
                 writer.Write(true);
             }
-            loggedChannels.Position = 0;
-            pcPrivate.DataSets.Add("LoggedChannels", loggedChannels);
+            logged.Position = 0;
+            pcPrivate.DataSets.Add("LoggedChannels", logged);
 
             pcPrivate.DataSets.Add(DataSetStoreOperations.SetupDataSetName, new MemoryStream(File.ReadAllBytes(setup.FileName)));
         }
