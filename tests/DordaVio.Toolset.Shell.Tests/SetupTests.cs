@@ -453,6 +453,12 @@ namespace DordaVio.Toolset.Shell.Tests
                 section.Shell.CommsManager.ActiveDevice = standIn;
 
                 string file = section.CreateSetup(NewName());
+                SetupSection.Write(file, written =>
+                {
+                    var math = written.SetupNodes.OfType<MathNode>().Single().Channels;
+                    math.Add("Rpm", MathNode.MathChannelType).Function.Equation = "1000";
+                    math.Add("Half", MathNode.MathChannelType).Function.Equation = "[Rpm] / 2";
+                });
                 var setup = (OuterSetupViewModel)section.Section.OpenSetup(file, true, false);
                 Assert.True(Shell.PumpUntil(() => setup.CanSend, s_timeoutSeconds), setup.SendStatusMessage);
                 Assert.False(setup.IsOnDevice);
@@ -489,6 +495,8 @@ namespace DordaVio.Toolset.Shell.Tests
                 // The stand-in restarts into the setup sent and reports its identifier: the editor's setup is then the
                 // one on the device.
                 Assert.True(Shell.PumpUntil(() => standIn.SetupIdentifier != before && setup.IsOnDevice, s_timeoutSeconds), setup.SendStatusMessage);
+                // The device offers the setup's channels to watch.
+                Assert.True(Shell.PumpUntil(() => standIn.WatchService != null && standIn.WatchService.AvailableChannels.Keys.OrderBy(name => name, StringComparer.Ordinal).SequenceEqual(new[] { "Half", "Rpm" }), s_timeoutSeconds));
             }
         }
     }
