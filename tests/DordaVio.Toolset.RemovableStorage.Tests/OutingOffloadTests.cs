@@ -6,7 +6,9 @@ using DordaVio.DataAccess;
 using DordaVio.Toolset.DataSets;
 using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.Offload;
+using DordaVio.Toolset.Ethernet.Tests;
 using DordaVio.Toolset.PropertyDatabases;
+using DordaVio.Toolset.Setups;
 using Xunit;
 using DordaVio.DataAccess.Tests;
 
@@ -15,7 +17,6 @@ namespace DordaVio.Toolset.RemovableStorage.Tests
 	public sealed class OutingOffloadTests
 	{
 		private const uint s_chunkSize = 4096;
-		private static readonly Guid s_setupId = new Guid("6f1d3c4e-0a52-4b8e-9c51-1d2e3f405162");
 		private static readonly DateTime s_start = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc);
 
 		[Fact]
@@ -31,9 +32,11 @@ namespace DordaVio.Toolset.RemovableStorage.Tests
 				{
 					file.Save(total => { }, written => { }, CancellationToken.None);
 				}
-				LogOuting(rluPath);
+				// The outing was logged with a setup whose one channel is "Speed", made for the device stand-in and
+				// compiled as the send compiles it (the shell caches the PC private data set the compile made).
+				var settings = new OffloadSettings(CompilePCPrivateStore(folder.Path, out Guid setupId));
+				LogOuting(rluPath, setupId);
 
-				var settings = new OffloadSettings();
 				string pdsPath = Path.Combine(folder.Path, "Run 3.pds");
 				using (var options = new OffloadOptions(Path.Combine(folder.Path, "options.bin"), null, false))
 				using (var card = new RemovableStorageFile(rluPath))
@@ -70,13 +73,13 @@ namespace DordaVio.Toolset.RemovableStorage.Tests
 		/// Writes what a logger writes for an outing: its record and two data chunks, the second channel block
 		/// running on from the first chunk into the second.
 		/// </summary>
-		private static void LogOuting(string rluPath)
+		private static void LogOuting(string rluPath, Guid setupId)
 		{
 			using (var card = new RemovableStorageFile(rluPath))
 			{
 				HeaderChunk header = card.HeaderChunk;
 				LoggerInfo logger = header.Loggers.Single();
-				var outingInfo = new OutingRecordInformation { OutingNumber = 3, CreationTime = (uint)(s_start - Time.UnixEpoch).TotalSeconds, SetupGuid = s_setupId };
+				var outingInfo = new OutingRecordInformation { OutingNumber = 3, CreationTime = (uint)(s_start - Time.UnixEpoch).TotalSeconds, SetupGuid = setupId };
 				card.WriteChunk(new OutingRecordChunk(s_chunkSize, logger.FirstOutingChunkIndex, header.InitCode, 0, 0, "ECU", 42, outingInfo));
 
 				byte[] first = ChannelBlock(s_start.ToPdsTicks(), 1, 2);
@@ -94,12 +97,13 @@ namespace DordaVio.Toolset.RemovableStorage.Tests
 		}
 
 		/// <summary>
-		/// A second of the channel "Speed" (id 1): two samples half a second apart.
+		/// A second of the channel "Speed" (id 1): two samples half a second apart, in the byte order of the stand-in's
+		/// setups (big endian).
 		/// </summary>
 		private static byte[] ChannelBlock(long startTime, float first, float second)
 		{
 			var block = new MemoryStream();
-			var writer = new BinaryWriter(block);
+			var writer = new ByteStreamWriter(block, false, true);
 			writer.Write(1);
 			writer.Write(startTime);
 			writer.Write(5000000L);
@@ -109,15 +113,38 @@ namespace DordaVio.Toolset.RemovableStorage.Tests
 			return block.ToArray();
 		}
 
-		private static IDataSetStore CreatePCPrivateStore()
+		private static IDataSetStore CompilePCPrivateStore(string folder, out Guid setupId)
 		{
-			var store = new MemoryBackedDataSetStore();
-			new SetupInformationDataSet(s_setupId, "Setup", s_start, string.Empty, 0, "ECU", true, "ECU", new Version(1, 0), "ECU", false).CreateDataSet(store);
-			var channels = new ChannelInformationDataSet(s_setupId, null);
-			channels.AddChannel(new ChannelInformation("Speed", 1, DataType.F32, Quantity.None, "km/h", false, false, string.Empty, new string[0]));
-			channels.CreateDataSet(store);
-			store.DataSets.Add(DataSetStoreOperations.SetupDataSetName, new MemoryStream(new byte[] { 1, 2, 3 }));
-			return store;
+			var channelDatabase = new ChannelDatabase();
+			var diagnosticOptions = new DiagnosticOptions(Path.Combine(folder, "diagnostics.bin"));
+			string watcher = Environment.GetEnvironmentVariable("MONO_MANAGED_WATCHER");
+			// Mono-only race of the cache's file watcher with an install (see the Ethernet tests' Shell).
+			Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
+			try
+			{
+				using (var cache = new MetadataCache(StandInMetadata.CacheFolder, false, channelDatabase, new DeviceNameCache(Path.Combine(folder, "names.bin")), diagnosticOptions, false))
+				{
+					StandInMetadata.Install(cache, channelDatabase, diagnosticOptions);
+				}
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", watcher);
+			}
+
+			using (SetupPackage setup = StandInMetadata.CreateSetup(Path.Combine(folder, "Setup" + MetadataPackage.FileExtensionWithPeriod), "Speed=1"))
+			{
+				Assert.Equal(1, StandInMetadata.Compile(setup).Channels["Speed"].Id);
+				setupId = setup.Setup.UniqueIdentifier;
+			}
+			Assert.True(SendCache.TryRetrieve(setupId, out IDataSetStore store));
+			using (store)
+			{
+				var pcPrivate = new MemoryStream();
+				store.DataSets[DataSetStoreOperations.PCPrivateDataSetName].CopyTo(pcPrivate);
+				pcPrivate.Position = 0;
+				return DataSetStoreOperations.GetPCPrivateDataSetStore(pcPrivate);
+			}
 		}
 
 		/// <summary>
@@ -125,7 +152,15 @@ namespace DordaVio.Toolset.RemovableStorage.Tests
 		/// </summary>
 		private sealed class OffloadSettings : IOffloadSettings
 		{
-			private readonly IDataSetStore m_pcPrivateStore = CreatePCPrivateStore();
+			private readonly IDataSetStore m_pcPrivateStore;
+
+			private readonly Guid m_setupId;
+
+			public OffloadSettings(IDataSetStore pcPrivateStore)
+			{
+				m_pcPrivateStore = pcPrivateStore;
+				m_setupId = new SetupInformationDataSet(pcPrivateStore).SetupIdentifier;
+			}
 
 			public IChannelDatabase ChannelDatabase => null;
 
@@ -139,11 +174,11 @@ namespace DordaVio.Toolset.RemovableStorage.Tests
 
 			public string GetOffloadFilePath(OutingInformation outingInfo, bool isScrutineering) => throw new NotSupportedException();
 
-			public IDataSetStore GetPCPrivateStore(Guid setupIdentifier) => setupIdentifier == s_setupId ? m_pcPrivateStore : null;
+			public IDataSetStore GetPCPrivateStore(Guid setupIdentifier) => setupIdentifier == m_setupId ? m_pcPrivateStore : null;
 
 			public void CachePCPrivateData(Guid setupId, Stream stream) => throw new NotSupportedException();
 
-			public bool IsPCPrivateDataSetCached(Guid setupId) => setupId == s_setupId;
+			public bool IsPCPrivateDataSetCached(Guid setupId) => setupId == m_setupId;
 
 			public OutingInformation GenerateOutingInfo(IOuting outing, OutingRecordChunk outingRecordChunk, IDataSetStore pcPrivateStore, string deviceCategory, string metadataName)
 			{
