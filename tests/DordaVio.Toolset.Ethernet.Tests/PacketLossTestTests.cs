@@ -18,8 +18,8 @@ namespace DordaVio.Toolset.Ethernet.Tests
             test.Run();
 
             Assert.Equal(1.0, proportions[proportions.Count - 1]);
-            // One text a reply: none of the replies counted is lost.
-            Assert.Equal("0 of " + texts.Count + " (0%) lost", texts[texts.Count - 1]);
+            // One text a reply: every reply counted is received.
+            Assert.Equal(texts.Count + " of " + texts.Count + " received (0% lost)", texts[texts.Count - 1]);
         }
 
         /// <summary>

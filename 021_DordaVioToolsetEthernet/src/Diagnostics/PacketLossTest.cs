@@ -8,7 +8,7 @@ using DordaVio.Toolset.Ethernet.Properties;
 namespace DordaVio.Toolset.Ethernet.Diagnostics
 {
     /// <summary>
-    /// Sends echo requests for about 10 seconds, spaced by a pause, and reports replies lost
+    /// Sends echo requests for about 10 seconds, spaced by a pause, and reports replies received
     /// out of replies counted, with the loss rounded up to a whole percent.
     /// </summary>
     public class PacketLossTest : DiagnosticTest
@@ -60,7 +60,7 @@ namespace DordaVio.Toolset.Ethernet.Diagnostics
 
                         // The loss is rounded up: 1 lost out of 150 is 0.67%, reported as 1%.
                         var percentLoss = (int)Math.Ceiling((totalReplies - successfulReplies) * 100.0/totalReplies);
-                        ProgressText.Report(string.Format(CultureInfo.CurrentCulture, Resources.XOverYEqualsZPercentLoss, totalReplies - successfulReplies, totalReplies, percentLoss));
+                        ProgressText.Report(string.Format(CultureInfo.CurrentCulture, Resources.XOverYEqualsZPercentLoss, successfulReplies, totalReplies, percentLoss));
                     }
 
                     // The pause is 50 ms minus the time since the previous ping ended, and is

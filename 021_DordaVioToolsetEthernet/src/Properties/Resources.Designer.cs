@@ -663,7 +663,7 @@ namespace DordaVio.Toolset.Ethernet.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to {0} of {1} ({2}%) lost.
+        ///   Looks up a localized string similar to {0} of {1} received ({2}% lost).
         /// </summary>
         internal static string XOverYEqualsZPercentLoss {
             get {
