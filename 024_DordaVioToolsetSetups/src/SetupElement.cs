@@ -102,18 +102,18 @@ namespace DordaVio.Toolset.Setups
 		}
 
 		/// <summary>
-		/// Once the data is read (its values are set as changes), an in-use element persisted by its
-		/// parent is marked dirty, and so are its ancestors through MarkAsHavingUnsavedChanges. Any
-		/// other element is marked clean.
+		/// Before the data is read, an in-use element persisted by its parent is marked dirty, and
+		/// so are its ancestors through MarkAsHavingUnsavedChanges. Any other element is marked
+		/// clean.
 		/// </summary>
 		internal void Load(BinaryReader reader)
 		{
-			this.Deserialize(reader);
-
 			if (this.m_isPersistedByParent && this.InUse)
 				this.MarkAsHavingUnsavedChanges();
 			else
 				this.HasUnsavedChanges = false;
+
+			this.Deserialize(reader);
 		}
 
 		/// <summary>

@@ -9,7 +9,8 @@ namespace DordaVio.Toolset.Setups
 	/// <summary>
 	/// A property of a setup element whose value is kept by the element (see <see cref="SetupElement.CreateProperty{TData, TSetupElement}"/>):
 	/// setting it records the change for undo, marks the element for validation and as changed, and keeps a child
-	/// element (or collection) attached to its parent.
+	/// element (or collection) attached to its parent. A value set while saved data is read (<see cref="Read"/>) is
+	/// no change: it is only marked for validation.
 	/// </summary>
 	/// <typeparam name="TData">The type of the value.</typeparam>
 	/// <typeparam name="TSetupElement">The setup element type the property is declared on.</typeparam>
@@ -61,7 +62,8 @@ namespace DordaVio.Toolset.Setups
 
 		/// <summary>
 		/// Sets the value of this property on the given element. Within a setup the change is recorded on the
-		/// current undo token (a token is opened for it when none is).
+		/// current undo token (a token is opened for it when none is). While saved data is read on this thread,
+		/// nothing is recorded or marked as changed.
 		/// </summary>
 		public void SetValue(TSetupElement setupElement, TData value)
 		{
@@ -73,13 +75,16 @@ namespace DordaVio.Toolset.Setups
 				return;
 
 			var setup = setupElement.Setup;
+			var reading = SmartPropertyReading.Depth > 0;
 			// Changes derived from an undo or redo being replayed are not recorded again.
-			var record = m_data.ParticipateInUndo && setup != null && !setup.IsPerformingUndoOrRedo;
+			var record = !reading && m_data.ParticipateInUndo && setup != null && !setup.IsPerformingUndoOrRedo;
 			using (var token = record ? setupElement.GetUndoToken(Name ?? "Set value") : null)
 			{
 				Apply(setupElement, oldValue, value);
 				if (token != null)
 					RecordChange(setupElement, new ValueChangeAction(this, oldValue, value), token);
+				else if (reading)
+					Revalidate(setupElement);
 				else
 					MarkNeedsValidationAndUnsavedChanges(setupElement);
 				RaiseChangeEvents(setupElement, value);
@@ -91,7 +96,15 @@ namespace DordaVio.Toolset.Setups
 		{
 			if (m_persistence == null)
 				throw new NotSupportedException(string.Format(System.Globalization.CultureInfo.CurrentCulture, Properties.Resources.CannotPersistType, typeof(TData).Name));
-			m_persistence.Read(this, setupElement, reader);
+			SmartPropertyReading.Depth++;
+			try
+			{
+				m_persistence.Read(this, setupElement, reader);
+			}
+			finally
+			{
+				SmartPropertyReading.Depth--;
+			}
 		}
 
 		/// <summary>Writes the value of this property to the writer.</summary>
@@ -119,7 +132,9 @@ namespace DordaVio.Toolset.Setups
 				m_data.SetDataParent(newValue, setupElement);
 				if (m_data.HasChildSetupElement)
 					m_data.LinkDataErrors(newValue);
-				if (setupElement.GetIsNotPersisted(Index))
+				// A value that this property does not persist (or that an element not persisted holds) is not saved
+				// with the element, so its changes do not mark the element.
+				if (m_persistence == null || setupElement.GetIsNotPersisted(Index))
 					m_data.SetDataNotPersistedByParent(newValue);
 				if (setupElement.LockedByParent && m_data.SupportsLocking)
 					m_data.LockData(newValue);
@@ -260,5 +275,15 @@ namespace DordaVio.Toolset.Setups
 				m_property.RaiseChangeEvents((TSetupElement)setupElement, m_current);
 			}
 		}
+	}
+
+	/// <summary>
+	/// Counts the property reads in progress on each thread: a value set while one runs (the data of the element
+	/// being loaded, its children's included) is no change of the setup.
+	/// </summary>
+	internal static class SmartPropertyReading
+	{
+		[ThreadStatic]
+		internal static int Depth;
 	}
 }
