@@ -99,7 +99,12 @@ namespace DordaVio.Toolset
             RuntimeHelpers.RunClassConstructor(typeof(Application).TypeHandle);
             var uri = new Uri(string.Format("pack://application:,,,/{0};component/{1}",
                 assembly.GetName().Name, path.Replace('\\', '/').TrimStart('/')), UriKind.Absolute);
-            return new BitmapImage(uri);
+            var image = new BitmapImage(uri);
+            // Frozen, the image can be used on any thread (the start's error banner is shown by the exception
+            // report on its own thread). A resource image is read at once, so it can be frozen.
+            if (image.CanFreeze)
+                image.Freeze();
+            return image;
         }
     }
 }
