@@ -16,8 +16,8 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
         /// </summary>
         public DecodeBitFieldCanPacketContentView()
         {
-            // Loads the paired XAML markup, which declares an empty control with no content or
-            // bindings.
+            // Loads the paired XAML markup: the content's name and protection, and its bit fields
+            // and their entries.
             InitializeComponent();
         }
     }
