@@ -62,13 +62,13 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
         /// <value>
         /// <c>true</c> if show mux indexes; otherwise, <c>false</c>.
         /// </value>
-        private bool ShowMuxIndexes
+        public bool ShowMuxIndexes
         {
             // The getter reads through the key's DependencyProperty because the property is
             // registered read-only and can only be written through its key.
             get { return (bool)this.GetValue(CanPacketLayoutView.ShowMuxIndexesProperty.DependencyProperty); }
 
-            set
+            private set
             {
                 // Equal values are skipped so the style trigger does not see redundant change
                 // notifications.
@@ -85,7 +85,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
         /// <value>
         /// The selected mux index.
         /// </value>
-        private int SelectedMuxIndex
+        public int SelectedMuxIndex
         {
             get { return (int)this.GetValue(CanPacketLayoutView.SelectedMuxIndexProperty); }
 
