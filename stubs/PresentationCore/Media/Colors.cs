@@ -8,7 +8,11 @@ namespace System.Windows.Media
 
 		public static Color Gray => Color.FromArgb(0xff, 0x80, 0x80, 0x80);
 
+		public static Color LightGray => Color.FromArgb(0xff, 0xd3, 0xd3, 0xd3);
+
 		public static Color Red => Color.FromArgb(0xff, 0xff, 0x00, 0x00);
+
+		public static Color Transparent => Color.FromArgb(0x00, 0xff, 0xff, 0xff);
 
 		public static Color White => Color.FromArgb(0xff, 0xff, 0xff, 0xff);
 	}
