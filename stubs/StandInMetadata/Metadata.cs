@@ -67,7 +67,7 @@ namespace Stubs.StandInMetadata
                 Key.MetafileName, Key.AssemblyVersion, Key.MetafileName, false).CreateDataSet(pcPrivate);
 
             var channels = new ChannelInformationDataSet(setupIdentifier, ProtectionCode(setup.ProtectionCode), ProtectionCode(setup.SeriesProtectionCode));
-            var setupChannels = setup.GetResolvedResources<Channel>().OfType<Channel>().ToList();
+            var setupChannels = setup.GetResolvedResources<Channel>().ToList();
             int id = 0;
             foreach (Channel channel in setupChannels)
             {

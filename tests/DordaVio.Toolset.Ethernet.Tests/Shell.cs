@@ -34,7 +34,7 @@ namespace DordaVio.Toolset.Ethernet.Tests
             m_channelDatabase = new ChannelDatabase(InFolder("Channels.db"));
             var deviceNameCache = new DeviceNameCache(InFolder("DeviceNames.bin"));
             var diagnosticOptions = new DiagnosticOptions(InFolder("Diagnostics.xml"));
-            MetadataCache = OpenWithoutMonoWatcher(() => new MetadataCache(standInMetadata ? StandInMetadata.CacheFolder : Path.Combine(m_folder, "Metadata"), false,
+            MetadataCache = StandInMetadata.WithoutMonoWatcher(() => new MetadataCache(standInMetadata ? StandInMetadata.CacheFolder : Path.Combine(m_folder, "Metadata"), false,
                 m_channelDatabase, deviceNameCache, diagnosticOptions, false));
             if (standInMetadata)
             {
@@ -72,25 +72,6 @@ namespace DordaVio.Toolset.Ethernet.Tests
         }
 
         private string InFolder(string name) => Path.Combine(m_folder, name);
-
-        /// <summary>
-        /// Mono checks a file's sharing only after open() has made it, so the metadata cache's watcher,
-        /// opening each new info file, can come in between and fail the CreateNew of an install (a
-        /// Mono-only race; .NET ignores this variable). The watcher is not under test here.
-        /// </summary>
-        private static MetadataCache OpenWithoutMonoWatcher(Func<MetadataCache> open)
-        {
-            string watcher = Environment.GetEnvironmentVariable("MONO_MANAGED_WATCHER");
-            Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
-            try
-            {
-                return open();
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", watcher);
-            }
-        }
 
         /// <summary>
         /// The shell's connection options, with the PC's clock given to the devices.

@@ -63,6 +63,25 @@ namespace DordaVio.Toolset.Ethernet.Tests
         }
 
         /// <summary>
+        /// Opens a metadata cache (or what holds one) with Mono's managed file watcher off. Mono checks a file's sharing
+        /// only after open() has made it, so the cache's watcher, opening each new info file, can come in between and
+        /// fail the CreateNew of an install (a Mono-only race; .NET ignores this variable). The watcher is not under test.
+        /// </summary>
+        public static T WithoutMonoWatcher<T>(Func<T> open)
+        {
+            string watcher = Environment.GetEnvironmentVariable("MONO_MANAGED_WATCHER");
+            Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
+            try
+            {
+                return open();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", watcher);
+            }
+        }
+
+        /// <summary>
         /// Installs the package into the cache (at <see cref="CacheFolder"/>), as the metadata installer does, and makes
         /// the metadata context (the setups' element types, the stand-in's device description and device context). The
         /// first install makes the process's one context, with the channel database and the diagnostic options given.

@@ -117,19 +117,10 @@ namespace DordaVio.Toolset.RemovableStorage.Tests
 		{
 			var channelDatabase = new ChannelDatabase();
 			var diagnosticOptions = new DiagnosticOptions(Path.Combine(folder, "diagnostics.bin"));
-			string watcher = Environment.GetEnvironmentVariable("MONO_MANAGED_WATCHER");
-			// Mono-only race of the cache's file watcher with an install (see the Ethernet tests' Shell).
-			Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
-			try
+			using (var cache = StandInMetadata.WithoutMonoWatcher(() => new MetadataCache(StandInMetadata.CacheFolder, false, channelDatabase,
+				new DeviceNameCache(Path.Combine(folder, "names.bin")), diagnosticOptions, false)))
 			{
-				using (var cache = new MetadataCache(StandInMetadata.CacheFolder, false, channelDatabase, new DeviceNameCache(Path.Combine(folder, "names.bin")), diagnosticOptions, false))
-				{
-					StandInMetadata.Install(cache, channelDatabase, diagnosticOptions);
-				}
-			}
-			finally
-			{
-				Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", watcher);
+				StandInMetadata.Install(cache, channelDatabase, diagnosticOptions);
 			}
 
 			using (SetupPackage setup = StandInMetadata.CreateSetup(Path.Combine(folder, "Setup" + MetadataPackage.FileExtensionWithPeriod), "Speed=1"))

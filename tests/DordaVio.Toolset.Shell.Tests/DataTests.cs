@@ -54,7 +54,7 @@ namespace DordaVio.Toolset.Shell.Tests
         public void TheLiveDataPageReceivesChangingValuesOfTwoChannels()
         {
             using (DeviceStandIn.Start(s_address))
-            using (var shell = WithoutMonoWatcher(() => new Shell(standInMetadata: true)))
+            using (var shell = StandInMetadata.WithoutMonoWatcher(() => new Shell(standInMetadata: true)))
             using (new UserStore(shell.Folder))
             using (SetupPackage setup = StandInMetadata.CreateSetup(Path.Combine(shell.Folder, "Setup" + MetadataPackage.FileExtensionWithPeriod), "Rpm=1000", "Half=[Rpm] / 2"))
             {
@@ -163,7 +163,7 @@ namespace DordaVio.Toolset.Shell.Tests
         {
             string setupFile = Path.Combine(folder, "Setup" + MetadataPackage.FileExtensionWithPeriod);
             string offloadFolder = Path.Combine(folder, "Offloaded");
-            using (var shell = WithoutMonoWatcher(() => new Shell(standInMetadata: true)))
+            using (var shell = StandInMetadata.WithoutMonoWatcher(() => new Shell(standInMetadata: true)))
             using (new UserStore(shell.Folder))
             {
                 UseShellResources();
@@ -328,24 +328,6 @@ namespace DordaVio.Toolset.Shell.Tests
             {
                 socket.Bind(new IPEndPoint(s_radioAddress, 0));
                 return ((IPEndPoint)socket.LocalEndPoint).Port;
-            }
-        }
-
-        /// <summary>
-        /// Opens the shell's caches with Mono's managed file watcher off: it races the metadata cache's own creation of
-        /// its files.
-        /// </summary>
-        private static T WithoutMonoWatcher<T>(Func<T> open)
-        {
-            string watcher = Environment.GetEnvironmentVariable("MONO_MANAGED_WATCHER");
-            Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
-            try
-            {
-                return open();
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", watcher);
             }
         }
 
