@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -190,24 +189,7 @@ namespace DordaVio.Toolset.MetadataInstaller.Tests
 
         private void Run(string file)
         {
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DordaVio.Toolset.MetadataInstaller.exe");
-            var startInfo = new ProcessStartInfo("mono", "\"" + exe + "\" \"" + file + "\" /s")
-            {
-                UseShellExecute = false,
-                RedirectStandardError = true,
-            };
-            startInfo.EnvironmentVariables["HOME"] = Path.Combine(m_root, "home");
-            startInfo.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(m_root, "data");
-            startInfo.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(m_root, "config");
-            // Mono checks a file's sharing only after open() has made it, so the metadata cache's watcher can open a
-            // new info file in between and fail its CreateNew, leaving it empty (a Mono-only race; .NET ignores this).
-            startInfo.EnvironmentVariables["MONO_MANAGED_WATCHER"] = "disabled";
-            using (Process process = Process.Start(startInfo))
-            {
-                string errors = process.StandardError.ReadToEnd();
-                Assert.True(process.WaitForExit(60000));
-                Assert.True(process.ExitCode == 0, errors);
-            }
+            Installer.Run(file, Path.Combine(m_root, "home"), Path.Combine(m_root, "data"), Path.Combine(m_root, "config"));
         }
     }
 }

@@ -9,6 +9,7 @@ using DordaVio.Toolset.Ethernet;
 using DordaVio.Toolset.Ethernet.CodeLoading;
 using DordaVio.Toolset.Ethernet.Tests;
 using DordaVio.Toolset.Metadata;
+using DordaVio.Toolset.MetadataInstaller.Tests;
 using DordaVio.Toolset.Shell.Devices;
 using DordaVio.Toolset.ViewModels;
 using Qualefen.Chp.CodePackage;
@@ -172,25 +173,9 @@ namespace DordaVio.Toolset.Shell.Tests
             Array.ForEach(Directory.GetFiles(Directory.CreateDirectory(s_codePackageStore).FullName), File.Delete);
             foreach (var package in new[] { standInPackage, otherPackage })
             {
-                // The installer, silent, keeps CodePackages.bin in its hidden store (under the local application data given
-                // it) and the packages in the store of the tests' application data.
-                var startInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(Path.GetDirectoryName(typeof(DevicesTests).Assembly.Location), "DordaVio.Toolset.MetadataInstaller.exe") + "\" \"" + package + "\" /s")
-                {
-                    UseShellExecute = false,
-                    RedirectStandardError = true,
-                };
-                startInfo.EnvironmentVariables["HOME"] = root;
-                startInfo.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(root, "data");
-                startInfo.EnvironmentVariables["XDG_CONFIG_HOME"] = Shell.ApplicationData;
-                // As the installer's tests run it: Mono's watcher can make the metadata cache, which installs each package's
-                // metadata, fail on a new file of its own (a Mono-only race).
-                startInfo.EnvironmentVariables["MONO_MANAGED_WATCHER"] = "disabled";
-                using (var process = Process.Start(startInfo))
-                {
-                    var errors = process.StandardError.ReadToEnd();
-                    Assert.True(process.WaitForExit(60000));
-                    Assert.True(process.ExitCode == 0, errors);
-                }
+                // The installer keeps CodePackages.bin in its hidden store (under the local application data given it) and
+                // the packages in the store of the tests' application data.
+                Installer.Run(package, root, Path.Combine(root, "data"), Shell.ApplicationData);
             }
             var standInFileName = StoredFileName(standInPackage);
             var otherFileName = StoredFileName(otherPackage);
