@@ -201,8 +201,8 @@ namespace DordaVio.Toolset.Setups.Tests
                 // Set by a device's metadata.
                 ChannelRequirement.MaximumAllowedRate = 1000;
                 ChannelRequirement.MaximumAllowedSynchronousRate = 1000;
-                Channel.NameValidationPattern = @"^[A-Za-z][A-Za-z0-9_]*$";
-                Channel.NameValidationFailureMessage = "A channel name starts with a letter and holds letters, digits and underscores.";
+                Channel.NameValidationPattern = @"^[A-Za-z][A-Za-z0-9_ ]*$";
+                Channel.NameValidationFailureMessage = "A channel name starts with a letter and holds letters, digits, spaces and underscores.";
             }
         }
 
