@@ -169,6 +169,7 @@ BU_: Engine Dash
 BO_ 256 EngineData: 8 Engine
  SG_ EngineSpeed : 0|16@1+ (0.25,0) [0|16383.75] ""rpm"" Dash
  SG_ Gear : 16|8@1+ (1,0) [0|8] """" Dash
+ SG_ WheelSpeedFL : 32|16@1+ (0.01,0) [0|655.35] ""km/h"" Dash
 ");
             var dbc = DbcParser.Parse(dbcFile, null);
 
@@ -180,7 +181,7 @@ BO_ 256 EngineData: 8 Engine
             Assert.Equal(256, packet.Id);
             Assert.Equal(64, packet.Length);
             var channels = packet.Contents.OfType<DecodeChannelContent>().ToDictionary(content => content.Name);
-            Assert.Equal(new[] { "EngineSpeed", "Gear" }, channels.Keys.OrderBy(name => name));
+            Assert.Equal(new[] { "EngineSpeed", "Gear", "WheelSpeedFL" }, channels.Keys.OrderBy(name => name));
             Assert.Equal(0, channels["EngineSpeed"].Start);
             Assert.Equal(16, channels["EngineSpeed"].Length);
             Assert.Equal(0.25, channels["EngineSpeed"].Gain);
@@ -199,6 +200,8 @@ BO_ 256 EngineData: 8 Engine
                 stream.CanPort = new CanPorts.CanPortKey(CanModule.PortName);
                 stream.BaudRate = 500000;
                 package.Setup.SetupNodes.OfType<StreamsNode>().Single().Streams.Add(stream);
+                // Each scaled signal's raw channel carries its name, so the two raw channels don't clash.
+                Assert.Equal(new[] { "Raw EngineSpeed", "Raw WheelSpeedFL" }, new[] { channels["EngineSpeed"].Channel.Name, channels["WheelSpeedFL"].Channel.Name });
                 Assert.Empty(package.Setup.ValidationResults.Select(result => result.Description));
                 package.SaveToCurrentPackage();
 

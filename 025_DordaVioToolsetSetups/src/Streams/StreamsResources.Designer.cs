@@ -645,7 +645,7 @@ namespace DordaVio.Toolset.Setups.Streams {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Raw.
+        ///   Looks up a localized string similar to Raw {0}.
         /// </summary>
         public static string RawDecodeChannelName {
             get {
