@@ -129,13 +129,13 @@ namespace DordaVio.Toolset.Setups
 
 			if (newValue != null && m_data.NeedToSetParent)
 			{
+				// A value that this property does not persist (or that an element not persisted holds) is not saved
+				// with the element, so its changes, those made before it is attached included, do not mark the element.
+				if (m_persistence == null || setupElement.GetIsNotPersisted(Index))
+					m_data.SetDataNotPersistedByParent(newValue);
 				m_data.SetDataParent(newValue, setupElement);
 				if (m_data.HasChildSetupElement)
 					m_data.LinkDataErrors(newValue);
-				// A value that this property does not persist (or that an element not persisted holds) is not saved
-				// with the element, so its changes do not mark the element.
-				if (m_persistence == null || setupElement.GetIsNotPersisted(Index))
-					m_data.SetDataNotPersistedByParent(newValue);
 				if (setupElement.LockedByParent && m_data.SupportsLocking)
 					m_data.LockData(newValue);
 				if (!setupElement.IsEnabled)

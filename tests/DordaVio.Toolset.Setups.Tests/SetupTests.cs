@@ -206,6 +206,14 @@ BO_ 256 EngineData: 8 Engine
                 SetupCompiler.CompileSetup(package.Setup, store, null, ref success);
                 Assert.True(success);
             }
+
+            // Closed and opened again (from the last file made), the saved setup with its stream is unchanged.
+            using (var package = new SetupPackage(m_files.Last(), device))
+            {
+                Assert.Single(package.Setup.SetupNodes.OfType<StreamsNode>().Single().Streams);
+                Assert.False(package.Setup.HasUnsavedChanges);
+                Assert.False(package.Setup.CanUndo);
+            }
         }
 
         [Fact]

@@ -138,7 +138,7 @@ namespace DordaVio.Toolset.Setups.Tests
 
         public override SetupNode Create() => new CanNode();
 
-        private sealed class CanNode : PersistableSetupNode
+        private sealed class CanNode : SetupNode
         {
             private static readonly SmartProperty<CanPorts.CanPort, CanNode> s_port =
                 CreateHiddenProperty<CanPorts.CanPort, CanNode>(new SmartPropertyData<CanNode, CanPorts.CanPort>());
