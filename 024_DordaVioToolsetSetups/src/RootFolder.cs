@@ -23,6 +23,7 @@ namespace DordaVio.Toolset.Setups
 
 		internal RootFolder()
 		{
+			Visibility = SetupNodeVisibility.Editable;
 			s_contents.SetValue(this, new ContentCollection());
 		}
 

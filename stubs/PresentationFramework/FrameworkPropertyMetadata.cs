@@ -27,5 +27,11 @@ namespace System.Windows
 			: base(defaultValue, propertyChangedCallback, coerceValueCallback)
 		{
 		}
+
+		public FrameworkPropertyMetadata(object defaultValue, FrameworkPropertyMetadataOptions flags, PropertyChangedCallback propertyChangedCallback)
+			: base(defaultValue, propertyChangedCallback)
+		{
+			// The options tell layout and bindings, which the stand-in does not make.
+		}
 	}
 }

@@ -16,6 +16,7 @@ using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.PropertyDatabases;
 using DordaVio.Toolset.Setups;
 using DordaVio.Toolset.Setups.Backup;
+using DordaVio.Toolset.Setups.ViewModels.Home;
 using DordaVio.Toolset.Setups.ViewModels.Nodes;
 using DordaVio.Toolset.Shell;
 using DordaVio.Toolset.Shell.Setup;
@@ -267,6 +268,8 @@ namespace DordaVio.Toolset.Shell.Tests
                 file = section.CreateSetup(NewName());
                 var setup = (OuterSetupViewModel)section.Section.OpenSetup(file, true, false);
                 var navigation = SetupSection.Editor(setup).NavigationServiceViewModel;
+                // The editor opens on the setup's home page (its root folder's), not on an error page.
+                Assert.IsType<HomeRootViewModel>(navigation.NavigationService.CurrentRootViewModel);
 
                 // The math node's page, from the editor's list of nodes, and a channel added and named on it.
                 navigation.NavigationService.NavigateTo(navigation.Nodes.Single(node => node.Node is MathNode).Node);
