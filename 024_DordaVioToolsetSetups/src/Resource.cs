@@ -334,6 +334,10 @@ namespace DordaVio.Toolset.Setups
 
 			if (Setup != null && m_isRegistered)
 			{
+				// Each requirement checks the resource in its own validation (ValidateResource), so a change of the
+				// resource has them checked again, as adding or removing it does.
+				foreach (var requirement in CollateRequirements())
+					Setup.Revalidate(requirement);
 				var results = OnValidateRequirements(CollateRequirements());
 				if (results != null && results.Any())
 					AddErrors(results.ToList());

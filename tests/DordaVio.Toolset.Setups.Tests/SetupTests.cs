@@ -132,6 +132,26 @@ namespace DordaVio.Toolset.Setups.Tests
         }
 
         [Fact]
+        public void ChangingTheQuantityOfAChannelThatAMathChannelReadsIsAnErrorAtOnce()
+        {
+            using (var package = new SetupPackage(NewFileName(), TestDevice.Create()))
+            {
+                var setup = package.Setup;
+                var channels = Math(setup).Channels;
+                var rpm = channels.Add("Rpm", MathNode.MathChannelType);
+                rpm.Function.Equation = "1000";
+                channels.Add("Speed", MathNode.MathChannelType).Function.Equation = "[Rpm] * 2";
+                Assert.Empty(setup.ValidationResults.Select(result => result.Description));
+
+                rpm.Quantity = Quantity.AngularVelocity;
+                Assert.Contains(ChannelResources.QuantityDifferentFromCreation, setup.ValidationResults.Select(result => result.Description));
+
+                setup.Undo();
+                Assert.Empty(setup.ValidationResults.Select(result => result.Description));
+            }
+        }
+
+        [Fact]
         public void AnEditIsUndoneAndRedone()
         {
             using (var package = new SetupPackage(NewFileName(), TestDevice.Create()))
