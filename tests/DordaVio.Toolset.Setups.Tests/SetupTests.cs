@@ -82,7 +82,10 @@ namespace DordaVio.Toolset.Setups.Tests
         [Fact]
         public void EmptyAndDuplicateChannelNamesGiveTheirValidationResults()
         {
-            using (var package = new SetupPackage(NewFileName(), TestDevice.Create()))
+            var device = TestDevice.Create();
+            device.Modules.Add(new CanModule());
+            device.Modules.Add(new StreamsModule());
+            using (var package = new SetupPackage(NewFileName(), device))
             {
                 var setup = package.Setup;
                 AddChannels(setup, "4");
@@ -101,6 +104,14 @@ namespace DordaVio.Toolset.Setups.Tests
 
                 channels[1].Name = "b";
                 Assert.Empty(setup.ValidationResults.Select(result => result.Description));
+
+                // Two inputs decoded from a CAN stream name their channels after themselves, so they don't clash.
+                var stream = new CanStream(IOStreamDirection.Decode) { CanPort = new CanPorts.CanPortKey(CanModule.PortName), BaudRate = 500000 };
+                var packet = stream.Packets.Add("Inputs");
+                packet.Contents.Add("Oil", PacketContentType.AnalogVoltageInput);
+                packet.Contents.Add("Fuel", PacketContentType.AnalogVoltageInput);
+                setup.SetupNodes.OfType<StreamsNode>().Single().Streams.Add(stream);
+                Assert.DoesNotContain(duplicate, setup.ValidationResults.Select(result => result.Description));
             }
         }
 

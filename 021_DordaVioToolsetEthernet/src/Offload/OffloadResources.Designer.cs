@@ -164,7 +164,7 @@ namespace DordaVio.Toolset.Ethernet.Offload {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Offloading {0} (d0%)&#8230;.
+        ///   Looks up a localized string similar to Offloading {0} ({1:0}%)&#8230;.
         /// </summary>
         internal static string Progress_OffloadingNamePercentage {
             get {
@@ -191,7 +191,7 @@ namespace DordaVio.Toolset.Ethernet.Offload {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Processing {0} (d0%)&#8230;.
+        ///   Looks up a localized string similar to Processing {0} ({1:0}%)&#8230;.
         /// </summary>
         internal static string Progress_ProcessingNamePercentage {
             get {

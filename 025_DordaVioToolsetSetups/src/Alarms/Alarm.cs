@@ -903,7 +903,7 @@ namespace DordaVio.Toolset.Setups.Alarms
 			// Each event name is built from the EventName template with the alarm name and a
 			// suffix. All three events share s_eventBand. The events are locked, and their keys
 			// are mirrored into m_info.
-			VariableNameEvent triggered = new VariableNameEvent(s_eventBand, AlarmsResources.EventName) { Name = String.Format(CultureInfo.CurrentCulture, AlarmsResources.EventName, Name, AlarmsResources.TriggeredEventName) };
+			VariableNameEvent triggered = new VariableNameEvent(s_eventBand, AlarmsResources.TriggeredEventName) { Name = String.Format(CultureInfo.CurrentCulture, AlarmsResources.EventName, Name, AlarmsResources.TriggeredEventName) };
 			triggered.Lock();
 			s_triggeredEvent.SetValue(this, triggered);
 			m_info.TriggeredEvent = new EventKey(triggered.Name);

@@ -123,7 +123,7 @@ namespace DordaVio.Toolset.Setups.Alarms {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Event.
+        ///   Looks up a localized string similar to {0} {1}.
         /// </summary>
         public static string EventName {
             get {

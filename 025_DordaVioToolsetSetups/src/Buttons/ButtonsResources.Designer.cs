@@ -77,7 +77,7 @@ namespace DordaVio.Toolset.Setups.Buttons {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Switch.
+        ///   Looks up a localized string similar to {0} Switch.
         /// </summary>
         public static string ButtonChannelName {
             get {

@@ -587,7 +587,7 @@ namespace DordaVio.Toolset.Setups.Channels {
     }
     
     /// <summary>
-    ///   Looks up a localized string similar to Raw rate calculation error. Failed to calculate appropriate raw requirements based on.
+    ///   Looks up a localized string similar to Raw rate calculation error. Failed to calculate appropriate raw requirements based on {0}..
     /// </summary>
     public static string RateCalculationFailure {
       get {

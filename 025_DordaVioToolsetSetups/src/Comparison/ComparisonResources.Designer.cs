@@ -141,7 +141,7 @@ namespace DordaVio.Toolset.Setups.Comparison {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to gain={0}, offset={1}.
+        ///   Looks up a localized string similar to gain={1}, offset={2}, unit={0}.
         /// </summary>
         public static string CalibrationFormat {
             get {
@@ -150,7 +150,7 @@ namespace DordaVio.Toolset.Setups.Comparison {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to {0} bytes starting at {1}.
+        ///   Looks up a localized string similar to {0} bytes starting at {1}, {2}.
         /// </summary>
         public static string CanPacketDataInfoFormat {
             get {
@@ -330,7 +330,7 @@ namespace DordaVio.Toolset.Setups.Comparison {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to {0}, signed = {1}.
+        ///   Looks up a localized string similar to {0}, Start={1}, Length={2}.
         /// </summary>
         public static string MultiplexedRegionContentNameFormat {
             get {
@@ -474,7 +474,7 @@ namespace DordaVio.Toolset.Setups.Comparison {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to {0} byte(s), escape sequence defined.
+        ///   Looks up a localized string similar to {0} byte(s), {1}.
         /// </summary>
         public static string SerialStreamPacketDataInfoFormat {
             get {

@@ -138,7 +138,7 @@ namespace DordaVio.Toolset.Setups.IO {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Count.
+        ///   Looks up a localized string similar to {0} Count.
         /// </summary>
         public static string CountChannelName {
             get {
@@ -309,7 +309,7 @@ namespace DordaVio.Toolset.Setups.IO {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Frequency.
+        ///   Looks up a localized string similar to {0} Frequency.
         /// </summary>
         public static string FrequencyChannelName {
             get {
@@ -435,7 +435,7 @@ namespace DordaVio.Toolset.Setups.IO {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Last Edge Time.
+        ///   Looks up a localized string similar to {0} Last Edge Time.
         /// </summary>
         public static string LastEdgeTimeChannelName {
             get {
@@ -444,7 +444,7 @@ namespace DordaVio.Toolset.Setups.IO {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Leading Edge Time.
+        ///   Looks up a localized string similar to {0} Leading Edge Time.
         /// </summary>
         public static string LeadingEdgeTimeChannelName {
             get {
@@ -489,7 +489,7 @@ namespace DordaVio.Toolset.Setups.IO {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Millivolts per Volt.
+        ///   Looks up a localized string similar to {0} Millivolts per Volt.
         /// </summary>
         public static string MillivoltsPerVoltChannelName {
             get {
@@ -570,7 +570,7 @@ namespace DordaVio.Toolset.Setups.IO {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Pulse Duration.
+        ///   Looks up a localized string similar to {0} Pulse Duration.
         /// </summary>
         public static string PulseDurationChannelName {
             get {
@@ -588,7 +588,7 @@ namespace DordaVio.Toolset.Setups.IO {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Raw Frequency.
+        ///   Looks up a localized string similar to {0} Raw Frequency.
         /// </summary>
         public static string RawFrequencyChannelName {
             get {
@@ -615,7 +615,7 @@ namespace DordaVio.Toolset.Setups.IO {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Raw Last Edge Time.
+        ///   Looks up a localized string similar to {0} Raw Last Edge Time.
         /// </summary>
         public static string RawLastEdgeTimeChannelName {
             get {
@@ -624,7 +624,7 @@ namespace DordaVio.Toolset.Setups.IO {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Raw Leading Edge Time.
+        ///   Looks up a localized string similar to {0} Raw Leading Edge Time.
         /// </summary>
         public static string RawLeadingEdgeTimeChannelName {
             get {
@@ -633,7 +633,7 @@ namespace DordaVio.Toolset.Setups.IO {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Raw Millivolts per Volt.
+        ///   Looks up a localized string similar to {0} Raw Millivolts per Volt.
         /// </summary>
         public static string RawMillivoltsPerVoltChannelName {
             get {
@@ -642,7 +642,7 @@ namespace DordaVio.Toolset.Setups.IO {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Raw Pulse Duration.
+        ///   Looks up a localized string similar to {0} Raw Pulse Duration.
         /// </summary>
         public static string RawPulseDurationChannelName {
             get {
@@ -669,7 +669,7 @@ namespace DordaVio.Toolset.Setups.IO {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Raw Voltage.
+        ///   Looks up a localized string similar to {0} Raw Voltage.
         /// </summary>
         public static string RawVoltageChannelName {
             get {
@@ -813,7 +813,7 @@ namespace DordaVio.Toolset.Setups.IO {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Signal Level.
+        ///   Looks up a localized string similar to {0} Signal Level.
         /// </summary>
         public static string SignalLevelChannelName {
             get {
@@ -822,7 +822,7 @@ namespace DordaVio.Toolset.Setups.IO {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to State.
+        ///   Looks up a localized string similar to {0} State.
         /// </summary>
         public static string StateChannelName {
             get {
@@ -858,7 +858,7 @@ namespace DordaVio.Toolset.Setups.IO {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Trailing Edge Count.
+        ///   Looks up a localized string similar to {0} Trailing Edge Count.
         /// </summary>
         public static string TrailingEdgeCountChannelName {
             get {
@@ -876,7 +876,7 @@ namespace DordaVio.Toolset.Setups.IO {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Voltage.
+        ///   Looks up a localized string similar to {0} Voltage.
         /// </summary>
         public static string VoltageChannelName {
             get {

@@ -419,7 +419,7 @@ namespace DordaVio.Toolset.Setups.Properties {
         }
 
 		/// <summary>
-		///   Looks up a localized string.
+		///   Looks up a localized string similar to The persistence format of one or more {0} is too new, and they cannot be read or modified..
 		/// </summary>
 		public static string ErrorPersistenceVersionTooNewPlural {
 			get {
@@ -608,7 +608,7 @@ namespace DordaVio.Toolset.Setups.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to .
+        ///   Looks up a localized string similar to {0}.
         /// </summary>
         public static string NewFolderNameFragment {
             get {

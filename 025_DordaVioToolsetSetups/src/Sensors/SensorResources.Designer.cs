@@ -217,7 +217,7 @@ namespace DordaVio.Toolset.Setups.Sensors {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Zero Offset.
+        ///   Looks up a localized string similar to {0} Zero Offset.
         /// </summary>
         public static string OffsetChannelName {
             get {
@@ -226,7 +226,7 @@ namespace DordaVio.Toolset.Setups.Sensors {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Outputs.
+        ///   Looks up a localized string similar to {0} {1} Outputs.
         /// </summary>
         public static string OutputButtonGroupName {
             get {

@@ -75,7 +75,7 @@ namespace DordaVio.Toolset.Setups.Validators {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Maximum.
+        ///   Looks up a localized string similar to  (maximum {0}, current {1}).
         /// </summary>
         public static string MaximumCurrent {
             get {
@@ -84,7 +84,7 @@ namespace DordaVio.Toolset.Setups.Validators {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Minimum.
+        ///   Looks up a localized string similar to  (minimum {0}, current {1}).
         /// </summary>
         public static string MinimumCurrent {
             get {

@@ -68,7 +68,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Sensors {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Pull-down.
+        ///   Looks up a localized string similar to Pull-down ({0} ohms).
         /// </summary>
         internal static string InputTerminationInformation_PullDown {
             get {
@@ -77,7 +77,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Sensors {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Pull-up.
+        ///   Looks up a localized string similar to Pull-up ({0} ohms).
         /// </summary>
         internal static string InputTerminationInformation_PullUp {
             get {
@@ -113,7 +113,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Sensors {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Pulses / rev.
+        ///   Looks up a localized string similar to {0} Pulses / rev.
         /// </summary>
         internal static string PulsesPerRevolution {
             get {
