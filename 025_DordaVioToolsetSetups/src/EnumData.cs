@@ -47,7 +47,7 @@ namespace DordaVio.Toolset.Setups
         /// Initializes a new instance with no change notification; values outside the enumeration are invalid.
         /// </summary>
         public EnumData()
-            : this(null)
+            : base(new EnumValidation<TEnum, TSetupElement>())
         {
         }
 

@@ -6,6 +6,8 @@ namespace System.Windows.Media
 	{
 		public static Color Black => Color.FromArgb(0xff, 0x00, 0x00, 0x00);
 
+		public static Color CornflowerBlue => Color.FromArgb(0xff, 0x64, 0x95, 0xed);
+
 		public static Color Gray => Color.FromArgb(0xff, 0x80, 0x80, 0x80);
 
 		public static Color LightGray => Color.FromArgb(0xff, 0xd3, 0xd3, 0xd3);
