@@ -376,10 +376,12 @@ namespace DordaVio.Toolset.Setups
 				CollectionData.AddChangeHandler(item, Parent);
 			if (item is SetupElement element)
 			{
-				if (Parent != null)
-					element.Parent = Parent;
+				// An item of a collection that is not persisted is marked so before it is attached, so its own
+				// unsaved state (a new item's) does not mark the holder.
 				if (!m_isPersistedByParent)
 					element.SetNotPersistedByParent();
+				if (Parent != null)
+					element.Parent = Parent;
 				if (!m_isEnabled)
 					element.InternalSetIsEnabled(false);
 				if (m_setup != null)

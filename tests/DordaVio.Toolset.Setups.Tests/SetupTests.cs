@@ -20,6 +20,7 @@ namespace DordaVio.Toolset.Setups.Tests
     {
         // The kind of sensor on an analog voltage input (its type identifier is stored in setup files).
         private static readonly Guid s_analogVoltageSensor = new Guid("{C7CE95E1-FBAA-474c-AAEF-175D122CBCCB}");
+        private static readonly Guid s_digitalPushButtonSensor = new Guid("{7F73D8C9-900D-453A-B345-AAB9671E2EB7}");
 
         private static readonly ResourceManager s_resources =
             new ResourceManager("DordaVio.Toolset.Setups.Properties.Resources", typeof(Setup).Assembly);
@@ -105,7 +106,20 @@ namespace DordaVio.Toolset.Setups.Tests
                 channels[1].Name = "b";
                 Assert.Empty(setup.ValidationResults.Select(result => result.Description));
 
-                // Two inputs decoded from a CAN stream name their channels after themselves, so they don't clash.
+                // Two inputs decoded from a CAN stream, and two push button sensors, name their channels after themselves, so they don't clash.
+                var horn = (DigitalPushButtonSensor)Sensors(setup).Sensors.Add("Horn", s_digitalPushButtonSensor);
+                var pit = (DigitalPushButtonSensor)Sensors(setup).Sensors.Add("Pit", s_digitalPushButtonSensor);
+                horn.OutputName = "HornButton";
+                pit.OutputName = "PitButton";
+                Assert.Equal(new[] { "Horn", "Pit" }.Select(name => string.Format(CultureInfo.CurrentCulture, SensorResources.OutputButtonGroupName, name, string.Empty)),
+                    setup.GetResolvedResources<Channel>().OfType<MathBitFieldChannel>().Select(channel => channel.Name));
+                // Saved and reopened, the sensors come back and the setup is unchanged (their buttons' events, made on initialization, are not saved).
+                package.SaveToCurrentPackage();
+                using (var reopened = new SetupPackage(package.FileName, device))
+                {
+                    Assert.Equal(new[] { "HornButton", "PitButton" }, Sensors(reopened.Setup).Sensors.Cast<DigitalPushButtonSensor>().Select(sensor => sensor.OutputName));
+                    Assert.False(reopened.Setup.HasUnsavedChanges);
+                }
                 var stream = new CanStream(IOStreamDirection.Decode) { CanPort = new CanPorts.CanPortKey(CanModule.PortName), BaudRate = 500000 };
                 var packet = stream.Packets.Add("Inputs");
                 packet.Contents.Add("Oil", PacketContentType.AnalogVoltageInput);

@@ -203,7 +203,14 @@ namespace DordaVio.Toolset.Setups.Tests
                 ChannelRequirement.MaximumAllowedSynchronousRate = 1000;
                 Channel.NameValidationPattern = @"^[A-Za-z][A-Za-z0-9_ ]*$";
                 Channel.NameValidationFailureMessage = "A channel name starts with a letter and holds letters, digits, spaces and underscores.";
+                ButtonConfiguration.Register();
             }
+        }
+
+        /// <summary>The push button configuration of the test device, which a device's metadata registers.</summary>
+        private sealed class ButtonConfiguration : Buttons.PushButtonConfiguration
+        {
+            public static void Register() => Register(new[] { new Operation("Press", "Pressed", 1, 1) }, 1, 10);
         }
 
         /// <summary>Makes the device description of the test device (a metadata gives it as XAML; WPF-free here).</summary>
