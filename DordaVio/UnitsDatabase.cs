@@ -12,9 +12,9 @@ namespace DordaVio
     /// Every unit is defined against the base unit of its quantity: a value in the unit converts to
     /// the base unit as <c>value * gain + offset</c>. The base unit is the quantity's default unit
     /// (a rotational sensor's output in <see cref="Unit.Default"/> is in radians per second).
-    /// <see cref="Unit.None"/> (no unit chosen) stands for the base unit in look-ups and conversions;
-    /// it is a valid unit only of the user type <see cref="Quantity.None"/>, which has no units of its
-    /// own: its values carry <see cref="Unit.None"/> and are never converted.
+    /// <see cref="Unit.None"/> (no unit chosen) stands for the base unit in look-ups and conversions,
+    /// and is a valid unit of every quantity; the user type <see cref="Quantity.None"/> has no units of
+    /// its own: its values carry <see cref="Unit.None"/> and are never converted.
     /// </remarks>
     public class UnitsDatabase
     {
@@ -158,13 +158,13 @@ namespace DordaVio
         }
 
         /// <summary>
-        /// Tells whether a unit is one of the units of a quantity. <see cref="Unit.None"/> is valid
-        /// only for <see cref="Quantity.None"/>: a physical quantity needs one of its units.
+        /// Tells whether a unit is one of the units of a quantity. <see cref="Unit.None"/>, the base
+        /// unit, is valid for every quantity, as the channels an input or sensor builds in it are.
         /// </summary>
         public bool IsValidUnit(Quantity quantity, Unit unit)
         {
             QuantityInfo info = GetQuantity(quantity);
-            return info.Units.Length == 0 ? unit == Unit.None : info.Units.Any(u => u.Unit == unit);
+            return unit == Unit.None || info.Units.Any(u => u.Unit == unit);
         }
 
         /// <summary>

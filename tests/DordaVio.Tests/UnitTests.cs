@@ -32,7 +32,7 @@ namespace DordaVio.Tests
             Assert.Equal(2.5, s_units.Convert(2500.0, Quantity.Voltage, Unit.Millivolt), 12);
             Assert.Equal(s_units.UnitAbbr(Quantity.Voltage, Unit.Volt), s_units.UnitAbbr(Quantity.Voltage, Unit.None));
             Assert.Equal(Unit.Volt, s_units.DefaultUnit(Quantity.Voltage));
-            Assert.False(s_units.IsValidUnit(Quantity.Voltage, Unit.None));
+            Assert.True(s_units.IsValidUnit(Quantity.Voltage, Unit.None));
             // A rotational sensor's output (Hz times 4π / pulses per two revolutions) is in the default unit.
             Assert.Equal(300.0, s_units.Convert(10.0 * Math.PI, Quantity.AngularVelocity, Unit.Default, Unit.RevolutionPerMinute), 9);
         }

@@ -126,11 +126,14 @@ namespace DordaVio.Toolset.Setups.Tests
                 packet.Contents.Add("Fuel", PacketContentType.AnalogVoltageInput);
                 setup.SetupNodes.OfType<StreamsNode>().Single().Streams.Add(stream);
                 Assert.DoesNotContain(duplicate, setup.ValidationResults.Select(result => result.Description));
+                // Their voltage channels (in Unit.None, the base unit) and rates validate, and the device gives the core functionalities they and the buttons need.
+                Assert.DoesNotContain(setup.ValidationResults, result => result.Source is Channel || result.Source is ChannelRequirement
+                    || result.Source is CoreFunctionalityRequirement || result.Description == Validators.ValidatorsResources.UnitNotValidForQuantity);
             }
         }
 
         [Fact]
-        public void AMathChannelValidatesWithTheDefaultUnitOfItsQuantityAndUnitNoneOnlyWithoutAQuantity()
+        public void AMathChannelValidatesWithTheDefaultUnitOfItsQuantityAndRefusesAUnitOfAnother()
         {
             using (var package = new SetupPackage(NewFileName(), TestDevice.Create()))
             {
@@ -150,9 +153,6 @@ namespace DordaVio.Toolset.Setups.Tests
                 channel.Quantity = Quantity.Voltage;
                 Assert.Equal(Unit.Volt, channel.OutputUnit);
                 Assert.Empty(setup.ValidationResults.Select(result => result.Description));
-
-                channel.OutputUnit = Unit.None;
-                Assert.Contains(Validators.ValidatorsResources.UnitNotValidForQuantity, Errors(setup, channel));
             }
         }
 
@@ -236,7 +236,6 @@ BO_ 256 EngineData: 8 Engine
             Assert.Equal(DataType.U8, channels["Gear"].ScaledDataType);
 
             var device = TestDevice.Create();
-            device.Parameters.SystemRates.Add(1000);
             device.Modules.Add(new CanModule());
             device.Modules.Add(new StreamsModule());
             using (var package = new SetupPackage(NewFileName(), device))

@@ -87,7 +87,7 @@ namespace DordaVio.Toolset.Setups.Tests
     /// <summary>
     /// Compiles each math channel of the setup into a data set "&lt;channel&gt;.pcode" holding its calculation as
     /// the device runs it (the pcode of its evaluation tree), as a device's program node does; it gives the setup
-    /// the core functionalities of channels and math channels.
+    /// the core functionalities of channels, math channels, events and buttons.
     /// </summary>
     public sealed class MathProgramNode : DataSetProvidingSetupNode
     {
@@ -96,11 +96,17 @@ namespace DordaVio.Toolset.Setups.Tests
             CreateHiddenProperty<CoreFunctionality, MathProgramNode>(new SmartPropertyData<MathProgramNode, CoreFunctionality>());
         private static readonly SmartProperty<CoreFunctionality, MathProgramNode> s_mathChannels =
             CreateHiddenProperty<CoreFunctionality, MathProgramNode>(new SmartPropertyData<MathProgramNode, CoreFunctionality>());
+        private static readonly SmartProperty<CoreFunctionality, MathProgramNode> s_events =
+            CreateHiddenProperty<CoreFunctionality, MathProgramNode>(new SmartPropertyData<MathProgramNode, CoreFunctionality>());
+        private static readonly SmartProperty<CoreFunctionality, MathProgramNode> s_buttons =
+            CreateHiddenProperty<CoreFunctionality, MathProgramNode>(new SmartPropertyData<MathProgramNode, CoreFunctionality>());
 
         public MathProgramNode()
         {
             s_channels.SetValue(this, new CoreFunctionality(CoreFunctionality.Channels));
             s_mathChannels.SetValue(this, new CoreFunctionality(CoreFunctionality.MathChannels));
+            s_events.SetValue(this, new CoreFunctionality(CoreFunctionality.Events));
+            s_buttons.SetValue(this, new CoreFunctionality(CoreFunctionality.Buttons));
         }
 
         protected override string GetLocalizedName() => "Program";
@@ -131,7 +137,7 @@ namespace DordaVio.Toolset.Setups.Tests
         }
     }
 
-    /// <summary>A device module of a test device with a CAN bus: its CAN port, which receives, and CAN stream decoding.</summary>
+    /// <summary>A device module of a test device with a CAN bus: its CAN port, which receives, CAN stream decoding and virtual analog voltage inputs decoded from it.</summary>
     public sealed class CanModule : DeviceModule
     {
         public const string PortName = "CAN1";
@@ -144,11 +150,14 @@ namespace DordaVio.Toolset.Setups.Tests
                 CreateHiddenProperty<CanPorts.CanPort, CanNode>(new SmartPropertyData<CanNode, CanPorts.CanPort>());
             private static readonly SmartProperty<CoreFunctionality, CanNode> s_decoding =
                 CreateHiddenProperty<CoreFunctionality, CanNode>(new SmartPropertyData<CanNode, CoreFunctionality>());
+            private static readonly SmartProperty<CoreFunctionality, CanNode> s_analogInputDecoding =
+                CreateHiddenProperty<CoreFunctionality, CanNode>(new SmartPropertyData<CanNode, CoreFunctionality>());
 
             public CanNode()
             {
                 s_port.SetValue(this, new Port());
                 s_decoding.SetValue(this, new CoreFunctionality(CoreFunctionality.CanStreamDecode));
+                s_analogInputDecoding.SetValue(this, new CoreFunctionality(CoreFunctionality.VirtualAnalogVoltageInputDecodeOverCan));
             }
 
             protected override string GetLocalizedName() => "CAN";
@@ -219,7 +228,7 @@ namespace DordaVio.Toolset.Setups.Tests
             EnsureMetadata();
             var device = new Device { Name = "TestLogger", MetadataName = "TestLogger", MetadataVersion = 1 };
             device.Parameters = new DeviceParameters { DataSetContainingSetupGuid = "Setup.guid" };
-            foreach (var rate in new[] { 1, 10, 100 })
+            foreach (var rate in new[] { 1, 10, 100, 1000 })
                 device.Parameters.SystemRates.Add(rate);
             device.Modules.Add(new MathModule());
             device.Modules.Add(new SensorsModule());

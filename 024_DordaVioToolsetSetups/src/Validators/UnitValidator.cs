@@ -30,9 +30,8 @@ namespace DordaVio.Toolset.Setups.Validators
       ValidationResult result = null;
       var quantity = m_getQuantity(parent);
 
-      // The units database decides: Unit.None (no unit, the base unit) is the one unit of the user
-      // type, as a unitless channel content or a math channel of no quantity has it, and invalid for
-      // every physical quantity.
+      // The units database decides: Unit.None (no unit, the base unit) is valid for every quantity,
+      // as a unitless channel content, a math channel of no quantity and an input's voltage channel have it.
       if (!s_UnitsDatabase.IsValidUnit(quantity, value))
         result = new ValidationResult(parent, string.Format(CultureInfo.CurrentCulture,
           ValidatorsResources.UnitNotValidForQuantity, s_UnitsDatabase.QuantityDesc(quantity)), ValidationSeverity.Error);
