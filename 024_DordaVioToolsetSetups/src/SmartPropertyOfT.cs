@@ -179,8 +179,22 @@ namespace DordaVio.Toolset.Setups
 
 		protected internal override void SetSetup(SetupElement setupElement, Setup setup)
 		{
-			if (HasChildData(setupElement, out var data))
+			if (!HasChildData(setupElement, out var data))
+				return;
+			// The top element (the root folder), which no holder holds, is given its setup once, as the setup is opened:
+			// what its elements derive as they initialize then, on the data just read, is no change, as what is read.
+			var opening = setupElement.Parent == null;
+			if (opening)
+				SmartPropertyReading.Depth++;
+			try
+			{
 				m_data.SetDataSetup(data, setup);
+			}
+			finally
+			{
+				if (opening)
+					SmartPropertyReading.Depth--;
+			}
 		}
 
 		protected internal override bool HasChildSetupElementWithProperty(string childPropertyName)
@@ -278,8 +292,9 @@ namespace DordaVio.Toolset.Setups
 	}
 
 	/// <summary>
-	/// Counts the property reads in progress on each thread: a value set while one runs (the data of the element
-	/// being loaded, its children's included) is no change of the setup.
+	/// Counts the property reads in progress on each thread, and the opening of a setup (its elements initialized on the
+	/// data read): a value set while one runs (the data of the element being loaded, its children's included) is no change
+	/// of the setup.
 	/// </summary>
 	internal static class SmartPropertyReading
 	{

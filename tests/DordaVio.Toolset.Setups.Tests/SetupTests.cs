@@ -113,19 +113,20 @@ namespace DordaVio.Toolset.Setups.Tests
                 pit.OutputName = "PitButton";
                 Assert.Equal(new[] { "Horn", "Pit" }.Select(name => string.Format(CultureInfo.CurrentCulture, SensorResources.OutputButtonGroupName, name, string.Empty)),
                     setup.GetResolvedResources<Channel>().OfType<MathBitFieldChannel>().Select(channel => channel.Name));
-                // Saved and reopened, the sensors come back and the setup is unchanged (their buttons' events, made on initialization, are not saved).
-                package.SaveToCurrentPackage();
-                using (var reopened = new SetupPackage(package.FileName, device))
-                {
-                    Assert.Equal(new[] { "HornButton", "PitButton" }, Sensors(reopened.Setup).Sensors.Cast<DigitalPushButtonSensor>().Select(sensor => sensor.OutputName));
-                    Assert.False(reopened.Setup.HasUnsavedChanges);
-                }
                 var stream = new CanStream(IOStreamDirection.Decode) { CanPort = new CanPorts.CanPortKey(CanModule.PortName), BaudRate = 500000 };
                 var packet = stream.Packets.Add("Inputs");
                 packet.Contents.Add("Oil", PacketContentType.AnalogVoltageInput);
                 packet.Contents.Add("Fuel", PacketContentType.AnalogVoltageInput);
                 setup.SetupNodes.OfType<StreamsNode>().Single().Streams.Add(stream);
                 Assert.DoesNotContain(duplicate, setup.ValidationResults.Select(result => result.Description));
+                // Saved and reopened, the sensors come back and the setup is unchanged (their buttons' events and the stream's inputs, made on initialization, are not saved).
+                package.SaveToCurrentPackage();
+                using (var reopened = new SetupPackage(package.FileName, device))
+                {
+                    Assert.Equal(new[] { "HornButton", "PitButton" }, Sensors(reopened.Setup).Sensors.Cast<DigitalPushButtonSensor>().Select(sensor => sensor.OutputName));
+                    Assert.False(reopened.Setup.HasUnsavedChanges);
+                    Assert.False(reopened.Setup.CanUndo);
+                }
             }
         }
 
