@@ -336,9 +336,10 @@ namespace DordaVio.Toolset.Setups
 			{
 				// Each requirement checks the resource in its own validation (ValidateResource), so a change of the
 				// resource has them checked again, as adding or removing it does.
-				foreach (var requirement in CollateRequirements())
+				var requirements = CollateRequirements();
+				foreach (var requirement in requirements)
 					Setup.Revalidate(requirement);
-				var results = OnValidateRequirements(CollateRequirements());
+				var results = OnValidateRequirements(requirements);
 				if (results != null && results.Any())
 					AddErrors(results.ToList());
 			}
