@@ -70,9 +70,13 @@ namespace DordaVio.Toolset.Ethernet.Send
 
             if (m_sendTask != null)
             {
-               // Task.Dispose throws unless the task has completed, so this expects the send to
-               // have finished.
-               m_sendTask.Dispose();
+               // Task.Dispose throws unless the task has completed. The completion that leads here is
+               // posted to the dispatcher before the send delegate has returned, so a task still
+               // running is left to the collector.
+               if (m_sendTask.IsCompleted)
+               {
+                  m_sendTask.Dispose();
+               }
                m_sendTask = null;
             }
 
