@@ -36,6 +36,11 @@ namespace DordaVio.Toolset.Shell.Actions
         private BinaryWriter m_writer;
         private BinaryReader m_reader;
         /// <summary>
+        /// The action reports its states on a thread of its own: a confirmed save hands the file or the buffer over,
+        /// and the State setter changes the state and cleans up, each under this lock, so the one sees what the other did.
+        /// </summary>
+        private readonly object m_lock = new object();
+        /// <summary>
         /// Cached so that each change notification does not allocate new event arguments.
         /// </summary>
         private static readonly PropertyChangedEventArgs s_statePropertyChangedArgs = new PropertyChangedEventArgs(nameof(State));
@@ -124,25 +129,28 @@ namespace DordaVio.Toolset.Shell.Actions
                 saveWindow.Title = Resources.SaveSettingsWindowTitle;
                 if (saveWindow.ShowDialog() == true)
                 {
-                    // Open the selected library item
-                    m_writer = saveWindow.OpenFile();
-                    // If the read has already finished, the State setter ran with no writer, so
-                    // the buffer has to be copied here.
-                    if (IsCompleted)
+                    lock (m_lock)
                     {
-                        // The read operation has completed already, we can just write the stream.
-                        memoryStream.Seek(0, SeekOrigin.Begin);
-                        memoryStream.CopyTo(m_writer.BaseStream);
-                        m_writer.Close();
-                        m_writer = null;
-                        // Close the memory stream
-                        memoryStream.Dispose();
-                    }
-                    else
-                    {
-                        // The read operation has not yet completed, we will write the file
-                        // whene it is done.
-                        m_stream = memoryStream;
+                        // Open the selected library item
+                        m_writer = saveWindow.OpenFile();
+                        // If the read has already finished, the State setter ran with no writer, so
+                        // the buffer has to be copied here.
+                        if (IsCompleted)
+                        {
+                            // The read operation has completed already, we can just write the stream.
+                            memoryStream.Seek(0, SeekOrigin.Begin);
+                            memoryStream.CopyTo(m_writer.BaseStream);
+                            m_writer.Close();
+                            m_writer = null;
+                            // Close the memory stream
+                            memoryStream.Dispose();
+                        }
+                        else
+                        {
+                            // The read operation has not yet completed, we will write the file
+                            // whene it is done.
+                            m_stream = memoryStream;
+                        }
                     }
                     // Display the progress window
                     CloningProgressWindow progress = new CloningProgressWindow(this);
@@ -207,49 +215,52 @@ namespace DordaVio.Toolset.Shell.Actions
             }
             private set
             {
-                // Repeating the same state raises no notifications and performs no cleanup.
-                if (value != m_state)
+                lock (m_lock)
                 {
-                    m_state = value;
-                    // Notifies before the cleanup below, so listeners see the new state while the
-                    // files are still open.
-                    OnStateChanged(EventArgs.Empty);
-                    // When the operation completes, dispose any open streams and files
-                    switch (value)
+                    // Repeating the same state raises no notifications and performs no cleanup.
+                    if (value != m_state)
                     {
-                        case CloningState.Queued:
-                        case CloningState.Processing:
-                            // Nothing to dispose
-                            break;
-                        case CloningState.Succeeded:
-                        case CloningState.Failed:
-                            if (m_stream != null)
-                            {
-                                // Writes the buffer only on success; on failure the chosen library
-                                // file gets no device data.
-                                if (value == CloningState.Succeeded && m_writer != null)
+                        m_state = value;
+                        // Notifies before the cleanup below, so listeners see the new state while the
+                        // files are still open.
+                        OnStateChanged(EventArgs.Empty);
+                        // When the operation completes, dispose any open streams and files
+                        switch (value)
+                        {
+                            case CloningState.Queued:
+                            case CloningState.Processing:
+                                // Nothing to dispose
+                                break;
+                            case CloningState.Succeeded:
+                            case CloningState.Failed:
+                                if (m_stream != null)
                                 {
-                                    m_stream.Seek(0, SeekOrigin.Begin);
-                                    m_stream.CopyTo(m_writer.BaseStream);
+                                    // Writes the buffer only on success; on failure the chosen library
+                                    // file gets no device data.
+                                    if (value == CloningState.Succeeded && m_writer != null)
+                                    {
+                                        m_stream.Seek(0, SeekOrigin.Begin);
+                                        m_stream.CopyTo(m_writer.BaseStream);
+                                    }
+                                    m_stream.Dispose();
+                                    m_stream = null;
                                 }
-                                m_stream.Dispose();
-                                m_stream = null;
-                            }
-                            if (m_writer != null)
-                            {
-                                m_writer.Close();
-                                m_writer = null;
-                            }
-                            if (m_reader != null)
-                            {
-                                m_reader.Close();
-                                m_reader = null;
-                            }
-                            break;
-                        default:
-                            // Any new CloningState value must be added here, in IsCompleted and in
-                            // Image, or this throws.
-                            throw new UnexpectedEnumValueException(nameof(State), (int)value, typeof(CloningState));
+                                if (m_writer != null)
+                                {
+                                    m_writer.Close();
+                                    m_writer = null;
+                                }
+                                if (m_reader != null)
+                                {
+                                    m_reader.Close();
+                                    m_reader = null;
+                                }
+                                break;
+                            default:
+                                // Any new CloningState value must be added here, in IsCompleted and in
+                                // Image, or this throws.
+                                throw new UnexpectedEnumValueException(nameof(State), (int)value, typeof(CloningState));
+                        }
                     }
                 }
             }
