@@ -11,8 +11,10 @@ namespace DordaVio.Toolset.Ethernet.Tests
 {
     /// <summary>
     /// The service against the device stand-in. The stand-in's ports are fixed, so each test has
-    /// its own loopback address (127.0.0.21-29 belong to this project): no stand-in of another test,
-    /// nor one left over from a test before, answers in its place.
+    /// its own loopback address (127.0.0.20-29 belong to this project): no stand-in of another test,
+    /// nor one left over from a test before, answers in its place. A stand-in starts before the
+    /// service: its UDP ports lie in the range the system picks the service's own ports from, so a
+    /// service socket opened first may hold one of them, and the stand-in's bind then fails.
     /// </summary>
     public class EthernetServiceTests
     {
@@ -98,13 +100,11 @@ namespace DordaVio.Toolset.Ethernet.Tests
         public void DeviceThatStopsAnsweringGoesToDisconnected()
         {
             IPAddress address = IPAddress.Parse("127.0.0.25");
+            using (DeviceStandIn standIn = DeviceStandIn.Start(address))
             using (var shell = new Shell())
             {
-                EthernetDevice device;
-                using (DeviceStandIn.Start(address))
-                {
-                    device = AddAndWaitForIdle(shell, address);
-                }
+                EthernetDevice device = AddAndWaitForIdle(shell, address);
+                standIn.Dispose();
 
                 Assert.True(Shell.PumpUntil(() => device.State == DeviceStateType.Disconnected, s_timeoutSeconds));
                 Assert.False(device.IsConnected);

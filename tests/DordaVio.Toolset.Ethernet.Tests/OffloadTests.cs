@@ -48,13 +48,13 @@ namespace DordaVio.Toolset.Ethernet.Tests
                 Sta.Run(() =>
                 {
                     // The stand-in's own outing, recorded with a setup that was never sent from the Toolset; the device
-                    // runs the one sent since.
+                    // runs the one sent since. The stand-in binds its ports before the service opens its own.
+                    using (DeviceStandIn.Start(IPAddress.Parse("127.0.0.20"), new DeviceSettings { SetupIdentifier = Guid.NewGuid() }, null))
                     using (var shell = new Shell(standInMetadata: true))
                     using (SetupPackage setup = StandInMetadata.CreateSetup(Path.Combine(folder, "Setup" + MetadataPackage.FileExtensionWithPeriod), "Rpm=1000"))
-                    using (DeviceStandIn.Start(IPAddress.Parse("127.0.0.30"), new DeviceSettings { SetupIdentifier = Guid.NewGuid() }, null))
                     {
                         StandInMetadata.Compile(setup);
-                        IOuting outing = Offload(shell, IPAddress.Parse("127.0.0.30"), setup, dataFile);
+                        IOuting outing = Offload(shell, IPAddress.Parse("127.0.0.20"), setup, dataFile);
                         // The Toolset holds no PC private data set for the outing's setup, nor does the device.
                         Assert.Equal(OutingOffloadState.Error, outing.Status.State);
                         Assert.Equal(OutingError.DeviceFileReadError, outing.Status.Error);
@@ -76,7 +76,8 @@ namespace DordaVio.Toolset.Ethernet.Tests
             using (var shell = new Shell(standInMetadata: true))
             using (SetupPackage setup = StandInMetadata.CreateSetup(Path.Combine(folder, "Setup" + MetadataPackage.FileExtensionWithPeriod), "Rpm=1000", "Half=[Rpm] / 2"))
             {
-                // The device logs the setup's channels by the identifiers its compile gave them.
+                // The device logs the setup's channels by the identifiers its compile gave them (so, unlike the other
+                // tests, the stand-in, which reads its outing as it starts, starts after the service).
                 StandInMetadata.LogOuting(Path.Combine(folder, "Device"), StandInMetadata.Compile(setup));
                 using (DeviceStandIn.Start(address, new DeviceSettings { OutingFolder = Path.Combine(folder, "Device") }, null))
                 {
