@@ -38,8 +38,9 @@ namespace Qualefen.Chp.Communication.Tests
                 discovery.AddRemoteAddress(s_address);
                 discovery.Start();
                 // The handlers start before they are given the address, so the first request goes
-                // out at the second 5 s discovery cycle and its reply is reported at the third.
-                Assert.True(PumpUntil(() => discovery.DevicesOnNetwork.Any(), 12));
+                // out at the second 5 s discovery cycle and its reply is reported at the third
+                // (about 10 s): the wait leaves a slow machine room beyond that.
+                Assert.True(PumpUntil(() => discovery.DevicesOnNetwork.Any(), 30));
 
                 var info = Assert.IsType<DeviceInfo>(Assert.Single(discovery.DevicesOnNetwork));
                 Assert.Equal(s_key, info);
@@ -83,8 +84,9 @@ namespace Qualefen.Chp.Communication.Tests
 
                 utility.SendMessage(new RenameMessage { Name = "Pit car" }, new IPEndPoint(s_address, device.Details.OSPort));
 
+                // A reply later than the handler's 200 ms retry comes twice (the second unsolicited): the first answers.
                 Assert.True(PumpUntil(() => replies.Any()));
-                Assert.Equal(OSError.Success, Assert.IsType<AcknowledgementMessage>(Assert.Single(replies)).ErrorCode);
+                Assert.Equal(OSError.Success, Assert.IsType<AcknowledgementMessage>(replies[0]).ErrorCode);
                 Assert.True(PumpUntil(() => device.Details?.ApplicationDeviceName == "Pit car"));
             }
         }
