@@ -10,7 +10,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using DordaVio;
 using DordaVio.CodeLoading;
 using Qualefen.Chp.Communication;
@@ -63,6 +62,9 @@ namespace Stubs.Device
         private IList<string> m_watchChannels, m_alternateWatchChannels;
         private int m_summaryVersionSent = -1;
         private ProgramStatusResponseMessage m_programStatus = new ProgramStatusResponseMessage { Product = string.Empty, StageString = string.Empty, ErrorString = string.Empty };
+        /// <summary>What a UDP handler leaves to its thread to do once its reply is sent.</summary>
+        [ThreadStatic]
+        private static Action s_afterReply;
 
         private DeviceStandIn(IPAddress address, DeviceSettings settings, TextWriter log)
         {
@@ -215,6 +217,9 @@ namespace Stubs.Device
                         {
                             client.Send(reply, reply.Length, from);
                         }
+                        var afterReply = s_afterReply;
+                        s_afterReply = null;
+                        afterReply?.Invoke();
                     }
                     catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
                     {
@@ -418,12 +423,12 @@ namespace Stubs.Device
                         return Serialize(new GetResetTimeResponseMessage { Time = m_resetTime + m_clockOffset }.Serialize);
                     case ResetRequestMessage _:
                         // A new address is taken at the reset, as the device keeps its settings until then: it comes
-                        // back there.
+                        // back there, once this acknowledgement is sent (a fixed delay could close the port first).
                         var pendingAddress = m_pendingAddress;
                         m_pendingAddress = null;
                         if (pendingAddress != null)
                         {
-                            Task.Delay(200).ContinueWith(t => MoveTo(pendingAddress));
+                            s_afterReply = () => MoveTo(pendingAddress);
                         }
                         else
                         {
