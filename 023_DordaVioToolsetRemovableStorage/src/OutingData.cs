@@ -86,14 +86,16 @@ namespace DordaVio.Toolset.RemovableStorage
             if (result == null)
             {
                 // Once all data is read, an empty queue means the session has ended and null is
-                // returned.
+                // returned. The queue is looked at again after the check, as the last blocks may
+                // have been queued between the first look and the end of reading.
                 if (!m_haveAllDataEvent.WaitOne(TimeSpan.Zero))
                 {
                     // This wakes on a new batch or when reading ends. In the second case
                     // GetNextDataBlock can still return null.
                     m_haveMoreDataEvent.WaitOne();
-                    result = GetNextDataBlock();
                 }
+
+                result = GetNextDataBlock();
             }
 
             return result;
