@@ -18,6 +18,15 @@ namespace System.Windows.Markup
 	{
 		private const string s_clrNamespacePrefix = "clr-namespace:";
 		private const string s_assemblySeparator = ";assembly=";
+
+		/// <summary>
+		/// Taken by the stand-in's reader and writer: Mono's System.Xaml keeps XAML's own types (x:String, ...) in one
+		/// schema context that every reader and writer shares, and adds to its unguarded list of types as they are met,
+		/// so two threads reading or writing XAML at once could fail ("Collection was modified"), where WPF's reader
+		/// and writer serve several threads at once.
+		/// </summary>
+		internal static readonly object s_systemXamlLock = new object();
+
 		private readonly Dictionary<Type, XamlType> m_types = new Dictionary<Type, XamlType>();
 
 		public ClrNamespaceSchemaContext()

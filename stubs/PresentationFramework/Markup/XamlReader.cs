@@ -14,6 +14,7 @@ namespace System.Windows.Markup
 	{
 		public static object Load(Stream stream)
 		{
+			lock (ClrNamespaceSchemaContext.s_systemXamlLock)
 			using (var reader = XmlReader.Create(stream))
 			{
 				return XamlServices.Load(new XamlXmlReader(reader, new ClrNamespaceSchemaContext()));

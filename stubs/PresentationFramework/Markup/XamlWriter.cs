@@ -13,6 +13,7 @@ namespace System.Windows.Markup
 	{
 		public static void Save(object obj, XmlWriter xmlWriter)
 		{
+			lock (ClrNamespaceSchemaContext.s_systemXamlLock)
 			using (var writer = new XamlXmlWriter(xmlWriter, new ClrNamespaceSchemaContext()))
 			{
 				XamlServices.Save(writer, obj);
