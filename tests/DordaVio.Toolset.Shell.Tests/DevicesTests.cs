@@ -168,8 +168,7 @@ namespace DordaVio.Toolset.Shell.Tests
             MetadataPackage.Create(Path.Combine(root, "Other" + MetadataPackage.FileExtensionWithPeriod), otherFolder, new MetadataKey("Other", new System.Version(1, 0, 0, 0)), "Other", false, null);
             var otherPackage = FirmwarePackage.Save(otherFolder, code, "1.3.0.0", Path.Combine(root, "Other" + MetadataPackage.FileExtensionWithPeriod));
 
-            // Mono's zip reader can fail on a package while another thread reads one, as 014's code package cache does with
-            // the packages in its store as it starts: the store holds none, and the installer installs one package a run.
+            // The store starts empty, and the installer installs one package a run.
             Array.ForEach(Directory.GetFiles(Directory.CreateDirectory(s_codePackageStore).FullName), File.Delete);
             foreach (var package in new[] { standInPackage, otherPackage })
             {
