@@ -216,13 +216,17 @@ BO_ 256 EngineData: 8 Engine
  SG_ EngineSpeed : 0|16@1+ (0.25,0) [0|16383.75] ""rpm"" Dash
  SG_ Gear : 16|8@1+ (1,0) [0|8] """" Dash
  SG_ WheelSpeedFL : 32|16@1+ (0.01,0) [0|655.35] ""km/h"" Dash
+
+BO_ 512 WheelSpeeds: 8 ECU
+ SG_ WheelSpeedRL : 7|16@0+ (0.01,0) [0|655.35] ""km/h"" Logger
+ SG_ WheelSpeedRR : 23|16@0+ (0.01,0) [0|655.35] ""km/h"" Logger
 ");
             var dbc = DbcParser.Parse(dbcFile, null);
 
             var stream = CanStreamDbcConverter.FromDbc(dbc, "Engine", "From the engine", new CanStreamDbcConverterSettings(IOStreamDirection.Decode, false));
 
             Assert.Equal(IOStreamDirection.Decode, stream.Direction);
-            var packet = stream.Packets.Cast<CanPacket>().Single();
+            var packet = stream.Packets.Cast<CanPacket>().Single(p => p.Id == 256);
             Assert.Equal("EngineData", packet.Name);
             Assert.Equal(256, packet.Id);
             Assert.Equal(64, packet.Length);
@@ -235,6 +239,9 @@ BO_ 256 EngineData: 8 Engine
             // A scaled signal is a floating point channel; an unscaled one with no unit stays an integer channel.
             Assert.Equal(DataType.F32, channels["EngineSpeed"].ScaledDataType);
             Assert.Equal(DataType.U8, channels["Gear"].ScaledDataType);
+            // A big-endian signal's DBC start bit is its most significant bit; its content starts at its least significant bit.
+            var wheelSpeeds = stream.Packets.Cast<CanPacket>().Single(p => p.Id == 512).Contents.OfType<DecodeChannelContent>().ToDictionary(content => content.Name);
+            Assert.Equal(new[] { 8, 24 }, new[] { wheelSpeeds["WheelSpeedRL"].Start, wheelSpeeds["WheelSpeedRR"].Start });
 
             var device = TestDevice.Create();
             device.Modules.Add(new CanModule());

@@ -64,8 +64,9 @@ namespace DordaVio.Toolset.Setups.Streams
                     // message gives a length of 64.
                     packet.Length = 8 * (int)message.LengthBytes;
                     packet.Comment = message.Comment;
-                    // Signal start bits are copied unchanged from the DBC, so the packet must use
-                    // OSEK bit numbering to read them the same way.
+                    // Signal start bits are given in OSEK numbering (a big-endian signal starts at its
+                    // least significant bit, derived from the DBC's most significant one), so the
+                    // packet must use OSEK bit numbering to read them the same way.
                     packet.BitNumbering = CanBitNumbering.OSEK;
                     // The whole packet takes the byte order of the first enabled signal; any other
                     // signal with a different byte order is still laid out under this one.
@@ -301,7 +302,7 @@ namespace DordaVio.Toolset.Setups.Streams
         /// <param name="packetContent">The packet content.</param>
         private static void CopyPacketContentProperties(Signal signal, PacketContent packetContent)
         {
-            packetContent.Start = (int)signal.StartBit;
+            packetContent.Start = signal.StartBitFollowingEndianness;
             packetContent.Length = (int)signal.LengthBits;
             packetContent.Comment = signal.Comment;
         }
