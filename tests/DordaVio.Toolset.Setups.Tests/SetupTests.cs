@@ -83,9 +83,7 @@ namespace DordaVio.Toolset.Setups.Tests
         [Fact]
         public void EmptyAndDuplicateChannelNamesGiveTheirValidationResults()
         {
-            var device = TestDevice.Create();
-            device.Modules.Add(new CanModule());
-            device.Modules.Add(new StreamsModule());
+            var device = CanDevice();
             using (var package = new SetupPackage(NewFileName(), device))
             {
                 var setup = package.Setup;
@@ -199,8 +197,8 @@ namespace DordaVio.Toolset.Setups.Tests
             }
         }
 
-        [Fact]
-        public void DbcFileIsConvertedIntoCanStreamThatValidatesAndCompiles()
+        // Little-endian, big-endian and multiplexed messages, as a DBC file holds them.
+        private DbcFile ParseTestDbc()
         {
             var dbcFile = NewFileName(".dbc");
             File.WriteAllText(dbcFile,
@@ -220,8 +218,32 @@ BO_ 256 EngineData: 8 Engine
 BO_ 512 WheelSpeeds: 8 ECU
  SG_ WheelSpeedRL : 7|16@0+ (0.01,0) [0|655.35] ""km/h"" Logger
  SG_ WheelSpeedRR : 23|16@0+ (0.01,0) [0|655.35] ""km/h"" Logger
+
+BO_ 768 Temps: 8 ECU
+ SG_ TempSelect M : 0|8@1+ (1,0) [0|1] """" Logger
+ SG_ OilTemp m0 : 8|16@1+ (0.1,0) [0|150] ""degC"" Logger
+ SG_ WaterTemp m1 : 8|16@1+ (0.1,0) [0|150] ""degC"" Logger
+ SG_ AirTemp m1 : 24|16@1+ (0.1,0) [0|150] ""degC"" Logger
+
+BA_DEF_ BO_ ""GenMsgCycleTime"" INT 0 10000;
+BA_DEF_DEF_ ""GenMsgCycleTime"" 0;
+BA_ ""GenMsgCycleTime"" BO_ 768 10;
 ");
-            var dbc = DbcParser.Parse(dbcFile, null);
+            return DbcParser.Parse(dbcFile, null);
+        }
+
+        private static Device CanDevice()
+        {
+            var device = TestDevice.Create();
+            device.Modules.Add(new CanModule());
+            device.Modules.Add(new StreamsModule());
+            return device;
+        }
+
+        [Fact]
+        public void DbcFileIsConvertedIntoCanStreamThatValidatesAndCompiles()
+        {
+            var dbc = ParseTestDbc();
 
             var stream = CanStreamDbcConverter.FromDbc(dbc, "Engine", "From the engine", new CanStreamDbcConverterSettings(IOStreamDirection.Decode, false));
 
@@ -242,10 +264,11 @@ BO_ 512 WheelSpeeds: 8 ECU
             // A big-endian signal's DBC start bit is its most significant bit; its content starts at its least significant bit.
             var wheelSpeeds = stream.Packets.Cast<CanPacket>().Single(p => p.Id == 512).Contents.OfType<DecodeChannelContent>().ToDictionary(content => content.Name);
             Assert.Equal(new[] { 8, 24 }, new[] { wheelSpeeds["WheelSpeedRL"].Start, wheelSpeeds["WheelSpeedRR"].Start });
+            // A multiplexed message's region takes in all its multiplexed signals.
+            var region = stream.Packets.Cast<CanPacket>().Single(p => p.Id == 768).Contents.OfType<MultiplexedRegionContent>().Single();
+            Assert.Equal(new[] { 8, 32 }, new[] { region.Start, region.Length });
 
-            var device = TestDevice.Create();
-            device.Modules.Add(new CanModule());
-            device.Modules.Add(new StreamsModule());
+            var device = CanDevice();
             using (var package = new SetupPackage(NewFileName(), device))
             using (var store = new MemoryBackedDataSetStore())
             {
@@ -268,6 +291,34 @@ BO_ 512 WheelSpeeds: 8 ECU
                 Assert.Single(package.Setup.SetupNodes.OfType<StreamsNode>().Single().Streams);
                 Assert.False(package.Setup.HasUnsavedChanges);
                 Assert.False(package.Setup.CanUndo);
+            }
+        }
+
+        [Fact]
+        public void DbcFileConvertedForEncodingSendsTheChannelsNamedAfterItsSignals()
+        {
+            var dbc = ParseTestDbc();
+            var decode = CanStreamDbcConverter.FromDbc(dbc, "Engine", "From the engine", new CanStreamDbcConverterSettings(IOStreamDirection.Decode, false));
+            var encode = CanStreamDbcConverter.FromDbc(dbc, "Dash", "To the dash", new CanStreamDbcConverterSettings(IOStreamDirection.Encode, false));
+
+            var packet = encode.Packets.Cast<CanPacket>().Single(p => p.Id == 256);
+            Assert.Equal(new[] { "EngineSpeed", "Gear", "WheelSpeedFL" }, packet.Contents.OfType<EncodeChannelContent>().Select(content => content.Channel.Name).OrderBy(name => name));
+
+            using (var package = new SetupPackage(NewFileName(), CanDevice()))
+            using (var store = new MemoryBackedDataSetStore())
+            {
+                foreach (var stream in new[] { decode, encode })
+                {
+                    stream.CanPort = new CanPorts.CanPortKey(CanModule.PortName);
+                    stream.BaudRate = 500000;
+                    package.Setup.SetupNodes.OfType<StreamsNode>().Single().Streams.Add(stream);
+                }
+                Assert.Empty(package.Setup.ValidationResults.Where(result => result.Severity == ValidationSeverity.Error).Select(result => result.Description));
+                package.SaveToCurrentPackage();
+
+                var success = false;
+                SetupCompiler.CompileSetup(package.Setup, store, null, ref success);
+                Assert.True(success);
             }
         }
 

@@ -137,7 +137,7 @@ namespace DordaVio.Toolset.Setups.Tests
         }
     }
 
-    /// <summary>A device module of a test device with a CAN bus: its CAN port, which receives, CAN stream decoding and virtual analog voltage inputs decoded from it.</summary>
+    /// <summary>A device module of a test device with a CAN bus: its CAN port, which receives and sends, CAN stream decoding and encoding (multiplexed too) and virtual analog voltage inputs decoded from it.</summary>
     public sealed class CanModule : DeviceModule
     {
         public const string PortName = "CAN1";
@@ -152,12 +152,21 @@ namespace DordaVio.Toolset.Setups.Tests
                 CreateHiddenProperty<CoreFunctionality, CanNode>(new SmartPropertyData<CanNode, CoreFunctionality>());
             private static readonly SmartProperty<CoreFunctionality, CanNode> s_analogInputDecoding =
                 CreateHiddenProperty<CoreFunctionality, CanNode>(new SmartPropertyData<CanNode, CoreFunctionality>());
+            private static readonly SmartProperty<CoreFunctionality, CanNode> s_multiplexedDecoding =
+                CreateHiddenProperty<CoreFunctionality, CanNode>(new SmartPropertyData<CanNode, CoreFunctionality>());
+            private static readonly SmartProperty<CoreFunctionality, CanNode> s_encoding =
+                CreateHiddenProperty<CoreFunctionality, CanNode>(new SmartPropertyData<CanNode, CoreFunctionality>());
+            private static readonly SmartProperty<CoreFunctionality, CanNode> s_multiplexedEncoding =
+                CreateHiddenProperty<CoreFunctionality, CanNode>(new SmartPropertyData<CanNode, CoreFunctionality>());
 
             public CanNode()
             {
                 s_port.SetValue(this, new Port());
                 s_decoding.SetValue(this, new CoreFunctionality(CoreFunctionality.CanStreamDecode));
                 s_analogInputDecoding.SetValue(this, new CoreFunctionality(CoreFunctionality.VirtualAnalogVoltageInputDecodeOverCan));
+                s_multiplexedDecoding.SetValue(this, new CoreFunctionality(CoreFunctionality.MultiplexedCanStreamDecode));
+                s_encoding.SetValue(this, new CoreFunctionality(CoreFunctionality.CanStreamEncode));
+                s_multiplexedEncoding.SetValue(this, new CoreFunctionality(CoreFunctionality.MultiplexedCanStreamEncode));
             }
 
             protected override string GetLocalizedName() => "CAN";
@@ -168,7 +177,7 @@ namespace DordaVio.Toolset.Setups.Tests
         private sealed class Port : CanPorts.CanPort
         {
             public Port()
-                : base(PortName, new[] { 500000, 1000000 }, CanPorts.CanPortDataDirections.Receive, 16, CanPorts.CanPortTermination.Configurable, "CAN bus 1")
+                : base(PortName, new[] { 500000, 1000000 }, CanPorts.CanPortDataDirections.TransmitAndReceive, 16, CanPorts.CanPortTermination.Configurable, "CAN bus 1")
             {
             }
         }

@@ -184,6 +184,9 @@ namespace DordaVio.Toolset.Setups.Streams
                         }
 
                         AddChannel(settings, signal, muxSequence.Contents);
+                        // Adding the channel computed the region's bounds before its start and
+                        // length were copied, so they are computed again now.
+                        packet.UpdateRegionBounds(mainDataRegion);
                         break;
                     default:
                         throw new UnexpectedEnumValueException("signal.MuxType", (int)signal.MuxType, typeof(MuxType));

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Globalization;
 using System.Linq;
+using DordaVio.Toolset.Setups.Channels;
 
 namespace DordaVio.Toolset.Setups.Streams
 {
@@ -106,6 +107,12 @@ namespace DordaVio.Toolset.Setups.Streams
 					break;
 				case MultiplexedRegionContent region:
 					region.Name = name;
+					break;
+				case EncodeChannelContent encodeChannel:
+					encodeChannel.Channel = new ChannelKey(name);
+					break;
+				case EncodeBitFieldChannelContent encodeBitFieldChannel:
+					encodeBitFieldChannel.Channel = new ChannelKey(name);
 					break;
 			}
 		}
