@@ -31,7 +31,7 @@ namespace Qualefen.AdditionalFileInstaller
 		private static void InstallFiles(string directory)
 		{
 			foreach (var file in Directory.GetFiles(directory, "*", SearchOption.AllDirectories)
-				.Where(file => !s_excludedFileExtensions.Contains(Path.GetExtension(file))))
+				.Where(file => !s_excludedFileExtensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase)))
 			{
 				// The comparison is case-sensitive, so ".ZIP" is treated as an ordinary file.
 				if (Path.GetExtension(file) == s_zipExtension)
@@ -42,7 +42,7 @@ namespace Qualefen.AdditionalFileInstaller
 						{
 							// Excluded kinds are filtered inside archives too, so an archive
 							// cannot bring in a file that would be skipped on disk.
-							foreach (var archiveFile in archive.Entries.Where(entry => !s_excludedFileExtensions.Contains(Path.GetExtension(entry.FullName))))
+							foreach (var archiveFile in archive.Entries.Where(entry => !s_excludedFileExtensions.Contains(Path.GetExtension(entry.FullName), StringComparer.OrdinalIgnoreCase)))
 							{
 								// Directory entries have an empty Name; skipping them keeps only
 								// real files.
