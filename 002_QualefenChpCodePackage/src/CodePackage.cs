@@ -621,7 +621,12 @@ namespace Qualefen.Chp.CodePackage
             source.Position = 0;
 
             var buffer = new byte[source.Length];
-            source.Read(buffer, 0, buffer.Length);
+            int offset = 0;
+            int read;
+            while (offset < buffer.Length && (read = source.Read(buffer, offset, buffer.Length - offset)) > 0)
+            {
+                offset += read;
+            }
 
             return new MemoryStream(buffer, false);
         }
