@@ -41,8 +41,7 @@ namespace Qualefen.Chp.CodePackage
                 var duplicateDependencies = m_dependencies.Content.GroupBy(d => d.Name).Where(g => g.Count() > 1).SelectMany(g => g);
                 if (duplicateDependencies.Any())
                 {
-                    // The code file may be null here; DependencyValidator, however, dereferences
-                    // it if a name is empty.
+                    // The code file may be null here, as in DependencyValidator.
                     string header = string.Format(CultureInfo.CurrentCulture, "CodeFile with DisplayName \"{0}\" contains duplicate Dependencies:", m_codeFile != null ? m_codeFile.DisplayName : string.Empty);
                     StringBuilder messageBuilder = new StringBuilder(header);
 

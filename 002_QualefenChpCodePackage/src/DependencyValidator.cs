@@ -31,8 +31,8 @@ namespace Qualefen.Chp.CodePackage
             // Validate that the Dependency name has been specified
             if (string.IsNullOrEmpty(m_dependency.Name))
             {
-                // The code file must not be null when the name is empty, otherwise this throws.
-                string information = string.Format(CultureInfo.CurrentCulture, "CodeFile with DisplayName\"{0}\" contains a dependency with an empty Name property.", m_codeFile.DisplayName);
+                // The code file may be null, in which case the DisplayName is reported as empty.
+                string information = string.Format(CultureInfo.CurrentCulture, "CodeFile with DisplayName\"{0}\" contains a dependency with an empty Name property.", m_codeFile != null ? m_codeFile.DisplayName : null);
                 AddCriticalIssue(information);
             }
         }
