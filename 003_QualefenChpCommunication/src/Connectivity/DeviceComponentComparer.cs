@@ -28,9 +28,9 @@ namespace Qualefen.Chp.Communication.Connectivity
             if (obj == null)
                 throw new ArgumentNullException(nameof(obj));
 
-            return obj.Name.GetHashCode()
-                   ^ obj.VersionDescription.GetHashCode()
-                   ^ obj.Version.GetHashCode();
+            return (obj.Name?.GetHashCode() ?? 0)
+                   ^ (obj.VersionDescription?.GetHashCode() ?? 0)
+                   ^ (obj.Version?.GetHashCode() ?? 0);
         }
     }
 }
