@@ -156,7 +156,7 @@ namespace Qualefen.Chp.Communication.Discovery
         {
             if (info == null) { throw new ArgumentNullException("info"); }
 
-            info.AddValue(s_connectivityPortSerializationKey, ConnectivityEndPoint.Port);
+            info.AddValue(s_connectivityPortSerializationKey, ConnectivityEndPoint != null ? ConnectivityEndPoint.Port : IPEndPoint.MinPort);
             info.AddValue(s_ipAddressSerializationKey, IPAddress);
             info.AddValue(s_localIpAddressSerializationKey, LocalIPAddress);
             info.AddValue(s_deviceNameSerializationKey, DeviceName);
