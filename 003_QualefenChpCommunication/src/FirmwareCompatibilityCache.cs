@@ -102,6 +102,8 @@ namespace Qualefen.Chp.Communication
         /// </summary>
         private readonly IDictionary<string, FirmwareCompatibility> m_compatibility = new Dictionary<string, FirmwareCompatibility>(StringComparer.Ordinal);
 
+        private readonly object m_syncRoot = new object();
+
         private readonly string m_persistenceFilePath;
 
         private System.IO.FileSystemWatcher m_fileWatcher;
@@ -216,10 +218,13 @@ namespace Qualefen.Chp.Communication
         {
             FirmwareCompatibility value;
             // An unknown name maps to itself. A null name throws from the dictionary.
-            string compatibleName = m_compatibility.TryGetValue(firmwareName, out value)
-                ? value.Name
-                : firmwareName;
-            return compatibleName;
+            lock (m_syncRoot)
+            {
+                string compatibleName = m_compatibility.TryGetValue(firmwareName, out value)
+                    ? value.Name
+                    : firmwareName;
+                return compatibleName;
+            }
         }
 
         /// <summary>
@@ -235,10 +240,13 @@ namespace Qualefen.Chp.Communication
             // Example: after Add("ICD_MK2", "ICD", 1.2), firmware ICD_MK2 is compatible with
             // device ICD at 1.2 or 1.5, but not at 1.1, and never with device ICD_MK2. An unmapped
             // firmware matches only a device of the same name, at any version.
-            bool isCompatible = m_compatibility.TryGetValue(firmwareName, out value)
-                ? ((value.Name == deviceName) && (value.MinimumCompatibleVersion <= deviceVersion))
-                : (firmwareName == deviceName);
-            return isCompatible;
+            lock (m_syncRoot)
+            {
+                bool isCompatible = m_compatibility.TryGetValue(firmwareName, out value)
+                    ? ((value.Name == deviceName) && (value.MinimumCompatibleVersion <= deviceVersion))
+                    : (firmwareName == deviceName);
+                return isCompatible;
+            }
         }
 
         /// <summary>
@@ -254,6 +262,8 @@ namespace Qualefen.Chp.Communication
             {
                 FirmwareCompatibility value;
 
+                lock (m_syncRoot)
+                {
                 if (m_compatibility.TryGetValue(firmwareName, out value))
                 {
                     // An existing entry keeps its first compatible name. A call naming another
@@ -272,6 +282,7 @@ namespace Qualefen.Chp.Communication
                     {
                         MinimumCompatibleVersion = version
                     };
+                }
                 }
                 // The event is raised, and the cache marked for saving, on every call with a
                 // non-empty name, whether or not the entry changed.
@@ -317,9 +328,19 @@ namespace Qualefen.Chp.Communication
         {
             // A failed or empty reload resets the cache to its defaults and raises CacheReset. The
             // startup callback is not run here.
-            if (!this.LoadCacheFromDisk())
+            lock (m_syncRoot)
             {
-                this.ClearCache();
+                try
+                {
+                    if (!this.LoadCacheFromDisk())
+                    {
+                        this.ClearCache();
+                    }
+                }
+                catch (IOException)
+                {
+                    // The file is still in use; a later change event reloads it.
+                }
             }
         }
 
