@@ -23,10 +23,10 @@ namespace Qualefen.Chp.Communication.Messages
 
         /// <summary>
         /// Accepts 1 to 255 characters; the first and last must be a letter, digit, dot or
-        /// underscore (the last may also be a hyphen), and the range " -@" in the middle class also
-        /// admits the printable characters between space and '@'.
+        /// underscore (the last may also be a hyphen), and the ranges " -." and "0-@" in the middle
+        /// class also admit the printable characters between space and '@' except '/'.
         /// </summary>
-        private static readonly Regex s_metafileNameRegex = new Regex(@"^[A-Za-z0-9\._]([A-Za-z0-9\._ -@]{0,253}[A-Za-z0-9-\._])?$");
+        private static readonly Regex s_metafileNameRegex = new Regex(@"^[A-Za-z0-9\._]([A-Za-z0-9\._ -.0-@]{0,253}[A-Za-z0-9-\._])?$");
         /// <summary>
         /// Static, so shared by every instance and every device: after the first invalid name is
         /// logged, later ones from any device are not logged for the rest of the process.
