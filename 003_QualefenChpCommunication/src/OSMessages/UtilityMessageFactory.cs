@@ -28,7 +28,7 @@ namespace Qualefen.Chp.Communication.OSMessages
             try
             {
                 // An id above int.MaxValue throws OverflowException, which the
-                // InvalidDataException catch does not handle.
+                // catch below turns into null.
                 UtilityMessageId messageId = (UtilityMessageId)checked((int)reader.Read<uint>());
 
                 switch (messageId)
@@ -86,10 +86,10 @@ namespace Qualefen.Chp.Communication.OSMessages
                         return null;
                 }
             }
-            catch (InvalidDataException)
+            catch (Exception ex) when (ex is InvalidDataException || ex is OverflowException)
             {
-                // Only InvalidDataException is turned into null. Other failures from a body read
-                // still propagate.
+                // Only InvalidDataException and OverflowException are turned into null. Other
+                // failures from a body read still propagate.
                 return null;
             }
         }
@@ -112,9 +112,9 @@ namespace Qualefen.Chp.Communication.OSMessages
                 // Consumes the id, so the reader is then positioned at the body.
                 return (UtilityMessageId)checked((int)reader.Read<uint>());
             }
-            catch (InvalidDataException)
+            catch (Exception ex) when (ex is InvalidDataException || ex is OverflowException)
             {
-                // Unreadable data maps to UtilityMessageId.None instead of throwing.
+                // Unreadable or out-of-range data maps to UtilityMessageId.None instead of throwing.
                 return UtilityMessageId.None;
             }
         }
