@@ -529,8 +529,16 @@ namespace Qualefen.Chp.Communication
                         }
                     }
 
-                    // Reset the waiting for response flag
-                    m_waitingForResponse = false;
+                    // Keep sending if a message was queued since the abort, else reset the flag
+                    if (m_waitingForResponse && m_sendQueue.Any())
+                    {
+                        m_retryCount = 0;
+                        m_socket.StartWriting();
+                    }
+                    else
+                    {
+                        m_waitingForResponse = false;
+                    }
                 }
             }
         }
