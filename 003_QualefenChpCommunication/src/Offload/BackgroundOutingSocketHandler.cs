@@ -45,6 +45,8 @@ namespace Qualefen.Chp.Communication.Offload
 
         private readonly Queue<SocketData> m_outgoingData = new Queue<SocketData>();
 
+        private static readonly System.Diagnostics.Stopwatch s_clock = System.Diagnostics.Stopwatch.StartNew();
+
         private Thread m_thread;
 
         private UdpSocket m_udpSocket;
@@ -263,6 +265,14 @@ namespace Qualefen.Chp.Communication.Offload
             }
         }
 
+        /// <summary>
+        /// Monotonic time in 100 ns ticks, offset so a request time of 0 is always due.
+        /// </summary>
+        private static long GetNowInTicks()
+        {
+            return s_clock.Elapsed.Ticks + s_requestIntervalInTicks;
+        }
+
         private static byte[] CreateBackgroundOutingRequest(bool isLittleEndian)
         {
             BackgroundOutingRequestMessage backgroundOutingRequestMessage = new BackgroundOutingRequestMessage
@@ -290,7 +300,7 @@ namespace Qualefen.Chp.Communication.Offload
         /// </summary>
         private void SendBackgroundOutingRequest(BackgroundOutingConnection backgroundOutingConnection)
         {
-            backgroundOutingConnection.RequestTimeInTicks = DateTime.Now.Ticks;
+            backgroundOutingConnection.RequestTimeInTicks = GetNowInTicks();
             backgroundOutingConnection.OutstandingRequests++;
 
             byte[] data = CreateBackgroundOutingRequest(backgroundOutingConnection.IsLittleEndian);
@@ -384,7 +394,7 @@ namespace Qualefen.Chp.Communication.Offload
 
                 if (!terminate)
                 {
-                    long now = DateTime.Now.Ticks;
+                    long now = GetNowInTicks();
 
                     lock (m_backgroundOutingConnections)
                     {
