@@ -361,6 +361,7 @@ namespace Qualefen.Chp.FirmwareUpdate
                     endPoint = m_endPoint;
                 }
                 AddLogEntry(Severity.Debug, "Connecting to: " + endPoint.ToString());
+                StartTimer();
                 m_codeLoader.SendStream(endPoint, nextPayload.Source, nextPayload.Target, nextPayload.Section);
                 // The progress handler only accepts events in WaitingForFileRequest or
                 // TransferringFile, so this step must be set before any transfer progress is
