@@ -95,8 +95,8 @@ namespace Qualefen.Chp.FirmwareUpdate
                         if (startInfo.Verbs.Contains(startInfo.Verb))
                             using (var process = new Process { StartInfo = startInfo })
                             {
-                                process.Start();
-                                process.WaitForExit();
+                                if (process.Start())
+                                    process.WaitForExit();
                             }
                     }
                     catch (Win32Exception ex)
