@@ -27,6 +27,7 @@ namespace Qualefen.Chp.FirmwareUpdate
             DeviceName      = deviceName;
             RemoteEndPoint  = remoteEndPoint;
             IsConnected     = isConnected;
+            if (!isConnected) m_disconnectedWaitHandle.Set();
         }
 
         #endregion
