@@ -17,6 +17,7 @@ namespace Qualefen.Chp.FirmwareUpdate
         private readonly IDictionary<string, string> m_components           = new System.Collections.Generic.Dictionary<string, string>(StringComparer.Ordinal);
         private readonly string                      m_persistenceFilePath;
         private FileSystemWatcher                    m_fileWatcher;
+        private readonly object                      m_lock = new object();
         /// <summary>
         /// Starts dirty; only an Add, or a load that reads a non-zero count, clears it.
         /// </summary>
@@ -55,7 +56,10 @@ namespace Qualefen.Chp.FirmwareUpdate
 
         void m_fileWatcher_Changed(object sender, FileSystemEventArgs e)
         {
-            LoadCacheFromDisk();
+            lock (m_lock)
+            {
+                LoadCacheFromDisk();
+            }
         }
 
         #endregion
@@ -90,13 +94,16 @@ namespace Qualefen.Chp.FirmwareUpdate
 
                 // A dirty cache deletes its file so the next instance starts empty; otherwise the
                 // current entries are saved.
-                if (m_isCacheDirty)
+                lock (m_lock)
                 {
-                    DeleteCacheFromDisk();
-                }
-                else
-                {
-                    WriteCacheToDisk();
+                    if (m_isCacheDirty)
+                    {
+                        DeleteCacheFromDisk();
+                    }
+                    else
+                    {
+                        WriteCacheToDisk();
+                    }
                 }
             }
         }
@@ -122,9 +129,14 @@ namespace Qualefen.Chp.FirmwareUpdate
         public string ObtainComponentNameFromProductNumber(string productNumber)
         {
             string componentName;
+            bool found;
             // Returns null for an unknown product number; a null product number throws from the
             // dictionary.
-            if (!m_components.TryGetValue(productNumber, out componentName))
+            lock (m_lock)
+            {
+                found = m_components.TryGetValue(productNumber, out componentName);
+            }
+            if (!found)
             {
                 Log.Add(Severity.Warning, s_logSource,
                     "Unable to find component name information for product number {0}",
@@ -142,8 +154,11 @@ namespace Qualefen.Chp.FirmwareUpdate
                 return;
             }
 
-            m_components[productNumber] = componentName;
-            m_isCacheDirty              = false;
+            lock (m_lock)
+            {
+                m_components[productNumber] = componentName;
+                m_isCacheDirty              = false;
+            }
             OnCacheUpdated(EventArgs.Empty);
         }
 
@@ -171,8 +186,8 @@ namespace Qualefen.Chp.FirmwareUpdate
             {
                 try
                 {
-                    // The file can vanish between the Exists check and this open; that
-                    // FileNotFoundException is ignored.
+                    // The file can vanish between the Exists check and this open, or be held open
+                    // or partly written by another process; such I/O errors are ignored.
                     using (var stream = File.Open(m_persistenceFilePath, FileMode.Open, FileAccess.Read, FileShare.None))
                     {
                         if (stream.Length > 0)
@@ -198,7 +213,7 @@ namespace Qualefen.Chp.FirmwareUpdate
                         }
                     }
                 }
-                catch (FileNotFoundException)
+                catch (IOException)
                 {
                 }
             }
