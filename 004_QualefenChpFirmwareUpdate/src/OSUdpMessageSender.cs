@@ -174,6 +174,7 @@ namespace Qualefen.Chp.FirmwareUpdate
 			}
 
 			m_message = message;
+			m_signalSuccess.Reset();
 			bool success = false;
 
 			var isDisconnectedWaitHandle = deviceConnectionStatus.DisconnectedWaitHandle;
