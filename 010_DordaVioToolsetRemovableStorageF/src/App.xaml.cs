@@ -82,11 +82,10 @@ namespace DordaVio.Toolset.RemovableStorage.Formatter
 							        driveLetter, configPath, subfolder);
 							if (System.IO.File.Exists(configPath))
 							{
-								using (RootViewModel viewModel = new RootViewModel(driveLetter, configPath, subfolder))
-								{
-									this.MainWindow = new MainWindow() { DataContext = viewModel };
-									this.MainWindow.Show();
-								}
+								RootViewModel viewModel = new RootViewModel(driveLetter, configPath, subfolder);
+								this.MainWindow = new MainWindow() { DataContext = viewModel };
+								this.MainWindow.Closed += (closedSender, closedArgs) => viewModel.Dispose();
+								this.MainWindow.Show();
 							}
 							else
 							{
