@@ -173,7 +173,10 @@ namespace DordaVio.CodeLoading
                         m_retries--;
                         // After RetryCount timeouts in a row with no packet received, the transfer
                         // is aborted.
-                        Progress(this, new ProgressEventArgs((int)m_fileStream.Position, (int)m_fileStream.Length, string.Format("Retry transmitting {0}/{1} #{2} (last ack #{3})", RetryCount - m_retries, RetryCount, m_lastSend, m_lastAck)));
+                        if (Progress != null)
+                        {
+                            Progress(this, new ProgressEventArgs((int)m_fileStream.Position, (int)m_fileStream.Length, string.Format("Retry transmitting {0}/{1} #{2} (last ack #{3})", RetryCount - m_retries, RetryCount, m_lastSend, m_lastAck)));
+                        }
                         SendPacket(m_lastWrite);
                     }
                     else
@@ -191,6 +194,9 @@ namespace DordaVio.CodeLoading
         /// </summary>
         private void Reset()
         {
+            // The stream stays its provider's to dispose (CodeLoader does so at Stop), and a
+            // repeated read request gets the same stream again.
+            m_fileStream = null;
             m_lastWrite = null;
             m_lastProgressNotification = -1;
             m_lastAck = -1;
@@ -243,7 +249,7 @@ namespace DordaVio.CodeLoading
             if (client.Equals(m_client))
             {
                 var ack = new TftpAck(reader);
-                if (Verbose)
+                if (Verbose && IsSending && Progress != null)
                 {
                     Progress(this, new ProgressEventArgs((int)m_fileStream.Position, (int)m_fileStream.Length, string.Format("Received ack #{0}", ack.BlockNumber)));
                 }
@@ -277,7 +283,10 @@ namespace DordaVio.CodeLoading
                         {
                             // An older or duplicate ack causes the outstanding block to be sent
                             // again.
-                            Progress(this, new ProgressEventArgs((int)m_fileStream.Position, (int)m_fileStream.Length, string.Format("Transmitting repeat data #{0}", m_lastWrite.BlockNumber)));
+                            if (Progress != null)
+                            {
+                                Progress(this, new ProgressEventArgs((int)m_fileStream.Position, (int)m_fileStream.Length, string.Format("Transmitting repeat data #{0}", m_lastWrite.BlockNumber)));
+                            }
                             SendPacket(m_lastWrite);
                         }
                     }
@@ -306,12 +315,15 @@ namespace DordaVio.CodeLoading
 
             var request = new TftpRequest(reader);
 
-            Progress(this,
-                new ProgressEventArgs(0, 100,
-                    string.Format("Received read request for \"{0}\" mode {1}{2}",
-                        request.FileName,
-                        request.Mode,
-                        request.HasOptions ? " (configuring options)" : string.Empty)));
+            if (Progress != null)
+            {
+                Progress(this,
+                    new ProgressEventArgs(0, 100,
+                        string.Format("Received read request for \"{0}\" mode {1}{2}",
+                            request.FileName,
+                            request.Mode,
+                            request.HasOptions ? " (configuring options)" : string.Empty)));
+            }
 
             // Assume change of client if we get a new packet while we are not
             // expecting any
