@@ -93,6 +93,15 @@ namespace DordaVio.CalTool.EthernetCodeLoader.CodePackage
       {
          if (disposing)
          {
+            if (m_fileSystemWatcher != null)
+            {
+               m_fileSystemWatcher.Changed -= m_fileSystemWatcher_Changed;
+               m_fileSystemWatcher.Created -= m_fileSystemWatcher_Created;
+               m_fileSystemWatcher.Deleted -= m_fileSystemWatcher_Deleted;
+               m_fileSystemWatcher.Renamed -= m_fileSystemWatcher_Renamed;
+               m_fileSystemWatcher = null;
+            }
+
             // Signalling the die event ends the wait loop in CacheThreadProc, so the Join below
             // can return. Without it Join would block forever.
             if (m_dieEvent != null)
@@ -118,15 +127,6 @@ namespace DordaVio.CalTool.EthernetCodeLoader.CodePackage
             {
                m_dieEvent.Dispose();
                m_dieEvent = null;
-            }
-
-            if (m_fileSystemWatcher != null)
-            {
-               m_fileSystemWatcher.Changed -= m_fileSystemWatcher_Changed;
-               m_fileSystemWatcher.Created -= m_fileSystemWatcher_Created;
-               m_fileSystemWatcher.Deleted -= m_fileSystemWatcher_Deleted;
-               m_fileSystemWatcher.Renamed -= m_fileSystemWatcher_Renamed;
-               m_fileSystemWatcher = null;
             }
 
             // The index is written after the thread has stopped, so no rescan can change
@@ -264,11 +264,14 @@ namespace DordaVio.CalTool.EthernetCodeLoader.CodePackage
 
          // Importing a package whose title is already cached replaces it. The old entry and its
          // file are removed before the copy.
-         CodePackageData existingCodePackage = m_codePackages.FirstOrDefault(c => c.Title == title);
-         if (existingCodePackage != null)
+         lock (m_lock)
          {
-            m_codePackages.Remove(existingCodePackage);
-            FileExtensions.TryDelete(existingCodePackage.FilePath);
+            CodePackageData existingCodePackage = m_codePackages.FirstOrDefault(c => c.Title == title);
+            if (existingCodePackage != null)
+            {
+               m_codePackages.Remove(existingCodePackage);
+               FileExtensions.TryDelete(existingCodePackage.FilePath);
+            }
          }
 
          bool success = false;
