@@ -309,7 +309,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader.Device
 				if (this.DeviceInfo != null && this.DeviceInfo.IsAutoCoding) {
 					Version appVersionNumber;
 					if (Version.TryParse(this.ApplicationVersion, out appVersionNumber)) {
-						Version apptypeVersionNumber = new Version(appVersionNumber.Major, appVersionNumber.Minor, appVersionNumber.Build);
+						Version apptypeVersionNumber = appVersionNumber.Build >= 0 ? new Version(appVersionNumber.Major, appVersionNumber.Minor, appVersionNumber.Build) : new Version(appVersionNumber.Major, appVersionNumber.Minor);
 						Version modelVersionNumber = new Version(appVersionNumber.Major, 0);
 
 						components.Add(new EthernetDeviceComponent("Embedded Version", this.ApplicationVersion, null));
