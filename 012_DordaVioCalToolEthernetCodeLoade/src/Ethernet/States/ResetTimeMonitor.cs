@@ -240,10 +240,11 @@ namespace DordaVio.CalTool.EthernetCodeLoader.Ethernet.States
         {
             // Stop can null the handler between ticks. This check skips sending once the monitor
             // has stopped.
-            if (m_utilitySocketHandler != null)
+            OSUtilitySocketHandler utilitySocketHandler = m_utilitySocketHandler;
+            if (utilitySocketHandler != null)
             {
                 // Ask utility handler to attempt to send a message to remote device
-                m_utilitySocketHandler.SendMessage(new GetResetTimeMessage(),
+                utilitySocketHandler.SendMessage(new GetResetTimeMessage(),
                                                    m_device.IPEndPoints[string.Empty],
                                                    OnGetTimeSinceLastResetFailed);
             }
