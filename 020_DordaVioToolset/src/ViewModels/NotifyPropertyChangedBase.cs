@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq.Expressions;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Threading;
 
 namespace DordaVio.Toolset.ViewModels
@@ -19,6 +20,13 @@ namespace DordaVio.Toolset.ViewModels
 		/// </summary>
 		[field: NonSerialized]
 		public event PropertyChangedEventHandler PropertyChanged;
+
+		/// <summary>
+		/// Dispatcher of the thread that created the object, if it has one, used for asynchronous
+		/// notifications. FromThread creates no dispatcher for a thread that has none.
+		/// </summary>
+		[NonSerialized]
+		private readonly Dispatcher _ownerDispatcher = Dispatcher.FromThread(Thread.CurrentThread);
 
 		/// <summary>
 		/// Called when one or more property values are changed.
@@ -38,15 +46,16 @@ namespace DordaVio.Toolset.ViewModels
 
 		/// <summary>
 		/// Called when on or more property values have changed. The notification handlers
-		/// are invoked asynchronously through the current <see cref="Dispatcher"/>.
+		/// are invoked asynchronously through the creating thread's <see cref="Dispatcher"/>.
 		/// </summary>
 		protected void OnPropertyChangedAsync(PropertyChangedEventArgs args)
 		{
 			var arg = args;
-			// The dispatcher is the one for the calling thread, so handlers run on that thread's
-			// queue, not necessarily the UI thread's; if the calling thread runs no dispatcher
-			// loop the notification never fires.
-			Dispatcher.CurrentDispatcher.BeginInvoke(new Action<PropertyChangedEventArgs>(OnPropertyChanged), arg);
+			// The dispatcher is the one for the thread that created the object, so handlers run on
+			// that thread's queue; after deserialization, or when that thread had no dispatcher,
+			// the calling thread's dispatcher is used.
+			var dispatcher = _ownerDispatcher ?? Dispatcher.CurrentDispatcher;
+			dispatcher.BeginInvoke(new Action<PropertyChangedEventArgs>(OnPropertyChanged), arg);
 		}
 
 		/// <summary>
