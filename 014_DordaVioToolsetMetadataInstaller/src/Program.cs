@@ -419,9 +419,9 @@ namespace DordaVio.Toolset.MetadataInstaller
                         }
 
                         // Process the included metadata.
-                        if (codePackage.Manifest.MetadataFile != null && !usedTemporaryFolder)
+                        if (codePackage.Manifest.MetadataFile != null)
                         {
-                            usedTemporaryFolder = Research.FileExtensions.TryCreateTempFolder(out codePackageTempFolder);
+                            usedTemporaryFolder = usedTemporaryFolder || Research.FileExtensions.TryCreateTempFolder(out codePackageTempFolder);
 
                             if (usedTemporaryFolder)
                             {
@@ -634,6 +634,7 @@ namespace DordaVio.Toolset.MetadataInstaller
                     || ex is NotSupportedException
                     || ex is IOException
                     || ex is ObjectDisposedException
+                    || ex is System.ComponentModel.Win32Exception
                 )
             {
                 m_errors.Add(string.Format(CultureInfo.CurrentCulture, MetadataInstallerResources.FailedToInstallFile, filePath, ex.Message));
