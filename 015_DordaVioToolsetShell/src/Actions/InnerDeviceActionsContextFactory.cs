@@ -32,7 +32,7 @@ namespace DordaVio.Toolset.Shell.Actions
             return innerContext;
         }
 
-        private IInnerDeviceActionsContext CreateMetadataDeviceContext(IDevice device, Version minimumToolsetVersion)
+        public IInnerDeviceActionsContext CreateMetadataDeviceContext(IDevice device, Version minimumToolsetVersion)
         {
             return new InnerDeviceActionsContext(device, minimumToolsetVersion);
         }
