@@ -343,6 +343,7 @@ namespace DordaVio.Toolset.Shell
                 case MigratableSettingsOptions.Migrate:
                 case MigratableSettingsOptions.Ignore:
                     // Refresh the shell view model with the new settings.
+                    CleanUpShellViewModel();
                     CreateShellViewModel();
                     m_shellViewModel.GlobalSettings.CreateSettingsViewModels(true);
                     break;
