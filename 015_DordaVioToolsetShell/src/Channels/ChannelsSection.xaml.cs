@@ -23,6 +23,14 @@ namespace DordaVio.Toolset.Shell.Channels
 
             Loaded += this.ChannelsSection_Loaded;
             DataContextChanged += this.ChannelsSection_DataContextChanged;
+            IsVisibleChanged += this.ChannelsSection_IsVisibleChanged;
+        }
+        private void ChannelsSection_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if ( IsLoaded && IsVisible && !m_loadRequested )
+            {
+                Load();
+            }
         }
         private void ChannelsSection_Loaded(object sender, RoutedEventArgs e)
         {
@@ -48,7 +56,7 @@ namespace DordaVio.Toolset.Shell.Channels
                 }
             }
             // A new data context always needs a fresh load; if the control is hidden now, the
-            // Loaded handler picks the load up later.
+            // Loaded or IsVisibleChanged handler picks the load up later.
             m_loadRequested = false;
             if ( IsVisible )
             {
