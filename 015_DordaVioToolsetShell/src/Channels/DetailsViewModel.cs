@@ -585,7 +585,11 @@ namespace DordaVio.Toolset.Shell.Channels
 
                     // The dirty flag is set before the change notification, so a validation query
                     // raised by the notification already sees this property as edited.
-                    m_isDirty[ChannelDisplayProperty.Unit] = true;
+                    if (!IsUnitReadOnly)
+                    {
+                        m_isDirty[ChannelDisplayProperty.Unit] = true;
+                    }
+
                     m_unit = value;
                     OnPropertyChanged(s_unitPropertyChangedEventArgs);
                 }
@@ -759,7 +763,7 @@ namespace DordaVio.Toolset.Shell.Channels
                 if (m_alarmEnabled != value)
                 {
                     m_alarmEnabled = value;
-                    if (!m_autoScale.HasValue)
+                    if (!m_alarmEnabled.HasValue)
                     {
                         throw new ArgumentException(@"This property may not be set to 'null'.", nameof(value));
                     }
