@@ -18,6 +18,7 @@ namespace DordaVio.Toolset.Shell.Devices
         private bool                     m_isVisible;
         private bool                     m_isConnecting;
         private IPAddress                m_addressToAdd;
+        private IPAddress                m_connectingAddress;
 
         public AddDeviceByIpAddressViewModel(EthernetService service)
         {
@@ -72,13 +73,14 @@ namespace DordaVio.Toolset.Shell.Devices
                         m_service.Devices.CollectionChanged += m_service_Devices_CollectionChanged;
                         m_service.AuxiliaryDevices.CollectionChanged += m_service_AuxiliaryDevices_CollectionChanged;
 
-                        m_service.AddDevice(m_addressToAdd);
+                        m_connectingAddress = m_addressToAdd;
+                        m_service.AddDevice(m_connectingAddress);
                     }
                     else
                     {
                         // Cancellation and unsubscribing happen only on a true-to-false change, so
                         // a second call does nothing.
-                        m_service.CancelAddDevice(m_addressToAdd);
+                        m_service.CancelAddDevice(m_connectingAddress);
                         m_service.Devices.CollectionChanged -= m_service_Devices_CollectionChanged;
                         m_service.AuxiliaryDevices.CollectionChanged -= m_service_AuxiliaryDevices_CollectionChanged;
                     }
@@ -137,9 +139,9 @@ namespace DordaVio.Toolset.Shell.Devices
             {
                 foreach (var device in newItems.Cast<IEthernetDevice>())
                 {
-                    // m_addressToAdd cannot be null here. Add is disabled while it is null, and
+                    // m_connectingAddress cannot be null here. Add is disabled while the address is null, and
                     // handlers are attached only while connecting.
-                    if (m_addressToAdd.Equals(device.NetworkAddress))
+                    if (m_connectingAddress.Equals(device.NetworkAddress))
                     {
                         // Hiding the dialog also sets IsConnecting to false, which cancels and
                         // detaches these handlers while the event is still being raised.
