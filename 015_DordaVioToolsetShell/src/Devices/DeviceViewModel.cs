@@ -887,8 +887,16 @@ namespace DordaVio.Toolset.Shell.Devices
                 returnData.Append(": ");
                 returnData.AppendLine(component.VersionDescription);
             }
-            // Unlike OnCopyIPAddress, this clipboard write has no COMException handling.
-            Clipboard.SetText(returnData.ToString());
+            // As in OnCopyIPAddress, a COMException from the clipboard is reported to the user.
+            try
+            {
+                Clipboard.SetText(returnData.ToString());
+            }
+            catch (COMException e)
+            {
+                string message = string.Format(CultureInfo.CurrentCulture, Properties.Resources.FailedToCopyToClipboardFormat, e.Message);
+                MessageBox.Show(Application.Current.MainWindow, message, ApplicationDetails.FullApplicationTitle, MessageBoxButton.OK, MessageBoxImage.Hand);
+            }
         }
 
         #endregion
