@@ -200,6 +200,8 @@ namespace DordaVio.Toolset.Shell.Devices
         /// </summary>
         private void CreateViewModels()
         {
+            ActiveDeviceViewModel = null;
+
             foreach (var d in m_hiddenItems.OfType<IDisposable>())
                 d.Dispose();
 
@@ -565,18 +567,18 @@ namespace DordaVio.Toolset.Shell.Devices
         }
 
         /// <summary>
-        /// Only DeviceViewModel instances are matched. Any other value gives false here and -1 from
+        /// Only IDeviceViewModel instances are matched. Any other value gives false here and -1 from
         /// IndexOf.
         /// </summary>
         bool IList.Contains(object value)
         {
-            DeviceViewModel dvm = value as DeviceViewModel;
+            IDeviceViewModel dvm = value as IDeviceViewModel;
             return dvm != null && m_items.Contains(dvm);
         }
 
         int IList.IndexOf(object value)
         {
-            DeviceViewModel dvm = value as DeviceViewModel;
+            IDeviceViewModel dvm = value as IDeviceViewModel;
             if (dvm == null)
                 return -1;
             return m_items.IndexOf(dvm);
