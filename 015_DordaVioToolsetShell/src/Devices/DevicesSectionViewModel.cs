@@ -117,7 +117,7 @@ namespace DordaVio.Toolset.Shell.Devices
                     // one is not connected.
                     DeviceViewModel newActiveDeviceVM = connectedDeviceVMs.Last();
                     SelectDevice(newActiveDeviceVM);
-                    if (ActiveDeviceViewModel.IsActiveDevice)
+                    if (!newActiveDeviceVM.IsActiveDevice)
                     {
                         m_commsManager.ActiveDevice = newActiveDeviceVM.Device;
                     }
