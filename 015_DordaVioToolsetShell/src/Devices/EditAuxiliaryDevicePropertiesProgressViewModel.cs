@@ -35,6 +35,11 @@ namespace DordaVio.Toolset.Shell.Devices
         /// </summary>
         private TimeSpan m_WaitTimeBeforeReset;
 
+        /// <summary>
+        /// Indicates whether a delayed device reset is still waiting to be sent
+        /// </summary>
+        private volatile bool m_IsResetPending;
+
         #endregion
 
         #region "Constructors"
@@ -225,7 +230,7 @@ namespace DordaVio.Toolset.Shell.Devices
         {
             // This is true while any single operation is still contacting the device, so the view
             // stays busy until the last one finishes.
-            get { return this.IsRenaming || this.IsUpdatingNetworkAddress || this.IsAssociatingDevice || this.IsResettingDevice; }
+            get { return this.IsRenaming || this.IsUpdatingNetworkAddress || this.IsAssociatingDevice || this.IsResettingDevice || m_IsResetPending; }
         }
 
         /// <summary>
@@ -318,6 +323,8 @@ namespace DordaVio.Toolset.Shell.Devices
                 timer.Elapsed += OnTimer;
                 // With AutoReset off the timer fires only once, so the reset cannot be sent twice.
                 timer.AutoReset = false;
+                m_IsResetPending = true;
+                OnIsInProgressChanged();
                 timer.Start();
             }
             else
@@ -340,6 +347,8 @@ namespace DordaVio.Toolset.Shell.Devices
             // This runs on a thread-pool thread rather than the caller's thread, so the step and
             // property-change events raised by the reset arrive on that thread too.
             this.Reset();
+            m_IsResetPending = false;
+            OnIsInProgressChanged();
         }
 
         /// <summary>
