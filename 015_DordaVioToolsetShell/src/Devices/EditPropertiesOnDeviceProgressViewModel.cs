@@ -47,7 +47,7 @@ namespace DordaVio.Toolset.Shell.Devices
             m_auxiliaryDevice = device as IAuxiliaryDevice;
 
             // Prepare the renames operation
-            if (!string.IsNullOrEmpty(newId))
+            if (!string.IsNullOrEmpty(newId) && null != m_auxiliaryDevice)
             {
                 RenameDeviceOperation = new EthernetRenameDeviceOperation(newId);
                 RenameDeviceOperation.StepChanged += RenameDeviceOperation_StepChanged;
@@ -248,9 +248,8 @@ namespace DordaVio.Toolset.Shell.Devices
             // Rename the device
             if (null != RenameDeviceOperation)
             {
-                // When the device is not an IAuxiliaryDevice the rename is never started. Its
-                // operation then stays in its initial step, and if that step is Idle, IsInProgress
-                // keeps reporting true.
+                // The rename operation is only created for an IAuxiliaryDevice, so it is always
+                // started here.
                 m_auxiliaryDevice?.BeginRename(RenameDeviceOperation);
             }
 
