@@ -774,13 +774,18 @@ namespace DordaVio.Toolset.Shell.Devices
                 this.CheckingIPAddressIsFree = true;
                 // Pinging takes seconds, so it runs off the UI thread; the properties are set
                 // after the await, back on the calling context.
+                IPAddress checkedAddress = this.IPAddress;
                 bool result =
-                    await Task.Run(() => { return CanPing(this.IPAddress); });
-                // A reply means something already holds the address, so the address counts as free
-                // only when no ping succeeds.
-                this.IPAddressIsFree = !result;
+                    await Task.Run(() => { return CanPing(checkedAddress); });
                 this.CheckingIPAddressIsFree = false;
-                this.HaveCheckedIPAddressIsFree = true;
+                // A result is only shown if the address has not been edited while pinging.
+                if (checkedAddress.Equals(this.IPAddress))
+                {
+                    // A reply means something already holds the address, so the address counts as free
+                    // only when no ping succeeds.
+                    this.IPAddressIsFree = !result;
+                    this.HaveCheckedIPAddressIsFree = true;
+                }
             }
         }
 
