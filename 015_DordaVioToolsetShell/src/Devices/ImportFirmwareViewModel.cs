@@ -361,10 +361,10 @@ namespace DordaVio.Toolset.Shell.Devices
             }
 
             // Handle Metadata file
-            if (codePackage.Manifest.MetadataFile != null && !successfulCreateTemp)
+            if (codePackage.Manifest.MetadataFile != null)
             {
                 // Create temp folder
-                successfulCreateTemp = FileExtensions.TryCreateTempFolder(out folder);
+                successfulCreateTemp = successfulCreateTemp || FileExtensions.TryCreateTempFolder(out folder);
 
                 if (successfulCreateTemp)
                 {
@@ -406,7 +406,8 @@ namespace DordaVio.Toolset.Shell.Devices
                     catch (Exception ex) when (ex is ArgumentException     ||
                                                ex is NotSupportedException ||
                                                ex is IOException           ||
-                                               ex is ObjectDisposedException)
+                                               ex is ObjectDisposedException ||
+                                               ex is System.ComponentModel.Win32Exception)
                     {
                     }
                 }
