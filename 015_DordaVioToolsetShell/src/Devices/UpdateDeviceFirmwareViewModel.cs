@@ -429,17 +429,24 @@ namespace DordaVio.Toolset.Shell.Devices
                             foreach (KeyValuePair<CodeLoadingPayload, IEnumerable<DeviceComponentViewModel>> payload in CodeLoadingHelper.ProcessCodeFiles(this, Components, m_codePackage))
                                 m_payloads[payload.Key] = payload.Value.ToList();
 
-                            //Process PC files as API DLLs are not necessarily CAB files
-                            await Task.Run(() =>
+                            try
                             {
-                                CodeLoadingHelper.ProcessPCFiles(m_codePackage);
-                            });
+                                //Process PC files as API DLLs are not necessarily CAB files
+                                await Task.Run(() =>
+                                {
+                                    CodeLoadingHelper.ProcessPCFiles(m_codePackage);
+                                });
 
-                            // Update FPGA based metadata if required.
-                            await Task.Run(() =>
+                                // Update FPGA based metadata if required.
+                                await Task.Run(() =>
+                                {
+                                    ProcessMetadataFile();
+                                });
+                            }
+                            catch (Exception e)
                             {
-                                ProcessMetadataFile();
-                            });
+                                Log.Add(Severity.Warning, s_source, "Failed to process code package PC or metadata files: {0}", e);
+                            }
 
                             if (Device.IsFirmwarePackageCompatible(properties))
                             {
