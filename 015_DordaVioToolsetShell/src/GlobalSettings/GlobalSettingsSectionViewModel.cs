@@ -45,7 +45,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings
         private bool m_appClosing;
         private bool m_updatesAvailable;
         private readonly ICollectionView m_settingsView;
-        private MessageBoxResult m_previousApplySettingsResult = MessageBoxResult.Cancel;
+        private MessageBoxResult m_previousApplySettingsResult = MessageBoxResult.None;
 
         /// <summary>
         /// Create a new instance of the GlobalSettingsSectionViewModel class.
@@ -382,7 +382,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings
                     if (result == MessageBoxResult.None)
                     {
                         // A None result is replaced by the last stored answer. On the first prompt
-                        // that answer defaults to Cancel, which blocks the shutdown.
+                        // that answer defaults to None, which allows the shutdown.
                         result = m_previousApplySettingsResult;
                     }
 
