@@ -295,9 +295,18 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 
 		internal SourceViewModel()
 		{
-			// The static event keeps a reference to this instance for as long as the subscription
-			// lasts. Each port change marks results stale and notifies this instance's listeners.
-			SerialRadio.AvailableSerialPortsChanged += SerialRadio_AvailableSerialPortsChanged;
+			// The static event holds only a weak reference to this instance, so a discarded view
+			// model can be collected. While this instance is alive, each port change marks results
+			// stale and notifies this instance's listeners.
+			WeakReference weakThis = new WeakReference(this);
+			SerialRadio.AvailableSerialPortsChanged += (sender, e) =>
+			{
+				SourceViewModel target = weakThis.Target as SourceViewModel;
+				if (target != null)
+				{
+					target.SerialRadio_AvailableSerialPortsChanged(sender, e);
+				}
+			};
 		}
 
 		#endregion // Class Constructors
