@@ -546,6 +546,10 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
                         prev.ConnectionIsUnique = false;
                         next.ConnectionIsUnique = false;
                     }
+                    else
+                    {
+                        next.ConnectionIsUnique = true;
+                    }
                     prev = next;
                 }
             }
@@ -670,7 +674,10 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
                 {
                     // A zero result between two distinct instances is what marks the list as
                     // containing duplicates. Comparing an instance with itself is not counted.
-                    HasDuplicates = !ReferenceEquals(x, y);
+                    if (!ReferenceEquals(x, y))
+                    {
+                        HasDuplicates = true;
+                    }
                 }
                 return result;
             }
