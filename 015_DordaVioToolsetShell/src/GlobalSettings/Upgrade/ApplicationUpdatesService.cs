@@ -453,7 +453,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade
                     bool shuttingDown = false;
                     if (WaitForDeviceUpdatesToComplete() && WaitForDevicesToBeIdle())
                     {
-                        s_dispatcher.Invoke(new Action(() =>
+                        DispatcherOperation operation = s_dispatcher.BeginInvoke(new Action(() =>
                         {
                             if ((IsDisposed == false) && m_closeAllOpenSetups())
                             {
@@ -462,6 +462,15 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade
                                 shuttingDown = true;
                             }
                         }));
+
+                        DispatcherOperationStatus status;
+                        while ((status = operation.Wait(TimeSpan.FromMilliseconds(s_busyCheckDelayMs))) == DispatcherOperationStatus.Pending || status == DispatcherOperationStatus.Executing)
+                        {
+                            if (m_cancel.WaitOne(0))
+                            {
+                                operation.Abort();
+                            }
+                        }
                     }
 
                     if (shuttingDown == false)
