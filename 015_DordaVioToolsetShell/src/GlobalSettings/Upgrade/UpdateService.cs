@@ -606,7 +606,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade
 
                 // Starts the file only if its registered handler offers the Open verb; otherwise
                 // nothing happens.
-                if (psi.Verbs.Contains(psi.Verb))
+                if (psi.Verbs.Contains(psi.Verb, StringComparer.OrdinalIgnoreCase))
                 {
                     try
                     {
