@@ -111,7 +111,7 @@ namespace DordaVio.Toolset.Shell.MigratableSettings
             {
                 // Searches recursively, so scripts in nested subfolders also end up under the same
                 // top-level folder or file name.
-                files = Directory.EnumerateFiles(sourceFolderPath, string.Format(CultureInfo.InvariantCulture, "*.{0}", fileExtension), SearchOption.AllDirectories);
+                files = Directory.EnumerateFiles(sourceFolderPath, string.Format(CultureInfo.InvariantCulture, "*.{0}", fileExtension), SearchOption.AllDirectories).ToList();
             }
             catch (Exception exp) when (
                 exp is PathTooLongException ||
@@ -267,6 +267,9 @@ namespace DordaVio.Toolset.Shell.MigratableSettings
                     member.ShouldMigrate = shouldMigrate;
                 }
                 m_updatingChildSettings = false;
+
+                ValidateUniqueMembers();
+                OnValidate();
             }
 
             base.OnShouldMigrateChanged();
@@ -302,6 +305,7 @@ namespace DordaVio.Toolset.Shell.MigratableSettings
                 }
 
                 ValidateUniqueMembers();
+                OnValidate();
             }
         }
 
