@@ -421,6 +421,11 @@ namespace DordaVio.Toolset.Shell.Offload
                         // card.
                         SelectedDevice = currentDrive;
                     }
+                    else
+                    {
+                        m_rluFilePath = Path.Combine(Folder, DeviceConfigurationCollection.FileName);
+                        HasExistingDeviceConfigurations = File.Exists(m_rluFilePath);
+                    }
 
                     UpdateConfirmCommand();
                 }
@@ -596,7 +601,7 @@ namespace DordaVio.Toolset.Shell.Offload
             try
             {
                 m_deviceConfigurationCollection.Import(deviceConfigurationFilePath);
-                HasExistingDeviceConfigurations = true;
+                HasExistingDeviceConfigurations = SelectedDevice != null && File.Exists(m_rluFilePath);
             }
             catch (XmlException)
             {
