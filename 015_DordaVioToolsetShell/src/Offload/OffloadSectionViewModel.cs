@@ -350,6 +350,7 @@ namespace DordaVio.Toolset.Shell.Offload
 					case NotifyCollectionChangedAction.Reset:
 						// Remove all instances
 						var removableDevice = m_hookedUpRemovableDevices.SingleOrDefault(d => d.Files == sender);
+						if (removableDevice == null) break;
 						// On Reset the files are found by device rather than taken from the event,
 						// because Reset carries no OldItems; the view models of the device whose
 						// Files raised the event are gathered first and only then removed.
@@ -419,9 +420,16 @@ namespace DordaVio.Toolset.Shell.Offload
 				}
 
 				m_offloadableItems.Clear();
+				m_selectedOffloadViewModel = null;
+				SelectedOuting = null;
 				AddConnectedDevices(m_commsManager.ConnectedDevices);
-				// Files of devices already in m_hookedUpRemovableDevices are not added back here,
-				// as Contains skips those devices.
+				// Devices are unhooked first so that their files are added back by the hookup below.
+				foreach (var removableDevice in m_hookedUpRemovableDevices)
+				{
+					removableDevice.Files.CollectionChanged -= removableDevice_Files_CollectionChanged;
+				}
+
+				m_hookedUpRemovableDevices.Clear();
 				HookupRemovableStorageDevices(m_removableStorageManager.Devices);
 			});
 		}
