@@ -241,6 +241,12 @@ namespace DordaVio.Toolset.Shell.Setup
                     // checks the new path even when loading throws.
                     m_selectedMergeFilePath = value;
 
+                    if (m_mergeFile != null)
+                    {
+                        m_mergeFile.Dispose();
+                        m_mergeFile = null;
+                    }
+
                     try
                     {
                         using (new OverrideCursor(Cursors.Wait))
@@ -390,9 +396,15 @@ namespace DordaVio.Toolset.Shell.Setup
                 AddError(s_selectedMergeFilePathPropertyName, SetupResources.Error_SelectedMergeFileDoesNotExist);
                 ShowCreationDate = false;
             }
+            else if (m_mergeFile == null)
+            {
+                AddError(s_selectedMergeFilePathPropertyName, string.Format(CultureInfo.CurrentCulture, SetupResources.Error_FailedToOpenMergeFile, m_selectedMergeFilePath));
+                ShowCreationDate = false;
+            }
             else if (m_metadataKey.MetadataName != m_mergeFile.MetadataName ||
                 m_metadataKey.MetadataVersion.Major < m_mergeFile.MetadataMajorVersion ||
-                m_metadataKey.MetadataVersion.Minor < m_mergeFile.MetadataMinorVersion)
+                (m_metadataKey.MetadataVersion.Major == m_mergeFile.MetadataMajorVersion &&
+                m_metadataKey.MetadataVersion.Minor < m_mergeFile.MetadataMinorVersion))
             {
                 AddError(s_selectedMergeFilePathPropertyName,
                     string.Format(CultureInfo.CurrentCulture, SetupResources.Error_MergeFileIncompatible, SetupName, m_metadataKey.MetadataName, m_metadataKey.MetadataVersion.Major, m_metadataKey.MetadataVersion.Minor, m_mergeFile.MetadataName, m_mergeFile.MetadataMajorVersion, m_mergeFile.MetadataMinorVersion));
@@ -411,6 +423,7 @@ namespace DordaVio.Toolset.Shell.Setup
             MergeReportViewModel mergeReportVM = null;
             MergeResult mergeResult;
             SetupComparisonProperties comparisonReportPostMerge = null;
+            ISetupComparisonViewModel mergeComparison = null;
 
             try
             {
@@ -443,9 +456,9 @@ namespace DordaVio.Toolset.Shell.Setup
                                 setup.FilePath,
                                 setup.IsReadOnly);
 
-                            // The comparison is disposed when this block ends, whatever the
+                            // The comparison is disposed in the finally block, whatever the
                             // outcome.
-                            using (ISetupComparisonViewModel mergeComparison = m_setupSectionVM.GenerateMergeReportComparison(comparisonReportPreMerge, comparisonReportPostMerge))
+                            mergeComparison = m_setupSectionVM.GenerateMergeReportComparison(comparisonReportPreMerge, comparisonReportPostMerge);
                             {
                                 if (mergeComparison.HasDifferences)
                                 {
@@ -541,6 +554,11 @@ namespace DordaVio.Toolset.Shell.Setup
             finally
             {
                 // Runs on every path, including a failed merge and an exception.
+                if (mergeComparison != null)
+                {
+                    mergeComparison.Dispose();
+                }
+
                 if (setup != null)
                 {
                     setup.Dispose();
