@@ -780,6 +780,7 @@ namespace DordaVio.Toolset.Shell.Setup.Comparison.ViewModels
 
         private void child_ChildrenAreAllSelectedForMergeChanged(object sender, EventArgs e)
         {
+            ChildrenAreAllSelectedForMergeChanged?.Invoke(this, EventArgs.Empty);
             OnPropertyChanged(new PropertyChangedEventArgs(nameof(ChildrenAreAllSelectedForMerge)));
         }
     }
