@@ -60,10 +60,10 @@ namespace DordaVio.Toolset.Shell.Setup
         /// <param name="e">The event arguments</param>
         private void ErrorTrackerView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            if (m_errorTrackerViewModel == null)
+            if (!ReferenceEquals(m_errorTrackerViewModel, e.NewValue))
             {
-                // Only the first data context is kept; later changes are ignored, so commands keep
-                // targeting the first view model. The cast throws if the new context is not an
+                // Each new data context replaces the kept view model, so commands target the
+                // current view model. The cast throws if the new context is not an
                 // ErrorTrackerViewModel.
                 m_errorTrackerViewModel = (ErrorTrackerViewModel)e.NewValue;
             }
