@@ -648,7 +648,7 @@ namespace DordaVio.Toolset.Shell.Setup
         {
             // The first in-use element from GetAncestors(false) becomes the target. When there is
             // none, navigation goes to no element and the NothingSelected page.
-            if (this.RootElement.InUse)
+            if (!this.RootElement.InUse)
             {
                 var navigated = false;
                 foreach (var element in this.RootElement.GetAncestors(false))
@@ -719,13 +719,9 @@ namespace DordaVio.Toolset.Shell.Setup
                 this.m_currentElement = setupElement;
                 this.OnCurrentElementChanged(EventArgs.Empty);
 
-                // Without an explicit type the root view model is not rebuilt. The new element is
-                // then shown inside the previous root view model, and that one is recorded in the
-                // journal entry.
-                if (rootViewModelType != null)
-                {
-                    this.UpdateRootViewModel(rootViewModelType);
-                }
+                // Without an explicit type the root view model is chosen from the registrations,
+                // and the resulting one is recorded in the journal entry.
+                this.UpdateRootViewModel(rootViewModelType);
             }
             
             this.m_journal.RemoveForwardJournalEntriesAndPushNew(
