@@ -817,6 +817,12 @@ namespace DordaVio.Toolset.Shell.Setup
                         // just pick the first one
                         SelectedResourceKeyType = m_resourceKeyTypes.FirstOrDefault();
                     }
+
+                    if (SelectedResourceKeyType == null)
+                    {
+                        // no key type to select, so rebuild the empty list to set the title
+                        UpdateResourcesList();
+                    }
                 }
             }
         }
