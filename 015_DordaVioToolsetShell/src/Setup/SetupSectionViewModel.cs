@@ -1328,6 +1328,7 @@ namespace DordaVio.Toolset.Shell.Setup
             string newFileName;
             bool includeVersionHistory;
             bool success = false;
+            bool doChangeVersionHistory = true;
             // IsNameInUse and the length limit are handed to the dialog to validate the name the
             // user enters.
             bool validFileName = SaveAsWindow.SaveAs(Path.GetFileNameWithoutExtension(currentFilePath), setupVM.HasVersionHistory, out newFileName, out includeVersionHistory, IsNameInUse,
@@ -1343,7 +1344,6 @@ namespace DordaVio.Toolset.Shell.Setup
                 {
                     try
                     {
-                        bool doChangeVersionHistory = true;
                         if (m_setupVersionControl.AnyVersionHistory(newFileName))
                         {
                             // Means that file name entered matches a deleted file's version history.
@@ -1373,7 +1373,7 @@ namespace DordaVio.Toolset.Shell.Setup
                             m_setupRepository.AddOrSelectViewModelAsNecessary(newFilePath, true);
                             m_setupRepository.RefreshWhichSetupsAreOpen();
                         }
-                        success = true;
+                        success = doChangeVersionHistory;
                     }
                     catch (IOException ex)
                     {
@@ -1391,7 +1391,7 @@ namespace DordaVio.Toolset.Shell.Setup
                     {
                         // This also runs when an exception type not caught above propagates, so
                         // the new file and its history are removed on every failure.
-                        if (!success)
+                        if (!success && doChangeVersionHistory)
                         {
                             // Clean up any file created before an error occurred.
                             newFilePath.TryDelete();
@@ -1626,7 +1626,11 @@ namespace DordaVio.Toolset.Shell.Setup
                 var filePath = setupPackageVM.FilePath;
                 // The setup is closed before its file is changed; CloseSetup may ask to save
                 // unsaved changes first.
-                CloseSetup(setupPackageVM);
+                if (!CloseSetup(setupPackageVM))
+                {
+                    setupPackageVM = null;
+                    return;
+                }
                 setupPackageVM = null;
 
                 if (m_metadataCache.MetadataOptions.AutomaticallyUpdateMetadata)
@@ -1706,7 +1710,11 @@ namespace DordaVio.Toolset.Shell.Setup
         {
             var setupFilePath = setupPackageVM.FilePath;
             var originalSendStatus = setupPackageVM.SendStatus[string.Empty];
-            CloseSetup(setupPackageVM);
+            if (!CloseSetup(setupPackageVM))
+            {
+                setupPackageVM = null;
+                return;
+            }
             setupPackageVM = null;
 
             CapabilitiesTokenPackage token = null;
