@@ -17,7 +17,7 @@ namespace DordaVio.Toolset.Shell.Setup
                 "Tag",
                 typeof(SetupsDataGridColumn),
                 typeof(SetupsDataGridColumnTag),
-                new FrameworkPropertyMetadata(null));
+                new FrameworkPropertyMetadata(default(SetupsDataGridColumn)));
 
         /// <summary>
         /// Gets the <see cref="SetupsDataGridColumn"/> for a given <see cref="DependencyObject"/>.
