@@ -13,6 +13,7 @@ namespace DordaVio.Toolset.Shell.Watch
 		private WatchSectionContext m_context;
 		private ITelltaleService m_telltaleService;
 		private readonly NameFilter m_filter = new NameFilter();
+		private readonly List<string> m_telltaleNames = new List<string>();
 		private readonly ListCollectionView m_telltalesCollectionView;
 		private readonly Predicate<string> m_telltaleNotSelectedForDisplay;
 
@@ -26,7 +27,7 @@ namespace DordaVio.Toolset.Shell.Watch
 
 			// The cast relies on the default view of a list being a ListCollectionView, which
 			// CustomSort needs.
-			m_telltalesCollectionView = (ListCollectionView)CollectionViewSource.GetDefaultView( TelltaleNames );
+			m_telltalesCollectionView = (ListCollectionView)CollectionViewSource.GetDefaultView( m_telltaleNames );
 			m_telltalesCollectionView.Filter = IsTelltaleAvailable;
 			m_telltalesCollectionView.CustomSort = StringComparer.CurrentCulture;
 
@@ -62,6 +63,8 @@ namespace DordaVio.Toolset.Shell.Watch
 
 		public void RefreshNames()
 		{
+			m_telltaleNames.Clear();
+			m_telltaleNames.AddRange( TelltaleNames );
 			m_telltalesCollectionView.Refresh();
 		}
 
