@@ -213,7 +213,7 @@ namespace DordaVio.Toolset.Shell.Watch
 					if( !OnlyShowChannelsFromActiveDevice || ( m_context.HasActiveWatchService && m_context.AvailableChannels.ContainsKey( channelName ) ) )
 					{
 						// With diagnostics shown, only the hidden flag is checked; with them off,
-						// only the diagnostic flag is.
+						// both the diagnostic and hidden flags are.
 						if( ShowDiagnosticChannels )
 						{
 							// Hidden channels are only shown where hidden channel support is allowed.
@@ -221,7 +221,7 @@ namespace DordaVio.Toolset.Shell.Watch
 						}
 						else
 						{
-							accepted = !IsChannelDiagnostic(channelName);
+							accepted = !IsChannelDiagnostic(channelName) && ( s_allowHiddenChannels || !IsChannelHidden(channelName) );
 						}
 					}
 				}
