@@ -460,6 +460,23 @@ namespace DordaVio.Toolset.Shell.Watch.Service
                     } // if
                 } // using
             } // if
+            else if (m_watchService == null)
+            {
+                // no watch service yet, so track the requests for when one is assigned
+                foreach (WatchChannel channel in m_channelsToUnsubscribe)
+                {
+                    m_currentWatchChannels.Remove(channel);
+                } // foreach
+
+                foreach (WatchChannel channel in m_channelsToSubscribe)
+                {
+                    // check the channel not already present
+                    if (m_currentWatchChannels.Contains(channel) == false)
+                    {
+                        m_currentWatchChannels.Add(channel);
+                    } // if
+                } // foreach
+            } // else if
 
             // reset the scope
             m_inScope = false;
