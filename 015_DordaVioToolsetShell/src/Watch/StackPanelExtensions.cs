@@ -36,9 +36,9 @@ namespace DordaVio.Toolset.Shell.Watch
                 {
                     if (element.ActualWidth < initialWidth)
                     {
-                        // Pinning Width raises another SizeChanged; e.g. floor 240 with new width
-                        // 180 sets Width back to 240.
-                        element.Width = initialWidth;
+                        // Raising MinWidth raises another SizeChanged; e.g. floor 240 with new width
+                        // 180 sets MinWidth to 240, so the element may still grow beyond it.
+                        element.MinWidth = initialWidth;
                     }
                     else
                     {
