@@ -144,6 +144,7 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
 
                     // Index is -1 if the item was not in the list, which then selects the first
                     // channel when any remain.
+                    index = Math.Max(index, 0);
                     if (index <= m_watchChannels.Count - 1)
                     {
                         SelectedChannel = m_watchChannels[index];
