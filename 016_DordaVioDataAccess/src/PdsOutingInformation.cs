@@ -245,7 +245,8 @@ namespace DordaVio.DataAccess {
 
 			// remove milliseconds from time (legacy pre-Tricorder PDS file format meta data did not store ms
 			// since having this property in a pre-Tricorder PDS file causes problems we remove it
-			creationTime = DateTime.FromOADate(creationTime.ToOADate());
+			// The result has no kind, as the OLE date round trip gave, so isUtc alone decides below.
+			creationTime = new DateTime(creationTime.Ticks - (creationTime.Ticks % TimeSpan.TicksPerSecond));
 
 			// UTC input is stored as local time so that OutingCreationTime always holds local
 			// time.
