@@ -44,6 +44,7 @@ namespace DordaVio.Dbc
             }
 
             DbcFile file = new DbcFile();
+            s_attributeNameToDataType = new Dictionary<string, string>();
 
             LineCountingTextFileReader reader = new LineCountingTextFileReader(fileName, reportWarning);
 
@@ -769,7 +770,7 @@ namespace DordaVio.Dbc
                             {
                                 case "INT":
                                     int intParser;
-                                    // These TryParse calls use the current culture, unlike
+                                    // The INT check uses the current culture, unlike
                                     // Parse<T>, which uses the invariant culture.
                                     if (int.TryParse(value, out intParser))
                                     {
@@ -782,7 +783,7 @@ namespace DordaVio.Dbc
                                     break;
                                 case "FLOAT":
                                     float floatParser;
-                                    if (float.TryParse(value, out floatParser))
+                                    if (float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out floatParser))
                                     {
                                         file.AttributeDefaults[name] = value;
                                     }
@@ -1309,9 +1310,10 @@ namespace DordaVio.Dbc
         /// </summary>
         private static Regex s_definitionRegEx = new Regex(@"(\d+)|(\d+)@(\d)([+,-])");
         /// <summary>
-        /// Shared across all Parse calls because it is static, so attribute types defined by an
-        /// earlier file stay visible to later parses until overwritten by name.
+        /// Held per thread and replaced at the start of each Parse call, so attribute types
+        /// defined by an earlier file are not visible to later parses.
         /// </summary>
+        [ThreadStatic]
         private static Dictionary<string, string> s_attributeNameToDataType = new Dictionary<string, string>();
 
         #region Parsing Helpers
