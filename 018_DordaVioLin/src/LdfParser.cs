@@ -877,11 +877,12 @@ namespace DordaVio.Lin
                         if (regExMatch.Success)
                         {
                             List<ParsedLine> subSectionLines;
-                            // The block's lines are consumed here, and n is left on its closing
+                            // The block's lines are consumed here, and n is moved past its closing
                             // line for the checks that follow.
                             if (ReadSubSection(lines, ref n, out subSectionLines))
                             {
                                 ReadConfigurableFrames(node, subSectionLines);
+                                n++;
                             }
                         }
 
