@@ -138,6 +138,10 @@ namespace DordaVio.Toolset.Controls {
                 ConnectToUpdates(DataContext);
                 DataContextChanged += ItemsControlWithDetails_DataContextChanged;
 
+                if (m_connectedItems.Any()) {
+                    DisconnectFromItems(m_connectedItems.ToList());
+                }
+
                 if (Items.Any()) {
                     ConnectToItems(Items);
                 }
@@ -174,11 +178,17 @@ namespace DordaVio.Toolset.Controls {
         /// <param name="sender"></param>
         /// <param name="e"></param>
         private void ItemsControlWithDetails_Unloaded(object sender, RoutedEventArgs e) {
-            // Only the synchronizer is stopped. The manager stays attached to the control, so the
-            // next Loaded can start it again.
+            // The synchronizer is stopped and the validation subscriptions are removed. The manager
+            // stays attached to the control, so the next Loaded can start it again.
             SynchronizationManager synchronizationManager = GetSynchronizationManager(this);
             if (synchronizationManager != null && synchronizationManager.IsSynchronizing) {
                 synchronizationManager.StopSynchronizing();
+            }
+
+            DisconnectFromUpdates(DataContext);
+            DataContextChanged -= ItemsControlWithDetails_DataContextChanged;
+            if (m_connectedItems.Any()) {
+                DisconnectFromItems(m_connectedItems.ToList());
             }
         }
         #endregion
