@@ -71,11 +71,11 @@ namespace DordaVio.Toolset.Controls
                 // Every data-bound dependency property on the control is pulled back from its
                 // source. This drops any edit not yet pushed, such as text in a TextBox bound with
                 // UpdateSourceTrigger=LostFocus.
-                foreach (BindingExpression binding in TypeDescriptor.GetProperties(control)
+                foreach (BindingExpressionBase binding in TypeDescriptor.GetProperties(control)
                     .Cast<PropertyDescriptor>()
                     .Select(prop => new { prop, dp = DependencyPropertyDescriptor.FromProperty(prop) })
                     .Where(a => a.dp != null && BindingOperations.IsDataBound(control, a.dp.DependencyProperty))
-                    .Select((a) => BindingOperations.GetBindingExpression(control, a.dp.DependencyProperty)))
+                    .Select((a) => BindingOperations.GetBindingExpressionBase(control, a.dp.DependencyProperty)))
                 {
                     binding.UpdateTarget();
                 }
