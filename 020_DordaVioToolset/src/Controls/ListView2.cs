@@ -44,7 +44,9 @@ namespace DordaVio.Toolset.Controls
                     break;
                 }
 
-                original = VisualTreeHelper.GetParent(original);
+                original = original is Visual || original is System.Windows.Media.Media3D.Visual3D
+                    ? VisualTreeHelper.GetParent(original)
+                    : LogicalTreeHelper.GetParent(original);
             } while (original != null);
 
             if (clickedOnRow)
