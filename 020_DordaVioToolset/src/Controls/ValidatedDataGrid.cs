@@ -15,6 +15,12 @@ namespace DordaVio.Toolset.Controls
             // Data changes are watched only after load, and only when ItemBindingGroup has
             // validation rules.
             Loaded += ValidatedDataGrid_Loaded;
+            Unloaded += ValidatedDataGrid_Unloaded;
+        }
+        void ValidatedDataGrid_Unloaded(object sender, RoutedEventArgs e)
+        {
+            DataContextChanged -= ValidatedDataGrid_DataContextChanged;
+            DisconnectFromUpdates(DataContext);
         }
         void ValidatedDataGrid_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
@@ -53,7 +59,9 @@ namespace DordaVio.Toolset.Controls
         {
             if (ItemBindingGroup != null && ItemBindingGroup.ValidationRules.Any())
             {
+                DisconnectFromUpdates(DataContext);
                 ConnectToUpdates(DataContext);
+                DataContextChanged -= ValidatedDataGrid_DataContextChanged;
                 DataContextChanged += ValidatedDataGrid_DataContextChanged;
 
                 RunValidation();
