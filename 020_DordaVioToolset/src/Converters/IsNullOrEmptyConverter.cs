@@ -42,9 +42,9 @@ namespace DordaVio.Toolset.Converters
         /// </returns>
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            // Starts true so null and any value that is neither a string nor an IEnumerable count
-            // as null or empty.
-            bool nullOrEmpty = true;
+            // Starts true only for null, so any other value that is neither a string nor an
+            // IEnumerable counts as not null or empty.
+            bool nullOrEmpty = value == null;
 
             // Strings are tested first because a string is also IEnumerable; both paths agree, but
             // this one avoids enumerating characters.
