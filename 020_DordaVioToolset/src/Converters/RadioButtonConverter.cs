@@ -22,10 +22,9 @@ namespace DordaVio.Toolset.Converters
         /// <returns>The value.</returns>
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            // Checked when value equals the parameter once both are read as booleans; a parameter
-            // that cannot be converted to bool throws.
-            return System.Convert.ToBoolean(value, CultureInfo.CurrentCulture) ==
-                System.Convert.ToBoolean(parameter, CultureInfo.CurrentCulture);
+            // Checked when value equals the parameter, directly or by its text representation.
+            return object.Equals(value, parameter) ||
+                string.Equals(System.Convert.ToString(value, CultureInfo.InvariantCulture), System.Convert.ToString(parameter, CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
