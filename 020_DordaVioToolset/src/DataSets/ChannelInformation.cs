@@ -526,8 +526,8 @@ namespace DordaVio.Toolset.DataSets
             writer.Write(HighSpeedId);
             writer.Write(IsAvailableForWatch);
             writer.Write(IsHidden);
-            writer.Write(Description);
-            writer.Write(groupsToBits(m_groups));
+            writer.Write(Description ?? String.Empty);
+            writer.Write(groupsToBits(m_groups ?? (m_groupBits == null ? Enumerable.Empty<string>() : Groups)));
 
             return;
         }
