@@ -43,7 +43,7 @@ public static class IPAddressExtensions
         else if (addressBytes[0] == 192 && addressBytes[1] == 168)
         {
             //Class C
-            subnetMask = IPAddress.Parse("255.255.0.0");
+            subnetMask = IPAddress.Parse("255.255.255.0");
         }
         else
             //Classless
