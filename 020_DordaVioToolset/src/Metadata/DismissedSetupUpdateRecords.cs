@@ -211,12 +211,13 @@ namespace DordaVio.Toolset.Metadata
                 // been saved yet.
                 if (File.Exists(source))
                 {
-                    // Both names now point at the same record instance, so a later change through
-                    // either name alters the other in memory until the files are reloaded.
-                    m_dismissedUpdates[targetSetupName] = record;
-                    // File.Copy without overwrite throws if the target file already exists, after
-                    // the dictionary has already been updated.
-                    File.Copy(source, GetCacheFilePathFromName(targetSetupName));
+                    // File.Copy without overwrite throws if the target file already exists, before
+                    // the dictionary is updated.
+                    var target = GetCacheFilePathFromName(targetSetupName);
+                    File.Copy(source, target);
+                    // The target gets its own record read from the copied file, so a later change
+                    // through either name leaves the other untouched.
+                    m_dismissedUpdates[targetSetupName] = new DismissedSetupUpdateRecord<T>(m_equalityComparer, m_creator, target);
                 }
             }
         }
