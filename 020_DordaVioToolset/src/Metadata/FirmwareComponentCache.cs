@@ -146,7 +146,7 @@ namespace DordaVio.Toolset.Metadata
                 foreach (var kvp in m_components)
                 {
                     writer.Write(kvp.Key);
-                    writer.Write(kvp.Value);
+                    writer.Write(kvp.Value ?? String.Empty);
                 }
             }
         }
