@@ -750,8 +750,8 @@ namespace DordaVio.Toolset.Metadata
                 Version minimumVersion;
                 if (this.IsCompatible(metadataKey, out minimumVersion))
                 {
-                    var directoryUri = new Uri(m_cachedPackageFolders[metadataKey]);
-                    var contentsUri = new Uri(directoryUri, new Uri(MetadataContext.PackageContentsSubdirectoryName));
+                    var directoryUri = new Uri(Path.GetFullPath(m_cachedPackageFolders[metadataKey]) + Path.DirectorySeparatorChar);
+                    var contentsUri = new Uri(directoryUri, new Uri(MetadataContext.PackageContentsSubdirectoryName + "/", UriKind.Relative));
                     var file = new Uri(contentsUri, relativeUri);
                     stream = File.Open(file.LocalPath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 }
@@ -1035,7 +1035,7 @@ namespace DordaVio.Toolset.Metadata
             MetadataKey metadataKey = m_metadataOptions.AutomaticallyUpdateMetadata ? this.GetLatestMetadataKey(key) : key;
             if (metadataKey != null)
             {
-                minimumVersion = GetMinimumToolsetVersion(metadataKey);
+                minimumVersion = GetMinimumToolsetVersion(metadataKey) ?? new Version();
                 isCompatible = minimumVersion <= m_currentToolsetVersion;
             }
 
@@ -1218,7 +1218,7 @@ namespace DordaVio.Toolset.Metadata
                 /* Note - this check is necessary despite the check for 'MetadataContextAlreadyExistsException - the issue is that
                  * this code can be executed twice in logic for showing startup stuff, so no MetadataContextAlreadyExistsException is
                  * thrown since the MetadataContext was thrown (and set to null) before the second thread checks it. */
-                else if (!MetadataKeyEqualityComparer.Instance.Equals(key, MetadataContext.Current.Key))
+                else if (!MetadataKeyEqualityComparer.Instance.Equals(metadataKey, MetadataContext.Current.Key))
                 {
                     throw new InvalidOperationException(string.Format(System.Globalization.CultureInfo.InvariantCulture,
                         "An instance of '{0}' already exists in this AppDomain for a different metadata, or different revision of the same metadata.",
@@ -1381,7 +1381,7 @@ namespace DordaVio.Toolset.Metadata
             string preReleaseTag = null;
 
             keyForThisDirectory = (MetadataKey)m_metadataKeyFormatter.Deserialize(infoStream);
-            int fileVersion = (int)m_metadataKeyFormatter.Deserialize(infoStream);
+            int fileVersion = infoStream.Position < infoStream.Length ? (int)m_metadataKeyFormatter.Deserialize(infoStream) : 0;
             if (fileVersion > 1)
             {
                 minimumToolsetVersion = (Version)m_metadataKeyFormatter.Deserialize(infoStream);
