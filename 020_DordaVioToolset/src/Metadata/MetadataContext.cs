@@ -303,9 +303,9 @@ namespace DordaVio.Toolset.Metadata
 
 		public Stream GetStreamForCachedPackagePart(Uri relativeUri)
 		{
-			// Resolving against the root folder turns the relative URI into a local path before it
-			// is combined with the package files folder.
-			Uri relativeUri2 = new Uri(new Uri(this.m_metadataRootDirectory), relativeUri);
+			// Resolving against the package files folder turns the relative URI into a local path
+			// inside that folder.
+			Uri relativeUri2 = new Uri(new Uri(this.m_metadataFilesDirectory + Path.DirectorySeparatorChar), relativeUri);
 			string relativeFilePath = Path.Combine(this.m_metadataFilesDirectory, relativeUri2.LocalPath);
 			return this.GetStreamForCachedPackagePart(relativeFilePath);
 		}
@@ -358,14 +358,15 @@ namespace DordaVio.Toolset.Metadata
 		}
 
 		/// <summary>
-		/// Results are cached by the requested full name in a static cache, shared across
+		/// Results are cached by the requested full name and load kind in a static cache, shared across
 		/// instances. Satellite assemblies with a specific culture are never resolved here, so
 		/// resource lookup falls back to neutral resources.
 		/// </summary>
 		private Assembly ResolveAssembly(ResolveEventArgs args, bool reflectionOnly)
 		{
 			Assembly assembly;
-			bool flag = !MetadataContext.s_assemblyCache.TryGetValue(args.Name, out assembly);
+			string cacheKey = (reflectionOnly ? "reflection-only|" : string.Empty) + args.Name;
+			bool flag = !MetadataContext.s_assemblyCache.TryGetValue(cacheKey, out assembly);
 			if (flag)
 			{
 				bool flag2 = !MetadataContext.IsSatelliteAssembly(args.Name);
@@ -420,7 +421,13 @@ namespace DordaVio.Toolset.Metadata
 								bool flag6 = assembly == null;
 								if (flag6)
 								{
-									assembly = Assembly.ReflectionOnlyLoadFrom(Path.Combine(this.m_metadataFilesDirectory, text));
+									try
+									{
+										assembly = Assembly.ReflectionOnlyLoadFrom(Path.Combine(this.m_metadataFilesDirectory, text));
+									}
+									catch (FileNotFoundException) when (!string.IsNullOrEmpty(this.m_autoCodingDirectory))
+									{
+									}
 								}
 								bool flag7 = assembly == null && !string.IsNullOrEmpty(this.m_autoCodingDirectory);
 								if (flag7)
@@ -481,7 +488,7 @@ namespace DordaVio.Toolset.Metadata
 				{
 					// Only successful results are cached, so a failed name is tried again on the
 					// next request.
-					MetadataContext.s_assemblyCache.Add(args.Name, assembly);
+					MetadataContext.s_assemblyCache.Add(cacheKey, assembly);
 				}
 			}
 			return assembly;
