@@ -145,8 +145,9 @@ namespace DordaVio.Toolset.Metadata
             MetadataDeviceContextDeviceInfo ancillary = null;
             if (this.Ancillaries.TryGetValue(device, out ancillary))
             {
-                // Uses OSPort, so for a main device built without an end point this gives port 0.
-                result = new IPEndPoint(ancillary.Address, ancillary.OSPort);
+                // Uses OSPort; a main device built without an end point has no address, so this gives null.
+                if (ancillary.Address != null)
+                    result = new IPEndPoint(ancillary.Address, ancillary.OSPort);
             }
             else
             {
