@@ -72,12 +72,22 @@ namespace DordaVio.Toolset.Metadata
 		}
 
 		/// <summary>
-		/// This path reads only the name and version, so the auto-coding key and base key stay
-		/// unset.
+		/// This path reads the name and version, then derives the auto-coding key and base key.
 		/// </summary>
 		public MetadataKey(BinaryReader reader)
 		{
 			this.Deserialize(reader);
+			bool isAutoCoding = this.IsAutoCoding;
+			if (isAutoCoding)
+			{
+				this.m_splitVersions = MetadataKey.SplitMetafileVersion(this.MetafileVersion);
+				this.SetAutoCodingKey();
+				this.m_baseMetadataKey = new MetadataKey(this.MetadataName, this.MetadataVersion);
+			}
+			else
+			{
+				this.m_baseMetadataKey = this;
+			}
 		}
 
 		public virtual void GetObjectData(SerializationInfo info, StreamingContext context)
@@ -156,7 +166,9 @@ namespace DordaVio.Toolset.Metadata
 				{
 					// Only the major part is taken from the packed value; minor, build and
 					// revision come from the assembly version.
-					result = new Version(this.m_splitVersions.MetadataVersionMajor, this.AssemblyVersion.Minor, this.AssemblyVersion.Build, this.AssemblyVersion.Revision);
+					result = (this.AssemblyVersion.Build < 0) ? new Version(this.m_splitVersions.MetadataVersionMajor, this.AssemblyVersion.Minor)
+						: (this.AssemblyVersion.Revision < 0) ? new Version(this.m_splitVersions.MetadataVersionMajor, this.AssemblyVersion.Minor, this.AssemblyVersion.Build)
+						: new Version(this.m_splitVersions.MetadataVersionMajor, this.AssemblyVersion.Minor, this.AssemblyVersion.Build, this.AssemblyVersion.Revision);
 				}
 				return result;
 			}
