@@ -74,11 +74,11 @@ namespace DordaVio.Toolset.Offload
 
         /// <summary>
         /// Characters that cannot be used in a filename. This subset of <see cref="Path.GetInvalidFileNameChars"/>
-        /// with directory and volume seperators removed.
+        /// with the directory seperator removed.
         /// </summary>
         private static readonly IEnumerable<char> s_pathCharsToReplace =
             Path.GetInvalidFileNameChars().Where(
-                c => c != Path.DirectorySeparatorChar && c != Path.VolumeSeparatorChar);
+                c => c != Path.DirectorySeparatorChar);
 
         /// <summary>
         /// Directory and equipment names cannot contain any of these characters.
@@ -169,7 +169,7 @@ namespace DordaVio.Toolset.Offload
                 s_regex.Replace(
                     relativePath,
                     match => TokenReplace(properties.Properties, match, outingInformation));
-            // Directory and volume separators are kept so the template's folder structure
+            // Directory separators are kept so the template's folder structure
             // survives; other characters invalid in a file name, including ones from token values,
             // become '_'.
             foreach (var c in s_pathCharsToReplace)
