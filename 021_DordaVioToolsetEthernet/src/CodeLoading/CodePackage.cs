@@ -213,13 +213,22 @@ namespace DordaVio.Toolset.Ethernet.CodeLoading
       /// </param>
       protected override void OnLoadProperties(Package package, List<string> auxiliaryDevices)
       {
+         Version packageVersion;
+         if (!Version.TryParse(package.PackageProperties.Version, out packageVersion))
+         {
+            // Version 2.0 is the minimum version that shipped with support for version numbers.
+            packageVersion = new Version(2, 0);
+         }
+
          if (this.Metadata != null)
          {
-            base.Properties = new CodePackageProperties(package.PackageProperties.Title, package.PackageProperties.Description, new Version(package.PackageProperties.Version), this.Metadata.MetadataKey, new Collection<string>(auxiliaryDevices));
+            base.Properties = new CodePackageProperties(package.PackageProperties.Title, package.PackageProperties.Description, packageVersion, this.Metadata.MetadataKey, new Collection<string>(auxiliaryDevices));
          }
          else
          {
-            base.OnLoadProperties(package, auxiliaryDevices);
+            // Also reached from the base constructor, before the metadata is loaded, so the base
+            // properties take the same tolerated version instead of parsing it again.
+            base.Properties = new global::Qualefen.Chp.CodePackage.CodePackageProperties(package.PackageProperties.Title, package.PackageProperties.Description, packageVersion, package.PackageProperties.Subject, package.PackageProperties.Revision, new Collection<string>(auxiliaryDevices));
          }
       }
 
