@@ -357,7 +357,10 @@ namespace DordaVio.Toolset.Ethernet.CodeLoading
                 if (existingPackageWithSameTitle != null)
                 {
                     m_codePackages.Remove(existingPackageWithSameTitle);
-                    s_codePackagesLoadedForUpdateChecks.Remove(existingPackageWithSameTitle);
+                    lock (s_codePackagesLoadedForUpdateChecks)
+                    {
+                        s_codePackagesLoadedForUpdateChecks.Remove(existingPackageWithSameTitle);
+                    }
                     DordaVio.FileExtensions.TryDelete(existingPackageWithSameTitle.FilePath);
                 }
             }
@@ -531,10 +534,13 @@ namespace DordaVio.Toolset.Ethernet.CodeLoading
             // IsFirmwareUpdateAvailable will skip them for this device.
             IBaseDeviceKey deviceKey = GetDeviceKey(device);
 
-            foreach (ICodePackageData codePackageData in GetCompatibleCodePackages(device)
-                .Where(p => CodePackageHasUpdate(p, device)))
+            lock (m_lock)
             {
-                codePackageData.DismissedDevicesForFirmwareUpdates.Add(deviceKey);
+                foreach (ICodePackageData codePackageData in GetCompatibleCodePackages(device)
+                    .Where(p => CodePackageHasUpdate(p, device)))
+                {
+                    codePackageData.DismissedDevicesForFirmwareUpdates.Add(deviceKey);
+                }
             }
         }
 
@@ -577,7 +583,12 @@ namespace DordaVio.Toolset.Ethernet.CodeLoading
 
             // An exception leaves nothing stored, so the load is retried on the next check.
             // Whatever TryLoad returns is stored, even on failure.
-            if (!s_codePackagesLoadedForUpdateChecks.TryGetValue(codePackageData, out codePackage))
+            bool isLoaded;
+            lock (s_codePackagesLoadedForUpdateChecks)
+            {
+                isLoaded = s_codePackagesLoadedForUpdateChecks.TryGetValue(codePackageData, out codePackage);
+            }
+            if (!isLoaded)
             {
                 try
                 {
@@ -587,7 +598,10 @@ namespace DordaVio.Toolset.Ethernet.CodeLoading
                         Version formatVersion;
                         CodePackage.TryLoad(stream, out codePackage, out formatVersion);
 
-                        s_codePackagesLoadedForUpdateChecks[codePackageData] = codePackage;
+                        lock (s_codePackagesLoadedForUpdateChecks)
+                        {
+                            s_codePackagesLoadedForUpdateChecks[codePackageData] = codePackage;
+                        }
                     }
                 }
                 catch (IOException ex)
@@ -1138,7 +1152,10 @@ namespace DordaVio.Toolset.Ethernet.CodeLoading
             foreach (ICodePackageData oldPackage in packagesToRemove)
             {
                 changedPersistedData |= m_codePackages.Remove(oldPackage);
-                s_codePackagesLoadedForUpdateChecks.Remove(oldPackage);
+                lock (s_codePackagesLoadedForUpdateChecks)
+                {
+                    s_codePackagesLoadedForUpdateChecks.Remove(oldPackage);
+                }
             }
 
             // A successful delete also counts as a change.
