@@ -95,7 +95,7 @@ namespace DordaVio.Toolset.Ethernet.CodeLoading
          // Read in the properties.
          Title = reader.ReadString();
          FilePath = reader.ReadString();
-         MinimumToolsetVersion = reader.ReadVersion();
+         MinimumToolsetVersion = persistenceVersion > 0 ? reader.ReadVersion() : s_noVersion;
 
          string metadataName = reader.ReadString();
          Version metadataVersion = reader.ReadVersion();
