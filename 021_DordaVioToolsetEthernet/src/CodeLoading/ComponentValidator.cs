@@ -26,7 +26,7 @@ namespace DordaVio.Toolset.Ethernet.CodeLoading
                 var message = string.Format(
                     CultureInfo.CurrentCulture, 
                     "CodeFile with DisplayName\"{0}\" contains a component with an empty Name property.",
-                    m_codeFile.DisplayName);
+                    m_codeFile != null ? m_codeFile.DisplayName : null);
                 this.AddCriticalIssue(message);
             }
 
