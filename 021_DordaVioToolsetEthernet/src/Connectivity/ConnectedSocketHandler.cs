@@ -840,7 +840,7 @@ namespace DordaVio.Toolset.Ethernet.Connectivity
                             // the next send asks the device to accept this socket again.
                             // m_connected is cleared here, and the queued CheckDeviceConnection
                             // later disconnects the current device.
-                            if ((!m_onlyMonitorDevice && connectedAddress == null) || connectedAddress.Equals(IPAddress.Any))
+                            if ((!m_onlyMonitorDevice && connectedAddress == null) || (connectedAddress != null && connectedAddress.Equals(IPAddress.Any)))
                             {
                                 // Fix behavior for receiving disconnect before discovery
                                 // Set procotol status to unknown
