@@ -140,7 +140,7 @@ namespace DordaVio.Toolset.Ethernet.DataSets
                                 deviceConnectionStatus.ThrowIfDisconnected(m_deviceName);
 
                                 AddLogEntry(Severity.Info, "{0} attempt {1}/{2}", message.Description, sendAttempt, maxSendAttempts);
-                                result = await OnSend(socketHandler, message, sendAttempt, maxSendAttempts, progressBytesSent, cancellationToken, deviceConnectionStatus);
+                                result = await OnSend(socketHandler, message, (connectionAttempt - 1) * maxSendAttempts + sendAttempt, maxSendAttempts * maxConnectAttempts, progressBytesSent, cancellationToken, deviceConnectionStatus);
 
                                 if (result == SocketHandlerResult.Succeeded)
                                 {
@@ -148,6 +148,11 @@ namespace DordaVio.Toolset.Ethernet.DataSets
                                     OnSent(message);
                                     break;
                                 }
+                            }
+
+                            if (!messageSent)
+                            {
+                                isConnected = false;
                             }
                         }
 
