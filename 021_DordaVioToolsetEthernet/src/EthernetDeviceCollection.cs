@@ -125,14 +125,14 @@ namespace DordaVio.Toolset.Ethernet
         {
             EthernetDevice found = this.FirstOrDefault<EthernetDevice>(d => DeviceKeyEqualityComparer.Instance.Equals(key, d.Key));
             // A hidden device with the same key is made visible again instead of being added a
-            // second time. If a visible device already has the key, a new device is still
-            // constructed and passed to Add.
+            // second time. If a visible discovery device already has the key, nothing is added;
+            // otherwise a new device is constructed and passed to Add.
             if ((found != null) && found.IsHidden) {
                 DordaVio.Diagnostics.Log.Add(DordaVio.Diagnostics.Severity.Debug, s_logSource, "Unhiding device (Device Name: '{0}', Metadata Name: '{1}', Metafile Name: '{2}', Project Name: '{3}', #{4})", key.DeviceName, key.MetadataName, key.MetafileName, key.ProjectName, key.SerialNumber);
 
                 found.IsHidden = false;
             }
-            else {
+            else if ((found == null) || !found.IsDiscoveryDevice) {
                 Add(new EthernetDevice(m_ethernetService, key));
             }
         }
