@@ -62,7 +62,9 @@ namespace DordaVio.Toolset.Ethernet
 
             // PatchVersion becomes the fourth Version component, mirroring how Revision is written
             // in GetObjectData.
-            Version = new Version(majorVersion, minorVersion, buildVersion, patchVersion);
+            Version = buildVersion < 0 ? new Version(majorVersion, minorVersion)
+                : patchVersion < 0 ? new Version(majorVersion, minorVersion, buildVersion)
+                : new Version(majorVersion, minorVersion, buildVersion, patchVersion);
         }
 
         /// <summary>
