@@ -968,7 +968,7 @@ namespace DordaVio.Toolset.Ethernet
                                        Name = device.OffloadProperties.Name,
                                        DeviceCategory = !String.IsNullOrEmpty(device.OffloadProperties.DeviceCategory)
                                                                     ? device.OffloadProperties.DeviceCategory :
-                                                                        (device.Key != null ?
+                                                                        (device.Key != null && DeviceCategoryCache != null ?
                                                                             DeviceCategoryCache.ObtainDefaultDeviceCategory(device.Key.MetadataName) : string.Empty),
                                        ShortComment = device.OffloadProperties.ShortComment,
                                        LongComment = device.OffloadProperties.LongComment,
@@ -1106,7 +1106,7 @@ namespace DordaVio.Toolset.Ethernet
                         if (device.TelemetryDataSources.Contains(engine))
                         {
                             device.RemoveTelemetryDataSource(engine);
-                            break;
+                            continue;
                         }
                     }
                 }
