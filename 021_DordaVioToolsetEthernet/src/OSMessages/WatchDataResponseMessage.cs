@@ -69,13 +69,19 @@ namespace DordaVio.Toolset.Ethernet.OSMessages
 
             if (this.Data != null)
             {
-                // The count is in words, so trailing bytes beyond a multiple of four are still
-                // written raw but not counted (a 10-byte block sends a count of 2).
-                UInt32 dataCount = (UInt32)(this.Data.Length / 4);
+                // The count is in words, so a block whose length is not a multiple of four is
+                // padded with zero bytes up to the next word (a 10-byte block sends a count of 3).
+                UInt32 dataCount = (UInt32)(((long)this.Data.Length + 3) / 4);
 
                 writer.Write(dataCount);
 
                 writer.WriteRawBytes(this.Data);
+
+                int padding = (int)((long)dataCount * 4 - this.Data.Length);
+                if (padding > 0)
+                {
+                    writer.WriteRawBytes(new Byte[padding]);
+                }
             }
             else
             {
