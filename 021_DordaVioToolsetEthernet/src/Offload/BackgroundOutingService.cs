@@ -107,7 +107,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                // A timeout after data has been seen does not downgrade the state.
                case BackgroundOutingDataState.Supported:
                case BackgroundOutingDataState.SupportedWithoutSyncData:
-                  RequestBackgroundOutingData(offloadService);
+                  m_backgroundOutingSocketHandler.RequestBackgroundOutingData(offloadService.Device.NetworkAddress, offloadService.Device.IsLittleEndian);
                   break;
 
                default:
