@@ -321,7 +321,15 @@ namespace DordaVio.Toolset.Ethernet.Offload
                                         connection.ReceivedResponse = true;
                                         ByteReader reader = new ByteReader( stream, connection.IsLittleEndian );
                                         BackgroundOutingSummaryMessage msg = new BackgroundOutingSummaryMessage();
-                                        msg.Deserialize( reader );
+                                        try
+                                        {
+                                            msg.Deserialize( reader );
+                                        }
+                                        catch( Exception ex )
+                                        {
+                                            Log.Add( Severity.Info, s_source, "Discarding unreadable background outing data from: {0}: {1}", connection.Address, ex.Message );
+                                            continue;
+                                        }
                                         var e = new BackgroundOutingDataReceivedEventArgs( connection.Address, msg );
                                         // BeginInvoke keeps the worker from waiting on the UI
                                         // thread while it holds the connections lock.
