@@ -452,9 +452,9 @@ namespace DordaVio.Toolset.Ethernet.Offload.Messages
 								fixed (byte* buffer = &m_incomingDataBuffer[0])
 								{
 									int bytesRead = m_socket.Read(buffer, m_incomingDataBytesRead, bytesToRead);
-									// Unlike the header read, a zero-byte read here does not end
-									// the loop; only a negative return does.
-									if(bytesRead >= 0)
+									// As with the header read, a read of zero or fewer bytes
+									// ends this pass.
+									if(bytesRead > 0)
 									{
 										m_incomingDataBytesRead += bytesRead;
 									}
@@ -587,9 +587,9 @@ namespace DordaVio.Toolset.Ethernet.Offload.Messages
 							{
 								int bytesLeft = m_outgoingBufferSize - m_outgoingBufferSent;
 								int bytesSent = m_socket.Write(buffer, m_outgoingBufferSent, bytesLeft);
-								// A zero-byte write does not break out of the loop, so it keeps
-								// retrying. Only a negative return ends the pass.
-								if (bytesSent >= 0)
+								// A write of zero or fewer bytes ends the pass, and sending
+								// resumes on the next write notification.
+								if (bytesSent > 0)
 								{
 									m_outgoingBufferSent += bytesSent;
 								}
