@@ -1502,7 +1502,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
 
 		private void m_ethernetService_OffloadOptions_ShortOutingThresholdSecondsChanged(object sender, EventArgs e)
 		{
-			OnPropertyChanged(s_isShortPropertyChangedEventArgs);
+			IsShort = m_duration.TotalSeconds <= m_ethernetService.OffloadOptions.ShortOutingThresholdSeconds;
 		}
 
 		#endregion
