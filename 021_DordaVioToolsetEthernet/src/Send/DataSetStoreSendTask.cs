@@ -353,9 +353,9 @@ namespace DordaVio.Toolset.Ethernet.Send
         /// </summary>
         private void PopulateDataSets()
         {
-            // The root store is filed under its own name, so its ordinary data sets only go out if
-            // an endpoint uses that name as its key.
-            string deviceIdentifier = this.m_store.Name;
+            // The root store is filed under the empty key, so its ordinary data sets go to the
+            // main device.
+            string deviceIdentifier = string.Empty;
 
             // the PC-specific datasets from the default ("main") device come before the multi-device ones in the "default" dataset
             List<DataSetSendInfo> pcSpecificDataSets = new List<DataSetSendInfo>();
