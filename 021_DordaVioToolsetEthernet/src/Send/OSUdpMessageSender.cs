@@ -285,10 +285,12 @@ namespace DordaVio.Toolset.Ethernet.Send
             // priority: cancel, then disconnect, then fatal error, then success, then retry. The
             // case numbers below must match these positions.
             WaitHandle[] ars = new WaitHandle[] { cancellationToken.WaitHandle, deviceDisconnectedWaitHandle, this.m_signalFatalError, this.m_signalSuccess, this.m_signalRetry };
+            this.m_signalFatalError.Reset();
+            this.m_signalSuccess.Reset();
+            this.m_signalRetry.Reset();
 
             // retries runs from 0 to s_maxRetries inclusive, giving up to 11 attempts. The success
-            // and fatal events are manual-reset and never reset, so an instance is good for one
-            // successful send only.
+            // and fatal events are manual-reset and are reset above at the start of each send.
             for (int retries = 0; retries <= s_maxRetries; retries++)
             {
                 // check that we are on a retry iteration and log it
