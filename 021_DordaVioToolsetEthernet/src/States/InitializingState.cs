@@ -431,6 +431,7 @@ namespace DordaVio.Toolset.Ethernet.States
                 break;
             case InitState.WaitingForGetTimeResponse:
             case InitState.WaitingForMetadataOffloadedResponse:
+            case InitState.WaitingForMetadataRedirectOffloadedResponse:
             case InitState.WaitingForPCPrivateOffloadedResponse:
             case InitState.WaitingForCapabilitiesTokenOffloadedResponse:
             case InitState.WaitingForVersionRequestResponse:
@@ -550,6 +551,7 @@ namespace DordaVio.Toolset.Ethernet.States
                     {
                         var data = response.GetData();
                         stream.Write(data, 0, data.Length);
+                        stream.Position = 0;
                         ParentService.MetadataCache.UpdateFromStream(stream, ParentService.ChannelDatabase);
                     }
                 }
