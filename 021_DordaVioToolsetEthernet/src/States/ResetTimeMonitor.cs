@@ -214,8 +214,9 @@ namespace DordaVio.Toolset.Ethernet.States
         private void m_timer_Elapsed(object state)
         {
             // NOTE: Executes on separate thread, so can't reference device stuff directly
-            if (m_utilitySocketHandler != null)
-                m_utilitySocketHandler.SendMessage(new GetResetTimeMessage(), m_device.IPEndPoints[string.Empty], OnGetTimeSinceLastResetFailed);
+            OSUtilitySocketHandler utilitySocketHandler = m_utilitySocketHandler;
+            if (utilitySocketHandler != null)
+                utilitySocketHandler.SendMessage(new GetResetTimeMessage(), m_device.IPEndPoints[string.Empty], OnGetTimeSinceLastResetFailed);
         }
 
         /// <summary>
