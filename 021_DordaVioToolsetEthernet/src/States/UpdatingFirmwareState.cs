@@ -165,6 +165,9 @@ namespace DordaVio.Toolset.Ethernet.States
         /// </summary>
         public override void Initialize()
         {
+            if (m_device == null)
+                return;
+
             m_firmwareUpdate.Initialize(m_device.UtilitySocketHandler, m_device.IPEndPoints, m_device.DevicePresenceContext);
 
             // RDC36557: Set the device to discover updates to the "Device Name" field during firmware update.
