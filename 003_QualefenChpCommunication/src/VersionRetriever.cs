@@ -271,9 +271,10 @@ namespace Qualefen.Chp.Communication
                                             // This runs on a thread-pool thread and may fire after
                                             // Dispose has cleared the handler, so no request is
                                             // sent then.
-                                            if (this.m_utilitySocketHandler != null)
+                                            OSUtilitySocketHandler handler = this.m_utilitySocketHandler;
+                                            if (handler != null)
                                             {
-                                                this.m_utilitySocketHandler.SendMessage(
+                                                handler.SendMessage(
                                                     new GetVersionRequestMessage(),
                                                     this.m_endPoint,
                                                     this.OnRetrieveVersionsFailed);
