@@ -106,6 +106,14 @@ namespace DordaVio.Toolset.NetworkConfiguration
                 catch (FileNotFoundException)
                 {
                 }
+                catch (EndOfStreamException ex)
+                {
+                    Log.Add(Severity.Error, s_source, "Persistence file could not be read. Details: {0}.", ex.Message);
+                }
+                catch (SerializationException ex)
+                {
+                    Log.Add(Severity.Error, s_source, "Persistence file could not be read. Details: {0}.", ex.Message);
+                }
             }
 
             // A missing file or an erased backup becomes an empty root element, so ReadBackupXML
@@ -502,7 +510,7 @@ namespace DordaVio.Toolset.NetworkConfiguration
                                         new NamedPipeServerStream(randomizedPipeName, 
                                             PipeDirection.InOut, 1, PipeTransmissionMode.Byte, 
                                             PipeOptions.Asynchronous, 2048, 2048);
-                                    m_pipeServerStream.BeginWaitForConnection(PipeConnected, configurationXml);
+                                    m_pipeServerStream.BeginWaitForConnection(PipeConnected, new object[] { m_pipeServerStream, configurationXml });
                                 }
                             }
                             else
@@ -553,8 +561,13 @@ namespace DordaVio.Toolset.NetworkConfiguration
         {
             lock (m_pipeServerStreamLock)
             {
+                object[] state = (object[])ar.AsyncState;
+                if (!ReferenceEquals(m_pipeServerStream, state[0]))
+                {
+                    return;
+                }
                 m_pipeServerStream.EndWaitForConnection(ar);
-                string configurationData = (string)ar.AsyncState;
+                string configurationData = (string)state[1];
                 string helperDebug = String.Empty;
                 char[] data = new char[2048];
                 using (StreamReader reader = new StreamReader(m_pipeServerStream))
@@ -930,11 +943,6 @@ namespace DordaVio.Toolset.NetworkConfiguration
                 // refreshes check that the system really shows the new configuration.
                 if (result == NetworkConfigurationStatus.Success)
                 {
-                    if (m_eraseBackupInformationOnSuccess)
-                    {
-                        EraseBackupInformation();
-                    }
-
                     // Cleared so a result from an earlier watch cannot end this one.
                     m_matches = false;
                     m_timer.Start();
