@@ -161,53 +161,70 @@ namespace DordaVio.Toolset.NetworkConfiguration
                                                 Thread watcherThread = new Thread(new ParameterizedThreadStart(NetshOutputStreamWatcherThread));
                                                 watcherThread.Start(netshOutputReader);
 
-                                                // In offline mode netsh queues the commands until
-                                                // "commit", so the dummy pass and the real pass
-                                                // below are applied together.
-                                                WriteLineWithLogging(netshInputWriter, "offline");
-
-                                                // The start value for the dummy addresses is
-                                                // randomised on each run, in the range 1 to 199.
-                                                Random randomiser = new Random(DateTime.Now.Millisecond);
-                                                s_dummyAddressCount = randomiser.Next(1, 200);
-
-                                                // Order matters: the first pass gives every adapter
-                                                // a dummy static address, the second applies DHCP or
-                                                // the requested static addresses, so every adapter
-                                                // is rewritten even when its target matches its
-                                                // current state.
-                                                SendCommandsToNetsh(netshInputWriter, xmlString, true);
-                                                SendCommandsToNetsh(netshInputWriter, xmlString, false);
-                                                WriteLineWithLogging(netshInputWriter, "commit");
-
-                                                // "bye" ends the netsh session, so netsh exits by
-                                                // itself once the committed changes are done.
-                                                WriteLineWithLogging(netshInputWriter, "bye");
-
-                                                // Wait for the netsh process to exit itself; if it does not exit within the timeout then
-                                                // assume that it has failed.
-                                                if (!internalProcess.WaitForExit(s_netshTerminateTimeoutMs))
+                                                try
                                                 {
-                                                    // A timeout only changes the status code; the
-                                                    // process is left running and execution continues to
-                                                    // the cleanup below.
-                                                    returnCode = NetworkConfigurationStatus.ErrorGeneral;
-                                                }
+                                                    // In offline mode netsh queues the commands until
+                                                    // "commit", so the dummy pass and the real pass
+                                                    // below are applied together.
+                                                    WriteLineWithLogging(netshInputWriter, "offline");
 
-                                                // Give enough time for the netsh output thread to read all subsequent netsh output.
-                                                Thread.Sleep(100);
-                                                // The flag is set only after netsh has exited or
-                                                // timed out, so the watcher's final drain comes
-                                                // after netsh's last output.
-                                                lock (s_finishedLock)
+                                                    // The start value for the dummy addresses is
+                                                    // randomised on each run, in the range 1 to 199.
+                                                    Random randomiser = new Random(DateTime.Now.Millisecond);
+                                                    s_dummyAddressCount = randomiser.Next(1, 200);
+
+                                                    // Order matters: the first pass gives every adapter
+                                                    // a dummy static address, the second applies DHCP or
+                                                    // the requested static addresses, so every adapter
+                                                    // is rewritten even when its target matches its
+                                                    // current state.
+                                                    SendCommandsToNetsh(netshInputWriter, xmlString, true);
+                                                    SendCommandsToNetsh(netshInputWriter, xmlString, false);
+                                                    WriteLineWithLogging(netshInputWriter, "commit");
+
+                                                    // "bye" ends the netsh session, so netsh exits by
+                                                    // itself once the committed changes are done.
+                                                    WriteLineWithLogging(netshInputWriter, "bye");
+
+                                                    // Wait for the netsh process to exit itself; if it does not exit within the timeout then
+                                                    // assume that it has failed.
+                                                    if (!internalProcess.WaitForExit(s_netshTerminateTimeoutMs))
+                                                    {
+                                                        // A timeout only changes the status code; the
+                                                        // process is left running and execution continues to
+                                                        // the cleanup below.
+                                                        returnCode = NetworkConfigurationStatus.ErrorGeneral;
+                                                    }
+
+                                                    // Give enough time for the netsh output thread to read all subsequent netsh output.
+                                                    Thread.Sleep(100);
+                                                }
+                                                catch
                                                 {
-                                                    s_finished = true;
-                                                }
+                                                    // netsh would otherwise wait for more input, so it is
+                                                    // stopped to let the watcher reach the end of its output.
+                                                    if (!internalProcess.HasExited)
+                                                    {
+                                                        internalProcess.Kill();
+                                                    }
 
-                                                // Joining before the using blocks end keeps the
-                                                // output reader from being disposed while the
-                                                // watcher is still reading it.
-                                                watcherThread.Join();
+                                                    throw;
+                                                }
+                                                finally
+                                                {
+                                                    // The flag is set only after netsh has exited or
+                                                    // timed out, so the watcher's final drain comes
+                                                    // after netsh's last output.
+                                                    lock (s_finishedLock)
+                                                    {
+                                                        s_finished = true;
+                                                    }
+
+                                                    // Joining before the using blocks end keeps the
+                                                    // output reader from being disposed while the
+                                                    // watcher is still reading it.
+                                                    watcherThread.Join();
+                                                }
                                             }
                                         }
                                     }
