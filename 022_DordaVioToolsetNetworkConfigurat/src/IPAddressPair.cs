@@ -32,8 +32,8 @@ namespace DordaVio.Toolset.NetworkConfiguration
                 throw new ArgumentException("Cannot use a non-IPv4 address", "inputIPAddress");
             }
 
-            // A null mask is allowed here, although Equals, GetHashCode, Clone and the cached
-            // checks below dereference it.
+            // A null mask is allowed here; Equals, GetHashCode, Clone and the cached
+            // checks below accept it.
             if (this.SubnetMask != null && this.SubnetMask.AddressFamily != AddressFamily.InterNetwork)
             {
                 throw new ArgumentException("Cannot use a non-IPv4 address", "inputSubnetMask");
@@ -55,7 +55,7 @@ namespace DordaVio.Toolset.NetworkConfiguration
             IPAddressPair otherIPObj = obj as IPAddressPair;
             bool isEqual = (otherIPObj != null)
                 && otherIPObj.IPAddress.Equals(this.IPAddress)
-                && otherIPObj.SubnetMask.Equals(this.SubnetMask);
+                && object.Equals(otherIPObj.SubnetMask, this.SubnetMask);
 
             return isEqual;
         }
@@ -87,7 +87,7 @@ namespace DordaVio.Toolset.NetworkConfiguration
         public override int GetHashCode()
         {
             // ^ is the XOR operator in C#.
-            int summedHashCode = this.IPAddress.GetHashCode() ^ this.SubnetMask.GetHashCode();
+            int summedHashCode = this.IPAddress.GetHashCode() ^ (this.SubnetMask == null ? 0 : this.SubnetMask.GetHashCode());
             return summedHashCode;
         }
 
@@ -102,7 +102,7 @@ namespace DordaVio.Toolset.NetworkConfiguration
             // New IPAddress objects are built from the bytes so the clone shares no instances with
             // the original.
             clone.IPAddress = new IPAddress(this.IPAddress.GetAddressBytes());
-            clone.SubnetMask = new IPAddress(this.SubnetMask.GetAddressBytes());
+            clone.SubnetMask = this.SubnetMask == null ? null : new IPAddress(this.SubnetMask.GetAddressBytes());
             return clone;
         }
 
@@ -117,7 +117,7 @@ namespace DordaVio.Toolset.NetworkConfiguration
             bool intersectsPi = false;
 
             // If the subnetAddress is not an IPv4 address, or is the "any" address, it does not intersect the default subnet.
-            if (subnetAddress.AddressFamily == AddressFamily.InterNetwork && !subnetAddress.Equals(IPAddress.Any))
+            if (subnetMask != null && subnetAddress.AddressFamily == AddressFamily.InterNetwork && !subnetAddress.Equals(IPAddress.Any))
             {
                 // The normal condition to test for an address being within the PCIP subnet are:
                 // AddressContainsSubnet.AND(SubnetMask.CommonBits(NETWORK_ADDRESS, SUBNET_MASK)).EQUALS.CommonBits(AddressIPv4, SUBNET_MASK)
@@ -160,7 +160,7 @@ namespace DordaVio.Toolset.NetworkConfiguration
 
             addressMatches = (ipAddressBytes[0] == piBytes[0])
                 && (ipAddressBytes[1] == piBytes[1])
-                && this.SubnetMask.Equals(DefaultIPAddresses.PiSubnetMask);
+                && DefaultIPAddresses.PiSubnetMask.Equals(this.SubnetMask);
 
             return addressMatches;
         }
