@@ -154,13 +154,15 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
 
         public void RefreshAll()
         {
-            if (m_devices.Any())
+            List<RemovableStorageDevice> snapshot = (List<RemovableStorageDevice>)m_dispatcher.Invoke(
+                DispatcherPriority.Normal, new Func<List<RemovableStorageDevice>>(() => m_devices.ToList()));
+            if (snapshot.Any())
             {
                 IReadOnlyDictionary<String, DeviceInfo> devices = DeviceInfo.GetDevices();
                 LastError = DeviceInfo.LastError;
                 // Iterates over a copy because RefreshDevice can remove entries from m_devices
                 // while the loop runs.
-                foreach (RemovableStorageDevice device in m_devices.ToList())
+                foreach (RemovableStorageDevice device in snapshot)
                 {
                     RefreshDevice(devices, device);
                 }
@@ -202,6 +204,7 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
                             {
                                 device.RefreshFiles();
                             }
+                            UpdateLastError();
                         }
                     }));
             }
@@ -209,7 +212,6 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
             {
                 RemoveDevice(device);
             }
-            UpdateLastError();
 
             return result;
         }
