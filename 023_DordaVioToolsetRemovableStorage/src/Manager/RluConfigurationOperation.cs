@@ -399,7 +399,7 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
 
 			// Re-reads the device after writing. If the refresh fails, the error is reported as
 			// the device being removed.
-			if( !cancellationToken.IsCancellationRequested )
+			if( success && !cancellationToken.IsCancellationRequested )
 			{
 				Update( RluConfigurationStep.Validating, device.DeviceInfo.DriveLetter );
 				success &= UpdateDevice( device );
