@@ -684,7 +684,7 @@ namespace DordaVio.Toolset.RemovableStorage
                     m_cancellationSource = new CancellationTokenSource();
 
                     // Use an StaTask to enable StaThreadAware components:
-                    m_offloadTask = new Task(Offload, m_cancellationSource.Token);
+                    m_offloadTask = new Task(Offload);
                     m_offloadTask.Start(s_staTaskScheduler);
                     break;
 
@@ -839,6 +839,18 @@ namespace DordaVio.Toolset.RemovableStorage
                     Status = new OutingStatusInformation(
                         OutingOffloadState.Error, OutingError.InvalidDataError);
                 }
+            }
+            catch (UnexpectedEnumValueException ex)
+            {
+                Log.Add(Severity.Fatal, s_source,
+                    "Unexpected data block during offload: {0}", ex.Message);
+                Status = new OutingStatusInformation(OutingOffloadState.Error, OutingError.OffloadError);
+            }
+            catch (DataAccessException ex)
+            {
+                Log.Add(Severity.Fatal, s_source,
+                    "DataAccessException during offload: {0}", ex.Message);
+                Status = new OutingStatusInformation(OutingOffloadState.Error, OutingError.DataAccessException);
             }
             catch (IOException)
             {
