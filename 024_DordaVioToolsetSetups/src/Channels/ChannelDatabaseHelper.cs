@@ -125,8 +125,10 @@ namespace DordaVio.Toolset.Setups.Channels
                             break;
                         }
                     }
-
-                    aliveSetups.Add(entry);
+                    else
+                    {
+                        aliveSetups.Add(entry);
+                    }
                 }
                 else
                 {
