@@ -116,9 +116,9 @@ namespace DordaVio.Toolset.Setups {
       // in-memory state.
       if (byteLength) {
         var itemLength = reader.ReadInt32();
-        // A zero or negative length cannot come from WriteItem, because WriteItem only writes a
-        // length after persisting data, so it is treated as corruption.
-        if (itemLength <= 0) throw new IOException(DordaVio.Toolset.Setups.Properties.Resources.PersistenceStreamCorrupt);
+        // A negative length cannot come from WriteItem, because WriteItem writes the number of
+        // bytes that were persisted, so it is treated as corruption.
+        if (itemLength < 0) throw new IOException(DordaVio.Toolset.Setups.Properties.Resources.PersistenceStreamCorrupt);
         var startPosition = reader.BaseStream.Position;
         if (foundItem != null) {
           foundItem.Load(reader);
