@@ -180,12 +180,16 @@ namespace DordaVio.Toolset.Setups.Nodes
             if (reader.ReadInt32() > s_setupLockingOptionsVersion)
                 throw new PersistenceVersionTooNewException(PersistenceVersionTooNew);
 
-            // Edit is applied before view so that the view setter can lower the edit threshold
-            // again if edit turns out not to be granted.
-            if (reader.ReadBoolean())
+            // Both flags are read first; edit takes precedence over view, and a level with neither
+            // flag is hidden.
+            var canEdit = reader.ReadBoolean();
+            var canView = reader.ReadBoolean();
+            if (canEdit)
                 SetCanEditSetupLockingNode(userLevel);
-            if (reader.ReadBoolean())
+            else if (canView)
                 SetCanViewSetupLockingNode(userLevel);
+            else
+                SetCannotViewSetupLockingNode(userLevel);
         }
 
         /// <summary>
@@ -204,8 +208,8 @@ namespace DordaVio.Toolset.Setups.Nodes
             writer.Write(s_setupLockingOptionsVersion);
             // Smaller level numbers are more privileged, so a level may edit when the stored
             // threshold is at or above it.
-            writer.Write(s_leastPrivilegedUserLevelAllowedToEditSetupLockingNode.GetValue(this) <= userLevel);
-            writer.Write(s_leastPrivilegedUserLevelAllowedToViewSetupLockingNode.GetValue(this) <= userLevel);
+            writer.Write(s_leastPrivilegedUserLevelAllowedToEditSetupLockingNode.GetValue(this) >= userLevel);
+            writer.Write(s_leastPrivilegedUserLevelAllowedToViewSetupLockingNode.GetValue(this) >= userLevel);
         }
 
         /// <summary>
