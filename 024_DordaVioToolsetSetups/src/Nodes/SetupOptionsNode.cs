@@ -553,7 +553,7 @@ namespace DordaVio.Toolset.Setups.Nodes
 
             // Version checked before the flags, matching the order written by the export.
             if (reader.ReadInt32() > s_manufacturerStatusOptionsVersion)
-                throw new PersistenceVersionTooNewException(PersistenceVersionTooNew);
+                throw new PersistenceVersionTooNewException(Properties.Resources.PersistenceToolsetVersionTooNew);
 
             // Flags are read in export order: edit, then view hidden.
             if (reader.ReadBoolean())
