@@ -93,7 +93,7 @@ namespace DordaVio.Toolset.Setups {
     public MemoryStream ProtectionCode {
       // The getter returns a fresh read-only copy each time. Callers cannot modify the stored
       // code, and ReferenceEquals between two reads is always false.
-      get => new MemoryStream(s_protectionCode.GetValue(this).ToArray(), false);
+      get => new MemoryStream(s_protectionCode.GetValue(this)?.ToArray() ?? new byte[0], false);
       set {
         if (IsReadOnly) throw new NotEditableException();
         // Null is normalized to an empty stream, matching the empty-equals-null convention used by
