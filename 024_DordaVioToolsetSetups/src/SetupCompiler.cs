@@ -77,11 +77,13 @@ namespace DordaVio.Toolset.Setups
 
                             dynamicDataDump.Stores[DataSetStoreOperations.MetadataStoreName].DataSets.Add(metadataFileName, metadataStream);
                             
-                            // The stream is left unrewound and the writer undisposed; the stored
+                            // The stream is rewound and the writer left undisposed; the stored
                             // name is length-prefixed by BinaryWriter.
                             var stream = new MemoryStream();
                             var writer = new BinaryWriter(stream);
                             writer.Write(Path.GetFileName(setupPackage.FileName));
+                            writer.Flush();
+                            stream.Position = 0;
                             dynamicDataDump.Stores[DataSetStoreOperations.PCPrivateStoreName].DataSets.Add(DataSetStoreOperations.SetupNameDataSetName, stream);
                         }
                         finally
