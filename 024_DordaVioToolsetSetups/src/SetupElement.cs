@@ -1286,7 +1286,7 @@ namespace DordaVio.Toolset.Setups
 			var result = this.GetAncestors(true).OfType<T>().FirstOrDefault();
 			//Handle the case where setup node is activated for elements that are not part of a setup node
 			if (result == null && HasBeenInitialized)
-				result = Setup.SetupNodes.OfType<T>().First();
+				result = Setup.SetupNodes.OfType<T>().FirstOrDefault();
 			return result;
 		}
 
