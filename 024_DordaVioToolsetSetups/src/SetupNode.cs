@@ -520,9 +520,9 @@ namespace DordaVio.Toolset.Setups {
         Type hiddenResourceType = hiddenResource.GetType();
 
         foreach (Type allowAccess in m_hiddenResourceAccessTypes) {
-          // IsSubclassOf is strictly a subclass test, so a resource whose type equals the
-          // registered T is not matched, only types derived from it.
-          if (hiddenResourceType.IsSubclassOf(allowAccess)) {
+          // A resource whose type equals the registered T is matched, as are types derived
+          // from it.
+          if (hiddenResourceType == allowAccess || hiddenResourceType.IsSubclassOf(allowAccess)) {
             returnValue = true;
             break;
           }
