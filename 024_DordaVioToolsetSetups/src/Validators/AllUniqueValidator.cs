@@ -19,11 +19,6 @@ namespace DordaVio.Toolset.Setups.Validators
     : ListValidator<TItem, TSetupElement>
     where TSetupElement : SetupElement
   {
-    /// <summary>
-    /// The comparer is shared by every instance of this closed generic type and Reset mutates it,
-    /// so concurrent calls to Validate would interfere with each other.
-    /// </summary>
-    static readonly SortComparer s_comparer = new SortComparer();
     static readonly bool s_dataIsSetupElement = typeof(TItem).IsSubclassOf(typeof(SetupElement));
 
     sealed class SortComparer : Comparer<TItem>
@@ -96,11 +91,12 @@ namespace DordaVio.Toolset.Setups.Validators
       {
         var sortedArray = new List<TItem>(items);
 
-        s_comparer.Reset(m_extractor, m_comparer);
-        sortedArray.Sort(s_comparer);
+        var sortComparer = new SortComparer();
+        sortComparer.Reset(m_extractor, m_comparer);
+        sortedArray.Sort(sortComparer);
         // This flag is only a cheap prefilter; disabled items may have caused it, so the scan
         // below decides the results.
-        if (s_comparer.HasDuplicates)
+        if (sortComparer.HasDuplicates)
         {
           // The array is sorted by value
           var duplicateFound = false;
