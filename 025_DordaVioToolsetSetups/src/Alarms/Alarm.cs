@@ -991,18 +991,21 @@ namespace DordaVio.Toolset.Setups.Alarms
 
 		private void RegisterInformationCache()
 		{
-			// Entries are added or removed only while the alarm is in use and has a key.
+			// Entries are added only while the alarm is in use and has a key, and removed only
+			// once added.
 			if (InUse && m_info != null && m_registeredKey != null)
 			{
 				CompilationCache.Add(m_registeredKey, m_info);
+				m_isCacheRegistered = true;
 			}
 		}
 
 		private void UnRegisterInformationCache()
 		{
-			if (InUse && m_info != null && m_registeredKey != null)
+			if (m_isCacheRegistered && m_info != null && m_registeredKey != null)
 			{
 				CompilationCache.Remove(m_registeredKey, m_info);
+				m_isCacheRegistered = false;
 			}
 		}
 
@@ -1109,6 +1112,7 @@ namespace DordaVio.Toolset.Setups.Alarms
 		/// </summary>
 		private Boolean m_pendingStatusChannelUnitUpdate;
 		private AlarmKey m_registeredKey;
+		private Boolean m_isCacheRegistered;
 		private Channel m_displayChannel;
 
 		#endregion
