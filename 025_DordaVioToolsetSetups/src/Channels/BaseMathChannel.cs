@@ -1110,25 +1110,30 @@ namespace DordaVio.Toolset.Setups.Channels
                 if (!m_determiningIsProtected)
                 {
                     m_determiningIsProtected = true;
-
-                    result = base.IsProtected;
-
-                    if (!result)
+                    try
                     {
-                        // The channel is also protected when any consumed channel that resolves is
-                        // protected. Consumed channels that do not resolve are ignored.
-                        foreach (ChannelKey input in ConsumedChannels)
+                        result = base.IsProtected;
+
+                        Setup setup = Setup;
+                        if (!result && setup != null)
                         {
-                            Channel channel = Setup.ResolveResource<Channel>(input);
-                            if (channel != null && channel.IsProtected)
+                            // The channel is also protected when any consumed channel that resolves is
+                            // protected. Consumed channels that do not resolve are ignored.
+                            foreach (ChannelKey input in ConsumedChannels)
                             {
-                                result = true;
-                                break;
+                                Channel channel = setup.ResolveResource<Channel>(input);
+                                if (channel != null && channel.IsProtected)
+                                {
+                                    result = true;
+                                    break;
+                                }
                             }
                         }
                     }
-
-                    m_determiningIsProtected = false;
+                    finally
+                    {
+                        m_determiningIsProtected = false;
+                    }
                 }
 
                 return result;
