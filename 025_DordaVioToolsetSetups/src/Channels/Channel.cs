@@ -854,8 +854,11 @@ namespace DordaVio.Toolset.Setups.Channels
                     ChannelIdentifier channel = Quantity == Quantity.None
                         ? new ChannelIdentifier(name, UserUnit)
                         : new ChannelIdentifier(name, Quantity);
+                    MetadataContext context = MetadataContext.Current;
+                    if (context == null)
+                        return;
                     IChannelDatabase channelDatabase =
-                        MetadataContext.Current.ChannelDatabase;
+                        context.ChannelDatabase;
                     // Diagnostic channels are marked rather than added as ordinary entries.
                     if (IsDiagnostic)
                     {
