@@ -44,6 +44,11 @@ namespace DordaVio.Toolset.Setups.Channels
                 throw new ArgumentNullException("consumers");
             }
 
+            return IsConsumedAtSpeedExcludingType<TExclude>(key, consumers, highSpeed, new List<ChannelKey> { key });
+        }
+
+        private static bool IsConsumedAtSpeedExcludingType<TExclude>(ChannelKey key, IEnumerable<SetupElement> consumers, bool highSpeed, List<ChannelKey> visited) where TExclude : SetupElement
+        {
             bool result = false;
             foreach (var consumer in consumers)
             {
@@ -75,10 +80,14 @@ namespace DordaVio.Toolset.Setups.Channels
                         var providerKey = new ChannelKey(channelName);
                         // Only consider processed keys; ignore recursions.
                         // We could potentially run into an endless recursion otherwise when a function input is used as input.
-                        if (!ResourceKeyComparer<ChannelKey>.Default.Equals(key, providerKey) && IsConsumedAtSpeedExcludingType<TExclude>(providerKey, consumer.Setup.GetResourceConsumers(providerKey), highSpeed))
+                        if (!visited.Any(visitedKey => ResourceKeyComparer<ChannelKey>.Default.Equals(visitedKey, providerKey)))
                         {
-                            result = true;
-                            break;
+                            visited.Add(providerKey);
+                            if (IsConsumedAtSpeedExcludingType<TExclude>(providerKey, consumer.Setup.GetResourceConsumers(providerKey), highSpeed, visited))
+                            {
+                                result = true;
+                                break;
+                            }
                         }
                     }
                 }
