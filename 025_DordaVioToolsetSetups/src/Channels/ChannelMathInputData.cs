@@ -131,7 +131,7 @@ namespace DordaVio.Toolset.Setups.Channels
       // stale data.
       UpdateQuantityRequirement();
       // The system requirement key is not set here, so after loading IsRequiredOnSystem reports
-      // true until its setter runs.
+      // false until its setter runs.
       s_requirement.GetValue(this).Key = s_channel.GetValue(this);
     }
 
@@ -278,9 +278,9 @@ namespace DordaVio.Toolset.Setups.Channels
     {
       get
       {
-        // A null key means true here, while the setter stores the channel when given true; the
-        // getter and setter use opposite senses of the key.
-        return s_onSystemRequirement.GetValue(this).Key == null;
+        // A non-null key means true here, matching the setter, which stores the channel when
+        // given true.
+        return s_onSystemRequirement.GetValue(this).Key != null;
       }
       set
       {
