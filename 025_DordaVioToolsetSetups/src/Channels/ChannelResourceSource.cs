@@ -93,6 +93,7 @@ namespace DordaVio.Toolset.Setups.Channels {
       ChannelResourceSource result = m_preferredRate.HasValue
         ? new ChannelResourceSource(m_unitInformationRequired, m_preferredRate.Value)
         : new ChannelResourceSource(m_unitInformationRequired);
+      result.KeyValidation = m_keyValidation;
 
       if (this.Source != null) {
         // A new key is built from the name, so the clone does not share the key instance with this
