@@ -196,27 +196,27 @@ namespace DordaVio.Toolset.Setups.Channels
             {
                 AddChangeHandler = (subCondition, condition) =>
                 {
-                    // Handlers are keyed by the parent, so only the first child added per parent
-                    // gets a handler; later children still trigger the notification below but are
-                    // not subscribed.
-                    if (!ChangeHandlers.ContainsKey(condition))
+                    // Handlers are keyed by the parent, so every child added to a parent shares
+                    // the same handler.
+                    EventHandler changedHandler;
+                    if (!ChangeHandlers.TryGetValue(condition, out changedHandler))
                     {
-                        EventHandler changedHandler = (sender, args) => condition.OnInputsChanged(EventArgs.Empty);
-                        subCondition.InputsChanged += changedHandler;
+                        changedHandler = (sender, args) => condition.OnInputsChanged(EventArgs.Empty);
                         ChangeHandlers.Add(condition, changedHandler);
                     }
+                    subCondition.InputsChanged += changedHandler;
                     condition.OnInputsChanged(EventArgs.Empty);
                 };
 
                 RemoveChangeHandler = (subCondition, condition) =>
                 {
                     EventHandler removeHandler;
-                    // Removing any child drops the parent's single handler, even if it was
-                    // attached to a different child.
+                    // The parent's shared handler is dropped once no other child remains.
                     if (ChangeHandlers.TryGetValue(condition, out removeHandler))
                     {
                         subCondition.InputsChanged -= removeHandler;
-                        ChangeHandlers.Remove(condition);
+                        if (!condition.Conditions.Any(c => c != subCondition))
+                            ChangeHandlers.Remove(condition);
                     }
                     condition.OnInputsChanged(EventArgs.Empty);
                 };
