@@ -201,6 +201,7 @@ namespace DordaVio.Toolset.Setups.Channels
         {
             // If the key does not yet resolve, only ResourcesChanged is watched. An Added event
             // for this key leads back here and resolves the table.
+            Setup.ResourcesChanged -= Setup_ResourcesChanged;
             Setup.ResourcesChanged += Setup_ResourcesChanged;
             if (LookupTable != null) {
                 // The result is kept so that the DimensionsChanged handler can be removed later.
@@ -239,6 +240,7 @@ namespace DordaVio.Toolset.Setups.Channels
                     HookupNotifications();
                 } else if (e.Removed.Contains(LookupTable)) {
                     UnhookNotifications();
+                    Setup.ResourcesChanged += Setup_ResourcesChanged;
                 }
             }
         }
@@ -279,6 +281,14 @@ namespace DordaVio.Toolset.Setups.Channels
         {
             // Unhooking and then hooking moves the dimensions listener from the old table to the
             // newly keyed one. This uses the same guards as the dimensions handler.
+            LookupTableRequirement r = s_requirement.GetValue(this);
+            if (r != null) {
+                r.Key = LookupTable;
+            }
+            LookupTableRequirement onSystem = s_onSystemRequirement.GetValue(this);
+            if (onSystem != null && onSystem.Key != null) {
+                onSystem.Key = LookupTable;
+            }
             if (HasBeenInitialized && InUse && !Setup.IsPerformingUndoOrRedo) {
                 UnhookNotifications();
                 HookupNotifications();
