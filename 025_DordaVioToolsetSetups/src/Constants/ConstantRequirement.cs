@@ -142,7 +142,7 @@ namespace DordaVio.Toolset.Setups.Constants
             // Compare the quantity used within this requirement to the quantity of the constant.
             var constant = resource as Constant;
             // Only a Constant resource is compared. Anything else gets the base results alone.
-            if (constant != null && Quantity != constant.Value.Quantity)
+            if (constant != null && QuantityConstraintApplies && Quantity != constant.Value.Quantity)
             {
                 results.Add(new ValidationResult(
                     Parent,
