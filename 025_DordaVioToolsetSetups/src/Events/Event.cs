@@ -73,6 +73,11 @@ namespace DordaVio.Toolset.Setups.Events
         /// </summary>
         private EventKey m_registeredKey;
 
+        /// <summary>
+        /// The information added to the compilation cache for a fixed id, or null when none was added.
+        /// </summary>
+        private FixedEventInformation m_fixedInformation;
+
         #endregion
 
         #region Instance Constructors
@@ -396,9 +401,21 @@ namespace DordaVio.Toolset.Setups.Events
             // m_registeredKey still holds the previous name, so the old entry is removed first.
             // The event registers again under the new name only while it is in use.
             UnRegisterEventFromCompilationCache();
+            if (m_fixedInformation != null)
+            {
+                GetCompilationCache().Remove(m_registeredKey, m_fixedInformation);
+                m_fixedInformation = null;
+            }
             if (InUse)
             {
-                RegisterEventInCompilationCache();
+                if (HasFixedId)
+                {
+                    RegisterEventInCompilationCache(FixedId);
+                }
+                else
+                {
+                    RegisterEventInCompilationCache();
+                }
             }
         }
 
@@ -454,7 +471,9 @@ namespace DordaVio.Toolset.Setups.Events
             // added.
             if (!cache.ContainsKey(key))
             {
-                cache.Add(key, new FixedEventInformation(id));
+                m_registeredKey = key;
+                m_fixedInformation = new FixedEventInformation(id);
+                cache.Add(key, m_fixedInformation);
             }
         }
 
