@@ -168,7 +168,7 @@ namespace DordaVio.Toolset.Setups.IO {
          // excitation set to 5.0 matches a requirement of 5, but one set to 5.5 never matches any
          // integer requirement. Resources that are not DCExcitation skip this check.
          if (dcResource != null && dcResource.NominalVoltage != NominalVoltage) {
-            AddError(new ValidationResult(this,
+            validationResults.Add(new ValidationResult(this,
                string.Format(CultureInfo.CurrentCulture, IOResources.NominalVoltageMismatch, dcResource.Name, dcResource.NominalVoltage, NominalVoltage),
                ValidationSeverity.Error));
          }
