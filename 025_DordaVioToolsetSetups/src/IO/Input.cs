@@ -75,8 +75,8 @@ namespace DordaVio.Toolset.Setups.IO
         }
 
         /// <summary>
-        /// Cached result, cleared when any port raises IsRequiredOnSystemChanged. Resource changes
-        /// do not clear it here.
+        /// Cached result, cleared when any port raises IsRequiredOnSystemChanged. A resource change
+        /// to a tracked provider key also clears it.
         /// </summary>
         protected bool ArePortsRequiredOnSystem
         {
@@ -363,6 +363,8 @@ namespace DordaVio.Toolset.Setups.IO
                         // Adding this input to the event args marks it as affected by the change
                         // to a tracked provider key.
                         e.Add(this);
+
+                        m_arePortsRequiredOnSystem = null;
 
                         OnIsRequiredOnSystemChanged(EventArgs.Empty);
 
