@@ -72,6 +72,7 @@ namespace DordaVio.Toolset.Setups.Latches
             // Requirement keys are not persisted, so they are rebuilt from the keys just read.
             UpdateInputRequirement();
             UpdateLatchRequirement();
+            s_latchedInputRequirement.GetValue(this).AveragingTime = s_averagingTime.GetValue(this);
         }
 
         [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]
