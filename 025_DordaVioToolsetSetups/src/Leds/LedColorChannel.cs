@@ -139,7 +139,7 @@ namespace DordaVio.Toolset.Setups.Leds
                         MathNode filter = null;
 
                         // All condition channels are ANDed left to right. With no conditions
-                        // filter stays null and is placed in the If node as its condition.
+                        // filter stays null and the pattern colour is shown unconditionally.
                         foreach (LedCondition condition in pattern.Conditions)
                         {
                             var channel = ((ILedConditionInfo)condition.Condition).ConditionChannel;
@@ -157,7 +157,7 @@ namespace DordaVio.Toolset.Setups.Leds
 
                         // If filter holds, show this pattern's colour, otherwise fall back to the
                         // lower-priority tree.
-                        tree = new NaryNode(MathOperator.If, 3)
+                        tree = filter == null ? patternTree : new NaryNode(MathOperator.If, 3)
                             {
                                 MathNodeList = { filter, patternTree, tree }
                             };
