@@ -258,9 +258,9 @@ namespace DordaVio.Toolset.Setups.Leds {
     }
 
     private void UpdateIsEnabled() {
-      // The node is enabled whenever at least one cluster is hooked, whatever each cluster's own
-      // enabled state is. Zero clusters disables it.
-      IsEnabled = m_clusters.Any();
+      // The node is enabled whenever at least one hooked cluster is itself enabled. Zero enabled
+      // clusters disables it.
+      IsEnabled = m_clusters.Any(c => c.IsEnabled);
     }
 
     protected override string GetLocalizedName() {
