@@ -245,9 +245,11 @@ namespace DordaVio.Toolset.Setups.Leds
             int onTicks = (int)Math.Round(OnPeriod.TotalSeconds * m_rate) - 1;
             int period = (int)Math.Round((OnPeriod + OffPeriod).TotalSeconds * m_rate) - 1;
 
-            // The ternary gives 0 when the pushed Y value modulo period is zero, and otherwise
-            // gives Y + 1.
-            BinaryNode moduloRightHandSide = new BinaryNode(CreatePushYNode(), new ConstNode(period), MathOperator.Modulo);
+            // The ternary gives 0 when the pushed Y value plus one modulo (period + 1) is zero, and
+            // otherwise gives Y + 1.
+            BinaryNode moduloRightHandSide = new BinaryNode(
+                new BinaryNode(CreatePushYNode(), new ConstNode(1), MathOperator.Plus),
+                new ConstNode(period + 1), MathOperator.Modulo);
             BinaryNode greaterThanRightHandSide = new BinaryNode(CreatePushYNode(), new ConstNode(1), MathOperator.Plus);
             NaryNode conditionalExpression = new NaryNode(MathOperator.If, 3);
             conditionalExpression.MathNodeList.Add(moduloRightHandSide);
