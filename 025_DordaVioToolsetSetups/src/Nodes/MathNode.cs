@@ -236,7 +236,7 @@ namespace DordaVio.Toolset.Setups.Nodes {
          public ContentsValidation(String message) {
             // The limit is read from the node each time validation runs, not fixed here, so each
             // node is checked against its own collection's maximum.
-            AddValidator(new MaximumItemCountValidator<TData, MathNode>(node => node.Channels.MaximumChannels, message));
+            AddValidator(new MaximumItemCountValidator<TData, MathNode>(node => typeof(TData) == typeof(MathConstant) ? node.Constants.MaximumConstants : node.Channels.MaximumChannels, message));
          }
       }
 
