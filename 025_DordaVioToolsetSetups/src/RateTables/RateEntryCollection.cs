@@ -52,9 +52,9 @@ namespace DordaVio.Toolset.Setups.RateTables
                 }
                 else
                 {
-                    // A channel that is already present does not replace the existing entry; a
-                    // second entry is inserted beside it instead.
-                    this.InsertItem(index, entry);
+                    // A channel that is already present keeps its entry, which takes the new
+                    // rate.
+                    this[index].Rate = rate;
                 }
             }
         }
