@@ -1491,11 +1491,11 @@ namespace DordaVio.Toolset.Setups.RateTables
 				RateInformation existingRateInfo = null;
 				int originalRate;
 				// If an earlier math channel already added this channel as one of its inputs, the
-				// rate stored then is carried in instead of the requested rate. The same
+				// higher of the rate stored then and the requested rate is carried in. The same
 				// RateInformation object is updated in place.
 				if (optimizedRates.TryGetValue(rateInfo.Key, out existingRateInfo))
 				{
-					originalRate = existingRateInfo.Rate;
+					originalRate = Math.Max(existingRateInfo.Rate, rateInfo.Rate);
 				}
 				else
 				{
