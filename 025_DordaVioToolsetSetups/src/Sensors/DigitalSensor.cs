@@ -40,6 +40,7 @@ namespace DordaVio.Toolset.Setups.Sensors
 			// The first allowed mode is the default. It is stored without an undo step and without
 			// raising ConditioningModeChanged through the setter.
 			s_conditioningMode.SetValue( this, allowedConditioningModes.First( ) );
+			UpdateConditioningRequirement( );
 		}
 
 		/// <summary>
