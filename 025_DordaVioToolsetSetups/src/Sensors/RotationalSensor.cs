@@ -123,7 +123,7 @@ namespace DordaVio.Toolset.Setups.Sensors
         {
             base.OnInputChanged( args );
             // The requirement is updated on every input change, even before initialization. Only
-            // the existing channel is told about it, and only once initialized.
+            // once initialized is the existing channel told about it and then rebuilt.
             UpdateInputRequirement( );
 
             if ( HasBeenInitialized )
@@ -132,6 +132,8 @@ namespace DordaVio.Toolset.Setups.Sensors
                 if ( channel != null )
                     channel.InputChanged( );
             }
+
+            CreateChannel( );
         }
 
         /// <summary>
