@@ -172,10 +172,16 @@ namespace DordaVio.Toolset.Setups.Sensors
             if (HasBeenInitialized && !Setup.IsPerformingUndoOrRedo)
             {
                 m_processingResolvedInputNameChanged = true;
-                // This goes through the Input setter, so it records an undo step and throws
-                // ReadOnlyException when the sensor is locked by its parent.
-                Input = new DordaVio.Toolset.Setups.IO.InputKey(m_resolvedInput.Name);
-                m_processingResolvedInputNameChanged = false;
+                try
+                {
+                    // This goes through the Input setter, so it records an undo step and throws
+                    // ReadOnlyException when the sensor is locked by its parent.
+                    Input = new DordaVio.Toolset.Setups.IO.InputKey(m_resolvedInput.Name);
+                }
+                finally
+                {
+                    m_processingResolvedInputNameChanged = false;
+                }
             }
         }
 
