@@ -215,11 +215,11 @@ namespace DordaVio.Toolset.Setups.Sensors {
                     state = ImportedSensorState.Imported;
                 }
 
-                // Only the first existing sensor with the same input is marked for replacement.
-                // Overwrite takes precedence over the Imported or UndefinedInput state when
-                // reporting.
+                // Only the first existing sensor with the same input is marked for replacement,
+                // and only when the imported sensor is valid. Overwrite takes precedence over the
+                // Imported state when reporting.
                 foreach(Sensor existingSensor in this) {
-                    if (ResourceKeyComparer<InputKey>.Default.Equals(existingSensor.Input,sensor.Input)) {
+                    if (state == ImportedSensorState.Imported && ResourceKeyComparer<InputKey>.Default.Equals(existingSensor.Input,sensor.Input)) {
                         sensorsToReplace.Add(existingSensor);
                         state = ImportedSensorState.Overwrite;
                         break;
