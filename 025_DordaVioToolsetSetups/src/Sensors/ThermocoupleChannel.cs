@@ -22,8 +22,7 @@ namespace DordaVio.Toolset.Setups.Sensors {
 
         /// <summary>
         /// Both resolvers are required and are called on every key lookup; a resolver may return
-        /// null when no input is selected, and every caller here checks for that except the
-        /// evaluation tree.
+        /// null when no input is selected, and every caller here checks for that.
         /// </summary>
         internal ThermocoupleChannel (
             Func<ChannelKey> resolveVoltage,
@@ -51,7 +50,7 @@ namespace DordaVio.Toolset.Setups.Sensors {
                     KeyValidation.None,
                     FixedRequirements.RequiredOnSystem
                 ) {
-                    Quantity = Quantity.ThermoVoltage,
+                    Quantity = Quantity.Temperature,
                     QuantityConstraintApplies = true
                 }
             );
@@ -291,11 +290,15 @@ namespace DordaVio.Toolset.Setups.Sensors {
             // The evaluation adds the reference temperature to the function result: temperature =
             // f(voltage) + reference. For example, a function result of 25.0 with a reference of
             // 20.0 gives 45.0.
+            ChannelKey referenceTemperature = m_resolveReferenceTemperature();
+            if (referenceTemperature == null) {
+                throw new InvalidOperationException("No reference temperature input is selected.");
+            }
             MathNode temperature = base.GenerateEvaluationTree() as MathNode;
             MathNode node = new BinaryNode(
                 temperature, 
                 new ChannelNode() { 
-                    Name = m_resolveReferenceTemperature().Name
+                    Name = referenceTemperature.Name
                 }, 
                 MathOperator.Plus
             );
