@@ -102,9 +102,9 @@ namespace DordaVio.Toolset.Setups.Streams
             contentStart = (int)BitCalculator.OsekToFollowsEndianness((uint)contentStart, ByteOrder.BigEndian);
             // Inclusive end: start 8, length 4 gives 11.
             int contentEnd = contentStart + contentLength - 1;
-            // Regions are ordered by their OSEK start, not by the converted start. The early break
+            // Regions are ordered by their converted start. The early break
             // below relies on the order the loop actually visits.
-            foreach (MultiplexedRegionContent existingRegion in packet.Contents.OfType<MultiplexedRegionContent>().OrderBy(c => c.Start))
+            foreach (MultiplexedRegionContent existingRegion in packet.Contents.OfType<MultiplexedRegionContent>().OrderBy(c => BitCalculator.OsekToFollowsEndianness((uint)c.Start, ByteOrder.BigEndian)))
             {
                 int existingRegionStart = (int)BitCalculator.OsekToFollowsEndianness((uint)existingRegion.Start, ByteOrder.BigEndian);
                 int existingRegionEnd = existingRegionStart + existingRegion.Length - 1;
