@@ -396,6 +396,7 @@ namespace DordaVio.Toolset.Setups.Streams {
             // First throws if there is no IOStream ancestor, so this content must sit below a
             // stream.
             m_stream = GetAncestors(false).OfType<IOStream>().First();
+            UnhookChannel();
             HookupChannel();
         }
 
