@@ -60,8 +60,7 @@ namespace DordaVio.Toolset.Setups.Streams {
 				),
 				parameter
 			);
-			// The change callback only raises InputChanged; it does not refresh the requirement
-			// keys, so those keys follow Input only after Deserialize.
+			// The change callback refreshes the requirement keys and then raises InputChanged.
 			s_input=SetupElement.CreateProperty<InputKey,EncodeAnalogVoltageInputContent>(
 				output,
 				new ResourceKeyData<EncodeAnalogVoltageInputContent,InputKey>((content,input)=>content.OnInputChanged(EventArgs.Empty))
@@ -174,6 +173,7 @@ namespace DordaVio.Toolset.Setups.Streams {
 		/// </summary>
 		/// <param name="e">The event data</param>
 		private void OnInputChanged(EventArgs e) {
+			UpdateInputRequirements();
 			if(InputChanged!=null)
 				InputChanged(this,e);
 		}
