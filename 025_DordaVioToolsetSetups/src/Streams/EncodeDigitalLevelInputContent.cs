@@ -15,8 +15,7 @@ namespace DordaVio.Toolset.Setups.Streams {
 		private const int s_currentVersion = 1;
 		
 		/// <summary>
-		/// Raised after the input smart property changes; the requirement keys are not refreshed by
-		/// this path.
+		/// Raised after the input smart property changes; the requirement keys are refreshed first.
 		/// </summary>
 		public event EventHandler InputChanged;
 		
@@ -59,8 +58,7 @@ namespace DordaVio.Toolset.Setups.Streams {
 				),
 				parameter
 			);
-			// The callback only raises InputChanged, so requirement keys are synchronized on load
-			// only.
+			// The callback refreshes the requirement keys and raises InputChanged.
 			s_input=SetupElement.CreateProperty<InputKey,EncodeDigitalLevelInputContent>(
 				output,
 				new ResourceKeyData<EncodeDigitalLevelInputContent,InputKey>((content,input)=>content.OnInputChanged(EventArgs.Empty))
@@ -167,6 +165,7 @@ namespace DordaVio.Toolset.Setups.Streams {
 		/// </summary>
 		/// <param name="e">The event data</param>
 		private void OnInputChanged(EventArgs e) {
+			UpdateInputRequirements();
 			if(InputChanged!=null)
 				InputChanged(this,e);
 		}
