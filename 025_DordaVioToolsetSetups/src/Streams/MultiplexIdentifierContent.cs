@@ -109,7 +109,7 @@ namespace DordaVio.Toolset.Setups.Streams {
             var bits = MeasuresAreInBits ? Length : Length * 8;
             // Flags an error when the field cannot encode every state, for example 3 bits allow 8
             // states, so 9 is rejected.
-            if (1 << bits < NumberOfStates) {
+            if (bits < 31 && 1 << bits < NumberOfStates) {
                 base.AddErrorForProperty(
                     s_numberOfStates, new ValidationResult(
                             this,
