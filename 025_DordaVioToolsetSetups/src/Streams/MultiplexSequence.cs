@@ -161,16 +161,16 @@ namespace DordaVio.Toolset.Setups.Streams {
         protected override void OnValidate() {
             ClearErrorsForProperty(s_identifiers);
             base.OnValidate();
-            if (m_rate > 0 && m_numberOfStates > 0) {
+            if (m_rate > 0 && m_numberOfStates > 0 && Identifiers.Count > 0) {
                 int count = Identifiers.Count;
                 // Evenly spread identifiers repeat every numberOfStates / count states. With 8
                 // states and 2 identifiers the spacing is 4, so values 1 and 5 pass and 1 and 2
                 // fail.
                 int modulo = m_numberOfStates / count;
-                int remainder = Identifiers.First().Value % modulo;
+                int remainder = modulo == 0 ? 0 : Identifiers.First().Value % modulo;
                 // Also fails when the state count is not a multiple of the identifier count. An
-                // empty identifier list would divide by zero above, and a spacing of 0 would fail
-                // on the modulo.
+                // empty identifier list is not checked, and a spacing of 0 always fails on the
+                // state count test first.
                 if ((m_numberOfStates % count) > 0 || Identifiers.Any(identifier => identifier.Value % modulo != remainder)) {
                     AddErrorForProperty(
                         s_identifiers,
