@@ -14,7 +14,7 @@ namespace DordaVio.Toolset.Setups.SystemStatuses {
         /// Version written ahead of the fields. Deserialize rejects any stream with a higher
         /// number, so raise it when the persisted layout changes.
         /// </summary>
-        private const int s_currentVersion = 1;
+        private const int s_currentVersion = 2;
         private static readonly SmartProperty<string, SystemState> s_name = CreateProperty<string, SystemState>(
             (SystemState derived) => derived.Name,
             new PersistedStringData<SystemState>((derived, value) => derived.OnNameChanged(EventArgs.Empty)));
@@ -51,27 +51,37 @@ namespace DordaVio.Toolset.Setups.SystemStatuses {
         protected override void Deserialize(BinaryReader reader) {
             int version = reader.ReadInt32();
 
-            // Streams of this version or older are read with the current layout; only newer ones
+            // Streams of this version or older are read; only newer ones
             // fail.
             if (version > s_currentVersion) {
                 throw new IOException(SetupElement.PersistenceVersionTooNew);
             }
 
-            // Must read in exactly the order Serialize writes: base data, name, colour, then the
-            // default flag.
+            // Must read in exactly the order Serialize writes: base data, name, colour, the
+            // default flag, then (from version 2) the fixed value flag and fixed value.
             base.Deserialize(reader);
             s_name.Read(this, reader);
             s_color.Read(this, reader);
             s_isDefault.Read(this, reader);
+            if (version >= 2) {
+                HasFixedValue = reader.ReadBoolean();
+                FixedValue = reader.ReadUInt32();
+            }
         }
 
         [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]
         protected override void Serialize(BinaryWriter writer) {
-            writer.Write(s_currentVersion);
+            // A state without a fixed value keeps the version 1 layout, so setups without fixed
+            // values still open in versions that read only version 1.
+            writer.Write(HasFixedValue ? s_currentVersion : 1);
             base.Serialize(writer);
             s_name.Write(this, writer);
             s_color.Write(this, writer);
             s_isDefault.Write(this, writer);
+            if (HasFixedValue) {
+                writer.Write(HasFixedValue);
+                writer.Write(FixedValue);
+            }
         }
         #endregion
 
