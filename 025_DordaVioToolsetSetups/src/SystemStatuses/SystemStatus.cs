@@ -35,7 +35,7 @@ namespace DordaVio.Toolset.Setups.SystemStatuses {
         private static readonly SmartProperty<ChannelRequirement, SystemStatus> s_statusChannelRequirement =
             CreateHiddenProperty<ChannelRequirement, SystemStatus>(new SmartPropertyData<SystemStatus, ChannelRequirement>());
         /// <summary>
-        /// Its key is set only in OnIsRequiredOnSystemChanged, from the name at that moment.
+        /// Its key is set in OnIsRequiredOnSystemChanged and OnNameChanged, from the current name.
         /// </summary>
         private static readonly SmartProperty<ChannelRequirement, SystemStatus> s_statusChannelOnSystemRequirement =
             CreateHiddenProperty<ChannelRequirement, SystemStatus>(new SmartPropertyData<SystemStatus, ChannelRequirement>());
@@ -170,6 +170,9 @@ namespace DordaVio.Toolset.Setups.SystemStatuses {
             // once OnInitialized runs.
             if (HasBeenInitialized) {
                 s_statusChannelRequirement.GetValue(this).Key = key;
+            }
+            if (IsRequiredOnSystem) {
+                s_statusChannelOnSystemRequirement.GetValue(this).Key = new ChannelKey(Name);
             }
         }
 
@@ -315,8 +318,9 @@ namespace DordaVio.Toolset.Setups.SystemStatuses {
             // Registration follows InUse, so only statuses in use appear in the compilation cache.
             if (InUse) {
                 RegisterStatusChannelWithInformationCache();
-            } else {
-                UnRegisterStatusChannelFromInformationCache();
+            } else if ((m_information != null) && (m_registeredKey != null)) {
+                // InUse is already false here, so the guarded unregister would skip the removal.
+                GetCompilationCache().Remove(m_registeredKey, m_information);
             }
 
             base.OnUsageChanged(e);
