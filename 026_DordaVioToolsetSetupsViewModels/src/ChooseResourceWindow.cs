@@ -75,6 +75,7 @@ namespace DordaVio.Toolset.Setups.ViewModels
         if (m_resourceFilter != value)
         {
           m_resourceFilter = value;
+          OnPropertyChanged(new PropertyChangedEventArgs("ShowAllVisibility"));
           m_namesView.Refresh();
         }
       }
