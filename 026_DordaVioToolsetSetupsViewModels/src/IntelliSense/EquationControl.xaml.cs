@@ -869,7 +869,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
                 m_textEditor.Selection.Delete();
                 m_textSource.Insert(text);
             }
-            else if (!autoParameterReplace || !ReplaceFunctionParameter(node, text))
+            else if (!autoParameterReplace || node == null || !ReplaceFunctionParameter(node, text))
                 m_textSource.Insert(text);
         }
         #endregion
