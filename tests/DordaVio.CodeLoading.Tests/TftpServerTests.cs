@@ -68,6 +68,21 @@ namespace DordaVio.CodeLoading.Tests
 			Assert.Equal(m_file, received.ToArray());
 		}
 
+		[Fact]
+		public void ServerIsNoLongerSendingOnceTheLastBlockIsAcknowledged()
+		{
+			Send(1, "fw.elf\0octet\0");
+			byte[] data;
+			do
+			{
+				data = Receive();
+				Send(4, (ushort)((data[2] << 8) | data[3]));
+			}
+			while (data.Length - 4 == 512);
+
+			Assert.True(System.Threading.SpinWait.SpinUntil(() => !m_server.IsSending, 5000));
+		}
+
 		private void Send(ushort opcode, string body)
 		{
 			var packet = new byte[] { (byte)(opcode >> 8), (byte)opcode }.Concat(Encoding.ASCII.GetBytes(body)).ToArray();
