@@ -9,8 +9,8 @@ namespace Qualefen.Chp.CodePackage
     public class ComponentValidator : CodePackageElementValidator
     {
         /// <summary>
-        /// Only used for its DisplayName in messages; a null code file would throw when the name
-        /// check fails.
+        /// Only used for its DisplayName in messages; a null code file is reported with an empty
+        /// DisplayName.
         /// </summary>
         private Component m_component;
         private CodeFile m_codeFile;
@@ -38,7 +38,7 @@ namespace Qualefen.Chp.CodePackage
             {
                 // Both checks run, so a component with an empty name is still version-checked if
                 // it has a Version.
-                string information = string.Format(CultureInfo.CurrentCulture, "CodeFile with DisplayName\"{0}\" contains a component with an empty Name property.", m_codeFile.DisplayName);
+                string information = string.Format(CultureInfo.CurrentCulture, "CodeFile with DisplayName\"{0}\" contains a component with an empty Name property.", m_codeFile != null ? m_codeFile.DisplayName : null);
                 AddCriticalIssue(information);
             }
 
