@@ -25,7 +25,7 @@ namespace DordaVio.Toolset
 
         /// <summary>
         /// The hash uses the same three fields as Equals, so equal components hash alike. A null
-        /// Name or VersionDescription throws here, though Equals accepts it.
+        /// field hashes as 0, as Equals accepts it.
         /// </summary>
         public int GetHashCode(IDeviceComponent obj)
         {
@@ -33,7 +33,7 @@ namespace DordaVio.Toolset
             {
                 throw new ArgumentNullException("obj");
             }
-            return obj.Name.GetHashCode() ^ obj.VersionDescription.GetHashCode() ^ obj.Version.GetHashCode();
+            return (obj.Name?.GetHashCode() ?? 0) ^ (obj.VersionDescription?.GetHashCode() ?? 0) ^ (obj.Version?.GetHashCode() ?? 0);
         }
     }
 }
