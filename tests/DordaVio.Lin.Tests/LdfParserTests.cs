@@ -63,6 +63,23 @@ Schedule_tables {
 		}
 
 		[Fact]
+		public void NodeAttributeAfterConfigurableFramesIsRead()
+		{
+			var file = LdfParser.Parse(Write(s_ldf.Replace("Node_attributes {", @"Node_attributes {
+  Door {
+    LIN_protocol = ""2.1"";
+    configured_NAD = 0x02;
+    product_id = 0x1E, 0x1, 0;
+    configurable_frames {
+      DoorFrame;
+    }
+    response_tolerance = 38 %;
+  }")));
+
+			Assert.Equal(38.0, file.Nodes["Door"].ResponseTolerancePerc);
+		}
+
+		[Fact]
 		public void ErrorLineIsReportedWithItsNumber()
 		{
 			// The second frame names a publisher that is not a node (line 20).
