@@ -90,6 +90,27 @@ BO_ 2147484160 Temperatures: 4 Engine
         }
 
         [Fact]
+        public void Parse_FloatAttributeDefaultWithADotReadsUnderACommaCulture()
+        {
+            string text = s_twoMessages + @"
+BA_DEF_ BO_ ""CycleFactor"" FLOAT 0 10;
+BA_DEF_DEF_ ""CycleFactor"" 1.5;
+";
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
+            try
+            {
+                DbcFile file = DbcParser.Parse(WriteFile(text), null);
+
+                Assert.Equal("1.5", file.AttributeDefaults["CycleFactor"]);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void Parse_MissingSectionThrowsWithItsLine()
         {
             var exception = Assert.Throws<DbcParseException>(
