@@ -24,6 +24,14 @@ namespace Qualefen.Chp.Communication.Tests
         }
 
         [Fact]
+        public void MessageWithAnIdAboveTheSignedRangeIsUnknown()
+        {
+            var bytes = new byte[] { 1, 0, 0, 0x80 };
+
+            Assert.Null(UtilityMessageFactory.Deserialize(new ByteStreamReader(new MemoryStream(bytes), true)));
+        }
+
+        [Fact]
         public void AcknowledgementAnswersOnlyTheRequestItNames()
         {
             var ack = Assert.IsType<AcknowledgementMessage>(RoundTrip(
