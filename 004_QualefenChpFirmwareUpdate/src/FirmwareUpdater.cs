@@ -810,6 +810,7 @@ namespace Qualefen.Chp.FirmwareUpdate
                         // As updating utility, assuming that reset is always expected
                         m_resetDetected = string.IsNullOrEmpty(nextPayload.AncillaryDevice) == false || m_isResetableDevice == false; // previous assumption was automatic depending on the ancillary device value
                         m_operation.UpdateStep(nextState);
+                        StartTimer();
                         m_codeLoader.SendStream(thisDevice, nextPayload.Source, nextPayload.Target, nextPayload.Section);
                         if (m_operation.SupportsProgressUpdates)
                         {
