@@ -565,7 +565,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader.ViewModels
                                 {
                                     // Remove the Revision of the app version for autocoding devices, whose reported
                                     // major.minor.build matches the calibration firmware numbering.
-                                    if (Device.DeviceInfo.IsAutoCoding)
+                                    if (Device.DeviceInfo.IsAutoCoding && appVersion.Build >= 0)
                                     {
                                         appVersion = new Version(appVersion.Major, appVersion.Minor, appVersion.Build);
                                     }
