@@ -69,11 +69,44 @@ namespace DordaVio.Toolset.RemovableStorage.Tests
 			}
 		}
 
+		[Fact]
+		public void OffloadOfAnOutingWithABlockOfAnUnknownTypeCompletesWithoutAFile()
+		{
+			using (var folder = new TempFolder())
+			{
+				string rluPath = Path.Combine(folder.Path, "0.rlu");
+				string configFile = folder.Write("layout.rls",
+					"<RemovableStorage><Device Name='ECU' StorageAllocation='Fixed' FixedSizeInGiB='0.0009765625' SetupRecordChunks='2' SetupDataChunks='32' StandardOutingRecords='4'>" +
+					"<SetupFile Path='PC' /></Device></RemovableStorage>");
+				using (var file = new RemovableStorageFile(rluPath, new DeviceConfigurationCollection(configFile, s_chunkSize).DeviceConfigurations[0]))
+				{
+					file.Save(total => { }, written => { }, CancellationToken.None);
+				}
+				var settings = new OffloadSettings(CompilePCPrivateStore(folder.Path, out Guid setupId));
+				// A block type this toolset does not know, as a newer logger may write.
+				LogOuting(rluPath, setupId, (DataBlockType)2);
+
+				string pdsPath = Path.Combine(folder.Path, "Run 3.pds");
+				using (var options = new OffloadOptions(Path.Combine(folder.Path, "options.bin"), null, false))
+				using (var card = new RemovableStorageFile(rluPath))
+				{
+					card.RefreshOutings(LoggerType.Standard, options, settings, CancellationToken.None);
+
+					IOuting outing = Assert.Single(card.Outings);
+					var completed = new ManualResetEventSlim();
+					outing.OffloadCompleted += (sender, e) => completed.Set();
+					outing.BeginOffload(pdsPath);
+					Assert.True(completed.Wait(TimeSpan.FromSeconds(60)));
+				}
+				Assert.False(File.Exists(pdsPath));
+			}
+		}
+
 		/// <summary>
 		/// Writes what a logger writes for an outing: its record and two data chunks, the second channel block
 		/// running on from the first chunk into the second.
 		/// </summary>
-		private static void LogOuting(string rluPath, Guid setupId)
+		private static void LogOuting(string rluPath, Guid setupId, DataBlockType firstBlockType = DataBlockType.Channels)
 		{
 			using (var card = new RemovableStorageFile(rluPath))
 			{
@@ -86,7 +119,7 @@ namespace DordaVio.Toolset.RemovableStorage.Tests
 				byte[] second = ChannelBlock(s_start.ToPdsTicks() + 10000000, 3, 4);
 				card.WriteChunk(new OutingDataChunk(s_chunkSize, logger.FirstDataChunkIndex, header.InitCode, 0, outingInfo.CreationTime, new[]
 				{
-					new DataBlockPart(DataBlockType.Channels, 0, (uint)first.Length, 0, first),
+					new DataBlockPart(firstBlockType, 0, (uint)first.Length, 0, first),
 					new DataBlockPart(DataBlockType.Channels, 0, (uint)second.Length, 0, second.Take(20).ToArray()),
 				}));
 				card.WriteChunk(new OutingDataChunk(s_chunkSize, logger.FirstDataChunkIndex + 1, header.InitCode, 1, outingInfo.CreationTime + 1, new[]
