@@ -131,6 +131,19 @@ namespace DordaVio.CalTool.EthernetCodeLoader.Tests
         }
 
         [Fact]
+        public void AnAutoCodingDeviceWithATwoPartApplicationVersionListsItsComponents()
+        {
+            using (DeviceStandIn.Start(IPAddress.Parse("127.0.0.5"), new DeviceSettings { MetafileName = "Model@Project", ApplicationVersion = "1.2" }, null))
+            {
+                Run(new[] { string.Empty, "ECU", "127.0.0.45", "StandIn", "127.0.0.5" }, (window, update) =>
+                {
+                    Assert.True(Shell.PumpUntil(() => update.IsConnected && update.Components.Any(c => c.Name == "Application"), s_timeoutSeconds));
+                    update.CloseDialogCommand.Execute(window);
+                });
+            }
+        }
+
+        [Fact]
         public void StartWithAWrongArgumentCountLogsItAndExits()
         {
             var log = Run(new[] { "Journal", "ECU", "127.0.0.42", "StandIn" }, null);
