@@ -619,8 +619,10 @@ namespace DordaVio.Toolset.MetadataInstaller
                 {
                     using (Process proc = new Process() { StartInfo = psi })
                     {
-                        proc.Start();
-                        proc.WaitForExit();
+                        if (proc.Start())
+                        {
+                            proc.WaitForExit();
+                        }
                     }
                 }
                 else
