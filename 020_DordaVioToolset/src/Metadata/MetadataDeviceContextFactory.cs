@@ -53,7 +53,7 @@ namespace DordaVio.Toolset.Metadata
         /// Returns null when no creator was registered in this domain or when the private store
         /// cannot be configured.
         /// </summary>
-        private IMetadataDeviceContext CreateMetadataDeviceContext(MetadataDeviceContextParameters parameters, IDevice parent, Stream pcPrivateSteam)
+        public IMetadataDeviceContext CreateMetadataDeviceContext(MetadataDeviceContextParameters parameters, IDevice parent, Stream pcPrivateSteam)
         {
             MetadataDeviceContext result = null;
             if (s_creator != null)
