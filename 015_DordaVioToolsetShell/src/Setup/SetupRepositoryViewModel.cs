@@ -3456,7 +3456,7 @@ namespace DordaVio.Toolset.Shell.Setup
         /// </summary>
         private class ChangeCommands : MarshalByRefObject
         {
-            internal void Change(
+            public void Change(
                 string setupFilePath, string metadataFilesDirectory, string? autoCodingFilesDirectory,
                 MetadataKey key)
             {
