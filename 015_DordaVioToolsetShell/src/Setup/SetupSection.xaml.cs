@@ -18,6 +18,16 @@ namespace DordaVio.Toolset.Shell.Setup
             InitializeComponent();
 
             Loaded += SetupSection_Loaded;
+            IsVisibleChanged += SetupSection_IsVisibleChanged;
+        }
+
+        private void SetupSection_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            // A data context set while the loaded control was hidden is loaded once it is shown.
+            if (IsLoaded && IsVisible && !m_loadRequested)
+            {
+                Load();
+            }
         }
 
         private void SetupSection_Loaded(object sender, RoutedEventArgs e)
