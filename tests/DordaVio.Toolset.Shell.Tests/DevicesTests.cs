@@ -259,5 +259,25 @@ namespace DordaVio.Toolset.Shell.Tests
                 return m_answer;
             }
         }
+
+        [Fact]
+        public void TheSectionMakesTheConnectedDeviceActiveWhenNoDeviceIsActive()
+        {
+            var address = IPAddress.Parse("127.0.0.56");
+            using (DeviceStandIn.Start(address, new DeviceSettings { SerialNumber = 56 }, null))
+            using (var shell = new Shell())
+            {
+                shell.EthernetService.AddDevice(address);
+                Assert.True(Shell.PumpUntil(() => shell.EthernetService.Devices.Any<EthernetDevice>(d => d.State == DeviceStateType.Idle && d.IsConnected), s_timeoutSeconds));
+                Assert.Null(shell.CommsManager.ActiveDevice);
+
+                // The section opens with the device connected and none active.
+                using (var section = shell.CreateDevicesSection())
+                {
+                    Assert.Equal(56, shell.CommsManager.ActiveDevice.SerialNumber);
+                    Assert.Same(section.Devices.OfType<DeviceViewModel>().Single(), section.ActiveDeviceViewModel);
+                }
+            }
+        }
     }
 }
