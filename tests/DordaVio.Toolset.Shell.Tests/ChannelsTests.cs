@@ -109,5 +109,28 @@ namespace DordaVio.Toolset.Shell.Tests
             m_channelDatabase.Dispose();
             Directory.Delete(m_folder, true);
         }
+
+        [Fact]
+        public void SavingChannelsOfDifferentQuantitiesKeepsTheUnitOfEach()
+        {
+            var oilTemperature = new ChannelIdentifier("Oil temp", Quantity.Temperature);
+            m_channelDatabase.EnsureContains(oilTemperature);
+            m_channelDatabase.Edit(oilTemperature, ChannelDisplayProperty.Unit, Unit.DegreeFahrenheit);
+            m_channelDatabase.EnsureContains(new ChannelIdentifier("Throttle", Quantity.Percentage));
+
+            using (var page = new ChannelsViewModel(m_channelDatabase, m_diagnosticOptions))
+            {
+                page.FilterCollection();
+                var selection = new ObservableCollection<object>(page.Channels);
+                page.SubscribeToSelectedItems(selection);
+                // The view clears the unit's placeholder; the user edits the decimal places and saves.
+                page.Details.Unit = null;
+                page.Details.DecimalPlaces = "2";
+                page.Details.CommitChangesWherePossible();
+
+                Assert.Equal(2, m_channelDatabase.GetInformation(oilTemperature).DecimalPlaces);
+                Assert.Equal(Unit.DegreeFahrenheit, m_channelDatabase.GetInformation(oilTemperature).Unit);
+            }
+        }
     }
 }
