@@ -350,5 +350,35 @@ namespace DordaVio.Toolset.Shell.Tests
                 Environment.SetEnvironmentVariable(s_variable, m_previous);
             }
         }
+
+        [Fact]
+        public void TheLiveDataPageOpenedBeforeTheDeviceIsActiveReceivesValuesOnceItIs()
+        {
+            using (DeviceStandIn.Start(s_address))
+            using (var shell = StandInMetadata.WithoutMonoWatcher(() => new Shell(standInMetadata: true)))
+            using (new UserStore(shell.Folder))
+            using (SetupPackage setup = StandInMetadata.CreateSetup(Path.Combine(shell.Folder, "Setup" + MetadataPackage.FileExtensionWithPeriod), "Rpm=1000"))
+            {
+                UseShellResources();
+                StandInMetadata.Compile(setup);
+                EthernetDevice device = AddAndWait(shell, d => true);
+                StandInMetadata.Send(device, setup, s_timeoutSeconds);
+                Assert.True(Shell.PumpUntil(() => device.WatchService != null, s_timeoutSeconds));
+                using (WatchSectionViewModel watch = CreateWatchSection(shell, (TelemetryService)Field(shell, "m_telemetryService")))
+                {
+                    // The page is open, and shows a channel, while no device is active yet.
+                    Assert.Null(shell.CommsManager.ActiveDevice);
+                    watch.Initialize();
+                    IWatchChannelCollection list = ((ChannelListViewModel)watch.SelectedPage.WatchControls.Single()).WatchChannels;
+                    var rpm = new WatchChannel { ChannelName = "Rpm" };
+                    list.Add(rpm);
+                    var values = new HashSet<double>();
+                    rpm.ChannelValueChanged += (sender, e) => values.Add(rpm.ChannelValue);
+
+                    shell.CommsManager.ActiveDevice = device;
+                    Assert.True(Shell.PumpUntil(() => values.Count > 0, s_timeoutSeconds));
+                }
+            }
+        }
     }
 }
