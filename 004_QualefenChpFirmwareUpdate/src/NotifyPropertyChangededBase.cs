@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Threading;
 using System.Windows.Threading;
 using System.Collections.Generic;
 
@@ -105,12 +106,18 @@ namespace Qualefen.Chp.FirmwareUpdate
 			}
 		}
 
+		/// <summary>
+		/// Dispatcher of the thread that created the object, if it has one; FromThread creates none.
+		/// </summary>
+		[NonSerialized]
+		private readonly Dispatcher m_ownerDispatcher = Dispatcher.FromThread(Thread.CurrentThread);
+
 		protected void OnPropertyChangedAsync(PropertyChangedEventArgs args)
 		{
-			// CurrentDispatcher belongs to the calling thread and is created if the thread has
-			// none. On a thread without a running message loop, the queued notification never
-			// fires.
-			Dispatcher.CurrentDispatcher.BeginInvoke(new Action<PropertyChangedEventArgs>(this.OnPropertyChanged), new object[] { args });
+			// The creating thread's dispatcher is used, so a call from a worker thread without a
+			// message loop still reaches a running queue. After deserialization, or when the
+			// creating thread had none, the calling thread's dispatcher is used.
+			(this.m_ownerDispatcher ?? Dispatcher.CurrentDispatcher).BeginInvoke(new Action<PropertyChangedEventArgs>(this.OnPropertyChanged), new object[] { args });
 		}
 
 		/// <summary>
