@@ -529,7 +529,8 @@ namespace DordaVio.Toolset.DataSets {
                 // A null description is written as an empty string, so after a reload Description
                 // is empty rather than null.
                 writer.Write(Description ?? string.Empty);
-                writer.Write(groupsToBits(m_groups));
+                // Loaded entries hold only group bits, so their groups are decoded from them.
+                writer.Write(groupsToBits(m_groups ?? (m_groupBits == null ? Enumerable.Empty<string>() : m_bitsToGroups(m_groupBits))));
             }
 
             /// <summary>
