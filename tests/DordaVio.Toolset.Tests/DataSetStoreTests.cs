@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using DordaVio.Toolset.DataSets;
 using Xunit;
 
 namespace DordaVio.Toolset.Tests
@@ -61,6 +62,22 @@ namespace DordaVio.Toolset.Tests
                     Assert.Equal(new[] { DataSetStoreOperations.MetadataVersionDataSetName }, pcPrivate.DataSets.ToArray());
                     Assert.Equal("3", ReadText(pcPrivate.DataSets[DataSetStoreOperations.MetadataVersionDataSetName]));
                 }
+            }
+        }
+
+        [Fact]
+        public void ChannelsReadFromAStoreAreWrittenAgainWithTheirGroups()
+        {
+            using (IDataSetStore first = new MemoryBackedDataSetStore())
+            using (IDataSetStore second = new MemoryBackedDataSetStore())
+            {
+                var channels = new ChannelInformationDataSet(Guid.NewGuid(), new MemoryStream());
+                channels.AddChannel(new ChannelInformation("Gear", 1, DataType.U8, Quantity.None, "gear", false, false, "Gear", new[] { "Team" }));
+                channels.CreateDataSet(first);
+
+                new ChannelInformationDataSet(first).CreateDataSet(second);
+
+                Assert.Equal(new[] { "Team" }, new ChannelInformationDataSet(second).Channels["Gear"].Groups.ToArray());
             }
         }
 
