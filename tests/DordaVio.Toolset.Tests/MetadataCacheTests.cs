@@ -42,6 +42,20 @@ namespace DordaVio.Toolset.Tests
         }
 
         [Fact]
+        public void AnAutoCodingKeyReadBackFromItsBytesKeepsItsBaseKey()
+        {
+            var key = new MetadataKey("Logger@Car", new Version(MetadataKey.CombineMetadataAndModelVersion(2, 3), 1, 0, 7));
+            var stream = new MemoryStream();
+            key.Serialize(new BinaryWriter(stream));
+            stream.Position = 0;
+
+            var read = new MetadataKey(new BinaryReader(stream));
+
+            Assert.Equal(key.ToString(), read.ToString());
+            Assert.Equal(new MetadataKey("Logger", new Version(2, 1, 0, 7)), read.BaseMetadataKey, MetadataKeyEqualityComparer.Instance);
+        }
+
+        [Fact]
         public void AnInstalledMetadataPackageIsFoundAgainByItsKey()
         {
             using (var folder = new TempFolder())
