@@ -342,7 +342,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
 					// A null or empty value is replaced by the cache default for the device's
 					// metadata name, or by string.Empty when the device has no key, so the stored
 					// category is never null.
-					value = m_device.Key != null ? m_ethernetService.DeviceCategoryCache.ObtainDefaultDeviceCategory(m_device.Key.MetadataName) : string.Empty;
+					value = m_device.Key != null && m_ethernetService.DeviceCategoryCache != null ? m_ethernetService.DeviceCategoryCache.ObtainDefaultDeviceCategory(m_device.Key.MetadataName) : string.Empty;
 				}
 
 				if (m_deviceCategory != value)
