@@ -65,14 +65,14 @@ namespace Qualefen.Chp.Communication.OSMessages
 
             if (Data != null)
             {
-                // Each channel is 4 bytes so we divide by 4.
-                uint numSamplesPerChannel = (uint)(Data.Length / 4);
-                // The count truncates the same way as Count, yet all the bytes of Data are still
-                // written, so a length that is not a multiple of 4 makes the stream disagree with
-                // its own count.
+                // Each channel is 4 bytes so we divide by 4, rounding up: a length that is not a
+                // multiple of 4 is padded with zero bytes to the next word, so the stream agrees
+                // with its own count.
+                uint numSamplesPerChannel = (uint)((Data.Length + 3L) / 4);
                 writer.Write(numSamplesPerChannel);
                 // Raw bytes are written unconverted, in the outing library's watch-list layout.
                 writer.WriteRawBytes(Data);
+                writer.WriteRawBytes(new byte[numSamplesPerChannel * 4L - Data.Length]);
             }
             else
             {
