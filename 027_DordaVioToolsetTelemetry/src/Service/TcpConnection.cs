@@ -315,9 +315,9 @@ namespace DordaVio.Toolset.Telemetry.Service
 						{
 							int bytesLeft = m_outgoingBufferSize - m_outgoingBufferBytesSent;
 							int bytesSent = socket.Write(buffer, m_outgoingBufferBytesSent, bytesLeft);
-							// A negative result leaves the remaining bytes in place, and the next
-							// OnWrite resumes from m_outgoingBufferBytesSent.
-							if (bytesSent >= 0)
+							// A result of zero or less leaves the remaining bytes in place, and the
+							// next OnWrite resumes from m_outgoingBufferBytesSent.
+							if (bytesSent > 0)
 							{
 								m_outgoingBufferBytesSent += bytesSent;
 								continue;
