@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Runtime.Serialization.Formatters.Binary;
 using Qualefen.Chp.Communication;
 using Qualefen.Chp.Communication.OSMessages;
 using Stubs.Device;
@@ -93,6 +95,20 @@ namespace DordaVio.Toolset.Ethernet.Tests
 
                 Assert.True(Shell.PumpUntil(() => device.Components.Any(c => c.Name == "Main"), s_timeoutSeconds));
                 Assert.Equal(new Version(2, 3, 0, 0), device.Components.Cast<EthernetDeviceComponent>().Single(c => c.Name == "Main").Version);
+            }
+        }
+
+        [Fact]
+        public void ComponentWithATwoPartVersionIsReadBackAsSaved()
+        {
+            // As the service's persistence file keeps an auxiliary device's components.
+            var formatter = new BinaryFormatter();
+            using (var stream = new MemoryStream())
+            {
+                formatter.Serialize(stream, new EthernetDeviceComponent("Sensor", "1.2", new Version(1, 2)));
+                stream.Position = 0;
+
+                Assert.Equal(new Version(1, 2), ((EthernetDeviceComponent)formatter.Deserialize(stream)).Version);
             }
         }
 
