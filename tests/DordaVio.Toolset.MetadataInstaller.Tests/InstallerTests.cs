@@ -67,6 +67,38 @@ namespace DordaVio.Toolset.MetadataInstaller.Tests
         }
 
         [Fact]
+        public void CodePackageWithMetadataPartsAndNoVersionLandsInTheCodePackageCache()
+        {
+            string codeFolder = Directory.CreateDirectory(Path.Combine(m_root, "code")).FullName;
+            File.WriteAllBytes(Path.Combine(codeFolder, "Main.bin"), new byte[] { 1, 2, 3 });
+            WriteMetadataPackage(Path.Combine(codeFolder, "Car.toolset"), m_key, false);
+            CodeFile codeFile = new CodeFile { DisplayName = "Main", Path = "Main.bin", Section = "CODE" };
+            codeFile.Content.Add(new Qualefen.Chp.CodePackage.Version { Number = "1.0" });
+            CodeFiles codeFiles = new CodeFiles();
+            codeFiles.Content.Add(codeFile);
+            PCFiles pcFiles = new PCFiles();
+            pcFiles.Content.Add(new PCFile { DisplayName = "Metadata", Path = "Car.toolset", Verb = "open" });
+            CodePackageManifest manifest = new CodePackageManifest { Title = "Firmware", MinimumToolsetVersion = "1.0" };
+            manifest.Content.Add(codeFiles);
+            manifest.Content.Add(pcFiles);
+            string packagePath = Path.Combine(m_root, "Firmware.code");
+            using (Qualefen.Chp.CodePackage.CodePackage package = Qualefen.Chp.CodePackage.CodePackage.Create(manifest, codeFolder))
+            {
+                package.Save(packagePath);
+            }
+            // A package with parts under /Metadata/ may leave its version out: the Toolset takes 2.0.
+            using (Package package = Package.Open(packagePath, FileMode.Open, FileAccess.ReadWrite))
+            {
+                package.CreatePart(new Uri("/Metadata/Notes.txt", UriKind.Relative), "text/plain");
+                package.PackageProperties.Version = null;
+            }
+
+            Run(packagePath);
+
+            Assert.Equal(File.ReadAllBytes(packagePath), File.ReadAllBytes(Path.Combine(m_root, "config", CodePackageCache.StoreName, "Firmware.code")));
+        }
+
+        [Fact]
         public void WatchPageLandsInTheSettingsStore()
         {
             string pagePath = Path.Combine(m_root, "Engine.twp");
