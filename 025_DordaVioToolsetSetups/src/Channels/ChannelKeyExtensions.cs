@@ -115,6 +115,12 @@ namespace DordaVio.Toolset.Setups.Channels
                 throw new ArgumentNullException("predicate");
             }
 
+            return IsConsumedBy(key, consumers, predicate, new List<ChannelKey>());
+        }
+
+        private static bool IsConsumedBy<T>(ChannelKey key, IEnumerable<SetupElement> consumers, Func<T, bool> predicate, List<ChannelKey> visited) where T : SetupElement
+        {
+            visited.Add(key);
             var result = false;
             foreach (var consumer in consumers)
             {
@@ -141,7 +147,7 @@ namespace DordaVio.Toolset.Setups.Channels
 
                         // Only consider processed keys; ignore recursions.
                         // We could potentially run into an endless recursion otherwise when a function input is used as input.
-                        if (ResourceKeyComparer<ChannelKey>.Default.Equals(providerKey, key) || !IsConsumedBy(providerKey, consumer.Setup.GetResourceConsumers(providerKey), predicate))
+                        if (visited.Any(visitedKey => ResourceKeyComparer<ChannelKey>.Default.Equals(visitedKey, providerKey)) || !IsConsumedBy(providerKey, consumer.Setup.GetResourceConsumers(providerKey), predicate, visited))
                         {
                             break;
                         }
@@ -175,6 +181,12 @@ namespace DordaVio.Toolset.Setups.Channels
                 throw new ArgumentNullException("consumers");
             }
 
+            return IsConsumedBy<T>(key, consumers, new List<ChannelKey>());
+        }
+
+        private static bool IsConsumedBy<T>(ChannelKey key, IEnumerable<SetupElement> consumers, List<ChannelKey> visited) where T : SetupElement
+        {
+            visited.Add(key);
             bool result = false;
             foreach (var consumer in consumers)
             {
@@ -193,7 +205,7 @@ namespace DordaVio.Toolset.Setups.Channels
                     var providerKey = new ChannelKey(((Resource)nodeProvider).Name);
                     // Only consider processed keys; ignore recursions.
                     // We could potentially run into an endless recursion otherwise when a function input is used as input.
-                    if (!ResourceKeyComparer<ChannelKey>.Default.Equals(providerKey, key) && IsConsumedBy<T>(providerKey, consumer.Setup.GetResourceConsumers(providerKey)))
+                    if (!visited.Any(visitedKey => ResourceKeyComparer<ChannelKey>.Default.Equals(visitedKey, providerKey)) && IsConsumedBy<T>(providerKey, consumer.Setup.GetResourceConsumers(providerKey), visited))
                     {
                         result = true;
                         break;
