@@ -505,15 +505,20 @@ namespace DordaVio.Toolset.Setups.Nodes
             if (reader.ReadInt32() > s_channelProtectionOptionsVersion)
                 throw new PersistenceVersionTooNewException(Properties.Resources.PersistenceToolsetVersionTooNew);
 
-            // The three flags are read in the order they were exported: protect, edit, view. Each
-            // true flag grants that right to the given level through the normal setter, keeping
-            // the levels consistent.
-            if (reader.ReadBoolean())
+            // The three flags are read in the order they were exported: protect, edit, view. The
+            // strongest true flag grants that right to the given level through the normal setter,
+            // keeping the levels consistent; a level with no flag cannot view.
+            var canProtect = reader.ReadBoolean();
+            var canEdit = reader.ReadBoolean();
+            var canView = reader.ReadBoolean();
+            if (canProtect)
                 SetCanProtectChannels(userLevel);
-            if (reader.ReadBoolean())
+            else if (canEdit)
                 SetCanEditProtectedChannels(userLevel);
-            if (reader.ReadBoolean())
+            else if (canView)
                 SetCanViewProtectedChannels(userLevel);
+            else
+                SetCannotViewProtectedChannels(userLevel);
         }
 
         /// <summary>
@@ -531,10 +536,10 @@ namespace DordaVio.Toolset.Setups.Nodes
             writer.Write(s_channelProtectionOptionsVersion);
 
             // Each flag records whether the given level currently holds that right, that is
-            // whether its threshold is at or below the level number.
-            writer.Write(s_leastPrivilegedUserLevelAllowedToProtectChannels.GetValue(this) <= userLevel);
-            writer.Write(s_leastPrivilegedUserLevelAllowedToEditProtectedChannels.GetValue(this) <= userLevel);
-            writer.Write(s_leastPrivilegedUserLevelAllowedToViewProtectedChannels.GetValue(this) <= userLevel);
+            // whether its threshold is at or above the level number.
+            writer.Write(s_leastPrivilegedUserLevelAllowedToProtectChannels.GetValue(this) >= userLevel);
+            writer.Write(s_leastPrivilegedUserLevelAllowedToEditProtectedChannels.GetValue(this) >= userLevel);
+            writer.Write(s_leastPrivilegedUserLevelAllowedToViewProtectedChannels.GetValue(this) >= userLevel);
         }
 
         /// <summary>
@@ -555,11 +560,16 @@ namespace DordaVio.Toolset.Setups.Nodes
             if (reader.ReadInt32() > s_manufacturerStatusOptionsVersion)
                 throw new PersistenceVersionTooNewException(Properties.Resources.PersistenceToolsetVersionTooNew);
 
-            // Flags are read in export order: edit, then view hidden.
-            if (reader.ReadBoolean())
+            // Flags are read in export order: edit, then view hidden; edit takes precedence and a
+            // level with neither flag can do neither.
+            var canEditItems = reader.ReadBoolean();
+            var canViewItems = reader.ReadBoolean();
+            if (canEditItems)
                 SetCanEditManufacturerItems(userLevel);
-            if (reader.ReadBoolean())
+            else if (canViewItems)
                 SetCanViewHiddenManufacturerItems(userLevel);
+            else
+                SetCannotEditManufacturerItems(userLevel);
         }
 
         /// <summary>
@@ -577,8 +587,8 @@ namespace DordaVio.Toolset.Setups.Nodes
             writer.Write(s_manufacturerStatusOptionsVersion);
 
             // True when the given level currently may edit, or may view hidden items.
-            writer.Write(s_leastPrivilegedUserLevelAllowedToEditManufacturerItems.GetValue(this) <= userLevel);
-            writer.Write(s_leastPrivilegedUserLevelAllowedToViewHiddenManufacturerItems.GetValue(this) <= userLevel);
+            writer.Write(s_leastPrivilegedUserLevelAllowedToEditManufacturerItems.GetValue(this) >= userLevel);
+            writer.Write(s_leastPrivilegedUserLevelAllowedToViewHiddenManufacturerItems.GetValue(this) >= userLevel);
         }
 
         /// <summary>
