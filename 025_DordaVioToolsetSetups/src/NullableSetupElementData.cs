@@ -69,9 +69,9 @@ namespace DordaVio.Toolset.Setups {
          var hasExisting = (existingValue != null);
          if (hasNode) {
             var nodeLength = reader.ReadInt32();
-            // Write always follows a true flag with a length, so a length of zero or less means
-            // the stream is damaged.
-            if (nodeLength <= 0) {
+            // Write always follows a true flag with the number of bytes persisted, so only a
+            // negative length means the stream is damaged.
+            if (nodeLength < 0) {
                throw new IOException(Resources.PersistenceStreamCorrupt);
             }
             // The end position is taken before loading, so the element's read can be checked
