@@ -100,9 +100,9 @@ namespace DordaVio.Toolset.Setups
                 // read the stored data size
                 var count = reader.ReadInt32();
 
-                // Zero is rejected as well, so every persisted element must write at least one
-                // byte in Persist or it cannot be read back.
-                if (count <= 0)
+                // Only a negative size is rejected; an element whose Persist writes no bytes is
+                // stored with a size of zero and read back.
+                if (count < 0)
                     throw new IOException(Resources.PersistenceStreamCorrupt);
 
                 // The content starts here; together with count this gives the exact end offset,
