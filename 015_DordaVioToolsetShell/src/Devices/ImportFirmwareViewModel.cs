@@ -394,8 +394,10 @@ namespace DordaVio.Toolset.Shell.Devices
                             {
                                 using (Process process = new Process() { StartInfo = processStartInfo })
                                 {
-                                    process.Start();
-                                    process.WaitForExit();
+                                    if (process.Start())
+                                    {
+                                        process.WaitForExit();
+                                    }
                                 }
                             }
                         }

@@ -573,8 +573,8 @@ namespace DordaVio.Toolset.Shell.Devices
 
                     using (var process = new Process { StartInfo = startInfo })
                     {
-                        process.Start();
-                        process.WaitForExit();
+                        if (process.Start())
+                            process.WaitForExit();
                     }
                 }
                 finally
