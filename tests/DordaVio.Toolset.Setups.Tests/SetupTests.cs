@@ -8,6 +8,8 @@ using System.Resources;
 using DordaVio.Calibration;
 using DordaVio.Dbc;
 using DordaVio.Toolset.Setups.Channels;
+using DordaVio.Toolset.Setups.IO;
+using DordaVio.Toolset.Setups.RateTables;
 using DordaVio.Toolset.Setups.Sensors;
 using DordaVio.Toolset.Setups.Streams;
 using Newtonsoft.Json.Linq;
@@ -21,6 +23,7 @@ namespace DordaVio.Toolset.Setups.Tests
         // The kind of sensor on an analog voltage input (its type identifier is stored in setup files).
         private static readonly Guid s_analogVoltageSensor = new Guid("{C7CE95E1-FBAA-474c-AAEF-175D122CBCCB}");
         private static readonly Guid s_digitalPushButtonSensor = new Guid("{7F73D8C9-900D-453A-B345-AAB9671E2EB7}");
+        private static readonly Guid s_rotationalSensor = new Guid("{208CE807-B816-4682-94BA-A805B8E46E1E}");
 
         private static readonly ResourceManager s_resources =
             new ResourceManager("DordaVio.Toolset.Setups.Properties.Resources", typeof(Setup).Assembly);
@@ -378,6 +381,62 @@ BA_ ""GenMsgCycleTime"" BO_ 768 10;
                 package.PackageProperties.Version = "999.0";
 
             Assert.Throws<PersistenceVersionTooNewException>(() => new SetupPackage(fileName, TestDevice.Create()));
+        }
+
+        [Fact]
+        public void ARotationalSensorGivenItsInputAfterItsOutputNameMakesItsChannelAndDropsItWithTheInput()
+        {
+            using (var package = new SetupPackage(NewFileName(), TestDevice.Create()))
+            {
+                var setup = package.Setup;
+                var sensor = (RotationalSensor)Sensors(setup).Sensors.Add("Wheel", s_rotationalSensor);
+                sensor.OutputName = "WheelSpeed";
+                Assert.DoesNotContain("WheelSpeed", setup.GetResolvedResources<Channel>().Select(channel => channel.Name));
+
+                sensor.Input = new InputKey("Pulse1");
+                Assert.Contains("WheelSpeed", setup.GetResolvedResources<Channel>().Select(channel => channel.Name));
+
+                sensor.Input = null;
+                Assert.DoesNotContain("WheelSpeed", setup.GetResolvedResources<Channel>().Select(channel => channel.Name));
+            }
+        }
+
+        [Fact]
+        public void ASequenceAddedToAMultiplexedRegionIsValidated()
+        {
+            var stream = CanStreamDbcConverter.FromDbc(ParseTestDbc(), "Engine", "From the engine",
+                new CanStreamDbcConverterSettings(IOStreamDirection.Decode, false));
+            using (var package = new SetupPackage(NewFileName(), CanDevice()))
+            {
+                stream.CanPort = new CanPorts.CanPortKey(CanModule.PortName);
+                stream.BaudRate = 500000;
+                package.Setup.SetupNodes.OfType<StreamsNode>().Single().Streams.Add(stream);
+                var region = stream.Packets.Cast<CanPacket>().Single(p => p.Id == 768).Contents.OfType<MultiplexedRegionContent>().Single();
+
+                // A new sequence has no identifiers yet.
+                var sequence = region.Sequences.Add();
+                Assert.Empty(sequence.Identifiers);
+                Assert.NotNull(package.Setup.ValidationResults.ToList());
+            }
+        }
+
+        [Fact]
+        public void AChannelReadByTwoMathChannelsThatReadEachOtherIsNotConsumedAtARate()
+        {
+            using (var package = new SetupPackage(NewFileName(), TestDevice.Create()))
+            {
+                var setup = package.Setup;
+                var channels = Math(setup).Channels;
+                channels.Add("a", MathNode.MathChannelType).Function.Equation = "1.5";
+                channels.Add("x", MathNode.MathChannelType).Function.Equation = "[a] + [y]";
+                channels.Add("y", MathNode.MathChannelType).Function.Equation = "[x] * 2";
+
+                var a = new ChannelKey("a");
+                Assert.False(a.IsConsumedAtStandardSpeedExcludingType<Sensor>(setup.GetResourceConsumers(a)));
+                Assert.False(a.IsConsumedAtHighSpeedExcludingType<Sensor>(setup.GetResourceConsumers(a)));
+                Assert.False(a.IsConsumedBy<RateTable>(setup.GetResourceConsumers(a), rateTable => true));
+                Assert.False(a.IsConsumedBy<RateTable>(setup.GetResourceConsumers(a)));
+            }
         }
     }
 }
