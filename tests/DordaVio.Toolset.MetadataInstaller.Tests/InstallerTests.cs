@@ -39,8 +39,8 @@ namespace DordaVio.Toolset.MetadataInstaller.Tests
             Directory.Delete(m_root, true);
         }
 
-        [Fact]
-        public void CodePackageLandsInTheCodePackageCacheAndItsMetadataInTheMetadataCache()
+        // A code package of one code file and the metadata package as a PC file opened with "open".
+        private string SaveFirmwarePackage()
         {
             string codeFolder = Directory.CreateDirectory(Path.Combine(m_root, "code")).FullName;
             File.WriteAllBytes(Path.Combine(codeFolder, "Main.bin"), new byte[] { 1, 2, 3 });
@@ -59,6 +59,13 @@ namespace DordaVio.Toolset.MetadataInstaller.Tests
             {
                 package.Save(packagePath);
             }
+            return packagePath;
+        }
+
+        [Fact]
+        public void CodePackageLandsInTheCodePackageCacheAndItsMetadataInTheMetadataCache()
+        {
+            string packagePath = SaveFirmwarePackage();
 
             Run(packagePath);
 
@@ -69,23 +76,7 @@ namespace DordaVio.Toolset.MetadataInstaller.Tests
         [Fact]
         public void CodePackageWithMetadataPartsAndNoVersionLandsInTheCodePackageCache()
         {
-            string codeFolder = Directory.CreateDirectory(Path.Combine(m_root, "code")).FullName;
-            File.WriteAllBytes(Path.Combine(codeFolder, "Main.bin"), new byte[] { 1, 2, 3 });
-            WriteMetadataPackage(Path.Combine(codeFolder, "Car.toolset"), m_key, false);
-            CodeFile codeFile = new CodeFile { DisplayName = "Main", Path = "Main.bin", Section = "CODE" };
-            codeFile.Content.Add(new Qualefen.Chp.CodePackage.Version { Number = "1.0" });
-            CodeFiles codeFiles = new CodeFiles();
-            codeFiles.Content.Add(codeFile);
-            PCFiles pcFiles = new PCFiles();
-            pcFiles.Content.Add(new PCFile { DisplayName = "Metadata", Path = "Car.toolset", Verb = "open" });
-            CodePackageManifest manifest = new CodePackageManifest { Title = "Firmware", MinimumToolsetVersion = "1.0" };
-            manifest.Content.Add(codeFiles);
-            manifest.Content.Add(pcFiles);
-            string packagePath = Path.Combine(m_root, "Firmware.code");
-            using (Qualefen.Chp.CodePackage.CodePackage package = Qualefen.Chp.CodePackage.CodePackage.Create(manifest, codeFolder))
-            {
-                package.Save(packagePath);
-            }
+            string packagePath = SaveFirmwarePackage();
             // A package with parts under /Metadata/ may leave its version out: the Toolset takes 2.0.
             using (Package package = Package.Open(packagePath, FileMode.Open, FileAccess.ReadWrite))
             {

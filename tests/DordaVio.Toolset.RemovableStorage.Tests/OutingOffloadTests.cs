@@ -24,14 +24,7 @@ namespace DordaVio.Toolset.RemovableStorage.Tests
 		{
 			using (var folder = new TempFolder())
 			{
-				string rluPath = Path.Combine(folder.Path, "0.rlu");
-				string configFile = folder.Write("layout.rls",
-					"<RemovableStorage><Device Name='ECU' StorageAllocation='Fixed' FixedSizeInGiB='0.0009765625' SetupRecordChunks='2' SetupDataChunks='32' StandardOutingRecords='4'>" +
-					"<SetupFile Path='PC' /></Device></RemovableStorage>");
-				using (var file = new RemovableStorageFile(rluPath, new DeviceConfigurationCollection(configFile, s_chunkSize).DeviceConfigurations[0]))
-				{
-					file.Save(total => { }, written => { }, CancellationToken.None);
-				}
+				string rluPath = FormatCard(folder);
 				// The outing was logged with a setup whose one channel is "Speed", made for the device stand-in and
 				// compiled as the send compiles it (the shell caches the PC private data set the compile made).
 				var settings = new OffloadSettings(CompilePCPrivateStore(folder.Path, out Guid setupId));
@@ -48,10 +41,7 @@ namespace DordaVio.Toolset.RemovableStorage.Tests
 					Assert.Equal(s_start, outing.StartTime);
 					Assert.Equal(TimeSpan.FromSeconds(2), outing.Duration);
 
-					var completed = new ManualResetEventSlim();
-					outing.OffloadCompleted += (sender, e) => completed.Set();
-					outing.BeginOffload(pdsPath);
-					Assert.True(completed.Wait(TimeSpan.FromSeconds(60)));
+					Offload(outing, pdsPath);
 				}
 
 				Sta.Run(() =>
@@ -74,14 +64,7 @@ namespace DordaVio.Toolset.RemovableStorage.Tests
 		{
 			using (var folder = new TempFolder())
 			{
-				string rluPath = Path.Combine(folder.Path, "0.rlu");
-				string configFile = folder.Write("layout.rls",
-					"<RemovableStorage><Device Name='ECU' StorageAllocation='Fixed' FixedSizeInGiB='0.0009765625' SetupRecordChunks='2' SetupDataChunks='32' StandardOutingRecords='4'>" +
-					"<SetupFile Path='PC' /></Device></RemovableStorage>");
-				using (var file = new RemovableStorageFile(rluPath, new DeviceConfigurationCollection(configFile, s_chunkSize).DeviceConfigurations[0]))
-				{
-					file.Save(total => { }, written => { }, CancellationToken.None);
-				}
+				string rluPath = FormatCard(folder);
 				var settings = new OffloadSettings(CompilePCPrivateStore(folder.Path, out Guid setupId));
 				// A block type this toolset does not know, as a newer logger may write.
 				LogOuting(rluPath, setupId, (DataBlockType)2);
@@ -93,13 +76,34 @@ namespace DordaVio.Toolset.RemovableStorage.Tests
 					card.RefreshOutings(LoggerType.Standard, options, settings, CancellationToken.None);
 
 					IOuting outing = Assert.Single(card.Outings);
-					var completed = new ManualResetEventSlim();
-					outing.OffloadCompleted += (sender, e) => completed.Set();
-					outing.BeginOffload(pdsPath);
-					Assert.True(completed.Wait(TimeSpan.FromSeconds(60)));
+					Offload(outing, pdsPath);
 				}
 				Assert.False(File.Exists(pdsPath));
 			}
+		}
+
+		/// <summary>
+		/// Formats a card file in the folder with a layout of one device, as the RLU formatter does.
+		/// </summary>
+		private static string FormatCard(TempFolder folder)
+		{
+			string rluPath = Path.Combine(folder.Path, "0.rlu");
+			string configFile = folder.Write("layout.rls",
+				"<RemovableStorage><Device Name='ECU' StorageAllocation='Fixed' FixedSizeInGiB='0.0009765625' SetupRecordChunks='2' SetupDataChunks='32' StandardOutingRecords='4'>" +
+				"<SetupFile Path='PC' /></Device></RemovableStorage>");
+			using (var file = new RemovableStorageFile(rluPath, new DeviceConfigurationCollection(configFile, s_chunkSize).DeviceConfigurations[0]))
+			{
+				file.Save(total => { }, written => { }, CancellationToken.None);
+			}
+			return rluPath;
+		}
+
+		private static void Offload(IOuting outing, string pdsPath)
+		{
+			var completed = new ManualResetEventSlim();
+			outing.OffloadCompleted += (sender, e) => completed.Set();
+			outing.BeginOffload(pdsPath);
+			Assert.True(completed.Wait(TimeSpan.FromSeconds(60)));
 		}
 
 		/// <summary>
