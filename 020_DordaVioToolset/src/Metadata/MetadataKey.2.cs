@@ -27,19 +27,7 @@ namespace DordaVio.Toolset.Metadata
 			}
 			this.MetafileName = metafileName;
 			this.AssemblyVersion = assemblyVersion;
-			bool isAutoCoding = this.IsAutoCoding;
-			if (isAutoCoding)
-			{
-				// For auto-coding keys the assembly major version packs two values, the metadata
-				// major in bits 12 to 27 and the model major in bits 0 to 11.
-				this.m_splitVersions = MetadataKey.SplitMetafileVersion(this.MetafileVersion);
-				this.SetAutoCodingKey();
-				this.m_baseMetadataKey = new MetadataKey(this.MetadataName, this.MetadataVersion);
-			}
-			else
-			{
-				this.m_baseMetadataKey = this;
-			}
+			this.SetBaseMetadataKey();
 		}
 
 		protected MetadataKey(SerializationInfo info, StreamingContext context)
@@ -58,17 +46,7 @@ namespace DordaVio.Toolset.Metadata
 			}
 			this.MetafileName = info.GetString("MetafileName");
 			this.AssemblyVersion = (Version)info.GetValue("AssemblyVersion", typeof(Version));
-			bool isAutoCoding = this.IsAutoCoding;
-			if (isAutoCoding)
-			{
-				this.m_splitVersions = MetadataKey.SplitMetafileVersion(this.MetafileVersion);
-				this.SetAutoCodingKey();
-				this.m_baseMetadataKey = new MetadataKey(this.MetadataName, this.MetadataVersion);
-			}
-			else
-			{
-				this.m_baseMetadataKey = this;
-			}
+			this.SetBaseMetadataKey();
 		}
 
 		/// <summary>
@@ -77,17 +55,7 @@ namespace DordaVio.Toolset.Metadata
 		public MetadataKey(BinaryReader reader)
 		{
 			this.Deserialize(reader);
-			bool isAutoCoding = this.IsAutoCoding;
-			if (isAutoCoding)
-			{
-				this.m_splitVersions = MetadataKey.SplitMetafileVersion(this.MetafileVersion);
-				this.SetAutoCodingKey();
-				this.m_baseMetadataKey = new MetadataKey(this.MetadataName, this.MetadataVersion);
-			}
-			else
-			{
-				this.m_baseMetadataKey = this;
-			}
+			this.SetBaseMetadataKey();
 		}
 
 		public virtual void GetObjectData(SerializationInfo info, StreamingContext context)
@@ -191,6 +159,26 @@ namespace DordaVio.Toolset.Metadata
 			get
 			{
 				return this.m_baseMetadataKey;
+			}
+		}
+
+		/// <summary>
+		/// Sets the split versions, auto-coding key and base key from the name and version.
+		/// </summary>
+		private void SetBaseMetadataKey()
+		{
+			bool isAutoCoding = this.IsAutoCoding;
+			if (isAutoCoding)
+			{
+				// For auto-coding keys the assembly major version packs two values, the metadata
+				// major in bits 12 to 27 and the model major in bits 0 to 11.
+				this.m_splitVersions = MetadataKey.SplitMetafileVersion(this.MetafileVersion);
+				this.SetAutoCodingKey();
+				this.m_baseMetadataKey = new MetadataKey(this.MetadataName, this.MetadataVersion);
+			}
+			else
+			{
+				this.m_baseMetadataKey = this;
 			}
 		}
 
