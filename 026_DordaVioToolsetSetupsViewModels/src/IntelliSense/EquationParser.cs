@@ -509,9 +509,9 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
 
         int LexHexNumber()
         {
-            // The scan starts at the '0' itself, so "0x" is consumed because 'x' is not a hex
-            // digit only when reached; the token therefore covers "0" first and the digits are
-            // matched one by one.
+            // The "0x" or "0X" prefix is consumed first, then the hex digits are matched one by
+            // one.
+            currentPos += 2;
             while (currentPos < source.Length)
             {
                 char c = source[currentPos];
