@@ -164,6 +164,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Leds {
         private void RemoveConditions() {
 
             Pattern.Conditions.Remove(SelectedConditions.Select(vm => vm.Condition));
+            SelectedConditions.Clear();
             
             if (Conditions.Any()) {
                 SelectedConditions.Add(Conditions.First());
