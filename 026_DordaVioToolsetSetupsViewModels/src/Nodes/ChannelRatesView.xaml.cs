@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Media;
 using DordaVio.Toolset.Controls;
 using DordaVio.Toolset.Setups.Channels;
 using DordaVio.Toolset.ViewModels;
@@ -215,6 +216,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
                 // through this spy object.
                 var spy = new DataContextSpy { DataContext = vm };
                 var columns = DataGrid.Columns;
+                columns.Clear();
 
                 // first column
                 var col = new DataGridTemplateColumn
@@ -325,14 +327,29 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
             if (vm != null && vm.Node.Setup != null)
             {
                 // Space, Enter and Return start editing in place of the grid's default action for
-                // them.
-                if (e.Key == Key.Space || e.Key == Key.Enter || e.Key == Key.Return)
+                // them; Enter and Return inside a cell being edited go to the grid.
+                if (e.Key == Key.Space || ((e.Key == Key.Enter || e.Key == Key.Return) && !IsInEditingCell(e.OriginalSource as DependencyObject)))
                 {
                     PrepareCellForEditing(vm, true);
                     e.Handled = true;
                 }
             }
             base.OnPreviewKeyDown(e);
+        }
+
+        private static bool IsInEditingCell(DependencyObject element)
+        {
+            while (element != null)
+            {
+                var cell = element as DataGridCell;
+                if (cell != null)
+                {
+                    return cell.IsEditing;
+                }
+                var parent = element is Visual ? VisualTreeHelper.GetParent(element) : null;
+                element = parent ?? LogicalTreeHelper.GetParent(element);
+            }
+            return false;
         }
 
         protected override void OnPreviewMouseDown(MouseButtonEventArgs e)
