@@ -544,7 +544,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
             // Dispose of rows
             if (m_rows != null)
             {
-                foreach (ChannelRatesRowViewModel row in m_rows)
+                foreach (ChannelRatesRowViewModel row in m_rows.SourceCollection)
                 {
                     row.Dispose();
                 }
