@@ -46,11 +46,11 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
             DebugChannels = new CollectionViewModel<Setups.Nodes.DebugChannelsNode, DebugChannel, DebugChannelViewModel>(Node, Node.Channels, (node, channel) => new DebugChannelViewModel(channel), viewModel => viewModel.Channel);
 
             // Initialize data view for channels and set custom sort
-            m_channelsView = CollectionViewSource.GetDefaultView(Node.Channels);
+            m_channelsView = CollectionViewSource.GetDefaultView(DebugChannels.Items);
             ((ListCollectionView)m_channelsView).CustomSort = s_channelComparer;
 
             // Initialize data view for debug nodes
-            DebugNodes = from item in ((SetupElement)Node).Setup.SetupNodes where item.SupportsDebug && ((SetupElement)item).IsEnabled orderby item.Name select new DebugSetupNodeViewModel(item, this);
+            DebugNodes = (from item in ((SetupElement)Node).Setup.SetupNodes where item.SupportsDebug && ((SetupElement)item).IsEnabled orderby item.Name select new DebugSetupNodeViewModel(item, this)).ToList();
 
             // Initialize data view for debug nodes
             m_debugNodesView = CollectionViewSource.GetDefaultView(DebugNodes);
