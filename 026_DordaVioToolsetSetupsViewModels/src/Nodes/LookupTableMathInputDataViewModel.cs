@@ -25,6 +25,15 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
 			this.Input.QuantityChanged += this.Input_QuantityChanged;
 		}
 
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+			{
+				this.Input.QuantityChanged -= this.Input_QuantityChanged;
+			}
+			base.Dispose(disposing);
+		}
+
 		#endregion
 
 		#region Input

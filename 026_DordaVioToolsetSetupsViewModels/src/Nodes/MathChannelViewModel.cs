@@ -99,6 +99,11 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
                     Channel.QuantityChanged -= Channel_QuantityChanged;
                     Channel.NameChanged -= Channel_NameChanged;
                 }
+                foreach (LookupTableMathInputDataViewModel vm in LookupTableInputs)
+                {
+                    vm.Dispose();
+                }
+                LookupTableInputs.Clear();
                 if (m_timer != null)
                 {
                     m_timer.Dispose();
@@ -204,6 +209,10 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
 
         private void UpdateLookupTableInputs()
         {
+            foreach (LookupTableMathInputDataViewModel vm in LookupTableInputs)
+            {
+                vm.Dispose();
+            }
             LookupTableInputs.Clear();
             foreach (LookupTableMathInputData i in Channel.LookupTableInputs)
             {
