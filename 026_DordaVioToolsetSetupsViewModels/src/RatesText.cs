@@ -93,13 +93,13 @@ namespace DordaVio.Toolset.Setups.ViewModels
             { throw new ArgumentNullException("value"); }
 
             var isKiloHz = false;
-            // The Hz suffix is searched first, and the kHz suffix only when no Hz suffix is found;
+            // The kHz suffix is searched first, and the Hz suffix only when no kHz suffix is found;
             // the last occurrence is taken and everything after it is dropped.
-            var rateSuffixIndex = value.LastIndexOf(Properties.Resources.Hz, StringComparison.CurrentCultureIgnoreCase);
+            var rateSuffixIndex = value.LastIndexOf(Properties.Resources.KHz, StringComparison.CurrentCultureIgnoreCase);
+            if (rateSuffixIndex != -1) { isKiloHz = true; }
             if (rateSuffixIndex == -1)
             {
-                rateSuffixIndex = value.LastIndexOf(Properties.Resources.KHz, StringComparison.CurrentCultureIgnoreCase);
-                if (rateSuffixIndex != -1) { isKiloHz = true; }
+                rateSuffixIndex = value.LastIndexOf(Properties.Resources.Hz, StringComparison.CurrentCultureIgnoreCase);
             }
             var termToParse = rateSuffixIndex >= 0 ? value.Substring(0, rateSuffixIndex) : value;
             // Only surrounding whitespace is allowed, so "Off" or "None" text throws
@@ -121,11 +121,11 @@ namespace DordaVio.Toolset.Setups.ViewModels
             if (!string.IsNullOrEmpty(value))
             {
                 var isKiloHz = false;
-                var rateSuffixIndex = value.LastIndexOf(Properties.Resources.Hz, StringComparison.CurrentCultureIgnoreCase);
+                var rateSuffixIndex = value.LastIndexOf(Properties.Resources.KHz, StringComparison.CurrentCultureIgnoreCase);
+                if (rateSuffixIndex != -1) { isKiloHz = true; }
                 if (rateSuffixIndex == -1)
                 {
-                    rateSuffixIndex = value.LastIndexOf(Properties.Resources.KHz, StringComparison.CurrentCultureIgnoreCase);
-                    if (rateSuffixIndex != -1) { isKiloHz = true; }
+                    rateSuffixIndex = value.LastIndexOf(Properties.Resources.Hz, StringComparison.CurrentCultureIgnoreCase);
                 }
                 var termToParse = rateSuffixIndex >= 0 ? value.Substring(0, rateSuffixIndex) : value;
                 isRateParsed = int.TryParse(termToParse, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite, CultureInfo.CurrentCulture, out rate);
