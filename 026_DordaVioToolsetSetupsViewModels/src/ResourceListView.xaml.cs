@@ -365,7 +365,7 @@ namespace DordaVio.Toolset.Setups.ViewModels
 
             ResourceKey resourceKey = item as ResourceKey;
             // Keys with a null or empty name never appear, whatever the filter text.
-            if ( resourceKey != null && !String.IsNullOrEmpty( resourceKey.Name ) && Filter.IsMatch( resourceKey.Name ) )
+            if ( Setup != null && resourceKey != null && !String.IsNullOrEmpty( resourceKey.Name ) && Filter.IsMatch( resourceKey.Name ) )
             {
                 passesFilter = true;
                 // Kept so that GetAllResourcesMatchingKey runs at most once per item, whether one
