@@ -215,9 +215,9 @@ namespace DordaVio.Toolset.Setups.ViewModels
         {
             // The "as ResourceKey" cast yields null when the created instance is not a
             // ResourceKey. OnValidateResourceType only admits subclasses of ResourceKey, but a
-            // null ResourceType is also admitted, and that is not guarded here.
+            // null ResourceType is also admitted, and then no key can be built, so Key is null.
             if ( Key == null || Key.Name != name )
-                Key = !string.IsNullOrEmpty( name ) ? 
+                Key = !string.IsNullOrEmpty( name ) && ResourceType != null ? 
                     Activator.CreateInstance(
                         ResourceType, name ) as ResourceKey : null;
         }
