@@ -393,7 +393,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Sensors
             // written, so both passes see the selection as it is at that moment.
             IEnumerable<Sensor> exportSensors = this.InputSensorPairs
                 .SelectedItems
-                .Where(pair => !(pair.Sensor is NullSensor))
+                .Where(pair => pair.Sensor != null && !(pair.Sensor is NullSensor))
                 .Select(s => s.Sensor);
 
             // When no pair qualifies, no dialog is opened at all.
