@@ -67,6 +67,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
         {
             if ( disposing )
             {
+                m_contentsDirty = false;
                 CleanUpContents();
 
                 if (m_contentsView != null)
