@@ -92,9 +92,20 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
                 // Deselect this signal
                 signal.IsEnabled = false;
             }
-            // The handler is attached to a static settings object and is never detached here, so
-            // the settings keep this view model alive for as long as they live.
-            Settings.Default.PropertyChanged += Default_PropertyChanged;
+            // The static settings object holds this view model only through a weak reference, so
+            // it does not keep it alive; the handler detaches itself at the first change after the
+            // view model is gone. (WPF's weak event managers are not implemented on Mono.)
+            var weakThis = new WeakReference(this);
+            PropertyChangedEventHandler handler = null;
+            handler = (sender, e) =>
+            {
+                var target = (DbcSignalViewModel)weakThis.Target;
+                if (target != null)
+                    target.Default_PropertyChanged(sender, e);
+                else
+                    Settings.Default.PropertyChanged -= handler;
+            };
+            Settings.Default.PropertyChanged += handler;
         }
 
         #endregion
