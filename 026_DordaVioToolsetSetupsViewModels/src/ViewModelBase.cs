@@ -99,7 +99,8 @@ namespace DordaVio.Toolset.Setups.ViewModels
 			// name leaves no stray handler attached.
 			MapPropertyErrorsCommon(localProperty, mappedProperty, setupElement);
 
-			setupElement.ErrorsChanged += setupElement_ErrorsChanged;
+			if (setupElement != m_setupElement)
+				setupElement.ErrorsChanged += setupElement_ErrorsChanged;
 		}
 
 		/// <summary>
@@ -135,8 +136,9 @@ namespace DordaVio.Toolset.Setups.ViewModels
 			}
 
 			// Unsubscribing removes one handler instance, matching the one added by the
-			// three-argument MapPropertyErrors for this element.
-			setupElement.ErrorsChanged -= setupElement_ErrorsChanged;
+			// three-argument MapPropertyErrors for this element; the own element keeps its handler.
+			if (setupElement != m_setupElement)
+				setupElement.ErrorsChanged -= setupElement_ErrorsChanged;
 		}
 
 		/// <summary>
