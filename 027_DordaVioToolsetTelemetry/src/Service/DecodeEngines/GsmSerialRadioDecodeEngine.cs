@@ -394,6 +394,7 @@ namespace DordaVio.Toolset.Telemetry.Service.DecodeEngines
                     // going through the writer thread. Waking the writer's reply wait with the Set
                     // above ends its dial wait early.
                     const int connected = (int)GsmModemStatus.Connected;
+                    Interlocked.Exchange(ref m_lastGsmError, null);
                     Interlocked.Exchange(ref m_gsmStatus, connected);
                     UpdateConnectionStatus();
                 }
