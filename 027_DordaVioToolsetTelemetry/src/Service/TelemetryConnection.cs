@@ -322,6 +322,7 @@ namespace DordaVio.Toolset.Telemetry.Service
       {
         // Report that the connection is to be terminated
         AddLogEntry(Severity.Information, "Pings ceased");
+        m_lastReceivedPingMessageTime = null;
 
         // Disconnect
         OnDisconnected();
