@@ -353,7 +353,7 @@ namespace DordaVio.Toolset.Telemetry.Service
                     sourceLocation = m_localLoggingFilePath;
                     destinationLocation = m_offloadOptions.GeneratePdsFilePath(m_outingInformation);
 
-                    // File may need to be moved from local to remote
+                    // The file is moved only to a final location on a local drive; a remote one gets copies
                     moveFile = true;
 
                     // Modify generated file name if there would otherwise be a collision
@@ -380,6 +380,7 @@ namespace DordaVio.Toolset.Telemetry.Service
                         if (IsRemovablePath(destinationLocation))
                         {
                             m_remoteLoggingFilePath = destinationLocation;
+                            moveFile = false;
                             Log.Add(Severity.Information, m_source, "Remote Logging initiated for outing {0} at: {1}", m_outingNumber, m_localLoggingFilePath);
                             m_updateLoggingFileName(m_remoteLoggingFilePath);
                         }
