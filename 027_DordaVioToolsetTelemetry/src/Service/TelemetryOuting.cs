@@ -236,8 +236,8 @@ namespace DordaVio.Toolset.Telemetry.Service
 
 			if ( disposing )
 			{
-				// The wait handles are closed and nulled under m_shutdownLock, the lock
-				// UpdateLoggedDataFile also takes. So Set is never called on a closed handle.
+				// The wait handles are closed and nulled under m_shutdownLock, the lock every
+				// Set of them also takes. So Set is never called on a closed handle.
 				lock (m_shutdownLock)
 				{
 					// When the outing is disposed we need to close the
@@ -998,8 +998,8 @@ namespace DordaVio.Toolset.Telemetry.Service
 			if ( m_radios.TryGetValue(radio, out outingRadio) )
 			{
 				// tableIndex must be below the radio's source count, which is 4 for a real radio
-				// and 0 for a dummy one. Otherwise the list indexer throws.
-				TelemetryOutingTableSource source = outingRadio.Sources[tableIndex];
+				// and 0 for a dummy one. Otherwise the packet is skipped.
+				TelemetryOutingTableSource source = tableIndex < outingRadio.Sources.Count ? outingRadio.Sources[tableIndex] : null;
 
 				if ( source != null )
 				{
@@ -1033,7 +1033,11 @@ namespace DordaVio.Toolset.Telemetry.Service
 						}
 					}
 
-					m_signalNewChannelData.Set();
+					lock (m_shutdownLock)
+					{
+						if (m_signalNewChannelData != null)
+							m_signalNewChannelData.Set();
+					}
 				}
 			}
 		}
@@ -1044,7 +1048,7 @@ namespace DordaVio.Toolset.Telemetry.Service
 
 			if ( m_radios.TryGetValue(radio, out outingRadio) )
 			{
-				TelemetryOutingTableSource source = outingRadio.Sources[tableIndex];
+				TelemetryOutingTableSource source = tableIndex < outingRadio.Sources.Count ? outingRadio.Sources[tableIndex] : null;
 
 				if ( source != null )
 				{
@@ -1077,7 +1081,11 @@ namespace DordaVio.Toolset.Telemetry.Service
 						}
 					}
 
-					m_signalNewEventData.Set();
+					lock (m_shutdownLock)
+					{
+						if (m_signalNewEventData != null)
+							m_signalNewEventData.Set();
+					}
 				}
 			}
 		}
@@ -1100,7 +1108,11 @@ namespace DordaVio.Toolset.Telemetry.Service
 					return;
 
 				m_setupIdentifier = setupIdentifier;
-				m_signalSetupRetrieved.Set();
+				lock (m_shutdownLock)
+				{
+					if (m_signalSetupRetrieved != null)
+						m_signalSetupRetrieved.Set();
+				}
 			}
 		}
 
@@ -1607,7 +1619,9 @@ namespace DordaVio.Toolset.Telemetry.Service
 							{
 								// The trigger event counts only when event-triggered logging is on
 								// and the setup defined a trigger id.
-								if ( enableEventTriggeredLogging && m_telemetryLoggingUpdateTrigger.HasValue && m_telemetryLoggingUpdateTrigger.Value == eventId )
+								bool isTrigger = enableEventTriggeredLogging && m_telemetryLoggingUpdateTrigger.HasValue && m_telemetryLoggingUpdateTrigger.Value == eventId;
+
+								if ( isTrigger )
 								{
 									wasUpdated = true;
 								}
@@ -1623,8 +1637,8 @@ namespace DordaVio.Toolset.Telemetry.Service
 
 								m_eventCache.Add(eventData);
 								
-								// If we're logging on event, make sure we create a new coverage region at each event!
-								if ( wasUpdated )
+								// If we're logging on event, make sure we create a new coverage region at each trigger event!
+								if ( isTrigger )
 									BeginNewCoverageRegion(pdsTime);
 
 								if ( !success )
