@@ -350,11 +350,11 @@ namespace DordaVio.Toolset.Telemetry.Service
         {
             fatalError = false;
             bool isConfigured;
+            bool configure = false;
             lock (m_writerLock)
             {
-                // m_setup == null stops a second configuration while a setup is still held;
                 // ExtractPCPrivateData runs only if the other checks pass.
-                if (m_writer != null && !m_writerConfigured && m_setup == null && ExtractPCPrivateData())
+                if (m_writer != null && !m_writerConfigured && ExtractPCPrivateData())
                 {
                     // Set before ConfigureWriter so that the re-entrant change handlers see a
                     // configured writer.
@@ -374,10 +374,14 @@ namespace DordaVio.Toolset.Telemetry.Service
                         OutingCreationTime = DateTime.Now
                     };
 
-                    ConfigureWriter();
+                    configure = true;
                 }
                 isConfigured = m_writerConfigured;
             }
+
+            // Called outside m_writerLock so the outing settings lock is always taken first.
+            if (configure)
+                ConfigureWriter();
 
             if (!isConfigured)
             {
