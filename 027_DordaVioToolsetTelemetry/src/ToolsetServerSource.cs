@@ -91,7 +91,7 @@ namespace DordaVio.Toolset.Telemetry
             // Deserialize.
             writer.Write(s_currentVersion);
             base.Serialize(writer);
-            writer.Write(m_location);
+            writer.Write(m_location ?? string.Empty);
             writer.Write(m_port);
         }
         #endregion
