@@ -99,6 +99,11 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
                     Channel.QuantityChanged -= Channel_QuantityChanged;
                     Channel.NameChanged -= Channel_NameChanged;
                 }
+                foreach (ChannelMathInputDataViewModel vm in ChannelInputs)
+                {
+                    vm.Dispose();
+                }
+                ChannelInputs.Clear();
                 foreach (LookupTableMathInputDataViewModel vm in LookupTableInputs)
                 {
                     vm.Dispose();
@@ -152,6 +157,10 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
         {
             // Rebuilt from scratch on every change of the model collection instead of applying the
             // individual change; the custom sort restores the order.
+            foreach (ChannelMathInputDataViewModel vm in ChannelInputs)
+            {
+                vm.Dispose();
+            }
             ChannelInputs.Clear();
             foreach (ChannelMathInputData i in Channel.ChannelInputs)
             {
