@@ -58,8 +58,10 @@ namespace DordaVio.Toolset.Telemetry
 			m_location = reader.ReadString();
 			m_port = reader.ReadInt32();
 			// The resolved address is not stored, so it is recomputed from the location on every
-			// load, which may do a DNS lookup.
-			UpdateAddressFromLocation(m_location);
+			// load, which may do a DNS lookup. A location never set is saved empty and leaves the
+			// address IPAddress.None.
+			if (!string.IsNullOrEmpty(m_location))
+				{ UpdateAddressFromLocation(m_location); }
 		}
 
 		/// <summary>
@@ -80,7 +82,7 @@ namespace DordaVio.Toolset.Telemetry
 			// layout again.
 			writer.Write(s_currentVersion);
 			base.Serialize(writer);
-			writer.Write(m_location);
+			writer.Write(m_location ?? string.Empty);
 			writer.Write(m_port);
 		}
 

@@ -85,8 +85,9 @@ namespace DordaVio.Toolset.Telemetry
 			m_location = reader.ReadString();
 			m_port = reader.ReadInt32();
 			// The address is recomputed from the stored location on every load, which may do a DNS
-			// lookup.
-			UpdateAddressFromLocation(m_location);
+			// lookup. A location never set is saved empty and leaves the address IPAddress.None.
+			if (!string.IsNullOrEmpty(m_location))
+				{ UpdateAddressFromLocation(m_location); }
 		}
 
 		/// <summary>
@@ -106,7 +107,7 @@ namespace DordaVio.Toolset.Telemetry
 			// The version prefix comes before the base data, mirroring the order in Deserialize.
 			writer.Write(s_currentVersion);
 			base.Serialize(writer);
-			writer.Write(m_location);
+			writer.Write(m_location ?? string.Empty);
 			writer.Write(m_port);
 		}
 
