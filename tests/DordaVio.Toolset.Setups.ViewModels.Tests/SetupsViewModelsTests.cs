@@ -49,6 +49,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Tests
                 new MetadataSpecificApp(IntPtr.Zero, null, null);
             var device = TestDevice.Create();
             device.Modules.Add(new StreamsModule());
+            device.Modules.Add(new DebugChannelsModule());
             return new SetupPackage(NewFileName(".toolset"), device);
         }
 
@@ -202,6 +203,43 @@ BO_ 256 EngineData: 8 Engine
                     var errors = new List<ISyntaxError>();
                     parser.GetSyntaxErrors(errors);
                     Assert.Equal(new[] { "The channel 'Nope' is not defined." }, errors.Select(error => error.Description));
+                }
+            }
+        }
+
+        [Fact]
+        public void EquationEditorTakesAHexadecimalLiteral()
+        {
+            using (var package = NewSetup())
+            using (var parser = new EquationParser { Setup = package.Setup })
+            using (var source = new TextSource { Lexer = parser })
+            {
+                // A hexadecimal literal is one number, not "0" and an unknown name "x1F".
+                source.Text = "0x1F + 2";
+                source.FormatText();
+
+                var errors = new List<ISyntaxError>();
+                parser.GetSyntaxErrors(errors);
+                Assert.Empty(errors.Select(error => error.Description));
+            }
+        }
+
+        [Fact]
+        public void DebugChannelsEditorSortsItsChannelsAndPreselectsTheOneOpened()
+        {
+            using (var package = NewSetup())
+            {
+                var node = package.Setup.SetupNodes.OfType<DebugChannelsNode>().Single();
+                node.Channels.Add("Ch10", "V", DataType.U8, 10);
+                node.Channels.Add("Ch2", "V", DataType.U8, 10);
+                // Opened on "Ch2": the list shows the channels in natural order, with it current.
+                var opened = node.Channels.Single(channel => channel.Name == "Ch2");
+
+                using (var debug = new DebugChannelsRootViewModel(new Navigator(), opened))
+                {
+                    var view = debug.DebugChannels.ItemsView;
+                    Assert.Equal(new[] { "Ch2", "Ch10" }, view.Cast<DebugChannelViewModel>().Select(item => item.Channel.Name));
+                    Assert.Same(opened, ((DebugChannelViewModel)view.CurrentItem).Channel);
                 }
             }
         }
