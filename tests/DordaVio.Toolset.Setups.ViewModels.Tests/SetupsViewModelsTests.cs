@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Windows.Threading;
 using DordaVio.Toolset.Metadata;
 using DordaVio.Toolset.Setups.Alarms;
 using DordaVio.Toolset.Setups.Leds;
@@ -167,6 +169,39 @@ BO_ 256 EngineData: 8 Engine
                 Assert.Contains(package.Setup.GetResolvableResourceKeys<Channels.ChannelKey>(), key => key.Name == "EngineSpeed");
                 Assert.False(streams.DbcImportWizardVisible);
             }
+        }
+
+        [Fact]
+        public void CanPacketPageClosedBeforeItsQueuedRebuildRuns()
+        {
+            // On a thread of its own, so that its dispatcher holds no work queued by other tests.
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    using (var package = NewSetup())
+                    {
+                        var stream = new CanStream(IOStreamDirection.Decode);
+                        stream.Packets.Add("EngineData");
+                        var node = package.Setup.SetupNodes.OfType<StreamsNode>().Single();
+                        node.Streams.Add(stream);
+
+                        // The packet's view model queues the rebuild of its rows; the page closes before the dispatcher runs it.
+                        new StreamsRootViewModel(new Navigator(), node).Dispose();
+                        var frame = new DispatcherFrame();
+                        Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => frame.Continue = false));
+                        Dispatcher.PushFrame(frame);
+                    }
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+            });
+            thread.Start();
+            thread.Join();
+            Assert.Null(error);
         }
 
         [Fact]
