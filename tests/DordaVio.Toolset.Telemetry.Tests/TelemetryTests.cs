@@ -137,6 +137,26 @@ namespace DordaVio.Toolset.Telemetry.Tests
         }
 
         [Fact]
+        public void SourcesWhoseLocationWasNeverSetAreSavedAndLoadedBackWithNoAddress()
+        {
+            using (var rig = new TelemetryRig(0x5105))
+            {
+                string path = rig.File("unset.options");
+                using (var options = new TelemetryOptions(path, false))
+                {
+                    foreach (SourceType type in new[] { SourceType.ToolsetServer, SourceType.UdpEthernetRadio, SourceType.CustomEthernetRadio })
+                        options.Sources.Add(options.Sources.Create(type));
+                }
+
+                var loaded = new TelemetryOptions(path, false);
+
+                Assert.False(loaded.LoadErrors);
+                Assert.Equal(new[] { IPAddress.None, IPAddress.None, IPAddress.None }, new[] { loaded.Sources.OfType<ToolsetServerSource>().Single().Address,
+                    loaded.Sources.OfType<UdpEthernetRadio>().Single().Address, loaded.Sources.OfType<CustomEthernetRadio>().Single().Address });
+            }
+        }
+
+        [Fact]
         public void OptionsWrittenByANewerVersionAreReportedAndTheDefaultsUsed()
         {
             using (var rig = new TelemetryRig(0x5104))
