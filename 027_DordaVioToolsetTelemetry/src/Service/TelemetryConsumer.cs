@@ -205,7 +205,9 @@ namespace DordaVio.Toolset.Telemetry.Service
                 if (index == 0)
                     break;
 
-                if (m_setupIdentifier != Guid.Empty)
+                // The writer is made ready before each hand-over; the sender configures its writer
+                // only here.
+                if (m_setupIdentifier != Guid.Empty && PrepareWriter(out _))
                 {
                     OnUpdateData();
                     m_updateStatus(LoggingStatus.Logging);
