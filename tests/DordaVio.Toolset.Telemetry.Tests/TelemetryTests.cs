@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using DordaVio.DataAccess;
 using DordaVio.Toolset.Telemetry.Service;
 using DordaVio.Toolset.Telemetry.Service.DecodeEngines;
 using Xunit;
@@ -84,6 +85,41 @@ namespace DordaVio.Toolset.Telemetry.Tests
                 {
                     remoteRadio.Dispose();
                 }
+            }
+        }
+
+        [Fact]
+        public void ADataAnalysisClientOfTheServiceGetsTheOutingsSetupAndTheRadiosDecodedValues()
+        {
+            using (var rig = new TelemetryRig(0x5106))
+            {
+                int radioPort = TelemetryRig.FreePort(ProtocolType.Udp);
+                int dataAnalysisPort = TelemetryRig.FreePort(ProtocolType.Tcp);
+                TelemetryOptions options = null;
+                TelemetryService service = rig.StartService("analysis", o => { options = o; o.DataAnalysisClientsPort = dataAnalysisPort; });
+                UdpEthernetDecodeEngine radio = rig.AddUdpRadio(service, options, radioPort);
+                rig.InstallSetup(radio);
+                TelemetryRig.SendUdp(radioPort, rig.FramesWithOneCorrupt());
+
+                DordaVio.DataAccess.Tests.Sta.Run(() =>
+                {
+                    using (RTReader reader = DirectConnectionRTReader.Connect(DirectConnectionRTReaderSettings.Default, "127.0.0.1", (ushort)dataAnalysisPort))
+                    {
+                        // The setup is published only once the sender has configured its provider.
+                        Assert.True(TelemetryRig.WaitFor(() => reader.Reader.GetAllChannelNames().Contains(TelemetryRig.EngineSpeed)));
+                        Assert.Equal("Car", reader.Reader.GetOutingInformation().Name);
+
+                        reader.RequestChannels(new[] { TelemetryRig.EngineSpeed });
+                        // Samples decoded before the request are not served: later seconds are sent until one is.
+                        int second = 1700000003;
+                        Assert.True(TelemetryRig.WaitFor(() =>
+                        {
+                            TelemetryRig.SendUdp(radioPort, TelemetryRig.Frame(rig.ChannelPacket(second++, 4500, 82.25f)));
+                            Thread.Sleep(200);
+                            return reader.Reader.GetChannelData(TelemetryRig.EngineSpeed, out _).Contains(4500);
+                        }));
+                    }
+                });
             }
         }
 
