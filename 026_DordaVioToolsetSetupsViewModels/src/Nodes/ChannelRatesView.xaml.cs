@@ -7,10 +7,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
-using System.Windows.Media;
 using DordaVio.Toolset.Controls;
 using DordaVio.Toolset.Setups.Channels;
 using DordaVio.Toolset.ViewModels;
+using Qualefen.UI;
 
 namespace DordaVio.Toolset.Setups.ViewModels.Nodes
 {
@@ -339,17 +339,8 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
 
         private static bool IsInEditingCell(DependencyObject element)
         {
-            while (element != null)
-            {
-                var cell = element as DataGridCell;
-                if (cell != null)
-                {
-                    return cell.IsEditing;
-                }
-                var parent = element is Visual ? VisualTreeHelper.GetParent(element) : null;
-                element = parent ?? LogicalTreeHelper.GetParent(element);
-            }
-            return false;
+            var cell = element.FindAncestor<DataGridCell>(true);
+            return cell != null && cell.IsEditing;
         }
 
         protected override void OnPreviewMouseDown(MouseButtonEventArgs e)
