@@ -680,11 +680,19 @@ namespace DordaVio.Toolset.Telemetry.Service
 
 		internal void UpdateLoggedDataFile()
 		{
+			SetUnlessDisposed(ref m_signalUpdateLoggedData);
+		}
+
+		/// <summary>
+		/// Sets the signal under m_shutdownLock, unless Dispose has already closed and nulled it.
+		/// </summary>
+		private void SetUnlessDisposed(ref AutoResetEvent signal)
+		{
 			lock (m_shutdownLock)
 			{
-				if (m_signalUpdateLoggedData != null)
+				if (signal != null)
 				{
-					m_signalUpdateLoggedData.Set();
+					signal.Set();
 				}
 			}
 		}
@@ -1033,11 +1041,7 @@ namespace DordaVio.Toolset.Telemetry.Service
 						}
 					}
 
-					lock (m_shutdownLock)
-					{
-						if (m_signalNewChannelData != null)
-							m_signalNewChannelData.Set();
-					}
+					SetUnlessDisposed(ref m_signalNewChannelData);
 				}
 			}
 		}
@@ -1081,11 +1085,7 @@ namespace DordaVio.Toolset.Telemetry.Service
 						}
 					}
 
-					lock (m_shutdownLock)
-					{
-						if (m_signalNewEventData != null)
-							m_signalNewEventData.Set();
-					}
+					SetUnlessDisposed(ref m_signalNewEventData);
 				}
 			}
 		}
@@ -1108,11 +1108,7 @@ namespace DordaVio.Toolset.Telemetry.Service
 					return;
 
 				m_setupIdentifier = setupIdentifier;
-				lock (m_shutdownLock)
-				{
-					if (m_signalSetupRetrieved != null)
-						m_signalSetupRetrieved.Set();
-				}
+				SetUnlessDisposed(ref m_signalSetupRetrieved);
 			}
 		}
 
