@@ -99,16 +99,8 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
                     Channel.QuantityChanged -= Channel_QuantityChanged;
                     Channel.NameChanged -= Channel_NameChanged;
                 }
-                foreach (ChannelMathInputDataViewModel vm in ChannelInputs)
-                {
-                    vm.Dispose();
-                }
-                ChannelInputs.Clear();
-                foreach (LookupTableMathInputDataViewModel vm in LookupTableInputs)
-                {
-                    vm.Dispose();
-                }
-                LookupTableInputs.Clear();
+                DisposeAndClear(ChannelInputs);
+                DisposeAndClear(LookupTableInputs);
                 if (m_timer != null)
                 {
                     m_timer.Dispose();
@@ -122,6 +114,18 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
                 RemovePropertyErrorsMapping(() => Equation, () => Channel.Function.Equation, Channel.Function);
             }
             base.Dispose(disposing);
+        }
+
+        /// <summary>
+        /// Disposes the child view models, so they unhook from the model, and empties the list.
+        /// </summary>
+        private static void DisposeAndClear<T>(ObservableCollection<T> viewModels) where T : IDisposable
+        {
+            foreach (T vm in viewModels)
+            {
+                vm.Dispose();
+            }
+            viewModels.Clear();
         }
 
         #endregion
@@ -157,11 +161,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
         {
             // Rebuilt from scratch on every change of the model collection instead of applying the
             // individual change; the custom sort restores the order.
-            foreach (ChannelMathInputDataViewModel vm in ChannelInputs)
-            {
-                vm.Dispose();
-            }
-            ChannelInputs.Clear();
+            DisposeAndClear(ChannelInputs);
             foreach (ChannelMathInputData i in Channel.ChannelInputs)
             {
                 ChannelInputs.Add(new ChannelMathInputDataViewModel(Channel, i));
@@ -218,11 +218,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
 
         private void UpdateLookupTableInputs()
         {
-            foreach (LookupTableMathInputDataViewModel vm in LookupTableInputs)
-            {
-                vm.Dispose();
-            }
-            LookupTableInputs.Clear();
+            DisposeAndClear(LookupTableInputs);
             foreach (LookupTableMathInputData i in Channel.LookupTableInputs)
             {
                 LookupTableInputs.Add(new LookupTableMathInputDataViewModel(i));
