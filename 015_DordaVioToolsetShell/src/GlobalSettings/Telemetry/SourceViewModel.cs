@@ -297,16 +297,23 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 		{
 			// The static event holds only a weak reference to this instance, so a discarded view
 			// model can be collected. While this instance is alive, each port change marks results
-			// stale and notifies this instance's listeners.
+			// stale and notifies this instance's listeners; the first change after it is gone
+			// removes the handler.
 			WeakReference weakThis = new WeakReference(this);
-			SerialRadio.AvailableSerialPortsChanged += (sender, e) =>
+			EventHandler handler = null;
+			handler = (sender, e) =>
 			{
 				SourceViewModel target = weakThis.Target as SourceViewModel;
 				if (target != null)
 				{
 					target.SerialRadio_AvailableSerialPortsChanged(sender, e);
 				}
+				else
+				{
+					SerialRadio.AvailableSerialPortsChanged -= handler;
+				}
 			};
+			SerialRadio.AvailableSerialPortsChanged += handler;
 		}
 
 		#endregion // Class Constructors
