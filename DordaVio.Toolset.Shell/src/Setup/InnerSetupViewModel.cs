@@ -435,7 +435,7 @@ namespace DordaVio.Toolset.Shell.Setup
                 ISetup setup = m_setupPackage.Setup;
                 if (setup != null)
                 {
-                    result = !setup.HasUnsavedChanges && !setup.ValidationResults.Any(result2 => result2.Severity == ValidationSeverity.Error || result2.Severity == ValidationSeverity.Critical);
+                    result = !setup.HasUnsavedChanges && !setup.ValidationResults.Any(validationResult => validationResult.Severity == ValidationSeverity.Error || validationResult.Severity == ValidationSeverity.Critical);
                 }
 
                 return result;
