@@ -194,12 +194,12 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Telemetry
 						break;
 
 					case SourceType.ToolsetServer:
-						ToolsetServerSource source2 = ((ToolsetServerSource)source);
+						ToolsetServerSource server = ((ToolsetServerSource)source);
 						SourceType = SourceType.ToolsetServer;
-						NetworkLocation = source2.Location;
+						NetworkLocation = server.Location;
 						// The SourceType setter just put the default clients port here; this
 						// replaces it with the stored port.
-						NetworkPort = source2.Port;
+						NetworkPort = server.Port;
 						break;
 
 					case SourceType.GsmSerialRadio:
