@@ -623,7 +623,7 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
                 // Every control is cast to WatchControlViewModel, so every control on the page has
                 // to derive from it.
                 WatchControlViewModel watchControlViewModel = (WatchControlViewModel)control;
-                ((ParameterlessCommand)(object)watchControlViewModel.ShowSettingsCommand).IsExecuteDisabled = hasFloatingWindows;
+                ((ParameterlessCommand)watchControlViewModel.ShowSettingsCommand).IsExecuteDisabled = hasFloatingWindows;
             }
         }
 
