@@ -1223,8 +1223,7 @@ namespace DordaVio.Toolset.Shell.Devices
             }
             else
             {
-                IEnumerable<string> errors = this.m_errors[propertyName];
-                return errors;
+                return this.m_errors[propertyName];
             }
         }
 
