@@ -58,9 +58,9 @@ namespace DordaVio.Toolset.Setups
         {
             if (reader == null)
                 throw new ArgumentNullException(nameof(reader));
-            // Only persistence versions up to 1 are readable; a stream written by a newer format
-            // is rejected rather than misread.
-            if (reader.ReadInt32() > 1)
+            // Only persistence versions up to s_currentVersion are readable; a stream written by a
+            // newer format is rejected rather than misread.
+            if (reader.ReadInt32() > s_currentVersion)
                 throw new PersistenceVersionTooNewException(Properties.Resources.PersistenceToolsetVersionTooNew);
             // The read order must mirror Serialize: version, base data, then source.
             base.Deserialize(reader);
@@ -131,7 +131,7 @@ namespace DordaVio.Toolset.Setups
         private static readonly SmartProperty<TKey, ResourceSource<TKey, TResourceRequirement>> s_source;
         private static SmartProperty<TResourceRequirement, ResourceSource<TKey, TResourceRequirement>> s_sourceRequirement;
         /// <summary>
-        /// Bump this, and the check in Deserialize, when the serialized layout changes.
+        /// Bump this when the serialized layout changes; Deserialize rejects any newer version.
         /// </summary>
         const int s_currentVersion = 1;
         #endregion
