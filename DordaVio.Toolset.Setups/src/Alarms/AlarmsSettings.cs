@@ -172,8 +172,7 @@ namespace DordaVio.Toolset.Setups.Alarms
             }
 
             int version = reader.ReadInt32();
-            // Same check as against s_currentVersion, which is 2.
-            if (version > 2)
+            if (version > s_currentVersion)
             {
                 throw new IOException(PersistenceVersionTooNew);
             }
