@@ -1366,12 +1366,12 @@ namespace DordaVio.Toolset.Setups
 				var errors = this.GetErrors(columnName);
 				foreach (var item in errors)
 				{
-					var result2 = item as ValidationResult;
-					if (result2 != null)
+					var validationResult = item as ValidationResult;
+					if (validationResult != null)
 					{
-						if (result2.Severity == ValidationSeverity.Critical || result2.Severity == ValidationSeverity.Error)
+						if (validationResult.Severity == ValidationSeverity.Critical || validationResult.Severity == ValidationSeverity.Error)
 						{
-							result = result2.Description;
+							result = validationResult.Description;
 							break;
 						}
 					}
@@ -1459,8 +1459,8 @@ namespace DordaVio.Toolset.Setups
 				{
 					if (item != null)
 					{
-						foreach (var item2 in item)
-							yield return item2;
+						foreach (var error in item)
+							yield return error;
 					}
 				}
 				var thisType = this.GetType();
@@ -1474,8 +1474,8 @@ namespace DordaVio.Toolset.Setups
 							var element = this.m_rawValues[linkedPropertyInfo.Property.Index] as SetupElement;
 							if (element != null)
 							{
-								foreach (var item2 in element.GetErrors(linkedPropertyInfo.ChildPropertyName))
-									yield return item2;
+								foreach (var error in element.GetErrors(linkedPropertyInfo.ChildPropertyName))
+									yield return error;
 							}
 						}
 					}
@@ -1503,25 +1503,25 @@ namespace DordaVio.Toolset.Setups
 					}
 					// Indices follow list order, so ElementAt(index) returns the property matched
 					// above.
-					SmartProperty item2 = info.Properties.ElementAt(index);
+					SmartProperty property = info.Properties.ElementAt(index);
 					var thisType = this.GetType();
-					foreach (var linkedPropertyInfo in item2.GetLinkedErrorProperties())
+					foreach (var linkedPropertyInfo in property.GetLinkedErrorProperties())
 					{
 						// A linked property contributes its own errors and, when it holds a
 						// SetupElement, that element's errors for the linked child property name.
 						if (linkedPropertyInfo.Property.IsOnDerivedType(thisType))
 						{
-							var list2 = this.m_propertyErrors[linkedPropertyInfo.Property.Index];
-							if (list2 != null)
+							var linkedErrors = this.m_propertyErrors[linkedPropertyInfo.Property.Index];
+							if (linkedErrors != null)
 							{
-								foreach (var item3 in list2)
-									yield return item3;
+								foreach (var error in linkedErrors)
+									yield return error;
 							}
 							var element = this.m_rawValues[linkedPropertyInfo.Property.Index] as SetupElement;
 							if (element != null)
 							{
-								foreach (var item3 in element.GetErrors(linkedPropertyInfo.ChildPropertyName))
-									yield return item3;
+								foreach (var error in element.GetErrors(linkedPropertyInfo.ChildPropertyName))
+									yield return error;
 							}
 						}
 					}
