@@ -123,14 +123,14 @@ namespace DordaVio.Toolset.Setups {
             // element is persisted, then its byte count is written over the placeholder. Example:
             // placeholder at 100, data from 104 to 124, so 20 is written at 100 and the position
             // returns to 124. The stream must be seekable.
-            var pos = writer.BaseStream.Position;
+            var lengthPosition = writer.BaseStream.Position;
             writer.Write(0);
-            var pos2 = writer.BaseStream.Position;
+            var dataStart = writer.BaseStream.Position;
             Persist(writer, data);
-            var pos3 = writer.BaseStream.Position;
-            writer.BaseStream.Position = pos;
-            writer.Write((Int32)(pos3 - pos2));
-            writer.BaseStream.Position = pos3;
+            var dataEnd = writer.BaseStream.Position;
+            writer.BaseStream.Position = lengthPosition;
+            writer.Write((Int32)(dataEnd - dataStart));
+            writer.BaseStream.Position = dataEnd;
          }
          else {
             writer.Write(false);
