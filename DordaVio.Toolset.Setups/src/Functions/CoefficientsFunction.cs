@@ -70,11 +70,11 @@ namespace DordaVio.Toolset.Setups.Functions
 					{
 						// An order change can create or clear a duplicate order, so the whole list
 						// is revalidated.
-						EventHandler function1 = (sender, args) => Revalidate(function);
+						EventHandler handler = (sender, args) => Revalidate(function);
 
-						coefficient.OrderChanged += function1;
+						coefficient.OrderChanged += handler;
 
-						ChangeHandlers.Add(coefficient, function1);
+						ChangeHandlers.Add(coefficient, handler);
 					}
 				};
 				RemoveChangeHandler = (coefficient, function) =>                {
