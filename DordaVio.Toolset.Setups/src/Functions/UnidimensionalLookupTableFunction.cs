@@ -100,17 +100,17 @@ namespace DordaVio.Toolset.Setups.Functions
         );
 
       // Set up the table entries property.
-      var function2 = Expression.Parameter( typeof ( UnidimensionalLookupTableFunction ), "function" );
+      var entriesFunctionParameter = Expression.Parameter( typeof ( UnidimensionalLookupTableFunction ), "function" );
       Expression<Func<UnidimensionalLookupTableFunction, UnidimensionalLookupTableEntryCollection>> entriesGetter =
         Expression.Lambda<Func<UnidimensionalLookupTableFunction, UnidimensionalLookupTableEntryCollection>>(
           Expression.Property(
-            function2,
+            entriesFunctionParameter,
             typeof ( UnidimensionalLookupTableFunction ).GetMethod(
               "get_Entries",
               new Type[]
                 {
                 } ) ),
-          function2 );
+          entriesFunctionParameter );
       // Entry validation is attached once here for every instance. It requires at least two sites,
       // and the sites must be strictly monotonic.
       s_entries = CreateProperty(
