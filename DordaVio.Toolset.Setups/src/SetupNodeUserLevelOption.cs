@@ -91,7 +91,7 @@ namespace DordaVio.Toolset.Setups
         {
             // The least privileged option has no getter and always reports
             // UserGroup.LeastPrivilegedLevel.
-            get => IsLeastPrivilegedOption ? (int)UserGroup.LeastPrivilegedLevel : m_getLeastPrivilegedUserLevelAllowed();
+            get => IsLeastPrivilegedOption ? UserGroup.LeastPrivilegedLevel : m_getLeastPrivilegedUserLevelAllowed();
             set
             {
                 if (m_isLocked)
