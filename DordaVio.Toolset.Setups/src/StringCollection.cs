@@ -97,7 +97,7 @@ namespace DordaVio.Toolset.Setups
         {
             // Throws ArgumentNullException for a null item, so a collection holding null cannot be
             // saved.
-            writer.Write((string)item);
+            writer.Write(item);
         }
     }
 }
