@@ -2469,8 +2469,7 @@ namespace DordaVio.Toolset.Setups
             {
                 if (!HasProtectionCode)
                 {
-                    IEnumerable<string> s = m_manufacturerNameToProtectionCode.Keys;
-                    return s;
+                    return m_manufacturerNameToProtectionCode.Keys;
                 }
 
                 return Enumerable.Empty<string>();
