@@ -718,9 +718,7 @@ namespace DordaVio.Toolset.Setups {
     /// <returns>Properly initialised preview renderer or null if none is possible</returns>
     /// <remarks>Results in a call to the overridable <see cref="GenerateRenderer"/></remarks>
     internal Renderer InternalGenerateRenderer() {
-      Renderer renderer = GenerateRenderer();
-
-      return renderer;
+      return GenerateRenderer();
     }
 
     /// <summary>
