@@ -340,15 +340,12 @@ namespace DordaVio.Toolset.Setups.IO
 
             IEnumerable<ValidationResult> baseResults = base.OnValidateRequirements(resourceRequirements);
 
-            // On the first requirement, we just load the value into m_isInverted variable.
+            // On the first requirement, we just load the value into firstIsInverted.
             // For the following requirements, we compare to this value to ensure they're consistent.
 
-            // ReSharper disable InconsistentNaming
             Boolean isFirst = true;
-            // Local despite its field-style name; holds the first requirement's inversion flag.
-            Boolean m_isInverted = false;
+            Boolean firstIsInverted = false;
             Boolean allIsInvertedAreEqual = true;
-            // ReSharper restore InconsistentNaming
 
             var requirements = resourceRequirements.OfType<DigitalLevelInputRequirement>().ToList();
             foreach (DigitalLevelInputRequirement requirement in requirements)
@@ -356,10 +353,10 @@ namespace DordaVio.Toolset.Setups.IO
                 // If we are inverting data, ensure resource supports it
                 if (isFirst)
                 {
-                    m_isInverted = requirement.IsInverted;
+                    firstIsInverted = requirement.IsInverted;
                     isFirst = false;
                 }
-                else if (m_isInverted != requirement.IsInverted)
+                else if (firstIsInverted != requirement.IsInverted)
                 {
                     // If it changes value for any of the requirements, there will be an error
                     allIsInvertedAreEqual = false;
@@ -395,7 +392,7 @@ namespace DordaVio.Toolset.Setups.IO
 
             // Takes the first requirement's flag, or false when there are none, whatever the
             // validation outcome.
-            IsInverted = m_isInverted;
+            IsInverted = firstIsInverted;
 
             // The base results are returned unchanged when nothing was added.
             return results ?? baseResults;
