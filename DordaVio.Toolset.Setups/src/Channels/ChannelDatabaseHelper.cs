@@ -101,9 +101,8 @@ namespace DordaVio.Toolset.Setups.Channels
         /// <param name="args">The <see cref="PropertyDatabases.QueryRemoveChannelEventArgument"/> instance containing the event data.</param>
         private void ChannelDatabase_QueryRemoval(object sender, QueryRemoveChannelEventArgument args)
         {
-            // Despite its name, this list gathers the entries that are removed from m_setups once
-            // the loop ends.
-            List<WeakReference> aliveSetups = new List<WeakReference>();
+            // Gathers the entries that are removed from m_setups once the loop ends.
+            List<WeakReference> setupsToRemove = new List<WeakReference>();
 
             foreach (var entry in this.m_setups)
             {
@@ -127,16 +126,16 @@ namespace DordaVio.Toolset.Setups.Channels
                     }
                     else
                     {
-                        aliveSetups.Add(entry);
+                        setupsToRemove.Add(entry);
                     }
                 }
                 else
                 {
-                    aliveSetups.Add(entry);
+                    setupsToRemove.Add(entry);
                 }
             }
 
-            foreach (var entry in aliveSetups)
+            foreach (var entry in setupsToRemove)
             {
                 this.m_setups.Remove(entry);
             }
