@@ -162,11 +162,11 @@ namespace DordaVio.Toolset.Setups.Channels
         protected override SetupElement GetElementRequiringPreferredRate(ChannelKey channelKey)
         {
             var element = default(SetupElement);
-            Channel mathChannel = m_channelCache.GetChannel(channelKey);
-            // Despite the variable name, this is any resolved channel, raw or math. The result is
-            // null only when the key does not resolve.
-            if (mathChannel != null)
-                element = mathChannel.ElementRequiringPreferredRate;
+            Channel channel = m_channelCache.GetChannel(channelKey);
+            // Any resolved channel, raw or math. The result is null only when the key does not
+            // resolve.
+            if (channel != null)
+                element = channel.ElementRequiringPreferredRate;
             return element;
         }
 
