@@ -896,8 +896,8 @@ namespace DordaVio.Toolset.Setups.LookupTables
                             // Only column 0 is kept when the table becomes one-dimensional.
                             var invalidColumns = values.Where(val => val.Column > 0).ToList();
 
-                            foreach (LookupTableValue value2 in invalidColumns)
-                                values.Remove(value2);
+                            foreach (LookupTableValue invalidValue in invalidColumns)
+                                values.Remove(invalidValue);
                         }
                         else
                         {
