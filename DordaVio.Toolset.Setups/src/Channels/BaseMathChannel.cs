@@ -490,7 +490,7 @@ namespace DordaVio.Toolset.Setups.Channels
                 channelInput => channelInput.Channel,
                 key => CreateMathInputDataFromChannelKey(key),
                 s_channelInputComparer,
-                channelInput1 => HookUpChannelMathInputDataNotifications(channelInput1),
+                channelInput => HookUpChannelMathInputDataNotifications(channelInput),
                 channelInput => UnHookChannelMathInputDataNotifications(channelInput));
 
             UpdateInputs(s_constantInputs.GetValue(this),
