@@ -92,7 +92,7 @@ namespace DordaVio.Toolset.Setups.Leds {
         /// <summary>
         /// Changes before initialization are not revalidated.
         /// </summary>
-        private void OnColorsChanged(System.Collections.Specialized.NotifyCollectionChangedEventArgs obj) {
+        private void OnColorsChanged(System.Collections.Specialized.NotifyCollectionChangedEventArgs e) {
             if (HasBeenInitialized) {
                 Setup.Revalidate(this);
             }
