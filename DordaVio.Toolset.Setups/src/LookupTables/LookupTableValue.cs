@@ -30,12 +30,12 @@ namespace DordaVio.Toolset.Setups.LookupTables
         static LookupTableValue()
         {
             s_row = CreateProperty<Int32, LookupTableValue>(
-                obj => obj.Row,
-                new PersistedIntegerData<LookupTableValue>((obj, value) => obj.OnRowChanged(EventArgs.Empty)));
+                tableValue => tableValue.Row,
+                new PersistedIntegerData<LookupTableValue>((tableValue, value) => tableValue.OnRowChanged(EventArgs.Empty)));
 
             s_column = CreateProperty<Int32, LookupTableValue>(
-                obj => obj.Column,
-                new PersistedIntegerData<LookupTableValue>((obj, value) => obj.OnColumnChanged(EventArgs.Empty)));
+                tableValue => tableValue.Column,
+                new PersistedIntegerData<LookupTableValue>((tableValue, value) => tableValue.OnColumnChanged(EventArgs.Empty)));
         }
 
         /// <summary>
