@@ -242,7 +242,7 @@ namespace DordaVio.Toolset.Setups.Comparison
             // A non-positive baud rate is left out here, because FormatBaudRate would throw on it.
             if (baudRate > 0)
             {
-                name += ' ' + FormatBaudRate((long)baudRate);
+                name += ' ' + FormatBaudRate(baudRate);
             }
 
             return name;
