@@ -274,7 +274,7 @@ namespace DordaVio.Toolset.Setups.Leds
             // A new register node is needed for each use, because every node joins the tree at
             // exactly one place.
             RegisterNode node = new RegisterNode();
-            ((MathNode)node).MathOperator = MathOperator.PushY;
+            node.MathOperator = MathOperator.PushY;
             return node;
         }
 
