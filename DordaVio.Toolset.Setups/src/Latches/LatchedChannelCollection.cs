@@ -145,12 +145,10 @@ namespace DordaVio.Toolset.Setups.Latches
         {
             get
             {
-                LatchedChannel ret = null;
                 LatchedItem item = m_itemCollection[index];
                 ChannelKey key = item.LatchedInput;
                 // Can return null if the key does not resolve to a latched channel in the setup.
-                ret = m_parent.Setup.ResolveResource(key) as LatchedChannel;
-                return ret;
+                return m_parent.Setup.ResolveResource(key) as LatchedChannel;
             }
             set
             {
