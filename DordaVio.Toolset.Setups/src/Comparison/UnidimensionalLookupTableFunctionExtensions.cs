@@ -30,8 +30,7 @@ namespace DordaVio.Toolset.Setups.Comparison
             // paired by entry order.
             var inputValues = from entry in function.Entries select entry.Site;
             
-            var table = new Table( inputValues, outputValues );
-            return table;
+            return new Table( inputValues, outputValues );
         }
     }
 }
