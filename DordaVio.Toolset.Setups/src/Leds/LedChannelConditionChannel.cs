@@ -56,8 +56,7 @@ namespace DordaVio.Toolset.Setups.Leds {
             var channelNode = new ChannelNode { Name = Channel.Name, DataType = channel.DataType.AsTypeCode(), };
             // Boolean comparisons ignore Value and always compare against 0.
             double comparedValue = Comparison.IsBooleanComparison() ? 0 : Value;
-            var rootNode = new BinaryNode(channelNode, new ConstNode(comparedValue), Comparison.ToMathOperator());
-            return rootNode;
+            return new BinaryNode(channelNode, new ConstNode(comparedValue), Comparison.ToMathOperator());
         }
     }
 
