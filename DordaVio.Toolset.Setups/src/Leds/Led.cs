@@ -107,8 +107,6 @@ namespace DordaVio.Toolset.Setups.Leds
         protected override void OnValidate()
         {
             base.OnValidate();
-
-            Boolean enabled = this.IsEnabled;
         }
 
         static Led()
