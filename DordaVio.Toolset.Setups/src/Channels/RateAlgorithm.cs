@@ -819,9 +819,6 @@ namespace DordaVio.Toolset.Setups.Channels
             ChannelRateLimits limits = GetLimits( channel );
 
             limits.Intersect( newLimits );
-
-            int minRate = limits.MinRate;
-            int maxRate = limits.MaxRate;
         }
 
         /// <summary>
