@@ -266,17 +266,17 @@ namespace DordaVio.Toolset.Ethernet.Send
             m_callback.OnPreSendCompleted(m_targetSetupIdentifier);
         }
 
-        private void LockSetup(CancellationToken cancellationToken, DeviceConnectionStatus connectionStatusdeviceConnectionStatus, MetadataDeviceContextParameters parameters)
+        private void LockSetup(CancellationToken cancellationToken, DeviceConnectionStatus deviceConnectionStatus, MetadataDeviceContextParameters parameters)
         {
             m_store.Lock();
         }
 
-        private static void WaitForAllReconnects(CancellationToken cancellationToken, DeviceConnectionStatus connectionStatusdeviceConnectionStatus, MetadataDeviceContextParameters parameters)
+        private static void WaitForAllReconnects(CancellationToken cancellationToken, DeviceConnectionStatus deviceConnectionStatus, MetadataDeviceContextParameters parameters)
         {
-            connectionStatusdeviceConnectionStatus.WaitForAllReconnects(cancellationToken);
+            deviceConnectionStatus.WaitForAllReconnects(cancellationToken);
         }
 
-        private void VerifySetupIdentifier(CancellationToken cancellationToken, DeviceConnectionStatus connectionStatusdeviceConnectionStatus, MetadataDeviceContextParameters parameters)
+        private void VerifySetupIdentifier(CancellationToken cancellationToken, DeviceConnectionStatus deviceConnectionStatus, MetadataDeviceContextParameters parameters)
         {
             // Waits in 15 second slices while the device reports a setup identifier other than the
             // target. OnSetupIdentifierChanged sets the event only for a new, non-empty
