@@ -445,11 +445,11 @@ namespace DordaVio.Toolset.Ethernet
             // versions and components unset.
             if (info.MemberCount > 5)
             {
-                int id = info.GetInt32(s_versionSerializationKey);
+                int version = info.GetInt32(s_versionSerializationKey);
                 // Data from a format newer than s_currentVersion is refused rather than read in
-                // part. Each later field is read only under its own id check, so a new persisted
+                // part. Each later field is read only under its own version check, so a new persisted
                 // field needs s_currentVersion raised and one more nested check here.
-                if (id > s_currentVersion)
+                if (version > s_currentVersion)
                 {
                     throw new IOException(Resources.Exception_DeviceDiscoveryPersistenceTooNew);
                 }
@@ -462,7 +462,7 @@ namespace DordaVio.Toolset.Ethernet
                 // Format versions 1 and 2 kept the pending variant's version under separate keys,
                 // and only when a change was pending and a variant was set. From version 3 on, the
                 // variant version is read from its own keys below instead.
-                if ((id < 3) && (m_isVariantChangePending) && (!string.IsNullOrEmpty(m_variant)))
+                if ((version < 3) && (m_isVariantChangePending) && (!string.IsNullOrEmpty(m_variant)))
                 {
                     m_variantVersion = new Version(info.GetInt32(s_pendingVariantMajorVersionSerializationKey), info.GetInt32(s_pendingVariantMinorVersionSerializationKey));
                 }
@@ -476,7 +476,7 @@ namespace DordaVio.Toolset.Ethernet
                 // ComponentCount giving how many. An entry that does not cast back to
                 // EthernetDeviceComponent is skipped. Dictionary.Add throws if two stored
                 // components share a name.
-                if (id > 1)
+                if (version > 1)
                 {
                     int componentCount = info.GetInt32(s_componentCountSerializationKey);
                     for (int offset = 0; offset < componentCount; ++offset)
@@ -488,23 +488,23 @@ namespace DordaVio.Toolset.Ethernet
                         }
                     }
 
-                    if (id > 2)
+                    if (version > 2)
                     {
                         if (info.GetBoolean(s_variantVersionPersistedKey) == true)
                         {
                             m_variantVersion = new Version(info.GetInt32(s_variantMajorVersionSerializationKey), info.GetInt32(s_variantMinorVersionSerializationKey));
                         }
 
-                        if (id > 3)
+                        if (version > 3)
                         {
                             m_propertiesTimestamp = info.GetDateTime(s_propertiesTimestampSerializationKey);
-                            if (id > 4)
+                            if (version > 4)
                             {
                                 m_isLittleEndian = info.GetBoolean(s_isLittleEndianSerializationKey);
-                                if (id > 5)
+                                if (version > 5)
                                 {
                                     m_applicationDeviceName = info.GetString(s_applicationDeviceNameSerializationKey);
-                                    if (id > 6)
+                                    if (version > 6)
                                     {
                                         m_lastConnectedUtc = info.GetDateTime(s_lastConnectedKey);
                                     }
