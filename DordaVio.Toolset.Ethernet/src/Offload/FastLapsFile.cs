@@ -50,8 +50,8 @@ namespace DordaVio.Toolset.Ethernet.Offload
 					// Skips four bytes between the lap number and the first timestamp.
 					reader.Stream.Position += 4;
 
-					ulong unixTicks1 = reader.Read<ulong>();
-					ulong unixTicks2 = reader.Read<ulong>();
+					ulong startUnixTicks = reader.Read<ulong>();
+					ulong stopUnixTicks = reader.Read<ulong>();
 					float duration = reader.Read<float>();
 
 					uint[] startSequences = new uint[maxLoggers];
@@ -80,8 +80,8 @@ namespace DordaVio.Toolset.Ethernet.Offload
 						State = state,
 						OutingNumber = outingNumber,
 						LapNumber = lapNumber,
-						StartTime = Time.PartialSecondsToPdsTime(unixTicks1),
-						StopTime = Time.PartialSecondsToPdsTime(unixTicks2),
+						StartTime = Time.PartialSecondsToPdsTime(startUnixTicks),
+						StopTime = Time.PartialSecondsToPdsTime(stopUnixTicks),
 						Duration = duration,
 						StartSequenceNumbers = startSequences,
 						StopSequenceNumbers = stopSequences
