@@ -453,20 +453,20 @@ namespace DordaVio.Toolset.Ethernet
                 m_dataSetsToSend.Add(new DataSetSendInfo(pathNameOnSend, stream, sendLast, hasher.GetCurrentHashAsUInt32()));
             }
 
-            foreach (var store1 in store.Stores)
+            foreach (var subStore in store.Stores)
             {
-                if (!store1.IsForRemoteDevice)
+                if (!subStore.IsForRemoteDevice)
                 {
                     // A local sub-store adds its own name below the current directory, or uses the
                     // root when it flattens.
-                    var newDeviceDirectory = store1.FlattenDirectoryStructureOnSend ? string.Empty : Path.Combine(deviceDirectory, Path.GetFileName(store1.Name));
-                    ExtractDataSetsFromStore(store1, newDeviceDirectory);
+                    var newDeviceDirectory = subStore.FlattenDirectoryStructureOnSend ? string.Empty : Path.Combine(deviceDirectory, Path.GetFileName(subStore.Name));
+                    ExtractDataSetsFromStore(subStore, newDeviceDirectory);
                 }
                 else
                 {
                     // A store for a remote device starts a fresh path from its own name instead of
                     // nesting under the parent directory.
-                    ExtractDataSetsFromStore(store1, store1.Name);
+                    ExtractDataSetsFromStore(subStore, subStore.Name);
                 }
             }
         }
