@@ -284,7 +284,7 @@ namespace DordaVio.Toolset.Ethernet.Send
             // WaitAny returns the lowest index among the signalled handles, so this order sets the
             // priority: cancel, then disconnect, then fatal error, then success, then retry. The
             // case numbers below must match these positions.
-            WaitHandle[] ars = new WaitHandle[] { cancellationToken.WaitHandle, deviceDisconnectedWaitHandle, this.m_signalFatalError, this.m_signalSuccess, this.m_signalRetry };
+            WaitHandle[] waitHandles = new WaitHandle[] { cancellationToken.WaitHandle, deviceDisconnectedWaitHandle, this.m_signalFatalError, this.m_signalSuccess, this.m_signalRetry };
             this.m_signalFatalError.Reset();
             this.m_signalSuccess.Reset();
             this.m_signalRetry.Reset();
@@ -308,7 +308,7 @@ namespace DordaVio.Toolset.Ethernet.Send
 
                 // The wait is infinite, so the WaitTimeout case is never hit here; timeouts come
                 // from the socket's 200 ms timeout through OnTimeout and the retry event.
-                switch (WaitHandle.WaitAny(ars, System.Threading.Timeout.InfiniteTimeSpan))
+                switch (WaitHandle.WaitAny(waitHandles, System.Threading.Timeout.InfiniteTimeSpan))
                 {
                     case 0: // user cancel
                         Log.Add(Severity.Information, s_logSource, "Canceled sending '{0}'.", this.MessageName);
