@@ -556,7 +556,7 @@ namespace DordaVio.Toolset.Ethernet
             using (Stream stream = File.Create(m_persistenceFilePath))
             using (BinaryWriter bw = new BinaryWriter(stream))
             {
-                bw.Write((int)s_persistenceVersion);
+                bw.Write(s_persistenceVersion);
                 formatter.Serialize(stream, Discovery);
                 formatter.Serialize(stream, Devices);
                 formatter.Serialize(stream, AuxiliaryDevices);
