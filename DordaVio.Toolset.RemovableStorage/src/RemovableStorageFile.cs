@@ -260,7 +260,7 @@ namespace DordaVio.Toolset.RemovableStorage
                 }
                 else
                 {
-                    long data_position = (long)(Math.Ceiling((double)HeaderChunk.Size / HeaderChunk.ChunkSize) * (double)HeaderChunk.ChunkSize);
+                    long data_position = (long)(Math.Ceiling((double)HeaderChunk.Size / HeaderChunk.ChunkSize) * HeaderChunk.ChunkSize);
                     totalBytesToWriteCallback(file_length);
                     bytesWrittenCallback(data_position);
                     f.Position = data_position;
