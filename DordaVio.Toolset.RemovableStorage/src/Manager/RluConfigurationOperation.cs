@@ -346,7 +346,7 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
 					}
 
 					// Provisional updating of chunk allocation, so that each configuration file has a sensible size.
-					deviceConfigurationCollection.UpdateChunkAllocation( device.DeviceInfo.BlockSize, device.DeviceInfo.TotalSize / (double)( 1024u * 1024u * 1024u ) );
+					deviceConfigurationCollection.UpdateChunkAllocation( device.DeviceInfo.BlockSize, device.DeviceInfo.TotalSize / (double)GiB );
 
 					Log.Add( Severity.Debug, s_logSource, "Writing configuration" );
 					var settingsXml = Path.Combine( destination, DeviceConfigurationCollection.FileName );
@@ -360,7 +360,7 @@ namespace DordaVio.Toolset.RemovableStorage.Manager
 					UpdateDevice( device );
 
 					// Final update of chunk allocation, using whatever space is left.
-					deviceConfigurationCollection.UpdateChunkAllocation( device.DeviceInfo.BlockSize, device.DeviceInfo.TotalFreeSpace / (double)( 1024u * 1024u * 1024u ) );
+					deviceConfigurationCollection.UpdateChunkAllocation( device.DeviceInfo.BlockSize, device.DeviceInfo.TotalFreeSpace / (double)GiB );
 
 					// The index sets the file name (0.rlu, 1.rlu, ...) and, plus one, the "file i
 					// of count" summary. With three configurations the summaries read 1 to 3 and
