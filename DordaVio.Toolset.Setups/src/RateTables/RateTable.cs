@@ -343,29 +343,29 @@ namespace DordaVio.Toolset.Setups.RateTables
 			add
 			{
 				EventHandler eventHandler = NameChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				// Lock-free subscribe. The combined delegate is swapped in only if no other thread
 				// changed the field in the meantime, otherwise the loop retries. The other events
 				// use the same pattern.
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Combine(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Combine(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref NameChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 			remove
 			{
 				EventHandler eventHandler = NameChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Remove(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Remove(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref NameChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 		}
 
@@ -509,26 +509,26 @@ namespace DordaVio.Toolset.Setups.RateTables
 			add
 			{
 				EventHandler eventHandler = this.BandwidthChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Combine(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Combine(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref this.BandwidthChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 			remove
 			{
 				EventHandler eventHandler = this.BandwidthChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Remove(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Remove(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref this.BandwidthChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 		}
 
@@ -581,26 +581,26 @@ namespace DordaVio.Toolset.Setups.RateTables
 			add
 			{
 				EventHandler eventHandler = this.AvailableBandwidthChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Combine(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Combine(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref this.AvailableBandwidthChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 			remove
 			{
 				EventHandler eventHandler = this.AvailableBandwidthChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Remove(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Remove(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref this.AvailableBandwidthChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 		}
 
@@ -650,26 +650,26 @@ namespace DordaVio.Toolset.Setups.RateTables
 			add
 			{
 				EventHandler eventHandler = this.IsBandwidthExceededChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Combine(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Combine(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref this.IsBandwidthExceededChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 			remove
 			{
 				EventHandler eventHandler = this.IsBandwidthExceededChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Remove(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Remove(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref this.IsBandwidthExceededChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 		}
 
@@ -718,26 +718,26 @@ namespace DordaVio.Toolset.Setups.RateTables
 			add
 			{
 				EventHandler eventHandler = this.HighSpeedBandwidthChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Combine(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Combine(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref this.HighSpeedBandwidthChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 			remove
 			{
 				EventHandler eventHandler = this.HighSpeedBandwidthChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Remove(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Remove(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref this.HighSpeedBandwidthChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 		}
 
@@ -789,26 +789,26 @@ namespace DordaVio.Toolset.Setups.RateTables
 			add
 			{
 				EventHandler eventHandler = this.AvailableHighSpeedBandwidthChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Combine(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Combine(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref this.AvailableHighSpeedBandwidthChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 			remove
 			{
 				EventHandler eventHandler = this.AvailableHighSpeedBandwidthChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Remove(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Remove(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref this.AvailableHighSpeedBandwidthChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 		}
 
@@ -858,26 +858,26 @@ namespace DordaVio.Toolset.Setups.RateTables
 			add
 			{
 				EventHandler eventHandler = this.IsHighSpeedBandwidthExceededChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Combine(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Combine(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref this.IsHighSpeedBandwidthExceededChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 			remove
 			{
 				EventHandler eventHandler = this.IsHighSpeedBandwidthExceededChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Remove(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Remove(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref this.IsHighSpeedBandwidthExceededChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 		}
 
@@ -927,26 +927,26 @@ namespace DordaVio.Toolset.Setups.RateTables
 			add
 			{
 				EventHandler eventHandler = this.TotalAvailableBandwidthChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Combine(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Combine(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref this.TotalAvailableBandwidthChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 			remove
 			{
 				EventHandler eventHandler = this.TotalAvailableBandwidthChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Remove(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Remove(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref this.TotalAvailableBandwidthChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 		}
 
@@ -995,26 +995,26 @@ namespace DordaVio.Toolset.Setups.RateTables
 			add
 			{
 				EventHandler eventHandler = this.IsTotalBandwidthExceededChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Combine(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Combine(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref this.IsTotalBandwidthExceededChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 			remove
 			{
 				EventHandler eventHandler = this.IsTotalBandwidthExceededChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Remove(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Remove(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref this.IsTotalBandwidthExceededChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 		}
 
@@ -1100,26 +1100,26 @@ namespace DordaVio.Toolset.Setups.RateTables
 			add
 			{
 				EventHandler eventHandler = this.TableTypeChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Combine(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Combine(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref this.TableTypeChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 			remove
 			{
 				EventHandler eventHandler = this.TableTypeChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Remove(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Remove(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref this.TableTypeChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 		}
 
@@ -1199,26 +1199,26 @@ namespace DordaVio.Toolset.Setups.RateTables
 			add
 			{
 				EventHandler eventHandler = this.RateTableSpeedChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Combine(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Combine(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref this.RateTableSpeedChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 			remove
 			{
 				EventHandler eventHandler = this.RateTableSpeedChangedHandler;
-				EventHandler handler2;
+				EventHandler expected;
 				do
 				{
-					handler2 = eventHandler;
-					EventHandler handler3 = (EventHandler)Delegate.Remove(handler2, value);
+					expected = eventHandler;
+					EventHandler updated = (EventHandler)Delegate.Remove(expected, value);
 					eventHandler = System.Threading.Interlocked.CompareExchange(ref this.RateTableSpeedChangedHandler,
-						handler3, handler2);
-				} while (eventHandler != handler2);
+						updated, expected);
+				} while (eventHandler != expected);
 			}
 		}
 
