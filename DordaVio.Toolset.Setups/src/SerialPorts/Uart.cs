@@ -660,20 +660,20 @@ namespace DordaVio.Toolset.Setups.SerialPorts
 
         static Uart()
         {
-            ParameterExpression element1 = Expression.Parameter(typeof(Uart), "element");
+            ParameterExpression receiverParameter = Expression.Parameter(typeof(Uart), "element");
             // Each smart property is bound through an expression over its public getter, which is
             // looked up by its accessor name, so renaming a property breaks this lookup at type
             // initialisation.
-            s_receiver = CreateProperty<SerialPort, Uart>(Expression.Lambda<Func<Uart, SerialPort>>(Expression.Property(element1, typeof(Uart).GetMethod("get_Receiver")), element1), new NullableSetupElementData<Uart, SerialPort>());
-            ParameterExpression element2 = Expression.Parameter(typeof(Uart), "element");
-            s_transmitter = CreateProperty<SerialPort, Uart>(Expression.Lambda<Func<Uart, SerialPort>>(Expression.Property(element2, typeof(Uart).GetMethod("get_Transmitter")), element2), new NullableSetupElementData<Uart, SerialPort>());
+            s_receiver = CreateProperty<SerialPort, Uart>(Expression.Lambda<Func<Uart, SerialPort>>(Expression.Property(receiverParameter, typeof(Uart).GetMethod("get_Receiver")), receiverParameter), new NullableSetupElementData<Uart, SerialPort>());
+            ParameterExpression transmitterParameter = Expression.Parameter(typeof(Uart), "element");
+            s_transmitter = CreateProperty<SerialPort, Uart>(Expression.Lambda<Func<Uart, SerialPort>>(Expression.Property(transmitterParameter, typeof(Uart).GetMethod("get_Transmitter")), transmitterParameter), new NullableSetupElementData<Uart, SerialPort>());
             ParameterExpression serialPortParameter = Expression.Parameter(typeof(Uart), "serialPort");
             Expression<Func<Uart, Boolean>> isTerminated = Expression.Lambda<Func<Uart, Boolean>>(Expression.Property(serialPortParameter, typeof(Uart).GetMethod("get_IsTerminated")), serialPortParameter);
             // The termination and interface properties are given callbacks that raise the matching
             // changed events when the value changes.
             s_isTerminated = CreateProperty<Boolean, Uart>(isTerminated, new PersistedBooleanData<Uart>((serialPort, terminated) => serialPort.OnIsTerminatedChanged(EventArgs.Empty)));
-            ParameterExpression serialPortParameter2 = Expression.Parameter(typeof(Uart), "serialPort");
-            Expression<Func<Uart, SerialPortInterface>> interfaceExpression = Expression.Lambda<Func<Uart, SerialPortInterface>>(Expression.Property(serialPortParameter2, typeof(Uart).GetMethod("get_SerialInterface")), serialPortParameter2);
+            ParameterExpression interfaceParameter = Expression.Parameter(typeof(Uart), "serialPort");
+            Expression<Func<Uart, SerialPortInterface>> interfaceExpression = Expression.Lambda<Func<Uart, SerialPortInterface>>(Expression.Property(interfaceParameter, typeof(Uart).GetMethod("get_SerialInterface")), interfaceParameter);
             s_interface = CreateProperty<SerialPortInterface, Uart>(interfaceExpression, new EnumData<Uart, SerialPortInterface>((serialPort, serialInterface) => serialPort.OnSerialInterfaceChanged(EventArgs.Empty)));
             // The description tables are created empty here and filled on first lookup.
             s_stopBitDescriptions = new Dictionary<SerialPortStopPeriodDuration, String>();
