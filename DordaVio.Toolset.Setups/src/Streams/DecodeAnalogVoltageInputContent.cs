@@ -49,14 +49,14 @@ namespace DordaVio.Toolset.Setups.Streams
             {
                 content.OnNameChanged(EventArgs.Empty);
             }));
-            ParameterExpression contentParam1 = Expression.Parameter(typeof(DecodeAnalogVoltageInputContent), "content");
-            Expression<Func<DecodeAnalogVoltageInputContent, double>> defaultExpr = Expression.Lambda<Func<DecodeAnalogVoltageInputContent, double>>(Expression.Property(contentParam1, typeof(DecodeAnalogVoltageInputContent).GetProperty("Default", new Type[] { })), contentParam1);
+            ParameterExpression defaultParam = Expression.Parameter(typeof(DecodeAnalogVoltageInputContent), "content");
+            Expression<Func<DecodeAnalogVoltageInputContent, double>> defaultExpr = Expression.Lambda<Func<DecodeAnalogVoltageInputContent, double>>(Expression.Property(defaultParam, typeof(DecodeAnalogVoltageInputContent).GetProperty("Default", new Type[] { })), defaultParam);
             s_default = CreateProperty(defaultExpr, new PersistedDoubleData<DecodeAnalogVoltageInputContent>(delegate(DecodeAnalogVoltageInputContent content, double defaultValue)
             {
                 content.OnDefaultChanged(EventArgs.Empty);
             }));
-            ParameterExpression contentParam2 = Expression.Parameter(typeof(DecodeAnalogVoltageInputContent), "content");
-            Expression<Func<DecodeAnalogVoltageInputContent, TimeoutBehavior>> timeoutBehaviorExpr = Expression.Lambda<Func<DecodeAnalogVoltageInputContent, TimeoutBehavior>>(Expression.Property(contentParam2, typeof(DecodeAnalogVoltageInputContent).GetProperty("TimeoutBehavior", new Type[] { })), contentParam2);
+            ParameterExpression timeoutBehaviorParam = Expression.Parameter(typeof(DecodeAnalogVoltageInputContent), "content");
+            Expression<Func<DecodeAnalogVoltageInputContent, TimeoutBehavior>> timeoutBehaviorExpr = Expression.Lambda<Func<DecodeAnalogVoltageInputContent, TimeoutBehavior>>(Expression.Property(timeoutBehaviorParam, typeof(DecodeAnalogVoltageInputContent).GetProperty("TimeoutBehavior", new Type[] { })), timeoutBehaviorParam);
             s_timeoutBehavior = CreateProperty(timeoutBehaviorExpr, new EnumData<DecodeAnalogVoltageInputContent, TimeoutBehavior>(delegate(DecodeAnalogVoltageInputContent content, TimeoutBehavior behavior)
             {
                 content.OnTimeoutBehaviorChanged(EventArgs.Empty);
@@ -65,15 +65,15 @@ namespace DordaVio.Toolset.Setups.Streams
             s_inputRequirement = CreateHiddenProperty(new SmartPropertyData<DecodeAnalogVoltageInputContent, AnalogInputRequirement>());
             s_voltageInputRequirement = CreateHiddenProperty(new SmartPropertyData<DecodeAnalogVoltageInputContent, AnalogVoltageInputRequirement>());
             s_virtualInputFunctionalityRequirement = CreateHiddenProperty(new SmartPropertyData<DecodeAnalogVoltageInputContent, CoreFunctionalityRequirement>());
-            ParameterExpression contentParam3 = Expression.Parameter(typeof(DecodeAnalogVoltageInputContent), "content");
-            Expression<Func<DecodeAnalogVoltageInputContent, DataType>> scaledDataTypeExpr = Expression.Lambda<Func<DecodeAnalogVoltageInputContent, DataType>>(Expression.Property(contentParam3, typeof(DecodeAnalogVoltageInputContent).GetProperty("ScaledDataType", new Type[] { })), contentParam3);
+            ParameterExpression scaledDataTypeParam = Expression.Parameter(typeof(DecodeAnalogVoltageInputContent), "content");
+            Expression<Func<DecodeAnalogVoltageInputContent, DataType>> scaledDataTypeExpr = Expression.Lambda<Func<DecodeAnalogVoltageInputContent, DataType>>(Expression.Property(scaledDataTypeParam, typeof(DecodeAnalogVoltageInputContent).GetProperty("ScaledDataType", new Type[] { })), scaledDataTypeParam);
             s_scaledDataType = CreateProperty(scaledDataTypeExpr, new EnumData<DecodeAnalogVoltageInputContent, DataType>(delegate(DecodeAnalogVoltageInputContent content, DataType scaledDataType)
             {
                 content.OnScaledDataTypeChanged(EventArgs.Empty);
             }));
             s_rawVoltageValueRequirement = CreateHiddenProperty(new SmartPropertyData<DecodeAnalogVoltageInputContent, ChannelRequirement>());
-            ParameterExpression contentParam4 = Expression.Parameter(typeof(DecodeAnalogVoltageInputContent), "content");
-            Expression<Func<DecodeAnalogVoltageInputContent, bool>> isProtectedExpr = Expression.Lambda<Func<DecodeAnalogVoltageInputContent, bool>>(Expression.Property(contentParam4, typeof(DecodeAnalogVoltageInputContent).GetProperty("IsProtected", new Type[] { })), contentParam4);
+            ParameterExpression isProtectedParam = Expression.Parameter(typeof(DecodeAnalogVoltageInputContent), "content");
+            Expression<Func<DecodeAnalogVoltageInputContent, bool>> isProtectedExpr = Expression.Lambda<Func<DecodeAnalogVoltageInputContent, bool>>(Expression.Property(isProtectedParam, typeof(DecodeAnalogVoltageInputContent).GetProperty("IsProtected", new Type[] { })), isProtectedParam);
             s_isProtected = CreateProperty(isProtectedExpr, new PersistedBooleanData<DecodeAnalogVoltageInputContent>(delegate(DecodeAnalogVoltageInputContent content, bool isProtected)
             {
                  content.OnIsProtectedChanged(EventArgs.Empty);
