@@ -691,7 +691,7 @@ namespace DordaVio.Toolset.Setups.Sensors
             }
 
             Value target = Target;
-            double target1 = UnitsDatabase.Instance.Convert(
+            double convertedTarget = UnitsDatabase.Instance.Convert(
                 target.Contents,
                 target.Quantity,
                 target.Unit,
@@ -707,7 +707,7 @@ namespace DordaVio.Toolset.Setups.Sensors
                     node,
                     matchVariablesNode,
                     MathOperator.Multiply),
-                new ConstNode(target1),
+                new ConstNode(convertedTarget),
                 MathOperator.Plus);
         }
 
