@@ -1042,30 +1042,30 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
                     else
                     {
                         // enforce maximum high speed rate...
-                        var rate2 = rate.Value;
+                        var clampedRate = rate.Value;
                         // The rate is clamped to the table maximum and then to the channel
                         // maximum, so the stored value is the lower of the two caps. For example,
                         // a requested 5000 with a table maximum of 2000 and a channel maximum of
                         // 1000 is stored as 1000.
-                        rate2 = Math.Min(rate2, rateTableToModify.MaximumRate);
+                        clampedRate = Math.Min(clampedRate, rateTableToModify.MaximumRate);
 
                         // ensure rate is <= maximum high speed rate
                         var channel = rateTableToModify.Setup.ResolveResource(Channel) as Channel;
                         if (channel != null)
                         {
-                            rate2 = Math.Min(rate2, channel.MaximumHighSpeedRate);
+                            clampedRate = Math.Min(clampedRate, channel.MaximumHighSpeedRate);
                         }
 
                         // add...
                         if (found == true)
                         {
                             // replace...
-                            entry.Rate = rate2;
+                            entry.Rate = clampedRate;
                         }
                         else
                         {
                             // add...
-                            rateTableToModify.RateEntries.Add(this.Channel, rate2);
+                            rateTableToModify.RateEntries.Add(this.Channel, clampedRate);
 
                         }
 
