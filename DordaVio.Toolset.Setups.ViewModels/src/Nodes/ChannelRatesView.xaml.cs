@@ -239,7 +239,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
                     var bindingString = "[" + colIndex + "]";
                     var lookupItems = RatesText.ConvertRatesToRateViewModels(table.Rates, true, false);
 
-                    var col1 = new DataGridRateColumn
+                    var rateColumn = new DataGridRateColumn
                     {
                         IsReadOnly = table.IsReadOnly,
                         SelectedValueBinding = new Binding(bindingString),
@@ -255,8 +255,8 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
                         Source = spy,
                         Path = new PropertyPath("DataContext.RateTables" + bindingString)
                     };
-                    BindingOperations.SetBinding(col1, DataGridColumn.HeaderProperty, headerBinding);
-                    columns.Add(col1);
+                    BindingOperations.SetBinding(rateColumn, DataGridColumn.HeaderProperty, headerBinding);
+                    columns.Add(rateColumn);
                     ++colIndex;
                 }
             }
