@@ -496,24 +496,24 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense
             if (node != null)
             {
                 // Replace or insert channel
-                ISyntaxNode channelNode = null;
-                ISyntaxNode channelStart = null;
-                ISyntaxNode channelName2 = null;
-                var channelReference = node.FindChannelNodes(ref channelNode, ref channelStart, ref channelName2);
+                ISyntaxNode channelStartNode = null;
+                ISyntaxNode channelNameNode = null;
+                ISyntaxNode channelEndNode = null;
+                var channelReference = node.FindChannelNodes(ref channelStartNode, ref channelNameNode, ref channelEndNode);
 
                 if (channelReference != null)
                 {
-                    if (channelStart != null)
+                    if (channelNameNode != null)
                     {
-                        // When the reference has no name node yet, the closing "]" is added along
+                        // When the reference has no end node yet, the closing "]" is added along
                         // with the name.
-                        ReplaceNode(channelStart, (channelName2 == null) ? channelName + "]" : channelName);
+                        ReplaceNode(channelNameNode, (channelEndNode == null) ? channelName + "]" : channelName);
                         done = true;
                     }
-                    else if (channelNode != null)
+                    else if (channelStartNode != null)
                     {
-                        InsertText(channelNode.Position + channelNode.Size, 
-                            (channelName2 == null) ? channelName + "]" : channelName);
+                        InsertText(channelStartNode.Position + channelStartNode.Size, 
+                            (channelEndNode == null) ? channelName + "]" : channelName);
                         done = true;
                     }
                 }
