@@ -15,8 +15,7 @@ namespace DordaVio.Toolset.Setups.Nodes
 		public override SetupNode Create()
 		{
 			// Unlike the other modules, the favourite flag is not passed on to the node.
-			DynamicLoadingNode node = new DynamicLoadingNode();
-			return node;
+			return new DynamicLoadingNode();
 		}
 	}
 }
