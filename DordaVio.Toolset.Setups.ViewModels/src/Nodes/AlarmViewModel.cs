@@ -61,7 +61,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
             // The operand event gets two handlers, this one and Condition_OperandChanged, and
             // Dispose removes both.
             alarm.Condition.OperandChanged += ConditionOnOperandChanged;
-            ((SetupElement)Alarm).IsEnabledChanged += Alarm_IsEnabledChanged;
+            Alarm.IsEnabledChanged += Alarm_IsEnabledChanged;
             Alarm.DisplayChannelQuantityChanged += Alarm_DisplayChannelQuantityChanged;
             Alarm.AdjustThresholdChanged += Alarm_AdjustThresholdChanged;
             Alarm.Condition.OperandChanged += Condition_OperandChanged;
@@ -77,7 +77,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
                 Alarm.Condition.SourceChanged -= Condition_SourceChanged;
                 Alarm.Condition.SourceTypeChanged -= Condition_SourceTypeChanged;
                 Alarm.Condition.OperandChanged -= ConditionOnOperandChanged;
-                ((SetupElement)Alarm).IsEnabledChanged -= Alarm_IsEnabledChanged;
+                Alarm.IsEnabledChanged -= Alarm_IsEnabledChanged;
                 Alarm.DisplayChannelQuantityChanged -= Alarm_DisplayChannelQuantityChanged;
                 Alarm.AdjustThresholdChanged -= Alarm_AdjustThresholdChanged;
                 Alarm.Condition.OperandChanged -= Condition_OperandChanged;

@@ -50,7 +50,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
             ((ListCollectionView)m_channelsView).CustomSort = s_channelComparer;
 
             // Initialize data view for debug nodes
-            DebugNodes = (from item in ((SetupElement)Node).Setup.SetupNodes where item.SupportsDebug && ((SetupElement)item).IsEnabled orderby item.Name select new DebugSetupNodeViewModel(item, this)).ToList();
+            DebugNodes = (from item in Node.Setup.SetupNodes where item.SupportsDebug && item.IsEnabled orderby item.Name select new DebugSetupNodeViewModel(item, this)).ToList();
 
             // Initialize data view for debug nodes
             m_debugNodesView = CollectionViewSource.GetDefaultView(DebugNodes);
@@ -260,7 +260,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
                 if (m_allowedRates == null)
                 {
                     // Both false arguments are passed as given to ConvertRatesToText.
-                    m_allowedRates = RatesText.ConvertRatesToText(((SetupElement)Node).Setup.DeviceParameters.SystemRates, false, false).ToList();
+                    m_allowedRates = RatesText.ConvertRatesToText(Node.Setup.DeviceParameters.SystemRates, false, false).ToList();
                 }
 
                 return m_allowedRates;
@@ -467,7 +467,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
             get
             {
                 // Unlike DebugNodes, this also counts nodes that are not enabled.
-                return ((SetupElement)Node).Setup.SetupNodes.Any(node => node.SupportsDebug);
+                return Node.Setup.SetupNodes.Any(node => node.SupportsDebug);
             }
         }
 

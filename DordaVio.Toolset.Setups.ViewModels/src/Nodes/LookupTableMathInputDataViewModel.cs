@@ -63,7 +63,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
 			{
 				// The input holds a reference that the owning setup resolves to a table; anything
 				// other than a LookupTable yields null here.
-				var userUnit = ((SetupElement)this.Input).Setup.ResolveResource(this.Input.LookupTable) as LookupTable;
+				var userUnit = this.Input.Setup.ResolveResource(this.Input.LookupTable) as LookupTable;
 				// Returns an empty string instead of null when the table is unresolved or has no
 				// user unit, so bindings never receive null.
 				return ((userUnit != null) ? userUnit.UserUnit : null) ?? string.Empty;

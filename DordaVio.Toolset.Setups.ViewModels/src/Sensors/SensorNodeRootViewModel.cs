@@ -86,7 +86,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Sensors
 
                     // Pairs without an input are always kept. Only pairs whose input resource is
                     // marked protected are hidden.
-                    return vm.Input == null || ((Resource)vm.Input).IsProtected == false;
+                    return vm.Input == null || vm.Input.IsProtected == false;
                 };
             }
 
@@ -303,7 +303,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Sensors
 
                 // A null dialog result, for example when the window is closed without a choice,
                 // counts as false.
-                showImportControl = (bool)(warningDialog.ShowDialog() ?? false);
+                showImportControl = warningDialog.ShowDialog() ?? false;
             }
             return showImportControl;
         }

@@ -140,9 +140,9 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
             if (this.m_packet != null)
             {
                 this.m_packet.Contents.CollectionChanged -= this.Contents_CollectionChanged;
-                ((Packet)this.m_packet.Packet).EndiannessChanged -= this.Packet_EndiannessChanged;
+                this.m_packet.Packet.EndiannessChanged -= this.Packet_EndiannessChanged;
                 this.m_packet.Packet.BitNumberingChanged -= this.Packet_BitNumberingChanged;
-                ((Packet)this.m_packet.Packet).LengthChanged -= this.Packet_LengthChanged;
+                this.m_packet.Packet.LengthChanged -= this.Packet_LengthChanged;
             }
 
             // The cast throws if the DataContext is anything other than a CanPacketViewModel or
@@ -152,9 +152,9 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
             if (this.m_packet != null)
             {
                 this.m_packet.Contents.CollectionChanged += new NotifyCollectionChangedEventHandler(this.Contents_CollectionChanged);
-                ((Packet)this.m_packet.Packet).EndiannessChanged += new EventHandler(this.Packet_EndiannessChanged);
+                this.m_packet.Packet.EndiannessChanged += new EventHandler(this.Packet_EndiannessChanged);
                 this.m_packet.Packet.BitNumberingChanged += new EventHandler(this.Packet_BitNumberingChanged);
-                ((Packet)this.m_packet.Packet).LengthChanged += new EventHandler(this.Packet_LengthChanged);
+                this.m_packet.Packet.LengthChanged += new EventHandler(this.Packet_LengthChanged);
                 // The order matters: m_contents must be filled before the mux indexes are
                 // collected, and SelectedMuxIndex must be set before UpdateSignals uses it to
                 // decide which cells are visible.
@@ -276,7 +276,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
             // With little-endian byte order and normal bit numbering, rows are counted back from
             // the last byte, so a new length moves every signal. In the other layouts only the
             // valid and "-" marks on the cells change.
-            bool noLengthLayoutAffect = ((Packet)this.m_packet.Packet).Endianness == Endianness.Little
+            bool noLengthLayoutAffect = this.m_packet.Packet.Endianness == Endianness.Little
                                         && this.m_packet.Packet.BitNumbering == CanBitNumbering.FollowsEndianness;
 
             if (noLengthLayoutAffect)
@@ -359,7 +359,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
 
             int brushIndex = 0;
 
-            bool isLittleEndian = ((Packet)this.m_packet.Packet).Endianness == Endianness.Little;
+            bool isLittleEndian = this.m_packet.Packet.Endianness == Endianness.Little;
             bool noLengthLayoutAffect = isLittleEndian && this.m_packet.Packet.BitNumbering == CanBitNumbering.FollowsEndianness;
             int numberOfBytes = this.m_packet.RoundedUpNumberOfBytes;
 
@@ -507,7 +507,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
             }
 
             int numberOfBytes = this.m_packet.RoundedUpNumberOfBytes;
-            bool noLengthLayoutAffect = ((Packet)this.m_packet.Packet).Endianness == Endianness.Little
+            bool noLengthLayoutAffect = this.m_packet.Packet.Endianness == Endianness.Little
                                         && this.m_packet.Packet.BitNumbering == CanBitNumbering.FollowsEndianness;
 
             for (int row = 0; row < CanPacketLayoutView.s_numberOfBitsInAByte; row++)
