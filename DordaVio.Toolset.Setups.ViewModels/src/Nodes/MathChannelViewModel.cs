@@ -22,10 +22,10 @@ namespace DordaVio.Toolset.Setups.ViewModels.Nodes
     {
         private static readonly NaturalStringComparer<ChannelMathInputDataViewModel> s_inputChannelComparer =
             new NaturalStringComparer<ChannelMathInputDataViewModel>(
-                vm => (string)vm.Input.Channel.Name);
+                vm => vm.Input.Channel.Name);
         private static readonly NaturalStringComparer<LookupTableMathInputDataViewModel> s_inputLookupTableComparer =
             new NaturalStringComparer<LookupTableMathInputDataViewModel>(
-                vm => (string)vm.Input.LookupTable.Name);
+                vm => vm.Input.LookupTable.Name);
 
         private static readonly PropertyChangedEventArgs s_possibleKeyInputsChangedArgs = new PropertyChangedEventArgs("PossibleKeyInputs");
         private static readonly PropertyChangedEventArgs s_keyInputChangedArgs = new PropertyChangedEventArgs("KeyInput");
