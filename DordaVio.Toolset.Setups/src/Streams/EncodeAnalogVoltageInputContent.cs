@@ -76,8 +76,8 @@ namespace DordaVio.Toolset.Setups.Streams {
 			s_virtualInputFunctionalityRequirement=SetupElement.CreateHiddenProperty<CoreFunctionalityRequirement,EncodeAnalogVoltageInputContent>(
 				new SmartPropertyData<EncodeAnalogVoltageInputContent,CoreFunctionalityRequirement>()
 			);
-			(s_input as SmartProperty).LinkErrorsFrom(s_inputRequirement);
-			(s_input as SmartProperty).LinkErrorsFrom(s_voltageInputRequirement);
+			s_input.LinkErrorsFrom(s_inputRequirement);
+			s_input.LinkErrorsFrom(s_voltageInputRequirement);
 		}
 		
 		#endregion

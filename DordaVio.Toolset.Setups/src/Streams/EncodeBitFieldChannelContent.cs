@@ -58,7 +58,7 @@ namespace DordaVio.Toolset.Setups.Streams {
 			s_channelRequirement=SetupElement.CreateHiddenProperty<ChannelRequirement,EncodeBitFieldChannelContent>(
 				new SmartPropertyData<EncodeBitFieldChannelContent,ChannelRequirement>()
 			);
-			(s_channel as SmartProperty).LinkErrorsFrom(s_channelRequirement);
+			s_channel.LinkErrorsFrom(s_channelRequirement);
 		}
 		
 		#endregion

@@ -56,7 +56,7 @@ namespace DordaVio.Toolset.Setups.Streams {
 			s_channelRequirement=SetupElement.CreateHiddenProperty<ChannelRequirement,EncodeChannelContent>(
 				new SmartPropertyData<EncodeChannelContent,ChannelRequirement>()
 			);
-			(s_channel as SmartProperty).LinkErrorsFrom(s_channelRequirement);
+			s_channel.LinkErrorsFrom(s_channelRequirement);
 		}
 		
 		#endregion

@@ -72,8 +72,8 @@ namespace DordaVio.Toolset.Setups.Streams {
 			s_virtualInputFunctionalityRequirement=SetupElement.CreateHiddenProperty<CoreFunctionalityRequirement,EncodeDigitalLevelInputContent>(
 				new SmartPropertyData<EncodeDigitalLevelInputContent,CoreFunctionalityRequirement>()
 			);
-			(s_input as SmartProperty).LinkErrorsFrom(s_inputRequirement);
-			(s_input as SmartProperty).LinkErrorsFrom(s_levelInputRequirement);
+			s_input.LinkErrorsFrom(s_inputRequirement);
+			s_input.LinkErrorsFrom(s_levelInputRequirement);
 		}
 		
 		#endregion
