@@ -294,7 +294,7 @@ namespace DordaVio.Toolset.Setups.Sensors {
             if (referenceTemperature == null) {
                 throw new InvalidOperationException("No reference temperature input is selected.");
             }
-            MathNode temperature = base.GenerateEvaluationTree() as MathNode;
+            MathNode temperature = base.GenerateEvaluationTree();
             MathNode node = new BinaryNode(
                 temperature, 
                 new ChannelNode() { 
