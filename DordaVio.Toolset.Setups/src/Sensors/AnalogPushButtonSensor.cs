@@ -23,7 +23,7 @@ namespace DordaVio.Toolset.Setups.Sensors
 			= CreateProperty<string, AnalogPushButtonSensor>(
 					(sensor => sensor.OutputName),
 					new PersistedStringData<AnalogPushButtonSensor>(
-						(sensor,pulses) => sensor.OnOutputNameChanged(EventArgs.Empty)));
+						(sensor,outputName) => sensor.OnOutputNameChanged(EventArgs.Empty)));
 
 		/// <summary>
 		/// Stored in the sensor's own quantity and unit; UpdateThreshold converts it to raw ADU

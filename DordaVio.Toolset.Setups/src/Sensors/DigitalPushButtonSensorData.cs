@@ -21,7 +21,7 @@ namespace DordaVio.Toolset.Setups.Sensors
             SetupElement.CreateProperty(
                 (DigitalPushButtonSensor sensor) => sensor.OutputName,
                 new PersistedStringData<DigitalPushButtonSensor>(
-                    (DigitalPushButtonSensor sensor, string pulses) => sensor.OnOutputNameChanged(EventArgs.Empty)));
+                    (DigitalPushButtonSensor sensor, string outputName) => sensor.OnOutputNameChanged(EventArgs.Empty)));
 
         private static readonly SmartProperty<DigitalInputRequirement, DigitalPushButtonSensor> s_inputRequirements =
             SetupElement.CreateHiddenProperty(new SmartPropertyData<DigitalPushButtonSensor, DigitalInputRequirement>());

@@ -212,7 +212,7 @@ namespace DordaVio.Toolset.Setups.Sensors
             }
         }
 
-        private static readonly SmartProperty<string, RotationalSensor> s_outputName = CreateProperty<string, RotationalSensor>( sensor => sensor.OutputName, new PersistedStringData<RotationalSensor>( ( sensor, pulses ) => sensor.OnOutputNameChanged( EventArgs.Empty ) ) );
+        private static readonly SmartProperty<string, RotationalSensor> s_outputName = CreateProperty<string, RotationalSensor>( sensor => sensor.OutputName, new PersistedStringData<RotationalSensor>( ( sensor, outputName ) => sensor.OnOutputNameChanged( EventArgs.Empty ) ) );
         /// <summary>
         /// Occurs when the <see cref="OutputName"/> has changed.
         /// </summary>
