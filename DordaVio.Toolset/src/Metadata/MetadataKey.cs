@@ -15,13 +15,11 @@ namespace DordaVio.Toolset.Metadata
 	{
 		public MetadataKey(string metafileName, Version assemblyVersion)
 		{
-			bool flag = string.IsNullOrEmpty(metafileName);
-			if (flag)
+			if (string.IsNullOrEmpty(metafileName))
 			{
 				throw new ArgumentNullException("metafileName");
 			}
-			bool flag2 = assemblyVersion == null;
-			if (flag2)
+			if (assemblyVersion == null)
 			{
 				throw new ArgumentNullException("assemblyVersion");
 			}
@@ -32,15 +30,13 @@ namespace DordaVio.Toolset.Metadata
 
 		protected MetadataKey(SerializationInfo info, StreamingContext context)
 		{
-			bool flag = info == null;
-			if (flag)
+			if (info == null)
 			{
 				throw new ArgumentNullException("info");
 			}
 			// Data written by a newer serialization version is rejected rather than read
 			// partially.
-			bool flag2 = info.GetUInt32("SerializationVersion") > 1U;
-			if (flag2)
+			if (info.GetUInt32("SerializationVersion") > 1U)
 			{
 				throw new SerializationException("The serialized object is too new.");
 			}
@@ -60,8 +56,7 @@ namespace DordaVio.Toolset.Metadata
 
 		public virtual void GetObjectData(SerializationInfo info, StreamingContext context)
 		{
-			bool flag = info == null;
-			if (flag)
+			if (info == null)
 			{
 				throw new ArgumentNullException("info");
 			}
@@ -72,13 +67,11 @@ namespace DordaVio.Toolset.Metadata
 
 		private void Deserialize(BinaryReader reader)
 		{
-			bool flag = reader == null;
-			if (flag)
+			if (reader == null)
 			{
 				throw new ArgumentNullException("reader");
 			}
-			bool flag2 = reader.ReadInt32() > 1L;
-			if (flag2)
+			if (reader.ReadInt32() > 1L)
 			{
 				throw new PersistenceVersionTooNewException(Resources.PersistenceVersionTooNew);
 			}
@@ -88,8 +81,7 @@ namespace DordaVio.Toolset.Metadata
 
 		public void Serialize(BinaryWriter writer)
 		{
-			bool flag = writer == null;
-			if (flag)
+			if (writer == null)
 			{
 				throw new ArgumentNullException("writer");
 			}
@@ -124,9 +116,8 @@ namespace DordaVio.Toolset.Metadata
 		{
 			get
 			{
-				bool flag = !this.IsAutoCoding;
 				Version result;
-				if (flag)
+				if (!this.IsAutoCoding)
 				{
 					result = this.AssemblyVersion;
 				}
@@ -167,8 +158,7 @@ namespace DordaVio.Toolset.Metadata
 		/// </summary>
 		private void SetBaseMetadataKey()
 		{
-			bool isAutoCoding = this.IsAutoCoding;
-			if (isAutoCoding)
+			if (this.IsAutoCoding)
 			{
 				// For auto-coding keys the assembly major version packs two values, the metadata
 				// major in bits 12 to 27 and the model major in bits 0 to 11.
@@ -193,9 +183,8 @@ namespace DordaVio.Toolset.Metadata
 
 		public override string ToString()
 		{
-			bool isAutoCoding = this.IsAutoCoding;
 			string result;
-			if (isAutoCoding)
+			if (this.IsAutoCoding)
 			{
 				result = string.Format(CultureInfo.InvariantCulture, "{0} MetafileName:{1}, MetadataVersion:{2}, ProjectName: {3}, ModelVersion:{4}", new object[]
 				{
