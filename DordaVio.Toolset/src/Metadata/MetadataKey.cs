@@ -36,7 +36,7 @@ namespace DordaVio.Toolset.Metadata
 			}
 			// Data written by a newer serialization version is rejected rather than read
 			// partially.
-			if (info.GetUInt32("SerializationVersion") > 1U)
+			if (info.GetUInt32("SerializationVersion") > MetadataKey.s_serializationVersion)
 			{
 				throw new SerializationException("The serialized object is too new.");
 			}
@@ -60,7 +60,7 @@ namespace DordaVio.Toolset.Metadata
 			{
 				throw new ArgumentNullException("info");
 			}
-			info.AddValue("SerializationVersion", 1U);
+			info.AddValue("SerializationVersion", MetadataKey.s_serializationVersion);
 			info.AddValue("MetafileName", this.MetafileName);
 			info.AddValue("AssemblyVersion", this.AssemblyVersion);
 		}
@@ -71,7 +71,7 @@ namespace DordaVio.Toolset.Metadata
 			{
 				throw new ArgumentNullException("reader");
 			}
-			if (reader.ReadInt32() > 1L)
+			if (reader.ReadInt32() > MetadataKey.s_serializationVersion)
 			{
 				throw new PersistenceVersionTooNewException(Resources.PersistenceVersionTooNew);
 			}
@@ -85,7 +85,7 @@ namespace DordaVio.Toolset.Metadata
 			{
 				throw new ArgumentNullException("writer");
 			}
-			writer.Write(1U);
+			writer.Write(MetadataKey.s_serializationVersion);
 			writer.Write(this.MetafileName);
 			writer.Write(this.AssemblyVersion);
 		}
@@ -210,7 +210,7 @@ namespace DordaVio.Toolset.Metadata
 		public static SplitMetadataModelMajorVersions SplitMetafileVersion(int metafileVersion)
 		{
 			// Example: 0x5003 gives metadata major 5 and model major 3.
-			int metadataVersionMajor = (int)((metafileVersion & 268431360) >> 12);
+			int metadataVersionMajor = (int)((metafileVersion & MetadataKey.s_metadataVersionMask) >> 12);
 			int modelVersionMajor = metafileVersion & MetadataKey.s_modelVersionMask;
 			return new SplitMetadataModelMajorVersions(metadataVersionMajor, modelVersionMajor);
 		}
