@@ -174,9 +174,9 @@ namespace DordaVio.Toolset.Metadata
 
 		private void SetAutoCodingKey()
 		{
-			int num = this.MetafileName.IndexOf('@');
+			int atIndex = this.MetafileName.IndexOf('@');
 			// Everything after the first '@' is the project name.
-			string projectName = (num >= 0) ? this.MetafileName.Substring(num + 1) : null;
+			string projectName = (atIndex >= 0) ? this.MetafileName.Substring(atIndex + 1) : null;
 			Version modelVersion = new Version(this.m_splitVersions.ModelVersionMajor, 0);
 			this.AutoCodingKey = new AutoCodingKey(this.MetadataName, projectName, modelVersion);
 		}
