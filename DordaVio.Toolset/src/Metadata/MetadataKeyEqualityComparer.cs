@@ -34,8 +34,7 @@ namespace DordaVio.Toolset.Metadata
 
 		public int GetHashCode(MetadataKey obj)
 		{
-			bool flag = obj == null;
-			if (flag)
+			if (obj == null)
 			{
 				throw new ArgumentNullException("obj");
 			}
