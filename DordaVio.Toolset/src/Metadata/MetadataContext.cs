@@ -52,8 +52,7 @@ namespace DordaVio.Toolset.Metadata
 			// A local ChannelDatabase is wrapped in a proxy; any other implementation, such as a
 			// remoting proxy, is used as it is.
 			ChannelDatabase channelDatabase = parameters.ChannelDatabase as ChannelDatabase;
-			bool flag = channelDatabase != null;
-			if (flag)
+			if (channelDatabase != null)
 			{
 				this.ChannelDatabase = new ChannelDatabaseProxy(channelDatabase);
 			}
@@ -64,15 +63,13 @@ namespace DordaVio.Toolset.Metadata
 			// Registering the sponsor keeps a remote object's lease renewed for as long as this
 			// context needs it; a local object has no lease and skips the step.
 			ILease lifetimeServiceAsILease = this.ChannelDatabase.GetLifetimeServiceAsILease();
-			bool flag2 = lifetimeServiceAsILease != null;
-			if (flag2)
+			if (lifetimeServiceAsILease != null)
 			{
 				lifetimeServiceAsILease.Register(this.m_sponsor);
 			}
 			this.DiagnosticOptions = parameters.DiagnosticOptions;
 			ILease lifetimeServiceAsILease2 = this.DiagnosticOptions.GetLifetimeServiceAsILease();
-			bool flag3 = lifetimeServiceAsILease2 != null;
-			if (flag3)
+			if (lifetimeServiceAsILease2 != null)
 			{
 				lifetimeServiceAsILease2.Register(this.m_sponsor);
 			}
@@ -94,8 +91,7 @@ namespace DordaVio.Toolset.Metadata
 			this.StoreAttributesFromAssembly(list, directoryName, MetadataContext.s_ignoredToolsetAssemblies, false);
 			Log.Add(Severity.Verbose, "MetadataContext", "Caching metadata attributes", Array.Empty<object>());
 			this.StoreAttributesFromAssembly(list, this.m_metadataFilesDirectory, MetadataContext.s_ignoredMetadataAssemblies, true);
-			bool flag4 = !string.IsNullOrEmpty(this.m_autoCodingDirectory);
-			if (flag4)
+			if (!string.IsNullOrEmpty(this.m_autoCodingDirectory))
 			{
 				this.StoreAttributesFromAssembly(list, this.m_autoCodingDirectory, MetadataContext.s_ignoredMetadataAssemblies, true);
 			}
@@ -121,23 +117,19 @@ namespace DordaVio.Toolset.Metadata
 			string[] files = Directory.GetFiles(directoryToSearch, "*", SearchOption.TopDirectoryOnly);
 			foreach (string text in files)
 			{
-				bool flag = text.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || text.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
-				if (flag)
+				if (text.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || text.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
 				{
 					// The toolset ignore list is always checked against the file name, and the
 					// supplied list is checked against the assembly name, so package scans skip
 					// both sets.
-					bool flag2 = !MetadataContext.s_ignoredToolsetAssemblies.Contains(Path.GetFileNameWithoutExtension(text));
-					if (flag2)
+					if (!MetadataContext.s_ignoredToolsetAssemblies.Contains(Path.GetFileNameWithoutExtension(text)))
 					{
 						// Reading the name does not load the assembly, so duplicates are rejected
 						// before anything is loaded into the AppDomain.
 						string name = AssemblyName.GetAssemblyName(text).Name;
-						bool flag3 = !ignoredAssembies.Contains(name);
-						if (flag3)
+						if (!ignoredAssembies.Contains(name))
 						{
-							bool flag4 = namesOfAssembliesThatHaveBeenLoaded.Contains(name);
-							if (flag4)
+							if (namesOfAssembliesThatHaveBeenLoaded.Contains(name))
 							{
 								if (isMetafileFolder)
 								{
@@ -177,8 +169,7 @@ namespace DordaVio.Toolset.Metadata
 			// already loads: a legacy file that is not there is skipped (the view models file is
 			// still read, for its root view model registrations).
 			bool exists = File.Exists(text);
-			bool flag = !namesOfAssembliesThatHaveBeenLoaded.Contains("DordaVio.Toolset.Metadata.Core");
-			if (flag)
+			if (!namesOfAssembliesThatHaveBeenLoaded.Contains("DordaVio.Toolset.Metadata.Core"))
 			{
 				string text2 = Path.Combine(entryAssemblyDirectory, "DordaVio.Toolset.Setups.ViewModels.dll");
 				if (exists)
@@ -213,8 +204,7 @@ namespace DordaVio.Toolset.Metadata
 					Type type = obj.GetType();
 					AssemblyCustomAttributeInfo item = new AssemblyCustomAttributeInfo(assembly, obj);
 					IList<AssemblyCustomAttributeInfo> list;
-					bool flag = !this.m_assemblyAttributes.TryGetValue(type, out list);
-					if (flag)
+					if (!this.m_assemblyAttributes.TryGetValue(type, out list))
 					{
 						list = new List<AssemblyCustomAttributeInfo>();
 						this.m_assemblyAttributes.Add(type, list);
@@ -242,8 +232,7 @@ namespace DordaVio.Toolset.Metadata
 		public IEnumerable<AssemblyCustomAttributeInfo> GetAssemblyAttributes(Type attributeType)
 		{
 			IEnumerable<AssemblyCustomAttributeInfo> result;
-			bool flag = this.m_assemblyAttributes.ContainsKey(attributeType);
-			if (flag)
+			if (this.m_assemblyAttributes.ContainsKey(attributeType))
 			{
 				result = this.m_assemblyAttributes[attributeType];
 			}
@@ -264,20 +253,17 @@ namespace DordaVio.Toolset.Metadata
 		{
 			get
 			{
-				bool flag = this.m_minimumToolsetVersion == null;
-				if (flag)
+				if (this.m_minimumToolsetVersion == null)
 				{
 					Version version = new Version(2, 0);
 					IEnumerable<AssemblyCustomAttributeInfo> assemblyAttributes = this.GetAssemblyAttributes(typeof(MinimumToolsetVersionAttribute));
-					bool flag2 = assemblyAttributes != null;
-					if (flag2)
+					if (assemblyAttributes != null)
 					{
 						foreach (AssemblyCustomAttributeInfo assemblyCustomAttributeInfo in assemblyAttributes)
 						{
 							MinimumToolsetVersionAttribute minimumToolsetVersionAttribute = (MinimumToolsetVersionAttribute)assemblyCustomAttributeInfo.Attribute;
 							Version version2 = new Version(minimumToolsetVersionAttribute.Major, minimumToolsetVersionAttribute.Minor);
-							bool flag3 = version2 > version;
-							if (flag3)
+							if (version2 > version)
 							{
 								version = version2;
 							}
@@ -366,18 +352,15 @@ namespace DordaVio.Toolset.Metadata
 		{
 			Assembly assembly;
 			string cacheKey = (reflectionOnly ? "reflection-only|" : string.Empty) + args.Name;
-			bool flag = !MetadataContext.s_assemblyCache.TryGetValue(cacheKey, out assembly);
-			if (flag)
+			if (!MetadataContext.s_assemblyCache.TryGetValue(cacheKey, out assembly))
 			{
-				bool flag2 = !MetadataContext.IsSatelliteAssembly(args.Name);
-				if (flag2)
+				if (!MetadataContext.IsSatelliteAssembly(args.Name))
 				{
 					AssemblyName assemblyName = new AssemblyName(args.Name);
 					string text = assemblyName.Name;
 					// The file name is built from the simple name, for example "Foo" becomes
 					// "Foo.dll".
-					bool flag3 = !text.EndsWith(".dll", StringComparison.OrdinalIgnoreCase);
-					if (flag3)
+					if (!text.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
 					{
 						text = string.Format(CultureInfo.InvariantCulture, "{0}.dll", new object[]
 						{
@@ -386,8 +369,7 @@ namespace DordaVio.Toolset.Metadata
 					}
 					try
 					{
-						bool flag4 = reflectionOnly;
-						if (flag4)
+						if (reflectionOnly)
 						{
 							// Reflection-only order: full name, then simple name, then the package
 							// folder, then the auto-coding folder. Load failures in the first two
@@ -402,8 +384,7 @@ namespace DordaVio.Toolset.Metadata
 							catch (FileNotFoundException)
 							{
 							}
-							bool flag5 = assembly == null;
-							if (flag5)
+							if (assembly == null)
 							{
 								try
 								{
@@ -418,8 +399,7 @@ namespace DordaVio.Toolset.Metadata
 							}
 							try
 							{
-								bool flag6 = assembly == null;
-								if (flag6)
+								if (assembly == null)
 								{
 									try
 									{
@@ -429,8 +409,7 @@ namespace DordaVio.Toolset.Metadata
 									{
 									}
 								}
-								bool flag7 = assembly == null && !string.IsNullOrEmpty(this.m_autoCodingDirectory);
-								if (flag7)
+								if (assembly == null && !string.IsNullOrEmpty(this.m_autoCodingDirectory))
 								{
 									assembly = Assembly.ReflectionOnlyLoadFrom(Path.Combine(this.m_autoCodingDirectory, text));
 								}
@@ -451,18 +430,15 @@ namespace DordaVio.Toolset.Metadata
 							// package folder, then the auto-coding folder.
 							string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 							string text2 = Path.Combine(path, text);
-							bool flag8 = !File.Exists(text2);
-							if (flag8)
+							if (!File.Exists(text2))
 							{
 								text2 = Path.Combine(this.m_metadataFilesDirectory, text);
-								bool flag9 = !File.Exists(text2) && !string.IsNullOrEmpty(this.m_autoCodingDirectory);
-								if (flag9)
+								if (!File.Exists(text2) && !string.IsNullOrEmpty(this.m_autoCodingDirectory))
 								{
 									text2 = Path.Combine(this.m_autoCodingDirectory, text);
 								}
 							}
-							bool flag10 = File.Exists(text2);
-							if (flag10)
+							if (File.Exists(text2))
 							{
 								assembly = Assembly.LoadFile(text2);
 							}
@@ -483,8 +459,7 @@ namespace DordaVio.Toolset.Metadata
 						throw new FileNotFoundException(text3, assemblyName.ToString(), innerException);
 					}
 				}
-				bool flag11 = assembly != null;
-				if (flag11)
+				if (assembly != null)
 				{
 					// Only successful results are cached, so a failed name is tried again on the
 					// next request.
@@ -535,8 +510,7 @@ namespace DordaVio.Toolset.Metadata
 			{
 				','
 			});
-			bool flag = array.Length >= 3 && array[0].EndsWith(".resources", StringComparison.OrdinalIgnoreCase);
-			if (flag)
+			if (array.Length >= 3 && array[0].EndsWith(".resources", StringComparison.OrdinalIgnoreCase))
 			{
 				result = !array[2].EndsWith("Culture=neutral", StringComparison.OrdinalIgnoreCase);
 			}
