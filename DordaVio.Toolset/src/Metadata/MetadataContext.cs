@@ -62,16 +62,16 @@ namespace DordaVio.Toolset.Metadata
 			}
 			// Registering the sponsor keeps a remote object's lease renewed for as long as this
 			// context needs it; a local object has no lease and skips the step.
-			ILease lifetimeServiceAsILease = this.ChannelDatabase.GetLifetimeServiceAsILease();
-			if (lifetimeServiceAsILease != null)
+			ILease channelDatabaseLease = this.ChannelDatabase.GetLifetimeServiceAsILease();
+			if (channelDatabaseLease != null)
 			{
-				lifetimeServiceAsILease.Register(this.m_sponsor);
+				channelDatabaseLease.Register(this.m_sponsor);
 			}
 			this.DiagnosticOptions = parameters.DiagnosticOptions;
-			ILease lifetimeServiceAsILease2 = this.DiagnosticOptions.GetLifetimeServiceAsILease();
-			if (lifetimeServiceAsILease2 != null)
+			ILease diagnosticOptionsLease = this.DiagnosticOptions.GetLifetimeServiceAsILease();
+			if (diagnosticOptionsLease != null)
 			{
-				lifetimeServiceAsILease2.Register(this.m_sponsor);
+				diagnosticOptionsLease.Register(this.m_sponsor);
 			}
 			this.m_showProtectedContent = parameters.ShowProtectedContent;
 			this.Key = parameters.Key;
@@ -83,22 +83,22 @@ namespace DordaVio.Toolset.Metadata
 			AppDomain.CurrentDomain.AssemblyLoad += this.CurrentDomain_AssemblyLoad;
 			AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve += this.CurrentDomain_ReflectionOnlyAssemblyResolve;
 			AppDomain.CurrentDomain.AssemblyResolve += this.CurrentDomain_AssemblyResolve;
-			List<string> list = new List<string>();
+			List<string> loadedAssemblyNames = new List<string>();
 			string directoryName = Path.GetDirectoryName(new Uri(parameters.EntryAssembly.CodeBase, UriKind.Absolute).LocalPath);
 			Log.Add(Severity.Verbose, "MetadataContext", "Caching common attributes", Array.Empty<object>());
 			// The application folder is scanned first, so a package assembly with the same name as
 			// an application assembly is caught as a duplicate in the later scans.
-			this.StoreAttributesFromAssembly(list, directoryName, MetadataContext.s_ignoredToolsetAssemblies, false);
+			this.StoreAttributesFromAssembly(loadedAssemblyNames, directoryName, MetadataContext.s_ignoredToolsetAssemblies, false);
 			Log.Add(Severity.Verbose, "MetadataContext", "Caching metadata attributes", Array.Empty<object>());
-			this.StoreAttributesFromAssembly(list, this.m_metadataFilesDirectory, MetadataContext.s_ignoredMetadataAssemblies, true);
+			this.StoreAttributesFromAssembly(loadedAssemblyNames, this.m_metadataFilesDirectory, MetadataContext.s_ignoredMetadataAssemblies, true);
 			if (!string.IsNullOrEmpty(this.m_autoCodingDirectory))
 			{
-				this.StoreAttributesFromAssembly(list, this.m_autoCodingDirectory, MetadataContext.s_ignoredMetadataAssemblies, true);
+				this.StoreAttributesFromAssembly(loadedAssemblyNames, this.m_autoCodingDirectory, MetadataContext.s_ignoredMetadataAssemblies, true);
 			}
 			Log.Add(Severity.Verbose, "MetadataContext", "Caching core metadata attributes", Array.Empty<object>());
 			// This must follow the package scans, because it checks whether a package already
 			// supplied the core metadata assembly.
-			this.StoreAttributesFromLegacySetupsAssemblies(list, directoryName);
+			this.StoreAttributesFromLegacySetupsAssemblies(loadedAssemblyNames, directoryName);
 			// Current is set only after attributes are collected, but before the startup hooks
 			// run, so hooks can use MetadataContext.Current.
 			MetadataContext.Current = this;
@@ -115,18 +115,18 @@ namespace DordaVio.Toolset.Metadata
 		private void StoreAttributesFromAssembly(List<string> namesOfAssembliesThatHaveBeenLoaded, string directoryToSearch, IEnumerable<string> ignoredAssembies, bool isMetafileFolder)
 		{
 			string[] files = Directory.GetFiles(directoryToSearch, "*", SearchOption.TopDirectoryOnly);
-			foreach (string text in files)
+			foreach (string filePath in files)
 			{
-				if (text.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || text.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+				if (filePath.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || filePath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
 				{
 					// The toolset ignore list is always checked against the file name, and the
 					// supplied list is checked against the assembly name, so package scans skip
 					// both sets.
-					if (!MetadataContext.s_ignoredToolsetAssemblies.Contains(Path.GetFileNameWithoutExtension(text)))
+					if (!MetadataContext.s_ignoredToolsetAssemblies.Contains(Path.GetFileNameWithoutExtension(filePath)))
 					{
 						// Reading the name does not load the assembly, so duplicates are rejected
 						// before anything is loaded into the AppDomain.
-						string name = AssemblyName.GetAssemblyName(text).Name;
+						string name = AssemblyName.GetAssemblyName(filePath).Name;
 						if (!ignoredAssembies.Contains(name))
 						{
 							if (namesOfAssembliesThatHaveBeenLoaded.Contains(name))
@@ -150,7 +150,7 @@ namespace DordaVio.Toolset.Metadata
 								}
 								throw new InvalidOperationException(Resources.MetadataContext_InvalidFiles);
 							}
-							this.LoadAndStoreAttributesForAssembly(text, name, namesOfAssembliesThatHaveBeenLoaded);
+							this.LoadAndStoreAttributesForAssembly(filePath, name, namesOfAssembliesThatHaveBeenLoaded);
 						}
 					}
 				}
@@ -164,27 +164,27 @@ namespace DordaVio.Toolset.Metadata
 		/// </summary>
 		private void StoreAttributesFromLegacySetupsAssemblies(List<string> namesOfAssembliesThatHaveBeenLoaded, string entryAssemblyDirectory)
 		{
-			string text = Path.Combine(entryAssemblyDirectory, "DordaVio.Toolset.Setups.Core.dll");
+			string setupsAssemblyPath = Path.Combine(entryAssemblyDirectory, "DordaVio.Toolset.Setups.Core.dll");
 			// The setups build as DordaVio.Toolset.Setups.dll, which the scan of the application folder
 			// already loads: a legacy file that is not there is skipped (the view models file is
 			// still read, for its root view model registrations).
-			bool exists = File.Exists(text);
+			bool exists = File.Exists(setupsAssemblyPath);
 			if (!namesOfAssembliesThatHaveBeenLoaded.Contains("DordaVio.Toolset.Metadata.Core"))
 			{
-				string text2 = Path.Combine(entryAssemblyDirectory, "DordaVio.Toolset.Setups.ViewModels.dll");
+				string setupsViewModelsAssemblyPath = Path.Combine(entryAssemblyDirectory, "DordaVio.Toolset.Setups.ViewModels.dll");
 				if (exists)
 				{
-					this.LoadAndStoreAttributesForAssembly(text, AssemblyName.GetAssemblyName(text).Name, namesOfAssembliesThatHaveBeenLoaded);
+					this.LoadAndStoreAttributesForAssembly(setupsAssemblyPath, AssemblyName.GetAssemblyName(setupsAssemblyPath).Name, namesOfAssembliesThatHaveBeenLoaded);
 				}
-				if (File.Exists(text2))
+				if (File.Exists(setupsViewModelsAssemblyPath))
 				{
-					this.LoadAndStoreAttributesForAssembly(text2, AssemblyName.GetAssemblyName(text2).Name, namesOfAssembliesThatHaveBeenLoaded);
+					this.LoadAndStoreAttributesForAssembly(setupsViewModelsAssemblyPath, AssemblyName.GetAssemblyName(setupsViewModelsAssemblyPath).Name, namesOfAssembliesThatHaveBeenLoaded);
 				}
 			}
 			else if (exists)
 			{
-				Assembly.LoadFile(text);
-				namesOfAssembliesThatHaveBeenLoaded.Add(AssemblyName.GetAssemblyName(text).Name);
+				Assembly.LoadFile(setupsAssemblyPath);
+				namesOfAssembliesThatHaveBeenLoaded.Add(AssemblyName.GetAssemblyName(setupsAssemblyPath).Name);
 			}
 		}
 
@@ -199,26 +199,26 @@ namespace DordaVio.Toolset.Metadata
 			try
 			{
 				namesOfAssembliesThatHaveBeenLoaded.Add(assemblyName);
-				foreach (object obj in assembly.GetCustomAttributes(false))
+				foreach (object attribute in assembly.GetCustomAttributes(false))
 				{
-					Type type = obj.GetType();
-					AssemblyCustomAttributeInfo item = new AssemblyCustomAttributeInfo(assembly, obj);
-					IList<AssemblyCustomAttributeInfo> list;
-					if (!this.m_assemblyAttributes.TryGetValue(type, out list))
+					Type type = attribute.GetType();
+					AssemblyCustomAttributeInfo item = new AssemblyCustomAttributeInfo(assembly, attribute);
+					IList<AssemblyCustomAttributeInfo> attributeInfos;
+					if (!this.m_assemblyAttributes.TryGetValue(type, out attributeInfos))
 					{
-						list = new List<AssemblyCustomAttributeInfo>();
-						this.m_assemblyAttributes.Add(type, list);
+						attributeInfos = new List<AssemblyCustomAttributeInfo>();
+						this.m_assemblyAttributes.Add(type, attributeInfos);
 					}
-					list.Add(item);
+					attributeInfos.Add(item);
 				}
 			}
 			catch (FileNotFoundException)
 			{
-				string text = string.Format(CultureInfo.InvariantCulture, "Error loading assembly '{0}' ignored", new object[]
+				string message = string.Format(CultureInfo.InvariantCulture, "Error loading assembly '{0}' ignored", new object[]
 				{
 					assemblyName
 				});
-				Log.Add(Severity.Warning, "MetadataContext", text, Array.Empty<object>());
+				Log.Add(Severity.Warning, "MetadataContext", message, Array.Empty<object>());
 			}
 		}
 
@@ -262,10 +262,10 @@ namespace DordaVio.Toolset.Metadata
 						foreach (AssemblyCustomAttributeInfo assemblyCustomAttributeInfo in assemblyAttributes)
 						{
 							MinimumToolsetVersionAttribute minimumToolsetVersionAttribute = (MinimumToolsetVersionAttribute)assemblyCustomAttributeInfo.Attribute;
-							Version version2 = new Version(minimumToolsetVersionAttribute.Major, minimumToolsetVersionAttribute.Minor);
-							if (version2 > version)
+							Version attributeVersion = new Version(minimumToolsetVersionAttribute.Major, minimumToolsetVersionAttribute.Minor);
+							if (attributeVersion > version)
 							{
-								version = version2;
+								version = attributeVersion;
 							}
 						}
 					}
@@ -291,8 +291,8 @@ namespace DordaVio.Toolset.Metadata
 		{
 			// Resolving against the package files folder turns the relative URI into a local path
 			// inside that folder.
-			Uri relativeUri2 = new Uri(new Uri(this.m_metadataFilesDirectory + Path.DirectorySeparatorChar), relativeUri);
-			string relativeFilePath = Path.Combine(this.m_metadataFilesDirectory, relativeUri2.LocalPath);
+			Uri packagePartUri = new Uri(new Uri(this.m_metadataFilesDirectory + Path.DirectorySeparatorChar), relativeUri);
+			string relativeFilePath = Path.Combine(this.m_metadataFilesDirectory, packagePartUri.LocalPath);
 			return this.GetStreamForCachedPackagePart(relativeFilePath);
 		}
 
@@ -357,14 +357,14 @@ namespace DordaVio.Toolset.Metadata
 				if (!MetadataContext.IsSatelliteAssembly(args.Name))
 				{
 					AssemblyName assemblyName = new AssemblyName(args.Name);
-					string text = assemblyName.Name;
+					string fileName = assemblyName.Name;
 					// The file name is built from the simple name, for example "Foo" becomes
 					// "Foo.dll".
-					if (!text.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
+					if (!fileName.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
 					{
-						text = string.Format(CultureInfo.InvariantCulture, "{0}.dll", new object[]
+						fileName = string.Format(CultureInfo.InvariantCulture, "{0}.dll", new object[]
 						{
-							text
+							fileName
 						});
 					}
 					try
@@ -403,7 +403,7 @@ namespace DordaVio.Toolset.Metadata
 								{
 									try
 									{
-										assembly = Assembly.ReflectionOnlyLoadFrom(Path.Combine(this.m_metadataFilesDirectory, text));
+										assembly = Assembly.ReflectionOnlyLoadFrom(Path.Combine(this.m_metadataFilesDirectory, fileName));
 									}
 									catch (FileNotFoundException) when (!string.IsNullOrEmpty(this.m_autoCodingDirectory))
 									{
@@ -411,7 +411,7 @@ namespace DordaVio.Toolset.Metadata
 								}
 								if (assembly == null && !string.IsNullOrEmpty(this.m_autoCodingDirectory))
 								{
-									assembly = Assembly.ReflectionOnlyLoadFrom(Path.Combine(this.m_autoCodingDirectory, text));
+									assembly = Assembly.ReflectionOnlyLoadFrom(Path.Combine(this.m_autoCodingDirectory, fileName));
 								}
 							}
 							catch (FileNotFoundException)
@@ -429,34 +429,34 @@ namespace DordaVio.Toolset.Metadata
 							// Normal loads search the folder of this assembly first, then the
 							// package folder, then the auto-coding folder.
 							string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-							string text2 = Path.Combine(path, text);
-							if (!File.Exists(text2))
+							string filePath = Path.Combine(path, fileName);
+							if (!File.Exists(filePath))
 							{
-								text2 = Path.Combine(this.m_metadataFilesDirectory, text);
-								if (!File.Exists(text2) && !string.IsNullOrEmpty(this.m_autoCodingDirectory))
+								filePath = Path.Combine(this.m_metadataFilesDirectory, fileName);
+								if (!File.Exists(filePath) && !string.IsNullOrEmpty(this.m_autoCodingDirectory))
 								{
-									text2 = Path.Combine(this.m_autoCodingDirectory, text);
+									filePath = Path.Combine(this.m_autoCodingDirectory, fileName);
 								}
 							}
-							if (File.Exists(text2))
+							if (File.Exists(filePath))
 							{
-								assembly = Assembly.LoadFile(text2);
+								assembly = Assembly.LoadFile(filePath);
 							}
 							else
 							{
-								Log.Add(Severity.Critical, "MetadataContext", string.Format("Failed to find assembly '{0}' (for reflection: {1})", text, reflectionOnly), Array.Empty<object>());
+								Log.Add(Severity.Critical, "MetadataContext", string.Format("Failed to find assembly '{0}' (for reflection: {1})", fileName, reflectionOnly), Array.Empty<object>());
 							}
 						}
 					}
 					catch (FileNotFoundException innerException)
 					{
-						string text3 = string.Format(CultureInfo.InvariantCulture, "Failed to load assembly '{0}' (for reflection: {1})", new object[]
+						string message = string.Format(CultureInfo.InvariantCulture, "Failed to load assembly '{0}' (for reflection: {1})", new object[]
 						{
 							assemblyName.ToString(),
 							reflectionOnly
 						});
-						Log.Add(Severity.Critical, "MetadataContext", text3, Array.Empty<object>());
-						throw new FileNotFoundException(text3, assemblyName.ToString(), innerException);
+						Log.Add(Severity.Critical, "MetadataContext", message, Array.Empty<object>());
+						throw new FileNotFoundException(message, assemblyName.ToString(), innerException);
 					}
 				}
 				if (assembly != null)
@@ -506,13 +506,13 @@ namespace DordaVio.Toolset.Metadata
 		private static bool IsSatelliteAssembly(string assemblyName)
 		{
 			bool result = false;
-			string[] array = assemblyName.Split(new char[]
+			string[] parts = assemblyName.Split(new char[]
 			{
 				','
 			});
-			if (array.Length >= 3 && array[0].EndsWith(".resources", StringComparison.OrdinalIgnoreCase))
+			if (parts.Length >= 3 && parts[0].EndsWith(".resources", StringComparison.OrdinalIgnoreCase))
 			{
-				result = !array[2].EndsWith("Culture=neutral", StringComparison.OrdinalIgnoreCase);
+				result = !parts[2].EndsWith("Culture=neutral", StringComparison.OrdinalIgnoreCase);
 			}
 			return result;
 		}
