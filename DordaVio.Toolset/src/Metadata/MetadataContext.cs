@@ -47,7 +47,7 @@ namespace DordaVio.Toolset.Metadata
 			{
 				throw new InvalidOperationException("You may only instantiate a single instance of this item in any particular AppDomain.");
 			}
-			Log.Add(Severity.Verbose, "MetadataContext", "Creating context", Array.Empty<object>());
+			Log.Add(Severity.Verbose, MetadataContext.s_source, "Creating context", Array.Empty<object>());
 			MetadataContext.EntryAssembly = parameters.EntryAssembly;
 			// A local ChannelDatabase is wrapped in a proxy; any other implementation, such as a
 			// remoting proxy, is used as it is.
@@ -85,26 +85,26 @@ namespace DordaVio.Toolset.Metadata
 			AppDomain.CurrentDomain.AssemblyResolve += this.CurrentDomain_AssemblyResolve;
 			List<string> loadedAssemblyNames = new List<string>();
 			string directoryName = Path.GetDirectoryName(new Uri(parameters.EntryAssembly.CodeBase, UriKind.Absolute).LocalPath);
-			Log.Add(Severity.Verbose, "MetadataContext", "Caching common attributes", Array.Empty<object>());
+			Log.Add(Severity.Verbose, MetadataContext.s_source, "Caching common attributes", Array.Empty<object>());
 			// The application folder is scanned first, so a package assembly with the same name as
 			// an application assembly is caught as a duplicate in the later scans.
 			this.StoreAttributesFromAssembly(loadedAssemblyNames, directoryName, MetadataContext.s_ignoredToolsetAssemblies, false);
-			Log.Add(Severity.Verbose, "MetadataContext", "Caching metadata attributes", Array.Empty<object>());
+			Log.Add(Severity.Verbose, MetadataContext.s_source, "Caching metadata attributes", Array.Empty<object>());
 			this.StoreAttributesFromAssembly(loadedAssemblyNames, this.m_metadataFilesDirectory, MetadataContext.s_ignoredMetadataAssemblies, true);
 			if (!string.IsNullOrEmpty(this.m_autoCodingDirectory))
 			{
 				this.StoreAttributesFromAssembly(loadedAssemblyNames, this.m_autoCodingDirectory, MetadataContext.s_ignoredMetadataAssemblies, true);
 			}
-			Log.Add(Severity.Verbose, "MetadataContext", "Caching core metadata attributes", Array.Empty<object>());
+			Log.Add(Severity.Verbose, MetadataContext.s_source, "Caching core metadata attributes", Array.Empty<object>());
 			// This must follow the package scans, because it checks whether a package already
 			// supplied the core metadata assembly.
 			this.StoreAttributesFromLegacySetupsAssemblies(loadedAssemblyNames, directoryName);
 			// Current is set only after attributes are collected, but before the startup hooks
 			// run, so hooks can use MetadataContext.Current.
 			MetadataContext.Current = this;
-			Log.Add(Severity.Verbose, "MetadataContext", "Initializing metadata", Array.Empty<object>());
+			Log.Add(Severity.Verbose, MetadataContext.s_source, "Initializing metadata", Array.Empty<object>());
 			this.ProcessRunMethodOnStartupAttributes();
-			Log.Add(Severity.Verbose, "MetadataContext", "Initialized", Array.Empty<object>());
+			Log.Add(Severity.Verbose, MetadataContext.s_source, "Initialized", Array.Empty<object>());
 		}
 
 		/// <summary>
@@ -133,8 +133,8 @@ namespace DordaVio.Toolset.Metadata
 							{
 								if (isMetafileFolder)
 								{
-									File.WriteAllText(Path.Combine(directoryToSearch, "Corrupt"), "CORRUPT PACKAGE");
-									Log.Add(Severity.Critical, "MetadataContext", "The assembly '{0}' is present in the application installation directory, and the metadata cache for the system '{1}', version {2}. Toolset will attempt to recover the corrupt metadata after it is closed and re-opened.", new object[]
+									File.WriteAllText(Path.Combine(directoryToSearch, MetadataContext.s_corruptPackageMarker), "CORRUPT PACKAGE");
+									Log.Add(Severity.Critical, MetadataContext.s_source, "The assembly '{0}' is present in the application installation directory, and the metadata cache for the system '{1}', version {2}. Toolset will attempt to recover the corrupt metadata after it is closed and re-opened.", new object[]
 									{
 										name,
 										this.Key.MetafileName,
@@ -143,7 +143,7 @@ namespace DordaVio.Toolset.Metadata
 								}
 								else
 								{
-									Log.Add(Severity.Critical, "MetadataContext", "Unexpected assembly '{0}' present in the application installation directory.", new object[]
+									Log.Add(Severity.Critical, MetadataContext.s_source, "Unexpected assembly '{0}' present in the application installation directory.", new object[]
 									{
 										name
 									});
@@ -164,14 +164,14 @@ namespace DordaVio.Toolset.Metadata
 		/// </summary>
 		private void StoreAttributesFromLegacySetupsAssemblies(List<string> namesOfAssembliesThatHaveBeenLoaded, string entryAssemblyDirectory)
 		{
-			string setupsAssemblyPath = Path.Combine(entryAssemblyDirectory, "DordaVio.Toolset.Setups.Core.dll");
+			string setupsAssemblyPath = Path.Combine(entryAssemblyDirectory, MetadataContext.s_setupsAssembly);
 			// The setups build as DordaVio.Toolset.Setups.dll, which the scan of the application folder
 			// already loads: a legacy file that is not there is skipped (the view models file is
 			// still read, for its root view model registrations).
 			bool exists = File.Exists(setupsAssemblyPath);
-			if (!namesOfAssembliesThatHaveBeenLoaded.Contains("DordaVio.Toolset.Metadata.Core"))
+			if (!namesOfAssembliesThatHaveBeenLoaded.Contains(MetadataContext.s_coreMetadataAssemblyName))
 			{
-				string setupsViewModelsAssemblyPath = Path.Combine(entryAssemblyDirectory, "DordaVio.Toolset.Setups.ViewModels.dll");
+				string setupsViewModelsAssemblyPath = Path.Combine(entryAssemblyDirectory, MetadataContext.s_setupsViewModelsAssembly);
 				if (exists)
 				{
 					this.LoadAndStoreAttributesForAssembly(setupsAssemblyPath, AssemblyName.GetAssemblyName(setupsAssemblyPath).Name, namesOfAssembliesThatHaveBeenLoaded);
@@ -218,7 +218,7 @@ namespace DordaVio.Toolset.Metadata
 				{
 					assemblyName
 				});
-				Log.Add(Severity.Warning, "MetadataContext", message, Array.Empty<object>());
+				Log.Add(Severity.Warning, MetadataContext.s_source, message, Array.Empty<object>());
 			}
 		}
 
@@ -321,13 +321,13 @@ namespace DordaVio.Toolset.Metadata
 		{
 			get
 			{
-				return "Corrupt";
+				return MetadataContext.s_corruptPackageMarker;
 			}
 		}
 
 		private void CurrentDomain_AssemblyLoad(object sender, AssemblyLoadEventArgs args)
 		{
-			Log.Add(Severity.Verbose, "MetadataContext", "Loaded assembly '{0}'", new object[]
+			Log.Add(Severity.Verbose, MetadataContext.s_source, "Loaded assembly '{0}'", new object[]
 			{
 				args.LoadedAssembly.FullName
 			});
@@ -444,7 +444,7 @@ namespace DordaVio.Toolset.Metadata
 							}
 							else
 							{
-								Log.Add(Severity.Critical, "MetadataContext", string.Format("Failed to find assembly '{0}' (for reflection: {1})", fileName, reflectionOnly), Array.Empty<object>());
+								Log.Add(Severity.Critical, MetadataContext.s_source, string.Format("Failed to find assembly '{0}' (for reflection: {1})", fileName, reflectionOnly), Array.Empty<object>());
 							}
 						}
 					}
@@ -455,7 +455,7 @@ namespace DordaVio.Toolset.Metadata
 							assemblyName.ToString(),
 							reflectionOnly
 						});
-						Log.Add(Severity.Critical, "MetadataContext", message, Array.Empty<object>());
+						Log.Add(Severity.Critical, MetadataContext.s_source, message, Array.Empty<object>());
 						throw new FileNotFoundException(message, assemblyName.ToString(), innerException);
 					}
 				}
