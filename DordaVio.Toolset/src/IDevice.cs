@@ -216,7 +216,7 @@ namespace DordaVio.Toolset
         /// </summary>
         void SetDynamicDataSetChecksum(string name, uint checksum);
 
-        // Members the Toolset shell (015) reads through IDevice; EthernetDevice (021) declares them.
+        // Members the Toolset shell (DordaVio.Toolset.Shell) reads through IDevice; EthernetDevice (DordaVio.Toolset.Ethernet) declares them.
 
         /// <summary>
         /// Gets a value indicating whether the user has hidden the device.
