@@ -48,7 +48,7 @@ namespace DordaVio.Toolset.Offload
 
             // Hashing on Name alone stays consistent with Equals, since equal loggers share a
             // Name. A null name hashes to 0.
-            var name = (object)obj.Name;
+            var name = obj.Name;
             return name == null ? 0 : name.GetHashCode();
         }
     }
