@@ -50,12 +50,11 @@ namespace DordaVio.Toolset.ViewModels
 		/// </summary>
 		protected void OnPropertyChangedAsync(PropertyChangedEventArgs args)
 		{
-			var arg = args;
 			// The dispatcher is the one for the thread that created the object, so handlers run on
 			// that thread's queue; after deserialization, or when that thread had no dispatcher,
 			// the calling thread's dispatcher is used.
 			var dispatcher = _ownerDispatcher ?? Dispatcher.CurrentDispatcher;
-			dispatcher.BeginInvoke(new Action<PropertyChangedEventArgs>(OnPropertyChanged), arg);
+			dispatcher.BeginInvoke(new Action<PropertyChangedEventArgs>(OnPropertyChanged), args);
 		}
 
 		/// <summary>
