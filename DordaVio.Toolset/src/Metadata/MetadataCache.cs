@@ -1282,16 +1282,16 @@ namespace DordaVio.Toolset.Metadata
 
                         if (!AutoCodingKeyEqualityComparer.Instance.Equals(metadataKey.AutoCodingKey, key.AutoCodingKey))
                         {
-                            var str = Path.GetTempFileName();
+                            var tempFilePath = Path.GetTempFileName();
                             try
                             {
                                 if (m_cachedAutoCodingFolders.ContainsKey(metadataKey.AutoCodingKey))
                                 {
-                                    MetadataPackage.Create(str, m_cachedPackageFolders[metadataKey],
+                                    MetadataPackage.Create(tempFilePath, m_cachedPackageFolders[metadataKey],
                                         metadataKey, m_deviceNameCache.GetDeviceName(metadataKey.MetadataName), this.GetIsLittleEndian(metadataKey).Value,
                                         m_cachedAutoCodingFolders[metadataKey.AutoCodingKey]);
 
-                                    using (var package = MetadataPackage.OpenRead(str))
+                                    using (var package = MetadataPackage.OpenRead(tempFilePath))
                                     {
                                         Update(package);
                                     }
@@ -1299,7 +1299,7 @@ namespace DordaVio.Toolset.Metadata
                             }
                             finally
                             {
-                                str.TryDelete();
+                                tempFilePath.TryDelete();
                             }
                         }
                     }
