@@ -137,11 +137,11 @@ namespace DordaVio.Toolset.DataSets {
             }
 
             IsReadOnly = true;
-            Stream val = null;
-            if (store.DataSets.TryGetValue(s_datasetName, out val)) {
-                val.Seek(0, SeekOrigin.Begin);
+            Stream dataset = null;
+            if (store.DataSets.TryGetValue(s_datasetName, out dataset)) {
+                dataset.Seek(0, SeekOrigin.Begin);
                 // The reader is not disposed, so the store's stream stays open after loading.
-                BinaryReader reader = new BinaryReader(val);
+                BinaryReader reader = new BinaryReader(dataset);
 
                 // The version read here is for the data set layout. Each entry and the group block
                 // carry their own version numbers.
@@ -790,14 +790,14 @@ namespace DordaVio.Toolset.DataSets {
                 throw new ArgumentNullException("store");
             }
 
-            Stream val = null;
+            Stream dataset = null;
             // When the store has no lap marker data set, IsValid stays false and EventId and
             // LapNumberOffset stay 0.
-            if (store.DataSets.TryGetValue(s_datasetName, out val)) {
-                val.Position = 0;
+            if (store.DataSets.TryGetValue(s_datasetName, out dataset)) {
+                dataset.Position = 0;
                 // The reader is created with leaveOpen, so disposing it leaves the store's stream
                 // usable.
-                using (BinaryReader reader = new BinaryReader(val, System.Text.Encoding.UTF8, true)) {
+                using (BinaryReader reader = new BinaryReader(dataset, System.Text.Encoding.UTF8, true)) {
                     int version = reader.ReadInt32();
                     if (version > s_currentVersion) {
                         throw new PersistenceVersionTooNewException(DataSetsResources.UnableToLoadDecodeInformation);
