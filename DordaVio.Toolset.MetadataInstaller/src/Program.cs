@@ -493,14 +493,14 @@ namespace DordaVio.Toolset.MetadataInstaller
             if (File.Exists(filePath))
             {
                 bool success = false;
-                string watchPageDirectory = ApplicationDetails.GetSubStore(s_librarySubStoreName);
+                string libraryDirectory = ApplicationDetails.GetSubStore(s_librarySubStoreName);
 
                 string error = null;
                 string outputFilePath = null;
                 try
                 {
                     // Check the target directory exists.
-                    outputFilePath = CopyFile(watchPageDirectory, filePath);
+                    outputFilePath = CopyFile(libraryDirectory, filePath);
 
                     success = true;
                 }
