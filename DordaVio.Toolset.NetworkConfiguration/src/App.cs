@@ -131,7 +131,7 @@ namespace DordaVio.Toolset.NetworkConfiguration
                                         new EncoderExceptionFallback(),
                                         new DecoderExceptionFallback());
 
-                                    Encoding outputEncodingEncoding = Encoding.GetEncoding(
+                                    Encoding outputStreamEncoding = Encoding.GetEncoding(
                                         outputEncoding.CodePage,
                                         new EncoderExceptionFallback(),
                                         new DecoderExceptionFallback());
@@ -150,7 +150,7 @@ namespace DordaVio.Toolset.NetworkConfiguration
                                             using (
                                                 StreamReader netshOutputReader = new StreamReader(
                                                     internalProcess.StandardOutput.BaseStream,
-                                                    outputEncodingEncoding,
+                                                    outputStreamEncoding,
                                                     false))
                                             {
                                                 netshInputWriter.AutoFlush = true;
@@ -430,9 +430,9 @@ namespace DordaVio.Toolset.NetworkConfiguration
                 // silently once the count passes 255.
                 s_dummyAddressCount = checked(s_dummyAddressCount + 1);
 
-                string dummySubctn = "255.255.255.0";
+                string dummySubnetMask = "255.255.255.0";
                 string dummyDetailCommand = string.Format(
-                    CultureInfo.InvariantCulture, "interface ip set address name=\"{0}\" source=static {1} {2}", adapterIdentifier, dummyAddress.ToString(), dummySubctn);
+                    CultureInfo.InvariantCulture, "interface ip set address name=\"{0}\" source=static {1} {2}", adapterIdentifier, dummyAddress.ToString(), dummySubnetMask);
                 WriteLineWithLogging(netshWriter, dummyDetailCommand);
 
                 // The rest of the element is consumed so no IPAddressPair children are turned into
