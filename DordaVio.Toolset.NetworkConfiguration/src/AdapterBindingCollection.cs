@@ -509,7 +509,7 @@ namespace DordaVio.Toolset.NetworkConfiguration
                                     m_pipeServerStream =
                                         new NamedPipeServerStream(randomizedPipeName, 
                                             PipeDirection.InOut, 1, PipeTransmissionMode.Byte, 
-                                            PipeOptions.Asynchronous, 2048, 2048);
+                                            PipeOptions.Asynchronous, PipeParameters.PipeBufferSizeBytes, PipeParameters.PipeBufferSizeBytes);
                                     m_pipeServerStream.BeginWaitForConnection(PipeConnected, new object[] { m_pipeServerStream, configurationXml });
                                 }
                             }
@@ -585,7 +585,7 @@ namespace DordaVio.Toolset.NetworkConfiguration
                     // Each pass also waits up to 50 ms for a dispose request. Idle time counts
                     // only consecutive empty reads, for example 1200 empty reads x 50 ms = 60000
                     // ms ends the loop.
-                    while (!readBuffer.Contains("Finished with the pipe!") &&
+                    while (!readBuffer.Contains(PipeParameters.FinishedWithPipeToken) &&
                            !m_pipeServerDisposeRequested.WaitOne(processWaitSliceMs) &&
                            timeout * processWaitSliceMs < pipeIdleTimeoutMs)
                     {
