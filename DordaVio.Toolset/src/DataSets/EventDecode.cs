@@ -155,7 +155,7 @@ namespace DordaVio.Toolset.DataSets {
                 for (int i = 0; i < numObjects; i++) {
                     uint id = reader.ReadUInt32();
                     // The lambda reads the m_groupInfo field at call time, not now. Group info is
-                    // only read after all decode entries (line 274), so group names are resolved
+                    // only read after all decode entries, so group names are resolved
                     // lazily once the field holds the loaded groups.
                     m_decodeData.Add(id, new DecodeInformation(reader, b => m_groupInfo.BitsToGroups(b)));
                 }
