@@ -617,10 +617,10 @@ namespace DordaVio.Toolset.Telemetry.Service
                 long lastTime = m_nextGlobalTimeBlockEndTime / 10000000L;
                 // One sample per whole second, inclusive of both ends, e.g. from seconds 100 to
                 // 102 gives 3 samples.
-                long count2 = lastTime - firstTime + 1;
+                long secondCount = lastTime - firstTime + 1;
                 // Timestamps are converted to the file's epoch and stored as uint seconds.
                 uint current = (uint)(firstTime + Time.EpochTimeDifferenceSeconds);
-                for (long i = 0; i < count2; i++)
+                for (long i = 0; i < secondCount; i++)
                 {
                     data.Add(current);
                     current++;
