@@ -137,7 +137,7 @@ namespace DordaVio.Toolset.Telemetry.Service
                     block.Write(m_writer);
 
                     if (m_nextGlobalTimeBlockStartTime == long.MaxValue)
-                        m_nextGlobalTimeBlockStartTime = (long)Math.Ceiling(block.Start / 1e7) * 10000000L;
+                        m_nextGlobalTimeBlockStartTime = (long)Math.Ceiling(block.Start / 1e7) * TimeSpan.TicksPerSecond;
 
                     // Keeps the latest end seen across all blocks so the per-second time channel
                     // can cover the whole logged span.
@@ -610,11 +610,11 @@ namespace DordaVio.Toolset.Telemetry.Service
                     RingBuffer<uint> rb = (RingBuffer<uint>)sender;
                     int count = AddGlobalTimeChannelBlockFromBuffer(rb, blockStartTime);
                     rb.Clear();
-                    blockStartTime += count * 10000000L;
+                    blockStartTime += count * TimeSpan.TicksPerSecond;
                 };
 
-                long firstTime = m_nextGlobalTimeBlockStartTime / 10000000L;
-                long lastTime = m_nextGlobalTimeBlockEndTime / 10000000L;
+                long firstTime = m_nextGlobalTimeBlockStartTime / TimeSpan.TicksPerSecond;
+                long lastTime = m_nextGlobalTimeBlockEndTime / TimeSpan.TicksPerSecond;
                 // One sample per whole second, inclusive of both ends, e.g. from seconds 100 to
                 // 102 gives 3 samples.
                 long secondCount = lastTime - firstTime + 1;
@@ -629,7 +629,7 @@ namespace DordaVio.Toolset.Telemetry.Service
                 AddGlobalTimeChannelBlockFromBuffer(data, blockStartTime);
                 // The next call continues from the second after the last one written, so seconds
                 // are not duplicated across updates.
-                m_nextGlobalTimeBlockStartTime = (lastTime + 1) * 10000000L;
+                m_nextGlobalTimeBlockStartTime = (lastTime + 1) * TimeSpan.TicksPerSecond;
             }
         }
 
