@@ -1362,7 +1362,7 @@ namespace DordaVio.Toolset.Telemetry.Service
 
 					// When no entry matches, FirstOrDefault yields a default pair whose Key is
 					// null, which the next test skips.
-					KeyValuePair<string, ushort> id = ids.FirstOrDefault(ids2 => ids2.Value == channelId);
+					KeyValuePair<string, ushort> id = ids.FirstOrDefault(pair => pair.Value == channelId);
 
 					if ( id.Key != null )
 					{
