@@ -1491,7 +1491,7 @@ namespace DordaVio.Toolset.Telemetry.Service.DecodeEngines
             lock (m_statusLock)
             {
                 m_disableDecodeStatusUpdates = true;
-                m_status = (m_status & ((int)0xffff)) + ((int)DecodeStatus.DecodingData);
+                m_status = (m_status & 0xffff) + ((int)DecodeStatus.DecodingData);
             }
             OnIsDecodingDataChanged();
             if (!m_haveConnectionError)
@@ -1552,7 +1552,7 @@ namespace DordaVio.Toolset.Telemetry.Service.DecodeEngines
                         default:
                             throw new UnexpectedEnumValueException("decodeStatus", (int)decodeStatus, typeof(DecodeStatus));
                     }
-                    m_status = (m_status & ((int)0xffff)) + ((int)decodeStatus);
+                    m_status = (m_status & 0xffff) + ((int)decodeStatus);
                 }
             }
             if (needUpdate)
