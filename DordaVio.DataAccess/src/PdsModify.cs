@@ -38,7 +38,7 @@ namespace DordaVio.DataAccess
 			// The callback is required; PdsFileReader passes PdsReader.LoadOutingInformation here.
 			if (onOutingInformationChanged == null)
 			{
-				throw new ArgumentNullException($"{nameof(onOutingInformationChanged)}");
+				throw new ArgumentNullException(nameof(onOutingInformationChanged));
 			}
 
 			// The native modify interface requires an STA thread.
@@ -59,12 +59,12 @@ namespace DordaVio.DataAccess
 		{
 			if (properties == null)
 			{
-				throw new ArgumentNullException($"{nameof(properties)}");
+				throw new ArgumentNullException(nameof(properties));
 			}
 
 			if (String.IsNullOrEmpty(name))
 			{
-				throw new ArgumentNullException($"{nameof(name)}");
+				throw new ArgumentNullException(nameof(name));
 			}
 
 			AddBasicChannelInternal(name, dataType, quantity, properties, groups);
@@ -74,12 +74,12 @@ namespace DordaVio.DataAccess
 		{
 			if (properties == null)
 			{
-				throw new ArgumentNullException($"{nameof(properties)}");
+				throw new ArgumentNullException(nameof(properties));
 			}
 
 			if (String.IsNullOrEmpty(name))
 			{
-				throw new ArgumentNullException($"{nameof(name)}");
+				throw new ArgumentNullException(nameof(name));
 			}
 
 			// Using a free-text unit overwrites the caller's properties object. It sets UserUnit,
@@ -105,12 +105,12 @@ namespace DordaVio.DataAccess
 		{
 			if (properties == null)
 			{
-				throw new ArgumentNullException($"{nameof(properties)}");
+				throw new ArgumentNullException(nameof(properties));
 			}
 
 			if (String.IsNullOrEmpty(name))
 			{
-				throw new ArgumentNullException($"{nameof(name)}");
+				throw new ArgumentNullException(nameof(name));
 			}
 
 			this.AddNormalizedChannelInternal(name, rawDataType, returnedDataType, quantity, gain, offset, properties, groups);
@@ -121,12 +121,12 @@ namespace DordaVio.DataAccess
 		{
 			if (properties == null)
 			{
-				throw new ArgumentNullException($"{nameof(properties)}");
+				throw new ArgumentNullException(nameof(properties));
 			}
 
 			if (String.IsNullOrEmpty(name))
 			{
-				throw new ArgumentNullException($"{nameof(name)}");
+				throw new ArgumentNullException(nameof(name));
 			}
 
 			// This mutates the caller's properties object in the same way as the unit overload of
