@@ -44,7 +44,7 @@ namespace DordaVio.DataAccess
 		{
 			CheckInitialized();
 			Check(m_pdsModify->AddSplitMarker(time, splitCode));
-			raise_EventsChanged(this, EventArgs.Empty);
+			OnEventsChanged(this, EventArgs.Empty);
 		}
 
 		public unsafe void SetConstant(string name, double value, string unit)
@@ -55,7 +55,7 @@ namespace DordaVio.DataAccess
 			}
 			CheckInitialized();
 			Check(m_pdsModify->SetConstant(name, value, unit));
-			raise_ConstantsChanged(this, EventArgs.Empty);
+			OnConstantsChanged(this, EventArgs.Empty);
 		}
 
 		private unsafe void AddBasicChannelInternal(string name, DataType dataType, Quantity quantity, ChannelDisplayProperties properties, IEnumerable<string> groups)
@@ -74,7 +74,7 @@ namespace DordaVio.DataAccess
 		{
 			CheckInitialized();
 			Check(m_pdsModify->AddChannel(channel));
-			raise_ChannelsChanged(this, EventArgs.Empty);
+			OnChannelsChanged(this, EventArgs.Empty);
 		}
 
 		private void AddAperiodicChannelDataInternal<T>(string channelName, long[] aperiodicTimes, bool continuous, T[] data)
@@ -118,7 +118,7 @@ namespace DordaVio.DataAccess
 			Check(m_pdsModify->AddChannelData(channelName, type, times, values));
 			if (times.Length > 0)
 			{
-				raise_ChannelDataChanged(this, new ChannelDataChangedArgs(channelName, times[0], times[times.Length - 1]));
+				OnChannelDataChanged(this, new ChannelDataChangedArgs(channelName, times[0], times[times.Length - 1]));
 			}
 		}
 

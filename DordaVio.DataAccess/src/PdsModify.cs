@@ -248,7 +248,7 @@ namespace DordaVio.DataAccess
 
         #region Event Raisers
 
-        protected void raise_ChannelsChanged(Object sender, EventArgs e)
+        protected void OnChannelsChanged(Object sender, EventArgs e)
 		{
 			System.EventHandler evt = ChannelsChanged;
 			if (null != evt)
@@ -257,7 +257,7 @@ namespace DordaVio.DataAccess
 			}
 		}
 
-		protected void raise_EventsChanged(Object sender, EventArgs e)
+		protected void OnEventsChanged(Object sender, EventArgs e)
 		{
 			System.EventHandler evt = EventsChanged;
 			if (null != evt)
@@ -266,7 +266,7 @@ namespace DordaVio.DataAccess
 			}
 		}
 
-		protected void raise_BlobsChanged(Object sender, EventArgs e)
+		protected void OnBlobsChanged(Object sender, EventArgs e)
 		{
 			System.EventHandler evt = BlobsChanged;
 			if (null != evt)
@@ -275,7 +275,7 @@ namespace DordaVio.DataAccess
 			}
 		}
 
-		protected void raise_ConstantsChanged(Object sender, EventArgs e)
+		protected void OnConstantsChanged(Object sender, EventArgs e)
 		{
 			System.EventHandler evt = ConstantsChanged;
 			if (null != evt)
@@ -288,7 +288,7 @@ namespace DordaVio.DataAccess
 		/// The handler is copied to a local first, so an unsubscribe between the null check and the
 		/// call cannot cause a null call.
 		/// </summary>
-		protected void raise_ChannelDataChanged(Object sender, ChannelDataChangedArgs e)
+		protected void OnChannelDataChanged(Object sender, ChannelDataChangedArgs e)
 		{
 			ChannelDataChangedHandler evt = ChannelDataChanged;
 			if (null != evt)

@@ -143,7 +143,7 @@ namespace DordaVio.DataAccess
 			m_outingInformation = properties.Count == 0 ? null : new OutingInformation(properties, m_pdsReader->IsRealTime());
 			if (sendEvents)
 			{
-				raise_OutingInformationChanged(this, EventArgs.Empty);
+				OnOutingInformationChanged(this, EventArgs.Empty);
 			}
 		}
 

@@ -218,7 +218,7 @@ namespace DordaVio.DataAccess
 
 			if (sendEvents)
 			{
-				raise_OutingInformationChanged(this, EventArgs.Empty);
+				OnOutingInformationChanged(this, EventArgs.Empty);
 			}
 		}
 
@@ -303,7 +303,7 @@ namespace DordaVio.DataAccess
 			return 0;
 		}
 
-		protected virtual void raise_OutingInformationChanged(Object sender, EventArgs e)
+		protected virtual void OnOutingInformationChanged(Object sender, EventArgs e)
 		{
 			EventHandler eventHandler = OutingInformationChanged;
 			if (eventHandler != null)
