@@ -77,10 +77,10 @@ namespace DordaVio.Toolset.Telemetry.Service.Data
                 Int64 timeInPdsEpoch = time.Ticks - Time.PdsEpoch.Ticks;
                 // This is the earliest time that counts as a new sample: one interval after the
                 // latest one.
-                Int64 numberOfTicksWithNoData = LatestSampleTime + Interval;
+                Int64 earliestNewSampleTime = LatestSampleTime + Interval;
 
                 // Samples that arrive earlier than one interval after the latest one are dropped.
-                if ((LatestSampleTime == 0) || (timeInPdsEpoch >= numberOfTicksWithNoData))
+                if ((LatestSampleTime == 0) || (timeInPdsEpoch >= earliestNewSampleTime))
                 {
                     Int64 missingSamples = (timeInPdsEpoch - LatestSampleTime) / Interval;
 
