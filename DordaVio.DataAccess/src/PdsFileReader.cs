@@ -119,7 +119,7 @@ namespace DordaVio.DataAccess
 		{
 			get
 			{
-				// Module1 supplies the value as ticks of 100 ns each; 10,000,000 ticks is one
+				// EngineFunctions supplies the value as ticks of 100 ns each; 10,000,000 ticks is one
 				// second.
 				TimeSpan timeout = new TimeSpan(PdsReader.GetTimeoutTicks());
 				return timeout;

@@ -241,7 +241,7 @@ namespace DordaVio.DataAccess
 
 		internal static long GetTimeoutTicks()
 		{
-			return Module1.GetTimeoutTicks();
+			return EngineFunctions.GetTimeoutTicks();
 		}
 		#endregion
 

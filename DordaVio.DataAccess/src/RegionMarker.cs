@@ -79,18 +79,18 @@ namespace DordaVio.DataAccess
 		}
 
 		/// <summary>
-		/// The pointer must be valid and non-null here; each field is read through Module1 and none
+		/// The pointer must be valid and non-null here; each field is read through EngineFunctions and none
 		/// of them is read again later.
 		/// </summary>
 		private void FillFromInternal(InternalRegionMarker* pRegionMarker)
 		{
-			m_id = Module1.GetRegionMarkerId(pRegionMarker);
-			m_time = Module1.GetRegionMarkerTime(pRegionMarker);
-			m_timeOffset = Module1.GetRegionMarkerTimeOffset(pRegionMarker);
-			m_distanceOffset = Module1.GetRegionMarkerDistanceOffset(pRegionMarker);
-			m_lapNumber = Module1.GetRegionMarkerLapNumber(pRegionMarker);
-			// Kept as the raw byte that Module1 returns, not converted to a bool.
-			m_fromRealLapBeacon = Module1.GetRegionMarkerFromRealLapBeacon(pRegionMarker);
+			m_id = EngineFunctions.GetRegionMarkerId(pRegionMarker);
+			m_time = EngineFunctions.GetRegionMarkerTime(pRegionMarker);
+			m_timeOffset = EngineFunctions.GetRegionMarkerTimeOffset(pRegionMarker);
+			m_distanceOffset = EngineFunctions.GetRegionMarkerDistanceOffset(pRegionMarker);
+			m_lapNumber = EngineFunctions.GetRegionMarkerLapNumber(pRegionMarker);
+			// Kept as the raw byte that EngineFunctions returns, not converted to a bool.
+			m_fromRealLapBeacon = EngineFunctions.GetRegionMarkerFromRealLapBeacon(pRegionMarker);
         }
         
         #endregion

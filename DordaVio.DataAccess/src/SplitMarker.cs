@@ -73,11 +73,11 @@ namespace DordaVio.DataAccess
 		/// </summary>
 		private void FillFromInternal(InternalSplitMarker* pSplitMarker)
 		{
-			m_id = Module1.GetSplitMarkerId(pSplitMarker);
-			m_time = Module1.GetSplitMarkerTime(pSplitMarker);
-			m_timeOffset = Module1.GetSplitMarkerTimeOffset(pSplitMarker);
-			m_distanceOffset = Module1.GetSplitMarkerDistanceOffset(pSplitMarker);
-			m_splitCode = Module1.GetSplitMarkerSplitCode(pSplitMarker);
+			m_id = EngineFunctions.GetSplitMarkerId(pSplitMarker);
+			m_time = EngineFunctions.GetSplitMarkerTime(pSplitMarker);
+			m_timeOffset = EngineFunctions.GetSplitMarkerTimeOffset(pSplitMarker);
+			m_distanceOffset = EngineFunctions.GetSplitMarkerDistanceOffset(pSplitMarker);
+			m_splitCode = EngineFunctions.GetSplitMarkerSplitCode(pSplitMarker);
         }
         
         #endregion

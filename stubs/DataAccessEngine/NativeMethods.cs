@@ -67,7 +67,7 @@ public struct InternalRegionMarker
 /// <summary>
 /// The engine's free functions.
 /// </summary>
-public static unsafe class Module1
+public static unsafe class EngineFunctions
 {
 	/// <summary>
 	/// How long a file operation waits for another writer, in 100 ns ticks (5 seconds).

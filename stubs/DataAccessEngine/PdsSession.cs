@@ -66,7 +66,7 @@ namespace DataAccessEngine
 		public static int Lock(string path, FileMode mode, out FileStream stream)
 		{
 			stream = null;
-			DateTime giveUp = DateTime.UtcNow + new TimeSpan(Module1.GetTimeoutTicks());
+			DateTime giveUp = DateTime.UtcNow + new TimeSpan(EngineFunctions.GetTimeoutTicks());
 			while (true)
 			{
 				try
