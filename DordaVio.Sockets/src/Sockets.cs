@@ -281,7 +281,7 @@ public partial class Socket : DordaVio.Sockets.BaseSocket {
 	}
 
 #region ISocketNotifications notifications
-	void NotifyConnect ( object A_0 ) {
+	void NotifyConnect ( object state ) {
 		// The die event stays set once signalled, so every notification after shutdown begins is
 		// dropped.
 		if( !m_dieEvent.WaitOne( 0 ) ) {
@@ -296,7 +296,7 @@ public partial class Socket : DordaVio.Sockets.BaseSocket {
 		}
 	}
 
-	void NotifyDisconnect ( object A_0 ) {
+	void NotifyDisconnect ( object state ) {
 		if( !m_dieEvent.WaitOne( 0 ) ) {
 			m_sink.OnDisconnect( this );
 		}
@@ -538,7 +538,7 @@ public partial class UdpSocket : DordaVio.Sockets.BaseSocket {
 
 #region ISocketNotifications notifications
 	void NotifyConnect ( 
-		System.Object A_0
+		System.Object state
 		) {
 		if( !m_dieEvent.WaitOne( 0 ) ) {
 			m_sink.OnConnect( this );
@@ -554,7 +554,7 @@ public partial class UdpSocket : DordaVio.Sockets.BaseSocket {
 	}
 
 	void NotifyDisconnect ( 
-		System.Object A_0
+		System.Object state
 		) {
 		if( !m_dieEvent.WaitOne( 0 ) ) {
 			m_sink.OnDisconnect( this );
@@ -737,7 +737,7 @@ namespace DordaVio.Sockets {
 			}
 		}
 
-		unsafe void NetworkChange_NetworkAddressChanged (object A_0, System.EventArgs A_1) {
+		unsafe void NetworkChange_NetworkAddressChanged (object sender, System.EventArgs e) {
 			lock (m_lock) {
 				// The handler can still run after Shutdown has freed the native object, so the
 				// null check must stay inside the lock.
