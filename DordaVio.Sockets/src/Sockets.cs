@@ -363,15 +363,15 @@ public partial class ListeningSocket : DordaVio.Sockets.BaseSocket {
 			Int32 selectResult = NativeMethods.WSAEventSelect(
 				 m_hSocket
 				,m_socketEvent.Handle.ToPointer()
-				,8
+				,NativeMethods.FD_ACCEPT
 				);
-			if( selectResult != -1 ) {
+			if( selectResult != NativeMethods.SOCKET_ERROR ) {
 				// The translator is disposed right after bind, so its buffer only has to live for
 				// that call.
 				using ( addrTranslator = new AddressTranslator( endPoint ) ) {
 					result = NativeMethods.bind( m_hSocket, addrTranslator.Address, addrTranslator.Length );
 					// On any throw the handle stays in m_hSocket and is closed later by Dispose.
-					if ( result == -1 ) {
+					if ( result == NativeMethods.SOCKET_ERROR ) {
 						if( NativeMethods.GetLastError() == 10048 ) {
 							throw new SocketException( "Port in use", NativeMethods.WSAGetLastError() );
 						} else {
@@ -380,7 +380,7 @@ public partial class ListeningSocket : DordaVio.Sockets.BaseSocket {
 					}
 				}
 
-				if( NativeMethods.listen( m_hSocket, 0 ) == -1 ) {
+				if( NativeMethods.listen( m_hSocket, 0 ) == NativeMethods.SOCKET_ERROR ) {
 					throw new SocketException( "Failed to start listening", NativeMethods.WSAGetLastError() );
 				}
 
