@@ -763,9 +763,8 @@ namespace DordaVio.Sockets {
 		}
 
 		unsafe void CleanupUnmanaged() {
-			CIcmpEchoInternal* ppt = m_pInternal;
-			if ( ppt != null ) {
-				CIcmpEchoInternal* tmp = ppt;
+			CIcmpEchoInternal* tmp = m_pInternal;
+			if ( tmp != null ) {
 				tmp->cleanUp();
 				NativeMethods.Delete( tmp );
 				m_pInternal = null;
