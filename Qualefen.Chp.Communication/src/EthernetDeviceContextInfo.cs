@@ -37,9 +37,8 @@ namespace Qualefen.Chp.Communication
         /// </summary>
         private EthernetDeviceContextInfo(SerializationInfo info, StreamingContext context)
         {
-            // GetString already returns a string, so the cast changes nothing; a null name
-            // round-trips as null.
-            Name = (string)info.GetString(s_nameSerializationKey);
+            // A null name round-trips as null.
+            Name = info.GetString(s_nameSerializationKey);
             // The address is stored as a whole object, so IPAddress itself must be serializable by
             // the formatter in use.
             Address = (IPAddress)info.GetValue(s_addressSerializationKey, typeof(IPAddress));

@@ -626,7 +626,7 @@ namespace Qualefen.Chp.Communication.Discovery
 				// so the ancillary is removed from every parent.
 				if (!string.IsNullOrEmpty(ancillaryInfo.ChpDeviceName))
 				{
-					associatedDeviceInfo = new DeviceInfo(ancillaryInfo.ChpDeviceName, (string)null, ancillaryInfo.SerialNumber, isLittleEndian);
+					associatedDeviceInfo = new DeviceInfo(ancillaryInfo.ChpDeviceName, null, ancillaryInfo.SerialNumber, isLittleEndian);
 				}
 
 				// All contexts are visited so that an ancillary that moved is removed from its old

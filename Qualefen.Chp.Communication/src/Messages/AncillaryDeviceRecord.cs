@@ -42,7 +42,7 @@ namespace Qualefen.Chp.Communication.Messages
             // The layout is name(32), serial(4), name(32), address(4) and three 2-byte ports, 82
             // bytes in total.
             writer.WriteAsciiString(ChpDeviceName, s_deviceNameLengthBytes);
-            writer.Write((int)ChpSerialNumber);
+            writer.Write(ChpSerialNumber);
             writer.WriteAsciiString(Name, s_deviceNameLengthBytes);
             // The address and ports are written in network byte order, while the serial number
             // uses the writer's own order.

@@ -66,7 +66,7 @@ namespace Qualefen.Chp.Communication.Offload
             // to tolerate a null socket.
             m_thread = new Thread(ThreadProcBackgroundOutingData) { Name = "Background outing data thread" };
             m_thread.Start();
-            m_udpSocket = new UdpSocket(this, (int)s_socketTimeoutMilliseconds, "Background outing data thread");
+            m_udpSocket = new UdpSocket(this, s_socketTimeoutMilliseconds, "Background outing data thread");
             m_udpSocket.Initialize(new IPEndPoint(IPAddress.Any, 0), true);
         }
 
@@ -182,7 +182,7 @@ namespace Qualefen.Chp.Communication.Offload
 
                 fixed (byte* pointer = &data[0])
                 {
-                    read = m_udpSocket.Read(pointer, 0, (int)s_bufferSize, out ipEndPoint);
+                    read = m_udpSocket.Read(pointer, 0, s_bufferSize, out ipEndPoint);
                 }
 
                 if (read > 0)
