@@ -207,9 +207,7 @@ namespace Qualefen.Chp.Communication.Discovery
                     var buffer = CreateDiscoveryRequest();
                     if (buffer != null)
                     {
-                        int discoveryPort = (int)m_discoveryPort;
-
-                        m_outgoingData.Enqueue(new SocketData(buffer, buffer.Length, new IPEndPoint(remoteAddress, discoveryPort)));
+                        m_outgoingData.Enqueue(new SocketData(buffer, buffer.Length, new IPEndPoint(remoteAddress, m_discoveryPort)));
                     }
                 }
             }
