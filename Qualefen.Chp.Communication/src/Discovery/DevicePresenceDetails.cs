@@ -120,10 +120,10 @@ namespace Qualefen.Chp.Communication.Discovery
                             int ancillaryDeviceCount = info.GetInt32(s_ancillaryDeviceCountSerializationKey);
                             for (int i = 0; i < ancillaryDeviceCount; ++i)
                             {
-                                EthernetDeviceContextInfo info2;
+                                EthernetDeviceContextInfo ancillaryInfo;
                                 if (m_persistenceVersion > 4)
                                 {
-                                    info2 = (EthernetDeviceContextInfo)info.GetValue(
+                                    ancillaryInfo = (EthernetDeviceContextInfo)info.GetValue(
                                         string.Format(CultureInfo.InvariantCulture, s_ancillaryDeviceInfoSerializationKeyFormat, i),
                                         typeof(EthernetDeviceContextInfo));
                                 }
@@ -134,12 +134,12 @@ namespace Qualefen.Chp.Communication.Discovery
                                         string.Format(CultureInfo.InvariantCulture, s_ancillaryDeviceAddressSerializationKeyFormat, i),
                                         typeof(IPAddress));
 
-                                    info2 = new EthernetDeviceContextInfo(name, address, s_legacyPersistenceAncillaryOSPort, s_legacyPersistenceAncillaryIsLittleEndian);
+                                    ancillaryInfo = new EthernetDeviceContextInfo(name, address, s_legacyPersistenceAncillaryOSPort, s_legacyPersistenceAncillaryIsLittleEndian);
                                 }
 
                                 // Entries are keyed by name, so a stored duplicate name keeps the
                                 // last entry read.
-                                this.Ancillaries[info2.Name] = info2;
+                                this.Ancillaries[ancillaryInfo.Name] = ancillaryInfo;
                             }
                         }
                     }
