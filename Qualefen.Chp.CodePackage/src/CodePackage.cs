@@ -396,8 +396,8 @@ namespace Qualefen.Chp.CodePackage
                     }
                 }
 
-                Uri partUri0 = new Uri("/content.xaml", UriKind.Relative);
-                PackagePart contentPart = zipPackage.CreatePart(partUri0, "text/xml", DefaultCompression);
+                Uri contentPartUri = new Uri("/content.xaml", UriKind.Relative);
+                PackagePart contentPart = zipPackage.CreatePart(contentPartUri, "text/xml", DefaultCompression);
 
                 var xmlSettings = new System.Xml.XmlWriterSettings() { Indent = true };
                 using (XmlWriter writer = XmlWriter.Create(contentPart.GetStream(FileMode.Create, FileAccess.Write), xmlSettings))
