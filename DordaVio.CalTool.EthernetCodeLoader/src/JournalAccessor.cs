@@ -30,7 +30,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader
         /// </summary>
         private const int s_combinedIntegerLength = 20;    //Bytes
         private const int s_protocolVersionOffset = 4;
-        private const int s_severityVersionOffset = 8;
+        private const int s_severityOffset = 8;
         private const int s_captionLengthOffset = 12;
         private const int s_captionOffset = 16;
 
@@ -117,7 +117,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader
             // x64.
             BitConverter.GetBytes(msgSize).CopyTo(messageBuffer, 0);
             BitConverter.GetBytes(s_protocolVersion).CopyTo(messageBuffer, s_protocolVersionOffset);
-            BitConverter.GetBytes((int)severity).CopyTo(messageBuffer, s_severityVersionOffset);
+            BitConverter.GetBytes((int)severity).CopyTo(messageBuffer, s_severityOffset);
             BitConverter.GetBytes(captionBytesCount).CopyTo(messageBuffer, s_captionLengthOffset);
             captionBytes.CopyTo(messageBuffer, s_captionOffset);
 
