@@ -711,10 +711,10 @@ namespace DordaVio.CalTool.EthernetCodeLoader.Device
 
 					String buildTypeVersionNumberText = versionNumberText.Substring(0, 1);
 					Int32 majorVersionNumber = Convert.ToInt32(versionNumberText.Substring(2, 2), 16);
-					Int32 minoVersionNumber = Convert.ToInt32(versionNumberText.Substring(4, 2), 16);
+					Int32 minorVersionNumber = Convert.ToInt32(versionNumberText.Substring(4, 2), 16);
 					Int32 patchVersionNumber = Convert.ToInt32(versionNumberText.Substring(6, 2), 16);
 
-					Version versionNumber = new Version(majorVersionNumber, minoVersionNumber, patchVersionNumber, 0);
+					Version versionNumber = new Version(majorVersionNumber, minorVersionNumber, patchVersionNumber, 0);
 					String versionDescription = $"{buildTypeVersionNumberText} {versionNumber.ToString(3)}";
 					String componentName = m_firmwareComponentCache.ObtainComponentNameFromProductNumber(productNumber);
 					// Products with no cache name are kept apart under their product number and
