@@ -427,14 +427,14 @@ namespace DordaVio.CalTool.EthernetCodeLoader.Device
 			{
 				if (m_hasSetup != value) {
 					m_hasSetup = value;
-					this.OnHaSetupChanged(EventArgs.Empty);
+					this.OnHasSetupChanged(EventArgs.Empty);
 				}
 			}
 		}
 
 		public event EventHandler<EventArgs> HasSetupChanged;
 
-		protected virtual void OnHaSetupChanged(EventArgs args)
+		protected virtual void OnHasSetupChanged(EventArgs args)
 		{
 			this.HasSetupChanged?.Invoke(this, args);
 		}
