@@ -574,10 +574,10 @@ namespace DordaVio.CalTool.EthernetCodeLoader.Device
 			m_lastConnectedUtc = DateTime.UtcNow;
 
 			foreach (DeviceComponent component in components) {
-				IFirmwareUpdateDeviceComponent v;
+				IFirmwareUpdateDeviceComponent knownComponent;
 				// A component is replaced only if absent or unequal; components no longer reported
 				// stay in the dictionary.
-				if (!m_deviceComponents.TryGetValue(component.Name, out v) || !v.Equals(component)) {
+				if (!m_deviceComponents.TryGetValue(component.Name, out knownComponent) || !knownComponent.Equals(component)) {
 					m_deviceComponents[component.Name] = component;
 					wasAnythingUpdated = true;
 				}
