@@ -353,8 +353,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader.CodePackage
       {
          List<ICodePackageData> compatibleCodePackages = new List<ICodePackageData>();
 
-         EthernetDevice remoteDevice = device as EthernetDevice;
-         if (remoteDevice != null)
+         if (device != null)
          {
             lock (m_lock)
             {
@@ -362,7 +361,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader.CodePackage
                {
                   // Compatibility is decided entirely by the device. The check runs under the lock
                   // so that a rescan cannot change the list during enumeration.
-                  if (remoteDevice.IsFirmwarePackageCompatible(codePackage))
+                  if (device.IsFirmwarePackageCompatible(codePackage))
                   {
                      compatibleCodePackages.Add(codePackage);
                   }
