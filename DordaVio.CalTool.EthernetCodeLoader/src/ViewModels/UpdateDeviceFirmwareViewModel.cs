@@ -706,7 +706,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader.ViewModels
             foreach (KeyValuePair<CodeLoadingPayload, List<DeviceComponentViewModel>> kvp in m_payloads)
             {
                 // A failed verification counts as a difference, so the component gets updated.
-                bool areVersionsDifferent = !kvp.Key.VerifyDeviceComponents(Device.Components.Cast<IFirmwareUpdateDeviceComponent>(), m_deviceLogEntryName, null, null);
+                bool areVersionsDifferent = !kvp.Key.VerifyDeviceComponents(Device.Components, m_deviceLogEntryName, null, null);
                 string section = kvp.Key.Section;
                 switch (section)
                 {
