@@ -174,7 +174,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader
     {
       if (e.NewItems != null)
       {
-        var deviceInfoList = e.NewItems.Cast<IDeviceInfo>().Select(info => info);
+        var deviceInfoList = e.NewItems.Cast<IDeviceInfo>();
 
         foreach (var deviceInfo in deviceInfoList)
         {
