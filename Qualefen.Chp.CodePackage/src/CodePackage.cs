@@ -643,8 +643,8 @@ namespace Qualefen.Chp.CodePackage
             {
                 var metadataPackageStream = GetPCFileStream(pcFile);
                 var metadataPackageInfo = MetadataPackageReaderHelper.ReadProperties(MetadataPackageReaderHelper.OpenPackage(metadataPackageStream));
-                var distinctau = this.m_codePackageManifest.CodeFiles.Where(a => !string.IsNullOrEmpty(a.AncillaryDevice)).Select(a => a.AncillaryDevice).Distinct().ToList();
-                this.Properties = new CodePackageProperties(this.m_codePackageManifest.Title, this.m_codePackageManifest.Description, metadataPackageInfo.MinVersion, metadataPackageInfo.MetafileName, metadataPackageInfo.Version, new System.Collections.ObjectModel.Collection<string>(distinctau));
+                var distinctAncillaryDevices = this.m_codePackageManifest.CodeFiles.Where(a => !string.IsNullOrEmpty(a.AncillaryDevice)).Select(a => a.AncillaryDevice).Distinct().ToList();
+                this.Properties = new CodePackageProperties(this.m_codePackageManifest.Title, this.m_codePackageManifest.Description, metadataPackageInfo.MinVersion, metadataPackageInfo.MetafileName, metadataPackageInfo.Version, new System.Collections.ObjectModel.Collection<string>(distinctAncillaryDevices));
             }
         }
 
@@ -658,8 +658,8 @@ namespace Qualefen.Chp.CodePackage
 
         private void LoadProperties(Package package)
         {
-            var distinctau = this.m_codePackageManifest.CodeFiles.Where(a => !string.IsNullOrEmpty(a.AncillaryDevice)).Select(a => a.AncillaryDevice).Distinct().ToList();
-            this.OnLoadProperties(package, distinctau);
+            var distinctAncillaryDevices = this.m_codePackageManifest.CodeFiles.Where(a => !string.IsNullOrEmpty(a.AncillaryDevice)).Select(a => a.AncillaryDevice).Distinct().ToList();
+            this.OnLoadProperties(package, distinctAncillaryDevices);
         }
 
         /// <summary>
