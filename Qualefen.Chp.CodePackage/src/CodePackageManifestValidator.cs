@@ -238,8 +238,8 @@ namespace Qualefen.Chp.CodePackage
             if (m_manifest.BreakingChange != null)
             {
                 // Only run when a BreakingChange element exists; it is optional.
-                BreakingChangeValidator codeFileValidator = new BreakingChangeValidator(m_manifest.BreakingChange);
-                codeFileValidator.Validate(context);
+                BreakingChangeValidator breakingChangeValidator = new BreakingChangeValidator(m_manifest.BreakingChange);
+                breakingChangeValidator.Validate(context);
             }
         }
     }
