@@ -675,8 +675,7 @@ namespace Qualefen.Chp.FirmwareUpdate
                 }
                 else
                 {
-                    SendException networkException = exception as SendException;
-                    if (networkException is SendException)
+                    if (exception is SendException)
                     {
                         AddLogEntry(Severity.Warning, exception.Message);
                     }
