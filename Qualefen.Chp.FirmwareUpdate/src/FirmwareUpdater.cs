@@ -251,7 +251,7 @@ namespace Qualefen.Chp.FirmwareUpdate
                         {
                             goto case UpdateFirmwareStep.DeletingSetup; // if is not the last payload then the autocoding transition checks should not be used as the payload is not the last one.
                         }
-                        var autoCodingChange = deviceInfo.IsAutoCoding;
+                        var deviceIsAutoCoding = deviceInfo.IsAutoCoding;
                         // An '@' in the metadata name marks an AutoCoding package. The text after
                         // the first '@' is the project to be installed, for example "x@ProjA"
                         // gives "ProjA".
@@ -265,7 +265,7 @@ namespace Qualefen.Chp.FirmwareUpdate
                         }
                         var projectToBeInstallToCheck = isAutoCoding ? projectToBeInstalled : null;
                         var changeDetected = false;
-                        if (autoCodingChange != isAutoCoding)
+                        if (deviceIsAutoCoding != isAutoCoding)
                         {
                             if (isAutoCoding)
                             {
