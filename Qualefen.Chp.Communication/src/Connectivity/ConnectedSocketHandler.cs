@@ -522,8 +522,7 @@ namespace Qualefen.Chp.Communication.Connectivity
                     }
                     // Stamped here so the next resend waits a full 500 ms interval. The bytes
                     // themselves are sent from OnWrite.
-                    var now = DateTime.UtcNow; 
-                    m_lastMessageSent = now;
+                    m_lastMessageSent = DateTime.UtcNow;
                     m_socket.StartWriting();
                 }
             }
