@@ -1825,7 +1825,7 @@ namespace Qualefen.Chp.Communication.Connectivity
                             m_mainDeviceFirmwareName,
                             m_isConnectedToADifferentPort,
                             m_connectedMachineName),
-                    new List<DeviceComponent>(m_componentVersions.Cast<DeviceComponent>())
+                    new List<DeviceComponent>(m_componentVersions)
                     );
                 // From here on, the ancillary and auxiliary component lists below are sent empty,
                 // because the main device received the components in this call.
@@ -1857,7 +1857,7 @@ namespace Qualefen.Chp.Communication.Connectivity
                         m_ancillaryDeviceName, 
                         typeWasRenamed
                             ? new List<DeviceComponent>()
-                            : new List<DeviceComponent>(m_componentVersions.Cast<DeviceComponent>()));
+                            : new List<DeviceComponent>(m_componentVersions));
 
                     // A command port of 0 means the device reported none, so association is
                     // skipped and only logged.
@@ -1888,7 +1888,7 @@ namespace Qualefen.Chp.Communication.Connectivity
                         m_ancillaryDeviceName,
                         typeWasRenamed
                             ? new List<DeviceComponent>()
-                            : new List<DeviceComponent>(m_componentVersions.Cast<DeviceComponent>()));
+                            : new List<DeviceComponent>(m_componentVersions));
 
                     if (m_ancillaryCommandPort != 0)
                     {
@@ -1980,7 +1980,7 @@ namespace Qualefen.Chp.Communication.Connectivity
                                                             m_auxiliaryDeviceSerialNumber,
                                                             m_isConnectedToADifferentPort,
                                                             m_connectedMachineName),
-                        new List<DeviceComponent>(m_componentVersions.Cast<DeviceComponent>()));
+                        new List<DeviceComponent>(m_componentVersions));
                 }
                 else
                 {
