@@ -1277,14 +1277,14 @@ namespace Qualefen.Chp.Communication.Connectivity
         {
             // Local copy. UpdateRequestMessage can replace the array while this write is in
             // progress, and the write must use one consistent array.
-            var complianceMessageBytes = m_requestMessageBytes;
-            if (complianceMessageBytes != null)
+            var requestMessageBytes = m_requestMessageBytes;
+            if (requestMessageBytes != null)
             {
                 try
                 {
-                    fixed (byte* pTemp = &complianceMessageBytes[0])
+                    fixed (byte* pTemp = &requestMessageBytes[0])
                     {
-                        m_socket.Write(pTemp, 0, complianceMessageBytes.Length, DeviceEndPoint);
+                        m_socket.Write(pTemp, 0, requestMessageBytes.Length, DeviceEndPoint);
                     }
                     // A successful write resets the retry count, so the next failure is logged
                     // again.
