@@ -1724,7 +1724,7 @@ namespace Qualefen.Chp.Communication.Connectivity
 
         private void TryToConnectDevice()
         {
-            var metafileNamesToRemove = new List<IConnectableDevice>();
+            var devicesToRemove = new List<IConnectableDevice>();
             foreach (var device in m_devices)
             {
                 var key = device.Info;
@@ -1748,14 +1748,14 @@ namespace Qualefen.Chp.Communication.Connectivity
                     else if(m_mainDeviceMetafileName != key.MetafileName &&
                         m_mainDeviceMetafileName == m_compatibilityCache.ObtainCompatibleMetafileName(key.MetafileName))
                     {
-                        metafileNamesToRemove.Add(device);
+                        devicesToRemove.Add(device);
                     }
                 }
             }
             // Compatible duplicates are removed after the loop. Removing from m_devices inside the
             // foreach would make the enumerator throw InvalidOperationException. These devices are
             // not the connected one, so Remove sends no disconnect for them.
-            foreach (var device in metafileNamesToRemove)
+            foreach (var device in devicesToRemove)
             {
                 // remove compatible devices with different metafile names but the same serial number.
                 // This is because one might call a feature by a different name.
