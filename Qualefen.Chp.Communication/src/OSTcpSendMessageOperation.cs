@@ -464,10 +464,10 @@ namespace Qualefen.Chp.Communication
                 while (true)
                 {
                     // If we read in, then we pass it onto our decoder.
-                    int response = ReadPacket(packetData);
+                    int bytesRead = ReadPacket(packetData);
 
                     // If we read nothing, drop out.
-                    if (response <= 0)
+                    if (bytesRead <= 0)
                     {
                         // Read returning zero or a negative count ends the drain for this pass.
                         break;
@@ -477,7 +477,7 @@ namespace Qualefen.Chp.Communication
                     if (m_responseStream != null)
                     {
                         // Write the response.
-                        m_responseStream.Write(packetData, 0, response);
+                        m_responseStream.Write(packetData, 0, bytesRead);
 
                         // Set the flag.
                         read = true;
