@@ -370,10 +370,10 @@ namespace Qualefen.Chp.Communication
             var packetData = new byte[65535];
 
             // Read in the response
-            int response = ReadPacket(packetData);
+            int bytesRead = ReadPacket(packetData);
 
             // Only care about responses to messages, and only if it's the right size.
-            if (m_waitingForResponse && response >= 4)
+            if (m_waitingForResponse && bytesRead >= 4)
             {
                 // Create the response stream.
                 ResponseResult result;
