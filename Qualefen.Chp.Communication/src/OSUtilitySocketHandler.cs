@@ -334,10 +334,10 @@ namespace Qualefen.Chp.Communication
                 UtilityMessage message = null;
                 using (var memoryStream = new System.IO.MemoryStream(m_readBuffer, false))
                 {
-                    var binaryStream = new ByteStreamReader(memoryStream, m_isLittleEndian);
+                    var reader = new ByteStreamReader(memoryStream, m_isLittleEndian);
                     // Returns null for data it does not recognise. Such a datagram still resets
                     // the retry count but raises no event.
-                    message = UtilityMessageFactory.Deserialize(binaryStream);
+                    message = UtilityMessageFactory.Deserialize(reader);
                 }
 
                 // A response has arrived, so the retry count can be reset
