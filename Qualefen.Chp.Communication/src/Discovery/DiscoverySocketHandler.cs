@@ -46,7 +46,7 @@ namespace Qualefen.Chp.Communication.Discovery
         private bool m_isDisposed;
         private int m_discoveryBursts;
 
-        protected DiscoverySocketHandler(IEnumerable<IPAddress> remoteAddresses, bool detectingLegacyPorts, bool isLittlEndian, int discoveryPort)
+        protected DiscoverySocketHandler(IEnumerable<IPAddress> remoteAddresses, bool detectingLegacyPorts, bool isLittleEndian, int discoveryPort)
         {
             if (remoteAddresses == null)
             {
@@ -58,7 +58,7 @@ namespace Qualefen.Chp.Communication.Discovery
             // Copied so that later changes to the caller's collection do not affect what is sent.
             m_remoteAddresses = remoteAddresses.ToArray();
             m_detectingLegacyPorts = detectingLegacyPorts;
-            m_isLittleEndian = isLittlEndian;
+            m_isLittleEndian = isLittleEndian;
             m_discoveryPort = discoveryPort; 
 
             m_thread = new Thread(new ThreadStart(ThreadProcDiscovery))
