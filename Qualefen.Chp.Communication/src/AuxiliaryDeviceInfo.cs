@@ -171,17 +171,17 @@ namespace Qualefen.Chp.Communication
         /// </returns>
         public bool Equals(IDeviceInfo other)
         {
-            AuxiliaryDeviceInfo otherSerializable = other as AuxiliaryDeviceInfo;
+            AuxiliaryDeviceInfo otherDevice = other as AuxiliaryDeviceInfo;
             // Two null serial numbers count as a match here, and Id then decides.
-            bool same = otherSerializable != null
-                && DeviceName == otherSerializable.DeviceName
-                && this.SerialNumber == otherSerializable.SerialNumber;
+            bool same = otherDevice != null
+                && DeviceName == otherDevice.DeviceName
+                && this.SerialNumber == otherDevice.SerialNumber;
 
             if (same)
             {
                 if (!this.SerialNumber.HasValue)
                 {
-                    same = (this.Id == otherSerializable.Id);
+                    same = (this.Id == otherDevice.Id);
                 }
             }
 
