@@ -29,8 +29,7 @@ namespace Qualefen.Chp.Communication.Messages
             }
             // A null Variant is written as an empty string padded to the fixed 32-byte field
             // instead of being passed on as null.
-            var varTmp = Variant ?? string.Empty;
-            writer.WriteAsciiString(varTmp, s_variantLengthBytes);
+            writer.WriteAsciiString(Variant ?? string.Empty, s_variantLengthBytes);
         }
 
         /// <inheritdoc />
