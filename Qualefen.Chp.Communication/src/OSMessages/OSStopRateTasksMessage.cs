@@ -32,7 +32,7 @@ namespace Qualefen.Chp.Communication.OSMessages
             {
                 // The command code is the whole message, so the device reads any change here as a
                 // different command.
-                writer.Write<uint>(60u);
+                writer.Write<uint>((uint)UtilityMessageId.StopRateTasksRequest);
             }
         }
 

@@ -29,7 +29,7 @@ namespace Qualefen.Chp.Communication.OSMessages
             else
             {
                 // The device identifies the request by this code alone.
-                writer.Write<uint>(61u);
+                writer.Write<uint>((uint)UtilityMessageId.SetupSendRequest);
             }
         }
 
