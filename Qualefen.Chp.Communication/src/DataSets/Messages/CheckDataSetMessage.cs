@@ -39,7 +39,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
         /// </summary>
         internal CheckDataSetMessage(ByteStreamReader reader)
         {
-            DataSetName = reader.ReadAsciiString(28);
+            DataSetName = reader.ReadAsciiString(DataSetNameLengthBytes);
         }
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
                 throw new System.ArgumentNullException("writer");
             }
 
-            writer.WriteAsciiString(DataSetName, 28);
+            writer.WriteAsciiString(DataSetName, DataSetNameLengthBytes);
         }
 
         /// <summary>

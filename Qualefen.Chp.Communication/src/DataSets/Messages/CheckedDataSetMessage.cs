@@ -28,7 +28,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
         internal CheckedDataSetMessage(ByteStreamReader reader)
         {
             ErrorCode = (OSError)reader.Read<uint>();
-            DataSetName = reader.ReadAsciiString(28);
+            DataSetName = reader.ReadAsciiString(DataSetNameLengthBytes);
             Checksum = reader.Read<uint>();
         }
 
@@ -76,7 +76,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
             // fixed offset.
             writer.WriteAsciiString(
                 DataSetName,
-                28);
+                DataSetNameLengthBytes);
 
             writer.Write(Checksum);
         }

@@ -24,7 +24,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
                 throw new ArgumentNullException(nameof(reader));
             }
             ErrorCode = (OSError)reader.Read<uint>();
-            DataSetName = reader.ReadAsciiString(28);
+            DataSetName = reader.ReadAsciiString(DataSetNameLengthBytes);
             byte[] buf = new byte[Marshal.SizeOf(typeof(Guid))];
             reader.ReadRawBytes(buf);
             Token = new Guid(buf);
@@ -57,7 +57,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
                 throw new ArgumentNullException(nameof(writer));
             }
             writer.Write((uint)ErrorCode);
-            writer.WriteAsciiString(DataSetName, 28);
+            writer.WriteAsciiString(DataSetName, DataSetNameLengthBytes);
             writer.WriteRawBytes(Token.ToByteArray());
         }
 

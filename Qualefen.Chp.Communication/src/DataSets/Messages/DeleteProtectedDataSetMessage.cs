@@ -22,7 +22,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
             {
                 throw new ArgumentNullException(nameof(reader));
             }
-            DataSetName = reader.ReadAsciiString(28);
+            DataSetName = reader.ReadAsciiString(DataSetNameLengthBytes);
         }
 
 
@@ -48,7 +48,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
             {
                 throw new ArgumentNullException(nameof(writer));
             }
-            writer.WriteAsciiString(DataSetName, 28);
+            writer.WriteAsciiString(DataSetName, DataSetNameLengthBytes);
         }
 
         protected override string GetCommandToken()

@@ -23,7 +23,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
                 throw new ArgumentNullException(nameof(reader));
             }
             ErrorCode = (OSError)reader.Read<uint>();
-            DataSetName = reader.ReadAsciiString(28);
+            DataSetName = reader.ReadAsciiString(DataSetNameLengthBytes);
         }
 
 
@@ -50,7 +50,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
                 throw new ArgumentNullException(nameof(writer));
             }
             writer.Write(checked((uint)ErrorCode));
-            writer.WriteAsciiString(DataSetName, 28);
+            writer.WriteAsciiString(DataSetName, DataSetNameLengthBytes);
         }
 
         protected override string GetCommandToken()

@@ -23,7 +23,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
                 throw new ArgumentNullException(nameof(reader));
             }
             ErrorCode = (OSError)reader.Read<uint>();
-            DataSetName = reader.ReadAsciiString(28);
+            DataSetName = reader.ReadAsciiString(DataSetNameLengthBytes);
             Offset = reader.Read<int>();
             BytesWritten = reader.Read<int>();
             DiagnosticData = reader.ReadRawBytes();
@@ -60,7 +60,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
                 throw new ArgumentNullException(nameof(writer));
             }
             writer.Write((uint)ErrorCode);
-            writer.WriteAsciiString(DataSetName, 28);
+            writer.WriteAsciiString(DataSetName, DataSetNameLengthBytes);
             writer.Write(Offset);
             writer.Write(BytesWritten);
             if (DiagnosticData != null && DiagnosticData.Length > 0)

@@ -23,7 +23,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
                 throw new ArgumentNullException(nameof(reader));
             }
             ErrorCode = (OSError)reader.Read<uint>();
-            DataSetName = reader.ReadAsciiString(28);
+            DataSetName = reader.ReadAsciiString(DataSetNameLengthBytes);
             int dataLen = reader.Read<int>();
             if (dataLen <= 0)
             {
@@ -66,7 +66,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
                 throw new ArgumentNullException(nameof(writer));
             }
             writer.Write((uint)ErrorCode);
-            writer.WriteAsciiString(DataSetName, 28);
+            writer.WriteAsciiString(DataSetName, DataSetNameLengthBytes);
             if (Data != null && Data.Length > 0)
             {
                 writer.Write(Data.Length);

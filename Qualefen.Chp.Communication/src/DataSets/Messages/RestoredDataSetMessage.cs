@@ -23,7 +23,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
                 throw new ArgumentNullException(nameof(reader));
             }
             ErrorCode = (OSError)reader.Read<uint>();
-            DataSetName = reader.ReadAsciiString(28);
+            DataSetName = reader.ReadAsciiString(DataSetNameLengthBytes);
             BytesRestored = reader.Read<int>();
             DiagnosticData = reader.ReadRawBytes();
         }
@@ -57,7 +57,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
                 throw new ArgumentNullException(nameof(writer));
             }
             writer.Write((uint)ErrorCode);
-            writer.WriteAsciiString(DataSetName, 28);
+            writer.WriteAsciiString(DataSetName, DataSetNameLengthBytes);
             writer.Write(BytesRestored);
             if (DiagnosticData != null && DiagnosticData.Length > 0)
             {

@@ -24,7 +24,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
             {
                 throw new ArgumentNullException(nameof(reader));
             }
-            DataSetName = reader.ReadAsciiString(28);
+            DataSetName = reader.ReadAsciiString(DataSetNameLengthBytes);
             byte[] buf = new byte[Marshal.SizeOf(typeof(Guid))];
             reader.ReadRawBytes(buf);
             Token = new Guid(buf);
@@ -56,7 +56,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
             {
                 throw new ArgumentNullException(nameof(writer));
             }
-            writer.WriteAsciiString(DataSetName, 28);
+            writer.WriteAsciiString(DataSetName, DataSetNameLengthBytes);
             writer.WriteRawBytes(Token.ToByteArray());
         }
 

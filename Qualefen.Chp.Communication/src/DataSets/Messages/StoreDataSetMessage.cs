@@ -23,7 +23,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
             {
                 throw new ArgumentNullException(nameof(reader));
             }
-            DataSetName = reader.ReadAsciiString(28);
+            DataSetName = reader.ReadAsciiString(DataSetNameLengthBytes);
             var dataLength = reader.Read<int>();
             if (dataLength < 0)
             {
@@ -70,7 +70,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
             {
                 throw new ArgumentNullException(nameof(writer));
             }
-            writer.WriteAsciiString(DataSetName, 28);
+            writer.WriteAsciiString(DataSetName, DataSetNameLengthBytes);
             if (m_data != null)
             {
                 writer.Write(m_data.Length);

@@ -34,7 +34,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
             // together.
             ErrorCode = (OSError)reader.Read<uint>();
             // The name occupies a fixed 28-byte slot on the wire regardless of its actual length.
-            DataSetName = reader.ReadAsciiString(28);
+            DataSetName = reader.ReadAsciiString(DataSetNameLengthBytes);
             DiagnosticData = reader.ReadRawBytes();
         }
 
@@ -53,7 +53,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
             // the message is parsed.
             writer.Write((uint)ErrorCode); // Error code
 
-            writer.WriteAsciiString(DataSetName, 28); // Name
+            writer.WriteAsciiString(DataSetName, DataSetNameLengthBytes); // Name
 
             // Null and empty diagnostic data are written the same way, so the reading side cannot
             // tell one from the other.
