@@ -30,7 +30,7 @@ namespace Qualefen.Chp.Communication.DataSets.Messages
         {
             // The header is a 32-byte ASCII type field followed by a 4-byte body length; both are
             // consumed before any body is read.
-            string messageType = reader.ReadAsciiString(32);
+            string messageType = reader.ReadAsciiString(DataSetMessage.CommandTokenLengthBytes);
             uint messageLength = reader.Read<uint>();
 
             // Rejects a body that is longer than the bytes left in the stream, so no constructor
