@@ -47,7 +47,7 @@ namespace DordaVio.Toolset.Metadata
 			{
 				throw new InvalidOperationException("You may only instantiate a single instance of this item in any particular AppDomain.");
 			}
-			Log.Add(Severity.Verbose, MetadataContext.s_source, "Creating context", Array.Empty<object>());
+			Log.Add(Severity.Verbose, MetadataContext.s_source, "Creating context");
 			MetadataContext.EntryAssembly = parameters.EntryAssembly;
 			// A local ChannelDatabase is wrapped in a proxy; any other implementation, such as a
 			// remoting proxy, is used as it is.
@@ -85,26 +85,26 @@ namespace DordaVio.Toolset.Metadata
 			AppDomain.CurrentDomain.AssemblyResolve += this.CurrentDomain_AssemblyResolve;
 			List<string> loadedAssemblyNames = new List<string>();
 			string directoryName = Path.GetDirectoryName(new Uri(parameters.EntryAssembly.CodeBase, UriKind.Absolute).LocalPath);
-			Log.Add(Severity.Verbose, MetadataContext.s_source, "Caching common attributes", Array.Empty<object>());
+			Log.Add(Severity.Verbose, MetadataContext.s_source, "Caching common attributes");
 			// The application folder is scanned first, so a package assembly with the same name as
 			// an application assembly is caught as a duplicate in the later scans.
 			this.StoreAttributesFromAssembly(loadedAssemblyNames, directoryName, MetadataContext.s_ignoredToolsetAssemblies, false);
-			Log.Add(Severity.Verbose, MetadataContext.s_source, "Caching metadata attributes", Array.Empty<object>());
+			Log.Add(Severity.Verbose, MetadataContext.s_source, "Caching metadata attributes");
 			this.StoreAttributesFromAssembly(loadedAssemblyNames, this.m_metadataFilesDirectory, MetadataContext.s_ignoredMetadataAssemblies, true);
 			if (!string.IsNullOrEmpty(this.m_autoCodingDirectory))
 			{
 				this.StoreAttributesFromAssembly(loadedAssemblyNames, this.m_autoCodingDirectory, MetadataContext.s_ignoredMetadataAssemblies, true);
 			}
-			Log.Add(Severity.Verbose, MetadataContext.s_source, "Caching core metadata attributes", Array.Empty<object>());
+			Log.Add(Severity.Verbose, MetadataContext.s_source, "Caching core metadata attributes");
 			// This must follow the package scans, because it checks whether a package already
 			// supplied the core metadata assembly.
 			this.StoreAttributesFromLegacySetupsAssemblies(loadedAssemblyNames, directoryName);
 			// Current is set only after attributes are collected, but before the startup hooks
 			// run, so hooks can use MetadataContext.Current.
 			MetadataContext.Current = this;
-			Log.Add(Severity.Verbose, MetadataContext.s_source, "Initializing metadata", Array.Empty<object>());
+			Log.Add(Severity.Verbose, MetadataContext.s_source, "Initializing metadata");
 			this.ProcessRunMethodOnStartupAttributes();
-			Log.Add(Severity.Verbose, MetadataContext.s_source, "Initialized", Array.Empty<object>());
+			Log.Add(Severity.Verbose, MetadataContext.s_source, "Initialized");
 		}
 
 		/// <summary>
@@ -134,19 +134,11 @@ namespace DordaVio.Toolset.Metadata
 								if (isMetafileFolder)
 								{
 									File.WriteAllText(Path.Combine(directoryToSearch, MetadataContext.s_corruptPackageMarker), "CORRUPT PACKAGE");
-									Log.Add(Severity.Critical, MetadataContext.s_source, "The assembly '{0}' is present in the application installation directory, and the metadata cache for the system '{1}', version {2}. Toolset will attempt to recover the corrupt metadata after it is closed and re-opened.", new object[]
-									{
-										name,
-										this.Key.MetafileName,
-										this.Key.AssemblyVersion
-									});
+									Log.Add(Severity.Critical, MetadataContext.s_source, "The assembly '{0}' is present in the application installation directory, and the metadata cache for the system '{1}', version {2}. Toolset will attempt to recover the corrupt metadata after it is closed and re-opened.", name, this.Key.MetafileName, this.Key.AssemblyVersion);
 								}
 								else
 								{
-									Log.Add(Severity.Critical, MetadataContext.s_source, "Unexpected assembly '{0}' present in the application installation directory.", new object[]
-									{
-										name
-									});
+									Log.Add(Severity.Critical, MetadataContext.s_source, "Unexpected assembly '{0}' present in the application installation directory.", name);
 								}
 								throw new InvalidOperationException(Resources.MetadataContext_InvalidFiles);
 							}
@@ -214,11 +206,8 @@ namespace DordaVio.Toolset.Metadata
 			}
 			catch (FileNotFoundException)
 			{
-				string message = string.Format(CultureInfo.InvariantCulture, "Error loading assembly '{0}' ignored", new object[]
-				{
-					assemblyName
-				});
-				Log.Add(Severity.Warning, MetadataContext.s_source, message, Array.Empty<object>());
+				string message = string.Format(CultureInfo.InvariantCulture, "Error loading assembly '{0}' ignored", assemblyName);
+				Log.Add(Severity.Warning, MetadataContext.s_source, message);
 			}
 		}
 
@@ -327,10 +316,7 @@ namespace DordaVio.Toolset.Metadata
 
 		private void CurrentDomain_AssemblyLoad(object sender, AssemblyLoadEventArgs args)
 		{
-			Log.Add(Severity.Verbose, MetadataContext.s_source, "Loaded assembly '{0}'", new object[]
-			{
-				args.LoadedAssembly.FullName
-			});
+			Log.Add(Severity.Verbose, MetadataContext.s_source, "Loaded assembly '{0}'", args.LoadedAssembly.FullName);
 		}
 
 		private Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
@@ -362,10 +348,7 @@ namespace DordaVio.Toolset.Metadata
 					// "Foo.dll".
 					if (!fileName.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
 					{
-						fileName = string.Format(CultureInfo.InvariantCulture, "{0}.dll", new object[]
-						{
-							fileName
-						});
+						fileName = string.Format(CultureInfo.InvariantCulture, "{0}.dll", fileName);
 					}
 					try
 					{
@@ -444,18 +427,14 @@ namespace DordaVio.Toolset.Metadata
 							}
 							else
 							{
-								Log.Add(Severity.Critical, MetadataContext.s_source, string.Format("Failed to find assembly '{0}' (for reflection: {1})", fileName, reflectionOnly), Array.Empty<object>());
+								Log.Add(Severity.Critical, MetadataContext.s_source, string.Format("Failed to find assembly '{0}' (for reflection: {1})", fileName, reflectionOnly));
 							}
 						}
 					}
 					catch (FileNotFoundException innerException)
 					{
-						string message = string.Format(CultureInfo.InvariantCulture, "Failed to load assembly '{0}' (for reflection: {1})", new object[]
-						{
-							assemblyName.ToString(),
-							reflectionOnly
-						});
-						Log.Add(Severity.Critical, MetadataContext.s_source, message, Array.Empty<object>());
+						string message = string.Format(CultureInfo.InvariantCulture, "Failed to load assembly '{0}' (for reflection: {1})", assemblyName.ToString(), reflectionOnly);
+						Log.Add(Severity.Critical, MetadataContext.s_source, message);
 						throw new FileNotFoundException(message, assemblyName.ToString(), innerException);
 					}
 				}

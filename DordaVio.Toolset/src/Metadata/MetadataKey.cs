@@ -108,7 +108,7 @@ namespace DordaVio.Toolset.Metadata
 				return this.MetafileName.Split(new char[]
 				{
 					'@'
-				}).First<string>();
+				}).First();
 			}
 		}
 
@@ -186,23 +186,11 @@ namespace DordaVio.Toolset.Metadata
 			string result;
 			if (this.IsAutoCoding)
 			{
-				result = string.Format(CultureInfo.InvariantCulture, "{0} MetafileName:{1}, MetadataVersion:{2}, ProjectName: {3}, ModelVersion:{4}", new object[]
-				{
-					typeof(MetadataKey).Name,
-					this.MetafileName,
-					this.MetadataVersion,
-					this.AutoCodingKey.ProjectName,
-					this.AutoCodingKey.ModelVersion
-				});
+				result = string.Format(CultureInfo.InvariantCulture, "{0} MetafileName:{1}, MetadataVersion:{2}, ProjectName: {3}, ModelVersion:{4}", typeof(MetadataKey).Name, this.MetafileName, this.MetadataVersion, this.AutoCodingKey.ProjectName, this.AutoCodingKey.ModelVersion);
 			}
 			else
 			{
-				result = string.Format(CultureInfo.InvariantCulture, "{0} MetafileName:{1}, MetadataVersion:{2}", new object[]
-				{
-					typeof(MetadataKey).Name,
-					this.MetafileName,
-					this.MetadataVersion
-				});
+				result = string.Format(CultureInfo.InvariantCulture, "{0} MetafileName:{1}, MetadataVersion:{2}", typeof(MetadataKey).Name, this.MetafileName, this.MetadataVersion);
 			}
 			return result;
 		}
