@@ -412,7 +412,7 @@ namespace DordaVio.CodeLoading
                 if (Progress != null)
                 {
                     // Percent of the stream sent, 0–100. For example, 1536 of 4096 gives 37.
-                    var progress = (int)Math.Min((((double)m_fileStream.Position / (double)m_fileStream.Length) * 100.0), 100.0);
+                    var progress = (int)Math.Min(((m_fileStream.Position / (double)m_fileStream.Length) * 100.0), 100.0);
                     if (Verbose)
                     {
                         Progress(this, new ProgressEventArgs((int)m_fileStream.Position, (int)m_fileStream.Length, string.Format("Transmitted data #{0} size {1} bytes", blockNumber, data.Length)));

@@ -993,7 +993,7 @@ namespace DordaVio.Toolset.Ethernet
 
                // For example, seconds = 1000 and milliseconds = 500 give the Unix epoch plus
                // 1000.5 s.
-               DateTime time = Time.UnixEpoch.AddSeconds(seconds + (((double)milliseconds) / (double)1000.0f));
+               DateTime time = Time.UnixEpoch.AddSeconds(seconds + (milliseconds / (double)1000.0f));
 
                // Set the data.
                foreach (Mapping mapping in m_clientMapping)

@@ -41,7 +41,7 @@ namespace DordaVio.Toolset.RemovableStorage.Formatter
 				DispatcherUnhandledException += App_DispatcherUnhandledException;
 				System.Threading.Tasks.TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
 				var errorBanner = MetadataSpecificApp.LoadImage(typeof(App).Assembly, @"Resources/Images/ErrorBanner.bmp");
-				ApplicationExceptionHelper.Create(ApplicationDetails.FullApplicationTitle, (ImageSource)errorBanner);
+				ApplicationExceptionHelper.Create(ApplicationDetails.FullApplicationTitle, errorBanner);
 			}
 
 			InitializeComponent();

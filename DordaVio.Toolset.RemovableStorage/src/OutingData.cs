@@ -187,7 +187,7 @@ namespace DordaVio.Toolset.RemovableStorage
                                 // Chunk ids run on past the end of the logger's chunk area and
                                 // wrap. For example, FirstDataChunkIndex 16, DataChunkCount 1000
                                 // and chunkId 2005 read slot 16 + 5 = 21.
-                                var dataChunkId = (UInt32)((UInt64)m_logger.FirstDataChunkIndex + chunkId % (UInt64)m_logger.DataChunkCount);
+                                var dataChunkId = (UInt32)(m_logger.FirstDataChunkIndex + chunkId % m_logger.DataChunkCount);
 
                                 var dataChunk = new OutingDataChunk(outing.ChunkSize, dataChunkId, outing.InitCode, reader);
 

@@ -25,7 +25,7 @@ namespace DordaVio.Toolset
 
             for (int index = 0; index < numCurrentChildren; index++)
             {
-                DependencyObject currentChildAsDependencyObject = VisualTreeHelper.GetChild(objectToSearch, index) as DependencyObject;
+                DependencyObject currentChildAsDependencyObject = VisualTreeHelper.GetChild(objectToSearch, index);
 
                 // Matches exact DependencyObjectType only; derived types do not match.
                 if (currentChildAsDependencyObject.DependencyObjectType == targetType)

@@ -35,7 +35,7 @@ namespace Qualefen.Chp.Communication
         {
             // Casting y to IDeviceInfo routes to the key's IDeviceInfo equality; two nulls are
             // equal, a null never equals a non-null.
-            return ((x != null) ? x.Equals((IDeviceInfo)y) : y == null);
+            return ((x != null) ? x.Equals(y) : y == null);
         }
 
         public int GetHashCode(AncillaryDeviceKey obj)

@@ -26,7 +26,7 @@ namespace Qualefen.Chp.Communication
         {
             // The cast to IDeviceInfo selects the IDeviceInfo equality overload; null equals only
             // null.
-            return ((x != null) ? x.Equals((IDeviceInfo)y) : y == null);
+            return ((x != null) ? x.Equals(y) : y == null);
         }
 
         public int GetHashCode(AuxiliaryDeviceInfo obj)

@@ -25,7 +25,7 @@ namespace Qualefen.Chp.Communication
         public bool Equals(DeviceInfo x, DeviceInfo y)
         {
             // Equality goes through the IDeviceInfo overload; both null count as equal.
-            return ((x != null) ? x.Equals((IDeviceInfo)y) : y == null);
+            return ((x != null) ? x.Equals(y) : y == null);
         }
 
         public int GetHashCode(DeviceInfo obj)

@@ -1079,7 +1079,7 @@ namespace Qualefen.Chp.FirmwareUpdate
                         m_operation.UpdateStep(UpdateFirmwareStep.TransferringFile);
                         // Capped at 1.0 because the loader can report more bytes than the file
                         // size. For example, 1100 of 1024 gives 1.0.
-                        m_operation.UpdateStepProportion(Math.Min(1.0, (double)e.Value / (double)e.Max));
+                        m_operation.UpdateStepProportion(Math.Min(1.0, e.Value / (double)e.Max));
                     }
                     break;
 
@@ -1088,7 +1088,7 @@ namespace Qualefen.Chp.FirmwareUpdate
                     {
                         AddLogEntry(Severity.Information, "Transferred {0} KB which is greater than file size {1} KB)", e.Value / 1024, e.Max / 1024);
                     }
-                    m_operation.UpdateStepProportion(Math.Min(1.0, (double)e.Value / (double)e.Max));
+                    m_operation.UpdateStepProportion(Math.Min(1.0, e.Value / (double)e.Max));
                     break;
 
                 default:

@@ -236,7 +236,7 @@ namespace DordaVio.CalTool.EthernetCodeLoader.ViewModels
 			// The bar starts at 10% and component progress fills the other 90%, assuming each
 			// component reports 0 to 1; for example two components at 1.0 and 0.0 give 0.10 + 0.90
 			// * 0.5 = 0.55. An empty component list divides by zero and gives NaN.
-			Progress = 0.10 + 0.90 * (m_components.Sum(componentVM => componentVM.Progress) / (double)m_components.Count);
+			Progress = 0.10 + 0.90 * (m_components.Sum(componentVM => componentVM.Progress) / m_components.Count);
 			switch (Operation.Step)
 			{
 				case UpdateFirmwareStep.BeforeInitialize:

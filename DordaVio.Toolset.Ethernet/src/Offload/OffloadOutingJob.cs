@@ -372,7 +372,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                         // before disposing the blob.
                         foreach (IOffloadBlob blob in m_blobs)
                         {
-                            ((IMarshalByRefObject)blob).GetLifetimeServiceAsILease()?.Register(m_sponsor);
+                            blob.GetLifetimeServiceAsILease()?.Register(m_sponsor);
                         }
                         Log.Add(Severity.Debug, m_source, "Created {0} offload blobs", m_blobs.Count);
 
@@ -1696,7 +1696,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                 // job once the blob is released.
                 foreach (IOffloadBlob blob in m_blobs)
                 {
-                    ((IMarshalByRefObject)blob).GetLifetimeServiceAsILease()?.Unregister(m_sponsor);
+                    blob.GetLifetimeServiceAsILease()?.Unregister(m_sponsor);
                     blob.Dispose();
                 }
                 m_blobs.Clear();

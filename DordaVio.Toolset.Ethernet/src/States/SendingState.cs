@@ -244,7 +244,7 @@ namespace DordaVio.Toolset.Ethernet.States
                     // does not touch it again.
                     try
                     {
-                        ((IDisposable)m_store).Dispose();
+                        m_store.Dispose();
                     }
                     finally
                     {

@@ -130,7 +130,7 @@ namespace DordaVio.Toolset.Ethernet.States
             string logMessage;
             // The operation held by the updater must be an UpdateFirmwareOperation, or this cast
             // throws InvalidCastException.
-            UpdateFirmwareOperation operation = (UpdateFirmwareOperation)m_firmwareUpdate.Operation;
+            UpdateFirmwareOperation operation = m_firmwareUpdate.Operation;
 
             if (operation.Payload != null)
             {

@@ -261,7 +261,7 @@ namespace DordaVio.Toolset.Setups.ViewModels.Streams
                             var newContent = (DecodeChannelContent)parent.Contents.Add (content.Name, PacketContentType.Channel);
                             newContent.Start = Content.Start;
                             newContent.Length = Content.Length;
-                            newContent.Default = ((double)content.Default);
+                            newContent.Default = content.Default;
                         }
                         // remove the old content
                         Remove ();

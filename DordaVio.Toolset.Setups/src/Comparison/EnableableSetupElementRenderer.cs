@@ -19,7 +19,7 @@ namespace DordaVio.Toolset.Setups.Comparison
          : base(element)
       {
          // Captured once at construction, so later changes to the element are not reflected.
-         IsEnabled = ((IIsEnabled)element).IsEnabled;
+         IsEnabled = element.IsEnabled;
       }
 
       #endregion

@@ -25,12 +25,12 @@ namespace DordaVio.Toolset.Setups.Constants
         /// OnChanged on the owning requirement.
         /// </summary>
         private static readonly SmartProperty<bool, ConstantRequirement> s_quantityConstraintApplies =
-            (SmartProperty<bool, ConstantRequirement>)CreateProperty<bool, ConstantRequirement>(requirement => requirement.QuantityConstraintApplies,
+            CreateProperty<bool, ConstantRequirement>(requirement => requirement.QuantityConstraintApplies,
                 new PersistedBooleanData<ConstantRequirement>(
                     (requirement, isQuantityUsed) => requirement.OnChanged(EventArgs.Empty)));
 
         private static readonly SmartProperty<Quantity, ConstantRequirement> s_quantity =
-          (SmartProperty<Quantity, ConstantRequirement>)CreateProperty<Quantity, ConstantRequirement>(requirement => requirement.Quantity,
+          CreateProperty<Quantity, ConstantRequirement>(requirement => requirement.Quantity,
               new EnumData<ConstantRequirement, Quantity>(
                   (requirement, quantity) => requirement.OnChanged(EventArgs.Empty)));
 

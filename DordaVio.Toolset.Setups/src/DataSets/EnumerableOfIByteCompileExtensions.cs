@@ -32,7 +32,7 @@ namespace DordaVio.Toolset.Setups.DataSets
             long length = 0;
             foreach (T item in items)
             {
-                IByteCompile byteCompile = (IByteCompile)item;
+                IByteCompile byteCompile = item;
                 length += byteCompile.GetCompiledLength();
             }
 

@@ -212,7 +212,7 @@ namespace DordaVio.Toolset.Setups.Leds
             // on later changes until a node is found.
             if( m_node == null && Parent != null )
             {
-                m_node = ((SetupElement)Parent).FindSetupNode<LedConfigurationNode>();
+                m_node = Parent.FindSetupNode<LedConfigurationNode>();
             }
 
             if (m_node != null)

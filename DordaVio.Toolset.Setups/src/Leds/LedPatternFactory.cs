@@ -88,7 +88,7 @@ namespace DordaVio.Toolset.Setups.Leds
             lock( s_patternCollectionLock )
             {
                 s_patternCollection = patternCollection;
-                pattern = (LedPattern)Import( reader );
+                pattern = Import( reader );
                 // Cleared so that Create returns null again outside an import.
                 s_patternCollection = null;
             }

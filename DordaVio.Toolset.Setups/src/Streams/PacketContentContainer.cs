@@ -297,7 +297,7 @@ namespace DordaVio.Toolset.Setups.Streams
             CreateProperty(
                 (PacketContentContainer packet) =>
                     packet.Contents,
-                (SmartPropertyData<PacketContentContainer, PacketContentCollection>)new PersistedCollectionData<PacketContentContainer, PacketContentCollection, PacketContent>(
+                new PersistedCollectionData<PacketContentContainer, PacketContentCollection, PacketContent>(
                     new PacketContentValidation()));
         #endregion
 

@@ -146,7 +146,7 @@ namespace DordaVio.Toolset.Shell.Devices
             {
                 if (codeFile.Dependencies != null)
                 {
-                    var depCodeFile = (CodeFile)codeFile;
+                    var depCodeFile = codeFile;
                     foreach (Dependency dependency in depCodeFile.Dependencies.Content)
                     {
 

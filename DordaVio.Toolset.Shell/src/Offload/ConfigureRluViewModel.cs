@@ -510,7 +510,7 @@ namespace DordaVio.Toolset.Shell.Offload
                 return Enumerable.Empty<string>();
             }
             // Errors are always stored as List<string>, so the cast does not produce null.
-            return errs as IEnumerable<string>;
+            return errs;
         }
 
         public event EventHandler<DataErrorsChangedEventArgs> ErrorsChanged;

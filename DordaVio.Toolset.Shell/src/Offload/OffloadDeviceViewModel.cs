@@ -257,7 +257,7 @@ namespace DordaVio.Toolset.Shell.Offload
             {
                 // The watch service is a remoting object; registering a sponsor keeps its lease
                 // from expiring while this view model holds it.
-                ILease lease = ((IMarshalByRefObject)m_watchService).GetLifetimeServiceAsILease();
+                ILease lease = m_watchService.GetLifetimeServiceAsILease();
                 if (null != lease)
                     lease.Register(m_sponsor);
             }
@@ -267,7 +267,7 @@ namespace DordaVio.Toolset.Shell.Offload
         {
             if (null != m_watchService)
             {
-                ILease lease = ((IMarshalByRefObject)m_watchService).GetLifetimeServiceAsILease();
+                ILease lease = m_watchService.GetLifetimeServiceAsILease();
                 if (null != lease)
                     lease.Unregister(m_sponsor);
                 m_watchService = null;

@@ -190,7 +190,7 @@ namespace DordaVio.Toolset.Shell.Setup
             {
                 using (new OverrideCursor(Cursors.Wait))
                 {
-                    ((ISetupNavigator)m_navigationService).NavigateTo(validationResult.SourceElement);
+                    m_navigationService.NavigateTo(validationResult.SourceElement);
                 }
             }
         }

@@ -918,8 +918,8 @@ namespace DordaVio.Toolset.Shell.Setup
             {
                 m_callback = callback;
 
-                ((IMarshalByRefObject)MetadataContext.Current
-                    .DiagnosticOptions).GetLifetimeServiceAsILease().Register(m_sponsor);
+                MetadataContext.Current
+                    .DiagnosticOptions.GetLifetimeServiceAsILease().Register(m_sponsor);
                 MetadataContext.Current.DiagnosticOptions.ShowDiagnosticResourcesChanged +=
                     new EventHandler(DiagnosticOptions_ShowDiagnosticResourcesChanged);
             }
@@ -948,8 +948,8 @@ namespace DordaVio.Toolset.Shell.Setup
                 {
                     MetadataContext.Current.DiagnosticOptions.ShowDiagnosticResourcesChanged -=
                         new EventHandler(DiagnosticOptions_ShowDiagnosticResourcesChanged);
-                    ((IMarshalByRefObject)MetadataContext.Current
-                        .DiagnosticOptions).GetLifetimeServiceAsILease().Unregister(m_sponsor);
+                    MetadataContext.Current
+                        .DiagnosticOptions.GetLifetimeServiceAsILease().Unregister(m_sponsor);
 
                     m_disposed = true;
                 }

@@ -2780,7 +2780,7 @@ namespace DordaVio.Toolset.Shell.Setup
         {
             if (setup != null && !m_parent.Tabs.Contains(setup))
             {
-                ((IDisposable)setup).Dispose();
+                setup.Dispose();
             }
         }
 

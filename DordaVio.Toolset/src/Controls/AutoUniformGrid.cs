@@ -57,7 +57,7 @@ namespace DordaVio.Toolset.Controls
                         // Columns is how many of the widest child fit, at least 1: 500 wide with a
                         // widest child of 120 gives 4 columns, and 10 children then need 3 rows.
                         Columns = Math.Max(1, (int)(constraint.Width / maxWidth));
-                        Rows = (int)Math.Ceiling((double)this.Children.Count / (double)this.Columns);
+                        Rows = (int)Math.Ceiling(this.Children.Count / (double)this.Columns);
 
                         // In one column every child is given the widest child's width and aligned
                         // left, so they line up.

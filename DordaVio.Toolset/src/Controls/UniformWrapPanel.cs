@@ -69,7 +69,7 @@ namespace DordaVio.Toolset.Controls {
                         // width is left at the widest child.
                         if ((columnCount>1)&&(columnCount<this.Children.Count)) {
                             //Widen width to fill available space
-                            width=availableSize.Width/(double)columnCount;
+                            width=availableSize.Width/columnCount;
                         }
                     }
                     // Written only on a change, because setting ItemWidth invalidates measure and
@@ -90,7 +90,7 @@ namespace DordaVio.Toolset.Controls {
                         var rowCount=(Int32)(availableSize.Height/height);
                         if ((rowCount>1)&&(rowCount<this.Children.Count)) {
                             //Heighten height to fill available space
-                            height=availableSize.Height/(double)rowCount;
+                            height=availableSize.Height/rowCount;
                         }
                     }
                     if (height!=ItemHeight) { ItemHeight=height; }

@@ -195,13 +195,13 @@ namespace DordaVio.Toolset.Offload
         /// <returns></returns>
         public IEnumerator<TimeSyncEntry> GetEnumerator()
         {
-            return (IEnumerator<TimeSyncEntry>)(m_items.GetEnumerator());
+            return m_items.GetEnumerator();
         }
 
         /// <see cref="GetEnumerator"/>
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return (IEnumerator)(m_items.GetEnumerator());
+            return m_items.GetEnumerator();
         }
 
         /// <summary>

@@ -225,7 +225,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Offload
             // non-empty and has no invalid path characters for Path.Combine to reject.
             if (CanApply)
             {
-                PreviewPath = Path.Combine(RootOffloadPath, OutingProperties.ExpandPath(RelativeOffloadPath, (OutingInformation)null));
+                PreviewPath = Path.Combine(RootOffloadPath, OutingProperties.ExpandPath(RelativeOffloadPath, null));
             }
             else
             {

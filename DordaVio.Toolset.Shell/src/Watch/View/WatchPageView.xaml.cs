@@ -119,14 +119,14 @@ namespace DordaVio.Toolset.Shell.Watch.View
                         // Now add back any of the saved watch points to the layout.
 
                         IEnumerable<LayoutAnchorable> controlsInLayout =
-                            anchorables.Where(la => !string.IsNullOrWhiteSpace(((LayoutContent)la).ContentId) && _watchPageViewModel.WatchControls.Any(wc => wc.ContentId == ((LayoutContent)la).ContentId));
+                            anchorables.Where(la => !string.IsNullOrWhiteSpace(la.ContentId) && _watchPageViewModel.WatchControls.Any(wc => wc.ContentId == la.ContentId));
 
                         // An anchorable whose ContentId matches more than one control makes
                         // SingleOrDefault throw; ContentIds are expected to be unique per view
                         // model.
                         foreach (LayoutAnchorable anchorableToAdd in controlsInLayout)
                         {
-                            ((LayoutContent)anchorableToAdd).Content = controlsToAdd.SingleOrDefault(view => ((IWatchControlViewModel)view.DataContext).ContentId == ((LayoutContent)anchorableToAdd).ContentId);
+                            anchorableToAdd.Content = controlsToAdd.SingleOrDefault(view => ((IWatchControlViewModel)view.DataContext).ContentId == anchorableToAdd.ContentId);
                         }
 
                         // Saved anchorables with no matching view model are hidden; the list is
@@ -144,7 +144,7 @@ namespace DordaVio.Toolset.Shell.Watch.View
 
                         // Controls that have no place in the saved layout are docked as new
                         // panels, for example a control added after the layout was saved.
-                        foreach (Control wc in controlsToAdd.Where(view => !anchorables.Any(la => ((LayoutContent)la).ContentId == ((IWatchControlViewModel)view.DataContext).ContentId)))
+                        foreach (Control wc in controlsToAdd.Where(view => !anchorables.Any(la => la.ContentId == ((IWatchControlViewModel)view.DataContext).ContentId)))
                         {
                             AddControlToLayout(wc);
                         }

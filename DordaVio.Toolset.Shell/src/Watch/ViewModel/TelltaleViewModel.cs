@@ -229,7 +229,7 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
 
         public bool Any()
         {
-            return EnumerableExtensions.Any((IEnumerable)m_values);
+            return EnumerableExtensions.Any(m_values);
         }
         #endregion
 

@@ -233,7 +233,7 @@ namespace DordaVio.Toolset.Telemetry.Service.DecodeEngines
             m_logSource = m_device.Id + " Connected PC Telemetry";
             // The port is cast from the device property to an int, which the IPEndPoint
             // constructor checks against the valid port range.
-            RequestEndPoint = new IPEndPoint(Address, (int)m_device.ConnectedPCTelemetryRequestPort);
+            RequestEndPoint = new IPEndPoint(Address, m_device.ConnectedPCTelemetryRequestPort);
         }
 
         #endregion Connected PC Data

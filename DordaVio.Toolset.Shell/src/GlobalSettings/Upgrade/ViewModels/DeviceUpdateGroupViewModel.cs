@@ -91,12 +91,12 @@ public sealed class DeviceUpdateGroupViewModel : DisposableNotifyPropertyChanged
                 yield return String.Format(UpgradeResources.XFirmwareUpdates, firmwareUpdateCount);
             }
 
-            if (EnumerableExtensions.Any((IEnumerable)Group.Setups))
+            if (EnumerableExtensions.Any(Group.Setups))
             {
                 yield return String.Format(UpgradeResources.XSetups, Group.Setups.Count);
             }
 
-            if (EnumerableExtensions.Any((IEnumerable)Group.MergeFiles))
+            if (EnumerableExtensions.Any(Group.MergeFiles))
             {
                 yield return String.Format(UpgradeResources.XMergeFiles, Group.MergeFiles.Count);
             }

@@ -522,31 +522,31 @@ namespace DordaVio.Toolset.Shell.Setup.Comparison.ViewModels
             // Matching is by display name and is case-sensitive, and every pair must implement
             // IHasDisplayName or the cast throws.
             m_properties = properties
-                .Where(p => !s_hiddenProperties.Contains(((IHasDisplayName) p).DisplayName))
+                .Where(p => !s_hiddenProperties.Contains(p.DisplayName))
                 .ToList();
 
             // FirstOrDefault leaves a member null when the factory made no entry of that name, and
             // the members that read these check for null.
             Name = properties.FirstOrDefault(p =>
-                ((IHasDisplayName) p).DisplayName.Equals(s_name, StringComparison.Ordinal));
+                p.DisplayName.Equals(s_name, StringComparison.Ordinal));
 
             CanMerge = properties.FirstOrDefault(p =>
-                ((IHasDisplayName) p).DisplayName.Equals(s_canMerge, StringComparison.Ordinal));
+                p.DisplayName.Equals(s_canMerge, StringComparison.Ordinal));
 
             Hash = properties.FirstOrDefault(p =>
-                ((IHasDisplayName) p).DisplayName.Equals(s_hash, StringComparison.Ordinal));
+                p.DisplayName.Equals(s_hash, StringComparison.Ordinal));
 
             IsLocked = properties.FirstOrDefault(p =>
-                ((IHasDisplayName) p).DisplayName.Equals(s_isLocked, StringComparison.Ordinal));
+                p.DisplayName.Equals(s_isLocked, StringComparison.Ordinal));
 
             ManufacturerStatus = properties.FirstOrDefault(p =>
-                ((IHasDisplayName) p).DisplayName.Equals(s_manufacturerStatus, StringComparison.Ordinal));
+                p.DisplayName.Equals(s_manufacturerStatus, StringComparison.Ordinal));
 
             Uri = properties.FirstOrDefault(p =>
-                ((IHasDisplayName) p).DisplayName.Equals(s_uri, StringComparison.Ordinal));
+                p.DisplayName.Equals(s_uri, StringComparison.Ordinal));
 
             CanAddChildren = properties.FirstOrDefault(p =>
-                ((IHasDisplayName) p).DisplayName.Equals(s_canAddChildren, StringComparison.Ordinal));
+                p.DisplayName.Equals(s_canAddChildren, StringComparison.Ordinal));
         }
 
         private void InitializeState()
@@ -613,12 +613,12 @@ namespace DordaVio.Toolset.Shell.Setup.Comparison.ViewModels
         {
             foreach (var p in Properties)
             {
-                ((ISwappable) p).Swap();
+                p.Swap();
             }
 
             foreach (var c in Children)
             {
-                ((ISwappable) c).Swap();
+                c.Swap();
             }
 
             Swap(Name, s_nameChanged);
@@ -676,7 +676,7 @@ namespace DordaVio.Toolset.Shell.Setup.Comparison.ViewModels
         {
             if (viewModel != null)
             {
-                ((ISwappable) viewModel).Swap();
+                viewModel.Swap();
                 OnPropertyChanged(propertyChangedEventArgs);
             }
         }
