@@ -33,8 +33,8 @@ namespace Qualefen.Chp.Communication
 
         public bool Equals(AncillaryDeviceKey x, AncillaryDeviceKey y)
         {
-            // Casting y to IDeviceInfo routes to the key's IDeviceInfo equality; two nulls are
-            // equal, a null never equals a non-null.
+            // Equality goes through the key's IDeviceInfo equality; two nulls are equal, a null
+            // never equals a non-null.
             return ((x != null) ? x.Equals(y) : y == null);
         }
 

@@ -24,8 +24,7 @@ namespace Qualefen.Chp.Communication
 
         public bool Equals(AuxiliaryDeviceInfo x, AuxiliaryDeviceInfo y)
         {
-            // The cast to IDeviceInfo selects the IDeviceInfo equality overload; null equals only
-            // null.
+            // Equality goes through the IDeviceInfo overload; null equals only null.
             return ((x != null) ? x.Equals(y) : y == null);
         }
 

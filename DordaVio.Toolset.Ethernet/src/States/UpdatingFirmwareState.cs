@@ -128,8 +128,6 @@ namespace DordaVio.Toolset.Ethernet.States
                 throw new ArgumentNullException("message");
 
             string logMessage;
-            // The operation held by the updater must be an UpdateFirmwareOperation, or this cast
-            // throws InvalidCastException.
             UpdateFirmwareOperation operation = m_firmwareUpdate.Operation;
 
             if (operation.Payload != null)

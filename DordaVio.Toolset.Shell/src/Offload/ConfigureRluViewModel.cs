@@ -509,7 +509,6 @@ namespace DordaVio.Toolset.Shell.Offload
             {
                 return Enumerable.Empty<string>();
             }
-            // Errors are always stored as List<string>, so the cast does not produce null.
             return errs;
         }
 

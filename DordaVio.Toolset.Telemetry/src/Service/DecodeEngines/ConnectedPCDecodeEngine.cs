@@ -231,8 +231,7 @@ namespace DordaVio.Toolset.Telemetry.Service.DecodeEngines
             source.Name = m_device.GetShortId(null);
             source.Location = m_device.NetworkAddress.ToString();
             m_logSource = m_device.Id + " Connected PC Telemetry";
-            // The port is cast from the device property to an int, which the IPEndPoint
-            // constructor checks against the valid port range.
+            // The IPEndPoint constructor checks the device's port against the valid port range.
             RequestEndPoint = new IPEndPoint(Address, m_device.ConnectedPCTelemetryRequestPort);
         }
 

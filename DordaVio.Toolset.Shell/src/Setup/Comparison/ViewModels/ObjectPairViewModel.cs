@@ -519,8 +519,7 @@ namespace DordaVio.Toolset.Shell.Setup.Comparison.ViewModels
                 propertyPairFactory.Create(sourceObject, targetObject);
 
             // Hidden entries are still reachable through the dedicated members assigned below.
-            // Matching is by display name and is case-sensitive, and every pair must implement
-            // IHasDisplayName or the cast throws.
+            // Matching is by display name and is case-sensitive.
             m_properties = properties
                 .Where(p => !s_hiddenProperties.Contains(p.DisplayName))
                 .ToList();
