@@ -106,11 +106,7 @@ namespace DordaVio.Toolset.NetworkConfiguration
                 catch (FileNotFoundException)
                 {
                 }
-                catch (EndOfStreamException ex)
-                {
-                    Log.Add(Severity.Error, s_source, "Persistence file could not be read. Details: {0}.", ex.Message);
-                }
-                catch (SerializationException ex)
+                catch (Exception ex) when (ex is EndOfStreamException || ex is SerializationException)
                 {
                     Log.Add(Severity.Error, s_source, "Persistence file could not be read. Details: {0}.", ex.Message);
                 }
