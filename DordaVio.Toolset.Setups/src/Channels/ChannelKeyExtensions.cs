@@ -80,7 +80,7 @@ namespace DordaVio.Toolset.Setups.Channels
                         var providerKey = new ChannelKey(channelName);
                         // Only consider processed keys; ignore recursions.
                         // We could potentially run into an endless recursion otherwise when a function input is used as input.
-                        if (!visited.Any(visitedKey => ResourceKeyComparer<ChannelKey>.Default.Equals(visitedKey, providerKey)))
+                        if (!visited.Contains(providerKey, ResourceKeyComparer<ChannelKey>.Default))
                         {
                             visited.Add(providerKey);
                             if (IsConsumedAtSpeedExcludingType<TExclude>(providerKey, consumer.Setup.GetResourceConsumers(providerKey), highSpeed, visited))
@@ -147,7 +147,7 @@ namespace DordaVio.Toolset.Setups.Channels
 
                         // Only consider processed keys; ignore recursions.
                         // We could potentially run into an endless recursion otherwise when a function input is used as input.
-                        if (visited.Any(visitedKey => ResourceKeyComparer<ChannelKey>.Default.Equals(visitedKey, providerKey)) || !IsConsumedBy(providerKey, consumer.Setup.GetResourceConsumers(providerKey), predicate, visited))
+                        if (visited.Contains(providerKey, ResourceKeyComparer<ChannelKey>.Default) || !IsConsumedBy(providerKey, consumer.Setup.GetResourceConsumers(providerKey), predicate, visited))
                         {
                             break;
                         }
@@ -205,7 +205,7 @@ namespace DordaVio.Toolset.Setups.Channels
                     var providerKey = new ChannelKey(((Resource)nodeProvider).Name);
                     // Only consider processed keys; ignore recursions.
                     // We could potentially run into an endless recursion otherwise when a function input is used as input.
-                    if (!visited.Any(visitedKey => ResourceKeyComparer<ChannelKey>.Default.Equals(visitedKey, providerKey)) && IsConsumedBy<T>(providerKey, consumer.Setup.GetResourceConsumers(providerKey), visited))
+                    if (!visited.Contains(providerKey, ResourceKeyComparer<ChannelKey>.Default) && IsConsumedBy<T>(providerKey, consumer.Setup.GetResourceConsumers(providerKey), visited))
                     {
                         result = true;
                         break;
