@@ -418,17 +418,18 @@ namespace DordaVio.Toolset.Shell.Watch.Service
         /// </summary>
         void OnUpdateWatchServiceChannelSubscriptions()
         {
-            // check to see anything to do
-            if (m_watchService != null && (m_channelsToSubscribe.Any() || m_channelsToUnsubscribe.Any()))
+            // check to see anything to do; with no watch service yet, only the requests are
+            // tracked, for when one is assigned
+            if (m_channelsToSubscribe.Any() || m_channelsToUnsubscribe.Any())
             {
                 // wrap in a WatchService change scope to achieve the desired result
-                using (m_watchService.GetChangeScope())
+                using (m_watchService?.GetChangeScope())
                 {
                     // first, remove the watch subscriptions - avoids resends of data when valid channels are re-added (and there are duplicates in the existing and removal lists)
                     if (m_channelsToUnsubscribe.Any())
                     {
                         // unsubscribe to the watch service
-                        m_watchService.Unsubscribe(m_channelsToUnsubscribe.Cast<IWatchClient>().ToList());
+                        m_watchService?.Unsubscribe(m_channelsToUnsubscribe.Cast<IWatchClient>().ToList());
 
                         // remove from the list
                         foreach (WatchChannel channel in m_channelsToUnsubscribe)
@@ -443,7 +444,7 @@ namespace DordaVio.Toolset.Shell.Watch.Service
                     if (m_channelsToSubscribe.Any())
                     {
                         // subscribe to the watch service
-                        m_watchService.Subscribe(m_channelsToSubscribe.Cast<IWatchClient>().ToList());
+                        m_watchService?.Subscribe(m_channelsToSubscribe.Cast<IWatchClient>().ToList());
 
                         // update the current list of subscriptions to match this
                         foreach (WatchChannel channel in m_channelsToSubscribe)
@@ -460,23 +461,6 @@ namespace DordaVio.Toolset.Shell.Watch.Service
                     } // if
                 } // using
             } // if
-            else if (m_watchService == null)
-            {
-                // no watch service yet, so track the requests for when one is assigned
-                foreach (WatchChannel channel in m_channelsToUnsubscribe)
-                {
-                    m_currentWatchChannels.Remove(channel);
-                } // foreach
-
-                foreach (WatchChannel channel in m_channelsToSubscribe)
-                {
-                    // check the channel not already present
-                    if (m_currentWatchChannels.Contains(channel) == false)
-                    {
-                        m_currentWatchChannels.Add(channel);
-                    } // if
-                } // foreach
-            } // else if
 
             // reset the scope
             m_inScope = false;
