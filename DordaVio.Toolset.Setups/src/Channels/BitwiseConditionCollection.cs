@@ -14,11 +14,12 @@ namespace DordaVio.Toolset.Setups.Channels
     where TSetupElement : SetupElement
   {
     /// <summary>
-    /// The persisted type identifiers are written into saved data, so changing either value makes
+    /// The persisted type identifiers are written into saved data, so changing any value makes
     /// existing files unreadable.
     /// </summary>
     private static readonly Guid s_simpleBitwiseConditionType = new Guid("{5D2FEFC3-697A-4282-B621-9A5A4B9F901F}");
     private static readonly Guid s_compundBitwiseConditionType = new Guid("{E2623B5A-0156-43FF-9B23-B584536829FC}");
+    private static readonly Guid s_thresholdConditionType = new Guid("{BBAF9E1C-508B-46AD-B16C-989250E252A9}");
 
     internal BitwiseConditionCollection(Action<NotifyCollectionChangedEventArgs> onCollectionChanged)
       : base(false, onCollectionChanged)
@@ -60,9 +61,6 @@ namespace DordaVio.Toolset.Setups.Channels
             result = new SimpleBitwiseCondition();
             break;
 
-          // Threshold conditions can be created here, but CreateItem and GetPersistenceType only
-          // know simple and compound conditions, so persisting a collection holding one throws
-          // NotSupportedException.
           case BitwiseConditionType.Threshold:
             result = new ThresholdCondition();
             break;
@@ -88,7 +86,7 @@ namespace DordaVio.Toolset.Setups.Channels
     {
       BitwiseCondition result;
 
-      // Only the two persisted identifiers are recognized; any other identifier in the stream is
+      // Only the three persisted identifiers are recognized; any other identifier in the stream is
       // treated as invalid data.
       if (type == s_simpleBitwiseConditionType)
       {
@@ -97,6 +95,10 @@ namespace DordaVio.Toolset.Setups.Channels
       else if (type == s_compundBitwiseConditionType)
       {
         result = new CompoundBitwiseCondition();
+      }
+      else if (type == s_thresholdConditionType)
+      {
+        result = new ThresholdCondition();
       }
       else
       {
@@ -125,6 +127,10 @@ namespace DordaVio.Toolset.Setups.Channels
       else if (condition is CompoundBitwiseCondition)
       {
         result = s_compundBitwiseConditionType;
+      }
+      else if (condition is ThresholdCondition)
+      {
+        result = s_thresholdConditionType;
       }
       else
       {

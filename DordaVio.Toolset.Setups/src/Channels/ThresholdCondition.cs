@@ -47,7 +47,7 @@ namespace DordaVio.Toolset.Setups.Channels
 					parameter
 				);
 
-			s_threshold = SetupElement.CreateProperty(getThreshold, new SmartPropertyData<ThresholdCondition, Value>(
+			s_threshold = SetupElement.CreateProperty(getThreshold, new SetupElementData<ThresholdCondition, Value>(
 				(condition, value) => condition.OnThresholdChanged(EventArgs.Empty)
 			));
 

@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using DordaVio.Toolset.Setups.Channels;
+using Xunit;
+
+namespace DordaVio.Toolset.Setups.Tests
+{
+    /// <summary>A device module of the test device: a node holding one math bit field channel, saved with the setup.</summary>
+    public sealed class BitFieldModule : DeviceModule
+    {
+        public override SetupNode Create() => new BitFieldNode();
+    }
+
+    /// <summary>A node holding one math bit field channel, saved with the setup.</summary>
+    public sealed class BitFieldNode : PersistableSetupNode
+    {
+        private static readonly Guid s_nodeType = new Guid("{2E8B4C13-7A5D-4F60-9B21-C3D4E5F60718}");
+        private static readonly SmartProperty<MathBitFieldChannel, BitFieldNode> s_channel =
+            CreateProperty<MathBitFieldChannel, BitFieldNode>(node => node.Channel, new SetupElementData<BitFieldNode, MathBitFieldChannel>());
+
+        public BitFieldNode()
+        {
+            s_channel.SetValue(this, new MathBitFieldChannel { Name = "Flags" });
+        }
+
+        public MathBitFieldChannel Channel => s_channel.GetValue(this);
+
+        protected override string GetLocalizedName() => "Bit fields";
+
+        protected override Guid NodeType => s_nodeType;
+
+        protected override void Deserialize(BinaryReader reader)
+        {
+            base.Deserialize(reader);
+            s_channel.Read(this, reader);
+        }
+
+        protected override void Serialize(BinaryWriter writer)
+        {
+            base.Serialize(writer);
+            s_channel.Write(this, writer);
+        }
+    }
+
+    public class ChannelsAndComparisonTests : IDisposable
+    {
+        private readonly List<string> m_files = new List<string>();
+
+        private string NewFileName()
+        {
+            var fileName = Path.Combine(Path.GetTempPath(), "Setup-" + Guid.NewGuid().ToString("N") + ".toolset");
+            m_files.Add(fileName);
+            return fileName;
+        }
+
+        public void Dispose()
+        {
+            foreach (var file in m_files.Where(File.Exists))
+                File.Delete(file);
+        }
+
+        private static Device BitFieldDevice()
+        {
+            var device = TestDevice.Create();
+            device.Modules.Add(new BitFieldModule());
+            return device;
+        }
+
+        private static BitFieldNode BitFields(Setup setup) => setup.SetupNodes.OfType<BitFieldNode>().Single();
+
+        private static MathBitFieldEntry AddEntry(MathBitFieldChannel channel, string name, MathBitFieldEntryEvaluationType evaluationType)
+        {
+            var entry = (MathBitFieldEntry)channel.BitFields.Add(name).Entries.Add(name, 1, System.Windows.Media.Colors.LightGray);
+            entry.EvaluationType = evaluationType;
+            return entry;
+        }
+
+        [Fact]
+        public void ABitFieldConditionOfTheThresholdTypeIsSaved()
+        {
+            using (var package = new SetupPackage(NewFileName(), BitFieldDevice()))
+            {
+                var evaluator = (BitwiseEvaluator)AddEntry(BitFields(package.Setup).Channel, "Hot", MathBitFieldEntryEvaluationType.Bitwise).Evaluator;
+                ((ThresholdCondition)evaluator.Conditions.Add(BitwiseConditionType.Threshold)).Channel = new ChannelKey("a");
+
+                package.SaveToCurrentPackage();
+
+                Assert.False(package.Setup.HasUnsavedChanges);
+            }
+        }
+    }
+}
