@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using DordaVio.Calibration;
 using DordaVio.Toolset.Setups.Channels;
 using Xunit;
+using MathNode = DordaVio.Toolset.Setups.Nodes.MathNode;
 
 namespace DordaVio.Toolset.Setups.Tests
 {
@@ -88,6 +91,26 @@ namespace DordaVio.Toolset.Setups.Tests
                 package.SaveToCurrentPackage();
 
                 Assert.False(package.Setup.HasUnsavedChanges);
+            }
+        }
+
+        [Fact]
+        public void ABitFieldWithNoEvaluatorYetIsLeftOutOfTheChannelsCalculation()
+        {
+            using (var package = new SetupPackage(NewFileName(), BitFieldDevice()))
+            {
+                package.Setup.SetupNodes.OfType<MathNode>().Single().Channels.Add("a", MathNode.MathChannelType).Function.Equation = "1.5";
+                var channel = BitFields(package.Setup).Channel;
+                var evaluator = (ThresholdEvaluator)AddEntry(channel, "Hot", MathBitFieldEntryEvaluationType.Threshold).Evaluator;
+                evaluator.Channel = new ChannelKey("a");
+                AddEntry(channel, "Edited", MathBitFieldEntryEvaluationType.None);
+
+                using (var record = new PcodeRecord(channel.Name, null, ((IMathNodeProvider)channel).GetEvaluationTree()))
+                {
+                    var dependencies = new StringCollection();
+                    record.GetDependencies(ref dependencies);
+                    Assert.Equal(new[] { "a" }, dependencies.Cast<string>());
+                }
             }
         }
     }

@@ -449,8 +449,11 @@ namespace DordaVio.Toolset.Setups.Channels
                 }
 
                 // Fields are combined with a bitwise OR, so they are assumed to occupy disjoint
-                // bits.
-                rootNode = rootNode == null ? bitFieldNode : new BinaryNode(rootNode, bitFieldNode, MathOperator.BitwiseOr);
+                // bits. A field with no entry that has an evaluator is left out.
+                if (bitFieldNode != null)
+                {
+                    rootNode = rootNode == null ? bitFieldNode : new BinaryNode(rootNode, bitFieldNode, MathOperator.BitwiseOr);
+                }
             }
 
             return rootNode ?? new ConstNode(0);
