@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using DordaVio.Calibration;
 using DordaVio.Toolset.Setups.Channels;
+using DordaVio.Toolset.Setups.Streams;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using MathNode = DordaVio.Toolset.Setups.Nodes.MathNode;
 
@@ -111,6 +113,24 @@ namespace DordaVio.Toolset.Setups.Tests
                     record.GetDependencies(ref dependencies);
                     Assert.Equal(new[] { "a" }, dependencies.Cast<string>());
                 }
+            }
+        }
+
+        [Fact]
+        public void ACanPacketIsRenderedForComparisonWithItsIdentifier()
+        {
+            var device = TestDevice.Create();
+            device.Modules.Add(new CanModule());
+            device.Modules.Add(new StreamsModule());
+            using (var package = new SetupPackage(NewFileName(), device))
+            {
+                var stream = new CanStream(IOStreamDirection.Decode) { CanPort = new CanPorts.CanPortKey(CanModule.PortName), BaudRate = 500000 };
+                stream.Packets.Add("Inputs");
+                package.Setup.SetupNodes.OfType<StreamsNode>().Single().Streams.Add(stream);
+
+                var rendered = JToken.FromObject(package.Setup.GenerateSetupRenderer().Nodes);
+
+                Assert.Contains(rendered.SelectTokens("$..PacketId"), token => token.ToString().StartsWith("0x", StringComparison.Ordinal));
             }
         }
     }

@@ -159,7 +159,7 @@ namespace DordaVio.Toolset.Setups.Comparison {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to 0x{0:X} {1}}.
+        ///   Looks up a localized string similar to 0x{0:X} {1}.
         /// </summary>
         public static string CanPacketIDFormat {
             get {
