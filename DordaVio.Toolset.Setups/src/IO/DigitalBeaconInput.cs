@@ -546,17 +546,18 @@ namespace DordaVio.Toolset.Setups.IO
 			// follow the input's name.
 			base.OnPreviewNameChanged( e );
 
+			string rawLeadingEdgeTimeName = InputNames.ConstructRawLeadingEdgeTimeName( Name );
+			string rawPulseDurationName = InputNames.ConstructRawPulseDurationName( Name );
+			// The key fields are replaced before any channel is renamed. The calibrated channels
+			// read their raw key through these fields when their rename refreshes their input.
+			m_rawLeadingEdgeTimeChannelKey = new ChannelKey( rawLeadingEdgeTimeName );
+			m_rawPulseDurationChannelKey = new ChannelKey( rawPulseDurationName );
+
 			RenameChannel( SignalLevel, InputNames.ConstructSignalLevelName( Name ), s_signalLevelRequirement );
 			RenameChannel( TrailingEdgeCount, InputNames.ConstructTrailingEdgeCountName( Name ), s_trailingEdgeCountRequirement );
 			RenameChannel( LeadingEdgeTime, InputNames.ConstructLeadingEdgeTimeName( Name ), s_leadingEdgeTimeRequirement );
 			RenameChannel( PulseDuration, InputNames.ConstructPulseDurationName( Name ), s_pulseDurationRequirement );
 
-			string rawLeadingEdgeTimeName = InputNames.ConstructRawLeadingEdgeTimeName( Name );
-			string rawPulseDurationName = InputNames.ConstructRawPulseDurationName( Name );
-			// The key fields are replaced before the raw channels are renamed. The calibrated
-			// channels read their raw key through these fields.
-			m_rawLeadingEdgeTimeChannelKey = new ChannelKey( rawLeadingEdgeTimeName );
-			m_rawPulseDurationChannelKey = new ChannelKey( rawPulseDurationName );
 			// Raw channels carry no requirement property, so null is passed and only the name
 			// changes.
 			RenameChannel( RawLeadingEdgeTimeValue, rawLeadingEdgeTimeName, null );
