@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using DordaVio.Calibration;
 using DordaVio.Toolset.Setups.Channels;
+using DordaVio.Toolset.Setups.Comparison;
 using DordaVio.Toolset.Setups.Streams;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -114,6 +115,15 @@ namespace DordaVio.Toolset.Setups.Tests
                     Assert.Equal(new[] { "a" }, dependencies.Cast<string>());
                 }
             }
+        }
+
+        [Fact]
+        public void AValueOfARealQuantityIsFormattedWithItsUnit()
+        {
+            TestDevice.EnsureMetadata();
+            var value = new Value(DataType.F32, Quantity.Voltage) { Contents = 2.5 };
+
+            Assert.EndsWith(" " + UnitsDatabase.Instance.UnitAbbr(Quantity.Voltage, value.Unit), ComparisonFormatter.Format(value));
         }
 
         [Fact]

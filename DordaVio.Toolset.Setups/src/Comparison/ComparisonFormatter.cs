@@ -74,9 +74,9 @@ namespace DordaVio.Toolset.Setups.Comparison
                 formattedValue = ComparisonResources.Error;
             }
 
-            // The unit is added only when a user unit is supplied. Even a non-unitless quantity
-            // shows no unit when the user unit is empty.
-            if (!string.IsNullOrEmpty(userUnit))
+            // The unit is added for a real quantity, or for a unitless one when a user unit is
+            // supplied, as the name overload does.
+            if (value.Quantity != Quantity.None || !string.IsNullOrEmpty(userUnit))
             {
                 formattedValue = string.Format(CultureInfo.CurrentCulture, "{0} {1}", formattedValue, Format(value.Quantity, value.Unit, userUnit));
             }
@@ -98,7 +98,7 @@ namespace DordaVio.Toolset.Setups.Comparison
                 throw new ArgumentNullException("value");
             }
 
-            // An empty user unit means the number is formatted without any unit.
+            // With an empty user unit, only a real quantity's unit is shown.
             return Format(value, string.Empty);
         }
 
