@@ -19,7 +19,7 @@ namespace DordaVio.Toolset.Setups.Streams
     public class StreamsNode : PersistableSetupNode, IStreamsNode
     {
         /// <summary>
-        /// Written after the base data on save and read back before it on load; files with a higher
+        /// Written after the base data on save and read back after it on load; files with a higher
         /// version are rejected by Deserialize.
         /// </summary>
         private const int s_currentVersion = 1;
@@ -81,8 +81,9 @@ namespace DordaVio.Toolset.Setups.Streams
         [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0", Justification = "Its already checked.")]
         protected override void Deserialize(BinaryReader reader)
         {
-            // The version is read before the base data here, while Serialize writes it after the
-            // base data; both sides must change together or files will not round-trip.
+            // The version is read after the base data, as Serialize writes it; both sides must
+            // change together or files will not round-trip.
+            base.Deserialize(reader);
             int version = reader.ReadInt32();
 
             if (version > s_currentVersion)
@@ -92,7 +93,6 @@ namespace DordaVio.Toolset.Setups.Streams
 
             // Version 1 and any lower value read the same layout; only values above
             // s_currentVersion fail.
-            base.Deserialize(reader);
             s_streams.Read(this, reader);
         }
 
