@@ -261,10 +261,10 @@ namespace DordaVio.Lin
                                             ThrowError(line.LineNumber, LdfResources.Error_InvalidXValue, "array signal size");
                                         }
 
-                                        // Each byte is parsed on its own. The bytes are never
-                                        // trimmed, because the regex permits whitespace only after
-                                        // values.
-                                        var bytes = regExMatch.Groups["arrayInitValue"].Value.Split(',').Select(v => ValueParser.ParseByte(line.LineNumber, v)).ToArray();
+                                        // Each byte is parsed on its own. The bytes are trimmed,
+                                        // because the regex permits whitespace after values and
+                                        // after each comma.
+                                        var bytes = regExMatch.Groups["arrayInitValue"].Value.Split(',').Select(v => ValueParser.ParseByte(line.LineNumber, v.Trim())).ToArray();
                                         foreach (var b in bytes)
                                         {
                                             // Array bytes are packed with the first byte most

@@ -80,6 +80,14 @@ Schedule_tables {
 		}
 
 		[Fact]
+		public void ArrayInitialValueIsPackedFromItsHexBytes()
+		{
+			var file = LdfParser.Parse(Write(s_ldf.Replace("  Lock: 1, 0, Door, Ecu;", "  Lock: 1, 0, Door, Ecu;\n  Serial: 16, {0x12, 0x34}, Ecu, Door;")));
+
+			Assert.Equal(0x1234UL, file.Signals["Serial"].InitialValue);
+		}
+
+		[Fact]
 		public void ErrorLineIsReportedWithItsNumber()
 		{
 			// The second frame names a publisher that is not a node (line 20).
