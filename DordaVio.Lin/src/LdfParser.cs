@@ -274,7 +274,7 @@ namespace DordaVio.Lin
                                         }
                                     }
 
-                                    signal = new LdfSignal(name, LdfSignalType.Scalar, size, initValue, publishedBy, subscribedBy);
+                                    signal = new LdfSignal(name, regExMatch.Groups["scalarInitValue"].Success ? LdfSignalType.Scalar : LdfSignalType.Array, size, initValue, publishedBy, subscribedBy);
 
                                     file.Signals.Add(name, signal);
                                 }

@@ -88,6 +88,14 @@ Schedule_tables {
 		}
 
 		[Fact]
+		public void SignalWithABracedInitialValueIsAnArray()
+		{
+			var file = LdfParser.Parse(Write(s_ldf.Replace("  Lock: 1, 0, Door, Ecu;", "  Lock: 1, 0, Door, Ecu;\n  Serial: 16, {18, 52}, Ecu, Door;")));
+
+			Assert.Equal(LdfSignalType.Array, file.Signals["Serial"].SignalType);
+		}
+
+		[Fact]
 		public void ErrorLineIsReportedWithItsNumber()
 		{
 			// The second frame names a publisher that is not a node (line 20).
