@@ -37,7 +37,17 @@ namespace DordaVio.DataAccess
 
 		private void DelayFree()
 		{
+			// The reader goes first and the native forwarder last, so nothing is passed on to a
+			// deleted forwarder.
+			if ( m_reader != null ) {
+				m_reader.Dispose();
+				m_reader = null;
+			}
 			FreeServer();
+			if ( m_pForwarder != null ) {
+				CRTTelemetryForwarder.Delete( m_pForwarder );
+				m_pForwarder = null;
+			}
 		}
 
 		private void FreeServer()

@@ -51,6 +51,14 @@ public unsafe struct CRTTelemetryForwarder
 	{
 		Engine.SetOutput(pProvider == null ? null : pProvider->Engine);
 	}
+
+	public static void Delete(CRTTelemetryForwarder* pForwarder)
+	{
+		if (pForwarder != null)
+		{
+			NativeHandle.Free(pForwarder);
+		}
+	}
 }
 
 /// <summary>

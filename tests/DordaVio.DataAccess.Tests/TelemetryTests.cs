@@ -85,6 +85,25 @@ namespace DordaVio.DataAccess.Tests
 			});
 		}
 
+		[Fact]
+		public void DisposingAForwarderReleasesItsReader()
+		{
+			Sta.Run(() =>
+			{
+				int upstreamPort = FreePort();
+				using (TelemetryServer server = new TelemetryServer(upstreamPort))
+				{
+					RTReader forwarded;
+					using (TelemetryForwarder forwarder = new TelemetryForwarder(DirectConnectionRTReaderSettings.Default, "127.0.0.1", (ushort)upstreamPort, null))
+					{
+						forwarded = forwarder.GetReader();
+					}
+
+					Assert.Throws<ObjectDisposedException>(() => forwarded.RequestChannels(new[] { "Speed" }));
+				}
+			});
+		}
+
 		private static TelemetrySetup NewSetup()
 		{
 			TelemetrySetup setup = new TelemetrySetup(new PdsOutingInformation { Location = "Silverstone" }, true);
