@@ -404,10 +404,9 @@ namespace DordaVio.Toolset.Ethernet.Send
 		{
 			// Log the attempt
 			AddLogEntry(Severity.Debug, "Sending {0} message attempt {1}/{2}", loggedMessageName, attempt, maxAttempts);
-			// The result starts as Success, but a timeout caught below leaves it unchanged, so a
-			// timed-out attempt before the last one is returned as Success and ends the retry
-			// loop.
-			SocketHandlerResult results = SocketHandlerResult.Success;
+			// The result starts as Failure, so a timed-out attempt before the last one, caught
+			// below, is returned as Failure and the retry loop tries again.
+			SocketHandlerResult results = SocketHandlerResult.Failure;
 
 			// Reset home the position of the serialised memory stream
 			message.Seek(0, SeekOrigin.Begin);
