@@ -477,7 +477,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
         {
             bool downloadCanceled = false;
 
-            foreach (OffloadOutingJob job in m_offloadJobs)
+            foreach (OffloadOutingJob job in m_offloadJobs.ToList())
             {
                 // Jobs are waited for in list order, primary first. Each wait ends when that job's
                 // offload is underway or the job is cancelled.
@@ -507,7 +507,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
                             bool outingDecoded = false;
                             int baseOffloadProgress = 0;
 
-                            foreach (OffloadOutingJob job in m_offloadJobs)
+                            foreach (OffloadOutingJob job in m_offloadJobs.ToList())
                             {
                                 // Only the primary creates the file, and it is always first in the
                                 // list, so the file exists before any secondary adds data to it.
@@ -650,7 +650,7 @@ namespace DordaVio.Toolset.Ethernet.Offload
             // Each device only has one setup / metadata contained within that device's PC private store
             List<IDevice> devicesAdded = new List<IDevice>();
 
-            foreach (OffloadOutingJob job in m_offloadJobs)
+            foreach (OffloadOutingJob job in m_offloadJobs.ToList())
             {
                 EthernetDevice device = job.Device;
 
