@@ -137,9 +137,13 @@ namespace DordaVio.Toolset.Shell.Actions
                         // the buffer has to be copied here.
                         if (IsCompleted)
                         {
-                            // The read operation has completed already, we can just write the stream.
-                            memoryStream.Seek(0, SeekOrigin.Begin);
-                            memoryStream.CopyTo(m_writer.BaseStream);
+                            // The read operation has completed already, we can just write the stream,
+                            // as the State setter does, only if the read succeeded.
+                            if (State == CloningState.Succeeded)
+                            {
+                                memoryStream.Seek(0, SeekOrigin.Begin);
+                                memoryStream.CopyTo(m_writer.BaseStream);
+                            }
                             m_writer.Close();
                             m_writer = null;
                             // Close the memory stream
