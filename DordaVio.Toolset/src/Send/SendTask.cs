@@ -37,12 +37,9 @@ namespace DordaVio.Toolset.Send
         /// <see cref="ISendTask.Execute"/>
         public void Execute(CancellationToken cancellationToken, DeviceConnectionStatus deviceConnectionStatus, MetadataDeviceContextParameters parameters)
         {
-            // Both checks run before the callback, so callbacks may rely on non-null status and
-            // parameters. The token is a struct and needs no check.
-            if (deviceConnectionStatus == null)
-            {
-                throw new ArgumentNullException("deviceConnectionStatus");
-            }
+            // The parameters are checked before the callback, so callbacks may rely on them; the
+            // status is null where the send requested no device connection, and the token is a
+            // struct and needs no check.
             if (parameters == null)
             {
                 throw new ArgumentNullException("parameters");

@@ -42,12 +42,8 @@ namespace DordaVio.Toolset.Send
         /// <see cref="ISendTask.Execute"/>
         public void Execute(CancellationToken cancellationToken, DeviceConnectionStatus deviceConnectionStatus, MetadataDeviceContextParameters parameters)
         {
-            // These are the same argument rules as SendTask.Execute: both are checked before the
-            // callback runs, and the token is left unchecked.
-            if (deviceConnectionStatus == null)
-            {
-                throw new ArgumentNullException("deviceConnectionStatus");
-            }
+            // These are the same argument rules as SendTask.Execute: the parameters are checked
+            // before the callback runs, the status may be null and the token is left unchecked.
             if (parameters == null)
             {
                 throw new ArgumentNullException("parameters");
