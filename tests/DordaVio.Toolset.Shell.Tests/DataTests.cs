@@ -380,5 +380,33 @@ namespace DordaVio.Toolset.Shell.Tests
                 }
             }
         }
+
+        [Fact]
+        public void AMapAddedToTheLiveDataPageShowsTheLapDistanceOfTheDevice()
+        {
+            using (DeviceStandIn.Start(s_address))
+            using (var shell = StandInMetadata.WithoutMonoWatcher(() => new Shell(standInMetadata: true)))
+            using (new UserStore(shell.Folder))
+            using (SetupPackage setup = StandInMetadata.CreateSetup(Path.Combine(shell.Folder, "Setup" + MetadataPackage.FileExtensionWithPeriod), "Lap Distance=1000"))
+            {
+                // The setup's channel has the name a device's lap distance has by default.
+                UseShellResources();
+                StandInMetadata.Compile(setup);
+                EthernetDevice device = AddAndWait(shell, d => true);
+                StandInMetadata.Send(device, setup, s_timeoutSeconds);
+                Assert.True(Shell.PumpUntil(() => device.WatchService != null, s_timeoutSeconds));
+                shell.CommsManager.ActiveDevice = device;
+                using (WatchSectionViewModel watch = CreateWatchSection(shell, (TelemetryService)Field(shell, "m_telemetryService")))
+                {
+                    watch.Initialize();
+                    // The user adds a map to the page, which shows it.
+                    using (var map = new MapControlViewModel(watch.SelectedPage.WatchSectionContext, watch.SelectedPage))
+                    {
+                        map.IsVisible = true;
+                        Assert.True(Shell.PumpUntil(() => map.LapDistance != 0, s_timeoutSeconds));
+                    }
+                }
+            }
+        }
     }
 }

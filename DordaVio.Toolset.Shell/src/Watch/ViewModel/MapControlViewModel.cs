@@ -40,11 +40,7 @@ namespace DordaVio.Toolset.Shell.Watch.ViewModel
 			if ( context == null )
 				throw new ArgumentNullException( "context" );
 
-			// Init also creates the channel collection, so the collection created on the next line
-			// replaces that one without disposing it.
 			Init( context );
-
-			m_channels = new WatchChannelCollection( context );
 		}
 
 		internal MapControlViewModel( WatchSectionContext context, IWatchPageViewModel page, MapControlConfig config )
