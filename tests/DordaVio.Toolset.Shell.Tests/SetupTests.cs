@@ -502,5 +502,15 @@ namespace DordaVio.Toolset.Shell.Tests
                 Assert.True(Shell.PumpUntil(() => standIn.WatchService != null && standIn.WatchService.AvailableChannels.Keys.OrderBy(name => name, StringComparer.Ordinal).SequenceEqual(new[] { "Half", "Rpm" }), s_timeoutSeconds));
             }
         }
+
+        [Fact]
+        public void TheProgressWindowOfASendThatCanAlreadyBeCancelledOffersToCancelIt()
+        {
+            using (var progress = new SendProgressViewModel(new SendProgress(Guid.NewGuid()) { AllowCancel = true }))
+            {
+                Assert.True(progress.AllowCancel);
+                Assert.True(progress.CancelCommand.CanExecute(null));
+            }
+        }
     }
 }

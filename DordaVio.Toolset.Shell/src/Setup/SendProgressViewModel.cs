@@ -49,8 +49,8 @@ namespace DordaVio.Toolset.Shell.Setup
                 throw new ArgumentNullException("sendProgress");
             }
 
-            // The command starts disabled and is enabled only when AllowCancelChanged reports that
-            // cancel is allowed.
+            // The command starts disabled; it takes the current AllowCancel below, and follows each
+            // AllowCancelChanged after that.
             CancelCommand = new ParameterlessCommand(OnCancelCommand)
             {
                 IsExecuteDisabled = true
@@ -70,6 +70,7 @@ namespace DordaVio.Toolset.Shell.Setup
             ProgressProportion = m_sendProgress.Proportion;
             ProgressDetails = m_sendProgress.Details;
             ResultText = m_sendProgress.ResultText;
+            CancelCommand.IsExecuteDisabled = !m_sendProgress.AllowCancel;
             // Default warning; a caller may replace it afterwards, as the window does with an
             // object initializer.
             CancelWarning = SetupResources.CancelWarning_Send;
