@@ -14,6 +14,7 @@ using DordaVio.Toolset.Setups.Sensors;
 using DordaVio.Toolset.Setups.Streams;
 using DordaVio.Toolset.Setups.Tests;
 using DordaVio.Toolset.Setups.ViewModels.IntelliSense;
+using DordaVio.Toolset.Setups.ViewModels.IntelliSense.CodeCompletion;
 using DordaVio.Toolset.Setups.ViewModels.Nodes;
 using DordaVio.Toolset.Setups.ViewModels.Streams;
 using QWhale.Editor.Wpf;
@@ -257,6 +258,19 @@ BO_ 256 EngineData: 8 Engine
                 parser.GetSyntaxErrors(errors);
                 Assert.Empty(errors.Select(error => error.Description));
             }
+        }
+
+        [Fact]
+        public void EquationEditorHelpInAParameterWithoutADescriptionIsTheFunctionsOwn()
+        {
+            var member = new EquationListMember
+            {
+                Description = "lut(name, x). A lookup table's value",
+                Parameters = new ParameterMembers { new ParameterMember { Name = "name", Text = "name" } },
+                CurrentParamIndex = 0,
+            };
+
+            Assert.Equal("lut(name, x). A lookup table's value", member.Description);
         }
 
         [Fact]

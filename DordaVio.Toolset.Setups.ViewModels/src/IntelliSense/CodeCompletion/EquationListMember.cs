@@ -58,10 +58,9 @@ namespace DordaVio.Toolset.Setups.ViewModels.IntelliSense.CodeCompletion
         {
             get
             {
-                string description = string.Empty;
-                // Inside a valid parameter, only that parameter's help is shown. It is empty when
-                // the parameter has no name or no description, and the member description is not
-                // used in that case.
+                string description = base.Description;
+                // Inside a valid parameter that has a name and a description, only that
+                // parameter's help is shown; inside any other, the member description is.
                 if (Parameters != null && CurrentParamIndex >= 0 && CurrentParamIndex < Parameters.Count)
                 {
                     var param = Parameters[CurrentParamIndex];
