@@ -98,6 +98,18 @@ namespace Qualefen.Chp.CodePackage
         protected const string s_source = "CodePackage";
 
         /// <summary>
+        /// The types a content.xaml holds: the manifest and what it contains, as <see cref="Save"/> writes them.
+        /// </summary>
+        private static readonly Type[] s_manifestTypes =
+        {
+            typeof(CodePackageManifest), typeof(CodePackageContentCollection), typeof(BreakingChange), typeof(MetadataFile),
+            typeof(CodeFiles), typeof(CodeFilesContentCollection), typeof(CodeFile), typeof(CodeFileContentCollection),
+            typeof(Version), typeof(Components), typeof(ComponentsContentsCollection), typeof(Component),
+            typeof(Dependencies), typeof(DependenciesContentsCollection), typeof(Dependency),
+            typeof(PCFiles), typeof(PCFilesContentCollection), typeof(PCFile)
+        };
+
+        /// <summary>
         /// Creates a CodePackage from a stream. 
         /// </summary>
         public static bool TryLoad(Stream packageStream, System.Version currentToolsetVersion, out CodePackage codePackage, out System.Version minimumToolsetVersion)
@@ -163,7 +175,7 @@ namespace Qualefen.Chp.CodePackage
             {
                 using (var contentStream = zipPackage.GetPart(new Uri("/content.xaml", UriKind.Relative)).GetStream(FileMode.Open))
                 {
-                    object root = XamlReader.Load(contentStream);
+                    object root = AllowedTypesXamlReader.Load(contentStream, typeof(CodePackageManifest).Assembly, s_manifestTypes.Contains);
                     if (root == null)
                     {
                         throw new CodePackageException("No root found in content.xaml");
