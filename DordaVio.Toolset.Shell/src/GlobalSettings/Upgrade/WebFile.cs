@@ -1,4 +1,5 @@
 using DordaVio.Diagnostics;
+using Qualefen.Chp.CodePackage;
 using System;
 using System.Globalization;
 using System.IO;
@@ -165,7 +166,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade
         /// <summary>
         /// Try to download the XAML blob at <param name="sourceUri" />.
         /// </summary>
-        /// <typeparam name="T">The type of object the XAML file is serialized from.</typeparam>
+        /// <typeparam name="T">The type of object the XAML file is serialized from; the file may name only the types of its namespace.</typeparam>
         /// <param name="sourceUri">The <see cref="Uri"/> to fetch XAML contents from.</param>
         /// <param name="item">The downloaded item.</param>
         /// <returns>Whether or not the XAML contents were loaded successfully.</returns>
@@ -185,7 +186,7 @@ namespace DordaVio.Toolset.Shell.GlobalSettings.Upgrade
                 using (var response = request.GetResponse())
                 using (var stream = response.GetResponseStream())
                 {
-                    item = (T)XamlReader.Load(stream);
+                    item = (T)AllowedTypesXamlReader.Load(stream, typeof(T).Assembly, type => type.Namespace == typeof(T).Namespace);
                     successful = true;
                 }
             }
