@@ -1372,12 +1372,20 @@ namespace DordaVio.Toolset.Ethernet
         if (data != null && data.Length > 0)
         {
           // Read bitmap stream.
-          using (MemoryStream stream = new MemoryStream(data))
+          try
           {
-            if (XamlReader.Load(stream) is ImageSource image)
+            using (MemoryStream stream = new MemoryStream(data))
             {
-              Image = image;
+              if (AllowedTypesXamlReader.Load(stream, typeof(ImageSource).Assembly, type => type.Namespace == typeof(ImageSource).Namespace) is ImageSource image)
+              {
+                Image = image;
+              }
             }
+          }
+          catch (XamlParseException ex)
+          {
+            // Data that is not XAML of System.Windows.Media types leaves the image as it was.
+            Log.Add(Severity.Error, nameof(AuxiliaryEthernetDevice), "{0} - Unable to read the device image ({1})", Key, ex.Message);
           }
         }
       }
