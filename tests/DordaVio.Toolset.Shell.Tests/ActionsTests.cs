@@ -111,35 +111,27 @@ namespace DordaVio.Toolset.Shell.Tests
         [Fact]
         public void ASaveWhoseReadFailsBeforeTheFileIsNamedWritesNoDeviceDataIntoIt()
         {
-            string userData = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             using (DeviceStandIn.Start(s_address))
             using (var shell = new Shell(standInMetadata: true))
+            using (new DataTests.UserStore(shell.Folder))
             using (new MetadataSpecificApp(IntPtr.Zero, shell.CommsManager, shell.DeviceNameCache))
             {
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(shell.Folder, "User"));
-                try
+                shell.EthernetService.AddDevice(s_address);
+                Assert.True(Shell.PumpUntil(() => shell.EthernetService.Devices.Any<EthernetDevice>(d => d.State == DeviceStateType.Idle && d.IsConnected), s_timeoutSeconds));
+                // The device holds none of its persisted settings, so the read fails.
+                using (var cloning = new CloningActionViewModel(CloningAction.Create(shell.EthernetService.Devices.Single<EthernetDevice>())))
                 {
-                    shell.EthernetService.AddDevice(s_address);
-                    Assert.True(Shell.PumpUntil(() => shell.EthernetService.Devices.Any<EthernetDevice>(d => d.State == DeviceStateType.Idle && d.IsConnected), s_timeoutSeconds));
-                    // The device holds none of its persisted settings, so the read fails.
-                    using (var cloning = new CloningActionViewModel(CloningAction.Create(shell.EthernetService.Devices.Single<EthernetDevice>())))
+                    Answer<LibraryExportWindow>(window =>
                     {
-                        Answer<LibraryExportWindow>(window =>
-                        {
-                            Assert.True(SpinWait.SpinUntil(() => cloning.IsCompleted, TimeSpan.FromSeconds(s_timeoutSeconds)));
-                            window.FileName = "Failed";
-                        });
-                        cloning.SaveSettingsCommand.Execute(null);
+                        Assert.True(SpinWait.SpinUntil(() => cloning.IsCompleted, TimeSpan.FromSeconds(s_timeoutSeconds)));
+                        window.FileName = "Failed";
+                    });
+                    cloning.SaveSettingsCommand.Execute(null);
 
-                        Assert.Equal(CloningState.Failed, cloning.State);
-                        string file = Path.Combine(ImportExportWindowBase.LibraryRootDirectory.UserLibrary.Path, "Failed" + LibraryFile.FileExtensionWithPeriod);
-                        using (BinaryReader reader = LibraryFile.OpenReader(File.OpenRead(file), out Guid category))
-                            Assert.Equal(reader.BaseStream.Length, reader.BaseStream.Position);
-                    }
-                }
-                finally
-                {
-                    Environment.SetEnvironmentVariable("XDG_DATA_HOME", userData);
+                    Assert.Equal(CloningState.Failed, cloning.State);
+                    string file = Path.Combine(ImportExportWindowBase.LibraryRootDirectory.UserLibrary.Path, "Failed" + LibraryFile.FileExtensionWithPeriod);
+                    using (BinaryReader reader = LibraryFile.OpenReader(File.OpenRead(file), out Guid category))
+                        Assert.Equal(reader.BaseStream.Length, reader.BaseStream.Position);
                 }
             }
         }

@@ -335,7 +335,7 @@ namespace DordaVio.Toolset.Shell.Tests
         /// Points the user's application data (where the shell keeps its settings store, e.g. Watch.xml) at the
         /// test's folder while it lasts.
         /// </summary>
-        private sealed class UserStore : IDisposable
+        internal sealed class UserStore : IDisposable
         {
             private const string s_variable = "XDG_DATA_HOME";
             private readonly string m_previous = Environment.GetEnvironmentVariable(s_variable);
