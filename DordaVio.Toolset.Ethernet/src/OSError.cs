@@ -25,6 +25,11 @@ namespace DordaVio.Toolset.Ethernet
       /// The operation was cancelled.
       /// </summary>
       OperationCanceled = 40,
+
+      /// <summary>
+      /// The OS does not support the operation (the CHP error base, 100, plus 27).
+      /// </summary>
+      OperationUnsupported = 127,
    }
 
 #pragma warning restore 0419
