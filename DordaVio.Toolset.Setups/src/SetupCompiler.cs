@@ -78,9 +78,10 @@ namespace DordaVio.Toolset.Setups
                             dynamicDataDump.Stores[DataSetStoreOperations.MetadataStoreName].DataSets.Add(metadataFileName, metadataStream);
                             
                             // The stream is rewound and the writer left undisposed; the stored
-                            // name is length-prefixed by BinaryWriter.
+                            // name is length-prefixed by BinaryWriter, in the encoding that the
+                            // setup read from the device (EthernetDevice) decodes it with.
                             var stream = new MemoryStream();
-                            var writer = new BinaryWriter(stream);
+                            var writer = new BinaryWriter(stream, System.Text.Encoding.Default);
                             writer.Write(Path.GetFileName(setupPackage.FileName));
                             writer.Flush();
                             stream.Position = 0;
