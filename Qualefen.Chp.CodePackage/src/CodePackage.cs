@@ -644,19 +644,25 @@ namespace Qualefen.Chp.CodePackage
         }
 
         /// <summary>
-        /// Sets the Properties from the metadata package.
+        /// Sets the Properties from the metadata package, or from the manifest when there is none.
         /// </summary>
         private void SetProperties()
         {
             //Get the PC file ending in .toolset
             var pcFile = m_codePackageManifest.PCFiles.FirstOrDefault(p => ((PCFile)p).Path.EndsWith(PackageExtension, StringComparison.OrdinalIgnoreCase)) as PCFile;
+            var distinctAncillaryDevices = this.m_codePackageManifest.CodeFiles.Where(a => !string.IsNullOrEmpty(a.AncillaryDevice)).Select(a => a.AncillaryDevice).Distinct().ToList();
 
             if (pcFile != null && !string.IsNullOrEmpty(pcFile.Path))
             {
                 var metadataPackageStream = GetPCFileStream(pcFile);
                 var metadataPackageInfo = MetadataPackageReaderHelper.ReadProperties(MetadataPackageReaderHelper.OpenPackage(metadataPackageStream));
-                var distinctAncillaryDevices = this.m_codePackageManifest.CodeFiles.Where(a => !string.IsNullOrEmpty(a.AncillaryDevice)).Select(a => a.AncillaryDevice).Distinct().ToList();
                 this.Properties = new CodePackageProperties(this.m_codePackageManifest.Title, this.m_codePackageManifest.Description, metadataPackageInfo.MinVersion, metadataPackageInfo.MetafileName, metadataPackageInfo.Version, new System.Collections.ObjectModel.Collection<string>(distinctAncillaryDevices));
+            }
+            else
+            {
+                // No metadata package (a firmware-only package): the manifest gives the minimum Toolset version.
+                System.Version.TryParse((m_codePackageManifest as CodePackageManifest)?.MinimumToolsetVersion, out System.Version minimumToolsetVersion);
+                this.Properties = new CodePackageProperties(this.m_codePackageManifest.Title, this.m_codePackageManifest.Description, minimumToolsetVersion, null, null, new System.Collections.ObjectModel.Collection<string>(distinctAncillaryDevices));
             }
         }
 

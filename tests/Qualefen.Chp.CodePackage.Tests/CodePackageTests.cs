@@ -74,6 +74,32 @@ namespace Qualefen.Chp.CodePackage.Tests
             }
         }
 
+        [Fact]
+        public void SavedPackageWithoutMetadataPackageLoadsBackWithTheManifestsProperties()
+        {
+            File.WriteAllBytes(Path.Combine(m_folder, "Os.bin"), new byte[] { 1, 2 });
+            CodeFiles files = new CodeFiles();
+            files.Content.Add(new CodeFile { DisplayName = "OS", Path = "Os.bin", Section = "OS" });
+            CodePackageManifest manifest = new CodePackageManifest { Title = "Firmware", Description = "Operating system only", MinimumToolsetVersion = "8.0" };
+            manifest.Content.Add(files);
+            string packagePath = Path.Combine(m_folder, "Firmware.code");
+            using (CodePackage package = CodePackage.Create(manifest, m_folder))
+            {
+                package.Save(packagePath);
+            }
+
+            using (Stream stream = File.OpenRead(packagePath))
+            {
+                Assert.True(CodePackage.TryLoad(stream, new System.Version(9, 0), out CodePackage package, out System.Version minimumToolsetVersion));
+                using (package)
+                {
+                    Assert.Equal(new System.Version(8, 0), minimumToolsetVersion);
+                    Assert.Equal("Operating system only", package.Properties.Description);
+                    Assert.Null(package.Properties.MetadataName);
+                }
+            }
+        }
+
         private CodeFile WriteCodeFile(string displayName, string fileName, byte[] contents, string version)
         {
             File.WriteAllBytes(Path.Combine(m_folder, fileName), contents);
