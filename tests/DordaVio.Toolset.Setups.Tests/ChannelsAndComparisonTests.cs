@@ -118,6 +118,26 @@ namespace DordaVio.Toolset.Setups.Tests
         }
 
         [Fact]
+        public void ASingleEntryToggleAboveBitZeroIsShiftedUpToItsBit()
+        {
+            using (var package = new SetupPackage(NewFileName(), BitFieldDevice()))
+            {
+                package.Setup.SetupNodes.OfType<MathNode>().Single().Channels.Add("a", MathNode.MathChannelType).Function.Equation = "1.5";
+                var channel = BitFields(package.Setup).Channel;
+                var field = channel.BitFields.Add("Hot");
+                field.Bitmask = 0x8;
+                var entry = (MathBitFieldEntry)field.Entries.Add("Hot", 0x8, System.Windows.Media.Colors.LightGray);
+                entry.EvaluationType = MathBitFieldEntryEvaluationType.Threshold;
+                ((ThresholdEvaluator)entry.Evaluator).Channel = new ChannelKey("a");
+
+                var tree = (BinaryNode)((IMathNodeProvider)channel).GetEvaluationTree();
+
+                Assert.Equal(MathOperator.LeftShift, tree.MathOperator);
+                Assert.Equal(3, ((ConstNode)tree.Right).Value);
+            }
+        }
+
+        [Fact]
         public void AValueOfARealQuantityIsFormattedWithItsUnit()
         {
             TestDevice.EnsureMetadata();

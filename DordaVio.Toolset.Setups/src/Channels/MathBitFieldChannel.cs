@@ -393,7 +393,7 @@ namespace DordaVio.Toolset.Setups.Channels
                 Boolean isSingleEntryToggle = false;
                 Int32 rightShift = 0;
                 // A field with one entry and a single-bit mask is a toggle. Its evaluator result
-                // is shifted right by the bit position instead of being multiplied by the entry
+                // is shifted left to the bit position instead of being multiplied by the entry
                 // value. For example, mask 0x8 leaves rightShift at 3 and mask at 0x1.
                 if (bitField.Entries.Count == 1)
                 {
@@ -420,7 +420,7 @@ namespace DordaVio.Toolset.Setups.Channels
                         {
                             if (rightShift != 0)
                             {
-                                entryNode = new BinaryNode(entryNode, new ConstNode(rightShift), MathOperator.RightShift);
+                                entryNode = new BinaryNode(entryNode, new ConstNode(rightShift), MathOperator.LeftShift);
                             }
                         }
                         else
