@@ -138,6 +138,28 @@ namespace DordaVio.Toolset.Setups.Tests
         }
 
         [Fact]
+        public void ABitFieldChannelKeepsItsInputsRateLimitsWhenItsEntriesChange()
+        {
+            using (var package = new SetupPackage(NewFileName(), BitFieldDevice()))
+            {
+                var channel = BitFields(package.Setup).Channel;
+                ((ThresholdEvaluator)AddEntry(channel, "Hot", MathBitFieldEntryEvaluationType.Threshold).Evaluator).Channel = new ChannelKey("a");
+                var cold = (ThresholdEvaluator)AddEntry(channel, "Cold", MathBitFieldEntryEvaluationType.Threshold).Evaluator;
+                cold.Channel = new ChannelKey("b");
+                channel.ChannelInputs.Single(input => input.Channel.Name == "a").LimitRate = true;
+
+                cold.Channel = new ChannelKey("c");
+                var limited = channel.ChannelInputs.Single(input => input.Channel.Name == "a");
+                var raised = 0;
+                ((IMathNodeProvider)channel).InputInformationChanged += (sender, e) => raised++;
+                limited.MaximumRate = 50;
+
+                Assert.True(limited.LimitRate);
+                Assert.Equal(1, raised);
+            }
+        }
+
+        [Fact]
         public void AValueOfARealQuantityIsFormattedWithItsUnit()
         {
             TestDevice.EnsureMetadata();

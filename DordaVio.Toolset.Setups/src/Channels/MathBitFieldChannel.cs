@@ -75,6 +75,11 @@ namespace DordaVio.Toolset.Setups.Channels
             s_keyInput.Read(this, reader);
             s_rateMode.Read(this, reader);
             s_channelInputs.Read(this, reader);
+            // The loaded inputs are new objects, so they are hooked to notify this channel.
+            foreach (BitFieldChannelMathInputData input in ChannelInputs)
+            {
+                HookUpChannelMathInputDataNotifications(input);
+            }
 
             // Loading sets the backing values directly, bypassing the Rate and RateMode setters.
             // The requirement limits and rate-constraint flag therefore have to be reapplied here.
@@ -476,10 +481,11 @@ namespace DordaVio.Toolset.Setups.Channels
             BitFieldChannelMathInputDataCollection inputs = s_channelInputs.GetValue(this);
             IDictionary<ChannelKey, Int32> channelsInputsAndRates = GetConsumedChannelsAndRates();    
             
-            // The collection is rebuilt from the consumed channels. Cleared items go through
-            // OnChannelInputsChanged into the reuse cache, and CreateMathInputDataFromChannelKey
-            // then returns the same objects, keeping their settings.
-            inputs.Clear();
+            // The collection is rebuilt from the consumed channels. The items are removed one by
+            // one, so each goes through OnChannelInputsChanged into the reuse cache, and
+            // CreateMathInputDataFromChannelKey then returns the same objects, keeping their
+            // settings.
+            inputs.RemoveItems(inputs.ToList());
             foreach (KeyValuePair<ChannelKey, Int32> channelInputAndRate in channelsInputsAndRates)
             {
                 BitFieldChannelMathInputData mathInputData = CreateMathInputDataFromChannelKey(channelInputAndRate.Key);
