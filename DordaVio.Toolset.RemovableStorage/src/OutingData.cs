@@ -52,8 +52,9 @@ namespace DordaVio.Toolset.RemovableStorage
                 if (m_haveAllDataEvent != null)
                 {
                     // This blocks until the background read ends, which needs the whole range to
-                    // be read or cancellation.
-                    m_haveAllDataEvent.WaitOne();
+                    // be read or cancellation. The read still sets the events after it wakes the
+                    // consumer, so they are disposed only once it has ended.
+                    m_readDataBlocksTask.Wait();
                     m_haveAllDataEvent.Dispose();
                     m_haveAllDataEvent = null;
                 }

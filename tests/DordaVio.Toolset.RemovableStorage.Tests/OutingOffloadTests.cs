@@ -82,6 +82,33 @@ namespace DordaVio.Toolset.RemovableStorage.Tests
 			}
 		}
 
+		[Fact]
+		public void OutingDataReadToItsEndIsDisposedWithoutAnError()
+		{
+			using (var folder = new TempFolder())
+			{
+				string rluPath = FormatCard(folder);
+				LogOuting(rluPath, Guid.NewGuid());
+				HeaderChunk header;
+				using (var card = new RemovableStorageFile(rluPath))
+				{
+					header = card.HeaderChunk;
+				}
+				var record = new OutingRecordChunk(s_chunkSize, 0, header.InitCode, 0, 0, "ECU", 42, new OutingRecordInformation());
+
+				// The offload takes blocks until there are none, then disposes, as the read sets its last events.
+				for (int i = 0; i < 1000; i++)
+				{
+					using (var data = new OutingData(rluPath, record, 0, 1, header.Loggers.Single(), progress => { }, new CancellationTokenSource()))
+					{
+						Assert.NotNull(data.WaitForNextDataBlock());
+						Assert.NotNull(data.WaitForNextDataBlock());
+						Assert.Null(data.WaitForNextDataBlock());
+					}
+				}
+			}
+		}
+
 		/// <summary>
 		/// Formats a card file in the folder with a layout of one device, as the RLU formatter does.
 		/// </summary>
