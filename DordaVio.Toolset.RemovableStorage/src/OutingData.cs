@@ -54,7 +54,7 @@ namespace DordaVio.Toolset.RemovableStorage
                     // This blocks until the background read ends, which needs the whole range to
                     // be read or cancellation. The read still sets the events after it wakes the
                     // consumer, so they are disposed only once it has ended.
-                    m_readDataBlocksTask.Wait();
+                    m_readDataBlocksTask.GetAwaiter().GetResult();
                     m_haveAllDataEvent.Dispose();
                     m_haveAllDataEvent = null;
                 }

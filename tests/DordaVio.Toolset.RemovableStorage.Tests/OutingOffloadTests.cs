@@ -83,6 +83,30 @@ namespace DordaVio.Toolset.RemovableStorage.Tests
 		}
 
 		[Fact]
+		public void OffloadOfAnOutingWhoseCardIsGoneCompletesWithoutAFile()
+		{
+			using (var folder = new TempFolder())
+			{
+				string rluPath = FormatCard(folder);
+				var settings = new OffloadSettings(CompilePCPrivateStore(folder.Path, out Guid setupId));
+				LogOuting(rluPath, setupId);
+
+				string pdsPath = Path.Combine(folder.Path, "Run 3.pds");
+				using (var options = new OffloadOptions(Path.Combine(folder.Path, "options.bin"), null, false))
+				using (var card = new RemovableStorageFile(rluPath))
+				{
+					card.RefreshOutings(LoggerType.Standard, options, settings, CancellationToken.None);
+
+					IOuting outing = Assert.Single(card.Outings);
+					// The card is taken out after its outings were listed.
+					File.Delete(rluPath);
+					Offload(outing, pdsPath);
+				}
+				Assert.False(File.Exists(pdsPath));
+			}
+		}
+
+		[Fact]
 		public void OutingDataReadToItsEndIsDisposedWithoutAnError()
 		{
 			using (var folder = new TempFolder())
