@@ -329,6 +329,12 @@ namespace Qualefen.Chp.Communication
                             m_timeout,
                             cancellationToken.WaitHandle,
                             disconnectedWaitHandle);
+                        lock (m_sendSyncLock)
+                        {
+                            // the send is over, whether or not the whole message was written
+                            m_sendMessageBuffer = null;
+                        }
+
                         switch (index)
                         {
                             case 0:

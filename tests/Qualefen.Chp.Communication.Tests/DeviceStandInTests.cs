@@ -121,6 +121,27 @@ namespace Qualefen.Chp.Communication.Tests
             }
         }
 
+        [Fact]
+        public void DataSetSendThatTimedOutBeforeItWasAllWrittenCanBeSentAgain()
+        {
+            // A device that takes the connection and then stalls: it reads nothing, so the message cannot all be written.
+            var device = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            device.Start();
+            using (var handler = new AsyncDataSetSocketHandler((IPEndPoint)device.LocalEndpoint, TimeSpan.FromSeconds(1), false))
+            using (var notDisconnected = new ManualResetEvent(false))
+            {
+                Assert.Equal(SocketHandlerResult.Succeeded, handler.Connect(CancellationToken.None, notDisconnected, () => { }).Result);
+                var store = new StoreDataSetMessage { DataSetName = "Engine map" };
+                store.SetData(new byte[64 << 20]);
+                Func<Exception> send = () => Assert.Throws<AggregateException>(() => handler.SendMessage(store, null, CancellationToken.None, notDisconnected, () => { }).Result).InnerException;
+
+                Assert.IsType<TimeoutException>(send());
+                // The retry times out as the first send did, where it was refused as still being sent.
+                Assert.IsType<TimeoutException>(send());
+            }
+            device.Stop();
+        }
+
         /// <summary>
         /// The handlers raise their events on the dispatcher of the thread that makes them, as the
         /// program's UI thread. Mono makes a thread's dispatcher only when it is first asked for, so
