@@ -97,7 +97,7 @@ namespace Qualefen.Chp.Communication
         private DordaVio.Sockets.Socket m_socket;
         private AutoResetEvent m_connected = new AutoResetEvent(false);
         private AutoResetEvent m_connectionFailed = new AutoResetEvent(false);
-        private AutoResetEvent m_disconnected = new AutoResetEvent(false);
+        private ManualResetEvent m_disconnected = new ManualResetEvent(false);    // stays set: the socket does not come back
         private AutoResetEvent m_terminalSocketError = new AutoResetEvent(false);
         private AutoResetEvent m_responseReceived = new AutoResetEvent(false);
         private AutoResetEvent m_timeout = new AutoResetEvent(false);

@@ -142,6 +142,28 @@ namespace Qualefen.Chp.Communication.Tests
             device.Stop();
         }
 
+        [Fact]
+        public void DataSetSendAgainAfterTheDeviceClosedTheConnectionFailsAtOnce()
+        {
+            // A device that reads the request and then closes the connection without an answer.
+            var device = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            device.Start();
+            using (var handler = new AsyncDataSetSocketHandler((IPEndPoint)device.LocalEndpoint, TimeSpan.FromSeconds(1), false))
+            using (var notDisconnected = new ManualResetEvent(false))
+            using (var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
+            {
+                Assert.Equal(SocketHandlerResult.Succeeded, handler.Connect(CancellationToken.None, notDisconnected, () => { }).Result);
+                var closed = System.Threading.Tasks.Task.Run(() => { using (var client = device.AcceptTcpClient()) { client.GetStream().ReadByte(); } });
+                Func<SocketHandlerResult> send = () => handler.SendMessage(new RetrieveDataSetMessage { DataSetName = "Engine map" }, null, cancel.Token, notDisconnected, () => { }).Result;
+
+                Assert.Equal(SocketHandlerResult.Failed, send());
+                closed.Wait();
+                // The retry is told the connection is gone, where it waited until cancelled.
+                Assert.Equal(SocketHandlerResult.Failed, send());
+            }
+            device.Stop();
+        }
+
         /// <summary>
         /// The handlers raise their events on the dispatcher of the thread that makes them, as the
         /// program's UI thread. Mono makes a thread's dispatcher only when it is first asked for, so
