@@ -17,6 +17,11 @@ namespace DordaVio.Toolset.Ethernet
       None = 0,
 
       /// <summary>
+      /// The operation was successful (the same value as <see cref="None"/>).
+      /// </summary>
+      OK = None,
+
+      /// <summary>
       /// The IEEE error base place holder.
       /// </summary>
       IeeeErrorBase = 0,
