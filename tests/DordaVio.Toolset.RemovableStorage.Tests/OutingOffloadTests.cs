@@ -62,48 +62,15 @@ namespace DordaVio.Toolset.RemovableStorage.Tests
 		[Fact]
 		public void OffloadOfAnOutingWithABlockOfAnUnknownTypeCompletesWithoutAFile()
 		{
-			using (var folder = new TempFolder())
-			{
-				string rluPath = FormatCard(folder);
-				var settings = new OffloadSettings(CompilePCPrivateStore(folder.Path, out Guid setupId));
-				// A block type this toolset does not know, as a newer logger may write.
-				LogOuting(rluPath, setupId, (DataBlockType)2);
-
-				string pdsPath = Path.Combine(folder.Path, "Run 3.pds");
-				using (var options = new OffloadOptions(Path.Combine(folder.Path, "options.bin"), null, false))
-				using (var card = new RemovableStorageFile(rluPath))
-				{
-					card.RefreshOutings(LoggerType.Standard, options, settings, CancellationToken.None);
-
-					IOuting outing = Assert.Single(card.Outings);
-					Offload(outing, pdsPath);
-				}
-				Assert.False(File.Exists(pdsPath));
-			}
+			// A block type this toolset does not know, as a newer logger may write.
+			AssertOffloadMakesNoFile((DataBlockType)2, rluPath => { });
 		}
 
 		[Fact]
 		public void OffloadOfAnOutingWhoseCardIsGoneCompletesWithoutAFile()
 		{
-			using (var folder = new TempFolder())
-			{
-				string rluPath = FormatCard(folder);
-				var settings = new OffloadSettings(CompilePCPrivateStore(folder.Path, out Guid setupId));
-				LogOuting(rluPath, setupId);
-
-				string pdsPath = Path.Combine(folder.Path, "Run 3.pds");
-				using (var options = new OffloadOptions(Path.Combine(folder.Path, "options.bin"), null, false))
-				using (var card = new RemovableStorageFile(rluPath))
-				{
-					card.RefreshOutings(LoggerType.Standard, options, settings, CancellationToken.None);
-
-					IOuting outing = Assert.Single(card.Outings);
-					// The card is taken out after its outings were listed.
-					File.Delete(rluPath);
-					Offload(outing, pdsPath);
-				}
-				Assert.False(File.Exists(pdsPath));
-			}
+			// The card is taken out after its outings were listed.
+			AssertOffloadMakesNoFile(DataBlockType.Channels, File.Delete);
 		}
 
 		[Fact]
@@ -130,6 +97,32 @@ namespace DordaVio.Toolset.RemovableStorage.Tests
 						Assert.Null(data.WaitForNextDataBlock());
 					}
 				}
+			}
+		}
+
+		/// <summary>
+		/// Logs an outing on a card, lists it, hands the card's path to <paramref name="beforeOffload"/>,
+		/// offloads the outing and checks that no data file is made.
+		/// </summary>
+		private static void AssertOffloadMakesNoFile(DataBlockType firstBlockType, Action<string> beforeOffload)
+		{
+			using (var folder = new TempFolder())
+			{
+				string rluPath = FormatCard(folder);
+				var settings = new OffloadSettings(CompilePCPrivateStore(folder.Path, out Guid setupId));
+				LogOuting(rluPath, setupId, firstBlockType);
+
+				string pdsPath = Path.Combine(folder.Path, "Run 3.pds");
+				using (var options = new OffloadOptions(Path.Combine(folder.Path, "options.bin"), null, false))
+				using (var card = new RemovableStorageFile(rluPath))
+				{
+					card.RefreshOutings(LoggerType.Standard, options, settings, CancellationToken.None);
+
+					IOuting outing = Assert.Single(card.Outings);
+					beforeOffload(rluPath);
+					Offload(outing, pdsPath);
+				}
+				Assert.False(File.Exists(pdsPath));
 			}
 		}
 
